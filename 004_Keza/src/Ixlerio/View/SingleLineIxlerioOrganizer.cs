@@ -1,0 +1,47 @@
+using Ixlerio.Model;
+using IxlerioInterface;
+using HtmlAgilityPack;
+using WelreLio.Manage;
+using static IxlerioInterface.EnumConstants;
+using static WelreLio.Sys.FileManager;
+
+namespace Ixlerio.View;
+
+/// <summary>
+/// To accomodate the needs of a single line editor with no wordwrap.
+/// </summary>
+/// <seealso cref="Ixlerio.View.SimpleIxlerioOrganizer" />
+public class SingleLineIxlerioOrganizer : SimpleIxlerioOrganizer
+{
+    /// <summary>
+    /// Initializes a new instance of the <see cref="SingleLineIxlerioOrganizer"/> class.
+    /// </summary>
+    /// <param name="ixlerioWrapperView">The ixlerio wrapper view.</param>
+    public SingleLineIxlerioOrganizer(IIxlerioWrapperView ixlerioWrapperView) : base(ixlerioWrapperView)
+    {
+
+        Document = new(DocumentType.Text, true);
+
+        // Painting the desktop in the page colour hides the area around the sheet, so the single
+        // line reads as one field. UpdateColors must follow so the wrapper view picks up the
+        // changed colours.
+        ixlerioColors.Desktop = ixlerioColors.Page;
+        ixlerioWrapperView.UpdateColors();
+
+    }
+
+    /// <inheritdoc />
+    public override void OnResized(int width, int height)
+    {
+        // The base resize runs first, so the margins, edge hiding and fade set below are applied
+        // after it on every resize.
+        base.OnResized(width, height);
+
+        MasterIxlerioSheet.SetMargins(5, 15, 4, 5);
+        MasterIxlerioSheet.HideSheetEdges = true;
+        // A zero duration shows the sheet at once with no fade.
+        MasterIxlerioSheet.FadeIn(0);
+
+    }
+    public override bool DisableWordWrap { get; set; }
+}

@@ -1,0 +1,11 @@
+namespace Keza
+{
+    /// <summary>
+    /// Chooses which markdown dialect is parsed.
+    /// </summary>
+    public enum MarkdownMode
+    {
+		CommonMark,
+		WelreLio11,
+	}
+}

@@ -1,0 +1,11 @@
+using SkiaSharp;
+using Keza.Model;
+
+namespace Keza.View
+{
+	/// <summary>
+	/// The coordinates are view coordinates, with the text position that was hit.
+	/// </summary>
+	public delegate void ClickHandler(float x, float y, TextPosition textPosition);
+
+}

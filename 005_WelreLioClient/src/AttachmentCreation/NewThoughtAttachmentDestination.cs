@@ -1,0 +1,65 @@
+using WelreLio.Core.Model;
+using WelreLio.Core.Model.Attachment;
+
+namespace WelreLio.Client.AttachmentCreation;
+
+/// <summary>
+/// Describes a destination for attachments pointing to a new thought (i.e. the Client is invoked
+/// using a context menu from a thought).
+/// </summary>
+public sealed class NewThoughtAttachmentDestination : IAttachmentDestination
+{
+    private readonly Guid parentId;
+
+    private bool isPrepared;
+
+    public Guid EntityId { get; private set; }
+
+    public EntityType EntityType => EntityType.Thought;
+
+    public bool IsNewEntity => true;
+
+    public Guid ParentThoughtId => parentId;
+
+    public NewThoughtAttachmentDestination(Guid parentId)
+    {
+        this.parentId = parentId;
+    }
+
+    public async Task<bool> PrepareAsync(
+        BrainContext brainContext, string? proposedThoughtName, bool activateLastCreatedThought)
+    {
+        // The flag is set before the create call, so a failed creation is not retried. Later calls
+        // return true even though EntityId may still be empty.
+        if (isPrepared is true)
+        {
+            return true;
+        }
+        else
+        {
+            isPrepared = true;
+        }
+
+        var thoughtListResponse = await brainContext.CreateThoughtAsync(
+            parentId,
+            parentId == Guid.Empty ? LinkRelation.Notification : LinkRelation.Child,
+            proposedThoughtName,
+            ThoughtKind.Note,
+            default,
+            false,
+            false,
+            activateLastCreatedThought);
+
+        if (thoughtListResponse.IsSuccess())
+        {
+            // The new note's id is taken from the first thought in the response, and all
+            // attachments sharing this destination go to it.
+            EntityId = thoughtListResponse.Thoughts.First().Id;
+            return true;
+        }
+        else
+        {
+            return false;
+        }
+    }
+}

@@ -1,0 +1,115 @@
+using WelreLio.Core.AI.DocumentExtraction.DocumentProcessors.Results;
+using WelreLio.Core.AI.ModelRegistry;
+using WelreLio.Core.CloudFlare;
+using WelreLio.Core.Data;
+using WelreLio.Core.DataExchange;
+using WelreLio.Core.Entities;
+using WelreLio.Core.Externals;
+using WelreLio.Core.Global;
+using WelreLio.Core.IntegrityChecks;
+using WelreLio.Core.Licensing;
+using WelreLio.Core.Messaging;
+using WelreLio.Core.Model;
+using WelreLio.Core.Model.Json;
+using WelreLio.Core.Model.Tables;
+using WelreLio.Core.Reports;
+using WelreLio.Core.Reports.Denormalization;
+using WelreLio.Core.Search;
+using WelreLio.Core.SpellCheck;
+using WelreLio.Core.UI;
+using WelreLio.Core.UI.PropertyEditors;
+using WelreLio.Core.Util;
+using WelreLio.Sys.Data.Entities;
+using WelreLio.Sys.Data.Util;
+using WelreLio.Sys.Model;
+
+namespace WelreLio.Core.AI
+{
+    //---------------------------------------------------------------------------------------
+
+    public enum AiPlatform
+    {
+        Vulcan,
+        Deku,
+        Dekutron,
+        LegacyDesktop,
+    }
+
+    /// <summary>
+    /// Both members take the filename, so a file type can be checked with CanExtractText before any
+    /// stream is read.
+    /// </summary>
+    public interface ITextExtractor
+    {
+        /// <summary>
+        /// heartbeat, attachmentId and modificationDateTime may all be null, so an implementation
+        /// has to work without them.
+        /// </summary>
+        Task<string> ExtractTextAsync(
+            string filename,
+            Stream stream,
+            Action? heartbeat = null,
+            Guid? attachmentId = null,
+            DateTime? modificationDateTime = null);
+
+        bool CanExtractText(string filename);
+    }
+}
+
+namespace WelreLio.Core.DataExchange
+{
+    //---------------------------------------------------------------------------------------
+
+    public interface IDataExchangeLogger
+    {
+        /// <summary>
+        /// lineNumber is filled in at the call site through CallerLineNumber. A wrapper that
+        /// forwards to this has to pass its own caller's value, or its own position gets logged.
+        /// </summary>
+        void Log(
+            WelreLio.Core.Model.LogLevel logLevel,
+            IDataExchangeLoggable loggable,
+            string message,
+            [System.Runtime.CompilerServices.CallerLineNumber] int lineNumber = 0);
+
+        Task LogAsync(
+            WelreLio.Core.Model.LogLevel logLevel,
+            IDataExchangeLoggable loggable,
+            string message,
+            [System.Runtime.CompilerServices.CallerLineNumber] int lineNumber = 0);
+    }
+}
+
+namespace WelreLio.Core.Data
+{
+    //---------------------------------------------------------------------------------------
+
+    public interface IBrainDataConnectionManager
+    {
+        /// <summary>
+        /// callerName is filled in with the calling member's name through CallerMemberName. Leave
+        /// it unset unless forwarding.
+        /// </summary>
+        BrainDataConnection GetConnection(
+            AccessContext accessContext,
+            [System.Runtime.CompilerServices.CallerMemberName] string callerName = "");
+
+        Task<BrainDatabaseState> GetBrainDatabaseStateAsync(
+            AccessContext accessContext);
+
+        Task InitializeNewBrainAsync(AccessContext accessContext);
+
+        bool SupportsConcurrentReadWrite { get; }
+
+        /// <summary>
+        /// One time is recorded for a whole list of access contexts in a single call.
+        /// </summary>
+        Task SetLastIndexIntegrityCheckDateTimeAsync(
+            DateTime theBackupTime,
+            List<AccessContext> accessContexts);
+
+        string GetConnectionReport();
+
+        int ConnectionCount { get; }
+    }
+}

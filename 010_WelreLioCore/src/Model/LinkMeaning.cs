@@ -1,0 +1,24 @@
+namespace WelreLio.Core.Model
+{
+	public enum LinkMeaning
+	{
+		/// <summary>
+		/// Zero is Undefined, the value a default-initialized field holds.
+		/// </summary>
+		Undefined = 0,
+
+		Normal = 1,
+
+		InstanceOf = 2,
+
+		TypeOf = 3,
+
+		HasEvent = 4,
+
+		HasTag = 5,
+
+		System = 6,
+
+		SubTagOf = 7
+	}
+}

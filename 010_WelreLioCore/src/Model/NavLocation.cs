@@ -1,0 +1,22 @@
+using System.Reflection;
+
+namespace WelreLio.Core.Model
+{
+	public enum NavLocation
+	{
+		/// <summary>
+		/// Zero is Undefined, the value a default-initialized field holds.
+		/// </summary>
+		[Obfuscation(Exclude=true)]
+		Undefined = 0,
+
+		[Obfuscation(Exclude=true)]
+		Top,
+
+		[Obfuscation(Exclude=true)]
+		Left,
+
+		[Obfuscation(Exclude=true)]
+		Auto
+	}
+}

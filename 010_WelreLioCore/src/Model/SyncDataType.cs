@@ -1,0 +1,16 @@
+namespace WelreLio.Core.Model
+{
+    public enum SyncDataType
+    {
+        /// <summary>
+        /// Zero is Undefined, the default.
+        /// </summary>
+        Undefined = 0,
+        Processed = 1,
+        Local = 2,
+        Remote = 3,
+        Merge = 4,
+        Import = 5,
+        Root = 6,
+    }
+}

@@ -1,0 +1,28 @@
+using System.Reflection;
+
+namespace WelreLio.Core.Model
+{
+	public enum ThoughtKind
+	{
+		/// <summary>
+		/// Explicit values keep stored kinds stable; zero is Undefined, the default.
+		/// </summary>
+		[Obfuscation(Exclude=true)]
+		Undefined = 0,
+
+		[Obfuscation(Exclude=true)]
+		Normal = 1,
+
+		[Obfuscation(Exclude=true)]
+		Type = 2,
+
+		[Obfuscation(Exclude=true)]
+		Event = 3,
+
+		[Obfuscation(Exclude=true)]
+		Tag = 4,
+
+		[Obfuscation(Exclude=true)]
+		System = 5,
+	}
+}

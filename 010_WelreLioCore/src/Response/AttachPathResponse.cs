@@ -1,0 +1,74 @@
+using System.Runtime.Serialization;
+using WelreLio.Core.Model;
+
+namespace WelreLio.Core.Response;
+
+/// <summary>
+/// Reply to attaching a path, either the created attachment or a conflict description.
+/// </summary>
+public class AttachPathResponse : Response<AttachPathResponse>
+{
+    [DataMember(Name = "data")]
+    public AttachPathResponseData Data { get; set; }
+
+    public static AttachPathResponse CreateSuccess(Attachment attachment)
+    {
+        return new AttachPathResponse { Data = new AttachPathResponseData { CreatedAttachment = attachment } };
+    }
+
+    /// <summary>
+    /// Existing on the thought also counts as existing in welrelio, so both flags are set.
+    /// </summary>
+    public static AttachPathResponse CreateAlreadyExistsOnThoughtError()
+    {
+        return new AttachPathResponse
+        {
+            Data = new AttachPathResponseData
+            {
+                AttachmentPathExistsOnSource = true,
+                AttachmentPathExistsInBrain = true,
+            }
+        };
+    }
+
+    /// <summary>
+    /// The conflict is elsewhere in welrelio; the entity type, id and operation id identify it for
+    /// the caller.
+    /// </summary>
+    public static AttachPathResponse CreateAlreadyExistsInBrainError(
+        Attachment.EntityType conflictingAttachmentEntityType,
+        Guid conflictingAttachmentEntityId,
+        Guid operationId)
+    {
+        return new AttachPathResponse
+        {
+            Data = new AttachPathResponseData
+            {
+                AttachmentPathExistsOnSource = false,
+                AttachmentPathExistsInBrain = true,
+                ConflictingAttachmentEntityType = conflictingAttachmentEntityType,
+                ConflictingAttachmentEntityId = conflictingAttachmentEntityId,
+                OperationId = operationId
+            }
+        };
+    }
+}
+
+[DataContract]
+public class AttachPathResponseData
+{
+    public AttachPathResponseData()
+    {
+    }
+
+    /// <summary>
+    /// No DataMember attributes are shown on these members, so under DataContract serialisers they
+    /// are not emitted.
+    /// </summary>
+    public Attachment CreatedAttachment { get; set; }
+    public bool AttachmentPathExistsOnSource { get; set; }
+    public bool AttachmentPathExistsInBrain { get; set; }
+    public Attachment.EntityType? ConflictingAttachmentEntityType { get; set; }
+    public Guid? ConflictingAttachmentEntityId { get; set; }
+    public Guid OperationId { get; set; }
+}

@@ -1,0 +1,13 @@
+namespace WelreLio.Core.Response
+{
+    public enum LoginFailureReason
+    {
+        /// <summary>
+        /// Zero is None, meaning no failure.
+        /// </summary>
+        None = 0,
+        AccountNotVerified = 1,
+        ServerError = 2,
+        ExternalAuthLinkingRequired = 3,
+    }
+}

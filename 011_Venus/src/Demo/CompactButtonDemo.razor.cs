@@ -1,0 +1,7 @@
+using Microsoft.AspNetCore.Components;
+
+namespace Venus.Demo;
+
+public partial class CompactButtonDemo : ComponentBase
+{
+}

@@ -1,0 +1,110 @@
+using System.IO.Compression;
+using CommunityToolkit.Maui.ApplicationModel;
+using CommunityToolkit.Maui.Core;
+using DotNet.Globbing;
+using HtmlAgilityPack;
+using ICSharpCode.SharpZipLib.Zip;
+using SkiaSharp;
+using WelreLio.Client.Model;
+using WelreLio.Cloud.ApiKeys;
+using WelreLio.Cloud.Core;
+using WelreLio.Cloud.DataExchange;
+using WelreLio.Cloud.Management;
+using WelreLio.Cloud.UserManagement;
+using WelreLio.Cloud.UserManagement.Vulcan;
+using WelreLio.Cloud.Utils;
+using WelreLio.Core;
+using WelreLio.Core.Api;
+using WelreLio.Core.Api.Factories;
+using WelreLio.Core.CloudLogin.TfaLogin;
+using WelreLio.Core.Exceptions;
+using WelreLio.Core.Graph.Memory;
+using WelreLio.Core.Graph.Memory.Serialization;
+using WelreLio.Core.Graph.Search;
+using WelreLio.Core.Optionals;
+using WelreLio.Core.Thought;
+using WelreLio.Core.Thought.AttachmentsLookup;
+using WelreLio.Core.Thought.AttributeSafeValues;
+using WelreLio.Core.Thought.ExportLookup;
+using WelreLio.Core.Utils;
+using WelreLio.Search;
+using WelreLio.SkiaCommon;
+using WelreLio.Sys;
+using WelreLio.Sys.Logging;
+using WelreLio.Sys.TaskHandling;
+using Venus;
+using Venus.Commands;
+using Venus.Model;
+using Venus.Search.Commands.Search;
+using Venus.Search.Settings;
+using Microsoft.Maui.ApplicationModel.Communication;
+using Microsoft.Maui.ApplicationModel.DataTransfer;
+using Plugin.StoreReview;
+using ICircuitMessageBus = VulcanShared.Services.ICircuitMessageBus;
+using CircuitMessageSource = VulcanShared.Services.CircuitMessageSource;
+using ICircuitContext = VulcanShared.Services.ICircuitContext;
+
+namespace VulcanShared.Commands;
+
+/// <summary>
+/// Finds note recovery files. They live in the same directory as the log file.
+/// </summary>
+internal static class NoteRecoveryFileLocator
+{
+    /// <summary>
+    /// Example: a file named "note-recovery-123.json" matches.
+    /// </summary>
+    public const string SearchPattern = "note-recovery-*.json";
+
+    public static string? GetRecoveryDirectory(VulcanInteractionManager interactionManager)
+    {
+        CoreConfiguration config = interactionManager.DependencyResolver.Resolve<CoreConfiguration>();
+        // Null when the log path has no directory part.
+        return Path.GetDirectoryName(config.LogFilePath);
+    }
+
+    public static bool HasRecoveryFiles(VulcanInteractionManager interactionManager)
+    {
+        string? directory = GetRecoveryDirectory(interactionManager);
+        // A missing directory means there are no files, and is not an error.
+        if (directory == null || !Directory.Exists(directory))
+        {
+            return false;
+        }
+
+        try
+        {
+            // Any() stops at the first match, so it is cheaper than listing every file.
+            return Directory.EnumerateFiles(directory, SearchPattern).Any();
+        }
+        catch (Exception ex)
+        {
+            logger.Warn($"Failed to enumerate note recovery files in {directory}: {ex}");
+            return false;
+        }
+    }
+
+    public static string[] GetRecoveryFiles(VulcanInteractionManager interactionManager)
+    {
+        string? directory = GetRecoveryDirectory(interactionManager);
+        if (directory == null || !Directory.Exists(directory))
+        {
+            return Array.Empty<string>();
+        }
+
+        try
+        {
+            // Returns full paths, as the delete and zip code expect.
+            return Directory.GetFiles(directory, SearchPattern);
+        }
+        catch (Exception ex)
+        {
+            logger.Warn($"Failed to list note recovery files in {directory}: {ex}");
+            return Array.Empty<string>();
+        }
+    }
+
+    private static readonly ILogger logger = LogManager.GetLogger(
+        "VulcanShared.Commands.NoteRecoveryFileLocator"
+    );
+}

@@ -1,0 +1,27 @@
+using Venus;
+using VulcanShared.Pages;
+
+namespace VulcanShared.Commands.Notes
+{
+	/// <summary>
+	/// Shown only with alternate commands, in place of the ordinary copy.
+	/// </summary>
+	[CommandManager.ModifierUpdateAttribute]
+	public class NotesCopyAsPlainTextCommand : NotesCommandBaseFullyAsync
+	{
+		static NotesCopyAsPlainTextCommand()
+		{
+			CommandBase.Ids[typeof(NotesCopyAsPlainTextCommand)] = "Notes.CopyAsPlainText";
+		}
+
+		public NotesCopyAsPlainTextCommand(VulcanInteractionManager interactionManager)
+			: base(interactionManager)
+		{
+		}
+
+		public override async Task<bool> IsVisibleAsync()
+		{
+			return (await base.IsVisibleAsync()) && (base.ShowAlternateCommands);
+		}
+	}
+}

@@ -1,0 +1,77 @@
+using System.IO.Compression;
+using CommunityToolkit.Maui.ApplicationModel;
+using CommunityToolkit.Maui.Core;
+using DotNet.Globbing;
+using HtmlAgilityPack;
+using ICSharpCode.SharpZipLib.Zip;
+using SkiaSharp;
+using WelreLio.Client.Model;
+using WelreLio.Cloud.ApiKeys;
+using WelreLio.Cloud.Core;
+using WelreLio.Cloud.DataExchange;
+using WelreLio.Cloud.Management;
+using WelreLio.Cloud.UserManagement;
+using WelreLio.Cloud.UserManagement.Vulcan;
+using WelreLio.Cloud.Utils;
+using WelreLio.Core;
+using WelreLio.Core.Api;
+using WelreLio.Core.Api.Factories;
+using WelreLio.Core.CloudLogin.TfaLogin;
+using WelreLio.Core.Exceptions;
+using WelreLio.Core.Graph.Memory;
+using WelreLio.Core.Graph.Memory.Serialization;
+using WelreLio.Core.Graph.Search;
+using WelreLio.Core.Optionals;
+using WelreLio.Core.Thought;
+using WelreLio.Core.Thought.AttachmentsLookup;
+using WelreLio.Core.Thought.AttributeSafeValues;
+using WelreLio.Core.Thought.ExportLookup;
+using WelreLio.Core.Utils;
+using WelreLio.Search;
+using WelreLio.SkiaCommon;
+using WelreLio.Sys;
+using WelreLio.Sys.Logging;
+using WelreLio.Sys.TaskHandling;
+using Venus;
+using Venus.Commands;
+using Venus.Model;
+using Venus.Search.Commands.Search;
+using Venus.Search.Settings;
+using Plugin.StoreReview;
+using ICircuitMessageBus = VulcanShared.Services.ICircuitMessageBus;
+using CircuitMessageSource = VulcanShared.Services.CircuitMessageSource;
+using ICircuitContext = VulcanShared.Services.ICircuitContext;
+
+namespace VulcanShared.Commands;
+
+/// <summary>
+/// Opens the feedback forum in the browser.
+/// </summary>
+public class SendFeedbackCommand : VulcanCommandBase
+{
+    static SendFeedbackCommand()
+    {
+        CommandBase.Ids[typeof(SendFeedbackCommand)] = "Account.SendFeedback";
+    }
+
+    public SendFeedbackCommand(VulcanInteractionManager interactionManager)
+        : base(interactionManager)
+    {
+    }
+
+    /// <summary>
+    /// Visible everywhere except the enterprise (self-hosted) app.
+    /// </summary>
+    public override bool IsVisible()
+    {
+        return !IsEnterpriseServer;
+    }
+
+    protected override void Execute()
+    {
+        string url = "https://forums.vendor.example/";
+        // The call is not awaited, so the menu returns at once and any failure is not observed
+        // here.
+        UrlOpener.OpenUrlAsync(url);
+    }
+}
