@@ -4,10 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using KezaCore;
 using Microsoft.Data.Sqlite;
 using WelreLio.Core;
-using WelreLio.Core.Exceptions;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Transient;
@@ -16,9 +14,7 @@ using WelreLio.Graphics;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 using Color = WelreLio.Graphics.Color;
-using WelreLio.Client.CloudStorage;
 using WelreLio.Client.Connectors;
-using WelreLio.Client.Services;
 using ThoughtPasteResponseData = WelreLio.Core.ThoughtPasteResponseData;
 
 namespace WelreLio.Client

@@ -13,7 +13,6 @@ using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Response;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
-using WelreLio.Sys.Queue;
 using CalendarEvent = WelreLio.Core.Model.CalendarEvent;
 
 namespace WelreLio.Client;

@@ -1,18 +1,13 @@
-using KezaCore.Interfaces;
 using SkiaSharp;
 using System.IO.Compression;
 using WelreLio.Client.AttachmentCreation;
 using WelreLio.Client.Connectors;
 using WelreLio.Core;
 using WelreLio.Core.FileSystem;
-using WelreLio.Core.Logic;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.ModificationLog;
-using WelreLio.Core.ObsidianSupport;
+using static WelreLio.Core.Model.ModificationLog;
 using WelreLio.Core.Request;
 using WelreLio.Core.Response;
-using WelreLio.Core.Services;
-using WelreLio.Core.Services.Signal;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 
@@ -298,15 +293,6 @@ namespace WelreLio.Client
                 _context.CurrentActorType = _previous;
                 if (_connector != null)
                     _connector.CurrentActorType = _previous;
-            }
-        }
-
-        public async Task ActivateThoughtOrLinkAsync(ISearchableEntity searchableEntity)
-        {
-            using var scope = BeginOperation();
-            if (searchableEntity.SearchableEntityType == EntityType.Thought || searchableEntity.SearchableEntityType == EntityType.Link)
-            {
-                await ActivateThoughtOrLinkAsync(new AttachmentSourceInfo(searchableEntity.Id, searchableEntity.SearchableEntityType, LayoutType.NoLayout));
             }
         }
 

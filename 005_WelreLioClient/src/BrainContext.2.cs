@@ -6,11 +6,9 @@ using Keza.Model;
 using Newtonsoft.Json.Linq;
 using WelreLio.Client.Connectors;
 using WelreLio.Core;
-using WelreLio.Core.Export;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Response;
 using WelreLio.Sys.Logging;
-using WelreLio.Core.Syncer.Api;
 
 namespace WelreLio.Client
 {

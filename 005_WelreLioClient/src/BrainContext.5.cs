@@ -1,9 +1,7 @@
 using System.Text.RegularExpressions;
 using WelreLio.Core;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.Option;
 using WelreLio.Core.Model.Transient;
-using WelreLio.Core.RequestMessage;
 using WelreLio.Core.Response;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;

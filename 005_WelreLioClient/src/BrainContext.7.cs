@@ -1,28 +1,19 @@
 using System;
-using Brain = WelreLio.Core.Model.Brain;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.Extended;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Request;
 using WelreLio.Core.Response;
-using WelreLio.Core.Sys.IO;
 using Utils = WelreLio.Sys.Utils;
 using SysUrl = System.Uri;
-using Virtual = WelreLio.Core.Model.Virtual;
-using Gif = WelreLio.Core.Model.Gif;
-using WelreLio.Core.Mapper;
-using WelreLio.Core.Internal.Model;
 using WelreLio.Core;
 using Attachment = WelreLio.Core.Model.Attachment;
 using WelreLio.Client.Connectors;
 using System.Collections.Generic;
-using WelreLio.Client.FileSystem;
-using WelreLio.Client.Query;
 using WelreLio.Client.AttachmentCreation;
 
 namespace WelreLio.Client {

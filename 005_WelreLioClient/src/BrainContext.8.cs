@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using WelreLio.Client.AttachmentCreation;
-using WelreLio.Client.Collections;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Core.Response;

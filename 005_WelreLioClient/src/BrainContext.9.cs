@@ -1,19 +1,12 @@
 using System.Diagnostics;
 using WelreLio.Core;
-using WelreLio.Core.Enums;
-using WelreLio.Core.Exceptions;
 using WelreLio.Core.FileSystem;
-using WelreLio.Core.Helpers;
-using WelreLio.Core.Icons;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Transient;
-using WelreLio.Core.Navigation;
 using WelreLio.Core.Response;
 using WelreLio.Client.Connectors;
-using WelreLio.Client.Connectors.Local;
-using WelreLio.Client.Notifications;
 using WelreLio.Sys;
-using WelreLio.Sys.Extensions;
+using static WelreLio.Sys.Extensions;
 using WelreLio.Sys.Logging;
 
 namespace WelreLio.Client;
@@ -265,7 +258,7 @@ public abstract partial class BrainContext : IDisposable
 
     public async Task ActivateThoughtOrLinkAsync(ISearchableEntity searchableEntity)
     {
-        await ActivateThoughtOrLinkAsync(new AttachmentSourceInfo(searchableEntity.Id, searchableEntity.SourceType, Core.Model.LayoutType.Unknown));
+        await ActivateThoughtOrLinkAsync(new AttachmentSourceInfo(searchableEntity.Id, searchableEntity.SearchableEntityType, Core.Model.LayoutType.Unknown));
     }
 
     public async Task ActivateThoughtOrLinkAsync(AttachmentSourceInfo thoughtOrLinkInfo)

@@ -1,23 +1,14 @@
 using System.Diagnostics;
 using System.Net.Sockets;
 using Ixlerio;
-using Ixlerio.Extensions;
-using Ixlerio.Models.Constants;
 using SkiaSharp;
 using WelreLio.Client.Connectors;
-using WelreLio.Client.Extensions;
 using WelreLio.Core;
-using WelreLio.Core.Ai;
-using WelreLio.Core.AlternateKeys;
-using WelreLio.Core.Constant;
-using WelreLio.Core.Extensions;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Response;
-using WelreLio.Core.Response.MediaInfo;
 using WelreLio.Sys;
-using WelreLio.Sys.Extensions;
-using WelreLio.Sys.Json;
+using static WelreLio.Sys.Extensions;
 using WelreLio.Sys.Logging;
 
 namespace WelreLio.Client;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using WelreLio.Core;
-using WelreLio.Sys.Json;
 
 namespace WelreLio.Client;
 

@@ -1,8 +1,7 @@
 using WelreLio.Core.Data;
 using WelreLio.Core.Model;
 using WelreLio.Core.Undo;
-using WelreLio.Core.Model.Specialized;
-using WelreLio.Core.Model.ModificationLog;
+using static WelreLio.Core.Model.ModificationLog;
 using WelreLio.Core;
 
 namespace WelreLio.Client;

@@ -1,12 +1,9 @@
 using System.Threading;
 using WelreLio.Core;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.Item;
-using WelreLio.Core.Model.Specialized;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
-using WelreLio.Sys.Types;
 
 namespace WelreLio.Client;
 

@@ -6,7 +6,6 @@ using WelreLio.Client.Data;
 using WelreLio.Client.Model;
 using WelreLio.Core;
 using WelreLio.Core.FileSystem;
-using WelreLio.Core.Logic;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Response;

@@ -7,27 +7,16 @@ using System.Linq;
 using System.Threading.Tasks;
 using WelreLio.Client.Connectors;
 using WelreLio.Client.Data;
-using WelreLio.Client.Migrations;
 using WelreLio.Client.Model;
 using WelreLio.Core;
-using WelreLio.Core.ApiConnectors.Responses.v1;
-using WelreLio.Core.Constants;
 using WelreLio.Core.Data;
 using WelreLio.Core.DataExchange;
-using WelreLio.Core.DataExchange.Jobs;
-using WelreLio.Core.DevFlags;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Transient;
-using WelreLio.Core.Properties;
 using WelreLio.Core.Response;
-using WelreLio.Core.Search;
-using WelreLio.Core.Utility;
-using WelreLio.Core.Utility.Web;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
-using WelreLio.Sys.Threading;
-using WelreLio.Sys.Utility;
 
 namespace WelreLio.Client
 {

@@ -1,9 +1,7 @@
-using KezaCore.Util;
 using Microsoft.VisualStudio.Threading;
 using System.IO;
 using WelreLio.Client.Connectors;
 using WelreLio.Client.Data;
-using WelreLio.Client.Extensions;
 using WelreLio.Client.Model;
 using WelreLio.Core;
 using WelreLio.Core.FileSystem;

@@ -4,25 +4,11 @@ using Attachment = WelreLio.Core.Model.Attachment;
 using WelreLio.Client.AI;
 using WelreLio.Client.AttachmentCreation;
 using WelreLio.Core;
-using WelreLio.Core.CellDrill;
 using WelreLio.Core.DataExchange;
-using WelreLio.Core.Edit;
-using WelreLio.Core.Events;
-using WelreLio.Core.ExportDataModel;
-using WelreLio.Core.Helpers;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.Brain;
-using WelreLio.Core.Model.Result;
 using WelreLio.Core.Model.Transient;
-using WelreLio.Core.Options;
 using WelreLio.Core.Request;
 using WelreLio.Core.Response;
-using WelreLio.Core.SpellCheck;
-using WelreLio.Core.Api.ProLogic;
-using Constants = WelreLio.Core.Constants;
-using File = WelreLio.Core.Model.File;
-using ColorSchemeOptions = WelreLio.Client.Model.ColorSchemeOptions;
-using WorkOptions = WelreLio.Client.Model.WorkOptions;
 
 namespace WelreLio.Client;
 

@@ -1,6 +1,5 @@
 using System;
 using WelreLio.Client.Data;
-using WelreLio.Client.DataModel;
 using WelreLio.Client.Model;
 using WelreLio.Core;
 using WelreLio.Core.FileSystem;

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using WelreLio.Client.DataModel;
 using WelreLio.Core;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;

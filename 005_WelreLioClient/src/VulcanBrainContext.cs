@@ -1,10 +1,9 @@
 using Microsoft.VisualStudio.Threading;
 using WelreLio.Core;
 using WelreLio.Core.Data;
-using WelreLio.Core.Data.Model;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.Attachment;
+using static WelreLio.Core.Model.Attachment;
 using WelreLio.Core.Response;
 using WelreLio.Core.Undo;
 using WelreLio.Search;

@@ -1,7 +1,9 @@
 using Microsoft.AspNetCore.Http;
 using System.Net;
 using WelreLio.Cloud.Core.Model;
+using WelreLio.Cloud.Core.UserManagement;
 using WelreLio.Core;
+using WelreLio.Core.Model;
 using WelreLio.Core.Model.Api;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Response;
@@ -151,9 +153,9 @@ namespace WelreLio.Cloud.Core
 
         Task InitializeAsync();
 
-        List<Group> GetGroupsByOrganizationId(Guid? organizationId);
+        List<UserGroup> GetGroupsByOrganizationId(Guid? organizationId);
 
-        Group? GetGroupById(Guid groupId);
+        UserGroup? GetGroupById(Guid groupId);
 
         List<Guid> GetGroupIdsByUserId(Guid userId);
 

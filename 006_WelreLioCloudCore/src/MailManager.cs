@@ -206,13 +206,13 @@ namespace WelreLio.Cloud.Core
             {
                 messageTemplateType = hasOtherTeamMembers
                     ? MessageTemplateType.TeamBrainTrialAssigned
-                    : MessageTemplateType.NewUserTeamBrainTrialAssigned;
+                    : MessageTemplateType.WelcomeToTeamBrainTrial;
             }
             else
             {
                 messageTemplateType = hasOtherTeamMembers
                     ? MessageTemplateType.AddedToTeamBrainPurchase
-                    : MessageTemplateType.NewUserTeamBrainPurchaseAssigned;
+                    : MessageTemplateType.WelcomeToTeamBrain;
             }
             string messageTemplate = null;
             try

@@ -2,8 +2,6 @@ using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using WelreLio.Core;
-using WelreLio.Core.Models;
-using WelreLio.Core.Repository;
 using WelreLio.Sys;
 
 namespace WelreLio.Cloud.Core;

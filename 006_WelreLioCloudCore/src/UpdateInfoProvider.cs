@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using WelreLio.Cloud.Core.Metrics;
 using WelreLio.Cloud.Core.UserManagement;
 using WelreLio.Core;
-using WelreLio.Core.Logging;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Api;
 using WelreLio.Core.Response;
@@ -190,7 +189,7 @@ public sealed class UpdateInfoProvider
                     }
                     else
                     {
-                        bool isMacOs = apiRequestMetaData.OsType == OsType.Apple;
+                        bool isMacOs = apiRequestMetaData.OsType == OsType.MacOs;
                         // macOS 11.0 builds below 95 need a separate feed from later 11.0 builds.
                         if (isMacOs && installedVersion.Build < 95)
                             version = @"versions-11-0-pre-95.json";
@@ -254,7 +253,7 @@ public sealed class UpdateInfoProvider
             {
                 platform = "windows";
             }
-            else if (apiRequestMetaData.OsType == OsType.Apple)
+            else if (apiRequestMetaData.OsType == OsType.MacOs)
             {
                 platform = "mac";
             }
@@ -288,7 +287,7 @@ public sealed class UpdateInfoProvider
         // Packaging bug on Mac 15.0.500: The included R.dll and Pdfium.dll are corrupted (invalid signature), which causes a
         // macOS Gatekeeper quarantine. This does not affect packages after this version. Since 15.0.500 was installed to a state
         // where these libs are not usable, we are skipping the in-app update to that version, and recommend manual installation.
-        bool isMac500Bug = apiRequestMetaData.OsType == OsType.Apple && installedVersion.Major == 15 && installedVersion.Minor == 0 && installedVersion.Build < 501;
+        bool isMac500Bug = apiRequestMetaData.OsType == OsType.MacOs && installedVersion.Major == 15 && installedVersion.Minor == 0 && installedVersion.Build < 501;
         // Per-version manual update override: attribute key ForceManualUpdate = "true" forces DMG fallback.
         bool forceManualUpdate = channel.ContainsKey("ForceManualUpdate") &&
             string.Equals(channel["ForceManualUpdate"], "true", StringComparison.OrdinalIgnoreCase);

@@ -53,9 +53,9 @@ public class LicenseGroup : IComparable
     {
         switch (accountType)
         {
-            case AccountType.PerpetualLicenses:
+            case AccountType.Pro:
                 return "BrSYr";
-            case AccountType.TeamBrainPro:
+            case AccountType.TeamBrain:
                 return "TBYRSUB"; // TeamBrain 3GB Year Subscription
             default:
                 // Any other account type gets "-", which maps to ServicesOnly in

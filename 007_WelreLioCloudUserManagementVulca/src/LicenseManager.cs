@@ -42,13 +42,13 @@ public class LicenseManager
     private static readonly Dictionary<string, AccountType> _skuToAccountType = new Dictionary<string, AccountType>
     {
         // Team Brain
-        { "TBYRSUB", AccountType.TeamBrainPro }, // Roadmap SKU
-        { "TBMOSUB", AccountType.TeamBrainPro }, // Roadmap SKU
+        { "TBYRSUB", AccountType.TeamBrain }, // Roadmap SKU
+        { "TBMOSUB", AccountType.TeamBrain }, // Roadmap SKU
         // Professional Common
-        { "BrCYr", AccountType.PerpetualLicenses },
-        { "BrSMo", AccountType.PerpetualLicenses }, // Roadmap SKU
-        { "BrLNa", AccountType.PerpetualLicenses },
-        { "BrSYr", AccountType.PerpetualLicenses }, // Pro 3 years service
+        { "BrCYr", AccountType.Pro },
+        { "BrSMo", AccountType.Pro }, // Roadmap SKU
+        { "BrLNa", AccountType.Pro },
+        { "BrSYr", AccountType.Pro }, // Pro 3 years service
     };
 
     private LicenseDbContextFactory _licenseDbContextFactory;
@@ -108,9 +108,9 @@ public class LicenseManager
         //
 
         // 4007b - Make sure we don't have a user with an unknown account type.
-        if (user.AccountType == AccountType.Other)
+        if (user.AccountType == AccountType.Unknown)
         {
-            user.AccountType = AccountType.ServicesOnly;
+            user.AccountType = AccountType.Free;
             changed = true;
         }
 
@@ -177,7 +177,7 @@ public class LicenseManager
 
         // ServicesOnly users, trial mocks included, get DateTime.MinValue, which UpdateLicenseInfo
         // then sets to 23:59:59 on that day.
-        if (accountType == AccountType.ServicesOnly)
+        if (accountType == AccountType.Free)
         {
             // We don't want to show a trial expiry for this user since he doesn't have any service.
             expiration = DateTime.MinValue;
@@ -198,7 +198,7 @@ public class LicenseManager
         {
             return _skuToAccountType[sku];
         }
-        return AccountType.ServicesOnly;
+        return AccountType.Free;
     }
 
     /// <summary>
@@ -230,13 +230,13 @@ public class LicenseManager
         }
 
         // TB Pro is always better than everything else.
-        if (accountType1 == AccountType.TeamBrainPro)
+        if (accountType1 == AccountType.TeamBrain)
         {
             return true;
         }
 
         // Paid upgrade is only better than paid free if they are different.
-        if (accountType1 == AccountType.PerpetualLicenses && accountType2 == AccountType.ServicesOnly)
+        if (accountType1 == AccountType.Pro && accountType2 == AccountType.Free)
         {
             return true;
         }
@@ -262,7 +262,7 @@ public class LicenseManager
             {
                 return LicenseGroup.CreateMock(AccountType.TestTeamBrainPro, user.Id, DateTime.UtcNow.AddDays(15));
             }
-            return LicenseGroup.CreateMock(AccountType.TeamBrainPro, user.Id, DateTime.UtcNow.AddDays(15));
+            return LicenseGroup.CreateMock(AccountType.TeamBrain, user.Id, DateTime.UtcNow.AddDays(15));
         }
 
         LicenseGroup bestLicenseGroup = null;
@@ -340,7 +340,7 @@ public class LicenseManager
         if (bestLicenseGroup == null && !requirePerpetual)
         {
             // Create a fake license group mockup for the trial.
-            bestLicenseGroup = LicenseGroup.CreateMock(AccountType.ServicesOnly, user.Id, user.TrialExpiryDateTime);
+            bestLicenseGroup = LicenseGroup.CreateMock(AccountType.Free, user.Id, user.TrialExpiryDateTime);
         }
 
         return bestLicenseGroup;

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.IO.Compression;
 using SkiaSharp;
 using WelreLio.Core.OffscreenStage;
 using WelreLio.Sys.Logging;
@@ -21,7 +22,12 @@ namespace WelreLio.Drawing.SkiaSharp
     {
         private static readonly ILogger logger = LogManager.GetLogger("WelreLio.Drawing.SkiaSharp.GoogleFontFetcher");
 
-        private const string DOWNLOAD_BASE_URL = "https://fonts.example/GoogleFontZips/";
+        /// <summary>
+        /// Address the family zips are fetched from, given by the caller from configuration
+        /// (CoreConfiguration.FontDownloadBaseUrl); without one every download fails and the
+        /// family is recorded as missing.
+        /// </summary>
+        private readonly string? downloadBaseUrl;
 
         private readonly string cacheRootDirectory;
         private readonly bool enableDownload;
@@ -36,10 +42,11 @@ namespace WelreLio.Drawing.SkiaSharp
         /// pick up the newly-available file path.</summary>
         public event System.Action<string>? FontDownloaded;
 
-        public GoogleFontFetcher(string cacheRootDirectory, bool enableDownload, System.Net.Http.HttpClient? httpClient = null)
+        public GoogleFontFetcher(string cacheRootDirectory, bool enableNetworkDownload, System.Net.Http.HttpClient? httpClient = null, string? downloadBaseUrl = null)
         {
             this.cacheRootDirectory = cacheRootDirectory;
-            this.enableDownload = enableDownload;
+            this.enableDownload = enableNetworkDownload;
+            this.downloadBaseUrl = downloadBaseUrl;
             this.httpClient = httpClient ?? new System.Net.Http.HttpClient();
         }
 
@@ -107,7 +114,7 @@ namespace WelreLio.Drawing.SkiaSharp
         {
             try
             {
-                string url = $"{DOWNLOAD_BASE_URL}{safeName}.zip";
+                string url = $"{downloadBaseUrl}{safeName}.zip";
                 string familyDir = System.IO.Path.Combine(cacheRootDirectory, safeName);
                 if (!IsWithinDirectory(cacheRootDirectory, familyDir))
                 {

@@ -4,14 +4,12 @@ using System.Linq;
 using CoreFx.System.Drawing;
 using SkiaSharp;
 using WelreLio.Core.Model;
-using WelreLio.Drawing.SkiaSharp.Shims;
 using WelreLio.Graphics;
 using WelreLio.Graphics.Imaging;
 using WelreLio.Graphics.Primitives;
-using WelreLio.Graphics.Primitives.PathBuilder;
+using static WelreLio.Graphics.Primitives.PathBuilder;
 using WelreLio.OffscreenStage;
 using WelreLio.Sys;
-using WelreLio.Tablet.Core.Utilities;
 using WelreLio.SkiaCommon;
 
 namespace WelreLio.Drawing.SkiaSharp

@@ -60,18 +60,18 @@ namespace WelreLio.Drawing.SkiaSharp
         ];
 
         public SkiaSystemTypefaceManager()
-            : this((WelreLio.SkiaCommon.GoogleFontFetcher)null)
+            : this((GoogleFontFetcher)null)
         {
         }
 
-        readonly WelreLio.SkiaCommon.GoogleFontFetcher fontFetcher;
+        readonly GoogleFontFetcher fontFetcher;
         /// <summary>
         /// Lower-cased installed family names so membership checks ignore case.
         /// </summary>
         readonly HashSet<string> installedFamiliesLower;
 
         public SkiaSystemTypefaceManager(
-            WelreLio.SkiaCommon.GoogleFontFetcher fontFetcher)
+            GoogleFontFetcher fontFetcher)
         {
             this.fontFetcher = fontFetcher;
             if (fontFetcher != null)
@@ -79,7 +79,7 @@ namespace WelreLio.Drawing.SkiaSharp
                 fontFetcher.FontDownloaded += OnFontDownloaded;
             }
 
-            var availableFonts = SkiaSharp.SKFontManager.Default.GetFontFamilies();
+            var availableFonts = SKFontManager.Default.GetFontFamilies();
             installedFamiliesLower =
                 new HashSet<string>(availableFonts.Select(f => f.ToLowerInvariant()));
 

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Client;
-using C = WelreLio.Core.Model.Constants;
 
 namespace WelreLio.Search
 {
@@ -19,7 +18,7 @@ namespace WelreLio.Search
         /// Filters results from other brains; derived classes decide the hiding rules and return
         /// the adjusted per-brain result counts alongside the kept results.
         /// </summary>
-        public abstract Task<(List<ExternalSearchResult> filteredResults, Dictionary<Guid, int> remainingBrainIdsToResultsCount)> 
+        public abstract Task<(List<ExternalSearchResult> Results, Dictionary<Guid, int> BrainIdsToResultsCount)> 
             PrepareExternalSearchResultsForDisplayAsync(
                 Guid userId, 
                 List<ExternalSearchResult> resultsInOtherBrains,
@@ -92,7 +91,7 @@ namespace WelreLio.Search
             }
 
             // Check private status
-            if (skipPrivateThoughts && thought.ACType == Thought.ACTypeEnum.Private)
+            if (skipPrivateThoughts && thought.ACType == (int)ACType.Private)
             {
                 return false;
             }
@@ -191,7 +190,7 @@ namespace WelreLio.Search
                         // attachment on a forgotten inbox is still fetched and then judged by the
                         // same forgotten and private rules as any other thought.
                         var includeAttachmentForgottenThoughts = attachment.SourceId == UserMetaBrainHelper.GetInboxThoughtId(brainContext.Brain.UserId);
-                        var thought = (await brainContext.GetThoughtAsync(attachment.SourceId, includeForgottenThoughts: includeAttachmentForgottenThoughts)).Thought;
+                        var thought = (await brainContext.GetThoughtAsync(attachment.SourceId, includeAttachmentForgottenThoughts)).Thought;
                         return ShouldIncludeThought(thought, skipForgottenThoughts, skipPrivateThoughts);
                     }
                     else if (attachment.SourceType == Attachment.EntityType.Link)

@@ -13,6 +13,8 @@ public class PendingBrainIndexState
     public Guid LastIndexedLinkId { get; set; }
     public Guid LastIndexedEventId { get; set; }
     public Guid LastIndexedAttachmentId { get; set; }
+    /// <summary>UTC ticks of the last checkpoint.</summary>
+    public long LastIndexedTickCount { get; set; }
     
     // Cumulative processed counts for each type
     public int ThoughtCount { get; set; }
@@ -37,7 +39,12 @@ public class PendingBrainIndexState
         LastIndexedEventId = eventId;
         EventCount = eventCount;
         AttachmentCount = attachmentCount;
+        LastIndexedTickCount = DateTime.UtcNow.Ticks;
     }
+
+    /// <summary>As above, keeping the attachment count.</summary>
+    public void UpdateState(DateTime startIndexDateTime, Guid thoughtId, int thoughtCount, Guid linkId, int linkCount, Guid eventId, int eventCount) =>
+        UpdateState(startIndexDateTime, thoughtId, thoughtCount, linkId, linkCount, eventId, eventCount, AttachmentCount);
     
     /// <summary>
     /// Once this is called the state is marked as in the attachment phase, and nothing shown clears

@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
+using Humanizer;
 
 namespace WelreLio.Search;
 
@@ -92,4 +94,51 @@ public static class SearchConstants
     {
         '+', '-', '&', '|', '!', '(', ')', '{', '}', '[', ']', '^', '~', '*', '?', ':', '"', '\\', '/', '=', '<', '>'
     };
+
+    // Words indexed with dates, so that a query in words ("yesterday", "march", "first") finds them.
+    public const string Today = "today";
+    public const string Yesterday = "yesterday";
+    public const string Tomorrow = "tomorrow";
+
+    /// <summary>A number in English words, for example 2024 gives "two thousand and twenty-four".</summary>
+    public static string NumberToText(int number) => number.ToWords(new CultureInfo("en"));
+
+    /// <summary>An ordinal such as "21st" in English words ("twenty-first"); other text is returned as it is.</summary>
+    public static string NumberToText(string ordinal)
+    {
+        var digits = new string(ordinal.TakeWhile(char.IsDigit).ToArray());
+        return int.TryParse(digits, out var number) ? number.ToOrdinalWords(new CultureInfo("en")) : ordinal;
+    }
+
+    /// <summary>The number with its ordinal suffix, for example 22 gives "22nd".</summary>
+    public static string Ordinal(int number) => number + GetOrdinalSuffix(number);
+
+    public static string GetOrdinalSuffix(int number)
+    {
+        if (number % 100 is 11 or 12 or 13)
+            return "th";
+        return (number % 10) switch { 1 => "st", 2 => "nd", 3 => "rd", _ => "th" };
+    }
+
+    public static string MonthToText(int month) => CultureInfo.InvariantCulture.DateTimeFormat.GetMonthName(month).ToLowerInvariant();
+
+    /// <summary>The day of the month as an ordinal word, for example 3 gives "third".</summary>
+    public static string DayToText(int day) => day.ToOrdinalWords(new CultureInfo("en"));
+
+    public static string GetTimeOfDayText(int hour) => hour switch
+    {
+        < 5 => "night",
+        < 12 => "morning",
+        < 17 => "afternoon",
+        < 21 => "evening",
+        _ => "night"
+    };
+
+    /// <summary>The weekday's name, with "last" or "next" when the date is within a week of now.</summary>
+    public static string GetDayOfWeekText(DateTime now, DateTime time)
+    {
+        var day = time.DayOfWeek.ToString().ToLowerInvariant();
+        var days = (time.Date - now.Date).TotalDays;
+        return days is < 0 and > -7 ? "last " + day : days is > 0 and < 7 ? "next " + day : day;
+    }
 }

@@ -1,4 +1,3 @@
-using Azure.Messaging.ServiceBus.Administration;
 using Humanizer;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.EntityFrameworkCore;

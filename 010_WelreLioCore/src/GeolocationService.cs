@@ -1,5 +1,4 @@
 using IPGeolocation;
-using VulcanShared.Model;
 using Newtonsoft.Json;
 using System.Reflection;
 using WelreLio.Sys.Logging;

@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
-using WelreLio.Core.Database.DataManager;
-using WelreLio.Core.Message;
 using WelreLio.Core.Model;
 using WelreLio.Sys;
 

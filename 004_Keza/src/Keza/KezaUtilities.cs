@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Timers;
 using System.Text.Json;
+using Ixlerio.Model;
 
 namespace Keza
 {
@@ -112,7 +113,7 @@ public static class KezaUtilities
     /// This will handle markdown with unclosed tags and will use strikethrough HTML tags instead of special markdown.
     /// </summary>
     /// <param name="ignoreBrainLinks">When true, brain links (text surrounded by [[]]) will be shown as-is rather than converted to text.</param>
-    public static string ConvertMarkdownToText(string markdown, bool splitTableCellsUsingNewlines, bool ignoreBrainLinks = false)
+    public static string ConvertMarkdownToText(string markdown, bool splitTableCellsUsingNewlines = false, bool ignoreBrainLinks = false)
     {
         // The check and the assignment are outside the lock, so two first calls at the same time
         // may each create a view.
@@ -210,20 +211,20 @@ public static class KezaUtilities
 
         document.SetSectionText(document.FirstSectionId, text);
         document.GetSectionRange(document.FirstSectionId, false,
-            out Model.TextPosition start,
-            out Model.TextPosition end);
+            out TextPosition start,
+            out TextPosition end);
 
         if (lookForCursorPlaceholdersInText)
         {
             // Placeholders are searched over the whole first section. The left one is removed
             // before the right one is searched, so the right position is already adjusted for the
             // removed left marker.
-            Model.TextPosition cursorLeftPosition = document.FindPositionOfText(
+            TextPosition cursorLeftPosition = document.FindPositionOfText(
                 "[/cursor/]",
                 document.StartPosition(document.FirstSectionId),
                 document.EndPosition(document.FirstSectionId));
 
-            if (cursorLeftPosition != Model.TextPosition.Undefined)
+            if (cursorLeftPosition != TextPosition.Undefined)
             {
                 document.DeleteText(cursorLeftPosition, "[/cursor/]".Length,
                     subOrganizer.CursorState, out bool docChanged);
@@ -236,12 +237,12 @@ public static class KezaUtilities
                 cursorLeftPosition = start;
             }
 
-            Model.TextPosition cursorRightPosition = document.FindPositionOfText(
+            TextPosition cursorRightPosition = document.FindPositionOfText(
                 "[/cursorEnd/]",
                 document.StartPosition(document.FirstSectionId),
                 document.EndPosition(document.FirstSectionId));
 
-            if (cursorRightPosition != Model.TextPosition.Undefined)
+            if (cursorRightPosition != TextPosition.Undefined)
             {
                 document.DeleteText(cursorRightPosition, "[/cursorEnd/]".Length,
                     subOrganizer.CursorState, out bool docChanged);
@@ -251,7 +252,7 @@ public static class KezaUtilities
                 cursorRightPosition = end;
             }
 
-            if (cursorLeftPosition == Model.TextPosition.Undefined && cursorRightPosition == Model.TextPosition.Undefined)
+            if (cursorLeftPosition == TextPosition.Undefined && cursorRightPosition == TextPosition.Undefined)
             {
                 throw new Exception("Cannot find cursor placeholders in text. Unable to set cursor state in sub document.");
             }
@@ -333,9 +334,9 @@ public static class KezaUtilities
 
         Model.CursorInfo cursorInfo = new Model.CursorInfo()
         {
-            Left = new Model.TextPosition(logicalLineNumber, cursorLeftPlaceholderPosition),
-            Right = new Model.TextPosition(logicalLineNumber, cursorRightPlaceholderPosition),
-            Select = new Model.TextPosition(logicalLineNumber, cursorRightPlaceholderPosition)
+            Left = new TextPosition(logicalLineNumber, cursorLeftPlaceholderPosition),
+            Right = new TextPosition(logicalLineNumber, cursorRightPlaceholderPosition),
+            Select = new TextPosition(logicalLineNumber, cursorRightPlaceholderPosition)
         };
 
         return new Model.CursorState(cursorInfo);
@@ -345,7 +346,7 @@ public static class KezaUtilities
     public static string ConvertMarkdownToHTML(
        string markdown,
        bool isForEditing,
-       Model.CursorState? cursorState,
+       Model.CursorState? cursorState = null,
        Dictionary<string, string>? replacers = null,
        string? imagePrefixToRemove = null,
        string? imagePrefixToAdd = null,
@@ -360,11 +361,11 @@ public static class KezaUtilities
             // GetAsHtml. A caller's line 0 becomes line 1 here; offsets are unchanged.
             cursorState = new Model.CursorState(new Model.CursorInfo()
             {
-                Left = new Keza.Model.TextPosition(
+                Left = new TextPosition(
                     cursorState.Left.LogicalLineNumber + 1, cursorState.Left.Offset),
-                Right = new Keza.Model.TextPosition(
+                Right = new TextPosition(
                     cursorState.Right.LogicalLineNumber + 1, cursorState.Right.Offset),
-                Select = new Keza.Model.TextPosition(
+                Select = new TextPosition(
                     cursorState.Select.LogicalLineNumber + 1, cursorState.Select.Offset)
             });
         }
@@ -377,7 +378,7 @@ public static class KezaUtilities
             cursorState: cursorState,
             replacers: replacers,
             showOnlyContentWithinUserSelection: false,
-            selectionModeEndOfDocumentInfo: null,
+            theme: null,
             imagePrefixToRemove: imagePrefixToRemove,
             imagePrefixToAdd: imagePrefixToAdd,
             imageRetriever: null,
@@ -385,7 +386,7 @@ public static class KezaUtilities
             applyLocalCacheToImages: false,
             useLogicalLineBackgroundColors: true,
             useLargeCursorForEmptyLine: false,
-            logicalLinesToIgnoreCache: null);
+            recognizedTextInfos: null);
     }
 
     /// <summary>
@@ -411,11 +412,11 @@ public static class KezaUtilities
         kezaOrganizer.Document.SetSectionText(kezaOrganizer.Document.FirstSectionId, markdown);
         // cutPoint is an index into the raw markdown string. It is mapped to a document position
         // and then moved left to a valid spot, so the cut never lands inside hidden markup.
-        Model.TextPosition cutPosition = kezaOrganizer.Document.GetTextPositionFromRealIndex(cutPoint);
+        TextPosition cutPosition = kezaOrganizer.Document.GetTextPositionFromRealIndex(cutPoint);
         cutPosition = kezaOrganizer.Document.ValidateTextPosition(cutPosition,
             DirectionPreference.Left, true, true, false, false);
 
-        Model.TextPosition endPosition = kezaOrganizer.Document.EndPosition(
+        TextPosition endPosition = kezaOrganizer.Document.EndPosition(
             kezaOrganizer.Document.FirstSectionId);
 
         // Everything from the cut to the end of the section is selected and deleted through the
@@ -732,7 +733,7 @@ public static class KezaUtilities
     /// support escaped (%2F) forward slashes.
     /// Path: ([a-z0-9$_\.\+\/!\*\'\(\),;:@&=\-~]|%[0-9a-f]{2})
     /// </summary>
-    public static bool IsUrl(string text)
+    public static bool IsUrl(this string text)
     {
         // Any leading or trailing whitespace makes this false instead of being trimmed.
         if (text.Trim() != text)

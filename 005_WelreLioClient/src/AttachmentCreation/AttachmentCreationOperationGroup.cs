@@ -1,6 +1,6 @@
 using WelreLio.Core;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.Attachment;
+using static WelreLio.Core.Model.Attachment;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Response;
 using WelreLio.Sys.Logging;

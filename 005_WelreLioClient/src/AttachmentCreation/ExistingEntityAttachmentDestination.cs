@@ -1,4 +1,4 @@
-using WelreLio.Core.Model.Attachment;
+using static WelreLio.Core.Model.Attachment;
 
 namespace WelreLio.Client.AttachmentCreation;
 

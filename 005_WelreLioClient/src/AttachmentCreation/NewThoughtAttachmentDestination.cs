@@ -1,5 +1,5 @@
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.Attachment;
+using static WelreLio.Core.Model.Attachment;
 
 namespace WelreLio.Client.AttachmentCreation;
 

@@ -1,5 +1,3 @@
-using KezaCore.Runtime;
-using WelreLio.Client.Connectors.NotConnectors;
 
 namespace WelreLio.Client.Connectors;
 

@@ -2,9 +2,8 @@ using CSharpMath;
 
 using WelreLio.Core;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.ModificationLog;
-using WelreLio.Core.Ipc;
-using WelreLio.Core.Model.Attachment;
+using static WelreLio.Core.Model.ModificationLog;
+using static WelreLio.Core.Model.Attachment;
 using WelreLio.Core.Response;
 using WelreLio.Core.Undo;
 using WelreLio.Graphics;
@@ -13,7 +12,6 @@ using WelreLio.Sys.Logging;
 using WelreLio.Core.Model.Transient;
 using KeyedTreeNode = WelreLio.Sys.KeyedTreeNode<WelreLio.Core.Model.Thought, System.Guid>;
 using KeyedTreeNodeLink = WelreLio.Sys.KeyedTreeNode<WelreLio.Core.Model.Link, System.Guid>;
-using WelreLio.Core.Model.DiagnosticReport;
 using System.Security.Cryptography;
 
 namespace WelreLio.Client.Connectors

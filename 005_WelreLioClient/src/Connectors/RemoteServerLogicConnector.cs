@@ -1,10 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using LorviVia.IO;
 using WelreLio.Client.AI;
-using WelreLio.Client.Cloud;
 using WelreLio.Client.Model;
-using WelreLio.Core.Extensions.AI;
 using WelreLio.Core.AI;
 using WelreLio.Core.DataExchange;
 using WelreLio.Core.Model;

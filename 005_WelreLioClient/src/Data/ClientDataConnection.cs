@@ -1,14 +1,11 @@
 using System.Collections.Concurrent;
 using WelreLio.Client.Model.ActivityLogging;
-using WelreLio.Client.Model.Maui;
-using WelreLio.Client.Model.Web;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Storage;
 using WelreLio.Client.Model;
 using WelreLio.Core;
-using WelreLio.Core.Api;
 using WelreLio.Core.Data;
 using WelreLio.Sys.Logging;
 using System.Data.Common;
@@ -16,7 +13,7 @@ using System.Linq.Expressions;
 using WelreLio.Core.Model;
 using System.Linq;
 using WelreLio.Sys;
-using BrainStatus = WelreLio.Client.Model.BrainStatus;
+using BrainStatus = WelreLio.Client.BrainStatus;
 using System.Threading.Tasks;
 
 namespace WelreLio.Client.Data;

@@ -71,7 +71,7 @@ public sealed class SqliteClientDataConnectionManager : IClientDataConnectionMan
             model = ClientDbContextModel.ClientDbContextModel.Instance;
         }
 
-        return new ClientDataConnection(allowDatabaseCreation: true, compiledModel: model,
+        return new ClientDataConnection(isSqlite: true, model: model,
             ConfigurationDelegate,
             TryInsertWithConstraintDelegateAsync,
             _eventBus);

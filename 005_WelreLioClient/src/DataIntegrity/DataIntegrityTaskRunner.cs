@@ -2,7 +2,6 @@ using System.Reflection;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using WelreLio.Core;
-using WelreLio.Core.Api;
 using WelreLio.Core.Data;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;

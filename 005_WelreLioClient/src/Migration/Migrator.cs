@@ -6,17 +6,12 @@ using WelreLio.Core;
 using WelreLio.Core.Data;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.Json;
 using WelreLio.Sys.Logging;
 using System.IO;
 using WelreLio.Client.Data;
 using System.Threading.Tasks;
 using WelreLio.Client.Model;
-using WelreLio.Core.Services.Synchronization;
 using WelreLio.Client.Sync;
-using WelreLio.Client.Services.Crypto;
-using WelreLio.Core.Audit;
-using WelreLio.Client.Json.Converters;
 
 namespace WelreLio.Client.Migration
 {

@@ -1,6 +1,5 @@
 using WelreLio.Core;
 using WelreLio.Core.Model;
-using WelreLio.Core.Nav;
 using WelreLio.Core.Response;
 using WelreLio.Core.Model.Transient;
 

@@ -1,7 +1,6 @@
 using System;
 using SkiaSharp;
 using WelreLio.Core.Model;
-using WelreLio.Core.Nav;
 
 namespace WelreLio.Client.ShadowPlex;
 

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using WelreLio.Client.Model.ActivityLogging;
 using WelreLio.Core;
-using WelreLio.Core.ExtensionMethods;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Response;

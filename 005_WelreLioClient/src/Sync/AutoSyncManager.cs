@@ -9,7 +9,6 @@ using WelreLio.Core.Model;
 using WelreLio.Core.Request;
 using WelreLio.Core.Response;
 using WelreLio.Sys.Logging;
-using WelreLio.Core.Logging;
 using WelreLio.Core.Undo;
 
 namespace WelreLio.Client.Sync

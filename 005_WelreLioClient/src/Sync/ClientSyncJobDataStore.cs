@@ -9,11 +9,8 @@ using WelreLio.Client.Data;
 using WelreLio.Client.Model;
 using WelreLio.Sys;
 using WelreLio.Core.DataExchange;
-using WelreLio.Core.Logging;
 using WelreLio.Core.Model;
 using WelreLio.Core.Response;
-using WelreLio.Client.Request;
-using WelreLio.Sys.Exceptions;
 using WelreLio.Sys.Logging;
 using Newtonsoft.Json;
 

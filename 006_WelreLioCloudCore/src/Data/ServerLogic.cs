@@ -7,9 +7,6 @@ using Newtonsoft.Json.Linq;
 using ICSharpCode.SharpZipLib.Zip;
 using WelreLio.Cloud.Core.Diagnostics;
 using WelreLio.Cloud.Core.Model;
-using WelreLio.Cloud.Core.Model.Api;
-using WelreLio.Cloud.Core.OAuth2;
-using WelreLio.Cloud.Core.Security;
 using WelreLio.Core;
 using WelreLio.Core.Data;
 using WelreLio.Core.DataExchange;
@@ -21,7 +18,6 @@ using WelreLio.Core.Response;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.Layout;
 
 namespace WelreLio.Cloud.Core.Data
 {
@@ -113,7 +109,7 @@ namespace WelreLio.Cloud.Core.Data
             userSession.UserId = userResult.Id;
             userSession.AccountType = userResult.AccountType;
             await SeedRecentIpAddressesAsync(userSession);
-            await userSessionCache.SetSessionAsync(userSession);
+            await userSessionCache.SetSessionAsync(userSession, true);
             return new NewSessionResponse { Status = ResponseStatus.Success, SessionId = userSession.Id };
         }
 
@@ -1164,7 +1160,7 @@ namespace WelreLio.Cloud.Core.Data
                 {
                     purchases.Add(new ThirdPartyPurchase
                     {
-                        Store = useSandbox ? ThirdPartyPurchase.StoreType.AppleAppleDevelopment : ThirdPartyPurchase.StoreType.Apple,
+                        Store = useSandbox ? ThirdPartyPurchase.StoreType.AppleSandbox : ThirdPartyPurchase.StoreType.Apple,
                         ProductId = inAppPurchase.ProductId,
                         PurchaseDate = AppleDateParser.ParseAppleDate(inAppPurchase.PurchaseDate),
                         ExpirationDate = AppleDateParser.ParseAppleDate(inAppPurchase.ExpiresDate),

@@ -1,6 +1,5 @@
 using WelreLio.Core;
 using WelreLio.Core.Data;
-using WelreLio.Core.Helpers;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Api;
 using WelreLio.Core.Response;
@@ -205,6 +204,101 @@ public class ServerLogicHelper
         }
 
         return brainAccessors;
+    }
+
+    /// <summary>
+    /// Saves what the access settings edited: the brain's visibility and its accessors. Only an
+    /// owner may do it. An accessor set to None loses its entry (or invitation); a pending accessor
+    /// is kept as an invitation for its address; any other gets or updates its entry. With
+    /// sendUserEmail each newly granted user or invited address is told. Item is true when the
+    /// caller is no longer an owner afterwards, i.e. ownership has moved.
+    /// </summary>
+    public async Task<GenericResponse<bool>> UpdateBrainAccessAsync(Guid brainId, Guid userId, BrainVisibility brainVisibility, List<BrainAccessor> brainAccessors, bool sendUserEmail = true)
+    {
+        var newlyGrantedEmailAddresses = new List<string>();
+        bool isStillOwner;
+        await using (var conn = _serverDataConnectionManager.GetConnection("UpdateBrainAccessAsync"))
+        {
+            if (!await DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Owner, brainId))
+            {
+                return Response<GenericResponse<bool>>.CreateUnauthorizedError();
+            }
+
+            var entries = await conn.GetBrainAccessEntriesForBrainAsync(brainId);
+            var invitations = await conn.GetInvitationsByBrainIdAsync(brainId);
+            foreach (var accessor in brainAccessors)
+            {
+                if (accessor.IsPending)
+                {
+                    var invitation = invitations.SingleOrDefault(i => i.Id == accessor.AccessorId);
+                    if (accessor.AccessType == AccessType.None)
+                    {
+                        if (invitation != null)
+                            conn.Delete(invitation);
+                    }
+                    else if (invitation == null)
+                    {
+                        await conn.InsertAsync(new Invitation { Id = accessor.AccessorId, BrainId = brainId, EmailAddress = accessor.EmailAddress, CreationDateTime = DateTime.UtcNow });
+                        newlyGrantedEmailAddresses.Add(accessor.EmailAddress);
+                    }
+                    continue;
+                }
+
+                var entry = entries.SingleOrDefault(e => e.AccessorId == accessor.AccessorId);
+                if (accessor.AccessType == AccessType.None)
+                {
+                    if (entry != null)
+                        conn.Delete(entry);
+                }
+                else if (entry == null)
+                {
+                    await conn.InsertAsync(new ServerBrainAccessEntry(brainId, accessor.AccessorId, accessor.AccessType));
+                    if (!accessor.IsGroup && !string.IsNullOrEmpty(accessor.EmailAddress))
+                        newlyGrantedEmailAddresses.Add(accessor.EmailAddress);
+                }
+                else if (entry.AccessType != accessor.AccessType)
+                {
+                    entry.AccessType = accessor.AccessType;
+                    conn.Update(entry);
+                }
+            }
+
+            await conn.SaveChangesAsync();
+            isStillOwner = await DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Owner, brainId);
+        }
+
+        // The visibility is a setting of the brain itself, stored by name as GetBrainAccessAsync reads it.
+        string brainName;
+        await using (var brainConn = _brainDataConnectionManager.GetConnection(new AccessContext(userId, "", brainId, "", AccessType.Owner, true), "UpdateBrainAccessAsync"))
+        {
+            var visibilitySetting = await brainConn.GetAsync<BrainSetting>(BrainSetting.GetId(brainId, BrainSettingKey.BrainVisibility));
+            if (visibilitySetting == null)
+            {
+                visibilitySetting = BrainSetting.CreateNew(brainId, BrainSettingKey.BrainVisibility);
+                visibilitySetting.Value = brainVisibility.ToString();
+                await brainConn.InsertAsync(visibilitySetting);
+            }
+            else if (visibilitySetting.Value != brainVisibility.ToString())
+            {
+                visibilitySetting.Value = brainVisibility.ToString();
+                visibilitySetting.ModificationDateTime = DateTime.UtcNow;
+                brainConn.Update(visibilitySetting);
+            }
+            await brainConn.SaveChangesAsync();
+            brainName = (await brainConn.GetAsync<BrainSetting>(BrainSetting.GetId(brainId, BrainSettingKey.BrainName)))?.Value ?? "";
+        }
+
+        if (sendUserEmail && newlyGrantedEmailAddresses.Count > 0)
+        {
+            var invitor = await _userManager.GetUserByIdAsync(userId);
+            string invitorName = invitor == null ? "" : invitor.FirstName + " " + invitor.LastName;
+            foreach (string emailAddress in newlyGrantedEmailAddresses)
+            {
+                await _userManager.ProcessNewAccessGrantedAsync(brainId, brainName, invitorName, emailAddress);
+            }
+        }
+
+        return GenericResponse<bool>.CreateSuccess(!isStillOwner);
     }
 
     public async Task<AccessType> GetUserAccessTypeForBrainAsync(Guid userId, Guid brainId)

@@ -9,12 +9,9 @@ using WelreLio.Core;
 using WelreLio.Core.Data;
 using WelreLio.Core.DataExchange;
 using WelreLio.Core.Model;
-using WelreLio.Core.Models;
 using WelreLio.Core.Response;
 using WelreLio.Sys;
-using WelreLio.Sys.Extensions;
 using WelreLio.Sys.Logging;
-using WinterDrive;
 using LogLevel = WelreLio.Core.Model.LogLevel;
 
 namespace WelreLio.Cloud.Core.Data

@@ -88,7 +88,7 @@ namespace WelreLio.Cloud.Core.Data
             // workerId is passed as a raw Guid here, while the WHERE clauses use the
             // provider-specific form.
             await UpdateAsync(
-                $"UPDATE [ServerSyncJobs] SET [CurrentWorkerId] = {workerId}, [CurrentWorkerHeartbeatDateTime] = {DateTime.UtcNow} WHERE [Id] = {GetValueForProvider(syncId)}; UPDATE [TaskWorkers] SET [State] = {(byte) TaskWorkerState.WorkingOnTask}, [CurrentJobId] = {GetValueForProvider(syncId)}, [WorkingHeartbeatDateTime] = {DateTime.UtcNow} WHERE [Id] = {GetValueForProvider(workerId)}",
+                $"UPDATE [ServerSyncJobs] SET [CurrentWorkerId] = {workerId}, [CurrentWorkerHeartbeatDateTime] = {DateTime.UtcNow} WHERE [Id] = {GetValueForProvider(syncId)}; UPDATE [TaskWorkers] SET [State] = {(byte) TaskWorkerState.Working}, [CurrentJobId] = {GetValueForProvider(syncId)}, [WorkingHeartbeatDateTime] = {DateTime.UtcNow} WHERE [Id] = {GetValueForProvider(workerId)}",
                 1, 2);
         }
 
@@ -114,7 +114,7 @@ namespace WelreLio.Cloud.Core.Data
             // The interpolated nulls become SQL NULL parameters that clear the worker assignment;
             // TotalWorkingTime is incremented in ticks, so one second adds 10,000,000.
             await UpdateAsync(
-                $"UPDATE [ServerSyncJobs] SET [CurrentWorkerId] = {null}, [CurrentWorkerHeartbeatDateTime] = {null} WHERE [Id] = {GetValueForProvider(syncId)}; UPDATE [TaskWorkers] SET [State] = {(byte) TaskWorkerState.Available}, [CurrentJobId] = {null}, [WorkingHeartbeatDateTime] = {null}, [TotalWorkingTime] = [TotalWorkingTime] + {additionalWorkingTime.Ticks} WHERE [Id] = {GetValueForProvider(workerId)}",
+                $"UPDATE [ServerSyncJobs] SET [CurrentWorkerId] = {null}, [CurrentWorkerHeartbeatDateTime] = {null} WHERE [Id] = {GetValueForProvider(syncId)}; UPDATE [TaskWorkers] SET [State] = {(byte) TaskWorkerState.Idle}, [CurrentJobId] = {null}, [WorkingHeartbeatDateTime] = {null}, [TotalWorkingTime] = [TotalWorkingTime] + {additionalWorkingTime.Ticks} WHERE [Id] = {GetValueForProvider(workerId)}",
                 1, 2);
         }
 

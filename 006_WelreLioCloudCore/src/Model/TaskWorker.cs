@@ -76,4 +76,9 @@ public sealed class TaskWorker : SyncDataEntity
     /// <para>Initialized to null at start and to UtcNow when start working on a job.</para>
     /// </summary>
     public DateTime? WorkingHeartbeatDateTime { get; set; }
+
+    /// <summary>
+    /// <para>The sync job being worked on; null when idle.</para>
+    /// </summary>
+    public Guid? CurrentJobId { get; set; }
 }

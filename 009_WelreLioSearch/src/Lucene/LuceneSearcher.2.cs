@@ -1,4 +1,3 @@
-using KezaCore.Web.Extensions;
 using Lucene.Net.Analysis;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
@@ -12,8 +11,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
-using WelreLio.Core.Enums;
-using WelreLio.Core.Helpers;
 using WelreLio.Core.Model;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
@@ -317,7 +314,7 @@ namespace WelreLio.Search.Lucene
           // Thought type pass.
           ConstantScoreQuery filter = new ConstantScoreQuery(NumericRangeQuery.NewInt32Range(BrainVisibilityField, (int)BrainVisibility.Public.AsInt(), (int)BrainVisibility.Public.AsInt(), true, true));
           booleanQuery.Add(filter, Occur.MUST);
-          ConstantScoreQuery filterACType = new ConstantScoreQuery(NumericRangeQuery.NewInt32Range(ACTypeField, (int)ACType.Thought.AsInt(), (int)ACType.Thought.AsInt(), true, true));
+          ConstantScoreQuery filterACType = new ConstantScoreQuery(NumericRangeQuery.NewInt32Range(ACTypeField, (int)ACType.Public.AsInt(), (int)ACType.Public.AsInt(), true, true));
           booleanQuery.Add(filterACType, Occur.MUST);
           rawNameQuery = booleanQuery;
         }

@@ -18,7 +18,6 @@ using Lucene.Net.Search;
 using WelreLio.Client;
 using WelreLio.Core;
 using WelreLio.Core.Data;
-using WelreLio.Core.Extensions;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;
 using WelreLio.Sys;
@@ -495,7 +494,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                             pendingBrainIndexState.UpdateState(startIndexDateTime, pendingBrainIndexState.LastIndexedThoughtId,
                                 pendingBrainIndexState.ThoughtCount, pendingBrainIndexState.LastIndexedLinkId,
                                 pendingBrainIndexState.LinkCount, lastSyncIdToBuffer.Value,
-                                eventCount);
+                                (int)eventCount);
 
                             await _clientLogic.SetPendingBrainIndexStateAsync(brainContext.BrainId, brainContext.Brain.UserId,
                                 pendingBrainIndexState.ToJson());
@@ -693,10 +692,9 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                         foreach (var entry in linkBuffer)
                         {
                             var link = (Link)entry.Content;
-                            // The IsNullOrEmpty check is on link.DisplayText itself, not on its
-                            // CleanedUpName.
-                            var displayText = link.DisplayText != null && !string.IsNullOrEmpty(link.DisplayText)
-                                ? " " + link.DisplayText.CleanedUpName
+                            // The link's label is indexed after its name.
+                            var displayText = !string.IsNullOrEmpty(link.CachedLabel)
+                                ? " " + link.CachedLabel
                                 : "";
 
                             var idString = brainContext.GetAbsoluteSyncIdString(entry.Id);
@@ -742,22 +740,22 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                             // with parents and children placed by direction; for one-way links
                             // they are empty.
                             AddToLinkIndex(brainContext.BrainId.ToString(), (int)(brainContext.Brain.BrainVisibility), idString,
-                                (int)(link.Direction), (int)(link.LinkTypeRelativeToSource), (int)(link.Kind),
+                                (int)(link.Direction), (int)GetLinkTypeRelativeToSource(link), (int)(link.Kind),
                                 cleanedUpName + displayText + " " + parentString + " " + childString,
                                 parentString,
                                 childString,
-                                (link.LinkTypeRelativeToSource == TypeDirection.Forward ? parentString : childString),
+                                (GetLinkTypeRelativeToSource(link) == TypeDirection.Forward ? parentString : childString),
                                 link.Id.ToString(),
-                                link.Direction == Direction.Bidirectional && link.LinkTypeRelativeToSource != TypeDirection.Forward
+                                IsBidirectional(link) && GetLinkTypeRelativeToSource(link) != TypeDirection.Forward
                                     ? parentString
                                     : "",
-                                link.Direction == Direction.Bidirectional && link.LinkTypeRelativeToSource == TypeDirection.Forward
+                                IsBidirectional(link) && GetLinkTypeRelativeToSource(link) == TypeDirection.Forward
                                     ? parentString
                                     : "",
-                                link.Direction == Direction.Bidirectional && link.LinkTypeRelativeToSource != TypeDirection.Forward
+                                IsBidirectional(link) && GetLinkTypeRelativeToSource(link) != TypeDirection.Forward
                                     ? childString
                                     : "",
-                                link.Direction == Direction.Bidirectional && link.LinkTypeRelativeToSource == TypeDirection.Forward
+                                IsBidirectional(link) && GetLinkTypeRelativeToSource(link) == TypeDirection.Forward
                                     ? childString
                                     : "",
                                 cleanedUpName + " " + cleanedUpNameFilters);
@@ -818,7 +816,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                     }, shutdownTokenSource.Token);
 
                     int attachmentCount = 0;
-                    if (_attachmentIndexing != AttachmentIndexing.Off)
+                    if (_attachmentIndexing != AttachmentIndexing.None)
                     {
                         logger.Info($"Index Brain {brainContext.BrainId}: Starting attachment indexing phase.");
 
@@ -865,7 +863,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                                 return;
 
                             // Only index supported attachment types
-                            if (attachment.Type != AttachmentType.text && attachment.Type != AttachmentType.fileReference && attachment.Type != AttachmentType.image && attachment.Type != AttachmentType.plexus)
+                            if (attachment.Type != AttachmentType.InternalFile && attachment.Type != AttachmentType.ExternalFile && attachment.Type != AttachmentType.ExternalUrl && attachment.Type != AttachmentType.NotesV9)
                                 return;
 
                             // Get source entity name and AC type for context
@@ -887,7 +885,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                                 // Attachments of links that are not relations are skipped
                                 // entirely. If the link cannot be loaded, the attachment is still
                                 // indexed, with an empty source name.
-                                if (linkResponse?.Link != null && linkResponse.Link.Kind != LinkKind.Relation)
+                                if (linkResponse?.Link != null && linkResponse.Link.Kind != LinkKind.Normal)
                                     return;
                                 if (linkResponse?.Link != null)
                                     sourceName = linkResponse.Link.CleanedUpName;
@@ -1066,7 +1064,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
         Stopwatch yieldStopwatch,
         CancellationTokenSource cancellationTokenSource)
     {
-        if (_attachmentIndexing == AttachmentIndexing.Off)
+        if (_attachmentIndexing == AttachmentIndexing.None)
             return attachmentCount;
 
         logger.Info($"Index Brain {brainContext.BrainId}: Starting attachment indexing phase.");
@@ -1102,8 +1100,8 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
             if (_attachmentIndexing == AttachmentIndexing.NotesOnly && !attachment.IsNote)
                 return;
 
-            if (attachment.Type != AttachmentType.text && attachment.Type != AttachmentType.fileReference &&
-                attachment.Type != AttachmentType.image && attachment.Type != AttachmentType.plexus)
+            if (attachment.Type != AttachmentType.InternalFile && attachment.Type != AttachmentType.ExternalFile &&
+                attachment.Type != AttachmentType.ExternalUrl && attachment.Type != AttachmentType.NotesV9)
                 return;
 
             var sourceName = "";
@@ -1123,7 +1121,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
             else if (attachment.SourceType is Attachment.EntityType.Link)
             {
                 var linkResponse = await brainContext.GetLinkAsync(attachment.SourceId, true);
-                if (linkResponse?.Link != null && linkResponse.Link.Kind != LinkKind.Relation)
+                if (linkResponse?.Link != null && linkResponse.Link.Kind != LinkKind.Normal)
                     return;
 
                 if (linkResponse?.Link != null)
@@ -1213,7 +1211,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
             refreshProgressHeartbeat();
 
             var content = "";
-            if (item.attachment.Type == AttachmentType.text)
+            if (item.attachment.Type == AttachmentType.InternalFile)
             {
                 // On this platform, the attachment is read from the local file if one exists.
                 // Otherwise the stored hidden text copy is used, and no new hidden write is
@@ -1222,7 +1220,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                 {
                     if (item.attachment.DoesLocalFileExist(resolver, out _, out _))
                     {
-                        var fullTextContent = await GetAttachmentContentAsync(item.attachment, brainContext, _coreBlobStore, refreshProgressHeartbeat);
+                        var fullTextContent = await GetAttachmentContentAsync(item.attachment, _coreBlobStore, brainContext, refreshProgressHeartbeat);
                         content = fullTextContent;
                         // Extracted text is queued to be stored as a hidden text attachment unless
                         // the file passes IsLightTransferrableFile. Empty extractions are never
@@ -1235,14 +1233,14 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                         var hiddenAttachment = await brainContext.GetHiddenAttachmentsTextAttachmentAsync(item.sourceId, item.sourceType, item.attachment.Id);
                         if (hiddenAttachment != null)
                         {
-                            var fullTextContent = await GetAttachmentContentAsync(hiddenAttachment, brainContext, _coreBlobStore, refreshProgressHeartbeat);
+                            var fullTextContent = await GetAttachmentContentAsync(hiddenAttachment, _coreBlobStore, brainContext, refreshProgressHeartbeat);
                             content = fullTextContent;
                         }
                     }
                 }
                 else if (_backendPlatformInfo.IsVulcan)
                 {
-                    var fullTextContent = await GetAttachmentContentAsync(item.attachment, brainContext, _coreBlobStore, refreshProgressHeartbeat);
+                    var fullTextContent = await GetAttachmentContentAsync(item.attachment, _coreBlobStore, brainContext, refreshProgressHeartbeat);
                     content = fullTextContent;
                     if (!string.IsNullOrEmpty(content) && !item.attachment.IsLightTransferrableFile(false, true, true))
                         pendingHiddenTextWrites.Add((item.attachment, item.sourceId, item.sourceType, content));

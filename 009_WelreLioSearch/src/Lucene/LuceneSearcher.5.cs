@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using HtmlAgilityPack;
-using KezaCore;
 using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.Util;
 using Lucene.Net.Documents;
@@ -14,7 +13,6 @@ using WelreLio.Core.Model.Transient;
 using WelreLio.Search;
 using WelreLio.Core.Request;
 using WelreLio.Core.Response;
-using WelreLio.Core.Utilities;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 
@@ -190,7 +188,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
     {
         // Only thought-to-thought links feed the relation and parent sets. Other link kinds are
         // not counted in linksWalked.
-        if (link.Kind == LinkKind.Thought)
+        if (link.Kind == LinkKind.Normal)
         {
             var forgottenThoughtA = forgottenThoughts.Contains(link.ThoughtIdA);
             var forgottenThoughtB = forgottenThoughts.Contains(link.ThoughtIdB);
@@ -226,7 +224,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
         if (calEvent.SourceId == null || calEvent.SourceId == Guid.Empty)
         {
             sd.sa.AddCalendarEventToSearchIndex(calEvent, sd.brainContext.Brain.BrainVisibility,
-                forgetDate: "", localTimezone: 0, useAlternate: si.useUpdateDocument);
+                "", 0, si.useUpdateDocument);
             si.eventCount++;
             lastProcessedEventId = calEvent.Id;
             if (si.lastUpdateStopwatch.ElapsedMilliseconds > 500)

@@ -17,7 +17,6 @@ using WelreLio.Core.Data;
 using WelreLio.Core.Model;
 using WelreLio.Core.Response;
 using WelreLio.Sys.Logging;
-using WelreLio.Sys.Settings;
 using Directory = Lucene.Net.Store.Directory;
 using Thought = WelreLio.Core.Model.Thought;
 
@@ -71,12 +70,12 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
         }
 
         // FullTextOnlyNotes limits extraction to note attachments; None disables it entirely.
-        if (_attachmentIndexing == AttachmentIndexing.None || (_attachmentIndexing == AttachmentIndexing.FullTextOnlyNotes && !attachment.IsNote))
+        if (_attachmentIndexing == AttachmentIndexing.None || (_attachmentIndexing == AttachmentIndexing.NotesOnly && !attachment.IsNote))
         {
             return "";
         }
 
-        if (attachment.Type != AttachmentType.InternalFile && attachment.Type != AttachmentType.WindowsFile && attachment.Type != AttachmentType.MacFile && !attachment.IsNote && attachment.Type != AttachmentType.Pdf)
+        if (attachment.Type != AttachmentType.InternalFile && attachment.Type != AttachmentType.ExternalFile && !attachment.IsNote && attachment.Type != AttachmentType.HiddenAttachmentsText)
         {
             return "";
         }
@@ -86,9 +85,9 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
             return "";
         }
 
-        // Windows file attachments are read straight from disk when external content indexing is
+        // External file attachments are read straight from disk when external content indexing is
         // on; every other type goes through the blob store.
-        if (_indexExternalAttachmentContent && attachment.Type == AttachmentType.WindowsFile)
+        if (_indexExternalAttachmentContent && attachment.Type == AttachmentType.ExternalFile)
         {
             var path = attachment.Location;
             var fileInfo = new FileInfo(path);

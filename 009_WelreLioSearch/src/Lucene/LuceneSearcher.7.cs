@@ -137,7 +137,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                     // back to 0.
                     int acType = (attachmentSource as Thought)?.ACType ?? 1; 
 
-                    // skipDelete is true here, as for events below.
+                    // skipDelete is true here, so the old document is replaced in one step, as for events below.
                     await AddAttachmentToSearchIndexAsync(attachment, brainContext, attachmentSource.Id, attachmentSource.SourceType, attachmentSource?.CleanedUpName ?? "", acType, _coreBlobStore, skipDelete: true);
                     _indexIntegrityFixCount++;
                     integrityIssueFound = true;
@@ -169,7 +169,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
 
                     int acType = (attachmentSource as Thought)?.ACType ?? 0;
 
-                    AddCalendarEventToSearchIndex(calendarEvent, brainContext.Brain.BrainVisibility, attachmentSource?.CleanedUpName, acType, skipDelete: true);
+                    AddCalendarEventToSearchIndex(calendarEvent, brainContext.Brain.BrainVisibility, attachmentSource?.CleanedUpName, acType, updateExisting: true);
                     _indexIntegrityFixCount++;
                     integrityIssueFound = true;
                     logger.Info($"IndexIntegrityChecker updated event that was out of date in brain {brainContext.BrainId}. Event id: {calendarEvent.Id}. Event Name: \"{calendarEvent.NameForSearch}\".");

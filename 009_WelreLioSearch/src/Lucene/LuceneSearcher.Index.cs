@@ -22,13 +22,11 @@ using Lucene.Net.Store;
 using Lucene.Net.Support;
 using Lucene.Net.Support.IO;
 using Lucene.Net.Util;
+using WelreLio.Client;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Response;
-using WelreLio.Core.Web;
-using WelreLio.Search.Events;
-using WelreLio.Search.Lucene.Configuration;
 using WelreLio.Sys.Logging;
 using DocType = WelreLio.Search.Lucene.SearchDef.DocType;
 using Field = WelreLio.Search.Lucene.SearchDef.Field;
@@ -44,7 +42,7 @@ namespace WelreLio.Search.Lucene
         /// cancellation the method returns early, and the finally block reports the index as
         /// incomplete whenever the stored index version is not 19.
         /// </summary>
-        private async Task IndexBrainAsync(BrainContext brainContext, PendingBrainIndexState pendingBrainIndexState, string notificationId, ProgressNotification progressNotification, Func<string, Task>? onIndexStartedAsync = null, Action<string, int, int, int>? onIndexCompleted = null, Action<string, string>? onIndexIncomplete = null, bool forceIndex = false, bool resumeIndex = false)
+        private async Task IndexBrainAsync(BrainContext brainContext, PendingBrainIndexState pendingBrainIndexState, Guid notificationId, ProgressNotification progressNotification, Func<Guid, Task>? onIndexStartedAsync = null, Action<Guid, int, int, int>? onIndexCompleted = null, Action<Guid, string>? onIndexIncomplete = null, bool forceIndex = false, bool resumeIndex = false)
         {
             string indexError = "";
             try
@@ -144,13 +142,11 @@ namespace WelreLio.Search.Lucene
                     {
                         // Each tag costs one graph fetch. Only links whose parent is the tag
                         // itself are kept, so the list holds the tag's direct children.
-                        ThoughtGraphResponse tagResponse = await _clientLogic.GetThoughtGraphAsync(brainContext.BrainId, thoughtId: tag.Id);
+                        ThoughtGraphResponse tagResponse = await brainContext.GetThoughtGraphAsync(tag.Id, false);
 
-                        ThoughtGraph tagGraph = tagResponse.ThoughtGraph;
+                        ThoughtGraph tagGraph = tagResponse.Data;
 
-                        List<Guid> linkedThoughtIds = tagGraph.GetAllLinks()
-                            .Where(taggedLink => taggedLink.ParentId == tag.Id)
-                            .Select(taggedLink => taggedLink.ChildId).ToList();
+                        List<Guid> linkedThoughtIds = tagGraph.Children.Select(child => child.Id).ToList();
 
                         // Dictionary.Add throws if the same tag id is visited twice.
                         taggedThoughtsDictionary.Add(tag.Id, linkedThoughtIds);
@@ -195,9 +191,9 @@ namespace WelreLio.Search.Lucene
                     // appears on either end of any link gets a relation.
                     await brainContext.PerformActionOnAllLinksAsync(Guid.Empty, async link =>
                     {
-                        thoughtsWithAnyRelation.Add(link.ParentId);
-                        thoughtsWithAnyRelation.Add(link.ChildId);
-                        thoughtsWithParents.Add(link.ChildId);
+                        thoughtsWithAnyRelation.Add(link.ThoughtIdA);
+                        thoughtsWithAnyRelation.Add(link.ThoughtIdB);
+                        thoughtsWithParents.Add(link.ThoughtIdB);
                         linksWalked++;
                     }, localCancellationTokenSource);
 
@@ -244,7 +240,7 @@ namespace WelreLio.Search.Lucene
 
                         Document doc1 = CreateDocument1ForThought(
                             thought, brainContext,
-                            TruncateTitleAndMarkdown(thought.DescriptionMarkdown),
+                            TruncateTitleAndMarkdown(thought.Label),
                             taggedThoughtsDictionary.Keys.Where(key => taggedThoughtsDictionary[key].Contains(thought.Id)).ToList(),
                             thoughtsWithParents.Contains(thought.Id),
                             thoughtsWithAnyRelation.Contains(thought.Id),
@@ -294,8 +290,8 @@ namespace WelreLio.Search.Lucene
                     await brainContext.PerformActionOnAllLinksAsync(pendingBrainIndexState.LastIndexedLinkId, async link =>
                     {
                         // fetch these once to avoid redundant loads
-                        Thought parentThought = await brainContext.GetThoughtAsync(link.ParentId);
-                        Thought childThought = await brainContext.GetThoughtAsync(link.ChildId);
+                        Thought parentThought = (await brainContext.GetThoughtAsync(link.ThoughtIdA)).Thought;
+                        Thought childThought = (await brainContext.GetThoughtAsync(link.ThoughtIdB)).Thought;
 
                         Document doc1 = link.CreateDocumentFor(DocType.Link, DocBuilder.For<Link>((doc, obj) =>
                         {
@@ -303,26 +299,24 @@ namespace WelreLio.Search.Lucene
                             // The capacity is only an initial size, and longer texts grow the
                             // builder.
                             StringBuilder linkText = new StringBuilder(256);
-                            AddTruncatedText(linkText, parentThought.Text);
+                            AddTruncatedText(linkText, parentThought.Name);
                             linkText.Append('\n');
-                            AddTruncatedText(linkText, parentThought.DescriptionMarkdown);
+                            AddTruncatedText(linkText, parentThought.Label ?? "");
                             linkText.Append('\n');
-                            AddTruncatedText(linkText, childThought.Text);
+                            AddTruncatedText(linkText, childThought.Name);
                             linkText.Append('\n');
-                            AddTruncatedText(linkText, childThought.DescriptionMarkdown);
+                            AddTruncatedText(linkText, childThought.Label ?? "");
                             // The combined text is shortened again after each part was truncated
                             // separately.
                             doc.AddSuggestionTextOnceWelreLioLogoic(TruncateTitleAndMarkdown(linkText.ToString()));
                             doc.Add(new StringField(Field.BrainId, brainContext.BrainId.ToString(), Store.YES));
-                            doc.Add(new TextField(Field.ParentThoughtText, parentThought.Text, Store.YES));
-                            doc.Add(new TextField(Field.ChildThoughtText, childThought.Text, Store.YES));
-                            doc.Add(new TextField(Field.ParentDescriptionMarkdown, parentThought.DescriptionMarkdown, Store.YES));
-                            doc.Add(new TextField(Field.ChildDescriptionMarkdown, childThought.DescriptionMarkdown, Store.YES));
-                            doc.Add(new TextField(Field.Color, obj.Color, Store.NO));
-                            doc.Add(new TextField(Field.BackgroundColor, obj.BackgroundColor, Store.NO));
-                            doc.Add(new TextField(Field.FileName, obj.Name, Store.NO));
-                            doc.Add(new TextField(Field.Label, obj.Label, Store.NO));
-                            doc.Add(new TextField(Field.ChildLabel, obj.ChildLabel, Store.NO));
+                            doc.Add(new TextField(Field.ParentThoughtText, parentThought.Name, Store.YES));
+                            doc.Add(new TextField(Field.ChildThoughtText, childThought.Name, Store.YES));
+                            doc.Add(new TextField(Field.ParentDescriptionMarkdown, parentThought.Label ?? "", Store.YES));
+                            doc.Add(new TextField(Field.ChildDescriptionMarkdown, childThought.Label ?? "", Store.YES));
+                            doc.Add(new TextField(Field.Color, obj.ColorInt?.ToString() ?? "", Store.NO));
+                            doc.Add(new TextField(Field.FileName, obj.Name ?? "", Store.NO));
+                            doc.Add(new TextField(Field.Label, obj.CachedLabel ?? "", Store.NO));
                         }));
 
                         // The count and the checkpoint id move forward before the write, so a link
@@ -369,25 +363,23 @@ namespace WelreLio.Search.Lucene
 
                     await brainContext.PerformActionOnAllEventsAsync(pendingBrainIndexState.LastIndexedEventId, async eventObj =>
                     {
-                        // The time is formatted as, for example, 2024-03-05_14:07:09. When the
-                        // event has no time, it becomes null and is written below as an empty
-                        // string.
-                        string? timeStr = eventObj.Time?.ToString("yyyy-MM-dd_HH:mm:ss");
+                        // The start time is formatted as, for example, 2024-03-05_14:07:09.
+                        string? timeStr = eventObj.StartDateTime.ToString("yyyy-MM-dd_HH:mm:ss");
 
                         Document doc1 = eventObj.CreateDocumentFor(DocType.Event, DocBuilder.For<CalendarEvent>((doc, obj) =>
                         {
                             doc.Add(new StringField(Field.Id, obj.Id.ToString(), Store.YES));
                             doc.Add(new StringField(Field.BrainId, brainContext.BrainId.ToString(), Store.YES));
-                            doc.Add(new StringField(Field.EventType, ((int)obj.Type).ToString(), Store.YES));
-                            doc.Add(new TextField(Field.FileName, obj.Name, Store.NO));
-                            doc.Add(new TextField(Field.Color, obj.Color, Store.NO));
+                            doc.Add(new StringField(Field.EventType, ((int)obj.Status).ToString(), Store.YES));
+                            doc.Add(new TextField(Field.FileName, obj.Summary ?? "", Store.NO));
+                            doc.Add(new TextField(Field.Color, obj.ColorInt?.ToString() ?? "", Store.NO));
                             // From and To both hold the single event time.
                             doc.Add(new StringField(Field.From, timeStr ?? "", Store.NO));
                             doc.Add(new StringField(Field.To, timeStr ?? "", Store.NO));
                             StringBuilder eventText = new StringBuilder(320);
-                            AddTruncatedText(eventText, obj.Title);
+                            AddTruncatedText(eventText, obj.Summary);
                             eventText.Append('\n');
-                            AddTruncatedText(eventText, obj.Name);
+                            AddTruncatedText(eventText, obj.Description);
                             // The newline and the time are appended only when a time exists, so an
                             // event with no time ends its text with the name.
                             if (!string.IsNullOrEmpty(timeStr))

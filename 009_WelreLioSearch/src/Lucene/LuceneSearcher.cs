@@ -3,10 +3,7 @@ using Lucene.Net.Index;
 using WelreLio.Core.Model;
 using WelreLio.Sys;
 using Timer = System.Timers.Timer;
-using WelreLio.Search.Core;
 using WelreLio.Sys.Logging;
-using KezaCore.Logging;
-using WelreLio.Core.Search;
 using WelreLio.Client;
 using WelreLio.SkiaCommon;
 
@@ -35,10 +32,10 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
         
         var document = new Document
         {
-            new Int32Field(EntityTypeField, FieldEntityType.Thought, Field.Store.NO),
-            new StringField(BrainIdField, brainId, Field.Store.NO),
+            new Int32Field(EntityTypeField, FieldEntityType.Thought, Field.Store.YES),
+            new StringField(BrainIdField, brainId, Field.Store.YES),
             new Int32Field(BrainVisibilityField, brainVisibility, Field.Store.YES),
-            new StringField(IdField, id, Field.Store.NO),
+            new StringField(IdField, id, Field.Store.YES),
             nameField,rawNameField,
             nameOrTextField, rawNameOrTextField,
             new TextField(NameInitialismField, GetInitialism(name), Field.Store.YES),
@@ -46,7 +43,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
             new TextField(LabelField, label, Field.Store.YES),
             new TextField(LabelInitialismField, GetInitialism(label), Field.Store.YES),
             new Int32Field(ThoughtKindField, kind, Field.Store.YES),
-            new Int32Field(SourceTypeField, sourceType, Field.Store.NO),
+            new Int32Field(SourceTypeField, sourceType, Field.Store.YES),
             new Int32Field(ACTypeField, acType, Field.Store.YES),
             new StringField(TypeIdField, typeId, Field.Store.YES),
             new TextField(TagIdsField, tagIds, Field.Store.YES),
@@ -87,10 +84,10 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
         
         var document = new Document
         {
-            new Int32Field(EntityTypeField, FieldEntityType.Link, Field.Store.NO),
-            new StringField(BrainIdField, brainId, Field.Store.NO),
+            new Int32Field(EntityTypeField, FieldEntityType.Link, Field.Store.YES),
+            new StringField(BrainIdField, brainId, Field.Store.YES),
             new Int32Field(BrainVisibilityField, brainVisibility, Field.Store.YES),
-            new StringField(IdField, id, Field.Store.NO),
+            new StringField(IdField, id, Field.Store.YES),
             nameField, rawNameField,
             nameOrTextField, rawNameOrTextField,
             new TextField(NameInitialismField, GetInitialism(name), Field.Store.YES),
@@ -98,7 +95,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
             new TextField(LabelField, label, Field.Store.YES),
             new TextField(LabelInitialismField, GetInitialism(label), Field.Store.YES),
             new Int32Field(LinkKindField, kind, Field.Store.YES),
-            new Int32Field(SourceTypeField, sourceType, Field.Store.NO),
+            new Int32Field(SourceTypeField, sourceType, Field.Store.YES),
             new StringField(TypeIdField, typeId, Field.Store.YES),
             new Int64Field(CreationDateField, creationDate, Field.Store.YES),
             new Int64Field(ModificationDateField, modificationDate, Field.Store.YES),
@@ -129,10 +126,10 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
         
         var document = new Document
         {
-            new Int32Field(EntityTypeField, FieldEntityType.Attachment, Field.Store.NO),
-            new StringField(BrainIdField, brainId, Field.Store.NO),
+            new Int32Field(EntityTypeField, FieldEntityType.Attachment, Field.Store.YES),
+            new StringField(BrainIdField, brainId, Field.Store.YES),
             new Int32Field(BrainVisibilityField, brainVisibility, Field.Store.YES),
-            new StringField(IdField, id, Field.Store.NO),
+            new StringField(IdField, id, Field.Store.YES),
             nameField, rawNameField,
             new TextField(NameInitialismField, GetInitialism(name), Field.Store.YES),
             new TextField(NameSortField, name, Field.Store.NO),
@@ -140,8 +137,8 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
             
             new Int32Field(TypeField, type, Field.Store.YES),
             new Int32Field(ACTypeField, sourceAcType, Field.Store.YES),
-            new StringField(SourceIdField, sourceId, Field.Store.NO),
-            new Int32Field(SourceTypeField, sourceType, Field.Store.NO),
+            new StringField(SourceIdField, sourceId, Field.Store.YES),
+            new Int32Field(SourceTypeField, sourceType, Field.Store.YES),
             
             new StringField(LocationField, location, Field.Store.YES),
             new Int32Field(LocationLengthField, location.Length, Field.Store.YES),
@@ -178,16 +175,16 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
         var content = description + " " + location;
         var document = new Document
         {
-            new Int32Field(EntityTypeField, FieldEntityType.Event, Field.Store.NO),
-            new StringField(BrainIdField, brainId, Field.Store.NO),
+            new Int32Field(EntityTypeField, FieldEntityType.Event, Field.Store.YES),
+            new StringField(BrainIdField, brainId, Field.Store.YES),
             new Int32Field(BrainVisibilityField, brainVisibility, Field.Store.YES),
-            new StringField(IdField, id, Field.Store.NO),
+            new StringField(IdField, id, Field.Store.YES),
             nameField, rawNameField,
             new TextField(NameInitialismField, GetInitialism(name), Field.Store.YES),
             new TextField(NameSortField, name, Field.Store.NO),
             new TextField(SourceNameField, sourceName, Field.Store.YES),
             new TextField(ContentField, content, Field.Store.YES),
-            new Int32Field(SourceTypeField, sourceType, Field.Store.NO),
+            new Int32Field(SourceTypeField, sourceType, Field.Store.YES),
             new Int32Field(ACTypeField, sourceAcType, Field.Store.YES),
             new Int64Field(CreationDateField, creationDate, Field.Store.YES),
             new Int64Field(ModificationDateField, modificationDate, Field.Store.YES),

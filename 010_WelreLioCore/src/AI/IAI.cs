@@ -1,27 +1,7 @@
-using WelreLio.Core.AI.DocumentExtraction.DocumentProcessors.Results;
 using WelreLio.Core.AI.ModelRegistry;
-using WelreLio.Core.CloudFlare;
 using WelreLio.Core.Data;
 using WelreLio.Core.DataExchange;
-using WelreLio.Core.Entities;
-using WelreLio.Core.Externals;
-using WelreLio.Core.Global;
-using WelreLio.Core.IntegrityChecks;
-using WelreLio.Core.Licensing;
-using WelreLio.Core.Messaging;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.Json;
-using WelreLio.Core.Model.Tables;
-using WelreLio.Core.Reports;
-using WelreLio.Core.Reports.Denormalization;
-using WelreLio.Core.Search;
-using WelreLio.Core.SpellCheck;
-using WelreLio.Core.UI;
-using WelreLio.Core.UI.PropertyEditors;
-using WelreLio.Core.Util;
-using WelreLio.Sys.Data.Entities;
-using WelreLio.Sys.Data.Util;
-using WelreLio.Sys.Model;
 
 namespace WelreLio.Core.AI
 {

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Runtime.Serialization;
 
 using WelreLio.Core.Model;
-using WelreLio.Core.Persistence;
 using WelreLio.Sys;
 
 namespace WelreLio.Core.DataExchange

@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;
 using WelreLio.Core.Response;
-using WelreLio.Data;
 using WelreLio.Sys;
 
 namespace WelreLio.Core.DataExchange;

@@ -7,13 +7,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using WelreLio.Core.Data;
 using WelreLio.Core.FileSystem;
-using WelreLio.Core.Interfaces;
-using WelreLio.Core.Logging;
-using WelreLio.Core.Logging.Format;
 using WelreLio.Core.Model;
 using WelreLio.Core.Response;
-using WelreLio.Core.Services;
-using WelreLio.Core.Utils;
 using WelreLio.Sys;
 
 namespace WelreLio.Core.DataExchange

@@ -1,6 +1,5 @@
 using System;
 using WelreLio.Core.Model;
-using WelreLio.Sys.Security;
 
 namespace WelreLio.Core.DataExchange;
 

@@ -2,13 +2,12 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Newtonsoft.Json;
-using KezaCore;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Runtime.Serialization;
 using System.Text;
 using WelreLio.Core.Data;
+using IndexAttribute = WelreLio.Core.Data.IndexAttribute;
 using WelreLio.Core.FileSystem;
-using WelreLio.Core.Services;
 using WelreLio.Sys;
 
 namespace WelreLio.Core.Model;

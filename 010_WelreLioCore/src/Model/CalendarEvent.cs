@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 using System.Reflection;
 using System.Runtime.Serialization;
 using WelreLio.Core.Data;
-using WelreLio.Core.Utils;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Graphics;
 using WelreLio.Sys;

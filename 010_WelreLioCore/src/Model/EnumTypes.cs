@@ -1,8 +1,5 @@
 using System;
 using System.Text.Json.Serialization;
-using WelreLio.Core.CalendarTypes;
-using WelreLio.Core.DataActions;
-using WelreLio.Core.Import;
 
 namespace WelreLio.Core.Model;
 
@@ -401,6 +398,30 @@ public enum ImageRequestType : int {
     ThoughtIcon = 5,
 
     DynamicWallpaperImage = 6,
+
+    Web = 7,
+
+    WebIcon = 8,
+
+    WebIconAttachment = 9,
+
+    Icon = 10,
+
+    Internal = 11,
+
+    Thought = 12,
+
+    ThoughtIconAttachment = 13,
+
+    NoteAttachment = 14,
+
+    NoteFlowAttachment = 15,
+
+    Previewable = 16,
+
+    Smiley = 17,
+
+    LocalFileOrWebIfMissing = 18,
 
 }
 

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using System;
 using System.Runtime.Serialization;
-using WelreLio.Core.Encryption;
 
 namespace WelreLio.Core.Model;
 

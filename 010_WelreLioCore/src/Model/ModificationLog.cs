@@ -6,7 +6,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 using System.Reflection;
 using System.Runtime.Serialization;
 using WelreLio.Core.Data;
-using WelreLio.Core.Encoding;
 using WelreLio.Sys;
 
 namespace WelreLio.Core.Model;

@@ -9,16 +9,11 @@ using System.Text.Json;
 using CoreFx.System.Drawing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
-using WelreLio.Backends;
 using WelreLio.Core.Data;
-using WelreLio.Core.Model.Attachment;
 using WelreLio.Core.Model.Transient;
-using WelreLio.Core.Services;
-using WelreLio.Core.Utility;
 using WelreLio.Graphics;
 using WelreLio.Graphics.Imaging;
 using WelreLio.Sys;
-using WelreLio.Sys.Search;
 using Color = WelreLio.Graphics.Color;
 using IndexAttribute = WelreLio.Core.Data.IndexAttribute;
 using SizeF = CoreFx.System.Drawing.SizeF;
@@ -369,7 +364,7 @@ public class Thought : SyncEntityBase, IKeyedItem<Guid>, IAttachmentSource, ITyp
         var requestType = iconImageRequest.RequestType;
         switch (requestType)
         {
-            case ImageRequestType.LocalFile:
+            case ImageRequestType.File:
             case ImageRequestType.LocalFileOrWebIfMissing:
             case ImageRequestType.Web:
                 break;

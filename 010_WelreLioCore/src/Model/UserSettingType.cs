@@ -2,8 +2,6 @@ using System.Text.Json.Serialization;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Core.Response;
-using WelreLio.Core.Responses;
-using WelreLio.Core.Responses.Search;
 using Thought = WelreLio.Core.Model.Thought;
 
 namespace WelreLio.Core.Model

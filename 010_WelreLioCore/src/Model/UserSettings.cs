@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using WelreLio.Core.Exceptions;
 using WelreLio.Sys.Logging;
 
 using System;

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using WelreLio.Graphics;
 using WelreLio.Graphics.Imaging;
-using WelreLio.Graphics.TextHelper;
 using CoreFx.System.Drawing;
 using Color = WelreLio.Graphics.Color;
 

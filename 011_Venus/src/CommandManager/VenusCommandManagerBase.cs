@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Venus.Model;
 using Venus.Services;
-using static Venus.Model.MenuAndIconInfoSerializer;
+using static Venus.MenuAndIconInfoSerializer;
 
 namespace Venus.CommandManager
 {

@@ -1,4 +1,3 @@
-using IxlerioCore.VenusJS;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;

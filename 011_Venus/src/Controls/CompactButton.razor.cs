@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Venus.Model;
 using Venus.Helpers;
-using Venus.Provider;
 
 namespace Venus.Controls
 {

@@ -10,7 +10,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Microsoft.Maui.Storage;
 using Newtonsoft.Json;
-using WelreLio.Core.Extensions;
 using WelreLio.Core.Model;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
@@ -57,7 +56,7 @@ public partial class FileUploadControl : VenusComponentBase, IDisposable
 
 	[Parameter] public PickOptions FilePickOptions { get; set; }
 
-	public bool IsUploading => _uploads.Any(u => u.UploadStatus is UploadStatus.Pending or UploadStatus.InProgress);
+	public bool IsUploading => _uploads.Any(u => u.UploadStatus is UploadStatus.Pending or UploadStatus.Transferring);
 	[Parameter] public bool IsHidden { get; set; }
 	[Parameter] public bool HideDragTarget { get; set; }
 	private string Description => AllowMultiple ? "Select files to upload" : "Select file to upload";
@@ -154,7 +153,7 @@ public partial class FileUploadControl : VenusComponentBase, IDisposable
 	void RemoveBaseDirectory()
 	{
 		if (_basePath == null) return;
-		TempFileDeletionHelper.QueueForDeletion(_basePath, isDirectory: false);
+		TempFileDeletionHelper.QueueForDeletion(_basePath, false);
 	}
 
 	public void Update()

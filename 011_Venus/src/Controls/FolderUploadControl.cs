@@ -10,7 +10,6 @@ using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 using Venus.Controls;
 using Venus.Model;
-using Venus.Support;
 
 namespace Venus.Controls {
 

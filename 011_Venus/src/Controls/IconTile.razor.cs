@@ -1,4 +1,5 @@
 using Keza.View;
+using Ixlerio.View;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -8,7 +9,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using WelreLio.Core.Model;
-using Venus.Content;
 using Venus.Services;
 
 namespace Venus.Controls

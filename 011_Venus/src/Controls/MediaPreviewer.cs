@@ -5,8 +5,6 @@ using Microsoft.JSInterop;
 using WelreLio.Core.Model;
 using Venus.Controls.Menu;
 using Venus.Helpers;
-using Venus.IconFonts;
-using Venus.Services.IOC;
 using WelreLio.Sys;
 
 namespace Venus.Controls

@@ -45,7 +45,7 @@ public class MenuControl : ComponentBase, IDisposable
 	public bool IsMenuShowing { get; private set; } = false;
 	public bool IsContextClick { get; set; } = false;
 
-	public async Task ShowMenu(MouseEventArgs e)
+	public async Task ShowMenu(MouseEventArgs e = null)
 	{
 		if (IgnoreClick)
 		{

@@ -16,7 +16,7 @@ public class ToolbarSplitter : VenusComponentBase
     private Splitter.SplitterOrientation _orientation;
     private Splitter.SplitterOrientation _effectiveOrientation;
     private bool _flip = false;
-    private Splitter.MaximizedPane _maximized = Splitter.MaximizedPane.Neither;
+    private Splitter.MaximizedPane _maximized = Splitter.MaximizedPane.None;
 
     // Panes (passed through to Splitter).
     [Parameter] public RenderFragment? First { get; set; }
@@ -57,7 +57,7 @@ public class ToolbarSplitter : VenusComponentBase
     [Parameter] public int AnimationDurationMs { get; set; } = 150;
 
     // Maximize state: mirrors Splitter's Maximized.
-    [Parameter] public Splitter.MaximizedPane Maximized { get; set; } = Splitter.MaximizedPane.Neither;
+    [Parameter] public Splitter.MaximizedPane Maximized { get; set; } = Splitter.MaximizedPane.None;
     [Parameter] public EventCallback<Splitter.MaximizedPane> MaximizedChanged { get; set; }
 
     /// <summary>Colors for the toolbar <see cref="CompactButton"/>s (maximize/restore, flip, rotate); see <see cref="CompactButton.BgColorClasses"/>.</summary>
@@ -228,7 +228,7 @@ _splitter = (Splitter?)__value;
         if (AdditionalToolbarContent is not null)
         {
             // The id "additionalContent" must stay equal to the entry in _ungroupedItemIds.
-            items.Add(new MenuItem("additionalContent", "", content: AdditionalToolbarContent));
+            items.Add(new MenuItem("additionalContent", "", null, AdditionalToolbarContent));
         }
 
         // The spacer pushes the compact buttons to the far end of the toolbar, after any
@@ -244,7 +244,7 @@ _splitter = (Splitter?)__value;
         bool nonMovingAllowed = _flip ? firstAllowed : secondAllowed;
         bool movingAllowed = _flip ? secondAllowed : firstAllowed;
 
-        if (_maximized != Splitter.MaximizedPane.Neither)
+        if (_maximized != Splitter.MaximizedPane.None)
         {
             // While a pane is maximized, only the single restore button is shown.
             bool isMovingMaximized = _flip ? _maximized == Splitter.MaximizedPane.Second : _maximized == Splitter.MaximizedPane.First;
@@ -284,7 +284,7 @@ ButtonBgColorClasses);
 () => HandleToolbarClickAsync(id)));
     __builder.CloseComponent();
 };
-        return new MenuItem(id, icon, content: fragment);
+        return new MenuItem(id, icon, null, fragment);
     }
 
     private async Task HandleToolbarClickAsync(string itemId)

@@ -46,7 +46,7 @@ namespace Venus.Controls
 				builder.CloseElement();
 
 				// Only pending or uploading rows get a cancel button.
-				bool canCancel = upload.UploadStatus is UploadStatus.Pending or UploadStatus.Uploading;
+				bool canCancel = upload.UploadStatus is UploadStatus.Pending or UploadStatus.Transferring;
 				if (canCancel)
 				{
 					builder.OpenElement(14, "div");

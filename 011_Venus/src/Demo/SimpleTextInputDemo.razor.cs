@@ -22,7 +22,7 @@ namespace Venus.Demo
         {
             // Text is HTML-encoded because the alert renders it as HTML; the pre block with
             // pre-wrap keeps the typed line breaks and wraps long lines.
-            VenusSession.DisplayAlert($"You said:<br><br><pre style='white-space: pre-wrap; font-family: inherit;'>{System.Web.HttpUtility.HtmlEncode(text)}</pre>", allowHtmlMessage: true);
+            VenusSession.DisplayAlert($"You said:<br><br><pre style='white-space: pre-wrap; font-family: inherit;'>{System.Web.HttpUtility.HtmlEncode(text)}</pre>", allowHtml: true);
         }
 
         #endregion

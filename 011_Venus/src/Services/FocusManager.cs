@@ -36,7 +36,7 @@ public class FocusManager(VenusJS venusJS)
 
   private VenusJS VenusJS { get; } = venusJS;
 
-  public bool IsContentAreaFocused => FocusedArea is FocusedArea.ModelessWindow or FocusedArea.MainPanel;
+  public bool IsContentAreaFocused => FocusedArea is FocusedArea.ContentAreaNotes or FocusedArea.ContentAreaProperties;
 
   /// <summary>
   /// The area is assigned before handlers run, so a handler reading FocusedArea already sees the

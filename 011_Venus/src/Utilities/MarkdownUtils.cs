@@ -25,7 +25,7 @@ public static class MarkdownUtils
             case MarkdownMode.Basic:
                 return ToHtmlAsText(markdown);
             
-            case MarkdownMode.EmbeddedConverter:
+            case MarkdownMode.Embedded:
             // Enum values with no case of their own fall through to the embedded converter.
             default:
                 return ToHtmlUsingEmbeddedConverter(markdown);

@@ -1,4 +1,5 @@
 using System;
+using Keza.Model;
 
 namespace Ixlerio.Model
 {

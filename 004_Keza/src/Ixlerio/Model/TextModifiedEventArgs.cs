@@ -1,4 +1,6 @@
 using System;
+using Keza;
+using Keza.Model;
 
 namespace Ixlerio.Model
 {

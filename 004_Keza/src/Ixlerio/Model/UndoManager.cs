@@ -1,5 +1,7 @@
 using System.Text;
 using WelreLio.Sys.Logging;
+using Keza;
+using Keza.Model;
 
 
 namespace Ixlerio.Model

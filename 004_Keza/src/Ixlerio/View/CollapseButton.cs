@@ -1,4 +1,6 @@
 using SkiaSharp;
+using Keza;
+using Keza.View;
 
 namespace Ixlerio.View
 {
@@ -21,6 +23,11 @@ namespace Ixlerio.View
         }
 
         public override bool IsDraggable => false;
+
+        public override void Draw(SKCanvas canvas)
+        {
+            DrawPicture(canvas, IsCollapsed ? CollapsedPicture : ExpandedPicture);
+        }
 
         private SKPicture ExpandedPicture
         {
@@ -101,13 +108,13 @@ namespace Ixlerio.View
 
         internal static CollapseButton ForLine(InteractionControlsManager interactionControlsManager, int logicalLineNumber, SKRect lineRect, bool isCollapsed)
         {
-            var halfSize = IxlerioViewConstants.CollapseControlHalfSize;
+            var halfSize = KezaViewConstants.CollapseControlHalfSize;
             // The centre sits half a size in from the line's left edge, or 1.5 sizes with large
             // touch targets, giving room for the wider hit box.
-            var collapseControlX = lineRect.Left + halfSize * (IxlerioPreferences.ShouldUseLargeTouchTargets ? 1.5f : 0.5f);
+            var collapseControlX = lineRect.Left + halfSize * (KezaPreferences.ShouldUseLargeTouchTargets ? 1.5f : 0.5f);
             var rect = new SKRect(collapseControlX - halfSize, lineRect.MidY - halfSize, collapseControlX + halfSize, lineRect.MidY + halfSize);
             var rectInteract = rect;
-            if (IxlerioPreferences.ShouldUseLargeTouchTargets)
+            if (KezaPreferences.ShouldUseLargeTouchTargets)
             {
                 // The large hit box is uneven: 2 sizes left and 4 right of centre, 3 up and 3
                 // down, so for a half-size of 10 it is 60 wide and 60 tall.

@@ -18,6 +18,14 @@ public partial class ImageResizingState
             ? 1
             : SKPoint.Distance(Center, curPoint) / SKPoint.Distance(Center, startPoint);
 
+    /// <summary>The centre of the image being resized.</summary>
+    SKPoint Center => SourceHandle == null ? SKPoint.Empty : new SKPoint(SourceHandle.SourceRect.MidX, SourceHandle.SourceRect.MidY);
+
+    /// <summary>The image's rectangle at the current size, scaled by SizeRatio from its top-left corner.</summary>
+    public SKRect Rect => SourceHandle == null
+        ? SKRect.Empty
+        : SKRect.Create(SourceHandle.SourceRect.Left, SourceHandle.SourceRect.Top, SourceHandle.SourceRect.Width * SizeRatio, SourceHandle.SourceRect.Height * SizeRatio);
+
     public ImageResizingState()
     {
         Clear();

@@ -19,6 +19,17 @@ namespace Ixlerio.View
 
         public abstract bool IsDraggable { get; }
 
+        /// <summary>Draws a picture recorded around its own bounds scaled into RectVisual.</summary>
+        protected void DrawPicture(SKCanvas canvas, SKPicture picture)
+        {
+            if (picture == null)
+                return;
+            var bounds = picture.CullRect;
+            var matrix = SKMatrix.CreateScaleTranslation(RectVisual.Width / bounds.Width, RectVisual.Height / bounds.Height,
+                RectVisual.Left - bounds.Left * RectVisual.Width / bounds.Width, RectVisual.Top - bounds.Top * RectVisual.Height / bounds.Height);
+            canvas.DrawPicture(picture, in matrix);
+        }
+
         public InteractionControl(InteractionControlsManager interactionControlsManager, TextSequence textSequence, SKRect rectVisual, SKRect rectInteract, SKRect sourceRect)
         {
             InteractionControlsManager = interactionControlsManager;

@@ -1,11 +1,12 @@
 using Ixlerio.Model;
-using Ixlerio.Transform;
-using Ixlerio.View.RTFSpecs;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using WelreLio.Sys.Logging;
+using Keza;
+using Keza.Model;
+using Keza.View;
 
 namespace Ixlerio.View
 {
@@ -16,7 +17,7 @@ namespace Ixlerio.View
     /// </summary>
     public class InteractionControlsManager
     {
-        private readonly IxlerioSheet IxlerioSheet;
+        private readonly KezaSheet KezaSheet;
 
         private object controlsLock = new object();
         /// <summary>
@@ -30,23 +31,23 @@ namespace Ixlerio.View
         /// until that runs they keep SkiaSharp's default color.
         /// </summary>
         public readonly SKPaint resizeHandleFillPaint = new SKPaint { IsAntialias = true };
-        public readonly SKPaint resizeHandleStrokePaint = new SKPaint { Style = SKPaintStyle.Stroke, StrokeWidth = IxlerioViewConstants.ImagePlaceholderStrokeWidth, IsAntialias = true };
+        public readonly SKPaint resizeHandleStrokePaint = new SKPaint { Style = SKPaintStyle.Stroke, StrokeWidth = KezaViewConstants.ImagePlaceholderStrokeWidth, IsAntialias = true };
         public readonly SKPaint debugPaint = new SKPaint { Style = SKPaintStyle.Stroke, StrokeWidth = 1, Color = new SKColor(255, 0, 0), IsAntialias = true };
         public readonly SKPaint tableControlFillPaint = new SKPaint { IsAntialias = true };
         public readonly SKPaint movingAreaSrcFillPaint = new SKPaint { IsAntialias = true };
         public readonly SKPaint movingAreaDragFillPaint = new SKPaint { IsAntialias = true };
         public readonly SKPaint movingAreaDestFillPaint = new SKPaint { IsAntialias = true };
         public readonly SKPaint tableControlHoveredFillPaint = new SKPaint { IsAntialias = true };
-        public readonly SKPaint tableInsertButtonStrokePaint = new SKPaint { Style = SKPaintStyle.Stroke, StrokeWidth = IxlerioViewConstants.TableInsertControlStrokeWidth, IsAntialias = true };
-        public readonly SKPaint tableControlStrokePaint = new SKPaint { Style = SKPaintStyle.Stroke, StrokeWidth = IxlerioViewConstants.TableControlStrokeWidth, IsAntialias = true };
-        public readonly SKPaint tableInsertHoveredButtonStrokePaint = new SKPaint { Style = SKPaintStyle.Stroke, StrokeWidth = IxlerioViewConstants.TableInsertHoveredControlStrokeWidth, IsAntialias = true };
+        public readonly SKPaint tableInsertButtonStrokePaint = new SKPaint { Style = SKPaintStyle.Stroke, StrokeWidth = KezaViewConstants.TableInsertControlStrokeWidth, IsAntialias = true };
+        public readonly SKPaint tableControlStrokePaint = new SKPaint { Style = SKPaintStyle.Stroke, StrokeWidth = KezaViewConstants.TableControlStrokeWidth, IsAntialias = true };
+        public readonly SKPaint tableInsertHoveredButtonStrokePaint = new SKPaint { Style = SKPaintStyle.Stroke, StrokeWidth = KezaViewConstants.TableInsertHoveredControlStrokeWidth, IsAntialias = true };
         public readonly SKPaint selectionHandleFillPaint = new SKPaint { IsAntialias = true };
-        public readonly SKPaint selectionHandleStrokePaint = new SKPaint { Style = SKPaintStyle.Stroke, StrokeWidth = IxlerioViewConstants.ImagePlaceholderStrokeWidth, IsAntialias = true };
-        public readonly SKPaint collapseButtonStrokePaint = new SKPaint { Style = SKPaintStyle.Stroke, StrokeWidth = IxlerioViewConstants.CollapseControlStrokeWidth, IsAntialias = true };
+        public readonly SKPaint selectionHandleStrokePaint = new SKPaint { Style = SKPaintStyle.Stroke, StrokeWidth = KezaViewConstants.ImagePlaceholderStrokeWidth, IsAntialias = true };
+        public readonly SKPaint collapseButtonStrokePaint = new SKPaint { Style = SKPaintStyle.Stroke, StrokeWidth = KezaViewConstants.CollapseControlStrokeWidth, IsAntialias = true };
 
-        public InteractionControlsManager(IxlerioSheet ixlerioSheet)
+        public InteractionControlsManager(KezaSheet ixlerioSheet)
         {
-            IxlerioSheet = ixlerioSheet;
+            KezaSheet = ixlerioSheet;
         }
 
         /// <summary>
@@ -63,7 +64,7 @@ namespace Ixlerio.View
             }
             // With large touch targets the hit square is 2.5 times the radius, so a radius of 5
             // gives a 25 by 25 half-size, a 50 by 50 square.
-            var circleHalfSize = IxlerioPreferences.ShouldUseLargeTouchTargets ? 2.5f * circleRadius : circleRadius;
+            var circleHalfSize = KezaPreferences.ShouldUseLargeTouchTargets ? 2.5f * circleRadius : circleRadius;
 
             // TopAndBottom centres both handles on the caret; otherwise the End handle moves one
             // radius right and the Start handle one radius left, so two handles on the same bottom
@@ -86,7 +87,7 @@ namespace Ixlerio.View
         {
             // Only allow resize for single, non-math images
             if (!textSequence.IsImage || textSequence.IsMathImage
-                || IxlerioSheet.AreTableCellsSelected(cursorState)
+                || KezaSheet.AreTableCellsSelected(cursorState)
                 || textSequence.IsOutOfBounds
                 || cursorState.SelectionStart != textSequence.Position
                 || cursorState.SelectionEnd != TextPosition.FromPosition(textSequence.Position, textSequence.Text.Length))
@@ -98,7 +99,7 @@ namespace Ixlerio.View
             // enum members in order.
             var corners = new SKRect[8];
             var cornerRectsInteract = new SKRect[8];
-            var halfSize = IxlerioViewConstants.ResizeControlHalfSize;
+            var halfSize = KezaViewConstants.ResizeControlHalfSize;
             // Run twice with the same bounds: once with the drawn half-size and once with the
             // possibly enlarged hit half-size, so both sets stay centred on the same points.
             Action<SKRect[], float> assignCornerRects = (SKRect[] rects, float halfSize) =>
@@ -113,7 +114,7 @@ namespace Ixlerio.View
                 rects[(int)ResizeHandle.ResizeCorner.Bottom] = new SKRect(sequenceOuterBounds.MidX - halfSize, sequenceOuterBounds.Bottom - halfSize, sequenceOuterBounds.MidX + halfSize, sequenceOuterBounds.Bottom + halfSize);
             };
             assignCornerRects(corners, halfSize);
-            assignCornerRects(cornerRectsInteract, IxlerioPreferences.ShouldUseLargeTouchTargets ? 2.5f * halfSize : halfSize);
+            assignCornerRects(cornerRectsInteract, KezaPreferences.ShouldUseLargeTouchTargets ? 2.5f * halfSize : halfSize);
 
             // All eight handles are added in one lock so a concurrent hit test sees either none or
             // all of them.
@@ -151,10 +152,10 @@ namespace Ixlerio.View
                 else if (tableControlType == TableControlType.ResizeHandle)
                 {
                     var width = 3f;
-                    float height = IxlerioPreferences.ShouldUseLargeTouchTargets ? 16 : 8;
+                    float height = KezaPreferences.ShouldUseLargeTouchTargets ? 16 : 8;
                     // The resize strip spans one line height down from y, taken for the line of
                     // textPosition.
-                    var rowHeight = IxlerioSheet.ViewInfoCache.GetLineHeight(textPosition.LogicalLineNumber);
+                    var rowHeight = KezaSheet.ViewInfoCache.GetLineHeight(textPosition.LogicalLineNumber);
                     var rect = new SKRect(x - width / 2, y, x + width / 2, y + rowHeight);
                     // The hit strip is 8 wide, or 16 with large touch targets, against a drawn
                     // width of 3.
@@ -165,7 +166,7 @@ namespace Ixlerio.View
                 else if (tableControlType == TableControlType.ColumnOrRowHandle)
                 {
                     var outerRadius = isHovered ? 8 : 6;
-                    var innerRadius = IxlerioPreferences.ShouldUseLargeTouchTargets ? 16 : 10;
+                    var innerRadius = KezaPreferences.ShouldUseLargeTouchTargets ? 16 : 10;
                     var rect = new SKRect(x - outerRadius, y - outerRadius, x + outerRadius, y + outerRadius);
                     var rectInteract = new SKRect(x - innerRadius, y - innerRadius, x + innerRadius, y + innerRadius);
 
@@ -174,7 +175,7 @@ namespace Ixlerio.View
                 else if (tableControlType == TableControlType.TableButton)
                 {
                     // For now, tablebuttons aren't shown on larger touch targets
-                    if (!IxlerioPreferences.ShouldUseLargeTouchTargets)
+                    if (!KezaPreferences.ShouldUseLargeTouchTargets)
                     {
                         var halfSize = isHovered ? 12 : 10;
                         var halfSizeInteract = 10f;
@@ -187,6 +188,19 @@ namespace Ixlerio.View
                 else
                 {
                     throw new Exception($"Unexpected table control type: {tableControlType}");
+                }
+            }
+        }
+
+        /// <summary>Draws the controls whose visual rectangle meets dirtyRect, in insertion order.</summary>
+        internal void Draw(SKCanvas canvas, SKRect dirtyRect)
+        {
+            lock (controlsLock)
+            {
+                foreach (var control in interactionControls)
+                {
+                    if (control.RectVisual.IntersectsWith(dirtyRect))
+                        control.Draw(canvas);
                 }
             }
         }
@@ -208,7 +222,7 @@ namespace Ixlerio.View
         /// Must run before controls draw; the cached table pictures record whatever paint color is
         /// current when they are built.
         /// </summary>
-        internal void UpdatePaintColors(IxlerioColors ixlerioColors)
+        internal void UpdatePaintColors(KezaColors ixlerioColors)
         {
             selectionHandleStrokePaint.Color = ixlerioColors.SelectionHandleStroke;
             selectionHandleFillPaint.Color = ixlerioColors.SelectionHandleFill;

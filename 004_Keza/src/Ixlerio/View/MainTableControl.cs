@@ -1,8 +1,7 @@
 using Ixlerio.Model;
-using Ixlerio.Transform;
-using Ixlerio.View.RTFSpecs;
 using SkiaSharp;
-using static Ixlerio.HandleMove;
+using Keza;
+using Keza.Model;
 
 namespace Ixlerio.View
 {

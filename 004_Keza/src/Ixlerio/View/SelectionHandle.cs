@@ -1,4 +1,5 @@
 using SkiaSharp;
+using Keza;
 
 namespace Ixlerio.View
 {
@@ -14,6 +15,12 @@ namespace Ixlerio.View
         public readonly SelectionDragHandlesStyle Style;
 
         public override bool IsDraggable => true;
+
+        public override void Draw(SKCanvas canvas)
+        {
+            canvas.DrawOval(RectVisual, InteractionControlsManager.selectionHandleFillPaint);
+            canvas.DrawOval(RectVisual, InteractionControlsManager.selectionHandleStrokePaint);
+        }
 
         public SelectionHandle(InteractionControlsManager interactionControlsManager, TextSequence textSequence, SKRect rectVisual, SKRect rectInteract, SKRect sourceRect, SelectionEnd selectionEnd, SelectionDragHandlesStyle style) : base(interactionControlsManager, textSequence, rectVisual, rectInteract, sourceRect)
         {

@@ -1,23 +1,21 @@
 using Ixlerio.Model;
-using IxlerioInterface;
 using HtmlAgilityPack;
-using WelreLio.Manage;
-using static IxlerioInterface.EnumConstants;
-using static WelreLio.Sys.FileManager;
+using Keza.Model;
+using Keza.View;
 
 namespace Ixlerio.View;
 
 /// <summary>
 /// To accomodate the needs of a single line editor with no wordwrap.
 /// </summary>
-/// <seealso cref="Ixlerio.View.SimpleIxlerioOrganizer" />
-public class SingleLineIxlerioOrganizer : SimpleIxlerioOrganizer
+/// <seealso cref="Keza.View.SimpleKezaOrganizer" />
+public class SingleLineIxlerioOrganizer : SimpleKezaOrganizer
 {
     /// <summary>
     /// Initializes a new instance of the <see cref="SingleLineIxlerioOrganizer"/> class.
     /// </summary>
     /// <param name="ixlerioWrapperView">The ixlerio wrapper view.</param>
-    public SingleLineIxlerioOrganizer(IIxlerioWrapperView ixlerioWrapperView) : base(ixlerioWrapperView)
+    public SingleLineIxlerioOrganizer(IKezaWrapperView ixlerioWrapperView) : base(ixlerioWrapperView)
     {
 
         Document = new(DocumentType.Text, true);
@@ -25,7 +23,7 @@ public class SingleLineIxlerioOrganizer : SimpleIxlerioOrganizer
         // Painting the desktop in the page colour hides the area around the sheet, so the single
         // line reads as one field. UpdateColors must follow so the wrapper view picks up the
         // changed colours.
-        ixlerioColors.Desktop = ixlerioColors.Page;
+        kezaColors.Desktop = kezaColors.Page;
         ixlerioWrapperView.UpdateColors();
 
     }
@@ -37,10 +35,10 @@ public class SingleLineIxlerioOrganizer : SimpleIxlerioOrganizer
         // after it on every resize.
         base.OnResized(width, height);
 
-        MasterIxlerioSheet.SetMargins(5, 15, 4, 5);
-        MasterIxlerioSheet.HideSheetEdges = true;
+        MasterKezaSheet.SetMargins(5, 15, 4, 5);
+        MasterKezaSheet.HideSheetEdges = true;
         // A zero duration shows the sheet at once with no fade.
-        MasterIxlerioSheet.FadeIn(0);
+        MasterKezaSheet.FadeIn(0);
 
     }
     public override bool DisableWordWrap { get; set; }

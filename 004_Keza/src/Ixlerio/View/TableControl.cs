@@ -1,6 +1,7 @@
 using Ixlerio.Model;
-using Ixlerio.View.RTFSpecs;
 using SkiaSharp;
+using Keza;
+using Keza.Model;
 
 namespace Ixlerio.View
 {
@@ -37,6 +38,11 @@ namespace Ixlerio.View
         }
 
         protected abstract SKPicture GetControlPicture();
+
+        public override void Draw(SKCanvas canvas)
+        {
+            DrawPicture(canvas, IsHovered ? GetHoveredControlPicture() ?? GetControlPicture() : GetControlPicture());
+        }
 
         public override bool IsDraggable => false;
     }

@@ -3,6 +3,9 @@ using System;
 using Ixlerio.Model;
 
 using SkiaSharp;
+using Keza;
+using Keza.Model;
+using Keza.View;
 
 namespace Ixlerio.View {
     /// <summary>
@@ -18,7 +21,7 @@ namespace Ixlerio.View {
         TableAttributes TableAttributes;
 
         private Document Document;
-        private IxlerioSheet IxlerioSheet;
+        private KezaSheet KezaSheet;
 
         private int[] ColumnWidths;
         private Justification[] Justifications;
@@ -40,8 +43,8 @@ namespace Ixlerio.View {
                     int width = ColumnWidths[i];
                     if (width > 0) {
                         if (TableAttributes == null || TableAttributes.GetColumnWidth(i) <= 0) {
-                            if (width < IxlerioViewConstants.MinimumWidthForWordWrapping) {
-                                float s = (float)width / (float)IxlerioViewConstants.MinimumWidthForWordWrapping;
+                            if (width < KezaViewConstants.MinimumWidthForWordWrapping) {
+                                float s = (float)width / (float)KezaViewConstants.MinimumWidthForWordWrapping;
                                 scale = Math.Min(scale, s);
                             }
                         } else {
@@ -56,12 +59,12 @@ namespace Ixlerio.View {
             }
         }
 
-        public TableInfo (int startLine, int endLine, int columns, Document document, IxlerioSheet ixlerioSheet) {
+        public TableInfo (int startLine, int endLine, int columns, Document document, KezaSheet ixlerioSheet) {
             this.StartLine = startLine;
             this.EndLine = endLine;
             this.Columns = columns;
             this.Document = document;
-            this.IxlerioSheet = ixlerioSheet;
+            this.KezaSheet = ixlerioSheet;
         }
 
         
@@ -81,11 +84,11 @@ namespace Ixlerio.View {
 
         internal int GetXOffset() {
             if (Justification == Justification.Right) {
-                return IxlerioSheet.AvailableWidth - GetTableWidth();
+                return KezaSheet.AvailableWidth - GetTableWidth();
             } else if (Justification == Justification.Center) {
                 // Integer division rounds the centred offset down. Example: 101 spare pixels give
                 // 50.
-                return (IxlerioSheet.AvailableWidth - GetTableWidth()) / 2;
+                return (KezaSheet.AvailableWidth - GetTableWidth()) / 2;
             }
             return 0;
         }
@@ -125,7 +128,7 @@ namespace Ixlerio.View {
             float height = 0;
             // The end is inclusive, matching Rows.
             for (int i = StartLine; i <= EndLine; i++) {
-                height += IxlerioSheet.ViewInfoCache.GetLineHeight(i);
+                height += KezaSheet.ViewInfoCache.GetLineHeight(i);
             }
             return height;
         }
@@ -182,8 +185,8 @@ namespace Ixlerio.View {
         private void CalculateColumnWidths () {
             // Width information needs a sheet, but justifications and row or column lookups do
             // not.
-            if (IxlerioSheet == null) {
-                throw new Exception("TableInfo with a null IxlerioSheet cannot be used to get width information.");
+            if (KezaSheet == null) {
+                throw new Exception("TableInfo with a null KezaSheet cannot be used to get width information.");
             }
 
             ColumnWidths = new int[Columns];
@@ -209,7 +212,7 @@ namespace Ixlerio.View {
                         
                         // The minimum is reset per row and scaled by the sheet scale. Bookend
                         // columns have no minimum, so only their text can widen them.
-                        float minTableCellWidth = IxlerioSheet.Scale * IxlerioViewConstants.MinTableCellWidth;
+                        float minTableCellWidth = KezaSheet.Scale * KezaViewConstants.MinTableCellWidth;
                         if (colNum == 0 || colNum == Columns - 1) {
                             minTableCellWidth = 0;  // Except as defined by the row text ---, but the minTableCellWidth will be
                                                     // given as an input later.
@@ -219,7 +222,7 @@ namespace Ixlerio.View {
                         int tabLevel;
                         float indent, newLineIndent, bulletIndent;
                         ParagraphType type = MarkdownParseUtilities.GetParagraphType(text, true, out Justification junk,
-                            out tabLevel, out int junk2, out int junk3, IxlerioSheet.IxlerioWrapperView.IxlerioOrganizer.GetJustification);
+                            out tabLevel, out int junk2, out int junk3, KezaSheet.KezaWrapperView.KezaOrganizer.GetJustification);
                         MarkdownParseUtilities.GetIndents(type, MarkdownParseUtilities.GetTabCount(text), tabLevel, true,
                             out indent, out newLineIndent, out bulletIndent);
 
@@ -228,13 +231,13 @@ namespace Ixlerio.View {
                         AutoDisposingList<TextLine> lines = new AutoDisposingList<TextLine>();
                         string[] textParts;
                         if (Document.DocumentType == DocumentType.Markdown) {
-                            textParts = IxlerioUtilities.SplitUsingGroup(MarkdownParseUtilities.NewlineTagRx, text, 1);
+                            textParts = KezaUtilities.SplitUsingGroup(MarkdownParseUtilities.NewlineTagRx, text, 1);
                         } else {
                             textParts = new string[] { text };
                         }
                         foreach (string t in textParts) {
-                            AutoDisposingList<TextLine> partLines = IxlerioSheet.GetTextLines(t, "", "", IxlerioSheet.AvailableWidth,
-                                    StartLine, 0, colNum, Justification.Default, IxlerioSheet.DisableWordWrap);
+                            AutoDisposingList<TextLine> partLines = KezaSheet.GetTextLines(t, "", "", KezaSheet.AvailableWidth,
+                                    StartLine, 0, colNum, Justification.Default, KezaSheet.DisableWordWrap);
                             foreach (TextLine l in partLines) {
                                 lines.Add(l);
                             }
@@ -250,17 +253,17 @@ namespace Ixlerio.View {
                             float localIndent = 0;
                             if (isFirstLine) {
                                 isFirstLine = false;
-                                localIndent = indent * IxlerioSheet.NormalTextSize;
+                                localIndent = indent * KezaSheet.NormalTextSize;
                             } else {
-                                localIndent = newLineIndent * IxlerioSheet.NormalTextSize;
+                                localIndent = newLineIndent * KezaSheet.NormalTextSize;
                             }
-                            localIndent += bulletIndent * IxlerioSheet.NormalTextSize;
+                            localIndent += bulletIndent * KezaSheet.NormalTextSize;
                             if (tl.DoesNotWrapBeyondHere) {
                                 isFirstLine = true;
                             }
                             // The extra pixel is added to each measured line before taking the
                             // widest.
-                            minTableCellWidth = Math.Max(IxlerioSheet.MeasureTextForCalculatingColumnWidth(tl, Columns) + localIndent + 1,
+                            minTableCellWidth = Math.Max(KezaSheet.MeasureTextForCalculatingColumnWidth(tl, Columns) + localIndent + 1,
                                 minTableCellWidth);
                         }
 
@@ -273,12 +276,12 @@ namespace Ixlerio.View {
             // The number of columns that can have their widths changed (bookend columns must be 0 because the user shouldn't be able to see those columns).
             int changeableColumns = Columns - 2; 
             // There are 2 padding values per column.
-            int totalPaddingWidth = changeableColumns * 2 * IxlerioSheet.TableCellPadding; 
-            int totalSpaceForWidths = IxlerioSheet.AvailableWidth - totalPaddingWidth; 
+            int totalPaddingWidth = changeableColumns * 2 * KezaSheet.TableCellPadding; 
+            int totalSpaceForWidths = KezaSheet.AvailableWidth - totalPaddingWidth; 
             if (cumulativeIdealWidths <= totalSpaceForWidths) {
                 // Simple, ideal situation: Columns are as wide as they need to be.
                 for (int colNum = 0; colNum < Columns; colNum++) {
-                    ColumnWidths[colNum] = columnIdealWidths[colNum] + 2 * IxlerioSheet.TableCellPadding;
+                    ColumnWidths[colNum] = columnIdealWidths[colNum] + 2 * KezaSheet.TableCellPadding;
                 }
             } else {
                 // Distribute the width
@@ -290,7 +293,7 @@ namespace Ixlerio.View {
                 }
                 float s = (float)totalSpaceForWidths / (float)cumulativeIdealWidths;
                 for (int colNum = 1; colNum < Columns - 1; colNum++) {
-                    ColumnWidths[colNum] = (int)(columnIdealWidths[colNum] * s + 2 * IxlerioSheet.TableCellPadding);
+                    ColumnWidths[colNum] = (int)(columnIdealWidths[colNum] * s + 2 * KezaSheet.TableCellPadding);
                 }
             }
         }
@@ -306,9 +309,9 @@ namespace Ixlerio.View {
         internal SKRect GetCellRect(int column, int row) {
             // The rect's width includes the cell padding on both sides. Scroll and margin are
             // added here, not in GetColumnLeft.
-            float top = IxlerioSheet.ViewInfoCache.GetLineY(StartLine + row) + IxlerioSheet.YOffset;
-            float bottom = top + IxlerioSheet.ViewInfoCache.GetLineHeight(StartLine + row);
-            float left = GetColumnLeft(column) + IxlerioSheet.MarginLeft + IxlerioSheet.XOffset;
+            float top = KezaSheet.ViewInfoCache.GetLineY(StartLine + row) + KezaSheet.YOffset;
+            float bottom = top + KezaSheet.ViewInfoCache.GetLineHeight(StartLine + row);
+            float left = GetColumnLeft(column) + KezaSheet.MarginLeft + KezaSheet.XOffset;
             float right = left + GetColumnWidth(column);
             SKRect rect = new SKRect(left, top, right, bottom);
             return rect;
@@ -412,7 +415,7 @@ namespace Ixlerio.View {
             }
             // Widths and justifications are compared only if either side has already computed
             // them. The missing side is then computed and cached, so == can change state and
-            // throws if that operand has no IxlerioSheet.
+            // throws if that operand has no KezaSheet.
             if (obj1.ColumnWidths != null || obj2.ColumnWidths != null) {
                 if (obj1.ColumnWidths == null) {
                     obj1.CalculateColumnWidths();

@@ -1,6 +1,7 @@
 using Ixlerio.Model;
 using SkiaSharp;
-using static Ixlerio.HandleMove;
+using Keza;
+using Keza.Model;
 
 namespace Ixlerio.View
 {
@@ -15,5 +16,8 @@ namespace Ixlerio.View
         }
 
         public override bool IsDraggable => true;
+
+        /// <summary>The strip is only a place to drag; it draws nothing.</summary>
+        protected override SKPicture GetControlPicture() => null;
     }
 }

@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Globalization;
 using SkiaSharp;
 using Ixlerio.Model;
-using Ixlerio.Util;
 using System.Security.Cryptography;
 using WelreLio.SkiaCommon;
+using Keza;
+using Keza.Model;
+using Keza.View;
 
 namespace Ixlerio.View {
 	public class TextSequence: IDisposable {
@@ -162,7 +164,7 @@ namespace Ixlerio.View {
 				if (!IsPaddedOnSides) {
 					return 0;
 				}
-				return TextSize * IxlerioViewConstants.OutlinedTextLeftRightPadding;
+				return TextSize * KezaViewConstants.OutlinedTextLeftRightPadding;
 			}
 		}
 
@@ -186,7 +188,7 @@ namespace Ixlerio.View {
 
 		public string DirectLinkText => linkText;
 
-		public IxlerioImage Image { get; set; }
+		public KezaImage Image { get; set; }
 
 		public bool IsOffsetInMisspelledWord( int offset, out int offsetStart, out int offsetEnd ) {
 			offsetStart = -1;
@@ -361,7 +363,7 @@ namespace Ixlerio.View {
 
 		public TextSequence( string text, FormatStatus formatStatus, ParagraphType paragraphType, TextPosition position,
 				string linkText, string resourceText, int zoomLevel, TextSequence prevSequence, int rowNum,
-				IxlerioColors ixlerioColors, ViewTypefaceInfo viewTypefaceInfo, Document document, float lineSpacing ) {
+				KezaColors ixlerioColors, ViewTypefaceInfo viewTypefaceInfo, Document document, float lineSpacing ) {
 			// Assigning through the Text property marks the width key dirty; the all-caps step
 			// below may replace the text again before any key is built.
 			this.Text = Document.ReplaceTemporaryTags( text );
@@ -440,16 +442,16 @@ namespace Ixlerio.View {
 			if( this.IsSystem ) {
 				// System runs take the smaller of the scaled base size and the normal line height
 				// at this zoom; e.g. zoom 150 scales NormalLineHeight by 1.5.
-				this.TextSize = ( int ) Math.Min( this.BaseTextSize * IxlerioViewConstants.SystemHeightModifier, ( float ) ( IxlerioViewConstants.NormalLineHeight * zoomLevel / 100 ) );
+				this.TextSize = ( int ) Math.Min( this.BaseTextSize * KezaViewConstants.SystemHeightModifier, ( float ) ( KezaViewConstants.NormalLineHeight * zoomLevel / 100 ) );
 			} else if( this.IsCode && paragraphType != ParagraphType.Code ) {
-				this.TextSize = ( int ) ( this.BaseTextSize * IxlerioViewConstants.CodeHeightModifier );
+				this.TextSize = ( int ) ( this.BaseTextSize * KezaViewConstants.CodeHeightModifier );
 			} else if( this.IsSubscript || this.IsSuperscript ) {
-				this.TextSize *= IxlerioViewConstants.SubSuperscriptHeightModifier;
+				this.TextSize *= KezaViewConstants.SubSuperscriptHeightModifier;
 			} else if( this.IsPageBreak ) {
-				this.TextSize = ( int ) ( this.BaseTextSize * IxlerioViewConstants.PageBreakHeightModifier );
+				this.TextSize = ( int ) ( this.BaseTextSize * KezaViewConstants.PageBreakHeightModifier );
 			}
 			if( this.IsBold && !this.IsSystem ) {
-				this.Weight += IxlerioViewConstants.BoldWeightDelta;
+				this.Weight += KezaViewConstants.BoldWeightDelta;
 			}
 			// System runs never become italic, even in a paragraph whose font is italic.
 			this.Style = ( this.IsItalic || viewTypefaceInfo.GetFontItalic( paragraphType ) ) && !this.IsSystem ? TextStyle.Italic : TextStyle.Normal;
@@ -465,7 +467,7 @@ namespace Ixlerio.View {
 			this.IsFixedWidth = ( this.IsCode || this.IsMathSource ) && !this.IsSystem;
 
 			if( isImage ) {
-				Image = IxlerioImageManager.Instance.GetImageForAddress( resourceText, document.GetBasePath( position ) );
+				Image = KezaImageManager.Instance.GetImageForAddress( resourceText, document.GetBasePath( position ) );
 			} 
 
 			// A math image replaces any image loaded by the branch above; its address is rebuilt
@@ -474,7 +476,7 @@ namespace Ixlerio.View {
 			{
 				MathExpressionInfo newInfo = MathExpressionInfo.FromAddress( resourceText );
 				newInfo.TextColor = ixlerioColors.NormalText;
-				Image = IxlerioImageManager.Instance.GetImageForAddress( newInfo.Address, null );
+				Image = KezaImageManager.Instance.GetImageForAddress( newInfo.Address, null );
 			}
 
 			if( this.IsSystem ) {
@@ -486,12 +488,12 @@ namespace Ixlerio.View {
 			} else if( ( this.IsLinkText || this.IsImplicitLinkText ) && !this.IsSimulatedRecognizedText ) {
 				this.TextColor = ixlerioColors.LinkTextText;
 				if( ( this.LinkText != null ) && ( this.LinkText.StartsWith( "brain://" ) ) ) {
-					if( IxlerioPreferences.OutlineBrainLinks ) {
+					if( KezaPreferences.OutlineBrainLinks ) {
 						BackgroundOutlineColor = ixlerioColors.BrainLinkOutline;
 					}
 				} else if( ( this.LinkText != null ) && ( this.LinkText.StartsWith( "ui://" ) || this.LinkText.StartsWith( "#" ) ) ) {
 					// Internal link
-				} else if( IxlerioPreferences.UnderlineNonBrainLinks ) {
+				} else if( KezaPreferences.UnderlineNonBrainLinks ) {
 					// Or-ing Underline into a value that already has Strike (2) yields 3, which is
 					// UnderlineAndStrike, so the enum values act as bits here.
 					this.LineDecoration |= TextLineDecoration.Underline;
@@ -582,8 +584,8 @@ namespace Ixlerio.View {
 				if( value && IsHeading ) {
 					// set the padding on the row for the
 					// heading and for the sequence before it.
-					int topPadding = ( int ) ( this.BaseTextSize * IxlerioViewConstants.HeadingPaddingTop );
-					int bottomPadding = ( int ) ( this.BaseTextSize * IxlerioViewConstants.HeadingPaddingBottom );
+					int topPadding = ( int ) ( this.BaseTextSize * KezaViewConstants.HeadingPaddingTop );
+					int bottomPadding = ( int ) ( this.BaseTextSize * KezaViewConstants.HeadingPaddingBottom );
 					TextSequence ts = this;
 					int botPaddingRow = RowNum;
 					int topPaddingRow = 0;

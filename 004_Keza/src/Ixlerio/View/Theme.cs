@@ -1,11 +1,12 @@
 using System;
 using System.Globalization;
-using Ixlerio.Type;
-using Ixlerio.View.Render;
 using Newtonsoft.Json;
 using SkiaSharp;
+using Keza.Type;
 using System.Collections.Generic;
 using System.Linq;
+using Keza;
+using Keza.View;
 
 
 namespace Ixlerio.View
@@ -162,14 +163,14 @@ namespace Ixlerio.View
 
             SetDefaultColors();
             DefaultFontFamilies = new string[] { null };
-            DefaultFontWeight = IxlerioViewConstants.NormalLineWeight;
+            DefaultFontWeight = KezaViewConstants.NormalLineWeight;
             HeadingScaleFactor = HeadingScales[2];
         }
 
         #region Dark and Light Themes
 
         public static readonly float[] HeadingScales = new float[] { 0.2f, 0.35f, 0.5f};
-        static IxlerioColors defaultIxlerioColors = new IxlerioColors();
+        static KezaColors defaultIxlerioColors = new KezaColors();
 
         public static string DarkModeThemeJson = @"{'Name':'Custom','Group':'Dark','HeadingLinesTypeDict':{'H1':2,'H2':2,'H3':2,'H4':2},'JustificationDict':{'H4':2},'FontFamiliesDict':{},'FontWeightDict':{},'FontLetterSpacingDict':{'H4':0.0},'FontColorDict':{},'FontItalicDict':{},'FontIsAllCapsDict':{},'DefaultFontFamilies':['Roboto','.SF NS Text','Segoe UI','Helvetica Neue','Helvetica','Arial','Tahoma','Geneva','Verdana','sans-serif'],'DefaultFontWeight':400,'HeadingScaleFactor':0.5,'TextColor':'BBBBBBFF','BackgroundColor':'222428ff','LinkColor':'47D0FEFF','CursorColor':'D000D0FF','DesktopColor':'2D2D2DFF','PaperEdgeColor':'2D2D2DFF'}";
         public static string LightModeThemeJson = @"{'Name':'Modern','Group':'Light','HeadingLinesTypeDict':{},'JustificationDict':{},'FontFamiliesDict':{},'FontWeightDict':{},'FontLetterSpacingDict':{},'FontColorDict':{},'FontItalicDict':{},'FontIsAllCapsDict':{},'DefaultFontFamilies':['Roboto','.SF NS Text','Segoe UI','Helvetica Neue','Helvetica','Arial','Tahoma','Geneva','Verdana','sans-serif'],'DefaultFontWeight':400,'HeadingScaleFactor':0.5,'TextColor':'000000FF','BackgroundColor':'FFFFFFFF','LinkColor':'116495FF','CursorColor':'116495FF','DesktopColor':'C8C8C8FF','PaperEdgeColor':'999999FF'}";
@@ -502,7 +503,7 @@ namespace Ixlerio.View
                 if (paragraphType >= ParagraphType.H1 && 
                     paragraphType <= ParagraphType.H6)
                 {
-                    return IxlerioViewConstants.HeadingLineWeight;
+                    return KezaViewConstants.HeadingLineWeight;
                 }
                 return DefaultFontWeight;
             }
@@ -558,7 +559,7 @@ namespace Ixlerio.View
             return null;
         }
 
-        public void ApplyTo(IxlerioColors ixlerioColors)
+        public void ApplyTo(KezaColors ixlerioColors)
         {
             ixlerioColors.NormalText = TextColor;
             ixlerioColors.Page = BackgroundColor;
@@ -693,7 +694,7 @@ namespace Ixlerio.View
             
             var fixedWidthFontFamily = TypefaceManager.Instance.FixedWidthFontFamily.Replace(" ", "+");
             var systemFontFamily = "monospace";
-            googleFontsDictSet.Add(fixedWidthFontFamily + ":" + IxlerioViewConstants.NormalLineWeight);
+            googleFontsDictSet.Add(fixedWidthFontFamily + ":" + KezaViewConstants.NormalLineWeight);
 
             if (DefaultFontFamilies.Length > 0 && DefaultFontFamilies[0] != null)
             {
@@ -703,7 +704,7 @@ namespace Ixlerio.View
             {
                 defaultFontFamily = TypefaceManager.Instance.DefaultVariableWidthFontFamily.Replace(" ", "+");
             }
-            googleFontsDictSet.Add(defaultFontFamily + ":" + IxlerioViewConstants.NormalLineWeight + ",b,i,bi");
+            googleFontsDictSet.Add(defaultFontFamily + ":" + KezaViewConstants.NormalLineWeight + ",b,i,bi");
 
             for (int x = 100; x < 1000; x += 100)
             {
@@ -1118,7 +1119,7 @@ namespace Ixlerio.View
             foreach (var paragraphType in FontFamiliesDict.Keys)
             {
                 var fam = GetPrimaryFontFamily(paragraphType);
-                var tag = IxlerioUtilities.GetHtmlTagFromParagraphType(paragraphType);
+                var tag = KezaUtilities.GetHtmlTagFromParagraphType(paragraphType);
                 if (tag != ""){
                     
                     var localFam = GetLocalFontFamily(paragraphType);
@@ -1135,7 +1136,7 @@ namespace Ixlerio.View
 
             foreach (var paragraphType in FontItalicDict.Keys)
             {
-                var tag = IxlerioUtilities.GetHtmlTagFromParagraphType(paragraphType);
+                var tag = KezaUtilities.GetHtmlTagFromParagraphType(paragraphType);
 
                 var italic = GetFontItalic(paragraphType) ? @"font-style: italic;" : @"";
                 outString += $@"
@@ -1146,7 +1147,7 @@ namespace Ixlerio.View
             }
             foreach (var paragraphType in FontWeightDict.Keys)
             {
-                var tag = IxlerioUtilities.GetHtmlTagFromParagraphType(paragraphType);
+                var tag = KezaUtilities.GetHtmlTagFromParagraphType(paragraphType);
                 var italic = GetFontItalic(paragraphType);
                 var weight = GetFontWeight(paragraphType);
                 outString += $@"
@@ -1156,7 +1157,7 @@ namespace Ixlerio.View
 ";
             }
 
-            if (DefaultFontWeight != IxlerioViewConstants.NormalLineWeight)
+            if (DefaultFontWeight != KezaViewConstants.NormalLineWeight)
             {
                 outString += $@"
 {selector} p, {selector} li, {selector} blockquote {{
@@ -1167,7 +1168,7 @@ namespace Ixlerio.View
 
             foreach (var paragraphType in JustificationDict.Keys)
             {
-                var tag = IxlerioUtilities.GetHtmlTagFromParagraphType(paragraphType);
+                var tag = KezaUtilities.GetHtmlTagFromParagraphType(paragraphType);
 
                 var justification = "";
                 if (GetJustification(paragraphType) == Justification.Left)
@@ -1185,7 +1186,7 @@ namespace Ixlerio.View
 
             foreach (var paragraphType in FontColorDict.Keys)
             {
-                var tag = IxlerioUtilities.GetHtmlTagFromParagraphType(paragraphType);
+                var tag = KezaUtilities.GetHtmlTagFromParagraphType(paragraphType);
 
                 var color = FontColorDict[paragraphType].Substring(3, 6);
                 outString += $@"
@@ -1196,7 +1197,7 @@ namespace Ixlerio.View
             }
             foreach (var paragraphType in FontLetterSpacingDict.Keys)
             {
-                var tag = IxlerioUtilities.GetHtmlTagFromParagraphType(paragraphType);
+                var tag = KezaUtilities.GetHtmlTagFromParagraphType(paragraphType);
                 
                 var letterSpacing = FontLetterSpacingDict[paragraphType];
                 // Only apply letter-spacing CSS if the value is not zero
@@ -1212,7 +1213,7 @@ namespace Ixlerio.View
             }
             foreach (var paragraphType in FontIsAllCapsDict.Keys)
             {
-                var tag = IxlerioUtilities.GetHtmlTagFromParagraphType(paragraphType);
+                var tag = KezaUtilities.GetHtmlTagFromParagraphType(paragraphType);
                 if (FontIsAllCapsDict[paragraphType])
                 {
                     outString += $@"
@@ -1225,7 +1226,7 @@ namespace Ixlerio.View
 
             foreach (var paragraphType in HeadingLinesTypeDict.Keys)
             {
-                var tag = IxlerioUtilities.GetHtmlTagFromParagraphType(paragraphType);
+                var tag = KezaUtilities.GetHtmlTagFromParagraphType(paragraphType);
                 var bottom = false;
                 var top = false;
                 switch (HeadingLinesTypeDict[paragraphType])
@@ -1273,7 +1274,7 @@ namespace Ixlerio.View
             string? defaultFontFamily = null;
             
             var fixedWidthFontFamily = TypefaceManager.Instance.FixedWidthFontFamily.Replace(" ", "+");
-            googleFontsDictSet.Add(fixedWidthFontFamily + ":" + IxlerioViewConstants.NormalLineWeight);
+            googleFontsDictSet.Add(fixedWidthFontFamily + ":" + KezaViewConstants.NormalLineWeight);
 
             if (DefaultFontFamilies.Length > 0 && DefaultFontFamilies[0] != null)
             {
@@ -1283,7 +1284,7 @@ namespace Ixlerio.View
             {
                 defaultFontFamily = TypefaceManager.Instance.DefaultVariableWidthFontFamily.Replace(" ", "+");
             }
-            googleFontsDictSet.Add(defaultFontFamily + ":" + IxlerioViewConstants.NormalLineWeight + ",b,i,bi");
+            googleFontsDictSet.Add(defaultFontFamily + ":" + KezaViewConstants.NormalLineWeight + ",b,i,bi");
 
             for (int x = 100; x < 1000; x += 100)
             {
@@ -1442,7 +1443,7 @@ namespace Ixlerio.View
             foreach (var paragraphType in FontFamiliesDict.Keys)
             {
                 var fam = GetPrimaryFontFamily(paragraphType);
-                var tag = IxlerioUtilities.GetHtmlTagFromParagraphType(paragraphType).ToUpper();
+                var tag = KezaUtilities.GetHtmlTagFromParagraphType(paragraphType).ToUpper();
                 if (tag != ""){
                     outString += $@"
 {selector} .ptype-{tag} {{
@@ -1453,7 +1454,7 @@ namespace Ixlerio.View
             }
             foreach (var paragraphType in FontItalicDict.Keys)
             {
-                var tag = IxlerioUtilities.GetHtmlTagFromParagraphType(paragraphType).ToUpper();
+                var tag = KezaUtilities.GetHtmlTagFromParagraphType(paragraphType).ToUpper();
 
                 var italic = GetFontItalic(paragraphType) ? @"font-style: italic;" : @"";
                 outString += $@"
@@ -1464,7 +1465,7 @@ namespace Ixlerio.View
             }
             foreach (var paragraphType in FontWeightDict.Keys)
             {
-                var tag = IxlerioUtilities.GetHtmlTagFromParagraphType(paragraphType).ToUpper();
+                var tag = KezaUtilities.GetHtmlTagFromParagraphType(paragraphType).ToUpper();
                 var italic = GetFontItalic(paragraphType);
                 var weight = GetFontWeight(paragraphType);
                 outString += $@"
@@ -1474,7 +1475,7 @@ namespace Ixlerio.View
 ";
             }
 
-            if (DefaultFontWeight != IxlerioViewConstants.NormalLineWeight)
+            if (DefaultFontWeight != KezaViewConstants.NormalLineWeight)
             {
                 outString += $@"
 {selector} .ptype-P, {selector} li, {selector} blockquote {{
@@ -1485,7 +1486,7 @@ namespace Ixlerio.View
 
             foreach (var paragraphType in JustificationDict.Keys)
             {
-                var tag = IxlerioUtilities.GetHtmlTagFromParagraphType(paragraphType).ToUpper();
+                var tag = KezaUtilities.GetHtmlTagFromParagraphType(paragraphType).ToUpper();
 
                 var justification = "";
                 if (GetJustification(paragraphType) == Justification.Left)
@@ -1503,7 +1504,7 @@ namespace Ixlerio.View
 
             foreach (var paragraphType in FontColorDict.Keys)
             {
-                var tag = IxlerioUtilities.GetHtmlTagFromParagraphType(paragraphType).ToUpper();
+                var tag = KezaUtilities.GetHtmlTagFromParagraphType(paragraphType).ToUpper();
 
                 var color = FontColorDict[paragraphType].Substring(3, 6);
                 outString += $@"
@@ -1514,7 +1515,7 @@ namespace Ixlerio.View
             }
             foreach (var paragraphType in FontLetterSpacingDict.Keys)
             {
-                var tag = IxlerioUtilities.GetHtmlTagFromParagraphType(paragraphType).ToUpper();
+                var tag = KezaUtilities.GetHtmlTagFromParagraphType(paragraphType).ToUpper();
                 
                 var letterSpacing = FontLetterSpacingDict[paragraphType];
                 // Only apply letter-spacing CSS if the value is not zero
@@ -1530,7 +1531,7 @@ namespace Ixlerio.View
             }
             foreach (var paragraphType in FontIsAllCapsDict.Keys)
             {
-                var tag = IxlerioUtilities.GetHtmlTagFromParagraphType(paragraphType).ToUpper();
+                var tag = KezaUtilities.GetHtmlTagFromParagraphType(paragraphType).ToUpper();
                 if (FontIsAllCapsDict[paragraphType])
                 {
                     outString += $@"
@@ -1543,7 +1544,7 @@ namespace Ixlerio.View
 
             foreach (var paragraphType in HeadingLinesTypeDict.Keys)
             {
-                var tag = IxlerioUtilities.GetHtmlTagFromParagraphType(paragraphType).ToUpper();
+                var tag = KezaUtilities.GetHtmlTagFromParagraphType(paragraphType).ToUpper();
                 var bottom = false;
                 var top = false;
                 switch (HeadingLinesTypeDict[paragraphType])

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Ixlerio.Model;
 
 namespace Keza.Model
 {

@@ -1,3 +1,5 @@
+using Ixlerio.Model;
+using Ixlerio.View;
 namespace Keza.Model;
 using Keza.View;
 using System;

@@ -21,20 +21,13 @@ namespace Keza.Model
 		/// </summary>
 		Text = 1,
 		Markdown = 2,
-	}
-
-	/// <summary>
-	/// Causes you to refresh the whole document.
-	/// </summary>
-	public enum EditorMode
-	{
 		/// <summary>
-		/// A change of mode refreshes the whole document.
+		/// Markdown variants named by the exporters and the to-do list; they read and write
+		/// like Markdown.
 		/// </summary>
-		Normal = 0,
-		Split = 1,
-		StyledMarkdown = 2,
-		RawMarkdown = 3,
+		MarkdownFull = 3,
+		CommonMark = 4,
+		MarkdownNotes = 5,
 	}
 
 	internal enum FormattedObjectCursorType

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using HtmlAgilityPack;
 using SkiaSharp;
+using Ixlerio.Model;
 
 namespace Keza.Model {
     //------------------------------------------------------------------------

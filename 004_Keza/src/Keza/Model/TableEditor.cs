@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Keza.View;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.Model
 {
@@ -267,7 +269,7 @@ namespace Keza.Model
             return stb.ToString();
         }
 
-        internal void InsertColumn(int colToInsertBefore, bool duplicate)
+        internal void InsertColumn(int colToInsertBefore, bool duplicate = false)
         {
             // Shifting runs from the right so that no cell is overwritten before it has been
             // copied. The loop starts at columnCount so the last column moves into a new slot.
@@ -340,7 +342,7 @@ namespace Keza.Model
             UpdateTableSize();
         }
 
-        internal void InsertRow(int rowToInsertBefore, bool duplicate)
+        internal void InsertRow(int rowToInsertBefore, bool duplicate = false)
         {
             // Shifting runs from the bottom so that no cell is overwritten before it has been
             // copied. This makes room for one more row.

@@ -59,7 +59,7 @@ namespace Keza.Model
             public string Value => Groups[0].Value;
             public int Length => Groups[0].Length;
 
-            public TagMatch(TextRange[] groups)
+            public TagMatch(params TextRange[] groups)
             {
                 Groups = groups;
             }

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using static Keza.MainWindow;
 using Newtonsoft.Json;
 using System.Text.Json.Serialization;
 
@@ -243,11 +242,11 @@ namespace Keza.Model
         [JsonProperty(nameof(CodeBlockLanguage))]
         public string CodeBlockLanguage = "";
         [JsonProperty(nameof(CheckboxType))]
-        public LineCheckboxType CheckboxType = LineCheckboxType.NotCheckbox;
+        public LineCheckboxType CheckboxType = LineCheckboxType.NotACheckbox;
         [JsonProperty(nameof(IsTableLine))]
         public bool IsTableLine = false;
         public bool IsNumberedList { get { return NumberedListValue > 0; } }
-        public bool IsCheckbox { get { return CheckboxType != LineCheckboxType.NotCheckbox; } }
+        public bool IsCheckbox { get { return CheckboxType != LineCheckboxType.NotACheckbox; } }
         internal LineFormat() { }
         /// <summary>
         /// Copies every field, so changing the copy leaves the source line's format as it was.

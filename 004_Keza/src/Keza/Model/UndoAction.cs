@@ -1,3 +1,4 @@
+using Ixlerio.Model;
 namespace Keza.Model
 {
     public class UndoAction

@@ -5,6 +5,7 @@ using SkiaSharp;
 using WelreLio.Sys.Logging;
 using WelreLio.SkiaCommon;
 using Keza.View;
+using Ixlerio.View;
 
 namespace Keza.Type
 {

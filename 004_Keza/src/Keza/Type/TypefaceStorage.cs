@@ -8,7 +8,6 @@ using System.IO;
 using WelreLio.Sys;
 using System.Diagnostics;
 using WelreLio.Sys.Logging;
-using Keza.Utility;
 
 namespace Keza.Type
 {

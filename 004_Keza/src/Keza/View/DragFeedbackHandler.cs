@@ -1,5 +1,6 @@
 using SkiaSharp;
 using Keza.Model;
+using Ixlerio.Model;
 
 namespace Keza.View
 {

@@ -3,6 +3,8 @@ using Keza.Model;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.View
 {
@@ -233,7 +235,7 @@ namespace Keza.View
     /// <summary>
     /// shouldAnimate is required here and in SetCursorState.
     /// </summary>
-    public void SetSelection(TextPosition start, TextPosition end, bool shouldAnimate);
+    public void SetSelection(TextPosition start, TextPosition end, bool shouldAnimate = false);
     public void SelectSection(Guid sectionId);
     public void UnmarkText();
     public void SetCursorState(CursorState cursorState, bool shouldAnimate);
@@ -284,7 +286,7 @@ namespace Keza.View
     /// <summary>
     /// The collapse and hide queries take logical line numbers, not displayed rows.
     /// </summary>
-    public void ToggleCollapse(int logicalLineNumber, bool animate);
+    public void ToggleCollapse(int logicalLineNumber, bool animate = true);
     public void CollapseAllExcept(int startLine, int endLine);
     /// <summary>
     /// CollapseAll and ExpandAll work on a section by Guid. The "Here" variants below take a

@@ -1,6 +1,7 @@
 using Keza.Model;
 using SkiaSharp;
 using System;
+using Ixlerio.Model;
 
 namespace Keza.View
 {

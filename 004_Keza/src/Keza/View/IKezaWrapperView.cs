@@ -2,6 +2,8 @@ using Keza.Model;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.View
 {

@@ -5,6 +5,14 @@ namespace Keza.View
 {
     public static class SKColorExtensions
     {        
+        /// <summary>A CSS colour: "#rrggbb" when opaque, else "rgba(r,g,b,alpha)" with alpha in 0..1.</summary>
+        public static string GetStringForHtml(this SKColor color)
+        {
+            if (color.Alpha == 255)
+                return $"#{color.Red:x2}{color.Green:x2}{color.Blue:x2}";
+            return string.Create(CultureInfo.InvariantCulture, $"rgba({color.Red},{color.Green},{color.Blue},{color.Alpha / 255.0:0.###})");
+        }
+
         /// <summary>
         /// Weighted luma with weights summing to 1, so the result stays within 0..255. For example,
         /// pure green (0,255,0) gives round(182.4) = 182.

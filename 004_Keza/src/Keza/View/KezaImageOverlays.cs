@@ -4,8 +4,8 @@ using SkiaSharp;
 using Keza.Model;
 using System.IO;
 using System.Collections.Concurrent;
-using Keza.SpellCheck;
 using System.Linq;
+using Ixlerio.View;
 
 namespace Keza.View
 {

@@ -8,8 +8,10 @@ using Keza.Model;
 using SkiaSharp;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
+using WelreLio.SkiaCommon;
 using Newtonsoft.Json;
 using System.Net;
+using Ixlerio.Model;
 
 namespace Keza.View
 {
@@ -427,7 +429,7 @@ namespace Keza.View
         {
             // The first formatted line at the cursor supplies the cursor's formatting, which
             // unformatted clipboard lines then take on.
-            var cursorFtl = KezaOrganizer.FtlHelper.GetFormattedTextLinesFromMarkdown(CursorState!, removeCursorLocation: false, false, false).First();
+            var cursorFtl = KezaOrganizer.FtlHelper.GetFormattedTextLinesFromMarkdown(CursorState!, false, false, false).First();
             var cursorFo = cursorFtl.FormattedObjects.FirstOrDefault(fo => fo.IsCursor);
             KezaOrganizer.FtlHelper.MatchFormattingIfUnformatted(clipboardFtls, cursorFo);
 

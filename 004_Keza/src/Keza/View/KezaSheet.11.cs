@@ -8,6 +8,8 @@ using SkiaSharp;
 using WelreLio.SkiaCommon;
 using WelreLio.Sys.Logging;
 using static Keza.Model.MarkdownParseUtilities;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.View
 {
@@ -187,7 +189,7 @@ namespace Keza.View
 		/// <param name="cursorIndexOnLine">This is the position of the cursor in the logical line, or -1 if the cursor is not on that line.</param>
 		/// <returns>A list of AutoDisposingLists of TextLines broken by width availability.</returns>
 		/// <remarks><para>Thread safe.</para></remarks>
-		internal List<AutoDisposingList<TextLine>> GetTextLineGroups(int logicalLineNumber, bool disableWordWrap, int cursorIndexOnLine)
+		internal List<AutoDisposingList<TextLine>> GetTextLineGroups(int logicalLineNumber, bool disableWordWrap, int cursorIndexOnLine = -1)
 		{
 			var retVal = new List<AutoDisposingList<TextLine>>();
 
@@ -304,7 +306,7 @@ namespace Keza.View
 		/// <returns>Text lines that may have additional TextSequence objects appended to them later.</returns>
 		/// <remarks><para>Thread safe.</para></remarks>
 		public AutoDisposingList<TextLine> GetTextLines(string text, string previousTextInParagraph, string nextTextInParagraph, int availableWidth,
-			int logicalLineNumber, int startOffset, int groupNumber, Justification defaultJustification, bool disableWordWrap, int cursorIndexOnLine)
+			int logicalLineNumber, int startOffset, int groupNumber, Justification defaultJustification, bool disableWordWrap, int cursorIndexOnLine = -1)
 		{
 			bool isMarkdown = Document.IsMarkdown;
 			bool isCode = Document.IsCode(logicalLineNumber);

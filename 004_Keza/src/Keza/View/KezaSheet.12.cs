@@ -10,6 +10,7 @@ using SkiaSharp;
 using Svg.Skia;
 using WelreLio.SkiaCommon;
 using WelreLio.Sys.Logging;
+using Ixlerio.Model;
 
 namespace Keza.View
 {
@@ -95,7 +96,7 @@ namespace Keza.View
 		{
 			KezaWrapperView.RemoveAnimationHandler(OnFastAnimationTimer);
 			KezaWrapperView.RemoveAnimationHandler(OnPointerScrollTimer);
-			SpellChecker.RemoveSpellcheckAction(SpellcheckVisibleLines);
+			spellChecker.RemoveSpellcheckAction(SpellcheckVisibleLines);
 			TextRecognizer.RemoveRecognizeAction(RecognizeVisibleLines);
 
 			Document.UpdateCacheLineModified -= TextModifiedHandler;

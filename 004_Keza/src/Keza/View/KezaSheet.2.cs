@@ -1,6 +1,5 @@
 using Keza.Model;
 using Keza.Type;
-using Keza.Utils;
 using Keza.View;
 using SkiaSharp;
 using System;
@@ -9,10 +8,9 @@ using System.Diagnostics;
 using System.Runtime;
 using System.Text.RegularExpressions;
 using WelreLio.SkiaCommon;
-using WelreLio.SkiaCommon.Enums;
-using WelreLio.SkiaCommon.Model;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
+using Ixlerio.Model;
 
 namespace Keza.View
 {
@@ -191,7 +189,7 @@ namespace Keza.View
             }
             KezaWrapperView.AddAnimationHandler(OnPointerScrollTimer);
             KezaWrapperView.AddAnimationHandler(OnFastAnimationTimer);
-            SpellChecker.AddSpellcheckAction(SpellcheckVisibleLines);
+            spellChecker.AddSpellcheckAction(SpellcheckVisibleLines);
             TextRecognizer.AddRecognizeAction(RecognizeVisibleLines);
         }
 

@@ -13,6 +13,8 @@ using WelreLio.SkiaCommon;
 using static WelreLio.SkiaCommon.SkiaUtilities;
 using Keza.Model;
 using Keza.Type;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.View {
 	public partial class KezaSheet : IKezaSheet, IDisposable {

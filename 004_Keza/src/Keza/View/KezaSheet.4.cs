@@ -6,40 +6,17 @@ using System.Linq;
 using System.Numerics;
 using System.Text.RegularExpressions;
 using Keza;
-using Keza.Document;
-using Keza.Document.Markdown;
 using Keza.Model;
-using Keza.Rendering;
-using Keza.Rendering.Math;
-using Keza.Spellcheck;
-using WelreLio.Sys.ScheduledTasks;
 using SkiaSharp;
 using WelreLio.Sys;
-using WelreLio.Sys.Common.Context;
-using WelreLio.Sys.Files;
-using WelreLio.Sys.Helpers;
-using WelreLio.Sys.Images;
-using WelreLio.Sys.Lib.UTF8Analyzes;
 using WelreLio.Sys.Logging;
-using WelreLio.Sys.Network;
-using WelreLio.Sys.Progression;
-using WelreLio.Sys.SkiaCommon;
-using WelreLio.Sys.SkiaCommon.Common.Diagnostics;
-using WelreLio.Sys.Spellcheck;
-using WelreLio.Sys.Strings;
-using WelreLio.Sys.Xamarin;
-using WelreLio.Sys.Xamarin.Core.Common.Diagnostics;
-using static Keza.KezaCommon;
+using WelreLio.SkiaCommon;
 using static Keza.KezaPreferences;
-using static Keza.Document.Markdown.HtmlUtilities;
 using static Keza.Model.MarkdownParseUtilities;
-using static Keza.Rendering.RenderingConstants;
-using static Keza.Document.Markdown.ReverseMarkdownUtility;
-using static Keza.Rendering.ImageLoadingState;
-using static WelreLio.Sys.SkiaCommon.Debugging;
-using static WelreLio.Sys.Logging.LogLevel;
-using static WelreLio.Sys.SkiaCommon.SkiaUtilities;
+using static WelreLio.SkiaCommon.SkiaUtilities;
 using static System.Text.RegularExpressions.RegexOptions;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.View
 {
@@ -304,8 +281,8 @@ namespace Keza.View
                     // The underline is a thin bar pushed below the text rect by
                     // MarginTextUnderlineOffset. It is shifted one pixel right, leaving a gap from
                     // the rect before it.
-                    rect.Bottom += Rendering.KezaViewConstants.MarkedTextUnderlineOffset;
-                    rect.Top = rect.Bottom - Rendering.KezaViewConstants.MarkedTextUnderlineWidth;
+                    rect.Bottom += KezaViewConstants.MarkedTextUnderlineOffset;
+                    rect.Top = rect.Bottom - KezaViewConstants.MarkedTextUnderlineWidth;
                     rect.Left += 1;
                     canvas.DrawRect(rect, paint);
                 }

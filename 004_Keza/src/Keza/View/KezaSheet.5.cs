@@ -1,5 +1,3 @@
-using Keza.DragAndDrop;
-using Keza.Managers;
 using Keza.Model;
 using SkiaSharp;
 using System;
@@ -13,12 +11,14 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
 using WelreLio.Sys.Logging;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.View {
     public partial class KezaSheet : IKezaSheet, IDisposable {
 
 		bool IsHeading(ParagraphType paragraphType) {
-			return paragraphType >= ParagraphType.Heading1 && paragraphType <= ParagraphType.Heading6;
+			return paragraphType >= ParagraphType.H1 && paragraphType <= ParagraphType.H6;
 		}
 
 		public void Search(string targetString, bool searchTags, bool caseSensitive, bool wholeWordsOnly) {
@@ -123,7 +123,7 @@ namespace Keza.View {
 			for (int i = 0; i < Document.LineCount; i++) {
 				HighlightSearchResults(i);
 			}
-			SetNeedsDisplay();
+			SetNeedsDisplay(0, Document.LineCount - 1);
 		}
 
 		private void HighlightSearchResults(int logicalLineNumber) {

@@ -1,15 +1,14 @@
 using Keza.Model;
-using Keza.View.Rendering;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using WelreLio.SkiaCommon;
-using WelreLio.SkiaCommon.UI;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
-using WelreLio.Sys.IO;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.View
 {
@@ -327,7 +326,7 @@ namespace Keza.View
 						// line spacing of 1.4 and a cursor height of 20 give a gap of 10.
 						float lineGap = (this.KezaOrganizer.LineSpacing - 0.9f) * cursorRect.Height;
 						float halfCursorHeight = cursorRect.Height / 2f;
-						if (this.selectionHandleBeingDragged.WhichEndOfSelection == WhichEndOfSelection.Start)
+						if (this.selectionHandleBeingDragged.WhichEndOfSelection == SelectionHandle.SelectionEnd.Start)
 						{
 							TextPosition selectionEnd = this.KezaOrganizer.CursorState.SelectionEnd;
 							// The start handle may never reach the end. It stops at least one
@@ -653,7 +652,7 @@ namespace Keza.View
 
 		private void Deselect(bool whitespace, bool punctuation)
 		{
-			CursorState newCursorState = this.Document.Deselect(this.CursorState, whitespace, punctuation);
+			CursorState newCursorState = this.Deselect(this.CursorState, whitespace, punctuation);
 			// Reference equality with the current state means nothing was trimmed, so no cursor
 			// change is started.
 			if (newCursorState == this.CursorState)
@@ -770,7 +769,7 @@ namespace Keza.View
 			}
 		}
 
-		public void SelectAdjacentText(bool doNothingIfSurroundedByWhitespaceOrTablePipes, bool skipAnimation)
+		public void SelectAdjacentText(bool doNothingIfSurroundedByWhitespaceOrTablePipes, bool skipAnimation = false)
 		{
 			this.GetAdjacentTextPositions(this.CursorState, doNothingIfSurroundedByWhitespaceOrTablePipes, skipAnimation, out CursorState newCursorState);
 			if (newCursorState != null)

@@ -10,6 +10,8 @@ using WelreLio.Sys.Logging;
 using WelreLio.SkiaCommon;
 
 using Keza.Model;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.View
 {
@@ -463,7 +465,7 @@ namespace Keza.View
         /// line it crosses to the neighbouring line instead, and on the first or last line of the
         /// document it returns the position unchanged. delta must be -1 or 1.
         /// </summary>
-        private TextPosition MovePositionByWordUnvalidated(TextPosition position, int delta, bool alwaysExcludeSpaceAtEnd)
+        private TextPosition MovePositionByWordUnvalidated(TextPosition position, int delta, bool alwaysExcludeSpaceAtEnd = false)
         {
             if (delta != -1 && delta != 1)
             {

@@ -4,6 +4,9 @@ using System.Linq;
 using System.Text;
 using SkiaSharp;
 using WelreLio.SkiaCommon;
+using Ixlerio.Model;
+using Ixlerio.View;
+using Keza.Model;
 
 namespace Keza.View
 {
@@ -11,7 +14,7 @@ namespace Keza.View
 	{
 		public void RemoveFontSizeFromSelection()
 		{
-			CreateSelectionToApplyFormatting(addCursorTags: false);
+			CreateSelectionToApplyFormatting();
 
 			if (AreTableCellsSelected(CursorState))
 			{
@@ -30,8 +33,7 @@ namespace Keza.View
 
 		private void ApplyFormatting(ToggleFormatFlagType flagType)
 		{
-			// Cursor tags are only added for superscript and subscript.
-			CreateSelectionToApplyFormatting(addCursorTags: (flagType == ToggleFormatFlagType.Superscript) || (flagType == ToggleFormatFlagType.Subscript));
+			CreateSelectionToApplyFormatting();
 
 			if (AreTableCellsSelected(CursorState))
 			{
@@ -48,8 +50,8 @@ namespace Keza.View
 				// formatted so that text typed next picks up the format.
 				if (!CursorState.SelectionExists && KezaOrganizer.CreateFormattingPlaceholders)
 				{
-					Model.TextPosition start = CursorState.SelectionStart;
-					Model.TextPosition end = InsertTextReplacingSelection(Model.Document.FormattingPlaceholder, out _, out _, forceDeleteIfEmptyTextProvided: false);
+					TextPosition start = CursorState.SelectionStart;
+					TextPosition end = InsertTextReplacingSelection(Model.Document.FormattingPlaceholder, out _, out _);
 					KezaOrganizer.SetSelection(start, end);
 					KezaOrganizer.FtlHelper.ApplyFormattingReplacingTextLines(CursorState, flagType);
 					// Collapsing to the end leaves the cursor after the formatted placeholder.
@@ -97,7 +99,7 @@ namespace Keza.View
 								cellText = cellText.Replace("[/cursorEnd/]", "");
 								KezaUtilities.PerformActionOnTextUsingSubOrganizer(cellText, false, (subOrganizer) =>
 								{
-									var ftls = subOrganizer.FtlHelper.CopyFormattedObjectsWithinCursorRange(subOrganizer.FtlHelper.GetFormattedTextLinesFromMarkdown(subOrganizer.CursorState), forceInclusionOfLastSubstringMarkdown: !subOrganizer.CursorState.SelectionExists);
+									var ftls = subOrganizer.FtlHelper.CopyFormattedObjectsWithinCursorRange(subOrganizer.FtlHelper.GetFormattedTextLinesFromMarkdown(subOrganizer.CursorState), includeCursors: !subOrganizer.CursorState.SelectionExists);
 									var turnOffDic = subOrganizer.FtlHelper.GetTurnOffFormatFlagTypeDictionary(ftls, subOrganizer.CursorState);
 									// A flag absent from the dictionary counts as false, which
 									// stops the scan below; the first cell that gives false
@@ -171,7 +173,7 @@ namespace Keza.View
 
 		public void RemoveFormattingFromSelection()
 		{
-			CreateSelectionToApplyFormatting(addCursorTags: false);
+			CreateSelectionToApplyFormatting();
 
 			if (AreTableCellsSelected(CursorState))
 			{
@@ -202,7 +204,7 @@ namespace Keza.View
 		{
 			StringBuilder sb = new StringBuilder();
 			sb.Append("|");
-			Model.TableEditor tableEditor = new Model.TableEditor(CursorState.SelectionStart.LogicalLineNumber, KezaOrganizer, GetTableInfo(CursorState.SelectionStart.LogicalLineNumber), allowDelayedRowSplit: false);
+			Model.TableEditor tableEditor = new Model.TableEditor(CursorState.SelectionStart.LogicalLineNumber, KezaOrganizer, GetTableInfo(CursorState.SelectionStart.LogicalLineNumber), setupForEdits: false);
 
 			KezaOrganizer.GetSelectedCells(CursorState.SelectionStart, CursorState.SelectionEnd, out int minCol, out int minRow, out int maxCol, out int maxRow);
 
@@ -224,7 +226,7 @@ namespace Keza.View
 		}
 
 
-		internal void MoveTableColumn(Model.TextPosition source, int column, int delta)
+		internal void MoveTableColumn(TextPosition source, int column, int delta)
 		{
 			Model.TableEditor.PerformAction(KezaOrganizer, ViewInfoCache, source.LogicalLineNumber, (tableEditor) =>
 			{
@@ -232,7 +234,7 @@ namespace Keza.View
 			});
 		}
 
-		internal void MoveTableRow(Model.TextPosition source, int row, int delta)
+		internal void MoveTableRow(TextPosition source, int row, int delta)
 		{
 			Model.TableEditor.PerformAction(KezaOrganizer, ViewInfoCache, source.LogicalLineNumber, (tableEditor) =>
 			{
@@ -240,7 +242,7 @@ namespace Keza.View
 			});
 		}
 
-		internal void ExecuteTableCommand(Model.TextPosition position, TableEditCommand tableEditCommand, object extraData = null)
+		internal void ExecuteTableCommand(TextPosition position, TableEditCommand tableEditCommand, object extraData = null)
 		{
 			// When the position is not on a table line, the line above is tried, so a position
 			// just below a table still finds that table.
@@ -267,10 +269,10 @@ namespace Keza.View
 					// The delete and the insert are grouped so that one undo reverses both.
 					Document.StartGroupingActions(CursorState, "ExecuteTableCommand");
 
-					Model.TextPosition position2 = new Model.TextPosition(tableInfo.StartLine, 0);
+					TextPosition position2 = new TextPosition(tableInfo.StartLine, 0);
 					// Undefined and Default justifications carry no prefix, so there is nothing to
 					// delete for them.
-					if (currentJustification != Justification.Undefined && currentJustification != Justification.Default)
+					if (currentJustification != Justification.Unknown && currentJustification != Justification.Default)
 					{
 						Document.DeleteText(position2, currentPerfix.Length, CursorState, out bool _);
 					}
@@ -347,7 +349,7 @@ namespace Keza.View
 				case TableEditCommand.DuplicateColumn:
 					// Duplicates are inserted after the source column or row, which is why one is
 					// added to the index.
-					tableEditor.InsertColumn(column + 1, duplicateColumnAtImpliedColumnNumber: true);
+					tableEditor.InsertColumn(column + 1, duplicate: true);
 					break;
 				case TableEditCommand.DeleteColumn:
 					tableEditor.DeleteColumn(column);
@@ -356,7 +358,7 @@ namespace Keza.View
 					tableEditor.InsertRow(row);
 					break;
 				case TableEditCommand.DuplicateRow:
-					tableEditor.InsertRow(row + 1, duplicateRowAtImpliedRowNumber: true);
+					tableEditor.InsertRow(row + 1, duplicate: true);
 					break;
 				case TableEditCommand.DeleteRow:
 					tableEditor.DeleteRow(row);
@@ -401,7 +403,7 @@ namespace Keza.View
 		/// unknown row falls back to one past the last row, with the row count taken as EndLine -
 		/// StartLine + 1.
 		/// </summary>
-		private Model.TableCellLocation GetCellLocationAtPosition(Model.TextPosition position, TableInfo tableInfo)
+		private Model.TableCellLocation GetCellLocationAtPosition(TextPosition position, TableInfo tableInfo)
 		{
 			int column = tableInfo.GetTableColumnNumber(position);
 			if (column == -1)
@@ -422,17 +424,17 @@ namespace Keza.View
 		/// Two newlines end the current line, giving an empty line between the two parts, which
 		/// breaks the Markdown table in two.
 		/// </summary>
-		public void SplitTable(Model.TextPosition position)
+		public void SplitTable(TextPosition position)
 		{
 			Document.StartGroupingActions(CursorState, "SplitTable");
 
 			string currentText = Document.GetLogicalLine(position.LogicalLineNumber);
-			Document.InsertText(new Model.TextPosition(position.LogicalLineNumber, currentText.Length), "\n", CursorState, out _, out _);
+			Document.InsertText(new TextPosition(position.LogicalLineNumber, currentText.Length), "\n", CursorState, out _, out _);
 
 			// The line after the first insert is the new empty line; a second newline is appended
 			// to it.
 			string nextText = Document.GetLogicalLine(position.LogicalLineNumber + 1);
-			Document.InsertText(new Model.TextPosition(position.LogicalLineNumber + 1, nextText.Length), "\n", CursorState, out _, out _);
+			Document.InsertText(new TextPosition(position.LogicalLineNumber + 1, nextText.Length), "\n", CursorState, out _, out _);
 
 			Document.StopGroupingActions(CursorState, "SplitTable");
 		}
@@ -534,7 +536,7 @@ namespace Keza.View
 					if (maxCols > columns)
 					{
 						int colsToAdd = maxCols - columns;
-						InsertTextReplacingRange(new string('|', colsToAdd), new Model.TextPosition(lineNum, lineText.Length), new Model.TextPosition(lineNum, lineText.Length), out _);
+						InsertTextReplacingRange(new string('|', colsToAdd), new TextPosition(lineNum, lineText.Length), new TextPosition(lineNum, lineText.Length), out _);
 					}
 				}
 
@@ -547,8 +549,8 @@ namespace Keza.View
 					// justification prefix.
 					if (lineNum != tableLines.Min())
 					{
-						if (justification != Justification.Default || justification != Justification.Undefined)
-						InsertTextReplacingRange(prefix, new Model.TextPosition(lineNum, 0), new Model.TextPosition(lineNum, lineText.Length), out bool _);
+						if (justification != Justification.Default || justification != Justification.Unknown)
+						InsertTextReplacingRange(prefix, new TextPosition(lineNum, 0), new TextPosition(lineNum, lineText.Length), out bool _);
 					}
 				}
 
@@ -559,7 +561,7 @@ namespace Keza.View
 					// Each removed line shifts the later lines up by one, so the stored line
 					// numbers are reduced by the count removed so far.
 					int newLineNum = lineNum - emptyLinesRemoved;
-					InsertTextReplacingRange("", new Model.TextPosition(newLineNum, 0), new Model.TextPosition(newLineNum + 1, 0), out _);
+					InsertTextReplacingRange("", new TextPosition(newLineNum, 0), new TextPosition(newLineNum + 1, 0), out _);
 					emptyLinesRemoved++;
 				}
 
@@ -567,13 +569,13 @@ namespace Keza.View
 			}
 		}
 
-		public void MoveCursor(Model.TextPosition position, bool extendSelection, bool triggerScroll)
+		public void MoveCursor(TextPosition position, bool extendSelection, bool triggerScroll)
 		{
 			BeginPossibleCursorChange();
 
 			// The position is validated before use, so an invalid request does not leave the
 			// cursor somewhere it cannot be.
-			Model.TextPosition validatedPosition = KezaOrganizer.ValidateTextPosition(position, DirectionPreference.None, HideSystemText);
+			TextPosition validatedPosition = KezaOrganizer.ValidateTextPosition(position, DirectionPreference.None, HideSystemText);
 
 			// Without extending, the anchor moves too, so the selection collapses.
 			if (!extendSelection)
@@ -596,7 +598,7 @@ namespace Keza.View
 			CursorInfo.Left = CursorInfo.Right = CursorInfo.Select = Document.StartPosition(Document.FirstSectionId);
 		}
 
-		public bool IsPositionAtBoundaryInDirection(Model.TextPosition position, MoveCursorCommand command)
+		public bool IsPositionAtBoundaryInDirection(TextPosition position, MoveCursorCommand command)
 		{
 			// A word boundary to the left has a word character on the left and a non-word on the
 			// right; a boundary to the right is the reverse. Sentence boundaries follow the same
@@ -623,7 +625,7 @@ namespace Keza.View
 			return false;
 		}
 
-		public bool IsPositionWithinTextUnitInDirection(Model.TextPosition position, MoveCursorCommand command)
+		public bool IsPositionWithinTextUnitInDirection(TextPosition position, MoveCursorCommand command)
 		{
 			if (IsPositionAtBoundaryInDirection(position, command))
 			{
@@ -708,7 +710,7 @@ namespace Keza.View
 			}
 		}
 
-		public void GetRangeEnclosingPosition(Model.TextPosition position, MoveCursorCommand command, out Model.TextPosition start, out Model.TextPosition end)
+		public void GetRangeEnclosingPosition(TextPosition position, MoveCursorCommand command, out TextPosition start, out TextPosition end)
 		{
 			start = position;
 			end = position;
@@ -719,16 +721,16 @@ namespace Keza.View
 				return;
 			}
 
-			Model.TextPosition lineStart, lineEnd;
+			TextPosition lineStart, lineEnd;
 			Document.GetSectionRange(Document.GetSectionId(position.LogicalLineNumber), false, out lineStart, out lineEnd);
 
 			MoveCursorCommand commandLeft = LeftOrUp(command);
 			MoveCursorCommand commandRight = RightOrDown(command);
 
 			// No move is made past the start or end of the section, so the range stays within it.
-			Model.TextPosition leftPosition = position == lineStart ? position : GetTextPositionAfterMoveCursorCommand(commandLeft, position);
+			TextPosition leftPosition = position == lineStart ? position : GetTextPositionAfterMoveCursorCommand(commandLeft, position);
 
-			Model.TextPosition rightPosition = position == lineEnd ? position : GetTextPositionAfterMoveCursorCommand(commandRight, position);
+			TextPosition rightPosition = position == lineEnd ? position : GetTextPositionAfterMoveCursorCommand(commandRight, position);
 
 
 			// The two ends are put in order, since a move command can land on either side of the

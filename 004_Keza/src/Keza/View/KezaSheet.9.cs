@@ -1,3 +1,5 @@
+using Ixlerio.Model;
+using Keza.Model;
 namespace Keza.View
 {
     using CSharpMath.Editor;
@@ -16,7 +18,7 @@ namespace Keza.View
         public void TabKeyPressed(bool leftward)
         {
             if (Document.IsTable(CursorInfo.SelectionStart.LogicalLineNumber))
-                this.MoveCursor(leftward ? MoveCursorCommand.PreviousCellInTable : MoveCursorCommand.NextCellInTable, false, true);
+                this.MoveCursor(leftward ? MoveCursorCommand.PreviousTableCell : MoveCursorCommand.NextTableCell, false, true);
             else
                 ChangeTabAtStartOfLineReplacingTextLines(new CursorState(CursorInfo), leftward);
         }
@@ -448,7 +450,7 @@ namespace Keza.View
             CursorInfo.Set(cursorState);
         }
 
-        public void SetCursorState(CursorState cursorState, bool shouldAnimate)
+        public void SetCursorState(CursorState cursorState, bool shouldAnimate = false)
         {
             // Cursor changes are bracketed so observers see one change. The second argument is the
             // inverse of shouldAnimate.

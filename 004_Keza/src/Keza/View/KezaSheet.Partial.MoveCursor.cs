@@ -5,11 +5,12 @@ using System.Diagnostics;
 using System.Linq;
 using Keza.Model;
 using WelreLio.Sys;
-using WelreLio.Sys.ExtensionMethods;
 using WelreLio.Sys.Logging;
 
 
 using static Keza.View.KezaViewConstants;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.View
 {

@@ -2,11 +2,11 @@ using System;
 using System.Linq;
 using Keza.Model;
 using SkiaSharp;
-using Logger;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 
 using static Keza.View.KezaViewConstants;
+using Ixlerio.Model;
 
 namespace Keza.View
 {

@@ -25,6 +25,8 @@ using PointF = System.Drawing.PointF;
 using Rectangle = System.Drawing.Rectangle;
 using RectangleF = System.Drawing.RectangleF;
 using Size = System.Drawing.Size;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.View
 {
@@ -114,12 +116,12 @@ namespace Keza.View
 				}
 				if (dragDestination != null)
 				{
-					SetNeedsDisplay(dragDestination.LogicalLineNumber);
+					SetNeedsDisplay(dragDestination.LogicalLineNumber, dragDestination.LogicalLineNumber);
 				}
 				dragDestination = value;
 				if (dragDestination != null)
 				{
-					SetNeedsDisplay(dragDestination.LogicalLineNumber);
+					SetNeedsDisplay(dragDestination.LogicalLineNumber, dragDestination.LogicalLineNumber);
 				}
 			}
 		}

@@ -1,5 +1,6 @@
 using Keza.Model;
 using SkiaSharp;
+using Ixlerio.Model;
 
 namespace Keza.View;
 /// <summary>

@@ -7,6 +7,7 @@ using ReverseMarkdown;
 using SkiaSharp;
 using Keza.Core;
 using Keza.Model;
+using Ixlerio.Model;
 
 namespace Keza.View
 {
@@ -33,7 +34,7 @@ namespace Keza.View
 			if (KezaOrganizer.CursorState.SelectionExists)
 			{
 				Copy();
-				KezaOrganizer.DeleteNextToCursor(true, deleteSpellcheck: false);
+				KezaOrganizer.DeleteNextToCursor(true, deleteWord: false);
 
 				return true;
 			}
@@ -102,7 +103,7 @@ namespace Keza.View
 						}
 
 						if (setSelection)
-							KezaOrganizer.SetSelection(start, end, setScrollRequired: false);
+							KezaOrganizer.SetSelection(start, end, shouldAnimate: false);
 					}
 
 					text = KezaOrganizer.Document.GetTextRange(KezaOrganizer.CursorState.SelectionStart, KezaOrganizer.CursorState.SelectionEnd);
@@ -117,9 +118,9 @@ namespace Keza.View
 					if (copyingLink)
 					{
 						if (linkName != null)
-							KezaOrganizer.SetSelection(TextPosition.FromPosition(linkStart, 1), TextPosition.FromPosition(linkStart, linkName.Length + 1), setScrollRequired: false); // +1 skips over the open brace
+							KezaOrganizer.SetSelection(TextPosition.FromPosition(linkStart, 1), TextPosition.FromPosition(linkStart, linkName.Length + 1), shouldAnimate: false); // +1 skips over the open brace
 						else
-							KezaOrganizer.SetSelection(linkStart, linkEnd, setScrollRequired: false); // no name was found
+							KezaOrganizer.SetSelection(linkStart, linkEnd, shouldAnimate: false); // no name was found
 					}
 
 					if (KezaOrganizer.AreTableCellsSelected(KezaOrganizer.CursorState))
@@ -171,7 +172,7 @@ namespace Keza.View
 					                                  KezaOrganizer.FtlHelper.GetMarkdownFromFormattedTextLines(ftls, out CursorState _));
 
 					markdownText = MarkdownParseUtilities.ConvertLocalImagePathsToAbsolute(markdownText, KezaOrganizer.Document.GetBasePath(KezaOrganizer.CursorState.SelectionStart));
-					textHtml = KezaUtilities.ConvertMarkdownToHTML(markdownText, truncateAtStartOfNextHeading: false);
+					textHtml = KezaUtilities.ConvertMarkdownToHTML(markdownText, isForEditing: false);
 
 					// Check to see if it's image markdown, if it is, we won't need HTML text
 					if (MarkdownParseUtilities.IsMarkdownImage(text, out string _))
@@ -209,7 +210,7 @@ namespace Keza.View
 						// Markdown is stripped from the plain text unless markdown text was asked
 						// for or the cursor is in code, where the markup is the content.
 						if (copyType != CopyType.MarkdownText && !isCode)
-							text = KezaUtilities.ConvertMarkdownToText(text, includeMarkdownSpanningLines: true, removeHyperlinks: true);
+							text = KezaUtilities.ConvertMarkdownToText(text, splitTableCellsUsingNewlines: false);
 					}
 				}
 				else
@@ -222,7 +223,7 @@ namespace Keza.View
 					{
 						text = KezaOrganizer.ProcessTextBeforeCopyingToClipboard(text);
 						if (!isMathSourceRange)
-							text = KezaUtilities.ConvertMarkdownToText(text, includeMarkdownSpanningLines: true, removeHyperlinks: false);
+							text = KezaUtilities.ConvertMarkdownToText(text, splitTableCellsUsingNewlines: false);
 						KezaWrapperView.SetClipboardText(text);
 					}
 					else
@@ -292,7 +293,7 @@ namespace Keza.View
 					if (KezaWrapperView.IsClipboardTextAvailable())
 					{
 						string clipboardText = KezaWrapperView.GetClipboardText();
-						KezaOrganizer.Paste(clipboardText, pasteAsIndividualCharacters: true);
+						KezaOrganizer.Paste(clipboardText, plainTextOnly: true);
 					}
 					return;
 				}
@@ -314,7 +315,7 @@ namespace Keza.View
 							else
 								clipboardText = clipboardText.Remove(firstHard);
 						}
-						KezaOrganizer.Paste(clipboardText, pasteAsIndividualCharacters: true);
+						KezaOrganizer.Paste(clipboardText, plainTextOnly: true);
 					}
 					return;
 				}
@@ -376,9 +377,9 @@ namespace Keza.View
 				{
 					foreach (var filePath in KezaWrapperView.GetClipboardFiles())
 					{
-						KezaOrganizer.Paste(filePath, pasteAsIndividualCharacters: false);
+						KezaOrganizer.Paste(filePath, plainTextOnly: false);
 						// Each file path is pasted on its own line.
-						KezaOrganizer.Paste("\n", pasteAsIndividualCharacters: false); // We don't want to infer anything with the newline after a file path
+						KezaOrganizer.Paste("\n", plainTextOnly: false); // We don't want to infer anything with the newline after a file path
 					}
 					return;
 				}
@@ -416,7 +417,7 @@ namespace Keza.View
 
 				// A text-only paste strips markdown from the clipboard text before inserting it.
 				if (textOnly)
-					clipboardText = KezaUtilities.ConvertMarkdownToText(clipboardText, includeMarkdownSpanningLines: true, removeHyperlinks: false);
+					clipboardText = KezaUtilities.ConvertMarkdownToText(clipboardText, splitTableCellsUsingNewlines: false);
 
 				KezaOrganizer.PasteText(clipboardText, textOnly);
 				return;

@@ -18,6 +18,12 @@ namespace Keza.View
             EaseOut
         }
 
+        /// <summary>Multiplies every edge by scale.</summary>
+        public static SKRect Scale(this SKRect rect, float scale)
+        {
+            return new SKRect(rect.Left * scale, rect.Top * scale, rect.Right * scale, rect.Bottom * scale);
+        }
+
         /// <summary>
         /// Floors the left and top and ceils the right and bottom, so the result always contains
         /// the input. For example, (1.2, 3.7, 5.1, 8.0) becomes (1, 3, 6, 8). SKRect is a struct,

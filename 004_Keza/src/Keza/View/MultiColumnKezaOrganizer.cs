@@ -4,8 +4,8 @@ using SkiaSharp;
 using Keza.Model;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using Keza.SpellCheck;
 using System.Linq;
+using Ixlerio.Model;
 
 namespace Keza.View
 {

@@ -9,6 +9,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using WelreLio.SkiaCommon;
 using WelreLio.Sys.Logging;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.View
 {
@@ -142,7 +144,7 @@ namespace Keza.View
             callback(kezaSheet);
         }
 
-        const int maxDrawCalls = KezaViewConstants.MaxPagesToOutput;
+        static readonly int maxDrawCalls = KezaViewConstants.MaxPagesToOutput;
 
         public void SaveToPdf(string path, string title, string creatorApp, PageSize pageSize, int zoomLevel, bool pageNumberFooter, Action<int, float> ProgressCallback, Action FinishedCallback)
         {
@@ -177,7 +179,6 @@ namespace Keza.View
                                 using (var canvas = document.BeginPage(pageSize.WidthInPoints, pageSize.HeightInPoints))
                                 {
                                     canvas.DrawRect(0, 0, pageSize.WidthInPoints, pageSize.HeightInPoints, background);
-                                    canvas.SetMetadata(KezaViewConstants.IsPdfOutputMetadata, "true");
 
                                     // Shifts the sheet so that content at y lands just below the
                                     // top margin; the translation is undone before the footer is
@@ -198,7 +199,7 @@ namespace Keza.View
                                     if (pageNumberFooter)
                                     {
                                         var s = (displayCounter + 1).ToString("N0");
-                                        var ts = new TextSequence(s, new FormatStatus(), ParagraphType.Normal, TextPosition.Undefined, null, null, zoomLevel, null, 0, this.KezaColors, kezaSheet.ViewTypefaceInfo, Document);
+                                        var ts = new TextSequence(s, new FormatStatus(), ParagraphType.Normal, TextPosition.Undefined, null, null, zoomLevel, null, 0, this.KezaColors, kezaSheet.ViewTypefaceInfo, Document, LineSpacing);
                                         var tsw = kezaSheet.MeasureTextUsingSequenceSettings(s, ts, out var _, -1);
 
                                         var typeface = TypefaceManager.Instance.GetTypeface(ts, false, out _, out _, out _);

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using Keza.Model;
 using SkiaSharp;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.View
 {

@@ -2,7 +2,8 @@ using HtmlAgilityPack;
 using System;
 using System.Collections.Generic;
 using Keza.Model;
-using static Keza.KezaTextUtils;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.View
 {

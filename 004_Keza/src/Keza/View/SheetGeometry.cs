@@ -5,6 +5,8 @@ using WelreLio.Sys.Logging;
 using Keza.Model;
 using SkiaSharp;
 using WelreLio.SkiaCommon;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.View
 {
@@ -542,7 +544,7 @@ namespace Keza.View
             return SKPoint.Empty;
         }
 
-        public TextPosition GetTextPositionFromPoint(float x, float y, bool validatePosition)
+        public TextPosition GetTextPositionFromPoint(float x, float y, bool validatePosition = true)
         {
             return GetTextPositionFromPoint(new SKPoint(x, y), validatePosition, out TextSequence _, out bool _, out bool _);
         }
@@ -637,7 +639,7 @@ namespace Keza.View
         /// Outside a table this is the sheet's full available width. Inside a table it is that
         /// column's width.
         /// </summary>
-        internal int GetGroupWidth(int logicalLineNumber, int groupNum, bool removeSidePadding)
+        internal int GetGroupWidth(int logicalLineNumber, int groupNum, bool removeSidePadding = false)
         {
             TableInfo tableInfo = ViewInfoCache?.GetTableInfo(logicalLineNumber);
             int estimatedAvailableWidth = KezaSheet.AvailableWidth;

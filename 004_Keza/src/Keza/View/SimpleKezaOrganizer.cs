@@ -1,12 +1,11 @@
 using Keza.Model;
 using Keza.Type;
-using Keza.Model.Llm;
-using Keza.View.OS.Web;
 using SkiaSharp;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 using WelreLio.SkiaCommon;
-using Keza.Model.Ocr;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.View {
     public class SimpleKezaOrganizer : IKezaOrganizer {
@@ -291,7 +290,7 @@ namespace Keza.View {
             get { return this.alwaysShowArrowCursor; }
             set {
                 this.alwaysShowArrowCursor = value;
-                this.KezaWrapperView.SetDefaultCursor(this.alwaysShowArrowCursor ? CursorType.Arrow : CursorType.TextCursor);
+                this.KezaWrapperView.SetDefaultCursor(this.alwaysShowArrowCursor ? CursorType.Arrow : CursorType.IBeam);
             }
         }
         bool alwaysShowArrowCursor = false;
@@ -1351,7 +1350,7 @@ namespace Keza.View {
         /// The start becomes the anchor and the end becomes the caret, so a later extended move
         /// grows from end.
         /// </summary>
-        public void SetSelection(TextPosition start, TextPosition end, bool shouldAnimate) {
+        public void SetSelection(TextPosition start, TextPosition end, bool shouldAnimate = false) {
             var cursorInfo = new CursorInfo();
             cursorInfo.Set(this.MasterKezaSheet.CursorState);
             cursorInfo.Select = start;
@@ -1628,7 +1627,7 @@ namespace Keza.View {
             return this.DocumentOutlineStatus.IsCollapsed(logicalLineNumber);
         }
 
-        public void ToggleCollapse(int logicalLineNumber, bool animate) {
+        public void ToggleCollapse(int logicalLineNumber, bool animate = true) {
             if (this.IsCollapsed(logicalLineNumber))
                 this.DocumentOutlineStatus.ExpandLine(logicalLineNumber, animate);
             else

@@ -2,6 +2,8 @@ using SkiaSharp;
 using Keza.Model;
 using WelreLio;
 using WelreLio.Graphics;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 
 namespace Keza.View
@@ -175,6 +177,20 @@ namespace Keza.View
         private KezaSheet kezaSheet;
         private ViewInfoCache ViewInfoCache => kezaSheet.ViewInfoCache!;
         const float WIDTH = 2f;
+
+        /// <summary>
+        /// The dragged column border: a strip WIDTH wide at the source handle's centre moved by
+        /// DeltaX, as tall as the handle.
+        /// </summary>
+        internal SKRect Rect
+        {
+            get
+            {
+                var source = SourceTableControl!.RectVisual;
+                var x = source.MidX + DeltaX;
+                return new SKRect(x - WIDTH / 2, source.Top, x + WIDTH / 2, source.Bottom);
+            }
+        }
         /// <summary>
         /// Clear sets the idle state: no source and IsClick true.
         /// </summary>

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Keza.Model;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.View
 {

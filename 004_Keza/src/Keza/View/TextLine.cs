@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.View
 {

@@ -5,6 +5,8 @@ using System.Threading.Tasks;
 using Keza.Model;
 using SkiaSharp;
 using WelreLio.Sys.Logging;
+using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.View
 {
@@ -439,7 +441,7 @@ namespace Keza.View
         /// Binary search over Y values, which relies on entries being sorted by Y. yOffset is the
         /// negative distance from the line's top to the requested Y.
         /// </summary>
-        internal int GetLogicalLineNumberAtY(float yPosition, out float yOffset, bool usePlaceholderWhenEmpty)
+        internal int GetLogicalLineNumberAtY(float yPosition, out float yOffset, bool usePlaceholderWhenEmpty = false)
         {
             if (!IsInitialized)
             {

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Keza.Model;
 
 namespace Keza.View {
     public class ViewInfoCacheManager {

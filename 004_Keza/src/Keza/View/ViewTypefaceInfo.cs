@@ -4,6 +4,7 @@ using Keza.Model;
 using Keza.Type;
 using Svg.Skia;
 using WelreLio.Sys.Logging;
+using Ixlerio.View;
 
 namespace Keza.View
 {
@@ -104,7 +105,7 @@ namespace Keza.View
         internal int GetDefaultFontWeight(ParagraphType paragraphType)
         {
             // Relies on Heading1 through Heading6 being contiguous in the ParagraphType enum.
-            return (paragraphType >= ParagraphType.Heading1 && paragraphType <= ParagraphType.Heading6)
+            return (paragraphType >= ParagraphType.H1 && paragraphType <= ParagraphType.H6)
                 ? KezaViewConstants.HeadingLineWeight
                 : DefaultFontWeight;
         }
@@ -144,11 +145,11 @@ namespace Keza.View
                 return (SizeDict[paragraphType] * zoomLevel) / 100;
             }
             float fontSize = KezaViewConstants.NormalLineHeight * zoomLevel / 100;
-            if (paragraphType >= ParagraphType.Heading1 && paragraphType <= ParagraphType.Heading6)
+            if (paragraphType >= ParagraphType.H1 && paragraphType <= ParagraphType.H6)
             {
                 // Only headings 1 to 3 are enlarged. For example, Heading1 is scaled by 3 × factor
                 // + 1, Heading3 by factor + 1, and Heading4 to Heading6 stay at the normal size.
-                int headingNumber = (int)paragraphType - (int)ParagraphType.Heading1 + 1;
+                int headingNumber = (int)paragraphType - (int)ParagraphType.H1 + 1;
                 const int MAX_HEADING_TO_SCALE = 4;
                 if (headingNumber < MAX_HEADING_TO_SCALE)
                 {

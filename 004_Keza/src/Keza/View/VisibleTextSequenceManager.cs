@@ -1,6 +1,8 @@
 using SkiaSharp;
 using System;
 using System.Collections.Generic;
+using Ixlerio.View;
+using Keza.Model;
 
 namespace Keza.View
 {
@@ -278,6 +280,9 @@ namespace Keza.View
       private VisibleTextSequence PrevVisibleNonSystemInLine => this.PrevVisibleInLine == null ? null : (this.PrevVisibleInLine.TextSequence.IsSystem ? this.PrevVisibleInLine.PrevVisibleNonSystemInLine : this.PrevVisibleInLine);
       private readonly VisibleTextSequenceManager vtsm;
       private readonly SKRect bounds;
+      /// <summary>The baseline the sequence was placed on: the bottom of its bounds.</summary>
+      private float BaseLineY => this.bounds.Bottom;
+      public float Width => this.bounds.Width;
       private readonly TextLine TextLine;
       public readonly SKRect OuterBounds;
       /// <summary>

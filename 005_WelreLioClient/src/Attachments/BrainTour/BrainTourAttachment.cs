@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using WelreLio.Client.Extensions;
 using WelreLio.Core.Response;
 
 namespace WelreLio.Client.Attachments.BrainTour

@@ -1,4 +1,3 @@
-using WelreLio.Client.Extensions;
 using WelreLio.Core.Response;
 
 namespace WelreLio.Client.Attachments.BrainTour

@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
-using WelreLio.Core.Data.BrainDataConnection;
+using static WelreLio.Core.Data.BrainDataConnection;
 
 namespace WelreLio.Client.Data.BrainDbContextModel
 {

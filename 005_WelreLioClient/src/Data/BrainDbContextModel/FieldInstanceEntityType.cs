@@ -28,7 +28,7 @@ namespace WelreLio.Client.Data.BrainDbContextModel
                 concurrencyToken: false,
                 valueGenerated: global::Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.OnAdd,
                 afterSaveBehavior: global::Microsoft.EntityFrameworkCore.Metadata.PropertySaveBehavior.Throw,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
             // The key is stored as text in the 36-character "D" form, for example
             // "3f2504e0-4f89-11d3-9a0c-0305e82c3301" (32 hex digits plus 4 hyphens), so rows
             // written by any other Guid format would not match this key on lookup and could fail
@@ -56,7 +56,7 @@ namespace WelreLio.Client.Data.BrainDbContextModel
                 concurrencyToken: false,
                 valueGenerated: global::Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.Never,
                 afterSaveBehavior: global::Microsoft.EntityFrameworkCore.Metadata.PropertySaveBehavior.Save,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
             brainId.TypeMapping = global::Microsoft.EntityFrameworkCore.Sqlite.Storage.Internal.SqliteStringTypeMapping.Default.Clone(
                 converter: new global::Microsoft.EntityFrameworkCore.Storage.ValueConversion.ValueConverter<global::System.Guid, string>(v => v.ToString("D"), v => new global::System.Guid(v), null),
                 comparer: new global::Microsoft.EntityFrameworkCore.ChangeTracking.ValueComparer<global::System.Guid>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v),
@@ -126,7 +126,7 @@ namespace WelreLio.Client.Data.BrainDbContextModel
                 concurrencyToken: false,
                 valueGenerated: global::Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.Never,
                 afterSaveBehavior: global::Microsoft.EntityFrameworkCore.Metadata.PropertySaveBehavior.Save,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
             fieldDefinitionId.TypeMapping = global::Microsoft.EntityFrameworkCore.Sqlite.Storage.Internal.SqliteStringTypeMapping.Default.Clone(
                 converter: new global::Microsoft.EntityFrameworkCore.Storage.ValueConversion.ValueConverter<global::System.Guid, string>(v => v.ToString("D"), v => new global::System.Guid(v), null),
                 comparer: new global::Microsoft.EntityFrameworkCore.ChangeTracking.ValueComparer<global::System.Guid>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v),
@@ -171,7 +171,7 @@ namespace WelreLio.Client.Data.BrainDbContextModel
                 concurrencyToken: false,
                 valueGenerated: global::Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.Never,
                 afterSaveBehavior: global::Microsoft.EntityFrameworkCore.Metadata.PropertySaveBehavior.Save,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
             sourceId.TypeMapping = global::Microsoft.EntityFrameworkCore.Sqlite.Storage.Internal.SqliteStringTypeMapping.Default.Clone(
                 converter: new global::Microsoft.EntityFrameworkCore.Storage.ValueConversion.ValueConverter<global::System.Guid, string>(v => v.ToString("D"), v => new global::System.Guid(v), null),
                 comparer: new global::Microsoft.EntityFrameworkCore.ChangeTracking.ValueComparer<global::System.Guid>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v),
@@ -217,7 +217,7 @@ namespace WelreLio.Client.Data.BrainDbContextModel
                 concurrencyToken: false,
                 valueGenerated: global::Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.Never,
                 afterSaveBehavior: global::Microsoft.EntityFrameworkCore.Metadata.PropertySaveBehavior.Save,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
             // Sync ids are nullable text columns of up to 36 characters; a null Guid is stored as
             // NULL and never passes through the converter, so a Guid.Empty value and no value
             // remain distinct here.
@@ -243,7 +243,7 @@ namespace WelreLio.Client.Data.BrainDbContextModel
                 concurrencyToken: false,
                 valueGenerated: global::Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.Never,
                 afterSaveBehavior: global::Microsoft.EntityFrameworkCore.Metadata.PropertySaveBehavior.Save,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
             syncSentId.TypeMapping = global::Microsoft.EntityFrameworkCore.Sqlite.Storage.Internal.SqliteStringTypeMapping.Default.Clone(
                 converter: new global::Microsoft.EntityFrameworkCore.Storage.ValueConversion.ValueConverter<global::System.Guid, string>(v => v.ToString("D"), v => new global::System.Guid(v), null),
                 comparer: new global::Microsoft.EntityFrameworkCore.ChangeTracking.ValueComparer<global::System.Guid?>((v1, v2) => ((v1.HasValue && v2.HasValue) && (global::System.Guid)v1 == (global::System.Guid)v2) || (!v1.HasValue && !v2.HasValue), v => v.HasValue ? ((global::System.Guid)v).GetHashCode() : 0, v => v.HasValue ? (global::System.Guid?)(global::System.Guid)v : null),

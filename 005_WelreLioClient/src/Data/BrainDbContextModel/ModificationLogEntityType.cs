@@ -50,7 +50,7 @@ namespace WelreLio.Client.Data.BrainDbContextModel
                 unicode: null,
                 precision: null,
                 scale: null,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
             // Guids are stored as text in "D" format: 36 characters, lowercase hex in 8-4-4-4-12
             // groups with hyphens. That is why the size is 36. Reading uses new Guid(text), so a
             // row holding malformed text throws a FormatException when it is materialized. Text
@@ -79,7 +79,7 @@ namespace WelreLio.Client.Data.BrainDbContextModel
                 afterSaveBehavior: PropertySaveBehavior.Save,
                 beforeSaveBehavior: PropertySaveBehavior.Save,
                 valueGenerated: ValueGenerated.Never,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
             brainId.TypeMapping = SqliteStringTypeMapping.Default.Clone(comparer: new ValueComparer<Guid>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v),
                                                                          keyComparer: new ValueComparer<Guid>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v),
                                                                          providerValueComparer: new ValueComparer<string>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v),
@@ -126,7 +126,7 @@ namespace WelreLio.Client.Data.BrainDbContextModel
                 afterSaveBehavior: PropertySaveBehavior.Save,
                 beforeSaveBehavior: PropertySaveBehavior.Save,
                 valueGenerated: ValueGenerated.Never,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
             extraAId.TypeMapping = SqliteStringTypeMapping.Default.Clone(comparer: new ValueComparer<Guid>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v),
                                                                            keyComparer: new ValueComparer<Guid>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v),
                                                                            providerValueComparer: new ValueComparer<string>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v),
@@ -169,7 +169,7 @@ namespace WelreLio.Client.Data.BrainDbContextModel
                 afterSaveBehavior: PropertySaveBehavior.Save,
                 beforeSaveBehavior: PropertySaveBehavior.Save,
                 valueGenerated: ValueGenerated.Never,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
             extraBId.TypeMapping = SqliteStringTypeMapping.Default.Clone(comparer: new ValueComparer<Guid>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v),
                                                                            keyComparer: new ValueComparer<Guid>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v),
                                                                            providerValueComparer: new ValueComparer<string>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v),
@@ -278,7 +278,7 @@ namespace WelreLio.Client.Data.BrainDbContextModel
                 afterSaveBehavior: PropertySaveBehavior.Save,
                 beforeSaveBehavior: PropertySaveBehavior.Save,
                 valueGenerated: ValueGenerated.Never,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
             sourceId.TypeMapping = SqliteStringTypeMapping.Default.Clone(comparer: new ValueComparer<Guid>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v),
                                                                           keyComparer: new ValueComparer<Guid>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v),
                                                                           providerValueComparer: new ValueComparer<string>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v),
@@ -319,7 +319,7 @@ namespace WelreLio.Client.Data.BrainDbContextModel
                 afterSaveBehavior: PropertySaveBehavior.Save,
                 beforeSaveBehavior: PropertySaveBehavior.Save,
                 valueGenerated: ValueGenerated.Never,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
             // Nullable comparison: two nulls are equal, a null and a value are not, and two values
             // compare by Guid. A null hashes to 0.
             syncReceivedId.TypeMapping = SqliteStringTypeMapping.Default.Clone(comparer: new ValueComparer<Guid?>((v1, v2) => (v1.HasValue && v2.HasValue && v1.Value == v2.Value) || (!v1.HasValue && !v2.HasValue), v => v.HasValue ? v.Value.GetHashCode() : 0, v => v.HasValue ? (Guid?)v.Value : null),
@@ -344,7 +344,7 @@ namespace WelreLio.Client.Data.BrainDbContextModel
                 afterSaveBehavior: PropertySaveBehavior.Save,
                 beforeSaveBehavior: PropertySaveBehavior.Save,
                 valueGenerated: ValueGenerated.Never,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
             syncSentId.TypeMapping = SqliteStringTypeMapping.Default.Clone(comparer: new ValueComparer<Guid?>((v1, v2) => (v1.HasValue && v2.HasValue && v1.Value == v2.Value) || (!v1.HasValue && !v2.HasValue), v => v.HasValue ? v.Value.GetHashCode() : 0, v => v.HasValue ? (Guid?)v.Value : null),
                                                                                  keyComparer: new ValueComparer<Guid?>((v1, v2) => (v1.HasValue && v2.HasValue && v1.Value == v2.Value) || (!v1.HasValue && !v2.HasValue), v => v.HasValue ? v.Value.GetHashCode() : 0, v => v.HasValue ? (Guid?)v.Value : null),
                                                                                  providerValueComparer: new ValueComparer<string>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v),
@@ -385,7 +385,7 @@ namespace WelreLio.Client.Data.BrainDbContextModel
                 afterSaveBehavior: PropertySaveBehavior.Save,
                 beforeSaveBehavior: PropertySaveBehavior.Save,
                 valueGenerated: ValueGenerated.Never,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
             userId.TypeMapping = SqliteStringTypeMapping.Default.Clone(comparer: new ValueComparer<Guid>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v),
                                                                         keyComparer: new ValueComparer<Guid>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v),
                                                                         providerValueComparer: new ValueComparer<string>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v),

@@ -46,7 +46,7 @@ namespace WelreLio.Client.Data.BrainDbContextModel
                 propertyAccessMode: PropertyAccessMode.PreferField,
                 valueGenerated: ValueGenerated.OnAdd,
                 afterSaveBehavior: PropertySaveBehavior.Throw,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
             // Guids are written in "D" form, 36 characters with hyphens, which matches the size of
             // 36 given here. Text columns compare as strings, so every writer must use this same
             // lowercase "D" form, or equal ids will not match in queries.
@@ -63,7 +63,7 @@ namespace WelreLio.Client.Data.BrainDbContextModel
                 propertyInfo: typeof(WelreLio.Core.Model.SyncEntityBase).GetProperty("BrainId", BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly),
                 fieldInfo: typeof(WelreLio.Core.Model.SyncEntityBase).GetField("<BrainId>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly),
                 propertyAccessMode: PropertyAccessMode.PreferField,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
             brainId.TypeMapping = SqliteStringTypeMapping.Default.Clone(new RelationalTypeMappingInfo(null, null, null, null, false, null, 36, null, null, null, null), null, new ValueConverter<Guid, string>(v => v.ToString("D"), v => new Guid(v), null), new ValueComparer<Guid>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v), new ValueComparer<Guid>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v), new ValueComparer<string>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v), null, new JsonConvertedValueReaderWriter<Guid, string>(JsonStringReaderWriter.Instance, new ValueConverter<Guid, string>(v => v.ToString("D"), v => new Guid(v), null)), null);
             // A BrainId still at the all-zero sentinel counts as not set. With no value generation
             // configured, it is saved as the zero text unless the caller assigns a real id first.
@@ -103,7 +103,7 @@ namespace WelreLio.Client.Data.BrainDbContextModel
                 fieldInfo: typeof(WelreLio.Core.Model.SyncEntityBase).GetField("<SyncReceivedId>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly),
                 propertyAccessMode: PropertyAccessMode.PreferField,
                 nullable: true,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
             // The converter only handles non-null Guids. A null SyncReceivedId is written as SQL
             // NULL and never passes through ToString. The Guid? comparer treats two nulls as equal
             // and null as different from any value.
@@ -118,7 +118,7 @@ namespace WelreLio.Client.Data.BrainDbContextModel
                 fieldInfo: typeof(WelreLio.Core.Model.SyncEntityBase).GetField("<SyncSentId>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly),
                 propertyAccessMode: PropertyAccessMode.PreferField,
                 nullable: true,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
             syncFullId.TypeMapping = SqliteStringTypeMapping.Default.Clone(new RelationalTypeMappingInfo(null, null, null, null, false, null, 36, null, null, null, null), null, new ValueConverter<Guid, string>(v => v.ToString("D"), v => new Guid(v), null), new ValueComparer<Guid?>((v1, v2) => v1.HasValue && v2.HasValue && v1.GetValueOrDefault() == v2.GetValueOrDefault() || !v1.HasValue && !v2.HasValue, v => v.HasValue ? ((Guid)v).GetHashCode() : 0, v => v.HasValue ? (Guid?)v.GetValueOrDefault() : (Guid?)null), new ValueComparer<Guid?>((v1, v2) => v1.HasValue && v2.HasValue && v1.GetValueOrDefault() == v2.GetValueOrDefault() || !v1.HasValue && !v2.HasValue, v => v.HasValue ? ((Guid)v).GetHashCode() : 0, v => v.HasValue ? (Guid?)v.GetValueOrDefault() : (Guid?)null), new ValueComparer<string>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v), null, new JsonConvertedValueReaderWriter<Guid, string>(JsonStringReaderWriter.Instance, new ValueConverter<Guid, string>(v => v.ToString("D"), v => new Guid(v), null)), null);
             syncFullId.AddAnnotation("Relational:ColumnName", "SyncSentId");
 

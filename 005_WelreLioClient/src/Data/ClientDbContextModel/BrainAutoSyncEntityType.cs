@@ -20,7 +20,7 @@ namespace WelreLio.Client.Data.ClientDbContextModel
                 valueGenerated: Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.OnAdd,
                 beforeSaveBehavior: Microsoft.EntityFrameworkCore.Metadata.PropertySaveBehavior.Save,
                 afterSaveBehavior: Microsoft.EntityFrameworkCore.Metadata.PropertySaveBehavior.Throw,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
 
             // Ids are stored as "D" text: 32 hex digits plus 4 hyphens gives the 36-character
             // size. Rows are matched on this text, so changing the format would stop existing rows
@@ -54,7 +54,7 @@ namespace WelreLio.Client.Data.ClientDbContextModel
                 valueGenerated: Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.Never,
                 beforeSaveBehavior: Microsoft.EntityFrameworkCore.Metadata.PropertySaveBehavior.Save,
                 afterSaveBehavior: Microsoft.EntityFrameworkCore.Metadata.PropertySaveBehavior.Save,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
 
             brainId.TypeMapping = global::Microsoft.EntityFrameworkCore.Sqlite.Storage.Internal.SqliteStringTypeMapping.Default.Clone(mappingInfo: new Microsoft.EntityFrameworkCore.Storage.RelationalTypeMappingInfo(size: 36), converter: new Microsoft.EntityFrameworkCore.Storage.ValueConversion.ValueConverter<global::System.Guid, string>(v => v.ToString("D"), v => new global::System.Guid(v), null), comparer: new Microsoft.EntityFrameworkCore.ChangeTracking.ValueComparer<global::System.Guid>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v), keyComparer: new Microsoft.EntityFrameworkCore.ChangeTracking.ValueComparer<global::System.Guid>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v), providerValueComparer: new Microsoft.EntityFrameworkCore.ChangeTracking.ValueComparer<string>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v), jsonValueReaderWriter: new Microsoft.EntityFrameworkCore.Storage.Json.JsonConvertedValueReaderWriter<global::System.Guid, string>(Microsoft.EntityFrameworkCore.Storage.Json.JsonStringReaderWriter.Instance, new Microsoft.EntityFrameworkCore.Storage.ValueConversion.ValueConverter<global::System.Guid, string>(v => v.ToString("D"), v => new global::System.Guid(v), null)));
             // The sentinel must match the text form written by the converter above, or the default
@@ -70,7 +70,7 @@ namespace WelreLio.Client.Data.ClientDbContextModel
                 valueGenerated: Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.Never,
                 beforeSaveBehavior: Microsoft.EntityFrameworkCore.Metadata.PropertySaveBehavior.Save,
                 afterSaveBehavior: Microsoft.EntityFrameworkCore.Metadata.PropertySaveBehavior.Save,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
 
             userId.TypeMapping = global::Microsoft.EntityFrameworkCore.Sqlite.Storage.Internal.SqliteStringTypeMapping.Default.Clone(mappingInfo: new Microsoft.EntityFrameworkCore.Storage.RelationalTypeMappingInfo(size: 36), converter: new Microsoft.EntityFrameworkCore.Storage.ValueConversion.ValueConverter<global::System.Guid, string>(v => v.ToString("D"), v => new global::System.Guid(v), null), comparer: new Microsoft.EntityFrameworkCore.ChangeTracking.ValueComparer<global::System.Guid>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v), keyComparer: new Microsoft.EntityFrameworkCore.ChangeTracking.ValueComparer<global::System.Guid>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v), providerValueComparer: new Microsoft.EntityFrameworkCore.ChangeTracking.ValueComparer<string>((v1, v2) => v1 == v2, v => v.GetHashCode(), v => v), jsonValueReaderWriter: new Microsoft.EntityFrameworkCore.Storage.Json.JsonConvertedValueReaderWriter<global::System.Guid, string>(Microsoft.EntityFrameworkCore.Storage.Json.JsonStringReaderWriter.Instance, new Microsoft.EntityFrameworkCore.Storage.ValueConversion.ValueConverter<global::System.Guid, string>(v => v.ToString("D"), v => new global::System.Guid(v), null)));
             userId.SetSentinelFromProviderValue("00000000-0000-0000-0000-000000000000");

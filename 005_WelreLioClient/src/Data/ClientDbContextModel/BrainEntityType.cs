@@ -40,7 +40,7 @@ namespace WelreLio.Client.Data.ClientDbContextModel
                 valueGenerated: ValueGenerated.OnAdd,
                 beforeSaveBehavior: PropertySaveBehavior.Save,
                 afterSaveBehavior: PropertySaveBehavior.Throw,
-                providerClrType: typeof(string));
+                providerPropertyType: typeof(string));
             id.TypeMapping = SqliteStringTypeMapping.Default.Clone(new RelationalTypeMappingInfo(size: 36), null, new ValueConverter<Guid, string>(v => v.ToString("D"), v => new Guid(v)), new ValueComparer<Guid>(
                     (v1, v2) => v1 == v2,
                     v => v.GetHashCode(),

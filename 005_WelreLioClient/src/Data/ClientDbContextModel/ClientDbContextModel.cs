@@ -1,6 +1,6 @@
 namespace WelreLio.Client.Data.ClientDbContextModel
 {
-    using ClientDataConnection;
+    using static WelreLio.Client.Data.ClientDataConnection;
     using Microsoft.EntityFrameworkCore.Metadata.Internal;
     using Microsoft.EntityFrameworkCore.Infrastructure;
     using Microsoft.EntityFrameworkCore.Metadata;
@@ -11,8 +11,6 @@ namespace WelreLio.Client.Data.ClientDbContextModel
     using Microsoft.EntityFrameworkCore.Storage;
     using Microsoft.EntityFrameworkCore.Storage.Json;
     using WelreLio.Client.Model;
-    using WelreLio.Data.Common;
-    using WelreLio.Data.Common.Migrations;
     using global::Microsoft.EntityFrameworkCore;
     using global::System;
     using global::System.Collections.Generic;

@@ -1,7 +1,6 @@
 using WelreLio.Core.Data;
 using WelreLio.Core;
 using WelreLio.Core.Model;
-using WelreLio.Core.Reporting;
 using WelreLio.Sys.Logging;
 
 namespace WelreLio.Client.DataIntegrity.Tasks;

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using WelreLio.Core.Base;
 
 namespace WelreLio.Core.Model.Transient;
 

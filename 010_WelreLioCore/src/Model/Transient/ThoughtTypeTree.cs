@@ -1,8 +1,6 @@
 namespace WelreLio.Core.Model.Transient
 {
     using System;
-    using Extensions;
-    using Core.Serialization;
 
     /// <summary>
     /// In memory representation of a Type Tree structure

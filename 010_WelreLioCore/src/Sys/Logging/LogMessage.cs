@@ -15,3 +15,8 @@ public sealed class LogMessage
 
     public override string ToString() => Text;
 }
+
+public static class LogMessageExtensions
+{
+    public static LogMessage AsLogMessage(this string text) => LogMessage.Create(text);
+}

@@ -24,7 +24,7 @@ partial class VerticalTabBarWidget
   [Parameter] public EventCallback<TabFloatInfo> OnTabDropped { get; set; }
   [Parameter] public EventCallback<TabFloatInfo> OnTabDragged { get; set; }
 
-  private string _id = Guid.NewGuid().ToString();
+  protected string _id = Guid.NewGuid().ToString();
   private DotNetObjectReference<VerticalTabBarWidget>? _objRef;
   private bool _isClearTransformsPending;
   private bool _tabsReorderedDuringDrag;

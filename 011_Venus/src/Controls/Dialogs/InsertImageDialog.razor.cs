@@ -1,10 +1,8 @@
 using Keza.View;
-using Keza.View.Input;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using WelreLio.Sys;
-using Venus.Integrations;
 
 namespace Venus.Controls.Dialogs;
 

@@ -2,7 +2,6 @@ using Keza.View;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using Venus.Integrations;
 
 namespace Venus.Controls.Dialogs;
 

@@ -1,13 +1,11 @@
 using Keza.View;
-using Keza.View.Elements;
-using Keza.View.Input;
+using Ixlerio.View;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using WelreLio.Core;
 using WelreLio.Sys;
-using Venus.Integrations;
 
 namespace Venus.Controls.Dialogs;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Venus.CommandManager;
-using Venus.Controls.Commands;
 using Venus.Model;
 
 namespace Venus.Controls.Menu;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using CSharpMath;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 using Venus;
@@ -832,7 +831,7 @@ namespace Venus.Controls.Menu
                         bool hasSubmenu = item.SubItems != null && !item.SubItems.IsEmpty();
 
                         var menuItem = new MenuItem(
-                            hasSubmenu ? MenuItem.MenuItemType.SUB_MENU : MenuItem.MenuItemType.MENU_ITEM,
+                            hasSubmenu ? MenuItem.MenuItemType.Submenu : MenuItem.MenuItemType.Command,
                             "",
                             command,
                             customRenderFragment != null ? null : OnMenuItemClickedAsync,
@@ -914,7 +913,7 @@ namespace Venus.Controls.Menu
             // one, it only names the modifier key for the platform.
             if (!isNoticeShowingDueToHardwareKey)
             {
-                return Localizer.GetWithInlineCode(areAlternativeCommandsShowing ? "Menu.TapDefaultCommandsNotice" : "Menu.TapAlternativeCommandsNotice");
+                return (MarkupString)Localizer.GetWithInlineCode(areAlternativeCommandsShowing ? "Menu.TapDefaultCommandsNotice" : "Menu.TapAlternativeCommandsNotice");
             }
             else
             {
@@ -923,11 +922,11 @@ namespace Venus.Controls.Menu
 
                 if (VenusSession.IsIosUser || VenusSession.IsMacOsUser)
                 {
-                    return Localizer.GetWithInlineCode(areAlternativeCommandsShowing ? "Menu.AppleDefaultCommandsNotice" : "Menu.AppleAlternativeCommandsNotice");
+                    return (MarkupString)Localizer.GetWithInlineCode(areAlternativeCommandsShowing ? "Menu.AppleDefaultCommandsNotice" : "Menu.AppleAlternativeCommandsNotice");
                 }
                 else
                 {
-                    return Localizer.GetWithInlineCode(areAlternativeCommandsShowing ? "Menu.DefaultCommandsNotice" : "Menu.AlternativeCommandsNotice");
+                    return (MarkupString)Localizer.GetWithInlineCode(areAlternativeCommandsShowing ? "Menu.DefaultCommandsNotice" : "Menu.AlternativeCommandsNotice");
                 }
             }
         }

@@ -409,7 +409,7 @@ public class MenuToolbar : ComponentBase, IDisposable
 
                     // The shortcut is looked up by command Id, so fragment-only items always get a
                     // null shortcut.
-                    var menuItem = new MenuItem(isFolder ? MenuItem.MenuItemType.CommandFolder : MenuItem.MenuItemType.Command, "", command, OnMenuItemClickedAsync, customRenderFragment)
+                    var menuItem = new MenuItem(isFolder ? MenuItem.MenuItemType.Submenu : MenuItem.MenuItemType.Command, "", command, OnMenuItemClickedAsync, customRenderFragment)
                     {
                         SubmenuDefinition = isFolder ? menuItemDefinition.SubItems.ToList() : null,
                         Shortcut = GetShortcutForCommand(command?.Id),

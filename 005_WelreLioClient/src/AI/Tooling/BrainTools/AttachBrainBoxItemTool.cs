@@ -3,7 +3,6 @@ using System.Text.Json;
 using WelreLio.Core.AI.Models;
 using WelreLio.Core.Model;
 using WelreLio.Sys.Logging;
-using WelreLio.UI.Shared;
 
 namespace WelreLio.Client.AI.Tooling.BrainTools;
 

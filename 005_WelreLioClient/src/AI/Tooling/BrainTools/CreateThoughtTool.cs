@@ -3,8 +3,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using WelreLio.Core.AI.Models;
-using WelreLio.Core.CQRS.Commands;
-using WelreLio.Core.Helpers;
 using WelreLio.Core.Model;
 using WelreLio.SkiaCommon;
 using SkiaSharp;

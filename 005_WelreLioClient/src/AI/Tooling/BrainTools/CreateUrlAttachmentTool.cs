@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Net;
 using WelreLio.Core.AI.Models;
-using WelreLio.Core.CQRS.Commands;
 using WelreLio.Core.Model;
 using WelreLio.Sys.Logging;
 

@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using WelreLio.Core.AI.Models;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.Extensions;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Sys.Logging;
 

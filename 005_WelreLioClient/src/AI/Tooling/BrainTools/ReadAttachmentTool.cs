@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using WelreLio.Core.AI.Models;
-using WelreLio.Core.Interfaces;
 using WelreLio.Core.Model;
 using WelreLio.Core.Response;
 using WelreLio.Sys;

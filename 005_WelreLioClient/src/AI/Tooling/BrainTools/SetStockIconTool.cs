@@ -1,8 +1,6 @@
-using KezaCore.Application;
 using System.Text;
 using System.Text.Json;
 using System.Linq;
-using WelreLio.Client.AI.Models;
 using WelreLio.Core.AI.Models;
 using WelreLio.Core.Model;
 using WelreLio.Sys.Logging;

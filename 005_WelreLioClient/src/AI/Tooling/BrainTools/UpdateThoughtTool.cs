@@ -3,7 +3,6 @@ namespace WelreLio.Client.AI.Tooling.BrainTools;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Net;
-using CalsaVia.AI.Tools;
 using Core.AI.Models;
 using Core.Model;
 using Core.Response;

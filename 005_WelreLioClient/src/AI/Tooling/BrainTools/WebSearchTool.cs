@@ -1,7 +1,6 @@
 namespace WelreLio.Client.AI.Tooling.BrainTools;
 
 using System.Text.Json;
-using CalsaVia.AI.Tools;
 using Core.AI.Models;
 
 /// <summary>

@@ -1,7 +1,7 @@
 using System.Text.Json;
 using WelreLio.Core.AI.Models;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.Attachment;
+using static WelreLio.Core.Model.Attachment;
 using WelreLio.Core.Response;
 using WelreLio.Sys.Logging;
 

@@ -6,7 +6,6 @@ using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
-using WelreLio.Sys.Time;
 
 namespace WelreLio.Graphics.Imaging
 {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
-using WelreLio.Sys.Time;
 
 namespace WelreLio.Graphics.Imaging
 {

@@ -132,6 +132,13 @@ namespace WelreLio.Graphics.Primitives
             return new PathData() { PathCommands = commands, Bounds = RectangleF.FromLTRB(left, top, right, bottom) };
         }
 
+        /// <summary>
+        /// One step of a path: move, line, curve or arc.
+        /// </summary>
+        public interface IPathCommand
+        {
+        }
+
         public class MoveToCommand : IPathCommand
         {
             public PointF Point { get; private set; }

@@ -1,4 +1,5 @@
 using System;
+using WelreLio.Graphics.Interactions;
 using WelreLio.Sys.Logging;
 
 namespace WelreLio.Graphics.Primitives

@@ -1,0 +1,36 @@
+using System.ComponentModel.DataAnnotations.Schema;
+using System.Runtime.Serialization;
+using Microsoft.EntityFrameworkCore;
+using WelreLio.Sys;
+
+namespace WelreLio.Core.Model;
+
+/// <summary>
+/// One setting of a brain, stored as text. Its id follows from the brain and the key, so each
+/// brain has at most one setting per key.
+/// </summary>
+[DataContract]
+[Table("BrainSettings")]
+public class BrainSetting : SyncEntityBase
+{
+    [DataMember(Name = "Value")]
+    [Column("Value")]
+    public string Value { get; set; }
+
+    public static Guid GetId(Guid brainId, BrainSettingKey key) => GuidUtility.Create(brainId, key.AsInt().ToString());
+
+    public static BrainSetting CreateNew(Guid brainId, BrainSettingKey key)
+    {
+        var now = DateTime.UtcNow;
+        return new BrainSetting
+        {
+            Id = GetId(brainId, key),
+            BrainId = brainId,
+            CreationDateTime = now,
+            ModificationDateTime = now,
+        };
+    }
+
+    public static void BuildModel(bool isSqlite, ModelBuilder modelBuilder) =>
+        BuildModel(isSqlite, modelBuilder.Entity<BrainSetting>());
+}
