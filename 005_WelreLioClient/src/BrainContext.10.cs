@@ -319,7 +319,7 @@ namespace WelreLio.Client
                 }
 
                 // Need to switch to a bona fide thought in case it was changed or deleted
-                var currThoughtChange = evictor.Thoughts.Any(t => t.Id == currThought.Id) && evictor.Reason == DataChangeReason.Forget;
+                var currThoughtChange = evictor.Thoughts.Any(t => t.Id == currThought.Id) && evictor.Reason == DataChangeReason.ForgetThoughts;
                 // Deletion is checked before forgetting, so a thought that is both deleted and
                 // forgotten goes through the deletion path.
                 if (evictor.Thoughts.Any(t => t.Delete && currThought.Id == t.Id))
@@ -349,7 +349,7 @@ namespace WelreLio.Client
                         }
                     }
 
-                    await ActivateThoughtAsync(nextThoughtId ?? Brain.HomeThoughtId, goBack: true);
+                    await ActivateThoughtAsync(nextThoughtId ?? Brain.HomeThoughtId, trackHistory: false);
                 }
                 else if (currThoughtChange && !IncludeForgottenThoughts)
                 {
@@ -373,13 +373,13 @@ namespace WelreLio.Client
                         }
                     }
 
-                    await ActivateThoughtAsync(nextThoughtId ?? Brain.HomeThoughtId, goBack: true);
+                    await ActivateThoughtAsync(nextThoughtId ?? Brain.HomeThoughtId, trackHistory: false);
                 }
                 else
                 {
                     // The cache is bypassed so the graph shows the new state. If this load fails,
                     // CurrentThoughtGraph keeps the old graph.
-                    var currentThoughtGraph = await GetThoughtGraphAsync(currThought.Id, bypassCache: true);
+                    var currentThoughtGraph = await GetThoughtGraphAsync(currThought.Id);
                     if (currentThoughtGraph.IsSuccess())
                     {
                         CurrentThoughtGraph = currentThoughtGraph.Data!;
@@ -393,11 +393,11 @@ namespace WelreLio.Client
                         && currentThoughtGraph.IsSuccess()
                         && !lastThoughtGraph.HasSameAttachments(currentThoughtGraph.Data!))
                     {
-                        evictor.WithContentRefresh(currThought.Id, isCrudEvict: false);
+                        evictor.WithContentRefresh(currThought.Id, isNotesOnlyChange: false);
                     }
                 }
 
-                await this.SwitchToDynamicWallpaperIfNeededAsync();
+                await this.SwitchToDynamicWallpaperIfNeededAsync(false);
             }
         }
 
@@ -444,22 +444,22 @@ namespace WelreLio.Client
                 calendarEventUpdateRequests = urr.CalendarEventUpdateRequests.Where(t => t.IsForRedo);
             }
 
-            foreach (var t in thoughtUpdateRequests.Where(t => t.UpdateRequestType == ThoughtUpdateRequestType.UpdateAndRemoveIcon))
+            foreach (var t in thoughtUpdateRequests.Where(t => t.UpdateRequestType == ThoughtUpdateRequestType.IconUpdate))
             {
                 // Cached icon images are removed before listeners are notified, so a redraw loads
                 // the changed icon again.
                 RemoveImageFromCache(await GetThoughtIconPathAsync(t.EntityId));
             }
 
-            if (thoughtUpdateRequests.Any(t => t.UpdateRequestType == ThoughtUpdateRequestType.Delete))
+            if (thoughtUpdateRequests.Any(t => t.UpdateRequestType == ThoughtUpdateRequestType.EvictionWithDelete))
             {
-                evictor.WithDeletedThoughts(thoughtUpdateRequests.Where(t => t.UpdateRequestType == ThoughtUpdateRequestType.Delete).Select(t => t.EntityId).ToArray());
+                evictor.WithDeletedThoughts(thoughtUpdateRequests.Where(t => t.UpdateRequestType == ThoughtUpdateRequestType.EvictionWithDelete).Select(t => t.EntityId).ToArray());
                 evict = true;
             }
 
-            if (thoughtUpdateRequests.Any(t => t.UpdateRequestType == ThoughtUpdateRequestType.Create || t.UpdateRequestType == ThoughtUpdateRequestType.UpdateAndRemoveIcon))
+            if (thoughtUpdateRequests.Any(t => t.UpdateRequestType == ThoughtUpdateRequestType.Create || t.UpdateRequestType == ThoughtUpdateRequestType.IconUpdate))
             {
-                evictor.WithThoughts(thoughtUpdateRequests.Where(t => t.UpdateRequestType == ThoughtUpdateRequestType.Create || t.UpdateRequestType == ThoughtUpdateRequestType.UpdateAndRemoveIcon).Select(t => t.EntityId).ToArray());
+                evictor.WithThoughts(thoughtUpdateRequests.Where(t => t.UpdateRequestType == ThoughtUpdateRequestType.Create || t.UpdateRequestType == ThoughtUpdateRequestType.IconUpdate).Select(t => t.EntityId).ToArray());
                 evict = true;
             }
 
@@ -475,15 +475,15 @@ namespace WelreLio.Client
                 evict = true;
             }
 
-            if (calendarEventUpdateRequests.Any(t => t.UpdateRequestType == CalendarEventUpdateRequestType.Delete))
+            if (calendarEventUpdateRequests.Any(t => t.UpdateRequestType == CalendarEventUpdateRequestType.EvictionWithDelete))
             {
-                evictor.WithDeletedCalendarEvents(calendarEventUpdateRequests.Where(e => e.UpdateRequestType == CalendarEventUpdateRequestType.Delete).Select(e => e.EntityId).ToArray());
+                evictor.WithDeletedCalendarEvents(calendarEventUpdateRequests.Where(e => e.UpdateRequestType == CalendarEventUpdateRequestType.EvictionWithDelete).Select(e => e.EntityId).ToArray());
                 evict = true;
             }
 
-            if (calendarEventUpdateRequests.Any(t => t.UpdateRequestType == CalendarEventUpdateRequestType.Create))
+            if (calendarEventUpdateRequests.Any(t => t.UpdateRequestType == CalendarEventUpdateRequestType.Eviction))
             {
-                evictor.WithCalendarEvents(calendarEventUpdateRequests.Where(e => e.UpdateRequestType == CalendarEventUpdateRequestType.Create).Select(e => e.EntityId).ToArray());
+                evictor.WithCalendarEvents(calendarEventUpdateRequests.Where(e => e.UpdateRequestType == CalendarEventUpdateRequestType.Eviction).Select(e => e.EntityId).ToArray());
                 evict = true;
             }
 

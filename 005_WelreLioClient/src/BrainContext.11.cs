@@ -202,7 +202,7 @@ namespace WelreLio.Client
             DateTime startTime, DateTime endTime, ReportTimeFilterType timeFilterType)
         {
             // Only needed for the ByCalendarEvent filter
-            if (timeFilterType != ReportTimeFilterType.ByCalendarEvent)
+            if (timeFilterType != ReportTimeFilterType.Event)
                 return null;
 
             // ce.SourceId.Value throws if a thought-sourced calendar event has no SourceId, so
@@ -255,7 +255,7 @@ namespace WelreLio.Client
         {
             // olderThanFilter is left at its default here, so only the lower time bound applies.
             return await BrainLogicConnector.GetMostRecentlyModifiedThoughtIdsFromLogAsync(
-                Brain.Id, count, newerThanFilter: newerThan, includeForgottenThoughts: IncludeForgottenThoughts, excludePrivateThoughts: ShouldHidePrivateThoughts);
+                Brain.Id, count, newerThan: newerThan, olderThan: null, includeForgottenThoughts: IncludeForgottenThoughts, shouldHidePrivateThoughts: ShouldHidePrivateThoughts);
         }
 
         /// <summary>
@@ -265,7 +265,7 @@ namespace WelreLio.Client
         {
             // The newer bound is passed as null, so only the upper time bound applies.
             return await BrainLogicConnector.GetMostRecentlyModifiedThoughtIdsFromLogAsync(
-                Brain.Id, count, newerThanFilter: null, includeForgottenThoughts: IncludeForgottenThoughts, excludePrivateThoughts: ShouldHidePrivateThoughts, olderThanFilter: olderThan);
+                Brain.Id, count, newerThan: null, olderThan: olderThan, includeForgottenThoughts: IncludeForgottenThoughts, shouldHidePrivateThoughts: ShouldHidePrivateThoughts);
         }
 
         /// <summary>
@@ -470,7 +470,7 @@ namespace WelreLio.Client
             if(ShouldHidePrivateThoughts)
             {
                 var notification = Notification.CreateBrainContextNotification(
-                    Localization.GetText("Message.PrivateThoughtsHidden"), ContextId, Notification.DurationType.Fade);
+                    Localization.GetText("Message.PrivateThoughtsHidden"), ContextId, Notification.DurationType.Short);
                 notificationManager.BroadcastNotification(notification);
             }
         }

@@ -100,7 +100,7 @@ public abstract partial class BrainContext : IDisposable
         // user's account key.
         var thoughtGroups = new ThoughtClipboardBundle
         {
-            SourceAccessContext = new AccessContext(Brain.UserId, Brain.AccessContext.AccountKey, sourceBrainId, sourceBrainId.ToString(), AccessType.Write, true)
+            SourceAccessContext = new AccessContext(Brain.UserId, Brain.AccessContext.AccountKey, sourceBrainId, sourceBrainId.ToString(), AccessType.Writer, true)
         };
 
         using var thoughtsReader = await syncDataStore.GetReaderAsync(jobId, SyncDataType.ThoughtsClipboard, "thoughts.json");

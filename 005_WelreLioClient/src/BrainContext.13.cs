@@ -47,12 +47,12 @@ namespace WelreLio.Client
                 // Only folder-link attachments get directories. External folder links are created
                 // in one call with all parents, while internal ones go through the level-by-level
                 // helper.
-                if (attachment.Type == AttachmentType.ExternalFolderLink || attachment.Type == AttachmentType.InternalFolderLink)
+                if (attachment.Type == AttachmentType.ExternalDirectory || attachment.Type == AttachmentType.InternalFolderLink)
                 {
                     //get attachment's directory
                     var attachmentsDirectoryPath = BrainFilePathResolver.ResolveAttachmentsDirectory(source.Id);
                     //create subdirectory 
-                    if (attachment.Type == AttachmentType.ExternalFolderLink)
+                    if (attachment.Type == AttachmentType.ExternalDirectory)
                         Directory.CreateDirectory(Path.Combine(attachmentsDirectoryPath, attachment.Location));
                     else
                         CreateSubDirectoryIfNotExists(attachmentsDirectoryPath, attachment.Location);

@@ -209,7 +209,7 @@ namespace WelreLio.Client
 
             var contentSourceType = await GetEntityTypeAsync(sourceId);
             var notesAttachment = await GetNotesAttachmentAsync(sourceId, contentSourceType);
-            if (notesAttachment != null && notesAttachment.NoteType == Core.Model.NoteType.Markdown)
+            if (notesAttachment != null && notesAttachment.NoteType == Core.Model.NoteType.MarkdownText)
             {
                 NotesResponse response = await GetNotesAsync(sourceId, contentSourceType);
                 if (response.IsSuccess() && response.Notes != "")
@@ -221,7 +221,7 @@ namespace WelreLio.Client
                         notes = revised;
                         if (wasModified)
                         {
-                            await SaveNotesAsync(sourceId, contentSourceType, notes, false, Core.Model.NoteType.Markdown);
+                            await SaveNotesAsync(sourceId, contentSourceType, notes, false, Core.Model.NoteType.MarkdownText);
                         }
                     }
                 }
@@ -449,7 +449,7 @@ namespace WelreLio.Client
 
             var contentSourceType = await GetEntityTypeAsync(sourceId);
             var notesAttachment = await GetNotesAttachmentAsync(sourceId, contentSourceType);
-            if (notesAttachment != null && notesAttachment.NoteType == Core.Model.NoteType.Markdown)
+            if (notesAttachment != null && notesAttachment.NoteType == Core.Model.NoteType.MarkdownText)
             {
                 NotesResponse response = await GetNotesAsync(sourceId, contentSourceType);
                 if (response.IsSuccess() && response.Notes != "")
@@ -461,7 +461,7 @@ namespace WelreLio.Client
                         notes = revised;
                         if (wasModified)
                         {
-                            await SaveNotesAsync(sourceId, contentSourceType, notes, false, Core.Model.NoteType.Markdown);
+                            await SaveNotesAsync(sourceId, contentSourceType, notes, false, Core.Model.NoteType.MarkdownText);
                         }
                     }
                 }
@@ -516,7 +516,7 @@ namespace WelreLio.Client
             string markdownToLoad = "";
             DateTime lastModified = DateTime.MinValue;
 
-            string notesFileName = FileManager.GetNotesFileName(Core.Model.NoteType.Markdown);
+            string notesFileName = FileManager.GetNotesFileName(Core.Model.NoteType.MarkdownText);
 
             if (cts != null)
             {
@@ -547,16 +547,16 @@ namespace WelreLio.Client
 
                     Core.Model.NoteType noteType = notesResponse.NoteType;
                     // Fallback to HTML if notes are actually in an unknown (old) format.
-                    if (noteType == Core.Model.NoteType.Unknown)
+                    if (noteType == Core.Model.NoteType.Undefined)
                     {
-                        noteType = Core.Model.NoteType.Html;
+                        noteType = Core.Model.NoteType.RichNoteWithParagraphGaps;
                     }
 
-                    if (noteType == Core.Model.NoteType.PartialHtml || noteType == Core.Model.NoteType.Html)
+                    if (noteType == Core.Model.NoteType.RichNoteWithNoParagraphGaps || noteType == Core.Model.NoteType.RichNoteWithParagraphGaps)
                     {
-                        markdownToLoad = HtmlConverter.ConvertToMarkdown(notesResponse.Notes, (noteType == Core.Model.NoteType.PartialHtml), true /*plainTextAsWWW*/, false);
+                        markdownToLoad = HtmlConverter.ConvertToMarkdown(notesResponse.Notes, (noteType == Core.Model.NoteType.RichNoteWithNoParagraphGaps), true /*plainTextAsWWW*/, false);
                     }
-                    else if (noteType == Core.Model.NoteType.Markdown)
+                    else if (noteType == Core.Model.NoteType.MarkdownText)
                     {
                         markdownToLoad = notesResponse.Notes;
                         var (wasRepaired, repairedMarkdown) = RepairMangledImageLinks(markdownToLoad);
@@ -565,7 +565,7 @@ namespace WelreLio.Client
                         {
                             if (wasRepaired)
                             {
-                                await SaveNotesAsync(contentSourceId, contentSourceType, markdownToLoad, false, Core.Model.NoteType.Markdown, registerUndo: false);
+                                await SaveNotesAsync(contentSourceId, contentSourceType, markdownToLoad, false, Core.Model.NoteType.MarkdownText, registerUndo: false);
                             }
 
                             await RegisterOrphanedMarkdownImagesAsync(contentSourceId, contentSourceType, markdownToLoad);

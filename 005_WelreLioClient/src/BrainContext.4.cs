@@ -27,7 +27,7 @@ public abstract partial class BrainContext : IDisposable
     {
         using var diagnosticScope = BeginOperation("AttachExternalUrlPathAsync");
         var response = await BrainLogicConnector.AttachExternalPathAsync(BrainId, entityType, thoughtId, title, url,
-            BasicAttachmentType.About, false, ignoreExisting, UrlUpdateType.No_Url_Update);
+            BasicAttachmentType.About, false, ignoreExisting, UrlUpdateType.FaviconOnly);
         if (response.IsSuccess() && response.Data.CreatedAttachment != null)
         {
             return AttachmentsResponse.CreateSuccess(response.Data.CreatedAttachment);
@@ -45,7 +45,7 @@ public abstract partial class BrainContext : IDisposable
     {
         using var diagnosticScope = BeginOperation("AttachExternalUrlPathAndGetAttachPathResponseAsync");
         var response = await BrainLogicConnector.AttachExternalPathAsync(BrainId, entityType, thoughtId, title, url,
-            BasicAttachmentType.About, false, ignoreExisting, UrlUpdateType.No_Url_Update);
+            BasicAttachmentType.About, false, ignoreExisting, UrlUpdateType.FaviconOnly);
 
         // The raw connector response is returned, but it is marked as an error when the path
         // already exists on the source or in welrelio. Callers can still read Data to see which of
@@ -211,7 +211,7 @@ public abstract partial class BrainContext : IDisposable
     public async Task<Attachment[]> GetReportsListAsync()
     {
         using var diagnosticScope = BeginOperation("GetReportsListAsync");
-        var response = await GetTopLevelAttachmentsAsync(BrainId, Attachment.EntityType.Links, false);
+        var response = await GetTopLevelAttachmentsAsync(BrainId, Attachment.EntityType.Link, false);
         if (response.HasErrors())
         {
             logger.Warn(LogMessage.Create($"GetReportsListAsync failed for brainId {BrainId}: {string.Join(", ", response.Errors)}"));
@@ -220,20 +220,20 @@ public abstract partial class BrainContext : IDisposable
 
         // Reports and Vulcan reports are both top-level Links attachments and are told apart only
         // by Type. A fetch error is logged and gives an empty array.
-        return response.Item.Where(a => a.Type == AttachmentType.Report).ToArray();
+        return response.Item.Where(a => a.Type == AttachmentType.SavedReport).ToArray();
     }
 
     public async Task<Attachment[]> GetVulcanReportsListAsync()
     {
         using var diagnosticScope = BeginOperation("GetVulcanReportsListAsync");
-        var response = await GetTopLevelAttachmentsAsync(BrainId, Attachment.EntityType.Links, false);
+        var response = await GetTopLevelAttachmentsAsync(BrainId, Attachment.EntityType.Link, false);
         if (response.HasErrors())
         {
             logger.Warn(LogMessage.Create($"GetVulcanReportsListAsync failed for brainId {BrainId}: {string.Join(", ", response.Errors)}"));
             return Array.Empty<Attachment>();
         }
 
-        return response.Item.Where(a => a.Type == AttachmentType.VulcanReport).ToArray();
+        return response.Item.Where(a => a.Type == AttachmentType.VulcanSavedReport).ToArray();
     }
 
 
@@ -250,21 +250,21 @@ public abstract partial class BrainContext : IDisposable
         }
 
         var fi = new FileInfo(tempReportFile);
-        var attachment = new Attachment(Brain.Id, BrainId, Attachment.EntityType.Links, report.Name, "",
+        var attachment = new Attachment(Brain.Id, BrainId, Attachment.EntityType.Link, report.Name, "",
             fi.Length, fi.LastWriteTimeUtc,
-            isVulcanReport ? AttachmentType.VulcanReport : AttachmentType.Report);
+            isVulcanReport ? AttachmentType.VulcanSavedReport : AttachmentType.SavedReport);
         // The storage location comes from the attachment's new Id, so each saved report has its
         // own location.
         attachment.Location = "report_" + attachment.Id;
         await using (var sourceFileStream = File.OpenRead(tempReportFile))
         {
             var response = await BrainLogicConnector.CreateAttachmentAsync(Brain.Id, attachment, true,
-                AttachmentDisposition.Move, sourceFileStream, tempReportFile);
+                AttachmentDisposition.InternalAndRemoveSource, sourceFileStream, tempReportFile);
             if (response.IsSuccess())
             {
                 notificationManager.BroadcastNotification(
                     Core.Notification.CreateBrainNotification(Localization.GetText("Report.SaveConfirmation"), BrainId,
-                        Brain.UserId, Core.Notification.DurationType.Ten_Seconds,
+                        Brain.UserId, Core.Notification.DurationType.Short,
                         NotificationProgressIndicator.None));
 
                 // On success, only the first returned attachment is used, and a confirmation

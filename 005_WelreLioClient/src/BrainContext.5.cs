@@ -246,7 +246,7 @@ public abstract partial class BrainContext : IDisposable {
             return await this.BrainLogicConnector.UpdateAttachmentAsync(this.Brain.Id, sourceId, sourceType, attachmentToModify, stream, attachment.CreationDateTime, attachment.ModificationDateTime, attachment.FileModificationDateTime, false);
         }
 
-        var attachmentToInsert = new Core.Model.Attachment(this.BrainId, sourceId, sourceType, randomFilename, randomFilename, stream.Length, attachment.FileModificationDateTime, AttachmentType.AttachmentsText);
+        var attachmentToInsert = new Core.Model.Attachment(this.BrainId, sourceId, sourceType, randomFilename, randomFilename, stream.Length, attachment.FileModificationDateTime, AttachmentType.HiddenAttachmentsText);
 
         return await this.BrainLogicConnector.CreateAttachmentAsync(this.Brain.Id, attachmentToInsert, false, AttachmentDisposition.Hidden, stream);
     }
@@ -308,7 +308,7 @@ public abstract partial class BrainContext : IDisposable {
             var attachmentsToCreate = new List<(Core.Model.Attachment attachment, AttachmentDisposition attachmentDisposition, Stream fileStream, string linkedAttachmentsFilename)>();
             foreach (var item in itemsToCreate) {
                 var randomFilename = item.attachment.Id + ".txt";
-                var attachmentToInsert = new Core.Model.Attachment(this.BrainId, item.sourceId, item.sourceType, randomFilename, randomFilename, item.stream.Length, item.attachment.FileModificationDateTime, AttachmentType.AttachmentsText);
+                var attachmentToInsert = new Core.Model.Attachment(this.BrainId, item.sourceId, item.sourceType, randomFilename, randomFilename, item.stream.Length, item.attachment.FileModificationDateTime, AttachmentType.HiddenAttachmentsText);
                 attachmentsToCreate.Add((attachmentToInsert, AttachmentDisposition.Hidden, item.stream, ""));
             }
             

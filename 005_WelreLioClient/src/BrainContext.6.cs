@@ -293,7 +293,7 @@ public abstract partial class BrainContext : IDisposable
 
         // Markdown means a File, Note or Markdown type whose location ends in ".md", ignoring
         // case; other types never count even with that extension.
-        if (attachment.Type is AttachmentType.File or AttachmentType.Note or AttachmentType.Markdown)
+        if (attachment.Type is AttachmentType.InternalFile or AttachmentType.NotesV9 or AttachmentType.Markdown)
         {
             return (attachment.Location ?? string.Empty).EndsWith(".md", StringComparison.InvariantCultureIgnoreCase);
         }
@@ -304,7 +304,7 @@ public abstract partial class BrainContext : IDisposable
     public async Task<GenericResponse<List<Attachment>>> GetTopLevelAttachmentsAsync(
         Guid sourceId,
         Attachment.EntityType sourceType,
-        bool includeNotesAndAssetAttachments
+        bool includeNotesAndAssetAttachments = false
         )
     {
         using var scope = BeginOperation(nameof(GetTopLevelAttachmentsAsync));
@@ -686,7 +686,7 @@ public abstract partial class BrainContext : IDisposable
         if (response.HasErrors())
         {
             logger.Warn(LogMessage.Create(
-                message: $"GetAttachmentsForDisplayAsync failed for sourceId {sourceId}: {string.Join(", ", response.Errors)}"), 3981);
+                $"GetAttachmentsForDisplayAsync failed for sourceId {sourceId}: {string.Join(", ", response.Errors)}"), 3981);
             return [];
         }
 

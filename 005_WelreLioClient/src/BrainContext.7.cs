@@ -151,7 +151,7 @@ namespace WelreLio.Client {
 						var link = linkResponse.Link;
 						var attachmentSourceInfo = new AttachmentSourceInfo(link.Id, Attachment.EntityType.Link, LayoutType.Normal);
 						// To link... ;-)
-						await ActivateThoughtAsync(link.ThoughtIdA, attachmentSourceInfo: attachmentSourceInfo);
+						await ActivateThoughtAsync(link.ThoughtIdA, focusHere: attachmentSourceInfo);
 					}
 					var response = AttachmentsResponse.CreateError("Attachment already exists in brain. User asked to navigate to this thought.");
 					response.Data = new AttachmentsResponseData();
@@ -205,7 +205,7 @@ namespace WelreLio.Client {
 
 			// Pause the file watcher
 			using (fileSystemEventProcessor.GetPauseHandle()) {
-				var attachmentType = AttachmentType.File;
+				var attachmentType = AttachmentType.InternalFile;
 
 				var position_ = await BrainLogicConnector.GetMinimumAttachmentPositionAsync(Brain.Id, destinationEntity.Id, destinationEntity.SourceType);
 				var position = position_.Item - 1;
@@ -233,7 +233,7 @@ namespace WelreLio.Client {
 						topAttachments = topAttResp.Item;
 					}
 				}
-				var conflictingAttachment = topAttachments.SingleOrDefault(a => (a.Type == AttachmentType.File || a.Type == AttachmentType.Image) && a.Name.ToLower() == safeAttachmentName.ToLower());
+				var conflictingAttachment = topAttachments.SingleOrDefault(a => (a.Type == AttachmentType.InternalFile || a.Type == AttachmentType.Image) && a.Name.ToLower() == safeAttachmentName.ToLower());
 
 				if (conflictingAttachment != null) {
 					conflictingAttachmentId = conflictingAttachment.Id;
@@ -327,7 +327,7 @@ namespace WelreLio.Client {
 				filteredPaths.Add(path);
 			}
 
-			var urlUpdateType = proposedName != null ? UrlUpdateType.UpdateAttachmentNameIfExists : UrlUpdateType.UpdateSourceNameIfExists;
+			var urlUpdateType = proposedName != null ? UrlUpdateType.FaviconAndAttachmentNameOnly : UrlUpdateType.FaviconAndAttachmentAndThoughtName;
 
 			var attachmentCreationSet = await AttachmentCreationOperationGroup.Create(
 				AlertClientId,
@@ -359,7 +359,7 @@ namespace WelreLio.Client {
 				attachmentConflictResolution,
 				notificationManager,
 				() => new NewThoughtAttachmentDestination(newThoughtParentId),
-				UrlUpdateType.NoUpdate,
+				UrlUpdateType.FaviconOnly,
 				null,
 				ignoreExisting);
 
@@ -377,7 +377,7 @@ namespace WelreLio.Client {
 				attachmentConflictResolution,
 				notificationManager,
 				() => new NewThoughtAttachmentDestination(newThoughtParentId),
-				UrlUpdateType.UpdateAttachmentNameIfExists,
+				UrlUpdateType.FaviconAndAttachmentNameOnly,
 				proposedName,
 				ignoreExisting);
 

@@ -38,7 +38,7 @@ namespace WelreLio.Client
                 }
                 else
                 {
-                    if (operationGroup.Operations.Any(o => o.BasicAttachmentType == BasicAttachmentType.File || o.BasicAttachmentType == BasicAttachmentType.Folder))
+                    if (operationGroup.Operations.Any(o => o.BasicAttachmentType == BasicAttachmentType.File || o.BasicAttachmentType == BasicAttachmentType.Directory))
                     {
                         throw new ProUpgradeNoticeException(ProUpgradeReason.AddLinkBrainLimitReached);
                     }
@@ -90,7 +90,7 @@ namespace WelreLio.Client
                 if (operationGroup.Alerts.Contains(AttachmentOperationAlert.InternalPathExceedsMaximumLength))
                 {
                     StringBuilder sb = new StringBuilder();
-                    foreach (AttachmentCreationOperation operation in operationGroup.Operations.Where(o => o.BasicAttachmentType == BasicAttachmentType.File || o.BasicAttachmentType == BasicAttachmentType.Folder))
+                    foreach (AttachmentCreationOperation operation in operationGroup.Operations.Where(o => o.BasicAttachmentType == BasicAttachmentType.File || o.BasicAttachmentType == BasicAttachmentType.Directory))
                     {
                         if (!operation.CanContinue)
                         {
@@ -112,7 +112,7 @@ namespace WelreLio.Client
 
                 // 1. First, do folder operations
 
-                foreach (var operation in operationGroup.Operations.OrderByDescending(o => !o.IsSubOperation && o.BasicAttachmentType == BasicAttachmentType.Folder))
+                foreach (var operation in operationGroup.Operations.OrderByDescending(o => !o.IsSubOperation && o.BasicAttachmentType == BasicAttachmentType.Directory))
                 {
                     if (!operation.WasSkipped)
                     {
@@ -135,7 +135,7 @@ namespace WelreLio.Client
                                 throw new Exception($"AttachmentDispositionDict is missing key `{operation.SourcePath}` - first key is `{operationGroup.AttachmentDispositionDict.Keys.FirstOrDefault()}`");
                             }
                         }
-                        if (operation.BasicAttachmentType == BasicAttachmentType.ExternalPath || disposition == AttachmentDisposition.Reference)
+                        if (operation.BasicAttachmentType == BasicAttachmentType.ExternalPath || disposition == AttachmentDisposition.External)
                         {
                             // A new entity is attached under its parent thought, while an existing
                             // one is the destination itself.
@@ -208,7 +208,7 @@ namespace WelreLio.Client
 
                                 // The name match ignores case. SingleOrDefault throws if more than
                                 // one file or folder attachment has the same name.
-                                Attachment conflictingAttachment = destinationAttachments.SingleOrDefault(a => (a.Type == AttachmentType.FileAttachment || a.Type == AttachmentType.FolderAttachment) && a.Name.ToLower() == operation.AttachmentNameWithIllegalCharactersFiltered.ToLower());
+                                Attachment conflictingAttachment = destinationAttachments.SingleOrDefault(a => (a.Type == AttachmentType.InternalFile || a.Type == AttachmentType.InternalDirectory) && a.Name.ToLower() == operation.AttachmentNameWithIllegalCharactersFiltered.ToLower());
                                 var conflictingAttachmentId = conflictingAttachment switch
                                 {
                                     null => Guid.Empty,
@@ -254,7 +254,7 @@ namespace WelreLio.Client
                                         // The existing attachment and its file are deleted before
                                         // the new one is created, so a later failure leaves
                                         // neither.
-                                        AttachmentsResponse removeAttachmentResponse = await RemoveAttachmentAsync(conflictingAttachmentId, deleteFile: true);
+                                        AttachmentsResponse removeAttachmentResponse = await RemoveAttachmentAsync(conflictingAttachmentId, true);
                                         if (removeAttachmentResponse.HasErrors())
                                         {
                                             return Response<AttachmentsResponse>.CreateError(removeAttachmentResponse.Errors);
@@ -263,7 +263,7 @@ namespace WelreLio.Client
                                     else if (resolution == AttachmentConflictResolution.KeepBoth)
                                     {
                                         string newAttachmentPath = Path.GetFileName(Utils.GetNewPathIfDuplicateNameExists(conflictingAttachmentPath));
-                                        if (operation.BasicAttachmentType == BasicAttachmentType.Folder)
+                                        if (operation.BasicAttachmentType == BasicAttachmentType.Directory)
                                         {
                                             // Rewrites the prefix of each sub-operation under the
                                             // renamed folder. For example, if the folder location
@@ -278,7 +278,7 @@ namespace WelreLio.Client
                                     }
                                     else // skip
                                     {
-                                        if (operation.BasicAttachmentType == BasicAttachmentType.Folder)
+                                        if (operation.BasicAttachmentType == BasicAttachmentType.Directory)
                                         {
                                             foreach (AttachmentCreationOperation sub_operation in operationGroup.Operations.Where(o => o.IsSubOperation && o.AttachmentLocation.StartsWith(operation.AttachmentLocation)))
                                             {
@@ -302,8 +302,8 @@ namespace WelreLio.Client
 
                             WelreLio.Core.Model.AttachmentType attachmentType = operation.BasicAttachmentType switch
                             {
-                                BasicAttachmentType.File => operation.IsSubOperation ? WelreLio.Core.Model.AttachmentType.FileInsideFolder : WelreLio.Core.Model.AttachmentType.FileAttachment,
-                                _ => operation.IsSubOperation ? WelreLio.Core.Model.AttachmentType.FolderInsideFolder : WelreLio.Core.Model.AttachmentType.FolderAttachment
+                                BasicAttachmentType.File => operation.IsSubOperation ? WelreLio.Core.Model.AttachmentType.SubFile : WelreLio.Core.Model.AttachmentType.InternalFile,
+                                _ => operation.IsSubOperation ? WelreLio.Core.Model.AttachmentType.SubDirectory : WelreLio.Core.Model.AttachmentType.InternalDirectory
                             };
 
                             // Placing the new attachment one below the current minimum puts it
@@ -322,9 +322,9 @@ namespace WelreLio.Client
                                 // File.Delete.
                                 await using (FileStream sourceFileStream = File.OpenRead(operation.SourcePath))
                                 {
-                                    response = await BrainLogicConnector.CreateAttachmentAsync(Brain.Id, attachment, true, attachmentDisposition: disposition, fileToSend: sourceFileStream, sourcePath: operation.SourcePath);
+                                    response = await BrainLogicConnector.CreateAttachmentAsync(Brain.Id, attachment, true, disposition, sourceFileStream, operation.SourcePath);
                                 };
-                                if (response.IsSuccess() && disposition == AttachmentDisposition.Move)
+                                if (response.IsSuccess() && disposition == AttachmentDisposition.InternalAndRemoveSource)
                                 {
                                     if (!this.IsVulcanBrainContext)
                                     {
@@ -360,7 +360,7 @@ namespace WelreLio.Client
                             }
                             else
                             {
-                                response = await BrainLogicConnector.CreateAttachmentAsync(Brain.Id, attachment, true, attachmentDisposition: disposition, sourcePath: operation.SourcePath);
+                                response = await BrainLogicConnector.CreateAttachmentAsync(Brain.Id, attachment, true, disposition, source: operation.SourcePath);
                             }
 
                             if (response.IsSuccess())
@@ -379,7 +379,7 @@ namespace WelreLio.Client
                 // Moved folders are deleted recursively only after every operation has run,
                 // because their contents were still read as sub-operations above. This lookup uses
                 // the raw SourcePath key only.
-                foreach (var operation in operationGroup.Operations.Where(o => o.BasicAttachmentType == BasicAttachmentType.Folder && !o.IsSubOperation && !o.WasSkipped && operationGroup.AttachmentDispositionDict[o.SourcePath] == AttachmentDisposition.Move))
+                foreach (var operation in operationGroup.Operations.Where(o => o.BasicAttachmentType == BasicAttachmentType.Directory && !o.IsSubOperation && !o.WasSkipped && operationGroup.AttachmentDispositionDict[o.SourcePath] == AttachmentDisposition.InternalAndRemoveSource))
                 {
                     Directory.Delete(operation.SourcePath, true);
                 }
@@ -433,7 +433,7 @@ namespace WelreLio.Client
             {
                 // A pasted web address becomes a new thought holding a referenced link instead of
                 // a plain named thought.
-                AttachmentsResponse attachmentResponse = await AttachPathsToNewThoughtAsync(GetAttachmentsDispositionDictionary(AttachmentDisposition.Reference, nameWithoutQuotes), AttachmentConflictResolution.AskUser, linkDirection == LinkRelation.None, false, activate, new[] { nameWithoutQuotes });
+                AttachmentsResponse attachmentResponse = await AttachPathsToNewThoughtAsync(GetAttachmentsDispositionDictionary(AttachmentDisposition.External, nameWithoutQuotes), AttachmentConflictResolution.AskUser, linkDirection == LinkRelation.NoValue, false, activate, new[] { nameWithoutQuotes });
                 if (attachmentResponse.HasErrors())
                 {
                     ret.Errors.AddRange(attachmentResponse.Errors);
@@ -458,7 +458,7 @@ namespace WelreLio.Client
                             {
                                 await DeleteOtherParentLinksAsync(attachmentThought.Id, sourceId);
                             }
-                            if (linkDirection != LinkRelation.None)
+                            if (linkDirection != LinkRelation.NoValue)
                             {
                                 // A child link from the active source is not created here. Any
                                 // other direction, or a different source, gets its link.
@@ -486,7 +486,7 @@ namespace WelreLio.Client
                 // so it still shows in the past-thoughts list.
                 if (activate && ret.Thoughts.Any())
                 {
-                    await this.ActivateThoughtAsync(ret.Thoughts.First().Id, recordHistory: true, acquireGlobalFocus: true);
+                    await this.ActivateThoughtAsync(ret.Thoughts.First().Id, trackHistory: true);
                 }
                 else
                 {

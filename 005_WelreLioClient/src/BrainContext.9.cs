@@ -22,7 +22,7 @@ public abstract partial class BrainContext : IDisposable
     {
         using var scope = BeginOperation();
 
-        MoveOrDeleteState fileState = MoveOrDeleteState.OK;
+        MoveOrDeleteState fileState = MoveOrDeleteState.Ready;
         var reason = "";
         if (File.Exists(path))
         {
@@ -36,7 +36,7 @@ public abstract partial class BrainContext : IDisposable
         }
         // Alerts are raised only when notifyUser is set; the returned state is the same either
         // way, so callers decide what to do with a non-OK result.
-        if (fileState != MoveOrDeleteState.OK && notifyUser)
+        if (fileState != MoveOrDeleteState.Ready && notifyUser)
         {
             // For folders, the state check can report the specific file that blocked it; that
             // file's name is shown instead of the folder's so the alert points at the actual
@@ -45,18 +45,18 @@ public abstract partial class BrainContext : IDisposable
             var name = System.IO.Path.GetFileName(path);
             if (isMove)
             {
-                if (fileState == MoveOrDeleteState.FileIsLocked)
+                if (fileState == MoveOrDeleteState.Locked)
                     await notificationManager.RaiseAlertAsync(AlertClientId, WelreLio.Core.Localization.GetText("Message.Attachment.MoveFileInOutBrain", 1), string.Format(WelreLio.Core.Localization.GetText("ContentView.FileLocked"), name));
-                else if (fileState == MoveOrDeleteState.FileIsReadOnly)
+                else if (fileState == MoveOrDeleteState.ReadOnly)
                     await notificationManager.RaiseAlertAsync(AlertClientId, WelreLio.Core.Localization.GetText("Message.Attachment.MoveFileInOutBrain", 1), string.Format(WelreLio.Core.Localization.GetText("ContentView.ReadOnlyFile"), name));
                 else
                     await notificationManager.RaiseAlertAsync(AlertClientId, WelreLio.Core.Localization.GetText("Message.Attachment.MoveFileInOutBrain", 1), string.Format(WelreLio.Core.Localization.GetText("ContentView.UnknownFileState"), name));
             }
             else
             {
-                if (fileState == MoveOrDeleteState.FileIsLocked)
+                if (fileState == MoveOrDeleteState.Locked)
                     await notificationManager.RaiseAlertAsync(AlertClientId, WelreLio.Core.Localization.GetText("ContentView.Delete", 1), string.Format(WelreLio.Core.Localization.GetText("ContentView.FileLocked"), name));
-                else if (fileState == MoveOrDeleteState.FileIsReadOnly)
+                else if (fileState == MoveOrDeleteState.ReadOnly)
                     await notificationManager.RaiseAlertAsync(AlertClientId, WelreLio.Core.Localization.GetText("ContentView.Delete", 1), string.Format(WelreLio.Core.Localization.GetText("ContentView.ReadOnlyFile"), name));
                 else
                     await notificationManager.RaiseAlertAsync(AlertClientId, WelreLio.Core.Localization.GetText("ContentView.Delete", 1), string.Format(WelreLio.Core.Localization.GetText("ContentView.UnknownFileState"), name));
@@ -79,10 +79,10 @@ public abstract partial class BrainContext : IDisposable
 
         // Moment and Picture attachments are selected here but only File and Wallpaper types are
         // actually checked against the disk below.
-        var atts = resp.Data.Attachments.Where(att => (att.Type == AttachmentType.File || att.Type == AttachmentType.Moment || att.Type == AttachmentType.Wallpaper || att.Type == AttachmentType.Picture)).ToList();
+        var atts = resp.Data.Attachments.Where(att => (att.Type == AttachmentType.InternalFile || att.Type == AttachmentType.Moment || att.Type == AttachmentType.DynamicWallpaperImage || att.Type == AttachmentType.Picture)).ToList();
         foreach (var att in atts)
         {
-            if (att.Type == AttachmentType.File || att.Type == AttachmentType.Wallpaper)
+            if (att.Type == AttachmentType.InternalFile || att.Type == AttachmentType.DynamicWallpaperImage)
             {
                 var localFilePath = BrainFilePathResolver.ResolveFullAttachmentLocation(att);
                 if (File.Exists(localFilePath))
@@ -92,7 +92,7 @@ public abstract partial class BrainContext : IDisposable
                     // read-only does not block deletion; a locked file still does.
                     fi.IsReadOnly = false;
                     var fileState = await CheckPathMoveOrDeleteStateAsync(localFilePath, false);
-                    if (fileState != MoveOrDeleteState.OK)
+                    if (fileState != MoveOrDeleteState.Ready)
                         return false;
                 }
             }
@@ -258,7 +258,7 @@ public abstract partial class BrainContext : IDisposable
 
     public async Task ActivateThoughtOrLinkAsync(ISearchableEntity searchableEntity)
     {
-        await ActivateThoughtOrLinkAsync(new AttachmentSourceInfo(searchableEntity.Id, searchableEntity.SearchableEntityType, Core.Model.LayoutType.Unknown));
+        await ActivateThoughtOrLinkAsync(new AttachmentSourceInfo(searchableEntity.Id, (Attachment.EntityType)searchableEntity.SearchableEntityType, Core.Model.LayoutType.Unknown));
     }
 
     public async Task ActivateThoughtOrLinkAsync(AttachmentSourceInfo thoughtOrLinkInfo)
@@ -517,7 +517,7 @@ public abstract partial class BrainContext : IDisposable
         return thought.CleanedUpName + " < " + parentString;
     }
 
-    public async Task<ThoughtGraphResponse> GetThoughtGraphAsync(Guid thoughtId, bool includeSiblings, CancellationTokenSource? cts = null)
+    public async Task<ThoughtGraphResponse> GetThoughtGraphAsync(Guid thoughtId, bool includeSiblings = true, CancellationTokenSource? cts = null)
     {
         return await GetThoughtGraphInternalAsync(thoughtId, includeSiblings, IncludeForgottenThoughts, ShouldHidePrivateThoughts, cts);
     }

@@ -90,7 +90,7 @@ public abstract partial class BrainContext : IDisposable
         }
         // Only Tag links pointing at this thought count, and only when the tag-side thought is in
         // the tag tree. Links that do not meet both conditions are ignored.
-        if (link.ThoughtIdB == thtId && link.Meaning == LinkMeaning.Tag && tagTree.ContainsItem(link.ThoughtIdA))
+        if (link.ThoughtIdB == thtId && link.Meaning == LinkMeaning.HasTag && tagTree.ContainsItem(link.ThoughtIdA))
         {
           var tagThought = tagTree.GetItem(link.ThoughtIdA);
           tagThoughts.Add(tagThought);
@@ -524,7 +524,7 @@ public abstract partial class BrainContext : IDisposable
 
     try
     {
-      var thoughtResponse = await GetThoughtAsync(thoughtId, fullyLoaded: false);
+      var thoughtResponse = await GetThoughtAsync(thoughtId);
       // The check fails closed: when shouldFilterPrivateThoughts is set, a thought that cannot be
       // loaded is treated as blocked.
       if (!thoughtResponse.IsSuccess() || thoughtResponse.Thought == null)

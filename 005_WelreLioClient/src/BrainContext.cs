@@ -24,6 +24,7 @@ using WelreLio.Core.Data;
 using WelreLio.Client.AttachmentCreation;
 using WelreLio.Client.Connectors;
 using static WelreLio.Core.Model.Attachment;
+using EntityType = WelreLio.Core.Model.Attachment.EntityType;
 using static WelreLio.Core.Model.ModificationLog;
 using System.Runtime.CompilerServices;
 
@@ -577,7 +578,7 @@ public abstract partial class BrainContext : IDisposable
 
         try
         {
-            return await GetThoughtGraphAsync(thoughtId, halfBaked: false);
+            return await GetThoughtGraphAsync(thoughtId);
         }
         catch (Exception ex)
         {
@@ -599,8 +600,8 @@ public abstract partial class BrainContext : IDisposable
         // dereference between the check and the call.
         BrainGraph? brainGraph = BrainGraph; // thread safety
         return (brainGraph != null)
-            ? (await brainGraph.GetThoughtGraphAsync(thoughtId, includeLinks: false, includeForgottenThoughts: IncludeForgottenThoughts, halfbaked: halfBaked, takeLessWhileScrolling: false, shouldHidePrivateThoughts: !shouldIncludePrivateThoughts && ShouldHidePrivateThoughts)) ?? new ThoughtGraph(timeout: true)
-            : new ThoughtGraph(timeout: true);
+            ? (await brainGraph.GetThoughtGraphAsync(thoughtId, includeLinks: false, includeForgottenThoughts: IncludeForgottenThoughts, halfbaked: halfBaked, takeLessWhileScrolling: false, shouldHidePrivateThoughts: !shouldIncludePrivateThoughts && ShouldHidePrivateThoughts)) ?? new ThoughtGraph(false)
+            : new ThoughtGraph(false);
     }
 
     public async Task<GenericResponse<string>> GetHistoricalNameAsync(Guid entityId, DateTime dateTime)
@@ -616,7 +617,7 @@ public abstract partial class BrainContext : IDisposable
 
         // This looks the thought up including forgotten thoughts, whatever
         // IncludeForgottenThoughts is set to. On failure only the first error is carried over.
-        var response = await GetThoughtsAsync(new List<Guid>() { thoughtId }, includeForgottenThoughts: true, includeSystemThoughts: includeSystemThoughts);
+        var response = await GetThoughtsAsync(new List<Guid>() { thoughtId }, includeForgottenThoughts: true, excludePrivateThoughts: false, includeSystemThoughts: includeSystemThoughts);
         return response.IsSuccess() ? ThoughtResponse.CreateSuccess(response.Thoughts.FirstOrDefault()) : ThoughtResponse.CreateError(response.Errors.FirstOrDefault());
     }
 
@@ -637,7 +638,7 @@ public abstract partial class BrainContext : IDisposable
         if (attachmentSourceInfo.SourceType == EntityType.Thought)
             return (await GetThoughtAsync(attachmentSourceInfo.Id)).Thought;
         else if (attachmentSourceInfo.SourceType == EntityType.Link)
-            return (await GetLinkAsync(attachmentSourceInfo.Id, includeSystemThoughts: true)).Link;
+            return (await GetLinkAsync(attachmentSourceInfo.Id)).Link;
         // Any source type other than thought or link throws.
         throw new Exception($"Expected thought or link but got {attachmentSourceInfo.SourceType}");
     }
@@ -651,7 +652,7 @@ public abstract partial class BrainContext : IDisposable
         IAttachmentSource? source = (await GetThoughtAsync(guid, includeSystemThoughts)).Thought;
         if (source != null)
             return source;
-        source = (await GetLinkAsync(guid, includeSystemThoughts: true)).Link;
+        source = (await GetLinkAsync(guid)).Link;
         return source;
     }
 
@@ -671,7 +672,7 @@ public abstract partial class BrainContext : IDisposable
         else
             if (sourceType == EntityType.Link)
             {
-                var link = (await GetLinkAsync(sourceId, includeSystemThoughts: true)).Link;
+                var link = (await GetLinkAsync(sourceId)).Link;
                 if (string.IsNullOrEmpty(link.CleanedUpName))
                 {
                     // Each linked thought is fetched twice. The fallback to the id is taken only

@@ -58,7 +58,7 @@ public class BrainTransactionProvider
 
     public async Task<BrainTransaction> CreateAsync(Guid brainId)
     {
-        return Create(await GetAccessContextAsync(brainId), DataChangeReason.None);
+        return Create(await GetAccessContextAsync(brainId), DataChangeReason.Unspecified);
     }
 
     public async Task<BrainTransaction> CreateAsync(Guid brainId, DataChangeReason reason)
@@ -68,7 +68,7 @@ public class BrainTransactionProvider
 
     public BrainTransaction Create(AccessContext accessContext)
     {
-        return Create(accessContext, DataChangeReason.None);
+        return Create(accessContext, DataChangeReason.Unspecified);
     }
 
     public void SetAccessTypeOverride(Guid brainId, AccessType accessType)
@@ -92,8 +92,8 @@ public class BrainTransactionProvider
             string? overrideBrainKey = await brainKeyDelegateAsync!(brainId);
             // The override flag is true only for access types other than PublicRead and None, and
             // only when the user is allowed pro features.
-            bool isPublicOverride = overrideAccessType != AccessType.PublicRead &&
-                                    overrideAccessType != AccessType.None &&
+            bool isPublicOverride = overrideAccessType != AccessType.PublicReader &&
+                                    overrideAccessType != AccessType.NoValue &&
                                     allowProProvider.GetAllowPro(userId);
 
             return new AccessContext(userId, accountKey, brainId, overrideBrainKey, overrideAccessType, isPublicOverride, groupIds ?? [], CurrentActorType);
@@ -110,7 +110,7 @@ public class BrainTransactionProvider
             // Anonymous accounts are capped at Read even when the entry grants more.
             if (accountType == AccountType.Anonymous)
             {
-                accessType = AccessType.Read;
+                accessType = AccessType.Reader;
             }
             else
             {
@@ -132,10 +132,10 @@ public class BrainTransactionProvider
                 var brainVisibilitySetting
                 && brainVisibilitySetting?.Value is
                 nameof(BrainVisibility.Public)
-                or nameof(BrainVisibility.ListedPublicly)
-                or nameof(BrainVisibility.SearchEnabled)
-                ? AccessType.PublicRead
-                : AccessType.None;
+                or nameof(BrainVisibility.Public)
+                or nameof(BrainVisibility.Discoverable)
+                ? AccessType.PublicReader
+                : AccessType.NoValue;
         }
 
         // Unlike the override branch, null group ids are passed through unchanged here.

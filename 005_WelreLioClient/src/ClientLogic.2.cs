@@ -35,7 +35,7 @@ public partial class ClientLogic: IClientLogic
                     continue;
                 }
                 var brainKey = await this.GetBrainKeyAsync(clientBrain.UserId, clientBrain.BrainId);
-                var accessContext = new AccessContext(clientBrain.UserId, accountKey, clientBrain.BrainId, brainKey, AccessType.None, true);
+                var accessContext = new AccessContext(clientBrain.UserId, accountKey, clientBrain.BrainId, brainKey, AccessType.NoValue, true);
 
                 if(accessContext.IsUserMetaBrain)
                     continue;
@@ -58,7 +58,7 @@ public partial class ClientLogic: IClientLogic
             }
             catch(Exception ex)
             {
-                this.logger.Error(LogMessage.Create($"An exception was caught while trying to write meta data for clientBrain {clientBrain.BrainId}. {ex}"));
+                logger.Error(LogMessage.Create($"An exception was caught while trying to write meta data for clientBrain {clientBrain.BrainId}. {ex}"));
             }
         }
 
@@ -84,7 +84,7 @@ public partial class ClientLogic: IClientLogic
             }
             catch (Exception ex)
             {
-                this.logger.Error(LogMessage.Create($"An exception was caught while trying to write meta data for account {account.UserId}. {ex}"));
+                logger.Error(LogMessage.Create($"An exception was caught while trying to write meta data for account {account.UserId}. {ex}"));
             }
         }
     }
@@ -257,7 +257,7 @@ public partial class ClientLogic: IClientLogic
 
             var entry = CoreBrainAccessEntry.GetBest(entries, userId, groupIds);
 
-            accessType = entry?.AccessType ?? AccessType.None;
+            accessType = entry?.AccessType ?? AccessType.NoValue;
         }
         return this.CreateAccessContext(userId, brainId, brainKey, accessType.Value, groupIds);
     }
@@ -274,7 +274,7 @@ public partial class ClientLogic: IClientLogic
             // doesn't have an account yet; however because we are still pro we allow Pro
             allowPro = true;
         }
-        else if (accessType == AccessType.Template || accessType == AccessType.None)
+        else if (accessType == AccessType.Template || accessType == AccessType.NoValue)
         {
             // template and None brains are readonly so we don't allow Pro to prevent sending requests to the server
             allowPro = false;
@@ -285,7 +285,7 @@ public partial class ClientLogic: IClientLogic
         }
 
         return new AccessContext(userId, this.GetAccountKey(userId), brainId, brainKey, accessType,
-            allowPro, groupIds, ModificationLog.ActorType.Client);
+            allowPro, groupIds, ModificationLog.ActorType.User);
     }
 
     public Task ProcessAuthenticationResponseAsync(AuthenticationResponse authenticationResponse, Guid endpointId, string plainTextPassword)

@@ -101,7 +101,7 @@ namespace WelreLio.Client
                     existingBrain = new Model.Brain()
                     {
                         Id = job.BrainId,
-                        BrainState = BrainState.BeingImported
+                        BrainState = BrainState.Restoring
                     };
 
                     await conn.InsertAsync( existingBrain );
@@ -375,7 +375,7 @@ namespace WelreLio.Client
                             // Extended welrelio's in the list with access context details.
                             var accessContext = await GetAccessContextAsync( userId, brainInfo.Id, true, accessTypes?[brainInfo.Id] );
 
-                            var extendedBrain = new ExtendedBrainInfo( brainInfo, userId, null, accessContext, null, BrainStatus.Remote, true, cachedThumbnailPath, brainUser, BrainDatabaseState.NotPresent );
+                            var extendedBrain = new ExtendedBrainInfo( brainInfo, userId, null, accessContext, null, BrainStatus.Remote, true, cachedThumbnailPath, brainUser, BrainDatabaseState.Missing );
 
                             results.Add( extendedBrain );
                         }
@@ -390,7 +390,7 @@ namespace WelreLio.Client
                 {
                     // When the fetch fails, one user notification is sent carrying the first
                     // error, or an empty message if there are none, and an empty list is returned.
-                    notificationManager.BroadcastNotification( Notification.CreateUserNotification( getBrainsResponse.Errors.FirstOrDefault() ?? "", userId, Notification.DurationType.MediumTermWebFetch ) );
+                    notificationManager.BroadcastNotification( Notification.CreateUserNotification( getBrainsResponse.Errors.FirstOrDefault() ?? "", userId, Notification.DurationType.Medium ) );
                 }
             }
 
@@ -541,8 +541,8 @@ namespace WelreLio.Client
                 if ( existing == null )
                     return false;
 
-                if ( existing.BrainState == BrainState.Queued || existing.BrainState == BrainState.BeingExported ||
-                     existing.BrainState == BrainState.BeingImported )
+                if ( existing.BrainState == BrainState.Queued || existing.BrainState == BrainState.BackingUp ||
+                     existing.BrainState == BrainState.Restoring )
                 {
                     var fileSystemEventProcessor = dependencyResolver.Resolve<IFileSystemEventProcessor>();
 
@@ -577,8 +577,8 @@ namespace WelreLio.Client
 
                         if ( existingBrain != null )
                         {
-                            if ( existingBrain.BrainState == BrainState.Queued || existingBrain.BrainState == BrainState.BeingExported
-                                                                               || existingBrain.BrainState == BrainState.BeingImported )
+                            if ( existingBrain.BrainState == BrainState.Queued || existingBrain.BrainState == BrainState.BackingUp
+                                                                               || existingBrain.BrainState == BrainState.Restoring )
                             {
                                 // Needs in the context to have our own user id, or no user-id at all.
                                 if ( string.IsNullOrEmpty( existingBrain.BrainStateContext ) || existingBrain.BrainStateContext == clientBrain.UserId.ToString() )

@@ -260,7 +260,7 @@ public partial class ClientLogic : IClientLogic
         return ParseAttachmentPathResponse.CreateError("Brain attachment not supported");
       }
 
-      accessContext = await GetAccessContextAsync(userId, clientBrain.BrainId);
+      accessContext = await GetAccessContextAsync(userId, clientBrain.BrainId, false);
     }
     else
     {
@@ -328,13 +328,13 @@ public partial class ClientLogic : IClientLogic
   /// <returns>The path of the downloaded thumbnail.</returns>
   public async Task<string> GetBrainThumbnailPathAsync(ExtendedBrainInfo brain)
   {
-    string localThumbnailPath = applicationFilePathResolver.ResolveBrainThumbnailPath(brain.Id);
+    string localThumbnailPath = applicationFilePathResolver.ResolveBrainThumbnailPath(brain.Id, false);
     Directory.CreateDirectory(Path.GetDirectoryName(localThumbnailPath));
 
     FileInfo localThumbnailInfo = new FileInfo(localThumbnailPath);
 
     // Only can generate locally when we have a healthy local access: not remote-only and a real access type.
-    bool canGenerateLocally = !brain.IsRemoteOnly && brain.AccessContext.AccessType != AccessType.NotSet;
+    bool canGenerateLocally = !brain.IsRemoteOnly && brain.AccessContext.AccessType != AccessType.NoValue;
 
     // The cached file is refreshed when it is missing, empty, older than THUMBNAIL_EXPIRATION, or,
     // for locally renderable brains only, older than welrelio's ThumbnailDate.
@@ -490,7 +490,7 @@ public partial class ClientLogic : IClientLogic
       clientBrains.Add(clientBrain);
 
       Dictionary<Guid, AccessType> brainAccess = new Dictionary<Guid, AccessType>();
-      brainAccess.Add(userId, AccessType.Owner);
+      brainAccess.Add(userId, AccessType.Admin);
 
       await conn.ReplaceBrainAccessEntriesAsync(clientBrain.BrainId, brainAccess);
 
@@ -499,7 +499,7 @@ public partial class ClientLogic : IClientLogic
       Brain? globalBrain = await GetClientBrainAsync(conn, newBrainId);
       if (globalBrain == null)
       {
-        globalBrain = new Brain() { Id = newBrainId, BrainState = BrainState.Active };
+        globalBrain = new Brain() { Id = newBrainId, BrainState = BrainState.Available };
         await conn.InsertAsync(globalBrain);
       }
 
@@ -513,9 +513,9 @@ public partial class ClientLogic : IClientLogic
     {
       await WriteMetaDataAsync();
 
-      AccessContext accessContext = await GetAccessContextAsync(userId, newBrainId);
+      AccessContext accessContext = await GetAccessContextAsync(userId, newBrainId, false);
       BrainFilePathResolver brainFilePathResolver = brainFilePathResolverFactory.CreateWithAccessContext(accessContext);
-      string cachedThumbnailPath = applicationFilePathResolver.ResolveBrainThumbnailPath(newBrainId);
+      string cachedThumbnailPath = applicationFilePathResolver.ResolveBrainThumbnailPath(newBrainId, false);
 
       BrainUser brainUser = await GetBrainUserAsync(userId, newBrainId);
 
@@ -537,7 +537,7 @@ public partial class ClientLogic : IClientLogic
         }
 
         // A null result can also mean the settings read failed after welrelio was initialized.
-        return new ExtendedBrainInfo(brainInfo, userId, brainLogicConnector, accessContext, brainFilePathResolver, BrainStatus.Local, true, cachedThumbnailPath, brainUser, BrainDatabaseState.Recovered);
+        return new ExtendedBrainInfo(brainInfo, userId, brainLogicConnector, accessContext, brainFilePathResolver, BrainStatus.Local, true, cachedThumbnailPath, brainUser, BrainDatabaseState.Valid);
       }
     }
 
@@ -580,7 +580,7 @@ public partial class ClientLogic : IClientLogic
       conn.Update(clientBrain);
 
       Dictionary<Guid, AccessType> brainAccess = new Dictionary<Guid, AccessType>();
-      brainAccess.Add(account.UserId, AccessType.Owner);
+      brainAccess.Add(account.UserId, AccessType.Admin);
 
       // Replacing access entries makes the new account the single Owner entry in that set.
       await conn.ReplaceBrainAccessEntriesAsync(clientBrain.BrainId, brainAccess);
@@ -664,7 +664,7 @@ public partial class ClientLogic : IClientLogic
       Brain? brain = await GetClientBrainAsync(conn, brainId);
 
       // The user ID is recorded as context only for non-Active states. Active clears it.
-      string brainStateContext = brainState == BrainState.Active ? "" : userId.ToString();
+      string brainStateContext = brainState == BrainState.Available ? "" : userId.ToString();
 
       if (brain == null)
       {
@@ -682,6 +682,6 @@ public partial class ClientLogic : IClientLogic
       await conn.SaveChangesAsync();
     }
 
-    await eventBus.FireUpdatedBrainsListAsync(new UpdatedBrainsListEventArgs(userId, brainId, BrainChangeType.BrainState, brainState));
+    await eventBus.FireUpdatedBrainsListAsync(new UpdatedBrainsListEventArgs(userId, brainId, BrainChangeType.StateChanged, brainState));
   }
 }

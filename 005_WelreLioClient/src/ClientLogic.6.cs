@@ -32,11 +32,11 @@ public partial class ClientLogic : IClientLogic
     /// firing the brains-list update. When a debugger is attached, the exception is rethrown
     /// instead.
     /// </summary>
-    public async Task DeleteBrainAsync(AccessContext accessContext, bool showNotifications, IFileSystemEventProcessor fileSystemEventProcessor, string brainName)
+    public async Task DeleteBrainAsync(AccessContext accessContext, string brainName, IFileSystemEventProcessor fileSystemEventProcessor, bool showNotifications = true)
     {
         brainFilePathResolverFactory.CreateWithAccessContext(accessContext);
 
-        var notification = Notification.CreateSystemNotification(Localization.GetText("Dialog.DeleteBrain.Deleting"), Notification.DurationType.Infinite, NotificationProgressIndicator.Progress);
+        var notification = Notification.CreateSystemNotification(Localization.GetText("Dialog.DeleteBrain.Deleting"), Notification.DurationType.UntilDimiss, NotificationProgressIndicator.Determinate);
 
         notification.Progress = 1;
 
@@ -61,7 +61,7 @@ public partial class ClientLogic : IClientLogic
 
             if (AreLockedFilesInFolder(accessContext))
             {
-                await SetBrainStateAsync(accessContext, BrainState.Active);
+                await SetBrainStateAsync(accessContext, BrainState.Available);
 
                 if (showNotifications)
                 {
@@ -164,7 +164,7 @@ public partial class ClientLogic : IClientLogic
 					{
                         // Other users still share this base, so it goes back to Active instead of
                         // staying Deleting.
-                        await SetBrainStateAsync(accessContext, BrainState.Active);
+                        await SetBrainStateAsync(accessContext, BrainState.Available);
 					}
 
 					await deleteConnection.SaveChangesAsync();
@@ -225,7 +225,7 @@ public partial class ClientLogic : IClientLogic
 
         // Reached only when the deletion completed. The locked-file path and the error path both
         // return before this.
-        await eventBus.FireUpdatedBrainsListAsync(new UpdatedBrainsListEventArgs(accessContext.UserId, accessContext.BrainId, BrainChangeType.DeleteBrain, BrainState.Unknown));
+        await eventBus.FireUpdatedBrainsListAsync(new UpdatedBrainsListEventArgs(accessContext.UserId, accessContext.BrainId, BrainChangeType.Deleted, BrainState.Unknown));
 
         if (showNotifications)
         {
@@ -257,7 +257,7 @@ public partial class ClientLogic : IClientLogic
             var brain = brainsDict[clientBrain.BrainId];
 
             // Skips any base that is not Active, which includes bases in the Deleting state.
-            if (brain == null || brain.BrainState != BrainState.Active)
+            if (brain == null || brain.BrainState != BrainState.Available)
                 continue;
 
             brainIds.Add(brain.Id);

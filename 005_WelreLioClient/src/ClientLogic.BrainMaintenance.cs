@@ -19,7 +19,7 @@ public partial class ClientLogic : IClientLogic
     /// </summary>
     public async Task<BasicResponse> AssignNewGuidAsync(AccessContext accessContext, Action<int> updateProgress)
     {
-        if (accessContext.AccessType != AccessType.Owner)
+        if (accessContext.AccessType != AccessType.Admin)
         {
             return BasicResponse.CreateError(AssignNewGuidError_NotAdmin);
         }
@@ -109,10 +109,10 @@ public partial class ClientLogic : IClientLogic
                 if (Guid.TryParseExact(Path.GetFileName(thoughtFolder), "D", out var thoughtGuidOld) && thoughtGuidOld != Guid.Empty)
                 {
                     NoteTransformationLogic.UpdateNoteFileIfExists(oldGuid, newGuid, transformer, Path.Combine(thoughtFolder, NotesFolder, FileManager.GetNotesFileName(NoteType.PlainText)), NoteType.PlainText);
-                    NoteTransformationLogic.UpdateNoteFileIfExists(oldGuid, newGuid, transformer, Path.Combine(thoughtFolder, NotesFolder, FileManager.GetNotesFileName(NoteType.Markdown)), NoteType.Markdown);
+                    NoteTransformationLogic.UpdateNoteFileIfExists(oldGuid, newGuid, transformer, Path.Combine(thoughtFolder, NotesFolder, FileManager.GetNotesFileName(NoteType.MarkdownText)), NoteType.MarkdownText);
                     foreach (var notesFile in Directory.GetFiles(thoughtFolder, "*.md"))
                     {
-                        NoteTransformationLogic.UpdateNoteFileIfExists(oldGuid, newGuid, transformer, notesFile, NoteType.Markdown);
+                        NoteTransformationLogic.UpdateNoteFileIfExists(oldGuid, newGuid, transformer, notesFile, NoteType.MarkdownText);
                     }
 
                     // Also include images

@@ -9,6 +9,14 @@ namespace WelreLio.Client;
 public partial class ClientLogic
 {
     /// <summary>
+    /// The ids of the brains GetLocalBrainsAsync lists for this user.
+    /// </summary>
+    private async Task<List<Guid>> GetLocalBrainIdsAsync(Guid userId)
+    {
+        return (await GetLocalBrainsAsync(userId)).Select(brain => brain.Id).ToList();
+    }
+
+    /// <summary>
     /// Builds one entry per live brain that this user has a client record for; brains with no
     /// matching row or a non-live state are left out, so an empty result is normal.
     /// </summary>
@@ -32,7 +40,7 @@ public partial class ClientLogic
             var clientBrain = usersClientBrains[i];
 
             var brain = brainsDict.GetValueOrDefault(clientBrain.BrainId);
-            if (brain == null || brain.BrainState != BrainState.Live)
+            if (brain == null || brain.BrainState != BrainState.Available)
             {
                 continue;
             }
@@ -51,7 +59,7 @@ public partial class ClientLogic
             // Settings are only read through the local logic connector when the database is
             // accessible and valid, because that connector creates the database when it is
             // missing.
-            if (brainDataConnState == BrainDatabaseState.AccessibleAndValid)
+            if (brainDataConnState == BrainDatabaseState.Valid)
             {
                 // Get brain settings through the local brain logic.
                 var settingsResponse = await localBrainLogic.GetBrainSettingsAsync(clientBrain.BrainId);

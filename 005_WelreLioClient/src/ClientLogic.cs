@@ -258,7 +258,7 @@ public partial class ClientLogic : IClientLogic
                     // AvailableBrainKeys holds exactly one key per conflict, in the same order, so
                     // walking this index alongside ConflictedKeyPairs stays in range.
                     int lastAssignedBrainKeyIndex = 0;
-                    string conflictsText = Localization.GetText( "Error.BrainKeyConflicts", 1, throwIfMissing: false);
+                    string conflictsText = Localization.GetText( "Error.BrainKeyConflicts", 1);
                     foreach (Tuple<int, int> conflictedKeyPair in ex.ConflictedKeyPairs)
                     {
                         int availableBrainKey = ex.AvailableBrainKeys[lastAssignedBrainKeyIndex];
@@ -276,7 +276,7 @@ public partial class ClientLogic : IClientLogic
 
                     await notificationManager.RaiseAlertAsync(
                         ClientId,
-                        Localization.GetText( "Error.ErrorTitle", throwIfMissing: false),
+                        Localization.GetText( "Error.ErrorTitle"),
                         Localization.GetText( "Error.BrainKeyConflicts", detailsSB.ToString()));
                     // Returning false tells the caller the restore did not happen. The conflicting
                     // folders are left as they are and the user is shown the rename suggestions.
@@ -287,7 +287,7 @@ public partial class ClientLogic : IClientLogic
                     logger.Error(LogMessage.Create($"An exception was caught while trying to restore meta data. {e.ToString()}"), 344);
                     await notificationManager.RaiseAlertAsync(
                         ClientId,
-                        Localization.GetText( "Error.ErrorTitle", throwIfMissing: false),
+                        Localization.GetText( "Error.ErrorTitle"),
                         Localization.GetText( "Error.ErrorTryingToRestoreMetaData", e.Message));
                     return false;
                 }
@@ -319,14 +319,14 @@ public partial class ClientLogic : IClientLogic
         {
             try
             {
-                var accessContext = await GetAccessContextAsync(clientBrain.UserId, clientBrain.BrainId);
+                var accessContext = await GetAccessContextAsync(clientBrain.UserId, clientBrain.BrainId, false);
                 var dbState = await this.brainDataConnectionManager.GetBrainDatabaseStateAsync(accessContext);
 
                 // Only a missing database or one with pending planned migrations is initialized.
                 // Any other state is only logged, and a failure for one brain does not stop the
                 // others.
                 if (dbState == BrainDatabaseState.PlannedMigrationsToApply
-                    || dbState == BrainDatabaseState.DatabaseDoesNotExist)
+                    || dbState == BrainDatabaseState.Empty)
                 {
                     await using (var conn = this.brainDataConnectionManager.GetConnection(accessContext, nameof(RefreshClientBrainsAsync)))
                     {
@@ -348,7 +348,7 @@ public partial class ClientLogic : IClientLogic
         {
             try
             {
-                var accessContext = await GetAccessContextAsync(brainAutoSync.UserId, brainAutoSync.BrainId);
+                var accessContext = await GetAccessContextAsync(brainAutoSync.UserId, brainAutoSync.BrainId, false);
                 this.autoSyncAccessContexts.Add(accessContext);
             }
             catch (Exception e)
@@ -361,7 +361,7 @@ public partial class ClientLogic : IClientLogic
         {
             try
             {
-                var accessContext = await GetAccessContextAsync(attachmentsFullSync.UserId, attachmentsFullSync.BrainId);
+                var accessContext = await GetAccessContextAsync(attachmentsFullSync.UserId, attachmentsFullSync.BrainId, false);
                 this.attachmentsFullSyncAccessContexts.Add(accessContext);
             }
             catch (Exception e)
@@ -379,13 +379,13 @@ public partial class ClientLogic : IClientLogic
         {
             try
             {
-                AccessContext accessContext = await GetAccessContextAsync(clientBrain.UserId, clientBrain.BrainId);
+                AccessContext accessContext = await GetAccessContextAsync(clientBrain.UserId, clientBrain.BrainId, false);
                 BrainDatabaseState dbState = await this.brainDataConnectionManager.GetBrainDatabaseStateAsync(accessContext);
 
                 // Folders with an inconsistent migration history or no database at all are
                 // reported, and errors while checking a brain only log and skip it.
                 if (dbState == BrainDatabaseState.InconsistantMigrationHistory
-                    || dbState == BrainDatabaseState.DatabaseDoesNotExist
+                    || dbState == BrainDatabaseState.Empty
                     )
                 {
                     // if there is a problem with the migration history, omit it from the list of
@@ -467,7 +467,7 @@ public partial class ClientLogic : IClientLogic
             if (brain == null && UserMetaBrainHelper.IsUserMetaBrainId(brainId, (Guid)userId))
             {
                 // check if metabrain, if it is lazy create it for the user.
-                await this.SetBrainStateAsync(brainId, userId.Value, BrainState.Usable);
+                await this.SetBrainStateAsync(brainId, userId.Value, BrainState.Available);
                 brain = await conn.GetAsync<Brain>(brainId);
 
                 // if still null, it's a problem
@@ -745,7 +745,7 @@ public partial class ClientLogic : IClientLogic
                 {
                     addedEntity = new Brain();
                     addedEntity.Id = brain.BrainId;
-                    addedEntity.BrainState = BrainState.Usable;
+                    addedEntity.BrainState = BrainState.Available;
                     await conn.InsertAsync(addedEntity);
                     brainsInserted++;
                     logger.Info(LogMessage.Create($"Inserted Brain {addedEntity.Id}"), 713);

@@ -11,7 +11,6 @@ using WelreLio.Search;
 using WelreLio.Sys.Logging;
 using WelreLio.SkiaCommon;
 using CoreAttachmentType = WelreLio.Core.Model.AttachmentType;
-using Response = WelreLio.Core.Response.Response;
 
 namespace WelreLio.Client
 {
@@ -41,7 +40,7 @@ namespace WelreLio.Client
         public async Task<GenericResponse<List<ResolvedAttachment>>> GetResolvedAttachmentsAsync(Guid sourceId, Attachment.EntityType sourceType)
         {
             using var op = BeginOperation();
-            var resp = await GetTopLevelAttachmentsAsync(sourceId, sourceType, resolveAssetLinks: true);
+            var resp = await GetTopLevelAttachmentsAsync(sourceId, sourceType, false);
             if (resp.HasErrors())
                 return resp.ConvertTo<GenericResponse<List<ResolvedAttachment>>>();
 
@@ -56,7 +55,7 @@ namespace WelreLio.Client
 
             // A remote-only brain, or an attachment with no location, resolves to an empty local
             // path instead of a filesystem path.
-            string localFilePath = BrainContext.Brain.IsRemoteOnly || attachment.Location == null ? "" : BrainFilePathResolver.ResolveFullAttachmentLocation(attachment);
+            string localFilePath = Brain.IsRemoteOnly || attachment.Location == null ? "" : BrainFilePathResolver.ResolveFullAttachmentLocation(attachment);
             var resolvedAttachment = new ResolvedAttachment(attachment, localFilePath);
 
             return resolvedAttachment;
@@ -70,7 +69,7 @@ namespace WelreLio.Client
             {
                 // This uses the same resolution rule as ResolveAttachment: an empty path is used
                 // for a remote-only brain or a null location.
-                string localFilePath = BrainContext.Brain.IsRemoteOnly || a.Location == null ? "" : BrainFilePathResolver.ResolveFullAttachmentLocation(a);
+                string localFilePath = Brain.IsRemoteOnly || a.Location == null ? "" : BrainFilePathResolver.ResolveFullAttachmentLocation(a);
                 var resolvedAttachment = new ResolvedAttachment(a, localFilePath);
                 resolvedAttachments.Add(resolvedAttachment);
             }
@@ -195,7 +194,7 @@ namespace WelreLio.Client
                 // Hidden files, and the text notes file itself, are excluded. Only the files that
                 // sit beside the notes are returned.
                 if (filename.StartsWith(".", StringComparison.InvariantCultureIgnoreCase) ||
-                    filename.StartsWith(FileManager.GetNotesFileName(NoteType.Text), StringComparison.InvariantCultureIgnoreCase))
+                    filename.StartsWith(FileManager.GetNotesFileName(NoteType.PlainText), StringComparison.InvariantCultureIgnoreCase))
                     continue;
 
                 // Paths are normalized the same way notes content is normalized, so the two can be
@@ -215,7 +214,7 @@ namespace WelreLio.Client
             if (sourceType == Attachment.EntityType.Unknown)
                 sourceType = await GetEntityTypeAsync(sourceId);
 
-            if (noteType == NoteType.Text || noteType == NoteType.Html)
+            if (noteType == NoteType.PlainText || noteType == NoteType.RichNoteWithParagraphGaps)
             {
                 string notesDirectory = GetNotesDirectory(sourceId);
                 // Text and HTML notes are cleaned against their notes folder before unused asset
@@ -225,15 +224,15 @@ namespace WelreLio.Client
                 await DeleteUnusedHtmlNotesAssetAttachmentsAsync(sourceId, notes);
             }
 
-            if (noteType == NoteType.Markdown)
+            if (noteType == NoteType.MarkdownText)
             {
                 // Asset attachments are copied into the markdown images folder first, and the
                 // rewritten notes text returned with them is what the later steps scan and what
                 // gets saved.
                 var paths = await CopyNotesAssetAttachmentsToMarkdownImagesAsync(sourceId, sourceType, notes, "Notes");
-                notes = paths.notes; ;
+                notes = paths.Item2; ;
 
-                var toplevelAttachments = await BrainLogicConnector.GetAllAttachmentsAsync(BrainContext.Brain.Id, sourceId, sourceType);
+                var toplevelAttachments = await BrainLogicConnector.GetAllAttachmentsAsync(Brain.Id, sourceId, sourceType);
                 // Sheets are the source's top-level text attachments ending in ".md" that are not
                 // the note itself. Their text is joined to the notes so that images used only by a
                 // sheet are restored and not pruned.
@@ -281,7 +280,7 @@ namespace WelreLio.Client
                 notes = CleanupCodeFences(notes);
             }
 
-            return await BrainLogicConnector.SaveNotesAsync(BrainContext.Brain.Id, sourceId, sourceType, notes, noteType, registerUndo);
+            return await BrainLogicConnector.SaveNotesAsync(Brain.Id, sourceId, sourceType, notes, noteType, registerUndo);
         }
 
         async Task DeleteUnusedMarkdownNotesImagesAttachmentsAsync(Guid sourceId, string notes)
@@ -351,13 +350,13 @@ namespace WelreLio.Client
                 return GenericResponse<string>.CreateError(Localization.GetText("Error.FileNotFound"));
             }
 
-            if (attachment.Type == AttachmentType.Link || attachment.Type == AttachmentType.Attachment)
+            if (attachment.Type == AttachmentType.ExternalFile || attachment.Type == AttachmentType.InternalFile)
             {
                 string absoluteFilePath = BrainFilePathResolver.ResolveFullAttachmentLocation(attachment);
                 // When an in-store file is busy or locked, the method stops without an error
                 // message, so the caller gets an error response with no text.
-                var state = await CheckPathMoveOrDeleteStateAsync(absoluteFilePath, true, skipLinkCheck: true);
-                if (state != MoveOrDeleteState.OK)
+                var state = await CheckPathMoveOrDeleteStateAsync(absoluteFilePath, true);
+                if (state != MoveOrDeleteState.Ready)
                     return GenericResponse<string>.CreateError((List<string>)null);
             }
 
@@ -376,7 +375,7 @@ namespace WelreLio.Client
                 fileOrDirectoryName = directory.Name;
             }
 
-            var resp = await GetTopLevelAttachmentsAsync(attachment.SourceId, attachment.SourceType, resolveAssetLinks: false);
+            var resp = await GetTopLevelAttachmentsAsync(attachment.SourceId, attachment.SourceType, false);
             if (resp.HasErrors())
                 return GenericResponse<string>.CreateError(resp.Errors);
 
@@ -385,7 +384,7 @@ namespace WelreLio.Client
 
             // A name conflict is checked case-insensitively, and only against Link and Attachment
             // entries of the same source.
-            var duplicateNameAttachment = resolvedAttachments.SingleOrDefault(a => (a.Type == AttachmentType.Link || a.Type == AttachmentType.Attachment) &&
+            var duplicateNameAttachment = resolvedAttachments.SingleOrDefault(a => (a.Type == AttachmentType.ExternalFile || a.Type == AttachmentType.InternalFile) &&
                                                                                     a.Name.ToLower() == attachment.Name.ToLower());
             if (duplicateNameAttachment != null)
             {
@@ -414,14 +413,14 @@ namespace WelreLio.Client
             // processed as outside changes.
             using (this.fileSystemEventProcessor.GetPauseHandle())
             {
-                string attachmentsDirectory = BrainContext.Brain.BrainFilePathResolver.ResolveAttachmentsDirectory(attachment.SourceId);
+                string attachmentsDirectory = Brain.BrainFilePathResolver.ResolveAttachmentsDirectory(attachment.SourceId);
                 // The source's attachments folder may not exist yet, so it is created before the
                 // move.
                 System.IO.Directory.CreateDirectory(attachmentsDirectory);
 
                 string newPath = "";
 
-                if (attachment.Type == AttachmentType.ExternalFile || attachment.Type == AttachmentType.Folder)
+                if (attachment.Type == AttachmentType.ExternalFile || attachment.Type == AttachmentType.InternalDirectory)
                 {
                     newPath = System.IO.Path.Combine(attachmentsDirectory, fileOrDirectoryName);
                     var response = await this.BrainLogicConnector.MoveAttachmentInOrOutOfBrainAsync(this.BrainId, attachment.Id, externalPath, newPath, operation);
@@ -454,12 +453,12 @@ namespace WelreLio.Client
                     canBeMovedOrCopied = false;
                 }
 
-                if (operation == InOutBrainOperation.MoveIn)
+                if (operation == InOutBrainOperation.Move)
                 {
                     string absoluteFilePath = BrainFilePathResolver.ResolveFullAttachmentLocation(a);
                     // Link checks are not skipped here, unlike the single-item checks.
-                    var state = await CheckPathMoveOrDeleteStateAsync(absoluteFilePath, true, skipLinkCheck: false);
-                    if (state != MoveOrDeleteState.OK)
+                    var state = await CheckPathMoveOrDeleteStateAsync(absoluteFilePath, true);
+                    if (state != MoveOrDeleteState.Ready)
                     {
                         resp.Errors.AddRange(GenericResponse<int>.CreateError((List<string>)null).Errors);
                         canBeMovedOrCopied = false;
@@ -482,7 +481,7 @@ namespace WelreLio.Client
                     fileOrDirectoryName = directory.Name;
                 }
 
-                var topLevelResp = await GetTopLevelAttachmentsAsync(a.SourceId, a.SourceType, resolveAssetLinks: false);
+                var topLevelResp = await GetTopLevelAttachmentsAsync(a.SourceId, a.SourceType, false);
                 // A failure to read top-level attachments aborts the whole batch and discards the
                 // errors collected so far.
                 if (topLevelResp.HasErrors())
@@ -491,7 +490,7 @@ namespace WelreLio.Client
                 var list = topLevelResp.Item;
                 var resolvedAttachments = ResolveAttachments(list);
 
-                var duplicateNameAttachment = resolvedAttachments.SingleOrDefault(r => (r.Type == AttachmentType.Link || r.Type == AttachmentType.Attachment) &&
+                var duplicateNameAttachment = resolvedAttachments.SingleOrDefault(r => (r.Type == AttachmentType.ExternalFile || r.Type == AttachmentType.InternalFile) &&
                                                                                         r.Name.ToLower() == a.Name.ToLower());
                 if (duplicateNameAttachment != null)
                     fileOrDirectoryName = System.IO.Path.GetFileName(Sys.Utils.GetNewPathIfDuplicateNameExists(duplicateNameAttachment.LocalFilePath));
@@ -525,11 +524,11 @@ namespace WelreLio.Client
             // conflict dialog.
             using (this.fileSystemEventProcessor.GetPauseHandle())
             {
-                if (attachment.Type == AttachmentType.Link || attachment.Type == AttachmentType.Attachment)
+                if (attachment.Type == AttachmentType.ExternalFile || attachment.Type == AttachmentType.InternalFile)
                 {
                     string filePath = BrainFilePathResolver.ResolveFullAttachmentLocation(attachment);
-                    var state = await CheckPathMoveOrDeleteStateAsync(filePath, true, skipLinkCheck: true);
-                    if (state != MoveOrDeleteState.OK)
+                    var state = await CheckPathMoveOrDeleteStateAsync(filePath, true);
+                    if (state != MoveOrDeleteState.Ready)
                         return GenericResponse<string>.CreateError((List<string>)null);
                 }
 
@@ -546,10 +545,10 @@ namespace WelreLio.Client
                         bool deleted;
                         // Replace deletes a Link target as a file and deletes anything else as a
                         // directory.
-                        if (attachment.Type == AttachmentType.Link)
+                        if (attachment.Type == AttachmentType.ExternalFile)
                             deleted = FileManager.DeleteFile(newPath);
                         else
-                            deleted = FileManager.DeleteDirectory(directory: newPath, expendable: true);
+                            deleted = FileManager.DeleteDirectory(newPath);
                         if (!deleted)
                             return GenericResponse<string>.CreateError($"Can't replace existing attachment {newPath}.");
                     }
@@ -559,7 +558,7 @@ namespace WelreLio.Client
                 }
 
                 string currentPath = Brain.BrainFilePathResolver.ResolveFullAttachmentLocation(attachment);
-                if (attachment.Type == AttachmentType.Link || attachment.Type == AttachmentType.Attachment)
+                if (attachment.Type == AttachmentType.ExternalFile || attachment.Type == AttachmentType.InternalFile)
                     await BrainLogicConnector.MoveAttachmentInOrOutOfBrainAsync(BrainId, attachment.Id, currentPath, newPath, operation);
                 else return GenericResponse<string>.CreateError($"Invalid attachment type {attachment.Type}");
 
@@ -581,11 +580,11 @@ namespace WelreLio.Client
                 string newPath = System.IO.Path.Combine(destinationPath, a.Name);
                 bool canBeMovedOrCopied = true;
 
-                if (a.Type == AttachmentType.Link || a.Type == AttachmentType.Attachment)
+                if (a.Type == AttachmentType.ExternalFile || a.Type == AttachmentType.InternalFile)
                 {
                     string filePath = BrainFilePathResolver.ResolveFullAttachmentLocation(a);
-                    var state = await CheckPathMoveOrDeleteStateAsync(filePath, true, skipLinkCheck: true);
-                    if (state != MoveOrDeleteState.OK)
+                    var state = await CheckPathMoveOrDeleteStateAsync(filePath, true);
+                    if (state != MoveOrDeleteState.Ready)
                     {
                         resp.Errors.Add("File is in use " + filePath);
                         canBeMovedOrCopied = false;
@@ -605,10 +604,10 @@ namespace WelreLio.Client
                     {
                         bool deleteResponse;
 
-                        if (a.Type == AttachmentType.Link)
+                        if (a.Type == AttachmentType.ExternalFile)
                             deleteResponse = FileManager.DeleteFile(newPath);
                         else
-                            deleteResponse = FileManager.DeleteDirectory(directory: newPath, expendable: true);
+                            deleteResponse = FileManager.DeleteDirectory(newPath);
 
                         if (deleteResponse == false)
                         {
@@ -626,7 +625,7 @@ namespace WelreLio.Client
 
                 // Only Link and Attachment types are moved out. Any other type adds an error and
                 // is excluded from the batch.
-                if (a.Type != AttachmentType.Link && a.Type != AttachmentType.Attachment)
+                if (a.Type != AttachmentType.ExternalFile && a.Type != AttachmentType.InternalFile)
                     resp.Errors.Add($"Invalid attachment type: {a.Type}");
                 else if (canBeMovedOrCopied)
                 {
@@ -656,7 +655,7 @@ namespace WelreLio.Client
         {
             // Welrelio's folder is taken as the parent of the attachments directory resolved for
             // welrelio's own id.
-            return System.IO.Directory.GetParent(BrainFilePathResolver.ResolveAttachmentsDirectory(BrainContext.Brain.Id)).FullName;
+            return System.IO.Directory.GetParent(BrainFilePathResolver.ResolveAttachmentsDirectory(Brain.Id)).FullName;
         }
 
         protected override async Task RemoveExternalAttachmentFromLocationAsync(AttachPathResponse resp, string path, Attachment.EntityType sourceType)
@@ -674,7 +673,7 @@ namespace WelreLio.Client
                 // purged, and then the method returns.
                 if (att.Location.Equals(path, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    await RemoveAttachmentAsync(att.Id, purgeImmediately: true);
+                    await RemoveAttachmentAsync(att.Id, true);
                     return;
                 }
             }

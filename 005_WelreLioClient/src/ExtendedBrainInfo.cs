@@ -48,7 +48,7 @@ public class ExtendedBrainInfo
     {
         // Replaces the context with a copy that keeps every field except access type, which
         // becomes ReadOnly.
-        AccessContext = new AccessContext(AccessContext.UserId, AccessContext.AccountKey, AccessContext.BrainId, AccessContext.BrainKey, AccessType.ReadOnly, AccessContext.AllowPro);
+        AccessContext = new AccessContext(AccessContext.UserId, AccessContext.AccountKey, AccessContext.BrainId, AccessContext.BrainKey, AccessType.Reader, AccessContext.AllowPro);
     }
 
     /// <summary>
@@ -63,12 +63,12 @@ public class ExtendedBrainInfo
             switch (BrainStatus)
             {
                 case BrainStatus.Local:
-                    return SyncJobType.Push;
+                    return SyncJobType.ClientUpload;
                 case BrainStatus.Remote:
-                    return SyncJobType.Pull;
+                    return SyncJobType.ClientDownload;
                 
                 case BrainStatus.Synced:
-                    return SyncJobType.Synchronize;
+                    return SyncJobType.Delta;
                 
                 default:
                     // Any status other than Local, Remote or Synced has no sync job and throws.
@@ -97,7 +97,7 @@ public class ExtendedBrainInfo
         this.brainInfo.BrainVisibility = brainVisibility;
     }
 
-    public ExtendedBrainInfo(BrainInfo brainInfo, Guid userId, BrainLogicConnector brainLogicConnector, AccessContext accessContext, BrainFilePathResolver brainFilePathResolver, BrainStatus brainStatus, bool isAvailable, string cachedThumbnailPath, BrainUser brainUser, BrainDatabaseState brainDatabaseState = BrainDatabaseState.Online)
+    public ExtendedBrainInfo(BrainInfo brainInfo, Guid userId, BrainLogicConnector brainLogicConnector, AccessContext accessContext, BrainFilePathResolver brainFilePathResolver, BrainStatus brainStatus, bool isAvailable, string cachedThumbnailPath, BrainUser brainUser, BrainDatabaseState brainDatabaseState = BrainDatabaseState.Valid)
     {
         this.brainInfo = brainInfo;
         UserId = userId;

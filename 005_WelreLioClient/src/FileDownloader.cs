@@ -155,7 +155,7 @@ public class FileDownloader
                 brainTransactionProvider.SetupAccessContext(new(currentAccessContext.GroupIds), currentAccessContext.UserId, AccountType.User, currentAccessContext.AccountKey, BrainKeyDelegateAsync);
                 
                 var accessContext = await brainTransactionProvider.GetAccessContextAsync(brainId);
-                if (accessContext.AccessType != AccessType.NoAccess)
+                if (accessContext.AccessType != AccessType.NoValue)
                 {
                     var thoughtResponse = await brainLogic.GetThoughtAsync(accessContext, thoughtId);
 

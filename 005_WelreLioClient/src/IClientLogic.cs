@@ -29,7 +29,7 @@ public interface IClientLogic
     /// <summary>
     /// Either minimum version may be null, so callers must handle a missing value.
     /// </summary>
-    Task<(string? minimumClientVersion, string? minimumServerVersion)> GetMinimumVersionsAsync(Guid userId, Guid brainId);
+    Task<(string minimumVersionRecommended, string minimumVersionRequired)> GetMinimumVersionsAsync(Guid userId, Guid brainId);
 
     Task SaveAttachmentToRevertAsync(Guid userId, Guid brainId, Guid attachmentId);
 
@@ -169,7 +169,7 @@ public interface IClientLogic
     /// <summary>
     /// Failure is reported through isSuccess and message in the tuple, not through a response type.
     /// </summary>
-    Task<(bool isSuccess, string message, Guid userId)> AuthenticateLocallyAsync(string user, string password, Guid endpointId);
+    Task<(bool Succeeded, string? ErrorMessage, Guid UserId)> AuthenticateLocallyAsync(string user, string password, Guid endpointId);
 
     Task AssociateBrainAsync(AccessContext accessContext, Account selectedAccount);
 

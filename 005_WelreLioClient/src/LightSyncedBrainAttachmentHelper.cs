@@ -311,18 +311,18 @@ namespace WelreLio.Client
             AccessContext accessContext = await clientLogic.GetAccessContextAsync(userId, attachment.BrainId);
             BrainFilePathResolver resolver = brainFilePathResolverFactory.CreateWithAccessContext(accessContext);
 
-            if (attachment.Type == AttachmentType.File ||
+            if (attachment.Type == AttachmentType.InternalFile ||
                 attachment.Type == AttachmentType.Image ||
                 attachment.Type == AttachmentType.Audio ||
                 attachment.Type == AttachmentType.Video ||
-                attachment.Type == AttachmentType.Url ||
+                attachment.Type == AttachmentType.ExternalUrl ||
                 attachment.Type == AttachmentType.InternalArticle)
             {
                 var res = await TakeActionOnAttachmentFileAsync(attachment, resolver, takeActionText, enableNotificationsAndAlerts);
                 return res.Item1;
             }
 
-            if (attachment.Type == AttachmentType.Link)
+            if (attachment.Type == AttachmentType.ExternalFile)
             {
                 FileInfo localFile;
                 string path;
@@ -391,7 +391,7 @@ namespace WelreLio.Client
                     {
                         notification = Notification.CreateSystemNotification(
                             Localization.GetText("AttachmentSyncHelper.CheckingForLatestVersion"),
-                            Notification.DurationType.PersistUntilDismissed, NotificationProgressIndicator.Indeterminite);
+                            Notification.DurationType.UntilDimiss, NotificationProgressIndicator.Indeterminate);
                         notificationManager.BroadcastNotification(notification);
                     }
 
@@ -407,7 +407,7 @@ namespace WelreLio.Client
                         }
                         // Any error other than ObjectNotFound, including server-side failures, is
                         // reported as ConnectionError at this stage.
-                        DownloadFailedReason modifiedDateFailedReason = remoteModifiedDateTimeResponse.Status == ResponseStatus.ObjectNotFound ? DownloadFailedReason.NotFoundOnServer : DownloadFailedReason.ConnectionError;
+                        DownloadFailedReason modifiedDateFailedReason = remoteModifiedDateTimeResponse.Status == ResponseStatus.NotFound ? DownloadFailedReason.NotFoundOnServer : DownloadFailedReason.ConnectionError;
                         if (modifiedDateFailedReason == DownloadFailedReason.NotFoundOnServer)
                         {
                             // An attachment not found on the server is added to the factory's
@@ -493,8 +493,8 @@ namespace WelreLio.Client
                             else if (enableNotificationsAndAlerts)
                             {
                                 notification ??= Notification.CreateSystemNotification("",
-                                    Notification.DurationType.PersistUntilDismissed,
-                                    NotificationProgressIndicator.Indeterminite);
+                                    Notification.DurationType.UntilDimiss,
+                                    NotificationProgressIndicator.Indeterminate);
 
                                 notification.Message = Localization.GetText("AttachmentSyncHelper.DownloadingLatestVersion");
                                 notificationManager.BroadcastNotification(notification);
@@ -541,7 +541,7 @@ namespace WelreLio.Client
                                 }
 
                                 DownloadFailedReason failedReason = DownloadFailedReason.ServerError;
-                                if (blobReadResponse.Status == ResponseStatus.ObjectNotFound)
+                                if (blobReadResponse.Status == ResponseStatus.NotFound)
                                 {
                                     failedReason = DownloadFailedReason.NotFoundOnServer;
                                 }

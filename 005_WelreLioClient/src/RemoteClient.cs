@@ -74,7 +74,7 @@ namespace WelreLio.Client {
 		/// <param name="progressCallbackAsync">Optional progress callback</param>
 		/// <param name="jsonSettings">Optional JSON serializer settings (for deserializing non-Response types like DTOs)</param>
 		/// <returns>The response from the server</returns>
-		public Task<T> ProcessRequestAsync<T>(RemoteRequest request, Func<bool, double, Task> progressCallbackAsync = null, JsonSerializerSettings jsonSettings = null) where T : Response.Response<T>, new() {
+		public Task<T> ProcessRequestAsync<T>(RemoteRequest request, Func<bool, double, Task> progressCallbackAsync = null, JsonSerializerSettings jsonSettings = null) where T : Response<T>, new() {
 			return ProcessRequestWithSessionRetryAsync<T>(request, true, progressCallbackAsync, jsonSettings);
 		}
 
@@ -82,7 +82,7 @@ namespace WelreLio.Client {
 		/// Process a request without automatic session management.
 		/// Use this for the NewSessionResponse request itself to avoid infinite recursion.
 		/// </summary>
-		public Task<T> ProcessRequestWithSessionBypassAsync<T>(RemoteRequest request) where T : Response.Response<T>, new() {
+		public Task<T> ProcessRequestWithSessionBypassAsync<T>(RemoteRequest request) where T : Response<T>, new() {
 			return ProcessRequestInternalAsync<T>(request, true);
 		}
 
@@ -91,7 +91,7 @@ namespace WelreLio.Client {
 		/// If the session has expired, a new session will be established and the request
 		/// will be retried. If the auth token is invalid, the user will be prompted to log in.
 		/// </summary>
-		private async Task<T> ProcessRequestWithSessionRetryAsync<T>(RemoteRequest request, bool continueOnCapturedContext, Func<bool, double, Task> progressCallbackAsync = null, JsonSerializerSettings jsonSettings = null) where T : Response.Response<T>, new() {
+		private async Task<T> ProcessRequestWithSessionRetryAsync<T>(RemoteRequest request, bool continueOnCapturedContext, Func<bool, double, Task> progressCallbackAsync = null, JsonSerializerSettings jsonSettings = null) where T : Response<T>, new() {
 			// SingleOrDefault yields null if the account is not in the list, and the next line
 			// then dereferences it. An account built with a null Account uses Guid.Empty as its
 			// id.
@@ -115,7 +115,7 @@ namespace WelreLio.Client {
 				T result = await ProcessRequestInternalAsync<T>(request, continueOnCapturedContext, progressCallbackAsync, jsonSettings).ConfigureAwait(continueOnCapturedContext);
 
 				// If the session expired, clear it and get a new session then retry the request
-				if (result.Status == ResponseStatus.InvalidSession) {
+				if (result.Status == ResponseStatus.LoginRequired_NewSessionRequired) {
 					// The session is cleared in memory and in storage first. If getting the new
 					// session then fails, no stale session id remains to be sent.
 					await SetSessionIdAsync(null);
@@ -129,7 +129,7 @@ namespace WelreLio.Client {
 			}
 		}
 
-		private async Task<T> GetNewSessionThenProcessRequestAsync<T>(RemoteRequest request, bool continueOnCapturedContext, Func<bool, double, Task> progressCallbackAsync = null, JsonSerializerSettings jsonSettings = null) where T : Response.Response<T>, new() {
+		private async Task<T> GetNewSessionThenProcessRequestAsync<T>(RemoteRequest request, bool continueOnCapturedContext, Func<bool, double, Task> progressCallbackAsync = null, JsonSerializerSettings jsonSettings = null) where T : Response<T>, new() {
 			Account account = _clientLogic.Accounts.SingleOrDefault(a => a.Id == _accountId);
 			RemoteRequest newSessionRequest =
 				CreateRequest("ServerLogic/StartNewSession")
@@ -145,7 +145,7 @@ namespace WelreLio.Client {
 
 				return await ProcessRequestInternalAsync<T>(request, continueOnCapturedContext, progressCallbackAsync, jsonSettings).ConfigureAwait(continueOnCapturedContext);
 			}
-			else if (newSessionResponse.Status == ResponseStatus.AuthenticationRequired) {
+			else if (newSessionResponse.Status == ResponseStatus.LoginRequired_NewSessionRequired) {
 				// Invalid auth token - clear it and fire login required event
 				account.AuthenticationTokenId = Guid.Empty;
 				account.IsAuthenticated = false;
@@ -165,7 +165,7 @@ namespace WelreLio.Client {
 				}
 
 				LoginRequired?.Invoke(this, new LoginRequiredEventArgs(account));
-				return new T { Status = ResponseStatus.AuthenticationRequired };
+				return new T { Status = ResponseStatus.LoginRequired_NewSessionRequired };
 			}
 			else {
 				// Failed to get a new session
@@ -192,9 +192,9 @@ namespace WelreLio.Client {
 			}
 		}
 
-		private async Task<T> ProcessRequestInternalAsync<T>(RemoteRequest request, bool continueOnCapturedContext, Func<bool, double, Task> progressCallbackAsync = null, JsonSerializerSettings jsonSettings = null) where T : Response.Response<T>, new() {
+		private async Task<T> ProcessRequestInternalAsync<T>(RemoteRequest request, bool continueOnCapturedContext, Func<bool, double, Task> progressCallbackAsync = null, JsonSerializerSettings jsonSettings = null) where T : Response<T>, new() {
 			if (!await IsServerAvailableAsync().ConfigureAwait(continueOnCapturedContext)) {
-				T returnObject = Response.Response<T>.CreateError(new[] { "Server is not available" });
+				T returnObject = Response<T>.CreateError(new[] { "Server is not available" });
 				returnObject.Status = ResponseStatus.ServerUnavailable;
 				returnObject.Failed = true;
 				return returnObject;
@@ -288,7 +288,7 @@ namespace WelreLio.Client {
 					authenticationResponse.FailureReason = LoginFailureReason.InvalidRequest;
 				}
 				if (httpResponse.StatusCode == HttpStatusCode.NotFound) {
-					responseObject.Status = ResponseStatus.PageNotFound;
+					responseObject.Status = ResponseStatus.NotFound;
 				}
 
 				string errorMessage = $"HTTP Status {(int)httpResponse.StatusCode} ({httpResponse.StatusCode})";
@@ -314,16 +314,16 @@ namespace WelreLio.Client {
 			Uri url = new Uri(request.Url);
 			// InvalidSession is only logged here. Clearing the session and retrying is left to
 			// ProcessRequestWithSessionRetryAsync.
-			if (responseObject.Status == ResponseStatus.InvalidSession) {
+			if (responseObject.Status == ResponseStatus.LoginRequired_NewSessionRequired) {
 				logger.Info(LogMessage.Create("New session required (" + account.UserId.ToShortGuid() + ")"));
 			}
-			else if (responseObject.Status == ResponseStatus.AuthenticationRequired) {
+			else if (responseObject.Status == ResponseStatus.LoginRequired_NewSessionRequired) {
 				// Auth response is expected as you fetch the access token this way
 				if (url.AbsolutePath != "/ServerLogic/Auth") {
 					logger.Info(LogMessage.Create("Invalid authentication token (" + account.UserId.ToShortGuid() + ")"));
 				}
 			}
-			else if (responseObject.Status == ResponseStatus.ClockDifference) {
+			else if (responseObject.Status == ResponseStatus.TimeTooDifferent) {
 				logger.Info(LogMessage.Create("Time too different"));
 				// These two paths get the long explanation of the clock difference; all other
 				// paths get the short text. Any server-sent errors are replaced.

@@ -88,13 +88,13 @@ namespace WelreLio.Client
                         evictor = Evictor.Create(brainId, userId);
                         // Existing user data is kept while welrelio's own data is overwritten, the
                         // opposite flags of the new-brain path.
-                        await this.importPreProcessor.ProcessAsync(importJob, preserveExistingUserData: true, clobberExistingBrainData: true);
+                        await this.importPreProcessor.ProcessAsync(importJob, true, true);
                         importResult = await this.jsonImporter.ImportAsync(importJob, false, evictor, ct, this.OnStatusUpdate, failedObject => failedObjects.Add(failedObject));
                     }
                     else
                     {
                         // Pre-Condition: Database must be empty for this operation.
-                        await this.importPreProcessor.ProcessAsync(importJob, preserveExistingUserData: false, clobberExistingBrainData: false);
+                        await this.importPreProcessor.ProcessAsync(importJob, false, false);
 
                         // Post-Condition: Update the ClientData file to reflect the new brain id.
                         // This serves as a Cancellation point, to see how well the rollback works.
@@ -205,7 +205,7 @@ namespace WelreLio.Client
 
                 await this.clientLogic.WriteMetaDataAsync();
 
-                await this.clientLogic.SetBrainStateAsync(brainId, userId, BrainState.Loaded);
+                await this.clientLogic.SetBrainStateAsync(brainId, userId, BrainState.Available);
 
                 // The data-changed event is fired only for an existing brain, the only path that
                 // created an evictor.
@@ -234,7 +234,7 @@ namespace WelreLio.Client
                     await this.notificationManager.RaiseAlertAsync(clientId, GetText("Import.ErrorDialogTitle"), $"{GetText("Import.ErrorUnexpected")}\n\n{ex.Message}");
                 }
 
-                return Response<GenericResponse<List<SyncEntityBase>>>.CreateError(errorKeys: null);
+                return Response<GenericResponse<List<SyncEntityBase>>>.CreateError((List<string>)null);
             }
             finally
             {
@@ -266,7 +266,7 @@ namespace WelreLio.Client
                 GetText("Export.Exporting"),
                 accessContext.BrainId,
                 accessContext.UserId,
-                Notification.DurationType.Permanent,
+                Notification.DurationType.UntilDimiss,
                 NotificationProgressIndicator.Determinate);
             this.notificationManager.BroadcastNotification(notification);
 
@@ -326,7 +326,7 @@ namespace WelreLio.Client
 
             notification.Message = GetText("Export.Finished");
             notification.Progress = 100;
-            notification.Duration = Notification.DurationType.LongExpiring;
+            notification.Duration = Notification.DurationType.Long;
             this.notificationManager.BroadcastNotification(notification);
             progressDelegate?.Invoke(notification.Message, notification.Progress);
         }
@@ -338,31 +338,31 @@ namespace WelreLio.Client
         /// </summary>
         private void OnStatusUpdate(Guid jobId, ImportStatusStep step, int totalItemCount, int completedItemCount)
         {
-            var notification = Notification.CreateSystemNotification("", Notification.DurationType.Permanent, NotificationProgressIndicator.Determinate);
+            var notification = Notification.CreateSystemNotification("", Notification.DurationType.UntilDimiss, NotificationProgressIndicator.Determinate);
             notification.Id = jobId;
 
             var minPercentage = 0;
             var maxPercentage = 0;
 
-            if (step == ImportStatusStep.Attachments)
+            if (step == ImportStatusStep.InsertingAttachments)
             {
                 notification.Message = "Processing Attachment Records";
                 minPercentage = 0;
                 maxPercentage = 15;
             }
-            else if (step == ImportStatusStep.Links)
+            else if (step == ImportStatusStep.InsertingLinks)
             {
                 notification.Message = "Processing Links";
                 minPercentage = 15;
                 maxPercentage = 30;
             }
-            else if (step == ImportStatusStep.Thoughts)
+            else if (step == ImportStatusStep.InsertingThoughts)
             {
                 notification.Message = "Processing Thoughts";
                 minPercentage = 30;
                 maxPercentage = 45;
             }
-            else if (step == ImportStatusStep.Events)
+            else if (step == ImportStatusStep.InsertingCalendarEvents)
             {
                 notification.Message = "Processing Events";
                 minPercentage = 45;
@@ -374,7 +374,7 @@ namespace WelreLio.Client
                 minPercentage = 55;
                 maxPercentage = 65;
             }
-            else if (step == ImportStatusStep.AttachmentFiles)
+            else if (step == ImportStatusStep.MovingAttachments)
             {
                 notification.Message = "Processing Attachment Files";
                 minPercentage = 65;

@@ -48,7 +48,7 @@ public sealed class UserMetaDataManager
         var meta = brains[userId];
         // Stores that are not full attachment sync stores sync attachment metadata only.
         var withMetadata = !clientLogic.IsAttachmentsFullSyncBrain(meta);
-        await clientSyncOrchestrator.RequestSyncAsync(meta, includeMetadata: true, attachmentsMetadataOnly: withMetadata);
+        await clientSyncOrchestrator.RequestSyncAsync(meta, isAutoSync: true, isLightSync: withMetadata);
     }
 
     /// <summary>
@@ -99,17 +99,17 @@ public sealed class UserMetaDataManager
                             accessContext: accessContext,
                             brainFilePathResolver,
                             BrainStatus.Synced,
-                            isSystemBrain: true,
-                            ownerName: "",
-                            roleInfo: roleInfo,
-                            brainDatabaseState: BrainDatabaseState.Ready);
+                            isAvailable: true,
+                            cachedThumbnailPath: "",
+                            brainUser: roleInfo,
+                            brainDatabaseState: BrainDatabaseState.Valid);
             // The entry is cached before the database work below. If any later step throws, the
             // entry stays cached, and later calls return early without retrying the seeding.
             brains[userId] = meta;
 
             // A brand-new database gets its schema before the connection below inserts rows into
             // it.
-            if (await brainDataConnectionManager.GetBrainDatabaseStateAsync(accessContext) == BrainDatabaseState.New)
+            if (await brainDataConnectionManager.GetBrainDatabaseStateAsync(accessContext) == BrainDatabaseState.Empty)
                 await brainDataConnectionManager.InitializeNewBrainAsync(accessContext);
 
             await using (var conn = brainDataConnectionManager.GetConnection(accessContext, nameof(EnsureUserIsInitializedAsync)))
@@ -127,7 +127,7 @@ public sealed class UserMetaDataManager
                 // entity id.
                 foreach (var userSettingType in Enum.GetValues<UserSettingType>())
                 {
-                    if (userSettingType == UserSettingType.None)
+                    if (userSettingType == UserSettingType.Unknown)
                         continue;
 
                     await conn.InsertIfMissingAsync(UserMetaBrainHelper.GetUserSettingFieldDefinition(userId, userSettingType));
@@ -152,7 +152,7 @@ public sealed class UserMetaDataManager
                     await Task.Delay(10000);
                     // Reads the attachments mode at sync time, not at initialization time.
                     var withMetadata = !clientLogic.IsAttachmentsFullSyncBrain(meta);
-                    await clientSyncOrchestrator.RequestSyncAsync(meta, includeMetadata: true, attachmentsMetadataOnly: withMetadata);
+                    await clientSyncOrchestrator.RequestSyncAsync(meta, isAutoSync: true, isLightSync: withMetadata);
                 }).EnableExceptionLogging("UserMetaDataManager.EnsureUserIsInitialized");
             }
         }
@@ -245,7 +245,7 @@ public sealed class UserMetaDataManager
     {
         // A missing setting ends the call with no change, so this toggle never creates the
         // favourites entry. It relies on the instance seeded at initialization.
-        var favoriteBrainsAsJson = await GetUserSettingAsync(userId, UserSettingType.FavoriteBrains);
+        var favoriteBrainsAsJson = await GetUserSettingAsync(userId, UserSettingType.FavoriteBrainsIdsList);
         if (favoriteBrainsAsJson == null)
             return;
 
@@ -257,7 +257,7 @@ public sealed class UserMetaDataManager
         else
             favoriteBrains.Add(brainId);
 
-        await SaveUserSettingAsync(userId, UserSettingType.FavoriteBrains, JsonConvert.SerializeObject(favoriteBrains));
+        await SaveUserSettingAsync(userId, UserSettingType.FavoriteBrainsIdsList, JsonConvert.SerializeObject(favoriteBrains));
     }
 
     /// <summary>
@@ -266,7 +266,7 @@ public sealed class UserMetaDataManager
     /// </summary>
     public async Task<string?> GetUserSettingAsync(Guid userId, UserSettingType userSettingType)
     {
-        if (userId == Guid.Empty || userSettingType == UserSettingType.None)
+        if (userId == Guid.Empty || userSettingType == UserSettingType.Unknown)
             return null;
 
         // We want to avoid nesting connections.
@@ -290,7 +290,7 @@ public sealed class UserMetaDataManager
     /// </summary>
     public async Task SaveSettingDictionaryValueAsync(Guid userId, UserSettingType userSettingType, Guid entityId, string value)
     {
-        if (userId == Guid.Empty || userSettingType == UserSettingType.None)
+        if (userId == Guid.Empty || userSettingType == UserSettingType.Unknown)
             return;
 
         var metaBrainId = UserMetaBrainHelper.GetBrainId(userId);
@@ -332,7 +332,7 @@ public sealed class UserMetaDataManager
 
     public async Task<string?> GetSettingDictionaryValueAsync(Guid userId, UserSettingType userSettingType, Guid entityId)
     {
-        if (userId == Guid.Empty || userSettingType == UserSettingType.None)
+        if (userId == Guid.Empty || userSettingType == UserSettingType.Unknown)
             return null;
 
         // We want to avoid nesting connections.
@@ -351,7 +351,7 @@ public sealed class UserMetaDataManager
 
     public async Task<List<string>> GetAllSettingDictionaryValuesAsync(Guid userId, UserSettingType userSettingType)
     {
-        if (userId == Guid.Empty || userSettingType == UserSettingType.None)
+        if (userId == Guid.Empty || userSettingType == UserSettingType.Unknown)
             return [];
 
         await EnsureUserIsInitializedAsync(userId);
@@ -374,7 +374,7 @@ public sealed class UserMetaDataManager
 
     public async Task<Dictionary<Guid, string>> GetAllSettingDictionaryEntriesAsync(Guid userId, UserSettingType userSettingType)
     {
-        if (userId == Guid.Empty || userSettingType == UserSettingType.None)
+        if (userId == Guid.Empty || userSettingType == UserSettingType.Unknown)
             return [];
 
         await EnsureUserIsInitializedAsync(userId);
@@ -395,7 +395,7 @@ public sealed class UserMetaDataManager
 
     public async Task DeleteSettingDictionaryValueAsync(Guid userId, UserSettingType userSettingType, Guid entityId)
     {
-        if (userId == Guid.Empty || userSettingType == UserSettingType.None)
+        if (userId == Guid.Empty || userSettingType == UserSettingType.Unknown)
             return;
 
         await EnsureUserIsInitializedAsync(userId);
@@ -426,7 +426,7 @@ public sealed class UserMetaDataManager
     /// </summary>
     public async Task MigrateLegacyNoteThemeAsync(Guid userId, UserSettingType userSettingType, Guid oldEntityId, Guid newEntityId, string newValue)
     {
-        if (userId == Guid.Empty || userSettingType == UserSettingType.None)
+        if (userId == Guid.Empty || userSettingType == UserSettingType.Unknown)
             return;
 
         await EnsureUserIsInitializedAsync(userId);
@@ -475,7 +475,7 @@ public sealed class UserMetaDataManager
 
     public async Task SaveUserSettingAsync(Guid userId, UserSettingType userSettingType, string value)
     {
-        if (userId == Guid.Empty || userSettingType == UserSettingType.None)
+        if (userId == Guid.Empty || userSettingType == UserSettingType.Unknown)
             return;
 
         await EnsureUserIsInitializedAsync(userId);

@@ -4,6 +4,7 @@ using WelreLio.Core.Data;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;
 using static WelreLio.Core.Model.Attachment;
+using EntityType = WelreLio.Core.Model.Attachment.EntityType;
 using WelreLio.Core.Response;
 using WelreLio.Core.Undo;
 using WelreLio.Search;
@@ -48,7 +49,7 @@ public class VulcanBrainContext : BrainContext
     {
         using var _ = BeginOperation();
 
-        if (noteType != NoteType.Markdown)
+        if (noteType != NoteType.MarkdownText)
         {
             // Only markdown is accepted, so any other note type fails here before attachments are
             // copied or anything is saved.

@@ -169,7 +169,7 @@ public class ExternalAuthExchangeHandler
                 // LinkingRequired before treating this as a failed login.
                 AuthenticationResponse linkingResponse = new AuthenticationResponse();
                 linkingResponse.Status = ResponseStatus.Error;
-                linkingResponse.FailureReason = LoginFailureReason.LinkingRequired;
+                linkingResponse.FailureReason = LoginFailureReason.ExternalAuthLinkingRequired;
                 linkingResponse.LinkingRequired = true;
                 linkingResponse.PendingLinkStateId = pendingState.Id;
                 linkingResponse.PendingLinkEmail = email;

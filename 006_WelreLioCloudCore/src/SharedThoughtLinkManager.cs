@@ -52,7 +52,7 @@ namespace WelreLio.Cloud.Core
                     return null;
 
                 // Verify the owner still has access to their brain
-                bool hasAccess = await serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, link.UserId, AccessType.Contributor, link.BrainId);
+                bool hasAccess = await serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, link.UserId, AccessType.Writer, link.BrainId);
                 if (!hasAccess)
                     return null;
 
@@ -113,7 +113,7 @@ namespace WelreLio.Cloud.Core
                 if (link.UserId != callerUserId)
                 {
                     // A contributor who is not the owner may still change the link.
-                    bool hasAccess = await serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, callerUserId, AccessType.Contributor, link.BrainId);
+                    bool hasAccess = await serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, callerUserId, AccessType.Writer, link.BrainId);
                     if (!hasAccess)
                         return null;
                 }
@@ -161,7 +161,7 @@ namespace WelreLio.Cloud.Core
                 // Check authorization: owner or brain contributor
                 if (link.UserId != callerUserId)
                 {
-                    bool hasAccess = await serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, callerUserId, AccessType.Contributor, link.BrainId);
+                    bool hasAccess = await serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, callerUserId, AccessType.Writer, link.BrainId);
                     if (!hasAccess)
                         return;
                 }

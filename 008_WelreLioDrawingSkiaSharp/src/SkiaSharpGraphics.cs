@@ -116,7 +116,7 @@ namespace WelreLio.Drawing.SkiaSharp
                                                                                                                                                                           var imageRect =
                                                                                                                                                                               ImageUtility.GetScaledRectangle(pixelBounds,
                                                                                                                                                                                   new SizeF(bm.Width, bm.Height),
-                                                                                                                                                                                  ImageScaleStyle.Stretched, true, imageLocation);
+                                                                                                                                                                                  ImageScaleStyle.CoverRectangle, true, imageLocation);
                                                                                                                                                                           var imagePaint =
                                                                                                                                                                               new SKPaint
                                                                                                                                                                               {
@@ -217,13 +217,13 @@ namespace WelreLio.Drawing.SkiaSharp
         }
 
         /// <summary>
-        /// Vertical style runs edge, centre, edge from top to bottom. Any other style is radial
+        /// Horizontal style runs edge, centre, edge from top to bottom. Any other style is radial
         /// from the centre, with a radius reaching the corners. A 200x100 area, for example, gives
         /// centre (100,50) and radius sqrt(100²+50²) ≈ 111.8, so the corners get edgeColor exactly.
         /// </summary>
         private static SKShader CreateBackgroundShader(PlexBackgroundGradientStyle gradientStyle, SKColor edgeColor, SKColor centerColor, RectangleF stageBounds)
         {
-            if (gradientStyle == PlexBackgroundGradientStyle.Vertical)
+            if (gradientStyle == PlexBackgroundGradientStyle.Horizontal)
             {
                 return SKShader.CreateLinearGradient(new SKPoint(0, 0), new SKPoint(0, stageBounds.Height),
                                                      new[] { edgeColor, centerColor, edgeColor }, null,

@@ -109,7 +109,7 @@ namespace WelreLio.Search
 				var brainFilePathResolver = _brainFilePathResolverFactory.CreateWithAccessContext(accessContext.Value);
 				var brainUser = await _clientLogic.GetBrainUserAsync(userId, brainInfo.Id);
 
-				return new ExtendedBrainInfo(brainInfo, userId, brainLogicConnector, accessContext.Value, brainFilePathResolver, BrainStatus.Open, true, "", brainUser, BrainDatabaseState.Unknown);
+				return new ExtendedBrainInfo(brainInfo, userId, brainLogicConnector, accessContext.Value, brainFilePathResolver, BrainStatus.Local, true, "", brainUser, BrainDatabaseState.Valid);
 			}
 			finally
 			{
@@ -127,10 +127,10 @@ namespace WelreLio.Search
 		{
 			var brainId = UserMetaBrainHelper.GetBrainId(userId);
 			var accessContext = new AccessContext(userId, _clientLogic.GetAccountKey(userId), 
-				brainId, "", AccessType.Owner, true);
+				brainId, "", AccessType.Admin, true);
 			var brainInfo = new WelreLio.Core.Model.Transient.BrainInfo
 			{
-				BrainVisibility = BrainVisibility.ReadOnly,
+				BrainVisibility = BrainVisibility.Private,
 				HomeThoughtId = GuidUtility.Create(brainId, "HomeThought"),
 				Id = brainId,
 				Name = "UserMetaBrain",
@@ -140,14 +140,14 @@ namespace WelreLio.Search
 			var brainFilePathResolver = _brainFilePathResolverFactory.CreateWithAccessContext(accessContext);
 
 			extendedBrainInfo = new ExtendedBrainInfo(brainInfo, userId, brainLogicConnector, accessContext, brainFilePathResolver,
-				BrainStatus.Syncing, true, "", null, BrainDatabaseState.Unknown);
+				BrainStatus.Synced, true, "", null, BrainDatabaseState.Valid);
 			return true;
 		}
 
 		private LocalBrainLogicConnector GetLocalBrainLogicConnector(Guid userId)
 		{
 			var brainLogicConnector = _dependencyResolver.Resolve<LocalBrainLogicConnector>();
-			brainLogicConnector.SetAccountInfo([], userId, AccountType.System, 
+			brainLogicConnector.SetAccountInfo([], userId, AccountType.Unknown, 
 				_clientLogic.GetAccountKey(userId), async brainId => await _clientLogic.GetBrainKeyAsync(userId, brainId));
 			return brainLogicConnector;
 		}
@@ -169,7 +169,7 @@ namespace WelreLio.Search
 				return null;
 			}
 
-			return new AccessContext(userId, _clientLogic.GetAccountKey(userId), brainId, brainKey, AccessType.Owner, true);
+			return new AccessContext(userId, _clientLogic.GetAccountKey(userId), brainId, brainKey, AccessType.Admin, true);
 		}
 
 		private async Task OnSecondDataChangedAsync(object sender, DataChangedEventArgs e)

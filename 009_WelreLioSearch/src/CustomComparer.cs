@@ -1,6 +1,5 @@
 using Lucene.Net.Documents;
 using WelreLio.Core;
-using WelreLio.Search.Lucene;
 
 namespace WelreLio.Search;
 
@@ -11,6 +10,9 @@ namespace WelreLio.Search;
 /// </summary>
 public abstract class CustomComparer : IComparer<SearchResult>, IComparer<Document>
 {
+    /// <summary>The stored name field of index documents (LuceneSearcher.NameField).</summary>
+    private const string DocumentNameField = "name";
+
     private readonly string _query;
 
     protected CustomComparer(string query)
@@ -21,7 +23,7 @@ public abstract class CustomComparer : IComparer<SearchResult>, IComparer<Docume
 
     public int Compare(SearchResult? x, SearchResult? y) => CompareNames(x?.Name ?? x?.SourceName, y?.Name ?? y?.SourceName);
 
-    public int Compare(Document? x, Document? y) => CompareNames(x?.Get(LuceneSearcher.NameField), y?.Get(LuceneSearcher.NameField));
+    public int Compare(Document? x, Document? y) => CompareNames(x?.Get(DocumentNameField), y?.Get(DocumentNameField));
 
     private int CompareNames(string? x, string? y)
     {

@@ -19,10 +19,10 @@ namespace WelreLio.Core
       {
         switch( AccessType )
         {
-          case AccessType.ReadOnly:
-          case AccessType.ReadWrite:
+          case AccessType.Reader:
+          case AccessType.Writer:
           case AccessType.Admin:
-          case AccessType.Affiliate:
+          case AccessType.PublicReader:
             return true;
           default:
             return false;
@@ -36,7 +36,7 @@ namespace WelreLio.Core
       {
         switch( AccessType )
         {
-          case AccessType.ReadWrite:
+          case AccessType.Writer:
           case AccessType.Admin:
             return true;
           default:

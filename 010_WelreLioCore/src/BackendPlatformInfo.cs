@@ -90,7 +90,7 @@ namespace WelreLio.Core
     public string OsVersionString { get; }
     public string DeviceName { get; }
 
-    public bool IsVulcan => EnvironmentType == EnvironmentType.Vulcan || EnvironmentType == EnvironmentType.VulcanMobile;
+    public bool IsVulcan => EnvironmentType == EnvironmentType.VulcanClient || EnvironmentType == EnvironmentType.VulcanApi;
     public bool IsCerebro => EnvironmentType == EnvironmentType.Cerebro;
     public bool IsDeku => EnvironmentType == EnvironmentType.DekuClient;
 

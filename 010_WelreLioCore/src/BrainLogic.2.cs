@@ -16,7 +16,6 @@ using WelreLio.Sys;
 using static WelreLio.Core.Model.Link;
 using static WelreLio.Core.Model.Thought;
 using static WelreLio.Core.Request.ThoughtUpdateRequest;
-using AvailabilityCheckRequest = WelreLio.Core.Request.AvailabilityCheckRequest;
 using IdResponse = WelreLio.Core.Response.IdResponse;
 using Path = System.IO.Path;
 
@@ -31,8 +30,8 @@ namespace WelreLio.Core
         /// link call.
         /// </summary>
         public async Task<BasicResponse> FinalizeThoughtPasteOperationAsync(
-            ThoughtPasteResult bundle, Guid targetThoughtId, bool pasteFromTextOutline, bool wasDuplicated,
-            AccessContext tx, PasteConflictResponse pasteConflictResponse)
+            ThoughtClipboardBundle bundle, Guid targetThoughtId, bool pasteFromTextOutline, bool wasDuplicated,
+            BrainTransaction tx, PasteConflictResponse pasteConflictResponse)
         {
             tx.Evictor.WithThoughts(targetThoughtId);
 

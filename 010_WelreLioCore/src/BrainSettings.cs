@@ -76,10 +76,13 @@ public partial class BrainSettings
         get => Guid.TryParse(GetValue(BrainSettingKey.HomeThoughtId), out var id) ? id : Guid.Empty;
         set => SetValue(BrainSettingKey.HomeThoughtId, value.ToString());
     }
-    public DateTime? ThumbnailDate
+    /// <summary>
+    /// When the brain's thumbnail was last made; <see cref="DateTime.MinValue"/> when never.
+    /// </summary>
+    public DateTime ThumbnailDate
     {
-        get => DateTime.TryParse(GetValue(BrainSettingKey.ThumbnailDate), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var d) ? d : null;
-        set => SetValue(BrainSettingKey.ThumbnailDate, value == null ? null : Utils.GetPersistedDateTimeString(value.Value));
+        get => DateTime.TryParse(GetValue(BrainSettingKey.ThumbnailDate), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var d) ? d : DateTime.MinValue;
+        set => SetValue(BrainSettingKey.ThumbnailDate, Utils.GetPersistedDateTimeString(value));
     }
     public BrainVisibility BrainVisibility { get => GetEnum(BrainSettingKey.Visibility, BrainVisibility.Private); set => Set(BrainSettingKey.Visibility, value); }
     public string MinimumVersionRecommended { get => GetString(BrainSettingKey.MinimumVersionRecommended); set => SetValue(BrainSettingKey.MinimumVersionRecommended, value); }

@@ -94,6 +94,11 @@ public class CoreConfiguration
     /// Local AI server endpoint (e.g., Ollama server at http://192.168.1.4:11434/v1)
     /// </summary>
     public string? LocalAiEndpoint { get; set; }
+
+    /// <summary>
+    /// Where fonts are downloaded from; without it font downloads fail (and are logged).
+    /// </summary>
+    public string? FontDownloadBaseUrl { get; set; }
     
     /// <summary>
     /// Model name for local AI server (e.g., "deepseek-r1:1.5b")
@@ -169,6 +174,7 @@ public class CoreConfiguration
         return new CoreConfiguration
         {
             ApplicationDataDirectory = configuration["WelreLio:ApplicationDataDirectory"]!,
+            FontDownloadBaseUrl = configuration["WelreLio:FontDownloadBaseUrl"],
             ExtractedResourcesDirectory = configuration["WelreLio:ExtractedResourcesDirectory"]!,
             SqlServerConnectionString = configuration["WelreLio:SqlServerConnectionString"],
             SqlServerClientDataConnectionString = configuration["WelreLio:SqlServerClientDataConnectionString"],

@@ -75,7 +75,7 @@ namespace WelreLio.Core
       inboxThought.ModificationDateTime = Utils.UNIX_EPOCH;
       inboxThought.BrainId = GetBrainId(userId);
       inboxThought.Kind = ThoughtKind.System;
-      inboxThought.ThoughtIconInfo = new Model.Transient.ThoughtIconInfo(ThoughtIconType.NoIcon);
+      inboxThought.ThoughtIconInfo = new Model.Transient.ThoughtIconInfo(ThoughtIconType.NoIcon, null, 0);
       return inboxThought;
     }
     public static Thought GetMetaHomeThought(Guid userId)
@@ -86,7 +86,7 @@ namespace WelreLio.Core
       homeThought.ModificationDateTime = Utils.UNIX_EPOCH;
       homeThought.BrainId = GetBrainId(userId);
       homeThought.Kind = ThoughtKind.Normal;
-      homeThought.ThoughtIconInfo = new Model.Transient.ThoughtIconInfo(ThoughtIconType.NoIcon);
+      homeThought.ThoughtIconInfo = new Model.Transient.ThoughtIconInfo(ThoughtIconType.NoIcon, null, 0);
       return homeThought;
     }
     public static Guid GetBrainId(Guid userId)

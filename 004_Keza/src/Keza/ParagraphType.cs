@@ -50,5 +50,12 @@ namespace Keza
 		Table,
 
 		// END: These are needed for Windows, but they are also the UI default values on OS X and other platforms...
+		/// <summary>
+		/// Theme font slots for text outside notes paragraphs (labels and subtitles on cards).
+		/// </summary>
+		[System.Reflection.Obfuscation(Exclude = true)]
+		Other,
+		[System.Reflection.Obfuscation(Exclude = true)]
+		Subtitle,
 	}
 }

@@ -6,13 +6,13 @@ namespace Keza
 {
     /// <summary>
     /// Checks words against a Hunspell dictionary (WeCantSpell.Hunspell). Until a dictionary is
-    /// set, every word counts as spelled correctly. Sheets register spellcheck actions, which run
-    /// again whenever the dictionary changes.
+    /// set, every word counts as spelled correctly. Sheets register spellcheck actions for all
+    /// spell checkers at once; they run again whenever a dictionary changes.
     /// </summary>
     public class SpellChecker
     {
         WordList wordList;
-        readonly List<Action> spellcheckActions = new List<Action>();
+        static readonly List<Action> spellcheckActions = new List<Action>();
 
         public SpellChecker()
         {
@@ -41,13 +41,13 @@ namespace Keza
 
         public bool IsSpelledCorrectly(string word) => wordList == null || wordList.Check(word);
 
-        public void AddSpellcheckAction(Action action)
+        public static void AddSpellcheckAction(Action action)
         {
             lock (spellcheckActions)
                 spellcheckActions.Add(action);
         }
 
-        public void RemoveSpellcheckAction(Action action)
+        public static void RemoveSpellcheckAction(Action action)
         {
             lock (spellcheckActions)
                 spellcheckActions.Remove(action);

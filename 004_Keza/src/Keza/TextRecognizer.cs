@@ -6,8 +6,8 @@ namespace Keza
 {
     /// <summary>
     /// Recognizes phrases in the notes text (for example thought names or misspellings).
-    /// Subclasses answer IsRecognizedAsync; sheets register recognize actions, which run again
-    /// when the recognizer's knowledge changes (RecognitionChanged).
+    /// Subclasses answer IsRecognizedAsync; sheets register recognize actions for all recognizers
+    /// at once, which run again when a recognizer's knowledge changes (RecognitionChanged).
     /// </summary>
     public abstract class TextRecognizer
     {
@@ -33,17 +33,17 @@ namespace Keza
             Complete,
         }
 
-        readonly List<Action> recognizeActions = new List<Action>();
+        static readonly List<Action> recognizeActions = new List<Action>();
 
         public abstract Task<(PhraseStatus status, object? metaInfo)> IsRecognizedAsync(string phrase, CacheMode cacheMode);
 
-        public void AddRecognizeAction(Action action)
+        public static void AddRecognizeAction(Action action)
         {
             lock (recognizeActions)
                 recognizeActions.Add(action);
         }
 
-        public void RemoveRecognizeAction(Action action)
+        public static void RemoveRecognizeAction(Action action)
         {
             lock (recognizeActions)
                 recognizeActions.Remove(action);

@@ -89,7 +89,7 @@ public class AiToolPermissionManager
             case PermissionModes.AskOnWrite:
                 // In AskOnWrite only the Create and System categories prompt; every other category
                 // runs without asking.
-                var promptRequired = tool.Category == ToolCategory.Create ||
+                var promptRequired = tool.Category == ToolCategory.Write ||
                                      tool.Category == ToolCategory.System;
 
                 logger.Debug(LogMessage.Create(

@@ -40,7 +40,7 @@ public sealed class AttachmentCreationOperationGroup
     private AttachmentCreationOperationGroup(
         Dictionary<string, AttachmentDisposition> attachmentDispositionDict,
         AttachmentConflictResolution attachmentConflictResolution,
-        UrlUpdateType urlUpdateType = UrlUpdateType.Prefix,
+        UrlUpdateType urlUpdateType = UrlUpdateType.FaviconAndAttachmentNameOnly,
         bool ignoreExisting = false)
     {
         // On Windows the dictionary is copied with a case-insensitive comparer, so later lookups
@@ -73,7 +73,7 @@ public sealed class AttachmentCreationOperationGroup
     {
         // We check if any disposition type is Move                
         var sourcePathToEvaluate = AttachmentDispositionDict
-            .Where(ad => ad.Value == AttachmentDisposition.Move)
+            .Where(ad => ad.Value == AttachmentDisposition.InternalAndRemoveSource)
             .Select(ad => ad.Key)
             .ToList();
 
@@ -84,7 +84,7 @@ public sealed class AttachmentCreationOperationGroup
                 // We first make sure the file isn't marked as read only
                 RemoveReadOnlyAttribute(sourcePath);
 
-                if (CoreUtilities.CheckFileMoveOrDeleteState(sourcePath) is MoveOrDeleteState.ReadyToMoveOrDelete)
+                if (CoreUtilities.CheckFileMoveOrDeleteState(sourcePath) is MoveOrDeleteState.Ready)
                 {
                     continue;
                 }
@@ -96,7 +96,7 @@ public sealed class AttachmentCreationOperationGroup
 
                 // A Move that cannot run is downgraded to Copy, so the source stays in place and
                 // the attachment is still created.
-                AttachmentDispositionDict[sourcePath] = AttachmentDisposition.Copy;
+                AttachmentDispositionDict[sourcePath] = AttachmentDisposition.InternalAndLeaveSource;
                 logger.Error(
                     LogMessage.Create(
                         $"Unexpected exception while deleting {sourcePath}. " +
@@ -110,14 +110,14 @@ public sealed class AttachmentCreationOperationGroup
                 // For a folder the check covers its contents, and lockedFilePath names the file
                 // that blocks the move. That path is used only in the log message.
                 if (CoreUtilities.CheckFolderMoveOrDeleteState(sourcePath, out var lockedFilePath) is not
-                    MoveOrDeleteState.ReadyToMoveOrDelete)
+                    MoveOrDeleteState.Ready)
                 {
                     await notificationManager.RaiseAlertAsync(
                         clientId,
                         Localization.GetText("Error.WarningTitle"),
                         Localization.GetText("Error.CopiedInsteadOfMovedFileMaybeLocked"));
 
-                    AttachmentDispositionDict[sourcePath] = AttachmentDisposition.Copy;
+                    AttachmentDispositionDict[sourcePath] = AttachmentDisposition.InternalAndLeaveSource;
                     logger.Error(
                         LogMessage.Create(
                             $"Unexpected exception while deleting {lockedFilePath!}. " +
@@ -156,7 +156,7 @@ public sealed class AttachmentCreationOperationGroup
 
             var operation = new AttachmentCreationOperation(
                 cleanedPath,
-                AttachmentDispositionDict[cleanedPath] != AttachmentDisposition.Link,
+                AttachmentDispositionDict[cleanedPath] != AttachmentDisposition.External,
                 urlUpdateType,
                 proposedName)
                 {
@@ -167,8 +167,8 @@ public sealed class AttachmentCreationOperationGroup
 
             // Only copied or moved folders are walked. A linked folder stays a single operation.
             if (operation.CanContinue &&
-                AttachmentDispositionDict[cleanedPath] != AttachmentDisposition.Link &&
-                operation.BasicAttachmentType == BasicAttachmentType.Folder)
+                AttachmentDispositionDict[cleanedPath] != AttachmentDisposition.External &&
+                operation.BasicAttachmentType == BasicAttachmentType.Directory)
             {
                 // Locations are made relative to the parent of the dropped folder, so they start
                 // with the folder's own name. For example, with root C:\x\Docs, the file
@@ -290,7 +290,7 @@ public sealed class AttachmentCreationOperationGroup
         AttachmentConflictResolution attachmentConflictResolution,
         NotificationManager notificationManager,
         Func<IAttachmentDestination> destinationCreationDelegate,
-        UrlUpdateType urlUpdateType = UrlUpdateType.Prefix,
+        UrlUpdateType urlUpdateType = UrlUpdateType.FaviconAndAttachmentNameOnly,
         string? proposedName = null,
         bool ignoreExisting = false)
     {

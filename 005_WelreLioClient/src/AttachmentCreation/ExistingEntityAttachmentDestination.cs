@@ -1,4 +1,5 @@
 using static WelreLio.Core.Model.Attachment;
+using EntityType = WelreLio.Core.Model.Attachment.EntityType;
 
 namespace WelreLio.Client.AttachmentCreation;
 

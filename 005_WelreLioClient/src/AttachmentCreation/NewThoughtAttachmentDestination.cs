@@ -1,5 +1,6 @@
 using WelreLio.Core.Model;
 using static WelreLio.Core.Model.Attachment;
+using EntityType = WelreLio.Core.Model.Attachment.EntityType;
 
 namespace WelreLio.Client.AttachmentCreation;
 

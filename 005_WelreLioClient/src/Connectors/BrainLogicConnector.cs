@@ -2,6 +2,7 @@ using WelreLio.Core;
 using WelreLio.Core.Model;
 using static WelreLio.Core.Model.ModificationLog;
 using static WelreLio.Core.Model.Attachment;
+using EntityType = WelreLio.Core.Model.Attachment.EntityType;
 using WelreLio.Core.Response;
 using WelreLio.Core.Undo;
 using WelreLio.Graphics;
@@ -18,6 +19,11 @@ namespace WelreLio.Client.Connectors;
 /// </summary>
 public abstract class BrainLogicConnector
 {
+    /// <summary>Raised after a change that created thoughts has been committed.</summary>
+    public event EventHandler<ThoughtsCreatedEventArgs>? ThoughtsCreated;
+
+    protected void OnThoughtsCreated(ThoughtsCreatedEventArgs e) => ThoughtsCreated?.Invoke(this, e);
+
     public abstract ActorType CurrentActorType { get; set; }
     public abstract Task<BasicResponse> InitializeNewBrainAsync(Guid brainId, string name);
     public abstract Task<BasicResponse> SetBrainNameAsync(Guid brainId, string name);

@@ -4,6 +4,7 @@ using WelreLio.Core;
 using WelreLio.Core.Model;
 using static WelreLio.Core.Model.ModificationLog;
 using static WelreLio.Core.Model.Attachment;
+using EntityType = WelreLio.Core.Model.Attachment.EntityType;
 using WelreLio.Core.Response;
 using WelreLio.Core.Undo;
 using WelreLio.Graphics;
@@ -79,7 +80,7 @@ namespace WelreLio.Client.Connectors
         /// </summary>
         private Task<T> UseTransactionAsync<T>(Guid brainId, Func<BrainTransaction, T> func) where T : Response<T>, new()
         {
-            return UseTransactionAsync<T>(brainId, DataChangeReason.None, func);
+            return UseTransactionAsync<T>(brainId, DataChangeReason.Unspecified, func);
         }
 
         /// <summary>
@@ -94,7 +95,7 @@ namespace WelreLio.Client.Connectors
 
         private Task<T> UseTransactionAsync<T>(Guid brainId, Func<BrainTransaction, Task<T>> funcAsync) where T: Response<T>, new()
         {
-            return UseTransactionAsync(brainId, DataChangeReason.None, funcAsync);
+            return UseTransactionAsync(brainId, DataChangeReason.Unspecified, funcAsync);
         }
 
         /// <summary>
@@ -453,7 +454,7 @@ namespace WelreLio.Client.Connectors
         {
             // Only the Move disposition turns into a move. Every other disposition value is passed
             // as not-move.
-            var isMove = disposition == AttachmentDisposition.Move;
+            var isMove = disposition == AttachmentDisposition.InternalAndRemoveSource;
             return UseTransactionAsync(brainId, tx => brainLogic.AttachInternalFileAsync(tx, attachment, isUserAction, fileStream, isMove, source));
         }
 

@@ -64,7 +64,7 @@ namespace WelreLio.Client.Data
                 entriesByBrain.Remove(brainId);
 
                 // Cache for user+brain
-                entriesByBrainAndUser = [.. entriesByBrainAndUser.Where(x => !x.Key.StartsWith(brainId.ToString()))].ToDictionary(x => x.Key, x => x.Value);
+                entriesByBrainAndUser = entriesByBrainAndUser.Where(x => !x.Key.StartsWith(brainId.ToString())).ToDictionary(x => x.Key, x => x.Value);
 
                 var afterMax = entriesByBrain.Count + entriesByBrainAndUser.Count;
 

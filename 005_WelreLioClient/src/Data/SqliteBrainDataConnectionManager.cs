@@ -111,7 +111,7 @@ public sealed class SqliteBrainDataConnectionManager : IBrainDataConnectionManag
                     if (countThoughts > 0)
                     {
                         // There is some data.
-                        return BrainDatabaseState.HasData;
+                        return BrainDatabaseState.Valid;
                     }
                 }
                 catch
@@ -125,7 +125,7 @@ public sealed class SqliteBrainDataConnectionManager : IBrainDataConnectionManag
             catch (DbUpdateException ex) when (ex.InnerException is SqliteException { SqliteErrorCode: 11 })
             {
                 logger.Error($"Exception caught while verifying data for [{brainDbFilePath}]: {ex}");
-                return BrainDatabaseState.Corrupted;
+                return BrainDatabaseState.Corrupt;
             }
         }
         else

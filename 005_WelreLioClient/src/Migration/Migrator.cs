@@ -223,14 +223,14 @@ namespace WelreLio.Client.Migration
 
                 // Built once per brain from the owning account's key and welrelio's key. Each
                 // brain's failures are caught separately so the rest still run.
-                var accessContext = new AccessContext(account.UserId, account.AccountKey, clientBrain.BrainId, clientBrain.BrainKey, AccessType.ReadWrite, readOnly: true);
+                var accessContext = new AccessContext(account.UserId, account.AccountKey, clientBrain.BrainId, clientBrain.BrainKey, AccessType.Writer, false);
                 try
                 {
                     await using (var connection = brainDataConnectionManager.GetConnection(accessContext, nameof(Version9Async)))
                     {
                         // Only note attachments are passed to the blob store; other attachment
                         // types are left as they are.
-                        var attachments = (await connection.GetAllInBrainAsync<Attachment>()).Where(a => a.Type == AttachmentType.Note).ToList();
+                        var attachments = (await connection.GetAllInBrainAsync<Attachment>()).Where(a => a.Type == AttachmentType.NotesV9).ToList();
                         foreach (var attachment in attachments)
                         {
                             blobStore.MigrateNotesContainer(accessContext, attachment);
@@ -278,7 +278,7 @@ namespace WelreLio.Client.Migration
 
                 logger.Info(LogMessage.Create("Processing CalendarEvent Status migration for Brain {0}, User {1} ({2} of {3})", clientBrain.BrainId, clientBrain.UserId, i + 1, clientBrains.Count));
 
-                var accessContext = new AccessContext(account.UserId, account.AccountKey, clientBrain.BrainId, clientBrain.BrainKey, AccessType.ReadWrite, readOnly: true);
+                var accessContext = new AccessContext(account.UserId, account.AccountKey, clientBrain.BrainId, clientBrain.BrainKey, AccessType.Writer, false);
 
                 try
                 {
@@ -292,11 +292,11 @@ namespace WelreLio.Client.Migration
                     await using (var connection = brainDataConnectionManager.GetConnection(accessContext, nameof(Version19Async)))
                     {
                         var result = (await connection.GetAllInBrainAsync<CalendarEvent>())
-                            .Where(e => e.Status == CalendarEventStatus.Normal)
+                            .Where(e => e.Status == CalendarEventStatus.Confirmed)
                             .ToList();
                         foreach (var calendarEvent in result)
                         {
-                            calendarEvent.Status = CalendarEventStatus.Active;
+                            calendarEvent.Status = CalendarEventStatus.Confirmed;
                             connection.UpdateSyncable(calendarEvent);
                         }
                         await connection.SaveChangesAsync();
@@ -351,12 +351,12 @@ namespace WelreLio.Client.Migration
                 // length lookup fails keep their old value.
                 logger.Info(LogMessage.Create($"Processing Notes DataLength Correction for Brain {clientBrain.BrainId}, User {clientBrain.UserId} ({i + 1} of {clientBrains.Count})"));
 
-                var accessContext = new AccessContext(account.UserId, account.AccountKey, clientBrain.BrainId, clientBrain.BrainKey, AccessType.ReadWrite, readOnly: true);
+                var accessContext = new AccessContext(account.UserId, account.AccountKey, clientBrain.BrainId, clientBrain.BrainKey, AccessType.Writer, false);
                 try
                 {
                     await using (var connection = brainDataConnectionManager.GetConnection(accessContext, nameof(Version21Async)))
                     {
-                        var attachments = (await connection.GetAllInBrainAsync<Attachment>()).Where(a => a.Type == AttachmentType.Note).ToList();
+                        var attachments = (await connection.GetAllInBrainAsync<Attachment>()).Where(a => a.Type == AttachmentType.NotesV9).ToList();
                         logger.Debug(LogMessage.Create($"Checking {attachments.Count} notes in brain {clientBrain.Id}"));
                         foreach (var attachment in attachments)
                         {
@@ -455,7 +455,7 @@ namespace WelreLio.Client.Migration
 
                 logger.Info(LogMessage.Create($"Processing migration 26 for brain {clientBrain.BrainId}, user {clientBrain.UserId} ({i + 1} of {clientBrains.Count})"));
 
-                var accessContext = new AccessContext(account.UserId, account.AccountKey, clientBrain.BrainId, clientBrain.BrainKey, AccessType.ReadWrite, readOnly: true);
+                var accessContext = new AccessContext(account.UserId, account.AccountKey, clientBrain.BrainId, clientBrain.BrainKey, AccessType.Writer, false);
 
                 try
                 {
@@ -521,7 +521,7 @@ namespace WelreLio.Client.Migration
 
                 logger.Info(LogMessage.Create($"Processing migration 28 for brain {clientBrain.BrainId}, user {clientBrain.UserId} ({i + 1} of {clientBrains.Count})"));
 
-                var accessContext = new AccessContext(account.UserId, account.AccountKey, clientBrain.BrainId, clientBrain.BrainKey, AccessType.ReadWrite, readOnly: true);
+                var accessContext = new AccessContext(account.UserId, account.AccountKey, clientBrain.BrainId, clientBrain.BrainKey, AccessType.Writer, false);
 
                 try
                 {
@@ -605,7 +605,7 @@ namespace WelreLio.Client.Migration
 
                 logger.Info(LogMessage.Create($"Processing migration 30 (brain settings cleanup) for Brain {clientBrain.BrainId}, User {clientBrain.UserId} ({i + 1} of {clientBrains.Count})"));
 
-                var accessContext = new AccessContext(account.UserId, account.AccountKey, clientBrain.BrainId, clientBrain.BrainKey, AccessType.ReadWrite, readOnly: true);
+                var accessContext = new AccessContext(account.UserId, account.AccountKey, clientBrain.BrainId, clientBrain.BrainKey, AccessType.Writer, false);
 
                 // Nov 19 2024: The intended brain dirtiness behaviour needs re-evaluation as there is no reason to make brain
                 // settings dirty when incrementing the SchemaVersion since they are brain-independent and there are no
@@ -692,7 +692,7 @@ namespace WelreLio.Client.Migration
 
                 logger.Info(LogMessage.Create($"Processing migration 31 for brain {clientBrain.BrainId}, user {clientBrain.UserId} ({i + 1} of {clientBrains.Count})"));
 
-                var accessContext = new AccessContext(account.UserId, account.AccountKey, clientBrain.BrainId, clientBrain.BrainKey, AccessType.ReadWrite, readOnly: true);
+                var accessContext = new AccessContext(account.UserId, account.AccountKey, clientBrain.BrainId, clientBrain.BrainKey, AccessType.Writer, false);
 
                 try
                 {
@@ -875,7 +875,7 @@ namespace WelreLio.Client.Migration
                 logger.Info(LogMessage.Create($"Processing db migration for brain {clientBrain.BrainId}, user {clientBrain.UserId} ({i + 1} of {clientBrains.Count})"));
 
                 // Unlike the other steps, this access context also carries the account's GroupIds.
-                var accessContext = new AccessContext(account.UserId, account.AccountKey, clientBrain.BrainId, clientBrain.BrainKey, AccessType.ReadWrite, readOnly: true, account.GroupIds);
+                var accessContext = new AccessContext(account.UserId, account.AccountKey, clientBrain.BrainId, clientBrain.BrainKey, AccessType.Writer, false, account.GroupIds, ModificationLog.ActorType.System);
 
                 try
                 {

@@ -14,6 +14,12 @@ public class Brain : ClientEntityBase
     public string? BrainStateContext { get; set; }
     public DateTime? LastIndexIntegrityCheck { get; set; }
 
+    /// <summary>
+    /// The search index's progress for this brain (JSON). Newer than the compiled model in
+    /// Data/ClientDbContextModel, which does not list it.
+    /// </summary>
+    public string? PendingBrainIndexState { get; set; }
+
     public static void BuildModel(bool isSqlite, ModelBuilder modelBuilder)
     {
         BuildModel(isSqlite, modelBuilder.Entity<Brain>());

@@ -314,17 +314,17 @@ public abstract class Layout : WelreLio.Core.Model.Transient.ILayout
     /// </summary>
     public static async Task<Layout> FromThoughtGraphAsync(PlexLayout layout, LayoutContext layoutContext, WelreLio.Core.Model.Transient.ThoughtGraph tg, int generations, SortMethod thoughtSortMethod, WelreLio.Core.Model.Transient.ThoughtTypeTree thoughtTypeTree, bool activeThoughtChanged = false)
     {
-        if (layout == PlexLayout.Horizontal || layout == PlexLayout.Horizontal5)
+        if (layout == PlexLayout.Normal || layout == PlexLayout.Horizontal5)
         {
             return await FromThoughtGraphAsync<NormalLayout>(layoutContext, tg, generations, thoughtSortMethod, thoughtTypeTree, activeThoughtChanged);
         }
 
-        if (layout == PlexLayout.Horizontal2)
+        if (layout == PlexLayout.NormalPlusOne)
         {
             return await FromThoughtGraphAsync<NormalLayout>(layoutContext, tg, 2, thoughtSortMethod, thoughtTypeTree, activeThoughtChanged);
         }
 
-        if (layout == PlexLayout.OutlineOnLeft)
+        if (layout == PlexLayout.Outline)
         {
             return await FromThoughtGraphAsync<OutlineLayout>(layoutContext, tg, generations, thoughtSortMethod, thoughtTypeTree, activeThoughtChanged);
         }
@@ -519,7 +519,7 @@ public abstract class Layout : WelreLio.Core.Model.Transient.ILayout
         ThoughtRep tr;
         if (thoughtLayoutCache == null || !thoughtsRelatedTo.TryGetValue(thoughtId, out tr) || tr == null)
         {
-            return LinkRelation.None;
+            return LinkRelation.NoValue;
         }
 
         if (tr.Children != null)
@@ -555,7 +555,7 @@ public abstract class Layout : WelreLio.Core.Model.Transient.ILayout
             }
         }
 
-        return LinkRelation.None;
+        return LinkRelation.NoValue;
     }
 
     /// <summary>

@@ -380,7 +380,7 @@ namespace WelreLio.Client.ShadowPlex
     /// Unlike SetFocusedItemByIdAsync there is no version check, so a slow lookup can overwrite a
     /// later hover.
     /// </summary>
-    public async Task SetHoverItemByIdAsync(Guid? itemId, EntityType entityType = EntityType.Undefined)
+    public async Task SetHoverItemByIdAsync(Guid? itemId, EntityType entityType = EntityType.Unknown)
     {
       if (itemId == null)
       {

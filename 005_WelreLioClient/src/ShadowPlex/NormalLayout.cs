@@ -74,7 +74,7 @@ namespace WelreLio.Client.ShadowPlex
 			if (_isExpanded)
 			{
 				var activeThought = ThoughtGraph.ActiveThought;
-				var root = new ThoughtRep(activeThought, origin: LinkRelation.None, layout: this, coalesceParents: false, coalesceSiblings: true);
+				var root = new ThoughtRep(activeThought, origin: LinkRelation.NoValue, layout: this, coalesceParents: false, coalesceSiblings: true);
 				// The cache is rebuilt on every layout and seeded with the root, so the active
 				// thought is never connected to itself.
 				thoughtLayoutCache = new Dictionary<Guid, ThoughtRep> { { activeThought.Id, root } };

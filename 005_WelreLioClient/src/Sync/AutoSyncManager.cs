@@ -258,7 +258,7 @@ namespace WelreLio.Client.Sync
 						if (DateTime.UtcNow - lastSkipNotificationDateTimes[accessContext.CombinedKey] > SKIP_NOTIFICATION_DELAY)
 						{
 							logger.Info(LogMessage.Create($"Continuing to skip auto-sync for Brain {accessContext.BrainId} of User {accessContext.UserId}"));
-							notificationManager.BroadcastNotification(Notification.CreateBrainNotification(Localization.GetText("Sync.SkippingAutoSync"), accessContext.BrainId, accessContext.UserId, Notification.DurationType.VeryLong));
+							notificationManager.BroadcastNotification(Notification.CreateBrainNotification(Localization.GetText("Sync.SkippingAutoSync"), accessContext.BrainId, accessContext.UserId, Notification.DurationType.Long));
 
 							// Postpone the next check
 							lastSkipNotificationDateTimes[accessContext.CombinedKey] = DateTime.UtcNow;
@@ -267,7 +267,7 @@ namespace WelreLio.Client.Sync
 					else
 					{
 						logger.Info(LogMessage.Create($"Skipping auto-sync for Brain {accessContext.BrainId} of User {accessContext.UserId}"));
-						notificationManager.BroadcastNotification(Notification.CreateBrainNotification(Localization.GetText("Sync.SkippingAutoSync"), accessContext.BrainId, accessContext.UserId, Notification.DurationType.VeryLong));
+						notificationManager.BroadcastNotification(Notification.CreateBrainNotification(Localization.GetText("Sync.SkippingAutoSync"), accessContext.BrainId, accessContext.UserId, Notification.DurationType.Long));
 
 						lastSkipNotificationDateTimes.Add(accessContext.CombinedKey, DateTime.UtcNow);
 					}

@@ -250,7 +250,7 @@ public sealed class ClientSyncLogic
       }
     }
 
-    if (job.JobType is SyncJobType.Full or SyncJobType.Incremental)
+    if (job.JobType is SyncJobType.Full or SyncJobType.Delta)
     {
       await clientLogic.SaveAutoSyncBrainAsync(await clientLogic.GetAccessContextAsync(job.UserId, job.BrainId));
     }

@@ -429,7 +429,7 @@ namespace WelreLio.Client.Sync
             {
                 // Receive jobs and the user meta brain bypass the sync-allowed check; every other
                 // job type must pass it.
-                if (brain.PredictedSyncJobType != SyncJobType.Receive && !isSyncAllowedDelegate() && !UserMetaBrainHelper.IsUserMetaBrainId(brain.Id, brain.UserId)) return;
+                if (brain.PredictedSyncJobType != SyncJobType.ClientDownload && !isSyncAllowedDelegate() && !UserMetaBrainHelper.IsUserMetaBrainId(brain.Id, brain.UserId)) return;
 
                 // An explicit target thought wins; a receive with none opens welrelio's home
                 // thought when it completes.
@@ -437,7 +437,7 @@ namespace WelreLio.Client.Sync
                 {
                     openBrainToThoughtInfos.Add(new OpenBrainToThoughtInfo(brain.Id, brain.UserId, openBrainToThoughtAfterSync.Value, brain.Name));
                 }
-                else if (brain.PredictedSyncJobType == SyncJobType.Receive)
+                else if (brain.PredictedSyncJobType == SyncJobType.ClientDownload)
                 {
                     openBrainToThoughtInfos.Add(new OpenBrainToThoughtInfo(brain.Id, brain.UserId, brain.HomeThoughtId, brain.Name));
                 }
@@ -573,7 +573,7 @@ namespace WelreLio.Client.Sync
                 // failing every time.
                 if (!localDirExists || !remoteDirExists)
                 {
-                    await dataExchangeLogger.LogAsync(Core.Model.LogLevel.Warning, job,
+                    await dataExchangeLogger.LogAsync(Core.Model.LogLevel.Warn, job,
                         $"Cannot resume MergingLocally - sync data directories missing (Local: {localDirExists}, Remote: {remoteDirExists}). Removing job to allow fresh sync.");
                     await RemoveJobAsync(job);
                     return;
@@ -627,7 +627,7 @@ namespace WelreLio.Client.Sync
             {
                 // Statuses with no resumable step, such as Pending, Finished or Failed, are
                 // removed rather than left to block welrelio.
-                await dataExchangeLogger.LogAsync(Core.Model.LogLevel.Warning, job, $"Cannot resume. Unexpected job status: {job.Status}. Removing job.");
+                await dataExchangeLogger.LogAsync(Core.Model.LogLevel.Warn, job, $"Cannot resume. Unexpected job status: {job.Status}. Removing job.");
 
                 await RemoveJobAsync(job);
             }
@@ -898,7 +898,7 @@ namespace WelreLio.Client.Sync
 
             try
             {
-                var isPredictedSyncJobTypeReceive = job.PredictedSyncJobType == SyncJobType.Receive;
+                var isPredictedSyncJobTypeReceive = job.PredictedSyncJobType == SyncJobType.ClientDownload;
                 if (shouldIncreaseConsecutiveErrorCount)
                 {
                     // The failure count is not raised for the user meta brain or for predicted
@@ -1155,7 +1155,7 @@ namespace WelreLio.Client.Sync
                             FormattableString.Invariant($"Window Open: {job.EntityQuery.WindowOpenDateTime:yyyy-MM-dd HH:mm:ss.fff}, Window Close: {job.EntityQuery.WindowCloseDateTime:yyyy-MM-dd HH:mm:ss.fff}, Common SyncPoint: {job.EntityQuery.CommonSyncPointId}, Additional Common SyncPoints: {string.Join(", ", job.EntityQuery.AdditionalCommonSyncPointIds)}"));
 
                         // Chain down to the next operation.
-                        if (job.JobType == SyncJobType.Send || job.JobType == SyncJobType.SendAndReceive) // Where there is a local delta.
+                        if (job.JobType == SyncJobType.ClientUpload || job.JobType == SyncJobType.Delta) // Where there is a local delta.
                         {
                             await _jobLock.ExecuteAsync(async () =>
                             {
@@ -1164,7 +1164,7 @@ namespace WelreLio.Client.Sync
 
                             await CreateLocalDeltaAsync(job);
                         }
-                        else if (job.JobType == SyncJobType.Receive)
+                        else if (job.JobType == SyncJobType.ClientDownload)
                         {
                             await _jobLock.ExecuteAsync(async () =>
                             {
@@ -1325,7 +1325,7 @@ namespace WelreLio.Client.Sync
                     // A Receive job never reaches this method; a SendAndReceive job next waits for
                     // the server's delta, and a Send job goes straight to waiting for the remote
                     // merge.
-                    if (job.JobType == SyncJobType.SendAndReceive)
+                    if (job.JobType == SyncJobType.Delta)
                     {
                         await _jobLock.ExecuteAsync(async () =>
                         {
@@ -1334,7 +1334,7 @@ namespace WelreLio.Client.Sync
 
                         await WaitForRemoteDeltaAsync(job);
                     }
-                    else if (job.JobType == SyncJobType.Send)
+                    else if (job.JobType == SyncJobType.ClientUpload)
                     {
                         await _jobLock.ExecuteAsync(async () =>
                         {
@@ -1567,13 +1567,13 @@ namespace WelreLio.Client.Sync
             // Local data is kept separate until the final merge keeping log clear of false conflicts between local and remote.
             // Non-main brain local changes, such as when thought coaching edits instructions, should be applied before remote changes.
             var hasNonMainBrainLocalData = job.AccessContext.AccessType == AccessType.Temp || job.AccessContext.AccessType == AccessType.UserMeta;
-            var hasUpdateFromNonMainBrain = job.JobType == SyncJobType.SendAndReceive && hasNonMainBrainLocalData;
-            var hasLocalData = job.JobType == SyncJobType.Send || hasUpdateFromNonMainBrain;
+            var hasUpdateFromNonMainBrain = job.JobType == SyncJobType.Delta && hasNonMainBrainLocalData;
+            var hasLocalData = job.JobType == SyncJobType.ClientUpload || hasUpdateFromNonMainBrain;
             // Only SendAndReceive syncs track evictions; the evictor is null for other job types.
-            var evictor = job.JobType == SyncJobType.SendAndReceive ? Evictor.Create(job.BrainId, job.UserId) : default;
+            var evictor = job.JobType == SyncJobType.Delta ? Evictor.Create(job.BrainId, job.UserId) : default;
 
             // First time inserting. Create database and register welrelio.
-            if (job.JobType == SyncJobType.Receive)
+            if (job.JobType == SyncJobType.ClientDownload)
             {
                 // Do not create a new local brain for the user's personal meta brain.
                 if (!job.AccessContext.IsUserMetaBrain)
@@ -1584,10 +1584,10 @@ namespace WelreLio.Client.Sync
             }
 
             // Merged entities are not applied at this step.
-            await syncLogic.ProcessIncomingAsync(job, hasLocalData: hasLocalData, shouldApplyMergedEntities: false, evictor);
+            await syncLogic.ProcessIncomingAsync(job, hasLocalData, false, evictor);
 
             // Correct possible file desynchronization.
-            if (job.JobType == SyncJobType.SendAndReceive)
+            if (job.JobType == SyncJobType.Delta)
             {
                 var brainFilePathResolver = brainFilePathResolverFactory.CreateWithAccessContext(job.AccessContext);
 
@@ -1718,7 +1718,7 @@ namespace WelreLio.Client.Sync
 
                         await clientLogic.ModifyClientBrainAsync(job.AccessContext, (clientBrain) =>
                         {
-                            clientBrain.BrainStatus = Client.Sync.BrainStatus.Synced;
+                            clientBrain.BrainStatus = BrainStatus.Synced;
 
                             // Sync was successful. Reset the failure tracking.
                             clientBrain.ConsecutiveSyncFailureCount = 0;
@@ -1726,16 +1726,16 @@ namespace WelreLio.Client.Sync
                             return Task.CompletedTask;
                         });
 
-                        if (job.JobType == SyncJobType.Send)
+                        if (job.JobType == SyncJobType.ClientUpload)
                         {
                             await eventBus.FireUpdatedBrainsListAsync(new UpdatedBrainsListEventArgs(
                                 job.AccessContext.UserId,
                                 job.AccessContext.BrainId,
                                 BrainChangeType.Revert,
-                                BrainState.Undefined));
+                                BrainState.Unknown));
 
                         }
-                        else if (job.JobType == SyncJobType.Receive)
+                        else if (job.JobType == SyncJobType.ClientDownload)
                         {
                             await clientLogic.WriteMetaDataAsync();
                         }
@@ -1747,8 +1747,8 @@ namespace WelreLio.Client.Sync
 
                         // Receive always prompts; SendAndReceive prompts only when a specific
                         // thought was requested.
-                        if (job.JobType == SyncJobType.Receive
-                            || (job.JobType == SyncJobType.SendAndReceive && openBrainToThoughtInfoExists && openBrainToThoughtInfo.ThoughtId != Guid.Empty))
+                        if (job.JobType == SyncJobType.ClientDownload
+                            || (job.JobType == SyncJobType.Delta && openBrainToThoughtInfoExists && openBrainToThoughtInfo.ThoughtId != Guid.Empty))
                         {
                             await PromptUserSyncCompletedAsync(job, openBrainToThoughtInfo);
                             if (openBrainToThoughtInfoExists)
@@ -1785,7 +1785,7 @@ namespace WelreLio.Client.Sync
                 var takeAction = Localization.GetText("Button.NavigateToThought");
                 var cancelAction = Localization.GetText("Button.Cancel");
 
-                if (job.JobType == SyncJobType.Receive)
+                if (job.JobType == SyncJobType.ClientDownload)
                 {
                     alertMessageTitle = Localization.GetText("Message.BrainFinishedDownloading");
                     alertMessage = string.Format(Localization.GetText("Message.BrainFinishedDownloading", 1), openBrainToThoughtInfo.BrainName);

@@ -32,4 +32,21 @@ public sealed partial class NullClientSyncOrchestrator : IClientSyncOrchestrator
   public void ExitMaintenanceMode()
   {
   }
+
+  public void CancelSync(ClientSyncJob job)
+  {
+  }
+
+  /// <summary>
+  /// Nothing is ever synced here, so the answer is always that the brain cannot sync.
+  /// </summary>
+  public Task<ClientPreSyncStatus> GetClientPreSyncStatusAsync(ExtendedBrainInfo brain)
+  {
+    return Task.FromResult(new ClientPreSyncStatus { CanSync = false });
+  }
+
+  public Task<List<ClientSyncJob>> GetClientSyncJobsAsync()
+  {
+    return Task.FromResult(new List<ClientSyncJob>());
+  }
 }

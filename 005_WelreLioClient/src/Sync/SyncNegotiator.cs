@@ -171,7 +171,7 @@ public sealed class SyncNegotiator
             result.ShouldIncreaseConsecutiveErrorCount = true;
             switch (syncEligibilityResponse.FailReason)
             {
-                case SyncFailReason.ClockOutOfSync:
+                case SyncFailReason.TimeDifference:
                     result.LocalizedFailReason = Localization.GetText("Sync.Error.TimeDifference");
                     break;
 
@@ -187,11 +187,11 @@ public sealed class SyncNegotiator
                     result.LocalizedFailReason = Localization.GetText("Sync.Error.TestClientNoLongerSupported");
                     break;
 
-                case SyncFailReason.NewBrainIdInProgress:
+                case SyncFailReason.BrainIsAssigningNewGUID:
                     result.LocalizedFailReason = Localization.GetText("Sync.Error.BrainIsAssigningNewGUID");
                     break;
 
-                case SyncFailReason.BackupInProgress:
+                case SyncFailReason.BrainIsBackingUp:
                     result.LocalizedFailReason = Localization.GetText("Sync.Error.BrainIsBackingUp");
                     break;
 
@@ -209,7 +209,7 @@ public sealed class SyncNegotiator
                     result.LocalizedFailReason = Localization.GetText("Sync.Error.ProServicesRequired");
                     break;
 
-                case SyncFailReason.ExceedsSyncRestrictions:
+                case SyncFailReason.SyncRestriction:
                     result.LocalizedFailReason = Localization.GetText("Sync.Error.SyncRestriction");
                     break;
 
@@ -237,7 +237,7 @@ public sealed class SyncNegotiator
             actualSyncJobType = predictedSyncJobType;
             // A predicted Sync or ReverseSync is only a guess. If welrelio already exists on the
             // server it becomes a merge, otherwise an upload.
-            if (predictedSyncJobType == SyncJobType.Sync || predictedSyncJobType == SyncJobType.ReverseSync)
+            if (predictedSyncJobType == SyncJobType.Delta || predictedSyncJobType == SyncJobType.ReverseSync)
             {
                 var existResponse = await serverLogicConnector.DoesBrainExistAsync(accessContext.BrainId);
                 if (existResponse.HasErrors())
@@ -245,7 +245,7 @@ public sealed class SyncNegotiator
                     return existResponse.ConvertTo<GenericResponse<ClientPreSyncStatus>>();
                 }
 
-                actualSyncJobType = existResponse.Item ? SyncJobType.ReverseSync : SyncJobType.Sync;
+                actualSyncJobType = existResponse.Item ? SyncJobType.ReverseSync : SyncJobType.Delta;
             }
         }
 
@@ -365,8 +365,8 @@ public sealed class SyncNegotiator
             // Non-merge types need no window: an upload always has local changes, and a download
             // always has remote ones.
             result.CanSync = true;
-            result.LocalHasChanges = actualSyncJobType == SyncJobType.Sync;
-            result.RemoteHasChanges = actualSyncJobType == SyncJobType.Download;
+            result.LocalHasChanges = actualSyncJobType == SyncJobType.Delta;
+            result.RemoteHasChanges = actualSyncJobType == SyncJobType.ClientDownload;
         }
 
         return GenericResponse<ClientPreSyncStatus>.CreateSuccess(result);

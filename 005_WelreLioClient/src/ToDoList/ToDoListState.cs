@@ -338,7 +338,7 @@ namespace WelreLio.Client.ToDoList
                 0,
                 DateTime.MinValue,
                 DateTime.MaxValue,
-                ReportTimeFilterType.ModificationDate,
+                ReportTimeFilterType.Modified,
                 _maxTodosToLoad * 2,
                 ReportSortOrder.ModificationDate,
                 ReportThoughtAccessType.All,

@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using ICSharpCode.SharpZipLib.Zip;
 using WelreLio.Cloud.Core.Diagnostics;
 using WelreLio.Cloud.Core.Model;
+using WelreLio.Core.Model.Api;
 using WelreLio.Core;
 using WelreLio.Core.Data;
 using WelreLio.Core.DataExchange;

@@ -35,19 +35,14 @@ public class ServerLogicHelper
     {
         var accessors = await this.GetBrainAccessorsAsync(brainId, userIdToFindOrganizationFrom, true);
         var brainVisibility = BrainVisibility.Private;
-        await using (var conn = _brainDataConnectionManager.GetConnection(new AccessContext(userIdToFindOrganizationFrom, "", brainId, "", AccessType.Owner, true), "GetBrainAccessAsync"))
+        await using (var conn = _brainDataConnectionManager.GetConnection(new AccessContext(userIdToFindOrganizationFrom, "", brainId, "", AccessType.Admin, true), "GetBrainAccessAsync"))
         {
-            var visibilitySetting = await conn.GetAsync<BrainSetting>(BrainSetting.GetId(brainId, BrainSettingKey.BrainVisibility));
+            var visibilitySetting = await conn.GetAsync<BrainSetting>(BrainSetting.GetId(brainId, BrainSettingKey.Visibility));
             // A missing or unparsable setting makes TryParse set the out value to
             // default(BrainVisibility), not to the Private assigned above.
             Enum.TryParse<BrainVisibility>(visibilitySetting?.Value, out brainVisibility);
-            // Clients with a major version from 1 to 13 receive Invite in place of
-            // PasswordProtected or Protected. A null version or major version 0 keeps the stored
-            // value.
-            if (appVersion != null && appVersion.Major > 0 && appVersion.Major <= 13 && (brainVisibility == BrainVisibility.PasswordProtected || brainVisibility == BrainVisibility.Protected))
-            {
-                brainVisibility = BrainVisibility.Invite;
-            }
+            // This version has no protected visibilities, so every client (appVersion) gets the
+            // stored value.
         }
         return BrainAccessResponse.CreateSuccess(null, brainVisibility, accessors);
     }
@@ -105,12 +100,12 @@ public class ServerLogicHelper
             var existingBrainAccessor = brainAccessors.SingleOrDefault(a => a.AccessorId == g.Id);
             if (existingBrainAccessor == null)
             {
-                // Members with no access entry are listed with AccessType.None so the client can
+                // Members with no access entry are listed with AccessType.NoValue so the client can
                 // show everyone in the organization.
                 existingBrainAccessor = new BrainAccessor()
                 {
                     AccessorId = g.Id,
-                    AccessType = AccessType.None
+                    AccessType = AccessType.NoValue
                 };
                 brainAccessors.Add(existingBrainAccessor);
             }
@@ -131,7 +126,7 @@ public class ServerLogicHelper
                 existingBrainAccessor = new BrainAccessor()
                 {
                     AccessorId = u.Id,
-                    AccessType = AccessType.None
+                    AccessType = AccessType.NoValue
                 };
                 brainAccessors.Add(existingBrainAccessor);
             }
@@ -189,7 +184,7 @@ public class ServerLogicHelper
                     existingBrainAccessor = new BrainAccessor()
                     {
                         AccessorId = invitation.Id,
-                        AccessType = AccessType.Invite,
+                        AccessType = AccessType.Reader,
                         BrainAccessorUserType = BrainAccessorUserType.Invited,
                         EmailAddress = invitation.EmailAddress,
                         IsOrganizationUser = false,
@@ -219,7 +214,7 @@ public class ServerLogicHelper
         bool isStillOwner;
         await using (var conn = _serverDataConnectionManager.GetConnection("UpdateBrainAccessAsync"))
         {
-            if (!await DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Owner, brainId))
+            if (!await DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Admin, brainId))
             {
                 return Response<GenericResponse<bool>>.CreateUnauthorizedError();
             }
@@ -231,7 +226,7 @@ public class ServerLogicHelper
                 if (accessor.IsPending)
                 {
                     var invitation = invitations.SingleOrDefault(i => i.Id == accessor.AccessorId);
-                    if (accessor.AccessType == AccessType.None)
+                    if (accessor.AccessType == AccessType.NoValue)
                     {
                         if (invitation != null)
                             conn.Delete(invitation);
@@ -245,7 +240,7 @@ public class ServerLogicHelper
                 }
 
                 var entry = entries.SingleOrDefault(e => e.AccessorId == accessor.AccessorId);
-                if (accessor.AccessType == AccessType.None)
+                if (accessor.AccessType == AccessType.NoValue)
                 {
                     if (entry != null)
                         conn.Delete(entry);
@@ -264,25 +259,24 @@ public class ServerLogicHelper
             }
 
             await conn.SaveChangesAsync();
-            isStillOwner = await DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Owner, brainId);
+            isStillOwner = await DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Admin, brainId);
         }
 
         // The visibility is a setting of the brain itself, stored by name as GetBrainAccessAsync reads it.
         string brainName;
-        await using (var brainConn = _brainDataConnectionManager.GetConnection(new AccessContext(userId, "", brainId, "", AccessType.Owner, true), "UpdateBrainAccessAsync"))
+        await using (var brainConn = _brainDataConnectionManager.GetConnection(new AccessContext(userId, "", brainId, "", AccessType.Admin, true), "UpdateBrainAccessAsync"))
         {
-            var visibilitySetting = await brainConn.GetAsync<BrainSetting>(BrainSetting.GetId(brainId, BrainSettingKey.BrainVisibility));
+            var visibilitySetting = await brainConn.GetAsync<BrainSetting>(BrainSetting.GetId(brainId, BrainSettingKey.Visibility));
             if (visibilitySetting == null)
             {
-                visibilitySetting = BrainSetting.CreateNew(brainId, BrainSettingKey.BrainVisibility);
+                visibilitySetting = BrainSetting.CreateNew(brainId, BrainSettingKey.Visibility);
                 visibilitySetting.Value = brainVisibility.ToString();
                 await brainConn.InsertAsync(visibilitySetting);
             }
             else if (visibilitySetting.Value != brainVisibility.ToString())
             {
                 visibilitySetting.Value = brainVisibility.ToString();
-                visibilitySetting.ModificationDateTime = DateTime.UtcNow;
-                brainConn.Update(visibilitySetting);
+                brainConn.UpdateSyncable(visibilitySetting);
             }
             await brainConn.SaveChangesAsync();
             brainName = (await brainConn.GetAsync<BrainSetting>(BrainSetting.GetId(brainId, BrainSettingKey.BrainName)))?.Value ?? "";
@@ -319,7 +313,7 @@ public class ServerLogicHelper
     public async Task<AccessType> GetUserAccessTypeForBrainAsync(ServerDataConnection conn, CommonUser user, List<Guid> groupIds, Guid brainId)
     {
         var entry = await GetServerBrainAccessEntryForUserForBrainAsync(conn, user, groupIds, brainId);
-        return entry?.AccessType ?? AccessType.None;
+        return entry?.AccessType ?? AccessType.NoValue;
     }
 
     public async Task<CoreBrainAccessEntry> GetServerBrainAccessEntryForUserForBrainAsync(ServerDataConnection conn, CommonUser user, List<Guid> groupIds, Guid brainId)
@@ -382,7 +376,7 @@ public class ServerLogicHelper
         // still counts towards the limit. The first call stores "1", a retry after it stores "2".
         await SetBrainStateAsync(brainId, userId, BrainState.Deleting, (++tryCount).ToString());
 
-        var accessContext = new AccessContext(userId, "", brainId, "", AccessType.Owner, true);
+        var accessContext = new AccessContext(userId, "", brainId, "", AccessType.Admin, true);
 
         // Removes every entity type held in welrelio's own store. Each call runs on its own, so a
         // failure leaves the earlier types removed, and the next attempt repeats the work.
@@ -413,8 +407,8 @@ public class ServerLogicHelper
             await serverConn.SaveChangesAsync();
         }
 
-        // BrainState.Active is passed in the event, although the change type is Deleted.
-        await _eventBus.FireUpdatedBrainsListAsync(new UpdatedBrainsListEventArgs(userId, brainId, BrainChangeType.Deleted, BrainState.Active));
+        // BrainState.Available is passed in the event, although the change type is Deleted.
+        await _eventBus.FireUpdatedBrainsListAsync(new UpdatedBrainsListEventArgs(userId, brainId, BrainChangeType.Deleted, BrainState.Available));
     }
 
     public async Task SetBrainStateAsync(Guid brainId, Guid userId, BrainState brainState, string brainStateContext)

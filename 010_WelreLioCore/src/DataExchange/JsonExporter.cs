@@ -238,7 +238,7 @@ public class JsonExporter
                 // that is already in the delta is skipped, so the same attachment never appears
                 // twice in attachments.json. The remaining IDs are loaded directly, regardless of
                 // the entity query.
-                if (_backendPlatformInfo.EnvironmentType is EnvironmentType.Server or EnvironmentType.HubAsAServer or EnvironmentType.ExternalHubProxy)
+                if (_backendPlatformInfo.EnvironmentType is EnvironmentType.Server or EnvironmentType.VulcanApi)
                 {
                     if (sync.AttachmentsToRevert != null)
                     {
@@ -650,7 +650,7 @@ public class JsonExporter
                         // uncompressed, at level 0, which saves the CPU time of recompressing
                         // them. Other environments use level 6 for every file. The extension match
                         // is case-insensitive because the extension is lowered first.
-                        if (_backendPlatformInfo.EnvironmentType == EnvironmentType.Server || _backendPlatformInfo.EnvironmentType == EnvironmentType.HubAsAServer || _backendPlatformInfo.EnvironmentType == EnvironmentType.ExternalHubProxy)
+                        if (_backendPlatformInfo.EnvironmentType == EnvironmentType.Server || _backendPlatformInfo.EnvironmentType == EnvironmentType.VulcanApi)
                         {
                             var ext = Path.GetExtension(entryPath).ToLower();
                             if (UNCOMPRESSED_EXTENSIONS.Contains(ext))
@@ -716,7 +716,7 @@ public class JsonExporter
         // that the zip output stream above has just written and closed.
         exportResult.CompressedLength = await syncDataStore.GetLengthAsync(sync.Id, SyncDataType.Root, "local.brz");
         using (var stream = await syncDataStore.GetStreamAsync(sync.Id, SyncDataType.Root,
-                   "local.brz", FileAccess.Read))
+                   "local.brz", FileAccess.Read, 0, 0))
         {
             exportResult.UncompressedLength = FileUtility.GetTotalUnzippedSize(stream);
         }
@@ -726,7 +726,7 @@ public class JsonExporter
 
     private async Task WriteToZipOutputStreamAsync(ZipOutputStream zipOutputStream, Guid syncId, string fileName)
     {
-        await using var stream = await syncDataStore.GetStreamAsync(syncId, SyncDataType.Local, fileName, FileAccess.Read);
+        await using var stream = await syncDataStore.GetStreamAsync(syncId, SyncDataType.Local, fileName, FileAccess.Read, 0, 0);
         FileManager.WriteToZipOutputStream(zipOutputStream, fileName, stream);
     }
 

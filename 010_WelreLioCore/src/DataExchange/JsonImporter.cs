@@ -165,7 +165,7 @@ namespace WelreLio.Core.DataExchange
                     {
                         // Notes get a content refresh so their rendered form is rebuilt from the
                         // imported data.
-                        evictor?.WithContentRefresh(attachment.SourceId);
+                        evictor?.WithContentRefresh(attachment.SourceId, isNotesOnlyChange: true);
                     }
 
                     // Determine if we need to move the attachment
@@ -205,7 +205,7 @@ namespace WelreLio.Core.DataExchange
                         // * Stage read-only locks on incoming attachment directories
                         switch (_backendPlatformInfo.EnvironmentType)
                         {
-                            case EnvironmentType.BackendService:
+                            case EnvironmentType.LegacyClient:
                             case EnvironmentType.DekuClient:
                                 // NOTE: If the actor has write permission, we should not lock the attachment directory
                                 if (!sync.AccessContext.CanWrite)
@@ -400,7 +400,7 @@ namespace WelreLio.Core.DataExchange
                 // * Unlock staged attachment directories
                 switch (_backendPlatformInfo.EnvironmentType)
                 {
-                    case EnvironmentType.BackendService:
+                    case EnvironmentType.LegacyClient:
                     case EnvironmentType.DekuClient:
                         // Folders staged for locking are set writable before deletions and file
                         // copies touch them. Missing folders are skipped.
@@ -457,7 +457,7 @@ namespace WelreLio.Core.DataExchange
                         // * Unlock and relock directories
                         switch (_backendPlatformInfo.EnvironmentType)
                         {
-                            case EnvironmentType.BackendService:
+                            case EnvironmentType.LegacyClient:
                             case EnvironmentType.DekuClient:
                                 LockUnlockAttachmentDirectories(sync.AccessContext, attachmentFoldersToLock, false);
 
@@ -574,7 +574,7 @@ namespace WelreLio.Core.DataExchange
                 // * Lock directories again after processing
                 switch (_backendPlatformInfo.EnvironmentType)
                 {
-                    case EnvironmentType.BackendService:
+                    case EnvironmentType.LegacyClient:
                     case EnvironmentType.DekuClient:
                         // All staged folders are set read-only once every copy and deletion has
                         // finished.

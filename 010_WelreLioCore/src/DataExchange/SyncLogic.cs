@@ -191,7 +191,7 @@ namespace WelreLio.Core.DataExchange
 
             await dataExchangeLogger.LogAsync(LogLevel.Info, sync, "Processing");
 
-            await importPreProcessor.ProcessAsync(sync, shouldProcessDeletions, useCuda: true);
+            await importPreProcessor.ProcessAsync(sync, shouldProcessDeletions, shouldSetSyncUpdateDateTime: true);
 
             bool shouldApplyDeletions = sync.JobType == SyncJobType.Delta;
             await dataExchangeLogger.LogAsync(LogLevel.Info, sync, $"Ready to import. JobType: {sync.JobType} shouldProcessDeletions: {shouldApplyDeletions}");
@@ -261,8 +261,8 @@ namespace WelreLio.Core.DataExchange
         public async Task CommitSyncPointsAsync(ISyncJob sync)
         {
             await jsonImporter.InsertSyncPointsAsync(sync,
-                onStatusUpdate: OnStatusUpdate,
-                onFailedObject: OnFailedObject);
+                statusDelegate: OnStatusUpdate,
+                failedObjectDelegate: OnFailedObject);
         }
 
         /// <summary>

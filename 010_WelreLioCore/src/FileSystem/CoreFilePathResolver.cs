@@ -34,7 +34,7 @@ namespace WelreLio.Core.FileSystem
             // first 22 drops only the padding.
             var fileName = Convert.ToBase64String(syncId.ToByteArray())[..22];
             if (_backendPlatformInfo.OsType == Model.OsType.Windows &&
-                (_backendPlatformInfo.EnvironmentType == Model.EnvironmentType.Client ||
+                (_backendPlatformInfo.EnvironmentType == Model.EnvironmentType.LegacyClient ||
                  _backendPlatformInfo.EnvironmentType == Model.EnvironmentType.DekuClient))
             {
                 // Windows client builds keep just 5 characters to shorten the path, so two sync

@@ -19,6 +19,12 @@ public class BrainSetting : SyncEntityBase
 
     public static Guid GetId(Guid brainId, BrainSettingKey key) => GuidUtility.Create(brainId, key.AsInt().ToString());
 
+    /// <summary>
+    /// The key this setting is stored under; <see cref="BrainSettingKey.Invalid"/> when none.
+    /// </summary>
+    public BrainSettingKey GetBrainSettingKey() =>
+        Enum.GetValues<BrainSettingKey>().FirstOrDefault(k => GetId(BrainId, k) == Id, BrainSettingKey.Invalid);
+
     public static BrainSetting CreateNew(Guid brainId, BrainSettingKey key)
     {
         var now = DateTime.UtcNow;

@@ -494,7 +494,15 @@ public enum BrainAccessorUserType
     ReadOnly = 1,
 
     [Obfuscation (Exclude = true)]
-    ReadWrite = 2
+    ReadWrite = 2,
+
+    /// <summary>An accessor that is a group of users.</summary>
+    [Obfuscation (Exclude = true)]
+    Group = 3,
+
+    /// <summary>Someone invited who has not joined yet.</summary>
+    [Obfuscation (Exclude = true)]
+    Invited = 4
 }
 
 /// <summary>

@@ -325,6 +325,11 @@ public enum AccountType : int {
 
     Unknown = 5,
 
+    /// <summary>
+    /// A team-brain account for testing an enterprise set-up.
+    /// </summary>
+    TestTeamBrainPro = 6,
+
 }
 
 /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using WelreLio.Graphics;
+using WelreLio.Core.Model;
 using WelreLio.Graphics.Imaging;
 using CoreFx.System.Drawing;
 using Color = WelreLio.Graphics.Color;

@@ -76,6 +76,16 @@ public static class Extensions
     public static bool IsEmpty<T>(this ICollection<T> collection) => collection.Count == 0;
 
     /// <summary>
+    /// The value stored for the key, after storing <paramref name="value"/> when there was none.
+    /// </summary>
+    public static TValue GetOrAdd<TKey, TValue>(this Dictionary<TKey, TValue> dictionary, TKey key, TValue value) where TKey : notnull
+    {
+        if (!dictionary.TryGetValue(key, out var stored))
+            dictionary[key] = stored = value;
+        return stored;
+    }
+
+    /// <summary>
     /// The stored number of an enum value.
     /// </summary>
     public static int AsInt(this Enum value) => Convert.ToInt32(value);

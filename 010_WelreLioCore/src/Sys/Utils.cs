@@ -63,6 +63,12 @@ public static class Utils
         };
     }
 
+    /// <summary>
+    /// True for an absolute http or https address.
+    /// </summary>
+    public static bool IsWebURL(string text) =>
+        Uri.TryCreate(text?.Trim(), UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
+
     public static bool IsEmail(string address) =>
         !string.IsNullOrWhiteSpace(address) &&
         Regex.IsMatch(address.Trim(), @"^[^@\s]+@[^@\s]+\.[^@\s.]+$");

@@ -462,7 +462,7 @@ public sealed class UndoRedoManager
         // that.
         var currentIsSubAttachment = currentAction.RedoCommands
             .SingleOrDefault(c =>
-                c.CommandType == UndoRedoCommandType.CreateAttachmentPath &&
+                c.CommandType == UndoRedoCommandType.MoveAttachmentToPath &&
                 (c.HasExtraData(AttachmentType.SubDirectory) || c.HasExtraData(AttachmentType.SubFile)));
 
         if (currentIsSubAttachment == null)
@@ -480,7 +480,7 @@ public sealed class UndoRedoManager
         // The preceding action must have created an internal directory.
         var previousIsTopLevelDirectory = previousAction.RedoCommands
             .SingleOrDefault(c =>
-                c.CommandType == UndoRedoCommandType.CreateAttachmentPath &&
+                c.CommandType == UndoRedoCommandType.MoveAttachmentToPath &&
                 c.HasExtraData(AttachmentType.InternalDirectory));
 
         if (previousIsTopLevelDirectory == null)

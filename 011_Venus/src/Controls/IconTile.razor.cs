@@ -27,7 +27,7 @@ namespace Venus.Controls
         [Parameter] public RenderFragment? MenuOverrideFragment { get; set; }
 
         [Parameter]
-        public AttachmentsViewMode ViewMode { get; set; } = AttachmentsViewMode.Tile;
+        public AttachmentsViewMode ViewMode { get; set; } = AttachmentsViewMode.Grid;
 
         [Parameter] public bool ShowWithDecreasedOpacity { get; set; }
         [Parameter] public bool UseCompactLayout { get; set; }

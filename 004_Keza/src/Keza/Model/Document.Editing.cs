@@ -237,7 +237,7 @@ namespace Keza.Model
         }
 
         /// <summary>Temporary italic markers become real ones.</summary>
-        public string ReplaceTemporaryTags(string text) => text.Replace(MarkdownParseUtilities.tempItalicFormatTagInfo.textMarker, MarkdownParseUtilities.italicFormatTagInfo.textMarker);
+        public static string ReplaceTemporaryTags(string text) => text.Replace(MarkdownParseUtilities.tempItalicFormatTagInfo.textMarker, MarkdownParseUtilities.italicFormatTagInfo.textMarker);
 
         public void ReplaceTemporaryTags()
         {
@@ -293,8 +293,13 @@ namespace Keza.Model
         static readonly MarkdownPipeline htmlPipeline = new MarkdownPipelineBuilder()
             .UseEmphasisExtras().UsePipeTables().UseTaskLists().UseSoftlineBreakAsHardlineBreak().Build();
 
-        /// <summary>The markdown of lines startLine to endLine, without attributes tags and justification tags.</summary>
-        public string GetAsCommonMark(int startLine, int endLine, Dictionary<string, string> replacers, bool includeCursorPlaceholders)
+        static readonly System.Text.RegularExpressions.Regex delimiterRowRx = new System.Text.RegularExpressions.Regex(@"^\s*\|?(\s*:?-+:?\s*\|)+\s*:?-*:?\s*$");
+
+        /// <summary>
+        /// The markdown of lines startLine to endLine, without attributes tags and justification
+        /// tags. A notes table has no delimiter row, so one is added after each table's first row.
+        /// </summary>
+        public string GetAsCommonMark(int startLine, int endLine, Dictionary<string, string> replacers = null, bool includeCursorPlaceholders = false)
         {
             var sb = new StringBuilder();
             for (int i = startLine; i <= endLine && i < lines.Count; i++)
@@ -316,6 +321,9 @@ namespace Keza.Model
                 if (i > startLine)
                     sb.Append('\n');
                 sb.Append(line);
+                if (IsTable(i) && !IsTable(i - 1) && MarkdownParseUtilities.IsPartOfTable(line, out int columnCount)
+                    && !(i + 1 <= endLine && i + 1 < lines.Count && delimiterRowRx.IsMatch(lines[i + 1])))
+                    sb.Append("\n|").Append(string.Concat(Enumerable.Repeat("---|", columnCount - 2)));
             }
             return ReplaceTemporaryTags(sb.ToString());
         }
@@ -374,6 +382,44 @@ namespace Keza.Model
                 return html;
             var style = theme == null ? "" : $"body {{ color: #{theme.TextColorString.Substring(0, 6)}; background-color: #{theme.BackgroundColorString.Substring(0, 6)}; }} a {{ color: #{theme.LinkColorString.Substring(0, 6)}; }}";
             return $"<!DOCTYPE html>\n<html><head><meta charset=\"utf-8\"><style>{style}</style></head><body>\n{html}</body></html>";
+        }
+
+        static readonly System.Text.RegularExpressions.Regex inlineFontFamilyRx = new System.Text.RegularExpressions.Regex(@"font-family\s*:\s*([^;""'<>]+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+
+        /// <summary>
+        /// The font families named in the inline styles of html, as more families for a theme's
+        /// font URL: "|Name+Two:400,b,i,bi" for each.
+        /// </summary>
+        public string GetInlineFontFamilies(string html)
+        {
+            var families = new List<string>();
+            foreach (System.Text.RegularExpressions.Match match in inlineFontFamilyRx.Matches(html ?? ""))
+            {
+                var family = match.Groups[1].Value.Split(',')[0].Trim().Trim('\'', '"').Replace(' ', '+');
+                if (family.Length > 0 && !families.Contains(family))
+                    families.Add(family);
+            }
+            return string.Concat(families.Select(f => "|" + f + ":" + KezaViewConstants.NormalLineWeight + ",b,i,bi"));
+        }
+
+        static readonly System.Text.RegularExpressions.Regex anchorRx = new System.Text.RegularExpressions.Regex(@"<a href=""([^""]*)""");
+
+        /// <summary>
+        /// HTML of lines startLine to endLine for read-only lists such as the to-do list: addBodyTag
+        /// gives a whole page, and links whose address passes showExternalLinkImage get the
+        /// "external-link" class and open in a new tab. The other choices shape the editor's own
+        /// HTML view and leave this output as it is.
+        /// </summary>
+        public string GetAsHtml(int startLine, int endLine, bool addBodyTag, bool readOnly, CursorState documentCursorState, object documentUrlInfo, bool browserMode,
+            string themeName, string icon, Func<string, bool> showExternalLinkImage, bool showLinesAsTable, bool useListItemsInsteadOfTable, bool widthsAndOpacityInPx,
+            List<RecognizedTextInfo> recognizedTextInfos)
+        {
+            var html = GetAsHtml(startLine, endLine, !readOnly, addBodyTag, documentCursorState, null, false, null, null, null, recognizedTextInfos: recognizedTextInfos);
+            if (showExternalLinkImage == null)
+                return html;
+            return anchorRx.Replace(html, match => showExternalLinkImage(System.Net.WebUtility.HtmlDecode(match.Groups[1].Value))
+                ? match.Value + @" class=""external-link"" target=""_blank"""
+                : match.Value);
         }
         #endregion
     }

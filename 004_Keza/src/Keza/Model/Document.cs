@@ -77,20 +77,39 @@ namespace Keza.Model
         public int GetCharacterCount(Guid sectionId) => lines.Sum(l => l.Length) + lines.Count - 1;
 
         /// <summary>
-        /// Replaces the section's text without undo history: the caches are rebuilt through
-        /// DocumentChanged.
+        /// Replaces the section's text and clears the undo history. The caches hear of it as the
+        /// old lines after the first removed, the new ones inserted and the first line modified,
+        /// then DocumentChanged.
         /// </summary>
         public void SetSectionText(Guid sectionId, string text)
         {
             text = (text ?? "").Replace("\r\n", "\n").Replace('\r', '\n');
+            var cursorState = new CursorState(new CursorInfo());
+            int oldCount;
             lock (ChangesLock)
             {
-                lines.Clear();
-                lines.AddRange(text.Split('\n'));
-                lineIds.Clear();
-                lineIds.AddRange(lines.Select(_ => Guid.NewGuid()));
+                oldCount = lines.Count;
+                lines.RemoveRange(1, oldCount - 1);
+                lineIds.RemoveRange(1, oldCount - 1);
+                lines[0] = "";
+            }
+            if (oldCount > 1)
+                UpdateCacheLinesRemoved?.Invoke(this, new TextModifiedEventArgs(TextModificationType.LineRemoved, 2, oldCount - 1, true, false, ActionSource.System, cursorState));
+            var newLines = text.Split('\n');
+            lock (ChangesLock)
+            {
+                lines[0] = newLines[0];
+                lines.AddRange(newLines.Skip(1));
+                lineIds.AddRange(newLines.Skip(1).Select(_ => Guid.NewGuid()));
                 undoManager.Clear();
             }
+            if (newLines.Length > 1)
+            {
+                var args = new TextModifiedEventArgs(TextModificationType.LineInserted, 1, newLines.Length - 1, true, false, ActionSource.System, cursorState);
+                UpdateCachePreLinesInserted?.Invoke(this, args);
+                UpdateCacheLinesInserted?.Invoke(this, args);
+            }
+            UpdateCacheLineModified?.Invoke(this, new TextModifiedEventArgs(TextModificationType.LineModified, 0, 1, true, true, ActionSource.System, cursorState));
             DocumentChanged?.Invoke(this, EventArgs.Empty);
         }
 

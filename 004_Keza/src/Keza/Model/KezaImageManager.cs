@@ -94,7 +94,7 @@ namespace Keza.Model
             }
         }
         // if you need to force a reload of the image
-        public void ForceImageReload(string imageAddress, string? basePath)
+        public void ForceImageReload(string imageAddress, string? basePath = null)
         {
             // this will remove the # and any parameters after it (e.g. "#$width=40p$")
             var key = GetKey(basePath, imageAddress, true);

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Keza.View;
+using WelreLio.SkiaCommon;
 
 namespace Keza.Model
 {
@@ -326,7 +327,11 @@ namespace Keza.Model
             return columnIndexes.Count - 1;
         }
 
-        /// <summary>A table row starts with a pipe (after any justification tag) and has two pipes or more.</summary>
+        /// <summary>
+        /// A table row starts with a pipe (after any justification tag) and has two pipes or more.
+        /// columnCount counts the pieces between and around the pipes, as TableInfo.Columns does:
+        /// "|a|b|" has 4 (the empty bookends included).
+        /// </summary>
         public static bool IsPartOfTable(string line, out int columnCount)
         {
             columnCount = 0;
@@ -335,7 +340,7 @@ namespace Keza.Model
             if (!rest.StartsWith("|")) return false;
             var indexes = GetColumnIndexesFromTableLine(line, false);
             if (indexes.Length < 2) return false;
-            columnCount = indexes.Length - 1;
+            columnCount = indexes.Length + 1;
             return true;
         }
 
@@ -474,7 +479,11 @@ namespace Keza.Model
                     {
                         bool editing = mathEditingCursorIndex >= i && mathEditingCursorIndex <= close + MathTag.Length;
                         Span(ToggleFormatFlagType.System, i, i + MathTag.Length);
-                        Span(editing ? ToggleFormatFlagType.MathSource : ToggleFormatFlagType.MathImage, i + MathTag.Length, close, null, text.Substring(i + MathTag.Length, close - i - MathTag.Length));
+                        var expression = text.Substring(i + MathTag.Length, close - i - MathTag.Length);
+                        if (editing)
+                            Span(ToggleFormatFlagType.MathSource, i + MathTag.Length, close);
+                        else
+                            Span(ToggleFormatFlagType.MathImage, i + MathTag.Length, close, null, new MathExpressionInfo { Expression = expression }.Address);
                         Span(ToggleFormatFlagType.System, close, close + MathTag.Length);
                         i = close + MathTag.Length;
                         continue;
@@ -517,7 +526,7 @@ namespace Keza.Model
                         {
                             Span(ToggleFormatFlagType.System, i, i + label.Index);
                             Span(ToggleFormatFlagType.LinkText, i + label.Index, i + label.Index + label.Length, label.Value, address.Value);
-                            Span(ToggleFormatFlagType.Link, i, i + match.Length, label.Value, address.Value);
+                            Span(ToggleFormatFlagType.Link, i + label.Index + label.Length, i + match.Length, label.Value, address.Value);
                             Span(ToggleFormatFlagType.System, i + label.Index + label.Length, i + match.Length);
                         }
                         i += match.Length;

@@ -7,15 +7,6 @@ using System.Diagnostics;
 
 namespace Keza.Type
 {
-  public enum FontFamilySort
-  {
-    Popularity,  // default
-    Trending,
-    Date,
-    Alpha,
-    Style
-  }
-  
   public class FontSelectionHelper
   {
     static ILogger logger = LogManager.GetLogger("Keza.Type.FontSelectionHelper");

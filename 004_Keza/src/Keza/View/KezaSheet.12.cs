@@ -96,7 +96,7 @@ namespace Keza.View
 		{
 			KezaWrapperView.RemoveAnimationHandler(OnFastAnimationTimer);
 			KezaWrapperView.RemoveAnimationHandler(OnPointerScrollTimer);
-			spellChecker.RemoveSpellcheckAction(SpellcheckVisibleLines);
+			SpellChecker.RemoveSpellcheckAction(SpellcheckVisibleLines);
 			TextRecognizer.RemoveRecognizeAction(RecognizeVisibleLines);
 
 			Document.UpdateCacheLineModified -= TextModifiedHandler;

@@ -11,6 +11,7 @@ using WelreLio.SkiaCommon;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 using Ixlerio.Model;
+using Ixlerio.View;
 
 namespace Keza.View
 {
@@ -189,7 +190,7 @@ namespace Keza.View
             }
             KezaWrapperView.AddAnimationHandler(OnPointerScrollTimer);
             KezaWrapperView.AddAnimationHandler(OnFastAnimationTimer);
-            spellChecker.AddSpellcheckAction(SpellcheckVisibleLines);
+            SpellChecker.AddSpellcheckAction(SpellcheckVisibleLines);
             TextRecognizer.AddRecognizeAction(RecognizeVisibleLines);
         }
 

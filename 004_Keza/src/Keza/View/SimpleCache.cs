@@ -21,7 +21,7 @@ namespace Keza.View
         private int currentGeneration;
         private int currentGenerationInsertCount;
 
-        public SimpleCache(int generationSize, int numGenerations)
+        public SimpleCache(int generationSize, int numGenerations = 1)
         {
             dictionary = new ConcurrentDictionary<TKey, TValue>();
             generationLookup = new ConcurrentDictionary<TKey, int>();

@@ -427,13 +427,22 @@ namespace Keza.View
             return this.lineYInfoCache[logicalLineNum].Y;
         }
 
+        /// <summary>Like GetLineY, lines without a laid-out entry (an offscreen sheet lays none out) give 0.</summary>
         internal float GetLineHeight(int logicalLineNum)
         {
+            if (logicalLineNum < 0 || logicalLineNum >= this.lineYInfoCache.Count)
+            {
+                return 0;
+            }
             return this.lineYInfoCache[logicalLineNum].Height;
         }
 
         internal float GetLineBottom(int logicalLineNum)
         {
+            if (logicalLineNum < 0 || logicalLineNum >= this.lineYInfoCache.Count)
+            {
+                return 0;
+            }
             return this.lineYInfoCache[logicalLineNum].Bottom;
         }
 

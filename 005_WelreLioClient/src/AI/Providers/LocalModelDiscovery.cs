@@ -15,7 +15,7 @@ namespace WelreLio.Client.AI.Providers;
 /// </summary>
 public class LocalModelDiscovery
 {
-    private static readonly ILogger logger = LogManager.GetLogger<LocalModelDiscovery>();
+    private static readonly ILogger logger = LogManager.GetLogger(typeof(LocalModelDiscovery));
 
     private readonly CoreConfiguration _config;
     private readonly UserSettings? _userSettings;

@@ -99,7 +99,7 @@ namespace WelreLio.Client.Attachments.BrainTour
                 foreach(var item in section.Items)
                     targetIds.Add(item);
 
-            var response = await brainContext.GetThoughtsAsync(targetIds);
+            var response = await brainContext.GetThoughtsAsync(targetIds, brainContext.IncludeForgottenThoughts, brainContext.ShouldHidePrivateThoughts);
             var receivedIds = new HashSet<Guid>();
             receivedIds.UnionWith(response.Thoughts.Select(t => t.Id));
 

@@ -99,7 +99,7 @@ public sealed class IllegalAttachmentNameDataIntegrityTask : EntityDataIntegrity
 
 				if (string.IsNullOrEmpty(newAttachmentName))
 				{
-					var removeResponse = await brainContext.RemoveAttachmentAsync(attachmentId, silent: true);
+					var removeResponse = await brainContext.RemoveAttachmentAsync(attachmentId, isUserAction: false);
 
 					if (removeResponse.IsSuccess())
 						await notificationManager.RaiseAlertAsync(_clientId, GetText("DataIntegrity.AttachmentDeleted"), GetText("DataIntegrity.AttachmentDeletedDescription"));

@@ -33,7 +33,7 @@ public sealed class LinkNameDataIntegrityTask : EntityDataIntegrityTask<Link>
         {
             // The trimmed link is written back and evicted so cached copies don't keep the long
             // name.
-            runContext.DataConnection.UpdateSyncable(link, skipDeferSetHasChange: true, dirtyMarkOnly: false);
+            runContext.DataConnection.UpdateSyncable(link);
             runContext.Evictor.WithLinks(link.Id);
         }
 

@@ -76,7 +76,7 @@ public sealed class LinkValidityDataIntegrityTask : EntityDataIntegrityTask<Link
                         {
                             logger.Warn($"Thought {link.ThoughtIdA} ({typeThought.Name}) had an invalid supertype {link.ThoughtIdA}. Its supertype will be set to null.");
                             typeThought.TypeId = null;
-                            runContext.DataConnection.UpdateSyncable(typeThought, skipDeferSetHasChange: true, dirtyMarkOnly: false);
+                            runContext.DataConnection.UpdateSyncable(typeThought);
                             runContext.Evictor.WithThoughts(typeThought.Id);
                             runContext.Evictor.WithTypesRefresh();
                         }
@@ -345,7 +345,7 @@ public sealed class LinkValidityDataIntegrityTask : EntityDataIntegrityTask<Link
         {
             // A changed meaning can move thoughts between type and tag trees, so both trees and
             // both end thoughts are refreshed along with the link.
-            runContext.DataConnection.UpdateSyncable(link, skipDeferSetHasChange: true, dirtyMarkOnly: false);
+            runContext.DataConnection.UpdateSyncable(link);
             runContext.Evictor.WithLinks(link.Id);
             runContext.Evictor.WithTypesRefresh();
             runContext.Evictor.WithTagsRefresh();

@@ -43,7 +43,7 @@ public sealed class MissingCalendarEventSourceDataIntegrityTask : EntityDataInte
                 calendarEvent.SourceId = null;
                 // The change is written back and the event is evicted so cached copies don't point
                 // at the missing source.
-                runContext.DataConnection.UpdateSyncable(calendarEvent, skipDeferSetHasChange: true, dirtyMarkOnly: false);
+                runContext.DataConnection.UpdateSyncable(calendarEvent);
                 runContext.Evictor.WithCalendarEvents(calendarEvent.Id);
                 runContext.Messages.Add(Localization.GetText("DataIntegrity.MissingCalendarEventSource"));
             }

@@ -88,7 +88,7 @@ public interface ISearcher {
 	/// <param name="searchMode">PER_THOUGHT will sort by least recently created thoughts first, PER_GROUP will sort by the thoughts we're likely
 	/// to see in the UI</param>
 	Task<SearchResultsAndInfo> GetAllInBrainAsync(BrainContext brainContext, CancellationTokenSource cancellationTokenSource,
-		SearchMode searchMode = SearchMode.EVERYTHING, bool? includeForgottenThoughtsSettingOverride = null, bool? hidePrivateThoughtsSettingOverride = null);
+		SearchMode searchMode = SearchMode.Default, bool? includeForgottenThoughtsSettingOverride = null, bool? hidePrivateThoughtsSettingOverride = null);
 
 	/// <summary>
 	/// displayAvailableResults can receive partial results before the task completes, and
@@ -96,19 +96,19 @@ public interface ISearcher {
 	/// </summary>
 	Task<SearchResultsAndInfo> PerformSearchInCurrentBrainAsync(string queryString, int maxResults,
 		BrainContext brainContext, Action<List<SearchResult>> displayAvailableResults, CancellationTokenSource cancellationTokenSource,
-		SearchMode searchMode = SearchMode.EVERYTHING, bool? includeForgottenThoughtsSettingOverride = null, bool? hidePrivateThoughtsSettingOverride = null);
+		SearchMode searchMode = SearchMode.Default, bool? includeForgottenThoughtsSettingOverride = null, bool? hidePrivateThoughtsSettingOverride = null);
 
 	Task<SearchResultsAndInfo> PerformSearchInOtherBrainsAsync(string queryString, int maxResults, Guid userId, List<Guid> otherBrainIds,
 		Action<List<SearchResult>> displayAvailableResults, CancellationTokenSource cancellationTokenSource,
-		SearchMode searchMode = SearchMode.EVERYTHING, bool? includeForgottenThoughtsSettingOverride = null, bool? hidePrivateThoughtsSettingOverride = null);
+		SearchMode searchMode = SearchMode.Default, bool? includeForgottenThoughtsSettingOverride = null, bool? hidePrivateThoughtsSettingOverride = null);
 
 	Task<SearchResultsAndInfo> PerformSearchInPublicBrainsAsync(string queryString, int maxResults, Guid userId, List<Guid> excludeBrainIds,
 		Action<List<SearchResult>> displayAvailableResults, CancellationTokenSource cancellationTokenSource,
-		SearchMode searchMode = SearchMode.EVERYTHING, bool? includeForgottenThoughtsSettingOverride = null, bool? hidePrivateThoughtsSettingOverride = null);
+		SearchMode searchMode = SearchMode.Default, bool? includeForgottenThoughtsSettingOverride = null, bool? hidePrivateThoughtsSettingOverride = null);
 
 	Task<SearchResultsAndInfo> PerformFullSearchAsync(string queryString, int maxResults,
 		BrainContext brainContext, List<Guid> otherBrainIds, Action<List<SearchResult>> displayAvailableResults, CancellationTokenSource cancellationTokenSource,
-		SearchMode searchMode = SearchMode.EVERYTHING, bool? includeForgottenThoughtsSettingOverride = null, bool? hidePrivateThoughtsSettingOverride = null);
+		SearchMode searchMode = SearchMode.Default, bool? includeForgottenThoughtsSettingOverride = null, bool? hidePrivateThoughtsSettingOverride = null);
 
 	/// <summary>
 	/// indexAttachments and indexCalendarEvents choose whether the source's children are indexed

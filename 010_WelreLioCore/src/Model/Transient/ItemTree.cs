@@ -67,7 +67,7 @@ public abstract class ItemTree<T> where T : EntityBase, IKeyedItem<Guid>, ITyped
 
             // Breadth-first, so a parent's inherited values are settled before its children
             // inherit from it. The root item itself is never added to the dictionary.
-            var queue = new Queue<KeyedTreeNode<T, Guid>>();
+            var queue = new Queue<TreeNode<T>>();
             queue.Enqueue(rootNode);
             while (queue.Count > 0)
             {

@@ -9,6 +9,16 @@ public static class LogManager
 
     public static ILogger GetLogger(Type type) => GetLogger(type.FullName ?? type.Name);
 
+    /// <summary>
+    /// A logger named after the class whose code calls this.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static ILogger GetLogger()
+    {
+        var type = new System.Diagnostics.StackFrame(1, false).GetMethod()?.DeclaringType;
+        return type == null ? GetLogger("WelreLio") : GetLogger(type);
+    }
+
     private sealed class NLogLogger(NLog.Logger logger) : ILogger
     {
         public void Debug(LogMessage message) => logger.Debug(message.Text);

@@ -454,7 +454,7 @@ namespace WelreLio.Graphics
             return primitiveBuilder;
         }
 
-        public PrimitiveBuilder CreateText(PointF location, string fontName, float fontSize, string text, float angle)
+        public PrimitiveBuilder CreateText(PointF location, string fontName, float fontSize, string text, float angle = 0)
         {
             var tp = PrimitivePool.Text.Get();
             tp.Init(this, location, fontName, fontSize, text, angle);

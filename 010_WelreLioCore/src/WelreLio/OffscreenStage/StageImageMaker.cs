@@ -34,6 +34,11 @@ namespace WelreLio.OffscreenStage
       return false;
     }
 
+    public bool IsActive()
+    {
+      return false;
+    }
+
     public StageImageMaker( Stage stage )
     {
       this.stage = stage;

@@ -166,7 +166,7 @@ internal static class AttachmentTextHelper
         // is not ruled out, and the extension is checked separately in CanReadContent.
         switch (attachment.Type)
         {
-            case Core.Model.AttachmentType.Url:
+            case Core.Model.AttachmentType.ExternalUrl:
                 return "This is a URL attachment, not a file. Use web_search to look up its content, or use the URL directly.";
 
             case Core.Model.AttachmentType.Image:
@@ -175,16 +175,16 @@ internal static class AttachmentTextHelper
             case Core.Model.AttachmentType.BlueprintFile:
                 return $"This is an image attachment ({attachment.Type}). Text extraction is not supported for images.";
 
-            case Core.Model.AttachmentType.Directory:
+            case Core.Model.AttachmentType.InternalDirectory:
             case Core.Model.AttachmentType.TaggedDirectory:
             case Core.Model.AttachmentType.AllAttachments:
                 return "This is a directory attachment. Use list_attachments on the thought to see the files within it.";
 
-            case Core.Model.AttachmentType.HiddenAttachments:
+            case Core.Model.AttachmentType.HiddenAttachmentsText:
                 return "This is an internal system attachment and cannot be read directly.";
 
+            case Core.Model.AttachmentType.VulcanSavedReport:
             case Core.Model.AttachmentType.SavedReport:
-            case Core.Model.AttachmentType.Report:
                 return "This is a saved report attachment. Text extraction is not supported for reports.";
 
             default:
@@ -202,8 +202,8 @@ internal static class AttachmentTextHelper
             return false;
 
         // File-based types that could have content
-        var isFileType = attachment.Type == Core.Model.AttachmentType.File
-            || attachment.Type == Core.Model.AttachmentType.Hyperlink
+        var isFileType = attachment.Type == Core.Model.AttachmentType.InternalFile
+            || attachment.Type == Core.Model.AttachmentType.ExternalUrl
             || attachment.Type == Core.Model.AttachmentType.AgentLogFile;
 
         if (isFileType && !string.IsNullOrEmpty(fileExtension) && ExtractableExtensions.Contains(fileExtension))

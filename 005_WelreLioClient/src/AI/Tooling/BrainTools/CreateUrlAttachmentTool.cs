@@ -219,7 +219,7 @@ public class CreateUrlAttachmentTool : IBrainTool
             
             var response = await context.AttachExternalUrlPathAsync(
                 thoughtId,
-                Attachment.EntityType.AttachmentLink,
+                Attachment.EntityType.Link,
                 title,
                 url);
             

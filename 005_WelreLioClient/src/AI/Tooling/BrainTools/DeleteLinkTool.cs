@@ -97,12 +97,12 @@ public class DeleteLinkTool : IBrainTool
             {
                 // Unlike ExecuteAsync, this preview runs no privacy check, so names of private
                 // thoughts can appear in the confirmation dialog before the delete is refused.
-                var linkResponse = await context.GetLinkAsync(linkId, loadThoughts: true);
+                var linkResponse = await context.GetLinkAsync(linkId);
                 if (linkResponse.IsSuccess() && linkResponse.Link != null)
                 {
                     var link = linkResponse.Link;
-                    var thoughtAResponse = await context.GetThoughtAsync(link.ThoughtIdA, loadAttachments: false);
-                    var thoughtBResponse = await context.GetThoughtAsync(link.ThoughtIdB, loadAttachments: false);
+                    var thoughtAResponse = await context.GetThoughtAsync(link.ThoughtIdA);
+                    var thoughtBResponse = await context.GetThoughtAsync(link.ThoughtIdB);
                     // The null-conditionals guard against a null response as well as a null
                     // thought; a failed response with no thought also shows "Unknown".
                     var thoughtAName = thoughtAResponse?.Thought?.Name ?? "Unknown";
@@ -128,7 +128,7 @@ public class DeleteLinkTool : IBrainTool
         return sb.ToString();
     }
 
-    public ToolCategory Category => ToolCategory.LinkManagement;
+    public ToolCategory Category => ToolCategory.Write;
 
     /// <summary>
     /// Built anew on each access from an anonymous object, which gives the one required string
@@ -177,7 +177,7 @@ public class DeleteLinkTool : IBrainTool
             var shouldFilter = AiToolSettings.ShouldFilterPrivateThoughts;
             
             // Get the link first to check privacy of linked thoughts
-            var linkResponse = await context.GetLinkAsync(linkId, loadThoughts: false);
+            var linkResponse = await context.GetLinkAsync(linkId);
             // A missing link and a failed lookup both end here; the message names the ID and joins
             // any errors the response carries, or says "Link not found" when it carries none.
             if (!linkResponse.IsSuccess() || linkResponse.Link == null)
@@ -189,8 +189,8 @@ public class DeleteLinkTool : IBrainTool
             var link = linkResponse.Link;
 
             // Get both thoughts to check privacy and names
-            var thoughtAResponse = await context.GetThoughtAsync(link.ThoughtIdA, loadAttachments: false);
-            var thoughtBResponse = await context.GetThoughtAsync(link.ThoughtIdB, loadAttachments: false);
+            var thoughtAResponse = await context.GetThoughtAsync(link.ThoughtIdA);
+            var thoughtBResponse = await context.GetThoughtAsync(link.ThoughtIdB);
             
             // Names are resolved before the privacy checks so the success message and the result
             // data can both use them.

@@ -280,7 +280,7 @@ public class DeleteThoughtTool : IBrainTool
             // The thoughts are fetched before any change so the privacy check and the result names
             // are based on what actually exists. Forgotten thoughts are found only when the
             // context includes them.
-            var thoughtsResponse = await context.GetThoughtsAsync(thoughtIds, shouldIncludeForgotten);
+            var thoughtsResponse = await context.GetThoughtsAsync(thoughtIds, shouldIncludeForgotten, false);
             
             if (!thoughtsResponse.IsSuccess() || thoughtsResponse.Thoughts == null || thoughtsResponse.Thoughts.Count == 0)
             {

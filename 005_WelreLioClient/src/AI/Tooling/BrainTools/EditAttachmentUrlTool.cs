@@ -149,7 +149,7 @@ public class EditAttachmentUrlTool : IBrainTool
 
             // File and folder attachments are rejected here, so the location below is always
             // written back as a Uri type.
-            if (attachment.Type != AttachmentType.Uri)
+            if (attachment.Type != AttachmentType.ExternalUrl)
             {
                 return ToolResult.Error("This tool can only edit URL attachments. The specified attachment is not a URL.");
             }
@@ -171,7 +171,7 @@ public class EditAttachmentUrlTool : IBrainTool
             logger.Info(LogMessage.Create($"Editing attachment URL from '{oldUrl}' to '{newUrl}' ({attachmentId})"));
 
             // Edit the attachment URL using the extension method
-            var response = await context.SetAttachmentLocationAsync(newUrl, AttachmentType.Uri, attachmentId);
+            var response = await context.SetAttachmentLocationAsync(newUrl, AttachmentType.ExternalUrl, attachmentId);
             // A failure reported in the response becomes an error result. When no messages are
             // provided, a generic text is used.
             if (!response.IsSuccess())

@@ -27,7 +27,7 @@ public class GetContextTool : IBrainTool
     public string BlockedLabel => "Access denied: Get context";
     public string BlockedLabelPlural => "Access denied: Get context";
     public string FaIcon => "fa-info-circle";
-    public ToolCategory Category => ToolCategory.Context;
+    public ToolCategory Category => ToolCategory.Read;
     /// <summary>
     /// The tool takes no arguments. The schema is rebuilt and parsed again on every read of this
     /// property.

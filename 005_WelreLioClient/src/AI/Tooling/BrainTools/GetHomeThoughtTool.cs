@@ -39,7 +39,7 @@ public class GetHomeThoughtTool : IBrainTool
 
     public string FaIcon => "fa-home";
 
-    public ToolCategory Category => ToolCategory.Context;
+    public ToolCategory Category => ToolCategory.Read;
 
     public JsonDocument InputSchema => JsonDocument.Parse(JsonSerializer.Serialize(new
     {

@@ -38,7 +38,7 @@ public class GetLinkBetweenThoughtsTool : IBrainTool
 
     public string FaIcon => "fa-link";
 
-    public ToolCategory Category => ToolCategory.Context;
+    public ToolCategory Category => ToolCategory.Read;
 
     public JsonDocument InputSchema => JsonDocument.Parse(JsonSerializer.Serialize(new
     {

@@ -40,7 +40,7 @@ public class GetModificationLogsTool : IBrainTool
 
     public string FaIcon => "fa-clock";
 
-    public ToolCategory Category => ToolCategory.Context;
+    public ToolCategory Category => ToolCategory.Read;
 
     public JsonDocument InputSchema => JsonDocument.Parse(JsonSerializer.Serialize(new
     {

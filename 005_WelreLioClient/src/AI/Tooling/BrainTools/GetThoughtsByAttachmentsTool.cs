@@ -106,16 +106,16 @@ namespace WelreLio.Client.AI.Tooling.BrainTools;
                     }
                 }
 
-                var timeFilterType = WelreLio.Core.Model.ReportTimeFilterType.Modification;
+                var timeFilterType = WelreLio.Core.Model.ReportTimeFilterType.Modified;
                 if (parameters.TryGetProperty("timeFilterType", out var timeFilterTypeEl))
                 {
                     var timeFilterTypeStr = timeFilterTypeEl.GetString()?.ToLowerInvariant();
                     timeFilterType = timeFilterTypeStr switch
                     {
                         "none" => WelreLio.Core.Model.ReportTimeFilterType.None,
-                        "created" => WelreLio.Core.Model.ReportTimeFilterType.Creation,
+                        "created" => WelreLio.Core.Model.ReportTimeFilterType.Created,
                         "event" => WelreLio.Core.Model.ReportTimeFilterType.Event,
-                        _ => WelreLio.Core.Model.ReportTimeFilterType.Modification
+                        _ => WelreLio.Core.Model.ReportTimeFilterType.Modified
                     };
                 }
 

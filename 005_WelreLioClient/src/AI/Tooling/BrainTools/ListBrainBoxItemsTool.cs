@@ -160,7 +160,7 @@ public class ListBrainBoxItemsTool : IBrainTool, IServiceAwareBrainTool
             }
 
             // Fetch one extra to detect if there are more items
-            var allItems = await brainBoxProvider.GetBrainBoxItemsAsync(context.Brain.UserId, take: limit + 1);
+            var allItems = await brainBoxProvider.GetBrainBoxItemsAsync(context.Brain.UserId, limit: limit + 1);
             // One extra item is requested, e.g. limit 30 takes 31; getting 31 means more remain,
             // and only 30 are returned.
             var hasMore = allItems != null && allItems.Count > limit;

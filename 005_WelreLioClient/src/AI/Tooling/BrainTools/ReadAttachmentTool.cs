@@ -49,7 +49,7 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
         public string BlockedLabel => "Access denied: Read attachment";
         public string BlockedLabelPlural => "Access denied: Read attachments";
         public string FaIcon => "fa-file-lines";
-        public ToolCategory Category => ToolCategory.ReadOnly;
+        public ToolCategory Category => ToolCategory.Read;
 
         /// <summary>
         /// Built anew on each access, and the defaults shown in the limit description come from the
@@ -131,7 +131,7 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
                 // are never checked here.
                 if (shouldFilter && attachment.SourceType == Attachment.EntityType.Thought)
                 {
-                    var thought = await context.GetThoughtAsync(attachment.SourceId, loadImage: false);
+                    var thought = await context.GetThoughtAsync(attachment.SourceId);
                     // If the owning thought cannot be loaded, access is allowed, not blocked; only
                     // a loaded thought that is private and blocked stops the read.
                     if (thought.IsSuccess() && thought.Thought != null && context.IsPrivateAndBlockedForAi(thought.Thought, shouldFilter))
@@ -237,7 +237,7 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
             {
                 if (attachment.SourceType == Attachment.EntityType.Thought)
                 {
-                    var thought = await context.GetThoughtAsync(attachment.SourceId, loadImage: false);
+                    var thought = await context.GetThoughtAsync(attachment.SourceId);
                     if (thought.IsSuccess() && thought.Thought != null)
                         return thought.Thought.Name;
                 }

@@ -31,7 +31,7 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
         public string BlockedLabel => "Access denied: Read notes";
         public string BlockedLabelPlural => "Access denied: Read notes";
         public string FaIcon => "fa-book-open";
-        public ToolCategory Category => ToolCategory.ReadOnly;
+        public ToolCategory Category => ToolCategory.Read;
 
         public JsonDocument InputSchema => JsonDocument.Parse(JsonSerializer.Serialize(new
         {
@@ -70,7 +70,7 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
                 bool shouldFilter = AiToolSettings.ShouldFilterPrivateThoughts;
 
                 // Check if it's a thought or link
-                var thoughtResponse = await context.GetThoughtAsync(thoughtId, loadImage: false);
+                var thoughtResponse = await context.GetThoughtAsync(thoughtId);
                 // Stays null when the ID resolves to a link. The "Link" fallbacks in the results
                 // depend on this.
                 Core.Model.Thought? thought = null;
@@ -91,7 +91,7 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
                 else
                 {
                     // It might be a link
-                    var linkResponse = await context.GetLinkAsync(thoughtId, loadImage: true);
+                    var linkResponse = await context.GetLinkAsync(thoughtId);
                     // Missing both as thought and as link is the only not-found case. The link
                     // itself is used only as an existence check.
                     if (!linkResponse.IsSuccess() || linkResponse.Link == null)

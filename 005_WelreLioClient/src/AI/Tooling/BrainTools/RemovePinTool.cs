@@ -37,7 +37,7 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
         public string BlockedLabelPlural => "Access denied: Unpin thoughts";
 
         public string FaIcon => "fa-thumbtack-slash";
-        public ToolCategory Category => ToolCategory.Modify;
+        public ToolCategory Category => ToolCategory.Write;
 
         public JsonDocument InputSchema => JsonDocument.Parse(JsonSerializer.Serialize(new
         {
@@ -65,7 +65,7 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
             {
                 // GUIDs always format to 36 characters, so taking the first 8 cannot go out of
                 // range.
-                string thoughtName = (await context.GetThoughtAsync(thoughtId, loadImage: false))?.Thought?.Name
+                string thoughtName = (await context.GetThoughtAsync(thoughtId))?.Thought?.Name
                     ?? "Unknown (" + thoughtId.ToString().Substring(0, 8) + "...)";
                 html.Append($"<div><span class='text-vapp-text-dim'>Thought:</span> ");
                 // Names are user content, so they are HTML-encoded before going into the markup.
@@ -95,7 +95,7 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
                 string? thoughtName = null;
                 // The lookup serves only the message. A missing thought does not stop the unpin,
                 // and no private check is made before it.
-                var thoughtResponse = await context.GetThoughtAsync(thoughtId, loadImage: false);
+                var thoughtResponse = await context.GetThoughtAsync(thoughtId);
                 if (thoughtResponse.IsSuccess() && thoughtResponse.Thought != null)
                 {
                     thoughtName = thoughtResponse.Thought.CleanedUpName;

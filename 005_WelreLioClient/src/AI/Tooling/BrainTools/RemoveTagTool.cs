@@ -47,7 +47,7 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
                 {
                     // The length guard is kept even though a parsed GUID string already has at
                     // least 32 characters.
-                    string thoughtName = (await context.GetThoughtAsync(thoughtGuid, loadImage: false))?.Thought?.Name
+                    string thoughtName = (await context.GetThoughtAsync(thoughtGuid))?.Thought?.Name
                         ?? "Unknown (" + thoughtIdStr.Substring(0, Math.Min(8, thoughtIdStr.Length)) + "...)";
                     html.Append($"<div><span class='text-vapp-text-dim'>Thought:</span> ");
                     html.Append($"<span class='font-medium text-vapp-text-primary'>{System.Net.WebUtility.HtmlEncode(thoughtName)}</span></div>");
@@ -61,7 +61,7 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
                 {
                     // The tag is resolved with the thought lookup, so tag names come from
                     // GetThoughtAsync; an unresolved tag shows its first characters instead.
-                    string tagName = (await context.GetThoughtAsync(tagGuid, loadImage: false))?.Thought?.Name
+                    string tagName = (await context.GetThoughtAsync(tagGuid))?.Thought?.Name
                         ?? "Unknown (" + tagIdStr.Substring(0, Math.Min(8, tagIdStr.Length)) + "...)";
                     html.Append($"<div><span class='text-vapp-text-dim'>Tag:</span> ");
                     html.Append($"<span class='font-medium text-vapp-text-primary'>{System.Net.WebUtility.HtmlEncode(tagName)}</span></div>");
@@ -71,7 +71,7 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
             html.Append("</div>");
             return html.ToString();
         }
-        public ToolCategory Category => ToolCategory.Modify;
+        public ToolCategory Category => ToolCategory.Write;
 
         public JsonDocument InputSchema => JsonDocument.Parse(JsonSerializer.Serialize(new
         {
@@ -119,7 +119,7 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
                 bool shouldFilter = AiToolSettings.ShouldFilterPrivateThoughts;
                 // The thought must exist before removal is tried, unlike remove_pin, which goes
                 // ahead without it.
-                var thoughtResponse = await context.GetThoughtAsync(thoughtId, loadImage: false);
+                var thoughtResponse = await context.GetThoughtAsync(thoughtId);
                 if (!thoughtResponse.IsSuccess() || thoughtResponse.Thought == null)
                 {
                     return ToolResult.Error($"Thought not found with ID: {thoughtId}");

@@ -92,7 +92,7 @@ public class SearchStockIconsTool : IBrainTool, IServiceAwareBrainTool
    /// <summary>
    /// Category for permission management grouping
    /// </summary>
-   public ToolCategory Category => ToolCategory.Information;
+   public ToolCategory Category => ToolCategory.Read;
 
    /// <summary>
    /// Whether this tool supports summary mode.

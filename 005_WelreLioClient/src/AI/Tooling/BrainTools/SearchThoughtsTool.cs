@@ -245,7 +245,7 @@ public class SearchThoughtsTool : IBrainTool
    /// <summary>
    /// Category for permission management grouping
    /// </summary>
-   public ToolCategory Category => ToolCategory.Information;
+   public ToolCategory Category => ToolCategory.Read;
 
    /// <summary>
    /// JSON schema defining the parameters this tool accepts

@@ -79,7 +79,7 @@ public class SearchWithinAttachmentTool : IBrainTool, IServiceAwareBrainTool
    public string FaIcon => "fa-magnifying-glass-location";
 
    /// <summary>Category for permission management grouping</summary>
-   public ToolCategory Category => ToolCategory.Information;
+   public ToolCategory Category => ToolCategory.Read;
 
    /// <summary>JSON schema defining the parameters this tool accepts</summary>
    public JsonDocument InputSchema => JsonDocument.Parse(JsonSerializer.Serialize(new
@@ -195,9 +195,9 @@ public class SearchWithinAttachmentTool : IBrainTool, IServiceAwareBrainTool
          // The privacy lookup only applies when filtering is on and the attachment is owned by a
          // thought. Other source types are searched without this check.
          if (shouldFilter &&
-             attachment.SourceType == Core.Model.Attachment.EntityType.THOUGHT)
+             attachment.SourceType == Core.Model.Attachment.EntityType.Thought)
          {
-            var thoughtResponse = await context.GetThoughtAsync(attachment.SourceId, includeNotes: false);
+            var thoughtResponse = await context.GetThoughtAsync(attachment.SourceId);
             if (thoughtResponse.IsSuccess() &&
                 thoughtResponse.Thought != null &&
                 context.IsPrivateAndBlockedForAi(thoughtResponse.Thought, shouldFilter))

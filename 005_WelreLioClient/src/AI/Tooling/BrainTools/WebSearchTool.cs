@@ -24,7 +24,7 @@ public class WebSearchTool : IBrainTool
 	public bool RequiresConfirmation => false;
 
 	/// <inheritdoc />
-	public ToolCategory Category => ToolCategory.Search;
+	public ToolCategory Category => ToolCategory.Read;
 
 	/// <inheritdoc />
 	public string InProgressLabel => "Searching the web...";

@@ -2,6 +2,7 @@ using System.Text.Json;
 using WelreLio.Core.AI.Models;
 using WelreLio.Core.Model;
 using static WelreLio.Core.Model.Attachment;
+using EntityType = WelreLio.Core.Model.Attachment.EntityType;
 using WelreLio.Core.Response;
 using WelreLio.Sys.Logging;
 
@@ -13,7 +14,7 @@ namespace WelreLio.Client.AI.Tooling.BrainTools;
 /// </summary>
 public class WriteNotesTool : IBrainTool
 {
-    private static readonly ILogger logger = LogManager.GetLogger<WriteNotesTool>();
+    private static readonly ILogger logger = LogManager.GetLogger(typeof(WriteNotesTool));
 
     /// <summary>Tool name used in API calls</summary>
     public string Name => "write_notes";
@@ -360,7 +361,7 @@ public class WriteNotesTool : IBrainTool
             }
 
             // Save notes - use markdown format for WelreLio markdown rendering
-            await context.SaveNotesAsync(thoughtId, entityType, finalContent, inMarkDownFormat: true);
+            await context.SaveNotesAsync(thoughtId, entityType, finalContent, false, NoteType.MarkdownText);
 
             logger.Info(LogMessage.Create($"{operation} notes for '{entityName}' ({finalContent.Length} characters)"));
 

@@ -24,7 +24,7 @@ namespace WelreLio.Graphics.Imaging
             float newHeight;
             float newWidth;
 
-            if (scaleStyle == ImageScaleStyle.FillRectangleAndCrop)
+            if (scaleStyle == ImageScaleStyle.CoverRectangle)
             {
                 // Fill-and-crop matches the shorter side so the result covers the box; fit-inside
                 // matches the longer side so the result lies within it.

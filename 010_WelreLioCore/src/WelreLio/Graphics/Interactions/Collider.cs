@@ -20,7 +20,7 @@ namespace WelreLio.Graphics.Interactions
         public object Tag { get; set; }
         public bool Disabled { get; set; }
 
-        public bool Collide(PointF point, Modality modality, Provenance provenance) =>
+        public bool Collide(PointF point, Modality modality, Provenance? provenance) =>
             (OnlyModality == Modality.Any || OnlyModality == modality) &&
             (OnlyProvenance == null || OnlyProvenance == provenance) &&
             Contains(point);

@@ -55,7 +55,7 @@ namespace WelreLio.Graphics.Primitives
 
                 // Direction 0 draws solid, with the phase multiplied by zero; otherwise the sign
                 // of the direction sets which way the dots move.
-                Stage.PlatformGraphics.DrawPath(FillColor, StrokeColor, StrokeWidth, pathData.PathCommands, MarchingAntsDirection == 0 ? StrokeDashStyle.Solid : StrokeDashStyle.Dot, Math.Sign(MarchingAntsDirection) * Stage.GetDashPhase());
+                Stage.PlatformGraphics.DrawPath(FillColor, StrokeColor, StrokeWidth, pathData.PathCommands, MarchingAntsDirection == 0 ? StrokeDashStyle.None : StrokeDashStyle.Tiny, Math.Sign(MarchingAntsDirection) * Stage.GetDashPhase());
             }
         }
     }

@@ -79,7 +79,7 @@ namespace WelreLio.Graphics.Primitives
                 Stage.PlatformGraphics.DrawRectangle(FillColor, StrokeColor, StrokeWidth, rectangle, Angle, radius, StrokeDashStyle.None, 0);
 
                 Stage.PlatformGraphics.DrawRectangle(Color.Transparent, MarchingAntsColor, StrokeWidth, rectangle, Angle, radius,
-                    MarchingAntsDirection == 0 ? StrokeDashStyle.Dot : StrokeDashStyle.Dash, Math.Sign(MarchingAntsDirection) * Stage.GetDashPhase());
+                    MarchingAntsDirection == 0 ? StrokeDashStyle.Tiny : StrokeDashStyle.Wide, Math.Sign(MarchingAntsDirection) * Stage.GetDashPhase());
             }
             else
             {

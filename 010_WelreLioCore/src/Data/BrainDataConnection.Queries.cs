@@ -1,0 +1,101 @@
+using Microsoft.EntityFrameworkCore;
+using WelreLio.Core.Model;
+
+namespace WelreLio.Core.Data;
+
+public sealed partial class BrainDataConnection
+{
+    public async Task InsertIfMissingAsync<T>(T entity) where T : SyncEntityBase
+    {
+        if (!await ExistsAsync<T>(entity.Id))
+            await ctx.AddAsync(entity);
+    }
+
+    public Task<int> CountAllInBrainAsync<T>() where T : SyncEntityBase => ctx.Set<T>().CountAsync();
+
+    public IAsyncEnumerable<T> EnumerateAllInBrainAsync<T>() where T : SyncEntityBase => ctx.Set<T>().AsAsyncEnumerable();
+
+    public Task<int> CountThoughtsAsync() => ctx.Set<Thought>().CountAsync();
+
+    public Task<List<FieldInstance>> GetFieldInstancesForDefinitionAsync(Guid fieldDefinitionId) =>
+        ctx.Set<FieldInstance>().Where(f => f.FieldDefinitionId == fieldDefinitionId).ToListAsync();
+
+    public Task<FieldInstance?> GetFieldInstanceFromSourceAsync(Guid sourceId, Guid fieldDefinitionId) =>
+        ctx.Set<FieldInstance>().FirstOrDefaultAsync(f => f.SourceId == sourceId && f.FieldDefinitionId == fieldDefinitionId);
+
+    /// <summary>
+    /// The links with the thought at either end.
+    /// </summary>
+    public Task<List<Link>> GetLinksAsync(Guid thoughtId) =>
+        ctx.Set<Link>().Where(l => l.ThoughtIdA == thoughtId || l.ThoughtIdB == thoughtId).ToListAsync();
+
+    public Task<List<Link>> GetLinksByMeaningAsync(LinkMeaning meaning) => ctx.Set<Link>().Where(l => l.Meaning == meaning).ToListAsync();
+
+    /// <summary>
+    /// The parent-to-child links that start at one of the thoughts.
+    /// </summary>
+    public Task<List<Link>> GetChildLinksByParentIdsAsync(HashSet<Guid> parentIds)
+    {
+        var ids = parentIds.ToList();
+        return ctx.Set<Link>().Where(l => l.Relation == LinkRelation.Child && ids.Contains(l.ThoughtIdA)).ToListAsync();
+    }
+
+    public Task<List<Attachment>> GetAttachmentsAsync(Guid sourceId) => ctx.Set<Attachment>().Where(a => a.SourceId == sourceId).ToListAsync();
+
+    public Task<List<Attachment>> GetAllAttachmentsAsync() => ctx.Set<Attachment>().ToListAsync();
+
+    public Task<List<Attachment>> GetAllAttachmentsAsync(Guid sourceId) => GetAttachmentsAsync(sourceId);
+
+    /// <summary>
+    /// The thoughts with these ids, leaving out forgotten ones unless asked for and private ones
+    /// when asked to.
+    /// </summary>
+    public async Task<List<Thought>> GetThoughtsAsync(IEnumerable<Guid> thoughtIds, bool includeForgotten = true, bool hidePrivate = false,
+        CancellationTokenSource? cts = null)
+    {
+        var ids = thoughtIds.ToList();
+        var query = ctx.Set<Thought>().Where(t => ids.Contains(t.Id));
+        if (!includeForgotten)
+            query = query.Where(t => t.ForgottenDateTime == null);
+        if (hidePrivate)
+            query = query.Where(t => t.ACType != 1);
+        return await query.ToListAsync(cts?.Token ?? CancellationToken.None);
+    }
+
+    /// <summary>
+    /// What a sync sends: with no common sync point everything; otherwise what was changed in the
+    /// sync window, leaving out what came in from a sync the other side shares.
+    /// </summary>
+    public IAsyncEnumerable<T> GetEntitiesForDataExchangeAsync<T>(DataExchange.EntityQuery query) where T : SyncEntityBase =>
+        ForDataExchange<T>(query).AsAsyncEnumerable();
+
+    public IAsyncEnumerable<T> GetEntitiesForDataExchangeAsync<T>(DataExchange.EntityQuery query, System.Linq.Expressions.Expression<Func<T, bool>> filter)
+        where T : SyncEntityBase => ForDataExchange<T>(query).Where(filter).AsAsyncEnumerable();
+
+    public Task<bool> GetAnyEntitiesForDataExchangeAsync<T>(DataExchange.EntityQuery query) where T : SyncEntityBase => ForDataExchange<T>(query).AnyAsync();
+
+    private IQueryable<T> ForDataExchange<T>(DataExchange.EntityQuery query) where T : SyncEntityBase
+    {
+        if (query.CommonSyncPointId == null)
+            return ctx.Set<T>();
+        var common = query.AllCommonSyncPointIds.ToList();
+        return ctx.Set<T>()
+            .Where(e => e.ModificationDateTime >= query.WindowOpenDateTime && e.ModificationDateTime < query.WindowCloseDateTime)
+            .Where(e => e.SyncReceivedId == null || !common.Contains(e.SyncReceivedId.Value));
+    }
+
+    /// <summary>
+    /// Ids of the entities changed here after the sync started (the new sync point's time).
+    /// </summary>
+    public Task<List<Guid>> GetEntityIdsModifiedSinceSyncStartAsync<T>(DataExchange.EntityQuery query) where T : SyncEntityBase =>
+        ctx.Set<T>().Where(e => e.ModificationDateTime > query.NewSyncPointDateTime).Select(e => e.Id).ToListAsync();
+
+    /// <summary>
+    /// Records that the entities went out with this export; returns how many rows changed.
+    /// </summary>
+    internal Task<int> UpdateSyncSentIdsAsync<T>(DataExchange.ExportRequest exportRequest, IEnumerable<DataExchange.ExportedEntity> entities) where T : SyncEntityBase
+    {
+        var ids = entities.Select(e => e.EntityId).ToList();
+        return ctx.Set<T>().Where(e => ids.Contains(e.Id)).ExecuteUpdateAsync(s => s.SetProperty(e => e.SyncSentId, exportRequest.Id));
+    }
+}

@@ -1,0 +1,201 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata;
+using WelreLio.Core.Model;
+using WelreLio.Sys;
+using WelreLio.Sys.Logging;
+
+namespace WelreLio.Core.Data;
+
+/// <summary>
+/// One unit of work on a brain's database (SQLite on clients): reads, and changes that are written
+/// by <see cref="SaveChangesAsync"/>. Queries are not tracked; a changed entity is written only when
+/// passed to <see cref="UpdateSyncable{T}"/>, <see cref="InsertAsync{T}"/> or a delete.
+/// </summary>
+public sealed partial class BrainDataConnection : IDataConnection, IDisposable, IAsyncDisposable
+{
+    private static readonly ILogger logger = LogManager.GetLogger("WelreLio.Core.Data.BrainDataConnection");
+
+    private readonly BrainDbContext ctx;
+    private readonly bool isSqlite;
+    private readonly bool allowDatabaseCreation;
+
+    public Guid BrainId { get; init; }
+    public string UsageContext { get; set; }
+    public Guid ContextId { get; set; }
+    public DateTime ConnectionCreatedDateTime { get; init; }
+    public bool IsAlive { get; set; }
+
+    public BrainDataConnection(Guid brainId, BackendPlatformInfo backendPlatformInfo, bool allowDatabaseCreation, IModel? compiledModel,
+        Action<DbContextOptionsBuilder> configurationDelegate)
+    {
+        BrainId = brainId;
+        isSqlite = backendPlatformInfo.EnvironmentType != EnvironmentType.Server;
+        this.allowDatabaseCreation = allowDatabaseCreation;
+        ctx = new BrainDbContext(isSqlite, compiledModel, configurationDelegate);
+        ctx.ChangeTracker.QueryTrackingBehavior = QueryTrackingBehavior.NoTracking;
+        ctx.ChangeTracker.AutoDetectChangesEnabled = false;
+        if (Utils.EnableUsageContextTracking)
+            UsageContext = Utils.GetUsageContext(2, 100);
+        ConnectionCreatedDateTime = DateTime.UtcNow;
+        IsAlive = true;
+    }
+
+    /// <summary>
+    /// Only for SQLite: creates missing tables (when creation is allowed) and switches the journal
+    /// to WAL.
+    /// </summary>
+    public async Task InitializeAsync()
+    {
+        if (!isSqlite)
+            return;
+
+        var connection = ctx.Database.GetDbConnection();
+        try
+        {
+            await connection.OpenAsync();
+            if (allowDatabaseCreation)
+            {
+                await ctx.EnsureSchemaAsync<Thought>(connection);
+                await ctx.EnsureSchemaAsync<Link>(connection);
+                await ctx.EnsureSchemaAsync<Attachment>(connection);
+                await ctx.EnsureSchemaAsync<BrainSetting>(connection);
+                await ctx.EnsureSchemaAsync<BrainUser>(connection);
+                await ctx.EnsureSchemaAsync<CalendarEvent>(connection);
+                await ctx.EnsureSchemaAsync<FieldDefinition>(connection);
+                await ctx.EnsureSchemaAsync<FieldInstance>(connection);
+                await ctx.EnsureSchemaAsync<ModificationLog>(connection);
+                await ctx.EnsureSchemaAsync<SyncPoint>(connection);
+                await ctx.EnsureSchemaAsync<Tombstone>(connection);
+            }
+
+            await using var command = connection.CreateCommand();
+            command.CommandText = "PRAGMA journal_mode = WAL;";
+            await command.ExecuteNonQueryAsync();
+        }
+        finally
+        {
+            await connection.DisposeAsync();
+        }
+    }
+
+    public IQueryable<T> Query<T>() where T : SyncEntityBase => ctx.Set<T>();
+
+    public Task<T?> GetAsync<T>(Guid entityId) where T : SyncEntityBase =>
+        ctx.Set<T>().SingleOrDefaultAsync(e => e.Id == entityId);
+
+    public Task<List<T>> GetManyAsync<T>(IEnumerable<Guid> entityIds) where T : SyncEntityBase
+    {
+        var ids = entityIds.ToList();
+        return ctx.Set<T>().Where(e => ids.Contains(e.Id)).ToListAsync();
+    }
+
+    public Task<List<T>> GetAllInBrainAsync<T>() where T : SyncEntityBase => ctx.Set<T>().ToListAsync();
+
+    public Task<bool> ExistsAsync<T>(Guid entityId) where T : SyncEntityBase => ctx.Set<T>().AnyAsync(e => e.Id == entityId);
+
+    public Task<int> CountAsync<T>() where T : SyncEntityBase => ctx.Set<T>().CountAsync();
+
+    /// <summary>
+    /// Those of the ids that have a row of this entity type.
+    /// </summary>
+    public Task<List<Guid>> GetExistingEntityIdsAsync<T>(IEnumerable<Guid> entityIds) where T : SyncEntityBase
+    {
+        var ids = entityIds.ToList();
+        return ctx.Set<T>().Where(e => ids.Contains(e.Id)).Select(e => e.Id).ToListAsync();
+    }
+
+    public async Task InsertAsync<T>(T entity) where T : SyncEntityBase => await ctx.AddAsync(entity);
+
+    public async Task InsertAsync<T>(IEnumerable<T> entities) where T : SyncEntityBase => await ctx.AddRangeAsync(entities);
+
+    /// <summary>
+    /// Marks the entity changed. With <paramref name="broadcast"/> (the default) its modification
+    /// time becomes now, so the next sync passes the change on; with <paramref name="saveChanges"/>
+    /// it is written at once.
+    /// </summary>
+    public void UpdateSyncable<T>(T entity, bool broadcast = true, bool saveChanges = false) where T : SyncEntityBase
+    {
+        if (broadcast)
+            entity.ModificationDateTime = DateTime.UtcNow;
+        ctx.Update(entity);
+        if (saveChanges)
+            ctx.SaveChanges();
+    }
+
+    public void Delete<T>(T entity) where T : SyncEntityBase => ctx.Remove(entity);
+
+    public async Task DeleteAsync<T>(IEnumerable<Guid> entityIds) where T : SyncEntityBase
+    {
+        var ids = entityIds.ToList();
+        await ctx.Set<T>().Where(e => ids.Contains(e.Id)).ExecuteDeleteAsync();
+    }
+
+    /// <summary>
+    /// Forgets the entity, so later changes to it are not written.
+    /// </summary>
+    public void StopTracking<T>(T entity) where T : class => ctx.Entry(entity).State = EntityState.Detached;
+
+    /// <summary>
+    /// For bulk writes: changes are no longer looked for in entities already handed out; only what
+    /// is passed to the write methods is written.
+    /// </summary>
+    public void StopTracking() => ctx.ChangeTracker.AutoDetectChangesEnabled = false;
+
+    public Task<int> SaveChangesAsync() => ctx.SaveChangesAsync();
+
+    private void DisposeInternal()
+    {
+        if (ctx.ChangeTracker.HasChanges())
+            logger.Warn(LogMessage.Create("Uncommitted data changes detected."));
+        IsAlive = false;
+    }
+
+    public void Dispose()
+    {
+        DisposeInternal();
+        ctx.Dispose();
+    }
+
+    public ValueTask DisposeAsync()
+    {
+        DisposeInternal();
+        return ctx.DisposeAsync();
+    }
+
+    public sealed class BrainDbContext : DbContext
+    {
+        private readonly bool isSqlite;
+        private readonly IModel? model;
+        private readonly Action<DbContextOptionsBuilder> configurationDelegate;
+
+        public BrainDbContext(bool isSqlite, IModel? model, Action<DbContextOptionsBuilder> configurationDelegate)
+        {
+            this.isSqlite = isSqlite;
+            this.model = model;
+            this.configurationDelegate = configurationDelegate;
+        }
+
+        protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
+        {
+            // With a prebuilt model, OnModelCreating is not used.
+            if (model != null)
+                optionsBuilder.UseModel(model);
+            configurationDelegate(optionsBuilder);
+        }
+
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            Thought.BuildModel(isSqlite, modelBuilder);
+            Link.BuildModel(isSqlite, modelBuilder);
+            Attachment.BuildModel(isSqlite, modelBuilder);
+            BrainSetting.BuildModel(isSqlite, modelBuilder);
+            BrainUser.BuildModel(isSqlite, modelBuilder);
+            CalendarEvent.BuildModel(isSqlite, modelBuilder);
+            FieldDefinition.BuildModel(isSqlite, modelBuilder);
+            FieldInstance.BuildModel(isSqlite, modelBuilder);
+            ModificationLog.BuildModel(isSqlite, modelBuilder);
+            SyncPoint.BuildModel(isSqlite, modelBuilder);
+            Tombstone.BuildModel(isSqlite, modelBuilder);
+        }
+    }
+}

@@ -1,0 +1,72 @@
+using Newtonsoft.Json.Linq;
+using WelreLio.Core.Data;
+using WelreLio.Core.Model;
+
+namespace WelreLio.Core.DataExchange;
+
+/// <summary>
+/// Joins the local and the remote side of a sync into the Merge area: for each entity file the
+/// entities of both sides are combined by id, and where both changed the same entity the later
+/// modification wins (the remote one on a tie). Files that are not entity lists (the attachment
+/// files) are moved over from both sides, remote last.
+/// </summary>
+public class SyncMerger
+{
+    /// <summary>
+    /// How far apart two clocks may be and still count as agreeing on a sync point.
+    /// </summary>
+    public static readonly TimeSpan SYNC_TIME_TOLERANCE = TimeSpan.FromMinutes(5);
+
+    private static readonly string[] EntityFiles =
+    [
+        "thoughts.json", "links.json", "attachments.json", "settings.json", "tombstones.json", "syncpoints.json", "brainusers.json",
+        "calendarevents.json", "fielddefinitions.json", "fieldinstances.json", "modificationlogs.json",
+    ];
+
+    private readonly ISyncDataStore syncDataStore;
+
+    public SyncMerger(ISyncDataStore syncDataStore)
+    {
+        this.syncDataStore = syncDataStore;
+    }
+
+    public async Task MergeAsync(MergeRequest request)
+    {
+        foreach (var file in EntityFiles)
+        {
+            var merged = new Dictionary<string, JObject>();
+            foreach (var side in new[] { SyncDataType.Local, SyncDataType.Remote })
+            {
+                if (!syncDataStore.Exists(request.Id, side, file))
+                    continue;
+                using var reader = await syncDataStore.GetReaderAsync(request.Id, side, file);
+                await foreach (var entity in JsonFileEntityStore.ReadEntitiesAsync<JObject>(reader))
+                {
+                    var id = (string)entity["Id"];
+                    if (id == null)
+                        continue;
+                    if (!merged.TryGetValue(id, out var other) || Modified(entity) >= Modified(other))
+                        merged[id] = entity;
+                }
+            }
+
+            if (merged.Count == 0)
+                continue;
+            await using var writer = await syncDataStore.GetWriterAsync(request.Id, SyncDataType.Merge, file);
+            await JsonFileEntityStore.WriteEntitiesAsync(merged.Values, writer);
+        }
+
+        foreach (var side in new[] { SyncDataType.Local, SyncDataType.Remote })
+            if (syncDataStore.DirectoryExists(request.Id, side))
+                await syncDataStore.MoveSubDirectoriesAsync(request.Id, side, SyncDataType.Merge);
+
+        if (syncDataStore.Exists(request.Id, SyncDataType.Remote, "meta.json"))
+            await syncDataStore.CopyFileAsync(request.Id, SyncDataType.Remote, SyncDataType.Merge, "meta.json");
+        if (syncDataStore.Exists(request.Id, SyncDataType.Remote, "access.json"))
+            await syncDataStore.CopyFileAsync(request.Id, SyncDataType.Remote, SyncDataType.Merge, "access.json");
+    }
+
+    private static DateTime Modified(JObject entity) =>
+        entity["ModificationDateTime"]?.Type == JTokenType.Date ? entity["ModificationDateTime"]!.Value<DateTime>().ToUniversalTime()
+        : DateTime.TryParse((string?)entity["ModificationDateTime"], null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var d) ? d : DateTime.MinValue;
+}
