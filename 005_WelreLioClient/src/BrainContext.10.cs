@@ -219,47 +219,6 @@ namespace WelreLio.Client
             return await BrainLogicConnector.GetLinkContentTitleFromThoughtIdsAsync(BrainId, thoughtIdA, thoughtIdB);
         }
 
-        /// <summary>
-        /// Resolves an id by trying it as a thought first and then as a link. When both fail, the
-        /// two statuses decide the result in this order: private, deleted thought, deleted link.
-        /// Any other status throws.
-        /// </summary>
-        protected async Task<EntityType> GetEntityTypeAsync(Guid id)
-        {
-            var response = await GetThoughtAsync(id);
-            if (response.IsSuccess())
-            {
-                return response.Thought!.Type;
-            }
-            else
-            {
-                var response2 = await GetLinkAsync(id);
-                if (response2.IsSuccess())
-                {
-                    return response2.Link!.Type;
-                }
-                else
-                {
-                    if (response2.Status == Status.PrivateThought || response.Status == Status.PrivateThought)
-                    {
-                        return EntityType.PrivateThought;
-                    }
-                    else if (response2.Status == Status.DeletedThought || response.Status == Status.DeletedThought)
-                    {
-                        return EntityType.Thought;
-                    }
-                    else if (response2.Status == Status.DeletedLink || response.Status == Status.DeletedLink)
-                    {
-                        return EntityType.Link;
-                    }
-                    else
-                    {
-                        throw new ArgumentException("Invalid ID");
-                    }
-                }
-            }
-        }
-
         public async Task RefreshDataAsync(Evictor evictor)
         {
             using var scope = BeginOperation();

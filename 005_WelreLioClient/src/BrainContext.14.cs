@@ -1,6 +1,7 @@
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using static WelreLio.Core.Model.Attachment;
+using EntityType = WelreLio.Core.Model.Attachment.EntityType;
 using WelreLio.Core.Response;
 
 namespace WelreLio.Client;
@@ -18,7 +19,7 @@ public abstract partial class BrainContext : IDisposable
         }
     }
 
-    public async Task<HashSet<Guid>> GetRelatedThoughtIdsAsync(Guid thoughtId, bool child, bool parent, bool jump, bool includeForgottenThoughts)
+    public async Task<HashSet<Guid>> GetRelatedThoughtIdsAsync(Guid thoughtId, bool child, bool parent, bool jump, bool includeForgottenThoughts = true)
     {
         using (this.BeginOperation("GetRelatedThoughtIdsAsync"))
         {

@@ -503,7 +503,7 @@ namespace WelreLio.Client
         }
 
         public async Task<(string markdown, string locationLabel, DateTime lastModified)> GetMarkdownForNotesAsync(Guid contentSourceId,
-            Core.Model.Attachment.EntityType contentSourceType, bool attemptAttachmentRestore,
+            Core.Model.Attachment.EntityType contentSourceType, bool attemptAttachmentRestore = false,
             CancellationTokenSource? cts = null)
         {
             using var scope = BeginOperation();

@@ -168,43 +168,6 @@ public abstract partial class BrainContext : IDisposable
   }
 
   /// <summary>
-  /// Returns all related ids at depth 1.
-  /// </summary>
-  /// <param name="inputIds">The input ids.</param>
-  /// <param name="child">Include child ids.</param>
-  /// <param name="parent">Include parent ids.</param>
-  /// <param name="jump">Include jump ids.</param>
-  /// <returns></returns>
-  private async Task<HashSet<Guid>> GetRelatedThoughtIdsAsync(IEnumerable<Guid> inputIds, bool child, bool parent, bool jump)
-  {
-    using var perfScope = BeginOperation();
-
-    var result = new HashSet<Guid>();
-    foreach (var thoughtId in inputIds)
-    {
-      result.UnionWith(await GetRelatedThoughtIdsAsync(thoughtId, child, parent, jump, true));
-    }
-    return result;
-  }
-
-  /// <summary>
-  /// Returns all related ids at depth 1.
-  /// </summary>
-  /// <param name="thoughtId">The id of the thought to get the related ids for.</param>
-  /// <param name="child">Include child ids.</param>
-  /// <param name="parent">Include parent ids.</param>
-  /// <param name="jump">Include jump ids.</param>
-  /// <param name="includeForgottenThoughts"></param>
-  /// <returns></returns>
-  public async Task<HashSet<Guid>> GetRelatedThoughtIdsAsync(Guid thoughtId, bool child, bool parent, bool jump, bool includeForgottenThoughts = true)
-  {
-    var opId = Guid.NewGuid();
-    using var perfScope = BeginOperation();
-
-    return await BrainLogicConnector.GetRelatedThoughtIdsAsync(Brain.Id, thoughtId, child, parent, jump, includeForgottenThoughts);
-  }
-
-  /// <summary>
   /// Returns all related thoughts from the starting thought.
   /// </summary>
   /// <param name="startingId">The starting thought id.</param>

@@ -74,7 +74,7 @@ public class CalendarEventCache
         {
             // Instances are generated only inside the currently covered range; a failing
             // recurrence rule is logged and the master yields no instances.
-            List<CalendarEvent> recurringInstances = calEvent.GenerateRecurrenceInstances(coveredStart, coveredEnd);
+            List<CalendarEvent> recurringInstances = calEvent.GenerateRecurrenceInstances(coveredStart, coveredEnd).ToList();
             foreach (CalendarEvent @event in recurringInstances)
             {
                 lock (cacheLock)

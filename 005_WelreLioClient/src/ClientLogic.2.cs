@@ -224,7 +224,7 @@ public partial class ClientLogic: IClientLogic
     /**
      * Only the immutable properties of the AccessControl are valid
      */
-    public async Task<AccessContext> GetAccessContextAsync(Guid userId, Guid brainId, bool isRemote, AccessType? accessType = null)
+    public async Task<AccessContext> GetAccessContextAsync(Guid userId, Guid brainId, bool isRemote = false, AccessType? accessType = null)
     {
         if (UserMetaBrainHelper.IsUserMetaBrainId(brainId, userId))
         {

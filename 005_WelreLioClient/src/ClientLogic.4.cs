@@ -589,7 +589,7 @@ public partial class ClientLogic : IClientLogic
       await conn.SaveChangesAsync();
     }
 
-    await eventBus.FireUpdatedBrainsListAsync(new UpdatedBrainsListEventArgs(userId: account.UserId, changeType: BrainChangeType.BrainDataChanged));
+    await eventBus.FireUpdatedBrainsListAsync(new UpdatedBrainsListEventArgs(userId: account.UserId, brainId: Guid.Empty, changeType: BrainChangeType.BrainDataChanged));
   }
 
   /// <summary>

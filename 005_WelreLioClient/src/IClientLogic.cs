@@ -66,7 +66,7 @@ public interface IClientLogic
     Task SetLastSyncDateAsync(AccessContext accessContext, DateTime syncDate);
 
     Task ModifyClientBrainAsync(AccessContext accessContext, Func<ClientBrain, Task> func);
-    Task<AccessContext> GetAccessContextAsync(Guid userId, Guid brainId, bool isRemote, AccessType? accessType = null);
+    Task<AccessContext> GetAccessContextAsync(Guid userId, Guid brainId, bool isRemote = false, AccessType? accessType = null);
 
     Task<bool> BrainExistsAsync(Guid brainId, Guid userId);
 

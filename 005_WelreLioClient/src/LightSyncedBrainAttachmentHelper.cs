@@ -127,7 +127,7 @@ namespace WelreLio.Client
             /// </summary>
             private static bool IsAttachmentLightSynced(Attachment attachment, BrainFilePathResolver resolver)
             {
-                if (attachment.IsTransferrableFile && !attachment.IsLightTransferrableFile())
+                if (attachment.IsTransferrableFile && !attachment.IsLightTransferrableFile(false))
                 {
                     FileInfo localFile;
                     string _;
@@ -163,7 +163,7 @@ namespace WelreLio.Client
                 bool hasLightSyncedAttachments = false;
                 await brainContext.PerformActionOnAllAttachmentsAsync(Guid.Empty, async attachment =>
                 {
-                    if (attachment.IsTransferrableFile && !attachment.IsLightTransferrableFile())
+                    if (attachment.IsTransferrableFile && !attachment.IsLightTransferrableFile(false))
                     {
                         if (ShouldIgnoreAttachment(attachment.Id))
                         {
@@ -220,7 +220,7 @@ namespace WelreLio.Client
                 int count = 0;
                 await brainContext.PerformActionOnAllAttachmentsAsync(Guid.Empty, attachment =>
                 {
-                    if (attachment.IsTransferrableFile && !attachment.IsLightTransferrableFile())
+                    if (attachment.IsTransferrableFile && !attachment.IsLightTransferrableFile(false))
                     {
                         if (ShouldIgnoreAttachment(attachment.Id))
                         {
@@ -771,7 +771,7 @@ namespace WelreLio.Client
                 List<Task> tasks = new List<Task>();
                 await brainContext.PerformActionOnAllAttachmentsAsync(Guid.Empty, attachment =>
                 {
-                    if (attachment.IsTransferrableFile && !attachment.IsLightTransferrableFile())
+                    if (attachment.IsTransferrableFile && !attachment.IsLightTransferrableFile(false))
                     {
                         Task attachmentTask = PerformFullAttachmentSyncInternalAsync(attachment, brainContext, resolver, enableNotificationsAndAlerts, failedAttachments,
                             semaphore, onProgress);
@@ -832,7 +832,7 @@ namespace WelreLio.Client
                 int downloadCount = 0;
                 foreach (Attachment attachment in lightSyncedAttachments)
                 {
-                    if (attachment.IsTransferrableFile && !attachment.IsLightTransferrableFile())
+                    if (attachment.IsTransferrableFile && !attachment.IsLightTransferrableFile(false))
                     {
                         Task attachmentTask = PerformFullAttachmentSyncInternalAsync(attachment, brainContext, resolver, false, failedAttachments, semaphore,
                             () =>

@@ -56,7 +56,7 @@ public class VulcanBrainContext : BrainContext
             throw new Exception($"Only markdown notes are supported. noteType: {noteType}");
         }
 
-        (_, notes) = await CopyNotesAssetAttachmentsToMarkdownImagesAsync(sourceId, sourceType, notes);
+        notes = (await CopyNotesAssetAttachmentsToMarkdownImagesAsync(sourceId, sourceType, notes, "Notes")).Item2;
 
         // Code fence cleanup runs after attachment images are rewritten into the markdown, so it
         // also covers the text those rewrites produce.

@@ -328,7 +328,7 @@ public partial class BrainLogic
 			// are looked up as BrainEntity attachments.
 			Attachment.EntityType entityType = thoughtIdsOfThoughtsInvolved.Contains( id ) ? 
 				Attachment.EntityType.Thought : 
-				Attachment.EntityType.BrainEntity;
+				Attachment.EntityType.Link;
 			
 			var attachments = await this.GetAllAttachmentsAsync( accessContext, id, entityType ).ConfigureAwait( false );
 

@@ -441,7 +441,7 @@ public sealed class DataIntegrityTaskRunner
       logger.Warn(LogMessage.Create($"Deleting duplicate attachment: {duplicate.Name} (ID: {duplicate.Id}), " +
         $"Location: {duplicate.Location}, keeping: {keptAttachment.Name} (ID: {keptAttachment.Id})"));
 
-      await conn.DeleteAsync<Attachment>(duplicate.Id);
+      await conn.DeleteAsync<Attachment>([duplicate.Id]);
 
       // The tombstone records the deletion so it can be synchronised; it is saved in the same
       // SaveChanges as the delete.
@@ -452,7 +452,7 @@ public sealed class DataIntegrityTaskRunner
 
       // The affected source is evicted so cached content no longer shows the removed attachment.
       runContext.Evictor.WithDeletedAttachments(duplicate.Id)
-        .WithContentRefresh(duplicate.SourceId);
+        .WithContentRefresh(duplicate.SourceId, false);
 
       if (duplicate.SourceType == Attachment.EntityType.Thought)
       {
@@ -527,14 +527,14 @@ public sealed class DataIntegrityTaskRunner
       }
 
       // Delete the entity and record a tombstone for it
-      await conn.DeleteAsync<Attachment>(attachment.Id);
+      await conn.DeleteAsync<Attachment>([attachment.Id]);
       var tombstone = Tombstone.CreateNew(attachment);
       await conn.InsertAsync<Tombstone>(tombstone);
 
       await conn.SaveChangesAsync();
 
       runContext.Evictor.WithDeletedAttachments(attachment.Id)
-      .WithContentRefresh(attachment.SourceId);
+      .WithContentRefresh(attachment.SourceId, false);
 
       if (attachment.SourceType == Attachment.EntityType.Thought)
       {

@@ -26,6 +26,11 @@ public class Endpoint : ClientEntityBase
     public string? Name { get; set; }
     public string? Value { get; set; }
 
+    public static Endpoint Create(string name, string value)
+    {
+        return new Endpoint { Id = Guid.NewGuid(), Name = name, Value = value };
+    }
+
     public static void SetDiscoveredEndpoint(string name, string url)
     {
         DiscoveredEndpoint = new Endpoint { Id = WelreLio.Sys.GuidUtility.Create(ENDPOINT_DEAULT_CLOUD, url), Name = name, Value = url };

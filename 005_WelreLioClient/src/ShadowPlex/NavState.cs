@@ -151,12 +151,12 @@ namespace WelreLio.Client.ShadowPlex
               // The staged set is consumed once: the slot is created from it and the staged value
               // cleared so later setups claim the saved slot. These blocking waits run on the
               // constructor thread.
-              claim = _expandedThoughtsStore.CreateSlotAsync(brainId, initial).GetAwaiter().GetResult();
+              claim = _expandedThoughtsStore.CreateSlotAsync(brainId, initial).GetAwaiter().GetResult().Value;
               _tabState.InitialExpandedThoughts = null;
             }
             else
             {
-              claim = _expandedThoughtsStore.ClaimAsync(brainId, _tabState.ExpandedThoughtsSlotId).GetAwaiter().GetResult();
+              claim = _expandedThoughtsStore.ClaimAsync(brainId, _tabState.ExpandedThoughtsSlotId).GetAwaiter().GetResult().Value;
             }
             _tabState.ExpandedThoughtsSlotId = claim.SlotId;
             expandedThoughts = claim.ExpandedThoughtIds ?? new HashSet<Guid>();

@@ -208,9 +208,11 @@ namespace Keza.Model
             if (IsHorizontalRule(body)) return ParagraphType.HR;
             int heading = GetHeadingLevel(body);
             if (heading > 0) return ParagraphType.H1 + (heading - 1);
-            if (body.StartsWith("- [ ] ") || body.StartsWith("* [ ] ") || body == "- [ ]" || body == "* [ ]") return ParagraphType.BulletTodo;
-            if (body.StartsWith("- [x] ", StringComparison.OrdinalIgnoreCase) || body.StartsWith("* [x] ", StringComparison.OrdinalIgnoreCase)) return ParagraphType.BulletDone;
-            if (body.StartsWith("- ") || body.StartsWith("* ") || body.StartsWith("+ ")) return ParagraphType.BulletUnordered;
+            // The notes' own list markers, as FormattedTextLineHelper writes them: "* " bullet,
+            // "- " open to-do, "+ " done to-do.
+            if (body.StartsWith("* ")) return ParagraphType.BulletUnordered;
+            if (body.StartsWith("- ")) return ParagraphType.BulletTodo;
+            if (body.StartsWith("+ ")) return ParagraphType.BulletDone;
             if (IsOrderedList(body, out _, out _, out _, out _)) return ParagraphType.BulletOrdered;
             return ParagraphType.Normal;
         }
@@ -222,7 +224,6 @@ namespace Keza.Model
             {
                 case ParagraphType.BulletTodo:
                 case ParagraphType.BulletDone:
-                    return Math.Min(6, body.Length);
                 case ParagraphType.BulletUnordered:
                     return 2;
                 case ParagraphType.BulletOrdered:
@@ -436,8 +437,23 @@ namespace Keza.Model
                 return flags;
             }
 
-            int i = paragraphType == ParagraphType.Table ? 0 : GetAllPrefixesLength(text, out _);
-            Span(ToggleFormatFlagType.System, 0, i);
+            var lineType = ParagraphType.Table;
+            int i = paragraphType == ParagraphType.Table ? 0 : GetAllPrefixesLength(text, out lineType);
+            // A list marker is drawn as its symbol (bullet, open or checked box) or number, and
+            // the space after a symbol stays plain text; the rest of the prefix is system text.
+            if (i >= 2 && (lineType == ParagraphType.BulletUnordered || lineType == ParagraphType.BulletTodo || lineType == ParagraphType.BulletDone))
+            {
+                Span(ToggleFormatFlagType.System, 0, i - 2);
+                Span(ToggleFormatFlagType.Symbols, i - 2, i - 1);
+            }
+            else if (lineType == ParagraphType.BulletOrdered)
+            {
+                GetParagraphType(text, false, out _, out _, out int markerStart, out _);
+                Span(ToggleFormatFlagType.System, 0, markerStart);
+                Span(ToggleFormatFlagType.NumberedListText, markerStart, i);
+            }
+            else
+                Span(ToggleFormatFlagType.System, 0, i);
             if (headingLevel > 0)
                 Span(ToggleFormatFlagType.Heading, 0, text.Length);
             int end = text.Length;

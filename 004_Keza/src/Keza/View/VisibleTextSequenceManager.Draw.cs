@@ -67,6 +67,15 @@ namespace Keza.View
         }
         if (sequence.IsImage || sequence.IsHorizontalRule)
           return;
+        if (sequence.IsSymbols && sequence.Text.Length == 1)
+        {
+          // Symbol pictures are drawn in an 80-unit box around their centre.
+          var symbol = this.vtsm.GetSymbolForText(sequence.Text, false);
+          var scale = sequence.TextSize * KezaViewConstants.SymbolSize / 80f;
+          var symbolMatrix = SKMatrix.CreateScaleTranslation(scale, scale, this.bounds.MidX, this.BaseLineY - sequence.TextSize * 0.35f);
+          canvas.DrawPicture(symbol, in symbolMatrix);
+          return;
+        }
         paint.Typeface = TypefaceManager.Instance.GetTypeface(sequence, this.vtsm.kezaSheet.UseFixedWidthFont, out _, out bool fakeBold, out bool fakeItalic);
         paint.FakeBoldText = fakeBold;
         paint.TextSkewX = fakeItalic ? KezaViewConstants.FakeItalicSkew : 0;

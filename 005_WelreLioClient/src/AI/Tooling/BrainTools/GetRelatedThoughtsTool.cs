@@ -490,11 +490,11 @@ public class GetRelatedThoughtsTool : IBrainTool
                 includeChildren,
                 includeParents,
                 includeJumps,
-                returnOnlyPrivate: false,
-                returnOnlyNonPrivate: true,
-                returnOnlyNotes: false,
-                onlyWithAiNote: false,
-                maxDistance: maxDistance);
+                false,
+                true,
+                false,
+                false,
+                maxDistance);
 
             // Now get the thoughts using the fetched IDs
             List<object> parents = new List<object>();
@@ -921,10 +921,10 @@ public class GetRelatedThoughtsTool : IBrainTool
         {
             var parentIds = await context.GetRelatedThoughtIdsAsync(
                 thoughtId,
-                includeChildThoughts: false,
-                includeParentThoughts: true,
-                includeJumpThoughts: false,
-                returnOnlyPrivate: context.IncludeForgottenThoughts);
+                false,
+                true,
+                false,
+                context.IncludeForgottenThoughts);
             foreach (var parentId in parentIds.OrderBy(id => id))
                 AddNeighbor(parentId, "parent");
         }
@@ -933,10 +933,10 @@ public class GetRelatedThoughtsTool : IBrainTool
         {
             var childIds = await context.GetRelatedThoughtIdsAsync(
                 thoughtId,
-                includeChildThoughts: true,
-                includeParentThoughts: false,
-                includeJumpThoughts: false,
-                returnOnlyPrivate: context.IncludeForgottenThoughts);
+                true,
+                false,
+                false,
+                context.IncludeForgottenThoughts);
             foreach (var childId in childIds.OrderBy(id => id))
                 AddNeighbor(childId, "child");
         }
@@ -945,10 +945,10 @@ public class GetRelatedThoughtsTool : IBrainTool
         {
             var jumpIds = await context.GetRelatedThoughtIdsAsync(
                 thoughtId,
-                includeChildThoughts: false,
-                includeParentThoughts: false,
-                includeJumpThoughts: true,
-                returnOnlyPrivate: context.IncludeForgottenThoughts);
+                false,
+                false,
+                true,
+                context.IncludeForgottenThoughts);
             foreach (var jumpId in jumpIds.OrderBy(id => id))
                 AddNeighbor(jumpId, "jump");
         }
