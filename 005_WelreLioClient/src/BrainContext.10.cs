@@ -466,7 +466,7 @@ namespace WelreLio.Client
 
             if (urr.NeedsContentRefresh)
             {
-                evictor.WithContentRefresh();
+                evictor.WithContentRefresh(null, false);
                 evict = true;
             }
 

@@ -17,16 +17,108 @@ public abstract partial class BrainContext
     private readonly ConcurrentDictionary<(Guid, bool, SortMethod), string> backlinksMarkdownCache = new();
     private readonly ConcurrentDictionary<(Guid, bool, bool, SortMethod, object?), (string, IReadOnlyList<(int MetadocLineNum, Guid SourceThoughtId, int SourceLineNum)>)> unlinkedMentionsMarkdownCache = new();
 
+    /// <summary>The longest file or folder name most file systems accept.</summary>
+    private const int MAX_ATTACHMENT_NAME_LENGTH = 255;
+
+    /// <summary>
+    /// Checks that the file or folder name at the end of an attachment's path fits the file
+    /// system's name length; error tells why not.
+    /// </summary>
+    public static bool VerifyAttachmentNameLength(AttachmentType type, string path, out string error)
+    {
+        string name = Path.GetFileName(path.TrimEnd('/', '\\'));
+        error = name.Length > MAX_ATTACHMENT_NAME_LENGTH
+            ? $"The name of the {type} attachment '{name}' is longer than {MAX_ATTACHMENT_NAME_LENGTH} characters."
+            : string.Empty;
+        return error.Length == 0;
+    }
+
     public async Task<BrainSettingListResponse> GetBrainSettingListAsync()
     {
         using var _ = BeginOperation();
         return await BrainLogicConnector.GetBrainSettingListAsync(Brain.Id);
     }
 
+    public async Task<BasicResponse> SetAttachmentLocationAsync(string newLocation, AttachmentType newType, Guid attachmentId)
+    {
+        using var _ = BeginOperation();
+        return await BrainLogicConnector.SetAttachmentLocationAsync(Brain.Id, attachmentId, newType, newLocation);
+    }
+
+    public async Task<AttachmentsResponse> DeleteAttachmentFromBlobstoreAsync(Attachment attachment, Attachment? hiddenTextAttachment, bool updateUndoRedoStack)
+    {
+        using var _ = BeginOperation();
+        return await BrainLogicConnector.DeleteAttachmentFromBlobstoreAsync(Brain.Id, attachment, hiddenTextAttachment, updateUndoRedoStack);
+    }
+
+    /// <summary>Thoughts of this brain whose names match the query, best first.</summary>
+    public async Task<List<Thought>> SearchForThoughtsAsync(string query, bool hidePrivateThoughts, int maxResults)
+    {
+        using var _ = BeginOperation();
+        var results = await searcher.PerformSearchInCurrentBrainAsync(query, maxResults, this, _ => { }, new CancellationTokenSource(),
+            SearchMode.ThoughtName, hidePrivateThoughtsSettingOverride: hidePrivateThoughts);
+        return results.SearchResults.Select(r => r.Source).OfType<Thought>().ToList();
+    }
+
+    /// <summary>Search hits in the text of this brain's notes and attachments.</summary>
+    public async Task<List<SearchResult>> AttachmentSearchAsync(string query)
+    {
+        using var _ = BeginOperation();
+        var results = await searcher.PerformSearchInCurrentBrainAsync(query, int.MaxValue, this, _ => { }, new CancellationTokenSource(), SearchMode.AttachmentContent);
+        return results.SearchResults;
+    }
+
+    /// <summary>
+    /// Moves attachments of one source to newIndex among its top-level attachments, keeping their
+    /// order; the source's attachments are then numbered 0, 1, 2... and each changed position is saved.
+    /// </summary>
+    public async Task SetAttachmentIndexAsync(int newIndex, List<Attachment> attachmentsToMove)
+    {
+        using var _ = BeginOperation();
+        if (attachmentsToMove.Count == 0)
+            return;
+
+        var first = attachmentsToMove[0];
+        var response = await GetTopLevelAttachmentsAsync(first.SourceId, first.SourceType, true);
+        if (response.HasErrors())
+            return;
+
+        var movedIds = attachmentsToMove.Select(a => a.Id).ToHashSet();
+        var ordered = response.Item.OrderBy(a => a.Position).Where(a => !movedIds.Contains(a.Id)).ToList();
+        ordered.InsertRange(Math.Clamp(newIndex, 0, ordered.Count), attachmentsToMove);
+
+        for (int i = 0; i < ordered.Count; i++)
+        {
+            if (ordered[i].Position != i)
+                await BrainLogicConnector.SetAttachmentPositionAsync(Brain.Id, ordered[i].Id, i);
+        }
+    }
+
     public async Task<AttachmentsResponse> RemoveAttachmentAsync(Guid attachmentId, bool isUserAction = true)
     {
         using var _ = BeginOperation();
         return await BrainLogicConnector.RemoveAttachmentAsync(Brain.Id, attachmentId, isUserAction);
+    }
+
+    /// <summary>
+    /// The wallpaper shown for the brain: with getBestAttOnly, the active thought's dynamic
+    /// wallpaper when there is one; otherwise the brain's own "wallpaper.*" attachment.
+    /// </summary>
+    public async Task<(Attachment? wallpaper, bool isDynamic)> GetWallpaperAttachmentAsync(bool getBestAttOnly = false)
+    {
+        if (getBestAttOnly && CurrentBrainDynamicWallpaper != null)
+            return (CurrentBrainDynamicWallpaper, true);
+
+        var response = await GetTopLevelAttachmentsAsync(Brain.Id, EntityType.Brain);
+        var wallpaper = response.HasErrors() ? null : response.Item.FirstOrDefault(a => a.Name?.StartsWith("wallpaper.") == true);
+        return (wallpaper, false);
+    }
+
+    /// <summary>The file of the brain's wallpaper, or null when it has none.</summary>
+    public async Task<string?> GetWallpaperPathAsync()
+    {
+        var (wallpaper, _) = await GetWallpaperAttachmentAsync();
+        return wallpaper == null ? null : Brain.BrainFilePathResolver.ResolveFullAttachmentLocation(wallpaper);
     }
 
     /// <summary>The notes of a thought or link as markdown; empty when it has none.</summary>

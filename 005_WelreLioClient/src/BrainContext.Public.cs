@@ -55,7 +55,7 @@ public abstract partial class BrainContext : IDisposable
     }
   }
 
-  public async Task<List<Thought>> GetThoughtTagsAsync(Guid thtId, List<Link> linksForThought, CancellationTokenSource? cts = null)
+  public async Task<List<Thought>> GetThoughtTagsAsync(Guid thtId, List<Link>? linksForThought = null, CancellationTokenSource? cts = null)
   {
     using var perfScope = BeginOperation();
     var tagThoughts = new List<Thought>();
@@ -416,7 +416,7 @@ public abstract partial class BrainContext : IDisposable
     var thoughts = (await GetThoughtsAsync(thoughtIds, IncludeForgottenThoughts, ShouldHidePrivateThoughts)).Thoughts;
     // Private thoughts are also removed on the client, in case GetThoughtsAsync returns them
     // despite the flag.
-    thoughts.RemoveAll(t => ShouldHidePrivateThoughts && t.ACType == AccessControlType.Private);
+    thoughts.RemoveAll(t => ShouldHidePrivateThoughts && t.IsPrivate);
     thoughtIds.Clear();
     thoughtIds.AddRange(thoughts.Select(t => t.Id));
   }
@@ -431,7 +431,7 @@ public abstract partial class BrainContext : IDisposable
       return;
     }
     var thoughts = (await GetThoughtsAsync(thoughtIds.ToList(), IncludeForgottenThoughts, ShouldHidePrivateThoughts)).Thoughts;
-    thoughts.RemoveAll(t => ShouldHidePrivateThoughts && t.ACType == AccessControlType.Private);
+    thoughts.RemoveAll(t => ShouldHidePrivateThoughts && t.IsPrivate);
     thoughtIds.Clear();
     thoughtIds.UnionWith(thoughts.Select(t => t.Id));
   }
@@ -460,7 +460,7 @@ public abstract partial class BrainContext : IDisposable
     {
       return false;
     }
-    return thought.ACType == AccessControlType.Private;
+    return thought.IsPrivate;
   }
 
   /// <summary>
@@ -472,7 +472,7 @@ public abstract partial class BrainContext : IDisposable
     {
       return;
     }
-    thoughts.RemoveAll(t => t.ACType == AccessControlType.Private);
+    thoughts.RemoveAll(t => t.IsPrivate);
   }
 
   /// <summary>
@@ -497,7 +497,7 @@ public abstract partial class BrainContext : IDisposable
       }
 
       // Block it if it's marked as private
-      return thoughtResponse.Thought.ACType == AccessControlType.Private;
+      return thoughtResponse.Thought.IsPrivate;
     }
     catch
     {

@@ -32,7 +32,7 @@ namespace WelreLio.Client;
 
 public abstract partial class BrainContext : IDisposable
 {
-    protected static readonly ILogger logger = (ILogger) Log.CreateLogger(MethodBase.GetCurrentMethod());
+    protected static readonly ILogger logger = LogManager.GetLogger(typeof(BrainContext));
 
     #region Thought and web link functions
 
@@ -61,9 +61,9 @@ public abstract partial class BrainContext : IDisposable
     const int DEFAULT_THOUGHT_NAME_SEARCH_MAX_RESULTS = 100;
 
     /// <summary>
-    /// Markers are left out of the attachment types used for display.
+    /// Every attachment type is used for display (AttachmentType declares no Marker to leave out).
     /// </summary>
-    protected static readonly AttachmentType[] AttachmentTypesForDisplay = AttachmentHelper.GetAllAttachmentTypes().Where(type => type != AttachmentType.Marker).ToArray();
+    protected static readonly AttachmentType[] AttachmentTypesForDisplay = Enum.GetValues<AttachmentType>();
     
     /// <summary>
     /// Limit shown thought length to create a better reading experience on wide screens.

@@ -7,6 +7,7 @@ using WelreLio.Core;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;
 using WelreLio.Core.Response;
+using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 
 namespace WelreLio.Client;

@@ -32,7 +32,7 @@ namespace WelreLio.Client
                                    IActivationPreventer activationPreventer,
                                    EventBus eventBus)
             : base(notificationManager, brainDataManager, clientLogic, syncDataStore, coreFilePathResolver, backendPlatformInfo, undoRedoManager,
-                   fileSystemEventProcessor, brainFilePathResolverFactory, searcher, activationPreventer, eventBus, isMobile: false)
+                   fileSystemEventProcessor, brainFilePathResolverFactory, searcher, activationPreventer, eventBus, isVulcanBrainContext: false)
         {
             this.attachmentSourceDirectoryVerifier = attachmentSourceDirectoryVerifier;
         }
@@ -236,7 +236,7 @@ namespace WelreLio.Client
                 // Sheets are the source's top-level text attachments ending in ".md" that are not
                 // the note itself. Their text is joined to the notes so that images used only by a
                 // sheet are restored and not pruned.
-                var sheetAttachments = toplevelAttachments.Data.Attachments.Where(a => a.Type == AttachmentType.Text && a.Location.EndsWith(".md", StringComparison.InvariantCultureIgnoreCase) && a.IsNote == false);
+                var sheetAttachments = toplevelAttachments.Data.Attachments.Where(a => a.Type == AttachmentType.InternalFile && a.Location.EndsWith(".md", StringComparison.InvariantCultureIgnoreCase) && a.IsNote == false);
 
                 string allNotes = "";
                 if (sheetAttachments.Any())
@@ -684,7 +684,7 @@ namespace WelreLio.Client
             using var op = BeginOperation();
             // Passing null for the word-start and brain-name options leaves those choices to the
             // searcher.
-            var resp = await searcher.PerformSearchInCurrentBrainAsync(inputString, maxResults, this, displayAvailableResults, cancellationTokenSource, searchMode, onlyMatchBeginningOfWords: null, includeBrainNameInPath: null);
+            var resp = await searcher.PerformSearchInCurrentBrainAsync(inputString, maxResults, this, displayAvailableResults, cancellationTokenSource, searchMode);
             return resp.SearchResults;
         }
 
@@ -692,7 +692,7 @@ namespace WelreLio.Client
         {
             using var op = BeginOperation();
             // Other brains are searched in the context of the current brain's user.
-            var resp = await searcher.PerformSearchInOtherBrainsAsync(inputString, maxResults, Brain.UserId, otherBrainIds, displayAvailableResults, cancellationTokenSource, searchMode, onlyMatchBeginningOfWords: null, includeBrainNameInPath: null);
+            var resp = await searcher.PerformSearchInOtherBrainsAsync(inputString, maxResults, Brain.UserId, otherBrainIds, displayAvailableResults, cancellationTokenSource, searchMode);
             return resp.SearchResults;
         }
     }

@@ -108,7 +108,7 @@ namespace WelreLio.Client
                 Guid nextId = stack[PlaceInHistory + 1];
                 ThoughtResponse resp = await context.GetThoughtAsync(nextId, false);
                 if ( resp.HasErrors() || (context.IncludeForgottenThoughts == false && resp.Thought.ForgottenDateTime != null)
-                    || (context.ShouldHidePrivateThoughts && resp.Thought.ACType == AccessControlId.Private) ) {
+                    || (context.ShouldHidePrivateThoughts && resp.Thought.IsPrivate) ) {
 
                     // The removed entry is older than the current one, so the current index stays
                     // valid.
@@ -129,7 +129,7 @@ namespace WelreLio.Client
                 Guid nextId = stack[PlaceInHistory - 1];
                 ThoughtResponse resp = await context.GetThoughtAsync(nextId, false);
                 if ( resp.HasErrors() || (context.IncludeForgottenThoughts == false && resp.Thought.ForgottenDateTime != null)
-                    || (context.ShouldHidePrivateThoughts && resp.Thought.ACType == AccessControlId.Private) ) {
+                    || (context.ShouldHidePrivateThoughts && resp.Thought.IsPrivate) ) {
 
                     stack.Remove(nextId);
                     // Removing an entry in front of the current one shifts it one place toward the

@@ -67,7 +67,7 @@ namespace WelreLio.Client
                 var start = DateTime.Now;
 
                 // Post-Condition: Update the UserAccessData to reflect the new brain.
-                var accessContext = existingBrainAccessContext ?? new AccessContext(userId, accountKey, brainId, $"{brainId}", entries.Single(e => e.AccessorId == userId).AccessType);
+                var accessContext = existingBrainAccessContext ?? new AccessContext(userId, accountKey, brainId, $"{brainId}", entries.Single(e => e.AccessorId == userId).AccessType, false);
                 var importJob = new UserImportJob(jobId, userId, accountKey, brainId, accessContext);
 
                 // An evictor to tell the UI what items should be refreshed after the import.

@@ -169,7 +169,7 @@ public sealed class UserMetaDataManager
     public void UnloadUserMetaBrain(Guid userId)
     {
         if (brains.ContainsKey(userId))
-            brains.TryRemove(userId);
+            brains.TryRemove(userId, out _);
     }
 
     /// <summary>

@@ -401,7 +401,7 @@ public static class Localization
             }
         }
 
-        public static string ToLongString(this DateTime dateTime, bool dayOfWeek, bool date, bool year, bool time, bool seconds)
+        public static string ToLongString(this DateTime dateTime, bool dayOfWeek, bool date, bool year, bool time = false, bool seconds = false)
         {
             List<string> strings = new List<string>();
 
@@ -432,7 +432,7 @@ public static class Localization
             return timeString;            
         }
 
-        public static string ToShortString(this DateTime dateTime, bool date, bool year, bool time, bool seconds)
+        public static string ToShortString(this DateTime dateTime, bool date, bool year, bool time = false, bool seconds = false)
         {
             List<string> strings = new List<string>();
 

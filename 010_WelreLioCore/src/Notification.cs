@@ -81,7 +81,7 @@ namespace WelreLio.Core
         }
 
         public static Notification CreateBrainContextNotification(string message, Guid contextId, 
-            DurationType duration, NotificationProgressIndicator indicator)
+            DurationType duration, NotificationProgressIndicator indicator = NotificationProgressIndicator.None)
         {
             return Create(new Notification { TargetType = NotificationTargetType.BrainContext, BrainContextId = contextId }, message, duration, indicator);
         }
@@ -92,12 +92,12 @@ namespace WelreLio.Core
         }
 
         public static Notification CreateBrainNotification(string message, Guid brainId, Guid userId, 
-            DurationType duration, NotificationProgressIndicator indicator)
+            DurationType duration, NotificationProgressIndicator indicator = NotificationProgressIndicator.None)
         {
             return Create(new Notification { TargetType = NotificationTargetType.Brain, BrainId = brainId, UserId = userId }, message, duration, indicator);
         }
 
-        public static Notification CreateUserNotification(string message, Guid userId, DurationType duration, NotificationProgressIndicator indicator)
+        public static Notification CreateUserNotification(string message, Guid userId, DurationType duration, NotificationProgressIndicator indicator = NotificationProgressIndicator.None)
         {
             return Create(new Notification { TargetType = NotificationTargetType.User, UserId = userId }, message, duration, indicator);
         }

@@ -6,7 +6,6 @@ using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
-using WelreLio.Utils;
 using Venus;
 using VulcanShared.Model;
 

@@ -1,7 +1,6 @@
 using WelreLio;
 using WelreLio.Core;
 using WelreLio.Client;
-using WelreLio.Core.Messages;
 
 namespace VulcanShared
 {

@@ -11,6 +11,11 @@ public sealed partial class BrainDataConnection
             await ctx.AddAsync(entity);
     }
 
+    /// <summary>
+    /// Removes every row of this entity type from the brain's store, at once.
+    /// </summary>
+    public Task<int> DeleteAllInBrainAsync<T>() where T : SyncEntityBase => ctx.Set<T>().ExecuteDeleteAsync();
+
     public Task<int> CountAllInBrainAsync<T>() where T : SyncEntityBase => ctx.Set<T>().CountAsync();
 
     public IAsyncEnumerable<T> EnumerateAllInBrainAsync<T>() where T : SyncEntityBase => ctx.Set<T>().AsAsyncEnumerable();

@@ -363,7 +363,7 @@ public class Attachment : SyncEntityBase, IEquatable<Attachment>
         CalendarEvents = calendarEvents;
     }
 
-    public Attachment(Guid brainId, Guid sourceId, EntityType sourceType, string name, string location, long dataLength, DateTime? fileModificationDateTime, AttachmentType attachmentType, double position)
+    public Attachment(Guid brainId, Guid sourceId, EntityType sourceType, string name, string location, long dataLength, DateTime? fileModificationDateTime, AttachmentType attachmentType, double position = 0)
     {
         Id = Guid.NewGuid();
         BrainId = brainId;

@@ -38,7 +38,7 @@ public class BrainThumbnailGenerator
 		this._backendPlatformInfo = backendPlatformInfo;
 	}
 
-	public async Task GenerateBrainThumbnailAsync(AccessContext accessContext, Stream outputStream, bool useWebp)
+	public async Task GenerateBrainThumbnailAsync(AccessContext accessContext, Stream outputStream, bool useWebp = false)
 	{
 		// Shared across all instances and incremented without synchronization, so concurrent calls
 		// can log the same or skipped numbers.

@@ -75,6 +75,8 @@ public static class Extensions
 
     public static bool IsEmpty<T>(this ICollection<T> collection) => collection.Count == 0;
 
+    public static bool IsNonEmpty<T>(this ICollection<T>? collection) => collection != null && collection.Count > 0;
+
     /// <summary>
     /// The value stored for the key, after storing <paramref name="value"/> when there was none.
     /// </summary>

@@ -7,7 +7,6 @@ using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;
 using WelreLio.Core.Response;
 using WelreLio.Sys.Logging;
-using WelreLio.Sys.Settings;
 using Venus.CommandManager;
 using VulcanShared.Pages;
 

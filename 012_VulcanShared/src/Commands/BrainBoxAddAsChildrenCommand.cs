@@ -6,7 +6,6 @@ using WelreLio.Client;
 using WelreLio.Core.Model;
 using WelreLio.Sys.Extensions;
 using WelreLio.Sys.Logging;
-using WelreLio.Sys.Settings;
 using Venus.CommandManager;
 using VulcanShared.Pages;
 

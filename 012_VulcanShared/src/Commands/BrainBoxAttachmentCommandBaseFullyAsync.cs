@@ -1,7 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using System.Threading.Tasks;
 using WelreLio.Client;
-using WelreLio.Client.Brain;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;
 using VulcanShared.Commands;

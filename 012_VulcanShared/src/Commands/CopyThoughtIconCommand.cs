@@ -2,7 +2,6 @@ using Microsoft.Extensions.DependencyInjection;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;
 using WelreLio.Client;
-using WelreLio.Client.Brain;
 using WelreLio.Sys.Logging;
 using VulcanShared.Pages;
 using VulcanShared.Services;

@@ -1,6 +1,5 @@
 using WelreLio.Core.Model;
 using WelreLio.Sys.Logging;
-using WelreLio.Sys.Navigation;
 using VulcanShared.Model;
 using VulcanShared.Pages;
 

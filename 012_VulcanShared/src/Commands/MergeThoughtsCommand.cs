@@ -11,9 +11,7 @@ using WelreLio.Client;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Response;
-using WelreLio.Client.Core.Events;
 using WelreLio.Client.Model;
-using WelreLio.Client.Services.Client;
 using VulcanShared.Pages.Windows;
 using WelreLio.Sys.Logging;
 

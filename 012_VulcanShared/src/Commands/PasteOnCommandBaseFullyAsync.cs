@@ -1,11 +1,9 @@
 using Microsoft.Extensions.DependencyInjection;
 using WelreLio.Client;
 using WelreLio.Core;
-using WelreLio.Core.DataExchange.Converters;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Attachment;
 using WelreLio.Core.Model.Transient;
-using WelreLio.Core.Pro;
 using WelreLio.Core.Response;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;

@@ -1,8 +1,6 @@
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 using VulcanShared.Pages;
-using Venus.AOT.GridInteraction.Commands;
-using Venus.AOT.GridInteraction.Core;
 using Venus.CommandManager;
 
 namespace VulcanShared.Commands;

@@ -16,7 +16,6 @@ using VulcanShared.Pages;
 using VulcanShared.Scripting;
 using VulcanShared.Services;
 using Venus.Controls;
-using Venus.Controls.NavigationBar;
 using VulcanShared.State;
 using WelreLio.Client;
 

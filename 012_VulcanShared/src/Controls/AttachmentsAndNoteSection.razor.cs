@@ -11,8 +11,6 @@ using System.Threading.Tasks;
 using WelreLio;
 using WelreLio.Core;
 using WelreLio.Core.Model;
-using WelreLio.Core.Service;
-using WelreLio.Model;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 using VulcanShared.Control;

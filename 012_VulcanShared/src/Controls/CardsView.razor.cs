@@ -12,7 +12,6 @@ using WelreLio.Client;
 using WelreLio.Client.Data;
 using WelreLio.Core;
 using WelreLio.Core.Model;
-using WelreLio.Core.Navigation;
 using WelreLio.Core.Request;
 using WelreLio.Core.Response;
 using WelreLio.Sys;

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using System.Text;
 using WelreLio.Core;
-using WelreLio.Core.Extensions;
 using WelreLio.Core.Model;
 using WelreLio.Graphics;
 using Venus.Controls;

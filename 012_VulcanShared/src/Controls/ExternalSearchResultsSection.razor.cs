@@ -2,8 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using WelreLio.Client;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.Interfaces;
-using WelreLio.Core.Util;
 using VulcanShared.Services;
 using WelreLio.Core;
 using WelreLio.Sys;

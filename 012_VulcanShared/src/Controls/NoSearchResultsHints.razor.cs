@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components.Web;
 using System;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using WelreLio.Core.Configuration;
 using WelreLio.Core.Model;
 using VulcanShared.AppState;
 using VulcanShared.Controls.Cards.Thoughts;

@@ -1,5 +1,4 @@
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.Plex;
 using VulcanShared.Plex;
 using WelreLio.Sys.Logging;
 using Venus;
@@ -9,7 +8,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using Microsoft.JSInterop.Infrastructure;
 using Newtonsoft.Json;
-using WelreLio.Core.Exceptions;
 using VulcanShared.Services;
 using VulcanShared.Commands;
 using WelreLio.Core;

@@ -13,12 +13,10 @@ using WelreLio.Core;
 using WelreLio.Core.FileSystem;
 using WelreLio.Client;
 using WelreLio.Client.ShadowPlex;
-using WelreLio.Core.CloudData;
 using WelreLio.Core.Data;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Response;
-using WelreLio.Core.SearchData;
 using Venus;
 using Venus.Controls;
 using Venus.Model;
@@ -27,11 +25,9 @@ using VulcanShared.Model;
 using WelreLio.Core.DataExchange;
 using System.Diagnostics;
 using System.Reflection;
-using WelreLio.Sys.Async;
 using WelreLio.Sys;
 using WelreLio.Sys.Extensions;
 using WelreLio.Sys.Logging;
-using WelreLio.Utils;
 using VulcanShared.Controls.Search;
 
 namespace VulcanShared.Controls

@@ -1,7 +1,5 @@
-using Venus.Abstractions;
 using VulcanShared.Control;
 using Venus;
-using WelreLio.Core.Exceptions;
 using VulcanShared.Controls;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;

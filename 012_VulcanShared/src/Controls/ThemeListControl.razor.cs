@@ -1,5 +1,4 @@
 using Keza.View;
-using Keza.View.Utility;
 using Microsoft.AspNetCore.Components;
 using WelreLio.Sys;
 using Venus;

@@ -9,7 +9,6 @@ using WelreLio.Client;
 using VulcanShared.Controls.Menus;
 using WelreLio.Core;
 using WelreLio.Core.Model;
-using WelreLio.Core.Mapi;
 using System.Runtime.InteropServices;
 
 namespace VulcanShared.Controls;

@@ -7,7 +7,6 @@ using VulcanShared.Services;
 using System.Threading.Tasks;
 using System.Threading;
 using WelreLio.Core.Model;
-using Venus.Controls.Layout;
 using WelreLio.Sys;
 
 namespace VulcanShared.Controls

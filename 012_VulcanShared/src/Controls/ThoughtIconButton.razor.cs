@@ -11,7 +11,6 @@ using Venus.Controls;
 using Venus.Controls.Menu;
 using WelreLio.Core.Model;
 using WelreLio.Sys;
-using WelreLio.Core.Model.Editor.AttributeHandling;
 using WelreLio.Core;
 
 namespace VulcanShared.Controls;

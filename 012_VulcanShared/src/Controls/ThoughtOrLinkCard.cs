@@ -9,7 +9,6 @@ using WelreLio.Cloud.Core;
 using WelreLio.Cloud.Core.Model;
 using WelreLio.Core;
 using WelreLio.Core.Data;
-using WelreLio.Core.DataExchange.Helpers;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Response;

@@ -8,7 +8,6 @@ using VulcanShared.Model;
 using Venus.Model;
 using VulcanShared.Commands;
 using VulcanShared.Pages;
-using Venus.Model.Constants;
 
 namespace VulcanShared.Controls;
 

@@ -5,7 +5,6 @@ using System.Collections.Concurrent;
 using System.Text;
 using System.Text.RegularExpressions;
 using WelreLio.Core;
-using WelreLio.Core.Extensions;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Attachment;
 using WelreLio.Core.Model.Transient;

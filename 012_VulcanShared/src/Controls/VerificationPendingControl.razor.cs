@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using WelreLio.Core;
-using WelreLio.Core.DataExchange.Converters;
 using WelreLio.Sys;
 using VulcanShared.Model;
 using VulcanShared.Pages;

@@ -1,10 +1,8 @@
 using System.Text;
 using System.Text.RegularExpressions;
 using Keza.Model;
-using KezaCore.Model;
 using WelreLio.Client;
 using WelreLio.Client.ShadowPlex;
-using WelreLio.Client.ShadowPlex.Knowledgebase;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Transient;

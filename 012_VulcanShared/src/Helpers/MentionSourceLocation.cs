@@ -1,4 +1,3 @@
-using KeZAPI.Models;
 
 namespace VulcanShared.Helpers;
 

@@ -1,11 +1,8 @@
 using WelreLio.Core;
 using WelreLio.Core.Data;
-using WelreLio.Core.DataExchange.Converters;
 using WelreLio.Core.FileSystem;
-using WelreLio.Core.Log;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Api;
-using WelreLio.Core.Model.FilePaths;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Response;
 using System.Reflection;
@@ -15,7 +12,6 @@ using WelreLio.Core.OffscreenStage;
 using WelreLio.Cloud.Core;
 using WelreLio.Sys.Logging;
 using WelreLio.Sys;
-using WelreLio.Core.Model.Transient.MacroDispatch;
 
 namespace VulcanShared.Model;
 

@@ -1,5 +1,4 @@
 using WelreLio.Client;
-using WelreLio.Core.DataExchange.Converters;
 using WelreLio.Core.Model;
 
 namespace VulcanShared.Model;

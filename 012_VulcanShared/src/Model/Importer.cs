@@ -5,7 +5,6 @@ using WelreLio;
 using WelreLio.Client;
 using WelreLio.Cloud.Core;
 using WelreLio.Core;
-using WelreLio.Core.DataExchange.Converters;
 using WelreLio.Core.Model;
 using WelreLio.Search;
 using WelreLio.Sys;

@@ -3,7 +3,6 @@ using WelreLio.Cloud.Core;
 using WelreLio.Client;
 using WelreLio.Core;
 using WelreLio.Core.AI;
-using WelreLio.Core.BackendPlatform;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Api;
 using WelreLio.Sys.Logging;

@@ -1,8 +1,6 @@
 using WelreLio.Client;
 using WelreLio.Core;
 using WelreLio.Sys;
-using WelreLio.Cloud.Core.Helpers;
-using WelreLio.Cloud.UserManagement.Vulcan.Controllers.Brains;
 using WelreLio.Sys.Logging;
 
 namespace VulcanShared.Model;

@@ -1,4 +1,3 @@
-using Venus.Utils;
 using CommunityToolkit.Maui.Storage;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;

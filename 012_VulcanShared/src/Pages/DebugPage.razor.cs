@@ -2,7 +2,6 @@ namespace VulcanShared.Pages;
 using WelreLio.Sys;
 using VulcanShared.Model;
 using Microsoft.AspNetCore.Components;
-using State;
 using VulcanShared.Controls;
 using WelreLio.Core;
 

@@ -3,7 +3,6 @@ namespace VulcanShared.Pages;
 using WelreLio.Sys;
 using Microsoft.AspNetCore.Components;
 using Model;
-using State;
 using VulcanShared.Controls.Dialogs;
 
 public partial class FeaturedBrainsPage: ComponentBase, IPageContext

@@ -5,7 +5,6 @@ using System.Linq;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.WebUtilities;
 
-using State;
 using System.Threading.Tasks;
 using Venus;
 using WelreLio.Core;

@@ -12,7 +12,6 @@ using System.Text;
 
 using System.Text.Json;
 
-using WelreLio.Core.DataExchange.Converters;
 
 using WelreLio.Core.Model;
 

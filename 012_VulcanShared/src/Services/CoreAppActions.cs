@@ -1,13 +1,11 @@
 using System.Net;
 using WelreLio.Client;
 using WelreLio.Cloud.Core;
-using WelreLio.Cloud.Core.Interfaces;
 using WelreLio.Cloud.Core.Model;
 using WelreLio.Cloud.UserManagement.Vulcan;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Core.Response;
-using WelreLio.Client.Core.Model;
 using WelreLio.Client.Model.ActivityLogging;
 using WelreLio.Client.ShadowPlex;
 using WelreLio.Sys;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using WelreLio.Cloud.Core.Interfaces;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Attachment;

@@ -297,7 +297,8 @@ namespace Keza.Model
 
         /// <summary>
         /// The markdown of lines startLine to endLine, without attributes tags and justification
-        /// tags. A notes table has no delimiter row, so one is added after each table's first row.
+        /// tags, with to-dos as task list items. A notes table has no delimiter row, so one is
+        /// added after each table's first row.
         /// </summary>
         public string GetAsCommonMark(int startLine, int endLine, Dictionary<string, string> replacers = null, bool includeCursorPlaceholders = false)
         {
@@ -313,12 +314,20 @@ namespace Keza.Model
                     MarkdownParseUtilities.GetBlockquoteLevel(line, out var rest);
                     MarkdownParseUtilities.GetJustification(rest, out var withoutJustification);
                     line = line.Substring(0, line.Length - rest.Length) + withoutJustification;
+                    // The notes write an open to-do as "- " and a done one as "+ "; CommonMark
+                    // writes them as task list items.
+                    var type = MarkdownParseUtilities.GetParagraphType(line, IsTable(i), out _, out _, out int markerIndex, out _);
+                    if (type == ParagraphType.BulletTodo || type == ParagraphType.BulletDone)
+                        line = line.Substring(0, markerIndex) + (type == ParagraphType.BulletTodo ? "- [ ] " : "- [x] ") + line.Substring(markerIndex + 2);
                 }
                 line = RemoveCursorPlaceholders(line).Replace(FormattingPlaceholder, "");
                 if (replacers != null)
                     foreach (var pair in replacers)
                         line = line.Replace(pair.Key, pair.Value);
                 if (i > startLine)
+                    sb.Append('\n');
+                // A table needs a blank line above it, or it continues the paragraph or list before it.
+                if (i > startLine && IsTable(i) && !IsTable(i - 1) && lines[i - 1].Trim().Length > 0)
                     sb.Append('\n');
                 sb.Append(line);
                 if (IsTable(i) && !IsTable(i - 1) && MarkdownParseUtilities.IsPartOfTable(line, out int columnCount)

@@ -9,7 +9,10 @@ public class ToolResult
     public object? Data { get; init; }
     public string? ErrorMessage { get; init; }
 
-    public static ToolResult Success(object? data) => new() { IsSuccess = true, Data = data };
+    /// <summary>The full result for the screen's summary, when the data handed to the model is a shortened form.</summary>
+    public object? ResponseData { get; init; }
+
+    public static ToolResult Success(object? data, object? responseData = null) => new() { IsSuccess = true, Data = data, ResponseData = responseData ?? data };
 
     public static ToolResult Error(string message) => new() { IsSuccess = false, ErrorMessage = message };
 }

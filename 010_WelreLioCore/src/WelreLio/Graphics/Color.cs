@@ -28,6 +28,8 @@ namespace WelreLio.Graphics
 
         public static Color FromArgb(int argb) => new((uint)argb);
 
+        public static Color FromArgb(uint argb) => new(argb);
+
         public static Color FromArgb(int red, int green, int blue) => FromArgb(255, red, green, blue);
 
         public static Color FromArgb(int alpha, int red, int green, int blue) =>

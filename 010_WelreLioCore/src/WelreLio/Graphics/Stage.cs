@@ -375,7 +375,7 @@ namespace WelreLio.Graphics
                 return colliderBuilder;
             }
 
-            public ColliderBuilder WithRectCollider(RectangleF rect, float angle, Modality onlyModality = Modality.Any)
+            public ColliderBuilder WithRectCollider(RectangleF rect, float angle = 0, Modality onlyModality = Modality.Any)
             {
                 var collider = new RectCollider(rect, angle, onlyModality);
                 colliderBuilder.Init(primitive, collider);

@@ -1,9 +1,7 @@
-using KezaCore;
 using Microsoft.Extensions.DependencyInjection;
 using WelreLio.Core.Model;
 using VulcanShared.Pages;
 using VulcanShared.Services;
-using Venus.Commands;
 
 namespace VulcanShared.Commands.Notes;
 

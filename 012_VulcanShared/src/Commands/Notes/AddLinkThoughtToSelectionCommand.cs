@@ -1,8 +1,6 @@
-using KezaCore;
 using WelreLio.Core.Model;
 using VulcanShared.Pages;
 using VulcanShared.Services;
-using Venus.Commands;
 using Venus.Controls;
 
 namespace VulcanShared.Commands.Notes;

@@ -1,10 +1,8 @@
 using System.Text.RegularExpressions;
-using KezaCore;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using VulcanShared.Pages;
 using VulcanShared.Services;
-using Venus.Commands;
 using Venus.Controls;
 
 namespace VulcanShared.Commands.Notes;

@@ -1,5 +1,4 @@
 using VulcanShared.Pages;
-using Venus.Commands;
 
 namespace VulcanShared.Commands.Notes;
 

@@ -1,7 +1,6 @@
 using WelreLio.Core.Model;
 using VulcanShared.Pages;
 using WelreLio.Sys;
-using Venus.Commands;
 
 namespace VulcanShared.Commands.UserSettings;
 

@@ -2,7 +2,6 @@ using Microsoft.Extensions.DependencyInjection;
 using WelreLio.Core.Model;
 using VulcanShared.Pages;
 using VulcanShared.Services;
-using Venus.Commands;
 
 namespace VulcanShared.Commands.UserSettings;
 

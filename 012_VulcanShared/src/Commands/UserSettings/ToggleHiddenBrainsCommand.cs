@@ -1,6 +1,5 @@
 using WelreLio.Core.Model;
 using VulcanShared.Pages;
-using Venus.Commands;
 
 namespace VulcanShared.Commands.UserSettings;
 

@@ -2,7 +2,6 @@ using WelreLio.Core.Model;
 using VulcanShared.Pages;
 using WelreLio.Sys.Logging;
 using WelreLio.Sys;
-using Venus.Commands;
 
 namespace VulcanShared.Commands.UserSettings;
 

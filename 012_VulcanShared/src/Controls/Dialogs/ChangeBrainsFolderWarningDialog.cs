@@ -3,11 +3,9 @@
 using System;
 using System.Threading.Tasks;
 using WelreLio.Search;
-using WelreLio.Core.DataExchange.Converters;
 using WelreLio.Sys;
 using WelreLio.Cloud.UserManagement.Vulcan;
 using WelreLio.Cloud.Core;
-using WelreLio.Core.DataExchange.Converters.FromBrainsTo;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using VulcanShared.Controls.Search;

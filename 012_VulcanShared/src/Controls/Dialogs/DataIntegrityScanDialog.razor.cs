@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using WelreLio.Client;
 using WelreLio.Client.DataIntegrity;
 using WelreLio.Core;
-using WelreLio.Core.Constants;
 using WelreLio.Core.Data;
 using WelreLio.Core.Model;
 using WelreLio.Sys;

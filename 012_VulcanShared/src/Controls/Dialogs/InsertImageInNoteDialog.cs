@@ -1,6 +1,5 @@
 using WelreLio.Sys;
 using Venus;
-using Venus.Controls.CalendarSupport;
 using Venus.Controls.Dialogs;
 using VulcanShared.Model;
 using Microsoft.AspNetCore.Components;

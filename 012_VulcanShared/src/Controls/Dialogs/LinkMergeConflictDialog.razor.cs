@@ -7,7 +7,6 @@ using WelreLio.Core.Model;
 using WelreLio.Graphics;
 using WelreLio.Sys;
 using Venus.Controls;
-using Venus.Extensions;
 using Venus.Controls.Dialogs;
 using VulcanShared.Services;
 using VulcanShared.Extensions;

@@ -1,8 +1,6 @@
 using Microsoft.AspNetCore.Components;
-using WelreLio.Client.Model.Extensions;
 using WelreLio.Core;
 using WelreLio.Sys;
-using Vantage.SkiaControls;
 using Venus.Controls.Dialogs;
 using VulcanShared.Pages;
 using VulcanShared.Services;

@@ -4,11 +4,9 @@ using Microsoft.AspNetCore.Components;
 
 using WelreLio.Cloud.Core.Model;
 using WelreLio.Sys.Logging;
-using WelreLio.Utils;
 using Venus;
 using Venus.Controls;
 using Venus.Controls.Dialogs;
-using Venus.Controls.TextInput;
 using Models = WelreLio.Cloud.Core.Model;
 using Microsoft.JSInterop;
 using WelreLio.Core;

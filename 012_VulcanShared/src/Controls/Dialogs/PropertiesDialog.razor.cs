@@ -6,10 +6,7 @@ using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
-using WelreLio.Utils;
 using Venus.Controls.Dialogs;
-using Venus.Controls.PropertiesDisplay;
-using Venus.Controls.TextInput;
 using VulcanShared.Pages;
 using Services = Venus.Models.Services;
 using VulcanShared.Commands.ContentArea;
@@ -19,7 +16,6 @@ using VulcanShared.Controls.PropertiesDisplay;
 using WelreLio.Search;
 using WelreLio.Cloud.Core;
 using WelreLio.Client;
-using WelreLio.Search.Model;
 using System.Text;
 using Microsoft.JSInterop;
 

@@ -2,7 +2,6 @@ using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using WelreLio.Core;
-using WelreLio.Core.Helpers;
 using WelreLio.Core.Model;
 using WelreLio.Sys;
 using Venus;

@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using WelreLio.Client;
 using WelreLio.Core;
-using WelreLio.Core.Extensions;
 using WelreLio.Core.Model;
 using VulcanShared.Controls.Dialogs;
 using ILogger = WelreLio.Sys.Logging.ILogger;

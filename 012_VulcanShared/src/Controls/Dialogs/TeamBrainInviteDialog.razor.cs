@@ -9,7 +9,6 @@ using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 using Venus;
 using Venus.Controls;
-using Venus.Controls.Buttons;
 using Venus.Controls.Dialogs;
 using VulcanShared.Model;
 

@@ -1,4 +1,3 @@
-using Vulcan.Client.Maui;
 
 using System.ComponentModel;
 
@@ -6,17 +5,13 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 
 using WelreLio.Client;
-using WelreLio.Core.BrainTypes;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.CSharpScript;
 using WelreLio.Sys;
 
 using Venus;
 using Venus.Controls;
 
-using VulcanDesktop;
 using VulcanShared.Model;
-using VulcanDesktop.Controls;
 
 namespace VulcanShared.Controls.Dialogs;
 

@@ -6,7 +6,6 @@ using WelreLio.Cloud.Core;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Sys;
-using WelreLio.Sys.Web;
 using Venus;
 using Venus.Controls;
 using Venus.Controls.Dialogs;
@@ -14,7 +13,6 @@ using VulcanShared.Controls.InlineEditors;
 using VulcanShared.Model;
 using WelreLio.Sys.Logging;
 using Microsoft.AspNetCore.Components.Rendering;
-using VulcanDesktop.Controls;
 
 namespace VulcanShared.Controls.Dialogs;
 

@@ -1,9 +1,7 @@
 using WelreLio.Core.Model;
 using WelreLio.Sys;
-using WelreLio.Utils;
 using Venus;
 using Venus.Controls;
-using Venus.Controls.PropertiesDisplay;
 using VulcanShared.Pages;
 
 namespace VulcanShared.Controls.PropertiesDisplay

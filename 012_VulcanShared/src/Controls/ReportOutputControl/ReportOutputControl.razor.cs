@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components;
 using System.Collections;
 using System.Collections.Generic;
 
-using WelreLio.Utils;
 using Venus;
 using Venus.Controls;
 using VulcanShared.Controls;

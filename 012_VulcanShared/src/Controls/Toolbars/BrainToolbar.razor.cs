@@ -11,10 +11,8 @@ using VulcanShared.Model;
 using VulcanShared.Pages;
 using Venus.Controls.Toolbar;
 using Venus;
-using WelreLio.Sys.Concurrency;
 using System.Security.Cryptography;
 using Venus.Controls.Menu;
-using Venus.Controls.Popup;
 using Venus.Controls;
 using VulcanShared.Services;
 

@@ -8,7 +8,6 @@ using WelreLio.Sys;
 using VulcanShared.Model;
 using VulcanShared.Server;
 using Venus;
-using Venus.Extensions;
 
 namespace VulcanShared.Pages.Account;
 

@@ -1,4 +1,3 @@
-using KezaCore;
 using WelreLio.Cloud.Core;
 using WelreLio.Cloud.UserManagement.Vulcan;
 using WelreLio.Core.Model;

@@ -5,7 +5,6 @@ using WelreLio.Cloud.Core.Data;
 using WelreLio.Cloud.Core.Model;
 using WelreLio.Core;
 using WelreLio.Core.Response;
-using WelreLio.Model;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 using Venus;

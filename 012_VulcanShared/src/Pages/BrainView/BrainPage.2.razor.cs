@@ -1,4 +1,3 @@
-using Keza.Extensions;
 using Keza.View;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
@@ -10,8 +9,6 @@ using WelreLio.Client;
 using WelreLio.Cloud.UserManagement;
 using WelreLio.Cloud.UserManagement.Vulcan;
 using WelreLio.Core;
-using WelreLio.Core.HelpNotificationSystem;
-using WelreLio.Core.Language;
 using WelreLio.Core.Model;
 using Venus;
 using Venus.Controls;

@@ -1,4 +1,3 @@
-using KezaCore.Extensions;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.JSInterop;
@@ -6,10 +5,7 @@ using System.Collections.Concurrent;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Core.Response;
-using KezaCore.Services;
-using KezaCore.Interfaces.Services;
 using Microsoft.Maui.Storage;
-using WelreLio.Core.Services;
 using Venus;
 using Microsoft.Extensions.Options;
 using WelreLio.Sys;

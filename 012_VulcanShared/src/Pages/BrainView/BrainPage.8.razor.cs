@@ -14,7 +14,6 @@ using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 
 using Venus;
-using Venus.Models;
 using VulcanShared.Middleware;
 using VulcanShared.Model;
 using VulcanShared.Services;

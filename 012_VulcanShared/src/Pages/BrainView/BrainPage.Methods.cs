@@ -1,8 +1,6 @@
 using Keza.View;
 using Microsoft.AspNetCore.Components;
-using Microsoft.Fast.Components.FluentUI;
 using WelreLio.Client;
-using WelreLio.Core.Image;
 using WelreLio.Sys;
 
 namespace VulcanShared.Pages.BrainView;

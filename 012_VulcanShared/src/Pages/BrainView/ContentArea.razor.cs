@@ -10,7 +10,6 @@ using Venus;
 using Venus.Helpers;
 using Venus.Model;
 using Venus.Controls.Toolbar;
-using Venus.Controls.Overlays.Views;
 using Venus.Controls;
 using VulcanShared.Control;
 using VulcanShared.Controls;

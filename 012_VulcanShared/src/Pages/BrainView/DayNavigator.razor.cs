@@ -17,9 +17,6 @@ using WelreLio.Core.Model;
 using WelreLio.Client;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
-using WelreLio.Core.Model.Input;
-using WelreLio.Core.Model.Locations;
-using WelreLio.Core.Extensions;
 
 namespace VulcanShared.Pages.BrainView
 {

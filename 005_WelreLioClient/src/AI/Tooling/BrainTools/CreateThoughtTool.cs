@@ -249,7 +249,10 @@ public class CreateThoughtTool : IBrainTool, IServiceAwareBrainTool
                 linkDirection,
                 name,
                 ThoughtKind.Normal,
-                activate: activate);
+                null,
+                false,
+                false,
+                activate);
             
             // Success alone is not enough: only the first returned thought is used, and an empty
             // list is treated as a failure.

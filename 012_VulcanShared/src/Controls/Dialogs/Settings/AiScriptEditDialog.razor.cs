@@ -5,7 +5,6 @@ using WelreLio.Client;
 using WelreLio.Core.Model;
 using WelreLio.Sys;
 using Venus;
-using Venus.Common;
 using Venus.Controls;
 using VulcanShared.Control;
 using VulcanShared.Images;

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using WelreLio.Client;
-using WelreLio.Core.DataExchange.Models;
 using WelreLio.Cloud.UserManagement.Vulcan;
 using WelreLio.Sys;
 using Venus;

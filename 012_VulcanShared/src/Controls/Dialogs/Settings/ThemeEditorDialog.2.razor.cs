@@ -4,8 +4,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using WelreLioCore.Backend.Platform;
-using WelreLioCore.Internationalization;
 using VulcanShared.Localization;
 using VulcanShared.Services;
 using VulcanShared.Stores;

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components;
 using Venus;
 
 using WelreLio.Core.Model;
-using WelreLio.Utils;
 using VulcanShared.Commands;
 using VulcanShared.Pages.BrainView.ContentArea;
 using VulcanShared.Queries;

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components;
 using Venus;
 
 using WelreLio.Core.Model;
-using WelreLio.Utils;
 using Microsoft.JSInterop;
 
 namespace VulcanShared.Pages.BrainView.ContentArea
