@@ -350,17 +350,17 @@ namespace Deku
 
         private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            Utilities.HandleUnhandledException(nameof(MauiProgram), e.ExceptionObject as Exception);
+            Utilities.HandleUnhandledException(nameof(MauiProgram), e.ExceptionObject as Exception, e.IsTerminating);
         }
 
         private static void CurrentDomain_UnobservedException(object sender, UnobservedTaskExceptionEventArgs e)
         {
-            Utilities.HandleUnhandledException(nameof(AppDomain), e.Exception);
+            Utilities.HandleUnhandledException(nameof(AppDomain), e.Exception, false);
         }
 
         private static void CurrentDomain_FirstChanceException(object sender, System.Runtime.ExceptionServices.FirstChanceExceptionEventArgs e)
         {
-            Utilities.HandleUnhandledException(nameof(AppDomain), e.Exception);
+            Utilities.HandleUnhandledException(nameof(AppDomain), e.Exception, false);
         }
 
         /// <summary>

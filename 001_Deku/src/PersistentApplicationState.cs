@@ -300,7 +300,7 @@ public class PersistentApplicationState : IPersistentApplicationState
                     initialRoute = GetRouteForTabState(windowState.TabStates[activeIdx]);
                 }
 
-                window = _dekuWindowManager.CreateNewDekuWindow(windowState.X, windowState.Y, windowState.Width, windowState.Height, initialRoute: initialRoute);
+                window = _dekuWindowManager.CreateNewDekuWindow(windowState.X, windowState.Y, windowState.Width, windowState.Height, startPath: initialRoute);
 
                 if (_backendPlatformInfo.IsDekuWindows)
                 {

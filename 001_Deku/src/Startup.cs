@@ -165,8 +165,8 @@ namespace Deku {
             // Any OsType not listed yields "Unknown" rather than throwing.
             return _backendPlatformInfo.OsType switch {
                 OsType.Windows => "Windows",
-                OsType.macOS => "macOS",
-                OsType.iOS => "iOS",
+                OsType.MacOs => "macOS",
+                OsType.Ios => "iOS",
                 OsType.Android => "Android",
                 _ => "Unknown"
             };

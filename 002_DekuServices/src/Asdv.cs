@@ -2,16 +2,7 @@ using Microsoft.VisualStudio.Threading;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using WelreLio.Attachments.Interfaces;
-using WelreLio.Client.Data.Model.Attachment;
-using WelreLio.Core.Model.Attachment;
-using WelreLio.Extensions;
-using WelreLio.Model;
-using WelreLio.Model.Api.Cloud;
-using WelreLio.Model.Attachment;
 using WelreLio.Sys;
-using WelreLio.Sys.Model;
-using Vulcan.VsAttachmentBroker.Model;
 
 namespace Deku.Services
 {

@@ -35,7 +35,7 @@ public class DekuAllowProProvider : IAllowProProvider
         }
     }
 
-    public bool AllowTeamBrain => AllowPro && _settings.AccountType == WelreLio.Core.Model.AccountType.Team;
+    public bool AllowTeamBrain => AllowPro && _settings.AccountType == WelreLio.Core.Model.AccountType.TeamBrain;
 
     public DekuAllowProProvider(DesktopSettings settings, BackendPlatformInfo backendPlatformInfo)
     {

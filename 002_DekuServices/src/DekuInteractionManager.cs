@@ -1,5 +1,4 @@
 using WelreLio.Client;
-using WelreLio.Core.DataExchange.Converters;
 using WelreLio.Core.Model;
 using WelreLio.Sys;
 using Deku.Services.Platform;

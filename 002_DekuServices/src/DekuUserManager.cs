@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.VisualStudio.Threading;
 using WelreLio.Core;
-using WelreLio.Core.Extensions;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Api;
 using WelreLio.Core.Model.Transient;
@@ -601,12 +600,12 @@ public sealed class DekuUserManager : IUserManager
 		throw new NotImplementedException();
 	}
 
-	public List<Group> GetGroupsByOrganizationId(Guid? organizationId)
+	public List<UserGroup> GetGroupsByOrganizationId(Guid? organizationId)
 	{
 		throw new NotImplementedException();
 	}
 
-	public Group GetGroupById(Guid groupId)
+	public UserGroup? GetGroupById(Guid groupId)
 	{
 		throw new NotImplementedException();
 	}

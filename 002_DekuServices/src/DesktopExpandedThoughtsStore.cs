@@ -78,7 +78,7 @@ public class DesktopExpandedThoughtsStore : IExpandedThoughtsStore {
         return Task.CompletedTask;
     }
 
-    public Task<ExpandedThoughtsClaim> ClaimAsync(Guid brainId, int? preferredSlotId = null) {
+    public Task<ExpandedThoughtsClaim?> ClaimAsync(Guid brainId, int? preferredSlotId = null) {
         lock (_lock) {
             var slotsByBrain = _settings.ExpandedThoughtsSlotsByBrain;
             if (!slotsByBrain.TryGetValue(brainId, out var slots)) {
@@ -130,14 +130,14 @@ public class DesktopExpandedThoughtsStore : IExpandedThoughtsStore {
             // place, so the settings object sees each change.
             _settings.ExpandedThoughtsSlotsByBrain = slotsByBrain;
 
-            return Task.FromResult(new ExpandedThoughtsClaim {
+            return Task.FromResult<ExpandedThoughtsClaim?>(new ExpandedThoughtsClaim {
                 SlotId = availableSlot.SlotId,
                 ExpandedThoughtIds = new HashSet<Guid>(availableSlot.ExpandedIds ?? new HashSet<Guid>())
                 });
             }
         }
 
-    public Task<ExpandedThoughtsClaim> CreateSlotAsync(Guid brainId, HashSet<Guid>? initialExpandedThoughtIds) {
+    public Task<ExpandedThoughtsClaim?> CreateSlotAsync(Guid brainId, HashSet<Guid>? initialExpandedThoughtIds) {
         lock (_lock) {
             var slotsByBrain = _settings.ExpandedThoughtsSlotsByBrain;
             if (!slotsByBrain.TryGetValue(brainId, out var slots)) {
@@ -163,7 +163,7 @@ public class DesktopExpandedThoughtsStore : IExpandedThoughtsStore {
 
             _settings.ExpandedThoughtsSlotsByBrain = slotsByBrain;
 
-            return Task.FromResult(new ExpandedThoughtsClaim {
+            return Task.FromResult<ExpandedThoughtsClaim?>(new ExpandedThoughtsClaim {
                 SlotId = newSlot.SlotId,
                 ExpandedThoughtIds = new HashSet<Guid>(newSlot.ExpandedIds)
                 });

@@ -574,7 +574,7 @@ public class DesktopSettings : CoreSettings
     /// This is also the first-start value of the update channel key, so changing it alters the
     /// channel only for installs that have never stored one.
     /// </summary>
-    public string DefaultUpdateChannel => DistributionChannel.BETA.ToString();
+    public string DefaultUpdateChannel => DistributionChannel.Beta.ToString();
 
     public DesktopSettings(IClientDataConnectionManager clientDataConnectionManager, BackendPlatformInfo backendPlatformInfo) : base(clientDataConnectionManager)
     {
@@ -650,14 +650,14 @@ public class DesktopSettings : CoreSettings
             InitNonNullableValueAsync(conn, Preferences_HideBrainNameInTab, false),
             InitNonNullableValueAsync(conn, Preferences_EmbeddedAttachmentPreview, true),
             InitNonNullableValueAsync(conn, Preferences_AttachentDetailsWhenOpening, false),
-            InitNonNullableValueAsync<BrainsSortCriterias>(conn, Preferences_BrainsSortCriteria, BrainsSortCriterias.NameUp),
-            InitNonNullableValueAsync(conn, License_AccountType, AccountType.OPEN_SOURCE),
+            InitNonNullableValueAsync<BrainsSortCriterias>(conn, Preferences_BrainsSortCriteria, BrainsSortCriterias.Name),
+            InitNonNullableValueAsync(conn, License_AccountType, AccountType.Free),
             InitNullableValueAsync(conn, License_Message, ""),
-            InitNonNullableValueAsync(conn, Preferences_DragAndDropAttachmentDisposition, AttachmentDisposition.DuplicateLink),
-            InitNonNullableValueAsync(conn, Preferences_ReportSortOrder, ReportSortOrder.NameUp),
+            InitNonNullableValueAsync(conn, Preferences_DragAndDropAttachmentDisposition, AttachmentDisposition.External),
+            InitNonNullableValueAsync(conn, Preferences_ReportSortOrder, ReportSortOrder.Name),
             InitNonNullableValueAsync(conn, Preferences_UseCustomMenus, false),
             InitNullableValueAsync(conn, Preferences_HiddenCommands, new List<string> { }),
-            InitNonNullableValueAsync(conn, Preferences_AutoUpdateCheck, AutoUpdateCheck.CHECK),
+            InitNonNullableValueAsync(conn, Preferences_AutoUpdateCheck, AutoUpdateCheck.Always),
             InitNonNullableValueAsync(conn, Preferences_ShouldTreatWindowsTouchesAsMouseEvents, false),
             InitNonNullableValueAsync(conn, Preferences_ShowAccountsOnBrainsList, true),
             InitNonNullableValueAsync(conn, Preferences_ConserveEnergy, true),
@@ -672,13 +672,13 @@ public class DesktopSettings : CoreSettings
         });
 
         // Runs only after every default above has been written, so the new disposition key already
-        // exists when the migration overwrites it. A stored true for the old key becomes Move and
-        // a stored false becomes Embedded; when the old key was never set, the DuplicateLink
-        // default stays.
+        // exists when the migration overwrites it. A stored true for the old key becomes
+        // InternalAndRemoveSource and a stored false becomes InternalAndLeaveSource; when the old
+        // key was never set, the External default stays.
         var (isCompactVersionDnDMoveFilesSettingSet, moveFilesOnDragAndDrop) = await IsValueSetAsync<bool>(Preferences_DnDMoveFiles);
         if (isCompactVersionDnDMoveFilesSettingSet) // migrate over to the new setting version
         {
-            var dragResult = moveFilesOnDragAndDrop ? AttachmentDisposition.Move : AttachmentDisposition.Embedded;
+            var dragResult = moveFilesOnDragAndDrop ? AttachmentDisposition.InternalAndRemoveSource : AttachmentDisposition.InternalAndLeaveSource;
             // The old key is deleted before the new value is written, so a later start finds
             // nothing to migrate and cannot overwrite a disposition the user has since changed.
             await DeleteSettingAsync(Preferences_DnDMoveFiles); // get rid of the old one

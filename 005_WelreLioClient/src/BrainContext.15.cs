@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Keza.Model;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Core.Response;
@@ -16,6 +17,16 @@ public abstract partial class BrainContext
 {
     private readonly ConcurrentDictionary<(Guid, bool, SortMethod), string> backlinksMarkdownCache = new();
     private readonly ConcurrentDictionary<(Guid, bool, bool, SortMethod, object?), (string, IReadOnlyList<(int MetadocLineNum, Guid SourceThoughtId, int SourceLineNum)>)> unlinkedMentionsMarkdownCache = new();
+
+    /// <summary>
+    /// An image file that changed on disk (icon, wallpaper) is loaded again the next time it is
+    /// shown, as the sync code does for changed attachment images.
+    /// </summary>
+    protected static void RemoveImageFromCache(string? path)
+    {
+        if (!string.IsNullOrEmpty(path))
+            KezaImageManager.Instance.ForceImageReload(path);
+    }
 
     /// <summary>The longest file or folder name most file systems accept.</summary>
     private const int MAX_ATTACHMENT_NAME_LENGTH = 255;

@@ -8,6 +8,7 @@ using WelreLio.Client.Connectors;
 using WelreLio.Core;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Response;
+using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 
 namespace WelreLio.Client

@@ -90,7 +90,7 @@ public partial class ClientLogic
             }
 
             // None is normalised to Neutral, so callers never see None as a status.
-            brainStatus = clientBrain.BrainStatus != BrainStatus.None ? clientBrain.BrainStatus : BrainStatus.Neutral;
+            brainStatus = clientBrain.BrainStatus != BrainStatus.Unknown ? clientBrain.BrainStatus : BrainStatus.Local;
 
             var brainUser = await GetBrainUserAsync(userId, brainInfo.Id);
 

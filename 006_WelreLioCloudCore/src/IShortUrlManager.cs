@@ -21,7 +21,7 @@ namespace WelreLio.Cloud.Core
         /// <param name="brainId">The unique identifier of welrelio.</param>
         /// <param name="userId">The unique identifier of the user associated with the entity.</param>
         /// <param name="targetId">The unique identifier of the entity. If null, refers to welrelio itself.</param>
-        /// <param name="targetType">The type of the entity being targeted for the shortened URL. Specify ShortUrlEntityType.Invalid if the entity is welrelio.</param>
+        /// <param name="targetType">The type of the entity being targeted for the shortened URL. Specify default (0, no entity type) if the entity is welrelio.</param>
         /// <returns>A shortened URL that redirects to the entity, or null if creation fails.</returns>
         Task<string?> GetShortUrlAsync(Guid brainId, Guid userId, Guid? targetId, ShortUrlEntityType targetType);
     }

@@ -67,7 +67,7 @@ public partial class BrainLogic
         var thoughts = await conn.GetThoughtsAsync(thoughtIds);
         if (loadTags)
         {
-            var tagLinks = (await conn.GetLinksByMeaningAsync(LinkMeaning.HasTag)).ToLookup(l => l.ThoughtIdA, l => l.ThoughtIdB);
+            var tagLinks = (await conn.GetLinksByMeaningAsync(LinkMeaning.HasTag)).Select(ThoughtGraphBuilder.TagLinkEnds).ToLookup(e => e.Thought, e => e.Tag);
             foreach (var thought in thoughts)
                 thought.TagIds = tagLinks[thought.Id].ToList();
         }
@@ -98,7 +98,9 @@ public partial class BrainLogic
         var items = conn.Query<Thought>().Where(t => t.Kind == kind).ToList();
         Dictionary<Guid, Guid> parents;
         if (kind == ThoughtKind.Tag)
-            parents = (await conn.GetLinksByMeaningAsync(LinkMeaning.SubTagOf)).GroupBy(l => l.ThoughtIdA).ToDictionary(g => g.Key, g => g.First().ThoughtIdB);
+            // A sub-tag link runs from the parent tag to the sub-tag.
+            parents = (await conn.GetLinksByMeaningAsync(LinkMeaning.SubTagOf)).Select(ThoughtGraphBuilder.TagLinkEnds)
+                .GroupBy(e => e.Thought).ToDictionary(g => g.Key, g => g.First().Tag);
         else
             parents = items.Where(t => t.TypeId is { } p && p != Guid.Empty).ToDictionary(t => t.Id, t => t.TypeId!.Value);
         return GenericResponse<KeyedTreeNode<Thought, Guid>>.CreateSuccess(BuildTree(items, parents));
@@ -311,7 +313,7 @@ public partial class BrainLogic
     private async Task<HashSet<Guid>> GetThoughtsWithTagsAsync(AccessContext accessContext, List<Guid> tags, List<Guid> excludeTags)
     {
         await using var conn = brainDataConnectionManager.GetConnection(accessContext, nameof(GetThoughtsWithTagsAsync));
-        var tagsByThought = (await conn.GetLinksByMeaningAsync(LinkMeaning.HasTag)).ToLookup(l => l.ThoughtIdA, l => l.ThoughtIdB);
+        var tagsByThought = (await conn.GetLinksByMeaningAsync(LinkMeaning.HasTag)).Select(ThoughtGraphBuilder.TagLinkEnds).ToLookup(e => e.Thought, e => e.Tag);
         var candidates = tags.Count > 0
             ? tagsByThought.Where(g => tags.All(g.Contains)).Select(g => g.Key)
             : conn.Query<Thought>().Where(t => t.Kind == ThoughtKind.Normal).Select(t => t.Id).ToList();
@@ -321,7 +323,8 @@ public partial class BrainLogic
     private async Task<HashSet<Guid>> GetThoughtsWithoutTagsAsync(AccessContext accessContext, List<Guid> tagIds)
     {
         await using var conn = brainDataConnectionManager.GetConnection(accessContext, nameof(GetThoughtsWithoutTagsAsync));
-        var tagged = (await conn.GetLinksByMeaningAsync(LinkMeaning.HasTag)).Where(l => tagIds.Contains(l.ThoughtIdB)).Select(l => l.ThoughtIdA).ToHashSet();
+        var tagged = (await conn.GetLinksByMeaningAsync(LinkMeaning.HasTag)).Select(ThoughtGraphBuilder.TagLinkEnds)
+            .Where(e => tagIds.Contains(e.Tag)).Select(e => e.Thought).ToHashSet();
         return conn.Query<Thought>().Where(t => t.Kind == ThoughtKind.Normal).Select(t => t.Id).AsEnumerable().Where(id => !tagged.Contains(id)).ToHashSet();
     }
 

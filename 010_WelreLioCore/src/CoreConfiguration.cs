@@ -99,6 +99,12 @@ public class CoreConfiguration
     /// Where fonts are downloaded from; without it font downloads fail (and are logged).
     /// </summary>
     public string? FontDownloadBaseUrl { get; set; }
+
+    /// <summary>
+    /// Base addresses of the AI vendors' APIs; without one, that vendor's provider cannot be used.
+    /// </summary>
+    public string? AnthropicApiBaseUrl { get; set; }
+    public string? OpenAiApiBaseUrl { get; set; }
     
     /// <summary>
     /// Model name for local AI server (e.g., "deepseek-r1:1.5b")
@@ -175,6 +181,8 @@ public class CoreConfiguration
         {
             ApplicationDataDirectory = configuration["WelreLio:ApplicationDataDirectory"]!,
             FontDownloadBaseUrl = configuration["WelreLio:FontDownloadBaseUrl"],
+            AnthropicApiBaseUrl = configuration["WelreLio:AnthropicApiBaseUrl"],
+            OpenAiApiBaseUrl = configuration["WelreLio:OpenAiApiBaseUrl"],
             ExtractedResourcesDirectory = configuration["WelreLio:ExtractedResourcesDirectory"]!,
             SqlServerConnectionString = configuration["WelreLio:SqlServerConnectionString"],
             SqlServerClientDataConnectionString = configuration["WelreLio:SqlServerClientDataConnectionString"],

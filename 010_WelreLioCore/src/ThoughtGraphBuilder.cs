@@ -25,6 +25,18 @@ public abstract class ThoughtGraphBuilder
 
     public Guid BrainId { get; }
 
+    /// <summary>
+    /// The ends of a tag link: the tag is the parent end (A, unless the relation is Parent).
+    /// </summary>
+    public static (Guid Thought, Guid Tag) TagLinkEnds(Link link) =>
+        link.Relation == LinkRelation.Parent ? (link.ThoughtIdA, link.ThoughtIdB) : (link.ThoughtIdB, link.ThoughtIdA);
+
+    /// <summary>
+    /// The ends of a type link: the type is the parent end (A, unless the relation is Parent).
+    /// </summary>
+    public static (Guid Instance, Guid Type) TypeLinkEnds(Link link) =>
+        link.Relation == LinkRelation.Parent ? (link.ThoughtIdA, link.ThoughtIdB) : (link.ThoughtIdB, link.ThoughtIdA);
+
     protected abstract Task<List<Link>> GetChildLinksByParentIdsAsync(HashSet<Guid> parentIds, bool canBePartial);
     protected abstract bool IsThoughtAvailable(Guid thoughtId, bool includeSiblings);
     protected abstract Task<List<Thought>> GetThoughtsAsync(HashSet<Guid> thoughtIds, CancellationTokenSource? cts = null);
@@ -66,12 +78,15 @@ public abstract class ThoughtGraphBuilder
 
             switch (link.Meaning)
             {
-                case LinkMeaning.InstanceOf when fromActive:
-                case LinkMeaning.TypeOf when !fromActive:
-                    typeId ??= otherId;
+                case LinkMeaning.InstanceOf or LinkMeaning.TypeOf:
+                    // A type link runs from the type to its instance.
+                    if (TypeLinkEnds(link).Instance == thoughtId)
+                        typeId ??= otherId;
                     continue;
-                case LinkMeaning.HasTag when fromActive:
-                    tagIds.Add(otherId);
+                case LinkMeaning.HasTag:
+                    // A tag link runs from the tag to the tagged thought.
+                    if (TagLinkEnds(link).Thought == thoughtId)
+                        tagIds.Add(otherId);
                     continue;
                 case LinkMeaning.System:
                     continue;

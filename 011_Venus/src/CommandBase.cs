@@ -15,7 +15,7 @@ namespace Venus;
 public abstract class CommandBase
 {
     /// <summary>
-    /// Command id per concrete type, filled by the types' static constructors.
+    /// Command id per concrete type, filled by the types' static constructors or their RegisterCommandAttribute.
     /// </summary>
     public static readonly ConcurrentDictionary<Type, string> Ids = new();
 
@@ -26,6 +26,7 @@ public abstract class CommandBase
     public static string GetId(Type type)
     {
         RuntimeHelpers.RunClassConstructor(type.TypeHandle);
+        RegisterCommandAttribute.Register(type);
         return Ids.TryGetValue(type, out var id) ? id : null;
     }
 

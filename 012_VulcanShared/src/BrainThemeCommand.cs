@@ -4,7 +4,6 @@ using VulcanShared.Pages;
 
 namespace VulcanShared
 {
-	[Command(Constants.CmdBrainTheme)]
 	public class BrainThemeCommand : VulcanCommandBase
 	{
 		static BrainThemeCommand()

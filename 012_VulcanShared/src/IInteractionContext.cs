@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using Keza.Model;
-using Keza.TextRecognizer;
 using Keza.View;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Maui.Storage;
@@ -20,6 +19,7 @@ using VulcanShared.Model;
 using VulcanShared.Pages;
 using VulcanShared.Pages.BrainView;
 
+using Keza;
 /// <summary>
 /// State and actions of the main brain view, shared with the controls inside it.
 /// </summary>

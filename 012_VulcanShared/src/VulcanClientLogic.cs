@@ -10,7 +10,6 @@ using WelreLio.Core;
 using WelreLio.Core.Data;
 using WelreLio.Core.DataExchange;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.ModificationLog;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Response;
 using WelreLio.Sys;

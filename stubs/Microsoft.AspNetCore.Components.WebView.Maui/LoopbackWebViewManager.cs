@@ -179,8 +179,11 @@ window.external={sendMessage:function(m){if(ws.readyState===1)ws.send(m);else q.
 
         protected override void NavigateCore(Uri absoluteUri)
         {
-            if (_view.OnUrlLoading(absoluteUri, Address) == UrlLoadingStrategy.OpenInWebView)
+            var strategy = _view.OnUrlLoading(absoluteUri, Address);
+            if (strategy == UrlLoadingStrategy.OpenInWebView)
                 _outgoing?.Writer.TryWrite("__nav:" + absoluteUri);
+            else if (strategy == UrlLoadingStrategy.OpenExternally)
+                _ = Microsoft.Maui.ApplicationModel.Launcher.Default.OpenAsync(absoluteUri);
         }
 
         protected override async ValueTask DisposeAsyncCore()

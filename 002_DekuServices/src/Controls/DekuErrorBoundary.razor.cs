@@ -53,7 +53,7 @@ public class DekuErrorBoundary : ErrorBoundaryBase
             return;
         }
 
-        DekuUtilities.HandleUnhandledException(nameof(DekuErrorBoundary), exception);
+        DekuUtilities.HandleUnhandledException(nameof(DekuErrorBoundary), exception, false);
         // The exception reaches the error page through a static member of ErrorPage, not through
         // the /error URL.
         ErrorPage.LastException = exception;

@@ -5,7 +5,6 @@ using System;
 using System.Threading.Tasks;
 using Venus;
 using Venus.Controls;
-using VulcanShared.BrainApi.BrainBoxes;
 using VulcanShared.Commands;
 using VulcanShared.Controls;
 using VulcanShared.Pages;

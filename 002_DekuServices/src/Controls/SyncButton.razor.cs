@@ -1,6 +1,5 @@
 using System.Linq;
 using Deku.Services.Commands.Brain;
-using Deku.Services.Commands.Kanban.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;

@@ -889,7 +889,7 @@ namespace WelreLio.Client.Sync
             // Removing the token source lets a later run of the same job start with a fresh,
             // uncancelled token.
             _cancellationTokens.Remove(job.Id, out _);
-            SyncEnded?.Invoke(this, new SyncJobStartingOrEndingEventArgs(job) { IsCancellation = true });
+            SyncEnded?.Invoke(this, new SyncJobStartingOrEndingEventArgs(job) { IsCancelled = true });
         }
 
         private async Task FailJobAsync(ClientSyncJob job, string logErrorMessage, string userErrorMessage, Exception ex, bool shouldIncreaseConsecutiveErrorCount)

@@ -329,11 +329,11 @@ namespace WelreLio.Client.Timeline
                     var thought = (await brainContext.GetThoughtAsync(calendarEvent.SourceId.Value)).Thought;
                     // Events linked to hidden private thoughts, or to forgotten thoughts when
                     // those are excluded, are skipped entirely.
-                    if (thought != null && ((thought.ACType == Thought.AccessControlType.Private && brainContext.ShouldHidePrivateThoughts) || (thought.ForgottenDateTime.HasValue && !brainContext.IncludeForgottenThoughts)))
+                    if (thought != null && ((thought.IsPrivate && brainContext.ShouldHidePrivateThoughts) || (thought.ForgottenDateTime.HasValue && !brainContext.IncludeForgottenThoughts)))
                     {
                         continue;
                     }
-                    attachmentSourceInfo = new AttachmentSourceInfo(calendarEvent.SourceId.Value, calendarEvent.SourceType);
+                    attachmentSourceInfo = new AttachmentSourceInfo(calendarEvent.SourceId.Value, (Attachment.EntityType)calendarEvent.SourceType, LayoutType.Unknown);
                 }
 
                 var ev = new Event(calendarEvent.Id, calendarEvent.Summary, calendarEvent.Description, calendarEvent.LocalStartDateTime, calendarEvent.LocalEndDateTime, attachmentSourceInfo, calendarEvent.IsAllDay, calendarEvent.Color, calendarEvent.IsDismissed);

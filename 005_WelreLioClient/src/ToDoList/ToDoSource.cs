@@ -55,7 +55,7 @@ public class ToDoSource
 		var src = (await brainContext.GetThoughtAsync(id)).Thought;
 		if (src != null && !src.ForgottenDateTime.HasValue)
 		{
-			string? notes = (await brainContext.GetMarkdownForNotesAsync(src.Id, Attachment.EntityType.Thought)).notes;
+			string? notes = (await brainContext.GetMarkdownForNotesAsync(src.Id, Attachment.EntityType.Thought)).markdown;
 			if (!string.IsNullOrEmpty(notes))
 			{
 				// Cheap substring check that skips building a Document when neither marker occurs
@@ -81,7 +81,7 @@ public class ToDoSource
 
 	private static async Task<(string markdownText, int pendingCount, int doneCount)> GetSummaryForSourceAsync(BrainContext brainContext, IAttachmentSource src, List<LineInfo> lineInfos)
 	{
-		(string notes, _) = await brainContext.GetMarkdownForNotesAsync(src.Id, (src is Thought) ? Attachment.EntityType.Thought : Attachment.EntityType.Link);
+		(string notes, _, _) = await brainContext.GetMarkdownForNotesAsync(src.Id, (src is Thought) ? Attachment.EntityType.Thought : Attachment.EntityType.Link);
 		return await Task.FromResult(GetSummaryForSourceWithNotes(brainContext, src, notes, lineInfos));
 	}
 
@@ -149,7 +149,7 @@ public class ToDoSource
 			if (foundingAllExistingLines)
 			{
 				string line = lines[i];
-				int separatorIndex = sb.IndexOf(line, startingIndex);
+				int separatorIndex = sb.ToString().IndexOf(line, startingIndex, StringComparison.Ordinal);
 				if (separatorIndex != -1)
 				{
 					char nextLineSeparatorChar = '\0';

@@ -13,11 +13,8 @@ public sealed class ServerBrainAccessEntry : CoreBrainAccessEntry
     {
     }
 
-    public ServerBrainAccessEntry(Guid brainId, Guid accessorId, AccessType accessType)
+    public ServerBrainAccessEntry(Guid brainId, Guid accessorId, AccessType accessType) : base(brainId, accessorId, accessType)
     {
-        BrainId = brainId;
-        AccessorId = accessorId;
-        AccessType = accessType;
     }
 
     public static void BuildModel(bool isSqlite, ModelBuilder modelBuilder)

@@ -152,7 +152,7 @@ namespace WelreLio.Cloud.Core.Data
         {
             await using (ServerDataConnection conn = serverDataConnectionManager.GetConnection("GetBrainAccessAsync"))
             {
-                if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userIdToFindOrganizationFrom, AccessType.Read,
+                if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userIdToFindOrganizationFrom, AccessType.Reader,
                     brainId))
                 {
                     return Response<BrainAccessResponse>.CreateUnauthorizedError();
@@ -162,7 +162,7 @@ namespace WelreLio.Cloud.Core.Data
             BrainAccessResponse response = await _serverLogicHelper.GetBrainAccessAsync(brainId, userIdToFindOrganizationFrom, appVersion);
             if (response.IsSuccess())
             {
-                string shortUrl = await shortUrlManager.GetShortUrlAsync(brainId, userIdToFindOrganizationFrom, null);
+                string shortUrl = await shortUrlManager.GetShortUrlAsync(brainId, userIdToFindOrganizationFrom, null, default);
                 response.PublicUrl = shortUrl;
             }
 
@@ -218,13 +218,13 @@ namespace WelreLio.Cloud.Core.Data
                     return Response<BasicResponse>.CreateError("Brain not found");
                 }
 
-                if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Owner, brainId))
+                if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Admin, brainId))
                 {
                     return Response<BasicResponse>.CreateUnauthorizedError();
                 }
             }
 
-            Extensions.EnableExceptionLogging(
+            WelreLio.Sys.Extensions.EnableExceptionLogging(
                 Task.Run(async () =>
                 {
                     try
@@ -269,7 +269,7 @@ namespace WelreLio.Cloud.Core.Data
         {
             await using (ServerDataConnection conn = serverDataConnectionManager.GetConnection("UpdateBrainAccessEntriesAsync"))
             {
-                if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Owner, brainId))
+                if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Admin, brainId))
                 {
                     return Response<BasicResponse>.CreateUnauthorizedError();
                 }
@@ -318,7 +318,7 @@ namespace WelreLio.Cloud.Core.Data
                 }
 
                 List<ServerBrain> brainsFound = await conn.GetManyAsync<ServerBrain>(brainIds);
-                availableBrains = brainsFound.Where(b => b.BrainState == BrainState.InUse).ToList();
+                availableBrains = brainsFound.Where(b => b.BrainState == BrainState.Available).ToList();
             }
 
             if (availableBrains.Count > 0)
@@ -327,7 +327,7 @@ namespace WelreLio.Cloud.Core.Data
 
                 AccessContext accessContext = new AccessContext(userId, userId.ToString(), brainIdList[0],
                     brainIdList[0].ToString(),
-                    AccessType.Owner);
+                    AccessType.Admin, true);
                 BrainDataConnection brainDataConnection = brainDataConnectionManager.GetConnection(accessContext, "GetBrainsListAsync");
                 List<BrainSetting> allBrainSettings;
                 await using (brainDataConnection)
@@ -394,14 +394,14 @@ namespace WelreLio.Cloud.Core.Data
                         return GenericResponse<List<Guid>>.CreateSuccess(new List<Guid>());
                     }
 
-                    if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Read, brainId))
+                    if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Reader, brainId))
                     {
                         return Response<GenericResponse<List<Guid>>>.CreateUnauthorizedError();
                     }
                 }
             }
 
-            AccessContext accessContext = new AccessContext(userId, "", brainId, "", AccessType.Owner);
+            AccessContext accessContext = new AccessContext(userId, "", brainId, "", AccessType.Admin, true);
             BrainDataConnection conn2 =
                 brainDataConnectionManager.GetConnection(accessContext, "GetSyncPointIdsAsync");
             await using (conn2)
@@ -475,13 +475,13 @@ namespace WelreLio.Cloud.Core.Data
         {
             await using (ServerDataConnection conn = serverDataConnectionManager.GetConnection("GetBrainThumbnailAsync"))
             {
-                if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Read, brainId))
+                if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Reader, brainId))
                 {
                     return Response<BlobReadResponse>.CreateUnauthorizedError();
                 }
             }
 
-            AccessContext accessContext = new AccessContext(userId, "", brainId, "", AccessType.Read);
+            AccessContext accessContext = new AccessContext(userId, "", brainId, "", AccessType.Reader, true);
 
             return await GetBrainThumbnailAsync(accessContext);
         }
@@ -536,7 +536,7 @@ namespace WelreLio.Cloud.Core.Data
                     }
                 }
 
-                bool brainHasChanges = await syncLogic.GetHasChangesAsync(new AccessContext(userId, "", brainId, "", AccessType.Owner), entityQuery);
+                bool brainHasChanges = await syncLogic.GetHasChangesAsync(new AccessContext(userId, "", brainId, "", AccessType.Admin, true), entityQuery);
                 return GenericResponse<PreSyncStatus>.CreateSuccess(new() { HasChanges = brainHasChanges });
             }
         }
@@ -600,7 +600,7 @@ namespace WelreLio.Cloud.Core.Data
                     return Response<BasicResponse>.CreateError("Brain not found");
                 }
 
-                doesUserHaveBrainAccess = await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Owner, brainId);
+                doesUserHaveBrainAccess = await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Admin, brainId);
             }
 
             if (!doesUserHaveBrainAccess)
@@ -652,7 +652,7 @@ namespace WelreLio.Cloud.Core.Data
 
             await using (ServerDataConnection conn = serverDataConnectionManager.GetConnection("DisassociateGoogleCalendarAsync"))
             {
-                if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Owner, brainId))
+                if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Admin, brainId))
                 {
                     return Response<BasicResponse>.CreateUnauthorizedError();
                 }
@@ -670,14 +670,14 @@ namespace WelreLio.Cloud.Core.Data
             {
                 await using (ServerDataConnection conn = serverDataConnectionManager.GetConnection("GetAttachmentFileModificationDateTimeAsync"))
                 {
-                    if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Read, brainId))
+                    if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Reader, brainId))
                     {
                         return Response<GenericResponse<DateTime>>.CreateUnauthorizedError();
                     }
                 }
             }
 
-            AccessContext accessContext = new AccessContext(userId, "", brainId, "", AccessType.Owner);
+            AccessContext accessContext = new AccessContext(userId, "", brainId, "", AccessType.Admin, true);
             BrainDataConnection conn2 = brainDataConnectionManager.GetConnection(accessContext, "GetAttachmentFileModificationDateTimeAsync");
             await using (conn2)
             {
@@ -704,14 +704,14 @@ namespace WelreLio.Cloud.Core.Data
             {
                 await using (ServerDataConnection conn = serverDataConnectionManager.GetConnection("GetAttachmentFileAsync"))
                 {
-                    if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Read, brainId))
+                    if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Reader, brainId))
                     {
                         return Response<BlobReadResponse>.CreateUnauthorizedError();
                     }
                 }
             }
 
-            AccessContext accessContext = new AccessContext(userId, "", brainId, "", AccessType.Read);
+            AccessContext accessContext = new AccessContext(userId, "", brainId, "", AccessType.Reader, true);
             BrainDataConnection conn2 = brainDataConnectionManager.GetConnection(accessContext, "GetAttachmentFileAsync");
             Attachment? attachment;
             await using (conn2)
@@ -728,7 +728,7 @@ namespace WelreLio.Cloud.Core.Data
             {
                 await using (ServerDataConnection accessConn = serverDataConnectionManager.GetConnection("GetMissingFileAttachmentsAsync"))
                 {
-                    if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(accessConn, userId, AccessType.Read, brainId))
+                    if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(accessConn, userId, AccessType.Reader, brainId))
                     {
                         return Response<GenericResponse<HashSet<Guid>>>.CreateUnauthorizedError();
                     }
@@ -736,7 +736,7 @@ namespace WelreLio.Cloud.Core.Data
             }
 
             HashSet<Guid> results = new HashSet<Guid>();
-            AccessContext accessContext = new AccessContext(userId, "", brainId, "", AccessType.Read);
+            AccessContext accessContext = new AccessContext(userId, "", brainId, "", AccessType.Reader, true);
             BrainDataConnection conn = brainDataConnectionManager.GetConnection(accessContext, "GetMissingFileAttachmentsAsync");
             List<Attachment> attachments;
             await using (conn)
@@ -880,7 +880,7 @@ namespace WelreLio.Cloud.Core.Data
                 return Response<GenericResponse<bool>>.CreateUnauthorizedError();
             }
 
-            if (osType != OsType.IOS)
+            if (osType != OsType.Ios)
             {
                 throw new NotImplementedException("Android purchase handling is not implemented yet.");
             }
@@ -909,7 +909,7 @@ namespace WelreLio.Cloud.Core.Data
                 return Response<GenericResponse<bool>>.CreateUnauthorizedError();
             }
 
-            if (osType != OsType.IOS)
+            if (osType != OsType.Ios)
             {
                 throw new NotImplementedException("Android purchase handling is not implemented yet.");
             }
@@ -1004,7 +1004,7 @@ namespace WelreLio.Cloud.Core.Data
 
                 logger.Info(LogMessage.Create($"event=iap.salesApi.success userId={ownerId} purchaseCount={ownerPurchases.Count} durationMs={stopwatch.ElapsedMilliseconds}"));
 
-                Extensions.EnableExceptionLogging(
+                WelreLio.Sys.Extensions.EnableExceptionLogging(
                     eventBus.FireSalesDbChangedAsync(new SalesDbChangedEventArgs(ownerId)),
                     "ServerLogic.HandleThirdPartyPurchases");
             }

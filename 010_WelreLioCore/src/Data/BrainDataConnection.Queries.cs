@@ -34,6 +34,12 @@ public sealed partial class BrainDataConnection
     public Task<List<Link>> GetLinksAsync(Guid thoughtId) =>
         ctx.Set<Link>().Where(l => l.ThoughtIdA == thoughtId || l.ThoughtIdB == thoughtId).ToListAsync();
 
+    /// <summary>
+    /// The link from the first thought to the second (in that direction), or null.
+    /// </summary>
+    public Task<Link?> GetLinkBetweenThoughtsAsync(Guid thoughtIdA, Guid thoughtIdB) =>
+        ctx.Set<Link>().FirstOrDefaultAsync(l => l.ThoughtIdA == thoughtIdA && l.ThoughtIdB == thoughtIdB);
+
     public Task<List<Link>> GetLinksByMeaningAsync(LinkMeaning meaning) => ctx.Set<Link>().Where(l => l.Meaning == meaning).ToListAsync();
 
     /// <summary>

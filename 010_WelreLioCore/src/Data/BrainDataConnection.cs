@@ -122,7 +122,19 @@ public sealed partial class BrainDataConnection : IDataConnection, IDisposable, 
             ctx.SaveChanges();
     }
 
+    /// <summary>
+    /// As <see cref="UpdateSyncable{T}(T, bool, bool)"/>; change events are raised by the
+    /// transaction's evictor, not here, so the entity is always marked for sync.
+    /// </summary>
+    public void UpdateSyncable<T>(T entity, bool raiseEvents) where T : SyncEntityBase => UpdateSyncable(entity, true, false);
+
     public void Delete<T>(T entity) where T : SyncEntityBase => ctx.Remove(entity);
+
+    /// <summary>
+    /// An entity added in this unit of work and not yet written, or null.
+    /// </summary>
+    public T? GetAdded<T>(Guid entityId) where T : SyncEntityBase =>
+        ctx.ChangeTracker.Entries<T>().FirstOrDefault(e => e.State == EntityState.Added && e.Entity.Id == entityId)?.Entity;
 
     public async Task DeleteAsync<T>(IEnumerable<Guid> entityIds) where T : SyncEntityBase
     {

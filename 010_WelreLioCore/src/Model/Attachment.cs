@@ -64,7 +64,7 @@ public class Attachment : SyncEntityBase, IEquatable<Attachment>
 
     [Column("Name")]
     [DataMember(Name = "Name")]
-    public string Name { get; set; }
+    public string? Name { get; set; }
 
     /// <summary>
     /// The sort order among attachments
@@ -101,7 +101,7 @@ public class Attachment : SyncEntityBase, IEquatable<Attachment>
     [Index]
     [Column("Location")]
     [DataMember(Name = "Location")]
-    public string Location { get; set; } // depends on type of attachment
+    public string? Location { get; set; } // depends on type of attachment
 
     [NotMapped]
     [DataMember(Name = "VideoHtml")]
@@ -118,7 +118,7 @@ public class Attachment : SyncEntityBase, IEquatable<Attachment>
 
     [Column("Format")]
     [DataMember(Name = "Format")]
-    public string Format { get; set; } // depends on type of attachment
+    public string? Format { get; set; } // depends on type of attachment
 
     [Column("IsIcon")]
     [DataMember(Name = "IsIcon")]

@@ -15,7 +15,7 @@ public class BrainSetting : SyncEntityBase
 {
     [DataMember(Name = "Value")]
     [Column("Value")]
-    public string Value { get; set; }
+    public string? Value { get; set; }
 
     public static Guid GetId(Guid brainId, BrainSettingKey key) => GuidUtility.Create(brainId, key.AsInt().ToString());
 

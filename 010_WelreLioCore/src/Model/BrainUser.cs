@@ -22,19 +22,19 @@ public class BrainUser : SyncEntityBase
 
     [DataMember(Name = "EmailAddress")]
     [Column("EmailAddress")]
-    public string EmailAddress { get; set; }
+    public string? EmailAddress { get; set; }
 
     [DataMember(Name = "Username")]
     [Column("Username")]
-    public string Username { get; set; }
+    public string? Username { get; set; }
 
     [DataMember(Name = "FirstName")]
     [Column("FirstName")]
-    public string FirstName { get; set; }
+    public string? FirstName { get; set; }
 
     [DataMember(Name = "LastName")]
     [Column("LastName")]
-    public string LastName { get; set; }
+    public string? LastName { get; set; }
 
     [NotMapped]
     public Guid? ProfilePictureBlobId { get; set; }

@@ -176,7 +176,7 @@ public class CalendarEvent : SyncEntityBase, ISearchableEntity
 
 	[Column("Description")]
 	[DataMember(Name = "Description")]
-	public string Description { get; set; } = "";
+	public string? Description { get; set; } = "";
 
 	[Index]
 	[Column("StartDateTime")]
@@ -198,7 +198,7 @@ public class CalendarEvent : SyncEntityBase, ISearchableEntity
 
 	[Column("Location")]
 	[DataMember(Name = "Location")]
-	public string Location { get; set; }
+	public string? Location { get; set; }
 
 	[Index]
 	[Column("SourceId")]

@@ -604,6 +604,11 @@ public enum CalendarWeekStart : int {
 /// </summary>
 public enum DropOperation : int {
 
+    /// <summary>
+    /// No drop operation.
+    /// </summary>
+    None = 0,
+
     Copy = 1,
 
     Move = 2,

@@ -14,7 +14,7 @@ public class FieldDefinition : SyncEntityBase
 {
     [DataMember(Name = "Name")]
     [Column("Name")]
-    public string Name { get; set; }
+    public string? Name { get; set; }
 
     [DataMember(Name = "DataType")]
     [Column("DataType")]

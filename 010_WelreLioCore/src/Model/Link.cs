@@ -157,7 +157,7 @@ public class Link : SyncEntityBase, IKeyedItem<Guid>, IAttachmentSource, ITypedE
     [Index(IsNoCase = true)]
     [Column("Name")]
     [DataMember(Name = "Name")]
-    public string Name { get; set; }
+    public string? Name { get; set; }
 
     [Column("Color")]
     [DataMember(Name = "Color")]

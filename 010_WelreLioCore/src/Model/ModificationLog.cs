@@ -229,12 +229,12 @@ public class ModificationLog : SyncEntityBase
 	// Old value, can be null. Used by setting, name, color, label
 	[Column ("OldValue")]
 	[DataMember (Name = "OldValue")]
-	public string OldValue { get; set; }
+	public string? OldValue { get; set; }
 
 	// New value, can be null. Used by setting, name, color, label
 	[Column ("NewValue")]
 	[DataMember (Name = "NewValue")]
-	public string NewValue { get; set; }
+	public string? NewValue { get; set; }
 
 	/// <summary>
 	/// Display forms of the stored values; OldValue and NewValue themselves stay as stored.

@@ -164,7 +164,7 @@ public class Thought : SyncEntityBase, IKeyedItem<Guid>, IAttachmentSource, ITyp
     [DataMember(Name = "Name")]
     [Index(IsNoCase = true)]
     [Column("Name")]
-    public string Name { get; set; }
+    public string? Name { get; set; }
 
     /// <summary>
     /// Database computed column holding the first 450 characters of <see cref="Name"/>,
@@ -233,7 +233,7 @@ public class Thought : SyncEntityBase, IKeyedItem<Guid>, IAttachmentSource, ITyp
     [DataMember(Name = "Label")]
     [Index(IsNoCase = true)]
     [Column("Label")]
-    public string Label { get; set; }
+    public string? Label { get; set; }
 
     /// <summary>
     /// The color is stored as a packed ARGB int; null means no color is set.
@@ -307,7 +307,7 @@ public class Thought : SyncEntityBase, IKeyedItem<Guid>, IAttachmentSource, ITyp
 
     [DataMember(Name = "ThoughtIconInfo")]
     [Column("ThoughtIconInfo")]
-    public string ThoughtIconInfoRaw
+    public string? ThoughtIconInfoRaw
     {
         get
         {

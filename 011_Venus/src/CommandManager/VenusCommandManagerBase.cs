@@ -162,6 +162,7 @@ namespace Venus.CommandManager
                 // Forces each type's static constructor to run now instead of on first use. The
                 // runtime runs it at most once, so repeat calls do nothing more.
                 RuntimeHelpers.RunClassConstructor(commandType.TypeHandle);
+                RegisterCommandAttribute.Register(commandType);
             }
         }
 

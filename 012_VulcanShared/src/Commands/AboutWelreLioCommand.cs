@@ -16,6 +16,7 @@ using WelreLio.Sys.Logging;
 using Venus;
 using Venus.Model;
 using Plugin.StoreReview;
+using VulcanShared.Pages;
 using ICircuitMessageBus = VulcanShared.Services.ICircuitMessageBus;
 using CircuitMessageSource = VulcanShared.Services.CircuitMessageSource;
 using ICircuitContext = VulcanShared.Services.ICircuitContext;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading.Tasks;
 using WelreLio.Client;
 using WelreLio.Core.Model;
-using WelreLio.Sys.Extensions;
 using WelreLio.Sys.Logging;
 using Venus.CommandManager;
 using VulcanShared.Pages;

@@ -1,5 +1,4 @@
 using VulcanShared.Pages;
-using VulcanShared.Resources;
 using System;
 using System.Threading.Tasks;
 using WelreLio.Core;

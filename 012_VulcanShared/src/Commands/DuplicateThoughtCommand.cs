@@ -1,5 +1,4 @@
 using VulcanShared.Pages;
-using VulcanShared.Resources;
 using VulcanShared.Services;
 using System;
 using System.Collections.Generic;

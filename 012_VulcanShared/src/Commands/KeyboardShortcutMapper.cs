@@ -1,5 +1,4 @@
 using WelreLio.Core;
-using VulcanShared.Utilities;
 
 namespace VulcanShared.Commands;
 

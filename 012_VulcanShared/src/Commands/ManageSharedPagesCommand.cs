@@ -1,5 +1,4 @@
 using VulcanShared.Pages;
-using VulcanShared.Resources;
 
 namespace VulcanShared.Commands;
 

@@ -12,7 +12,6 @@ using WelreLio.Core.Model;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Response;
 using WelreLio.Client.Model;
-using VulcanShared.Pages.Windows;
 using WelreLio.Sys.Logging;
 
 namespace VulcanShared.Commands

@@ -18,6 +18,7 @@ using Venus.Model;
 using Microsoft.Maui.ApplicationModel.Communication;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Plugin.StoreReview;
+using VulcanShared.Pages;
 using ICircuitMessageBus = VulcanShared.Services.ICircuitMessageBus;
 using CircuitMessageSource = VulcanShared.Services.CircuitMessageSource;
 using ICircuitContext = VulcanShared.Services.ICircuitContext;

@@ -2,7 +2,6 @@ using Microsoft.Extensions.DependencyInjection;
 using WelreLio.Client;
 using WelreLio.Core;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.Attachment;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Response;
 using WelreLio.Sys;

@@ -3,7 +3,6 @@ using Microsoft.Extensions.Localization;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using VulcanShared.Pages;
-using VulcanShared.Reports;
 using Venus;
 using Venus.Model;
 

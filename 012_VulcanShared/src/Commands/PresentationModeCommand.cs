@@ -1,7 +1,6 @@
 using Venus;
 using WelreLio.Core;
 using VulcanShared.Pages;
-using VulcanShared.Reports;
 
 namespace VulcanShared.Commands
 {

@@ -5,7 +5,6 @@ using Venus;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using VulcanShared.Pages;
-using VulcanShared.Reports;
 
 namespace VulcanShared.Commands
 {

@@ -4,7 +4,6 @@ using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Sys.Logging;
 using VulcanShared.Pages;
-using VulcanShared.Reports;
 
 namespace VulcanShared.Commands
 {

@@ -19,6 +19,7 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.Communication;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Plugin.StoreReview;
+using VulcanShared.Pages;
 using ICircuitMessageBus = VulcanShared.Services.ICircuitMessageBus;
 using CircuitMessageSource = VulcanShared.Services.CircuitMessageSource;
 using ICircuitContext = VulcanShared.Services.ICircuitContext;

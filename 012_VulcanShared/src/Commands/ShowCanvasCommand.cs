@@ -2,7 +2,6 @@ using Venus;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using VulcanShared.Pages;
-using VulcanShared.Reports;
 
 namespace VulcanShared.Commands
 {

@@ -4,9 +4,7 @@ using WelreLio.Core;
 using WelreLio.Client;
 using WelreLio.Core.Model;
 using VulcanShared.Controls;
-using VulcanShared.Extensions;
 using VulcanShared.Controls.Dialogs;
-using WelreLio.Sys.Extensions;
 
 namespace VulcanShared.Commands {
     [RegisterCommand(typeof(ViewLayoutCommand), CommandId)]

@@ -1,7 +1,6 @@
 using WelreLio.Client;
 using WelreLio.Core;
 using WelreLio.Core.Model;
-using WelreLio.Sys.Extensions;
 using WelreLio.Sys.Logging;
 using Venus;
 using VulcanShared.Pages;

@@ -660,12 +660,12 @@ public class VulcanCommandManager : VenusCommandManagerBase<VulcanInteractionMan
         // Modifiers are always written in the order Cmd, Ctrl, Alt, Shift before the key, so the
         // same binding always produces the same string. For example, Cmd+Shift+Z gives
         // "Cmd+Shift+Z".
-        if (inputBinding.Modifiers.HasFlag(KeyboardKeyModifiers.Command))
+        if (inputBinding.Modifiers.HasFlag(KeyboardKeyModifiers.Cmd))
         {
             bindingString += "Cmd+";
         }
 
-        if (inputBinding.Modifiers.HasFlag(KeyboardKeyModifiers.Control))
+        if (inputBinding.Modifiers.HasFlag(KeyboardKeyModifiers.Ctrl))
         {
             bindingString += "Ctrl+";
         }
@@ -696,12 +696,12 @@ public class VulcanCommandManager : VenusCommandManagerBase<VulcanInteractionMan
         }
 
         var displayString = "";
-        if (keyboardBinding.Modifiers.HasFlag(KeyboardKeyModifiers.Command))
+        if (keyboardBinding.Modifiers.HasFlag(KeyboardKeyModifiers.Cmd))
         {
             displayString += KeyboardInputBinding.COMMAND_KEY_SYMBOL + KeyboardInputBinding.SEPARATOR;
         }
 
-        if (keyboardBinding.Modifiers.HasFlag(KeyboardKeyModifiers.Control))
+        if (keyboardBinding.Modifiers.HasFlag(KeyboardKeyModifiers.Ctrl))
         {
             displayString += KeyboardInputBinding.CONTROL_KEY_SYMBOL + KeyboardInputBinding.SEPARATOR;
         }
@@ -754,10 +754,10 @@ public class VulcanCommandManager : VenusCommandManagerBase<VulcanInteractionMan
                     switch (modifierString)
                     {
                         case "Cmd":
-                            inputBinding.Modifiers |= KeyboardKeyModifiers.Command;
+                            inputBinding.Modifiers |= KeyboardKeyModifiers.Cmd;
                             break;
                         case "Ctrl":
-                            inputBinding.Modifiers |= KeyboardKeyModifiers.Control;
+                            inputBinding.Modifiers |= KeyboardKeyModifiers.Ctrl;
                             break;
                         case "Alt":
                             inputBinding.Modifiers |= KeyboardKeyModifiers.Alt;
@@ -766,7 +766,7 @@ public class VulcanCommandManager : VenusCommandManagerBase<VulcanInteractionMan
                             inputBinding.Modifiers |= KeyboardKeyModifiers.Shift;
                             break;
                         case "Win":
-                            inputBinding.Modifiers |= KeyboardKeyModifiers.Super;
+                            inputBinding.Modifiers |= KeyboardKeyModifiers.Win;
                             break;
                     }
                 }

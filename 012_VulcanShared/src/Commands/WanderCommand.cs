@@ -5,7 +5,6 @@ using WelreLio.Client;
 using WelreLio.Core.Model;
 using VulcanShared.Pages;
 using Venus;
-using WelreLio.Sys.Extensions;
 using VulcanShared.Controls.Dialogs;
 
 namespace VulcanShared.Commands {

@@ -3,10 +3,7 @@ using VulcanShared.Pages;
 using WelreLio.Core;
 using WelreLio.Client;
 using WelreLio.Core.Model;
-using VulcanShared.Extensions;
 using VulcanShared.Controls.Dialogs;
-using WelreLio.Sys.Extensions;
-using VulcanShared.Events;
 
 namespace VulcanShared.Commands {
     [RegisterCommand(typeof(WindowLayoutMenuCommand), CommandId)]

@@ -7,16 +7,13 @@ using Venus.Controls.Menu;
 using Venus.Model;
 using WelreLio.Sys;
 using VulcanShared.Commands;
-using VulcanShared.Extensions;
 using VulcanShared.Models;
 using VulcanShared.Pages.BrainView;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using VulcanShared.Pages;
-using VulcanShared.Scripting;
 using VulcanShared.Services;
 using Venus.Controls;
-using VulcanShared.State;
 using WelreLio.Client;
 
 namespace VulcanShared.Controls;

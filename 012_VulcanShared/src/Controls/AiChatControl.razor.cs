@@ -5,7 +5,6 @@ using WelreLio.Client.AI;
 using WelreLio.Core.AI;
 using WelreLio.Core.AI.Models;
 using WelreLio.Sys.Logging;
-using VulcanShared.Controls.Sidebars;
 using VulcanShared.Services;
 using Venus;
 

@@ -14,7 +14,6 @@ using System.Web;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.DependencyInjection;
-using VulcanShared.Razor;
 using AttachmentDisplayType = VulcanShared.Model.AttachmentDisplayType;
 using Core = WelreLio.Core;
 

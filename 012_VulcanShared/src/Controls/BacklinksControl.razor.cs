@@ -10,7 +10,6 @@ using WelreLio.Client.Notes;
 using WelreLio.Core;
 using WelreLio.Core.DataExchange;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.Attachment;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
@@ -20,6 +19,7 @@ using VulcanShared.Control;
 using VulcanShared.Helpers;
 using VulcanShared.Model;
 using VulcanShared.Services;
+using Ixlerio.View;
 
 namespace VulcanShared.Controls
 {

@@ -12,7 +12,6 @@ using VulcanShared.GuidedExperience;
 using VulcanShared.Model;
 using VulcanShared.Pages;
 using VulcanShared.Pages.BrainView;
-using VulcanShared.Search;
 using Venus;
 
 namespace VulcanShared.Controls

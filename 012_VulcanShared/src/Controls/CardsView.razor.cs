@@ -19,7 +19,6 @@ using VulcanShared.Commands;
 using VulcanShared.Control;
 using VulcanShared.Model;
 using VulcanShared.Pages;
-using VulcanShared.Util;
 using Venus;
 using Venus.Controls;
 using Venus.Controls.Menu;
@@ -107,7 +106,7 @@ namespace VulcanShared.Controls
         /// <summary>
         /// The content-area theme from the cascading context.
         /// </summary>
-        private Keza.View.Theme ContentTheme => InteractionContext?.ContentAreaTheme;
+        private Ixlerio.View.Theme ContentTheme => InteractionContext?.ContentAreaTheme;
 
         /// <summary>
         /// Without an interaction context the view falls back to Basic detail and Modified

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using WelreLio.Client;
 using WelreLio.Core.Model;
 using WelreLio.Graphics;
-using VulcanShared.Utils;
 
 namespace VulcanShared.Controls;
 

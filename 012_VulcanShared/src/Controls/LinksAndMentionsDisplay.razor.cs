@@ -13,6 +13,7 @@ using VulcanShared.Model;
 using VulcanShared.Pages;
 using Microsoft.JSInterop;
 using VulcanShared.Controls.Menus;
+using Ixlerio.View;
 
 namespace VulcanShared.Controls;
 

@@ -18,6 +18,7 @@ using Venus.Controls;
 using VulcanShared.Helpers;
 using VulcanShared.Model;
 using VulcanShared;
+using Ixlerio.View;
 
 namespace VulcanShared.Controls
 {

@@ -7,6 +7,7 @@ using WelreLio.Core.Model;
 using WelreLio.Sys;
 using Keza.View;
 using Venus;
+using Ixlerio.View;
 
 namespace VulcanShared.Controls
 {

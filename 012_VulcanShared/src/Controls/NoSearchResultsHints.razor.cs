@@ -5,9 +5,6 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using WelreLio.Core.Model;
-using VulcanShared.AppState;
-using VulcanShared.Controls.Cards.Thoughts;
-using VulcanShared.DataTypes;
 using VulcanShared.Dialogs;
 
 namespace VulcanShared.Controls

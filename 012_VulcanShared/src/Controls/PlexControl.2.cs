@@ -1,5 +1,4 @@
 using WelreLio.Core.Model;
-using VulcanShared.Plex;
 using WelreLio.Sys.Logging;
 using Venus;
 using Venus.Model;

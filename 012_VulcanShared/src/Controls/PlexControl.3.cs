@@ -9,7 +9,6 @@ using WelreLio.Core.Response;
 using WelreLio.Client;
 using Venus;
 using Venus.Model;
-using VulcanShared.Controls.Panel;
 using WelreLio.Sys.Logging;
 
 namespace VulcanShared.Controls

@@ -26,9 +26,7 @@ using WelreLio.Core.DataExchange;
 using System.Diagnostics;
 using System.Reflection;
 using WelreLio.Sys;
-using WelreLio.Sys.Extensions;
 using WelreLio.Sys.Logging;
-using VulcanShared.Controls.Search;
 
 namespace VulcanShared.Controls
 {

@@ -9,7 +9,6 @@ using Microsoft.JSInterop;
 using SkiaSharp;
 using WelreLio.Client;
 using WelreLio.Core;
-using WelreLio.Core.BrainSettings;
 using WelreLio.Core.DataExchange;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;

@@ -7,7 +7,6 @@ using WelreLio.Search;
 using WelreLio.Sys;
 using Venus;
 using Venus.Model;
-using VulcanShared.Localization;
 using static VulcanShared.Controls.PlexControl;
 
 namespace VulcanShared.Controls;

@@ -6,7 +6,6 @@ using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Sys;
 using VulcanShared.Control;
-using VulcanShared.Utility;
 using Venus;
 using Venus.Model;
 

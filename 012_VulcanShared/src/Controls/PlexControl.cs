@@ -27,11 +27,7 @@ using VulcanShared.Control;
 using VulcanShared.Controls.Menus;
 using VulcanShared.Model;
 using VulcanShared.Services;
-using WelreLio.Core.BrainSettings;
-using VulcanShared.Controls.Windows;
 using Venus.Helpers;
-using VulcanShared.Extensions;
-using VulcanShared.Controls.Tabs;
 using System.Collections.Concurrent;
 using static WelreLio.Core.Model.PlexContextMenuCommand;
 

@@ -12,7 +12,6 @@ using Microsoft.JSInterop;
 using WelreLio.Client;
 using WelreLio.Client.ShadowPlex;
 using WelreLio.Core;
-using WelreLio.Core.BrainSettings;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Graphics;

@@ -1,3 +1,12 @@
+using Venus;
+using Venus.Controls;
+using Venus.Model;
+using VulcanShared.Pages.BrainView;
+using WelreLio.Core;
+using WelreLio.Core.Model;
+using WelreLio.Core.Model.Transient;
+using Microsoft.AspNetCore.Components;
+using Microsoft.JSInterop;
 namespace VulcanShared.Controls;
 
 public partial class PropertiesDisplay : VenusComponentBase

@@ -11,7 +11,6 @@ using VulcanShared.Controls.Menus;
 using WelreLio.Client;
 using WelreLio.Core;
 using WelreLio.Sys;
-using VulcanShared.Common;
 using System.Collections.Generic;
 using WelreLio.Cloud.Core;
 using System.Text.RegularExpressions;

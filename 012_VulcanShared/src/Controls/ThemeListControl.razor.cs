@@ -2,6 +2,7 @@ using Keza.View;
 using Microsoft.AspNetCore.Components;
 using WelreLio.Sys;
 using Venus;
+using Ixlerio.View;
 
 namespace VulcanShared.Controls;
 

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using System.Text;
 using Microsoft.AspNetCore.Components.Web;
 using Venus.Controls;
-using VulcanShared.Controls.MapControl;
 using System.Diagnostics.CodeAnalysis;
 using WelreLio.Client;
 using VulcanShared.Controls.Menus;

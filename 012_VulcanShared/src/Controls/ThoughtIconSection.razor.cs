@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.DependencyInjection;
 using VulcanShared.Commands;
-using VulcanShared.Common;
 using VulcanShared.Model;
 using VulcanShared.Pages;
 using VulcanShared.Pages.BrainView;

@@ -18,13 +18,13 @@ using VulcanShared.Control;
 using VulcanShared.Controls.Menus;
 using WelreLio.Core;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.Attachment;
 using WelreLio.Search;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 using MenuItem = Venus.Controls.Menu.MenuItem;
 using VulcanShared.Services;
 using VulcanShared.Model;
+using Ixlerio.View;
 
 namespace VulcanShared.Controls;
 

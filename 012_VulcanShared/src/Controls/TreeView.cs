@@ -50,7 +50,7 @@ public class TreeView : VenusComponentBase, IAsyncDisposable
 
 	private BrainContext? BrainContext => InteractionContext?.BrainContext;
 	private BrainSettings? BrainSettings => InteractionContext?.BrainSettings;
-	private Keza.View.Theme? ContentTheme => InteractionContext?.ContentAreaTheme;
+	private Ixlerio.View.Theme? ContentTheme => InteractionContext?.ContentAreaTheme;
 
 	#endregion
 

@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using WelreLio.Core;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.Attachment;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Response;
 using WelreLio.Sys;
@@ -57,7 +56,7 @@ public class UnlinkedMentionsControl : Venus.VenusComponentBase, IDisposable
 	}
 
 	[Parameter]
-	public Keza.View.Theme NoteTheme { get; set; }
+	public Ixlerio.View.Theme NoteTheme { get; set; }
 
 	[CascadingParameter]
 	public IInteractionContext InteractionContext { get; set; }

@@ -34,7 +34,7 @@ public class LinksAndMentionsHelper
         BrainContext brainContext,
         ILocalizer localizer,
         Func<Thought, string> getThoughtUrl,
-        SortMethod sortMethod = SortMethod.alphanumAfterNumeric)
+        SortMethod sortMethod = SortMethod.Name)
     {
         var relatedThoughtsText = new StringBuilder();
         var parents = graph.Parents.ToList();
@@ -141,7 +141,7 @@ public class LinksAndMentionsHelper
         ILocalizer localizer,
         Func<Thought, string> getThoughtUrl,
         bool hidePrivateBacklinksAndUnlinkedMentions = false,
-        SortMethod sortMethod = SortMethod.alphanumAfterNumeric,
+        SortMethod sortMethod = SortMethod.Name,
         IEnumerable<Guid>? additionalSourceThoughtIds = null)
     {
         // The short GUID is used both as the search text and in the per-line Contains check, so
@@ -262,9 +262,9 @@ public class LinksAndMentionsHelper
         Func<Thought, string> getThoughtUrl,
         bool hidePrivateBacklinksAndUnlinkedMentions = false,
         bool contextSensitiveNames = false,
-        SortMethod sortMethod = SortMethod.alphanumAfterNumeric,
+        SortMethod sortMethod = SortMethod.Name,
         List<MentionSourceLocation>? mentionLocations = null,
-        NotesMentionedThoughtNamesPreferences mentionsPref = NotesMentionedThoughtNamesPreferences.Wholeword)
+        NotesMentionedThoughtNamesPreferences mentionsPref = NotesMentionedThoughtNamesPreferences.FullMatches)
     {
         var mentionsText = new StringBuilder();
         var currentLine = 0;

@@ -4,7 +4,6 @@ using WelreLio.Core.Model;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Search;
 using WelreLio.Sys;
-using VulcanShared.Controls.Menus;
 
 namespace VulcanShared.Model;
 

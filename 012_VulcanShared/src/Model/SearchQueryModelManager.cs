@@ -1,6 +1,4 @@
 using System.Text;
-using VulcanShared.Controls.Menus;
-using VulcanShared.Controls.SearchInput;
 using WelreLio.Search;
 using WelreLio.Core.Model;
 

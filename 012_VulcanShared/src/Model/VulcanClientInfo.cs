@@ -1365,9 +1365,9 @@ public class VulcanClientInfo : ClientInfo
         // AddHardcodedBinding only adds a missing pair, so running this on every load never
         // duplicates the tab bindings.
         AddHardcodedBinding(systemDefaults, "MainMenu.File.NextTab",
-            new KeyboardInputBinding(KeyboardKeyModifiers.Control, tabKey));
+            new KeyboardInputBinding(KeyboardKeyModifiers.Ctrl, tabKey));
         AddHardcodedBinding(systemDefaults, "MainMenu.File.PreviousTab",
-            new KeyboardInputBinding(KeyboardKeyModifiers.Control | KeyboardKeyModifiers.Shift, tabKey));
+            new KeyboardInputBinding(KeyboardKeyModifiers.Ctrl | KeyboardKeyModifiers.Shift, tabKey));
 
         foreach (var (systemCommand, systemBindings) in systemDefaults)
         {

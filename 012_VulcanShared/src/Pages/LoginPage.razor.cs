@@ -15,6 +15,7 @@ using VulcanShared.Commands;
 using Controls;   // LoginControl
 using Microsoft.Extensions.Primitives;
 
+using VulcanShared.Model;
 public partial class LoginPage: VenusComponentBase, IAsyncDisposable
 {
     private static readonly ILogger logger = LogManager.GetLogger(typeof(LoginPage).FullName);

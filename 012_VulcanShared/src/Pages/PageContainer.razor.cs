@@ -1146,13 +1146,13 @@ public class PageContainer : VenusComponentBase, IDisposable
 		BrainPageLocator.Current?.ActiveBrainDialogs?.ShowThemeEditorForNewTheme();
     }
 
-	public void ShowThemeEditorForCustomizeTheme(Keza.View.Theme theme)
+	public void ShowThemeEditorForCustomizeTheme(Ixlerio.View.Theme theme)
     {
 		_settingsDialog.Hide();
 		BrainPageLocator.Current?.ActiveBrainDialogs?.ShowThemeEditorForCustomizeTheme(theme);
 	}
 
-	public void ShowThemeEditorForEditTheme(Keza.View.Theme theme)
+	public void ShowThemeEditorForEditTheme(Ixlerio.View.Theme theme)
 	{
 		_settingsDialog.Hide();
         BrainPageLocator.Current?.ActiveBrainDialogs?.ShowThemeEditorForEditTheme(theme);

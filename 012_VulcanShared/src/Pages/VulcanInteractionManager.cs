@@ -341,17 +341,17 @@ public class VulcanInteractionManager : InteractionManager
         
         // Modifier order is fixed as Command, Control, Option, Shift, each followed by the
         // separator, so Command+Shift+M renders as ⌘, separator, ⇧, separator, then the key.
-        if (keyboardBinding.Modifiers.HasFlag(KeyboardKeyModifiers.Command))
+        if (keyboardBinding.Modifiers.HasFlag(KeyboardKeyModifiers.Cmd))
         {
             shortcutDisplay += KeyboardInputBinding.COMMAND_KEY_SYMBOL + KeyboardInputBinding.SEPARATOR;
         }
 
-        if (keyboardBinding.Modifiers.HasFlag(KeyboardKeyModifiers.Control))
+        if (keyboardBinding.Modifiers.HasFlag(KeyboardKeyModifiers.Ctrl))
         {
             shortcutDisplay += KeyboardInputBinding.CONTROL_KEY_SYMBOL + KeyboardInputBinding.SEPARATOR;
         }
 
-        if (keyboardBinding.Modifiers.HasFlag(KeyboardKeyModifiers.Option))
+        if (keyboardBinding.Modifiers.HasFlag(KeyboardKeyModifiers.Alt))
         {
             shortcutDisplay += KeyboardInputBinding.OPTION_KEY_SYMBOL + KeyboardInputBinding.SEPARATOR;
         }

@@ -63,7 +63,7 @@ public static class AiScriptCodeSerializer
         {
             sb.Append("param ");
             // Any type other than Choice is written as "text".
-            sb.Append(param.Type == AiScriptParameterType.Choice ? "choice " : "text ");
+            sb.Append(param.Type == ScriptParameterType.Choice ? "choice " : "text ");
             sb.Append(param.Id);
 
             if (!string.IsNullOrEmpty(param.Label))
@@ -71,7 +71,7 @@ public static class AiScriptCodeSerializer
                 sb.Append(" label ").Append(Quote(param.Label!));
             }
 
-            if (param.Type == AiScriptParameterType.Choice)
+            if (param.Type == ScriptParameterType.Choice)
             {
                 sb.Append(" options [");
                 for (var i = 0; i < param.Options.Count; i++)

@@ -9,7 +9,6 @@ using WelreLio.Core.Response;
 using WelreLio.Client.Model.ActivityLogging;
 using WelreLio.Client.ShadowPlex;
 using WelreLio.Sys;
-using WelreLio.Sys.Extensions;
 using VulcanShared.Model;
 using static VulcanShared.Model.VulcanClientInfo;
 using VulcanShared.Services.ExternalAuth;

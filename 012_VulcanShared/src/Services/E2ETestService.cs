@@ -1,7 +1,6 @@
 using System.Text.Json;
 using WelreLio.Core;
 using WelreLio.Core.Model;
-using WelreLio.Core.Model.Attachment;
 using WelreLio.Search;
 using VulcanShared.Model;
 using VulcanShared.Services;

@@ -2,7 +2,6 @@ using System.Net;
 using WelreLio.Client;
 using WelreLio.Core.Model;
 using WelreLio.Core.Response;
-using VulcanShared.Tabs;
 
 namespace VulcanShared.Services;
 

@@ -3,7 +3,7 @@ using Android.Content;
 using Android.Webkit;
 using AndroidX.Core.View;
 using Microsoft.AspNetCore.Components.WebView.Maui;
-using Java.Interop;
+using WebView = Android.Webkit.WebView;
 
 namespace Deku.Platforms.Android;
 

@@ -14,6 +14,7 @@ using WelreLio.Sys.Logging;
 using Venus.Model;
 using VulcanShared.Services;
 using AWebView = Android.Webkit.WebView;
+using View = Android.Views.View;
 using JFile = Java.IO.File;
 
 namespace Deku.Platforms.Android;

@@ -11,8 +11,6 @@ using Android.Content;
 using Android.Content.PM;
 using Android.Content.Res;
 using Android.Provider;
-using Android.Widget;
-using AndroidX.Core.OS;
 using DekuCommon;
 using Deku.Services;
 using Deku.Services.Platform;
@@ -496,7 +494,7 @@ public class NativeHandlers : INativeHandlers
         var deviceId = Settings.Secure.GetString(global::Android.App.Application.Context.ContentResolver, Settings.Secure.AndroidId);
         var deviceName = $"{global::Android.OS.Build.Manufacturer} | {global::Android.OS.Build.Model}";
 
-        var platformInfo = BackendPlatformInfo.Create(deviceId, appVersion, EnvironmentType.PROD, OsType.Android, osVersion, global::Android.OS.Build.VERSION.Release, deviceName);
+        var platformInfo = BackendPlatformInfo.Create(deviceId, appVersion, EnvironmentType.DekuClient, OsType.Android, osVersion, global::Android.OS.Build.VERSION.Release, deviceName);
         return platformInfo;
     }
 

@@ -1,4 +1,3 @@
-using WelreLio.Core.Vulcan;
 using VulcanShared;
 using VulcanShared.Commands;
 using VulcanShared.Pages;

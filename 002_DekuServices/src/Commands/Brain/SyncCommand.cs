@@ -2,7 +2,6 @@ using WelreLio.Client;
 
 using WelreLio.Core;
 using WelreLio.Core.Model;
-using WelreLio.Core.Vulcan;
 using WelreLio.Sys.Logging;
 using Venus.Model;
 using VulcanShared;

@@ -12,7 +12,6 @@ using VulcanShared.Services;
 using Venus;
 using Venus.Controls.Dialogs;
 using Venus.Model;
-using VulcanShared.AppSettings;
 
 namespace Deku.Services.Controls.Dialogs
 {

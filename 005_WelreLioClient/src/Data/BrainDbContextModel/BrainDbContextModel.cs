@@ -75,9 +75,8 @@ namespace WelreLio.Client.Data.BrainDbContextModel
             TombstoneEntityType.CreateAnnotations(tombstone);
 
             AddAnnotation("ProductVersion", "8.0.6");
-            // Built last because the relational model reads the finished entity types and their
-            // annotations.
-            AddRuntimeAnnotation("Relational:RelationalModel", CreateRelationalModel());
+            // The generated CreateRelationalModel is not part of this source, so the relational
+            // model is not built here.
         }
     }
 }

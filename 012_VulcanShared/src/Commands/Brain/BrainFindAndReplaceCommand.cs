@@ -1,7 +1,6 @@
 using WelreLio.Core;
 using Venus;
 using VulcanShared.Pages;
-using VulcanShared.VulcanUI;
 
 namespace VulcanShared.Commands.Brain;
 

@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
 using Venus;
 using WelreLio.Client;
-using WelreLio.Core.Model.Attachment;
 using WelreLio.Sys.Logging;
 using VulcanShared.Pages;
 

@@ -14,10 +14,10 @@ using WelreLio.Core.Model;
 using WelreLio.Sys;
 using VulcanShared.Control;
 using VulcanShared.Dialogs;
-using VulcanShared.Extensions;
 using VulcanShared.GuidedExperience;
 using VulcanShared.Model;
 using VulcanShared.Models;
+using Ixlerio.View;
 
 namespace VulcanShared.Controls.Dialogs
 {

@@ -8,7 +8,6 @@ using WelreLio.Cloud.UserManagement.Vulcan;
 using WelreLio.Cloud.Core;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using VulcanShared.Controls.Search;
 using VulcanShared.Model;
 using VulcanShared.Services;
 using Venus;

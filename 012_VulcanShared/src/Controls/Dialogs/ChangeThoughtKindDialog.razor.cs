@@ -8,8 +8,6 @@ using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 using Venus.Controls.Dialogs;
 using VulcanShared.Controls;
-using VulcanShared.Enums;
-using VulcanShared.Gestures;
 
 namespace VulcanShared.Controls.Dialogs;
 

@@ -127,7 +127,7 @@ namespace VulcanShared.Controls.Dialogs
         private MarkupString _cssHeader; // CSS from theme (using Quill for WYSIWYG)
         private string _previewContent = "";
         private HashSet<string> _customFontFamilies; // Track unsupported font families found in theme
-        private Keza.View.Theme _theme;
+        private Ixlerio.View.Theme _theme;
         
         // Display for page size in PDF/Print mode
         private string _pageSizeDisplay => _pageSizeMap.FirstOrDefault(x => x.Value == _pageSize).Key ?? "Letter (8.5\" × 11\")";
@@ -158,7 +158,7 @@ namespace VulcanShared.Controls.Dialogs
         {
             if (InteractionContext?.ContentAreaTheme != null)
             {
-                _theme = Keza.View.Theme.FromJson(InteractionContext.ContentAreaTheme.GetJson());
+                _theme = Ixlerio.View.Theme.FromJson(InteractionContext.ContentAreaTheme.GetJson());
 
                 // Apply print-friendly colors when forcing white page
                 if (_forceWhitePage)

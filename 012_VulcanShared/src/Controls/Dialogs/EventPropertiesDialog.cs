@@ -10,9 +10,7 @@ using WelreLio.Sys;
 using WelreLio.Core;
 using VulcanShared.Pages.BrainView;
 using WelreLio.Sys.Logging;
-using WelreLio.Sys.Extensions;
 using WelreLio.Core.Model.Transient;
-using VulcanShared.Extensions;
 using VulcanShared.Model;
 
 namespace VulcanShared.Controls.Dialogs;

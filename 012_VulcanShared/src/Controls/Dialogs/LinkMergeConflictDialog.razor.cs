@@ -9,7 +9,6 @@ using WelreLio.Sys;
 using Venus.Controls;
 using Venus.Controls.Dialogs;
 using VulcanShared.Services;
-using VulcanShared.Extensions;
 
 namespace VulcanShared.Controls.Dialogs;
 

@@ -24,7 +24,7 @@ namespace VulcanShared.Controls.Dialogs
 	/// <summary>
 	/// A dialog that displays simple note content for a thought or link.
 	/// </summary>
-	public class NotesDialog : ComponentBase, IDisposable
+	public partial class NotesDialog : ComponentBase, IDisposable
 	{
 		private static readonly ILogger logger = LogManager.GetLogger("VulcanShared.Controls.Dialogs.NotesDialog");
 

@@ -11,7 +11,7 @@ using Models = WelreLio.Cloud.Core.Model;
 using Microsoft.JSInterop;
 using WelreLio.Core;
 using VulcanShared.Controls;
-using VulcanShared.Commands.ContentArea;
+using WelreLio.Sys;
 
 namespace VulcanShared.Controls.Dialogs
 {
@@ -29,7 +29,6 @@ namespace VulcanShared.Controls.Dialogs
 	/// <summary>
 	/// Dialog for viewing and editing notes attached to thoughts.
 	/// </summary>
-	[CommandDialog(Constants.CmdContentAreaNote, Constants.CommandView, typeof(IVulcanInteractionManager), typeof(ContentAreaContainer), null, Constants.TypeSuffixCommandDialog, Constants.CommandEditNoteTooltip, Constants.CommandEditNoteIcon)]
 	public partial class NotesDialog
 	{
 		[Inject]

@@ -20,7 +20,7 @@ using Keza.View;
 
 namespace VulcanShared.Controls.Dialogs;
 
-public class PropertiesDialog : ComponentBase, IDisposable
+public partial class PropertiesDialog : ComponentBase, IDisposable
 {
     private static readonly ILogger logger = LogManager.GetLogger("VulcanShared.Controls.Dialogs.PropertiesDialog");
 

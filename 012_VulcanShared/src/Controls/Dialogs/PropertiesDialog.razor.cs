@@ -9,7 +9,6 @@ using WelreLio.Sys.Logging;
 using Venus.Controls.Dialogs;
 using VulcanShared.Pages;
 using Services = Venus.Models.Services;
-using VulcanShared.Commands.ContentArea;
 using WelreLio.Cloud.Core.Model;
 using VulcanShared.Controls;
 using VulcanShared.Controls.PropertiesDisplay;
@@ -34,7 +33,6 @@ namespace VulcanShared.Controls.Dialogs
 	/// <summary>
 	/// Dialog for editing multiple properties of a thought at once.
 	/// </summary>
-	[CommandDialog(Constants.CmdContentAreaProperties, Constants.CommandTools, typeof(IVulcanInteractionManager), typeof(ContentAreaContainer), null, Constants.TypeSuffixCommandDialog, Constants.CommandShowPropertiesTooltip, Constants.CommandShowPropertiesIcon)]
 	public partial class PropertiesDialog
 	{
 		[Inject]

@@ -9,7 +9,6 @@ using WelreLio.Sys;
 using Venus;
 using Venus.Controls;
 using Venus.Controls.Dialogs;
-using VulcanShared.Controls.InlineEditors;
 using VulcanShared.Model;
 using WelreLio.Sys.Logging;
 using Microsoft.AspNetCore.Components.Rendering;

@@ -11,11 +11,9 @@ using WelreLio.Core.Model.Transient;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 using VulcanShared.Commands;
-using VulcanShared.Controls.Thoughts;
 using VulcanShared.Model;
 using VulcanShared.Pages;
 using VulcanShared.Services;
-using VulcanShared.System;
 using WelreLio.Search;
 
 namespace VulcanShared.Controls.Dialogs;

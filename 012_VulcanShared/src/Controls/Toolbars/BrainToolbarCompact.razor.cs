@@ -10,16 +10,12 @@ using Microsoft.JSInterop;
 using VulcanShared.Commands;
 using VulcanShared.Control;
 using VulcanShared.Dialogs;
-using VulcanShared.Dialogs.Brains;
-using VulcanShared.Dialogs.Entities;
 using VulcanShared.Model;
 using VulcanShared.Pages;
 using VulcanShared.Services;
 using WelreLio.Core;
 using static VulcanShared.Commands.VulcanCommand;
-using VulcanShared.Pages.WorkflowExecution;
 using Venus;
-using VulcanShared.Pages.AttachmentViewer;
 using WelreLio.Sys;
 
 #nullable enable

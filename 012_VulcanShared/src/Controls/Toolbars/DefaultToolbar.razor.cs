@@ -6,8 +6,6 @@ using VulcanShared.Dialogs;
 using WelreLio.Sys;
 using WelreLio.Core;
 using Venus;
-using VulcanShared.Dialogs.Brains;
-using VulcanShared.Dialogs.Entities;
 using WelreLio.Cloud.Core;
 using Plugin.StoreReview;
 using VulcanShared.Model;

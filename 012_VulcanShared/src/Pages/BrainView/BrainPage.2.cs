@@ -7,10 +7,10 @@ using System.Globalization;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Api;
 using WelreLio.Sys.Logging;
-using Venus.Controls.Splitter;
 using VulcanShared.Controls;
 using VulcanShared.Model;
 using static VulcanShared.Controls.VulcanGridControl;
+using Venus.Controls;
 
 namespace VulcanShared.Pages.BrainView;
 

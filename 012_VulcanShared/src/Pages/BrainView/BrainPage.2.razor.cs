@@ -14,7 +14,6 @@ using Venus;
 using Venus.Controls;
 using VulcanShared.Controls;
 using VulcanShared.Model;
-using VulcanShared.Utilities;
 using Attachment = WelreLio.Core.Model.Attachment;
 using Type = WelreLio.Core.Model.Type;
 

@@ -7,7 +7,6 @@ using WelreLio.Core.DataExchange;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Transient;
 using Keza.View;
-using Keza.TextRecognizer;
 using Keza.Model;
 using VulcanShared.Controls;
 using Venus;
@@ -24,6 +23,7 @@ using Microsoft.Maui.Controls;
 using SkiaSharp;
 using VulcanShared.Model;
 using VulcanShared.Services;
+using Keza;
 
 namespace VulcanShared.Pages.BrainView
 {

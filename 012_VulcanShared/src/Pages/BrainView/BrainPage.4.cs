@@ -24,7 +24,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using Venus;
-using VulcanShared.Components;
 using VulcanShared.Helpers;
 using VulcanShared.Services;
 

@@ -19,17 +19,13 @@ using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Response;
 using WelreLio.Search;
 using WelreLio.Sys;
-using WelreLio.Sys.Extensions;
 using TwoFactorAuthNet;
 using Venus;
 using Venus.Model;
 using VulcanShared.Model;
-using VulcanShared.Pages.BrainView.PartialViews.DialogsEx;
-using VulcanShared.Pages.BrainView.PartialViews.TopDrawersEx;
-using VulcanShared.Pages.Settings;
 using VulcanShared.Services;
-using VulcanShared.Services.Api;
 using static System.Net.Mime.MediaTypeNames;
+using WelreLio.Client;
 using HorizontalAlignment = Venus.Model.HorizontalAlignment;
 
 namespace VulcanShared.Pages.BrainView;

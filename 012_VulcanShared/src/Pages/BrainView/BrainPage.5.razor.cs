@@ -1,4 +1,6 @@
 using System.Globalization;
+using Venus;
+using WelreLio.Core.Model;
 namespace VulcanShared.Pages.BrainView;
 
 public partial class BrainPage : VenusComponentBase, IAsyncDisposable, WelreLio.Client.PageFunctions.IInteractionContext, WelreLio.Client.PageFunctions.IPageContext

@@ -17,7 +17,6 @@ using Venus;
 using VulcanShared.Middleware;
 using VulcanShared.Model;
 using VulcanShared.Services;
-using VulcanShared.Services.ViewState;
 using BrainProvider = VulcanShared.Model.BrainProvider;
 using TabState = VulcanShared.Model.TabState;
 

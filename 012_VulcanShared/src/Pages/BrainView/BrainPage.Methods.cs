@@ -2,6 +2,7 @@ using Keza.View;
 using Microsoft.AspNetCore.Components;
 using WelreLio.Client;
 using WelreLio.Sys;
+using WelreLio.Core.Model;
 
 namespace VulcanShared.Pages.BrainView;
 
@@ -212,7 +213,7 @@ public partial class BrainPage
         }
     }
 
-    public async Task ApplyBrainThemeAsync(Keza.View.Theme theme)
+    public async Task ApplyBrainThemeAsync(Ixlerio.View.Theme theme)
     {
         // System bars are updated before the null check, so a null theme is still passed to
         // SetSystemBarsAsync.

@@ -23,11 +23,9 @@ using Venus.Controls.Toolbar;
 using Venus.Model;
 using VulcanShared.Commands;
 using VulcanShared.Controls;
-using VulcanShared.Controls.Toolbar;
 using VulcanShared.Control;
 using VulcanShared.Model;
 using VulcanShared.Services;
-using VulcanShared.Services.AuthOperation;
 using Keza.View;
 
 namespace VulcanShared.Pages.BrainView

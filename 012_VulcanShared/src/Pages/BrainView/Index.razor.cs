@@ -13,8 +13,6 @@ using WelreLio.Core;
 using WelreLio.Core.DataExchange;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Api;
-using WelreLio.Core.Model.Link;
-using WelreLio.Core.Model.Thought;
 using WelreLio.Search;
 using WelreLio.Sys;
 using Venus;
@@ -22,7 +20,6 @@ using Venus.Controls;
 using VulcanShared.Controls;
 using VulcanShared.Controls.Dialogs;
 using VulcanShared.Controls.Toolbars;
-using VulcanShared.Interop;
 using VulcanShared.Model;
 using static WelreLio.Core.Model.Level.LevelInfo;
 

@@ -1,5 +1,4 @@
 using Android.OS;
-using Android.Text;
 using Deku;
 using Microsoft.Maui.ApplicationModel;
 using WelreLio.Client;

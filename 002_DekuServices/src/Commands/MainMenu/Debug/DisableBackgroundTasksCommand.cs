@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using WelreLio.Client.Search;
 using WelreLio.Client.Sync;
 using WelreLio.Core;
 using WelreLio.Search;

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
-using WelreLio.Core.Platform;
 using VulcanShared.Commands;
 using VulcanShared.Pages;
 using WelreLio.Client;

@@ -7,8 +7,6 @@ using WelreLio.Sys;
 using Venus;
 using Venus.Controls;
 using VulcanShared.Control;
-using VulcanShared.Images;
-using VulcanShared.Maui.Data;
 using VulcanShared.Model;
 using VulcanShared.Services;
 

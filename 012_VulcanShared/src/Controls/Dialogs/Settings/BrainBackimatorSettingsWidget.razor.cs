@@ -5,7 +5,6 @@ using Venus.Controls;
 using Venus.Model;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using WelreLio.Core.BrainSettings;
 using System.Text.Json;
 using WelreLio.Core.Model;
 using static WelreLio.Core.BrainSettings.BackimatorSettings;

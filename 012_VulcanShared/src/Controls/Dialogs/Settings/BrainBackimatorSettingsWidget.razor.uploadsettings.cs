@@ -1,7 +1,6 @@
 using System;
 using Venus;
 using Venus.Controls.Dialogs;
-using WelreLio.Core.BrainSettings;
 using WelreLio.Core.Model;
 using System.Collections.Generic;
 using System.IO;

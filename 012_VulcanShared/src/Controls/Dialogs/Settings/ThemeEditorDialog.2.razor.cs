@@ -4,11 +4,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using VulcanShared.Localization;
 using VulcanShared.Services;
-using VulcanShared.Stores;
-using VulcanShared.Theme;
-using VulcanShared.UserManagement;
 using Venus;
 
 namespace VulcanShared.Controls.Dialogs.Settings
@@ -138,7 +134,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			_baseTheme = classicTheme?.Clone();
 
 			// Initialize the theme for the editor immediately
-			_editingTheme = classicTheme?.Clone() ?? new Keza.View.Theme();
+			_editingTheme = classicTheme?.Clone() ?? new Ixlerio.View.Theme();
 			_editingTheme.Name = _themeName; // Use _themeName
 			_editingTheme.Group = "Custom";
 
@@ -150,7 +146,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			await InvokeAsync(StateHasChanged);
 		}
 
-		public async void ShowForExistingThemeAsync(Keza.View.Theme themeToCustomize)
+		public async void ShowForExistingThemeAsync(Ixlerio.View.Theme themeToCustomize)
 		{
 			ClearImportExportStatus();
 			// Initialize for customizing a theme
@@ -178,7 +174,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			await InvokeAsync(StateHasChanged);
 		}
 
-		public async void ShowForExistingCustomThemeAsync(Keza.View.Theme existingCustomTheme)
+		public async void ShowForExistingCustomThemeAsync(Ixlerio.View.Theme existingCustomTheme)
 		{
 			ClearImportExportStatus();
 			// Initialize for Existing Theme

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Components;
 using Venus;
 using Venus.Controls;
 using Venus.Controls.Dialogs;
+using Ixlerio.View;
 
 namespace VulcanShared.Controls.Dialogs.Settings
 {

@@ -13,12 +13,11 @@ using Microsoft.JSInterop;
 using WelreLio.Core.Model;
 using Venus.Controls;
 using Venus.Controls.Menu;
-using Venus.Controls.SelectDropDownControl;
 using VulcanShared.Controls.Dialogs;
 using VulcanShared.Model;
-using VulcanShared.Utils;
 using SkiaSharp;
 using WelreLio.Sys;
+using Ixlerio.View;
 
 namespace VulcanShared.Controls.Dialogs.Settings;
 

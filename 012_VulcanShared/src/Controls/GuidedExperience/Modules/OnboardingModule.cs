@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using WelreLio.Core.GuidedExperience;
-using WelreLio.Core.Model.Attachment;
 using WelreLio.Core.Model;
 using VulcanShared.Control;
 using VulcanShared.Model;

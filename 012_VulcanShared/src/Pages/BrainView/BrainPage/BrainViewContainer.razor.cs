@@ -6,9 +6,9 @@ using Venus;
 using WelreLio.Core.Model;
 using VulcanShared.Commands;
 using VulcanShared.Pages.BrainView.ContentArea;
-using VulcanShared.Queries;
 using WelreLio.Sys.Logging;
 using Microsoft.JSInterop;
+using WelreLio.Sys;
 
 namespace VulcanShared.Pages.BrainView.BrainPage
 {

@@ -5,6 +5,7 @@ using Venus;
 
 using WelreLio.Core.Model;
 using Microsoft.JSInterop;
+using WelreLio.Sys;
 
 namespace VulcanShared.Pages.BrainView.ContentArea
 {

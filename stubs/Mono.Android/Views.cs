@@ -1,0 +1,140 @@
+// Stand-in for the Android SDK bindings (Mono.Android): Android.Views, Android.Webkit, Android.Print.
+// A device: plain stand-in, no behaviour beyond letting the code run (a web view here loads
+// nothing and prints nothing; BlazorWebView's stand-in serves the app's pages instead).
+using Android.Content;
+using Android.OS;
+
+namespace Android.Views
+{
+    public enum OverScrollMode { Always = 0, IfContentScrolls = 1, Never = 2 }
+    public enum MeasureSpecMode { Unspecified = 0, Exactly = 1073741824, AtMost = -2147483648 }
+
+    [Flags]
+    public enum WindowManagerFlags { DrawsSystemBarBackgrounds = -2147483648 }
+
+    public class View : Java.Lang.Object
+    {
+        public View() { }
+        public View(Context? context) { Context = context; }
+        public Context? Context { get; }
+        public Android.Content.Res.Resources? Resources => Context?.Resources ?? Android.Content.Res.Resources.System;
+        public OverScrollMode OverScrollMode { get; set; }
+        public virtual void SetBackgroundColor(Android.Graphics.Color color) { }
+        public void Measure(int widthMeasureSpec, int heightMeasureSpec) { }
+        public void Layout(int l, int t, int r, int b) { }
+
+        public static class MeasureSpec
+        {
+            public static int MakeMeasureSpec(int size, MeasureSpecMode mode) => size | (int)mode;
+        }
+    }
+
+    public class Window : Java.Lang.Object
+    {
+        public View? DecorView { get; } = new();
+        public void AddFlags(WindowManagerFlags flags) { }
+        public void SetStatusBarColor(Android.Graphics.Color color) { }
+        public void SetNavigationBarColor(Android.Graphics.Color color) { }
+    }
+}
+
+namespace Android.Webkit
+{
+    public class WebSettings : Java.Lang.Object
+    {
+        public int TextZoom { get; set; } = 100;
+        public bool JavaScriptEnabled { get; set; }
+    }
+
+    public interface IValueCallback
+    {
+        void OnReceiveValue(Java.Lang.Object? value);
+    }
+
+    public interface IWebResourceRequest
+    {
+        bool IsForMainFrame { get; }
+    }
+
+    public class WebResourceError : Java.Lang.Object { }
+
+    public class WebViewClient : Java.Lang.Object
+    {
+        public virtual void OnPageFinished(WebView? view, string? url) { }
+        public virtual void OnReceivedError(WebView? view, IWebResourceRequest? request, WebResourceError? error) { }
+    }
+
+    public class WebView : Android.Views.View
+    {
+        public WebView() { }
+        public WebView(Context? context) : base(context) { }
+        public WebSettings Settings { get; } = new();
+        public void SetWebViewClient(WebViewClient client) { }
+        public void LoadDataWithBaseURL(string? baseUrl, string data, string? mimeType, string? encoding, string? historyUrl) { }
+        public void EvaluateJavascript(string script, IValueCallback? resultCallback) { }
+        public Android.Print.PrintDocumentAdapter CreatePrintDocumentAdapter(string documentName) => new();
+        public void Destroy() { }
+    }
+}
+
+namespace Android.Print
+{
+    public class PageRange : Java.Lang.Object
+    {
+        public static PageRange AllPages { get; } = new();
+    }
+
+    public class PrintDocumentInfo : Java.Lang.Object { }
+
+    public class PrintAttributes : Java.Lang.Object
+    {
+        public class MediaSize : Java.Lang.Object
+        {
+            private MediaSize(int widthMils, int heightMils) { WidthMils = widthMils; HeightMils = heightMils; }
+            public int WidthMils { get; }
+            public int HeightMils { get; }
+            public static MediaSize IsoA3 { get; } = new(11690, 16540);
+            public static MediaSize IsoA4 { get; } = new(8270, 11690);
+            public static MediaSize IsoA5 { get; } = new(5830, 8270);
+            public static MediaSize NaLetter { get; } = new(8500, 11000);
+            public static MediaSize NaLegal { get; } = new(8500, 14000);
+            public static MediaSize NaTabloid { get; } = new(11000, 17000);
+            public MediaSize AsLandscape() => WidthMils > HeightMils ? this : new(HeightMils, WidthMils);
+            public MediaSize AsPortrait() => WidthMils < HeightMils ? this : new(HeightMils, WidthMils);
+        }
+
+        public class Resolution(string id, string label, int horizontalDpi, int verticalDpi) : Java.Lang.Object { }
+
+        public class Margins(int leftMils, int topMils, int rightMils, int bottomMils) : Java.Lang.Object { }
+
+        public class Builder : Java.Lang.Object
+        {
+            public Builder SetMediaSize(MediaSize mediaSize) => this;
+            public Builder SetResolution(Resolution resolution) => this;
+            public Builder SetMinMargins(Margins margins) => this;
+            public PrintAttributes Build() => new();
+        }
+    }
+
+    public class PrintDocumentAdapter : Java.Lang.Object
+    {
+        public void OnLayout(PrintAttributes? oldAttributes, PrintAttributes? newAttributes, CancellationSignal? cancellationSignal, LayoutResultCallback? callback, Bundle? extras) { }
+        public void OnWrite(PageRange[]? pages, ParcelFileDescriptor? destination, CancellationSignal? cancellationSignal, WriteResultCallback? callback) { }
+
+        public abstract class LayoutResultCallback : Java.Lang.Object
+        {
+            protected LayoutResultCallback(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
+            public virtual void OnLayoutFinished(PrintDocumentInfo? info, bool changed) { }
+            public virtual void OnLayoutFailed(Java.Lang.ICharSequence? error) { }
+            public virtual void OnLayoutCancelled() { }
+        }
+
+        public abstract class WriteResultCallback : Java.Lang.Object
+        {
+            protected WriteResultCallback(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
+            public virtual void OnWriteFinished(PageRange[]? pages) { }
+            public virtual void OnWriteFailed(Java.Lang.ICharSequence? error) { }
+            public virtual void OnWriteCancelled() { }
+        }
+    }
+}
