@@ -137,7 +137,8 @@ namespace Deku.Services
             services.AddSingleton<WelreLio.Drawing.SkiaSharp.ISkiaNativeImageLoader, WelreLio.Drawing.SkiaSharp.DefaultSkiaNativeImageLoader>();
             services.AddSingleton(sp => new GoogleFontFetcher(
                 sp.GetRequiredService<WelreLio.Client.ApplicationFilePathResolver>().GetFontsPath(),
-                enableNetworkDownload: true));
+                enableNetworkDownload: true,
+                downloadBaseUrl: coreConfiguration.FontDownloadBaseUrl));
             services.AddSingleton<IFontDownloadStatus>(sp => sp.GetRequiredService<GoogleFontFetcher>());
             services.AddSingleton<WelreLio.SkiaCommon.ISkiaTypefaceManager>(sp =>
                 new SkiaSystemTypefaceManager(sp.GetRequiredService<GoogleFontFetcher>()));

@@ -24,11 +24,13 @@ public partial class BrainLogic
 
     private readonly IBrainDataConnectionManager brainDataConnectionManager;
     private readonly ICoreBlobStore blobStore;
+    private readonly ICoreCache coreCache;
 
-    public BrainLogic(IBrainDataConnectionManager brainDataConnectionManager, ICoreBlobStore blobStore)
+    public BrainLogic(IBrainDataConnectionManager brainDataConnectionManager, ICoreBlobStore blobStore, ICoreCache coreCache)
     {
         this.brainDataConnectionManager = brainDataConnectionManager;
         this.blobStore = blobStore;
+        this.coreCache = coreCache;
     }
 
     public async Task<ThoughtResponse> GetThoughtAsync(AccessContext accessContext, Guid thoughtId)

@@ -5,7 +5,7 @@ using System.IO;
 using System.Net;
 using System;
 using System.Web;
-using MimeTypes;
+using MimeTypeMap = Deku.MimeTypes;
 using WelreLio.Core;
 using VulcanShared.Model;
 using Venus;

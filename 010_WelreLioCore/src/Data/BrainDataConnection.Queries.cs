@@ -16,6 +16,30 @@ public sealed partial class BrainDataConnection
     /// </summary>
     public Task<int> DeleteAllInBrainAsync<T>() where T : SyncEntityBase => ctx.Set<T>().ExecuteDeleteAsync();
 
+    /// <summary>
+    /// Rows of this type that belong to any of the brains (for stores that hold several brains).
+    /// </summary>
+    public Task<List<T>> GetAllForBrainsAsync<T>(IEnumerable<Guid> brainIds) where T : SyncEntityBase
+    {
+        var ids = brainIds.ToList();
+        return ctx.Set<T>().Where(e => ids.Contains(e.BrainId)).ToListAsync();
+    }
+
+    /// <summary>
+    /// A page of sync point ids in a stable order.
+    /// </summary>
+    public Task<List<Guid>> GetSyncPointIdsAsync(int start, int count) =>
+        ctx.Set<SyncPoint>().OrderBy(s => s.CreationDateTime).ThenBy(s => s.Id).Skip(start).Take(count).Select(s => s.Id).ToListAsync();
+
+    public bool IsDeleted<T>(Guid entityId) where T : SyncEntityBase =>
+        ctx.ChangeTracker.Entries<T>().Any(e => e.State == EntityState.Deleted && e.Entity.Id == entityId);
+
+    /// <summary>
+    /// All links from the first thought to the second.
+    /// </summary>
+    public Task<List<Link>> GetLinksBetweenThoughtsAsync(Guid thoughtIdA, Guid thoughtIdB) =>
+        ctx.Set<Link>().Where(l => l.ThoughtIdA == thoughtIdA && l.ThoughtIdB == thoughtIdB).ToListAsync();
+
     public Task<int> CountAllInBrainAsync<T>() where T : SyncEntityBase => ctx.Set<T>().CountAsync();
 
     public IAsyncEnumerable<T> EnumerateAllInBrainAsync<T>() where T : SyncEntityBase => ctx.Set<T>().AsAsyncEnumerable();

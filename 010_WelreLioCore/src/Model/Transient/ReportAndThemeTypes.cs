@@ -50,15 +50,6 @@ public class ThemeData
     public int LinkOpacity { get; set; } = -1;
 }
 
-public enum FindAndReplaceResultStatus
-{
-    Success = 0,
-    /// <summary>The replaced name would clash with an existing one.</summary>
-    Conflict = 1,
-    /// <summary>The change cannot be made (e.g. an empty name).</summary>
-    Invalid = 2,
-}
-
 /// <summary>
 /// One change a find-and-replace would make (or made): the entity, its text before and after.
 /// </summary>

@@ -1,0 +1,165 @@
+using WelreLio.Core.GuidedExperience;
+
+namespace VulcanShared.GuidedExperience;
+
+/// <summary>
+/// Runs one guided module at a time: enters its steps in order (skipping steps whose IsVisible
+/// says no), advances when the step's AutoAdvanceOnEvent is notified, and records progress so a
+/// module can be resumed. Events notified with an argument leave it in Context.Data under the
+/// event name, where the modules' OnEnter / OnExit hooks read it.
+/// </summary>
+public class GuidedModuleRunner
+{
+    private const string ThoughtCreatedEvent = "plex-thought-created";
+
+    private readonly GuidedModuleRegistry _registry;
+    private readonly GuidedExperienceProgressTracker _tracker;
+    private readonly IServiceProvider _serviceProvider;
+    private readonly HashSet<Guid> _createdThoughtIds = new();
+    private int _stepIndex = -1;
+
+    public GuidedModuleRunner(GuidedModuleRegistry registry, GuidedExperienceProgressTracker tracker, IServiceProvider serviceProvider)
+    {
+        _registry = registry;
+        _tracker = tracker;
+        _serviceProvider = serviceProvider;
+    }
+
+    public event EventHandler? StateChanged;
+
+    /// <summary>True when there is any guided module to offer.</summary>
+    public bool IsAvailable => _registry.GetRegisteredModuleIds().Count > 0;
+
+    public GuidedModule? CurrentModule { get; private set; }
+
+    public GuidedStep? CurrentStep => CurrentModule != null && _stepIndex >= 0 && _stepIndex < CurrentModule.Steps.Count ? CurrentModule.Steps[_stepIndex] : null;
+
+    public GuidedExperienceContext? Context { get; private set; }
+
+    /// <summary>Thoughts created in the plex while a module ran, so the module can offer to remove them.</summary>
+    public IReadOnlyCollection<Guid> CreatedThoughtIds => _createdThoughtIds;
+
+    public void ForgetTrackedThoughts(IEnumerable<Guid> thoughtIds) => _createdThoughtIds.ExceptWith(thoughtIds);
+
+    /// <summary>Starts the module from its first step.</summary>
+    public Task StartModuleAsync(string moduleId, Guid userId)
+    {
+        _tracker.ClearModuleDismissed(moduleId);
+        return RunAsync(moduleId, userId, startStepId: null);
+    }
+
+    /// <summary>Starts the module at the step its saved progress points to (else its first step).</summary>
+    public Task ResumeModuleAsync(string moduleId, Guid userId)
+    {
+        return RunAsync(moduleId, userId, _tracker.GetModuleProgress(moduleId)?.CurrentStepId);
+    }
+
+    private async Task RunAsync(string moduleId, Guid userId, string? startStepId)
+    {
+        CurrentModule = _registry.GetModule(moduleId, _serviceProvider);
+        Context = new GuidedExperienceContext { ServiceProvider = _serviceProvider, UserId = userId };
+        _createdThoughtIds.Clear();
+        var startIndex = startStepId == null ? -1 : CurrentModule.Steps.FindIndex(s => s.Id == startStepId);
+        await EnterStepAsync(startIndex >= 0 ? startIndex : NextVisibleIndex(-1));
+    }
+
+    /// <summary>Goes on to the next visible step; past the last one the module is complete.</summary>
+    public async Task NextAsync()
+    {
+        var step = CurrentStep;
+        if (step == null || Context == null || (step.CanAdvance != null && !step.CanAdvance(Context)))
+            return;
+        await ExitStepAsync(step);
+        _tracker.MarkStepCompleted(CurrentModule!.Id, step.Id);
+        await EnterStepAsync(NextVisibleIndex(_stepIndex));
+    }
+
+    public async Task PreviousAsync()
+    {
+        var step = CurrentStep;
+        if (step == null || !step.AllowBack)
+            return;
+        var index = _stepIndex - 1;
+        while (index >= 0 && !IsVisible(CurrentModule!.Steps[index]))
+            index--;
+        if (index < 0)
+            return;
+        await ExitStepAsync(step);
+        await EnterStepAsync(index);
+    }
+
+    /// <summary>Marks the module completed and stops running it.</summary>
+    public async Task CompleteAsync()
+    {
+        if (CurrentModule == null)
+            return;
+        if (CurrentStep is { } step)
+            await ExitStepAsync(step);
+        _tracker.MarkModuleCompleted(CurrentModule.Id, CurrentModule.Version);
+        Stop();
+    }
+
+    /// <summary>Stops the module and remembers that the user dismissed it.</summary>
+    public void Dismiss()
+    {
+        if (CurrentModule == null)
+            return;
+        _tracker.MarkModuleDismissed(CurrentModule.Id);
+        Stop();
+    }
+
+    /// <summary>
+    /// Tells the running module that something happened in the app; a step waiting for this event
+    /// advances.
+    /// </summary>
+    public void NotifyEvent(string eventName, object? argument = null)
+    {
+        if (Context == null)
+            return;
+        if (argument != null)
+            Context.Data[eventName] = argument;
+        if (eventName == ThoughtCreatedEvent && argument is Guid thoughtId)
+            _createdThoughtIds.Add(thoughtId);
+        if (CurrentStep?.AutoAdvanceOnEvent == eventName)
+            NextAsync().EnableExceptionLogging();
+    }
+
+    private bool IsVisible(GuidedStep step) => step.IsVisible == null || Context == null || step.IsVisible(Context);
+
+    private int NextVisibleIndex(int index)
+    {
+        index++;
+        while (CurrentModule != null && index < CurrentModule.Steps.Count && !IsVisible(CurrentModule.Steps[index]))
+            index++;
+        return index;
+    }
+
+    private async Task EnterStepAsync(int index)
+    {
+        if (CurrentModule == null || index >= CurrentModule.Steps.Count)
+        {
+            await CompleteAsync();
+            return;
+        }
+        _stepIndex = index;
+        var step = CurrentModule.Steps[index];
+        _tracker.UpdateCurrentStep(CurrentModule.Id, step.Id, Context!.UserId);
+        if (step.OnEnter != null)
+            await step.OnEnter(Context);
+        StateChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    private async Task ExitStepAsync(GuidedStep step)
+    {
+        if (step.OnExit != null && Context != null)
+            await step.OnExit(Context);
+    }
+
+    private void Stop()
+    {
+        CurrentModule = null;
+        Context = null;
+        _stepIndex = -1;
+        StateChanged?.Invoke(this, EventArgs.Empty);
+    }
+}
