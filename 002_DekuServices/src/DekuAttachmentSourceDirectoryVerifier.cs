@@ -254,8 +254,8 @@ public class DekuAttachmentSourceDirectoryVerifier : IAttachmentSourceDirectoryV
 
             // Only file and folder attachments are compared with the disk. Notes attachments only
             // decide whether a plain notes file may become the notes.
-            attachmentsToProcess = existing.Where(a => a.Type == AttachmentType.File || a.Type == AttachmentType.Folder || a.Type == AttachmentType.FileRef || a.Type == AttachmentType.FolderRef).ToList();
-            hasV9Notes = existing.Any(a => a.Type == AttachmentType.Notes);
+            attachmentsToProcess = existing.Where(a => a.Type == AttachmentType.InternalFile || a.Type == AttachmentType.InternalDirectory || a.Type == AttachmentType.ExternalFile || a.Type == AttachmentType.ExternalDirectory).ToList();
+            hasV9Notes = existing.Any(a => a.Type == AttachmentType.NotesV9);
         }
 
         // Positions below the current minimum place every new attachment before the existing ones,
@@ -426,7 +426,7 @@ public class DekuAttachmentSourceDirectoryVerifier : IAttachmentSourceDirectoryV
             // afterwards, so the skipped items will not come back as new on later runs.
             if (!brainContext.Brain.AccessContext.AllowPro && attachmentsToCreate.Count > 0)
             {
-                _pageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.Files);
+                _pageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.FileAttachments);
             }
             else
             {
@@ -435,10 +435,10 @@ public class DekuAttachmentSourceDirectoryVerifier : IAttachmentSourceDirectoryV
                     var dirStateEntityFileName = Path.GetFileName(dirStateEntity.Location);
                     // A notes file in the current notes format is saved as the source's notes
                     // instead of being added as an attachment.
-                    if (dirStateEntityFileName.Equals(FileManager.GetNotesFileName(NoteType.V10AndupContent), StringComparison.InvariantCultureIgnoreCase))
+                    if (dirStateEntityFileName.Equals(FileManager.GetNotesFileName(NoteType.MarkdownText), StringComparison.InvariantCultureIgnoreCase))
                     {
                         var text = await File.ReadAllTextAsync(ResolveFullStateEntityPath(directory, dirStateEntity));
-                        var result = await brainContext.SaveNotesAsync(sourceId, sourceType, text, false, NoteType.V10AndupContent, false);
+                        var result = await brainContext.SaveNotesAsync(sourceId, sourceType, text, false, NoteType.MarkdownText, false);
                         if (result.HasUnauthorizedError())
                         {
                             var title = _localizer["UserAlert.UnauthorizedFileAdd"];
@@ -550,7 +550,7 @@ public class DekuAttachmentSourceDirectoryVerifier : IAttachmentSourceDirectoryV
                     // For image files the cached copy is dropped so the changed image is shown.
                     if (BrainLogic.IMAGE_FILE_EXTENSIONS.Contains(ext))
                     {
-                        if (attachment.Type is AttachmentType.File or AttachmentType.Icon)
+                        if (attachment.Type is AttachmentType.InternalFile or AttachmentType.Icon)
                         {
                             _graphicsManager.ImageManager.RemoveImage(attachmentResolvedPath);
                             // Force the cached image to reload so it will be updated
@@ -582,7 +582,7 @@ public class DekuAttachmentSourceDirectoryVerifier : IAttachmentSourceDirectoryV
 
     private Attachment? CreateAttachmentFromDirectoryStateEntity(BrainContext brainContext, Guid sourceId, EntityType sourceType, string directory, DirectoryStateEntity dirStateEntity, double minPosition, bool hasV9Notes)
     {
-        var attachmentType = AttachmentType.None;
+        var attachmentType = AttachmentType.Unknown;
         var name = string.Empty;
         var location = dirStateEntity.Location;
         long size = 0;
@@ -592,7 +592,7 @@ public class DekuAttachmentSourceDirectoryVerifier : IAttachmentSourceDirectoryV
         if (!dirStateEntity.IsDirectory)
         {
             var fi = new FileInfo(ResolveFullStateEntityPath(directory, dirStateEntity));
-            attachmentType = AttachmentType.File;
+            attachmentType = AttachmentType.InternalFile;
             name = fi.Name;
             location = dirStateEntity.Location;
             size = fi.Length;
@@ -608,7 +608,7 @@ public class DekuAttachmentSourceDirectoryVerifier : IAttachmentSourceDirectoryV
                     location = location.Replace('\\', '/');
                 }
 
-                attachmentType = AttachmentType.FileRef;
+                attachmentType = AttachmentType.ExternalFile;
                 // Inside Notes, only the plain-text notes file becomes a Notes attachment, and
                 // only when the source has no V9 notes yet. Any other file there returns null and
                 // is not attached.
@@ -616,7 +616,7 @@ public class DekuAttachmentSourceDirectoryVerifier : IAttachmentSourceDirectoryV
                 {
                     if (!hasV9Notes && location.Equals("Notes/" + FileManager.GetNotesFileName(NoteType.PlainText), StringComparison.InvariantCultureIgnoreCase))
                     {
-                        attachmentType = AttachmentType.Notes;
+                        attachmentType = AttachmentType.NotesV9;
                         location = FileManager.GetNotesFileName(NoteType.PlainText);
                     }
                     else
@@ -663,7 +663,7 @@ public class DekuAttachmentSourceDirectoryVerifier : IAttachmentSourceDirectoryV
             name = new DirectoryInfo(ResolveFullStateEntityPath(directory, dirStateEntity)).Name;
             if (name == location)
             {
-                attachmentType = AttachmentType.Folder;
+                attachmentType = AttachmentType.InternalDirectory;
             }
             else
             {
@@ -673,7 +673,7 @@ public class DekuAttachmentSourceDirectoryVerifier : IAttachmentSourceDirectoryV
                     location = location.Replace('\\', '/');
                 }
 
-                attachmentType = AttachmentType.FolderRef;
+                attachmentType = AttachmentType.ExternalDirectory;
                 // FolderRef attachments carry no modification time, so the first update check
                 // always finds them missing a date.
                 modificationTime = null;
@@ -711,7 +711,7 @@ public class DekuAttachmentSourceDirectoryVerifier : IAttachmentSourceDirectoryV
         for (var i = 0; i < paths.Count; i++)
         {
             // Find all that start with this path and collect all but this one.
-            if (paths[i].Item2.Type is AttachmentType.Folder or AttachmentType.FolderRef)
+            if (paths[i].Item2.Type is AttachmentType.InternalDirectory or AttachmentType.ExternalDirectory)
             {
                 var current = paths[i];
                 var j = i + 1;

@@ -92,7 +92,7 @@ public class DekuBrainProvider : BrainProvider, IDisposable
     /// </summary>
     private async Task UpdatedBrainsListHandlerAsync(object? sender, UpdatedBrainsListEventArgs e)
     {
-        if (e.ChangeType == BrainChangeType.RemoteBrainDeleted)
+        if (e.ChangeType == BrainChangeType.Deleted)
         {
             await PopulateCacheWithRemoteBrainsAsync(e.UserId);
         }
@@ -171,7 +171,7 @@ public class DekuBrainProvider : BrainProvider, IDisposable
 
         var availableLocalBrains = await _clientLogic.GetLocalBrainsListAsync(userId);
         var anyWritableBrains = availableLocalBrains.Any(b =>
-            b.AccessContext.AccessType is AccessType.Edit or AccessType.ReadWrite && b.Id != metaBrainId);
+            b.AccessContext.AccessType is AccessType.Writer && b.Id != metaBrainId);
 
         return anyWritableBrains;
     }
@@ -301,7 +301,7 @@ public class DekuBrainProvider : BrainProvider, IDisposable
         {
             // The event drives UpdatedBrainsListHandlerAsync, which refetches remote brains so the
             // deleted one leaves the cache.
-            await _eventBus.FireUpdatedBrainsListAsync(new UpdatedBrainsListEventArgs(userId, brainId, BrainChangeType.RemoteBrainDeleted, BrainState.Closed));
+            await _eventBus.FireUpdatedBrainsListAsync(new UpdatedBrainsListEventArgs(userId, brainId, BrainChangeType.Deleted, BrainState.Unknown));
         }
 
         return deleteRemoteBrainResp;
@@ -349,9 +349,9 @@ public class DekuBrainProvider : BrainProvider, IDisposable
             return Response<GenericResponse<bool>>.CreateError($"Unable to update brain access for brain {brainId}");
         }
 
-        // RefreshCloudInfo reaches the handler, which reloads only local brains for this change
+        // AccessChanged reaches the handler, which reloads only local brains for this change
         // type.
-        await _eventBus.FireUpdatedBrainsListAsync(new UpdatedBrainsListEventArgs(userId, brainId, BrainChangeType.RefreshCloudInfo, BrainState.Closed));
+        await _eventBus.FireUpdatedBrainsListAsync(new UpdatedBrainsListEventArgs(userId, brainId, BrainChangeType.AccessChanged, BrainState.Unknown));
 
         return response;
     }
@@ -371,7 +371,7 @@ public class DekuBrainProvider : BrainProvider, IDisposable
 
         // in admin tool we're running against local web api and won't have a connector and thus use the default (local) server config to build the url
         if (targetType != ShortUrlEntityType.Attachment)
-            return Response<GenericResponse<string>>.CreateError(ResponseStatus.InvalidRequest, $"Unsupported short url entity type: {targetType}");
+            return Response<GenericResponse<string>>.CreateError(ResponseStatus.Error, $"Unsupported short url entity type: {targetType}");
 
         string longUrl = "";
 

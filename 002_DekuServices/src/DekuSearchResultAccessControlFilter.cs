@@ -61,15 +61,15 @@ namespace Deku.Services
                     var searchResult = coreSearchResult;
                     var brainAccessEntry =
                         await _brainAccessEntryCache.GetBrainAccessEntryAsync(searchResult.BrainId, userId);
-                    if (brainAccessEntry != null && brainAccessEntry.AccessType != AccessType.None)
+                    if (brainAccessEntry != null && brainAccessEntry.AccessType != AccessType.NoValue)
                     {
-                        // Only Full, Read and Suggest keep results; any other access type is
+                        // Only Admin, Reader and Writer keep results; any other access type is
                         // dropped silently.
                         switch (brainAccessEntry.AccessType)
                         {
-                            case AccessType.Full:
-                            case AccessType.Read:
-                            case AccessType.Suggest:
+                            case AccessType.Admin:
+                            case AccessType.Reader:
+                            case AccessType.Writer:
                                 {
                                     var (updatedSearchResult, shouldKeepResult) = await GetExternalSearchResultInfoAsync(searchResult, userId, 
                                         brainAccessEntry.AccessType, includeForgottenThoughtsSettingOverride, hidePrivateThoughtsSettingOverride);
@@ -139,7 +139,7 @@ namespace Deku.Services
                         throw new ResultDoesNotExistException(result);
                     }
                     result.SourceName = thought.NameForSearch;
-                    result.SearchResultType = SearchResultType.Thought;
+                    result.SearchResultType = SearchResultType.Name;
                 }
                 else if (result.EntityType == EntityType.Link)
                 {
@@ -169,9 +169,9 @@ namespace Deku.Services
                     }
 
                     result.SourceName = linkName;
-                    result.SearchResultType = SearchResultType.Thought;
+                    result.SearchResultType = SearchResultType.Name;
                 }
-                else if (result.EntityType == EntityType.File)
+                else if (result.EntityType == EntityType.Attachment)
                 {
                     var attachment = await brainContext.GetAttachmentAsync(result.AttachmentId);
                     if (attachment is null)
@@ -198,7 +198,7 @@ namespace Deku.Services
                     result.AttachmentName = attachment.Name;
                     // An attachment named exactly Notes.md is shown as notes; the comparison is
                     // case-sensitive.
-                    result.SearchResultType = result.AttachmentName == "Notes.md" ? SearchResultType.Notes : SearchResultType.File;
+                    result.SearchResultType = result.AttachmentName == "Notes.md" ? SearchResultType.Note : SearchResultType.Attachment;
                 }
                 else if (result.EntityType == EntityType.Brain)
                 {

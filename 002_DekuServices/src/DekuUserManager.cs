@@ -275,7 +275,7 @@ public sealed class DekuUserManager : IUserManager
 			Id = account.UserId,
 			EmailAddress = account.EmailAddress,
 			Username = account.Username,
-			UserType = UserType.BrainProUser,
+			UserType = UserType.Normal,
 			FirstName = account.FirstName,
 			LastName = account.LastName,
 			IsVerified = true,
@@ -292,9 +292,9 @@ public sealed class DekuUserManager : IUserManager
 
 	/// <summary>
 	/// Sync is also allowed when the last user has no pro licence, or when the account type is
-	/// Versions.
+	/// Pro (the version licence).
 	/// </summary>
-	public bool AllowSync => AllowProServices || AppStateSettings.AccountType == AccountType.Versions ||
+	public bool AllowSync => AllowProServices || AppStateSettings.AccountType == AccountType.Pro ||
 	                         !_allowProProvider.GetAllowPro(AppStateSettings.LastUserId);
 
 	/// <summary>

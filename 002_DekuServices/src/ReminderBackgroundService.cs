@@ -179,7 +179,7 @@ public class ReminderBackgroundService :IDisposable
 
         // Get events with reminders that are not dismissed and not disabled
         var eventsWithReminders = events
-            .Where(e => e.ReminderMinutes.HasValue && !e.IsDismissed && e.Status != CalendarEventStatus.Disabled)
+            .Where(e => e.ReminderMinutes.HasValue && !e.IsDismissed && e.Status != CalendarEventStatus.Cancelled)
             .ToList();
 
         // Local time is used because reminder times are computed from LocalStartDateTime; the

@@ -25,7 +25,7 @@ namespace Deku.Services.Deployment
     /// </summary>
     public abstract class UpdateHelperBase : IUpdateHelper
     {
-        public const DistributionChannel DefaultDistributionChannel = DistributionChannel.STABLE;
+        public const DistributionChannel DefaultDistributionChannel = DistributionChannel.Stable;
         public static readonly ILogger logger = LogManager.GetLogger("Deku.Services.Deployment.UpdateHelperBase");
         /// <summary>
         /// Static, so the enterprise switch covers every helper instance in the process. It is set
@@ -115,8 +115,8 @@ namespace Deku.Services.Deployment
             get
             {
                 var installerType = _backendPlatformInfo.InstallerType;
-                return installerType == InstallerType.DEB
-                    || installerType == InstallerType.RPM;
+                return installerType == InstallerType.Deb
+                    || installerType == InstallerType.Rpm;
             }
         }
 
@@ -143,8 +143,8 @@ namespace Deku.Services.Deployment
             // value other than the two auto modes. The check runs on the thread pool, so this
             // method returns at once and exceptions are only logged.
             if (!_dekuStateManager.IsDevelopmentVersion &&
-                (_dekuStateManager.AppStateSettings.AutoUpdateCheck == AutoUpdateCheck.AUTO_CHECK ||
-                 _dekuStateManager.AppStateSettings.AutoUpdateCheck == AutoUpdateCheck.AUTO_CHECK_AND_AUTO_INSTALL))
+                (_dekuStateManager.AppStateSettings.AutoUpdateCheck == AutoUpdateCheck.Always ||
+                 _dekuStateManager.AppStateSettings.AutoUpdateCheck == AutoUpdateCheck.FreeUpdatesOnly))
             {
                 Task.Run(async () => await BeginInteractiveUpdateAsync(false)).EnableExceptionLogging();
             }
@@ -172,7 +172,7 @@ namespace Deku.Services.Deployment
                 // from the log line.
                 if (userInitiated)
                 {
-                    _clientInfo.AddNotification(new VenusNotification(NotificationType.Normal, Guid.NewGuid())
+                    _clientInfo.AddNotification(new VenusNotification(NotificationType.Info, Guid.NewGuid())
                     {
                         Title = _localizer["UpdateDialog.ManagedByPackageManager"],
                         Description = _localizer["UpdateDialog.ManagedByPackageManager", 1]
@@ -232,7 +232,7 @@ namespace Deku.Services.Deployment
             // later automatic checks.
             updateCheckCount++;
             var notificationId = Guid.NewGuid();
-            _clientInfo.AddNotification(new VenusNotification(NotificationType.Normal, notificationId)
+            _clientInfo.AddNotification(new VenusNotification(NotificationType.Info, notificationId)
             {
                 Title = _localizer["UpdateDialog.Checking"],
                 IsProgressNotification = true
@@ -270,7 +270,7 @@ namespace Deku.Services.Deployment
                     // replaces the progress notification.
                     logger.Warn(LogMessage.Create("Unsuccessful attempt to check for update: " + response.Errors.FirstOrDefault()));
                     _clientInfo.RemoveNotification(notificationId);
-                    await _clientInfo.ShowNotificationAndAutoHideAsync(new VenusNotification(NotificationType.Critical, notificationId)
+                    await _clientInfo.ShowNotificationAndAutoHideAsync(new VenusNotification(NotificationType.Error, notificationId)
                     {
                         Title = _localizer["UpdateDialog.CheckFailed"]
                     });
@@ -282,7 +282,7 @@ namespace Deku.Services.Deployment
             {
                 logger.Error(LogMessage.Create("Exception while checking for update: {0}", ex));
                 _clientInfo.RemoveNotification(notificationId);
-                await _clientInfo.ShowNotificationAndAutoHideAsync(new VenusNotification(NotificationType.Critical, notificationId)
+                await _clientInfo.ShowNotificationAndAutoHideAsync(new VenusNotification(NotificationType.Error, notificationId)
                 {
                     Title = _localizer["UpdateDialog.CheckFailed"]
                 });
@@ -311,7 +311,7 @@ namespace Deku.Services.Deployment
                 // paid upgrade page instead of the normal update.
                 if (!_dekuUserManager.AllowSync)
                 {
-                    var shouldAutoPerformUpdateCheck = _dekuStateManager.AppStateSettings.AutoUpdateCheck != AutoUpdateCheck.DO_NOT_AUTO_CHECK;
+                    var shouldAutoPerformUpdateCheck = _dekuStateManager.AppStateSettings.AutoUpdateCheck != AutoUpdateCheck.Never;
                     if (userInitiated || shouldAutoPerformUpdateCheck)
                     {
                         // This reuses the connector from the first request even when it belongs to
@@ -321,7 +321,7 @@ namespace Deku.Services.Deployment
                         {
                             logger.Warn(LogMessage.Create("Unsuccessful attempt to check for paid update: " + response.Errors.FirstOrDefault()));
                             _clientInfo.RemoveNotification(notificationId);
-                            await _clientInfo.ShowNotificationAndAutoHideAsync(new VenusNotification(NotificationType.Critical, notificationId)
+                            await _clientInfo.ShowNotificationAndAutoHideAsync(new VenusNotification(NotificationType.Error, notificationId)
                             {
                                 Title = _localizer["UpdateDialog.CheckFailed"]
                             });
@@ -404,7 +404,7 @@ namespace Deku.Services.Deployment
                         }
 
                         _clientInfo.RemoveNotification(notificationId);
-                        _clientInfo.ShowNotificationAndAutoHideAsync(new VenusNotification(NotificationType.Normal, notificationId)
+                        _clientInfo.ShowNotificationAndAutoHideAsync(new VenusNotification(NotificationType.Info, notificationId)
                         {
                             Title = title,
                             Description = description
@@ -538,7 +538,7 @@ namespace Deku.Services.Deployment
             // Otherwise it changes the existing one in place and asks the host to refresh.
             if (notification == null)
             {
-                notification = new VenusNotification(NotificationType.Normal, notificationId)
+                notification = new VenusNotification(NotificationType.Info, notificationId)
                 {
                     Title = title,
                     Description = description,

@@ -1,4 +1,5 @@
 using WelreLio.Core.GuidedExperience;
+using WelreLio.Sys;
 
 namespace VulcanShared.GuidedExperience;
 
@@ -96,15 +97,6 @@ public class GuidedModuleRunner
         if (CurrentStep is { } step)
             await ExitStepAsync(step);
         _tracker.MarkModuleCompleted(CurrentModule.Id, CurrentModule.Version);
-        Stop();
-    }
-
-    /// <summary>Stops the module and remembers that the user dismissed it.</summary>
-    public void Dismiss()
-    {
-        if (CurrentModule == null)
-            return;
-        _tracker.MarkModuleDismissed(CurrentModule.Id);
         Stop();
     }
 

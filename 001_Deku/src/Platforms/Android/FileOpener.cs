@@ -21,7 +21,7 @@ public class FileOpener : IFileOpener
         // Directories count as existing too, and they are passed to the launcher like files.
         if (!File.Exists(path) && !Directory.Exists(path))
         {
-            return FileOpenResult.NoFileFound;
+            return FileOpenResult.FileNotFound;
         }
 
         var mimeType = MimeTypeLookup.GetMimeType(Path.GetFileName(path), "*/*");
@@ -37,7 +37,44 @@ public class FileOpener : IFileOpener
         catch (Exception ex)
         {
             logger.Error(LogMessage.Create($"Exception when attempting to open {path}:\n{ex}"));
-            return FileOpenResult.Exception;
+            return FileOpenResult.UnknownFailure;
+        }
+    }
+
+    // Android has no file manager window, file properties sheet or file clipboard to hand these to.
+    public Task<FileOpenResult> ShowFileInFolderAsync(string path) => Task.FromResult(FileOpenResult.NoApplicationAssociated);
+    public Task ShowFilePropertiesAsync(string path) => Task.CompletedTask;
+    public Task CopyFileToClipboardAsync(string path) => Task.CompletedTask;
+    public Task CopyFolderToClipboardAsync(string path) => Task.CompletedTask;
+    public Task CutFileToClipboardAsync(string path) => Task.CompletedTask;
+    public Task CutFolderToClipboardAsync(string path) => Task.CompletedTask;
+    public Task<string> PickFolderAsync(string initialPath = null) => Task.FromResult<string>(null);
+
+    public Task<bool> MoveFileAsync(string sourcePath, string destinationPath) => Try(() => File.Move(sourcePath, destinationPath));
+    public Task<bool> MoveFolderAsync(string sourcePath, string destinationPath) => Try(() => Directory.Move(sourcePath, destinationPath));
+    public Task<bool> CopyFileAsync(string sourcePath, string destinationPath) => Try(() => File.Copy(sourcePath, destinationPath));
+    public Task<bool> CopyFolderAsync(string sourcePath, string destinationPath) => Try(() => CopyDirectory(sourcePath, destinationPath));
+
+    private static void CopyDirectory(string sourcePath, string destinationPath)
+    {
+        Directory.CreateDirectory(destinationPath);
+        foreach (var file in Directory.GetFiles(sourcePath))
+            File.Copy(file, Path.Combine(destinationPath, Path.GetFileName(file)));
+        foreach (var directory in Directory.GetDirectories(sourcePath))
+            CopyDirectory(directory, Path.Combine(destinationPath, Path.GetFileName(directory)));
+    }
+
+    private static Task<bool> Try(Action action)
+    {
+        try
+        {
+            action();
+            return Task.FromResult(true);
+        }
+        catch (Exception ex)
+        {
+            logger.Error(LogMessage.Create($"File operation failed: {ex.Message}"));
+            return Task.FromResult(false);
         }
     }
 }

@@ -139,7 +139,7 @@ public class UpdateDialog : ComponentBase
 		_dontRemindAgain = !_dontRemindAgain;
 		if (_isPaidUpdate)
 		{
-			DekuStateManager.AppStateSettings.AutoUpdateCheck = AutoUpdateCheck.Off;
+			DekuStateManager.AppStateSettings.AutoUpdateCheck = AutoUpdateCheck.Never;
 		}
 		else
 		{
