@@ -1,7 +1,6 @@
 using Deku.Controls;
 using Keza;
 using Deku.Model;
-using Deku.Model.PlatformView;
 using Deku.Services;
 using Deku.Services.Platform;
 using Microsoft.AspNetCore.Components.WebView;

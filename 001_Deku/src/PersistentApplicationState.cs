@@ -1,16 +1,11 @@
 using System.Collections.Concurrent;
-using Deku.Containers;
-using Deku.Helpers;
 using Deku.Model;
 using Deku.Services;
 using Deku.Services.Platform;
-using WelreLio.Cloud.Core.Services;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Sys;
-using WelreLio.Sys.Configuration;
 using WelreLio.Sys.Logging;
-using WelreLio.Sys.Logging.Profiling;
 using VulcanShared;
 using VulcanShared.Controls;
 using VulcanShared.Model;

@@ -9,14 +9,9 @@ using toolkit=CommunityToolkit.Maui.Behaviors;
 using Microsoft.Maui.Storage;
 using System.Net.Http;
 using Vulcan = VulcanShared.Pages;
-using WelreLio.Client.Info;
 using WelreLio.Client;
-using WelreLio.Client.Services;
-using Deku.Models;
 using WelreLio.Sys;
-using VulcanShared.Services.Interfaces;
 using VulcanShared.Services;
-using Deku.Services.Interfaces;
 using VulcanShared.Pages;
 using BrainTab = Deku.Model.BrainTab;
 

@@ -68,7 +68,7 @@ public class BackgroundSyncExecutor
             {
                 // Only running or queued jobs count; finished or failed jobs leave welrelio free
                 // to be requested again below.
-                if (clientSyncJob.IsRunning || clientSyncJob.Status == ClientSyncJobStatus.Queued)
+                if (clientSyncJob.IsRunning || clientSyncJob.Status == ClientSyncJobStatus.Pending)
                 {
                     // Jobs whose brain is not in the user's current list are ignored, so they are
                     // never re-requested here.
@@ -94,9 +94,9 @@ public class BackgroundSyncExecutor
             {
                 var brain = brains.FirstOrDefault(b => b.Id == accessContext.BrainId && b.UserId == accessContext.UserId);
 
-                // Brains that are missing, unavailable or not in normal status are never asked to
+                // Brains that are missing, unavailable or not synced are never asked to
                 // sync.
-                if (brain == null || !brain.IsAvailable || brain.BrainStatus != BrainStatus.Normal)
+                if (brain == null || !brain.IsAvailable || brain.BrainStatus != BrainStatus.Synced)
                 {
                     continue;
                 }

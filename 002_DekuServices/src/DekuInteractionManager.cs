@@ -1,4 +1,5 @@
 using WelreLio.Client;
+using WelreLio.Cloud.Core;
 using WelreLio.Core.Model;
 using WelreLio.Sys;
 using Deku.Services.Platform;

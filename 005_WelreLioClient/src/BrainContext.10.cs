@@ -416,9 +416,9 @@ namespace WelreLio.Client
                 evict = true;
             }
 
-            if (thoughtUpdateRequests.Any(t => t.UpdateRequestType == ThoughtUpdateRequestType.Create || t.UpdateRequestType == ThoughtUpdateRequestType.IconUpdate))
+            if (thoughtUpdateRequests.Any(t => t.UpdateRequestType == ThoughtUpdateRequestType.Reload || t.UpdateRequestType == ThoughtUpdateRequestType.IconUpdate))
             {
-                evictor.WithThoughts(thoughtUpdateRequests.Where(t => t.UpdateRequestType == ThoughtUpdateRequestType.Create || t.UpdateRequestType == ThoughtUpdateRequestType.IconUpdate).Select(t => t.EntityId).ToArray());
+                evictor.WithThoughts(thoughtUpdateRequests.Where(t => t.UpdateRequestType == ThoughtUpdateRequestType.Reload || t.UpdateRequestType == ThoughtUpdateRequestType.IconUpdate).Select(t => t.EntityId).ToArray());
                 evict = true;
             }
 
@@ -483,7 +483,7 @@ namespace WelreLio.Client
             }
 
             // Update things that are cached
-            foreach (var t in thoughtUpdateRequests.Where(t => t.UpdateRequestType == ThoughtUpdateRequestType.Update))
+            foreach (var t in thoughtUpdateRequests.Where(t => t.UpdateRequestType == ThoughtUpdateRequestType.Eviction))
             {
                 if (BrainGraph.IsThoughtLoaded(t.EntityId, includeRemote: false))
                 {
@@ -502,7 +502,7 @@ namespace WelreLio.Client
 
             // Updated thoughts that were not loaded are fetched after the event, so they do not go
             // through eviction.
-            foreach (var t in thoughtUpdateRequests.Where(t => t.UpdateRequestType == ThoughtUpdateRequestType.Update))
+            foreach (var t in thoughtUpdateRequests.Where(t => t.UpdateRequestType == ThoughtUpdateRequestType.Eviction))
             {
                 if (!BrainGraph.IsThoughtLoaded(t.EntityId, includeRemote: false))
                 {

@@ -193,7 +193,7 @@ namespace WelreLio.Client
                     File.Delete(sourcePath);
 
                     // We don't do proper URL-encoding on destFilename here but since it's a UUID it's a don't-care
-                    notes = notes.Replace(findString, "(" + FileSystemConstants.ASSET_DIRECTORY_NAME + "/" + FileSystemConstants.ASSET_MD_IMAGE_DIRECTORY_NAME + "/" + destFilename);
+                    notes = notes.Replace(findString, "(" + FileManager.THOUGHT_DATA_FOLDER + "/" + FileManager.MARKDOWN_IMAGES_FOLDER + "/" + destFilename);
                 }
             }
 
@@ -261,7 +261,7 @@ namespace WelreLio.Client
                 }
 
                 builder.Append(notes.Substring(curPos, base64EmbeddedImageInfo.Index - curPos));
-                builder.Append(FileSystemConstants.ASSET_DIRECTORY_NAME + "/" + FileSystemConstants.ASSET_MD_IMAGE_DIRECTORY_NAME + "/" + destFilename);
+                builder.Append(FileManager.THOUGHT_DATA_FOLDER + "/" + FileManager.MARKDOWN_IMAGES_FOLDER + "/" + destFilename);
                 curPos = base64EmbeddedImageInfo.Index + base64EmbeddedImageInfo.Length;
                 wasModified = true;
             }
@@ -412,7 +412,7 @@ namespace WelreLio.Client
                     }
 
                     builder.Append(notes.Substring(curPos, imageTagInfo.Index - curPos));
-                    builder.Append($"![{imageTagInfo.AltText}]({FileSystemConstants.ASSET_DIRECTORY_NAME}/{FileSystemConstants.ASSET_MD_IMAGE_DIRECTORY_NAME}/{localFilename})");
+                    builder.Append($"![{imageTagInfo.AltText}]({FileManager.THOUGHT_DATA_FOLDER}/{FileManager.MARKDOWN_IMAGES_FOLDER}/{localFilename})");
                     curPos = imageTagInfo.Index + imageTagInfo.Length;
                     logger.Info(LogMessage.Create($"Successfully localized external image to: {localFilename}"));
                     wasModified = true;
@@ -435,7 +435,7 @@ namespace WelreLio.Client
                 return (false, notes);
             }
 
-            string replacement = FileSystemConstants.ASSET_DIRECTORY_NAME + "/" + FileSystemConstants.ASSET_MD_IMAGE_DIRECTORY_NAME + "/";
+            string replacement = FileManager.THOUGHT_DATA_FOLDER + "/" + FileManager.MARKDOWN_IMAGES_FOLDER + "/";
             string newNotes = MangledNotesImageRequestRegex.Replace(notes, replacement);
             return (newNotes != notes, newNotes);
         }
@@ -597,8 +597,8 @@ namespace WelreLio.Client
         {
             if (IsVulcanBrainContext)
             {
-                sourceFolder = Path.Combine(VulcanNoteImagesFolder, FileSystemConstants.ASSET_DIRECTORY_NAME, FileSystemConstants.ASSET_MD_IMAGE_DIRECTORY_NAME);
-                findString = "(" + FileSystemConstants.ASSET_DIRECTORY_NAME + "/" + FileSystemConstants.ASSET_MD_IMAGE_DIRECTORY_NAME + "/" + sourceFilename;
+                sourceFolder = Path.Combine(VulcanNoteImagesFolder, FileManager.THOUGHT_DATA_FOLDER, FileManager.MARKDOWN_IMAGES_FOLDER);
+                findString = "(" + FileManager.THOUGHT_DATA_FOLDER + "/" + FileManager.MARKDOWN_IMAGES_FOLDER + "/" + sourceFilename;
             }
             else
             {

@@ -149,7 +149,7 @@ namespace WelreLio.Client {
 					else if (resp.Data.ConflictingAttachmentEntityType == Attachment.EntityType.Link) {
 						var linkResponse = await GetLinkAsync(resp.Data.ConflictingAttachmentEntityId.Value, true);
 						var link = linkResponse.Link;
-						var attachmentSourceInfo = new AttachmentSourceInfo(link.Id, Attachment.EntityType.Link, LayoutType.Normal);
+						var attachmentSourceInfo = new AttachmentSourceInfo(link.Id, Attachment.EntityType.Link, LayoutType.CenterPlex);
 						// To link... ;-)
 						await ActivateThoughtAsync(link.ThoughtIdA, focusHere: attachmentSourceInfo);
 					}
@@ -181,11 +181,11 @@ namespace WelreLio.Client {
 		 */
 
 		public async Task<AttachmentsResponse> AttachPathsToExistingEntityAsync(IAttachmentSource destinationEntity, Dictionary<string, AttachmentDisposition> attachmentDispositionDict, AttachmentConflictResolution attachmentConflictResolution, bool ignoreExisting, bool activateThought, params string[] paths) {
-			return await AttachPathsToExistingEntityAsync(null, new AttachmentSourceInfo(destinationEntity, LayoutType.AutoDetect), attachmentDispositionDict, attachmentConflictResolution, ignoreExisting, activateThought, paths);
+			return await AttachPathsToExistingEntityAsync(null, new AttachmentSourceInfo(destinationEntity, LayoutType.Unknown), attachmentDispositionDict, attachmentConflictResolution, ignoreExisting, activateThought, paths);
 		}
 
 		public async Task<AttachmentsResponse> AttachPathToExistingEntityWithProposedNameAsync(string proposedNameIfUrl, IAttachmentSource destinationEntity, AttachmentDisposition attachmentDisposition, AttachmentConflictResolution attachmentConflictResolution, bool ignoreExisting, bool activateThought, string path) {
-			return await AttachPathsToExistingEntityAsync(proposedNameIfUrl, new AttachmentSourceInfo(destinationEntity, LayoutType.AutoDetect), GetAttachmentsDispositionDictionary(attachmentDisposition, path), attachmentConflictResolution, ignoreExisting, activateThought, path);
+			return await AttachPathsToExistingEntityAsync(proposedNameIfUrl, new AttachmentSourceInfo(destinationEntity, LayoutType.Unknown), GetAttachmentsDispositionDictionary(attachmentDisposition, path), attachmentConflictResolution, ignoreExisting, activateThought, path);
 		}
 
 		public async Task<AttachmentsResponse> AttachStreamToExistingEntityWithProposedNameAsync(string fileName, long fileSize, DateTime lastWriteTimeUtc, IAttachmentSource destinationEntity, AttachmentDisposition attachmentDisposition, AttachmentConflictResolution attachmentConflictResolution, bool ignoreExisting, bool activateThought, Stream fileStream) {
@@ -243,7 +243,7 @@ namespace WelreLio.Client {
 				if (!string.IsNullOrEmpty(conflictingAttachmentPath)) {
 					var conflictResolution = attachmentConflictResolution;
 
-					if (conflictResolution == AttachmentConflictResolution.Ask) {
+					if (conflictResolution == AttachmentConflictResolution.AskUser) {
 						var title = Localization.GetText("Dialog.FileExistConflict.Title");
 
 						var text = Localization.GetText("Dialog.FileExistConflict.Text", safeAttachmentName);

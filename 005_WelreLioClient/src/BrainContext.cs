@@ -63,7 +63,7 @@ public abstract partial class BrainContext : IDisposable
     /// <summary>
     /// Every attachment type is used for display (AttachmentType declares no Marker to leave out).
     /// </summary>
-    protected static readonly AttachmentType[] AttachmentTypesForDisplay = Enum.GetValues<AttachmentType>();
+    protected static readonly AttachmentType[] AttachmentTypesForDisplay = AttachmentHelper.GetAllAttachmentTypes();
     
     /// <summary>
     /// Limit shown thought length to create a better reading experience on wide screens.
@@ -519,10 +519,10 @@ public abstract partial class BrainContext : IDisposable
 
         if (newRecommendedVersion != recommendedVersion || newRequiredVersion != requiredVersion) {
             if (newRecommendedVersion != recommendedVersion)
-                await SetBrainSettingAsync(BrainSettingKey.MinimumRecommendedAppVersion, newRecommendedString!);
+                await SetBrainSettingAsync(BrainSettingKey.MinimumVersionRecommended, newRecommendedString!);
 
             if (newRequiredVersion != requiredVersion)
-                await SetBrainSettingAsync(BrainSettingKey.MinimumRequiredAppVersion, newRequiredString!);
+                await SetBrainSettingAsync(BrainSettingKey.MinimumVersionRequired, newRequiredString!);
 
             // Clear undo stack since it does not apply due to database version not being recommended
             undoRedoManager.ClearStack(Brain.AccessContext);

@@ -459,7 +459,7 @@ namespace WelreLio.Client
                             b.BrainStatus = localBrainInfo.BrainStatus;
 
                             var settings = ( await localBrainLogicConnector.GetBrainSettingListAsync( b.BrainId ) ).Data;
-                            await localBrainLogicConnector.SetBrainSettingAsync( b.BrainId, settings, BrainSettingKey.BrainVisibility,
+                            await localBrainLogicConnector.SetBrainSettingAsync( b.BrainId, settings, BrainSettingKey.Visibility,
                                 localBrainInfo.BrainVisibility.ToString() );
                         } );
                     }

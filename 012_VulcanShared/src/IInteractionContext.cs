@@ -20,6 +20,7 @@ using VulcanShared.Pages;
 using VulcanShared.Pages.BrainView;
 
 using Keza;
+using static Keza.TextRecognizer;
 /// <summary>
 /// State and actions of the main brain view, shared with the controls inside it.
 /// </summary>

@@ -15,6 +15,7 @@ using WelreLio.Core.Response;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 using VulcanShared.Model;
+using static WelreLio.Core.Model.ModificationLog;
 
 namespace VulcanShared
 {

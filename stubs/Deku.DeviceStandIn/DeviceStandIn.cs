@@ -38,6 +38,7 @@ public static class DeviceStandIn
         Seam(typeof(Email), "SetDefault", new NoShare());
         Seam(typeof(HapticFeedback), "SetDefault", new NoHaptics());
         Seam(typeof(FilePicker), "SetDefault", new NoFilePicker());
+        Seam(typeof(Microsoft.Maui.Media.MediaPicker), "SetDefault", new NoFilePicker());
     }
 
     private static void Seam(Type type, string method, params object[] args) =>

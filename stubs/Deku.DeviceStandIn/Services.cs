@@ -1,5 +1,6 @@
 // Stand-in for the phone's device services (see DeviceStandIn.cs): plain implementations on this
-// machine. No other apps are here, so launching, sharing, mailing and picking do nothing.
+// machine. No other apps, camera or gallery are here, so launching, sharing, mailing and picking
+// do nothing (a picker returns nothing, as when the user cancels).
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Maui.ApplicationModel;
@@ -128,8 +129,16 @@ internal sealed class NoHaptics : IHapticFeedback
     public void Perform(HapticFeedbackType type) { }
 }
 
-internal sealed class NoFilePicker : IFilePicker
+internal sealed class NoFilePicker : IFilePicker, Microsoft.Maui.Media.IMediaPicker
 {
+    public bool IsCaptureSupported => false;
+    public Task<FileResult?> PickPhotoAsync(Microsoft.Maui.Media.MediaPickerOptions? options = null) => Task.FromResult<FileResult?>(null);
+    public Task<List<FileResult>> PickPhotosAsync(Microsoft.Maui.Media.MediaPickerOptions? options = null) => Task.FromResult(new List<FileResult>());
+    public Task<FileResult?> CapturePhotoAsync(Microsoft.Maui.Media.MediaPickerOptions? options = null) => Task.FromResult<FileResult?>(null);
+    public Task<FileResult?> PickVideoAsync(Microsoft.Maui.Media.MediaPickerOptions? options = null) => Task.FromResult<FileResult?>(null);
+    public Task<List<FileResult>> PickVideosAsync(Microsoft.Maui.Media.MediaPickerOptions? options = null) => Task.FromResult(new List<FileResult>());
+    public Task<FileResult?> CaptureVideoAsync(Microsoft.Maui.Media.MediaPickerOptions? options = null) => Task.FromResult<FileResult?>(null);
+
     public Task<FileResult?> PickAsync(PickOptions? options = null) => Task.FromResult<FileResult?>(null);
     public Task<IEnumerable<FileResult?>> PickMultipleAsync(PickOptions? options = null) => Task.FromResult(Enumerable.Empty<FileResult?>());
 }

@@ -51,6 +51,8 @@ window.external={sendMessage:function(m){if(ws.readyState===1)ws.send(m);else q.
             _startPath = startPath;
             _view = view;
             _listener.Prefixes.Add(address.ToString());
+            if (address.Host == "127.0.0.1")
+                _listener.Prefixes.Add(new UriBuilder(address) { Host = "localhost" }.Uri.ToString());
         }
 
         private static Uri ResolveAddress(IServiceProvider services)

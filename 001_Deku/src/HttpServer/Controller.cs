@@ -12,7 +12,7 @@ using Venus;
 using WelreLio.Client;
 using WelreLio.Core.Model;
 using WelreLio.Core.Data;
-using WelreLio.Sys.Extensions;
+using static WelreLio.Sys.Extensions;
 using WelreLio.Sys.Logging;
 using WelreLio.Core.FileSystem;
 

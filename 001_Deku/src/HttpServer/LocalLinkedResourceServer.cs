@@ -1,5 +1,5 @@
 using System.Net;
-using WelreLio.Sys.Extensions;
+using static WelreLio.Sys.Extensions;
 using WelreLio.Core;
 using VulcanShared.Model;
 using System.Reflection;

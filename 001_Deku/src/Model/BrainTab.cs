@@ -1,6 +1,5 @@
 using WelreLio.Client;
 using WelreLio.Core;
-using WelreLio.Core.Extensions;
 using WelreLio.Core.Model;
 using WelreLio.Sys.Logging;
 

@@ -1,22 +1,15 @@
 using System.Threading.Tasks;
-using CommunityToolkit.Maui.Extensions;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Maui.Storage;
 using WelreLio.Client;
-using WelreLio.Client.Services;
 using WelreLio.Sys;
-using WelreLio.Sys.AppVersionInformation;
 using WelreLio.Sys.Logging;
 using Venus;
-using Venus.Services.Interfaces;
 using VulcanShared;
 using VulcanShared.Pages;
 using VulcanShared.Services;
-using VulcanShared.Services.AuthenticationService;
-using VulcanShared.Services.Interfaces;
-using VulcanShared.Services.RouteHistoryStack;
 
 namespace Deku.Pages;
 

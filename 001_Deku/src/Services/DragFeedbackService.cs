@@ -33,7 +33,7 @@ public abstract class DragFeedbackService(
 
     public bool IsActive => _isActive;
 
-    public Task<(double x, double y)> GetCursorPositionAsync()
+    public Task<(double X, double Y)> GetCursorPositionAsync()
     {
         var cursor = GetCursorPosition();
         return Task.FromResult((cursor.X, cursor.Y));

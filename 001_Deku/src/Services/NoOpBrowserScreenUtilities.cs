@@ -6,11 +6,11 @@ namespace Deku.Services;
 /// </summary>
 public class NoOpBrowserScreenUtilities : BrowserScreenUtilities
 {
-    protected override (Point? point, bool hasPoint) ConvertPointToBrowserCoordinatesWithoutScaling(
+    protected override (Point? Point, bool OutOfBounds) ConvertPointToBrowserCoordinatesWithoutScaling(
         Point point,
         Window window)
     {
-        // hasPoint is false, so callers must treat every point as outside the browser.
+        // There is never a point, so callers skip it.
         return (null, false);
     }
 

@@ -84,7 +84,7 @@ namespace Deku.Services.Controls
 			{
 				// Without a circuit context the message goes out with window id 0.
 				_circuitMessageBus.Publish("toolbar-click:settings", null, _circuitContext?.WindowId ?? 0,
-					CircuitMessageSource.UiCommand);
+					CircuitMessageSource.MainWindow);
 				return Task.CompletedTask;
 			}
 			_settingsCommand?.VerifyAndExecute();

@@ -93,7 +93,7 @@ public class BrainSyncStatusWidget :
         builder.CloseElement();
         // The checkboxes exist only for synchronized brains. They stay disabled until the first
         // load finishes, because _isLoading starts out true.
-        if (this.Brain?.BrainStatus == WelreLio.Client.BrainStatus.Synchronized)
+        if (this.Brain?.BrainStatus == WelreLio.Client.BrainStatus.Synced)
         {
             builder.OpenElement(15, "label");
             builder.AddAttribute(16, "class", "radio-check-label " + (this._isLoading ? "disabled" : ""));
@@ -179,7 +179,7 @@ public class BrainSyncStatusWidget :
     {
         // Only synchronized brains query the orchestrator; other states are mapped from
         // BrainStatus alone.
-        if (brain.BrainStatus == WelreLio.Client.BrainStatus.Synchronized)
+        if (brain.BrainStatus == WelreLio.Client.BrainStatus.Synced)
         {
             this._brainSyncStatus = Localizer["SyncMenu.CheckingForChanges"];
             this._brainSyncStatusIcon = "spinner";
@@ -224,12 +224,12 @@ public class BrainSyncStatusWidget :
         }
         else
         {
-            if (brain.BrainStatus == WelreLio.Client.BrainStatus.LocalOnly)
+            if (brain.BrainStatus == WelreLio.Client.BrainStatus.Local)
             {
                 this._brainSyncStatus = Localizer["SyncMenu.LocalOnly"];
                 this._brainSyncStatusIcon = "computer-classic";
             }
-            else if (brain.BrainStatus == WelreLio.Client.BrainStatus.RemoteOnly)
+            else if (brain.BrainStatus == WelreLio.Client.BrainStatus.Remote)
             {
                 this._brainSyncStatus = Localizer["SyncMenu.RemoteOnly"];
                 this._brainSyncStatusIcon = "download";
@@ -263,13 +263,13 @@ public class BrainSyncStatusWidget :
         {
             this._lastSuccessfullSync = Localizer["SyncMenu.Unknown"];
         }
-        else if (brain.LastSyncDate != DateTime.MinValue && this.Brain.BrainStatus == WelreLio.Client.BrainStatus.Synchronized)
+        else if (brain.LastSyncDate != DateTime.MinValue && this.Brain.BrainStatus == WelreLio.Client.BrainStatus.Synced)
         {
             this._lastSuccessfullSync = Localizer["SyncMenu.LastSynced"] + ": " + WelreLio.Core.CoreUtilities.GetRelativeDateTimeString(brain.LastSyncDate.ToLocalTime(), true);
         }
         else
         {
-            if (this.Brain.BrainStatus == WelreLio.Client.BrainStatus.Synchronized)
+            if (this.Brain.BrainStatus == WelreLio.Client.BrainStatus.Synced)
             {
                 this._lastSuccessfullSync = Localizer["SyncMenu.Never"];
             }

@@ -123,10 +123,10 @@ public class SyncNotificationTracker : IDisposable, IRecentSyncsInfo
                 // && binds tighter than ||, so this reads as (active and running and not
                 // completed) or (not active and stopped and completed).
                 if (active && job.IsRunning && status.Status != ClientSyncJobStatus.CompletedIncomplete &&
-                    status.Status != ClientSyncJobStatus.Completed ||
+                    status.Status != ClientSyncJobStatus.Finished ||
                     !active && !job.IsRunning &&
                     (status.Status == ClientSyncJobStatus.CompletedIncomplete ||
-                     status.Status == ClientSyncJobStatus.Completed))
+                     status.Status == ClientSyncJobStatus.Finished))
                 {
                     infos.Add(new()
                     {
@@ -281,7 +281,7 @@ public class SyncNotificationTracker : IDisposable, IRecentSyncsInfo
 
             // we do the below to make sure that we don't have more than one of the same status jobs for the same brain in the dictionary
             RemoveOtherJobsWithStatus(e.ClientSyncJob, ClientSyncJobStatus.CompletedIncomplete);
-            RemoveOtherJobsWithStatus(e.ClientSyncJob, ClientSyncJobStatus.Completed);
+            RemoveOtherJobsWithStatus(e.ClientSyncJob, ClientSyncJobStatus.Finished);
             // also remove non-complete cancelled jobs, means we don't have complete brain
             RemoveOtherCancelledJobs(e.ClientSyncJob);
         }
@@ -332,7 +332,7 @@ public class SyncNotificationTracker : IDisposable, IRecentSyncsInfo
                 // EXCEPT a cancelled job is treated as a final status (as far as deciding when to clear it)
                 RemoveOtherCancelledJobs(e.ClientSyncJob);
             }
-            else if (e.ClientSyncJob.Status is ClientSyncJobStatus.CompletedIncomplete or ClientSyncJobStatus.Completed)
+            else if (e.ClientSyncJob.Status is ClientSyncJobStatus.CompletedIncomplete or ClientSyncJobStatus.Finished)
             {
                 // we do the below to make sure that we don't have more than one of the same status jobs for the same brain in the dictionary
                 if (e.ClientSyncJob.Status == ClientSyncJobStatus.CompletedIncomplete)
@@ -340,10 +340,10 @@ public class SyncNotificationTracker : IDisposable, IRecentSyncsInfo
                     RemoveOtherJobsWithStatus(e.ClientSyncJob, ClientSyncJobStatus.CompletedIncomplete);
                     RemoveOtherCancelledJobs(e.ClientSyncJob);
                 }
-                else if (e.ClientSyncJob.Status == ClientSyncJobStatus.Completed)
+                else if (e.ClientSyncJob.Status == ClientSyncJobStatus.Finished)
                 {
                     RemoveOtherJobsWithStatus(e.ClientSyncJob, ClientSyncJobStatus.CompletedIncomplete);
-                    RemoveOtherJobsWithStatus(e.ClientSyncJob, ClientSyncJobStatus.Completed);
+                    RemoveOtherJobsWithStatus(e.ClientSyncJob, ClientSyncJobStatus.Finished);
                     // also remove non-complete cancelled jobs, means we don't have complete brain
                     RemoveOtherCancelledJobs(e.ClientSyncJob);
 
@@ -393,7 +393,7 @@ public class SyncNotificationTracker : IDisposable, IRecentSyncsInfo
         // A null job gives false because null == false is false.
         return job?.IsRunning == false &&
             job.Status is not (ClientSyncJobStatus.Pending or
-            ClientSyncJobStatus.Completed or
+            ClientSyncJobStatus.Finished or
             ClientSyncJobStatus.CompletedIncomplete);
     }
 

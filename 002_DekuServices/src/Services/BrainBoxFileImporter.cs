@@ -139,8 +139,8 @@ public class BrainBoxFileImporter
                 var response = await metaBrainContext.AttachPathToExistingEntityWithProposedNameAsync(
                     proposedName,
                     inboxEntity,
-                    AttachmentDisposition.AsAttachmentFile,
-                    AttachmentConflictResolution.SaveAsNewName,
+                    AttachmentDisposition.InternalAndLeaveSource,
+                    AttachmentConflictResolution.KeepBoth,
                     true,
                     activateLastCreatedThought,
                     path);

@@ -33,13 +33,13 @@ public class AiToolPermissionManager
     /// Initializes a new instance of the <see cref="AiToolPermissionManager"/> class.
     /// </summary>
     /// <param name="userSettings">User settings containing permission configuration.</param>
-    /// <param name="saveSettingCallback">Optional callback to persist setting changes.</param>
+    /// <param name="persist">Optional callback to persist setting changes.</param>
     public AiToolPermissionManager(
         UserSettings userSettings,
-        Action<UserSettingType, object>? saveSettingCallback = null)
+        Action<UserSettingType, object>? persist = null)
     {
         _userSettings = userSettings ?? throw new ArgumentNullException(nameof(userSettings));
-        _saveSettingCallback = saveSettingCallback;
+        _saveSettingCallback = persist;
 
         LoadPermissionLists();
     }
@@ -87,10 +87,9 @@ public class AiToolPermissionManager
                 return false;
 
             case PermissionModes.AskOnWrite:
-                // In AskOnWrite only the Create and System categories prompt; every other category
-                // runs without asking.
+                // In AskOnWrite the Write and Delete categories prompt; Read tools run without asking.
                 var promptRequired = tool.Category == ToolCategory.Write ||
-                                     tool.Category == ToolCategory.System;
+                                     tool.Category == ToolCategory.Delete;
 
                 logger.Debug(LogMessage.Create(
                     $"Permission mode is AskOnWrite, tool '{toolName}' (category: {tool.Category}) requires prompt: {promptRequired}"));

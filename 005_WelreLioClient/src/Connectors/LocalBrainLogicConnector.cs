@@ -291,9 +291,9 @@ namespace WelreLio.Client.Connectors
 
         public override Task<BasicResponse> ForgetThoughtsAsync(Guid brainId, List<Guid> thoughtIds)
         {
-            // This is the only wrapper here that passes DataChangeReason.Delete. Every other write
-            // uses DataChangeReason.None.
-            return UseTransactionAsync(brainId, DataChangeReason.Delete, tx => brainLogic.ForgetThoughtsAsync(tx, thoughtIds));
+            // This is the only wrapper here that passes DataChangeReason.ForgetThoughts. Every other
+            // write uses DataChangeReason.Unspecified.
+            return UseTransactionAsync(brainId, DataChangeReason.ForgetThoughts, tx => brainLogic.ForgetThoughtsAsync(tx, thoughtIds));
         }
 
         /// <summary>

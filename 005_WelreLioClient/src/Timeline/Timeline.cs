@@ -1354,14 +1354,14 @@ namespace WelreLio.Client.Timeline
 
             if (sie.Modality == Modality.Scroll)
             {
-                if (sie.Provenance == Provenance.Precise)
+                if (sie.Provenance == Provenance.Mouse)
                 {
                     var delta = sie.CurLocation.X;
                     Position += delta * KUI.PanPreciseScrollMultiplier / scale;
                     NeedsAddToStage();
                     return;
                 }
-                else if (sie.Provenance == Provenance.Class)
+                else if (sie.Provenance == Provenance.Finger)
                 {
                     // Vertical scrolling should really be shift+scrolling horizontally, but
                     // at least we can do /something/. So this zooms in and out around the hover point

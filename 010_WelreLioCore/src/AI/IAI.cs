@@ -74,6 +74,19 @@ namespace WelreLio.Core.Data
             AccessContext accessContext,
             [System.Runtime.CompilerServices.CallerMemberName] string callerName = "");
 
+        /// <summary>
+        /// A connection to the brain's database, made ready (tables checked) before it is handed
+        /// out. Managers whose connections need no preparing can leave this as is.
+        /// </summary>
+        async Task<BrainDataConnection> OpenAsync(
+            AccessContext accessContext,
+            [System.Runtime.CompilerServices.CallerMemberName] string callerName = "")
+        {
+            var connection = GetConnection(accessContext, callerName);
+            await connection.InitializeAsync();
+            return connection;
+        }
+
         Task<BrainDatabaseState> GetBrainDatabaseStateAsync(
             AccessContext accessContext);
 

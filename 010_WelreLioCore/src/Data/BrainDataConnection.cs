@@ -54,19 +54,7 @@ public sealed partial class BrainDataConnection : IDataConnection, IDisposable, 
         {
             await connection.OpenAsync();
             if (allowDatabaseCreation)
-            {
-                await ctx.EnsureSchemaAsync<Thought>(connection);
-                await ctx.EnsureSchemaAsync<Link>(connection);
-                await ctx.EnsureSchemaAsync<Attachment>(connection);
-                await ctx.EnsureSchemaAsync<BrainSetting>(connection);
-                await ctx.EnsureSchemaAsync<BrainUser>(connection);
-                await ctx.EnsureSchemaAsync<CalendarEvent>(connection);
-                await ctx.EnsureSchemaAsync<FieldDefinition>(connection);
-                await ctx.EnsureSchemaAsync<FieldInstance>(connection);
-                await ctx.EnsureSchemaAsync<ModificationLog>(connection);
-                await ctx.EnsureSchemaAsync<SyncPoint>(connection);
-                await ctx.EnsureSchemaAsync<Tombstone>(connection);
-            }
+                await EnsureSchemasAsync(connection);
 
             await using var command = connection.CreateCommand();
             command.CommandText = "PRAGMA journal_mode = WAL;";
@@ -75,6 +63,41 @@ public sealed partial class BrainDataConnection : IDataConnection, IDisposable, 
         finally
         {
             await connection.DisposeAsync();
+        }
+    }
+
+    private async Task EnsureSchemasAsync(System.Data.Common.DbConnection connection)
+    {
+        await ctx.EnsureSchemaAsync<Thought>(connection);
+        await ctx.EnsureSchemaAsync<Link>(connection);
+        await ctx.EnsureSchemaAsync<Attachment>(connection);
+        await ctx.EnsureSchemaAsync<BrainSetting>(connection);
+        await ctx.EnsureSchemaAsync<BrainUser>(connection);
+        await ctx.EnsureSchemaAsync<CalendarEvent>(connection);
+        await ctx.EnsureSchemaAsync<FieldDefinition>(connection);
+        await ctx.EnsureSchemaAsync<FieldInstance>(connection);
+        await ctx.EnsureSchemaAsync<ModificationLog>(connection);
+        await ctx.EnsureSchemaAsync<SyncPoint>(connection);
+        await ctx.EnsureSchemaAsync<Tombstone>(connection);
+    }
+
+    /// <summary>
+    /// Brings the database's tables up to the model: missing tables and columns are added
+    /// (nothing is removed). Only for SQLite; a server database is managed outside.
+    /// </summary>
+    public async Task MigrateAsync()
+    {
+        if (!isSqlite)
+            return;
+        var connection = ctx.Database.GetDbConnection();
+        try
+        {
+            await connection.OpenAsync();
+            await EnsureSchemasAsync(connection);
+        }
+        finally
+        {
+            await connection.CloseAsync();
         }
     }
 
@@ -155,24 +178,27 @@ public sealed partial class BrainDataConnection : IDataConnection, IDisposable, 
 
     public Task<int> SaveChangesAsync() => ctx.SaveChangesAsync();
 
-    private void DisposeInternal()
+    /// <summary>
+    /// False when already disposed (the owner of a transaction and the transaction may both
+    /// dispose the connection).
+    /// </summary>
+    private bool DisposeInternal()
     {
+        if (!IsAlive)
+            return false;
         if (ctx.ChangeTracker.HasChanges())
             logger.Warn(LogMessage.Create("Uncommitted data changes detected."));
         IsAlive = false;
+        return true;
     }
 
     public void Dispose()
     {
-        DisposeInternal();
-        ctx.Dispose();
+        if (DisposeInternal())
+            ctx.Dispose();
     }
 
-    public ValueTask DisposeAsync()
-    {
-        DisposeInternal();
-        return ctx.DisposeAsync();
-    }
+    public ValueTask DisposeAsync() => DisposeInternal() ? ctx.DisposeAsync() : ValueTask.CompletedTask;
 
     public sealed class BrainDbContext : DbContext
     {

@@ -17,6 +17,19 @@ public class BrainSetting : SyncEntityBase
     [Column("Value")]
     public string? Value { get; set; }
 
+    public BrainSetting()
+    {
+    }
+
+    /// <summary>The brain's setting for the key, holding the value, made now.</summary>
+    public BrainSetting(Guid brainId, BrainSettingKey key, string? value)
+    {
+        Id = GetId(brainId, key);
+        BrainId = brainId;
+        Value = value;
+        CreationDateTime = ModificationDateTime = DateTime.UtcNow;
+    }
+
     public static Guid GetId(Guid brainId, BrainSettingKey key) => GuidUtility.Create(brainId, key.AsInt().ToString());
 
     /// <summary>

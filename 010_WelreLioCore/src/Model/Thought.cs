@@ -88,6 +88,15 @@ public class Thought : SyncEntityBase, IKeyedItem<Guid>, IAttachmentSource, ITyp
     }
 
     /// <summary>
+    /// An empty thought with the given id, made now.
+    /// </summary>
+    public Thought(Guid id) : this()
+    {
+        Id = id;
+        CreationDateTime = ModificationDateTime = DateTime.UtcNow;
+    }
+
+    /// <summary>
     /// Copy constructor.
     /// </summary>
     /// <param name="source">the source object to copy from</param>

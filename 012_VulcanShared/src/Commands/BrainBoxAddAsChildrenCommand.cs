@@ -7,6 +7,7 @@ using WelreLio.Core.Model;
 using WelreLio.Sys.Logging;
 using Venus.CommandManager;
 using VulcanShared.Pages;
+using static WelreLio.Sys.Extensions;
 
 namespace VulcanShared.Commands
 {

@@ -6,6 +6,7 @@ using WelreLio.Core.Response;
 using VulcanShared.Pages;
 using VulcanShared.Services;
 using Venus;
+using CommandManager = Venus.CommandManager;
 
 namespace VulcanShared.Commands
 {

@@ -9,6 +9,7 @@ using WelreLio.Sys.Logging;
 using Venus.Model;
 using VulcanShared.Pages;
 using VulcanShared.Services;
+using static WelreLio.Core.Model.Attachment;
 
 namespace VulcanShared.Commands;
 

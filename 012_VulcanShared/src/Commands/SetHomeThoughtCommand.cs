@@ -2,6 +2,7 @@ using System.Threading.Tasks;
 using Venus;
 using VulcanShared.Commands;
 using VulcanShared.Pages;
+using CommandManager = Venus.CommandManager;
 
 namespace VulcanShared.Commands
 {

@@ -6,6 +6,7 @@ using WelreLio.Sys;
 using Venus;
 using VulcanShared.Pages;
 using VulcanShared.Services;
+using CommandManager = Venus.CommandManager;
 
 namespace VulcanShared.Commands;
 

@@ -5,6 +5,7 @@ using WelreLio.Client;
 using WelreLio.Core.Model;
 using VulcanShared.Controls;
 using VulcanShared.Controls.Dialogs;
+using static WelreLio.Sys.Extensions;
 
 namespace VulcanShared.Commands {
     [RegisterCommand(typeof(ViewLayoutCommand), CommandId)]

@@ -13,6 +13,8 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
+using static WelreLio.Core.Model.Attachment;
+using static WelreLio.Sys.Extensions;
 
 namespace VulcanShared.Commands {
     public abstract class VulcanCommandBase : CommandBase {

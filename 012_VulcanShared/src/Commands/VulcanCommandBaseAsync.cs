@@ -7,6 +7,7 @@ using VulcanShared.Pages;
 using VulcanShared.Services;
 using System;
 using System.Threading.Tasks;
+using static WelreLio.Sys.Extensions;
 
 namespace VulcanShared.Commands {
     /// <summary>

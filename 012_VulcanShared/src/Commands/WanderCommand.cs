@@ -6,6 +6,7 @@ using WelreLio.Core.Model;
 using VulcanShared.Pages;
 using Venus;
 using VulcanShared.Controls.Dialogs;
+using static WelreLio.Sys.Extensions;
 
 namespace VulcanShared.Commands {
     [RegisterCommand(typeof(WanderCommand), CommandId)]

@@ -4,6 +4,7 @@ using WelreLio.Core;
 using WelreLio.Client;
 using WelreLio.Core.Model;
 using VulcanShared.Controls.Dialogs;
+using static WelreLio.Sys.Extensions;
 
 namespace VulcanShared.Commands {
     [RegisterCommand(typeof(WindowLayoutMenuCommand), CommandId)]

@@ -185,7 +185,7 @@ public class AccountMenu : VenusComponentBase, IDisposable
         {
             var user = UserManager.GetUserById(ClientInfo.UserId);
             InteractionManager.Initialize(PageContext,
-                commandSource: user);
+                user: user);
         }
     }
 

@@ -20,6 +20,8 @@ using VulcanShared.Helpers;
 using VulcanShared.Model;
 using VulcanShared.Services;
 using Ixlerio.View;
+using static WelreLio.Core.Model.Attachment;
+using EntityType = WelreLio.Core.Model.Attachment.EntityType;
 
 namespace VulcanShared.Controls
 {

@@ -27,6 +27,7 @@ using System.Diagnostics;
 using System.Reflection;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
+using static WelreLio.Sys.Extensions;
 
 namespace VulcanShared.Controls
 {

@@ -24,6 +24,7 @@ using Venus.Services;
 using VulcanShared.Commands;
 using VulcanShared.Control;
 using VulcanShared.Model;
+using static WelreLio.Core.BrainSettings;
 
 namespace VulcanShared.Controls;
 

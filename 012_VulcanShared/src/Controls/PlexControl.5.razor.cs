@@ -12,6 +12,7 @@ using WelreLio.Graphics;
 using WelreLio.Sys;
 using Venus;
 using Venus.Controls;
+using static WelreLio.Core.Model.Transient.ThoughtGraph;
 using InteractionContext = VulcanShared.Services.InteractionContext;
 
 namespace VulcanShared.Controls;

@@ -30,6 +30,7 @@ using VulcanShared.Services;
 using Venus.Helpers;
 using System.Collections.Concurrent;
 using static WelreLio.Core.Model.PlexContextMenuCommand;
+using static WelreLio.Core.BrainSettings;
 
 namespace VulcanShared.Controls;
 

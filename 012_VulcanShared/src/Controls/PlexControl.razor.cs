@@ -21,6 +21,7 @@ using Venus;
 using Venus.Model;
 using VulcanShared.Control;
 using VulcanShared.Model;
+using static WelreLio.Core.BrainSettings;
 
 namespace VulcanShared.Controls
 {

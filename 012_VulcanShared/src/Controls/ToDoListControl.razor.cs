@@ -25,6 +25,8 @@ using MenuItem = Venus.Controls.Menu.MenuItem;
 using VulcanShared.Services;
 using VulcanShared.Model;
 using Ixlerio.View;
+using static WelreLio.Core.Model.Attachment;
+using EntityType = WelreLio.Core.Model.Attachment.EntityType;
 
 namespace VulcanShared.Controls;
 

@@ -11,7 +11,7 @@ namespace VulcanShared.Controls;
 public class ToolBadge : ComponentBase
 {
 	[Parameter]
-	public AiChatControl.ToolContentItem ToolItem { get; set; } = null!;
+	public VulcanShared.Services.AiChatToolContentItem ToolItem { get; set; } = null!;
 
 	[Parameter]
 	public bool IsComplete { get; set; }

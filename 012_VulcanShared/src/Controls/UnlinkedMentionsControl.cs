@@ -14,6 +14,8 @@ using VulcanShared.Control;
 using VulcanShared.Helpers;
 using VulcanShared.Model;
 using VulcanShared.Services;
+using static WelreLio.Core.Model.Attachment;
+using EntityType = WelreLio.Core.Model.Attachment.EntityType;
 
 namespace VulcanShared.Controls;
 

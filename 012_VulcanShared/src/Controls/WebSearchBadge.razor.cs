@@ -11,7 +11,7 @@ namespace VulcanShared.Controls;
 /// </summary>
 public class WebSearchBadge : ComponentBase
 {
-	[Parameter] public AiChatControl.WebSearchContentItem? WebSearchItem { get; set; }
+	[Parameter] public VulcanShared.Services.AiChatWebSearchContentItem? WebSearchItem { get; set; }
 	[Parameter] public bool IsComplete { get; set; }
 	[Parameter] public EventCallback OnToggleExpansion { get; set; }
 
@@ -150,7 +150,7 @@ public class WebSearchBadge : ComponentBase
 	{
 		if (!IsComplete)
 		{
-			return WebSearchItem!.Status == AiChatControl.WebSearchStatus.Searching
+			return WebSearchItem!.Status == VulcanShared.Services.AiChatWebSearchStatus.Searching
 				? "Searching the web..."
 				: "Preparing search...";
 		}

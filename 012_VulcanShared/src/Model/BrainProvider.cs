@@ -12,6 +12,7 @@ using WelreLio.Core.OffscreenStage;
 using WelreLio.Cloud.Core;
 using WelreLio.Sys.Logging;
 using WelreLio.Sys;
+using VulcanShared.Control;
 
 namespace VulcanShared.Model;
 

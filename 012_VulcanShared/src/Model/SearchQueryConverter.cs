@@ -4,6 +4,7 @@ using WelreLio.Core.Model;
 using WelreLio.Core.Model.Transient;
 using WelreLio.Search;
 using WelreLio.Sys;
+using VulcanShared.Controls.Menus;
 
 namespace VulcanShared.Model;
 
@@ -73,7 +74,7 @@ public class SearchQueryConverter
 
         switch (parsedFilterPrefix)
         {
-            case SearchFilterPrefix.Typed:
+            case SearchFilterPrefix.Type:
                 var noneFilterValue = _localizer["ThoughtContextMenu.Untyped"];
                 // Both the localized label and the English word "Untyped" map to the empty guid,
                 // so either spelling finds untyped thoughts.
@@ -116,7 +117,7 @@ public class SearchQueryConverter
                 }
                 break;
 
-            case SearchFilterPrefix.Tagged:
+            case SearchFilterPrefix.Tag:
                 var tagsList = _getTagsList() ?? [];
                 var matchedTags = FilterThoughtsByName(tagsList, filterValue);
                 // Unmatched tag names fall through unchanged, so the typed name reaches the index
@@ -136,7 +137,7 @@ public class SearchQueryConverter
                 }
                 break;
 
-            case SearchFilterPrefix.Version: //pre converted to integer value of ACType enum
+            case SearchFilterPrefix.Access: //pre converted to integer value of ACType enum
                 var filterValueFirstChar = char.ToUpper(filterValue[0]);
                 // Capitalizing only the first letter lets "MAP" or "map" parse as "Map"; a value
                 // that is not an enum name stays as typed.
@@ -145,7 +146,7 @@ public class SearchQueryConverter
                         $"[{(int)version} TO {(int)version}]"; //ACType is int enum
                 break;
 
-            case SearchFilterPrefix.Status: //pre converted to integer value of thoughtKind enum
+            case SearchFilterPrefix.Kind: //pre converted to integer value of thoughtKind enum
                 var capitalizedFilterValue = filterValue.ToLowerInvariant().CapitalizeFirstLetter();
                 switch (capitalizedFilterValue)
                 {   
@@ -183,8 +184,8 @@ public class SearchQueryConverter
                 }
                 break;
 
-            case SearchFilterPrefix.CreationDate:
-            case SearchFilterPrefix.LastVisited:
+            case SearchFilterPrefix.Created:
+            case SearchFilterPrefix.Modified:
 
                 // With no range given, the window covers the current local date through the next
                 // day, converted to UTC ticks.
@@ -208,14 +209,14 @@ public class SearchQueryConverter
                         $"[{lowerTicks.Ticks} TO {upperTicks.Ticks}]";
                 break;
 
-            case SearchFilterPrefix.Representation:
+            case SearchFilterPrefix.AttachmentType:
                 switch (filterValue.ToLowerInvariant().CapitalizeFirstLetter())
                 {
                     case "Internal File":
                         // Internal files exclude attachments named Notes.md, which count as notes
                         // instead.
                         filterTerm = "(" + SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][0] +
-                            $"[{(int)AttachmentType.File} TO {(int)AttachmentType.File}]" +
+                            $"[{(int)AttachmentType.InternalFile} TO {(int)AttachmentType.InternalFile}]" +
                             " AND NOT " + SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][1] + "Notes.md)";
                         break;
                     case "External File":
@@ -224,32 +225,32 @@ public class SearchQueryConverter
                         break;
                     case "Url":
                         filterTerm = SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][0] +
-                            $"[{(int)AttachmentType.Url} TO {(int)AttachmentType.Url}]";
+                            $"[{(int)AttachmentType.ExternalUrl} TO {(int)AttachmentType.ExternalUrl}]";
                         break;
                     case "With Notes":
                         // Notes are either an InfoRef attachment or a file attachment named
                         // Notes.md.
                         filterTerm = "((" + SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][0] +
-                            $"[{(int)AttachmentType.InfoRef} TO {(int)AttachmentType.InfoRef}])" +
+                            $"[{(int)AttachmentType.NotesV9} TO {(int)AttachmentType.NotesV9}])" +
                             " OR (" + SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][0] +
-                            $"[{(int)AttachmentType.File} TO {(int)AttachmentType.File}]" +
+                            $"[{(int)AttachmentType.InternalFile} TO {(int)AttachmentType.InternalFile}]" +
                             " AND " + SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][1] + "Notes.md" + "))";
                         break;
                     case "Paths To Trim":
                         filterTerm = "((" + SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][0] +
-                            $"[{(int)AttachmentType.File} TO {(int)AttachmentType.File}]" +
+                            $"[{(int)AttachmentType.InternalFile} TO {(int)AttachmentType.InternalFile}]" +
                             " OR " + SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][0] +
-                            $"[{(int)AttachmentType.Folder} TO {(int)AttachmentType.Folder}]" +
+                            $"[{(int)AttachmentType.InternalDirectory} TO {(int)AttachmentType.InternalDirectory}]" +
                             " OR " + SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][0] +
                             $"[{(int)AttachmentType.SubFile} TO {(int)AttachmentType.SubFile}]" +
                             " OR " + SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][0] +
-                            $"[{(int)AttachmentType.SubFolder} TO {(int)AttachmentType.SubFolder}])" +
+                            $"[{(int)AttachmentType.SubDirectory} TO {(int)AttachmentType.SubDirectory}])" +
                             " AND " + SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][2] + "[151 TO "+$"{int.MaxValue}])";
                         break;
                 }
                 break;
 
-            case SearchFilterPrefix.Volume:
+            case SearchFilterPrefix.AttachmentSize:
                 // split the filterValue display text on ' ', we need to isolate the unit string from the value
                 // can deal with any spaces afterwards
                 var volumeArray = filterValue.ToLower().Split(' ');

@@ -22,12 +22,12 @@ public static class SearchQueryModelHelper
     {
         return prefix switch
         {
-            SearchFilterPrefix.Typed => true,
-            SearchFilterPrefix.Version => true,
-            SearchFilterPrefix.CreationDate => true,
-            SearchFilterPrefix.LastVisited => true,
-            SearchFilterPrefix.Representation => true,
-            SearchFilterPrefix.Volume => true,
+            SearchFilterPrefix.Type => true,
+            SearchFilterPrefix.Access => true,
+            SearchFilterPrefix.Created => true,
+            SearchFilterPrefix.Modified => true,
+            SearchFilterPrefix.AttachmentType => true,
+            SearchFilterPrefix.AttachmentSize => true,
             _ => false,
         };
     }

@@ -1,6 +1,7 @@
 using System.Text;
 using WelreLio.Search;
 using WelreLio.Core.Model;
+using VulcanShared.Controls.Menus;
 
 namespace VulcanShared.Model;
 public class SearchQueryModelManager
@@ -152,7 +153,7 @@ public class SearchQueryModelManager
             var filterPrefixEnum = SearchFilterPrefixMenu.GetFilterEnumFromString(filterPrefixString);
 
             // If the query prefix isn't valid, the match won't have an enum value, so just skip it
-            if (filterPrefixEnum == SearchFilterPrefix.NONE)
+            if (filterPrefixEnum == SearchFilterPrefix.Undefined)
             {
                 // Skipped matches record no removal span, so their text stays in the simple
                 // display query.
@@ -161,9 +162,9 @@ public class SearchQueryModelManager
 
             // Graph filter values (like tags or types) have to resolve to real thoughts in welrelio graph
             Guid graphId = Guid.Empty;
-            if (filterPrefixEnum is SearchFilterPrefix.TAG or SearchFilterPrefix.TYPE)
+            if (filterPrefixEnum is SearchFilterPrefix.Tag or SearchFilterPrefix.Type)
             {
-                var graphThoughtsList = filterPrefixEnum == SearchFilterPrefix.TYPE ? _getTypesListFunc?.Invoke() : _getTagsListFunc?.Invoke();
+                var graphThoughtsList = filterPrefixEnum == SearchFilterPrefix.Type ? _getTypesListFunc?.Invoke() : _getTagsListFunc?.Invoke();
                 if (graphThoughtsList is not null)
                 {
                     // Names are matched ignoring case, and the first hit wins. When no thought

@@ -202,7 +202,7 @@ public class VulcanInteractionManager : InteractionManager
         DekuBridge = dekuBridge;
     }
     
-    public virtual void Initialize(IPageContext pageContext, IAttachmentSource? actionItem, ExtendedBrainInfo? actionBrain,
+    public virtual void Initialize(IPageContext pageContext = null, IAttachmentSource? actionItem = null, ExtendedBrainInfo? actionBrain = null,
         PageContainer? pageContainer = null, Attachment? attachment = null,
         HashSet<Guid>? attachmentIds = null, BrainContext? brainContextOverride = null,
         UsersListPage? usersListPage = null, CommonUser? user = null,

@@ -12,6 +12,7 @@ using WelreLio.Sys;
 using VulcanShared.Model;
 using static VulcanShared.Model.VulcanClientInfo;
 using VulcanShared.Services.ExternalAuth;
+using static WelreLio.Sys.Extensions;
 
 namespace VulcanShared.Services
 {
@@ -120,7 +121,7 @@ namespace VulcanShared.Services
             BrainContext brainContext,
             string thoughtName,
             Guid sourceThoughtId = default,
-            LinkRelation linkRelation = LinkRelation.Unrelated,
+            LinkRelation linkRelation = LinkRelation.NoValue,
             Guid? typeId = null,
             bool isPlexVisible = false,
             NavState? navState = null)
@@ -130,10 +131,10 @@ namespace VulcanShared.Services
             var suppressPivot = navState?.WillNewThoughtBeVisibleAfterRefresh(sourceThoughtId, linkRelation) ?? false;
             // An unlinked item is always activated unless suppressed; a linked one only when the
             // user setting asks for it.
-            var activate = !suppressPivot && (linkRelation == LinkRelation.Unrelated || _clientInfo.UserSettings.ActivateLastCreatedThought);
+            var activate = !suppressPivot && (linkRelation == LinkRelation.NoValue || _clientInfo.UserSettings.ActivateLastCreatedThought);
             var autoCapitalize = _clientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation;
             var response = await brainContext.CreateThoughtAsync(
-                linkRelation != LinkRelation.Unrelated ? sourceThoughtId : Guid.Empty, linkRelation, thoughtName, ThoughtKind.Self, typeId, autoCapitalize, true, activate);
+                linkRelation != LinkRelation.NoValue ? sourceThoughtId : Guid.Empty, linkRelation, thoughtName, ThoughtKind.Self, typeId, autoCapitalize, true, activate);
 
             // Failure yields an empty list rather than null; callers test Count.
             if (!response.IsSuccess() || response.Thoughts == null)

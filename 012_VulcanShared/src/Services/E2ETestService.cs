@@ -4,6 +4,7 @@ using WelreLio.Core.Model;
 using WelreLio.Search;
 using VulcanShared.Model;
 using VulcanShared.Services;
+using static WelreLio.Core.Model.Attachment;
 
 namespace VulcanShared.Services;
 
@@ -30,7 +31,7 @@ public class E2ETestService : IE2ETestService
         _circuitMessageBus = circuitMessageBus;
     }
 
-    public async Task<(bool success, string? error)> LoginAsync(string username, string password)
+    public async Task<(bool Success, string Message)> LoginAsync(string username, string password)
     {
         // Loopback stands in for the remote address since these calls come from local test
         // automation.
@@ -60,7 +61,7 @@ public class E2ETestService : IE2ETestService
         return await _coreAppActions.CreateBrainAsync(brainName, _clientInfo.UserId);
     }
 
-    public async Task<Guid> CreateThoughtAsync(Guid brainId, string thoughtName, Guid sourceThoughtId = default, LinkRelation linkRelation = LinkRelation.Unrelated)
+    public async Task<Guid> CreateThoughtAsync(Guid brainId, string thoughtName, Guid sourceThoughtId = default, LinkRelation linkRelation = LinkRelation.NoValue)
     {
         var brainContext = await _brainProvider.TryGetBrainContextAsync(_clientInfo.ClientId, _clientInfo.UserId, brainId);
         if (brainContext == null)

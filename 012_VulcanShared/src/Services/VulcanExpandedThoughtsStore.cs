@@ -106,7 +106,7 @@ namespace VulcanShared.Services
             }
         }
 
-        public Task<ExpandedThoughtsClaim> ClaimAsync(Guid brainId, int? preferredSlotId = null)
+        public Task<ExpandedThoughtsClaim?> ClaimAsync(Guid brainId, int? preferredSlotId = null)
         {
             lock (_lock)
             {
@@ -165,7 +165,7 @@ namespace VulcanShared.Services
                     ExpandedThoughtIds = new HashSet<Guid>(slot.ExpandedIds ?? new HashSet<Guid>())
                 };
 
-                return Task.FromResult(claim);
+                return Task.FromResult<ExpandedThoughtsClaim?>(claim);
             }
         }
 
@@ -208,7 +208,7 @@ namespace VulcanShared.Services
         /// caller is expected to flush via <see cref="SaveAsync"/> as the user expands /
         /// collapses nodes.
         /// </summary>
-        public Task<ExpandedThoughtsClaim> CreateSlotAsync(Guid brainId,
+        public Task<ExpandedThoughtsClaim?> CreateSlotAsync(Guid brainId,
             HashSet<Guid> initialExpandedThoughtIds)
         {
             lock (_lock)
@@ -235,7 +235,7 @@ namespace VulcanShared.Services
                     SlotId = slot.SlotId,
                     ExpandedThoughtIds = new HashSet<Guid>(slot.ExpandedIds)
                 };
-                return Task.FromResult(result);
+                return Task.FromResult<ExpandedThoughtsClaim?>(result);
             }
         }
 

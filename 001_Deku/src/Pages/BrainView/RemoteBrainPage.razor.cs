@@ -8,16 +8,13 @@ using Deku.Services.Controls;
 using Venus.Controls;
 using Venus.Controls.Toolbar;
 
-using WelreLio.Client.Services;
 using VulcanShared.Pages.BrainView;
 
 using WelreLio.Core.FileSystem;
 using Microsoft.AspNetCore.Components.Web;
 using WelreLio.Core.Model;
 using WelreLio.Core.Data;
-using KezaCore;
 using WelreLio.Sys.Logging;
-using Venus.Tooling;
 
 namespace Deku.Pages.BrainView;
 

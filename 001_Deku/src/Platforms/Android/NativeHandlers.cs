@@ -23,16 +23,13 @@ using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.LifecycleEvents;
-using WelreLio.Client.Git;
 using WelreLio.Core;
 using WelreLio.Client;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;
 using WelreLio.Sys.Logging;
 using WelreLio.Sys;
-using VulcanShared.Control.Packages;
 using VulcanShared.Model;
-using VulcanShared.Notes;
 using VulcanShared.Services;
 using Venus.Model;
 using Venus.Services;
@@ -41,7 +38,6 @@ using Deku.Platforms.Android.CoreImpl;
 using NLog.Layouts;
 using NLog.Targets;
 using System.ComponentModel;
-using KezaCore;
 
 namespace Deku.Platforms.Android;
 public class NativeHandlers : INativeHandlers

@@ -133,7 +133,7 @@ namespace Deku.Services.Commands.Brain
                             // SyncEnded settles the wait from the job's final status. It shares
                             // one completion source with the progress handler, and only the first
                             // result is kept.
-                            syncCompletionSource.TrySetResult(e.ClientSyncJob.Status == ClientSyncJobStatus.EndedOk);
+                            syncCompletionSource.TrySetResult(e.ClientSyncJob.Status == ClientSyncJobStatus.Finished);
                         }
                     };
 
@@ -141,10 +141,10 @@ namespace Deku.Services.Commands.Brain
                     {
                         if (e.BrainId == brainContext.BrainId)
                         {
-                            if (e.Status == ClientSyncJobStatus.EndedOk || e.Status == ClientSyncJobStatus.EndedWithError)
+                            if (e.Status == ClientSyncJobStatus.Finished || e.Status == ClientSyncJobStatus.Failed)
                             {
                                 // Job ended
-                                syncCompletionSource.TrySetResult(e.Status == ClientSyncJobStatus.EndedOk);
+                                syncCompletionSource.TrySetResult(e.Status == ClientSyncJobStatus.Finished);
                             }
                             else
                             {
@@ -184,7 +184,7 @@ namespace Deku.Services.Commands.Brain
                             // If sync job has already completed or doesn't exist, we can continue
                             if (syncJob == null || !syncJob.IsRunning)
                             {
-                                syncCompletionSource.TrySetResult(syncJob?.Status == ClientSyncJobStatus.EndedOk);
+                                syncCompletionSource.TrySetResult(syncJob?.Status == ClientSyncJobStatus.Finished);
                             }
                         }
 

@@ -58,7 +58,7 @@ public class SyncCommand : VulcanCommandBaseAsync
         if (brain.BrainStatus != BrainStatus.LocalWithFullCache && !_dekuUserManager.AllowSync)
         {
             // ADDITIONAL SAFETY, These sync actions should not be shown when sync is not permitted, but just in case
-            InteractionManager.ClientInfo.AddNotification(new VenusNotification(NotificationType.Failure, Guid.NewGuid())
+            InteractionManager.ClientInfo.AddNotification(new VenusNotification(NotificationType.Error, Guid.NewGuid())
             {
                 Title = Localizer["Sync.Failed"],
                 Description = Localizer["Sync.Error.ProServicesRequired"],
@@ -73,7 +73,7 @@ public class SyncCommand : VulcanCommandBaseAsync
                 null,
                 [Localizer["Button.OpenReport"], Localizer["Button.Cancel"]],
                 [
-                    () => { InteractionContext?.RequestReportExclusiveFilter(SearchFilterPrefix.TooDeep); return Task.CompletedTask; },
+                    () => { InteractionContext?.RequestReportExclusiveFilter(SearchFilterPrefix.PathsToTrim); return Task.CompletedTask; },
                     null
                 ]);
             return;
@@ -169,8 +169,8 @@ public class SyncCommand : VulcanCommandBaseAsync
             var response = await BrainContext.GetThoughtsByAttachmentsAsync(
                 Guid.NewGuid(), AttachmentFilterType.PathsToTrim, "",
                 requestedCount: 0, startDate: DateTime.MinValue, endDate: DateTime.MaxValue,
-                ReportTimeFilterType.CreationDate, search: true, ReportSortOrder.ThoughtName,
-                ReportThoughtAccessType.AccessType, "");
+                ReportTimeFilterType.Created, search: true, ReportSortOrder.Name,
+                ReportThoughtAccessType.All, "");
             if (response.IsSuccess())
             {
                 // hasPathsToTrim is populated by Lucene results even when requestedCount is 0
@@ -195,7 +195,7 @@ public class SyncCommand : VulcanCommandBaseAsync
         var notificationId = Guid.NewGuid();
         // Progress notification shown for the whole association; the finally block removes it even
         // when a step throws.
-        InteractionManager.ClientInfo.AddNotification(new VenusNotification(NotificationType.Information, notificationId)
+        InteractionManager.ClientInfo.AddNotification(new VenusNotification(NotificationType.Info, notificationId)
         {
             Title = Localizer["Sync.AssociatingBrain"], Description = brain.Name,
             IsProgressNotification = true

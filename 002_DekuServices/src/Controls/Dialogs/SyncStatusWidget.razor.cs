@@ -140,7 +140,7 @@ public class SyncStatusWidget: VenusComponentBase, IDisposable
 				// A status message from the job wins; only when it is null is the generic text for
 				// the status enum shown.
 				builder.AddContent(29, info.Status.StatusMessage ?? ClientSyncJob.GetUserNotificationMessage(info.Status.Status));
-				if (info.Status.SubProgressIndicator == NotificationProgressIndicator.Percent)
+				if (info.Status.SubProgressIndicator == NotificationProgressIndicator.Determinate)
 				{
 					// SubProgress prints with two decimals, e.g. 42.5 shows as "42.50%".
 					builder.AddContent(30, $"{info.Status.SubProgress:N2}");

@@ -318,8 +318,8 @@ public class LocalModelDiscovery
             DisplayName = displayName,
             DisplayGroup = "Local",
             ProviderType = supportsResponsesApi
-                ? AiProviderType.LocalResponsesApi  // Use Responses API if supported
-                : AiProviderType.LocalChatCompletions,  // Fall back to Chat Completions
+                ? AiProviderType.OpenAIResponses  // Use Responses API if supported
+                : AiProviderType.OpenAI,  // Fall back to Chat Completions
             IsEnabled = true,
             Capabilities = new ModelCapabilities
             {

@@ -25,9 +25,9 @@ namespace WelreLio.Client.AI.Providers
 
         public string ProviderName => "ServerProxy";
 
-        public ServerProxyAiProvider(Func<Task<ServerLogicConnectorBase>> getConnectorAsync, AiModel model)
+        public ServerProxyAiProvider(Func<Task<ServerLogicConnectorBase>> connectorResolver, AiModel model)
         {
-            _getConnectorAsync = getConnectorAsync ?? throw new ArgumentNullException(nameof(getConnectorAsync));
+            _getConnectorAsync = connectorResolver ?? throw new ArgumentNullException(nameof(connectorResolver));
             _model = model ?? throw new ArgumentNullException(nameof(model));
         }
 

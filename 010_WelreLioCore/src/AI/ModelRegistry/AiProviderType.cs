@@ -10,6 +10,10 @@ namespace WelreLio.Core.AI.ModelRegistry
 		/// </summary>
 		Anthropic = 0,
 		OpenAI = 1,
-		OpenAIResponses = 2
+		OpenAIResponses = 2,
+		/// <summary>
+		/// Models reached through OpenRouter's OpenAI-compatible API rather than their vendor's own.
+		/// </summary>
+		OpenRouter = 3
 	}
 }

@@ -22,6 +22,33 @@ function slideTransform(position, open) {
     return { 0: 'translate(-100%, 0)', 1: 'translate(0, -100%)', 2: 'translate(100%, 0)', 3: 'translate(0, 100%)' }[position] ?? 'translate(0, 100%)';
 }
 
+// AnchorPoint (Venus.Model): Center, TopLeft, TopRight, BottomLeft, BottomRight, Left, Top, Right, Bottom.
+function anchorOffset(anchor, width, height) {
+    const x = [0.5, 0, 1, 0, 1, 0, 0.5, 1, 0.5][anchor] ?? 0;
+    const y = [0.5, 0, 0, 1, 1, 0.5, 0, 0.5, 1][anchor] ?? 0;
+    return { x: x * width, y: y * height };
+}
+
+function placeAt(el, anchor, x, y) {
+    const r = el.getBoundingClientRect();
+    const a = anchorOffset(anchor, r.width, r.height);
+    el.style.position = 'fixed';
+    el.style.left = (x - a.x) + 'px';
+    el.style.top = (y - a.y) + 'px';
+}
+
+function clampOnScreen(el) {
+    const r = el.getBoundingClientRect();
+    if (r.right > window.innerWidth) el.style.left = Math.max(0, window.innerWidth - r.width) + 'px';
+    if (r.bottom > window.innerHeight) el.style.top = Math.max(0, window.innerHeight - r.height) + 'px';
+    if (r.left < 0) el.style.left = '0px';
+    if (r.top < 0) el.style.top = '0px';
+}
+
+let popoversShowing = 0;
+const menuNav = new Map();
+const overflowMasks = new Map();
+
 const sizeObservers = [];
 let probeRef = null;
 
@@ -153,4 +180,70 @@ export const venusUtils = {
         sizeObservers.push(observer);
     },
     disposeAllSizeMonitoringObservers() { sizeObservers.splice(0).forEach(o => o.disconnect()); },
+
+    // Menus and popovers: placed at a point or against another element, kept on screen.
+    placeElementAnchorPoint(id, anchor, x, y, offsetX, offsetY, keepOnScreen, isPhone, skipKeepOnScreen) {
+        const el = byId(id);
+        if (!el) return;
+        placeAt(el, anchor, x + (offsetX || 0), y + (offsetY || 0));
+        if (keepOnScreen && !skipKeepOnScreen) clampOnScreen(el);
+    },
+    alignElementAnchorPoints(targetId, id, targetAnchor, anchor, offsetX, offsetY, keepOnScreen) {
+        const target = byId(targetId), el = byId(id);
+        if (!target || !el) return;
+        const r = target.getBoundingClientRect();
+        const a = anchorOffset(targetAnchor, r.width, r.height);
+        placeAt(el, anchor, r.left + a.x + (offsetX || 0), r.top + a.y + (offsetY || 0));
+        if (keepOnScreen) clampOnScreen(el);
+    },
+    keepOnScreen(id) { const el = byId(id); if (el) clampOnScreen(el); },
+    matchMenuWidthToButton(buttonId, menuId) {
+        const button = byId(buttonId), menu = byId(menuId);
+        if (button && menu) menu.style.minWidth = button.getBoundingClientRect().width + 'px';
+    },
+    positionSubmenu(id) { const el = byId(id); if (el) clampOnScreen(el); },
+    // The element goes away as soon as the element it depends on is no longer in the page.
+    enforceExistenceDependence(id, dependsOnId) {
+        const observer = new MutationObserver(() => {
+            if (!byId(dependsOnId)) { byId(id)?.remove(); observer.disconnect(); }
+            else if (!byId(id)) observer.disconnect();
+        });
+        observer.observe(document.body, { childList: true, subtree: true });
+    },
+    pushPopoverShowing() { popoversShowing++; },
+    popPopoverShowing() { popoversShowing = Math.max(0, popoversShowing - 1); },
+    setupMenuKeyboardNav(id) {
+        const el = byId(id);
+        if (!el || menuNav.has(id)) return;
+        const listener = e => {
+            const items = Array.from(el.querySelectorAll(selectableSelector));
+            const i = items.indexOf(document.activeElement);
+            if (e.key === 'ArrowDown') { items[Math.min(i + 1, items.length - 1)]?.focus(); e.preventDefault(); }
+            if (e.key === 'ArrowUp') { items[Math.max(i - 1, 0)]?.focus(); e.preventDefault(); }
+        };
+        el.addEventListener('keydown', listener);
+        menuNav.set(id, listener);
+    },
+    cleanupMenuKeyboardNav(id) {
+        byId(id)?.removeEventListener('keydown', menuNav.get(id));
+        menuNav.delete(id);
+    },
+    // A toolbar whose buttons overflow gets the class "overflowing" (for its fade mask).
+    setupToolbarOverflowMask(id) {
+        const el = byId(id);
+        if (!el || overflowMasks.has(id)) return;
+        const update = () => el.classList.toggle('overflowing', el.scrollWidth > el.clientWidth || el.scrollHeight > el.clientHeight);
+        const observer = new ResizeObserver(update);
+        observer.observe(el);
+        el.addEventListener('scroll', update);
+        overflowMasks.set(id, { observer, update });
+        update();
+    },
+    disposeToolbarOverflowMask(id) {
+        const mask = overflowMasks.get(id);
+        if (!mask) return;
+        mask.observer.disconnect();
+        byId(id)?.removeEventListener('scroll', mask.update);
+        overflowMasks.delete(id);
+    },
 };

@@ -3,6 +3,7 @@ using Venus;
 using WelreLio.Client;
 using WelreLio.Sys.Logging;
 using VulcanShared.Pages;
+using static WelreLio.Core.Model.Attachment;
 
 namespace VulcanShared.Commands.Notes
 {

@@ -1,5 +1,6 @@
 using Venus;
 using VulcanShared.Pages;
+using CommandManager = Venus.CommandManager;
 
 namespace VulcanShared.Commands.Notes
 {

@@ -12,6 +12,7 @@ using VulcanShared.Pages.BrainView;
 using WelreLio.Sys.Logging;
 using WelreLio.Core.Model.Transient;
 using VulcanShared.Model;
+using static WelreLio.Sys.Extensions;
 
 namespace VulcanShared.Controls.Dialogs;
 

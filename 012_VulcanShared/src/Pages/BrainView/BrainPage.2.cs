@@ -11,6 +11,7 @@ using VulcanShared.Controls;
 using VulcanShared.Model;
 using static VulcanShared.Controls.VulcanGridControl;
 using Venus.Controls;
+using static Venus.Controls.Splitter;
 
 namespace VulcanShared.Pages.BrainView;
 

@@ -24,6 +24,7 @@ using SkiaSharp;
 using VulcanShared.Model;
 using VulcanShared.Services;
 using Keza;
+using static Keza.TextRecognizer;
 
 namespace VulcanShared.Pages.BrainView
 {

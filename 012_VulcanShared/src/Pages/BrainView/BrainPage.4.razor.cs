@@ -26,6 +26,7 @@ using VulcanShared.Model;
 using VulcanShared.Services;
 using static System.Net.Mime.MediaTypeNames;
 using WelreLio.Client;
+using static WelreLio.Sys.Extensions;
 using HorizontalAlignment = Venus.Model.HorizontalAlignment;
 
 namespace VulcanShared.Pages.BrainView;

@@ -31,6 +31,7 @@ using System.Security.Cryptography;
 using static VulcanShared.Model.Personalization;
 using Venus.Controls;
 using Microsoft.JSInterop;
+using static Venus.Controls.Splitter;
 using IWindowStateService = VulcanShared.Services.IWindowStateService;
 using ICircuitContext = VulcanShared.Services.ICircuitContext;
 using RichTextChange = WelreLio.Client.Model.RichTextChange;

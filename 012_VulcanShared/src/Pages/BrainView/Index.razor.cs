@@ -22,6 +22,8 @@ using VulcanShared.Controls.Dialogs;
 using VulcanShared.Controls.Toolbars;
 using VulcanShared.Model;
 using static WelreLio.Core.Model.Level.LevelInfo;
+using static WelreLio.Core.Model.Link;
+using static WelreLio.Core.Model.Thought;
 
 namespace VulcanShared.Pages.BrainView {
     public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IPageContext, IInteractionContext {

@@ -38,7 +38,7 @@ public class AttachBrainBoxItemTool : IBrainTool, IServiceAwareBrainTool
     public string InProgressLabelWithCountFormat => "Attaching {0} items...";
     public string FaIcon => "fa-paperclip";
     public bool SupportsSummaries => true;
-    public ToolCategory Category => ToolCategory.Collaborative;
+    public ToolCategory Category => ToolCategory.Write;
 
     public void SetServiceProvider(IServiceProvider serviceProvider)
     {

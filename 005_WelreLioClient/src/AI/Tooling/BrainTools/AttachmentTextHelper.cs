@@ -169,15 +169,14 @@ internal static class AttachmentTextHelper
             case Core.Model.AttachmentType.ExternalUrl:
                 return "This is a URL attachment, not a file. Use web_search to look up its content, or use the URL directly.";
 
-            case Core.Model.AttachmentType.Image:
-            case Core.Model.AttachmentType.WindowScreenShot:
-            case Core.Model.AttachmentType.DiagnosticScreenShot:
-            case Core.Model.AttachmentType.BlueprintFile:
+            case Core.Model.AttachmentType.Icon:
+            case Core.Model.AttachmentType.MarkdownImage:
+            case Core.Model.AttachmentType.DynamicWallpaperImage:
                 return $"This is an image attachment ({attachment.Type}). Text extraction is not supported for images.";
 
             case Core.Model.AttachmentType.InternalDirectory:
-            case Core.Model.AttachmentType.TaggedDirectory:
-            case Core.Model.AttachmentType.AllAttachments:
+            case Core.Model.AttachmentType.ExternalDirectory:
+            case Core.Model.AttachmentType.SubDirectory:
                 return "This is a directory attachment. Use list_attachments on the thought to see the files within it.";
 
             case Core.Model.AttachmentType.HiddenAttachmentsText:
@@ -204,7 +203,7 @@ internal static class AttachmentTextHelper
         // File-based types that could have content
         var isFileType = attachment.Type == Core.Model.AttachmentType.InternalFile
             || attachment.Type == Core.Model.AttachmentType.ExternalUrl
-            || attachment.Type == Core.Model.AttachmentType.AgentLogFile;
+            || attachment.Type == Core.Model.AttachmentType.SubFile;
 
         if (isFileType && !string.IsNullOrEmpty(fileExtension) && ExtractableExtensions.Contains(fileExtension))
             return true;

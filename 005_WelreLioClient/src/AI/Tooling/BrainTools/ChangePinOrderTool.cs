@@ -34,7 +34,7 @@ public class ChangePinOrderTool : IBrainTool
     public string BlockedLabel => "Access denied: Reorder pin";
     public string BlockedLabelPlural => "Access denied: Reorder pins";
     public string FaIcon => "fa-arrows-up-down";
-    public ToolCategory Category => ToolCategory.Collaborative;
+    public ToolCategory Category => ToolCategory.Write;
 
     public JsonDocument InputSchema => JsonDocument.Parse(JsonSerializer.Serialize(new
     {

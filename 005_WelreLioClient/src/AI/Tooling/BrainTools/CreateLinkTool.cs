@@ -134,7 +134,7 @@ public class CreateLinkTool : IBrainTool
         return html.ToString();
     }
 
-    public ToolCategory Category => ToolCategory.Thoughts;
+    public ToolCategory Category => ToolCategory.Write;
 
     public JsonDocument InputSchema => JsonDocument.Parse(JsonSerializer.Serialize(new
     {

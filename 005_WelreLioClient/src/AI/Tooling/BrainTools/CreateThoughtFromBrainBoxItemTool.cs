@@ -34,7 +34,7 @@ public class CreateThoughtFromBrainBoxItemTool : IBrainTool, IServiceAwareBrainT
     public string FaIcon => "fa-lightbulb";
     public bool SupportsSummaries => true;
 
-    public ToolCategory Category => ToolCategory.Thoughts;
+    public ToolCategory Category => ToolCategory.Write;
 
     /// <summary>
     /// Set the service provider to resolve BrainBox provider at execution time

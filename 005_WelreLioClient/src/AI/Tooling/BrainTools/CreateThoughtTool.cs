@@ -166,7 +166,7 @@ public class CreateThoughtTool : IBrainTool, IServiceAwareBrainTool
         return html.ToString();
     }
     
-    public ToolCategory Category => ToolCategory.ProposalR;
+    public ToolCategory Category => ToolCategory.Write;
     
     /// <summary>
     /// A new document is built on every read. Callers should dispose each copy they get.

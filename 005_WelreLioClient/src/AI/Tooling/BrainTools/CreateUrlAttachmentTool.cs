@@ -137,7 +137,7 @@ public class CreateUrlAttachmentTool : IBrainTool
         return html.ToString();
     }
     
-    public ToolCategory Category => ToolCategory.ProposalR;
+    public ToolCategory Category => ToolCategory.Write;
     
     public JsonDocument InputSchema => JsonDocument.Parse(JsonSerializer.Serialize(new
     {

@@ -199,7 +199,7 @@ public class DeleteThoughtTool : IBrainTool
         return html.ToString();
     }
 
-    public ToolCategory Category => ToolCategory.High;
+    public ToolCategory Category => ToolCategory.Delete;
 
     /// <summary>
     /// A new JsonDocument is built on every read of this property.

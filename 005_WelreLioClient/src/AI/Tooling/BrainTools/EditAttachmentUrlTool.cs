@@ -46,7 +46,7 @@ public class EditAttachmentUrlTool : IBrainTool
     
     public string FaIcon => "fa-link";
 
-    public ToolCategory Category => ToolCategory.Medium;
+    public ToolCategory Category => ToolCategory.Write;
 
     // Indicates this tool supports client-side summarization
     public bool SupportsSummaries => true;

@@ -44,7 +44,7 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
 
         public string FaIcon => "fa-thumbtack";
 
-        public ToolCategory Category => ToolCategory.BrainTools;
+        public ToolCategory Category => ToolCategory.Read;
 
         /// <summary>
         /// Built on every read by serializing an anonymous object; the property names become the

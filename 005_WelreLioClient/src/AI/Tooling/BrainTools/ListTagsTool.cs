@@ -44,7 +44,7 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
 
         public string FaIcon => "fa-tag";
 
-        public ToolCategory Category => ToolCategory.BrainTools;
+        public ToolCategory Category => ToolCategory.Read;
 
         public JsonDocument InputSchema => JsonDocument.Parse(JsonSerializer.Serialize(new
         {

@@ -91,7 +91,7 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
             return sb.ToString();
         }
 
-        public ToolCategory Category => ToolCategory.BrainTools;
+        public ToolCategory Category => ToolCategory.Read;
 
         public JsonDocument InputSchema => JsonDocument.Parse(JsonSerializer.Serialize(new
         {

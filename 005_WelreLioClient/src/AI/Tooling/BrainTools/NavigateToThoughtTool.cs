@@ -47,7 +47,7 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
 
         public string FaIcon => "fa-compass";
 
-        public ToolCategory Category => ToolCategory.BrainTools;
+        public ToolCategory Category => ToolCategory.Read;
 
         public JsonDocument InputSchema => JsonDocument.Parse(JsonSerializer.Serialize(new
         {

@@ -211,7 +211,7 @@ public class UpdateThoughtTool : IBrainTool
 	}));
 
 	/// <inheritdoc />
-	public ToolCategory Category => ToolCategory.OrganizeAutomate;
+	public ToolCategory Category => ToolCategory.Write;
 
 	/// <summary>
 	/// Execute the tool with the given parameters

@@ -18,6 +18,7 @@ using System.Text;
 using Microsoft.JSInterop;
 using Venus.Controls.Dialogs;
 using WelreLio.Sys;
+using static WelreLio.Core.BrainSettings;
 
 namespace VulcanShared.Controls.Dialogs.Settings
 {

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using System.Threading.Tasks;
+using static WelreLio.Core.BrainSettings;
 
 namespace VulcanShared.Controls.Dialogs.Settings
 {

@@ -18,6 +18,7 @@ using VulcanShared.Model;
 using SkiaSharp;
 using WelreLio.Sys;
 using Ixlerio.View;
+using static Venus.Controls.SelectDropDownControl;
 
 namespace VulcanShared.Controls.Dialogs.Settings;
 

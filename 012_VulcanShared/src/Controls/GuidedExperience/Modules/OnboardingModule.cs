@@ -7,6 +7,7 @@ using WelreLio.Core.GuidedExperience;
 using WelreLio.Core.Model;
 using VulcanShared.Control;
 using VulcanShared.Model;
+using static WelreLio.Core.Model.Attachment;
 
 namespace VulcanShared.Controls.GuidedExperience.Modules
 {
