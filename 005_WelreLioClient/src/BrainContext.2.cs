@@ -412,7 +412,11 @@ namespace WelreLio.Client
                     }
 
                     builder.Append(notes.Substring(curPos, imageTagInfo.Index - curPos));
-                    builder.Append($"![{imageTagInfo.AltText}]({FileManager.THOUGHT_DATA_FOLDER}/{FileManager.MARKDOWN_IMAGES_FOLDER}/{localFilename})");
+                    // The tag found spans the whole "![alt](address)"; its alt text is kept.
+                    string imageTag = notes.Substring(imageTagInfo.Index, imageTagInfo.Length);
+                    int altEnd = imageTag.IndexOf("](", StringComparison.Ordinal);
+                    string altText = imageTag.StartsWith("![") && altEnd > 1 ? imageTag.Substring(2, altEnd - 2) : "";
+                    builder.Append($"![{altText}]({FileManager.THOUGHT_DATA_FOLDER}/{FileManager.MARKDOWN_IMAGES_FOLDER}/{localFilename})");
                     curPos = imageTagInfo.Index + imageTagInfo.Length;
                     logger.Info(LogMessage.Create($"Successfully localized external image to: {localFilename}"));
                     wasModified = true;

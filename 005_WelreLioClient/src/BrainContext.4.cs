@@ -27,7 +27,7 @@ public abstract partial class BrainContext : IDisposable
     {
         using var diagnosticScope = BeginOperation("AttachExternalUrlPathAsync");
         var response = await BrainLogicConnector.AttachExternalPathAsync(BrainId, entityType, thoughtId, title, url,
-            BasicAttachmentType.About, false, ignoreExisting, UrlUpdateType.FaviconOnly);
+            BasicAttachmentType.Url, false, ignoreExisting, UrlUpdateType.FaviconOnly);
         if (response.IsSuccess() && response.Data.CreatedAttachment != null)
         {
             return AttachmentsResponse.CreateSuccess(response.Data.CreatedAttachment);
@@ -45,7 +45,7 @@ public abstract partial class BrainContext : IDisposable
     {
         using var diagnosticScope = BeginOperation("AttachExternalUrlPathAndGetAttachPathResponseAsync");
         var response = await BrainLogicConnector.AttachExternalPathAsync(BrainId, entityType, thoughtId, title, url,
-            BasicAttachmentType.About, false, ignoreExisting, UrlUpdateType.FaviconOnly);
+            BasicAttachmentType.Url, false, ignoreExisting, UrlUpdateType.FaviconOnly);
 
         // The raw connector response is returned, but it is marked as an error when the path
         // already exists on the source or in welrelio. Callers can still read Data to see which of

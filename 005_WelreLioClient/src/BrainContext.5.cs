@@ -158,7 +158,7 @@ public abstract partial class BrainContext : IDisposable {
             // writes. The search hit matches the short ID anywhere, not only in links with the old
             // name.
             if (updatedNotes != notes) {
-                await this.SaveNotesAsync(result.SourceId, Core.Model.Attachment.EntityType.Thought, updatedNotes, false, NoteType.AutomaticFileFlow, true);
+                await this.SaveNotesAsync(result.SourceId, Core.Model.Attachment.EntityType.Thought, updatedNotes, false, NoteType.MarkdownText, true);
             }
         }
     }
@@ -248,7 +248,7 @@ public abstract partial class BrainContext : IDisposable {
 
         var attachmentToInsert = new Core.Model.Attachment(this.BrainId, sourceId, sourceType, randomFilename, randomFilename, stream.Length, attachment.FileModificationDateTime, AttachmentType.HiddenAttachmentsText);
 
-        return await this.BrainLogicConnector.CreateAttachmentAsync(this.Brain.Id, attachmentToInsert, false, AttachmentDisposition.Hidden, stream);
+        return await this.BrainLogicConnector.CreateAttachmentAsync(this.Brain.Id, attachmentToInsert, false, AttachmentDisposition.InternalAndLeaveSource, stream);
     }
 
     /// <summary>
@@ -309,7 +309,7 @@ public abstract partial class BrainContext : IDisposable {
             foreach (var item in itemsToCreate) {
                 var randomFilename = item.attachment.Id + ".txt";
                 var attachmentToInsert = new Core.Model.Attachment(this.BrainId, item.sourceId, item.sourceType, randomFilename, randomFilename, item.stream.Length, item.attachment.FileModificationDateTime, AttachmentType.HiddenAttachmentsText);
-                attachmentsToCreate.Add((attachmentToInsert, AttachmentDisposition.Hidden, item.stream, ""));
+                attachmentsToCreate.Add((attachmentToInsert, AttachmentDisposition.InternalAndLeaveSource, item.stream, ""));
             }
             
             var createResponse = await this.BrainLogicConnector.CreateAttachmentsAsync(this.Brain.Id, attachmentsToCreate, false);
@@ -336,7 +336,7 @@ public abstract partial class BrainContext : IDisposable {
         var fileNameId = Guid.Parse(Path.GetFileNameWithoutExtension(fileName));
 
         var attachmentToInsert = new Core.Model.Attachment(this.BrainId, sourceId, sourceType, fileName, fileName, fileStream.Length, lastWriteTimeUtc, attachmentType) { Id = fileNameId };
-        return await this.BrainLogicConnector.CreateAttachmentAsync(this.Brain.Id, attachmentToInsert, false, AttachmentDisposition.Hidden, fileStream);
+        return await this.BrainLogicConnector.CreateAttachmentAsync(this.Brain.Id, attachmentToInsert, false, AttachmentDisposition.InternalAndLeaveSource, fileStream);
     }
 
     private async Task<AttachmentsResponse> AttachGuidBasedAttachmentAsync(string filePath, Guid sourceId, Core.Model.Attachment.EntityType sourceType, AttachmentType attachmentType) {
@@ -356,13 +356,13 @@ public abstract partial class BrainContext : IDisposable {
         // stream. The path comparison is an ordinal prefix check after both sides' directory
         // separators are normalised.
         if (Utils.NormalizeDirectorySeparators(filePath).StartsWith(Utils.NormalizeDirectorySeparators(attachmentsDirectory))) {
-            return await this.BrainLogicConnector.CreateAttachmentAsync(this.Brain.Id, attachmentToInsert, false, AttachmentDisposition.Hidden, null);
+            return await this.BrainLogicConnector.CreateAttachmentAsync(this.Brain.Id, attachmentToInsert, false, AttachmentDisposition.InternalAndLeaveSource, null);
         }
 
         // The stream is opened only for files outside the attachments directory and is disposed
         // when the method returns, after the connector call finishes.
         await using var fileStream = File.OpenRead(filePath);
 
-        return await this.BrainLogicConnector.CreateAttachmentAsync(this.Brain.Id, attachmentToInsert, false, AttachmentDisposition.Hidden, fileStream);
+        return await this.BrainLogicConnector.CreateAttachmentAsync(this.Brain.Id, attachmentToInsert, false, AttachmentDisposition.InternalAndLeaveSource, fileStream);
     }
 }

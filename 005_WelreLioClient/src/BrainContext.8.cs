@@ -76,7 +76,7 @@ namespace WelreLio.Client
                 {
                     // Picks the URL message when a blocked external path exists; otherwise the
                     // file message is shown.
-                    var base_key = operationGroup.Operations.Any(o => !o.CanContinue && o.BasicAttachmentType == BasicAttachmentType.ExternalPath) ? "Error.UrlExceededMaxLength" : "Error.FileExceededMaxLength";
+                    var base_key = operationGroup.Operations.Any(o => !o.CanContinue && o.BasicAttachmentType == BasicAttachmentType.Url) ? "Error.UrlExceededMaxLength" : "Error.FileExceededMaxLength";
                     await this.notificationManager.RaiseAlertAsync(AlertClientId, Localization.GetText("Error.ErrorTitle"), Localization.GetText(base_key));
                 }
                 if (operationGroup.Alerts.Contains(AttachmentOperationAlert.UrlWasTruncated))
@@ -135,7 +135,7 @@ namespace WelreLio.Client
                                 throw new Exception($"AttachmentDispositionDict is missing key `{operation.SourcePath}` - first key is `{operationGroup.AttachmentDispositionDict.Keys.FirstOrDefault()}`");
                             }
                         }
-                        if (operation.BasicAttachmentType == BasicAttachmentType.ExternalPath || disposition == AttachmentDisposition.External)
+                        if (operation.BasicAttachmentType == BasicAttachmentType.Url || disposition == AttachmentDisposition.External)
                         {
                             // A new entity is attached under its parent thought, while an existing
                             // one is the destination itself.

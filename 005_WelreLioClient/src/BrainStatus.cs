@@ -8,6 +8,10 @@ namespace WelreLio.Client
         Unknown,
         Remote,
         Synced,
-        Local
+        Local,
+        // A local brain whose data is cached here in full but not synced yet.
+        LocalWithFullCache,
+        // A local brain whose local cache is missing.
+        LocalMissingCache
     }
 }

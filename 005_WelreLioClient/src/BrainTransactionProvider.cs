@@ -107,8 +107,8 @@ public class BrainTransactionProvider
         AccessType accessType;
         if (finalAccessEntry is not null)
         {
-            // Anonymous accounts are capped at Read even when the entry grants more.
-            if (accountType == AccountType.Anonymous)
+            // Read-only accounts are capped at Read even when the entry grants more.
+            if (accountType == AccountType.ReadOnly)
             {
                 accessType = AccessType.Reader;
             }
@@ -124,7 +124,7 @@ public class BrainTransactionProvider
             // Create a connection for Anyone as the GetAccessContextAsync method wouldn't be called
             // if "Anyone" access was found in the tree.
             await using BrainDataConnection conn =
-                brainDataConnectionManager.GetConnection(new AccessContext(userId, accountKey, brainId, brainKey!, AccessType.Everyone, allowProProvider.GetAllowPro(userId)), "GetAccessContextAsync");
+                brainDataConnectionManager.GetConnection(new AccessContext(userId, accountKey, brainId, brainKey!, AccessType.PublicReader, allowProProvider.GetAllowPro(userId)), "GetAccessContextAsync");
 
             // Only Public, ListedPublicly and SearchEnabled visibility grant PublicRead; a missing
             // setting or any other value yields None.

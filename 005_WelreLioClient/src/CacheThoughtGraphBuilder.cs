@@ -37,11 +37,9 @@ public class CacheThoughtGraphBuilder(
         {
             foreach (Link link in (await GetLinksByThoughtIdAsync(parentId, canBePartial)).Where(l =>
             {
-                // The pattern binds as Child or ChildAndParent or (ChildNoSiblings and Relation
-                // Child), so the relation check applies only to ChildNoSiblings.
-                if (l.Meaning is LinkMeaning.Child
-                    or LinkMeaning.ChildAndParent
-                    or LinkMeaning.ChildNoSiblings
+                // Child links are normal links whose relation is Child (LinkMeaning declares no
+                // Child/ChildAndParent/ChildNoSiblings meanings).
+                if (l.Meaning is LinkMeaning.Normal
                     && l.Relation is LinkRelation.Child)
                 {
                     // Links are kept only when their A side is one of the requested parents, so a

@@ -39,8 +39,8 @@ public partial class ClientLogic : IClientLogic
 
         updateProgress(1);
         
-        // The state is set to LockedFiles before any file is touched.
-        await SetBrainStateAsync(accessContext, BrainState.LockedFiles);
+        // The state is set to AssigningNewId before any file is touched.
+        await SetBrainStateAsync(accessContext, BrainState.AssigningNewId);
 
         var oldGuid = accessContext.BrainId;
         var newGuid = Guid.NewGuid();

@@ -25,6 +25,8 @@ namespace WelreLio.Client
 
         // Terminal states
         [Obfuscation(Exclude = true)] Finished,
-        [Obfuscation(Exclude = true)] Failed
+        [Obfuscation(Exclude = true)] Failed,
+        // The sync ended but not everything went across.
+        [Obfuscation(Exclude = true)] CompletedIncomplete
     }
 }

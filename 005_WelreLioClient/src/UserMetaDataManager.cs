@@ -142,7 +142,7 @@ public sealed class UserMetaDataManager
             // Server meta settings get synced shortly after initialization.
             var env = dependencyResolver.Resolve<BackendPlatformInfo>().EnvironmentType;
             // The local user has no server account, so no sync is queued for it.
-            if ((env == EnvironmentType.WindowsDesktop || env == EnvironmentType.Web) && !isLocalUser)
+            if ((env == EnvironmentType.DekuClient || env == EnvironmentType.VulcanClient) && !isLocalUser)
             {
                 // Fire and forget: the initializing caller does not wait for the sync, and
                 // failures are only logged. The 10-second delay lets startup finish before the

@@ -236,17 +236,19 @@ public partial class BrainLogic
         return GenericResponse<HashSet<Guid>>.CreateSuccess(ids);
     }
 
-    public async Task<GenericResponse<EntityType>> GetEntityTypeAsync(AccessContext accessContext, Guid id)
+    /// <summary>
+    /// What kind of attachment source the id is: a thought, a link or the brain itself.
+    /// </summary>
+    public async Task<GenericResponse<Attachment.EntityType>> GetEntityTypeAsync(AccessContext accessContext, Guid id)
     {
         if (!accessContext.CanRead)
-            return Response<GenericResponse<EntityType>>.CreateUnauthorizedError();
+            return Response<GenericResponse<Attachment.EntityType>>.CreateUnauthorizedError();
         await using var conn = brainDataConnectionManager.GetConnection(accessContext, nameof(GetEntityTypeAsync));
-        var type = await conn.ExistsAsync<Thought>(id) ? EntityType.Thought
-            : await conn.ExistsAsync<Link>(id) ? EntityType.Link
-            : await conn.ExistsAsync<Attachment>(id) ? EntityType.Attachment
-            : await conn.ExistsAsync<CalendarEvent>(id) ? EntityType.CalendarEvent
-            : EntityType.Unknown;
-        return GenericResponse<EntityType>.CreateSuccess(type);
+        var type = id == accessContext.BrainId ? Attachment.EntityType.Brain
+            : await conn.ExistsAsync<Thought>(id) ? Attachment.EntityType.Thought
+            : await conn.ExistsAsync<Link>(id) ? Attachment.EntityType.Link
+            : Attachment.EntityType.Unknown;
+        return GenericResponse<Attachment.EntityType>.CreateSuccess(type);
     }
 
     #endregion
@@ -405,6 +407,9 @@ public partial class BrainLogic
 
     public Task<GenericResponse<int>> CountAttachmentsAsync(AccessContext accessContext, AttachmentType type) =>
         CountAttachmentsWhereAsync(accessContext, a => a.Type == type, nameof(CountAttachmentsAsync));
+
+    public Task<GenericResponse<int>> CountAttachmentsAsync(AccessContext accessContext, HashSet<AttachmentType> types) =>
+        CountAttachmentsWhereAsync(accessContext, a => types.Contains(a.Type), nameof(CountAttachmentsAsync));
 
     public Task<GenericResponse<int>> CountInternalFileAttachmentsAsync(AccessContext accessContext) =>
         CountAttachmentsWhereAsync(accessContext, a => a.Type == AttachmentType.InternalFile && !a.IsNote, nameof(CountInternalFileAttachmentsAsync));

@@ -4,6 +4,7 @@ using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Response;
 using WelreLio.Core.Undo;
 using WelreLio.Sys;
+using WelreLio.Sys.Logging;
 
 namespace WelreLio.Core;
 
@@ -129,15 +130,23 @@ public partial class BrainLogic
         return AttachmentsResponse.CreateSuccess(attachment);
     }
 
-    public async Task<BasicResponse> RemoveAttachmentsAsync(BrainTransaction tx, List<Guid> attachmentIds, bool moveFilesToTrash)
+    /// <summary>
+    /// Removes the attachments, their files going to the trash (a user action can be undone).
+    /// </summary>
+    public async Task<AttachmentsResponse> RemoveAttachmentsAsync(BrainTransaction tx, List<Guid> attachmentIds, bool isUserAction, Action<int>? updateProgress = null)
     {
-        foreach (var id in attachmentIds)
+        if (isUserAction)
+            tx.InitUndoRedo("Undo.RemoveAttachments");
+        var removed = new List<Attachment>();
+        for (var i = 0; i < attachmentIds.Count; i++)
         {
-            var result = await RemoveAttachmentAsync(tx, id, moveFilesToTrash);
+            var result = await RemoveAttachmentAsync(tx, attachmentIds[i], true);
             if (result.HasErrors())
-                return BasicResponse.CreateError(result.Errors);
+                return result;
+            removed.AddRange(result.Data.Attachments);
+            updateProgress?.Invoke((i + 1) * 100 / attachmentIds.Count);
         }
-        return BasicResponse.CreateSuccess();
+        return AttachmentsResponse.CreateSuccess(removed);
     }
 
     private async Task UpdateWithUndoAsync<T>(BrainTransaction tx, T entity, Action<T> change, bool raiseEvents) where T : SyncEntityBase
@@ -149,18 +158,41 @@ public partial class BrainLogic
         await Task.CompletedTask;
     }
 
-    public async Task<BasicResponse> SetAttachmentNameAsync(BrainTransaction tx, Guid attachmentId, string name, bool raiseEvents = true)
+    /// <summary>
+    /// Renames the attachment. A file kept in the brain is renamed with it; when another
+    /// attachment of the source already has that file name, it is replaced (moved to the trash)
+    /// with <paramref name="replaceExistingAttachment"/>, otherwise the rename is refused.
+    /// </summary>
+    public async Task<AttachmentsResponse> SetAttachmentNameAsync(BrainTransaction tx, Guid attachmentId, string name, bool replaceExistingAttachment = false,
+        bool raiseEvents = true)
     {
         if (!tx.AccessContext.CanWrite)
-            return Response<BasicResponse>.CreateUnauthorizedError();
+            return Response<AttachmentsResponse>.CreateUnauthorizedError();
         var attachment = await tx.Conn.GetAsync<Attachment>(attachmentId);
         if (attachment == null)
-            return BasicResponse.CreateError("Attachment not found");
+            return Response<AttachmentsResponse>.CreateError("Attachment not found");
         var oldName = attachment.Name;
-        await UpdateWithUndoAsync(tx, attachment, a => a.Name = name, raiseEvents);
+        var newLocation = attachment.Location;
+        if (attachment.Type == AttachmentType.InternalFile && !attachment.IsNote && !string.IsNullOrEmpty(attachment.Location) && name != oldName)
+        {
+            var folder = Path.GetDirectoryName(attachment.Location);
+            newLocation = string.IsNullOrEmpty(folder) ? name : folder.Replace('\\', '/') + "/" + name;
+            var existing = (await tx.Conn.GetAttachmentsAsync(attachment.SourceId)).FirstOrDefault(a => a.Id != attachment.Id && a.Type == attachment.Type && a.Location == newLocation);
+            if (existing != null)
+            {
+                if (!replaceExistingAttachment)
+                    return Response<AttachmentsResponse>.CreateError(AttachmentsResponse.ErrorAttachmentAlreadyExists);
+                var removed = await RemoveAttachmentAsync(tx, existing.Id, true);
+                if (removed.HasErrors())
+                    return removed;
+            }
+            if (blobStore.AttachmentExists(tx.AccessContext, attachment))
+                await blobStore.RenameAttachmentFileAsync(tx.AccessContext, attachment, name);
+        }
+        await UpdateWithUndoAsync(tx, attachment, a => { a.Name = name; a.Location = newLocation; }, raiseEvents);
         await LogModificationAsync(tx, attachment, ModificationLog.ModificationType.ChangedName, oldName, name);
         tx.Evictor.WithAttachments(new[] { attachment.Id });
-        return BasicResponse.CreateSuccess();
+        return AttachmentsResponse.CreateSuccess(attachment);
     }
 
     /// <summary>
@@ -179,30 +211,59 @@ public partial class BrainLogic
     }
 
     /// <summary>
-    /// Adds an attachment kept in the brain: its file is written from the stream (a directory is
-    /// just made), then the row is added.
+    /// Adds an attachment kept in the brain: its file is written from the stream, else copied
+    /// from <paramref name="sourcePath"/> (a folder with its content), else the row alone is
+    /// added (the file is already in place, or it is a folder). With <paramref name="isMove"/>
+    /// the source at <paramref name="sourcePath"/> is deleted afterwards.
     /// </summary>
-    public async Task<BasicResponse> AttachInternalFileAsync(BrainTransaction tx, Attachment attachment, bool raiseEvents, Stream? stream,
-        bool isDirectory, string sourcePath)
+    public async Task<AttachmentsResponse> AttachInternalFileAsync(BrainTransaction tx, Attachment attachment, bool raiseEvents, Stream? stream,
+        bool isMove, string sourcePath)
     {
         if (!tx.AccessContext.CanWrite)
-            return Response<BasicResponse>.CreateUnauthorizedError();
-        if (stream != null)
+            return Response<AttachmentsResponse>.CreateUnauthorizedError();
+        BasicResponse inserted;
+        if (stream == null && !string.IsNullOrEmpty(sourcePath) && Directory.Exists(sourcePath))
+            inserted = await AttachDirectoryAsync(tx, attachment, sourcePath);
+        else
         {
-            var written = await blobStore.WriteAttachmentAsync(tx.AccessContext, attachment, stream, true);
-            if (written.HasErrors())
-                return BasicResponse.CreateError(written.Errors);
-            attachment.DataLength = written.Length;
+            if (stream != null)
+            {
+                var written = await blobStore.WriteAttachmentAsync(tx.AccessContext, attachment, stream, true);
+                if (written.HasErrors())
+                    return Response<AttachmentsResponse>.CreateError(written.Errors);
+                attachment.DataLength = written.Length;
+            }
+            else if (!string.IsNullOrEmpty(sourcePath) && File.Exists(sourcePath))
+            {
+                await using var source = File.OpenRead(sourcePath);
+                var written = await blobStore.WriteAttachmentAsync(tx.AccessContext, attachment, source, true);
+                if (written.HasErrors())
+                    return Response<AttachmentsResponse>.CreateError(written.Errors);
+                attachment.DataLength = written.Length;
+            }
+            inserted = await InsertAttachmentAsync(tx, attachment);
         }
-        else if (!string.IsNullOrEmpty(sourcePath) && File.Exists(sourcePath))
+        if (inserted.HasErrors())
+            return Response<AttachmentsResponse>.CreateError(inserted.Errors);
+        if (isMove && !string.IsNullOrEmpty(sourcePath))
+            RemoveSource(tx, sourcePath);
+        return AttachmentsResponse.CreateSuccess(attachment);
+    }
+
+    private void RemoveSource(BrainTransaction tx, string sourcePath)
+    {
+        AsdvIgnoreSetAdd(tx, sourcePath);
+        try
         {
-            await using var source = File.OpenRead(sourcePath);
-            var written = await blobStore.WriteAttachmentAsync(tx.AccessContext, attachment, source, true);
-            if (written.HasErrors())
-                return BasicResponse.CreateError(written.Errors);
-            attachment.DataLength = written.Length;
+            if (Directory.Exists(sourcePath))
+                Directory.Delete(sourcePath, true);
+            else if (File.Exists(sourcePath))
+                File.Delete(sourcePath);
         }
-        return await InsertAttachmentAsync(tx, attachment);
+        catch (Exception e)
+        {
+            logger.Warn(LogMessage.Create("Could not remove attachment source {0}: {1}", sourcePath, e.Message));
+        }
     }
 
     /// <summary>

@@ -174,7 +174,7 @@ public partial class BrainLogic
             return ToAttachmentsResponse(changed, attachment);
         }
         attachment = new Attachment(tx.BrainId, tx.BrainId, Attachment.EntityType.Brain, fileKey, fileKey, 0, DateTime.UtcNow, AttachmentType.InternalFile);
-        return ToAttachmentsResponse(await AttachInternalFileAsync(tx, attachment, true, stream, false, ""), attachment);
+        return await AttachInternalFileAsync(tx, attachment, true, stream, false, "");
     }
 
     public async Task<BasicResponse> ChangeWallpaperAsync(BrainTransaction tx, Stream fileStream)
@@ -201,16 +201,19 @@ public partial class BrainLogic
         if (await tx.Conn.GetAsync<Thought>(thoughtId) == null)
             return BasicResponse.CreateError("Thought not found");
         var icon = (await tx.Conn.GetAttachmentsAsync(thoughtId)).FirstOrDefault(a => a.Type == AttachmentType.Icon);
-        BasicResponse written;
         if (icon != null)
-            written = await ChangeAttachmentFileAsync(tx, icon, fileStream);
+        {
+            var changed = await ChangeAttachmentFileAsync(tx, icon, fileStream);
+            if (changed.HasErrors())
+                return changed;
+        }
         else
         {
             icon = new Attachment(tx.BrainId, thoughtId, Attachment.EntityType.Thought, "Icon.png", "Icon.png", 0, DateTime.UtcNow, AttachmentType.Icon) { IsIcon = true };
-            written = await AttachInternalFileAsync(tx, icon, true, fileStream, false, "");
+            var added = await AttachInternalFileAsync(tx, icon, true, fileStream, false, "");
+            if (added.HasErrors())
+                return BasicResponse.CreateError(added.Errors);
         }
-        if (written.HasErrors())
-            return written;
         var calculated = await CalculateThoughtIconAsync(tx, thoughtId);
         return calculated.IsSuccess() ? BasicResponse.CreateSuccess() : BasicResponse.CreateError(calculated.Errors);
     }
@@ -289,32 +292,10 @@ public partial class BrainLogic
         var added = new List<Attachment>();
         foreach (var (attachment, disposition, stream, sourcePath) in attachmentInfoList)
         {
-            var isDirectory = attachment.Type is AttachmentType.InternalDirectory or AttachmentType.SubDirectory
-                || (!string.IsNullOrEmpty(sourcePath) && Directory.Exists(sourcePath));
-            BasicResponse response;
-            if (isDirectory && stream == null && !string.IsNullOrEmpty(sourcePath))
-                response = await AttachDirectoryAsync(tx, attachment, sourcePath);
-            else
-                response = await AttachInternalFileAsync(tx, attachment, true, stream, isDirectory, sourcePath);
+            var response = await AttachInternalFileAsync(tx, attachment, true, stream, disposition == AttachmentDisposition.InternalAndRemoveSource, sourcePath);
             if (response.HasErrors())
-                return Response<AttachmentsResponse>.CreateError(response.Errors);
+                return response;
             added.Add(attachment);
-
-            if (disposition == AttachmentDisposition.InternalAndRemoveSource && !string.IsNullOrEmpty(sourcePath))
-            {
-                AsdvIgnoreSetAdd(tx, sourcePath);
-                try
-                {
-                    if (Directory.Exists(sourcePath))
-                        Directory.Delete(sourcePath, true);
-                    else if (File.Exists(sourcePath))
-                        File.Delete(sourcePath);
-                }
-                catch (Exception e)
-                {
-                    logger.Warn(LogMessage.Create("Could not remove attachment source {0}: {1}", sourcePath, e.Message));
-                }
-            }
         }
         foreach (var thoughtId in added.Where(a => a.SourceType == Attachment.EntityType.Thought).Select(a => a.SourceId).Distinct())
             await CalculateThoughtIconAsync(tx, thoughtId);
@@ -328,7 +309,7 @@ public partial class BrainLogic
     private async Task<BasicResponse> AttachDirectoryAsync(BrainTransaction tx, Attachment folder, string sourcePath)
     {
         folder.Type = AttachmentType.InternalDirectory;
-        var inserted = await AttachInternalFileAsync(tx, folder, true, null, true, "");
+        var inserted = await InsertAttachmentAsync(tx, folder);
         if (inserted.HasErrors())
             return inserted;
         blobStore.EnsureContainerExists(tx.AccessContext, folder);
@@ -338,9 +319,9 @@ public partial class BrainLogic
             var isDir = Directory.Exists(entry);
             var sub = new Attachment(tx.BrainId, folder.SourceId, folder.SourceType, Path.GetFileName(entry), relative, 0,
                 isDir ? null : File.GetLastWriteTimeUtc(entry), isDir ? AttachmentType.SubDirectory : AttachmentType.SubFile);
-            var response = isDir ? await InsertAttachmentAsync(tx, sub) : await AttachInternalFileAsync(tx, sub, true, null, false, entry);
-            if (response.HasErrors())
-                return response;
+            var errors = isDir ? (await InsertAttachmentAsync(tx, sub)).Errors : (await AttachInternalFileAsync(tx, sub, true, null, false, entry)).Errors;
+            if (errors?.Count > 0)
+                return BasicResponse.CreateError(errors);
         }
         return BasicResponse.CreateSuccess();
     }
@@ -651,9 +632,9 @@ public partial class BrainLogic
                 var isDir = Directory.Exists(entry);
                 var sub = new Attachment(tx.BrainId, attachment.SourceId, attachment.SourceType, Path.GetFileName(entry), relative, 0,
                     isDir ? null : File.GetLastWriteTimeUtc(entry), isDir ? AttachmentType.SubDirectory : AttachmentType.SubFile);
-                var added = isDir ? await InsertAttachmentAsync(tx, sub) : await AttachInternalFileAsync(tx, sub, true, null, false, entry);
-                if (added.HasErrors())
-                    return Response<AttachmentsResponse>.CreateError(added.Errors);
+                var errors = isDir ? (await InsertAttachmentAsync(tx, sub)).Errors : (await AttachInternalFileAsync(tx, sub, true, null, false, entry)).Errors;
+                if (errors?.Count > 0)
+                    return Response<AttachmentsResponse>.CreateError(errors);
             }
         }
         else

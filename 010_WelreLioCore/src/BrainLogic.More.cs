@@ -65,6 +65,14 @@ public partial class BrainLogic
     }
 
     /// <summary>
+    /// The bundle of the thoughts for copying (see the overload taking the ids first); the brain
+    /// id is the one of <paramref name="accessContext"/>.
+    /// </summary>
+    public Task<GenericResponse<ThoughtClipboardBundle>> GetThoughtClipboardBundleAsync(AccessContext accessContext, Guid brainId, IEnumerable<Guid> thoughtIds,
+        bool onlyTagAndTypeLinks) =>
+        GetThoughtClipboardBundleAsync(thoughtIds, accessContext, onlyTagAndTypeLinks);
+
+    /// <summary>
     /// Clears what a thought otherwise inherits from its type: its own colours.
     /// </summary>
     public async Task<BasicResponse> ClearInheritablePropertiesAsync(BrainTransaction tx, List<Guid> thoughtIds)

@@ -51,6 +51,21 @@ public partial class BrainSettings
     }
 
     /// <summary>
+    /// The view keys a brain tab may set for itself (its own navigation type, plex/content split,
+    /// plex place and size, tools panel) instead of sharing the brain's values.
+    /// </summary>
+    public static readonly IReadOnlySet<BrainSettingKey> TabOverridableSettingKeys = new HashSet<BrainSettingKey>
+    {
+        BrainSettingKey.Navigation_Type,
+        BrainSettingKey.Content_View_Mode, BrainSettingKey.Plex_Location, BrainSettingKey.Plex_Size, BrainSettingKey.Reverse_Plex_Content,
+        BrainSettingKey.Navigation_Tree_ContentViewMode, BrainSettingKey.Navigation_Tree_PlexLocation, BrainSettingKey.Navigation_Tree_PlexSize, BrainSettingKey.Navigation_Tree_ReversePlexContent,
+        BrainSettingKey.Navigation_Canvas_ContentViewMode, BrainSettingKey.Navigation_Canvas_PlexLocation, BrainSettingKey.Navigation_Canvas_PlexSize, BrainSettingKey.Navigation_Canvas_ReversePlexContent,
+        BrainSettingKey.Navigation_Plex_ContentViewMode, BrainSettingKey.Navigation_Plex_PlexLocation, BrainSettingKey.Navigation_Plex_PlexSize, BrainSettingKey.Navigation_Plex_ReversePlexContent,
+        BrainSettingKey.Navigation_Cards_ContentViewMode, BrainSettingKey.Navigation_Cards_PlexLocation, BrainSettingKey.Navigation_Cards_PlexSize, BrainSettingKey.Navigation_Cards_ReversePlexContent,
+        BrainSettingKey.ToolsPanel_Type, BrainSettingKey.ToolsPanel_Position, BrainSettingKey.ToolsPanel_Hidden,
+    };
+
+    /// <summary>
     /// Gives the row the value the current settings have for its key.
     /// </summary>
     public static void SetTabOverridableSettingValue(BrainSettingKey key, BrainSetting setting, BrainSettings currentSettings) =>

@@ -31,7 +31,7 @@ public class TempFileDeletionHelper
     /// </summary>
     private const int MAX_RETRIES = 10;
 
-    public void QueueForDeletion(string path, bool deleteParentFolderIfEmpty)
+    public void QueueForDeletion(string path, bool deleteParentFolderIfEmpty = false)
     {
         var delete = new DeletionTarget(path, deleteParentFolderIfEmpty);
         

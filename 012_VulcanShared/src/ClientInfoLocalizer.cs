@@ -136,7 +136,7 @@ namespace VulcanShared
 		requestedLangCode = "en-US";
 		// Last resort so a LanguageSelection is always returned and requestedLangCode is never
 		// empty.
-		return LanguageSelection.English_English;
+		return LanguageSelection.English;
 	}
 	
 	/// <summary>
@@ -164,7 +164,7 @@ namespace VulcanShared
 		try
 		{
 			// Runs after EnsureLanguageLoaded so the saved language has its strings available.
-			_clientInfo.SetUserSettingAndSave(UserSettingType.UILanguage, languageToUse);
+			_clientInfo.SetUserSettingAndSave(UserSettingType.LanguageSelection, languageToUse);
 		}
 		catch (Exception ex)
 		{

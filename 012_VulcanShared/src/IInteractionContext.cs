@@ -21,6 +21,8 @@ using VulcanShared.Pages.BrainView;
 
 using Keza;
 using static Keza.TextRecognizer;
+using Theme = Ixlerio.View.Theme;
+
 /// <summary>
 /// State and actions of the main brain view, shared with the controls inside it.
 /// </summary>

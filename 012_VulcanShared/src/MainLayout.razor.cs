@@ -304,7 +304,7 @@ public class MainLayout : LayoutComponentBase, IKeyboardShortcutHandler, IDispos
 
                 // When the notes area has focus, prefer notes commands.
 
-                if (CurrentFocusedArea == FocusedArea.Notes || CurrentFocusedArea == FocusedArea.NotesEditor) {
+                if (CurrentFocusedArea == FocusedArea.ContentAreaNotes) {
 
                     // While the notes area has focus, system shortcuts are left to the editor and
                     // never run commands here.

@@ -546,7 +546,7 @@ namespace VulcanShared
 				string brainKey = await GetBrainKeyAsync(userId, brainId);
 				// The meta map context carries an empty group list, because group membership is
 				// not consulted for it.
-				return CreateAccessContext(userId, brainId, brainKey, AccessType.Owner, new());
+				return CreateAccessContext(userId, brainId, brainKey, AccessType.Admin, new());
 			}
 			else
 			{
@@ -560,7 +560,7 @@ namespace VulcanShared
 					accessType = await _serverLogicHelper.GetUserAccessTypeForBrainAsync(user, groupIds, brainId);
 				}
 
-				if (accessType != AccessType.None)
+				if (accessType != AccessType.NoValue)
 				{
 					string brainKey = await GetBrainKeyAsync(userId, brainId);
 					return CreateAccessContext(userId, brainId, brainKey, accessType.Value, groupIds);
@@ -589,12 +589,12 @@ namespace VulcanShared
 		{
 			bool allowPro;
 			// Server-side: allow some things server-side even if the cloud user account is standard
-			if (accessType == AccessType.Owner &&
+			if (accessType == AccessType.Admin &&
 				userId == Guid.Empty) // Set by the UI when DeObfuscateGuids is set. Need to check this way, because no one is logged in at that moment.
 			{
 				allowPro = true;
 			}
-			else if (accessType == AccessType.PublicRead || accessType == AccessType.None)
+			else if (accessType == AccessType.PublicRead || accessType == AccessType.NoValue)
 			{
 				allowPro = false;
 			}
@@ -612,7 +612,7 @@ namespace VulcanShared
 		private async Task<BrainVisibility> GetBrainVisibilityAsync(Guid userId, Guid brainId)
 		{
 			var brainKey = await GetBrainKeyAsync(userId, brainId);
-			var accessContext = CreateAccessContext(userId, brainId, brainKey, AccessType.Owner, new());
+			var accessContext = CreateAccessContext(userId, brainId, brainKey, AccessType.Admin, new());
 
 			await using var conn = _brainDataConnectionManager.GetConnection(accessContext, nameof(GetBrainVisibilityAsync));
 

@@ -90,7 +90,7 @@ window.external={sendMessage:function(m){if(ws.readyState===1)ws.send(m);else q.
             {
                 HttpListenerContext context;
                 try { context = await _listener.GetContextAsync(); }
-                catch (Exception) when (!_listener.IsListening) { return; }
+                catch (Exception) { continue; }
                 _ = Task.Run(() => HandleAsync(context));
             }
         }

@@ -43,9 +43,9 @@ public sealed class NewThoughtAttachmentDestination : IAttachmentDestination
 
         var thoughtListResponse = await brainContext.CreateThoughtAsync(
             parentId,
-            parentId == Guid.Empty ? LinkRelation.Notification : LinkRelation.Child,
+            parentId == Guid.Empty ? LinkRelation.NoValue : LinkRelation.Child,
             proposedThoughtName,
-            ThoughtKind.Note,
+            ThoughtKind.Normal,
             default,
             false,
             false,

@@ -64,7 +64,7 @@ public sealed class DataIntegrityRunContext
   {
     DataConnection = conn;
     BrainTransaction = conn is not null
-      ? new(_backendPlatformInfo.EnvironmentType, Brain.AccessContext, undoRedoManager, DataChangeReason.FromScan, conn, eventBus)
+      ? new(_backendPlatformInfo.EnvironmentType, Brain.AccessContext, undoRedoManager, DataChangeReason.Unspecified, conn, eventBus)
       : null;
   }
 

@@ -314,7 +314,7 @@ public abstract class Layout : WelreLio.Core.Model.Transient.ILayout
     /// </summary>
     public static async Task<Layout> FromThoughtGraphAsync(PlexLayout layout, LayoutContext layoutContext, WelreLio.Core.Model.Transient.ThoughtGraph tg, int generations, SortMethod thoughtSortMethod, WelreLio.Core.Model.Transient.ThoughtTypeTree thoughtTypeTree, bool activeThoughtChanged = false)
     {
-        if (layout == PlexLayout.Normal || layout == PlexLayout.Horizontal5)
+        if (layout == PlexLayout.Normal)
         {
             return await FromThoughtGraphAsync<NormalLayout>(layoutContext, tg, generations, thoughtSortMethod, thoughtTypeTree, activeThoughtChanged);
         }

@@ -207,7 +207,7 @@ public sealed class ClientSyncLogic
     {
       await using BrainDataConnection brainDataConnection = brainDataConnectionManager.GetConnection(job.AccessContext);
       doesClientNeedNewSyncPoint =
-        await brainDataConnection.NeedsNewSyncPointFromSyncPointIdAsync((long)job.EntityQuery.CommonSyncPointId!);
+        await brainDataConnection.NeedsNewSyncPointFromSyncPointIdAsync(job.EntityQuery.CommonSyncPointId!.Value);
     }
     else
     {

@@ -333,7 +333,7 @@ namespace WelreLio.Client.ToDoList
         {
             return (await _brainContext.GetThoughtsByAttachmentsAsync(
                 Guid.NewGuid(),
-                AttachmentFilterType.TodoListItem,
+                AttachmentFilterType.Notes,
                 "",
                 0,
                 DateTime.MinValue,

@@ -25,6 +25,7 @@ public class FileSyncDataStore : ISyncDataStore
     public const string SYNC_MERGED_FOLDER = "M";
     public const string SYNC_IMPORT_EXTRACTED_FOLDER = "I";
     public const string SYNC_PROCESSED_FOLDER = "P";
+    public const string SYNC_THOUGHTS_CLIPBOARD_FOLDER = "C";
 
     public FileSyncDataStore(CoreFilePathResolver coreFilePathResolver, INativeCoreUtilities nativeCoreUtilities)
     {
@@ -79,6 +80,9 @@ public class FileSyncDataStore : ISyncDataStore
                 break;
             case SyncDataType.Import:
                 subDir = SYNC_IMPORT_EXTRACTED_FOLDER;
+                break;
+            case SyncDataType.ThoughtsClipboard:
+                subDir = SYNC_THOUGHTS_CLIPBOARD_FOLDER;
                 break;
             case SyncDataType.Root:
                 subDir = null;

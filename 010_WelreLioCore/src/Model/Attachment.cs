@@ -419,7 +419,9 @@ public class Attachment : SyncEntityBase, IEquatable<Attachment>
         Unknown = -1,
         Brain = 1,
         Thought = 2,
-        Link = 3
+        Link = 3,
+        /// <summary>A thought's notes as a source, in other editions (not made by this code base; declared so code that tests for it compiles).</summary>
+        ThoughtNote = 4
     }
 
     public bool Equals(Attachment other)

@@ -38,6 +38,11 @@ public enum EntityType
 
     [Obfuscation (Exclude = true)]
     FieldDefinition = 9,
+
+    // Search result kinds of other editions (not made by this code base; declared so code that tests for them compiles).
+    VirtualCalendarEvent = 10,
+
+    CalendarEventAttachment = 11,
 }
 
 /// <summary>
@@ -424,7 +429,26 @@ public enum AccessType
 
     /// <summary>Application-level.  This is never stored in the database.</summary>
     [Obfuscation (Exclude = true)]
-    PublicReader = 4
+    PublicReader = 4,
+
+    // Application-level kinds of access some callers test for; never stored. Negative, so no
+    // numeric comparison with the levels above (such as "&gt;= Admin") ever matches them, and
+    // CanRead/CanWrite grant them nothing.
+
+    /// <summary>A brain shown in preview before the user has an account (clipboard import).</summary>
+    Preview = -1,
+
+    /// <summary>A read-only template brain.</summary>
+    Template = -2,
+
+    /// <summary>Reading a brain as anyone (public brains).</summary>
+    Everyone = -3,
+
+    /// <summary>A temporary brain of the app's own.</summary>
+    Temp = -4,
+
+    /// <summary>The user's meta brain.</summary>
+    UserMeta = -5
 }
 
 /// <summary>
@@ -478,7 +502,17 @@ public enum BrainDatabaseState
     Corrupt = -1,
 
     [Obfuscation (Exclude = true)]
-    Valid = 0x1
+    Valid = 0x1,
+
+    // States of migrating databases of other editions (not made by this code base; declared so code that tests for it compiles).
+    [Obfuscation (Exclude = true)]
+    PlannedMigrationsToApply = 2,
+
+    [Obfuscation (Exclude = true)]
+    InconsistantMigrationHistory = 3,
+
+    [Obfuscation (Exclude = true)]
+    Encryptable = 4
 }
 
 /// <summary>
@@ -577,7 +611,12 @@ public enum ImportStatusStep
     MovingAttachments = 5,
 
     [Obfuscation (Exclude = true)]
-    InsertingSyncPoints = 6
+    InsertingSyncPoints = 6,
+
+    // Steps of other editions' importers (not made by this code base; declared so code that tests for it compiles).
+    BrainSettings = 7,
+
+    Icons = 8
 }
 
 /// <summary>
@@ -707,5 +746,10 @@ public enum EnvironmentType
     DekuClient = 4,
 
     [Obfuscation (Exclude = true)]
-    Cerebro = 5
+    Cerebro = 5,
+
+    // Development set-ups (not made by this code base; declared so code that tests for it compiles).
+    DesktopDevelopment = 6,
+
+    MobileDevelopment = 7
 }

@@ -29,6 +29,12 @@ public enum BrainChangeType : int {
 
     Deleted,
 
+    /// <summary>A brain's data changed as a whole (for example after an import).</summary>
+    BrainDataChanged,
+
+    /// <summary>A brain went back to an earlier state (a sync was reverted).</summary>
+    Revert,
+
 }
 
 /// <summary>
@@ -144,6 +150,19 @@ public enum AttachmentType : int {
     VulcanSavedReport = 14,
 
     HiddenAttachmentsText = 15,
+
+    // 16 to 26: kinds of other editions of the app (not made by this code base; declared so code that tests for it compiles).
+    Picture = 16,
+    Image = 17,
+    Moment = 18,
+    Markdown = 19,
+    BinaryJson = 20,
+    InternalFolderLink = 21,
+    Screenshot = 22,
+    Audio = 23,
+    Video = 24,
+    InternalArticle = 25,
+    FileAccess = 26,
 
     /// <summary>
     /// CalendarEvents is fixed at 100, apart from the sequential run 0 to 15. Any new value must
@@ -330,6 +349,14 @@ public enum AccountType : int {
     /// </summary>
     TestTeamBrainPro = 6,
 
+    // Roles of the account a session acts for (not SKUs): the brain's owner, another signed-in
+    // user, or nobody signed in (capped at reading).
+    Owner = 7,
+
+    User = 8,
+
+    Anonymous = 9,
+
 }
 
 /// <summary>
@@ -360,6 +387,15 @@ public enum BrainState : int {
     /// not currently used
     /// </summary>
     AssigningNewId = 5,
+
+    /// <summary>Kept on the server only.</summary>
+    Cloud = 6,
+
+    /// <summary>Waiting for a job (sync, backup) to start.</summary>
+    Queued = 7,
+
+    /// <summary>Usable, but a maintenance step failed (see the log).</summary>
+    Warning = 8,
 
 }
 

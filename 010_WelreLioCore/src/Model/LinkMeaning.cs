@@ -19,6 +19,8 @@ namespace WelreLio.Core.Model
 
 		System = 6,
 
-		SubTagOf = 7
+		SubTagOf = 7,
+		/// <summary>Jumped-to end of other editions (not made by this code base; declared so code that tests for it compiles).</summary>
+		Jumped = 8
 	}
 }

@@ -17,6 +17,14 @@ namespace WelreLio.Core.Model
 		Left,
 
 		[Obfuscation(Exclude=true)]
-		Auto
+		Auto,
+
+		/// <summary>Nav to the right of the content.</summary>
+		[Obfuscation(Exclude=true)]
+		Right,
+
+		/// <summary>Nav below the content.</summary>
+		[Obfuscation(Exclude=true)]
+		Bottom
 	}
 }

@@ -12,5 +12,8 @@ namespace WelreLio.Core.Model
         Canvas = 3,
 
         Tree = 4,
+
+        /// <summary>The lens view of other editions (not made by this code base; declared so code that tests for it compiles).</summary>
+        Lens = 5,
     }
 }

@@ -25,5 +25,8 @@ namespace WelreLio.Core.Model
 
         [Obfuscation(Exclude=true)]
         Force = 5,
+
+        /// <summary>The client's shadow plex layout (laid out from the thoughts in the current zone ranges).</summary>
+        ShadowPlex = 6,
     }
 }

@@ -30,6 +30,9 @@ namespace WelreLio.Core.Model
 		UserRequested = 6,
 
 		[Obfuscation(Exclude=true)]
-		AiServices = 7
+		AiServices = 7,
+		ResourceLimitExceeded = 8,
+		MSIXFeature = 9,
+		AddLinkBrainLimitReached = 10
 	}
 }

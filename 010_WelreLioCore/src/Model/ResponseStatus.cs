@@ -15,6 +15,8 @@ namespace WelreLio.Core.Model
 		
 		TimeTooDifferent,
 		
-		NotFound
+		NotFound,
+        /// <summary>The server could not be reached or did not answer.</summary>
+        ServerUnavailable
 	}
 }

@@ -12,5 +12,7 @@ namespace WelreLio.Core.Model
         Merge = 4,
         Import = 5,
         Root = 6,
+        /// <summary>Thoughts, links and attachments of a job to paste (for example a converted import).</summary>
+        ThoughtsClipboard = 7,
     }
 }

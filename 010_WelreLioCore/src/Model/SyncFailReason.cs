@@ -49,6 +49,10 @@ namespace WelreLio.Core.Model
         SyncServicesUnavailable = 11,
 
         [Obfuscation(Exclude=true)]
-        TestClientNoLongerSupported = 12
+        TestClientNoLongerSupported = 12,
+		/// <summary>Another sync of the brain is running.</summary>
+		SyncIsAlreadyRunning = 13,
+		/// <summary>The brain could not be locked for the sync.</summary>
+		LockingError = 14
     }
 }

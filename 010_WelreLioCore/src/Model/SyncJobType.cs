@@ -12,6 +12,12 @@ namespace WelreLio.Core.Model
         [Obfuscation(Exclude =true)]
 	    ClientDownload = 1,
         [Obfuscation(Exclude = true)]
-        Delta = 2
+        Delta = 2,
+		/// <summary>A whole brain sent again.</summary>
+		Full = 3,
+		/// <summary>A sync of a light-synced brain (attachment files stay on the server).</summary>
+		Light = 4,
+		/// <summary>A merge started from the server side (the user's meta brain).</summary>
+		ReverseSync = 5
     }
 }

@@ -24,5 +24,7 @@ namespace WelreLio.Core.Model
 
 		[Obfuscation(Exclude=true)]
 		System = 5,
+		/// <summary>A picture thought of other editions (not made by this code base; declared so code that tests for it compiles).</summary>
+		Picture = 6,
 	}
 }

@@ -11,5 +11,7 @@ namespace WelreLio.Core.Model
         Report = 3,
         DayNavigator = 4,
         Tutorials = 5,
+        /// <summary>Results of the data integrity check (no panel of this code base shows it yet).</summary>
+        Integrity = 6,
     }
 }

@@ -9,5 +9,7 @@ namespace WelreLio.Core.Response
         AccountNotVerified = 1,
         ServerError = 2,
         ExternalAuthLinkingRequired = 3,
+        /// <summary>The request was malformed or refused as such.</summary>
+        InvalidRequest = 4,
     }
 }

@@ -75,6 +75,22 @@ public static class Extensions
 
     public static bool IsEmpty<T>(this ICollection<T> collection) => collection.Count == 0;
 
+    /// <summary>
+    /// The string without the lone surrogate halves at its ends (left over where a longer string
+    /// was cut in the middle of a character pair).
+    /// </summary>
+    public static string TrimInvalidUnicodeCharacters(this string s)
+    {
+        if (string.IsNullOrEmpty(s))
+            return s;
+        int start = 0, end = s.Length;
+        while (start < end && (char.IsLowSurrogate(s[start]) || (char.IsHighSurrogate(s[start]) && (start + 1 >= end || !char.IsLowSurrogate(s[start + 1])))))
+            start++;
+        while (end > start && (char.IsHighSurrogate(s[end - 1]) || (char.IsLowSurrogate(s[end - 1]) && (end - 2 < start || !char.IsHighSurrogate(s[end - 2])))))
+            end--;
+        return start == 0 && end == s.Length ? s : s[start..end];
+    }
+
     public static bool IsNonEmpty<T>(this ICollection<T>? collection) => collection != null && collection.Count > 0;
 
     /// <summary>

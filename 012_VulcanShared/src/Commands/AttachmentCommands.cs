@@ -42,13 +42,13 @@ public class MoveAttachmentInOutBrainCommand : AttachmentCommandBaseFullyAsync
                 return "Commands.Attachment.MoveFileInOutBrain";
             }
 
-            bool isOut = Attachment.Type == AttachmentType.File ||
-                         Attachment.Type == AttachmentType.FileLink ||
-                         Attachment.Type == AttachmentType.Folder ||
-                         Attachment.Type == AttachmentType.FolderLink;
+            bool isOut = Attachment.Type == AttachmentType.InternalFile ||
+                         Attachment.Type == AttachmentType.ExternalFile ||
+                         Attachment.Type == AttachmentType.InternalDirectory ||
+                         Attachment.Type == AttachmentType.ExternalDirectory;
 
-            bool isFile = Attachment.Type == AttachmentType.File ||
-                          Attachment.Type == AttachmentType.FileLink ||
+            bool isFile = Attachment.Type == AttachmentType.InternalFile ||
+                          Attachment.Type == AttachmentType.ExternalFile ||
                           Attachment.Type == AttachmentType.PathLink;
 
             string direction = isOut ? "OutOfBrain" : "IntoBrain";
@@ -74,11 +74,11 @@ public class MoveAttachmentInOutBrainCommand : AttachmentCommandBaseFullyAsync
                               !IsBrainBoxItem &&
                               Attachment is not null && 
                               !Attachment.IsNote && 
-                              (Attachment.Type == AttachmentType.File || 
+                              (Attachment.Type == AttachmentType.InternalFile || 
                                Attachment.Type == AttachmentType.PathLink ||
-                               Attachment.Type == AttachmentType.Folder ||
-                               Attachment.Type == AttachmentType.FileLink ||
-                               Attachment.Type == AttachmentType.FolderLink ||
+                               Attachment.Type == AttachmentType.InternalDirectory ||
+                               Attachment.Type == AttachmentType.ExternalFile ||
+                               Attachment.Type == AttachmentType.ExternalDirectory ||
                                Attachment.Type == AttachmentType.Object));
     }
 
@@ -92,11 +92,11 @@ public class MoveAttachmentInOutBrainCommand : AttachmentCommandBaseFullyAsync
                               IsActionItemAvailable && 
                               !IsBrainBoxItem &&
                               !Attachment.IsNote &&
-                              (Attachment.Type == AttachmentType.File || 
+                              (Attachment.Type == AttachmentType.InternalFile || 
                                Attachment.Type == AttachmentType.PathLink ||
-                               Attachment.Type == AttachmentType.Folder ||
-                               Attachment.Type == AttachmentType.FileLink ||
-                               Attachment.Type == AttachmentType.FolderLink ||
+                               Attachment.Type == AttachmentType.InternalDirectory ||
+                               Attachment.Type == AttachmentType.ExternalFile ||
+                               Attachment.Type == AttachmentType.ExternalDirectory ||
                                Attachment.Type == AttachmentType.Object));
     }
 
@@ -120,10 +120,10 @@ public class MoveAttachmentInOutBrainCommand : AttachmentCommandBaseFullyAsync
             
             // This type test must stay the same as isOut in LocalizationId, or the label will
             // describe the wrong direction.
-            if (Attachment.Type == AttachmentType.File || 
-                Attachment.Type == AttachmentType.FileLink ||
-                Attachment.Type == AttachmentType.Folder ||
-                Attachment.Type == AttachmentType.FolderLink)
+            if (Attachment.Type == AttachmentType.InternalFile || 
+                Attachment.Type == AttachmentType.ExternalFile ||
+                Attachment.Type == AttachmentType.InternalDirectory ||
+                Attachment.Type == AttachmentType.ExternalDirectory)
             {
                 // Moving out of brain - need destination folder
                 var fileOpener = InteractionManager.ServiceProvider.GetService<IFileOpener>();
@@ -196,13 +196,13 @@ public class CopyAttachmentInOutBrainCommand : AttachmentCommandBaseFullyAsync
                 return "Commands.Attachment.CopyFileInOutBrain";
             }
 
-            bool isOut = Attachment.Type == AttachmentType.File ||
-                         Attachment.Type == AttachmentType.FileLink ||
-                         Attachment.Type == AttachmentType.Folder ||
-                         Attachment.Type == AttachmentType.FolderLink;
+            bool isOut = Attachment.Type == AttachmentType.InternalFile ||
+                         Attachment.Type == AttachmentType.ExternalFile ||
+                         Attachment.Type == AttachmentType.InternalDirectory ||
+                         Attachment.Type == AttachmentType.ExternalDirectory;
 
-            bool isFile = Attachment.Type == AttachmentType.File ||
-                          Attachment.Type == AttachmentType.FileLink ||
+            bool isFile = Attachment.Type == AttachmentType.InternalFile ||
+                          Attachment.Type == AttachmentType.ExternalFile ||
                           Attachment.Type == AttachmentType.PathLink;
 
             string direction = isOut ? "OutOfBrain" : "IntoBrain";
@@ -224,11 +224,11 @@ public class CopyAttachmentInOutBrainCommand : AttachmentCommandBaseFullyAsync
                               !IsBrainBoxItem &&
                               Attachment is not null && 
                               !Attachment.IsNote && 
-                              (Attachment.Type == AttachmentType.File || 
+                              (Attachment.Type == AttachmentType.InternalFile || 
                                Attachment.Type == AttachmentType.PathLink ||
-                               Attachment.Type == AttachmentType.Folder ||
-                               Attachment.Type == AttachmentType.FileLink ||
-                               Attachment.Type == AttachmentType.FolderLink ||
+                               Attachment.Type == AttachmentType.InternalDirectory ||
+                               Attachment.Type == AttachmentType.ExternalFile ||
+                               Attachment.Type == AttachmentType.ExternalDirectory ||
                                Attachment.Type == AttachmentType.Object));
     }
 
@@ -238,11 +238,11 @@ public class CopyAttachmentInOutBrainCommand : AttachmentCommandBaseFullyAsync
                               IsActionItemAvailable && 
                               !IsBrainBoxItem &&
                               !Attachment.IsNote &&
-                              (Attachment.Type == AttachmentType.File || 
+                              (Attachment.Type == AttachmentType.InternalFile || 
                                Attachment.Type == AttachmentType.PathLink ||
-                               Attachment.Type == AttachmentType.Folder ||
-                               Attachment.Type == AttachmentType.FileLink ||
-                               Attachment.Type == AttachmentType.FolderLink ||
+                               Attachment.Type == AttachmentType.InternalDirectory ||
+                               Attachment.Type == AttachmentType.ExternalFile ||
+                               Attachment.Type == AttachmentType.ExternalDirectory ||
                                Attachment.Type == AttachmentType.Object));
     }
 
@@ -264,10 +264,10 @@ public class CopyAttachmentInOutBrainCommand : AttachmentCommandBaseFullyAsync
             // Determine operation direction based on attachment type
             GenericResponse<string> response;
             
-            if (Attachment.Type == AttachmentType.File || 
-                Attachment.Type == AttachmentType.FileLink ||
-                Attachment.Type == AttachmentType.Folder ||
-                Attachment.Type == AttachmentType.FolderLink)
+            if (Attachment.Type == AttachmentType.InternalFile || 
+                Attachment.Type == AttachmentType.ExternalFile ||
+                Attachment.Type == AttachmentType.InternalDirectory ||
+                Attachment.Type == AttachmentType.ExternalDirectory)
             {
                 // Copying out of brain - need destination folder
                 var fileOpener = InteractionManager.ServiceProvider.GetService<IFileOpener>();

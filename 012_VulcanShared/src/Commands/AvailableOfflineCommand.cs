@@ -21,8 +21,8 @@ public class AvailableOfflineCommand : AttachmentCommandBaseFullyAsync
     /// Only File and FileLink count. Callers must check that Attachment is not null first.
     /// </summary>
     private bool IsFile => Attachment.Type
-        is AttachmentType.File
-        or AttachmentType.FileLink;
+        is AttachmentType.InternalFile
+        or AttachmentType.ExternalFile;
 
     static AvailableOfflineCommand()
     {

@@ -30,6 +30,6 @@ public class BackupToBrainArchiveCommand : VulcanCommandBase
     protected override void Execute ()
     {
         // Opens the import/export dialog preset to welrelio archive format for both directions.
-        InteractionManager.GeneralBrainDialogs.ShowImportExportDialog ( ImportType.WelreLioArchive , ExportType.WelreLioArchive , false );
+        InteractionManager.GeneralBrainDialogs.ShowImportExportDialog ( ImportType.BrainArchive , ExportType.BrainArchive , false );
     }
 }

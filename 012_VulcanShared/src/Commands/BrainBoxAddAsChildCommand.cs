@@ -55,7 +55,7 @@ namespace VulcanShared.Commands
 
                 // Web addresses keep their full name, while files drop the extension, so
                 // "notes.txt" becomes a node named "notes".
-                var name = Attachment.Type == AttachmentType.Url ? Attachment.Name : Path.GetFileNameWithoutExtension(Attachment.Name);
+                var name = Attachment.Type == AttachmentType.ExternalUrl ? Attachment.Name : Path.GetFileNameWithoutExtension(Attachment.Name);
                 var responseCreatedThought = await PageBrainContext.CreateThoughtAsync(PageBrainContext.ActiveThought.Id,
                     LinkRelation.Child,
                     name,
@@ -122,7 +122,7 @@ namespace VulcanShared.Commands
                 return;
             }
 
-            if (attachment.Type == AttachmentType.Url)
+            if (attachment.Type == AttachmentType.ExternalUrl)
             {
                 var attachPathResponse = await PageBrainContext.AttachExternalUrlPathAndGetAttachPathResponseAsync(
                     childThought.Id,
@@ -157,8 +157,8 @@ namespace VulcanShared.Commands
                 var activateLastCreatedThought = InteractionManager.ClientInfo.UserSettings.ActivateLastCreatedThought;
                 var response = await PageBrainContext.AttachPathsToExistingEntityAsync(
                     childThought,
-                    BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.Move, filename),
-                    AttachmentConflictResolution.Overwrite,
+                    BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.InternalAndRemoveSource, filename),
+                    AttachmentConflictResolution.Replace,
                     saveChanges: true,
                     activateLastCreatedThought,
                     filename);

@@ -88,7 +88,7 @@ namespace VulcanShared.Commands
                     var parentThoughtId = activeThought.Kind == ThoughtKind.Type ? activeThought.Id : (Guid?)null;
                     
                     // Web addresses keep their full name; for files the extension is dropped.
-                    var name = attachment.Type == AttachmentType.Url ? attachment.Name : Path.GetFileNameWithoutExtension(attachment.Name);
+                    var name = attachment.Type == AttachmentType.ExternalUrl ? attachment.Name : Path.GetFileNameWithoutExtension(attachment.Name);
                     var responseCreatedThought = await PageBrainContext.CreateThoughtAsync(activeThought.Id,
                         LinkRelation.Child,
                         name,
@@ -104,7 +104,7 @@ namespace VulcanShared.Commands
                         var childThought = responseCreatedThought.Thoughts[0];
                         
                         // Add the attachment to the newly created child thought
-                        if (attachment.Type == AttachmentType.Url)
+                        if (attachment.Type == AttachmentType.ExternalUrl)
                         {
                             var attachPathResponse = await PageBrainContext.AttachExternalUrlPathAndGetAttachPathResponseAsync(
                                 childThought.Id,
@@ -147,8 +147,8 @@ namespace VulcanShared.Commands
                             var activateLastCreatedThought = InteractionManager.ClientInfo.UserSettings.ActivateLastCreatedThought;
                             var response = await PageBrainContext.AttachPathsToExistingEntityAsync(
                                 childThought,
-                                BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.Move, filename),
-                                AttachmentConflictResolution.Overwrite,
+                                BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.InternalAndRemoveSource, filename),
+                                AttachmentConflictResolution.Replace,
                                 saveChanges: true,
                                 activateLastCreatedThought,
                                 filename);

@@ -77,7 +77,7 @@ namespace VulcanShared.Commands
             
             // Web addresses are attached as external links; every other type is moved in as a
             // file.
-            if (attachment.Type == AttachmentType.Url)
+            if (attachment.Type == AttachmentType.ExternalUrl)
             {
                 var attachPathResponse = await PageBrainContext.AttachExternalUrlPathAndGetAttachPathResponseAsync(
                     PageBrainContext.ActiveThought.Id,
@@ -109,8 +109,8 @@ namespace VulcanShared.Commands
                 var activateLastCreatedThought = InteractionManager.ClientInfo.UserSettings.ActivateLastCreatedThought;
                 var response = await PageBrainContext.AttachPathsToExistingEntityAsync(
                     PageBrainContext.ActiveThought,
-                    BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.Move, filename),
-                    AttachmentConflictResolution.Overwrite,
+                    BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.InternalAndRemoveSource, filename),
+                    AttachmentConflictResolution.Replace,
                     saveChanges: true,
                     activateLastCreatedThought,
                     filename);

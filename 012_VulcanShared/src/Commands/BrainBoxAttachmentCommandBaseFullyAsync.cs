@@ -48,7 +48,7 @@ namespace VulcanShared.Commands
                 return true; 
             }
 
-            if (attachment.Type == AttachmentType.Url)
+            if (attachment.Type == AttachmentType.ExternalUrl)
             {
                 // Web addresses have no file to fetch.
                 return true; 

@@ -38,9 +38,9 @@ namespace VulcanShared.Commands
             var applicable = Attachment != null
                            && IsActionItemAvailable
                            && !IsBrainBoxItem
-                           && Attachment.Type is AttachmentType.File or AttachmentType.Note or AttachmentType.Image
-                               or AttachmentType.Folder or AttachmentType.Archive or AttachmentType.MarkDown
-                               or AttachmentType.Url;
+                           && Attachment.Type is AttachmentType.InternalFile or AttachmentType.Note or AttachmentType.Image
+                               or AttachmentType.InternalDirectory or AttachmentType.Archive or AttachmentType.MarkDown
+                               or AttachmentType.ExternalUrl;
             return Task.FromResult(applicable);
         }
 
@@ -49,7 +49,7 @@ namespace VulcanShared.Commands
             try
             {
                 // Attachment was checked for null in CanExecuteAsync.
-                if (Attachment!.Type == AttachmentType.Url)
+                if (Attachment!.Type == AttachmentType.ExternalUrl)
                 {
                     var clipboardService = InteractionManager.ServiceProvider.GetRequiredService<IClipboardService>();
                     await clipboardService.SetTextAsync(Attachment.Location);
@@ -59,11 +59,11 @@ namespace VulcanShared.Commands
                     var filePathResolver = InteractionManager.ServiceProvider.GetService<IBrainFilePathResolverFactory>();
                     var fileSystemPath = filePathResolver!.CreateWithAccessContext(BrainContext!.Brain.AccessContext).ResolveFullAttachmentLocation(Attachment);
                     var fileOpener = InteractionManager.ServiceProvider.GetService<IFileOpener>();
-                    if (Attachment.Type is AttachmentType.File or AttachmentType.MarkDown or AttachmentType.Image)
+                    if (Attachment.Type is AttachmentType.InternalFile or AttachmentType.MarkDown or AttachmentType.Image)
                     {
                         await fileOpener!.CopyFileToClipboardAsync(fileSystemPath);
                     }
-                    else if (Attachment.Type is AttachmentType.Folder or AttachmentType.Archive or AttachmentType.Note)
+                    else if (Attachment.Type is AttachmentType.InternalDirectory or AttachmentType.Archive or AttachmentType.Note)
                     {
                         // Notes, archives and folders are copied as folders.
                         await fileOpener!.CopyFolderToClipboardAsync(fileSystemPath);

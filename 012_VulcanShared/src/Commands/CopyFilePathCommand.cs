@@ -32,7 +32,7 @@ namespace VulcanShared.Commands
         public override Task<string> TitleAsync()
         {
             // For web addresses the title reads as copying the address.
-            if (Attachment?.Type == WelreLio.Core.Model.AttachmentType.Url)
+            if (Attachment?.Type == WelreLio.Core.Model.AttachmentType.ExternalUrl)
             {
                 return Task.FromResult(Localizer["Commands.Attachment.CopyUrlAddress"].Value);
             }

@@ -38,8 +38,8 @@ namespace VulcanShared.Commands
             // Notes are excluded through IsNote even though the Note type is listed. Deleted file
             // and folder types are still allowed and resolve to a path like live ones.
             var canExecute = Attachment != null && IsActionItemAvailable && !IsBrainBoxItem && !Attachment.IsNote &&
-                             (Attachment.Type == AttachmentType.File || Attachment.Type == AttachmentType.Note ||
-                              Attachment.Type == AttachmentType.Folder || Attachment.Type == AttachmentType.FolderContainer ||
+                             (Attachment.Type == AttachmentType.InternalFile || Attachment.Type == AttachmentType.Note ||
+                              Attachment.Type == AttachmentType.InternalDirectory || Attachment.Type == AttachmentType.FolderContainer ||
                               Attachment.Type == AttachmentType.FileDeleted || Attachment.Type == AttachmentType.FolderDeleted);
             return Task.FromResult(canExecute);
         }
@@ -57,12 +57,12 @@ namespace VulcanShared.Commands
 
                 // The branch has to match the type list in CanExecuteAsync. A type allowed there
                 // but missing here falls through to the warning below.
-                if (Attachment.Type == AttachmentType.File || Attachment.Type == AttachmentType.Note ||
+                if (Attachment.Type == AttachmentType.InternalFile || Attachment.Type == AttachmentType.Note ||
                     Attachment.Type == AttachmentType.FileDeleted)
                 {
                     await fileOpener.CutFileToClipboardAsync(fullPath);
                 }
-                else if (Attachment.Type == AttachmentType.Folder || Attachment.Type == AttachmentType.FolderContainer ||
+                else if (Attachment.Type == AttachmentType.InternalDirectory || Attachment.Type == AttachmentType.FolderContainer ||
                          Attachment.Type == AttachmentType.FolderDeleted)
                 {
                     await fileOpener.CutFolderToClipboardAsync(fullPath);

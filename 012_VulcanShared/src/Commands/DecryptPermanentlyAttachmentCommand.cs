@@ -36,7 +36,7 @@ namespace VulcanShared.Commands
                              IsActionItemAvailable &&
                              !IsBrainBoxItem &&
                              Attachment.Name.EndsWith(".brenc", StringComparison.OrdinalIgnoreCase) &&
-                             (Attachment.Type == AttachmentType.File || Attachment.Type == AttachmentType.FileDeleted);
+                             (Attachment.Type == AttachmentType.InternalFile || Attachment.Type == AttachmentType.FileDeleted);
             return Task.FromResult(canExecute);
         }
 

@@ -78,7 +78,7 @@ namespace VulcanShared.Commands
 
         private bool CanDownloadAttachment(Attachment attachment)
         {
-            return attachment.Type == AttachmentType.File || attachment.Type == AttachmentType.FileDeleted;
+            return attachment.Type == AttachmentType.InternalFile || attachment.Type == AttachmentType.FileDeleted;
         }
 
         private async Task DownloadAsync(Attachment attachment)

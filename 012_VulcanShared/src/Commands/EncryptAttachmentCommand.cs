@@ -40,7 +40,7 @@ namespace VulcanShared.Commands
                              !IsBrainBoxItem &&
                              !Attachment.IsNote &&
                              !Attachment.Name.EndsWith(".brenc", StringComparison.OrdinalIgnoreCase) &&
-                             (Attachment.Type == AttachmentType.File || Attachment.Type == AttachmentType.FileDeleted);
+                             (Attachment.Type == AttachmentType.InternalFile || Attachment.Type == AttachmentType.FileDeleted);
             return Task.FromResult(canExecute);
         }
 

@@ -94,7 +94,7 @@ public class ExportTextOutlineCommand : ExportBrainCommandBase
 
     protected override ExportType GetExportType()
     {
-        return ExportType.TEXT_OUTLINE;
+        return ExportType.TextOutline;
     }
 }
 
@@ -114,7 +114,7 @@ public class ExportFoldersCommand : ExportBrainCommandBase
 
     protected override ExportType GetExportType()
     {
-        return ExportType.TEXT_FOLDERS;
+        return ExportType.Folders;
     }
 }
 
@@ -134,7 +134,7 @@ public class ExportMarkdownFilesCommand : ExportBrainCommandBase
 
     protected override ExportType GetExportType()
     {
-        return ExportType.MARKDOWN_FILES;
+        return ExportType.MarkdownFiles;
     }
 }
 
@@ -154,6 +154,6 @@ public class ExportJsonFilesCommand : ExportBrainCommandBase
 
     protected override ExportType GetExportType()
     {
-        return ExportType.JSON_FILES;
+        return ExportType.JsonFiles;
     }
 }

@@ -88,7 +88,7 @@ public class ImportTextOutlineCommand : ImportBrainCommandBase
 
     protected override ImportType GetImportType()
     {
-        return ImportType.TEXT_OUTLINE;
+        return ImportType.TextFile;
     }
 }
 
@@ -108,7 +108,7 @@ public class ImportFoldersCommand : ImportBrainCommandBase
 
     protected override ImportType GetImportType()
     {
-        return ImportType.TEXT_FOLDERS;
+        return ImportType.Folders;
     }
 }
 
@@ -128,7 +128,7 @@ public class ImportWelreLio8Command : ImportBrainCommandBase
 
     protected override ImportType GetImportType()
     {
-        return ImportType.WELRELIO_8_XML;
+        return ImportType.WelreLio8XML;
     }
 }
 
@@ -148,7 +148,7 @@ public class ImportMindManagerCommand : ImportBrainCommandBase
 
     protected override ImportType GetImportType()
     {
-        return ImportType.MIND_MANAGER;
+        return ImportType.MindManager;
     }
 }
 
@@ -168,7 +168,7 @@ public class ImportFreeMindCommand : ImportBrainCommandBase
 
     protected override ImportType GetImportType()
     {
-        return ImportType.FREEMIND;
+        return ImportType.FreeMind;
     }
 }
 
@@ -188,7 +188,7 @@ public class ImportXMindCommand : ImportBrainCommandBase
 
     protected override ImportType GetImportType()
     {
-        return ImportType.XMIND;
+        return ImportType.XMind;
     }
 }
 
@@ -208,6 +208,6 @@ public class ImportOpmlCommand : ImportBrainCommandBase
 
     protected override ImportType GetImportType()
     {
-        return ImportType.OPML;
+        return ImportType.Opml;
     }
 }

@@ -115,7 +115,7 @@ public class IndexBrainCommand : VulcanCommandBaseAsync
     protected async Task RebuildBrainIndexAsync(ExtendedBrainInfo brain, bool forceIndex = false)
     {
         VenusNotification startNotification =
-            new VenusNotification(NotificationType.Information)
+            new VenusNotification(NotificationType.Info)
             {
                 Title = Localizer["BrainSearcher.BrainIndexStarting"]
             };

@@ -51,7 +51,7 @@ namespace VulcanShared.Commands
 
                 await BrainContext.AttachPathsToExistingEntityAsync(
                     ActionItem,
-                    BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.AttachFileInPlace, selectedPaths),
+                    BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.External, selectedPaths),
                     AttachmentConflictResolution.Error,
                     false,
                     InteractionManager.ClientInfo.UserSettings.ActivateLastCreatedThought,

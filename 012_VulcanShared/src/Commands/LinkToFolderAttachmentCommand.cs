@@ -54,7 +54,7 @@ namespace VulcanShared.Commands
 
                 await BrainContext.AttachPathsToExistingEntityAsync(
                     ActionItem,
-                    BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.AttachFileInPlace, new[] { folderPath }),
+                    BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.External, new[] { folderPath }),
                     AttachmentConflictResolution.Error,
                     false,
                     InteractionManager.ClientInfo.UserSettings.ActivateLastCreatedThought,

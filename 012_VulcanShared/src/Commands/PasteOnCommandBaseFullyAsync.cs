@@ -9,7 +9,6 @@ using WelreLio.Sys.Logging;
 using Venus.Model;
 using VulcanShared.Pages;
 using VulcanShared.Services;
-using static WelreLio.Core.Model.Attachment;
 
 namespace VulcanShared.Commands;
 
@@ -264,7 +263,7 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                                         await brainContext.AttachPathToExistingEntityWithProposedNameAsync(
                                             null, actionItem, 
                                             AttachmentDisposition.AttachmentClient, 
-                                            AttachmentConflictResolution.Undefined, false, InteractionManager.ClientInfo.UserSettings.ActivateLastCreatedThought, url);
+                                            AttachmentConflictResolution.AskUser, false, InteractionManager.ClientInfo.UserSettings.ActivateLastCreatedThought, url);
                                     }
                                     catch (ProUpgradeNoticeException)
                                     {
@@ -525,38 +524,38 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
             Logger.Warn(LogMessage.Create("Pasted ThoughtClipboardBundle contains conflicts - creating copies:"));
             foreach (var tuple in pasteResponse.Item.ConflictingThoughts)
             {
-                resolution.ThoughtConflictResolutions.Add(tuple.Key, PasteConflictResolution.MakeACopy);
+                resolution.ThoughtConflictResolutions.Add(tuple.Key, PasteConflictResolution.CreateCopy);
                 Logger.Warn(LogMessage.Create($"{tuple.Key} - {tuple.Value}"));
             }
             foreach (var tuple in pasteResponse.Item.ConflictingForgottenThoughts)
             {
-                resolution.ThoughtConflictResolutions.Add(tuple.Key, PasteConflictResolution.MakeACopy);
+                resolution.ThoughtConflictResolutions.Add(tuple.Key, PasteConflictResolution.CreateCopy);
                 Logger.Warn(LogMessage.Create($"{tuple.Key} - {tuple.Value}"));
             }
             foreach (var tuple in pasteResponse.Item.ConflictingLinks)
             {
-                resolution.LinkConflictResolutions.Add(tuple.Key, PasteConflictResolution.MakeACopy);
+                resolution.LinkConflictResolutions.Add(tuple.Key, PasteConflictResolution.CreateCopy);
                 Logger.Warn(LogMessage.Create($"{tuple.Key} - {tuple.Value}"));
             }
             foreach (var tuple in pasteResponse.Item.ConflictingForgottenLinks)
             {
-                resolution.LinkConflictResolutions.Add(tuple.Key, PasteConflictResolution.MakeACopy);
+                resolution.LinkConflictResolutions.Add(tuple.Key, PasteConflictResolution.CreateCopy);
                 Logger.Warn(LogMessage.Create($"{tuple.Key} - {tuple.Value}"));
             }
 
             foreach (var tuple in pasteResponse.Item.ConflictingTypes)
             {
-                resolution.ThoughtConflictResolutions.Add(tuple.Key, PasteConflictResolution.KeepExisting);
+                resolution.ThoughtConflictResolutions.Add(tuple.Key, PasteConflictResolution.Skip);
                 Logger.Warn(LogMessage.Create($"{tuple.Key} - {tuple.Value}"));
             }
             foreach (var tuple in pasteResponse.Item.ConflictingTags)
             {
-                resolution.ThoughtConflictResolutions.Add(tuple.Key, PasteConflictResolution.KeepExisting);
+                resolution.ThoughtConflictResolutions.Add(tuple.Key, PasteConflictResolution.Skip);
                 Logger.Warn(LogMessage.Create($"{tuple.Key} - {tuple.Value}"));
             }
             foreach (var tuple in pasteResponse.Item.ConflictingLinkTypes)
             {
-                resolution.LinkConflictResolutions.Add(tuple.Key, PasteConflictResolution.KeepExisting);
+                resolution.LinkConflictResolutions.Add(tuple.Key, PasteConflictResolution.Skip);
                 Logger.Warn(LogMessage.Create($"{tuple.Key} - {tuple.Value}"));
             }
 
@@ -652,12 +651,12 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
             
             foreach (var tuple in response.Item.ConflictingThoughts)
             {
-                thoughtResolutions.Add(tuple.Key, PasteConflictResolution.MakeACopy);
+                thoughtResolutions.Add(tuple.Key, PasteConflictResolution.CreateCopy);
                 Logger.Warn(LogMessage.Create($"Conflict for thought {tuple.Key}: {tuple.Value}"));
             }
             foreach (var tuple in response.Item.ConflictingLinks)
             {
-                linkResolutions.Add(tuple.Key, PasteConflictResolution.MakeACopy);
+                linkResolutions.Add(tuple.Key, PasteConflictResolution.CreateCopy);
                 Logger.Warn(LogMessage.Create($"Conflict for link {tuple.Key}: {tuple.Value}"));
             }
 
@@ -794,7 +793,7 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                     DateTime.UtcNow, 
                     thought, 
                     AttachmentDisposition.AttachmentLocal, 
-                    AttachmentConflictResolution.Undefined, 
+                    AttachmentConflictResolution.AskUser, 
                     clientOnly: true, 
                     activate: activate, 
                     stream: stream);
@@ -820,7 +819,7 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                     DateTime.UtcNow, 
                     actionItem, 
                     AttachmentDisposition.AttachmentLocal, 
-                    AttachmentConflictResolution.Undefined, 
+                    AttachmentConflictResolution.AskUser, 
                     clientOnly: true, 
                     activate: activate, 
                     stream: stream);
@@ -886,7 +885,7 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                     var lastWriteTimeUtc = File.GetLastWriteTimeUtc(fileInfo.Path);
                     var resp = await BrainContext.AttachStreamToExistingEntityWithProposedNameAsync(
                         fileName, fileSize, lastWriteTimeUtc, thought, 
-                        disposition, AttachmentConflictResolution.Undefined, 
+                        disposition, AttachmentConflictResolution.AskUser, 
                         clientOnly: false, 
                         activate: false, 
                         stream: fileStream);
@@ -919,7 +918,7 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
 
                     var folderResponse = await BrainContext.AttachPathsToNewThoughtAsync(
                         attachments,
-                        AttachmentConflictResolution.Undefined,
+                        AttachmentConflictResolution.AskUser,
                         clientOnly: false,
                         wasUpdated: true,
                         autoCapitalizeThoughtName: InteractionManager.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation,
@@ -969,7 +968,7 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                     var fileSize = new FileInfo(fileInfo.Path).Length;
                     var lastWriteTimeUtc = File.GetLastWriteTimeUtc(fileInfo.Path);
                     var response = await BrainContext.AttachStreamToExistingEntityWithProposedNameAsync(
-                        fileName, fileSize, lastWriteTimeUtc, actionItem, AttachmentDisposition.AttachmentLocal, AttachmentConflictResolution.Undefined, stream: fileStream);
+                        fileName, fileSize, lastWriteTimeUtc, actionItem, AttachmentDisposition.AttachmentLocal, AttachmentConflictResolution.AskUser, stream: fileStream);
                     if (!response.IsSuccess())
                     {
                         Logger.Error(LogMessage.Create($"Failed to attach file {fileName} to entity {actionItem.Id}"));
@@ -1002,7 +1001,7 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                     }
                     
                     var response = await BrainContext.AttachPathToExistingEntityWithProposedNameAsync(
-                        folderName, actionItem, AttachmentDisposition.AttachmentLocal, AttachmentConflictResolution.Undefined, activate: false, wasUpdated: false, folderInfo.Path);
+                        folderName, actionItem, AttachmentDisposition.AttachmentLocal, AttachmentConflictResolution.AskUser, activate: false, wasUpdated: false, folderInfo.Path);
                     if (!response.IsSuccess())
                     {
                         Logger.Error(LogMessage.Create($"Failed to attach folder {folderName} to entity {actionItem.Id}"));

@@ -43,8 +43,8 @@ namespace VulcanShared.Commands
 				var kind = Thought.Kind;
 				// Only normal, type and tag thoughts take an icon; other kinds stay disabled even
 				// with an image on the clipboard.
-				canExecute = kind == WelreLio.Core.Model.ThoughtKind.Thought || 
-				             kind == WelreLio.Core.Model.ThoughtKind.ThoughtType ||
+				canExecute = kind == WelreLio.Core.Model.ThoughtKind.Normal || 
+				             kind == WelreLio.Core.Model.ThoughtKind.Type ||
 				             kind == WelreLio.Core.Model.ThoughtKind.Tag;
 			}
 			

@@ -25,7 +25,7 @@ namespace VulcanShared.Commands
 
         public override bool IsChecked()
         {
-            return IsBrainContextAvailable && BrainSettings.ContentViewMode == ContentViewMode.SplitView && BrainSettings.NavLocation == NavLocation.Auto;
+            return IsBrainContextAvailable && BrainSettings.ContentViewMode == ContentViewMode.Split && BrainSettings.NavLocation == NavLocation.Auto;
         }
 
         public override bool IsVisible()
@@ -49,9 +49,9 @@ namespace VulcanShared.Commands
 
         private async Task EnsureSplitViewAsync()
         {
-            if (InteractionManager.InteractionContext != null && BrainSettings.ContentViewMode != ContentViewMode.SplitView)
+            if (InteractionManager.InteractionContext != null && BrainSettings.ContentViewMode != ContentViewMode.Split)
             {
-                await InteractionManager.InteractionContext.UpdateContentViewModeAsync(ContentViewMode.SplitView);
+                await InteractionManager.InteractionContext.UpdateContentViewModeAsync(ContentViewMode.Split);
             }
         }
     }

@@ -19,7 +19,7 @@ namespace VulcanShared.Commands
 		
 		public override async Task<bool> IsVisibleAsync() {
 			// Cheap kind check first, so the type tree is only loaded for ThoughtType thoughts.
-			if (!IsThoughtAvailable || Thought.Kind != WelreLio.Core.Model.ThoughtKind.ThoughtType)
+			if (!IsThoughtAvailable || Thought.Kind != WelreLio.Core.Model.ThoughtKind.Type)
 			{
 				return false;
 			}

@@ -24,7 +24,7 @@ namespace VulcanShared.Commands
 		{
 			// Visible only when the action thought is the type currently assigned to the active
 			// thought.
-			return IsBrainContextAvailable && IsThoughtAvailable && Thought.Kind == WelreLio.Core.Model.ThoughtKind.ThoughtType && BrainContext.ActiveThought?.TypeId == Thought.Id;
+			return IsBrainContextAvailable && IsThoughtAvailable && Thought.Kind == WelreLio.Core.Model.ThoughtKind.Type && BrainContext.ActiveThought?.TypeId == Thought.Id;
 		}
 
 		public override bool CanExecute()

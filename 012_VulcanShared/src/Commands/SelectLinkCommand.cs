@@ -30,7 +30,7 @@ namespace VulcanShared.Commands
 			}
 
 			// Check if the action thought is from the active open brain
-			return Task.FromResult(IsActionItemFromOpenBrain && Thought.Kind == WelreLio.Core.Model.ThoughtKind.Thought);
+			return Task.FromResult(IsActionItemFromOpenBrain && Thought.Kind == WelreLio.Core.Model.ThoughtKind.Normal);
 		}
 
 		public override async Task<bool> CanExecuteAsync()

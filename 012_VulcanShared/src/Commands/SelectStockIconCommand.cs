@@ -23,8 +23,8 @@ namespace VulcanShared.Commands
 				var kind = Thought.Kind;
 				// Only normal, type and tag thoughts can take a stock icon, matching the icon
 				// paste command.
-				isVisible = kind == WelreLio.Core.Model.ThoughtKind.Thought ||
-				            kind == WelreLio.Core.Model.ThoughtKind.ThoughtType ||
+				isVisible = kind == WelreLio.Core.Model.ThoughtKind.Normal ||
+				            kind == WelreLio.Core.Model.ThoughtKind.Type ||
 				            kind == WelreLio.Core.Model.ThoughtKind.Tag;
 			}
 			return isVisible;

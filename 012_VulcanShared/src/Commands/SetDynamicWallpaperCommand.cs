@@ -18,7 +18,7 @@ namespace VulcanShared.Commands
 
 		public override bool IsVisible() {
 			// Only ThoughtType thoughts take a dynamic wallpaper.
-			return IsThoughtAvailable && Thought.Kind == WelreLio.Core.Model.ThoughtKind.ThoughtType;
+			return IsThoughtAvailable && Thought.Kind == WelreLio.Core.Model.ThoughtKind.Type;
 		}
 
 		public override bool CanExecute() {

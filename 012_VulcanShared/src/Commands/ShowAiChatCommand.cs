@@ -29,7 +29,7 @@ namespace VulcanShared.Commands
 
             var context = InteractionManager.InteractionContext;
             // A modal chat counts as shown whatever the tools panel state is.
-            if (context.AiChatDisplayMode == AiChatDisplayMode.Modal)
+            if (context.AiChatDisplayMode == AiChatDisplayMode.Dialog)
             {
                 return true;
             }
@@ -52,7 +52,7 @@ namespace VulcanShared.Commands
             {
                 // Hiding uses the current display mode, not the preferred one, so a modal opened
                 // earlier is closed as a modal.
-                if (context.AiChatDisplayMode == AiChatDisplayMode.Modal)
+                if (context.AiChatDisplayMode == AiChatDisplayMode.Dialog)
                 {
                     context.RequestHideAiChat();
                 }
@@ -63,9 +63,9 @@ namespace VulcanShared.Commands
                 return;
             }
 
-            if (preferredMode == AiChatDisplayMode.Modal)
+            if (preferredMode == AiChatDisplayMode.Dialog)
             {
-                context.SetAiChatDisplayMode(AiChatDisplayMode.Modal);
+                context.SetAiChatDisplayMode(AiChatDisplayMode.Dialog);
                 return;
             }
 

@@ -37,14 +37,14 @@ namespace VulcanShared.Commands
 
             // Checked marks the active navigation mode; this command and ShowTreeCommand are
             // mutually exclusive because each sets a different NavigationType.
-            return context.NavigationType == NavigationType.PlexNavigation;
+            return context.NavigationType == NavigationType.Plex;
         }
 
         protected override void Execute()
         {
             // Running it when already checked sets the same mode again, so this is a selector, not
             // a toggle.
-            this.InteractionManager.InteractionContext?.SetNavigationType(NavigationType.PlexNavigation);
+            this.InteractionManager.InteractionContext?.SetNavigationType(NavigationType.Plex);
         }
     }
 }

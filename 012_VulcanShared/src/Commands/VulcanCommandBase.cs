@@ -13,7 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
-using static WelreLio.Core.Model.Attachment;
 using static WelreLio.Sys.Extensions;
 
 namespace VulcanShared.Commands {
@@ -39,7 +38,7 @@ namespace VulcanShared.Commands {
                     try {
                         this._commandStatusHub = this.InteractionManager.ServiceProvider.GetService<Venus.CommandManager.CommandStatusHub>();
                     } catch (System.ObjectDisposedException) {
-                        logger.Warn(() => "ServiceProvider disposed while getting CommandStatusHub in " + this.GetType().Name);
+                        logger.Warn(LogMessage.Create("ServiceProvider disposed while getting CommandStatusHub in " + this.GetType().Name));
                     }
                 }
                 return this._commandStatusHub;

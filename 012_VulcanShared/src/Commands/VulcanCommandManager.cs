@@ -580,7 +580,7 @@ public class VulcanCommandManager : VenusCommandManagerBase<VulcanInteractionMan
         return result;
     }
 
-    public Dictionary<string, List<KeyboardInputBinding>> GetInputBindingsFromConfig(Stream stream, bool isAbstract)
+    public Dictionary<string, List<KeyboardInputBinding>> GetInputBindingsFromConfig(Stream stream, bool isAbstract = true)
     {
         VerifyInitialization();
         
@@ -849,9 +849,9 @@ public class VulcanCommandManager : VenusCommandManagerBase<VulcanInteractionMan
         var removedItemIds = new HashSet<string>(customDef.RemovedItems);
         var missingItems = new List<CustomMenuItemDefinition>();
 
-        if (defaultDef.Value.Items != null)
+        if (defaultDef.Items != null)
         {
-            foreach (var defaultItem in defaultDef.Value.Items)
+            foreach (var defaultItem in defaultDef.Items)
             {
                 // Skip if: already in custom, explicitly removed by user, separator, or spacer
                 if (!customItemIds.Contains(defaultItem.Id)
@@ -1117,7 +1117,7 @@ public class VulcanCommandManager : VenusCommandManagerBase<VulcanInteractionMan
                         {
                             onMenuItemClicked?.Invoke(id);
                             await brainContext.UndoRedoShiftAsync(steps1);
-                            var notification = new VenusNotification(NotificationType.Information, Guid.NewGuid())
+                            var notification = new VenusNotification(NotificationType.Info, Guid.NewGuid())
                             {
                                 Title = "",
                                 Description = Localizer.Format("Commands.MainMenu.Edit.Undo",
@@ -1154,7 +1154,7 @@ public class VulcanCommandManager : VenusCommandManagerBase<VulcanInteractionMan
                         async id =>
                         {
                             await brainContext.UndoRedoShiftAsync(steps1);
-                            var notification = new VenusNotification(NotificationType.Information, Guid.NewGuid())
+                            var notification = new VenusNotification(NotificationType.Info, Guid.NewGuid())
                             {
                                 Title = "",
                                 Description = Localizer.Format("Commands.MainMenu.Edit.Redo", 1,

@@ -42,7 +42,7 @@ public class AttachmentCapabilities
     }
 
     // A Link only reaches the file checks on Deku, and only when its target exists on disk.
-    if ((attachment.Type is AttachmentType.File or AttachmentType.Keza or AttachmentType.Media
+    if ((attachment.Type is AttachmentType.InternalFile or AttachmentType.Keza or AttachmentType.Media
       or AttachmentType.NativeMarkdown or AttachmentType.InBrainMarkdown) ||
       (IsDeku && attachment.Type == AttachmentType.Link))
     {
@@ -78,7 +78,7 @@ public class AttachmentCapabilities
       // The file type isn't supported.
       return false;
     }
-    else if (IsDeku && attachment.Type == AttachmentType.Url && !_backendPlatformInfo.IsDekuMobile)
+    else if (IsDeku && attachment.Type == AttachmentType.ExternalUrl && !_backendPlatformInfo.IsDekuMobile)
     {
       if (Uri.TryCreate(attachment.Location, UriKind.Absolute, out var uri))
       {
@@ -116,11 +116,11 @@ public class AttachmentCapabilities
     }
 
     // When not in Deku mode we can open both Url's and files in the browser itself because it runs outside it's sandbox.
-    if (attachment.Type == AttachmentType.Url)
+    if (attachment.Type == AttachmentType.ExternalUrl)
     {
       return true;
     }
-    else if ((attachment.Type is AttachmentType.File or AttachmentType.NativeMarkdown) &&
+    else if ((attachment.Type is AttachmentType.InternalFile or AttachmentType.NativeMarkdown) &&
       AttachmentPreviewHelper.IsDisplayableInBrowser(attachment.Location, false, _backendPlatformInfo.IsDekuMobile))
     {
       // Just let the browser handle these file types
@@ -150,7 +150,7 @@ public class AttachmentCapabilities
     }
 
     var firstAttachment = attachments[0];
-    if (firstAttachment.Type == AttachmentType.Url && !userSettings.OpenUrlAttachmentsInInternalBrowser)
+    if (firstAttachment.Type == AttachmentType.ExternalUrl && !userSettings.OpenUrlAttachmentsInInternalBrowser)
     {
       // We don't open url's internally. And we don't want preview external urls.
       // We must open them externally.
@@ -159,7 +159,7 @@ public class AttachmentCapabilities
 
     // Url attachments skip this check because for them PreviewAttachmentsOnClick drives the
     // inside-or-outside prompt instead.
-    if (!userSettings.PreviewAttachmentsOnClick && firstAttachment.Type != AttachmentType.Url)
+    if (!userSettings.PreviewAttachmentsOnClick && firstAttachment.Type != AttachmentType.ExternalUrl)
     {
       // A url uses the preview setting for the prompt that decides if the
       // url should open inside or outside of welrelio.
@@ -183,7 +183,7 @@ public class AttachmentCapabilities
       return false;
     }
 
-    if (attachment.Type is AttachmentType.File or AttachmentType.NativeMarkdown)
+    if (attachment.Type is AttachmentType.InternalFile or AttachmentType.NativeMarkdown)
     {
       return true;
     }

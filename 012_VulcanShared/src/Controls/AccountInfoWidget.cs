@@ -196,7 +196,7 @@ public class AccountInfoWidget : VenusComponentBase
         OnClick?.Invoke();
         // A StackTrace is passed along with the request, recording the call path that triggered
         // the upgrade e-mail.
-        await PageContainerLocator.Current.SendProUpgradeEmailAsync(ClientInfo.Account.EmailAddress, ProUpgradeReason.Premium, new StackTrace());
+        await PageContainerLocator.Current.SendProUpgradeEmailAsync(ClientInfo.Account.EmailAddress, ProUpgradeReason.UserRequested, new StackTrace());
     }
 
     private void ShowPurchaseDialog()

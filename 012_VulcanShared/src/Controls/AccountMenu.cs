@@ -120,7 +120,7 @@ public class AccountMenu : VenusComponentBase, IDisposable
         builder.AddAttribute(3, "ChildContent", (RenderFragment)(iconBuilder =>
         {
             iconBuilder.OpenComponent<AccountIcon>(0);
-            iconBuilder.AddComponentParameter(1, "Size", IsLarge ? AccountIcon.AccountIconSize.Large : AccountIcon.AccountIconSize.Normal);
+            iconBuilder.AddComponentParameter(1, "Size", IsLarge ? AccountIcon.AccountIconSize.Large : AccountIcon.AccountIconSize.Medium);
             iconBuilder.AddComponentParameter(2, "HideNotifications", HideNotfications);
             iconBuilder.AddComponentParameter(3, "FirstName", ClientInfo.Account?.FirstName);
             iconBuilder.AddComponentParameter(4, "LastName", ClientInfo.Account?.LastName);

@@ -310,7 +310,7 @@ public class ActiveFilterControl : VenusComponentBase
         {
             // The filter text goes into fields that the returned fragment reads only when it
             // renders, so this must run before each render that should use new text.
-            case SearchFilterPrefix.Types:
+            case SearchFilterPrefix.Type:
                 _typesFilterText = filterValue;
                 _filteredLinkTypesList.Clear();
                 // Link types are filtered here by case-insensitive substring. Thought types
@@ -328,7 +328,7 @@ public class ActiveFilterControl : VenusComponentBase
                 }
 
                 return FilterTypesCustomRenderFragment;
-            case SearchFilterPrefix.Tags:
+            case SearchFilterPrefix.Tag:
                 _tagsFilterText = filterValue;
                 return FilterTagsCustomRenderFragment;
             case SearchFilterPrefix.Access:
@@ -341,7 +341,7 @@ public class ActiveFilterControl : VenusComponentBase
                 return FilterAttachmentSizeCustomRenderFragment;
             case SearchFilterPrefix.Created:
                 return CreatedCalendarCustomRenderFragment;
-            case SearchFilterPrefix.LastModified:
+            case SearchFilterPrefix.Modified:
                 return ModifiedCalendarCustomRenderFragment;
             default:
                 return null;
@@ -364,7 +364,7 @@ public class ActiveFilterControl : VenusComponentBase
     {
         // Selections are read from the query model at render time, not when the fragment was
         // requested.
-        SetSelectedItemsForFilter(SearchFilterPrefix.Types);
+        SetSelectedItemsForFilter(SearchFilterPrefix.Type);
         __builder.OpenElement(0, "div");
         __builder.AddAttribute(1, "class", "w-64");
 
@@ -439,7 +439,7 @@ public class ActiveFilterControl : VenusComponentBase
 
     private RenderFragment FilterTagsCustomRenderFragment => (__builder) =>
     {
-        SetSelectedItemsForFilter(SearchFilterPrefix.Tags);
+        SetSelectedItemsForFilter(SearchFilterPrefix.Tag);
 
         __builder.OpenElement(0, "div");
         __builder.AddAttribute(1, "class", "w-64");
@@ -507,7 +507,7 @@ public class ActiveFilterControl : VenusComponentBase
 
     private RenderFragment ModifiedCalendarCustomRenderFragment => (__builder) =>
     {
-        SetSelectedItemsForFilter(SearchFilterPrefix.LastModified);
+        SetSelectedItemsForFilter(SearchFilterPrefix.Modified);
         __builder.OpenElement(0, "div");
         __builder.AddAttribute(1, "class", "flex justify-center p-2 w-80");
         __builder.OpenComponent<CalendarControl>(2);
@@ -526,7 +526,7 @@ public class ActiveFilterControl : VenusComponentBase
 
         switch (prefix)
         {
-            case SearchFilterPrefix.Types:
+            case SearchFilterPrefix.Type:
                 // Runs on every render of a fragment, so check marks follow the query model even
                 // when it was changed through the query text rather than through these menus.
                 if (SearchQueryModel.TryGetValue(prefixString, out var typesList))
@@ -562,7 +562,7 @@ public class ActiveFilterControl : VenusComponentBase
                 }
 
                 break;
-            case SearchFilterPrefix.Tags:
+            case SearchFilterPrefix.Tag:
                 if (SearchQueryModel.TryGetValue(prefixString, out var tags))
                 {
                     _selectedFilterTagIds.Clear();
@@ -671,7 +671,7 @@ public class ActiveFilterControl : VenusComponentBase
                 }
 
                 break;
-            case SearchFilterPrefix.Created or SearchFilterPrefix.LastModified:
+            case SearchFilterPrefix.Created or SearchFilterPrefix.Modified:
                 if (SearchQueryModel.TryGetValue(prefixString, out var dates) && dates.Count > 0)
                 {
                     // Only the first entry is read. If either half fails to parse, that date keeps
@@ -708,7 +708,7 @@ public class ActiveFilterControl : VenusComponentBase
         _isUntypedFilterSelected = !_isUntypedFilterSelected;
         if (_isUntypedFilterSelected)
         {
-            AddOrRemoveFilterToModel(SearchFilterPrefix.Types, Guid.Empty, displayText, _selectedFilterTypeIds);
+            AddOrRemoveFilterToModel(SearchFilterPrefix.Type, Guid.Empty, displayText, _selectedFilterTypeIds);
         }
         else
         {
@@ -718,7 +718,7 @@ public class ActiveFilterControl : VenusComponentBase
 
     private void RemoveUntypedFromModel()
     {
-        var prefixString = SearchFilterPrefixMenu.GetFilterStringFromEnum(SearchFilterPrefix.Types);
+        var prefixString = SearchFilterPrefixMenu.GetFilterStringFromEnum(SearchFilterPrefix.Type);
         if (SearchQueryModel.TryGetValue(prefixString, out var list))
         {
             list.RemoveAll(v => v.Id == Guid.Empty);
@@ -733,8 +733,8 @@ public class ActiveFilterControl : VenusComponentBase
         var type = _typesListTree?.GetItems()?.FirstOrDefault(t => t.Id == typeId);
         if (type is not null)
         {
-            var prefix = SearchFilterPrefixMenu.GetFilterStringFromEnum(SearchFilterPrefix.Types);
-            AddOrRemoveFilterToModel(SearchFilterPrefix.Types, type.Id, type.CleanedUpName, _selectedFilterTypeIds,
+            var prefix = SearchFilterPrefixMenu.GetFilterStringFromEnum(SearchFilterPrefix.Type);
+            AddOrRemoveFilterToModel(SearchFilterPrefix.Type, type.Id, type.CleanedUpName, _selectedFilterTypeIds,
                 (prefix, type.CleanedUpName));
         }
 
@@ -743,10 +743,10 @@ public class ActiveFilterControl : VenusComponentBase
 
     private void HandleFilterByLinkTypeClicked(Link linkType)
     {
-        var prefix = SearchFilterPrefixMenu.GetFilterStringFromEnum(SearchFilterPrefix.Types);
+        var prefix = SearchFilterPrefixMenu.GetFilterStringFromEnum(SearchFilterPrefix.Type);
         // Link types are stored under the Types prefix next to thought types, but they toggle
         // against their own ID set.
-        AddOrRemoveFilterToModel(SearchFilterPrefix.Types, linkType.Id, linkType.Name, _selectedFilterLinkTypeIds,
+        AddOrRemoveFilterToModel(SearchFilterPrefix.Type, linkType.Id, linkType.Name, _selectedFilterLinkTypeIds,
             (prefix, linkType.Name));
     }
 
@@ -756,8 +756,8 @@ public class ActiveFilterControl : VenusComponentBase
         var tag = TagsList?.GetItems()?.FirstOrDefault(t => t.Id == tagId);
         if (tag is not null)
         {
-            var prefix = SearchFilterPrefixMenu.GetFilterStringFromEnum(SearchFilterPrefix.Tags);
-            AddOrRemoveFilterToModel(SearchFilterPrefix.Tags, tag.Id, tag.CleanedUpName, _selectedFilterTagIds,
+            var prefix = SearchFilterPrefixMenu.GetFilterStringFromEnum(SearchFilterPrefix.Tag);
+            AddOrRemoveFilterToModel(SearchFilterPrefix.Tag, tag.Id, tag.CleanedUpName, _selectedFilterTagIds,
                 (prefix, tag.CleanedUpName));
         }
 

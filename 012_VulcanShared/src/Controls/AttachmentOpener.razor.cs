@@ -116,7 +116,7 @@ namespace VulcanShared.Controls
 
             switch (_attachment.Type)
             {
-                case Core.Model.AttachmentType.External_Url:
+                case Core.Model.AttachmentType.ExternalUrl:
                     if (BackendPlatformInfo.IsDeku)
                     {
                         await InteractionContext.PreviewAttachmentInContentArea(_attachment);
@@ -252,7 +252,7 @@ namespace VulcanShared.Controls
             }
 
             switch (_attachment.Type) {
-                case Core.Model.AttachmentType.External_Url:
+                case Core.Model.AttachmentType.ExternalUrl:
                     await OpenUrlAsync(_attachment.Location);
                     return true;
 
@@ -289,7 +289,7 @@ namespace VulcanShared.Controls
 
             if (success)
             {
-                var notif = new VenusNotification(NotificationType.Informational)
+                var notif = new VenusNotification(NotificationType.Info)
                 {
                     Title = Localizer["AttachmentPopup.CopySucceededNotifTitle"],
                     Description = Localizer["AttachmentPopup.CopySucceededNotifDesc"]
@@ -298,7 +298,7 @@ namespace VulcanShared.Controls
             }
             else
             {
-                var notif = new VenusNotification(NotificationType.Informational)
+                var notif = new VenusNotification(NotificationType.Info)
                 {
                     Title = Localizer["AttachmentPopup.CopyFailedNotifTitle"],
                     Description = Localizer["AttachmentPopup.CopyFailedNotifDesc"]

@@ -255,7 +255,7 @@ public class AttachmentPopup : Venus.VenusComponentBase
 	{
 		switch (Attachment.Type)
 		{
-			case WelreLio.Core.Model.AttachmentType.Directory:
+			case WelreLio.Core.Model.AttachmentType.InternalDirectory:
 			case WelreLio.Core.Model.AttachmentType.Archive:
 				_subAttachments = await GetSubAttachmentsInDirectoryAsync(Attachment.Location);
 				break;

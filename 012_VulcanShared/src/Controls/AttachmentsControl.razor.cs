@@ -320,17 +320,17 @@ public class AttachmentsControl : VenusComponentBase, IAsyncDisposable
             // logged and nothing is dragged.
             switch (attachment.Type)
             {
-                case AttachmentType.File:
+                case AttachmentType.InternalFile:
                 case AttachmentType.Image:
                 case AttachmentType.Video:
                     await StartNativeFileDrag(attachment, screenX, screenY);
                     break;
-                case AttachmentType.Folder:
+                case AttachmentType.InternalDirectory:
                 case AttachmentType.ExerciseSet:
                 case AttachmentType.SimulatedBrain:
                     await StartNativeFolderDrag(attachment, screenX, screenY);
                     break;
-                case AttachmentType.Url:
+                case AttachmentType.ExternalUrl:
                     await StartNativeUrlDrag(attachment, screenX, screenY);
                     break;
                 default:

@@ -170,7 +170,7 @@ namespace VulcanShared.Controls
 
 				// Only desktop Deku picks a folder. Mobile saves through the system file saver
 				// afterwards, and non-Deku uses VulcanConfiguration.BrainArchiveDirectory.
-				if (IsDeku && BackendPlatformInfo.OsType != OsType.DekuIOS && BackendPlatformInfo.OsType != OsType.DekuAndroid)
+				if (IsDeku && BackendPlatformInfo.OsType != OsType.Ios && BackendPlatformInfo.OsType != OsType.Android)
 				{
 					BuildLocationSelection(builder);
 				}
@@ -318,7 +318,7 @@ namespace VulcanShared.Controls
 		{
 			// On iOS the base path is under the temp root, because the finished file is handed to
 			// the share sheet rather than kept.
-			if (BackendPlatformInfo.OsType == OsType.DekuIOS)
+			if (BackendPlatformInfo.OsType == OsType.Ios)
 			{
 				_userSelectedFilePath = Path.Combine(CoreFilePathResolver.ResolveTempRoot(), "BrainArchives");
 			}
@@ -401,7 +401,7 @@ namespace VulcanShared.Controls
 		{
 			// Only desktop Deku uses a typed path. It must be non-blank, but it is not checked for
 			// existence here.
-			if (IsDeku && BackendPlatformInfo.OsType != OsType.DekuIOS && BackendPlatformInfo.OsType != OsType.DekuAndroid)
+			if (IsDeku && BackendPlatformInfo.OsType != OsType.Ios && BackendPlatformInfo.OsType != OsType.Android)
 			{
 				return !string.IsNullOrWhiteSpace(_userSelectedFilePath);
 			}
@@ -449,7 +449,7 @@ namespace VulcanShared.Controls
 			// cancellation is checked only once the export returns.
 			var cancellationTokenSource = new CancellationTokenSource();
 
-			VenusNotification notification = new VenusNotification(NotificationType.Activity, notificationId)
+			VenusNotification notification = new VenusNotification(NotificationType.Info, notificationId)
 			{
 				Title = Localizer.Format("BackupToBrainArchiveDialog.NotificationTitle", actionBrainName, 0),
 				Description = Localizer["BackupToBrainArchiveDialog.ExportingThoughts"],
@@ -481,7 +481,7 @@ namespace VulcanShared.Controls
 
 				// On Deku iOS/Android, we can't save to arbitrary paths.
 				// We must save to a temp file first, then export it to the actual destination.
-				if (IsDeku && (BackendPlatformInfo.OsType == OsType.DekuIOS || BackendPlatformInfo.OsType == OsType.DekuAndroid))
+				if (IsDeku && (BackendPlatformInfo.OsType == OsType.Ios || BackendPlatformInfo.OsType == OsType.Android))
 				{
 					// Mobile exports into the system temp folder under the final file name. The
 					// file saver then copies it out, and the temp copy is deleted in the finally
@@ -514,7 +514,7 @@ namespace VulcanShared.Controls
 				}
 
 				// Handle saving to user selected location on Mobile
-				if (IsDeku && (BackendPlatformInfo.OsType == OsType.DekuIOS || BackendPlatformInfo.OsType == OsType.DekuAndroid))
+				if (IsDeku && (BackendPlatformInfo.OsType == OsType.Ios || BackendPlatformInfo.OsType == OsType.Android))
 				{
 					if (exportPath != destinationFilePath)
 					{
@@ -572,7 +572,7 @@ namespace VulcanShared.Controls
 				logger.Debug(LogMessage.Create($"Added `finished` notification {notificationId} for brain {actionBrainName}"));
 
 				// on deku iOS share the resulting file so the user can save it to another location
-				if (IsDeku && BackendPlatformInfo.OsType == OsType.DekuIOS)
+				if (IsDeku && BackendPlatformInfo.OsType == OsType.Ios)
 				{
 					// Sharing runs through the component dispatcher because it shows UI. It does
 					// nothing if the file no longer exists.
@@ -650,7 +650,7 @@ namespace VulcanShared.Controls
 			VenusNotification notification = ClientInfo.GetNotification(notificationId);
 			if (notification == null)
 			{
-				notification = new VenusNotification(NotificationType.Activity, notificationId)
+				notification = new VenusNotification(NotificationType.Info, notificationId)
 				{
 					Title = notificationTitle,
 					Description = message,

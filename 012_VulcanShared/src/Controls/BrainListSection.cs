@@ -90,7 +90,7 @@ public class BrainListSection : ComponentBase
 		// An empty list renders nothing at all, not even the divider or title.
 		if (Brains.Count > 0) {
 			__builder.AddMarkupContent(0, "<div class=\"mt-4 mb-2 sm:mt-8 sm:mb-4 border-b border-vapp-border-subtle h-0\"></div>");
-			if (ViewOption == BrainsListViewOptions.IconGridView) {
+			if (ViewOption == BrainsListViewOptions.Grid) {
 				// The grid shows the title whenever ShowTitle is set, even if SectionTitle is
 				// empty; the table view also requires a non-empty title.
 				if (ShowTitle) {

@@ -91,7 +91,7 @@ namespace VulcanShared.Controls
             else if (CoreConfiguration.EnableAi
                 && InjectedClientInfo?.UserSettings?.IsAiEnabled == true
                 && InteractionContext.ToolsPanelType == ToolsPanelType.AiChat
-                && InteractionContext.AiChatDisplayMode == AiChatDisplayMode.Panel)
+                && InteractionContext.AiChatDisplayMode == AiChatDisplayMode.Sidebar)
             {
                 builder.OpenComponent<AiChatControl>(19);
                 builder.AddComponentParameter(20, "BrainContext", BrainContext);

@@ -1280,7 +1280,7 @@ namespace VulcanShared.Controls
                 // turns on last-modifier display on the cards.
                 var entries = await BrainAccessEntryCache.GetBrainAccessEntriesForBrainAsync(BrainContext.BrainId);
                 _isMultiWriterBrain = entries.Count(e =>
-                    e.AccessType == AccessType.ReadWrite || e.AccessType == AccessType.Admin) > 1;
+                    e.AccessType == AccessType.Writer || e.AccessType == AccessType.Admin) > 1;
             }
             else
             {

@@ -123,8 +123,8 @@ public class CustomThemeWidget : VenusComponentBase
 			    (settingKey is BrainSettingKey.PrimaryColor or BrainSettingKey.SecondaryColor)))
 			{
 				builder.OpenComponent<MenuControl>(23);
-				builder.AddComponentParameter(24, nameof(MenuControl.ButtonAnchorPoint), AnchorPoint.BottomCenter);
-				builder.AddComponentParameter(25, nameof(MenuControl.MenuAnchorPoint), AnchorPoint.TopCenter);
+				builder.AddComponentParameter(24, nameof(MenuControl.ButtonAnchorPoint), AnchorPoint.Bottom);
+				builder.AddComponentParameter(25, nameof(MenuControl.MenuAnchorPoint), AnchorPoint.Top);
 				builder.AddAttribute(26, nameof(MenuControl.ButtonFragment), (RenderFragment)(builder2 =>
 				{
 					builder2.OpenElement(27, "div");
@@ -688,7 +688,7 @@ public class CustomThemeWidget : VenusComponentBase
 	private async Task OnFontSelectedFromPicker(string selectedFont)
 	{
 		_currentFontName = selectedFont;
-		await BrainThemePlexSettingsWidget.ChangeSettingAsync(BrainSettingKey.Font, selectedFont);
+		await BrainThemePlexSettingsWidget.ChangeSettingAsync(BrainSettingKey.Plex_Font_Name, selectedFont);
 		await InvokeAsync(StateHasChanged);
 	}
 
@@ -704,7 +704,7 @@ public class CustomThemeWidget : VenusComponentBase
 		// An empty selection is normalised to null in the field, while "" is what gets stored.
 		// Null-or-empty is therefore the one "no device font" state.
 		_currentLocalFontName = string.IsNullOrEmpty(selectedFont) ? null : selectedFont;
-		await BrainThemePlexSettingsWidget.ChangeSettingAsync(BrainSettingKey.LocalFont, selectedFont ?? "");
+		await BrainThemePlexSettingsWidget.ChangeSettingAsync(BrainSettingKey.Plex_Font_Local_Name, selectedFont ?? "");
 		await InvokeAsync(StateHasChanged);
 	}
 
@@ -714,7 +714,7 @@ public class CustomThemeWidget : VenusComponentBase
 	private async Task OnClearLocalFont()
 	{
 		_currentLocalFontName = null;
-		await BrainThemePlexSettingsWidget.ChangeSettingAsync(BrainSettingKey.LocalFont, "");
+		await BrainThemePlexSettingsWidget.ChangeSettingAsync(BrainSettingKey.Plex_Font_Local_Name, "");
 		await InvokeAsync(StateHasChanged);
 	}
 
@@ -723,7 +723,7 @@ public class CustomThemeWidget : VenusComponentBase
 		// The cast assumes the selected value is a boxed int, which holds for every option built
 		// in Initialize.
 		_currentFontWeight = (int)weightValue;
-		await BrainThemePlexSettingsWidget.ChangeSettingAsync(BrainSettingKey.FontWeight, _currentFontWeight);
+		await BrainThemePlexSettingsWidget.ChangeSettingAsync(BrainSettingKey.Plex_Font_Weight, _currentFontWeight);
 		await InvokeAsync(StateHasChanged);
 	}
 
@@ -749,7 +749,7 @@ public class CustomThemeWidget : VenusComponentBase
 		{
 			var clamped = Math.Clamp(val, 0, 100);
 			_fillOpacityDisplay = clamped;
-			await BrainThemePlexSettingsWidget.ChangeSettingAsync(BrainSettingKey.PlexFillOpacity, clamped);
+			await BrainThemePlexSettingsWidget.ChangeSettingAsync(BrainSettingKey.Plex_Fill_Opacity, clamped);
 			await InvokeAsync(StateHasChanged);
 		}
 	}
@@ -769,7 +769,7 @@ public class CustomThemeWidget : VenusComponentBase
 		{
 			var clamped = Math.Clamp(val, 50, 500);
 			_linkThicknessDisplay = clamped;
-			await BrainThemePlexSettingsWidget.ChangeSettingAsync(BrainSettingKey.PlexLinkThickness, clamped);
+			await BrainThemePlexSettingsWidget.ChangeSettingAsync(BrainSettingKey.Plex_Link_Thickness, clamped);
 			await InvokeAsync(StateHasChanged);
 		}
 	}
@@ -786,7 +786,7 @@ public class CustomThemeWidget : VenusComponentBase
 		{
 			var clamped = Math.Clamp(val, 0, 100);
 			_linkOpacityDisplay = clamped;
-			await BrainThemePlexSettingsWidget.ChangeSettingAsync(BrainSettingKey.PlexLinkOpacity, clamped);
+			await BrainThemePlexSettingsWidget.ChangeSettingAsync(BrainSettingKey.Plex_Link_Opacity, clamped);
 			await InvokeAsync(StateHasChanged);
 		}
 	}
@@ -794,14 +794,14 @@ public class CustomThemeWidget : VenusComponentBase
 	private async Task SetStraightLinksAsync(bool straight)
 	{
 		_straightLinks = straight;
-		await BrainThemePlexSettingsWidget.ChangeSettingAsync(BrainSettingKey.StraightLinks, _straightLinks);
+		await BrainThemePlexSettingsWidget.ChangeSettingAsync(BrainSettingKey.Straight_Links, _straightLinks);
 		await InvokeAsync(StateHasChanged);
 	}
 
 	private async Task SetBackgroundGradientStyleAsync(PlexBackgroundGradientStyle style)
 	{
 		_backgroundGradientStyle = style;
-		await BrainThemePlexSettingsWidget.ChangeSettingAsync(BrainSettingKey.BackgroundGradientStyle, style);
+		await BrainThemePlexSettingsWidget.ChangeSettingAsync(BrainSettingKey.Plex_Background_Gradient_Style, style);
 		await InvokeAsync(StateHasChanged);
 	}
 

@@ -200,7 +200,7 @@ public class EntityContextAttachmentsControl : VenusComponentBase, IDisposable
             
             // Check if we need to start at a specific folder
             if (StartingFolder != null && 
-                (StartingFolder.Type == AttachmentType.Directory || StartingFolder.Type == AttachmentType.Doc))
+                (StartingFolder.Type == AttachmentType.InternalDirectory || StartingFolder.Type == AttachmentType.Doc))
             {
                 // Navigate to the starting folder first
                 await NavigateToFolder(StartingFolder);
@@ -333,7 +333,7 @@ public class EntityContextAttachmentsControl : VenusComponentBase, IDisposable
     //---------------------------------------------------------------------------------
     private async Task<bool> HandleAttachmentClicked(Attachment attachment, bool ctrlPressed, bool shiftPressed)
     {
-        if (attachment.Type == AttachmentType.Directory || attachment.Type == AttachmentType.Doc)
+        if (attachment.Type == AttachmentType.InternalDirectory || attachment.Type == AttachmentType.Doc)
         {
             // When the parent handles folder clicks, this control's own trail and list are left
             // unchanged.
@@ -440,7 +440,7 @@ public class EntityContextAttachmentsControl : VenusComponentBase, IDisposable
         // Searches only the list it is given, matching Location exactly. Callers pass the entity's
         // top-level attachments.
         return attachments.FirstOrDefault(a =>
-            (a.Type == AttachmentType.Directory || a.Type == AttachmentType.Doc) &&
+            (a.Type == AttachmentType.InternalDirectory || a.Type == AttachmentType.Doc) &&
             a.Location == folderPath);
     }
     

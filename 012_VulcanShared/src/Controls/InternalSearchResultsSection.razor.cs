@@ -522,7 +522,7 @@ public class InternalSearchResultsSection : ComponentBase
 		}
 		catch (ProUpgradeNoticeException)
 		{
-			PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.LinkLimit);
+			PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.AddLinkBrainLimitReached);
 		}
 		catch (Exception ex)
 		{

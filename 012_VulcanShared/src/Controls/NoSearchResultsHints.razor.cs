@@ -74,7 +74,7 @@ namespace VulcanShared.Controls
 				builder.OpenElement(17, "span");
 				builder.AddAttribute(18, "class", LinkClass);
 				builder.AddAttribute(19, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OnSearchOtherBrainClickedAsync));
-				string switchText = CurrentSearchResultTypeTab == SearchResultTypeTab.ThisBrain
+				string switchText = CurrentSearchResultTypeTab == SearchResultTypeTab.This_Brain
 					? Localizer["SearchOutput.SearchOtherBrains", 0]
 					: Localizer["SearchOutput.SearchThisBrain", 0];
 				builder.AddContent(20, switchText);
@@ -91,10 +91,10 @@ namespace VulcanShared.Controls
 		/// </summary>
 		async Task OnSearchOtherBrainClickedAsync()
 		{
-			if (CurrentSearchResultTypeTab == SearchResultTypeTab.ThisBrain)
-				await OnTabSelectedCallback.InvokeAsync(SearchResultTypeTab.OtherBrains);
+			if (CurrentSearchResultTypeTab == SearchResultTypeTab.This_Brain)
+				await OnTabSelectedCallback.InvokeAsync(SearchResultTypeTab.Other_Brain);
 			else
-				await OnTabSelectedCallback.InvokeAsync(SearchResultTypeTab.ThisBrain);
+				await OnTabSelectedCallback.InvokeAsync(SearchResultTypeTab.This_Brain);
 		}
 	}
 }

@@ -156,14 +156,14 @@ namespace VulcanShared.Controls
                 {
                     // Access is checked before the progress notice is added, so a denied user only
                     // sees the upgrade message.
-                    PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.AttachmentAdd);
+                    PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.FileAttachments);
                     return;
                 }
 
                 // Immediate dnd feedback — show progress notification before processing
                 int totalItems = (dropData.Urls?.Count ?? 0) + (dropData.Files?.Count ?? 0) + (dropData.Folders?.Count ?? 0);
 
-                VenusNotification notif = new VenusNotification(NotificationType.Progress)
+                VenusNotification notif = new VenusNotification(NotificationType.Info)
                 {
                     Title = Localizer["Commands.Attachment.AddAttachmentStartNotifTitle"],
                     Description = ProgressTrackingHelper.FormatProgress(0, totalItems)
@@ -243,14 +243,14 @@ namespace VulcanShared.Controls
                 {
                     // Access is checked before the progress notice is added, so a denied user sees
                     // no progress notice.
-                    PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.AttachmentAdd);
+                    PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.FileAttachments);
                     return;
                 }
 
                 // Immediate dnd feedback — show progress notification before processing
                 int totalItems = (dropData.Urls?.Count ?? 0) + (dropData.Files?.Count ?? 0) + (dropData.Folders?.Count ?? 0);
 
-                VenusNotification notif = new VenusNotification(NotificationType.Progress)
+                VenusNotification notif = new VenusNotification(NotificationType.Info)
                 {
                     Title = Localizer["Commands.Attachment.AddAttachmentStartNotifTitle"],
                     Description = ProgressTrackingHelper.FormatProgress(0, totalItems)
@@ -265,7 +265,7 @@ namespace VulcanShared.Controls
 
                 // Only the exact zone "link-preview-zone" maps to PARENT. Any other value,
                 // including null, gives NOTE.
-                LinkRelation direction = zone == "link-preview-zone" ? LinkRelation.PARENT : LinkRelation.NOTE;
+                LinkRelation direction = zone == "link-preview-zone" ? LinkRelation.Parent : LinkRelation.NOTE;
                 Guid? lastCreatedThoughtId = null;
 
                 try

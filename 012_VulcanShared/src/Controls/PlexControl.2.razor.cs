@@ -376,12 +376,12 @@ public partial class PlexControl
         {
             "parent" => LinkRelation.Parent,
             "child" => LinkRelation.Child,
-            "jump" => LinkRelation.ToOrFrom,
+            "jump" => LinkRelation.Jump,
             "sibling" => LinkRelation.Sibling,
-            _ => LinkRelation.Unknown
+            _ => LinkRelation.NoValue
         };
 
-        if (relationFromZone == LinkRelation.Unknown)
+        if (relationFromZone == LinkRelation.NoValue)
         {
             logger.Warn(LogMessage.Create($"OnThoughtDroppedInZone: Unknown zone '{zone}'."));
             return false;
@@ -515,9 +515,9 @@ public partial class PlexControl
                 {
                     "parent" => LinkRelation.Child,
                     "child" => LinkRelation.Parent,
-                    "jump" => LinkRelation.ToOrFrom,
+                    "jump" => LinkRelation.Jump,
                     "sibling" => LinkRelation.Sibling,
-                    _ => LinkRelation.Unknown
+                    _ => LinkRelation.NoValue
                 });
         }
         return true;
@@ -585,12 +585,12 @@ public partial class PlexControl
         {
             "parent" => LinkRelation.Parent,
             "child" => LinkRelation.Child,
-            "jump" => LinkRelation.ToOrFrom,
-            _ => LinkRelation.Unknown
+            "jump" => LinkRelation.Jump,
+            _ => LinkRelation.NoValue
         };
         // The sibling zone maps to Unknown here, so in that case the parent links are removed and
         // nothing is created in their place.
-        if (relationship != LinkRelation.Unknown)
+        if (relationship != LinkRelation.NoValue)
         {
             await BrainContext.CreateOrModifyLinkAsync(activeThoughtId, droppedThoughtId, relationship);
         }
@@ -612,7 +612,7 @@ public partial class PlexControl
         // Clamp the drop gate to the 4 concrete relation types.
         // A client can pass anything, e.g. 0, -1, 42.
         if (sourceGate != LinkRelation.Parent && sourceGate != LinkRelation.Child
-            && sourceGate != LinkRelation.ToOrFrom && sourceGate != LinkRelation.Sibling)
+            && sourceGate != LinkRelation.Jump && sourceGate != LinkRelation.Sibling)
         {
             sourceGate = LinkRelation.Sibling;
         }
@@ -667,7 +667,7 @@ public partial class PlexControl
                     Limit = 10,
                     SearchMode = SearchMode.Navigation,
                     Fields = [QueryField.Side1EntityId, QueryField.Side2EntityId],
-                    Relation1To2Filter = sourceGate != LinkRelation.ToOrFrom ? LinkRelation.Parent : LinkRelation.ToOrFrom,
+                    Relation1To2Filter = sourceGate != LinkRelation.Jump ? LinkRelation.Parent : LinkRelation.Jump,
                     Offset1 = oldParent,
                     Offset2 = childId,
                     Side1EntityType = EntityType.Thought,

@@ -46,11 +46,11 @@ namespace VulcanShared.Controls
                     "child" => LinkRelation.Child,
                     "jump" => LinkRelation.Jump,
                     "sibling" => LinkRelation.Sibling,
-                    _ => LinkRelation.Undefined
+                    _ => LinkRelation.NoValue
                 };
 
                 // Reorder, create thought... are currently not supported by the native side
-                if (direction == LinkRelation.Sibling || direction == LinkRelation.Undefined)
+                if (direction == LinkRelation.Sibling || direction == LinkRelation.NoValue)
                     return;
 
                 // Check Pro access for creating new thoughts
@@ -72,7 +72,7 @@ namespace VulcanShared.Controls
                                + (dropData.Folders?.Count ?? 0);
 
                 // Create progress notification with CreatingThoughts message
-                var progressNotif = new VenusNotification(NotificationType.Information)
+                var progressNotif = new VenusNotification(NotificationType.Info)
                 {
                     Title = Localizer["Commands.Attachment.CreatingThoughts"],
                     Description = ProgressTrackingHelper.FormatProgress(0, totalItems),
@@ -145,7 +145,7 @@ namespace VulcanShared.Controls
                     }
 
                     // Show success notification
-                    var notification = new VenusNotification(NotificationType.LightSuccess)
+                    var notification = new VenusNotification(NotificationType.Success)
                     {
                         Title = Localizer["Commands.Attachment.AddAttachmentSuccessNotifTitle"],
                         OwnerId = TabState.TabId

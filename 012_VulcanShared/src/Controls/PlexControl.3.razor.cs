@@ -197,7 +197,7 @@ namespace VulcanShared.Controls
                 return;
 
             // Only valid URLs become thoughts. Sibling drops are ignored.
-            LinkRelation direction = zone switch { "parent" => LinkRelation.Parent, "child" => LinkRelation.Child, "jump" => LinkRelation.Jump, "sibling" => LinkRelation.Sibling, _ => LinkRelation.Undefined };
+            LinkRelation direction = zone switch { "parent" => LinkRelation.Parent, "child" => LinkRelation.Child, "jump" => LinkRelation.Jump, "sibling" => LinkRelation.Sibling, _ => LinkRelation.NoValue };
             if (direction == LinkRelation.Sibling)
                 return;
 
@@ -225,16 +225,16 @@ namespace VulcanShared.Controls
         {
             // The sibling zone is ignored for drops because it has no parent to link from. Unknown
             // zones map to Undefined and still create a thought.
-            LinkRelation direction = dropData.Zone switch { "parent" => LinkRelation.Parent, "child" => LinkRelation.Child, "jump" => LinkRelation.Jump, "sibling" => LinkRelation.Sibling, _ => LinkRelation.Undefined };
+            LinkRelation direction = dropData.Zone switch { "parent" => LinkRelation.Parent, "child" => LinkRelation.Child, "jump" => LinkRelation.Jump, "sibling" => LinkRelation.Sibling, _ => LinkRelation.NoValue };
             if (direction == LinkRelation.Sibling) return;
 
             if (!BrainContext.Brain.AccessContext.AllowPro)
             {
-                PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.FileAttachment);
+                PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.FileAttachments);
                 return;
             }
 
-            var startNotification = new VenusNotification(NotificationType.ProgressIndicator)
+            var startNotification = new VenusNotification(NotificationType.Info)
             {
                 Title = Localizer["Commands.Attachment.AddAttachmentStartNotifTitle"],
                 IsProgressNotification = true,
@@ -424,7 +424,7 @@ namespace VulcanShared.Controls
 
             if (!BrainContext.Brain.AccessContext.AllowPro)
             {
-                PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.FileAttachment);
+                PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.FileAttachments);
                 return;
             }
 
@@ -438,11 +438,11 @@ namespace VulcanShared.Controls
         {
             if (!BrainContext.Brain.AccessContext.AllowPro)
             {
-                PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.FileAttachment);
+                PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.FileAttachments);
                 return;
             }
 
-            var startNotification = new VenusNotification(NotificationType.ProgressIndicator)
+            var startNotification = new VenusNotification(NotificationType.Info)
             {
                 Title = Localizer["Commands.Attachment.AddAttachmentStartNotifTitle"],
                 IsProgressNotification = true,

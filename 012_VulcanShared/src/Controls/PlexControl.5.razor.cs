@@ -13,7 +13,6 @@ using WelreLio.Sys;
 using Venus;
 using Venus.Controls;
 using static WelreLio.Core.Model.Transient.ThoughtGraph;
-using InteractionContext = VulcanShared.Services.InteractionContext;
 
 namespace VulcanShared.Controls;
 

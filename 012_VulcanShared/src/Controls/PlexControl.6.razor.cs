@@ -1,3 +1,4 @@
+using WelreLio.Sys.Logging;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using System.Diagnostics;
@@ -13,6 +14,7 @@ namespace VulcanShared.Controls;
 
 public partial class PlexControl : IAsyncDisposable
 {
+#if PLEXCONTROL_6_ONAFTERRENDER // repeats OnAfterRenderAsync of PlexControl.razor.cs; one copy is built
 	protected override async Task OnAfterRenderAsync(bool firstRender)
 	{
 #pragma warning disable S4144 // Methods should not have identical implementations
@@ -253,7 +255,7 @@ public partial class PlexControl : IAsyncDisposable
 				{
 					// The countdown task reverts the layout about 60 seconds from now.
 					revertTime = DateTime.UtcNow + TimeSpan.FromSeconds(60);
-					revertLayoutNotification = new VenusNotification(NotificationType.Blocking)
+					revertLayoutNotification = new VenusNotification(NotificationType.Warning)
 					{
 						Title = Localizer["ProServicesRequired.Title"],
 						Description = GetRevertLayoutDescription()
@@ -287,6 +289,7 @@ public partial class PlexControl : IAsyncDisposable
 		}
 #pragma warning restore S4144 // Methods should not have identical implementations
 	}
+#endif
 
 	private async Task<bool> HandleDrop(Guid thoughtId, Guid targetParentId, string relationType, int dropIndex)
 	{

@@ -616,7 +616,7 @@ namespace VulcanShared.Controls
       private string GetRevertLayoutDescription()
       {
          // The seconds left are rounded, so 59.6 s shows as 60.
-         return Localizer["ProServicesRequired." + ProUpgradeReason.LeafNodesLayoutRequiresWelreLioPro] + " " +
+         return Localizer["ProServicesRequired." + ProUpgradeReason.AdvancedLayouts] + " " +
             Localizer["ProServicesRequired.AreNotAvailable"] + " " +
             Localizer.Format("ProServicesRequired.RevertingIn", Math.Round((revertTime - DateTime.UtcNow).TotalSeconds));
       }

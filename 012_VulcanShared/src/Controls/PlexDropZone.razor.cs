@@ -263,7 +263,7 @@ _inputFile = (InputFile)__value;
             // and only a notice is shown.
             if (e.FileCount > 10000)
             {
-                var notification = new VenusNotification(NotificationType.Urgent)
+                var notification = new VenusNotification(NotificationType.Error)
                 {
                     Title = Localizer["PlexDropZone.TooManyFilesTitle"],
                     Description = Localizer.Format("PlexDropZone.TooManyFilesDesc",

@@ -342,7 +342,7 @@ public partial class PropertiesDisplay : VenusComponentBase
 		// The hover reveal turned on by an open menu or a focused name field stays on after the
 		// menu closes. It is cleared only when focus moves to the entity bar, outline or
 		// navigation.
-		if (_enableHoverTemporarily && focusedArea is FocusedArea.ThoughtPageEntityBar or FocusedArea.ThoughtPageOutline or FocusedArea.Navigation)
+		if (_enableHoverTemporarily && focusedArea is FocusedArea.ContentAreaProperties or FocusedArea.Plex)
 		{
 			_enableHoverTemporarily = false;
 			// Focus events can arrive off the render context, so the re-render is marshalled

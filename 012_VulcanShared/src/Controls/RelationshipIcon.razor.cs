@@ -15,7 +15,7 @@ public class RelationshipIcon : ComponentBase {
             builder.AddAttribute(2, "style", ColorStyle + " width: " + Size + "; height: " + Size + ";");
             // Inside the Jump check this is always true, so the CircleSVG branch is never
             // rendered.
-            if (LinkRelation != LinkRelation.Normal) {
+            if (LinkRelation != LinkRelation.NoValue) {
                 builder.OpenElement(3, "i");
                 builder.AddAttribute(4, "class", "fas " + FAIcon + " text-xs");
                 builder.CloseElement();
@@ -44,7 +44,7 @@ public class RelationshipIcon : ComponentBase {
                 LinkRelation.Parent => "fa-angle-up",
                 LinkRelation.Jump => "fa-angle-left",
                 LinkRelation.Sibling => "fa-angle-right",
-                LinkRelation.Normal => "fa-asterisk",
+                LinkRelation.NoValue => "fa-asterisk",
                 _ => throw new Exception($"Unexpected LinkRelation {LinkRelation}"),
             };
         }

@@ -55,7 +55,7 @@ namespace VulcanShared.Controls
         private CurrentSavedReport? _currentSavedReport;
         private string _currentReportType = "";
         private int _reportMaxResults = 1000;
-        private ReportSortOrder _reportSortOrder = ReportSortOrder.Alphabetical;
+        private ReportSortOrder _reportSortOrder = ReportSortOrder.Name;
         private bool _isSavedReportEdited;
 
         private BrainContext BrainContext => InteractionContext!.BrainContext;
@@ -1054,8 +1054,8 @@ namespace VulcanShared.Controls
                 var filterType = SearchFilterPrefixMenu.GetFilterEnumFromString(prefix);
                 timeFilterType = filterType switch
                 {
-                    SearchFilterPrefix.CreatedTime => ReportTimeFilterType.CreationTime,
-                    SearchFilterPrefix.ModifiedTime => ReportTimeFilterType.ModificationTime,
+                    SearchFilterPrefix.Created => ReportTimeFilterType.CreationTime,
+                    SearchFilterPrefix.Modified => ReportTimeFilterType.ModificationTime,
                     _ => ReportTimeFilterType.None,
                 };
 

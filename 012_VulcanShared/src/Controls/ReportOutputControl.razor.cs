@@ -64,8 +64,8 @@ public class ReportOutputControl : VenusComponentBase, IDisposable
 			SortOrderLabel(ReportSortOrder.Name), ReportSortOrder.Name)
 			{ IsSelected = _sortOrder == ReportSortOrder.Name },
 		new SelectDropDownControl.SelectOption<object>(
-			SortOrderLabel(ReportSortOrder.ModificationDateTime), ReportSortOrder.ModificationDateTime)
-			{ IsSelected = _sortOrder == ReportSortOrder.ModificationDateTime },
+			SortOrderLabel(ReportSortOrder.ModificationDate), ReportSortOrder.ModificationDate)
+			{ IsSelected = _sortOrder == ReportSortOrder.ModificationDate },
 	};
 
 	public List<WelreLio.Core.SearchResult>? SearchResults => _searchResults;
@@ -111,7 +111,7 @@ public class ReportOutputControl : VenusComponentBase, IDisposable
 				builder.AddComponentParameter(15, "FAIcon", "arrow-down-short-wide");
 				builder.AddComponentParameter(16, "Label", SortOrderLabel(_sortOrder));
 				builder.AddComponentParameter(17, "MinWidth", "10rem");
-				builder.AddComponentParameter(18, "ButtonAnchorPoint", AnchorPoint.MiddleRight);
+				builder.AddComponentParameter(18, "ButtonAnchorPoint", AnchorPoint.Right);
 				builder.AddComponentParameter(19, "MenuAnchorPoint", AnchorPoint.BottomLeft);
 				builder.AddComponentParameter(20, "Options", SortOptions);
 				builder.AddComponentParameter(21, "OnValueSelectedAsync", new Func<object, Task>(HandleSortOrderSelectedAsync));
@@ -448,7 +448,7 @@ public class ReportOutputControl : VenusComponentBase, IDisposable
 
 	private void SortResults(List<WelreLio.Core.SearchResult> results)
 	{
-		if (_sortOrder == ReportSortOrder.ModificationDateTime)
+		if (_sortOrder == ReportSortOrder.ModificationDate)
 		{
 			// b is compared to a, so the newest comes first. Results whose source is neither a
 			// Thought nor a Link get DateTime.MinValue and sort last.
@@ -483,7 +483,7 @@ public class ReportOutputControl : VenusComponentBase, IDisposable
 	}
 
 	private string SortOrderLabel(ReportSortOrder order) =>
-		order == ReportSortOrder.ModificationDateTime ? Localizer["Report.SortByModified"] : Localizer["Report.SortByName"];
+		order == ReportSortOrder.ModificationDate ? Localizer["Report.SortByModified"] : Localizer["Report.SortByName"];
 
 	private async Task HandleSortOrderSelectedAsync(object value)
 	{

@@ -1037,7 +1037,7 @@ public class SearchInputControl : Venus.VenusComponentBase, IDisposable
         
         // An unknown id falls through as an orphan with no source. Orphan never carries a source
         // thought.
-        var relation = LinkRelation.Orphan;
+        var relation = LinkRelation.NoValue;
         var sourceId = Guid.Empty;
         switch (id)
         {
@@ -1056,7 +1056,7 @@ public class SearchInputControl : Venus.VenusComponentBase, IDisposable
                 sourceId = BrainContext.ActiveThought.Id;
                 break;
             case "Orphan":
-                relation = LinkRelation.Orphan;
+                relation = LinkRelation.NoValue;
                 break;
         }
 
@@ -1402,7 +1402,7 @@ public class SearchInputControl : Venus.VenusComponentBase, IDisposable
     {
         return _linkRelation switch
         {
-            LinkRelation.Orphan => $"{Localizer["SearchInput.Create"]} {Localizer["SearchInput.Orphan"]}",
+            LinkRelation.NoValue => $"{Localizer["SearchInput.Create"]} {Localizer["SearchInput.Orphan"]}",
             LinkRelation.Jump => $"{Localizer["SearchInput.Create"]} {Localizer["SearchInput.Jump"]}",
             LinkRelation.Parent => $"{Localizer["SearchInput.Create"]} {Localizer["SearchInput.Parent"]}",
             _ => $"{Localizer["SearchInput.Create"]} {Localizer["SearchInput.Child"]}"
@@ -1486,8 +1486,8 @@ public class SearchInputControl : Venus.VenusComponentBase, IDisposable
             // Current-brain batches match the CurrentBrain tab; other-brain and public batches
             // match either of the other two tabs.
             var currentTabHasResults = isCurrentBrainSearch
-                ? _searchOutputCurrentTab == SearchResultTypeTab.CurrentBrain
-                : (_searchOutputCurrentTab == SearchResultTypeTab.OtherBrains ||
+                ? _searchOutputCurrentTab == SearchResultTypeTab.This_Brain
+                : (_searchOutputCurrentTab == SearchResultTypeTab.Other_Brain ||
                    _searchOutputCurrentTab == SearchResultTypeTab.PublicBrains);
 
             if (currentTabHasResults)
@@ -1532,7 +1532,7 @@ public class SearchInputControl : Venus.VenusComponentBase, IDisposable
         // turns Orphan into Parent.
         _linkRelation = (e.CtrlKey, e.ShiftKey) switch
         {
-            (true, true) => LinkRelation.Orphan,
+            (true, true) => LinkRelation.NoValue,
             (true, false) => LinkRelation.Jump,
             (false, true) => LinkRelation.Parent,
             _ => LinkRelation.Child

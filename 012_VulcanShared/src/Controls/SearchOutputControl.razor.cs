@@ -124,7 +124,7 @@ namespace VulcanShared.Controls
         private bool _hideSearchOutput;
         private bool _isIndexWarmingUp;
         private Thought homeThought;
-        private SearchResultTypeTab _currentSearchResultTypeTab = SearchResultTypeTab.InCurrentBrain;
+        private SearchResultTypeTab _currentSearchResultTypeTab = SearchResultTypeTab.This_Brain;
         private SearchFilterType _activeFilterType = SearchFilterType.None;
 
         private bool _isChildwardOnly;
@@ -176,7 +176,7 @@ namespace VulcanShared.Controls
                 builder.AddComponentParameter(12, "OnSearchResultClickedCallback", EventCallback.Factory.Create<SearchResult>(this, HandleResultForThoughtSelector));
                 builder.AddComponentParameter(13, "OnResultInOtherBrainClickedCallback", EventCallback.Factory.Create<SearchResult>(this, HandleResultForThoughtSelector));
                 builder.AddComponentParameter(14, "SearchInputControl", _searchInputControl);
-                builder.AddComponentParameter(15, "CurrentSearchResultTypeTab", SearchResultTypeTab.InAllBrains);
+                builder.AddComponentParameter(15, "CurrentSearchResultTypeTab", SearchResultTypeTab.All);
                 builder.AddComponentParameter(16, "MoreResultsInOtherTab", false);
                 builder.CloseComponent();
                 return;
@@ -240,7 +240,7 @@ namespace VulcanShared.Controls
 
                 // The childward and selection filters are offered only on the current-brain tab
                 // when there is an active thought, which is the start of the childward crawl.
-                if (_currentSearchResultTypeTab == SearchResultTypeTab.InCurrentBrain && BrainContext?.ActiveThought != null)
+                if (_currentSearchResultTypeTab == SearchResultTypeTab.This_Brain && BrainContext?.ActiveThought != null)
                 {
                     builder.OpenElement(48, "div");
                     builder.AddAttribute(49, "class", "flex items-center gap-4 mb-2 " + (IsInsideDrawer ? "px-1" : ""));
@@ -307,8 +307,8 @@ namespace VulcanShared.Controls
                 // The current-brain tab shows a spinner only while the current brain is being
                 // searched. The other tabs show one while any search is running. The `or` pattern
                 // binds before `&&`.
-                bool showSectionSpinner = (_currentSearchResultTypeTab == SearchResultTypeTab.InCurrentBrain && _isSearchingCurrentBrain)
-                    || (_currentSearchResultTypeTab is SearchResultTypeTab.InOtherBrains or SearchResultTypeTab.InAllBrains && IsSearching);
+                bool showSectionSpinner = (_currentSearchResultTypeTab == SearchResultTypeTab.This_Brain && _isSearchingCurrentBrain)
+                    || (_currentSearchResultTypeTab is SearchResultTypeTab.Other_Brain or SearchResultTypeTab.All && IsSearching);
                 bool hasResults = _searchResults != null && _searchResults.Count > 0;
 
                 // Thoughts and links section
@@ -331,7 +331,7 @@ namespace VulcanShared.Controls
 
                 if (hasResults)
                 {
-                    if (_currentSearchResultTypeTab == SearchResultTypeTab.InCurrentBrain)
+                    if (_currentSearchResultTypeTab == SearchResultTypeTab.This_Brain)
                     {
                         builder.OpenComponent<InternalSearchResultsSection>(95);
                         builder.AddComponentParameter(96, "ThoughtsAndLinks", _thoughtsAndLinks);
@@ -348,7 +348,7 @@ namespace VulcanShared.Controls
                         builder.AddComponentParameter(107, "PreviewPopover", _searchPreviewPopover);
                         builder.CloseComponent();
                     }
-                    else if (_currentSearchResultTypeTab == SearchResultTypeTab.InOtherBrains)
+                    else if (_currentSearchResultTypeTab == SearchResultTypeTab.Other_Brain)
                     {
                         builder.OpenComponent<ExternalSearchResultsSection>(108);
                         builder.AddComponentParameter(109, "ShowInternalResults", false);
@@ -369,7 +369,7 @@ namespace VulcanShared.Controls
                         builder.AddComponentParameter(124, "MoreResultsInOtherTab", _thisBrainResultsCount > 0);
                         builder.CloseComponent();
                     }
-                    else if (_currentSearchResultTypeTab == SearchResultTypeTab.InAllBrains)
+                    else if (_currentSearchResultTypeTab == SearchResultTypeTab.All)
                     {
                         builder.OpenComponent<ExternalSearchResultsSection>(125);
                         builder.AddComponentParameter(126, "ShowInternalResults", true);
@@ -422,7 +422,7 @@ namespace VulcanShared.Controls
 
                 if (hasResults)
                 {
-                    if (_currentSearchResultTypeTab == SearchResultTypeTab.InCurrentBrain)
+                    if (_currentSearchResultTypeTab == SearchResultTypeTab.This_Brain)
                     {
                         builder.OpenComponent<InternalSearchResultsSection>(157);
                         builder.AddComponentParameter(158, "ThoughtsAndLinks", null);
@@ -438,7 +438,7 @@ namespace VulcanShared.Controls
                         builder.AddComponentParameter(168, "PreviewPopover", _searchPreviewPopover);
                         builder.CloseComponent();
                     }
-                    else if (_currentSearchResultTypeTab == SearchResultTypeTab.InOtherBrains)
+                    else if (_currentSearchResultTypeTab == SearchResultTypeTab.Other_Brain)
                     {
                         builder.OpenComponent<ExternalSearchResultsSection>(169);
                         builder.AddComponentParameter(170, "ShowInternalResults", false);
@@ -458,7 +458,7 @@ namespace VulcanShared.Controls
                         builder.AddComponentParameter(184, "OnTabSelectedCallback", EventCallback.Factory.Create<SearchResultTypeTab>(this, SelectResultTypeTabAsync));
                         builder.CloseComponent();
                     }
-                    else if (_currentSearchResultTypeTab == SearchResultTypeTab.InAllBrains)
+                    else if (_currentSearchResultTypeTab == SearchResultTypeTab.All)
                     {
                         builder.OpenComponent<ExternalSearchResultsSection>(185);
                         builder.AddComponentParameter(186, "ShowInternalResults", true);
@@ -582,7 +582,7 @@ namespace VulcanShared.Controls
         private async Task SelectResultTypeTabAsync(SearchResultTypeTab tab)
         {
             _currentSearchResultTypeTab = tab;
-            if (tab == SearchResultTypeTab.InCurrentBrain)
+            if (tab == SearchResultTypeTab.This_Brain)
             {
                 _activeFilterType = SearchFilterType.None;
                 _showFilterRow = false;
@@ -604,17 +604,17 @@ namespace VulcanShared.Controls
                 return;
             }
             
-            if (_currentSearchResultTypeTab == SearchResultTypeTab.InCurrentBrain)
+            if (_currentSearchResultTypeTab == SearchResultTypeTab.This_Brain)
             {
-                await SelectResultTypeTabAsync(SearchResultTypeTab.InOtherBrains);
+                await SelectResultTypeTabAsync(SearchResultTypeTab.Other_Brain);
             }
-            else if (_currentSearchResultTypeTab == SearchResultTypeTab.InOtherBrains)
+            else if (_currentSearchResultTypeTab == SearchResultTypeTab.Other_Brain)
             {
-                await SelectResultTypeTabAsync(SearchResultTypeTab.InAllBrains);
+                await SelectResultTypeTabAsync(SearchResultTypeTab.All);
             }
-            else if (_currentSearchResultTypeTab == SearchResultTypeTab.InAllBrains)
+            else if (_currentSearchResultTypeTab == SearchResultTypeTab.All)
             {
-                await SelectResultTypeTabAsync(SearchResultTypeTab.InCurrentBrain);
+                await SelectResultTypeTabAsync(SearchResultTypeTab.This_Brain);
             }
         }
 
@@ -628,17 +628,17 @@ namespace VulcanShared.Controls
                 return;
             }
             
-            if (_currentSearchResultTypeTab == SearchResultTypeTab.InCurrentBrain)
+            if (_currentSearchResultTypeTab == SearchResultTypeTab.This_Brain)
             {
-                await SelectResultTypeTabAsync(SearchResultTypeTab.InAllBrains);
+                await SelectResultTypeTabAsync(SearchResultTypeTab.All);
             }
-            else if (_currentSearchResultTypeTab == SearchResultTypeTab.InOtherBrains)
+            else if (_currentSearchResultTypeTab == SearchResultTypeTab.Other_Brain)
             {
-                await SelectResultTypeTabAsync(SearchResultTypeTab.InCurrentBrain);
+                await SelectResultTypeTabAsync(SearchResultTypeTab.This_Brain);
             }
-            else if (_currentSearchResultTypeTab == SearchResultTypeTab.InAllBrains)
+            else if (_currentSearchResultTypeTab == SearchResultTypeTab.All)
             {
-                await SelectResultTypeTabAsync(SearchResultTypeTab.InOtherBrains);
+                await SelectResultTypeTabAsync(SearchResultTypeTab.Other_Brain);
             }
         }
 
@@ -717,12 +717,12 @@ namespace VulcanShared.Controls
                 _resultsFromOtherBrains = _searchResults.FindAll(r => r.IsFromOtherBrain);
                 _extThoughtsAndLinks = _resultsFromOtherBrains.FindAll(r => r.EntityType is EntityType.Thought or EntityType.Link);
                 _extNotesAndAttachments = _resultsFromOtherBrains.FindAll(r => r.EntityType == EntityType.Attachment);
-                _userBrainThoughtsAndLinks = _extThoughtsAndLinks.FindAll(r => r.AccessType == AccessType.Owner);
-                _userBrainNotesAndAttachments = _extNotesAndAttachments.FindAll(r => r.AccessType == AccessType.Owner);
-                _sharedBrainThoughtsAndLinks = _extThoughtsAndLinks.FindAll(r => r.AccessType is AccessType.ReadWrite or AccessType.ReadOnly);
-                _sharedBrainNotesAndAttachments = _extNotesAndAttachments.FindAll(r => r.AccessType is AccessType.ReadWrite or AccessType.ReadOnly);
-                _publicBrainThoughtsAndLinks = _extThoughtsAndLinks.FindAll(r => r.AccessType == AccessType.Public);
-                _publicBrainNotesAndAttachments = _extNotesAndAttachments.FindAll(r => r.AccessType == AccessType.Public);
+                _userBrainThoughtsAndLinks = _extThoughtsAndLinks.FindAll(r => r.AccessType == AccessType.Admin);
+                _userBrainNotesAndAttachments = _extNotesAndAttachments.FindAll(r => r.AccessType == AccessType.Admin);
+                _sharedBrainThoughtsAndLinks = _extThoughtsAndLinks.FindAll(r => r.AccessType is AccessType.Writer or AccessType.Reader);
+                _sharedBrainNotesAndAttachments = _extNotesAndAttachments.FindAll(r => r.AccessType is AccessType.Writer or AccessType.Reader);
+                _publicBrainThoughtsAndLinks = _extThoughtsAndLinks.FindAll(r => r.AccessType == AccessType.PublicReader);
+                _publicBrainNotesAndAttachments = _extNotesAndAttachments.FindAll(r => r.AccessType == AccessType.PublicReader);
                 // Favorites are taken from the public lists, then removed from those lists, so a
                 // public result appears in only one of the two sections.
                 _favPublicBrainThoughtsAndLinks = _publicBrainThoughtsAndLinks.FindAll(r => InteractionContext.ClientInfo.UserSettings.FavoriteBrainsIdsList.Contains(r.BrainId));
@@ -734,7 +734,7 @@ namespace VulcanShared.Controls
                 // The counts below then reflect only writable results.
                 if (OnlyShowWritableThoughts)
                 {
-                    Func<SearchResult, bool> removeIfNotWritable = r => r.AccessType is AccessType.Owner or AccessType.ReadWrite;
+                    Func<SearchResult, bool> removeIfNotWritable = r => r.AccessType is AccessType.Admin or AccessType.Writer;
                     _thoughtsAndLinks = _thoughtsAndLinks.Where(removeIfNotWritable).ToList();
                     _notesAndAttachments = _notesAndAttachments.Where(removeIfNotWritable).ToList();
                     _resultsFromOtherBrains = _resultsFromOtherBrains.Where(removeIfNotWritable).ToList();
@@ -1279,9 +1279,9 @@ namespace VulcanShared.Controls
             {
                 // Focus moves only when the active tab's own count is above zero. If results exist
                 // but only on another tab, focus stays where it is.
-                if ((_currentSearchResultTypeTab == SearchResultTypeTab.InCurrentBrain && _thisBrainResultsCount > 0)
-                    || (_currentSearchResultTypeTab == SearchResultTypeTab.InOtherBrains && _otherBrainResultsCount > 0)
-                    || (_currentSearchResultTypeTab == SearchResultTypeTab.InAllBrains && _allResultsCount > 0))
+                if ((_currentSearchResultTypeTab == SearchResultTypeTab.This_Brain && _thisBrainResultsCount > 0)
+                    || (_currentSearchResultTypeTab == SearchResultTypeTab.Other_Brain && _otherBrainResultsCount > 0)
+                    || (_currentSearchResultTypeTab == SearchResultTypeTab.All && _allResultsCount > 0))
                 {
                     if (!IsThoughtSelector)
                     {

@@ -158,7 +158,7 @@ namespace VulcanShared.Controls
 			builder.AddComponentParameter(3, "Label", Localizer["SearchOutput.FilterSearch"]);
 			// The button is hidden with opacity rather than removed, so the right-hand layout
 			// keeps its width when switching to 'This Brain'.
-			builder.AddComponentParameter(4, "Class", CurrentTab == SearchResultTypeTab.ThisBrain ? "opacity-0 pointer-events-none" : "opacity-100");
+			builder.AddComponentParameter(4, "Class", CurrentTab == SearchResultTypeTab.This_Brain ? "opacity-0 pointer-events-none" : "opacity-100");
 			builder.AddComponentParameter(5, "FAIcon", "fa-bars-filter");
 			builder.AddComponentParameter(6, "XPadding", 0.25);
 			builder.AddComponentParameter(7, "YPadding", 0.5);
@@ -216,7 +216,7 @@ namespace VulcanShared.Controls
 			builder.AddComponentParameter(1, "Label", Localizer[labelKey]);
 			// Ownership filters only apply to results from other maps, so they are disabled on the
 			// 'This Brain' tab, matching the hidden Filter Search button.
-			builder.AddComponentParameter(2, "Disabled", CurrentTab == SearchResultTypeTab.ThisBrain);
+			builder.AddComponentParameter(2, "Disabled", CurrentTab == SearchResultTypeTab.This_Brain);
 			builder.AddComponentParameter(3, "XPadding", 0.5);
 			builder.AddComponentParameter(4, "SelectedXPadding", 0.5);
 			builder.AddComponentParameter(5, "YPadding", 0d);
@@ -243,7 +243,7 @@ namespace VulcanShared.Controls
 					// Tab ids are enum names so HandleTabSelected can parse them back; renaming an
 					// enum member changes the id, and a CurrentTab with no matching tab leaves
 					// InitialSelectedTab pointing at nothing.
-					CustomId = SearchResultTypeTab.ThisBrain.ToString(),
+					CustomId = SearchResultTypeTab.This_Brain.ToString(),
 					Label = Localizer["SearchOutput.ThisBrain"],
 					Badge = ThisBrainResultsCount.ToString()
 				}
@@ -255,7 +255,7 @@ namespace VulcanShared.Controls
 			{
 				tabs.Add(new TabInfo
 				{
-					CustomId = SearchResultTypeTab.OtherBrains.ToString(),
+					CustomId = SearchResultTypeTab.Other_Brain.ToString(),
 					Label = Localizer["SearchOutput.OtherBrains"],
 					Badge = OtherBrainResultsCount.ToString()
 				});

@@ -68,7 +68,7 @@ public partial class SetLinkTypeWidget : IDisposable
             }
             catch(ProUpgradeNoticeException)
             {
-                PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.TypeManagement);
+                PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.TypesAndTags);
                 return;
             }
         }
@@ -92,7 +92,7 @@ public partial class SetLinkTypeWidget : IDisposable
             }
             catch(ProUpgradeNoticeException)
             {
-                PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.TypeManagement);
+                PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.TypesAndTags);
                 return;
             }
         }

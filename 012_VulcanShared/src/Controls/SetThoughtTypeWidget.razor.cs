@@ -57,7 +57,7 @@ public class SetThoughtTypeWidget : VenusComponentBase, IDisposable
     /// is outside the content area.
     /// </summary>
     bool AlwaysShowEditControls => ClientInfo.UserSettings.AlwaysShowEditControls || VenusSession.IsPhoneUser || !IsInContentArea;
-    bool IsContentAreaFocused => FocusManager.FocusedArea is FocusedArea.ContentArea or FocusedArea.ContentAreaPlusNav;
+    bool IsContentAreaFocused => FocusManager.FocusedArea is FocusedArea.ContentAreaNotes or FocusedArea.ContentAreaProperties;
     string EditControlVisibilityClasses
     {
         get
@@ -256,7 +256,7 @@ public class SetThoughtTypeWidget : VenusComponentBase, IDisposable
         // message.
         if (!InteractionContext.AllowPro)
         {
-            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.Types);
+            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.TypesAndTags);
             return;
         }
 
@@ -278,7 +278,7 @@ public class SetThoughtTypeWidget : VenusComponentBase, IDisposable
         if (!InteractionContext.AllowPro)
         {
             _typesMenu.Close();
-            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.Types);
+            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.TypesAndTags);
             return;
         }
 
@@ -304,7 +304,7 @@ public class SetThoughtTypeWidget : VenusComponentBase, IDisposable
 
         // create any remaining visible types
         for (int i = 1; i < names.Length; i++)
-            await BrainContext.CreateThoughtAsync(Guid.Empty, LinkRelation.None, names[i], ThoughtKind.Type, null, InteractionContext.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation);
+            await BrainContext.CreateThoughtAsync(Guid.Empty, LinkRelation.NoValue, names[i], ThoughtKind.Type, null, InteractionContext.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation);
     }
 
     private async Task OnTypeActivated(Thought tag)

@@ -206,7 +206,7 @@ public class ThoughtIconSection : VenusComponentBase, IDisposable
         StateHasChanged();
     }
 
-    private bool IsContentAreaFocused => FocusManager.FocusedArea is Venus.Model.FocusedArea.Content or Venus.Model.FocusedArea.ContentEditor;
+    private bool IsContentAreaFocused => FocusManager.FocusedArea is Venus.Model.FocusedArea.ContentAreaNotes or Venus.Model.FocusedArea.ContentAreaProperties;
     /// <summary>
     /// Outside the content area this is always true, so fading only applies inside it.
     /// </summary>

@@ -843,7 +843,7 @@ public class ThoughtOrLinkCard : VenusComponentBase
                 // Read without a null check, unlike other uses of InteractionContext in this
                 // class.
                 builder.AddComponentParameter(8, "ContentAreaTheme", InteractionContext.ContentAreaTheme);
-                builder.AddComponentParameter(9, "AttachmentsViewModeOverride", (AttachmentsViewMode?)AttachmentsViewMode.Thumbnail);
+                builder.AddComponentParameter(9, "AttachmentsViewModeOverride", (AttachmentsViewMode?)AttachmentsViewMode.Grid);
                 builder.AddComponentParameter(10, "DisableContextMenu", DisableContextMenu);
                 builder.AddComponentParameter(11, "OnAttachmentClicked", new Func<Attachment, bool, bool, Task<bool>>(HandleAttachmentClickAsync));
                 builder.CloseComponent();

@@ -18,6 +18,6 @@ public sealed class ExportResult
     /// <summary>
     /// A success may have a null Message.
     /// </summary>
-    public static ExportResult CreateSuccess(string? message) => new ExportResult(true, message);
+    public static ExportResult CreateSuccess(string? message = null) => new ExportResult(true, message);
     public static ExportResult CreateError(string errorMessage) => new ExportResult(false, errorMessage);
 }

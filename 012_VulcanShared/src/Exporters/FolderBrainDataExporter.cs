@@ -9,6 +9,7 @@ using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Response;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
+using Localization = WelreLio.Core.Localization;
 
 namespace VulcanShared.Exporters
 {
@@ -140,7 +141,7 @@ namespace VulcanShared.Exporters
                 {
                     markdown = HtmlConverter.ConvertToMarkdown(notesResponse.Notes, notesResponse.NoteType == NoteType.RTF);
                 }
-                else if (notesResponse.NoteType == NoteType.Markdown)
+                else if (notesResponse.NoteType == NoteType.MarkdownText)
                 {
                     markdown = notesResponse.Notes;
                 }
@@ -160,7 +161,7 @@ namespace VulcanShared.Exporters
                 // links still resolve from the notes file's location.
                 markdown = markdown.Replace("](Notes/", "](" + notesAssetFolder + "/");
 
-                string destFileName = Path.Combine(notesParentPath, FileManager.GetNotesFileName(NoteType.Markdown));
+                string destFileName = Path.Combine(notesParentPath, FileManager.GetNotesFileName(NoteType.MarkdownText));
 
                 // Ensure the file is not readonly so that we can overwrite it
                 if (File.Exists(destFileName))

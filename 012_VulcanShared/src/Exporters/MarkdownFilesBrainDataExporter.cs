@@ -243,7 +243,7 @@ namespace VulcanShared.Exporters
                                 .Where(a => a.SourceId == thought.Id &&
                                            !a.IsNote &&
                                            a.Type != AttachmentType.MarkdownImage &&
-                                           (a.Type == AttachmentType.File || a.Type == AttachmentType.ExternalFile))
+                                           (a.Type == AttachmentType.InternalFile || a.Type == AttachmentType.ExternalFile))
                                 .ToList();
 
                             if (otherAttachmentsForThought.Any())
@@ -310,7 +310,7 @@ namespace VulcanShared.Exporters
                 // Export markdown images and file attachments
                 List<Attachment> allAttachments = bundle.Attachments
                     .Where(a => a.SourceId == thought.Id && !a.IsNote &&
-                               (a.Type == AttachmentType.MarkdownImage || IncludeAttachments && a.Type == AttachmentType.File))
+                               (a.Type == AttachmentType.MarkdownImage || IncludeAttachments && a.Type == AttachmentType.InternalFile))
                     .ToList();
 
                 foreach (Attachment attachment in allAttachments)
@@ -361,7 +361,7 @@ namespace VulcanShared.Exporters
                 if (IncludeAttachments)
                 {
                     List<Attachment> urlAttachments = bundle.Attachments
-                        .Where(a => a.SourceId == thought.Id && !a.IsNote && a.Type == AttachmentType.Url)
+                        .Where(a => a.SourceId == thought.Id && !a.IsNote && a.Type == AttachmentType.ExternalUrl)
                         .ToList();
 
                     foreach (Attachment attachment in urlAttachments)

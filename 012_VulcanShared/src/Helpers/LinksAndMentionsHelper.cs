@@ -167,7 +167,7 @@ public class LinksAndMentionsHelper
                 var thought = (await brainContext.GetThoughtAsync(result.SourceId)).Thought;
                 // Several hits can come from the same thought, so it is added once. Private
                 // thoughts are left out only when the hide flag is set.
-                if (!backlinkedThoughts.Contains(thought) && !(thought.ACType == ToplevelAC.Private && hidePrivateBacklinksAndUnlinkedMentions))
+                if (!backlinkedThoughts.Contains(thought) && !(thought.ACType == ACType.Private && hidePrivateBacklinksAndUnlinkedMentions))
                 {
                     backlinkedThoughts.Add(thought);
                 }
@@ -184,7 +184,7 @@ public class LinksAndMentionsHelper
                     var extraThought = (await brainContext.GetThoughtAsync(extraId)).Thought;
                     // Extra ids may not resolve to a thought, and those are skipped.
                     if (extraThought == null) continue;
-                    if (extraThought.ACType == ToplevelAC.Private && hidePrivateBacklinksAndUnlinkedMentions) continue;
+                    if (extraThought.ACType == ACType.Private && hidePrivateBacklinksAndUnlinkedMentions) continue;
 
                     backlinkedThoughts.Add(extraThought);
                 }
@@ -353,7 +353,7 @@ public class LinksAndMentionsHelper
                     if (result.Source.SearchableEntityType != EntityType.Thought) continue;
 
                     var thought = (await brainContext.GetThoughtAsync(result.SourceId)).Thought;
-                    if (!thoughtsWithUnlinkedMentions.Contains(thought) && !(thought.ACType == ToplevelAC.Private && hidePrivateBacklinksAndUnlinkedMentions))
+                    if (!thoughtsWithUnlinkedMentions.Contains(thought) && !(thought.ACType == ACType.Private && hidePrivateBacklinksAndUnlinkedMentions))
                     {
                         thoughtsWithUnlinkedMentions.Add(thought);
                     }

@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using WelreLio.Core.AI.ModelRegistry;
 
 namespace VulcanShared.Model;
 
@@ -26,6 +27,30 @@ public class AiScript
     public DateTime CreatedDateTime { get; set; }
 
     public DateTime ModifiedDateTime { get; set; }
+
+    /// <summary>Null: the chat's own setting is kept.</summary>
+    public bool? WebSearchEnabled { get; set; }
+
+    /// <summary>Null: the chat's own setting is kept.</summary>
+    public ReasoningEffortLevel? ReasoningEffort { get; set; }
+
+    /// <summary>The script's text as last written in the code editor, if it was edited there.</summary>
+    public string? CodeSource { get; set; }
+
+    [JsonIgnore]
+    public bool IsPrebuilt => PrebuiltId != null;
+
+    /// <summary>Command ids of scripts (for shortcuts and toolbars) are "AiScript." and the script's id.</summary>
+    public const string CommandIdPrefix = "AiScript.";
+
+    [JsonIgnore]
+    public string CommandId => CommandIdPrefix + Id;
+
+    public static bool IsScriptCommandId(string? commandId) => commandId?.StartsWith(CommandIdPrefix, StringComparison.Ordinal) == true;
+
+    /// <summary>The script id in a script command id; null for any other id.</summary>
+    public static Guid? ParseScriptId(string? commandId) =>
+        IsScriptCommandId(commandId) && Guid.TryParse(commandId![CommandIdPrefix.Length..], out var id) ? id : null;
 }
 
 /// <summary>A group of scripts in the script menus.</summary>
@@ -40,6 +65,9 @@ public class ScriptCategory
     public string? Icon { get; set; }
 
     public bool IsBuiltIn { get; set; }
+
+    [JsonIgnore]
+    public bool IsPrebuilt => PrebuiltId != null;
 }
 
 /// <summary>A value asked of the user when a script runs, named in conditions and {placeholders}.</summary>

@@ -12,6 +12,9 @@ public class AiScriptsConfig
 
     public List<ScriptCategory> Categories { get; set; } = [];
 
+    /// <summary>The <see cref="PrebuiltAiScripts.VERSION"/> whose scripts were last merged in.</summary>
+    public string? PrebuiltVersion { get; set; }
+
     public AiScript? GetScript(Guid id) => Scripts.FirstOrDefault(s => s.Id == id);
 
     /// <summary>Replaces the script with the same id, or adds it.</summary>

@@ -470,15 +470,15 @@ public abstract class BrainProvider
                 }
                 foreach (var conflict in pasteResponse.Item.ConflictingTypes)
                 {
-                    pasteConflictResponse.ThoughtConflictResolutions.Add(conflict.Key, PasteConflictResolution.Replace);
+                    pasteConflictResponse.ThoughtConflictResolutions.Add(conflict.Key, PasteConflictResolution.Overwrite);
                 }
                 foreach (var conflict in pasteResponse.Item.ConflictingTags)
                 {
-                    pasteConflictResponse.ThoughtConflictResolutions.Add(conflict.Key, PasteConflictResolution.Replace);
+                    pasteConflictResponse.ThoughtConflictResolutions.Add(conflict.Key, PasteConflictResolution.Overwrite);
                 }
                 foreach (var conflict in pasteResponse.Item.ConflictingLinkTypes)
                 {
-                    pasteConflictResponse.LinkConflictResolutions.Add(conflict.Key, PasteConflictResolution.Replace);
+                    pasteConflictResponse.LinkConflictResolutions.Add(conflict.Key, PasteConflictResolution.Overwrite);
                 }
                 // Conflicts are resolved against the same active thought and the bundle id
                 // returned by the paste. Errors at either step throw, so the caller sees one

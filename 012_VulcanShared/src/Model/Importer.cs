@@ -91,23 +91,23 @@ public class Importer
     {
         switch (settings.ImportType)
         {
-            case ImportType.BRZ:
+            case ImportType.BrainArchive:
                 await ImportBrainAsync(new BRZConverter(), settings);
                 break;
-            case ImportType.PlainText:
+            case ImportType.TextFile:
                 await ImportBrainAsync(new PlainTextConverter(settings.ExistingBrainContext, true), settings);
                 break;
-            case ImportType.Folder:
+            case ImportType.Folders:
                 var folderImportConverter = new FolderConverter(settings.ResolveSymbolicLink, settings.CreateThoughtsForFiles);
                 await ImportBrainAsync(folderImportConverter, settings);
                 break;
             case ImportType.MarkdownFiles:
                 await ImportBrainAsync(new MarkdownFilesConverter(), settings);
                 break;
-            case ImportType.Obsidian:
+            case ImportType.ObsidianVault:
                 await ImportBrainAsync(new ObsidianVaultConverter(), settings);
                 break;
-            case ImportType.Brain8x:
+            case ImportType.WelreLio8Brain:
                 await ImportBrainAsync(new BrainXMLConverter(), settings);
                 break;
             case ImportType.JavaThoughts:
@@ -199,7 +199,7 @@ public class Importer
         Guid jobId = Guid.NewGuid();
         Action<string> messageUpdateAction = message =>
         {
-            ShowProgressNotification(NotificationType.Progress, settings.Id,
+            ShowProgressNotification(NotificationType.Info, settings.Id,
                 "Importer.ImportProcessing", settings.ClientId, "...", null, message);
         };
 
@@ -210,7 +210,7 @@ public class Importer
             // a skipped update is simply dropped, not deferred.
             if (sw.ElapsedMilliseconds > 300)
             {
-                ShowProgressNotification(NotificationType.Progress, settings.Id,
+                ShowProgressNotification(NotificationType.Info, settings.Id,
                     "Importer.ImportProcessing",
                     settings.ClientId, $" ({number}%)", null, message);
 
@@ -236,7 +236,7 @@ public class Importer
 
                 if (sw.ElapsedMilliseconds > 300)
                 {
-                    ShowProgressNotification(NotificationType.Progress, settings.Id,
+                    ShowProgressNotification(NotificationType.Info, settings.Id,
                         titleId, settings.ClientId, titleExtra, null, message);
                     sw.Restart();
                 }
@@ -282,7 +282,7 @@ public class Importer
         var clientInfo = VulcanClientInfo.ForClientId(settings.ClientId);
         // Reuses settings.Id so the completion replaces the progress notification instead of
         // adding a second one.
-        var importCompleteNotification = new VenusNotification(NotificationType.Completed, settings.Id)
+        var importCompleteNotification = new VenusNotification(NotificationType.Success, settings.Id)
         {
             Title = title,
             Description = message,
@@ -301,7 +301,7 @@ public class Importer
         Guid jobId = Guid.NewGuid();
         Action<string> messageUpdateAction = message =>
         {
-            ShowProgressNotification(NotificationType.Progress, settings.Id,
+            ShowProgressNotification(NotificationType.Info, settings.Id,
                 "Importer.ImportProcessing", settings.ClientId, "...", null, message);
         };
 
@@ -310,7 +310,7 @@ public class Importer
         {
             if (sw.ElapsedMilliseconds > 300)
             {
-                ShowProgressNotification(NotificationType.Progress, settings.Id,
+                ShowProgressNotification(NotificationType.Info, settings.Id,
                     "Importer.ImportProcessing",
                     settings.ClientId, $" ({number}%)", null, message);
 
@@ -333,7 +333,7 @@ public class Importer
 
                 if (sw.ElapsedMilliseconds > 300)
                 {
-                    ShowProgressNotification(NotificationType.Progress, settings.Id,
+                    ShowProgressNotification(NotificationType.Info, settings.Id,
                         titleId, settings.ClientId, titleExtra, null, message);
                     sw.Restart();
                 }
@@ -381,7 +381,7 @@ public class Importer
         }
 
         var clientInfo = VulcanClientInfo.ForClientId(settings.ClientId);
-        var importCompleteNotification = new VenusNotification(NotificationType.Completed, settings.Id)
+        var importCompleteNotification = new VenusNotification(NotificationType.Success, settings.Id)
         {
             Title = title,
             Description = message,

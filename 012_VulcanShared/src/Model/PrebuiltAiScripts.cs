@@ -1,5 +1,6 @@
 using WelreLio.Core;
 using WelreLio.Core.AI;
+using ModelRegistry = WelreLio.Core.AI.ModelRegistry;
 
 namespace VulcanShared.Model;
 

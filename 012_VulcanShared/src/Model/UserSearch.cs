@@ -7,4 +7,7 @@ namespace VulcanShared.Model;
 public record UserSearch
 {
     public string QueryText { get; set; } = "";
+
+    [Newtonsoft.Json.JsonIgnore]
+    public bool IsEmpty => string.IsNullOrWhiteSpace(QueryText);
 }

@@ -19,6 +19,7 @@ using VulcanShared.Commands;
 using VulcanShared.Controls.Dialogs.Settings;
 using VulcanShared.Services;
 using Microsoft.AspNetCore.Http;
+using Endpoint = WelreLio.Client.Model.Endpoint;
 using System.Diagnostics;
 using WelreLio.Core.Data;
 using WelreLio.Client.Sync;
@@ -316,7 +317,7 @@ public class VulcanClientInfo : ClientInfo
         {
             // Same skip list as LoadUserSettingsAsync, so only settings mapping to one property
             // are copied.
-            if (settingType == UserSettingType.Undefined || UserSettings.DictionaryTypes.Contains(settingType))
+            if (settingType == UserSettingType.Unknown || UserSettings.DictionaryTypes.Contains(settingType))
                 continue;
 
             var prop = guestSnapshot.GetType().GetProperty(settingType.ToString());
@@ -964,7 +965,7 @@ public class VulcanClientInfo : ClientInfo
     /// </summary>
     void UpdateUserSettingBySettingType(UserSettingType settingType, object settingValue)
     {
-        if (settingType == UserSettingType.Undefined)
+        if (settingType == UserSettingType.Unknown)
             throw new ArgumentException("settingType cannot be Unknown.");
 
         var type = UserSettings.GetType();
@@ -988,7 +989,7 @@ public class VulcanClientInfo : ClientInfo
     {
         UpdateUserSettingBySettingType(userSettingType, value);
 
-        if (userSettingType == UserSettingType.Undefined)
+        if (userSettingType == UserSettingType.Unknown)
             return;
         var userId = UserId;
         if (userId == Guid.Empty)
@@ -1029,7 +1030,7 @@ public class VulcanClientInfo : ClientInfo
             foreach (UserSettingType settingType in Enum.GetValues(typeof(UserSettingType)))
             {
                 // Skip setting types that are not supposed to be loaded directly into UserSettings.
-                if (settingType == UserSettingType.Undefined || UserSettings.DictionaryTypes.Contains(settingType))
+                if (settingType == UserSettingType.Unknown || UserSettings.DictionaryTypes.Contains(settingType))
                     continue;
 
                 var settingValue = await _userMetaDataManager.GetUserSettingAsync(UserId, settingType);
@@ -1124,7 +1125,7 @@ public class VulcanClientInfo : ClientInfo
     {
         // These dictionary methods check Account, not UserId, so they do nothing for the offline
         // local user.
-        if (Account == null || userSettingType == UserSettingType.Undefined)
+        if (Account == null || userSettingType == UserSettingType.Unknown)
             return;
 
         await _userMetaDataManager.SaveSettingDictionaryValueAsync(UserId, userSettingType, entityId, value);
@@ -1136,7 +1137,7 @@ public class VulcanClientInfo : ClientInfo
     /// </summary>
     public async Task<string> GetSettingDictionaryValueAsync(UserSettingType userSettingType, Guid entityId)
     {
-        if (Account == null || userSettingType == UserSettingType.Undefined) 
+        if (Account == null || userSettingType == UserSettingType.Unknown) 
             return null;
 
         return await _userMetaDataManager.GetSettingDictionaryValueAsync(UserId, userSettingType, entityId);
@@ -1147,7 +1148,7 @@ public class VulcanClientInfo : ClientInfo
     /// </summary>
     public async Task<List<string>> GetAllSettingDictionaryValuesAsync(UserSettingType userSettingType)
     {
-        if (Account == null || userSettingType == UserSettingType.Undefined) 
+        if (Account == null || userSettingType == UserSettingType.Unknown) 
             return new List<string>();
 
         return await _userMetaDataManager.GetAllSettingDictionaryValuesAsync(UserId, userSettingType);
@@ -1158,7 +1159,7 @@ public class VulcanClientInfo : ClientInfo
     /// </summary>
     public async Task<Dictionary<Guid, string>> GetAllSettingDictionaryEntriesAsync(UserSettingType userSettingType)
     {
-        if (Account == null || userSettingType == UserSettingType.Undefined)
+        if (Account == null || userSettingType == UserSettingType.Unknown)
             return new Dictionary<Guid, string>();
 
         return await _userMetaDataManager.GetAllSettingDictionaryEntriesAsync(UserId, userSettingType);
@@ -1169,7 +1170,7 @@ public class VulcanClientInfo : ClientInfo
     /// </summary>
     public async Task DeleteSettingDictionaryValueAsync(UserSettingType userSettingType, Guid entityId)
     {
-        if (Account == null || userSettingType == UserSettingType.Undefined) 
+        if (Account == null || userSettingType == UserSettingType.Unknown) 
             return;
 
         await _userMetaDataManager.DeleteSettingDictionaryValueAsync(UserId, userSettingType, entityId);
@@ -1181,7 +1182,7 @@ public class VulcanClientInfo : ClientInfo
     /// </summary>
     public async Task MigrateLegacyNoteThemeAsync(UserSettingType userSettingType, Guid oldEntityId, Guid newEntityId, string newValue)
     {
-        if (Account == null || userSettingType == UserSettingType.Undefined)
+        if (Account == null || userSettingType == UserSettingType.Unknown)
             return;
 
         await _userMetaDataManager.MigrateLegacyNoteThemeAsync(UserId, userSettingType, oldEntityId, newEntityId, newValue);

@@ -111,12 +111,12 @@ public class VulcanSearchResultAccessControlFilter : BaseSearchResultAccessContr
                 // Caller must decide whether they want ReadWrite or at least Browse access to the brains listed above.
                 AccessType accessType = ServerBrainAccessEntry.GetBest(
                     accessEntriesByBrain.GetValueOrDefault(brainId) ?? new List<ServerBrainAccessEntry>(), user,
-                    groupIds)?.AccessType ?? AccessType.None;
+                    groupIds)?.AccessType ?? AccessType.NoValue;
 
                 // With Read or better, welrelio's own name is used. Otherwise welrelio is
                 // treated as Read only if it is public and its SearchEngines setting is not
                 // "false". A missing SearchEngines setting therefore allows it.
-                if (accessType.IsAccessTypeAtLeast(AccessType.Read))
+                if (accessType.IsAccessTypeAtLeast(AccessType.Reader))
                 {
                     accessTypeCache[brainId] = accessType;
                     allSettingsById.TryGetValue(
@@ -136,7 +136,7 @@ public class VulcanSearchResultAccessControlFilter : BaseSearchResultAccessContr
                     if (visibilitySetting?.Value == BrainVisibility.Public.ToString("G")
                         && searchEnginesSetting?.Value != "false")
                     {
-                        accessTypeCache[brainId] = AccessType.Read;
+                        accessTypeCache[brainId] = AccessType.Reader;
                         allSettingsById.TryGetValue(
                             GuidUtility.Create(brainId, BrainSettingKey.BrainName.AsInt().ToString()),
                             out BrainSetting brainNameSetting);
@@ -146,7 +146,7 @@ public class VulcanSearchResultAccessControlFilter : BaseSearchResultAccessContr
 
                     // Caching None records that welrelio was checked. The results loop then drops
                     // its hits through the brainName check below.
-                    accessTypeCache[brainId] = AccessType.None;
+                    accessTypeCache[brainId] = AccessType.NoValue;
                     brainNameCache[brainId] = "";
                 }
             }
@@ -182,7 +182,7 @@ public class VulcanSearchResultAccessControlFilter : BaseSearchResultAccessContr
                     // Direct grants up to Browse go through the full brain-context check.
                     // Read-level access, whether granted or inferred from a public brain, reaches
                     // the else branch.
-                    if (accessType is > AccessType.None and <= AccessType.Browse
+                    if (accessType is > AccessType.NoValue and <= AccessType.Browse
                         && !string.IsNullOrEmpty(brainName))
                     {
                         (ExternalSearchResult, bool accessible) info = await GetExternalSearchResultInfoAsync(
@@ -203,7 +203,7 @@ public class VulcanSearchResultAccessControlFilter : BaseSearchResultAccessContr
                     {
                         // Only Read with a known name continues. Higher access types and unnamed
                         // brains are skipped here.
-                        if (accessType != AccessType.Read || string.IsNullOrEmpty(brainName))
+                        if (accessType != AccessType.Reader || string.IsNullOrEmpty(brainName))
                         {
                             continue;
                         }

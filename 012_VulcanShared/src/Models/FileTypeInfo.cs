@@ -9,7 +9,7 @@ public class FileTypeInfo
     public string Description { get; set; }
     public string TemplatePath { get; set; }
         
-    public FileTypeInfo(string extension, string description, string templatePath)
+    public FileTypeInfo(string extension, string description, string templatePath = null)
     {
         Extension = extension;
         Description = description;

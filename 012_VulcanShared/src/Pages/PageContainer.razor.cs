@@ -2155,8 +2155,8 @@ public class PageContainer : VenusComponentBase, IDisposable
 
         var settings = new Dictionary<BrainSettingKey, string>
         {
-            { BrainSettingKey.PlexFontScalePercent, scalePercent.ToString(CultureInfo.InvariantCulture) },
-            { BrainSettingKey.PlexFontSize, preset.ToString() },
+            { BrainSettingKey.Plex_Font_Scale, scalePercent.ToString(CultureInfo.InvariantCulture) },
+            { BrainSettingKey.Plex_Font_Size, preset.ToString() },
         };
 
         await InteractionManager.SetBrainSettingsAsync(settings, false);

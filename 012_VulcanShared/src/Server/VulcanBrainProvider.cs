@@ -135,7 +135,7 @@ public class VulcanBrainProvider : BrainProvider
         }
 
         // Maybe this brain was already deleted but it had contributed to this user's knowledge base?
-        return await _serverLogicHelper.DoesUserHaveBrainAccessAsync(serverDataConnection, userId, AccessType.Owner, brainId);
+        return await _serverLogicHelper.DoesUserHaveBrainAccessAsync(serverDataConnection, userId, AccessType.Admin, brainId);
     }
 
     public async Task<BrainState> GetBrainStateAsync(Guid id)
@@ -407,7 +407,7 @@ public class VulcanBrainProvider : BrainProvider
         await using var serverDataConnection = _serverDataConnectionManager.GetConnection();
         var accessEntries = await serverDataConnection.GetBrainAccessEntriesForAccessorAsync(userId);
         // The meta-brain id is derived from the user id, so no lookup is needed to exclude it.
-        return accessEntries.Any(a => a.AccessType is AccessType.Owner or AccessType.Editor
+        return accessEntries.Any(a => a.AccessType is AccessType.Admin or AccessType.Writer
                                       && a.BrainId != metaBrainId);
     }
 
@@ -447,7 +447,7 @@ public class VulcanBrainProvider : BrainProvider
         // before the map store is initialized.
         await using (var conn = _serverDataConnectionManager.GetConnection())
         {
-            var brainAccessEntry = new ServerBrainAccessEntry(newBrain.Id, userId, AccessType.Owner);
+            var brainAccessEntry = new ServerBrainAccessEntry(newBrain.Id, userId, AccessType.Admin);
             await conn.InsertAsync(newBrain);
             await conn.InsertAsync(brainAccessEntry);
             await conn.SaveChangesAsync();
@@ -473,7 +473,7 @@ public class VulcanBrainProvider : BrainProvider
                 return Response<BasicResponse>.CreateError("Brain not found");
             }
 
-            if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Owner, brainId))
+            if (!await _serverLogicHelper.DoesUserHaveBrainAccessAsync(conn, userId, AccessType.Admin, brainId))
             {
                 return Response<BasicResponse>.CreateUnauthorizedError();
             }

@@ -92,11 +92,11 @@ namespace VulcanShared.Services
             bool isLocal;
             switch (attachment.Type)
             {
-                case AttachmentType.File:
+                case AttachmentType.InternalFile:
                 case AttachmentType.FileThatOpensInline:
                     isLocal = attachment.DoesLocalFileExist(localResolver, out _, out _);
                     break;
-                case AttachmentType.Folder:
+                case AttachmentType.InternalDirectory:
                 case AttachmentType.FolderThatOpensInline:
                     isLocal = attachment.DoesLocalFolderExist(localResolver, out _, out _);
                     break;
@@ -242,8 +242,8 @@ namespace VulcanShared.Services
 
             // Get non-text attachments only - text attachments are embedded in JSON
             var nonTextAttachments = bundle.Attachments
-                .Where(a => a.Type == AttachmentType.File
-                    || a.Type == AttachmentType.Folder
+                .Where(a => a.Type == AttachmentType.InternalFile
+                    || a.Type == AttachmentType.InternalDirectory
                     || a.Type == AttachmentType.FileThatOpensInline
                     || a.Type == AttachmentType.FolderThatOpensInline)
                 .ToList();
@@ -292,13 +292,13 @@ namespace VulcanShared.Services
                 bool isLocal = true;
                 switch (attachment.Type)
                 {
-                    case AttachmentType.File:
+                    case AttachmentType.InternalFile:
                     case AttachmentType.FileThatOpensInline:
                     {
                         isLocal = attachment.DoesLocalFileExist(resolver, out _, out _);
                         break;
                     }
-                    case AttachmentType.Folder:
+                    case AttachmentType.InternalDirectory:
                     case AttachmentType.FolderThatOpensInline:
                     {
                         isLocal = attachment.DoesLocalFolderExist(resolver, out _, out _);

@@ -134,7 +134,7 @@ namespace VulcanShared.Services
             var activate = !suppressPivot && (linkRelation == LinkRelation.NoValue || _clientInfo.UserSettings.ActivateLastCreatedThought);
             var autoCapitalize = _clientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation;
             var response = await brainContext.CreateThoughtAsync(
-                linkRelation != LinkRelation.NoValue ? sourceThoughtId : Guid.Empty, linkRelation, thoughtName, ThoughtKind.Self, typeId, autoCapitalize, true, activate);
+                linkRelation != LinkRelation.NoValue ? sourceThoughtId : Guid.Empty, linkRelation, thoughtName, ThoughtKind.Normal, typeId, autoCapitalize, true, activate);
 
             // Failure yields an empty list rather than null; callers test Count.
             if (!response.IsSuccess() || response.Thoughts == null)
@@ -197,12 +197,12 @@ namespace VulcanShared.Services
             var target = CoreUtilities.ClassifyBrainThoughtLink(url, currentBrainId, out var linkedBrainId, out var linkedThoughtId);
             switch (target)
             {
-                case BrainLinkTarget.None:
+                case BrainLinkTarget.NotABrainLink:
                     return false;
                 case BrainLinkTarget.DifferentBrain:
                     await (OnOpenBrainLink ?? throw new InvalidOperationException("OpenBrainLink not set by platform")).Invoke(url);
                     break;
-                case BrainLinkTarget.CurrentBrain:
+                case BrainLinkTarget.SameBrain:
                 // Any unrecognised classification is treated as a link inside the current brain.
                 default:
                     await ActivateThoughtAsync(linkedBrainId, linkedThoughtId);

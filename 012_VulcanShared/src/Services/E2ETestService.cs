@@ -4,7 +4,6 @@ using WelreLio.Core.Model;
 using WelreLio.Search;
 using VulcanShared.Model;
 using VulcanShared.Services;
-using static WelreLio.Core.Model.Attachment;
 
 namespace VulcanShared.Services;
 
@@ -139,7 +138,7 @@ public class E2ETestService : IE2ETestService
         var newMarkdown = string.IsNullOrEmpty(currentMarkdown)
             ? markdownToAppend
             : currentMarkdown + "\n" + markdownToAppend;
-        await brainContext.SaveNotesAsync(thoughtId, WelreLio.Core.Model.Attachment.EntityType.Thought, newMarkdown, false, NoteType.MarkdownPlus, saveAsPlainText: false);
+        await brainContext.SaveNotesAsync(thoughtId, WelreLio.Core.Model.Attachment.EntityType.Thought, newMarkdown, false, NoteType.MarkdownText, saveAsPlainText: false);
     }
 
     public async Task<string> GetNoteMarkdownAsync(Guid brainId, Guid thoughtId)

@@ -15,5 +15,5 @@ public interface ICircuitMessageBus
     /// Shorter overload; the payload may be left null.
     /// </summary>
     void Publish(string messageType, string payload = null);
-    void Publish(string messageType, string payload, int windowId, CircuitMessageSource source);
+    void Publish(string messageType, string payload, int windowId = 0, CircuitMessageSource source = CircuitMessageSource.Unknown);
 }

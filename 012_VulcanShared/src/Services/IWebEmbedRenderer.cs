@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
-using Microsoft.Maui.Controls;
 
 namespace VulcanShared.Services;
 
@@ -42,4 +41,35 @@ public enum WebNavigationResult
     Failure,
     Timeout,
     Cancel
+}
+
+/// <summary>A page of an embedded web view finished loading (or failed to).</summary>
+public class WebNavigatedEventArgs : EventArgs
+{
+    public WebNavigatedEventArgs(WebNavigationEvent navigationEvent, string url, WebNavigationResult result)
+    {
+        NavigationEvent = navigationEvent;
+        Url = url;
+        Result = result;
+    }
+
+    public WebNavigationEvent NavigationEvent { get; }
+
+    public string Url { get; }
+
+    public WebNavigationResult Result { get; }
+}
+
+/// <summary>An embedded web view is about to load a page.</summary>
+public class WebNavigatingEventArgs : EventArgs
+{
+    public WebNavigatingEventArgs(WebNavigationEvent navigationEvent, string url)
+    {
+        NavigationEvent = navigationEvent;
+        Url = url;
+    }
+
+    public WebNavigationEvent NavigationEvent { get; }
+
+    public string Url { get; }
 }

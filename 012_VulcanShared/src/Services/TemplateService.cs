@@ -191,7 +191,7 @@ public class TemplateService
             {
                 Name = Path.GetFileName(template.TemplatePath),
                 Location = template.TemplatePath,
-                Type = AttachmentType.File
+                Type = AttachmentType.InternalFile
             }, _imageRequestManager);
         }
 
@@ -202,7 +202,7 @@ public class TemplateService
             {
                 Name = $"template{template.Extension}",
                 Location = $"template{template.Extension}",
-                Type = AttachmentType.File
+                Type = AttachmentType.InternalFile
             }, _imageRequestManager);
         }
 

@@ -7,14 +7,14 @@ namespace Deku.Tests.Core;
 
 public class LocalizationTests
 {
-    private static readonly Lazy<Task> Initialized = new(() => Localization.InitializeAsync(
+    internal static readonly Task Initialized = Localization.InitializeAsync(
         BackendPlatformInfo.Create("test-machine", new Version(1, 0), EnvironmentType.DekuClient, OsType.Unknown, new Version(1, 0), "test", "test"),
-        LanguageSelection.English));
+        LanguageSelection.English);
 
     [Fact]
     public async Task InitializeAsync_LoadsEnglishWithSectionsAndVariants()
     {
-        await Initialized.Value;
+        await Initialized;
 
         Assert.Contains("en-US", Localization.SupportedInterfaceLanguages);
         Assert.Equal("Beta", Localization.GetText("AboutPage.BetaLabel"));
@@ -25,7 +25,7 @@ public class LocalizationTests
     [Fact]
     public async Task EveryLiteralKeyTheCodeNames_IsInTheFile()
     {
-        await Initialized.Value;
+        await Initialized;
         var call = new Regex(@"(?:Localizer\s*\??\s*\[|\bGetText\s*\()\s*""([A-Za-z0-9_]+(?:\.[A-Za-z0-9_]+)+)""(?:\s*,\s*(\d+)(?=\s*[,)\]]))?\s*[,)\]]");
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "Deku.sln")))

@@ -93,7 +93,7 @@ public sealed class EmptyAttachmentIdDataIntegrityTask : EmptyIdDataIntegrityTas
 		// removed through welrelio logic, and a failure is only logged.
 		if (entity.SourceId == Guid.Empty)
 		{
-			var removalResponse = await brainLogic.RemoveAttachmentAsync(runContext.BrainTransaction, entity.Id, silent: true);
+			var removalResponse = await brainLogic.RemoveAttachmentAsync(runContext.BrainTransaction, entity.Id, moveFileToTrash: true);
 
 			if (!removalResponse.IsSuccess())
 				logger.Error(LogMessage.Create($"Failed to remove attachment {entity.Id}. Error: {string.Join(" | ", removalResponse.Errors)}"));

@@ -164,7 +164,7 @@ namespace WelreLio.Search
 					null,
 					null,
 					null,
-					SearchMode.ProcessedKeyword,
+					SearchMode.Default,
 					null,
 					null)
 					.EnableExceptionLogging($"{nameof(SearchStatusTracker)}.{nameof(LogSearchFailed)}");

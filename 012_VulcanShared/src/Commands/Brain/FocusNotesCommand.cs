@@ -29,6 +29,6 @@ public class FocusNotesCommand : VulcanCommandBase
 	protected override void Execute()
 	{
 		// Fire-and-forget: the focus task is discarded, so its exceptions are not observed here.
-		_ = InteractionManager.InteractionContext?.ChangeFocusAreaAndAdjustViewModeAsync(FocusedArea.Notes);
+		_ = InteractionManager.InteractionContext?.ChangeFocusAreaAndAdjustViewModeAsync(FocusedArea.ContentAreaNotes);
 	}
 }

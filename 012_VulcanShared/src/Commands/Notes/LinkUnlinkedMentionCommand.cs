@@ -3,7 +3,6 @@ using Venus;
 using WelreLio.Client;
 using WelreLio.Sys.Logging;
 using VulcanShared.Pages;
-using static WelreLio.Core.Model.Attachment;
 
 namespace VulcanShared.Commands.Notes
 {
@@ -125,7 +124,7 @@ namespace VulcanShared.Commands.Notes
 				// match at index 4, length 3, the result is "see [Foo](url)".
 				var updatedNotes = notes.Substring(0, absIndex) + insert + notes.Substring(absIndex + matchLength);
 
-				await bc.SaveNotesAsync(src.Id, EntityType.MD_Notebook, updatedNotes, false, WelreLio.Core.Model.NoteType.Markdown, true);
+				await bc.SaveNotesAsync(src.Id, EntityType.MD_Notebook, updatedNotes, false, WelreLio.Core.Model.NoteType.MarkdownText, true);
 				// Both caches are refreshed from the text just saved, so backlink and mention
 				// lists reflect the new link without reloading.
 				bc.InvalidateBacklinksOnNoteSaved(src.Id, updatedNotes);

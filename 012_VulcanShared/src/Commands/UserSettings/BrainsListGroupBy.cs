@@ -48,9 +48,9 @@ public class BrainsListGroupByAccessCommand : UserSettingsCommandBase
     public BrainsListGroupByAccessCommand(VulcanInteractionManager interactionManager) : base(interactionManager) { }
 
     protected override UserSettingType UserSettingType => UserSettingType.BrainsListGroupOption;
-    protected override object          UserSettingValue => BrainsListGroupOptions.Access;
+    protected override object          UserSettingValue => BrainsListGroupOptions.AccessType;
     protected override bool            ShouldUpdateBrainsListPage => true;
-    protected override bool            IsChecked(WelreLio.Core.Model.UserSettings userSettings) => userSettings.BrainsListGroupOption == BrainsListGroupOptions.Access;
+    protected override bool            IsChecked(WelreLio.Core.Model.UserSettings userSettings) => userSettings.BrainsListGroupOption == BrainsListGroupOptions.AccessType;
 }
 
 public class BrainsListGroupByStatusCommand : UserSettingsCommandBase
@@ -63,12 +63,12 @@ public class BrainsListGroupByStatusCommand : UserSettingsCommandBase
     public BrainsListGroupByStatusCommand(VulcanInteractionManager interactionManager) : base(interactionManager) { }
 
     protected override UserSettingType UserSettingType => UserSettingType.BrainsListGroupOption;
-    protected override object          UserSettingValue => BrainsListGroupOptions.Status;
+    protected override object          UserSettingValue => BrainsListGroupOptions.BrainStatus;
     protected override bool            ShouldUpdateBrainsListPage => true;
     /// <summary>
     /// Grouping by status is offered only when the backend platform reports IsDeku; elsewhere the
     /// option is hidden, though a stored Status value would still appear checked.
     /// </summary>
     public override    bool            IsVisible()       => InteractionManager.BackendPlatformInfo.IsDeku;
-    protected override bool            IsChecked(WelreLio.Core.Model.UserSettings userSettings) => userSettings.BrainsListGroupOption == BrainsListGroupOptions.Status;
+    protected override bool            IsChecked(WelreLio.Core.Model.UserSettings userSettings) => userSettings.BrainsListGroupOption == BrainsListGroupOptions.BrainStatus;
 }

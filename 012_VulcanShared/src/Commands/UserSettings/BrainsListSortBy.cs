@@ -49,11 +49,11 @@ public class BrainsListSortByRecentCommand : UserSettingsCommandBase
     public BrainsListSortByRecentCommand(VulcanInteractionManager interactionManager) : base(interactionManager) { }
 
     protected override UserSettingType UserSettingType => UserSettingType.BrainsListSortOption;
-    protected override object          UserSettingValue => BrainsListSortOptions.Recent;
+    protected override object          UserSettingValue => BrainsListSortOptions.LastAccessed;
     /// <summary>
     /// The brains list page is refreshed after the setting changes so the new sort order shows
     /// immediately.
     /// </summary>
     protected override bool            ShouldUpdateBrainsListPage => true;
-    protected override bool            IsChecked(WelreLio.Core.Model.UserSettings userSettings) => userSettings.BrainsListSortOption == BrainsListSortOptions.Recent;
+    protected override bool            IsChecked(WelreLio.Core.Model.UserSettings userSettings) => userSettings.BrainsListSortOption == BrainsListSortOptions.LastAccessed;
 }

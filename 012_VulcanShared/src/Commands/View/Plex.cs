@@ -29,7 +29,7 @@ public class PlexCollapseAllCommand : VulcanCommandBaseAsync
         if (InteractionManager.InteractionContext == null) return false;
         if (!settings.ShowNav) return false;
         if (CurrentNavigationType.GetValueOrDefault() != NavigationType.Plex) return false;
-        return settings.PlexLayout is PlexLayout.Outline or PlexLayout.MindMap or PlexLayout.Normal or PlexLayout.NormalPlusOne;
+        return settings.PlexLayout is PlexLayout.Outline or PlexLayout.Mindmap or PlexLayout.Normal or PlexLayout.NormalPlusOne;
     }
 
     public override bool CanExecute()
@@ -47,7 +47,7 @@ public class PlexCollapseAllCommand : VulcanCommandBaseAsync
         // nodes.
         if (BrainSettings.PlexLayout == PlexLayout.NormalPlusOne)
         {
-            await InteractionManager.SetBrainSettingAsync(BrainSettingKey.PlexLayout, PlexLayout.Normal.ToString());
+            await InteractionManager.SetBrainSettingAsync(BrainSettingKey.Plex_Layout, PlexLayout.Normal.ToString());
             // Both this command and the expand command change enabled state when the layout
             // switches, so both ids are notified.
             CommandStatusHub.NotifyStatusChanged(Id);
@@ -81,7 +81,7 @@ public class PlexExpandAllCommand : VulcanCommandBaseAsync
         if (InteractionManager.InteractionContext == null) return false;
         if (!settings.ShowNav) return false;
         if (CurrentNavigationType.GetValueOrDefault() != NavigationType.Plex) return false;
-        return settings.PlexLayout is PlexLayout.Outline or PlexLayout.MindMap or PlexLayout.Normal or PlexLayout.NormalPlusOne;
+        return settings.PlexLayout is PlexLayout.Outline or PlexLayout.Mindmap or PlexLayout.Normal or PlexLayout.NormalPlusOne;
     }
 
     public override bool CanExecute()
@@ -99,7 +99,7 @@ public class PlexExpandAllCommand : VulcanCommandBaseAsync
         // and then re-activates the current thought so the extra level is loaded.
         if (BrainSettings.PlexLayout == PlexLayout.Normal)
         {
-            await InteractionManager.SetBrainSettingAsync(BrainSettingKey.PlexLayout, PlexLayout.NormalPlusOne.ToString());
+            await InteractionManager.SetBrainSettingAsync(BrainSettingKey.Plex_Layout, PlexLayout.NormalPlusOne.ToString());
             CommandStatusHub.NotifyStatusChanged(Id);
             CommandStatusHub.NotifyStatusChanged("View.PlexCollapseAll");
             await InteractionManager.InteractionContext!.NavState.ForceActivateThoughtAsync(
@@ -138,12 +138,12 @@ public class PlexLayoutForceCommand : VulcanCommandBaseAsync
     public override bool IsChecked()
     {
         if (!IsBrainContextAvailable) return false;
-        return BrainSettings.PlexLayout == PlexLayout.ForceField;
+        return BrainSettings.PlexLayout == PlexLayout.Force;
     }
 
     protected override async Task ExecuteAsync()
     {
-        await InteractionManager.SetBrainSettingAsync(BrainSettingKey.PlexLayout, PlexLayout.ForceField.ToString());
+        await InteractionManager.SetBrainSettingAsync(BrainSettingKey.Plex_Layout, PlexLayout.Force.ToString());
         CommandStatusHub.NotifyStatusChanged(Id);
     }
 }
@@ -170,12 +170,12 @@ public class PlexLayoutMindMapCommand : VulcanCommandBaseAsync
     public override bool IsChecked()
     {
         if (!IsBrainContextAvailable) return false;
-        return BrainSettings.PlexLayout == PlexLayout.MindMap;
+        return BrainSettings.PlexLayout == PlexLayout.Mindmap;
     }
 
     protected override async Task ExecuteAsync()
     {
-        await InteractionManager.SetBrainSettingAsync(BrainSettingKey.PlexLayout, PlexLayout.MindMap.ToString());
+        await InteractionManager.SetBrainSettingAsync(BrainSettingKey.Plex_Layout, PlexLayout.Mindmap.ToString());
         CommandStatusHub.NotifyStatusChanged(Id);
     }
 }
@@ -211,7 +211,7 @@ public class PlexLayoutNormalCommand : VulcanCommandBaseAsync
     protected override async Task ExecuteAsync()
     {
         // Picking Normal always resets NormalPlusOne back to plain Normal.
-        await InteractionManager.SetBrainSettingAsync(BrainSettingKey.PlexLayout, PlexLayout.Normal.ToString());
+        await InteractionManager.SetBrainSettingAsync(BrainSettingKey.Plex_Layout, PlexLayout.Normal.ToString());
         CommandStatusHub.NotifyStatusChanged(Id);
     }
 }
@@ -243,7 +243,7 @@ public class PlexLayoutOutlineCommand : VulcanCommandBaseAsync
 
     protected override async Task ExecuteAsync()
     {
-        await InteractionManager.SetBrainSettingAsync(BrainSettingKey.PlexLayout, PlexLayout.Outline.ToString());
+        await InteractionManager.SetBrainSettingAsync(BrainSettingKey.Plex_Layout, PlexLayout.Outline.ToString());
         CommandStatusHub.NotifyStatusChanged(Id);
     }
 }
@@ -310,7 +310,7 @@ public class PlexToggleNormalPlusOneCommand : VulcanCommandBaseAsync
     {
         if (BrainSettings.PlexLayout == PlexLayout.Normal)
         {
-            await InteractionManager.SetBrainSettingAsync(BrainSettingKey.PlexLayout, PlexLayout.NormalPlusOne.ToString());
+            await InteractionManager.SetBrainSettingAsync(BrainSettingKey.Plex_Layout, PlexLayout.NormalPlusOne.ToString());
             // Turning NormalPlusOne on force-activates the current thought so the additional level
             // is built before the rerender.
             await InteractionManager.InteractionContext!.NavState.ForceActivateThoughtAsync(
@@ -318,7 +318,7 @@ public class PlexToggleNormalPlusOneCommand : VulcanCommandBaseAsync
         }
         else
         {
-            await InteractionManager.SetBrainSettingAsync(BrainSettingKey.PlexLayout, PlexLayout.Normal.ToString());
+            await InteractionManager.SetBrainSettingAsync(BrainSettingKey.Plex_Layout, PlexLayout.Normal.ToString());
         }
         await InteractionManager.InteractionContext!.RerenderAsync(forceBuildViewModel: true);
     }

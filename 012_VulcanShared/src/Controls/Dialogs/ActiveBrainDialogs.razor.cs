@@ -634,7 +634,7 @@ namespace VulcanShared.Controls.Dialogs
         {
             // Without pro, file uploads are refused before any dialog opens.
             if(!InteractionContext.AllowPro) {
-                PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.MaxFileBrainAttachmentsReached);
+                PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.ResourceLimitExceeded);
                 return;
             }
 
@@ -657,7 +657,7 @@ namespace VulcanShared.Controls.Dialogs
             // already holds at least one attachment. With zero attachments, the first URL can be
             // added.
             if(!InteractionContext.AllowPro && InteractionContext.Attachments.Count > 0) {
-                PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.MaxWebLinkBrainAttachmentsReached);
+                PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.ResourceLimitExceeded);
                 return;
             }
 
@@ -839,7 +839,7 @@ namespace VulcanShared.Controls.Dialogs
             // dialog is not rendered.
             if (!InteractionContext.AllowPro)
             {
-                PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.MaxFileBrainAttachmentsReached);
+                PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.ResourceLimitExceeded);
                 return;
             }
 

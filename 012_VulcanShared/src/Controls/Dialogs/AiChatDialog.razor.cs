@@ -86,6 +86,6 @@ public class AiChatDialog : ComponentBase
 
 		// State is keyed by brain id and instance id, so each view of the same brain has its own
 		// chat state.
-		return AiChatStateService.GetOrCreateState(InteractionContext.BrainContext.Brain.Id, InteractionContext.InstanceId.Value);
+		return AiChatStateService.GetOrCreateState(InteractionContext.BrainContext.Brain.Id, InteractionContext.InstanceId);
 	}
 }

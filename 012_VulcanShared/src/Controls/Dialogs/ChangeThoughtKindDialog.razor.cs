@@ -52,7 +52,7 @@ public class ChangeThoughtKindDialog : ComponentBase
 	private static readonly ThoughtKind[] _allKinds = new ThoughtKind[]
 	{
 		ThoughtKind.Normal,
-		ThoughtKind.TypeDefinition,
+		ThoughtKind.Type,
 		ThoughtKind.Tag,
 	};
 
@@ -220,7 +220,7 @@ public class ChangeThoughtKindDialog : ComponentBase
 	{
 		// The highlight outline color applies only when brain settings are present; without them
 		// these kinds fall back to the default border color.
-		if ((kind == ThoughtKind.TypeDefinition || kind == ThoughtKind.Tag)
+		if ((kind == ThoughtKind.Type || kind == ThoughtKind.Tag)
 			&& InteractionContext?.BrainSettings != null)
 		{
 			return "border-color: " + InteractionContext.BrainSettings.Colors
@@ -234,7 +234,7 @@ public class ChangeThoughtKindDialog : ComponentBase
 	{
 		switch (kind)
 		{
-			case ThoughtKind.TypeDefinition:
+			case ThoughtKind.Type:
 				return Localizer["ChangeThoughtKindDialog.TypeName"];
 			case ThoughtKind.Tag:
 				return Localizer["ChangeThoughtKindDialog.TagName"];
@@ -250,7 +250,7 @@ public class ChangeThoughtKindDialog : ComponentBase
 	{
 		switch (kind)
 		{
-			case ThoughtKind.TypeDefinition:
+			case ThoughtKind.Type:
 				return Localizer["ChangeThoughtKindDialog.TypeDescription"];
 			case ThoughtKind.Tag:
 				return Localizer["ChangeThoughtKindDialog.TagDescription"];

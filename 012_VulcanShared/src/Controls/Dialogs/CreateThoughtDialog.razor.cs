@@ -255,7 +255,7 @@ public class CreateThoughtDialog : VenusComponentBase
         // The event id is the first selected thought, or null when nothing was selected.
         GuidedModuleRunner?.NotifyEvent("plex-thought-created", result.Thoughts.Count > 0 ? result.Thoughts[0].Id : null);
 
-        await FocusManager.ChangeFocusAsync(FocusedArea.Brain);
+        await FocusManager.ChangeFocusAsync(FocusedArea.Plex);
         FocusManager.SetSearchUIShowing(false);
     }
 
@@ -264,7 +264,7 @@ public class CreateThoughtDialog : VenusComponentBase
         _popover?.Hide();
 
         // Dismiss is a synchronous callback, so the focus change is started without being awaited.
-        _ = FocusManager.ChangeFocusAsync(FocusedArea.Brain);
+        _ = FocusManager.ChangeFocusAsync(FocusedArea.Plex);
         FocusManager.SetSearchUIShowing(false);
     }
 

@@ -29,8 +29,8 @@ public class EditUserDialog : ComponentBase
     private readonly Dictionary<string, UserType> _userTypeMappings = new()
     {
         { "UsersListPage.Admin", UserType.Admin },
-        { "UsersListPage.ReadWrite", UserType.Standard },
-        { "UsersListPage.ReadOnly", UserType.Standard },
+        { "UsersListPage.ReadWrite", UserType.Normal },
+        { "UsersListPage.ReadOnly", UserType.Normal },
         { "UsersListPage.AdminReader", UserType.AdminReader }
     };
 
@@ -179,8 +179,8 @@ public class EditUserDialog : ComponentBase
     private void SetupUserTypes()
     {
         userTypes.Clear();
-        userTypes.Add(GetUserTypeString(UserType.Standard, WelreLio.Core.Model.AccountType.Pro));
-        userTypes.Add(GetUserTypeString(UserType.Standard, WelreLio.Core.Model.AccountType.Free));
+        userTypes.Add(GetUserTypeString(UserType.Normal, WelreLio.Core.Model.AccountType.Pro));
+        userTypes.Add(GetUserTypeString(UserType.Normal, WelreLio.Core.Model.AccountType.Free));
         userTypes.Add(GetUserTypeString(UserType.Admin, WelreLio.Core.Model.AccountType.Pro));
         userTypes.Add(GetUserTypeString(UserType.AdminReader, WelreLio.Core.Model.AccountType.Pro));
 
@@ -268,7 +268,7 @@ public class EditUserDialog : ComponentBase
             // Create defaults are a Standard user that is enabled and named. AccountType keeps the
             // CommonUser default.
             _user = new CommonUser();
-            _user.UserType = UserType.Standard;
+            _user.UserType = UserType.Normal;
             _user.IsEnabled = true;
             _user.IsNamed = true;
         }

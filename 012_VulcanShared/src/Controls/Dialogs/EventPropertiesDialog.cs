@@ -526,8 +526,8 @@ public class EventPropertiesDialog : VenusComponentBase, IDisposable
             // All three radios share this name, so the browser keeps only one of them checked.
             __builder.AddAttribute(172, "name", "endType");
             __builder.AddAttribute(173, "value", "never");
-            __builder.AddAttribute(174, "checked", _endType == CalendarEventRecurrenceEndType.Never);
-            __builder.AddAttribute(175, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, () => { _endType = CalendarEventRecurrenceEndType.Never; UpdateRecurrenceModel(); }));
+            __builder.AddAttribute(174, "checked", _endType == CalendarEventRecurrenceEndType.NeverEnds);
+            __builder.AddAttribute(175, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, () => { _endType = CalendarEventRecurrenceEndType.NeverEnds; UpdateRecurrenceModel(); }));
             __builder.CloseElement();
             __builder.OpenElement(176, "span");
             __builder.AddAttribute(177, "class", "text-sm text-vapp-text-primary");
@@ -542,8 +542,8 @@ public class EventPropertiesDialog : VenusComponentBase, IDisposable
             __builder.AddAttribute(183, "class", "cursor-pointer");
             __builder.AddAttribute(184, "name", "endType");
             __builder.AddAttribute(185, "value", "after");
-            __builder.AddAttribute(186, "checked", _endType == CalendarEventRecurrenceEndType.Count);
-            __builder.AddAttribute(187, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, () => { _endType = CalendarEventRecurrenceEndType.Count; UpdateRecurrenceModel(); }));
+            __builder.AddAttribute(186, "checked", _endType == CalendarEventRecurrenceEndType.EndsAfterNumberOfOccurrences);
+            __builder.AddAttribute(187, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, () => { _endType = CalendarEventRecurrenceEndType.EndsAfterNumberOfOccurrences; UpdateRecurrenceModel(); }));
             __builder.CloseElement();
             __builder.OpenElement(188, "span");
             __builder.AddAttribute(189, "class", "text-sm text-vapp-text-primary");
@@ -557,7 +557,7 @@ public class EventPropertiesDialog : VenusComponentBase, IDisposable
             __builder.AddComponentParameter(196, "UseNumberFormatting", false);
             __builder.AddComponentParameter(197, "OnNumberSelected", EventCallback.Factory.Create<int>(this, val => { _occurrences = val; UpdateRecurrenceModel(); StateHasChanged(); }));
             // Disabled rather than hidden, so the count survives switching between end types.
-            __builder.AddComponentParameter(198, "Disabled", _endType != CalendarEventRecurrenceEndType.Count);
+            __builder.AddComponentParameter(198, "Disabled", _endType != CalendarEventRecurrenceEndType.EndsAfterNumberOfOccurrences);
             __builder.AddComponentParameter(199, "WidthClasses", "w-20");
             __builder.AddComponentParameter(200, "Class", "mx-2");
             __builder.CloseComponent();
@@ -574,8 +574,8 @@ public class EventPropertiesDialog : VenusComponentBase, IDisposable
             __builder.AddAttribute(208, "class", "cursor-pointer");
             __builder.AddAttribute(209, "name", "endType");
             __builder.AddAttribute(210, "value", "on");
-            __builder.AddAttribute(211, "checked", _endType == CalendarEventRecurrenceEndType.Until);
-            __builder.AddAttribute(212, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, () => { _endType = CalendarEventRecurrenceEndType.Until; UpdateRecurrenceModel(); }));
+            __builder.AddAttribute(211, "checked", _endType == CalendarEventRecurrenceEndType.EndsOnDate);
+            __builder.AddAttribute(212, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, () => { _endType = CalendarEventRecurrenceEndType.EndsOnDate; UpdateRecurrenceModel(); }));
             __builder.CloseElement();
             __builder.OpenElement(213, "span");
             __builder.AddAttribute(214, "class", "text-sm text-vapp-text-primary");
@@ -584,7 +584,7 @@ public class EventPropertiesDialog : VenusComponentBase, IDisposable
             __builder.OpenComponent<SelectDateWidget>(216);
             __builder.AddComponentParameter(217, "SelectedDate", _recurrenceEndDate);
             __builder.AddComponentParameter(218, "OnDateSelected", EventCallback.Factory.Create<DateTime>(this, OnRecurrenceEndDateSelected));
-            __builder.AddComponentParameter(219, "Disabled", _endType != CalendarEventRecurrenceEndType.Until);
+            __builder.AddComponentParameter(219, "Disabled", _endType != CalendarEventRecurrenceEndType.EndsOnDate);
             __builder.CloseComponent();
             __builder.CloseElement();
 
@@ -832,7 +832,7 @@ public class EventPropertiesDialog : VenusComponentBase, IDisposable
                     if (!updateInfo.IsEmpty)
                     {
                         // Check if this is a recurring instance and prompt for handling strategy
-                        RecurringEventHandling recurringEventHandling = RecurringEventHandling.AllEvents;
+                        RecurringEventHandling recurringEventHandling = RecurringEventHandling.AllInstances;
 
                         if (calEvent.IsRecurringInstance)
                         {
@@ -1096,9 +1096,9 @@ public class EventPropertiesDialog : VenusComponentBase, IDisposable
         
         // Only the field for the chosen end type is written, and the other keeps its earlier
         // value. Until is stored in UTC and turned back to local time in LoadRecurrenceFromModel.
-        if (_endType == CalendarEventRecurrenceEndType.Count)
+        if (_endType == CalendarEventRecurrenceEndType.EndsAfterNumberOfOccurrences)
             _recurrenceModel.Count = _occurrences;
-        else if (_endType == CalendarEventRecurrenceEndType.Until)
+        else if (_endType == CalendarEventRecurrenceEndType.EndsOnDate)
             _recurrenceModel.Until = _recurrenceEndDate.ToUniversalTime();
         
         // Serialize to _recurrenceData only when frequency is not Never
@@ -1122,9 +1122,9 @@ public class EventPropertiesDialog : VenusComponentBase, IDisposable
         
         // Count and Until are only read for their own end type; the other controls keep their
         // defaults.
-        if (_endType == CalendarEventRecurrenceEndType.Count)
+        if (_endType == CalendarEventRecurrenceEndType.EndsAfterNumberOfOccurrences)
             _occurrences = _recurrenceModel.Count;
-        else if (_endType == CalendarEventRecurrenceEndType.Until)
+        else if (_endType == CalendarEventRecurrenceEndType.EndsOnDate)
         {
             if (_recurrenceModel.Until.HasValue)
                 _recurrenceEndDate = _recurrenceModel.Until.Value.ToLocalTime();

@@ -124,7 +124,7 @@ public class ImportUsersDialog : VenusComponentBase
 
             // The import is queued, not run, so the dialog closes at once without waiting for the
             // result.
-            Importer.QueueImports(ClientInfo.ClientId, ClientInfo.UserId, ImportType.Users, null, null, importFilePaths, Localizer);
+            Importer.QueueImports(ClientInfo.ClientId, ClientInfo.UserId, ImportType.UsersCsv, null, null, importFilePaths, Localizer);
         }
 
         // Also reached when the path is null or empty, closing the dialog without importing.

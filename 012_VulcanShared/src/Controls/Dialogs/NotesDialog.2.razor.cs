@@ -425,7 +425,7 @@ namespace VulcanShared.Controls.Dialogs
 						"alignElementAnchorPoints",
 						thoughtElementId,
 						dialogElementId,
-						AnchorPoint.TopCenter,
+						AnchorPoint.Top,
 						AnchorPoint.BottomLeft,
 						0,
 						0,

@@ -146,23 +146,23 @@ public partial class ReleaseNotesDialog : VenusComponentBase, IDisposable
             // An OsType with no case here keeps only the "Deku: " lines.
             switch (BackendPlatformInfo.OsType)
             {
-                case OsType.ios:
+                case OsType.Ios:
                     prefixesToKeep.Add("iOS: ");
                     prefixesToKeep.Add("Mobile: ");
                     break;
-                case OsType.android:
+                case OsType.Android:
                     prefixesToKeep.Add("Android: ");
                     prefixesToKeep.Add("Mobile: ");
                     break;
-                case OsType.windows:
+                case OsType.Windows:
                     prefixesToKeep.Add("Windows: ");
                     prefixesToKeep.Add("Desktop: ");
                     break;
-                case OsType.mac:
+                case OsType.MacOs:
                     prefixesToKeep.Add("macOS: ");
                     prefixesToKeep.Add("Desktop: ");
                     break;
-                case OsType.linux:
+                case OsType.Linux:
                     prefixesToKeep.Add("Linux: ");
                     prefixesToKeep.Add("Desktop: ");
                     break;

@@ -35,7 +35,7 @@ public class RenameAttachmentDialog : ComponentBase
 
     public Attachment Attachment { get; set; }
 
-    bool IsFileAttachment => Attachment.Type == AttachmentType.File || Attachment.Type == AttachmentType.Directory;
+    bool IsFileAttachment => Attachment.Type == AttachmentType.InternalFile || Attachment.Type == AttachmentType.InternalDirectory;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {

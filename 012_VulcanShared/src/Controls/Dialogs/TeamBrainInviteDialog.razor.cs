@@ -43,7 +43,7 @@ public partial class TeamBrainInviteDialog : VenusComponentBase
     private bool _isSending;
     private string _emailsInput = "";
     private string _customMessage = "";
-    private OrganizationRole _selectedRole = OrganizationRole.TeamBrainUser;
+    private OrganizationRole _selectedRole = OrganizationRole.User;
     private string _errorMessage = "";
     private bool _invitationComplete = false;
     private string _invitationSummary = "";
@@ -79,7 +79,7 @@ public partial class TeamBrainInviteDialog : VenusComponentBase
         _errorMessage = "";
         _invitationComplete = false;
         _showInviteForm = true;
-        _selectedRole = OrganizationRole.TeamBrainUser;
+        _selectedRole = OrganizationRole.User;
         _baseDialog.Hide();
     }
 

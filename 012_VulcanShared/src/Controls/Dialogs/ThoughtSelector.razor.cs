@@ -934,7 +934,7 @@ public class ThoughtSelector : VenusComponentBase, IAsyncDisposable
                             allThoughts.AddRange(createdThoughts);
 
                             // Track which created thoughts are already linked
-                            if (linkRelation != LinkRelation.None && sourceThoughtId != Guid.Empty)
+                            if (linkRelation != LinkRelation.NoValue && sourceThoughtId != Guid.Empty)
                             {
                                 foreach (var createdThought in createdThoughts)
                                 {
@@ -1002,9 +1002,9 @@ public class ThoughtSelector : VenusComponentBase, IAsyncDisposable
         {
             var response = await BrainContext.CreateThoughtAsync(
                 Guid.Empty,
-                LinkRelation.None,
+                LinkRelation.NoValue,
                 thoughtName,
-                ThoughtKind.ThoughtType,
+                ThoughtKind.Type,
                 null,
                 InteractionContext.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation
             );
@@ -1034,9 +1034,9 @@ public class ThoughtSelector : VenusComponentBase, IAsyncDisposable
         {
             var response = await BrainContext.CreateThoughtAsync(
                 Guid.Empty,
-                LinkRelation.None,
+                LinkRelation.NoValue,
                 thoughtName,
-                ThoughtKind.ThoughtTag,
+                ThoughtKind.Tag,
                 null,
                 InteractionContext.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation
             );

@@ -331,7 +331,7 @@ public class TutorialsPanel : ComponentBase, IDisposable
 		this._completedCount = this._modules.Count(m => m.Progress?.IsCompleted ?? false);
 	}
 
-	private void HandleStateChanged()
+	private void HandleStateChanged(object? sender, EventArgs e)
 	{
 		// The runner may raise StateChanged off the renderer's context. Rebuilding _modules on the
 		// dispatcher keeps it from changing while a render is iterating it.

@@ -122,7 +122,7 @@ public partial class LinkContextMenuControl
         {
             // An upgrade notice shows the Pro message, and the executed callback below still runs
             // afterwards.
-            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.OpenBrainLimitExceeded);
+            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.ResourceLimitExceeded);
         }
 
         await OnCommandExecutedAsync!("SetTypeCustomRenderFragment");
@@ -145,7 +145,7 @@ public partial class LinkContextMenuControl
         }
         catch (ProUpgradeNoticeException)
         {
-            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.OpenBrainLimitExceeded);
+            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.ResourceLimitExceeded);
         }
         catch (Exception ex)
         {

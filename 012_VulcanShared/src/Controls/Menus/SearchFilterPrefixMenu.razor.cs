@@ -9,7 +9,7 @@ using Venus.Model;
 
 namespace VulcanShared.Controls.Menus;
 
-public class SearchFilterPrefixMenu : ComponentBase
+public partial class SearchFilterPrefixMenu : ComponentBase
 {
     private const int CompactVisibleFilterCount = 3;
     private const int CompactDropDownSkipCount = 4;
@@ -77,7 +77,7 @@ public class SearchFilterPrefixMenu : ComponentBase
             var shownCount = 0;
             foreach (var filter in allFilters)
             {
-                if (filter == SearchFilterPrefix.None) continue;
+                if (filter == SearchFilterPrefix.Undefined) continue;
                 if (!IsFilterAllowed(filter)) continue;
                 // The buttons take the first three allowed filters in enum order; reordering
                 // SearchFilterPrefix changes which filters appear as buttons.
@@ -132,7 +132,7 @@ public class SearchFilterPrefixMenu : ComponentBase
         {
             foreach (var filter in allFilters)
             {
-                if (filter == SearchFilterPrefix.None) continue;
+                if (filter == SearchFilterPrefix.Undefined) continue;
 
                 // These two filters appear in the full layout only inside a report control, and
                 // AllowedFilters cannot bring them back elsewhere. The compact layout applies no
@@ -205,7 +205,7 @@ public class SearchFilterPrefixMenu : ComponentBase
     {
         foreach(var filter in Enum.GetValues(typeof(SearchFilterPrefix)).Cast<SearchFilterPrefix>())
         {
-            if (filter == SearchFilterPrefix.None) continue;
+            if (filter == SearchFilterPrefix.Undefined) continue;
 
             // Overwrites the previous flag, so a tag tree that gains its first entry re-enables
             // Tag on the next parameter set.
@@ -214,7 +214,7 @@ public class SearchFilterPrefixMenu : ComponentBase
     }
     
     /// <summary>
-    /// An empty string means no icon for None or any value not listed here.
+    /// An empty string means no icon for Undefined or any value not listed here.
     /// </summary>
     private static string GetFilterIcon(SearchFilterPrefix filterPrefix)
     {
@@ -234,76 +234,6 @@ public class SearchFilterPrefixMenu : ComponentBase
         };
     }
 
-    public static string GetFilterLabel(ILocalizer localizer, SearchFilterPrefix filterPrefix)
-    {
-        return filterPrefix switch
-        {
-            SearchFilterPrefix.Type => localizer["SearchFilterPrefixMenu.Type"],
-            SearchFilterPrefix.Tag => localizer["SearchFilterPrefixMenu.Tag"],
-            SearchFilterPrefix.Kind => localizer["SearchFilterPrefixMenu.Kind"],
-            SearchFilterPrefix.Access => localizer["SearchFilterPrefixMenu.Access"],
-            SearchFilterPrefix.Created => localizer["SearchFilterPrefixMenu.Created"],
-            SearchFilterPrefix.Modified => localizer["SearchFilterPrefixMenu.Modified"],
-            SearchFilterPrefix.AttachmentType => localizer["SearchFilterPrefixMenu.AttachmentType"],
-            SearchFilterPrefix.AttachmentSize => localizer["SearchFilterPrefixMenu.AttachmentSize"],
-            SearchFilterPrefix.DuplicateThoughtNames => localizer["SearchFilterPrefixMenu.DuplicateThoughtNames"],
-            SearchFilterPrefix.PathsToTrim => localizer["SearchFilterPrefixMenu.PathsToTrim"],
-            _ => ""
-        };
-    }
-
-    /// <summary>
-    /// These keywords are inserted into the search box and must match the strings
-    /// GetFilterEnumFromString accepts.
-    /// </summary>
-    public static string GetFilterStringFromEnum(SearchFilterPrefix filterPrefix)
-    {
-        return filterPrefix switch
-        {
-            SearchFilterPrefix.Type => "type:",
-            SearchFilterPrefix.Tag => "tag:",
-            SearchFilterPrefix.Kind => "kind:",
-            SearchFilterPrefix.Access => "access:",
-            SearchFilterPrefix.Created => "created:",
-            SearchFilterPrefix.Modified => "modified:",
-            SearchFilterPrefix.AttachmentType => "attachmenttype:",
-            SearchFilterPrefix.AttachmentSize => "attachmentsize:",
-            SearchFilterPrefix.DuplicateThoughtNames => "duplicatethoughtnames:",
-            SearchFilterPrefix.PathsToTrim => "pathstotrim:",
-            _ => ""
-        };
-    }
-
-    /// <summary>
-    /// Reverses GetFilterStringFromEnum. Leading Lucene special characters are stripped first, so
-    /// "-tag:" maps to Tag. Matching is case sensitive and needs the trailing colon; anything else,
-    /// including null or blank input, gives None.
-    /// </summary>
-    public static SearchFilterPrefix GetFilterEnumFromString(string filterString)
-    {
-        if (string.IsNullOrWhiteSpace(filterString)) return SearchFilterPrefix.None;
-
-        filterString = filterString.TrimStart(SearchConstants.LuceneSpecialChars.ToArray());
-
-        return filterString switch
-        {
-            "type:" => SearchFilterPrefix.Type,
-            "tag:" => SearchFilterPrefix.Tag,
-            "kind:" => SearchFilterPrefix.Kind,
-            "access:" => SearchFilterPrefix.Access,
-            "created:" => SearchFilterPrefix.Created,
-            "modified:" => SearchFilterPrefix.Modified,
-            "attachmenttype:" => SearchFilterPrefix.AttachmentType,
-            "attachmentsize:" => SearchFilterPrefix.AttachmentSize,
-            "duplicatethoughtnames:" => SearchFilterPrefix.DuplicateThoughtNames,
-            "pathstotrim:" => SearchFilterPrefix.PathsToTrim,
-            _ => SearchFilterPrefix.None
-        };
-    }
-    /// <summary>
-    /// Builds a negated filter, for example Tag gives "-tag:". For None the result is just "-".
-    /// </summary>
-    public static string GetExclusionFilterStringFromEnum(SearchFilterPrefix prefix) => "-" + GetFilterStringFromEnum(prefix);
     
     private async Task<bool> GetIsDisabledAsync(SearchFilterPrefix filterPrefix)
     {

@@ -141,7 +141,7 @@ public class TagContextMenuControl : VenusComponentBase
         if (!BrainContext.Brain.AccessContext.AllowPro)
         {
             await OnCommandExecutedAsync("TagContextMenu.ReplaceTag");
-            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.Generic);
+            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.UserRequested);
             return;
         }
 
@@ -161,7 +161,7 @@ public class TagContextMenuControl : VenusComponentBase
         // Only Pro users can edit tags
         if (!BrainContext.Brain.AccessContext.AllowPro)
         {
-            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.Generic);
+            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.UserRequested);
             return;
         }
 

@@ -228,7 +228,7 @@ namespace VulcanShared.Controls.Toolbars
 
             // When session setup is not yet complete, the menu is loaded now and again once setup
             // finishes, so items that depend on session state appear after the probe completes.
-            if (VenusSession.ProbeState != Venus.Model.ProbeState.Complete)
+            if (VenusSession.ProbeState != Venus.Model.ProbeState.Completed)
             {
                 VenusSession.SetupComplete += OnVenusSessionReady;
             }

@@ -514,8 +514,8 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
         // consistent. The percent is formatted with the invariant culture.
         var updated = new Dictionary<BrainSettingKey, string>
         {
-            [BrainSettingKey.PlexFontScalePercent] = scalePercent.ToString(CultureInfo.InvariantCulture),
-            [BrainSettingKey.PlexFontSize] = preset.ToString()
+            [BrainSettingKey.Plex_Font_Scale] = scalePercent.ToString(CultureInfo.InvariantCulture),
+            [BrainSettingKey.Plex_Font_Size] = preset.ToString()
         };
 
         await InteractionManager.SetBrainSettingsAsync(updated, suppressLocalEvents: false);
@@ -818,7 +818,7 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
     {
         if (BrainContext!.Brain.AccessContext.AllowPro == false)
         {
-            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.CreateTag);
+            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.TypesAndTags);
             return;
         }
 
@@ -847,7 +847,7 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
 
         if (BrainContext!.Brain.AccessContext.AllowPro == false)
         {
-            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.CreateTag);
+            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.TypesAndTags);
             return;
         }
 
@@ -876,7 +876,7 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
         {
             if (BrainContext!.Brain.AccessContext.AllowPro == false)
             {
-                PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.CreateTag);
+                PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.TypesAndTags);
                 return Task.CompletedTask;
             }
 
@@ -894,7 +894,7 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
 
         if (BrainContext!.Brain.AccessContext.AllowPro == false)
         {
-            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.CreateTag);
+            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.TypesAndTags);
             return;
         }
 
@@ -1049,7 +1049,7 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
         if (BrainContext!.Brain.AccessContext.AllowPro == false)
         {
             ClosePopups();
-            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.CreateTag);
+            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.TypesAndTags);
             return;
         }
 
@@ -1062,7 +1062,7 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
         if (BrainContext!.Brain.AccessContext.AllowPro == false)
         {
             ClosePopups();
-            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.CreateTag);
+            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.TypesAndTags);
             return;
         }
 

@@ -34,7 +34,7 @@ public class ActivityLogger : IActivityLogger
 
         dbContext.Activities.Add(new Activity
         {
-            ActivityType = ActivityType.ThoughtActivation,
+            ActivityType = ActivityType.ThoughtActivated,
             BrainId = brainId,
             DateTime = DateTime.UtcNow,
             ObjectId = thtId,
@@ -57,7 +57,7 @@ public class ActivityLogger : IActivityLogger
 
         dbContext.Activities.Add(new Activity
         {
-            ActivityType = ActivityType.Search,
+            ActivityType = ActivityType.Searched,
             BrainId = brainId,
             DateTime = DateTime.UtcNow,
             UserId = userId,
@@ -77,7 +77,7 @@ public class ActivityLogger : IActivityLogger
 
         dbContext.Activities.Add(new Activity
         {
-            ActivityType = ActivityType.ThoughtEdit,
+            ActivityType = ActivityType.ThoughtEdited,
             BrainId = brainId,
             DateTime = DateTime.UtcNow,
             ObjectId = thtId,
@@ -98,7 +98,7 @@ public class ActivityLogger : IActivityLogger
 
         dbContext.Activities.Add(new Activity
         {
-            ActivityType = ActivityType.BrainOpens,
+            ActivityType = ActivityType.BrainOpened,
             BrainId = brainId,
             DateTime = DateTime.UtcNow,
             UserId = userId,
@@ -118,7 +118,7 @@ public class ActivityLogger : IActivityLogger
         // Login rows carry no BrainId, so per-brain queries never match them.
         dbContext.Activities.Add(new Activity
         {
-            ActivityType = ActivityType.Login,
+            ActivityType = ActivityType.UserLogin,
             DateTime = DateTime.UtcNow,
             UserId = userId,
             ClientId = clientId
@@ -157,7 +157,7 @@ public class ActivityLogger : IActivityLogger
 
         dbContext.Activities.Add(new Activity
         {
-            ActivityType = ActivityType.AccountCreation,
+            ActivityType = ActivityType.AccountCreated,
             DateTime = DateTime.UtcNow
         });
 
@@ -239,22 +239,22 @@ public class ActivityLogger : IActivityLogger
             // Count by activity type
             switch (activity.ActivityType)
             {
-                case ActivityType.BrainOpens:
+                case ActivityType.BrainOpened:
                     activityCounts.Opens++;
                     break;
-                case ActivityType.ThoughtActivation:
+                case ActivityType.ThoughtActivated:
                     activityCounts.Activations++;
                     break;
-                case ActivityType.ThoughtEdit:
+                case ActivityType.ThoughtEdited:
                     activityCounts.Edits++;
                     break;
-                case ActivityType.Login:
+                case ActivityType.UserLogin:
                     activityCounts.Logins++;
                     break;
-                case ActivityType.AccountCreation:
+                case ActivityType.AccountCreated:
                     activityCounts.AccountsCreated++;
                     break;
-                case ActivityType.Search:
+                case ActivityType.Searched:
                     activityCounts.Searches++;
                     break;
                 case ActivityType.ExternalLogin:
@@ -342,7 +342,7 @@ public class ActivityLogger : IActivityLogger
                 .AsNoTracking()
                 .Where(a => a.DateTime >= queryStart
                             && a.DateTime < queryEnd
-                            && (activityType == ActivityType.None || a.ActivityType == activityType)
+                            && (activityType == ActivityType.Undefined || a.ActivityType == activityType)
                             && (userId == null || a.UserId == userId)
                             && (brainId == null || a.BrainId == brainId))
                 .ToListAsync();

@@ -241,7 +241,7 @@ public int GetRowHeightPixels()
             return;
         // Stored under a single global key: the tools panel position is not kept per navigation
         // type.
-        await SetBrainSettingAsync(BrainSettingKey.ToolsPanelPosition, _toolsPanelPositionPercent.ToString(CultureInfo.InvariantCulture), false);
+        await SetBrainSettingAsync(BrainSettingKey.ToolsPanel_Position, _toolsPanelPositionPercent.ToString(CultureInfo.InvariantCulture), false);
         _toolsPanelPositionDirty = false;
     }
 
@@ -376,15 +376,15 @@ public int GetRowHeightPixels()
         switch (navType)
         {
             case NavigationType.Tree:
-                return (BrainSettingKey.TreeContentViewMode, BrainSettingKey.TreeNavLocation, BrainSettingKey.TreePlexSize, BrainSettingKey.TreeReversePlexContent);
+                return (BrainSettingKey.Navigation_Tree_ContentViewMode, BrainSettingKey.Navigation_Tree_PlexLocation, BrainSettingKey.Navigation_Tree_PlexSize, BrainSettingKey.Navigation_Tree_ReversePlexContent);
             case NavigationType.Canvas:
-                return (BrainSettingKey.CanvasContentViewMode, BrainSettingKey.CanvasNavLocation, BrainSettingKey.CanvasPlexSize, BrainSettingKey.CanvasReversePlexContent);
+                return (BrainSettingKey.Navigation_Canvas_ContentViewMode, BrainSettingKey.Navigation_Canvas_PlexLocation, BrainSettingKey.Navigation_Canvas_PlexSize, BrainSettingKey.Navigation_Canvas_ReversePlexContent);
             case NavigationType.Plex:
-                return (BrainSettingKey.PlexContentViewMode, BrainSettingKey.PlexNavLocation, BrainSettingKey.PlexPlexSize, BrainSettingKey.PlexReversePlexContent);
+                return (BrainSettingKey.Navigation_Plex_ContentViewMode, BrainSettingKey.Navigation_Plex_PlexLocation, BrainSettingKey.Navigation_Plex_PlexSize, BrainSettingKey.Navigation_Plex_ReversePlexContent);
             case NavigationType.Cards:
-                return (BrainSettingKey.CardsContentViewMode, BrainSettingKey.CardsNavLocation, BrainSettingKey.CardsPlexSize, BrainSettingKey.CardsReversePlexContent);
+                return (BrainSettingKey.Navigation_Cards_ContentViewMode, BrainSettingKey.Navigation_Cards_PlexLocation, BrainSettingKey.Navigation_Cards_PlexSize, BrainSettingKey.Navigation_Cards_ReversePlexContent);
             default:
-                return (BrainSettingKey.PlexContentViewMode, BrainSettingKey.PlexNavLocation, BrainSettingKey.PlexPlexSize, BrainSettingKey.PlexReversePlexContent);
+                return (BrainSettingKey.Navigation_Plex_ContentViewMode, BrainSettingKey.Navigation_Plex_PlexLocation, BrainSettingKey.Navigation_Plex_PlexSize, BrainSettingKey.Navigation_Plex_ReversePlexContent);
         }
     }
 
@@ -401,24 +401,24 @@ public int GetRowHeightPixels()
         var keys = GetNavigationTypeSettingKeys(_navigationType);
         var mapped = new Dictionary<BrainSettingKey, string>(settings);
 
-        if (mapped.TryGetValue(BrainSettingKey.ContentViewMode, out string? m))
+        if (mapped.TryGetValue(BrainSettingKey.Content_View_Mode, out string? m))
         {
-            mapped.Remove(BrainSettingKey.ContentViewMode);
+            mapped.Remove(BrainSettingKey.Content_View_Mode);
             mapped[keys.Item1] = m;
         }
-        if (mapped.TryGetValue(BrainSettingKey.NavLocation, out string? s))
+        if (mapped.TryGetValue(BrainSettingKey.Plex_Location, out string? s))
         {
-            mapped.Remove(BrainSettingKey.NavLocation);
+            mapped.Remove(BrainSettingKey.Plex_Location);
             mapped[keys.Item2] = s;
         }
-        if (mapped.TryGetValue(BrainSettingKey.PlexSize, out string? p))
+        if (mapped.TryGetValue(BrainSettingKey.Plex_Size, out string? p))
         {
-            mapped.Remove(BrainSettingKey.PlexSize);
+            mapped.Remove(BrainSettingKey.Plex_Size);
             mapped[keys.Item3] = p;
         }
-        if (mapped.TryGetValue(BrainSettingKey.ReversePlexContent, out string? f))
+        if (mapped.TryGetValue(BrainSettingKey.Reverse_Plex_Content, out string? f))
         {
-            mapped.Remove(BrainSettingKey.ReversePlexContent);
+            mapped.Remove(BrainSettingKey.Reverse_Plex_Content);
             mapped[keys.Item4] = f;
         }
         return mapped;
@@ -438,9 +438,9 @@ public int GetRowHeightPixels()
 
             Dictionary<BrainSettingKey, string> settingUpdates = new()
             {
-                { BrainSettingKey.ToolsPanelType,  _toolsPanelType.ToString() },
-                { BrainSettingKey.NavigationType,  _navigationType.ToString() },
-                { BrainSettingKey.ToolsPanelHidden,  _toolsPanelHidden.ToString().ToLower() },
+                { BrainSettingKey.ToolsPanel_Type,  _toolsPanelType.ToString() },
+                { BrainSettingKey.Navigation_Type,  _navigationType.ToString() },
+                { BrainSettingKey.ToolsPanel_Hidden,  _toolsPanelHidden.ToString().ToLower() },
                 {  viewModeKey, _viewMode.ToString() },
                 {  navLocationKey, _navLocationSetting.ToString() },
                 {  plexPosKey, _plexPositionPercent.ToString(CultureInfo.InvariantCulture) },

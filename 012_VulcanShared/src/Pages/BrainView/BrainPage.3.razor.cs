@@ -9,6 +9,7 @@ using WelreLio.Core.Model.Transient;
 using Keza.View;
 using Keza.Model;
 using VulcanShared.Controls;
+using VulcanShared.Controls.Dialogs;
 using Venus;
 using Venus.Controls;
 using Venus.Controls.Dialogs;
@@ -520,10 +521,10 @@ namespace VulcanShared.Pages.BrainView
                     _ = FocusManager.ChangeFocusAsync(FocusedArea.Plex, false, false);
                     break;
                 case "thought-properties-display":
-                    _ = FocusManager.ChangeFocusAsync(FocusedArea.ThoughtProperties, false, false);
+                    _ = FocusManager.ChangeFocusAsync(FocusedArea.ContentAreaProperties, false, false);
                     break;
                 case "attachments-and-note-section":
-                    _ = FocusManager.ChangeFocusAsync(FocusedArea.AttachmentsAndNotes, false, false);
+                    _ = FocusManager.ChangeFocusAsync(FocusedArea.ContentAreaNotes, false, false);
                     break;
             }
         }
@@ -628,8 +629,8 @@ namespace VulcanShared.Pages.BrainView
                         await DoneEditingAsync();
                     }
                     break;
-                case FocusedArea.ThoughtProperties:
-                case FocusedArea.AttachmentsAndNotes:
+                case FocusedArea.ContentAreaProperties:
+                case FocusedArea.ContentAreaNotes:
                     // Re-focusing the same area does nothing. Switching between the two content
                     // areas still goes through.
                     if (CurrentFocusedArea == area) return;

@@ -1,3 +1,4 @@
+using WelreLio.Sys.Logging;
 using System.Collections.Concurrent;
 using System.Collections.Frozen;
 using System.ComponentModel;
@@ -169,7 +170,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 	}
 
 	async Task HandleFocusChanged(FocusedArea focusedArea, bool autoFocusEditor, bool scrollIntoView) {
-		if (focusedArea is FocusedArea.Brain or FocusedArea.Container or FocusedArea.Thoughts) {
+		if (focusedArea is FocusedArea.Plex) {
 			await DoneEditingAsync();
 
 			await InvokeAsync(async () => {
@@ -282,7 +283,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 			}
 		} else if (Brain.AccessContext.CanWrite && EntityIconNameAndLabel != null) {
 			await EntityIconNameAndLabel.FocusEntityNameAsync(allowHtml: true);
-			await FocusManager.ChangeFocusAsync(FocusedArea.UserInterface);
+			await FocusManager.ChangeFocusAsync(FocusedArea.ContentAreaProperties);
 		}
 	}
 
@@ -470,7 +471,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 				return false;
 			}
 		} catch (ProUpgradeNoticeException) {
-			PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.AttachmentLimit);
+			PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.ResourceLimitExceeded);
 			ClosePopups();
 			return false;
 		}

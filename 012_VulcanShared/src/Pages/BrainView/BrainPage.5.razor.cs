@@ -1,9 +1,10 @@
 using System.Globalization;
 using Venus;
 using WelreLio.Core.Model;
+using VulcanShared.Controls.Dialogs;
 namespace VulcanShared.Pages.BrainView;
 
-public partial class BrainPage : VenusComponentBase, IAsyncDisposable, WelreLio.Client.PageFunctions.IInteractionContext, WelreLio.Client.PageFunctions.IPageContext
+public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteractionContext, IPageContext
 {
 	#region Plex Position Management
 

@@ -271,7 +271,7 @@ public partial class BrainPage
             if (_isInitialLoadOfBrain)
             {
                 // get keyboard hotkey support for popup menu if needed
-                await FocusManager.ChangeFocusAsync(FocusedArea.PlexContainer, false);
+                await FocusManager.ChangeFocusAsync(FocusedArea.Plex, false);
                 _ = System.Threading.Tasks.Task.Run(() => ShowHomeThoughtKeyboardMessageSnackbar(onlyOnce: true));
             }
             _isInitialLoadOfBrain = false;

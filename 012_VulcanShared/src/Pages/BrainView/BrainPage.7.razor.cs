@@ -39,7 +39,7 @@ public partial class BrainPage
         _previewedAttachment = attachment;
         _previewedUrl = null;
 
-        var textTypes = attachment.Type is AttachmentType.File or AttachmentType.Link
+        var textTypes = attachment.Type is AttachmentType.InternalFile or AttachmentType.Link
                                          or AttachmentType.Note;
         if (textTypes && AttachmentPreviewHelper.IsDisplayableAsText(attachment.Location))
         {

@@ -248,7 +248,7 @@ public partial class BrainPage: Venus.VenusComponentBase, IAsyncDisposable, IInt
                 {
                     // The visibility prompt is offered only to owners of unlisted brains, and only
                     // when the session has an alert dialog to show it in.
-                    if(_brainContext.Brain!.AccessContext.AccessType == AccessType.OWNER && BrainSettings.BrainVisibility == BrainVisibility.UNLISTED)
+                    if(_brainContext.Brain!.AccessContext.AccessType == AccessType.Admin && BrainSettings.BrainVisibility == BrainVisibility.UNLISTED)
                     {
                         VenusSession.DisplayAlert(Localizer.Format("BrainPage.MakeBrainDiscoverableDescription", _brainContext.Brain.Name), null, [Localizer["BrainPage.LeaveUnlisted"], Localizer["BrainPage.MakeDiscoverable"]], [LeaveBrainUnlisted, MakeDiscoverable]);
                     }
@@ -329,7 +329,7 @@ public partial class BrainPage: Venus.VenusComponentBase, IAsyncDisposable, IInt
         await InvokeAsync(StateHasChanged);
     }
 
-    private async Task SetSelectedThoughtIdsAsync(List<Guid> selectedThoughtIds, bool updatePlex = true, bool closeSearch = false)
+    public async Task SetSelectedThoughtIdsAsync(List<Guid> selectedThoughtIds, bool updatePlex = true, bool closeSearch = false)
     {
         // Unlike link selection, there is no empty-list shortcut here; the lookup always runs, and
         // a failed lookup clears the selection.

@@ -1,3 +1,4 @@
+using WelreLio.Sys.Logging;
 using Keza.View;
 using Microsoft.AspNetCore.Components;
 using WelreLio.Client;
@@ -81,14 +82,14 @@ public partial class BrainPage
                 await UpdateContentViewModeAsync(WelreLio.Core.Model.ContentViewMode.EditMode);
                 // checkForDirtyEditor is false because the mode change has just been applied here
                 // and the editor is being entered, so no dirty check is wanted.
-                await FocusManager.ChangeFocusAsync(Venus.Model.FocusedArea.NotesEditor, checkForDirtyEditor: false);
+                await FocusManager.ChangeFocusAsync(Venus.Model.FocusedArea.ContentAreaNotes, checkForDirtyEditor: false);
             }
             else if (ViewMode == WelreLio.Core.Model.ContentViewMode.EditMode)
             {
                 // Editing is finished before the view mode is switched back to Default.
                 await DoneEditingAsync();
                 await UpdateContentViewModeAsync(WelreLio.Core.Model.ContentViewMode.Default);
-                await FocusManager.ChangeFocusAsync(Venus.Model.FocusedArea.ContentArea, checkForDirtyEditor: false);
+                await FocusManager.ChangeFocusAsync(Venus.Model.FocusedArea.ContentAreaProperties, checkForDirtyEditor: false);
             }
 
             // Only EditMode counts as editing for the mobile toolbar; Default and FocusMode both
@@ -137,12 +138,12 @@ public partial class BrainPage
         // Focus moves only when it is not already in an area that suits the new mode: ContentArea
         // for Default, NoteTitle or NotesEditor for EditMode. FocusMode never triggers a focus
         // change here.
-        if ((ViewMode == WelreLio.Core.Model.ContentViewMode.Default && CurrentFocusedArea != Venus.Model.FocusedArea.ContentArea)
-            || (mode == WelreLio.Core.Model.ContentViewMode.EditMode && CurrentFocusedArea != Venus.Model.FocusedArea.NoteTitle && CurrentFocusedArea != Venus.Model.FocusedArea.NotesEditor))
+        if ((ViewMode == WelreLio.Core.Model.ContentViewMode.Default && CurrentFocusedArea != Venus.Model.FocusedArea.ContentAreaProperties)
+            || (mode == WelreLio.Core.Model.ContentViewMode.EditMode && CurrentFocusedArea != Venus.Model.FocusedArea.ContentAreaNotes && CurrentFocusedArea != Venus.Model.FocusedArea.ContentAreaNotes))
         {
             await FocusManager.ChangeFocusAsync(ViewMode == WelreLio.Core.Model.ContentViewMode.Default
-                ? Venus.Model.FocusedArea.ContentArea
-                : Venus.Model.FocusedArea.NotesEditor,
+                ? Venus.Model.FocusedArea.ContentAreaProperties
+                : Venus.Model.FocusedArea.ContentAreaNotes,
                 checkForDirtyEditor: false);
         }
     }

@@ -142,7 +142,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
     /// </summary>
     private SimpleCache<string, Tuple<Keza.TextRecognizer.PhraseStatus, object?>> _phraseCache = new SimpleCache<string, Tuple<Keza.TextRecognizer.PhraseStatus, object?>>();
 
-    private bool _isPresentationMode = false;
+    // _isPresentationMode is declared in BrainPage.3.razor.cs (one copy is built)
 
     /// <summary>When navigation becomes ready and Plex was not ready, set to true and focus in OnAfterRenderAsync.</summary>
     private bool _pendingFocusPlexContainer = false;

@@ -297,13 +297,13 @@ public class BrainSidebar()
         if (!BrainContext.Brain.AccessContext.AllowPro)
         {
             HideDrawers();
-            PageContainer.ShowProRequiredMessage(ProUpgradeReason.ThoughtTypeCrud);
+            PageContainer.ShowProRequiredMessage(ProUpgradeReason.TypesAndTags);
             return;
         }
 
         // The new type is created with an empty parent id as the first child. Capitalization
         // follows the user's setting.
-        await BrainContext.CreateThoughtAsync(Guid.Empty, LinkRelation.FirstChild, thoughtName, ThoughtKind.Type, null,
+        await BrainContext.CreateThoughtAsync(Guid.Empty, LinkRelation.Child, thoughtName, ThoughtKind.Type, null,
                              InteractionContext.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation, true, true);
     }
 
@@ -313,12 +313,12 @@ public class BrainSidebar()
         if (!BrainContext.Brain.AccessContext.AllowPro)
         {
             HideDrawers();
-            PageContainer.ShowProRequiredMessage(ProUpgradeReason.ThoughtTypeCrud);
+            PageContainer.ShowProRequiredMessage(ProUpgradeReason.TypesAndTags);
             return;
         }
 
         // Identical to type creation except for ThoughtKind.Tag.
-        await BrainContext.CreateThoughtAsync(Guid.Empty, LinkRelation.FirstChild, thoughtName, ThoughtKind.Tag, null,
+        await BrainContext.CreateThoughtAsync(Guid.Empty, LinkRelation.Child, thoughtName, ThoughtKind.Tag, null,
                              InteractionContext.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation, true, true);
     }
 

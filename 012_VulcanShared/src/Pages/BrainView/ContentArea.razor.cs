@@ -515,7 +515,7 @@ public class ContentArea : ComponentBase, IDisposable
         if (PropertiesDisplay?.EntityIconNameAndLabel == null)
             return;
 
-        await FocusManager.ChangeFocusAsync(Venus.Model.FocusedArea.ThoughtProperties);
+        await FocusManager.ChangeFocusAsync(Venus.Model.FocusedArea.ContentAreaProperties);
 
         // A thought moves focus to its label, anything else to its name.
         if (EntityContext?.IsThought == true)
@@ -536,7 +536,7 @@ public class ContentArea : ComponentBase, IDisposable
         if (PropertiesDisplay?.EntityIconNameAndLabel == null)
             return;
 
-        await FocusManager.ChangeFocusAsync(Venus.Model.FocusedArea.ThoughtProperties);
+        await FocusManager.ChangeFocusAsync(Venus.Model.FocusedArea.ContentAreaProperties);
 
         if (EntityContext?.IsThought == true)
         {
@@ -556,7 +556,7 @@ public class ContentArea : ComponentBase, IDisposable
         if (PropertiesDisplay?.EntityIconNameAndLabel == null)
             return;
 
-        await FocusManager.ChangeFocusAsync(Venus.Model.FocusedArea.ThoughtProperties);
+        await FocusManager.ChangeFocusAsync(Venus.Model.FocusedArea.ContentAreaProperties);
 
         // The caret goes to the start of the first line with no horizontal position, unlike moving
         // up, which keeps the caret's x position.
@@ -583,7 +583,7 @@ public class ContentArea : ComponentBase, IDisposable
         }
 
         // No attachments — skip to editor
-        await FocusManager.ChangeFocusAsync(Venus.Model.FocusedArea.ThoughtNote, true);
+        await FocusManager.ChangeFocusAsync(Venus.Model.FocusedArea.ContentAreaNotes, true);
 
         if (AttachmentsAndNoteSection?.NoteEditControl?.NotesEditor != null)
         {
@@ -632,7 +632,7 @@ public class ContentArea : ComponentBase, IDisposable
         }
 
         // Show initial notification
-        var startNotification = new VenusNotification(NotificationType.Information)
+        var startNotification = new VenusNotification(NotificationType.Info)
         {
             Title = Localizer["Commands.Attachment.AddAttachmentStartNotifTitle"],
             IsProgressNotification = true
@@ -805,7 +805,7 @@ public class ContentArea : ComponentBase, IDisposable
         // Until the editor has rendered there is no event bus, and the focus change is ignored.
         if (eventBus != null)
         {
-            var isNoteFocused = focusedArea == Venus.Model.FocusedArea.ThoughtNote;
+            var isNoteFocused = focusedArea == Venus.Model.FocusedArea.ContentAreaNotes;
             eventBus.UpdateEditorFocusState(isNoteFocused);
         }
 
@@ -1021,7 +1021,7 @@ public class ContentArea : ComponentBase, IDisposable
             var eventBus = editor.GetEventBus();
             if (eventBus != null)
             {
-                var isNoteFocused = FocusManager.FocusedArea == Venus.Model.FocusedArea.ThoughtNote;
+                var isNoteFocused = FocusManager.FocusedArea == Venus.Model.FocusedArea.ContentAreaNotes;
                 eventBus.UpdateEditorFocusState(isNoteFocused);
             }
             // Set only after a full wiring pass, so a render where the editor was not yet bound
@@ -1109,7 +1109,7 @@ public class ContentArea : ComponentBase, IDisposable
                     builder.CloseComponent();
                 },
                 descResKey: "VenusEditor.Insert",
-                position: CustomButtonPosition.Right));
+                position: CustomButtonPosition.After));
         }
 
         return buttons;

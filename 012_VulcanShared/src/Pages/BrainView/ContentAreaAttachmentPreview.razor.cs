@@ -1229,7 +1229,7 @@ namespace VulcanShared.Pages.BrainView
             if (InteractionContext != null)
             {
                 // Stored as the lowercase text "true" or "false".
-                await InteractionContext.SetBrainSettingAsync(BrainSettingKey.ShowTextLineNumbers, showLineNumbers.ToString().ToLower());
+                await InteractionContext.SetBrainSettingAsync(BrainSettingKey.Show_Text_Line_Numbers, showLineNumbers.ToString().ToLower());
             }
         }
 

@@ -116,6 +116,6 @@ public sealed class ContentEntityContext
 			Attachment.EntityType.Thought => EntityType.Thought,
 			Attachment.EntityType.Link => EntityType.Link,
 			Attachment.EntityType.Brain => EntityType.Brain,
-			_ => EntityType.Undefined
+			_ => EntityType.Unknown
 		};
 }

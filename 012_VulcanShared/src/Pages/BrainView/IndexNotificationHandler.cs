@@ -32,7 +32,7 @@ public class IndexNotificationHandler
 		long totalObjects = TotalObjectsForBrainIndex ??=
 			await BrainIndexUpdater.CountObjectsToIndexAsync(Brain);
 				
-		ClientInfo.AddNotification(new VenusNotification(NotificationType.Progress, notificationId)
+		ClientInfo.AddNotification(new VenusNotification(NotificationType.Info, notificationId)
 		{
 			Title = Localizer.Format("BrainSearcher.BrainIndexing", Brain.Name),
 			IsProgressNotification = true,
@@ -65,7 +65,7 @@ public class IndexNotificationHandler
 		var existing = ClientInfo.GetNotification(notificationId);
 		if (existing is null)
 		{
-			var notification = new VenusNotification(NotificationType.Progress, notificationId)
+			var notification = new VenusNotification(NotificationType.Info, notificationId)
 			{
 				Title = Localizer.Format("BrainSearcher.BrainIndexing", Brain.Name),
 				Description = description,

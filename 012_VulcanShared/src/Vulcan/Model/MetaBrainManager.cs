@@ -75,7 +75,7 @@ namespace Vulcan.Model
                     // rows.
                     foreach (var userSetting in Enum.GetValues<WelreLio.Core.Model.UserSettingType>())
                     {
-                        if (userSetting == WelreLio.Core.Model.UserSettingType.Undefined) { continue; }
+                        if (userSetting == WelreLio.Core.Model.UserSettingType.Unknown) { continue; }
 
                         await conn.InsertIfMissingAsync(UserMetaBrainHelper.GetUserSettingFieldDefinition(userId, userSetting));
 

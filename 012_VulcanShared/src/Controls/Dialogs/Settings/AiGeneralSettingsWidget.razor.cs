@@ -11,6 +11,7 @@ using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 using Venus.Utilities;
 using VulcanShared.Model;
+using VulcanShared.Services;
 
 namespace VulcanShared.Controls.Dialogs.Settings;
 

@@ -600,7 +600,7 @@ public class BrainAccessSettingsWidget : ComponentBase, ISettingsWidget
                 
                 // Entries with AccessType None stay in _brainAccessors so they are still sent on
                 // save. Only the others are listed as users with access.
-                _usersWithAccess = _brainAccessors.Where(a => a.AccessType != AccessType.None).ToList();
+                _usersWithAccess = _brainAccessors.Where(a => a.AccessType != AccessType.NoValue).ToList();
                 
                 _currentBrainAccessor = _brainAccessors.SingleOrDefault(a => a.AccessorId == ActionBrain.UserId);
 
@@ -608,7 +608,7 @@ public class BrainAccessSettingsWidget : ComponentBase, ISettingsWidget
                 // groups and outside accounts are never listed in the add menu.
                 _otherUsers = _brainAccessors.Where(
                                               a => a.IsOrganizationUser &&
-                                                   a.AccessType == AccessType.None &&
+                                                   a.AccessType == AccessType.NoValue &&
                                                    !a.IsGroup).ToList();
 
                 // The sort uses string.CompareTo, which is culture-sensitive, and it expects every
@@ -762,7 +762,7 @@ public class BrainAccessSettingsWidget : ComponentBase, ISettingsWidget
         {
             // The input box shows the "already has access" message in place of the address and is
             // cleared three seconds later. Any text typed in the meantime is wiped then too.
-            if (existingAccessor.AccessType != AccessType.None)
+            if (existingAccessor.AccessType != AccessType.NoValue)
             {
                 _inviteUserViaEmailText = Localizer["BrainAccessSettingsWidget.UserAlreadyHasAccess"];
                 
@@ -805,7 +805,7 @@ public class BrainAccessSettingsWidget : ComponentBase, ISettingsWidget
                 // Removing keeps the entry in _brainAccessors with AccessType None, so the save
                 // sends the removal. Only organization users go back to the add menu; invited or
                 // outside users disappear from view.
-                accessor.AccessType = AccessType.None;
+                accessor.AccessType = AccessType.NoValue;
                 _usersWithAccess.Remove(accessor);
                 if (accessor.IsOrganizationUser)
                     _otherUsers.Add(accessor);
@@ -854,7 +854,7 @@ public class BrainAccessSettingsWidget : ComponentBase, ISettingsWidget
         // dialog's OnSubmitAsync, so these checks are not repeated after the user agrees.
         if (_currentBrainAccessor == null ||
             (_currentBrainAccessor.AccessType != AccessType.Admin && IsCurrentUserAdmin) ||
-            _currentBrainAccessor.AccessType == AccessType.None)
+            _currentBrainAccessor.AccessType == AccessType.NoValue)
         {
             _confirmSelfRemovalDialog.Show();
             return true;

@@ -200,7 +200,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			// throws.
 			bv = JsonSerializer.Deserialize<BackimatorSettings>(b.Item2);
 			bv.ActivePresetName = b.Item1;
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -219,7 +219,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			// Any manual edit drops the named preset. The dropdown label then reads "Custom" until
 			// a preset is picked again.
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -232,7 +232,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.WaveCount = wc;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -250,7 +250,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.Pace = BrainSettings.BackimatorConfig.Pace;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -262,7 +262,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.MaxVelocity = BrainSettings.BackimatorConfig.MaxVelocity;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -274,7 +274,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.ChangeTime = BrainSettings.BackimatorConfig.ChangeTime;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -286,7 +286,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.Friction = BrainSettings.BackimatorConfig.Friction;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -298,7 +298,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.MaxHistory = BrainSettings.BackimatorConfig.MaxHistory;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -310,7 +310,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.HistoryInterval = BrainSettings.BackimatorConfig.HistoryInterval;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -322,7 +322,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.TrailAlpha = BrainSettings.BackimatorConfig.TrailAlpha;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -334,7 +334,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.XDrift = BrainSettings.BackimatorConfig.XDrift;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -346,7 +346,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.YDrift = BrainSettings.BackimatorConfig.YDrift;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -358,7 +358,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.TrailBlur = BrainSettings.BackimatorConfig.TrailBlur;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -370,7 +370,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.MainBlur = BrainSettings.BackimatorConfig.MainBlur;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -382,7 +382,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.TrailWidth = BrainSettings.BackimatorConfig.TrailWidth;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -401,7 +401,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.TrailColor1 = color;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			// Runs after the save completes, so the menu stays open while the setting is
 			// persisted.
 			_trailColor1MenuControl.HideMenu();
@@ -421,7 +421,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.TrailColor1 = color;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			_trailColor1MenuControl.HideMenu();
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
@@ -436,7 +436,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.TrailColor2 = color;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			_trailColor2MenuControl.HideMenu();
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
@@ -450,7 +450,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.TrailColor2 = color;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			_trailColor2MenuControl.HideMenu();
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
@@ -465,7 +465,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.TrailColor3 = color;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			_trailColor3MenuControl.HideMenu();
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
@@ -479,7 +479,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.TrailColor3 = color;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			_trailColor3MenuControl.HideMenu();
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
@@ -494,7 +494,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.TrailColor4 = color;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			_trailColor4MenuControl.HideMenu();
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
@@ -508,7 +508,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.TrailColor4 = color;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			_trailColor4MenuControl.HideMenu();
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
@@ -523,7 +523,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.TrailColor5 = color;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			_trailColor5MenuControl.HideMenu();
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
@@ -537,7 +537,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.TrailColor5 = color;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			_trailColor5MenuControl.HideMenu();
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
@@ -550,7 +550,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.CircleSlices = BrainSettings.BackimatorConfig.CircleSlices;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -562,7 +562,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.CircleRadius = BrainSettings.BackimatorConfig.CircleRadius;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -574,7 +574,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.CircleExpand = BrainSettings.BackimatorConfig.CircleExpand;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -586,7 +586,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.Squareness = BrainSettings.BackimatorConfig.Squareness;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -598,7 +598,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.CircleDeform = BrainSettings.BackimatorConfig.CircleDeform;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -610,7 +610,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.CircleTrailRotation = BrainSettings.BackimatorConfig.CircleTrailRotation;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -622,7 +622,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.CircleRotation = BrainSettings.BackimatorConfig.CircleRotation;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -634,7 +634,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.CircleXDrift = BrainSettings.BackimatorConfig.CircleXDrift;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -646,7 +646,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var bv = BrainSettings.BackimatorConfig;
 			bv.CircleYDrift = BrainSettings.BackimatorConfig.CircleYDrift;
 			bv.ActivePresetName = "Custom";
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{
@@ -661,7 +661,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 		public async Task ResetBackimatorValuesAsync()
 		{
 			var bv = new BackimatorSettings() { ActivePresetName = "Default" }; // This will create all new values.
-			await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, JsonSerializer.Serialize(bv));
+			await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, JsonSerializer.Serialize(bv));
 			OnBackimatorSettingsChanged?.Invoke();
 			if (OnRefreshPage != null)
 			{

@@ -44,7 +44,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 				// built-in preset.
 				bv.ActivePresetName = "Custom";
 				var bs = JsonSerializer.Serialize(bv);
-				await SetBrainSettingAsync(BrainSettingKey.BackimatorConfig, bs);
+				await SetBrainSettingAsync(BrainSettingKey.Backimator_Settings, bs);
 			}
 			catch (Exception ex)
 			{

@@ -238,14 +238,14 @@ public class BrainContentSettingsWidget : VenusComponentBase
   private async Task ToggleHeroImagesAsync()
   {
     // Booleans are saved lowercase, as "true" or "false", and negated from the current value.
-    await SetBrainSettingAsync(BrainSettingKey.NoteHeroImages, (!BrainSettings.HeroImages).ToString().ToLower());
+    await SetBrainSettingAsync(BrainSettingKey.Hero_Images, (!BrainSettings.HeroImages).ToString().ToLower());
     if (OnRefreshPage != null)
       await OnRefreshPage.Invoke();
   }
 
   private async Task ToggleOpenUrlsInSameTargetAsync()
   {
-    await SetBrainSettingAsync(BrainSettingKey.NoteOpenUrlsInSameTarget, (!BrainSettings.OpenUrlsInSameTarget).ToString().ToLower());
+    await SetBrainSettingAsync(BrainSettingKey.Web_OpenUrlsInSameTarget, (!BrainSettings.OpenUrlsInSameTarget).ToString().ToLower());
     if (OnRefreshPage != null)
       await OnRefreshPage.Invoke();
   }
@@ -253,9 +253,9 @@ public class BrainContentSettingsWidget : VenusComponentBase
   private async Task ToggleAttachmentsViewModeAsync()
   {
     // Any mode other than Thumbnails switches to Thumbnails, so only Thumbnails moves to List.
-    var newMode = BrainSettings.AttachmentsViewMode == AttachmentsViewMode.Thumbnails
+    var newMode = BrainSettings.AttachmentsViewMode == AttachmentsViewMode.Grid
       ? AttachmentsViewMode.List
-      : AttachmentsViewMode.Thumbnails;
+      : AttachmentsViewMode.Grid;
 
     // The mode is stored by its enum name, for example "List".
     await SetBrainSettingAsync(BrainSettingKey.NoteAttachmentsFileExplorerView, newMode.ToString());
@@ -266,7 +266,7 @@ public class BrainContentSettingsWidget : VenusComponentBase
 
   private async Task ToggleCompactAttachmentsAsync()
   {
-    await SetBrainSettingAsync(BrainSettingKey.NoteCompactAttachments, (!BrainSettings.CompactAttachments).ToString().ToLower());
+    await SetBrainSettingAsync(BrainSettingKey.Compact_Attachments, (!BrainSettings.CompactAttachments).ToString().ToLower());
     if (OnRefreshPage != null)
       await OnRefreshPage.Invoke();
   }
@@ -310,7 +310,7 @@ public class BrainContentSettingsWidget : VenusComponentBase
           ? NotesMentionedThoughtNamesPreferences.All
           : NotesMentionedThoughtNamesPreferences.All;
 
-    await SetBrainSettingAsync(BrainSettingKey.NoteUnlinkedMentions, preference.ToString());
+    await SetBrainSettingAsync(BrainSettingKey.Show_Unlinked_Mentions_In_Note, preference.ToString());
 
     // The page refresh runs before the editor is updated, so the editor picks up the saved setting
     // afterwards.
@@ -324,7 +324,7 @@ public class BrainContentSettingsWidget : VenusComponentBase
 
   private async Task ToggleIgnoreCommonWordsAsync()
   {
-    await SetBrainSettingAsync(BrainSettingKey.NoteUnlinkedMentionsIgnoreCommonWords, (!BrainSettings.IgnoreCommonWordsInMentions).ToString().ToLower());
+    await SetBrainSettingAsync(BrainSettingKey.Ignore_Common_Words_In_Mentions, (!BrainSettings.IgnoreCommonWordsInMentions).ToString().ToLower());
     if (OnRefreshPage != null)
       await OnRefreshPage.Invoke();
 
@@ -341,7 +341,7 @@ public class BrainContentSettingsWidget : VenusComponentBase
       return;
 
     // The value is stored in invariant form, so 1.6 is saved as "1.6" and never as "1,6".
-    await SetBrainSettingAsync(BrainSettingKey.NotesLineHeight, lineHeight.ToString(System.Globalization.CultureInfo.InvariantCulture));
+    await SetBrainSettingAsync(BrainSettingKey.Notes_Line_Height, lineHeight.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
     if (OnRefreshPage != null)
       await OnRefreshPage.Invoke();
@@ -353,28 +353,28 @@ public class BrainContentSettingsWidget : VenusComponentBase
 
   private async Task ToggleShowMappedLinksAsync()
   {
-    await SetBrainSettingAsync(BrainSettingKey.NoteShowMappedLinks, (!BrainSettings.ShowMappedLinks).ToString().ToLower());
+    await SetBrainSettingAsync(BrainSettingKey.Show_Mapped_Links, (!BrainSettings.ShowMappedLinks).ToString().ToLower());
     if (OnRefreshPage != null)
       await OnRefreshPage.Invoke();
   }
 
   private async Task ToggleShowBacklinksAsync()
   {
-    await SetBrainSettingAsync(BrainSettingKey.NoteShowBacklinks, (!BrainSettings.ShowBacklinks).ToString().ToLower());
+    await SetBrainSettingAsync(BrainSettingKey.Show_Backlinks, (!BrainSettings.ShowBacklinks).ToString().ToLower());
     if (OnRefreshPage != null)
       await OnRefreshPage.Invoke();
   }
 
   private async Task ToggleShowUnlinkedMentionsAsync()
   {
-    await SetBrainSettingAsync(BrainSettingKey.NoteShowUnlinkedMentions, (!BrainSettings.ShowUnlinkedMentions).ToString().ToLower());
+    await SetBrainSettingAsync(BrainSettingKey.Show_Unlinked_Mentions, (!BrainSettings.ShowUnlinkedMentions).ToString().ToLower());
     if (OnRefreshPage != null)
       await OnRefreshPage.Invoke();
   }
 
   private async Task ToggleDisableToDoList()
   {
-    await SetBrainSettingAsync(BrainSettingKey.DisableToDoList, (!BrainSettings.DisableToDoList).ToString().ToLower());
+    await SetBrainSettingAsync(BrainSettingKey.Disable_To_Do_List, (!BrainSettings.DisableToDoList).ToString().ToLower());
     // BrainSettings is read again after the save. Pending to-do work is cancelled only when the
     // re-read value says the list is now disabled.
     if (BrainSettings.DisableToDoList)

@@ -386,7 +386,7 @@ public class BrainPlexPinsAndPtlSettingsWidget : VenusComponentBase
 		// having been flipped by the checkbox's onchange binder; if it had been, the old value
 		// would be written back. bool.ToString gives "True"/"False", which are lowered here to
 		// "true"/"false".
-		await SetBrainSettingAsync(BrainSettingKey.ShowPinsList, (!BrainSettings!.ShowPinsList).ToString().ToLower());
+		await SetBrainSettingAsync(BrainSettingKey.Show_Pins_List, (!BrainSettings!.ShowPinsList).ToString().ToLower());
 		// OnRefreshPage is optional. Without it, the setting is saved but the page is not
 		// refreshed.
 		if (OnRefreshPage != null)
@@ -399,7 +399,7 @@ public class BrainPlexPinsAndPtlSettingsWidget : VenusComponentBase
 	{
 		// The same ordering rule applies as in ToggleShowPinsListAsync. The saved value is the
 		// negation of ShowPastThoughtsList as read before the onchange binder updates it.
-		await SetBrainSettingAsync(BrainSettingKey.ShowPastThoughtsList, (!BrainSettings!.ShowPastThoughtsList).ToString().ToLower());
+		await SetBrainSettingAsync(BrainSettingKey.Show_Past_Thoughts_List, (!BrainSettings!.ShowPastThoughtsList).ToString().ToLower());
 		if (OnRefreshPage != null)
 		{
 			await OnRefreshPage();
@@ -412,7 +412,7 @@ public class BrainPlexPinsAndPtlSettingsWidget : VenusComponentBase
 		// The setting is stored as the enum's integer value, not its name. The cast expects one of
 		// the boxed ExpandTruncatedThoughtsDirection values added in InitializeAsync; any other
 		// value, including null, throws.
-		await SetBrainSettingAsync(BrainSettingKey.ExpandTruncatedThoughtDirection, ((int)pt).ToString());
+		await SetBrainSettingAsync(BrainSettingKey.Expand_Truncated_Thought_Direction, ((int)pt).ToString());
 		if (OnRefreshPage != null)
 		{
 			await OnRefreshPage();
@@ -440,7 +440,7 @@ public class BrainPlexPinsAndPtlSettingsWidget : VenusComponentBase
 		// derived from it are written together.
 		var settings = new Dictionary<BrainSettingKey, string>
 		{
-			[BrainSettingKey.PlexFontScalePercent] = clamped.ToString(System.Globalization.CultureInfo.InvariantCulture),
+			[BrainSettingKey.Plex_Font_Scale] = clamped.ToString(System.Globalization.CultureInfo.InvariantCulture),
 			[BrainSettingKey.ThoughtListSize] = preset.ToString()
 		};
 		await SetBrainSettingsAsync(settings);
@@ -466,7 +466,7 @@ public class BrainPlexPinsAndPtlSettingsWidget : VenusComponentBase
 		// shown.
 		var clamped = Math.Clamp(parsed, 40, 300);
 		// Invariant culture keeps the stored text independent of the user's culture settings.
-		await SetBrainSettingAsync(BrainSettingKey.PinThoughtMaxWidthPixel, clamped.ToString(System.Globalization.CultureInfo.InvariantCulture));
+		await SetBrainSettingAsync(BrainSettingKey.Pinned_Thoughts_List_Max_Width, clamped.ToString(System.Globalization.CultureInfo.InvariantCulture));
 		if (OnRefreshPage != null)
 		{
 			await OnRefreshPage();
@@ -484,7 +484,7 @@ public class BrainPlexPinsAndPtlSettingsWidget : VenusComponentBase
 	{
 		if (!int.TryParse(e.Value?.ToString(), out var parsed)) return;
 		var clamped = Math.Clamp(parsed, 40, 300);
-		await SetBrainSettingAsync(BrainSettingKey.PastPinThoughtMaxWidthPixel, clamped.ToString(System.Globalization.CultureInfo.InvariantCulture));
+		await SetBrainSettingAsync(BrainSettingKey.Past_Thoughts_List_Max_Width, clamped.ToString(System.Globalization.CultureInfo.InvariantCulture));
 		if (OnRefreshPage != null)
 		{
 			await OnRefreshPage();

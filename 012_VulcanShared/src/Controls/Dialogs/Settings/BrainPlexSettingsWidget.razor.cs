@@ -578,14 +578,14 @@ public class BrainPlexSettingsWidget : VenusComponentBase
 	private async Task ToggleForceLayoutAsync()
 	{
 		// Booleans are stored as lowercase "true" / "false".
-		await SetBrainSettingAsync(BrainSettingKey.PlexForceLayout, (!BrainSettings.ForceLayout).ToString().ToLower());
+		await SetBrainSettingAsync(BrainSettingKey.Force_Layout, (!BrainSettings.ForceLayout).ToString().ToLower());
 		if (OnRefreshPage != null)
 			await OnRefreshPage();
 	}
 
 	private async Task ToggleGatherThoughtsAsync()
 	{
-		await SetBrainSettingAsync(BrainSettingKey.PlexGatherThoughts, (!BrainSettings.GatherThoughts).ToString().ToLower());
+		await SetBrainSettingAsync(BrainSettingKey.Gather_Thoughts, (!BrainSettings.GatherThoughts).ToString().ToLower());
 		if (OnRefreshPage != null)
 			await OnRefreshPage();
 	}
@@ -593,7 +593,7 @@ public class BrainPlexSettingsWidget : VenusComponentBase
 	private async Task TagTextVisibilitySelectedAsync(object selectedValue)
 	{
 		TagTextVisibility newPref = (TagTextVisibility)selectedValue;
-		await SetBrainSettingAsync(BrainSettingKey.PlexTagTextVisibility, newPref.ToString());
+		await SetBrainSettingAsync(BrainSettingKey.Tag_Text_Visibility, newPref.ToString());
 		if (OnRefreshPage != null)
 			await OnRefreshPage();
 	}
@@ -601,21 +601,21 @@ public class BrainPlexSettingsWidget : VenusComponentBase
 	private async Task TagIconVisibilitySelectedAsync(object selectedValue)
 	{
 		TagIconVisibility newPref = (TagIconVisibility)selectedValue;
-		await SetBrainSettingAsync(BrainSettingKey.PlexTagIconVisibility, newPref.ToString());
+		await SetBrainSettingAsync(BrainSettingKey.Tag_Icon_Visibility, newPref.ToString());
 		if (OnRefreshPage != null)
 			await OnRefreshPage();
 	}
 
 	private async Task ToggleHideNoteIconsAsync()
 	{
-		await SetBrainSettingAsync(BrainSettingKey.PlexHideNoteIcons, (!BrainSettings.HideNoteIconsInPlex).ToString().ToLower());
+		await SetBrainSettingAsync(BrainSettingKey.HideNoteIconsInPlex, (!BrainSettings.HideNoteIconsInPlex).ToString().ToLower());
 		if (OnRefreshPage != null)
 			await OnRefreshPage();
 	}
 
 	private async Task ToggleHideAttachmentCountAsync()
 	{
-		await SetBrainSettingAsync(BrainSettingKey.PlexHideAttachmentCount, (!BrainSettings.HideAttachmentCountInPlex).ToString().ToLower());
+		await SetBrainSettingAsync(BrainSettingKey.HideAttachmentCountInPlex, (!BrainSettings.HideAttachmentCountInPlex).ToString().ToLower());
 		if (OnRefreshPage != null)
 			await OnRefreshPage();
 	}
@@ -624,7 +624,7 @@ public class BrainPlexSettingsWidget : VenusComponentBase
 
 	private async Task ToggleContextSensitiveThoughtNamesAsync()
 	{
-		await SetBrainSettingAsync(BrainSettingKey.PlexContextSensitiveThoughtNames, (!BrainSettings.ContextSensitiveThoughtNames).ToString().ToLower());
+		await SetBrainSettingAsync(BrainSettingKey.Context_Sensitive_Thought_Names, (!BrainSettings.ContextSensitiveThoughtNames).ToString().ToLower());
 		if (OnRefreshPage != null)
 			await OnRefreshPage();
 	}
@@ -634,7 +634,7 @@ public class BrainPlexSettingsWidget : VenusComponentBase
 		SortMethod newSortMethod = (SortMethod)selectedValue;
 		// The sort method is stored as its integer value, while tag visibility is stored by enum
 		// name.
-		await SetBrainSettingAsync(BrainSettingKey.PlexThoughtSortMethod, ((int)newSortMethod).ToString());
+		await SetBrainSettingAsync(BrainSettingKey.ThoughtSortMethod, ((int)newSortMethod).ToString());
 		if (OnRefreshPage != null)
 			await OnRefreshPage();
 	}
@@ -646,7 +646,7 @@ public class BrainPlexSettingsWidget : VenusComponentBase
 	{
 		if (float.TryParse(e.Value?.ToString(), out float speed))
 		{
-			await SetBrainSettingAsync(BrainSettingKey.PlexAnimationSpeed, speed.ToString());
+			await SetBrainSettingAsync(BrainSettingKey.Animation_Speed, speed.ToString());
 		}
 	}
 
@@ -654,7 +654,7 @@ public class BrainPlexSettingsWidget : VenusComponentBase
 	{
 		if (float.TryParse(e.Value?.ToString(), out float delay))
 		{
-			await SetBrainSettingAsync(BrainSettingKey.PlexWanderDelay, delay.ToString());
+			await SetBrainSettingAsync(BrainSettingKey.Wander_Delay, delay.ToString());
 		}
 	}
 
@@ -681,8 +681,8 @@ public class BrainPlexSettingsWidget : VenusComponentBase
 		// call.
 		Dictionary<BrainSettingKey, string> batch = new Dictionary<BrainSettingKey, string>
 		{
-			[BrainSettingKey.PlexFontScalePercent] = clamped.ToString(CultureInfo.InvariantCulture),
-			[BrainSettingKey.PlexFontSize] = preset.ToString(),
+			[BrainSettingKey.Plex_Font_Scale] = clamped.ToString(CultureInfo.InvariantCulture),
+			[BrainSettingKey.Plex_Font_Size] = preset.ToString(),
 		};
 		await SetBrainSettingsAsync(batch);
 		if (OnRefreshPage != null)
@@ -758,7 +758,7 @@ public class BrainPlexSettingsWidget : VenusComponentBase
 				{
 					// Invariant culture keeps a decimal point in the stored value whatever the UI
 					// culture is.
-					await SetBrainSettingAsync(BrainSettingKey.PlexColumnWidthOverride, clamped.ToString(CultureInfo.InvariantCulture));
+					await SetBrainSettingAsync(BrainSettingKey.Plex_Column_Width, clamped.ToString(CultureInfo.InvariantCulture));
 					if (OnRefreshPage != null)
 						await OnRefreshPage();
 				});
@@ -834,7 +834,7 @@ public class BrainPlexSettingsWidget : VenusComponentBase
 				if (cts.IsCancellationRequested) return;
 				await InvokeAsync(async () =>
 				{
-					await SetBrainSettingAsync(BrainSettingKey.PlexThoughtSpacing, clamped.ToString(CultureInfo.InvariantCulture));
+					await SetBrainSettingAsync(BrainSettingKey.Plex_Thought_Spacing, clamped.ToString(CultureInfo.InvariantCulture));
 					if (OnRefreshPage != null)
 						await OnRefreshPage();
 				});

@@ -30,7 +30,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
         private string _clickedElementType = "p"; // h1..h6 or p
         private string _localFontClickedElementType = "p";
         private LocalFontPickerDialog _localFontPickerDialog = null!;
-        private ParagraphPopoverMode _paragraphPopoverMode = ParagraphPopoverMode.Main;
+        private ParagraphPopoverMode _paragraphPopoverMode = ParagraphPopoverMode.Menu;
         private FontPickerDialog _fontPickerDialog = null!;
 
         private const string ThemeFileExtension = ".nstyle";

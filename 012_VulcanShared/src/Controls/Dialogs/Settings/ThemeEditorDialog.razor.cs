@@ -99,7 +99,7 @@ public partial class ThemeEditorDialog : Venus.VenusComponentBase
                 // On Android and iOS the save picker is shown through the main thread, so the
                 // stream is created and disposed inside that callback, which keeps it open until
                 // SaveAsync completes.
-                if (BackendPlatformInfo.OsType is OsType.Android or OsType.iOS)
+                if (BackendPlatformInfo.OsType is OsType.Android or OsType.Ios)
                 {
                     // Save to Downloads using CommunityToolkit.Maui FileSaver on the main thread
                     result = await Microsoft.Maui.ApplicationModel.MainThread.InvokeOnMainThreadAsync(async () =>

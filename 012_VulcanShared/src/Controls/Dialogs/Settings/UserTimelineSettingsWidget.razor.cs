@@ -63,9 +63,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 		{
 			bool newValue = !_userSettings.ShowCalendar;
 			_userSettings.ShowCalendar = newValue;
-			// The stored setting type is TimelineShowCalendar, though the property is
-			// ShowCalendar.
-			ClientInfo.SetUserSettingAndSave(UserSettingType.TimelineShowCalendar, newValue);
+			ClientInfo.SetUserSettingAndSave(UserSettingType.ShowCalendar, newValue);
 
 			// With no callback set, the value is still saved, and only the refresh is skipped.
 			if (RefreshPageCallback != null)

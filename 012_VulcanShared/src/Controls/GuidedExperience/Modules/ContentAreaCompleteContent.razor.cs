@@ -63,7 +63,7 @@ public class ContentAreaCompleteContent : ComponentBase
 		// completes but no panel opens.
 		if (Context?.Data != null && Context.Data.TryGetValue("InteractionContext", out var obj) && obj is IInteractionContext ic)
 		{
-			ic.SetToolsPanel(ToolsPanelType.GuidedTutorials);
+			ic.SetToolsPanel(ToolsPanelType.Tutorials);
 		}
 	}
 }

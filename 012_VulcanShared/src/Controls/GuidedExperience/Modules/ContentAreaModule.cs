@@ -70,7 +70,7 @@ public static class ContentAreaModule
                     // complete. Neither welcome nor content-overview allows Back, so the user
                     // cannot step back into this OnEnter from the next step.
                     Id = "welcome",
-                    Type = GuidedStepType.InformationDialog,
+                    Type = GuidedStepType.Dialog,
                     ContentKey = "ContentAreaModule.Welcome.Content",
                     CustomContentComponent = typeof(ContentAreaWelcomeContent),
                     AllowBack = false,
@@ -89,7 +89,7 @@ public static class ContentAreaModule
                 new()
                 {
                     Id = "content-overview",
-                    Type = GuidedStepType.HighlightElement,
+                    Type = GuidedStepType.Tooltip,
                     TitleKey = "ContentAreaModule.ContentOverview.Title",
                     ContentKey = "ContentAreaModule.ContentOverview.Content",
                     // Highlight the whole content area.
@@ -104,7 +104,7 @@ public static class ContentAreaModule
                 new()
                 {
                     Id = "properties-header",
-                    Type = GuidedStepType.HighlightElement,
+                    Type = GuidedStepType.Tooltip,
                     TitleKey = "ContentAreaModule.PropertiesHeader.Title",
                     ContentKey = "ContentAreaModule.PropertiesHeader.Content",
                     // Anchored on the display header row (icon + title + buttons).
@@ -121,7 +121,7 @@ public static class ContentAreaModule
                 {
                     // The identity row: title plus its inline action dots.
                     Id = "name-and-share-row",
-                    Type = GuidedStepType.HighlightElement,
+                    Type = GuidedStepType.Tooltip,
                     TitleKey = "ContentAreaModule.NameAndShareRow.Title",
                     ContentKey = "ContentAreaModule.NameAndShareRow.Content",
                     Highlight = new GuidedStepHighlight
@@ -157,7 +157,7 @@ public static class ContentAreaModule
                 {
                     // The label field.
                     Id = "label-field",
-                    Type = GuidedStepType.HighlightElement,
+                    Type = GuidedStepType.Tooltip,
                     TitleKey = "ContentAreaModule.LabelField.Title",
                     ContentKey = "ContentAreaModule.LabelField.Content",
                     Highlight = new GuidedStepHighlight
@@ -171,7 +171,7 @@ public static class ContentAreaModule
                 {
                     // The type/tag/icon buttons.
                     Id = "type-tag-icon-buttons",
-                    Type = GuidedStepType.HighlightElement,
+                    Type = GuidedStepType.Tooltip,
                     TitleKey = "ContentAreaModule.TypeTagIconButtons.Title",
                     ContentKey = "ContentAreaModule.TypeTagIconButtons.Content",
                     Highlight = new GuidedStepHighlight
@@ -185,7 +185,7 @@ public static class ContentAreaModule
                 {
                     // The round action buttons of the attributes row. Explain-only.
                     Id = "property-action-buttons",
-                    Type = GuidedStepType.HighlightElement,
+                    Type = GuidedStepType.Tooltip,
                     TitleKey = "ContentAreaModule.PropertyActionButtons.Title",
                     ContentKey = "ContentAreaModule.PropertyActionButtons.Content",
                     Highlight = new GuidedStepHighlight
@@ -200,7 +200,7 @@ public static class ContentAreaModule
                     // Highlight-free: the context menu is a browser affordance
                     // the tour can't safely summon.
                     Id = "context-menu-tip",
-                    Type = GuidedStepType.InformationDialog,
+                    Type = GuidedStepType.Dialog,
                     TitleKey = "ContentAreaModule.ContextMenuTip.Title",
                     ContentKey = "ContentAreaModule.ContextMenuTip.Content"
                 },
@@ -208,7 +208,7 @@ public static class ContentAreaModule
                 {
                     // Highlight the icon picker; opening its menu advances.
                     Id = "try-set-icon",
-                    Type = GuidedStepType.HighlightElement,
+                    Type = GuidedStepType.Tooltip,
                     TitleKey = "ContentAreaModule.TrySetIcon.Title",
                     ContentKey = "ContentAreaModule.TrySetIcon.Content",
                     Highlight = new GuidedStepHighlight
@@ -228,7 +228,7 @@ public static class ContentAreaModule
                 {
                     // Highlight the icon menu that just opened (.popup-window).
                     Id = "icon-menu",
-                    Type = GuidedStepType.HighlightElement,
+                    Type = GuidedStepType.Tooltip,
                     TitleKey = "ContentAreaModule.IconMenu.Title",
                     ContentKey = "ContentAreaModule.IconMenu.Content",
                     Highlight = new GuidedStepHighlight
@@ -247,7 +247,7 @@ public static class ContentAreaModule
                     // The icon-gallery dialog (.dialog-base); picking an icon
                     // advances.
                     Id = "stock-icon-dialog",
-                    Type = GuidedStepType.HighlightElement,
+                    Type = GuidedStepType.Tooltip,
                     TitleKey = "ContentAreaModule.StockIconDialog.Title",
                     ContentKey = "ContentAreaModule.StockIconDialog.Content",
                     Highlight = new GuidedStepHighlight
@@ -265,7 +265,7 @@ public static class ContentAreaModule
                 {
                     // icon-container wraps the thought icon.
                     Id = "icon-result",
-                    Type = GuidedStepType.HighlightElement,
+                    Type = GuidedStepType.Tooltip,
                     TitleKey = "ContentAreaModule.IconResult.Title",
                     ContentKey = "ContentAreaModule.IconResult.Content",
                     Highlight = new GuidedStepHighlight
@@ -279,7 +279,7 @@ public static class ContentAreaModule
                 {
                     // "Choose a picture" tip.
                     Id = "hero-image-tip",
-                    Type = GuidedStepType.InformationDialog,
+                    Type = GuidedStepType.Dialog,
                     TitleKey = "ContentAreaModule.HeroImageTip.Title",
                     ContentKey = "ContentAreaModule.HeroImageTip.Content"
                 },
@@ -287,7 +287,7 @@ public static class ContentAreaModule
                 {
                     // The notes area.
                     Id = "notes-section",
-                    Type = GuidedStepType.HighlightElement,
+                    Type = GuidedStepType.Tooltip,
                     TitleKey = "ContentAreaModule.NotesSection.Title",
                     ContentKey = "ContentAreaModule.NotesSection.Content"
                     // attachments-and-note-section is the container of the
@@ -308,7 +308,7 @@ public static class ContentAreaModule
                     // The Venus editor's toolbar, rendered inline at the top
                     // of the notes area (#venus-editor-toolbar-container).
                     Id = "editor-toolbar",
-                    Type = GuidedStepType.HighlightElement,
+                    Type = GuidedStepType.Tooltip,
                     TitleKey = "ContentAreaModule.EditorToolbar.Title",
                     ContentKey = "ContentAreaModule.EditorToolbar.Content",
                     Highlight = new GuidedStepHighlight
@@ -321,7 +321,7 @@ public static class ContentAreaModule
                 new()
                 {
                     Id = "keyboard-tips",
-                    Type = GuidedStepType.InformationDialog,
+                    Type = GuidedStepType.Dialog,
                     TitleKey = "ContentAreaModule.KeyboardTips.Title",
                     ContentKey = "ContentAreaModule.KeyboardTips.Content"
                 },
@@ -330,7 +330,7 @@ public static class ContentAreaModule
                     // AttachmentsIntro → AttachmentsPreview → ViewModes:
                     // the last cluster of the content-area tour.
                     Id = "attachments-intro",
-                    Type = GuidedStepType.HighlightElement,
+                    Type = GuidedStepType.Tooltip,
                     TitleKey = "ContentAreaModule.AttachmentsIntro.Title",
                     ContentKey = "ContentAreaModule.AttachmentsIntro.Content",
                     // Highlight the whole outer column.
@@ -347,7 +347,7 @@ public static class ContentAreaModule
                 new()
                 {
                     Id = "attachments-preview",
-                    Type = GuidedStepType.InformationDialog,
+                    Type = GuidedStepType.Dialog,
                     TitleKey = "ContentAreaModule.AttachmentsPreview.Title",
                     ContentKey = "ContentAreaModule.AttachmentsPreview.Content"
                 },
@@ -356,7 +356,7 @@ public static class ContentAreaModule
                     // The view-mode buttons (#toolbar-section), tooltip to the
                     // right.
                     Id = "view-modes",
-                    Type = GuidedStepType.HighlightElement,
+                    Type = GuidedStepType.Tooltip,
                     TitleKey = "ContentAreaModule.ViewModes.Title",
                     ContentKey = "ContentAreaModule.ViewModes.Content",
                     Highlight = new GuidedStepHighlight
@@ -370,14 +370,14 @@ public static class ContentAreaModule
                 {
                     // The backlinks strip.
                     Id = "backlinks-tip",
-                    Type = GuidedStepType.InformationDialog,
+                    Type = GuidedStepType.Dialog,
                     TitleKey = "ContentAreaModule.BacklinksTip.Title",
                     ContentKey = "ContentAreaModule.BacklinksTip.Content"
                 },
                 new()
                 {
                     Id = "complete",
-                    Type = GuidedStepType.InformationDialog,
+                    Type = GuidedStepType.Dialog,
                     ContentKey = "ContentAreaModule.Complete.Content",
                     CustomContentComponent = typeof(ContentAreaCompleteContent),
                     // The custom content is the surface; the inner dialog

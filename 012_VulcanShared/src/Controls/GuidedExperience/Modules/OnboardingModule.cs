@@ -71,7 +71,7 @@ new GuidedStep
 // No back and no skip, so this step can only be left by the custom content itself, and it is shown
 // only while signed out.
 Id = "login-prompt",
-Type = GuidedStepType.Custom,
+Type = GuidedStepType.Dialog,
 ContentKey = "OnboardingModule.LoginPrompt.Description",
 CustomContentComponent = typeof(OnboardingLoginPromptContent),
 HideDialogChrome = true,
@@ -93,7 +93,7 @@ return clientInfo is not null && !clientInfo.IsLoggedIn;
 new GuidedStep
 {
 Id = "welcome",
-Type = GuidedStepType.Custom,
+Type = GuidedStepType.Dialog,
 ContentKey = "OnboardingModule.Welcome.Content",
 CustomContentComponent = typeof(OnboardingWelcomeContent),
 AllowBack = false,
@@ -107,7 +107,7 @@ RequiredRoute = "/brains",
 new GuidedStep
 {
 Id = "click-new-brain",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.ClickNewBrain.Title",
 ContentKey = "OnboardingModule.ClickNewBrain.Content",
 Highlight = new GuidedStepHighlight
@@ -129,7 +129,7 @@ RequiredRoute = "/brains",
 new GuidedStep
 {
 Id = "fill-new-brain",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.FillNewBrain.Title",
 ContentKey = "OnboardingModule.FillNewBrain.Content",
 Highlight = new GuidedStepHighlight
@@ -151,7 +151,7 @@ RequiredRoute = "/brains",
 new GuidedStep
 {
 Id = "brain-loading",
-Type = GuidedStepType.Loading,
+Type = GuidedStepType.Dialog,
 AutoAdvanceOnEvent = "brain-page-loaded",
 },
 
@@ -162,7 +162,7 @@ AutoAdvanceOnEvent = "brain-page-loaded",
 new GuidedStep
 {
 Id = "meet-the-plex",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.MeetThePlex.Title",
 ContentKey = "OnboardingModule.MeetThePlex.Content",
 Highlight = new GuidedStepHighlight
@@ -183,7 +183,7 @@ AllowBack = false,
 new GuidedStep
 {
 Id = "try-create-thought",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.TryCreateThought.Title",
 ContentKey = "OnboardingModule.TryCreateThought.Content",
 Highlight = new GuidedStepHighlight
@@ -226,7 +226,7 @@ await js.PlexAnimatorInvokeVoidAsync("removeDragHint");
 new GuidedStep
 {
 Id = "name-first-thought",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.NameFirstThought.Title",
 ContentKey = "OnboardingModule.NameFirstThought.Content",
 Highlight = new GuidedStepHighlight
@@ -258,7 +258,7 @@ await Task.CompletedTask;
 new GuidedStep
 {
 Id = "try-navigate",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.TryNavigate.Title",
 ContentKey = "OnboardingModule.TryNavigate.Content",
 Highlight = new GuidedStepHighlight
@@ -298,7 +298,7 @@ if (js is not null) await js.PlexAnimatorInvokeVoidAsync("removeDragHint");
 new GuidedStep
 {
 Id = "navigate-explained",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.NavigateExplained.Title",
 ContentKey = "OnboardingModule.NavigateExplained.Content",
 Highlight = new GuidedStepHighlight
@@ -320,7 +320,7 @@ TooltipPositionFunc = ctx => PlexAdjacentPosition(ctx, contentSide: false),
 new GuidedStep
 {
 Id = "generate-mini-brain",
-Type = GuidedStepType.Loading,
+Type = GuidedStepType.Dialog,
 AutoAdvance = true,
 OnEnter = async ctx =>
 {
@@ -416,7 +416,7 @@ await brainContext.ActivateThoughtAsync(parentId);
 new GuidedStep
 {
 Id = "mini-brain-intro",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.MiniBrainIntro.Title",
 ContentKey = "OnboardingModule.MiniBrainIntro.Content",
 Highlight = new GuidedStepHighlight
@@ -436,7 +436,7 @@ TooltipPositionFunc = ctx => PlexAdjacentPosition(ctx, contentSide: false),
 new GuidedStep
 {
 Id = "create-cooking",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.CreateCooking.Title",
 ContentKey = "OnboardingModule.CreateCooking.Content",
 Highlight = new GuidedStepHighlight
@@ -477,7 +477,7 @@ await js.PlexAnimatorInvokeVoidAsync("removeDragHint");
 new GuidedStep
 {
 Id = "name-cooking",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.NameCooking.Title",
 ContentKey = "OnboardingModule.NameCooking.Content",
 Highlight = new GuidedStepHighlight
@@ -503,7 +503,7 @@ await Task.CompletedTask;
 new GuidedStep
 {
 Id = "navigate-to-hobbies",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.NavigateToHobbies.Title",
 ContentKey = "OnboardingModule.NavigateToHobbies.Content",
 Highlight = new GuidedStepHighlight
@@ -542,7 +542,7 @@ if (js is not null) await js.PlexAnimatorInvokeVoidAsync("removeDragHint");
 new GuidedStep
 {
 Id = "try-multi-parent",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.TryMultiParent.Title",
 ContentKey = "OnboardingModule.TryMultiParent.Content",
 Highlight = new GuidedStepHighlight
@@ -583,7 +583,7 @@ await js.PlexAnimatorInvokeVoidAsync("removeDragHint");
 new GuidedStep
 {
 Id = "multi-parent-explained",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.MultiParentExplained.Title",
 ContentKey = "OnboardingModule.MultiParentExplained.Content",
 Highlight = new GuidedStepHighlight
@@ -642,7 +642,7 @@ if (js is not null) await js.PlexAnimatorInvokeVoidAsync("removeDragHint");
 new GuidedStep
 {
 Id = "try-jump-link",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.TryJumpLink.Title",
 ContentKey = "OnboardingModule.TryJumpLink.Content",
 Highlight = new GuidedStepHighlight
@@ -684,7 +684,7 @@ await js.PlexAnimatorInvokeVoidAsync("removeDragHint");
 new GuidedStep
 {
 Id = "jump-link-explained",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.JumpLinkExplained.Title",
 ContentKey = "OnboardingModule.JumpLinkExplained.Content",
 Highlight = new GuidedStepHighlight
@@ -730,7 +730,7 @@ if (js is not null) await js.PlexAnimatorInvokeVoidAsync("removeDragHint");
 new GuidedStep
 {
 Id = "link-types-summary",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.LinkTypesSummary.Title",
 Highlight = new GuidedStepHighlight
 {
@@ -760,7 +760,7 @@ if (rootId is not null && Guid.TryParse(rootId, out var guid))
 new GuidedStep
 {
 Id = "content-area",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.ContentArea.Title",
 ContentKey = "OnboardingModule.ContentArea.Content",
 OnEnter = async ctx =>
@@ -787,7 +787,7 @@ TooltipPositionFunc = ctx => PlexAdjacentPosition(ctx, contentSide: true),
 new GuidedStep
 {
 Id = "try-notes",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.TryNotes.Title",
 ContentKey = "OnboardingModule.TryNotes.Content",
 Highlight = new GuidedStepHighlight
@@ -805,7 +805,7 @@ TooltipPositionFunc = ctx => PlexAdjacentPosition(ctx, contentSide: true),
 new GuidedStep
 {
 Id = "thought-name-content",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.ThoughtNameContent.Title",
 ContentKey = "OnboardingModule.ThoughtNameContent.Content",
 Highlight = new GuidedStepHighlight
@@ -825,7 +825,7 @@ TooltipPositionFunc = ctx => PlexAdjacentPosition(ctx, contentSide: true),
 new GuidedStep
 {
 Id = "attachment-tip",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.AttachmentTip.Title",
 ContentKey = "OnboardingModule.AttachmentTip.Content",
 SkipToStepId = "main-toolbar",
@@ -843,7 +843,7 @@ TooltipPositionFunc = ctx => PlexAdjacentPosition(ctx, contentSide: true),
 new GuidedStep
 {
 Id = "create-tutorial-url-attachment",
-Type = GuidedStepType.Loading,
+Type = GuidedStepType.Dialog,
 AutoAdvance = true,
 OnEnter = async ctx =>
 {
@@ -871,7 +871,7 @@ await Task.Delay(250);
 new GuidedStep
 {
 Id = "spotlight-attachment",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.SpotlightAttachment.Title",
 ContentKey = "OnboardingModule.SpotlightAttachment.Content",
 SkipToStepId = "main-toolbar",
@@ -894,7 +894,7 @@ TooltipPositionFunc = ctx => PlexAdjacentPosition(ctx, contentSide: true),
 new GuidedStep
 {
 Id = "attachment-preview-tour",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.AttachmentPreviewTour.Title",
 ContentKey = "OnboardingModule.AttachmentPreviewTour.Content",
 SkipToStepId = "main-toolbar",
@@ -909,7 +909,7 @@ TooltipPositionFunc = ctx => PlexAdjacentPosition(ctx, contentSide: true),
 new GuidedStep
 {
 Id = "close-attachment-preview",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.CloseAttachmentPreview.Title",
 ContentKey = "OnboardingModule.CloseAttachmentPreview.Content",
 SkipToStepId = "main-toolbar",
@@ -937,7 +937,7 @@ await page.CloseContentAreaAttachmentPreviewAsync();
 new GuidedStep
 {
 Id = "main-toolbar",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.MainToolbar.Title",
 ContentKey = "OnboardingModule.MainToolbar.Content",
 Highlight = new GuidedStepHighlight
@@ -955,7 +955,7 @@ TooltipPosition = GuidedTooltipPosition.Bottom,
 new GuidedStep
 {
 Id = "side-toolbar",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.SideToolbar.Title",
 ContentKey = "OnboardingModule.SideToolbar.Content",
 Highlight = new GuidedStepHighlight
@@ -974,7 +974,7 @@ TooltipPosition = GuidedTooltipPosition.Left,
 new GuidedStep
 {
 Id = "ai-intro",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.AiIntro.Title",
 ContentKey = "OnboardingModule.AiIntro.Content",
 Highlight = new GuidedStepHighlight
@@ -1004,7 +1004,7 @@ await Task.CompletedTask;
 new GuidedStep
 {
 Id = "tutorials-intro",
-Type = GuidedStepType.Interactive,
+Type = GuidedStepType.Action,
 TitleKey = "OnboardingModule.TutorialsIntro.Title",
 ContentKey = "OnboardingModule.TutorialsIntro.Content",
 Highlight = new GuidedStepHighlight
@@ -1023,7 +1023,7 @@ AutoAdvanceOnEvent = "tutorials-panel-shown",
 new GuidedStep
 {
 Id = "complete",
-Type = GuidedStepType.Custom,
+Type = GuidedStepType.Dialog,
 ContentKey = "OnboardingModule.Complete.Content",
 CustomContentComponent = typeof(OnboardingCompleteContent),
 HideDialogChrome = true,

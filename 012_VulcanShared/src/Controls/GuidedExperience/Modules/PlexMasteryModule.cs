@@ -67,7 +67,7 @@ public static class PlexMasteryModule
     private static GuidedStep BuildWelcomeStep() => new()
     {
         Id = "welcome",
-        Type = GuidedStepType.Stage,
+        Type = GuidedStepType.Dialog,
         TitleKey = "PlexMasteryModule.Title",
         ContentKey = "PlexMasteryModule.Welcome.Content",
         AllowBack = false,
@@ -76,7 +76,7 @@ public static class PlexMasteryModule
     private static GuidedStep BuildGatesOverviewStep(IServiceProvider _) => new()
     {
         Id = "gates-overview",
-        Type = GuidedStepType.Highlight,
+        Type = GuidedStepType.Spotlight,
         TitleKey = "PlexMasteryModule.GatesOverview.Title",
         ContentKey = "PlexMasteryModule.GatesOverview.Content",
         Highlight = new GuidedStepHighlight
@@ -85,7 +85,7 @@ public static class PlexMasteryModule
             // around it.
             CssSelector = "[data-active-thought]",
             PaddingPx = 36,
-            TooltipPosition = GuidedTooltipPosition.Below,
+            TooltipPosition = GuidedTooltipPosition.Bottom,
         },
         OnEnter = async ctx =>
         {
@@ -107,14 +107,14 @@ public static class PlexMasteryModule
     private static GuidedStep BuildGatePositionsStep(IServiceProvider _) => new()
     {
         Id = "gate-positions",
-        Type = GuidedStepType.Highlight,
+        Type = GuidedStepType.Spotlight,
         TitleKey = "PlexMasteryModule.GatePositions.Title",
         ContentKey = "PlexMasteryModule.GatePositions.Content",
         Highlight = new GuidedStepHighlight
         {
             CssSelector = "[data-active-thought]",
             PaddingPx = 36,
-            TooltipPosition = GuidedTooltipPosition.Below,
+            TooltipPosition = GuidedTooltipPosition.Bottom,
         },
         OnEnter = async ctx =>
         {
@@ -212,7 +212,7 @@ public static class PlexMasteryModule
     private static GuidedStep BuildTryCreateChildStep(IServiceProvider _) => new()
     {
         Id = "try-create-child",
-        Type = GuidedStepType.Highlight,
+        Type = GuidedStepType.Spotlight,
         TitleKey = "PlexMasteryModule.TryCreateChild.Title",
         ContentKey = "PlexMasteryModule.TryCreateChild.Content",
         Highlight = new GuidedStepHighlight
@@ -221,7 +221,7 @@ public static class PlexMasteryModule
             // the workspace before the create dialog opens.
             ElementId = "plexContainer",
             PaddingPx = 1,
-            TooltipPosition = GuidedTooltipPosition.SelectedThought,
+            TooltipPosition = GuidedTooltipPosition.Auto,
         },
         AutoAdvanceOnEvent = "create-thought-dialog-shown",
         DimBackground = false,
@@ -235,14 +235,14 @@ public static class PlexMasteryModule
     private static GuidedStep BuildCreateThoughtDialogStep(IServiceProvider _) => new()
     {
         Id = "create-thought-dialog",
-        Type = GuidedStepType.Highlight,
+        Type = GuidedStepType.Spotlight,
         TitleKey = "PlexMasteryModule.CreateThoughtDialog.Title",
         ContentKey = "PlexMasteryModule.CreateThoughtDialog.Content",
         Highlight = new GuidedStepHighlight
         {
             CssSelector = ".popup-window",
             PaddingPx = 24,
-            TooltipPosition = GuidedTooltipPosition.Below,
+            TooltipPosition = GuidedTooltipPosition.Bottom,
         },
         // Wait for a real create to happen before moving to the next
         // step.
@@ -254,14 +254,14 @@ public static class PlexMasteryModule
     private static GuidedStep BuildThoughtCreatedStep(IServiceProvider _) => new()
     {
         Id = "thought-created",
-        Type = GuidedStepType.Highlight,
+        Type = GuidedStepType.Spotlight,
         TitleKey = "PlexMasteryModule.ThoughtCreated.Title",
         ContentKey = "PlexMasteryModule.ThoughtCreated.Content",
         Highlight = new GuidedStepHighlight
         {
             ElementId = "plexContainer",
             PaddingPx = 1,
-            TooltipPosition = GuidedTooltipPosition.SelectedThought,
+            TooltipPosition = GuidedTooltipPosition.Auto,
         },
         BlurBackground = false,
         DimBackground = false,
@@ -274,7 +274,7 @@ public static class PlexMasteryModule
     private static GuidedStep BuildLinkingSetupStep(IServiceProvider _) => new()
     {
         Id = "linking-setup",
-        Type = GuidedStepType.Custom,
+        Type = GuidedStepType.Dialog,
         AutoAdvance = true,
         OnEnter = async ctx =>
         {
@@ -290,14 +290,14 @@ public static class PlexMasteryModule
     private static GuidedStep BuildLinkingIntroStep(IServiceProvider _) => new()
     {
         Id = "linking-intro",
-        Type = GuidedStepType.Highlight,
+        Type = GuidedStepType.Spotlight,
         TitleKey = "PlexMasteryModule.LinkingIntro.Title",
         ContentKey = "PlexMasteryModule.LinkingIntro.Content",
         Highlight = new GuidedStepHighlight
         {
             ElementId = "plexContainer",
             PaddingPx = 1,
-            TooltipPosition = GuidedTooltipPosition.SelectedThought,
+            TooltipPosition = GuidedTooltipPosition.Auto,
         },
         DimBackground = false,
         BlurBackground = false,
@@ -312,14 +312,14 @@ public static class PlexMasteryModule
     private static GuidedStep BuildTryLinkThoughtsStep(IServiceProvider _) => new()
     {
         Id = "try-link-thoughts",
-        Type = GuidedStepType.Highlight,
+        Type = GuidedStepType.Spotlight,
         TitleKey = "PlexMasteryModule.TryLinkThoughts.Title",
         ContentKey = "PlexMasteryModule.TryLinkThoughts.Content",
         Highlight = new GuidedStepHighlight
         {
             ElementId = "plexContainer",
             PaddingPx = 1,
-            TooltipPosition = GuidedTooltipPosition.SelectedThought,
+            TooltipPosition = GuidedTooltipPosition.Auto,
         },
         AutoAdvanceOnEvent = "link-created",
         // The user advances by linking two thoughts (the link-created
@@ -335,14 +335,14 @@ public static class PlexMasteryModule
     private static GuidedStep BuildLinkCreatedStep(IServiceProvider _) => new()
     {
         Id = "link-created",
-        Type = GuidedStepType.Highlight,
+        Type = GuidedStepType.Spotlight,
         TitleKey = "PlexMasteryModule.LinkCreated.Title",
         ContentKey = "PlexMasteryModule.LinkCreated.Content",
         Highlight = new GuidedStepHighlight
         {
             ElementId = "plexContainer",
             PaddingPx = 1,
-            TooltipPosition = GuidedTooltipPosition.SelectedThought,
+            TooltipPosition = GuidedTooltipPosition.Auto,
         },
         BlurBackground = false,
         DimBackground = false,
@@ -357,7 +357,7 @@ public static class PlexMasteryModule
     private static GuidedStep BuildLinkTypesExplainedStep(IServiceProvider _) => new()
     {
         Id = "link-types-explained",
-        Type = GuidedStepType.Stage,
+        Type = GuidedStepType.Dialog,
         TitleKey = "PlexMasteryModule.LinkTypesExplained.Title",
         ContentKey = "PlexMasteryModule.LinkTypesExplained.Content",
         BlurBackground = false,
@@ -371,7 +371,7 @@ public static class PlexMasteryModule
     private static GuidedStep BuildLinkingCleanupStep(IServiceProvider _) => new()
     {
         Id = "linking-complete",
-        Type = GuidedStepType.Stage,
+        Type = GuidedStepType.Dialog,
         CustomContentComponent = typeof(LinkingCleanupContent),
         BlurBackground = false,
         DimBackground = false,
@@ -385,7 +385,7 @@ public static class PlexMasteryModule
     private static GuidedStep BuildPropertiesIntroStep(IServiceProvider _) => new()
     {
         Id = "properties-intro",
-        Type = GuidedStepType.Highlight,
+        Type = GuidedStepType.Spotlight,
         TitleKey = "PlexMasteryModule.PropertiesIntro.Title",
         ContentKey = "PlexMasteryModule.PropertiesIntro.Content",
         // Target the thought pane whose context menu triggers Properties.
@@ -393,7 +393,7 @@ public static class PlexMasteryModule
         {
             CssSelector = "[data-active-thought]",
             PaddingPx = 24,
-            TooltipPosition = GuidedTooltipPosition.Below,
+            TooltipPosition = GuidedTooltipPosition.Bottom,
         },
         AutoAdvanceOnEvent = "properties-dialog-shown",
         DimBackground = false,
@@ -403,14 +403,14 @@ public static class PlexMasteryModule
     private static GuidedStep BuildPropertiesDialogStep(IServiceProvider _) => new()
     {
         Id = "properties-dialog",
-        Type = GuidedStepType.Highlight,
+        Type = GuidedStepType.Spotlight,
         TitleKey = "PlexMasteryModule.PropertiesDialog.Title",
         ContentKey = "PlexMasteryModule.PropertiesDialog.Content",
         Highlight = new GuidedStepHighlight
         {
             CssSelector = ".dialog-base",
             PaddingPx = 12,
-            TooltipPosition = GuidedTooltipPosition.Below,
+            TooltipPosition = GuidedTooltipPosition.Bottom,
         },
     };
 
@@ -421,14 +421,14 @@ public static class PlexMasteryModule
     private static GuidedStep BuildDismissPropertiesStep(IServiceProvider _) => new()
     {
         Id = "dismiss-properties",
-        Type = GuidedStepType.Highlight,
+        Type = GuidedStepType.Spotlight,
         TitleKey = "PlexMasteryModule.DismissProperties.Title",
         ContentKey = "PlexMasteryModule.DismissProperties.Content",
         Highlight = new GuidedStepHighlight
         {
             ElementId = "plexContainer",
             PaddingPx = 1,
-            TooltipPosition = GuidedTooltipPosition.SelectedThought,
+            TooltipPosition = GuidedTooltipPosition.Auto,
         },
         AutoAdvanceOnEvent = "properties-dialog-dismissed",
         // The user closes the dialog to continue (auto-advance fires on
@@ -440,7 +440,7 @@ public static class PlexMasteryModule
     private static GuidedStep BuildAltClickStep(IServiceProvider _) => new()
     {
         Id = "alt-click",
-        Type = GuidedStepType.Stage,
+        Type = GuidedStepType.Dialog,
         TitleKey = "PlexMasteryModule.AltClick.Title",
         ContentKey = "PlexMasteryModule.AltClick.Content",
     };
@@ -452,14 +452,14 @@ public static class PlexMasteryModule
     private static GuidedStep BuildMultiSelectIntroStep(IServiceProvider _) => new()
     {
         Id = "multi-select-intro",
-        Type = GuidedStepType.Highlight,
+        Type = GuidedStepType.Spotlight,
         TitleKey = "PlexMasteryModule.MultiSelectIntro.Title",
         ContentKey = "PlexMasteryModule.MultiSelectIntro.Content",
         Highlight = new GuidedStepHighlight
         {
             ElementId = "plexContainer",
             PaddingPx = 1,
-            TooltipPosition = GuidedTooltipPosition.SelectedThought,
+            TooltipPosition = GuidedTooltipPosition.Auto,
         },
         AutoAdvanceOnEvent = "multiple-thoughts-selected",
         // Advances once the user has selected multiple thoughts.
@@ -470,14 +470,14 @@ public static class PlexMasteryModule
     private static GuidedStep BuildSelectionPanelStep(IServiceProvider _) => new()
     {
         Id = "selection-panel",
-        Type = GuidedStepType.Highlight,
+        Type = GuidedStepType.Spotlight,
         TitleKey = "PlexMasteryModule.SelectionPanel.Title",
         ContentKey = "PlexMasteryModule.SelectionPanel.Content",
         Highlight = new GuidedStepHighlight
         {
             ElementId = "selected-thoughts-panel",
             PaddingPx = 8,
-            TooltipPosition = GuidedTooltipPosition.SelectedThought,
+            TooltipPosition = GuidedTooltipPosition.Auto,
         },
         DimBackground = false,
         BlurBackground = false,
@@ -490,7 +490,7 @@ public static class PlexMasteryModule
     private static GuidedStep BuildTrySelectionContextMenuStep(IServiceProvider _) => new()
     {
         Id = "try-selection-context-menu",
-        Type = GuidedStepType.Highlight,
+        Type = GuidedStepType.Spotlight,
         TitleKey = "PlexMasteryModule.TrySelectionContextMenu.Title",
         ContentKey = "PlexMasteryModule.TrySelectionContextMenu.Content",
         // Anchor to the selected-thoughts panel.
@@ -498,7 +498,7 @@ public static class PlexMasteryModule
         {
             ElementId = "selected-thoughts-panel",
             PaddingPx = 8,
-            TooltipPosition = GuidedTooltipPosition.SelectedThought,
+            TooltipPosition = GuidedTooltipPosition.Auto,
         },
         AutoAdvanceOnEvent = "selection-context-menu-shown",
         DimBackground = false,
@@ -512,7 +512,7 @@ public static class PlexMasteryModule
     private static GuidedStep BuildSelectionContextMenuStep(IServiceProvider _) => new()
     {
         Id = "selection-context-menu",
-        Type = GuidedStepType.Highlight,
+        Type = GuidedStepType.Spotlight,
         TitleKey = "PlexMasteryModule.SelectionContextMenu.Title",
         ContentKey = "PlexMasteryModule.SelectionContextMenu.Content",
         Highlight = new GuidedStepHighlight
@@ -520,7 +520,7 @@ public static class PlexMasteryModule
             // The animator renders the menu inside .popup-window.
             CssSelector = ".popup-window",
             PaddingPx = 12,
-            TooltipPosition = GuidedTooltipPosition.SelectedThought,
+            TooltipPosition = GuidedTooltipPosition.Auto,
         },
         DimBackground = false,
         BlurBackground = false,
@@ -545,7 +545,7 @@ public static class PlexMasteryModule
     private static GuidedStep BuildSelectionActionsStep(IServiceProvider _) => new()
     {
         Id = "selection-actions",
-        Type = GuidedStepType.Stage,
+        Type = GuidedStepType.Dialog,
         TitleKey = "PlexMasteryModule.SelectionActions.Title",
         ContentKey = "PlexMasteryModule.SelectionActions.Content",
         DimBackground = false,
@@ -572,14 +572,14 @@ public static class PlexMasteryModule
     private static GuidedStep BuildContextMenuIntroStep(IServiceProvider _) => new()
     {
         Id = "context-menu-intro",
-        Type = GuidedStepType.Highlight,
+        Type = GuidedStepType.Spotlight,
         TitleKey = "PlexMasteryModule.ContextMenuIntro.Title",
         ContentKey = "PlexMasteryModule.ContextMenuIntro.Content",
         Highlight = new GuidedStepHighlight
         {
             ElementId = "plexContainer",
             PaddingPx = 1,
-            TooltipPosition = GuidedTooltipPosition.SelectedThought,
+            TooltipPosition = GuidedTooltipPosition.Auto,
         },
         AutoAdvanceOnEvent = "thought-context-menu-shown",
         DimBackground = false,
@@ -593,7 +593,7 @@ public static class PlexMasteryModule
     private static GuidedStep BuildContextMenuStep(IServiceProvider _) => new()
     {
         Id = "context-menu",
-        Type = GuidedStepType.Highlight,
+        Type = GuidedStepType.Spotlight,
         TitleKey = "PlexMasteryModule.ContextMenu.Title",
         ContentKey = "PlexMasteryModule.ContextMenu.Content",
         // The animator's ThoughtContextMenu renders inside .popup-window;
@@ -602,7 +602,7 @@ public static class PlexMasteryModule
         {
             ElementId = ".popup-window",
             PaddingPx = 12,
-            TooltipPosition = GuidedTooltipPosition.SelectedThought,
+            TooltipPosition = GuidedTooltipPosition.Auto,
         },
         // Hide the animator's thought context menu on exit so it
         // doesn't linger during the navigation tip and the completion card.
@@ -618,7 +618,7 @@ public static class PlexMasteryModule
     private static GuidedStep BuildNavigationTipStep() => new()
     {
         Id = "navigation-tip",
-        Type = GuidedStepType.Stage,
+        Type = GuidedStepType.Dialog,
         TitleKey = "PlexMasteryModule.NavigationTip.Title",
         ContentKey = "PlexMasteryModule.NavigationTip.Content",
     };
@@ -630,7 +630,7 @@ public static class PlexMasteryModule
     private static GuidedStep BuildCompleteStep() => new()
     {
         Id = "complete",
-        Type = GuidedStepType.Stage,
+        Type = GuidedStepType.Dialog,
         ContentKey = "PlexMasteryModule.Complete.Content",
         CustomContentComponent = typeof(PlexMasteryCompleteContent),
         AllowBack = false,
