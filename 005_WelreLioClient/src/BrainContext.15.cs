@@ -15,6 +15,9 @@ namespace WelreLio.Client;
 /// </summary>
 public abstract partial class BrainContext
 {
+    /// <summary>The notes folder of a source, for exporters outside BrainContext (HierarchyExporter).</summary>
+    internal string GetNotesDirectoryForExport(Guid sourceId) => GetNotesDirectory(sourceId);
+
     private readonly ConcurrentDictionary<(Guid, bool, SortMethod), string> backlinksMarkdownCache = new();
     private readonly ConcurrentDictionary<(Guid, bool, bool, SortMethod, object?), (string, IReadOnlyList<(int MetadocLineNum, Guid SourceThoughtId, int SourceLineNum)>)> unlinkedMentionsMarkdownCache = new();
 
@@ -123,6 +126,81 @@ public abstract partial class BrainContext
         var response = await GetTopLevelAttachmentsAsync(Brain.Id, EntityType.Brain);
         var wallpaper = response.HasErrors() ? null : response.Item.FirstOrDefault(a => a.Name?.StartsWith("wallpaper.") == true);
         return (wallpaper, false);
+    }
+
+    /// <summary>
+    /// Makes the image file the brain's wallpaper (replacing any earlier one); the file is only
+    /// read, the caller keeps it. The cached wallpaper image is reloaded afterwards.
+    /// </summary>
+    public async Task SetOrChangeWallpaperAsync(string filePath)
+    {
+        using var _ = BeginOperation();
+        await using (var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+            await BrainLogicConnector.ChangeWallpaperAsync(Brain.Id, stream);
+
+        var path = await GetWallpaperPathAsync();
+        if (path != null)
+            RemoveImageFromCache(path);
+    }
+
+    /// <summary>
+    /// Makes the image file the brain's icon (replacing any earlier one); the file is only read,
+    /// the caller keeps it.
+    /// </summary>
+    public async Task SetOrChangeBrainIconAsync(string filePath)
+    {
+        using var _ = BeginOperation();
+        await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+        await BrainLogicConnector.ChangeBrainIconAsync(Brain.Id, stream);
+    }
+
+    private static readonly System.Text.RegularExpressions.Regex NoteLinkUrlRegex =
+        new(@"\]\((brain://[^)\s]*)\)", System.Text.RegularExpressions.RegexOptions.Compiled);
+
+    /// <summary>
+    /// Records which thoughts of this brain the markdown notes of a thought link to (brain://
+    /// thought links, same-brain short form or host/brain/thought form naming this brain); the set
+    /// replaces what was recorded for that thought before. Read back with
+    /// <see cref="GetNoteOutgoingRefs"/>.
+    /// </summary>
+    public void RecordNoteOutgoingRefsFromMarkdown(Guid thoughtId, string? markdown)
+    {
+        var refs = new HashSet<Guid>();
+        if (!string.IsNullOrEmpty(markdown))
+        {
+            foreach (System.Text.RegularExpressions.Match m in NoteLinkUrlRegex.Matches(markdown))
+            {
+                var type = CoreUtilities.ParseNotesLink(m.Groups[1].Value, out var brainId, out var targetId, out _);
+                if (type == NotesLinkType.ThoughtLink || (type == NotesLinkType.BrainAndThoughtLink && brainId == Brain?.Id))
+                    if (targetId != thoughtId)
+                        refs.Add(targetId);
+            }
+        }
+        _noteOutgoingRefs[thoughtId] = refs;
+    }
+
+    /// <summary>The thoughts the notes of a thought were last recorded as linking to; empty when none were recorded.</summary>
+    public IReadOnlyCollection<Guid> GetNoteOutgoingRefs(Guid thoughtId) =>
+        _noteOutgoingRefs.TryGetValue(thoughtId, out var refs) ? refs : Array.Empty<Guid>();
+
+    /// <summary>
+    /// Moves a thought of the current graph to a new index within its zone around the active
+    /// thought (children, parents or jumps, searched in that order), through the link positions
+    /// of <see cref="ReorderLinkFromNaturalOrderAsync"/>. Siblings, which have no link to the
+    /// active thought, and thoughts not in the graph are left as they are.
+    /// </summary>
+    public async Task SetThoughtToIndexAsync(Guid thoughtId, int index)
+    {
+        var graph = CurrentThoughtGraph;
+        if (graph?.ActiveThought == null)
+            return;
+
+        var zone = new[] { graph.Children, graph.Parents, graph.Jumps }
+            .FirstOrDefault(list => list != null && list.Any(t => t.Id == thoughtId));
+        if (zone == null)
+            return;
+
+        await ReorderLinkFromNaturalOrderAsync(index, thoughtId, graph.ActiveThought.Id, zone, graph.Links);
     }
 
     /// <summary>The file of the brain's wallpaper, or null when it has none.</summary>

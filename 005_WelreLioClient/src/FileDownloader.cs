@@ -48,7 +48,7 @@ public class FileDownloader
             return;
         }
 
-        if (request.UrlUpdateType != UrlUpdateType.NoTitle)
+        if (request.UrlUpdateType != UrlUpdateType.FaviconOnly)
         {
             await using BrainTransaction tx = await brainTransactionProvider.CreateAsync(request.AccessContext.BrainId);
             
@@ -91,7 +91,7 @@ public class FileDownloader
                     AttachmentsResponse response = null;
                     // User-created links get only the attachment name; other links rename the
                     // thought and may also get an icon from the page's main image.
-                    if (request.UrlUpdateType == UrlUpdateType.UserCreated)
+                    if (request.UrlUpdateType == UrlUpdateType.FaviconAndAttachmentNameOnly)
                     {
                         response = await brainLogic.SetAttachmentNameAsync(tx, request.EntityId, title, false);
                     }
@@ -148,7 +148,7 @@ public class FileDownloader
 
             // Only a brain, thought and radius link is looked up; if the id is neither a readable
             // thought nor a link, the last path part is kept.
-            if (CoreUtilities.ParseNotesLink(url, out var brainId, out var thoughtId, out var radius) == NotesLinkType.BrainAndThoughtWithRadius)
+            if (CoreUtilities.ParseNotesLink(url, out var brainId, out var thoughtId, out var radius) == NotesLinkType.BrainAndThoughtLink)
             {
                 BrainTransactionProvider brainTransactionProvider = dependencyResolver.Resolve<BrainTransactionProvider>();
                 

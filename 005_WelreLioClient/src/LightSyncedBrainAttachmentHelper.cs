@@ -621,7 +621,7 @@ namespace WelreLio.Client
                                     AttachmentId = attachment.Id,
                                     BrainId = attachment.BrainId,
                                     AttachmentName = attachment.Name,
-                                    StatusType = AttachmentStatusType.Downloaded,
+                                    StatusType = AttachmentStatusType.LocalFileAdded,
                                     LocalFileExists = true
                                 });
                             }
@@ -909,7 +909,7 @@ namespace WelreLio.Client
                 AttachmentId = attachment.Id,
                 BrainId = attachment.BrainId,
                 AttachmentName = attachment.Name,
-                StatusType = AttachmentStatusType.Deleted,
+                StatusType = AttachmentStatusType.LocalFileRemoved,
                 LocalFileExists = false
             });
         }

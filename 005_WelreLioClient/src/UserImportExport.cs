@@ -163,13 +163,13 @@ namespace WelreLio.Client
                     var linkGuidMapFilePath = Path.Combine(brainDirectory, "ImportGuidMapLinks.txt");
                     // The guid-map files are optional; each is copied out of the job's temp area
                     // only if present, before the finally block deletes that area.
-                    if (this.syncDataStore.Exists(jobId, SyncDataType.SamplesAndTemp, "ImportGuidMapThoughts.txt"))
+                    if (this.syncDataStore.Exists(jobId, SyncDataType.Import, "ImportGuidMapThoughts.txt"))
                     {
-                        await this.syncDataStore.CopyFileToPathAsync(jobId, SyncDataType.SamplesAndTemp, "ImportGuidMapThoughts.txt", thoughtGuidMapFilePath);
+                        await this.syncDataStore.CopyFileToPathAsync(jobId, SyncDataType.Import, "ImportGuidMapThoughts.txt", thoughtGuidMapFilePath);
                     }
-                    if (this.syncDataStore.Exists(jobId, SyncDataType.SamplesAndTemp, "ImportGuidMapLinks.txt"))
+                    if (this.syncDataStore.Exists(jobId, SyncDataType.Import, "ImportGuidMapLinks.txt"))
                     {
-                        await this.syncDataStore.CopyFileToPathAsync(jobId, SyncDataType.SamplesAndTemp, "ImportGuidMapLinks.txt", linkGuidMapFilePath);
+                        await this.syncDataStore.CopyFileToPathAsync(jobId, SyncDataType.Import, "ImportGuidMapLinks.txt", linkGuidMapFilePath);
                     }
                 }
 
@@ -246,9 +246,9 @@ namespace WelreLio.Client
                     await this.syncDataStore.DeleteAsync(jobId);
                 }
 
-                // This notification reuses jobId as its Id, so with DurationType.Closed it closes
+                // This notification reuses jobId as its Id, so with DurationType.Dismiss it closes
                 // the progress notification OnStatusUpdate broadcast under the same Id.
-                var notification = Notification.CreateSystemNotification("", Notification.DurationType.Closed);
+                var notification = Notification.CreateSystemNotification("", Notification.DurationType.Dismiss, NotificationProgressIndicator.None);
                 notification.Id = jobId;
                 this.notificationManager.BroadcastNotification(notification);
             }
@@ -319,7 +319,7 @@ namespace WelreLio.Client
             {
                 File.Delete(destinationFile);
             }
-            await this.syncDataStore.MoveFileToPathAsync(request.Id, SyncDataType.BrainRelatedFiles, "local.brz", destinationFile);
+            await this.syncDataStore.MoveFileToPathAsync(request.Id, SyncDataType.Root, "local.brz", destinationFile);
 
             // The request's temp area is removed only after the archive has been moved out of it.
             await this.syncDataStore.DeleteAsync(request.Id);

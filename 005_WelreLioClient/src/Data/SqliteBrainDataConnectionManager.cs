@@ -23,26 +23,33 @@ public sealed class SqliteBrainDataConnectionManager : IBrainDataConnectionManag
 
     private readonly BackendPlatformInfo _backendPlatformInfo;
     private readonly IBrainFilePathResolverFactory brainFilePathResolverFactory;
+    private readonly IClientDataConnectionManager clientDataConnectionManager;
 
-    public SqliteBrainDataConnectionManager(BackendPlatformInfo backendPlatformInfo, IBrainFilePathResolverFactory brainFilePathResolverFactory)
+    public SqliteBrainDataConnectionManager(BackendPlatformInfo backendPlatformInfo, IBrainFilePathResolverFactory brainFilePathResolverFactory, IClientDataConnectionManager clientDataConnectionManager)
     {
         this._backendPlatformInfo = backendPlatformInfo;
         this.brainFilePathResolverFactory = brainFilePathResolverFactory;
+        this.clientDataConnectionManager = clientDataConnectionManager;
     }
 
     public bool SupportsConcurrentReadWrite => false;
 
     /// <summary>
-    /// Each context gets its own connection, disposed before the next is opened, so only one
-    /// database file is held open at a time.
+    /// The time is kept on each brain's row in the client database (Brain.LastIndexIntegrityCheck);
+    /// brains without a row there are skipped.
     /// </summary>
     public async Task SetLastIndexIntegrityCheckDateTimeAsync(DateTime theBackupTime, List<AccessContext> accessContexts)
     {
+        await using var conn = clientDataConnectionManager.GetConnection();
         foreach (var accessContext in accessContexts)
         {
-            await using var brainDataConn = GetConnection(accessContext);
-            await brainDataConn.SetLastIndexIntegrityCheckDateTimeAsync(theBackupTime);
+            var brain = await conn.GetAsync<WelreLio.Client.Model.Brain>(accessContext.BrainId);
+            if (brain == null)
+                continue;
+            brain.LastIndexIntegrityCheck = theBackupTime;
+            conn.Update(brain);
         }
+        await conn.SaveChangesAsync();
     }
 
     public string GetConnectionReport()

@@ -731,7 +731,7 @@ namespace WelreLio.Client.ShadowPlex
 
       var isActive = sourceThoughtId == activeId;
       // Jump is the default when there are no settings, and it always predicts false.
-      var layout = BrainSettings?.PlexLayout ?? PlexLayout.Jump;
+      var layout = BrainSettings?.PlexLayout ?? PlexLayout.Normal;
 
       if (layout == PlexLayout.ShadowPlex)
       {

@@ -51,7 +51,7 @@ public sealed class ClientSyncLogic
     CancellationTokenSource cts)
   {
     ServerLogicConnectorBase serverLogicConnector = await clientLogic.GetServerLogicConnectorAsync(job.UserId);
-    long deltaLength = await syncDataStore.GetLengthAsync(job.Id, SyncDataType.Delta);
+    long deltaLength = await syncDataStore.GetLengthAsync(job.Id, SyncDataType.Root, FileManager.LOCAL_SYNC_FILE);
     await serverLogicConnector.InitializeClientSyncDeltaAsync(job.Id, deltaLength);
     // Starts at -1 so that the first chunk has chunkNumber 0 and is sent as 1. The finalize call
     // passes chunkNumber + 1, which is the count of chunks when the upload started at zero.
@@ -69,7 +69,7 @@ public sealed class ClientSyncLogic
       totalBytesTransferred = byteOffset;
     }
 
-    await using (Stream inputStream = await syncDataStore.GetStreamAsync(job.Id, SyncDataType.Delta, offset: byteOffset, length: UPLOAD_CHUNK_SIZE))
+    await using (Stream inputStream = await syncDataStore.GetStreamAsync(job.Id, SyncDataType.Root, FileManager.LOCAL_SYNC_FILE, FileAccess.Read, byteOffset, UPLOAD_CHUNK_SIZE))
     {
       while (totalBytesTransferred < deltaLength)
       {

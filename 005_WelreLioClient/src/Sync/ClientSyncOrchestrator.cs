@@ -566,7 +566,7 @@ namespace WelreLio.Client.Sync
                 actionAsync = DownloadRemoteDeltaAsync;
             else if (job.Status == ClientSyncJobStatus.MergingLocally)
             {
-                var localDirExists = syncDataStore.DirectoryExists(job.Id, SyncDataType.LocalPending);
+                var localDirExists = syncDataStore.DirectoryExists(job.Id, SyncDataType.Local);
                 var remoteDirExists = syncDataStore.DirectoryExists(job.Id, SyncDataType.Remote);
                 // A local merge needs both the local and remote data directories; if either is
                 // gone the job is dropped so that a later request starts a fresh sync instead of
@@ -1280,7 +1280,7 @@ namespace WelreLio.Client.Sync
 
             // A zero-length delta file would make the percentage below divide by zero and show
             // infinity or NaN.
-            var totalBytes = await syncDataStore.GetLengthAsync(job.Id, SyncDataType.LocalCompressed, "local.brz");
+            var totalBytes = await syncDataStore.GetLengthAsync(job.Id, SyncDataType.Root, "local.brz");
 
             UpdateUserNotification(job,
                 Localization.GetText("Sync.Uploading"),
@@ -1594,7 +1594,7 @@ namespace WelreLio.Client.Sync
                 // Get the attachments on this client (which include its changes since last sync) and check first,
                 // by image manager, comparing attachment file length with actual file.
                 // Ignore text attachments.
-                using (var reader = await syncDataStore.GetReaderAsync(job.Id, SyncDataType.LogAttachment, "attachments.json"))
+                using (var reader = await syncDataStore.GetReaderAsync(job.Id, SyncDataType.Local, "attachments.json"))
                 {
                     await foreach (var entity in JsonFileEntityStore.ReadEntitiesAsync<PreProcessedEntity<Attachment>>(reader).WithCancellation(cancellationTokenSource.Token))
                     {

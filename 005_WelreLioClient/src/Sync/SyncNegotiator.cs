@@ -201,11 +201,11 @@ public sealed class SyncNegotiator
                     result.LocalizedFailReason = Localization.GetText("Sync.ServerIsPreparing");
                     break;
 
-                case SyncFailReason.BrainIsSyncDisabled:
+                case SyncFailReason.TeamBrainServicesRequired:
                     result.LocalizedFailReason = Localization.GetText("Sync.Error.TeamBrainServicesRequired");
                     break;
 
-                case SyncFailReason.BrainIsRestricted:
+                case SyncFailReason.ProServicesRequired:
                     result.LocalizedFailReason = Localization.GetText("Sync.Error.ProServicesRequired");
                     break;
 
@@ -213,7 +213,7 @@ public sealed class SyncNegotiator
                     result.LocalizedFailReason = Localization.GetText("Sync.Error.SyncRestriction");
                     break;
 
-                case SyncFailReason.SyncFailure:
+                case SyncFailReason.SyncServicesUnavailable:
                     result.LocalizedFailReason = Localization.GetText("Sync.Error.SyncServicesUnavailable");
                     result.ShouldIncreaseConsecutiveErrorCount = false;
                     break;

@@ -1410,7 +1410,7 @@ namespace WelreLio.Client.Timeline
                 }
             }
 
-            if (sie.Modality == Modality.UpHover)
+            if (sie.Modality == Modality.Hover)
 			{
 				// While a poke is held, hover updates are ignored so the drag keeps the state
 				// captured at press.
@@ -1420,7 +1420,7 @@ namespace WelreLio.Client.Timeline
 				}
                 SetHoverLocation(sie);
             }
-            else if (sie.Modality == Modality.FlyOut)
+            else if (sie.Modality == Modality.HoverExit)
             {
                 if (pokeCount > 0)
                 {
@@ -1430,7 +1430,7 @@ namespace WelreLio.Client.Timeline
                 hoveredEventId = null;
 				NeedsAddToStage();
             }
-			else if (sie.Modality == Modality.Long)
+			else if (sie.Modality == Modality.Inspect)
 			{
 				if (sie.DeltaTimeMS == 0)
 				{
@@ -1449,7 +1449,7 @@ namespace WelreLio.Client.Timeline
 					TimelineUiHelper.InspectTimeline(sie.CurLocation.X, sie.CurLocation.Y, GetSnappedDateTime(GetDateTime(sie.CurLocation.X)), null, TimescaleRect.Contains(sie.CurLocation), hoveredEventId);
 				}
 			}
-			else if (sie.Modality == Modality.MouseDown)
+			else if (sie.Modality == Modality.Poke)
 			{
 				// DeltaTimeMS == 0 marks the press itself. The Released branch is the end, and the
 				// remaining case is a move during the poke.

@@ -27,6 +27,7 @@ namespace WelreLio.Core.Model
         Force = 5,
 
         /// <summary>The client's shadow plex layout (laid out from the thoughts in the current zone ranges).</summary>
+        [Obfuscation(Exclude=true)]
         ShadowPlex = 6,
     }
 }

@@ -279,7 +279,7 @@ namespace VulcanShared.Controls
                 return Brain.BrainVisibility switch
                 {
                     BrainVisibility.Private => "fa-lock",
-                    BrainVisibility.Public or BrainVisibility.Public => "fa-lock-open",
+                    BrainVisibility.Public => "fa-lock-open",
                     BrainVisibility.Discoverable => "fa-globe",
                     _ => ""
                 };
@@ -293,7 +293,7 @@ namespace VulcanShared.Controls
                 return Brain.BrainVisibility switch
                 {
                     BrainVisibility.Private => Localizer!["BrainPage.Private"],
-                    BrainVisibility.Public or BrainVisibility.Public => Localizer!["BrainPage.Public"],
+                    BrainVisibility.Public => Localizer!["BrainPage.Public"],
                     BrainVisibility.Discoverable => Localizer!["BrainPage.Discoverable"],
                     _ => ""
                 };

@@ -140,7 +140,7 @@ public class BrainsListMenu : VenusComponentBase
         // rather than left null, so the spinner does not stay up forever.
         if (ClientInfo.Account != null || DeviceSettings?.AllowOfflineAccess == true)
         {
-            _brains = await BrainProvider.TryGetBrainsAsync(ClientInfo.UserId, offlineAllowed: true);
+            _brains = await BrainProvider.TryGetBrainsAsync(ClientInfo.UserId, filterRemoteBrains: false);
 
             if (!ClientInfo.UserSettings.ShowHiddenBrains)
             {
@@ -199,7 +199,7 @@ public class BrainsListMenu : VenusComponentBase
         _favoriteBrains = _brains.Where(b => favoriteBrainIds.Contains(b.Id)).ToList();
         _nonFavoriteBrains = _brains.Where(b => !favoriteBrainIds.Contains(b.Id)).ToList();
 
-        if (ClientInfo.UserSettings.BrainsListSortOption == BrainsListSortOptions.RecentlyAccessed)
+        if (ClientInfo.UserSettings.BrainsListSortOption == BrainsListSortOptions.LastAccessed)
         {
             var brainsLastAccessed = ClientInfo.UserSettings.BrainsLastAccessed;
             // Sorts newest first. A brain missing from BrainsLastAccessed gets default(DateTime),

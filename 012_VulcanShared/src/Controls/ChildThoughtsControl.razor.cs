@@ -32,7 +32,7 @@ namespace VulcanShared.Controls
         /// Hands child controls a delegate that asks the whole context to rerender after they
         /// change the graph.
         /// </summary>
-        public Func<Task> ForceBrainPageReloadAsync => () => InteractionContext.RerenderAsync();
+        public Func<Task> ForceBrainPageReloadAsync => () => InteractionContext.RerenderAsync(true);
 
         protected override void Initialize()
         {

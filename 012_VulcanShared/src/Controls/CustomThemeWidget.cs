@@ -1,3 +1,4 @@
+using VulcanShared.Model.Orion;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using WelreLio.Core;
@@ -621,7 +622,7 @@ public class CustomThemeWidget : VenusComponentBase
 		// The dictionary is rebuilt from scratch each time, so keys removed from ColorSettingKeys
 		// do not linger.
 		foreach (var colorKey in BrainSettings.ColorSettingKeys)
-			_colorSettingsDict.Add(colorKey, BrainThemePlexSettingsWidget.GetSettingColor(colorKey).ToRGBString());
+			_colorSettingsDict.Add(colorKey, BrainThemePlexSettingsWidget.GetSettingColor(colorKey).ToRgbString());
 
 		_currentFontName = BrainThemePlexSettingsWidget.GetFontName();
 		_currentLocalFontName = BrainThemePlexSettingsWidget.GetLocalFontName();

@@ -1,3 +1,4 @@
+using VulcanShared.Model.Orion;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using WelreLio.Client;
@@ -75,8 +76,8 @@ public class PastThoughtsListControl : ComponentBase, IDisposable
     {
         // The two hex digits added after the RGB string act as alpha, for example "40" gives about
         // 25% opacity.
-        var bgStyle = $"background-color: {BrainColors.ThoughtBackground.ToRGBString()}40;";
-        var borderStyle = $"border-color: {BrainColors.ThoughtText.ToRGBString()}4d;";
+        var bgStyle = $"background-color: {BrainColors.ThoughtBackground.ToRgbString()}40;";
+        var borderStyle = $"border-color: {BrainColors.ThoughtText.ToRgbString()}4d;";
         var bottomStyle = "border-bottom: none; border-right: none; border-left: none;";
         // When the selection panel is shown it takes 25% of the width, limited to between 10rem
         // and 25rem. For example, on a 1280px-wide parent (16px rem) it takes 320px, so the strip

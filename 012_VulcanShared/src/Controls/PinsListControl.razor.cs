@@ -1,3 +1,4 @@
+using VulcanShared.Model.Orion;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using WelreLio.Core;
@@ -80,8 +81,8 @@ public class PinsListControl : ComponentBase, IDisposable
     private string GetContainerStyle()
     {
         // The appended "40" and "4d" are alpha digits, giving about 25% and 30% opacity.
-        var bgStyle = $"background-color: {BrainColors.ThoughtBackground.ToRGBString()}40;";
-        var borderStyle = $"border-color: {BrainColors.ThoughtText.ToRGBString()}4d;";
+        var bgStyle = $"background-color: {BrainColors.ThoughtBackground.ToRgbString()}40;";
+        var borderStyle = $"border-color: {BrainColors.ThoughtText.ToRgbString()}4d;";
         var topStyle = "border-top: none; border-right: none; border-left: none;";
         // Same width rule as the past-thoughts strip, so the two strips line up beside the
         // selection panel.

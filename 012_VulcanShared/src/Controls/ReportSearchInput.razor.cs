@@ -610,7 +610,7 @@ public class ReportSearchInput : VenusComponentBase, IDisposable
                     _searchResults = BrainContext.RemoveDuplicateAndRedundantSearchResults(resultsToDisplay);
 
                     DisplaySearchResults?.Invoke(this, DisplaySearchResultsEventArgs);
-                }, cts, SearchMode.LuceneWithPostProcessScoreThought, enableDueDateSearchForUntriggeredReminders, enableXTagDueDateForIncompleteTagItems);
+                }, cts, SearchMode.Default, enableDueDateSearchForUntriggeredReminders, enableXTagDueDateForIncompleteTagItems);
                 logger.Debug(LogMessage.Create($"Report search completed with {resultsAndInfo.SearchResults.Count} results."));
             }
             catch (Exception ex)

@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Venus;
 using Venus.Controls;
+using Menu = Venus.Controls.Menu;
 using VulcanShared.Control;
 using VulcanShared.Model;
 using VulcanShared.Pages;

@@ -339,7 +339,7 @@ public class SearchOutputRecentSection : ComponentBase
         }
         catch (ProUpgradeNoticeException)
         {
-            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.ThoughtLink);
+            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.AddLinkBrainLimitReached);
         }
         catch (Exception ex)
         {

@@ -1,3 +1,4 @@
+using VulcanShared.Model.Orion;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using System.Text;
@@ -200,7 +201,7 @@ public class ThoughtControl : ComponentBase
             // border from ClassString.
             if (!IsActive)
                 return "";
-            return $"border-color: {InteractionContext.BrainSettings.Colors.ThoughtActiveOutline.ToRGBString()};";
+            return $"border-color: {InteractionContext.BrainSettings.Colors.ThoughtActiveOutline.ToRgbString()};";
         }
     }
 

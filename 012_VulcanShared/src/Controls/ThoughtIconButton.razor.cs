@@ -35,7 +35,7 @@ public class ThoughtIconButton : VenusComponentBase, IDisposable
 
     private string _menuButtonLabel => Localizer["PropertiesDisplay.Icon"];
 
-    [Inject] private GuidedExperience.GuidedModuleRunner GuidedModuleRunner { get; set; }
+    [Inject] private VulcanShared.GuidedExperience.GuidedModuleRunner GuidedModuleRunner { get; set; }
     [Inject] private BackendPlatformInfo BackendPlatformInfo { get; set; }
     [Inject] private IServiceProvider ServiceProvider { get; set; }
     [Inject] private VulcanCommandManager VulcanCommandManager { get; set; }

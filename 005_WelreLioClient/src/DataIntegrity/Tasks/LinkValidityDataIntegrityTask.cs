@@ -61,7 +61,7 @@ public sealed class LinkValidityDataIntegrityTask : EntityDataIntegrityTask<Link
                 var thoughtB = thoughts.Any(t => t.Id == link.ThoughtIdB);
                 // TagOf and HasEvent links are exempt here, so a missing end does not get them
                 // deleted by this check.
-                if (thoughts.Count != 2 && link.Meaning != LinkMeaning.TagOf && link.Meaning != LinkMeaning.HasEvent)
+                if (thoughts.Count != 2 && link.Meaning != LinkMeaning.HasTag && link.Meaning != LinkMeaning.HasEvent)
                 {
                     isInvalid = true;
                     logger.Warn($"Link {link.Id} with meaning {link.Meaning} connects one or more thoughts that do not exist. It will be deleted. IdA: {link.ThoughtIdA} exists: {thoughtA} IbB: {link.ThoughtIdB} exists: {thoughtB}");

@@ -17,6 +17,8 @@ namespace VulcanShared.Controls.Dialogs;
 
 public class CreateThoughtDialog : VenusComponentBase
 {
+    private static readonly WelreLio.Sys.Logging.ILogger logger = GetLogger("VulcanShared.Controls.Dialogs.CreateThoughtDialog");
+
     private const int _width = 500;
     private const string _widthClass = "w-[500px]";
 
@@ -148,7 +150,7 @@ public class CreateThoughtDialog : VenusComponentBase
         // Calculate center position if not specified
         if (!x.HasValue || !y.HasValue)
         {
-            (double defaultX, double defaultY, bool foundValidSourcePosition) = await PopupPositionHelper.GetThoughtScreenCenterAsync(InteractionContext, VenusSession, _sourceThoughtId, JS:VenusJS);
+            (double defaultX, double defaultY, bool foundValidSourcePosition) = await PopupPositionHelper.GetThoughtScreenCenterAsync(InteractionContext, VenusSession, _sourceThoughtId, venusJS: VenusJS);
             x = defaultX;
             y = defaultY;
 

@@ -197,7 +197,7 @@ public class EditUserDialog : ComponentBase
         {
             WelreLio.Core.Model.AccountType.Free => Localizer["UsersListPage.ReadOnly"],
             WelreLio.Core.Model.AccountType.Pro => Localizer["UsersListPage.ReadWrite"],
-            WelreLio.Core.Model.AccountType.Team => "Free (Error)",
+            WelreLio.Core.Model.AccountType.TeamBrain => "Free (Error)",
             WelreLio.Core.Model.AccountType.Teacher => "Pro (Error)",
             _ => $"Unknown ({(int)accountType})"
         };

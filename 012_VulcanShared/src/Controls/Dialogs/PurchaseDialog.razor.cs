@@ -352,10 +352,10 @@ namespace VulcanShared.Controls.Dialogs
                 // after the server has had time to update the account.
                 await Task.Delay(2000);
 
-                await UserManager.RefreshAccountInfoFromServerAsync(ClientInfo.UserId);
+                await UserManager.RefreshAccountInfoFromServerAsync(ClientInfo.UserId, notifyOfLicenseChange: true);
                 // The cached brain list is cleared after the account refresh, so that data
                 // reloaded for the current page reflects the new account state.
-                await BrainProvider.ClearBrainsCacheAsync(ClientInfo.UserId);
+                await BrainProvider.ClearBrainsCacheAsync(ClientInfo.UserId, localOnly: false, remoteOnly: false);
 
                 // Navigates to the current URI again so the page rebuilds with the upgraded
                 // account.

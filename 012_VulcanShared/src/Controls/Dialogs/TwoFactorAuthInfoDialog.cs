@@ -138,8 +138,8 @@ namespace VulcanShared.Controls.Dialogs
 			// The callbacks pair with the actions by index: Disable runs
 			// DisableTwoFactorAuthAsync, and the null leaves Cancel to just dismiss.
 			InteractionManager.VenusSession.DisplayAlert(Localizer["TwoFactorAuthInfoDialog.ConfirmDisable"],
-			                                             actions: new string[2] { Localizer["Button.Disable"], Localizer["Button.Cancel"] },
-			                                             actionCallbacks: new Func<Task>[2] { DisableTwoFactorAuthAsync, null });
+			                                             buttons: new string[2] { Localizer["Button.Disable"], Localizer["Button.Cancel"] },
+			                                             actions: new Func<Task>[2] { DisableTwoFactorAuthAsync, null });
 		}
 
 		private async Task DisableTwoFactorAuthAsync()

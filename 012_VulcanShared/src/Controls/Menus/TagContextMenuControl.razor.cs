@@ -185,7 +185,7 @@ public class TagContextMenuControl : VenusComponentBase
     {
         // The dialog opens at the menu's cursor position. If there is no dialog host, the menu
         // still reports the command.
-        InteractionContext.ActiveBrainDialogs?.ShowPropertiesDialog(TargetTag.Id, EntityType.Tag, CursorX, CursorY);
+        InteractionContext.ActiveBrainDialogs?.ShowPropertiesDialog(TargetTag.Id, EntityType.Thought, CursorX, CursorY);
         await OnCommandExecutedAsync("TagContextMenu.ShowTagProperties");
     }
 }

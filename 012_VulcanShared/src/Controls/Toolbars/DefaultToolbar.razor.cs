@@ -121,7 +121,7 @@ public class DefaultToolbar : ComponentBase
 
     private async Task GoToBrainBoxAsync() =>
 	    await InteractionManager.HandleNavigateToBrainAsync(new NavigateToBrainEventArgs("/brainbox",
-		    newWindow: true, false, false)).ConfigureAwait(true);
+		    forceUseCurrentTab: false, false, false)).ConfigureAwait(true);
 
     private async Task GoHomeAsync()
     {
@@ -136,7 +136,7 @@ public class DefaultToolbar : ComponentBase
 	    else
 	    {
 		    await InteractionManager.HandleNavigateToBrainAsync(new NavigateToBrainEventArgs("/brains",
-			    newWindow: true, false, false)).ConfigureAwait(true);
+			    forceUseCurrentTab: false, false, false)).ConfigureAwait(true);
 	    }
     }
 

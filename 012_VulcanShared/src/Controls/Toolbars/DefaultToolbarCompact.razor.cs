@@ -123,7 +123,7 @@ public class DefaultToolbarCompact : ComponentBase
 	    else
 	    {
 		    await InteractionManager.HandleNavigateToBrainAsync(new NavigateToBrainEventArgs("/brains",
-			    newWindow: true, false, false)).ConfigureAwait(true);
+			    forceUseCurrentTab: false, false, false)).ConfigureAwait(true);
 	    }
     }
 

@@ -19,7 +19,7 @@ namespace VulcanShared.Pages.Account
         public bool Newsletter { get; set; } = true;
         public bool InterestedInTeamBrain { get; set; } = false;
         public UserType UserType { get; set; } = UserType.READER;
-        public AccountType AccountType { get; set; } = AccountType.Regular;
+        public AccountType AccountType { get; set; } = AccountType.Free;
         public bool IsNamed { get; set; } = true;
         public bool IsEnabled { get; set; } = true;
     }

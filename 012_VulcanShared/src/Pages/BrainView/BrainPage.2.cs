@@ -371,7 +371,7 @@ public int GetRowHeightPixels()
     /// flip. Callers read them by position (Item1..Item4). Any type not listed falls back to the
     /// Plex keys.
     /// </summary>
-    private static (BrainSettingKey, BrainSettingKey, BrainSettingKey, BrainSettingKey) GetNavigationTypeSettingKeys(NavigationType navType)
+    private static (BrainSettingKey ViewMode, BrainSettingKey NavLocation, BrainSettingKey PlexPositionPercent, BrainSettingKey PlexFlip) GetNavigationTypeSettingKeys(NavigationType navType)
     {
         switch (navType)
         {

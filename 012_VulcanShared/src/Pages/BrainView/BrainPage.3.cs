@@ -161,11 +161,11 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
             // Render an empty pin list once before loading the new one, so the old pins are not
             // shown next to the reload.
             _pinnedThoughts = [];
-            await RerenderAsync();
+            await RerenderAsync(true);
             _pinnedThoughts = await BrainContext.GetPinsAsync();
             if(BrainContext.ShouldHidePrivateThoughts)
                 _pinnedThoughts = _pinnedThoughts.Where(t=>t.IsPrivate==false).ToList();
-            await RerenderAsync();
+            await RerenderAsync(true);
         }
         if (needsRefresh)
             await RefreshDataAndRerenderAsync(rerenderBrainVisualizer: true);

@@ -12,6 +12,7 @@ public partial class BrainPage
 
     #region Lifecycle & Rendering Methods
 
+#if BRAINPAGE_METHODS_COPY // repeats the method of the same name in BrainPage.3.cs; one copy is built
     protected override async Task OnParametersSetAsync()
     {
         // keep in mind that this will be called each time we navigate from a thought to another thought BUT it will not be called
@@ -58,6 +59,7 @@ public partial class BrainPage
 
         QueueCascadingStateChange();
     }
+#endif
 
     public async Task ToggleEditMobile()
     {
@@ -162,6 +164,7 @@ public partial class BrainPage
         }
     }
 
+#if BRAINPAGE_METHODS_COPY // repeats the method of the same name in BrainPage.6.razor.cs; one copy is built
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
         // A note-persistence message takes precedence over the pending save, title and rename
@@ -213,6 +216,7 @@ public partial class BrainPage
                 source: CircuitMessageSource.ContentView);
         }
     }
+#endif
 
     public async Task ApplyBrainThemeAsync(Ixlerio.View.Theme theme)
     {
@@ -293,6 +297,7 @@ public partial class BrainPage
     /// Sets up the page state for the current brain and rerenders it so that it is displayed correctly.
     /// </summary>
     /// <returns></returns>
+#if BRAINPAGE_METHODS_COPY // repeats the method of the same name in BrainPage.9.razor.cs; one copy is built
     private async Task SetupBrainPageAsync(bool rerender = true)
     {
         // Tooltips set this to true when the pointer is over the toolbar during
@@ -312,6 +317,7 @@ public partial class BrainPage
         // re-render since sometimes it doesn't automatically do it by itself
         _ = RerenderAsync(true);
     }
+#endif
 
     private void OnVenusSessionSetupCompleteHandler(object sender, EventArgs e)
     {
@@ -359,6 +365,7 @@ public partial class BrainPage
         VenusSession.DisplayAlert(troubleshootMsg, Localizer["BrainUnavailable.Title"]);
     }
 
+#if BRAINPAGE_METHODS_COPY // repeats the method of the same name in BrainPage.8.razor.cs; one copy is built
     private async Task SetBrainAsync(Guid brainId)
     {
         try
@@ -413,6 +420,7 @@ public partial class BrainPage
             throw;
         }
     }
+#endif
 
     /// <summary>
     /// Handles Forgotten Thoughts related changes.
@@ -554,6 +562,7 @@ public partial class BrainPage
 
     #region Brain & Tour Management
 
+#if BRAINPAGE_METHODS_COPY // repeats the method of the same name in BrainPage.4.cs; one copy is built
     private async Task RefreshBrainPageDataAsync(bool isEviction = false)
     {
         try
@@ -619,6 +628,7 @@ public partial class BrainPage
             throw;
         }
     }
+#endif
 
 
     #endregion

@@ -1,3 +1,4 @@
+using VulcanShared.Model.Orion;
 using System;
 using Keza.View;
 using Microsoft.AspNetCore.Components;
@@ -167,11 +168,11 @@ namespace VulcanShared.Pages.BrainView {
             // Hover outlines use the full highlight colour. Link- and gate-hovered outlines below
             // use the same colour at 0.5 alpha.
             builder.AddMarkupContent(60, ";\n    }\n    .hovered-tht .thought-control {\n        border-color: ");
-            builder.AddContent(61, hasBrain ? BrainSettings.Colors.ThoughtHighlightOutline.ToRGBString() : "transparent");
+            builder.AddContent(61, hasBrain ? BrainSettings.Colors.ThoughtHighlightOutline.ToRgbString() : "transparent");
             builder.AddMarkupContent(62,
                 " !important;\n    }\n    @media (hover: hover) {\n        .thought-control-wrap:hover .thought-control.cursor-pointer,\n" +
                 "        .thought-control.cursor-pointer:hover {\n            border-color: ");
-            builder.AddContent(63, hasBrain ? BrainSettings.Colors.ThoughtHighlightOutline.ToRGBString() : "transparent");
+            builder.AddContent(63, hasBrain ? BrainSettings.Colors.ThoughtHighlightOutline.ToRgbString() : "transparent");
             builder.AddMarkupContent(64, " !important;\n        }\n    }\n    .thought-control-wrap.link-hovered .thought-control {\n        border-color: ");
             builder.AddContent(65, hasBrain ? BrainSettings.Colors.ThoughtHighlightOutline.ToCssRgba(0.5) : "transparent");
             builder.AddMarkupContent(66, " !important;\n    }\n    .thought-control-wrap.gate-hovered .thought-control {\n        border-color: ");

@@ -1,0 +1,227 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.Maui.Storage;
+using Venus;
+using Venus.Model;
+using WelreLio.Client;
+using WelreLio.Core;
+using WelreLio.Core.Model;
+using WelreLio.Sys;
+using VulcanShared.Control;
+using VulcanShared.Controls;
+using VulcanShared.Controls.Dialogs;
+using VulcanShared.Model;
+
+namespace VulcanShared.Pages;
+
+/// <summary>
+/// The list of the user's brains, in sections after the chosen grouping (favourites, status or
+/// access), sorted and shown as grid or list after the user settings, filtered by the toolbar's
+/// query text. Hidden brains are left out unless the user chose to show them. The page is the
+/// IPageContext of the controls and toolbars around it.
+/// </summary>
+public class BrainsListPage : VenusComponentBase, IPageContext, IDisposable
+{
+    [Parameter] public bool HideFeaturedPublicBrains { get; set; }
+    [Parameter] public RenderFragment<ExtendedBrainInfo> BrainStatusCustomRenderFragment { get; set; }
+    [Parameter] public EventCallback<NavigateToBrainEventArgs> OnNavigateToBrain { get; set; }
+    [Parameter] public Func<PickOptions, bool, bool, Task<string[]>> OnFilePickerOverrideAsync { get; set; }
+
+    [Inject] private IDeviceSettings DeviceSettings { get; set; } = default!;
+    [Inject] private BackendPlatformInfo BackendPlatformInfo { get; set; } = default!;
+    [Inject] private UserMetaDataManager UserMetaDataManager { get; set; } = default!;
+    [Inject] private BrainProvider BrainProvider { get; set; } = default!;
+    [Inject] private ILocalizer Localizer { get; set; } = default!;
+    [Inject] private VulcanClientInfo ClientInfo { get; set; } = default!;
+    [Inject] private PageContainerLocator PageContainerLocator { get; set; } = default!;
+    [Inject] private BrainsListPageLocator BrainsListPageLocator { get; set; } = default!;
+    [Inject] private TabState TabState { get; set; } = default!;
+
+    private GeneralBrainDialogs _generalBrainDialogs;
+    private List<ExtendedBrainInfo> _brains;
+    private string _queryText = "";
+
+    public GeneralBrainDialogs GeneralBrainDialogs => _generalBrainDialogs;
+
+    /// <summary>The list page has no active brain, so there are no active-brain dialogs.</summary>
+    public ActiveBrainDialogs ActiveBrainDialogs => null;
+
+    public PageContainer PageContainer => PageContainerLocator.Current;
+
+    /// <summary>The brain last picked on the page; the brain commands act on it.</summary>
+    public ExtendedBrainInfo ActionBrain { get; private set; }
+
+    public HashSet<Guid> HiddenBrainIds { get; private set; } = new();
+
+    /// <summary>Set once the first load has finished; the locator runs its deferred actions then.</summary>
+    public bool IsInitialized { get; private set; }
+
+    /// <summary>The toolbar's filter text; brains whose name contains it (any case) are shown.</summary>
+    public string QueryText
+    {
+        get => _queryText;
+        set
+        {
+            _queryText = value ?? "";
+            Update();
+        }
+    }
+
+    protected override async Task InitializeAsync()
+    {
+        BrainsListPageLocator.Add(this, TabState.TabId, TabState.IsActiveTab);
+        await RebuildBrainsListAsync();
+        IsInitialized = true;
+        BrainsListPageLocator.InitializationComplete(this);
+    }
+
+    public void Dispose()
+    {
+        BrainsListPageLocator.Remove(this);
+    }
+
+    /// <summary>Loads the brains again (e.g. after one was hidden) and re-renders.</summary>
+    public async Task RebuildBrainsListAsync()
+    {
+        // Without an account or offline access there is nothing to load; an empty list (not null)
+        // ends the loading state.
+        if (ClientInfo.Account != null || DeviceSettings?.AllowOfflineAccess == true)
+        {
+            _brains = await BrainProvider.TryGetBrainsAsync(ClientInfo.UserId, filterRemoteBrains: false);
+            HiddenBrainIds = (await UserMetaDataManager.GetHiddenBrainsAsync(ClientInfo.UserId)).ToHashSet();
+        }
+        else
+        {
+            _brains = new List<ExtendedBrainInfo>();
+            HiddenBrainIds = new HashSet<Guid>();
+        }
+        await InvokeAsync(StateHasChanged);
+    }
+
+    /// <summary>Re-renders with the current settings (sort, grouping, view, hidden brains).</summary>
+    public void Update()
+    {
+        InvokeAsync(StateHasChanged);
+    }
+
+    public bool IsFavoriteBrain(Guid brainId) => ClientInfo.UserSettings.FavoriteBrainsIdsList.Contains(brainId);
+
+    public void ToggleFavoriteBrain(Guid brainId)
+    {
+        var favorites = ClientInfo.UserSettings.FavoriteBrainsIdsList.ToList();
+        if (!favorites.Remove(brainId))
+        {
+            favorites.Add(brainId);
+        }
+        ClientInfo.SetUserSettingAndSave(UserSettingType.FavoriteBrainsIdsList, favorites);
+        Update();
+    }
+
+    public string GetHiddenBrainsLabel() => ClientInfo.UserSettings.ShowHiddenBrains
+        ? Localizer["BrainsListPage.HideHiddenBrains", HiddenBrainIds.Count]
+        : Localizer["BrainsListPage.ShowHiddenBrains", HiddenBrainIds.Count];
+
+    public string GetHideBrainsIconStyle() => ClientInfo.UserSettings.ShowHiddenBrains ? "eye" : "eye-slash";
+
+    public string GetHideBrainsHoverIconStyle() => ClientInfo.UserSettings.ShowHiddenBrains ? "eye-slash" : "eye";
+
+    private List<ExtendedBrainInfo> VisibleBrains()
+    {
+        IEnumerable<ExtendedBrainInfo> brains = _brains ?? new List<ExtendedBrainInfo>();
+        if (!ClientInfo.UserSettings.ShowHiddenBrains)
+        {
+            brains = brains.Where(b => !HiddenBrainIds.Contains(b.Id));
+        }
+        if (!string.IsNullOrWhiteSpace(_queryText))
+        {
+            brains = brains.Where(b => (b.Name ?? "").Contains(_queryText.Trim(), StringComparison.OrdinalIgnoreCase));
+        }
+        if (ClientInfo.UserSettings.BrainsListSortOption == BrainsListSortOptions.LastAccessed)
+        {
+            // Newest first; a brain never opened sorts after all the others.
+            var lastAccessed = ClientInfo.UserSettings.BrainsLastAccessed;
+            return brains.OrderByDescending(b => lastAccessed.TryGetValue(b.Id, out var time) ? time : default).ToList();
+        }
+        return brains.OrderBy(b => b.Name).ToList();
+    }
+
+    /// <summary>The sections to show: a title and its brains, in order.</summary>
+    private List<(string Title, List<ExtendedBrainInfo> Brains)> Sections(List<ExtendedBrainInfo> brains)
+    {
+        switch (ClientInfo.UserSettings.BrainsListGroupOption)
+        {
+            case BrainsListGroupOptions.BrainStatus:
+                return brains.GroupBy(b => b.BrainStatus).OrderBy(g => g.Key)
+                    .Select(g => ((string)Localizer["BrainPage." + g.Key], g.ToList())).ToList();
+            case BrainsListGroupOptions.AccessType:
+                return brains.GroupBy(b => b.AccessContext.CanWrite).OrderByDescending(g => g.Key)
+                    .Select(g => ((string)Localizer[g.Key ? "BrainsListPage.CanEdit" : "BrainsListPage.ReadOnly"], g.ToList())).ToList();
+            default:
+                var favorites = brains.Where(b => IsFavoriteBrain(b.Id)).ToList();
+                var others = brains.Where(b => !IsFavoriteBrain(b.Id)).ToList();
+                var sections = new List<(string, List<ExtendedBrainInfo>)>();
+                if (favorites.Count > 0) sections.Add((Localizer["BrainsListPage.Favorites"], favorites));
+                if (others.Count > 0) sections.Add((Localizer["BrainsListPage.Brains"], others));
+                return sections;
+        }
+    }
+
+    private async Task SelectBrainAsync(ExtendedBrainInfo brain)
+    {
+        ActionBrain = brain;
+        if (!brain.IsAvailable)
+        {
+            await ClientInfo.ShowNotificationAndAutoDismissAsync(new VenusNotification(NotificationType.Error)
+            {
+                Title = Localizer["BrainsListPage.BrainUnavailable"],
+                Description = Localizer["BrainsListPage.BrainDataMissing"]
+            }, 3000);
+            return;
+        }
+        string route = Utils.GetBrainRoute(brain.Id, brain.HomeThoughtId);
+        await OnNavigateToBrain.InvokeAsync(new NavigateToBrainEventArgs(route, BackendPlatformInfo.IsVulcan, false, false));
+    }
+
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
+    {
+        builder.OpenComponent<CascadingValue<IPageContext>>(0);
+        builder.AddComponentParameter(1, "Value", this);
+        builder.AddComponentParameter(2, "IsFixed", true);
+        builder.AddComponentParameter(3, "ChildContent", (RenderFragment)(content =>
+        {
+            content.OpenElement(4, "div");
+            content.AddAttribute(5, "class", "flex flex-col gap-4 p-4");
+            if (_brains == null)
+            {
+                content.OpenComponent<Venus.Controls.Spinner>(6);
+                content.CloseComponent();
+            }
+            else
+            {
+                var sections = Sections(VisibleBrains());
+                foreach (var section in sections)
+                {
+                    content.OpenComponent<BrainListSection>(7);
+                    content.SetKey(section.Title);
+                    content.AddComponentParameter(8, "ShowTitle", sections.Count > 1);
+                    content.AddComponentParameter(9, "SectionTitle", section.Title);
+                    content.AddComponentParameter(10, "Brains", section.Brains);
+                    content.AddComponentParameter(11, "GroupOption", ClientInfo.UserSettings.BrainsListGroupOption);
+                    content.AddComponentParameter(12, "ViewOption", ClientInfo.UserSettings.BrainsListViewOption);
+                    content.AddComponentParameter(13, "HiddenBrainIds", HiddenBrainIds.ToList());
+                    content.AddComponentParameter(14, "OnBrainSelected", EventCallback.Factory.Create<ExtendedBrainInfo>(this, SelectBrainAsync));
+                    content.AddComponentParameter(15, "BrainStatusCustomRenderFragment", BrainStatusCustomRenderFragment);
+                    content.CloseComponent();
+                }
+            }
+            content.CloseElement();
+
+            content.OpenComponent<GeneralBrainDialogs>(16);
+            content.AddComponentParameter(17, "ActionBrain", ActionBrain);
+            content.AddComponentParameter(18, "OnFilePickerOverrideAsync", OnFilePickerOverrideAsync);
+            content.AddComponentReferenceCapture(19, value => _generalBrainDialogs = (GeneralBrainDialogs)value);
+            content.CloseComponent();
+        }));
+        builder.CloseComponent();
+    }
+}
