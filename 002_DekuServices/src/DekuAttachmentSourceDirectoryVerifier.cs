@@ -59,7 +59,7 @@ public class DekuAttachmentSourceDirectoryVerifier : IAttachmentSourceDirectoryV
         _venusSession = venusSession;
     }
 
-    public void AddWork(Guid sourceId, EntityType sourceType, AccessContext accessContext) { }
+    public void AddWork(Guid sourceId, Attachment.EntityType sourceType, AccessContext accessContext) { }
 
     public void AttachmentSourceFolderOpened(Guid brainId, Guid sourceId)
     {
@@ -580,7 +580,7 @@ public class DekuAttachmentSourceDirectoryVerifier : IAttachmentSourceDirectoryV
         return changeDetected;
     }
 
-    private Attachment? CreateAttachmentFromDirectoryStateEntity(BrainContext brainContext, Guid sourceId, EntityType sourceType, string directory, DirectoryStateEntity dirStateEntity, double minPosition, bool hasV9Notes)
+    private Attachment? CreateAttachmentFromDirectoryStateEntity(BrainContext brainContext, Guid sourceId, Attachment.EntityType sourceType, string directory, DirectoryStateEntity dirStateEntity, double minPosition, bool hasV9Notes)
     {
         var attachmentType = AttachmentType.Unknown;
         var name = string.Empty;

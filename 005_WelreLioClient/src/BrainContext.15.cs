@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using Keza.Model;
+using WelreLio.Client.AttachmentCreation;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Core.Response;
@@ -201,6 +202,53 @@ public abstract partial class BrainContext
             return;
 
         await ReorderLinkFromNaturalOrderAsync(index, thoughtId, graph.ActiveThought.Id, zone, graph.Links);
+    }
+
+    /// <summary>
+    /// Creates a new thought linked from the active thought in <paramref name="direction"/> (child,
+    /// parent or jump; no value creates an orphan), named after the file, with the file copied
+    /// into the brain as its attachment (the source is left in place). Returns the new thought, or
+    /// null when nothing was created.
+    /// </summary>
+    public async Task<Thought?> CreateThoughtFromFileAsync(LinkRelation direction, string filePath)
+    {
+        using var _ = BeginOperation(nameof(CreateThoughtFromFileAsync));
+        Guid parentId = direction == LinkRelation.NoValue ? Guid.Empty : ActiveThoughtId;
+        var destination = new NewThoughtAttachmentDestination(parentId, direction == LinkRelation.NoValue ? LinkRelation.Child : direction);
+
+        var group = await AttachmentCreationOperationGroup.Create(
+            AlertClientId,
+            new[] { filePath },
+            GetAttachmentsDispositionDictionary(AttachmentDisposition.InternalAndLeaveSource, filePath),
+            AttachmentConflictResolution.AskUser,
+            notificationManager,
+            () => destination,
+            WelreLio.Core.Model.Transient.UrlUpdateType.FaviconOnly);
+
+        var response = await ProcessAttachmentCreationOperationGroupAsync(group, activateThought: false);
+        if (!response.IsSuccess() || destination.EntityId == Guid.Empty)
+            return null;
+
+        return (await GetThoughtAsync(destination.EntityId, false)).Thought;
+    }
+
+    /// <summary>
+    /// One new thought per file directly in the folder (hidden files and sub-folders skipped, in
+    /// name order), each made as <see cref="CreateThoughtFromFileAsync"/> does. Returns the last
+    /// thought created, or null when none was.
+    /// </summary>
+    public async Task<Thought?> CreateThoughtsFromFolderAsync(LinkRelation direction, string folderPath)
+    {
+        if (!Directory.Exists(folderPath))
+            return null;
+
+        Thought? last = null;
+        var files = new DirectoryInfo(folderPath).GetFiles()
+            .Where(f => !f.Attributes.HasFlag(FileAttributes.Hidden) && !f.Name.StartsWith('.'))
+            .OrderBy(f => f.Name, StringComparer.CurrentCultureIgnoreCase);
+        foreach (var file in files)
+            last = await CreateThoughtFromFileAsync(direction, file.FullName) ?? last;
+        return last;
     }
 
     /// <summary>The file of the brain's wallpaper, or null when it has none.</summary>

@@ -29,8 +29,8 @@ namespace Deku.Services.Deployment
             BackendPlatformInfo backendPlatformInfo,
             IDekuContainerLocator dekuContainerLocator,
             CoreConfiguration coreConfiguration,
-            Services.Platform.IBrowserLauncher browserLauncher,
-            Services.Platform.IPlatformApp platformApp)
+            Platform.IBrowserLauncher browserLauncher,
+            Platform.IPlatformApp platformApp)
             : base(dekuStateManager, dekuUserManager, clientLogic, serverLogicConnectorFactory, localizer, clientInfo, backendPlatformInfo, dekuContainerLocator, coreConfiguration, browserLauncher, platformApp)
         {
             _platformUpdateLogic = platformUpdateLogic;

@@ -11,6 +11,7 @@ namespace WelreLio.Client.AttachmentCreation;
 public sealed class NewThoughtAttachmentDestination : IAttachmentDestination
 {
     private readonly Guid parentId;
+    private readonly LinkRelation relation;
 
     private bool isPrepared;
 
@@ -22,9 +23,12 @@ public sealed class NewThoughtAttachmentDestination : IAttachmentDestination
 
     public Guid ParentThoughtId => parentId;
 
-    public NewThoughtAttachmentDestination(Guid parentId)
+    /// <param name="relation">How the new thought is linked from <paramref name="parentId"/>
+    /// (Child unless told; Parent and Jump for drops on those zones); ignored without a parent.</param>
+    public NewThoughtAttachmentDestination(Guid parentId, LinkRelation relation = LinkRelation.Child)
     {
         this.parentId = parentId;
+        this.relation = relation;
     }
 
     public async Task<bool> PrepareAsync(
@@ -43,7 +47,7 @@ public sealed class NewThoughtAttachmentDestination : IAttachmentDestination
 
         var thoughtListResponse = await brainContext.CreateThoughtAsync(
             parentId,
-            parentId == Guid.Empty ? LinkRelation.NoValue : LinkRelation.Child,
+            parentId == Guid.Empty ? LinkRelation.NoValue : relation,
             proposedThoughtName,
             ThoughtKind.Normal,
             default,

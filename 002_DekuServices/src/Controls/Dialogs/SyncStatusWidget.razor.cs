@@ -24,7 +24,6 @@ using VulcanShared.Controls.Dialogs;
 using VulcanShared.Model;
 using Convert = System.Convert;
 using DateTime = System.DateTime;
-using Void = WelreLio.Sys.Void;
 
 namespace Deku.Services.Controls.Dialogs;
 

@@ -18,7 +18,7 @@ using VulcanShared.Middleware;
 using VulcanShared.Model;
 using VulcanShared.Services;
 using BrainProvider = VulcanShared.Model.BrainProvider;
-using TabState = VulcanShared.Model.TabState;
+using TabState = WelreLio.Client.TabState;
 
 namespace VulcanShared.Pages.BrainView;
 

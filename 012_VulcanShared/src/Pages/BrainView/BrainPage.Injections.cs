@@ -43,4 +43,5 @@ public partial class BrainPage
     [Inject] private ICoreBlobStore CoreBlobStore { get; set; } = default!;
     [Inject] private IActivityLogger ActivityLogger { get; set; } = default!;
     [Inject] private WelreLio.Client.TabState TabState { get; set; } = default!;
+    [Inject] private BrainProvider BrainProvider { get; set; } = default!;
 }

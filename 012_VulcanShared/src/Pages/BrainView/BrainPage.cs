@@ -90,9 +90,9 @@ namespace VulcanShared.Pages.BrainView
         [Parameter]
         public Action<IInteractionContext> StopMonitoringBrainDirectory { get; set; }
 
-        public Theme ContentAreaTheme { get; set; }
+        public Ixlerio.View.Theme ContentAreaTheme { get; set; }
 
-        public async Task SetContentAreaTheme(bool rerender, Theme theme = null, bool updateCssVars = false, bool setSystemBars = true)
+        public async Task SetContentAreaTheme(bool rerender, Ixlerio.View.Theme theme = null, bool updateCssVars = false, bool setSystemBars = true)
         {
             // Without a brain context there are no settings to read, so the theme, CSS variables
             // and system bars are all left untouched.

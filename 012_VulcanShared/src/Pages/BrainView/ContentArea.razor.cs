@@ -178,7 +178,7 @@ public class ContentArea : ComponentBase, IDisposable
     /// Gets or sets the content area theme for background styling
     /// </summary>
     [Parameter]
-    public Theme ContentAreaTheme { get; set; } = null!;
+    public Ixlerio.View.Theme ContentAreaTheme { get; set; } = null!;
 
     /// <summary>
     /// Gets or sets the CSS height classes for the content area inner panel (e.g. "max-h-[100%]" or "h-full")

@@ -1,0 +1,43 @@
+using Microsoft.JSInterop;
+
+namespace VulcanShared.Pages.BrainView;
+
+/// <summary>
+/// Disposal of the page: unhooks what the other pieces subscribed, releases the brain context the
+/// page holds (as SetBrainAsync does when it switches brains) and leaves the page locator.
+/// </summary>
+public partial class BrainPage
+{
+    public async ValueTask DisposeAsync()
+    {
+        VenusSession.WindowResizedAsync -= WindowResizedHandlerAsync;
+        VenusSession.SetupComplete -= OnVenusSessionSetupCompleteHandler;
+        VenusSession.IsDarkChanged -= OnDarkModeChanged;
+        AppStateManager.ContainerActivated -= HandleContainerActivated;
+        AppStateManager.TabSwitched -= HandleTabSwitched;
+        FocusManager.OnFocusChanged -= HandleFocusChanged;
+        if (_circuitMessageBus != null)
+            _circuitMessageBus.OnMessage -= HandleCircuitMessage;
+        if (_windowStateService != null)
+            _windowStateService.FullscreenChanged -= OnWindowFullscreenChanged;
+        BrainProvider.OnLockedBrainDirectoryDetected -= ShowLockedBrainPrompt;
+
+        if (_brainContext != null)
+        {
+            _brainContext.ActivatingThought -= BrainContextOnActivatingThought;
+            _brainContext.OnAddToRecentThoughts -= HandleAddToRecentThoughts;
+            _brainContext.ForgottenThoughtsChanged -= HandleForgottenThoughtsChangedAsync;
+            _brainContext.PrivateThoughtsChanged -= HandlePrivateThoughtsChangedAsync;
+            _brainContext.BrainSettingsReloaded -= HandleBrainSettingsReloaded;
+            _brainContext.BrainGraph.DataEvicted -= DataEvictedHandlerAsync;
+            _navState?.Dispose();
+            _navState = null;
+            _brainContext.Dispose();
+            _brainContext = null;
+        }
+
+        BrainPageLocator.Remove(this);
+        _objRef?.Dispose();
+        await Task.CompletedTask;
+    }
+}
