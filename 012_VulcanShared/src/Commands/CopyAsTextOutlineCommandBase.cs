@@ -30,7 +30,7 @@ public abstract class CopyAsTextOutlineCommandBase : VulcanCommandBaseAsync
     {
         var thoughtIds = InteractionManager.SelectedThoughts.Select(t => t.Id).ToList();
         // Versional thoughts are not created, because the outline only reads existing thoughts.
-        var result = await BrainContext.GetThoughtClipboardBundleAsync(thoughtIds, createVersionalThoughts: false);
+        var result = await BrainContext.GetThoughtClipboardBundleAsync(thoughtIds, onlyTagAndTypeLinks: false);
         var bundle = result.Item;
 
         var exporter = new HierarchyExporter(BrainContext, bundle);

@@ -38,7 +38,7 @@ public class DuplicateThoughtCommand : VulcanCommandBaseAsync
     {
         try
         {
-            var result = await BrainContext.GetThoughtClipboardBundleAsync(new List<Guid> { Thought.Id });
+            var result = await BrainContext.GetThoughtClipboardBundleAsync(new List<Guid> { Thought.Id }, onlyTagAndTypeLinks: false);
             
             var bundle = result.Item;
 

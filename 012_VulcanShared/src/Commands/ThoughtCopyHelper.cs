@@ -20,7 +20,7 @@ internal static class ThoughtCopyHelper
         BrainContext brainContext,
         BackendPlatformInfo backendPlatformInfo)
     {
-        var result = await brainContext.GetThoughtClipboardBundleAsync(thoughtIds, createVersionalThoughts: false);
+        var result = await brainContext.GetThoughtClipboardBundleAsync(thoughtIds, onlyTagAndTypeLinks: false);
         var bundle = result.Item;
 
         var clientLogic = interactionManager.ServiceProvider.GetRequiredService<IClientLogic>();

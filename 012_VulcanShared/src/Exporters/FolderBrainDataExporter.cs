@@ -63,7 +63,7 @@ namespace VulcanShared.Exporters
                 progressDelegate?.Invoke(Localization.GetText("Export.Preparing"), 2);
 
                 // Get the thought bundle
-                ThoughtClipboardBundle? bundle = (await brainContext.GetThoughtClipboardBundleAsync(thoughtIds)).Item;
+                ThoughtClipboardBundle? bundle = (await brainContext.GetThoughtClipboardBundleAsync(thoughtIds, onlyTagAndTypeLinks: false)).Item;
                 if (cancellationToken.IsCancellationRequested)
                 {
                     return ExportResult.CreateError(Localization.GetText("Export.Cancelled"));
@@ -137,9 +137,9 @@ namespace VulcanShared.Exporters
 
             if (notesResponse.IsSuccess() && notesResponse.Notes != "")
             {
-                if (notesResponse.NoteType == NoteType.RTF || notesResponse.NoteType == NoteType.Html)
+                if (notesResponse.NoteType is NoteType.RichNoteWithNoParagraphGaps or NoteType.RichNoteWithParagraphGaps)
                 {
-                    markdown = HtmlConverter.ConvertToMarkdown(notesResponse.Notes, notesResponse.NoteType == NoteType.RTF);
+                    markdown = HtmlConverter.ConvertToMarkdown(notesResponse.Notes, isPartialHtml: false, plainTextAsWWW: false, ignoreColors: false);
                 }
                 else if (notesResponse.NoteType == NoteType.MarkdownText)
                 {

@@ -95,7 +95,7 @@ namespace VulcanShared.Exporters
                 progressDelegate?.Invoke(Localization.GetText("Export.Preparing"), 5);
 
                 // Get the thought bundle
-                ThoughtClipboardBundle? bundle = (await brainContext.GetThoughtClipboardBundleAsync(thoughtIds)).Item;
+                ThoughtClipboardBundle? bundle = (await brainContext.GetThoughtClipboardBundleAsync(thoughtIds, onlyTagAndTypeLinks: false)).Item;
                 if (cancellationToken.IsCancellationRequested)
                 {
                     return ExportResult.CreateError(Localization.GetText("Export.Cancelled"));
@@ -509,7 +509,7 @@ namespace VulcanShared.Exporters
 
                 // Convert based on export format
                 string convertedLink;
-                if (ThoughtLinkFormat == ThoughtLinkFormat.Markdown)
+                if (ThoughtLinkFormat == ThoughtLinkFormat.Relative)
                 {
                     // Try to find the thought's filename using the pre-computed mapping
                     if (thoughtIdToFilename.TryGetValue(thoughtId, out string? filename))

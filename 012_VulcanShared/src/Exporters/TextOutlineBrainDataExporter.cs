@@ -45,7 +45,7 @@ namespace VulcanShared.Exporters
                 progressDelegate?.Invoke(Localization.GetText("Export.Preparing"), 20);
 
                 // Get the thought bundle
-                ThoughtClipboardBundle bundle = (await brainContext.GetThoughtClipboardBundleAsync(thoughtIds)).Item;
+                ThoughtClipboardBundle bundle = (await brainContext.GetThoughtClipboardBundleAsync(thoughtIds, onlyTagAndTypeLinks: false)).Item;
 
                 progressDelegate?.Invoke(Localization.GetText("Export.CalculatingHierarchy"), 50);
 

@@ -84,7 +84,7 @@ public static class HeroImageHelper
 
                 // Without a SourceId the thought's own id names the attachment owner; the two note
                 // cases below use the same fallback.
-                var iconAttachment = await brainContext.GetThoughtIconAttachmentAsync(request.SourceId ?? thought.Id);
+                var iconAttachment = await brainContext.GetThoughtIconAttachmentAsync((request.SourceId != Guid.Empty ? request.SourceId : thought.Id));
                 if (iconAttachment == null)
                 {
                     return false;
@@ -101,8 +101,8 @@ public static class HeroImageHelper
 
                 blobResponse = await coreBlobStore.ReadAttachmentAsync(
                     brain.AccessContext,
-                    request.SourceId ?? thought.Id,
-                    AttachmentType.Note,
+                    (request.SourceId != Guid.Empty ? request.SourceId : thought.Id),
+                    AttachmentType.NotesAsset,
                     request.Path);
                 break;
 
@@ -114,8 +114,8 @@ public static class HeroImageHelper
 
                 blobResponse = await coreBlobStore.ReadAttachmentAsync(
                     brain.AccessContext,
-                    request.SourceId ?? thought.Id,
-                    AttachmentType.NoteFlow,
+                    (request.SourceId != Guid.Empty ? request.SourceId : thought.Id),
+                    AttachmentType.MarkdownImage,
                     request.Path);
                 break;
 

@@ -154,7 +154,7 @@ public class LinksAndMentionsHelper
 
         try
         {
-            var links = await brainContext.AttachmentSearchAsync(searchString, true, false, 100);
+            var links = await brainContext.AttachmentSearchAsync(searchString);
             // Keeps attachment hits only, and drops hits from the item's own notes.
             links = links.Where(s => s.SearchResultType == SearchResultType.Attachment && s.SourceId != sourceId).ToList();
 
@@ -184,7 +184,7 @@ public class LinksAndMentionsHelper
                     var extraThought = (await brainContext.GetThoughtAsync(extraId)).Thought;
                     // Extra ids may not resolve to a thought, and those are skipped.
                     if (extraThought == null) continue;
-                    if (extraThought.ACType == ACType.Private && hidePrivateBacklinksAndUnlinkedMentions) continue;
+                    if (extraThought.ACType == (int)ACType.Private && hidePrivateBacklinksAndUnlinkedMentions) continue;
 
                     backlinkedThoughts.Add(extraThought);
                 }
@@ -281,7 +281,7 @@ public class LinksAndMentionsHelper
             // "France" searches "Paris, France" and "Paris". "France" is skipped because it
             // matches a parent name part, in either singular or plural. The parent-name comparison
             // is case-sensitive.
-            if (contextSensitiveNames && mentionsPref != NotesMentionedThoughtNamesPreferences.Singleword)
+            if (contextSensitiveNames && mentionsPref != NotesMentionedThoughtNamesPreferences.FullMatches)
             {
                 var comboNames = name.Split(',');
                 if (comboNames.Length > 1)
@@ -341,7 +341,7 @@ public class LinksAndMentionsHelper
                 var searchString = name;
                 // Each name is searched separately. The hits merge into one list with each thought
                 // once.
-                var links = await brainContext.AttachmentSearchAsync(searchString, true, false, 100);
+                var links = await brainContext.AttachmentSearchAsync(searchString);
                 links = links.Where(s => s.SearchResultType == SearchResultType.Attachment && s.SourceId != sourceId).ToList();
 
                 name = n.Trim();
@@ -488,7 +488,7 @@ public class LinksAndMentionsHelper
     /// </summary>
     private static async Task SortMappedLinksByAsync(List<Thought> thoughts, SortMethod sortMethod, BrainContext brainContext)
     {
-        var ts = new ThoughtSorter(sortMethod, await brainContext.GetThoughtTypeTreeAsync()) { SortMethod = sortMethod };
+        var ts = new ThoughtSorter(sortMethod, await brainContext.GetThoughtTypeTreeAsync());
         // Each call fetches the type tree on its own, which lets the four mapped-link sorts run
         // concurrently.
         thoughts.Sort(ts.GetThoughtSorter());
@@ -513,7 +513,7 @@ public class LinksAndMentionsHelper
             if (startingNewLine)
             {
                 var str = lines[index];
-                var index1 = sb.IndexOf(str, sbIndex);
+                var index1 = sb.ToString().IndexOf(str, sbIndex, StringComparison.Ordinal);
                 if (index1 != -1)
                 {
                     char nextChar = default;

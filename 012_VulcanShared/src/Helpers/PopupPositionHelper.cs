@@ -12,7 +12,7 @@ public static class PopupPositionHelper
     {
         // Exact positions are only asked for while the map view is the active navigation and
         // content is not shown as a list.
-        if (interactionContext?.PlexControl != null && interactionContext.NavigationType == WelreLio.Core.Model.NavigationType.Plex && interactionContext.BrainSettings?.ContentViewMode != WelreLio.Core.Model.ContentViewMode.List)
+        if (interactionContext?.PlexControl != null && interactionContext.NavigationType == WelreLio.Core.Model.NavigationType.Plex && interactionContext.BrainSettings?.ContentViewMode != WelreLio.Core.Model.ContentViewMode.Content)
         {
             try
             {
@@ -57,7 +57,7 @@ public static class PopupPositionHelper
     /// </summary>
     public static async Task<(double X, double Y, bool IsExact)> GetThoughtIconScreenCenterAsync(IInteractionContext interactionContext, Venus.VenusSession venusSession, Guid thoughtId)
     {
-        if (interactionContext?.PlexControl != null && interactionContext.NavigationType == WelreLio.Core.Model.NavigationType.Plex && interactionContext.BrainSettings?.ContentViewMode != WelreLio.Core.Model.ContentViewMode.List)
+        if (interactionContext?.PlexControl != null && interactionContext.NavigationType == WelreLio.Core.Model.NavigationType.Plex && interactionContext.BrainSettings?.ContentViewMode != WelreLio.Core.Model.ContentViewMode.Content)
         {
             try
             {

@@ -32,10 +32,10 @@ public class BrainIconManager: IDisposable
 
     async Task UpdatedBrainsListHandlerAsync(object sender, UpdatedBrainsListEventArgs e)
     {
-        // Relies on the enum's declared order: every change type from Added up to, but not
-        // including, ThumbnailChanged triggers a refresh, so the ThumbnailChanged event fired
+        // Relies on the enum's declared order: every change type from AccessChanged up to, but not
+        // including, IconUpdated triggers a refresh, so the IconUpdated event fired
         // below never re-enters this handler.
-        if ((e.ChangeType >= BrainChangeType.Added) && (e.ChangeType < BrainChangeType.ThumbnailChanged))
+        if ((e.ChangeType >= BrainChangeType.AccessChanged) && (e.ChangeType < BrainChangeType.IconUpdated))
             BrainIconNeedsUpdate(e);
     }
     public string GetBrainThumbnailPath(ExtendedBrainInfo brain)
@@ -72,7 +72,7 @@ public class BrainIconManager: IDisposable
         // The stored thumbnail is dropped before the change is announced, so listeners fetch a
         // regenerated image.
         _coreBlobStore.DeleteBrainThumbnail(e.BrainId, true);
-        _eventBus.FireUpdatedBrainsListAsync(new UpdatedBrainsListEventArgs(e.UserId, e.BrainId, BrainChangeType.ThumbnailChanged)).EnableExceptionLogging();
+        _eventBus.FireUpdatedBrainsListAsync(new UpdatedBrainsListEventArgs(e.UserId, e.BrainId, BrainChangeType.IconUpdated)).EnableExceptionLogging();
     }
 
     public void Dispose()

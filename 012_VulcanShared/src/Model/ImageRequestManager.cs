@@ -63,7 +63,7 @@ public class ImageRequestManager
 
         // Public brains share one cache across clients, so an ID minted for one client resolves
         // for all.
-        if (visibility != null && (visibility == BrainVisibility.PublicReadOnly || visibility == BrainVisibility.PublicReadWrite))
+        if (visibility != null && visibility == BrainVisibility.Public)
         {
             // For these visibility settings, the image requests will be shared by all clients.
             return Guid.Empty;
@@ -114,23 +114,23 @@ public class ImageRequestManager
             }
             iconKey = iconKey.Substring(iconKey.LastIndexOf(".") + 1);
 
-            if (iconKey == nameof(BrainType.MultipleFileTypes))
+            if (iconKey == "MultipleFileTypes")
             {
                 redirect = thoughtIconBasePath + $"/resources/file-copies.svg";
             }
-            else if (iconKey == nameof(BrainType.ExternalFile))
+            else if (iconKey == "ExternalFile")
             {
                 redirect = thoughtIconBasePath + $"/resources/file.svg";
             }
-            else if (iconKey == nameof(BrainType.Folder))
+            else if (iconKey == "Folder")
             {
                 redirect = thoughtIconBasePath + $"/resources/folder-2.svg";
             }
-            else if (iconKey == nameof(BrainType.Url))
+            else if (iconKey == "Url")
             {
                 redirect = thoughtIconBasePath + $"/resources/web-hyperlink.svg";
             }
-            else if (iconKey == nameof(BrainType.Mail))
+            else if (iconKey == "Mail")
             {
                 redirect = thoughtIconBasePath + $"/resources/at-sign-2.svg";
             }

@@ -38,10 +38,10 @@ namespace VulcanShared.Model
         // Derive the current platform from BackendPlatformInfo
         private AiPlatform GetPlatform()
         {
-            // Electron is checked before Deku; anything else counts as Web.
-            if (_platformInfo.IsElectron) return AiPlatform.Electron;
+            // Electron (Dekutron) is checked before Deku; anything else counts as the web app (Vulcan).
+            if (_platformInfo.IsElectron) return AiPlatform.Dekutron;
             if (_platformInfo.IsDeku) return AiPlatform.Deku;
-            return AiPlatform.Web;
+            return AiPlatform.Vulcan;
         }
  
         // Fetch the messages, then filter them by destination and dismissal

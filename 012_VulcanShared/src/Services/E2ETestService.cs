@@ -109,7 +109,7 @@ public class E2ETestService : IE2ETestService
             throw new InvalidOperationException("Brain not found");
 
         // Only the top 20 matches are asked for, and only thought results are returned.
-        var results = await _searcher.PerformSearchInCurrentBrainAsync(query, 20, brainContext, _ => { });
+        var results = await _searcher.PerformSearchInCurrentBrainAsync(query, 20, brainContext, _ => { }, new CancellationTokenSource());
         return results.SearchResults
             .Where(r => r.EntityType == WelreLio.Core.Model.EntityType.Thought)
             .Select(r => new E2ESearchResult
@@ -132,13 +132,13 @@ public class E2ETestService : IE2ETestService
         if (brainContext == null)
             throw new InvalidOperationException("Brain not found");
 
-        var (currentMarkdown, _) = await brainContext.GetMarkdownForNotesAsync(thoughtId, WelreLio.Core.Model.Attachment.EntityType.Thought, false);
+        var (currentMarkdown, _, _) = await brainContext.GetMarkdownForNotesAsync(thoughtId, WelreLio.Core.Model.Attachment.EntityType.Thought, false);
         // A newline joins the old and appended text only when a note already exists, so an empty
         // note gains no leading blank line.
         var newMarkdown = string.IsNullOrEmpty(currentMarkdown)
             ? markdownToAppend
             : currentMarkdown + "\n" + markdownToAppend;
-        await brainContext.SaveNotesAsync(thoughtId, WelreLio.Core.Model.Attachment.EntityType.Thought, newMarkdown, false, NoteType.MarkdownText, saveAsPlainText: false);
+        await brainContext.SaveNotesAsync(thoughtId, WelreLio.Core.Model.Attachment.EntityType.Thought, newMarkdown, false, NoteType.MarkdownText);
     }
 
     public async Task<string> GetNoteMarkdownAsync(Guid brainId, Guid thoughtId)
@@ -147,7 +147,7 @@ public class E2ETestService : IE2ETestService
         if (brainContext == null)
             throw new InvalidOperationException("Brain not found");
 
-        var (markdown, _) = await brainContext.GetMarkdownForNotesAsync(thoughtId, WelreLio.Core.Model.Attachment.EntityType.Thought, false);
+        var (markdown, _, _) = await brainContext.GetMarkdownForNotesAsync(thoughtId, WelreLio.Core.Model.Attachment.EntityType.Thought, false);
         return markdown;
     }
 

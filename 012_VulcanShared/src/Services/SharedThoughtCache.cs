@@ -126,7 +126,7 @@ public class SharedThoughtCache
             else
             {
                 IClientLogic clientLogic = _serviceProvider.GetRequiredService<IClientLogic>();
-                IServerLogicConnector connector = await clientLogic.GetServerLogicConnectorAsync(_clientInfo.UserId);
+                WelreLio.Client.Connectors.ServerLogicConnectorBase connector = await clientLogic.GetServerLogicConnectorAsync(_clientInfo.UserId);
                 links = (await connector.GetSharedThoughtLinksByBrainAsync(brainId))?.Item;
             }
 

@@ -48,9 +48,9 @@ public class SharedThoughtLinkNameUpdater
 
         try
         {
-            // The lookup runs as a superuser for the evicting user's brain, so reading the renamed
+            // The lookup runs as an admin of the evicting user's brain, so reading the renamed
             // thoughts does not depend on that user's access rights.
-            AccessContext accessContext = new(evictor.UserId, null, evictor.BrainId, evictor.BrainId.ToString(), AccessType.SuperUser);
+            AccessContext accessContext = new(evictor.UserId, null, evictor.BrainId, evictor.BrainId.ToString(), AccessType.Admin);
             BrainDataConnection brainConn = _brainDataConnectionManager.GetConnection(accessContext);
             try
             {

@@ -106,7 +106,7 @@ namespace VulcanShared.Model.Orion
                 TypeId = l.TypeId,
                 Kind = (int)l.Kind,
 
-                Color = l.ColorInt.HasValue ? l.Color!.Value.ToRGBString() : null,
+                Color = l.ColorInt.HasValue ? l.Color!.Value.ToRgbString() : null,
                 Thickness = l.Thickness,
                 ThoughtIdA = l.ThoughtIdA,
                 ThoughtIdB = l.ThoughtIdB,

@@ -81,7 +81,7 @@ namespace VulcanShared.Model.Orion
                 BrainName = r.BrainName,
                 BrainId = r.BrainId,
                 EntityType = r.EntityType,
-                SourceType = r.SourceType
+                SourceType = (EntityType)r.SourceType
             };
         }
 

@@ -86,7 +86,7 @@ namespace VulcanShared.Model.RemoteSearch
                 BrainId = src.BrainId != Guid.Empty ? src.BrainId : brainContext?.BrainId,
                 BrainName = string.IsNullOrEmpty(src.BrainName) ? brainContext?.Brain.Name : src.BrainName,
                 SourceId = src.SourceId,
-                SourceEntityType = src.SourceType,
+                SourceEntityType = (EntityType)src.SourceType,
                 SourceName = src.SourceName,
                 AttachmentId = src.AttachmentId != Guid.Empty ? src.AttachmentId : null,
             };

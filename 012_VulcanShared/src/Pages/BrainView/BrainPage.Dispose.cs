@@ -20,7 +20,6 @@ public partial class BrainPage
             _circuitMessageBus.OnMessage -= HandleCircuitMessage;
         if (_windowStateService != null)
             _windowStateService.FullscreenChanged -= OnWindowFullscreenChanged;
-        BrainProvider.OnLockedBrainDirectoryDetected -= ShowLockedBrainPrompt;
 
         if (_brainContext != null)
         {

@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using WelreLio.Core;
 using Venus;
 using VulcanShared.Services;
+using VulcanShared.Controls;
 
 namespace WebAppVulcan.Shared.Controls;
 
