@@ -251,6 +251,48 @@ public abstract partial class BrainContext
         return last;
     }
 
+    /// <summary>
+    /// The brain's own attachment holding the named file (such as
+    /// <see cref="Attachment.KEYBOARD_SHORTCUTS_FILE_KEY"/>), or null when it has none.
+    /// </summary>
+    public async Task<Attachment?> GetBrainAttachmentAsync(string fileName)
+    {
+        var response = await GetTopLevelAttachmentsAsync(Brain.Id, EntityType.Brain);
+        return response.HasErrors() ? null : response.Item.FirstOrDefault(a => a.IsBrainAttachment && a.Location == fileName);
+    }
+
+    /// <summary>
+    /// Attaches the stream's content to the brain under the file name. The attachment is dated
+    /// when it is written; timestampOverride is not applied (no caller passes one yet).
+    /// </summary>
+    public async Task<AttachmentsResponse> CreateBrainAttachmentAsync(string fileName, Stream content, DateTime? timestampOverride = null)
+    {
+        using var _ = BeginOperation();
+        return await BrainLogicConnector.WriteBrainFileAsync(Brain.Id, fileName, content);
+    }
+
+    /// <summary>Replaces the file content of one of the brain's own attachments.</summary>
+    public async Task<AttachmentsResponse> UpdateBrainAttachmentAsync(Attachment attachment, Stream content, bool isUserAction)
+    {
+        using var _ = BeginOperation();
+        return await BrainLogicConnector.WriteBrainFileAsync(Brain.Id, attachment.Location, content);
+    }
+
+    /// <summary>The file of the brain's icon, or null when it has none.</summary>
+    public async Task<string?> GetBrainIconPathAsync()
+    {
+        var icon = await GetBrainAttachmentAsync(Attachment.BRAIN_ICON_FILE_KEY);
+        return icon == null ? null : Brain.BrainFilePathResolver.ResolveFullAttachmentLocation(icon);
+    }
+
+    /// <summary>Removes the brain's icon attachment, if it has one.</summary>
+    public async Task RemoveBrainIconAttachmentAsync()
+    {
+        var icon = await GetBrainAttachmentAsync(Attachment.BRAIN_ICON_FILE_KEY);
+        if (icon != null)
+            await RemoveAttachmentAsync(icon.Id);
+    }
+
     /// <summary>The file of the brain's wallpaper, or null when it has none.</summary>
     public async Task<string?> GetWallpaperPathAsync()
     {

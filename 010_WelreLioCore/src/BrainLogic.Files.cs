@@ -160,10 +160,10 @@ public partial class BrainLogic
     #region Icons and wallpapers
 
     /// <summary>
-    /// Writes the file of a named brain-level attachment (wallpaper, brain icon), making the
+    /// Writes the file of a named brain-level attachment (wallpaper, brain icon, settings files), making the
     /// attachment when the brain has none.
     /// </summary>
-    private async Task<AttachmentsResponse> WriteBrainFileAsync(BrainTransaction tx, string fileKey, Stream stream)
+    public async Task<AttachmentsResponse> WriteBrainFileAsync(BrainTransaction tx, string fileKey, Stream stream)
     {
         if (!tx.AccessContext.CanWrite)
             return Response<AttachmentsResponse>.CreateUnauthorizedError();

@@ -119,7 +119,8 @@ public partial class BrainSettings
     public bool OpenUrlsInSameTarget { get => GetBool(BrainSettingKey.Web_OpenUrlsInSameTarget, false); set => Set(BrainSettingKey.Web_OpenUrlsInSameTarget, value); }
     public bool ShowNav { get => GetBool(BrainSettingKey.Show_Plex, true); set => Set(BrainSettingKey.Show_Plex, value); }
     public NavLocation NavLocation { get => GetEnum(BrainSettingKey.Plex_Location, default(NavLocation)); set => Set(BrainSettingKey.Plex_Location, value); }
-    public int PlexSize { get => GetInt(BrainSettingKey.Plex_Size, 50); set => Set(BrainSettingKey.Plex_Size, value); }
+    /// <summary>The plex pane's share of the page, in percent (may have decimals).</summary>
+    public double PlexSize { get => GetDouble(BrainSettingKey.Plex_Size, 50); set => Set(BrainSettingKey.Plex_Size, value); }
     public bool ForceLayout { get => GetBool(BrainSettingKey.Force_Layout, false); set => Set(BrainSettingKey.Force_Layout, value); }
     public bool StraightLinks { get => GetBool(BrainSettingKey.Straight_Links, false); set => Set(BrainSettingKey.Straight_Links, value); }
     public bool GatherThoughts { get => GetBool(BrainSettingKey.Gather_Thoughts, true); set => Set(BrainSettingKey.Gather_Thoughts, value); }
@@ -144,6 +145,24 @@ public partial class BrainSettings
     public bool DisableToDoList { get => GetBool(BrainSettingKey.Disable_To_Do_List, false); set => Set(BrainSettingKey.Disable_To_Do_List, value); }
     public ContentViewMode ContentViewMode { get => GetEnum(BrainSettingKey.Content_View_Mode, ContentViewMode.Split); set => Set(BrainSettingKey.Content_View_Mode, value); }
     public bool ReversePlexContent { get => GetBool(BrainSettingKey.Reverse_Plex_Content, false); set => Set(BrainSettingKey.Reverse_Plex_Content, value); }
+
+    // The same four view settings kept per navigation type (tree, canvas, plex, cards).
+    public ContentViewMode TreeContentViewMode { get => GetEnum(BrainSettingKey.Navigation_Tree_ContentViewMode, ContentViewMode.Split); set => Set(BrainSettingKey.Navigation_Tree_ContentViewMode, value); }
+    public double TreePlexSize { get => GetDouble(BrainSettingKey.Navigation_Tree_PlexSize, 50); set => Set(BrainSettingKey.Navigation_Tree_PlexSize, value); }
+    public NavLocation TreeNavLocation { get => GetEnum(BrainSettingKey.Navigation_Tree_PlexLocation, default(NavLocation)); set => Set(BrainSettingKey.Navigation_Tree_PlexLocation, value); }
+    public bool TreeReversePlexContent { get => GetBool(BrainSettingKey.Navigation_Tree_ReversePlexContent, false); set => Set(BrainSettingKey.Navigation_Tree_ReversePlexContent, value); }
+    public ContentViewMode CanvasContentViewMode { get => GetEnum(BrainSettingKey.Navigation_Canvas_ContentViewMode, ContentViewMode.Split); set => Set(BrainSettingKey.Navigation_Canvas_ContentViewMode, value); }
+    public double CanvasPlexSize { get => GetDouble(BrainSettingKey.Navigation_Canvas_PlexSize, 50); set => Set(BrainSettingKey.Navigation_Canvas_PlexSize, value); }
+    public NavLocation CanvasNavLocation { get => GetEnum(BrainSettingKey.Navigation_Canvas_PlexLocation, default(NavLocation)); set => Set(BrainSettingKey.Navigation_Canvas_PlexLocation, value); }
+    public bool CanvasReversePlexContent { get => GetBool(BrainSettingKey.Navigation_Canvas_ReversePlexContent, false); set => Set(BrainSettingKey.Navigation_Canvas_ReversePlexContent, value); }
+    public ContentViewMode PlexContentViewMode { get => GetEnum(BrainSettingKey.Navigation_Plex_ContentViewMode, ContentViewMode.Split); set => Set(BrainSettingKey.Navigation_Plex_ContentViewMode, value); }
+    public double PlexPlexSize { get => GetDouble(BrainSettingKey.Navigation_Plex_PlexSize, 50); set => Set(BrainSettingKey.Navigation_Plex_PlexSize, value); }
+    public NavLocation PlexNavLocation { get => GetEnum(BrainSettingKey.Navigation_Plex_PlexLocation, default(NavLocation)); set => Set(BrainSettingKey.Navigation_Plex_PlexLocation, value); }
+    public bool PlexReversePlexContent { get => GetBool(BrainSettingKey.Navigation_Plex_ReversePlexContent, false); set => Set(BrainSettingKey.Navigation_Plex_ReversePlexContent, value); }
+    public ContentViewMode CardsContentViewMode { get => GetEnum(BrainSettingKey.Navigation_Cards_ContentViewMode, ContentViewMode.Split); set => Set(BrainSettingKey.Navigation_Cards_ContentViewMode, value); }
+    public double CardsPlexSize { get => GetDouble(BrainSettingKey.Navigation_Cards_PlexSize, 50); set => Set(BrainSettingKey.Navigation_Cards_PlexSize, value); }
+    public NavLocation CardsNavLocation { get => GetEnum(BrainSettingKey.Navigation_Cards_PlexLocation, default(NavLocation)); set => Set(BrainSettingKey.Navigation_Cards_PlexLocation, value); }
+    public bool CardsReversePlexContent { get => GetBool(BrainSettingKey.Navigation_Cards_ReversePlexContent, false); set => Set(BrainSettingKey.Navigation_Cards_ReversePlexContent, value); }
     public int PlexColumnWidth { get => GetInt(BrainSettingKey.Plex_Column_Width, 200); set => Set(BrainSettingKey.Plex_Column_Width, value); }
     public int PlexThoughtSpacing { get => GetInt(BrainSettingKey.Plex_Thought_Spacing, 100); set => Set(BrainSettingKey.Plex_Thought_Spacing, value); }
     public ExpandTruncatedThoughtsDirection ExpandTruncatedThoughtDirection { get => GetEnum(BrainSettingKey.Expand_Truncated_Thought_Direction, ExpandTruncatedThoughtsDirection.Vertically); set => Set(BrainSettingKey.Expand_Truncated_Thought_Direction, value); }
@@ -158,7 +177,8 @@ public partial class BrainSettings
     public int PastThoughtsListMaxWidth { get => GetInt(BrainSettingKey.Past_Thoughts_List_Max_Width, 250); set => Set(BrainSettingKey.Past_Thoughts_List_Max_Width, value); }
     public NavigationType NavigationType { get => GetEnum(BrainSettingKey.Navigation_Type, default(NavigationType)); set => Set(BrainSettingKey.Navigation_Type, value); }
     public ToolsPanelType ToolsPanelType { get => GetEnum(BrainSettingKey.ToolsPanel_Type, default(ToolsPanelType)); set => Set(BrainSettingKey.ToolsPanel_Type, value); }
-    public int ToolsPanelPosition { get => GetInt(BrainSettingKey.ToolsPanel_Position, 50); set => Set(BrainSettingKey.ToolsPanel_Position, value); }
+    /// <summary>In percent (may have decimals).</summary>
+    public double ToolsPanelPosition { get => GetDouble(BrainSettingKey.ToolsPanel_Position, 50); set => Set(BrainSettingKey.ToolsPanel_Position, value); }
     public bool ToolsPanelHidden { get => GetBool(BrainSettingKey.ToolsPanel_Hidden, false); set => Set(BrainSettingKey.ToolsPanel_Hidden, value); }
     /// <summary>In percent.</summary>
     public int NavBackgroundOpacity { get => GetInt(BrainSettingKey.Nav_Background_Opacity, 100); set => Set(BrainSettingKey.Nav_Background_Opacity, value); }

@@ -227,7 +227,7 @@ public interface IInteractionContext : IPageContext
     /// <summary>
     /// closeSearch also closes any open search when the selection changes.
     /// </summary>
-    Task SetSelectedThoughtIdsAsync(List<Guid> selectedThoughtIds, bool updatePlex, bool closeSearch = false);
+    Task SetSelectedThoughtIdsAsync(List<Guid> selectedThoughtIds, bool updatePlex = true, bool closeSearch = false);
 
     void InitPlexSplitter();
 

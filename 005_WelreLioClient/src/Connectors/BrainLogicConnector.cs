@@ -99,6 +99,8 @@ public abstract class BrainLogicConnector
     public abstract Task<BasicResponse> SetBrainSettingAsync(Guid brainId, List<BrainSetting> settings, BrainSettingKey key, string value);
     public abstract Task<BasicResponse> SetBrainSettingsAsync(Guid brainId, List<BrainSetting> settings, Dictionary<BrainSettingKey, string> settingsToUpdate);
     public abstract Task ChangeWallpaperAsync(Guid brainId, FileStream fileStream);
+    /// <summary>Creates or replaces the file of a named brain-level attachment.</summary>
+    public abstract Task<AttachmentsResponse> WriteBrainFileAsync(Guid brainId, string fileKey, Stream stream);
     public abstract Task ChangeBrainIconAsync(Guid brainId, FileStream fileStream);
     public abstract Task<GenericResponse<ThoughtClipboardBundle>> GetThoughtClipboardBundleAsync(Guid brainId, List<Guid> thoughtIds, bool onlyTagAndTypeLinks);
     public abstract Task<GenericResponse<ThoughtPasteResponseData>> PasteThoughtsAsync(Guid brainId, Guid targetThoughtId, ThoughtClipboardBundle bundle, bool pasteFromTextOutline, bool wasDuplicated);

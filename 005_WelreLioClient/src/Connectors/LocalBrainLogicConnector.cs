@@ -693,6 +693,11 @@ namespace WelreLio.Client.Connectors
             return UseTransactionAsync(brainId, tx => brainLogic.ChangeWallpaperAsync(tx, fileStream));
         }
 
+        public override Task<AttachmentsResponse> WriteBrainFileAsync(Guid brainId, string fileKey, Stream stream)
+        {
+            return UseTransactionAsync(brainId, tx => brainLogic.WriteBrainFileAsync(tx, fileKey, stream));
+        }
+
         /// <summary>
         /// As with the wallpaper, the response is hidden behind a plain Task. The commit still
         /// depends on success.

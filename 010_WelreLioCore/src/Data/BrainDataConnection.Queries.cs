@@ -77,6 +77,30 @@ public sealed partial class BrainDataConnection
 
     public Task<List<Attachment>> GetAttachmentsAsync(Guid sourceId) => ctx.Set<Attachment>().Where(a => a.SourceId == sourceId).ToListAsync();
 
+    public Task<Attachment?> GetAttachmentAsync(Guid attachmentId) => GetAsync<Attachment>(attachmentId);
+
+    public Task<Attachment?> GetAttachmentAsync(Guid sourceId, string location) =>
+        ctx.Set<Attachment>().FirstOrDefaultAsync(a => a.SourceId == sourceId && a.Location == location);
+
+    /// <summary>The thought's own icon attachment (<see cref="AttachmentType.Icon"/>), or null.</summary>
+    public Task<Attachment?> GetIconAttachmentAsync(Guid thoughtId) =>
+        ctx.Set<Attachment>().FirstOrDefaultAsync(a => a.SourceId == thoughtId && a.Type == AttachmentType.Icon);
+
+    public Task<List<Attachment>> GetAttachmentsAsync(AttachmentType type, string location) =>
+        ctx.Set<Attachment>().Where(a => a.Type == type && a.Location == location).ToListAsync();
+
+    public Task<BrainUser?> GetBrainUserAsync(Guid userId) => ctx.Set<BrainUser>().FirstOrDefaultAsync(u => u.UserId == userId);
+
+    /// <summary>
+    /// A thought to open when the home thought can't be: the oldest normal thought that is
+    /// neither forgotten nor private, or null.
+    /// </summary>
+    public Task<Thought?> GetSubstituteHomeThoughtAsync() =>
+        ctx.Set<Thought>()
+            .Where(t => t.Kind == ThoughtKind.Normal && t.ForgottenDateTime == null && t.ACType != (int)ACType.Private)
+            .OrderBy(t => t.CreationDateTime)
+            .FirstOrDefaultAsync();
+
     public Task<List<Attachment>> GetAllAttachmentsAsync() => ctx.Set<Attachment>().ToListAsync();
 
     public Task<List<Attachment>> GetAllAttachmentsAsync(Guid sourceId) => GetAttachmentsAsync(sourceId);

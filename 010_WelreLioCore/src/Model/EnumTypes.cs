@@ -151,7 +151,7 @@ public enum AttachmentType : int {
 
     HiddenAttachmentsText = 15,
 
-    // 16 to 26: kinds of other editions of the app (not made by this code base; declared so code that tests for it compiles).
+    // 16 to 40: kinds of other editions of the app (not made by this code base; declared so code that tests for it compiles).
     Picture = 16,
     Image = 17,
     Moment = 18,
@@ -163,6 +163,20 @@ public enum AttachmentType : int {
     Video = 24,
     InternalArticle = 25,
     FileAccess = 26,
+    Archive = 27,
+    Book = 28,
+    BrainResourceForCurrentPlatform = 29,
+    FileDeleted = 30,
+    FolderDeleted = 31,
+    FileThatOpensInline = 32,
+    FolderThatOpensInline = 33,
+    FolderContainer = 34,
+    Keza = 35,
+    Media = 36,
+    Object = 37,
+    Sys = 38,
+    Link = 39,
+    PathLink = 40,
 
     /// <summary>
     /// CalendarEvents is fixed at 100, apart from the sequential run 0 to 15. Any new value must

@@ -106,7 +106,7 @@ public class AvailableOfflineCommand : AttachmentCommandBaseFullyAsync
         }
 
         var lightSyncedBrainAttachmentHelper = await InteractionManager.ServiceProvider
-            .GetRequiredService<LightSyncedBrainAttachmentHelper.Factory>().CreateAsync(BrainContext.Brain.UserId);
+            .GetRequiredService<LightSyncedBrainAttachmentHelper.Factory>().CreateAsync(BrainContext.Brain.UserId, null);
 
         // A present local file is enabled only when the last sync is newer than the local file.
         return await lightSyncedBrainAttachmentHelper.IsLastSyncNewerThanLocalFileAsync(Attachment);
@@ -133,7 +133,7 @@ public class AvailableOfflineCommand : AttachmentCommandBaseFullyAsync
         var lightSyncedBrainAttachmentHelper =
             await InteractionManager.ServiceProvider
                 .GetRequiredService<LightSyncedBrainAttachmentHelper.Factory>()
-                .CreateAsync(BrainContext.Brain.UserId);
+                .CreateAsync(BrainContext.Brain.UserId, null);
 
         await lightSyncedBrainAttachmentHelper.RemoveLocalFileAsync(Attachment, BrainContext);
     }
@@ -143,8 +143,8 @@ public class AvailableOfflineCommand : AttachmentCommandBaseFullyAsync
         var lightSyncedBrainAttachmentHelper =
             await InteractionManager.ServiceProvider
                 .GetRequiredService<LightSyncedBrainAttachmentHelper.Factory>()
-                .CreateAsync(BrainContext.Brain.UserId);
+                .CreateAsync(BrainContext.Brain.UserId, null);
 
-        await lightSyncedBrainAttachmentHelper.BeginTakeActionOnAttachmentAsync(Attachment);
+        await lightSyncedBrainAttachmentHelper.BeginTakeActionOnAttachmentAsync(Attachment, null, true);
     }
 }

@@ -39,7 +39,7 @@ namespace VulcanShared.Commands
             // appended.
             if (IsMultipleAttachments)
             {
-                return Task.FromResult(Localizer[LocalizationId + "Plural"].Value);
+                return Task.FromResult(Localizer[LocalizationId + "Plural"]);
             }
 
             return base.TitleAsync();
@@ -134,7 +134,7 @@ namespace VulcanShared.Commands
                 {
                     // The inbox copy is removed only after the web address is on the node, so a
                     // failure leaves the item in place.
-                    await AttachmentBrainContext.RemoveAttachmentAsync(attachment.Id, removeFromSource: true);
+                    await AttachmentBrainContext.RemoveAttachmentAsync(attachment.Id);
                 }
                 else if (attachPathResponse.Data.AttachmentPathExistsInBrain || attachPathResponse.Data.AttachmentPathExistsOnSource)
                 {
@@ -159,13 +159,13 @@ namespace VulcanShared.Commands
                     childThought,
                     BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.InternalAndRemoveSource, filename),
                     AttachmentConflictResolution.Replace,
-                    saveChanges: true,
+                    false,
                     activateLastCreatedThought,
                     filename);
 
                 if (response.IsSuccess())
                 {
-                    await AttachmentBrainContext.RemoveAttachmentAsync(attachment.Id, removeFromSource: true);
+                    await AttachmentBrainContext.RemoveAttachmentAsync(attachment.Id);
                 }
             }
         }

@@ -114,7 +114,7 @@ namespace VulcanShared.Commands
 
                             if (attachPathResponse.IsSuccess())
                             {
-                                await AttachmentBrainContext.RemoveAttachmentAsync(attachment.Id, removeFromSource: true);
+                                await AttachmentBrainContext.RemoveAttachmentAsync(attachment.Id);
                             }
                             else if (attachPathResponse.Data.AttachmentPathExistsInBrain || attachPathResponse.Data.AttachmentPathExistsOnSource)
                             {
@@ -156,7 +156,7 @@ namespace VulcanShared.Commands
                             if (response.IsSuccess())
                             {
                                 // Removed from the inbox only after the move succeeds.
-                                await AttachmentBrainContext.RemoveAttachmentAsync(attachment.Id, removeFromSource: true);
+                                await AttachmentBrainContext.RemoveAttachmentAsync(attachment.Id);
                             }
                         }
                     }

@@ -26,7 +26,7 @@ namespace VulcanShared.Commands
         {
             if (IsMultipleAttachments)
             {
-                return Task.FromResult(Localizer[LocalizationId + "Plural"].Value);
+                return Task.FromResult(Localizer[LocalizationId + "Plural"]);
             }
 
             return base.TitleAsync();
@@ -88,7 +88,7 @@ namespace VulcanShared.Commands
                 // The inbox item is removed only after a successful attach.
                 if (attachPathResponse.IsSuccess())
                 {
-                    await AttachmentBrainContext.RemoveAttachmentAsync(attachment.Id, removeFromSource: true);
+                    await AttachmentBrainContext.RemoveAttachmentAsync(attachment.Id);
                 }
                 else if (attachPathResponse.Data.AttachmentPathExistsInBrain || attachPathResponse.Data.AttachmentPathExistsOnSource)
                 {
@@ -111,13 +111,13 @@ namespace VulcanShared.Commands
                     PageBrainContext.ActiveThought,
                     BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.InternalAndRemoveSource, filename),
                     AttachmentConflictResolution.Replace,
-                    saveChanges: true,
+                    false,
                     activateLastCreatedThought,
                     filename);
 
                 if (response.IsSuccess())
                 {
-                    await AttachmentBrainContext.RemoveAttachmentAsync(attachment.Id, removeFromSource: true);
+                    await AttachmentBrainContext.RemoveAttachmentAsync(attachment.Id);
                 }
             }
         }

@@ -56,7 +56,7 @@ namespace VulcanShared.Commands
 
             var syncedBrainAttachmentHelperFactory = InteractionManager.ServiceProvider.GetRequiredService<LightSyncedBrainAttachmentHelper.Factory>();
 
-            var syncedBrainAttachmentHelper = await syncedBrainAttachmentHelperFactory.CreateAsync(BrainContext.Brain.UserId);
+            var syncedBrainAttachmentHelper = await syncedBrainAttachmentHelperFactory.CreateAsync(BrainContext.Brain.UserId, null);
 
             // Inbox items are always downloaded before the action; the result decides whether the
             // caller goes on.

@@ -104,7 +104,7 @@ namespace VulcanShared.Commands
                 }
                 else
                 {
-                    eventHandling = RecurringEventHandling.OnlyThisEvent;
+                    eventHandling = RecurringEventHandling.OnlyThisInstance;
                 }
                 // A null choice means the user cancelled, and nothing is saved.
                 if (eventHandling != null)
@@ -135,9 +135,9 @@ namespace VulcanShared.Commands
             // Button order must match the callback order: only this, all following, all events,
             // then cancel returning null.
             InteractionManager.VenusSession.DisplayAlert(Localizer["Calendar.EditingRecurringInstance"], Localizer["Calendar.RecurringEvent"], [importantAction, suggestedAction, tertiaryAction, cancel], [async () => {
-                tcs.SetResult(RecurringEventHandling.OnlyThisEvent); await Task.CompletedTask; }
-                ,  async () => { tcs.SetResult(RecurringEventHandling.AllFollowingEvents); await Task.CompletedTask; }
-                , async () => { tcs.SetResult(RecurringEventHandling.AllRelatedEvents); await Task.CompletedTask; }
+                tcs.SetResult(RecurringEventHandling.OnlyThisInstance); await Task.CompletedTask; }
+                ,  async () => { tcs.SetResult(RecurringEventHandling.AllFollowingInstances); await Task.CompletedTask; }
+                , async () => { tcs.SetResult(RecurringEventHandling.AllInstances); await Task.CompletedTask; }
                 , async () => { tcs.SetResult(null); await Task.CompletedTask;} ]);
             return await tcs.Task;
 

@@ -28,7 +28,7 @@ public abstract class CardsViewModeCommandBase : VulcanCommandBase
         IInteractionContext? ic = InteractionManager.InteractionContext;
         if (ic == null)
             return false;
-        return ic.NavigationType == WelreLio.Core.Model.NavigationType.PlexContentCards;
+        return ic.NavigationType == WelreLio.Core.Model.NavigationType.Cards;
     }
 
     public override bool CanExecute()

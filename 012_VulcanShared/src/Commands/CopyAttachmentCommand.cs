@@ -38,8 +38,8 @@ namespace VulcanShared.Commands
             var applicable = Attachment != null
                            && IsActionItemAvailable
                            && !IsBrainBoxItem
-                           && Attachment.Type is AttachmentType.InternalFile or AttachmentType.Note or AttachmentType.Image
-                               or AttachmentType.InternalDirectory or AttachmentType.Archive or AttachmentType.MarkDown
+                           && Attachment.Type is AttachmentType.InternalFile or AttachmentType.NotesV9 or AttachmentType.Image
+                               or AttachmentType.InternalDirectory or AttachmentType.Archive or AttachmentType.Markdown
                                or AttachmentType.ExternalUrl;
             return Task.FromResult(applicable);
         }
@@ -59,11 +59,11 @@ namespace VulcanShared.Commands
                     var filePathResolver = InteractionManager.ServiceProvider.GetService<IBrainFilePathResolverFactory>();
                     var fileSystemPath = filePathResolver!.CreateWithAccessContext(BrainContext!.Brain.AccessContext).ResolveFullAttachmentLocation(Attachment);
                     var fileOpener = InteractionManager.ServiceProvider.GetService<IFileOpener>();
-                    if (Attachment.Type is AttachmentType.InternalFile or AttachmentType.MarkDown or AttachmentType.Image)
+                    if (Attachment.Type is AttachmentType.InternalFile or AttachmentType.Markdown or AttachmentType.Image)
                     {
                         await fileOpener!.CopyFileToClipboardAsync(fileSystemPath);
                     }
-                    else if (Attachment.Type is AttachmentType.InternalDirectory or AttachmentType.Archive or AttachmentType.Note)
+                    else if (Attachment.Type is AttachmentType.InternalDirectory or AttachmentType.Archive or AttachmentType.NotesV9)
                     {
                         // Notes, archives and folders are copied as folders.
                         await fileOpener!.CopyFolderToClipboardAsync(fileSystemPath);

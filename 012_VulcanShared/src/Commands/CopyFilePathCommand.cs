@@ -34,7 +34,7 @@ namespace VulcanShared.Commands
             // For web addresses the title reads as copying the address.
             if (Attachment?.Type == WelreLio.Core.Model.AttachmentType.ExternalUrl)
             {
-                return Task.FromResult(Localizer["Commands.Attachment.CopyUrlAddress"].Value);
+                return Task.FromResult(Localizer["Commands.Attachment.CopyUrlAddress"]);
             }
 
             return base.TitleAsync();

@@ -77,15 +77,15 @@ public class CopyThoughtIconCommand(VulcanInteractionManager interactionManager)
                 {
                     // An icon borrowed from another thought uses that thought's id; otherwise the
                     // current thought's own id.
-                    var thoughtId = icon.SourceId ?? Thought.Id;
+                    var thoughtId = icon.SourceId != Guid.Empty ? icon.SourceId : Thought.Id;
                     return resolver.ResolveThoughtIconFilePath(thoughtId);
                 }
 
             case ImageRequestType.Attachment:
                 // Needs both a path and a source id; without either there is no file to point at.
-                if (!string.IsNullOrEmpty(icon.Path) && icon.SourceId != null)
+                if (!string.IsNullOrEmpty(icon.Path) && icon.SourceId != Guid.Empty)
                 {
-                    return resolver.ResolveFullAttachmentLocation(icon.SourceId.Value, AttachmentType.BrainResourceForCurrentPlatform, icon.Path);
+                    return resolver.ResolveFullAttachmentLocation(icon.SourceId, AttachmentType.BrainResourceForCurrentPlatform, icon.Path);
                 }
                 return null;
 

@@ -36,7 +36,7 @@ namespace VulcanShared.Commands
             var applicable = Attachment != null
                            && IsActionItemAvailable
                            && !IsBrainBoxItem
-                           && Attachment.Type is AttachmentType.Image or AttachmentType.InternalFile or AttachmentType.MarkDown
+                           && Attachment.Type is AttachmentType.Image or AttachmentType.InternalFile or AttachmentType.Markdown
                            && AttachmentPreviewHelper.UrlOrPathLooksLikeImage(Attachment.Location);
             return Task.FromResult(applicable);
         }

@@ -28,7 +28,7 @@ public class CopyWebThoughtUrlCommand : VulcanCommandBase
     /// </summary>
     public override bool IsVisible() => IsThoughtAvailable
         && (!ShowAlternateCommands || !BackendPlatformInfo.IsDekuDesktop)
-        && (!BackendPlatformInfo.IsDekuDesktop || BrainContext.Brain.BrainStatus != BrainStatus.Open);
+        && (!BackendPlatformInfo.IsDekuDesktop || BrainContext.Brain.BrainStatus != WelreLio.Client.BrainStatus.Local);
 
     public override bool CanExecute() => IsThoughtAvailable;
 

@@ -66,7 +66,7 @@ public class CreateBatchThoughtsCommand : VulcanCommandBase
                         await Task.Yield();
                     }
 
-                    await BrainContext.CreateThoughtAsync(actionThought.Id, linkRelation, thoughtName, ThoughtKind.Normal);
+                    await BrainContext.CreateThoughtAsync(actionThought.Id, linkRelation, thoughtName, ThoughtKind.Normal, null, false, false, false);
                 }
             });
         }

@@ -102,6 +102,6 @@ public class CreateOrActivateOrphanCommand : CreateOrLinkThoughtCommand
         if (interactionContext == null) return;
 
         // Guid.Empty stands for "no source thought" here, since an orphan is linked to nothing.
-        interactionContext.StartLinkingAsync(Guid.Empty, LinkRelation.Orphan).EnableExceptionLogging();
+        interactionContext.StartLinkingAsync(Guid.Empty, LinkRelation.NoValue).EnableExceptionLogging();
     }
 }

@@ -38,7 +38,7 @@ namespace VulcanShared.Commands
             // Notes are excluded through IsNote even though the Note type is listed. Deleted file
             // and folder types are still allowed and resolve to a path like live ones.
             var canExecute = Attachment != null && IsActionItemAvailable && !IsBrainBoxItem && !Attachment.IsNote &&
-                             (Attachment.Type == AttachmentType.InternalFile || Attachment.Type == AttachmentType.Note ||
+                             (Attachment.Type == AttachmentType.InternalFile || Attachment.Type == AttachmentType.NotesV9 ||
                               Attachment.Type == AttachmentType.InternalDirectory || Attachment.Type == AttachmentType.FolderContainer ||
                               Attachment.Type == AttachmentType.FileDeleted || Attachment.Type == AttachmentType.FolderDeleted);
             return Task.FromResult(canExecute);
@@ -57,7 +57,7 @@ namespace VulcanShared.Commands
 
                 // The branch has to match the type list in CanExecuteAsync. A type allowed there
                 // but missing here falls through to the warning below.
-                if (Attachment.Type == AttachmentType.InternalFile || Attachment.Type == AttachmentType.Note ||
+                if (Attachment.Type == AttachmentType.InternalFile || Attachment.Type == AttachmentType.NotesV9 ||
                     Attachment.Type == AttachmentType.FileDeleted)
                 {
                     await fileOpener.CutFileToClipboardAsync(fullPath);

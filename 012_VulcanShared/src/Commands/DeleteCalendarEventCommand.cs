@@ -58,7 +58,7 @@ public class DeleteCalendarEventCommand : VulcanCommandBase
 		// Single event deletion
 		Task.Run(async () =>
 		{
-			await DeleteEventWithHandlingAsync(RecurringEventHandling.AllEvents);
+			await DeleteEventWithHandlingAsync(RecurringEventHandling.AllInstances);
 		});
 	}
 
@@ -108,9 +108,9 @@ public class DeleteCalendarEventCommand : VulcanCommandBase
 			new[] { actionOnlyThisEvent, actionAllFollowingEvents, actionAllTheEvents, buttonCancel },
 			new Func<Task>[]
 			{
-				async () => await this.DeleteEventWithHandlingAsync(RecurringEventHandling.ThisEventOnly),
-				async () => await this.DeleteEventWithHandlingAsync(RecurringEventHandling.ThisEventAndFutureOnes),
-				async () => await this.DeleteEventWithHandlingAsync(RecurringEventHandling.AllEvents),
+				async () => await this.DeleteEventWithHandlingAsync(RecurringEventHandling.OnlyThisInstance),
+				async () => await this.DeleteEventWithHandlingAsync(RecurringEventHandling.AllFollowingInstances),
+				async () => await this.DeleteEventWithHandlingAsync(RecurringEventHandling.AllInstances),
 				null,
 			});
 	}

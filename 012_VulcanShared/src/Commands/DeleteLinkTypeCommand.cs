@@ -26,7 +26,7 @@ public class DeleteLinkTypeCommand : VulcanCommandBaseFullyAsync
 	/// </summary>
 	public override async Task<bool> CanExecuteAsync()
 	{
-		var canExecute = this.IsLinkAvailable && this.Link.Kind == LinkKind.Defining;
+		var canExecute = this.IsLinkAvailable && this.Link.Kind == LinkKind.Type;
 
 		if (canExecute)
 		{

@@ -78,11 +78,11 @@ public class DeleteRemoteBrainCommand : VulcanCommandBaseAsync
             }
 
             bool found = false;
-            // Any CREATOR entry matching the current user allows the delete. If none matches, the
+            // Any Admin entry matching the current user allows the delete. If none matches, the
             // command ends silently with no dialog.
             brainAccessResponse.BrainAccessors.ForEach((ba =>
             {
-                if (ba.AccessType == AccessType.CREATOR && ba.AccessorId == InteractionManager.ClientInfo.UserId)
+                if (ba.AccessType == AccessType.Admin && ba.AccessorId == InteractionManager.ClientInfo.UserId)
                 {
                     found = true;
                 }

@@ -29,10 +29,10 @@ public class DuplicateThoughtCommand : VulcanCommandBaseAsync
     /// Jump and data thoughts cannot be duplicated; in the menu this shows only as an alternate
     /// command.
     /// </summary>
-    public override bool IsVisible() => IsActionThoughtWriteable && Thought.Kind != ThoughtKind.Jump && Thought.Kind != ThoughtKind.Data && ShowAlternateCommands;
-    public override bool IsVisibleForToolbar() => IsActionThoughtWriteable && Thought.Kind != ThoughtKind.Jump && Thought.Kind != ThoughtKind.Data;
+    public override bool IsVisible() => IsActionThoughtWriteable && Thought.Kind != ThoughtKind.Type && Thought.Kind != ThoughtKind.System && ShowAlternateCommands;
+    public override bool IsVisibleForToolbar() => IsActionThoughtWriteable && Thought.Kind != ThoughtKind.Type && Thought.Kind != ThoughtKind.System;
     public override bool IsAlternativeShowing() => ShowAlternateCommands;
-    public override bool CanExecute() => IsActionThoughtWriteable && Thought.Kind != ThoughtKind.Jump && Thought.Kind != ThoughtKind.Data;
+    public override bool CanExecute() => IsActionThoughtWriteable && Thought.Kind != ThoughtKind.Type && Thought.Kind != ThoughtKind.System;
     
     protected override async Task ExecuteAsync()
     {

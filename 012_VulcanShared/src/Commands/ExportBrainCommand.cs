@@ -34,7 +34,7 @@ public abstract class ExportBrainCommandBase : VulcanCommandBase
     {
         // The import type is a placeholder here. The final true puts the dialog in export mode, so
         // only GetExportType matters.
-        InteractionManager.GeneralBrainDialogs.ShowImportExportDialog(ImportType.WELRELIO_FILE, GetExportType(), true);
+        InteractionManager.GeneralBrainDialogs.ShowImportExportDialog(ImportType.BrainArchive, GetExportType(), true);
     }
 }
 
@@ -54,7 +54,7 @@ public class ExportBrainCommand : ExportBrainCommandBase
 
     protected override ExportType GetExportType()
     {
-        return ExportType.WELRELIO_FILE;
+        return ExportType.BrainArchive;
     }
 }
 
@@ -74,7 +74,7 @@ public class ExportBrainArchiveCommand : ExportBrainCommandBase
 
     protected override ExportType GetExportType()
     {
-        return ExportType.WELRELIO_FILE_GZ;
+        return ExportType.BrainArchive;
     }
 }
 

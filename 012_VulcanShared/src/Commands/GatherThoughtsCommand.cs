@@ -37,6 +37,6 @@ public class GatherThoughtsCommand : VulcanCommandBaseAsync
     {
         // The setting is stored as the lowercase text "true" or "false", so the current value is
         // flipped before it is written.
-        await InteractionManager.SetBrainSettingAsync(BrainSettingKey.GatherThoughts, (!BrainSettings.GatherThoughts).ToString().ToLower());
+        await InteractionManager.SetBrainSettingAsync(BrainSettingKey.Gather_Thoughts, (!BrainSettings.GatherThoughts).ToString().ToLower());
     }
 }

@@ -43,7 +43,7 @@ public class GoToTodayCommand : VulcanCommandBase
 		var dayNavigator = InteractionManager.InteractionContext?.GetDayNavigatorReference();
 		if (dayNavigator != null)
 		{
-			dayNavigator.SelectDay(today, updateFromToday: true);
+			dayNavigator.SelectDay(today, updateCalendarControl: true);
 			logger.Info(LogMessage.Create($"Navigated to today: {today:yyyy-MM-dd}"));
 		}
 		else

@@ -30,7 +30,7 @@ public class HideBrainCommand : VulcanCommandBaseFullyAsync
 
         // The hidden set is fetched on every check, so the check mark follows changes made
         // elsewhere.
-        HashSet<Guid> hiddenBrains =
+        List<Guid> hiddenBrains =
             await InteractionManager.UserMetaDataManager.GetHiddenBrainsAsync(InteractionManager.ClientInfo.UserId);
         return hiddenBrains.Contains(ActionBrain.Id);
     }

@@ -27,7 +27,7 @@ public abstract class ImportBrainCommandBase : VulcanCommandBase
     {
         // The export type is a placeholder. The final false puts the dialog in import mode, so
         // only GetImportType matters.
-        InteractionManager.GeneralBrainDialogs.ShowImportExportDialog(GetImportType(), ExportType.WELRELIO_FILE,
+        InteractionManager.GeneralBrainDialogs.ShowImportExportDialog(GetImportType(), ExportType.BrainArchive,
             false);
     }
 }
@@ -48,7 +48,7 @@ public class ImportBrainCommand : ImportBrainCommandBase
 
     protected override ImportType GetImportType()
     {
-        return ImportType.WELRELIO_FILE;
+        return ImportType.BrainArchive;
     }
 }
 
@@ -68,7 +68,7 @@ public class ImportBrainArchiveCommand : ImportBrainCommandBase
 
     protected override ImportType GetImportType()
     {
-        return ImportType.WELRELIO_FILE_GZ;
+        return ImportType.BrainArchive;
     }
 }
 

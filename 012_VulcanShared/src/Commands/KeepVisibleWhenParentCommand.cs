@@ -19,13 +19,13 @@ public class KeepVisibleWhenParentCommand : VulcanCommandBaseAsync
 
     public KeepVisibleWhenParentCommand(Pages.VulcanInteractionManager interactionManager) : base(interactionManager) { }
 
-    public override bool IsVisible() => IsThoughtAvailable && Thought.Kind == ThoughtKind.Jump;
+    public override bool IsVisible() => IsThoughtAvailable && Thought.Kind == ThoughtKind.Type;
     public override bool IsChecked()
     {
         // A missing field counts as checked, i.e. visible when parent; a value of 0 also counts as
         // checked.
         if (!IsBrainContextAvailable || !IsThoughtAvailable) return false;
-        var systemFieldDefinitionId = SystemFieldHelper.GetSystemFieldDefinitionId(BrainContext.BrainId, SystemFieldHelper.SystemFieldEnum.VisibleWheParent);
+        var systemFieldDefinitionId = SystemFieldHelper.GetSystemFieldDefinitionId(BrainContext.BrainId, SystemFieldHelper.SystemFieldEnum.ThoughtTypeIsHidden);
 
         var thought = BrainContext.BrainGraph.ThoughtTypeTree.GetItem(Thought.Id);
         
@@ -47,7 +47,7 @@ public class KeepVisibleWhenParentCommand : VulcanCommandBaseAsync
         var thoughtTypeTree = await BrainContext.GetThoughtTypeTreeAsync();
         
         var thought = thoughtTypeTree.GetItem(Thought.Id);
-        var systemFieldDefinitionId = SystemFieldHelper.GetSystemFieldDefinitionId(BrainContext.BrainId, SystemFieldHelper.SystemFieldEnum.VisibleWheParent);
+        var systemFieldDefinitionId = SystemFieldHelper.GetSystemFieldDefinitionId(BrainContext.BrainId, SystemFieldHelper.SystemFieldEnum.ThoughtTypeIsHidden);
         // An existing field is flipped: 1 becomes 0, and any other value, 0 included, becomes 1.
         if (thought.Fields.TryGetValue(systemFieldDefinitionId, out var fieldInstance))
         {
@@ -59,7 +59,7 @@ public class KeepVisibleWhenParentCommand : VulcanCommandBaseAsync
         {
             // With no field in the tree, make sure the definition exists before reading the stored
             // instance from the source.
-            await BrainContext.EnsureFieldDefinitionExistsAsync(SystemFieldHelper.SystemFieldEnum.VisibleWheParent);
+            await BrainContext.EnsureFieldDefinitionExistsAsync(SystemFieldHelper.SystemFieldEnum.ThoughtTypeIsHidden);
             var instance = await BrainContext.GetFieldInstanceFromSourceAsync(thought.Id, systemFieldDefinitionId);
             
             if (instance is null)

@@ -52,7 +52,7 @@ namespace VulcanShared.Commands
                 await BrainContext.AttachPathsToExistingEntityAsync(
                     ActionItem,
                     BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.External, selectedPaths),
-                    AttachmentConflictResolution.Error,
+                    AttachmentConflictResolution.AskUser,
                     false,
                     InteractionManager.ClientInfo.UserSettings.ActivateLastCreatedThought,
                     selectedPaths);

@@ -55,7 +55,7 @@ namespace VulcanShared.Commands
                 await BrainContext.AttachPathsToExistingEntityAsync(
                     ActionItem,
                     BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.External, new[] { folderPath }),
-                    AttachmentConflictResolution.Error,
+                    AttachmentConflictResolution.AskUser,
                     false,
                     InteractionManager.ClientInfo.UserSettings.ActivateLastCreatedThought,
                     new[] { folderPath });

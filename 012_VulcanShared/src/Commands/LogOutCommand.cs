@@ -96,7 +96,7 @@ public class LogOutCommand : VulcanCommandBaseAsync
                 else if (InteractionManager.PageContext != null)
                 {
                     await InteractionManager.HandleNavigateToBrainAsync(
-                        new NavigateToBrainEventArgs(loginUrl, IsVulcan: true)
+                        new NavigateToBrainEventArgs(loginUrl, forceUseCurrentTab: true)
                     );
                 }
                 else
@@ -118,7 +118,7 @@ public class LogOutCommand : VulcanCommandBaseAsync
             else if (InteractionManager.PageContext != null)
             {
                 await InteractionManager.HandleNavigateToBrainAsync(
-                    new NavigateToBrainEventArgs(loginUrl, IsVulcan: true)
+                    new NavigateToBrainEventArgs(loginUrl, forceUseCurrentTab: true)
                 );
             }
             else

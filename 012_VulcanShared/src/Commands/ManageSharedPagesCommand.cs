@@ -14,7 +14,7 @@ public class ManageSharedPagesCommand : VulcanCommandBase
     /// <summary>
     /// On the Deku desktop shared pages are only offered while welrelio is not open.
     /// </summary>
-    public override bool IsVisible() => IsThoughtAvailable && (!BackendPlatformInfo.IsDekuDesktop || BrainContext.Brain.BrainStatus != WelreLio.Client.BrainStatus.Open);
+    public override bool IsVisible() => IsThoughtAvailable && (!BackendPlatformInfo.IsDekuDesktop || BrainContext.Brain.BrainStatus != WelreLio.Client.BrainStatus.Local);
     public override bool CanExecute() => IsThoughtAvailable;
     protected override void Execute() => InteractionManager.PageContainer.ShowSharedLinksSettingsDialog();
 }

@@ -169,13 +169,13 @@ public class SendPasswordResetCommand : VulcanCommandBaseAsync
     protected override async Task ExecuteAsync()
     {
         var cloudLogic = InteractionManager.ServiceProvider.GetRequiredService<WelreLio.Cloud.Core.IUserManager>();
-        var response = await cloudLogic.SendPasswordResetEmailAsync(InteractionManager.User.EmailAddress);
+        var response = await cloudLogic.SendPasswordResetEmailAsync(InteractionManager.User.EmailAddress, false);
         
         if(response.IsSuccess())
         {
             var title = Localizer["Commands.Admin.SendPasswordReset"];
             var description = $"Email sent to {InteractionManager.User.EmailAddress}";
-            var venusNotification = new Venus.Model.VenusNotification(Venus.Model.NotificationType.Brain, Guid.Empty)
+            var venusNotification = new Venus.Model.VenusNotification(Venus.Model.NotificationType.Success, Guid.Empty)
             {
                 Title = title,
                 Description = description

@@ -55,10 +55,10 @@ namespace VulcanShared.Commands
             // ACCESS CHECK - bail out if any selected thought is no longer accessible
             var removedIds = await BrainContext.VerifyAccessToSelectedThoughtsAsync(
                 selectedThoughtIds, 
-                removeUnauthorized: false);
+                silent: false);
 
             // If any selected thought is no longer accessible, the whole merge is abandoned.
-            // removeUnauthorized is false, so the selection itself is left as it was.
+            // The call only reports the refused ids, so the selection itself is left as it was.
             if (removedIds.Count > 0)
                 return;
 
@@ -141,7 +141,7 @@ namespace VulcanShared.Commands
                     {
                         // A new helper is created on each pass, so a retry does not reuse the
                         // state of a helper that has thrown.
-                        var downloadAllAttachments = await factory.CreateAsync(BrainContext.Brain.UserId);
+                        var downloadAllAttachments = await factory.CreateAsync(BrainContext.Brain.UserId, null);
                         Dictionary<Guid, LightSyncedBrainAttachmentHelper.DownloadFailedReason> failedAttachments = await downloadAllAttachments.DownloadLightSyncedAttachmentsAsync(BrainContext, selectedThoughts, progress =>
                         {
                             notification.Description = Localizer.Format(StringResources.AttachmentSyncHelper_Syncing, 1, progress);
@@ -153,9 +153,9 @@ namespace VulcanShared.Commands
                         {
                             // Insufficient space is checked first, so it is the error shown even
                             // when server errors also occurred in the same pass.
-                            if (failedAttachments.Any(kvp => kvp.Value == LightSyncedBrainAttachmentHelper.DownloadFailedReason.InsufficientDiskSpace))
+                            if (failedAttachments.Any(kvp => kvp.Value == LightSyncedBrainAttachmentHelper.DownloadFailedReason.InsufficientSpace))
                             {
-                                int failedDueToSpaceCount = failedAttachments.Count(kvp => kvp.Value == LightSyncedBrainAttachmentHelper.DownloadFailedReason.InsufficientDiskSpace);
+                                int failedDueToSpaceCount = failedAttachments.Count(kvp => kvp.Value == LightSyncedBrainAttachmentHelper.DownloadFailedReason.InsufficientSpace);
                                 notification.Title = Localizer[StringResources.AttachmentSyncHelper_InsufficientSpace];
                                 notification.Description = Localizer.Format(StringResources.AttachmentSyncHelper_NotEnoughSpaceMultiple, failedDueToSpaceCount);
                                 notification.Type = NotificationType.Error;
@@ -163,7 +163,7 @@ namespace VulcanShared.Commands
                                 InteractionManager.ClientInfo.AddNotification(notification);
                                 return;
                             }
-                            else if (failedAttachments.Any(kvp => kvp.Value ==  LightSyncedBrainAttachmentHelper.DownloadFailedReason.ServerError || kvp.Value == LightSyncedBrainAttachmentHelper.DownloadFailedReason.UnexpectedException))
+                            else if (failedAttachments.Any(kvp => kvp.Value ==  LightSyncedBrainAttachmentHelper.DownloadFailedReason.ServerError || kvp.Value == LightSyncedBrainAttachmentHelper.DownloadFailedReason.UnexpectedError))
                             {
                                 notification.Title = Localizer[StringResources.AttachmentSyncHelper_Failed];
                                 notification.Description = Localizer[StringResources.AttachmentSyncHelper_ServerError];
@@ -250,7 +250,7 @@ namespace VulcanShared.Commands
                     // An empty path means the thought has no custom icon, and it then never adds
                     // an icon conflict.
                     string selectedThoughtIconPath = "";
-                    if (selectedThought.ThoughtIconInfo.ThoughtIconType == ThoughtIconType.CustomThoughtIcon)
+                    if (selectedThought.ThoughtIconInfo.ThoughtIconType == ThoughtIconType.IconAttachment)
                     {
                         selectedThoughtIconPath = BrainContext.Brain.BrainFilePathResolver.ResolveThoughtIconFilePath(selectedThought.Id);
                     }
@@ -270,7 +270,7 @@ namespace VulcanShared.Commands
                         }
                     }
                     // 4. Get all linktypes currently in selected thoughts
-                    ThoughtGraph thoughtGraph = (await BrainContext.GetThoughtGraphInternalAsync(selectedThought.Id)).Data;
+                    ThoughtGraph thoughtGraph = (await BrainContext.GetThoughtGraphAsync(selectedThought.Id)).Data;
                     foreach (Link lnk in thoughtGraph.Links)
                     {
                         if (lnk.TypeId != null)

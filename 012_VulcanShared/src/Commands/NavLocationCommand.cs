@@ -47,7 +47,7 @@ public class NavLocationCommand : VulcanCommandBaseAsync
                 return "divide";
             case NavLocation.Left:
                 return "fas divide rotate-90";
-            case NavLocation.Center:
+            case NavLocation.Auto:
                 return "circle-small";
             default:
                 return "divide";
@@ -57,21 +57,21 @@ public class NavLocationCommand : VulcanCommandBaseAsync
     protected override async Task ExecuteAsync()
     {
         var newLocation = BrainSettings.NavLocation;
-        // Cycles Top to Left to Center and back to Top; any other value is written back unchanged.
+        // Cycles Top to Left to Auto and back to Top; any other value is written back unchanged.
         switch (newLocation)
         {
             case NavLocation.Top:
                 newLocation = NavLocation.Left;
                 break;
             case NavLocation.Left:
-                newLocation = NavLocation.Center;
+                newLocation = NavLocation.Auto;
                 break;
-            case NavLocation.Center:
+            case NavLocation.Auto:
                 newLocation = NavLocation.Top;
                 break;
         }
 
-        await InteractionManager.SetBrainSettingAsync(BrainSettingKey.NavLocation, newLocation.ToString());
+        await InteractionManager.SetBrainSettingAsync(BrainSettingKey.Plex_Location, newLocation.ToString());
         // The status is refreshed after the setting is saved, then the plex layout and splitter
         // are adjusted for the new location.
         CommandStatusHub.NotifyStatusChanged(Id);

@@ -75,7 +75,7 @@ public abstract class OpenBrainCommandBase : VulcanCommandBaseAsync
                         InteractionManager.DependencyResolver.Resolve<IWindowManager>();
                     if (windowManager != null)
                     {
-                        windowManager.CreateNewWindow(url: brainRoute);
+                        windowManager.CreateNewWindow(startPath: brainRoute);
                     }
                 }
                 else

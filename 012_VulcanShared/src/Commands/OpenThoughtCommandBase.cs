@@ -41,9 +41,9 @@ public abstract class OpenThoughtCommandBase : VulcanCommandBaseAsync
                     // Without a window manager on Deku the command quietly does nothing.
                     if (windowManager == null) return;
                 
-                    var window = windowManager.CreateNewWindow
+                    windowManager.CreateNewWindow
                     (
-                        resourceUrl: url
+                        startPath: url
                     );
                 }
                 else

@@ -25,11 +25,14 @@ public class PasteOnAction
     /// </summary>
     public Func<DestinationType, Task> Action { get; private set; }
     public bool IsPastingThought { get; private set; }
+    /// <summary>Whether choosing this paste should give haptic feedback.</summary>
+    public bool HapticFeedback { get; private set; }
 
-    public PasteOnAction(string title, Func<DestinationType, Task> action, bool isPastingThought = false)
+    public PasteOnAction(string title, Func<DestinationType, Task> action, bool isPastingThought = false, bool hapticFeedback = false)
     {
         Title = title;
         Action = action;
         IsPastingThought = isPastingThought;
+        HapticFeedback = hapticFeedback;
     }
 }

@@ -160,9 +160,9 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                                     await ShowPasteFailedNotification();
                                     return;
                                 }
-                                // NEW creates one entry per file or folder under the active
+                                // Plex creates one entry per file or folder under the active
                                 // thought; any other destination attaches to the action item.
-                                if (destinationType == PasteOnAction.DestinationType.NEW)
+                                if (destinationType == PasteOnAction.DestinationType.Plex)
                                 {
                                     await CreateThoughtsFromAttachmentsAsync(clipboardFiles);
                                 }
@@ -194,7 +194,7 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                                 await ShowPasteFailedNotification();
                                 return;
                             }
-                            if (destinationType == PasteOnAction.DestinationType.NEW)
+                            if (destinationType == PasteOnAction.DestinationType.Plex)
                             {
                                 await CreateThoughtFromImageAsync(imageBytes);
                             }
@@ -250,7 +250,7 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                             Localizer["Commands.View.PasteUrl"], 
                             async (destinationType) =>
                             {
-                                if (destinationType == PasteOnAction.DestinationType.NEW)
+                                if (destinationType == PasteOnAction.DestinationType.Plex)
                                 {
                                     await CreateThoughtFromUrlAsync(url);
                                 }
@@ -262,12 +262,12 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                                         // case shows the upgrade message instead of failing.
                                         await brainContext.AttachPathToExistingEntityWithProposedNameAsync(
                                             null, actionItem, 
-                                            AttachmentDisposition.AttachmentClient, 
+                                            AttachmentDisposition.External, 
                                             AttachmentConflictResolution.AskUser, false, InteractionManager.ClientInfo.UserSettings.ActivateLastCreatedThought, url);
                                     }
                                     catch (ProUpgradeNoticeException)
                                     {
-                                        InteractionManager.PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.Attachments);
+                                        InteractionManager.PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.MultipleAttachments);
                                     }
                                 }
                             },
@@ -666,9 +666,9 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                 LinkConflictResolutions = linkResolutions
             };
 
-            // structure: true marks this resolution as an outline import; resolution is against
+            // pasteFromTextOutline: true marks this resolution as an outline import; resolution is against
             // ActionItem, not the active thought.
-            var conflictResponse = await BrainContext.ResolvePasteConflictsAsync(ActionItem.Id, response.Item.BundleId, resolution, structure: true);
+            var conflictResponse = await BrainContext.ResolvePasteConflictsAsync(ActionItem.Id, response.Item.BundleId, resolution, pasteFromTextOutline: true);
 
             if (conflictResponse.HasErrors())
             {
@@ -769,8 +769,8 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
             "Pasted Image",
             ThoughtKind.Normal,
             null,
-            autoCapitalizeThoughtName: autoCapitalize,
-            clientOnly: true,
+            autoCapitalize: autoCapitalize,
+            processForMultiplesAndLabels: false,
             activate: activate);
         
         if (!response.IsSuccess())
@@ -792,11 +792,11 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                     stream.Length, 
                     DateTime.UtcNow, 
                     thought, 
-                    AttachmentDisposition.AttachmentLocal, 
+                    AttachmentDisposition.InternalAndLeaveSource, 
                     AttachmentConflictResolution.AskUser, 
-                    clientOnly: true, 
-                    activate: activate, 
-                    stream: stream);
+                    ignoreExisting: false, 
+                    activateThought: activate, 
+                    fileStream: stream);
             }
         }
         catch (Exception ex)
@@ -818,11 +818,11 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                     stream.Length, 
                     DateTime.UtcNow, 
                     actionItem, 
-                    AttachmentDisposition.AttachmentLocal, 
+                    AttachmentDisposition.InternalAndLeaveSource, 
                     AttachmentConflictResolution.AskUser, 
-                    clientOnly: true, 
-                    activate: activate, 
-                    stream: stream);
+                    ignoreExisting: false, 
+                    activateThought: activate, 
+                    fileStream: stream);
             }
         }
         catch (Exception ex)
@@ -840,7 +840,7 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
     {
         if (!BrainContext.Brain.AccessContext.AllowPro)
         {
-            InteractionManager.PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.SaveFastVsPro);
+            InteractionManager.PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.FileAttachments);
             return;
         }
         var files = clipboardFiles.Where(f => !f.IsDirectory).ToList();
@@ -863,8 +863,9 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                         fileName,
                         ThoughtKind.Normal,
                         null,
-                        autoCapitalizeThoughtName: InteractionManager.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation,
-                        clientOnly: true);
+                        autoCapitalize: InteractionManager.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation,
+                        processForMultiplesAndLabels: false,
+                        activate: false);
                     if (!thoughtResponse.IsSuccess())
                     {
                         Logger.Error(LogMessage.Create($"Failed to create thought for file {fileName}: {thoughtResponse.Errors}"));
@@ -873,7 +874,7 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                     
                     var thought = thoughtResponse.Thoughts[0];
                     
-                    var disposition = AttachmentDisposition.AttachmentLocal;
+                    var disposition = AttachmentDisposition.InternalAndLeaveSource;
                     // Failures per file are logged and skipped so one bad file does not stop the
                     // others.
                     if(!File.Exists(fileInfo.Path)) { 
@@ -886,9 +887,9 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                     var resp = await BrainContext.AttachStreamToExistingEntityWithProposedNameAsync(
                         fileName, fileSize, lastWriteTimeUtc, thought, 
                         disposition, AttachmentConflictResolution.AskUser, 
-                        clientOnly: false, 
-                        activate: false, 
-                        stream: fileStream);
+                        ignoreExisting: false, 
+                        activateThought: false, 
+                        fileStream: fileStream);
                     if (!resp.IsSuccess())
                     {
                         Logger.Error(LogMessage.Create($"Failed to attach file {fileName}"));
@@ -914,7 +915,7 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                 {
                     var folderName = Path.GetFileName(folderInfo.Path);
                     // Each folder becomes its own new entry with the folder attached locally.
-                    var attachments = BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.AttachmentLocal, [folderInfo.Path]);
+                    var attachments = BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.InternalAndLeaveSource, [folderInfo.Path]);
 
                     var folderResponse = await BrainContext.AttachPathsToNewThoughtAsync(
                         attachments,
@@ -945,7 +946,7 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
     {
         if (!BrainContext.Brain.AccessContext.AllowPro)
         {
-            InteractionManager.PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.SaveFastVsPro);
+            InteractionManager.PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.FileAttachments);
             return;
         }
         var files = clipboardFiles.Where(f => !f.IsDirectory).ToList();
@@ -968,7 +969,7 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                     var fileSize = new FileInfo(fileInfo.Path).Length;
                     var lastWriteTimeUtc = File.GetLastWriteTimeUtc(fileInfo.Path);
                     var response = await BrainContext.AttachStreamToExistingEntityWithProposedNameAsync(
-                        fileName, fileSize, lastWriteTimeUtc, actionItem, AttachmentDisposition.AttachmentLocal, AttachmentConflictResolution.AskUser, stream: fileStream);
+                        fileName, fileSize, lastWriteTimeUtc, actionItem, AttachmentDisposition.InternalAndLeaveSource, AttachmentConflictResolution.AskUser, ignoreExisting: false, activateThought: false, fileStream: fileStream);
                     if (!response.IsSuccess())
                     {
                         Logger.Error(LogMessage.Create($"Failed to attach file {fileName} to entity {actionItem.Id}"));
@@ -1001,7 +1002,7 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                     }
                     
                     var response = await BrainContext.AttachPathToExistingEntityWithProposedNameAsync(
-                        folderName, actionItem, AttachmentDisposition.AttachmentLocal, AttachmentConflictResolution.AskUser, activate: false, wasUpdated: false, folderInfo.Path);
+                        folderName, actionItem, AttachmentDisposition.InternalAndLeaveSource, AttachmentConflictResolution.AskUser, ignoreExisting: false, activateThought: false, folderInfo.Path);
                     if (!response.IsSuccess())
                     {
                         Logger.Error(LogMessage.Create($"Failed to attach folder {folderName} to entity {actionItem.Id}"));

@@ -50,8 +50,8 @@ namespace VulcanShared.Commands
             // saved half-updated.
             var updates = new Dictionary<BrainSettingKey, string>
             {
-                [BrainSettingKey.PlexFontSize] = size.ToString(),
-                [BrainSettingKey.PlexFontScalePercent] = scalePercent.ToString(CultureInfo.InvariantCulture)
+                [BrainSettingKey.Plex_Font_Size] = size.ToString(),
+                [BrainSettingKey.Plex_Font_Scale] = scalePercent.ToString(CultureInfo.InvariantCulture)
             };
 
             await InteractionManager.SetBrainSettingsAsync(updates);

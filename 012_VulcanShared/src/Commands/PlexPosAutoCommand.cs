@@ -38,7 +38,7 @@ namespace VulcanShared.Commands
             // The view mode must change before the location is saved so that the layout calls
             // below see split view.
             await EnsureSplitViewAsync();
-            await InteractionManager.SetBrainSettingAsync(BrainSettingKey.NavLocation, NavLocation.Auto.ToString());
+            await InteractionManager.SetBrainSettingAsync(BrainSettingKey.Plex_Location, NavLocation.Auto.ToString());
             CommandStatusHub.NotifyStatusChanged(Id);
 
             // The layout is adjusted before the splitter is initialised, so the splitter uses the

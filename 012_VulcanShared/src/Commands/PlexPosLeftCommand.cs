@@ -38,7 +38,7 @@ namespace VulcanShared.Commands
             // Split view is ensured first because IsChecked requires split view together with the
             // Left location.
             await EnsureSplitViewAsync();
-            await InteractionManager.SetBrainSettingAsync(BrainSettingKey.NavLocation, NavLocation.Left.ToString());
+            await InteractionManager.SetBrainSettingAsync(BrainSettingKey.Plex_Location, NavLocation.Left.ToString());
             CommandStatusHub.NotifyStatusChanged(Id);
 
             // The layout is adjusted before the splitter is initialised so the splitter works from

@@ -36,7 +36,7 @@ namespace VulcanShared.Commands
         {
             // The width is stored as a percent string. Small is 35, meaning the pane takes 35% of
             // the width.
-            await InteractionManager.SetBrainSettingAsync(BrainSettingKey.NavPanePercentageWidth, "35");
+            await InteractionManager.SetBrainSettingAsync(BrainSettingKey.Plex_Size, "35");
             CommandStatusHub.NotifyStatusChanged(Id);
 
             InteractionManager.InteractionContext.MaybeAdjustPlexLayout();
@@ -60,7 +60,7 @@ namespace VulcanShared.Commands
         {
             // Medium stores 55 as the percentage width, with the same order of steps as the Small
             // preset.
-            await InteractionManager.SetBrainSettingAsync(BrainSettingKey.NavPanePercentageWidth, "55");
+            await InteractionManager.SetBrainSettingAsync(BrainSettingKey.Plex_Size, "55");
             CommandStatusHub.NotifyStatusChanged(Id);
 
             InteractionManager.InteractionContext.MaybeAdjustPlexLayout();
@@ -82,7 +82,7 @@ namespace VulcanShared.Commands
         {
             // Large stores 70 as the percentage width, with the same order of steps as the Small
             // preset.
-            await InteractionManager.SetBrainSettingAsync(BrainSettingKey.NavPanePercentageWidth, "70");
+            await InteractionManager.SetBrainSettingAsync(BrainSettingKey.Plex_Size, "70");
             CommandStatusHub.NotifyStatusChanged(Id);
 
             InteractionManager.InteractionContext.MaybeAdjustPlexLayout();

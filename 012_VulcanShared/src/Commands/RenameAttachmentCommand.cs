@@ -87,7 +87,7 @@ public class RenameAttachmentCommand : AttachmentCommandBaseFullyAsync
     /// </summary>
     private bool CanRenameAttachment ( Attachment attachment )
     {
-        if ( attachment.Type is AttachmentType.Icon or AttachmentType.MarkupImage or AttachmentType.NotesImage )
+        if ( attachment.Type is AttachmentType.Icon or AttachmentType.MarkdownImage or AttachmentType.NotesAsset )
         {
             return false;
         }

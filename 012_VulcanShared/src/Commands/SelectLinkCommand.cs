@@ -65,9 +65,9 @@ namespace VulcanShared.Commands
 			if (NavState != null)
 				await NavState.SetKeyboardNavItemByIdAsync(null);
 
-			await InteractionContext.SetSelectedLinkIdsAsync(new System.Collections.Generic.List<System.Guid> { link.Id }, updatePage: true);
+			await InteractionContext.SetSelectedLinkIdsAsync(new System.Collections.Generic.List<System.Guid> { link.Id }, updatePlex: true);
 			// The route carries the selected link so the choice survives navigation and reload.
-			InteractionManager.NavigationManager.NavigateTo(Utils.GetBrainRoute(BrainContext.BrainId, BrainContext.ActiveThoughtId, selectLink: link.Id));
+			InteractionManager.NavigationManager.NavigateTo(Utils.GetBrainRoute(BrainContext.BrainId, BrainContext.ActiveThoughtId, linkId: link.Id));
 		}
 	}
 }

@@ -43,7 +43,7 @@ namespace VulcanShared.Commands
 		{
 			// Home must be a normal, not forgotten thought with ACType NotSet that is not already
 			// home; brain-level write access is checked rather than write access on the thought.
-			return IsBrainContextAvailable && IsThoughtAvailable && !Thought.ForgottenDateTime.HasValue && IsBrainWriteable && !Thought.ForgottenDateTime.HasValue && Thought.ACType == WelreLio.Core.Model.ACType.NotSet && Thought.Kind == WelreLio.Core.Model.ThoughtKind.Normal && Thought.Id != BrainContext.Brain.HomeThoughtId;
+			return IsBrainContextAvailable && IsThoughtAvailable && !Thought.ForgottenDateTime.HasValue && IsBrainWriteable && !Thought.ForgottenDateTime.HasValue && Thought.ACType == (int)WelreLio.Core.Model.ACType.Public && Thought.Kind == WelreLio.Core.Model.ThoughtKind.Normal && Thought.Id != BrainContext.Brain.HomeThoughtId;
 		}
 		
 		public override bool IsAlternativeShowing() => ShowAlternateCommands;

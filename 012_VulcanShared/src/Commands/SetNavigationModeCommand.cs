@@ -28,7 +28,7 @@ namespace VulcanShared.Commands
             return navigationType switch
             {
                 NavigationType.Plex => "fak plex",
-                NavigationType.Structure => "list-tree",
+                NavigationType.Tree => "list-tree",
                 NavigationType.Cards => "credit-card",
                 NavigationType.Canvas => "object-group",
                 _ => "fak plex"

@@ -44,7 +44,7 @@ public abstract class SetViewModeCommandBase : VulcanCommandBaseAsync
         }
         else
         {
-            ContentViewMode contentViewMode = ContentViewMode.SimplePlex;
+            ContentViewMode contentViewMode = ContentViewMode.Split;
             await InteractionManager.InteractionContext!.UpdateContentViewModeAsync(contentViewMode);
         }
     }
@@ -82,7 +82,7 @@ public class SetPlexViewModeCommand : SetViewModeCommandBase
     public SetPlexViewModeCommand(VulcanInteractionManager interactionManager)
         : base(interactionManager)
     {
-        ContentViewMode = ContentViewMode.PlexPageFocus;
+        ContentViewMode = ContentViewMode.Plex;
     }
 }
 
@@ -96,6 +96,6 @@ public class SetContentViewModeCommand : SetViewModeCommandBase
     public SetContentViewModeCommand(VulcanInteractionManager interactionManager)
         : base(interactionManager)
     {
-        ContentViewMode = ContentViewMode.ContentPageFocus;
+        ContentViewMode = ContentViewMode.Content;
     }
 }

@@ -69,21 +69,21 @@ namespace VulcanShared.Commands
                 return;
             }
 
-            // The mode is set to Panel before the panel is switched to chat.
-            context.SetAiChatDisplayMode(AiChatDisplayMode.Panel);
+            // The mode is set to Sidebar before the panel is switched to chat.
+            context.SetAiChatDisplayMode(AiChatDisplayMode.Sidebar);
             context.SetToolsPanel(ToolsPanelType.AiChat);
         }
 
         private AiChatDisplayMode GetPreferredDisplayMode()
         {
             var defaultMode = InteractionManager.ClientInfo?.UserSettings?.AiChatDefaultDisplayMode;
-            // A missing or unparseable user setting falls back to Panel.
+            // A missing or unparseable user setting falls back to Sidebar.
             if (!string.IsNullOrEmpty(defaultMode) && Enum.TryParse(defaultMode, out AiChatDisplayMode mode))
             {
                 return mode;
             }
 
-            return AiChatDisplayMode.Panel;
+            return AiChatDisplayMode.Sidebar;
         }
     }
 }

@@ -26,7 +26,7 @@ namespace VulcanShared.Commands
                 return false;
             }
 
-            return this.InteractionManager.InteractionContext.ToolsPanelType == ToolsPanelType.InteractiveTutorials
+            return this.InteractionManager.InteractionContext.ToolsPanelType == ToolsPanelType.Tutorials
                    && !this.InteractionManager.InteractionContext.ToolsPanelHidden;
         }
 
@@ -53,7 +53,7 @@ namespace VulcanShared.Commands
             {
                 // Opening switches the shared tools panel to tutorials, replacing any report,
                 // timeline or to-do panel on display.
-                this.InteractionManager.InteractionContext?.SetToolsPanel(ToolsPanelType.InteractiveTutorials);
+                this.InteractionManager.InteractionContext?.SetToolsPanel(ToolsPanelType.Tutorials);
             }
         }
     }

@@ -31,6 +31,6 @@ public class ShowLinkNotesCommand : VulcanCommandBase
 
 	protected override void Execute()
 	{
-		this.InteractionManager.ActiveBrainDialogs.ShowNotesDialog(this.ActionItem.Id, this.ActionItem.SourceType);
+		this.InteractionManager.ActiveBrainDialogs.ShowNotesDialog(this.ActionItem.Id, (EntityType)this.ActionItem.SourceType);
 	}
 }

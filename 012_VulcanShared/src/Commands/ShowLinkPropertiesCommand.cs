@@ -42,7 +42,7 @@ public class ShowLinkPropertiesCommand : VulcanCommandBaseFullyAsync
 
 	protected override Task ExecuteAsync()
 	{
-		this.InteractionManager.ActiveBrainDialogs.ShowPropertiesDialog(this.ActionItem.Id, this.ActionItem.SourceType);
+		this.InteractionManager.ActiveBrainDialogs.ShowPropertiesDialog(this.ActionItem.Id, (EntityType)this.ActionItem.SourceType);
 
 		return Task.CompletedTask;
 	}

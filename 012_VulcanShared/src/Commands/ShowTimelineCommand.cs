@@ -34,9 +34,9 @@ namespace VulcanShared.Commands
                 return false;
             }
 
-            // The timeline uses the TimelinePreview panel type; it counts as checked only while
+            // The timeline uses the DayNavigator panel type; it counts as checked only while
             // that panel is visible.
-            return this.InteractionManager.InteractionContext.ToolsPanelType == ToolsPanelType.TimelinePreview
+            return this.InteractionManager.InteractionContext.ToolsPanelType == ToolsPanelType.DayNavigator
                    && !this.InteractionManager.InteractionContext.ToolsPanelHidden;
         }
 
@@ -50,7 +50,7 @@ namespace VulcanShared.Commands
             }
             else
             {
-                this.InteractionManager.InteractionContext?.SetToolsPanel(ToolsPanelType.TimelinePreview);
+                this.InteractionManager.InteractionContext?.SetToolsPanel(ToolsPanelType.DayNavigator);
             }
         }
     }

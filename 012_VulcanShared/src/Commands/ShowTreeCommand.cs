@@ -36,13 +36,13 @@ namespace VulcanShared.Commands
 
             // TraditionalNavigation is the tree view; this mode is mutually exclusive with plex
             // navigation.
-            return context.NavigationType == NavigationType.TraditionalNavigation;
+            return context.NavigationType == NavigationType.Tree;
         }
 
         protected override void Execute()
         {
             // Selects tree mode; running it again has no further effect.
-            this.InteractionManager.InteractionContext?.SetNavigationType(NavigationType.TraditionalNavigation);
+            this.InteractionManager.InteractionContext?.SetNavigationType(NavigationType.Tree);
         }
     }
 }

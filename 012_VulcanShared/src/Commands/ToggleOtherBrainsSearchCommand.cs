@@ -44,14 +44,14 @@ namespace VulcanShared.Commands
             {
                 var changes = new Dictionary<BrainSettingKey, string>
                 {
-                    {BrainSettingKey.OtherBrainsSearch, newValue.ToString().ToLower()},
-                    {BrainSettingKey.PublicSearch, newValue.ToString().ToLower()},
+                    {BrainSettingKey.Other_Brains_Search, newValue.ToString().ToLower()},
+                    {BrainSettingKey.Public_Search, newValue.ToString().ToLower()},
                 };
                 await this.InteractionManager.SetBrainSettingsAsync(changes, false);
             }
             else
             {
-                await this.InteractionManager.SetBrainSettingAsync(BrainSettingKey.OtherBrainsSearch, newValue.ToString().ToLower(), false);
+                await this.InteractionManager.SetBrainSettingAsync(BrainSettingKey.Other_Brains_Search, newValue.ToString().ToLower(), false);
             }
 
             // Settings are written first so that a rerun search uses the new scope.

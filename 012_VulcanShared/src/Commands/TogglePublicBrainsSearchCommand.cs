@@ -44,7 +44,7 @@ namespace VulcanShared.Commands
         {
             var newValue = !this.BrainSettings.PublicSearch;
             // Only the public flag changes; other-brain search is left as it is.
-            await this.InteractionManager.SetBrainSettingAsync(BrainSettingKey.PublicSearch, newValue.ToString().ToLower(), false);
+            await this.InteractionManager.SetBrainSettingAsync(BrainSettingKey.Public_Search, newValue.ToString().ToLower(), false);
 
             // A search already in progress reruns with the new scope.
             await RerunActiveSearchAsyncIfNeeded();

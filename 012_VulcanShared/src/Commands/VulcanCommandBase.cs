@@ -165,10 +165,10 @@ namespace VulcanShared.Commands {
         /// </summary>
         protected bool IsActionItemFromOpenBrain => this.IsActionItemAvailable && this.InteractionContext != null && this.ActionItem!.BrainId == this.InteractionContext.BrainId;
 
-        protected bool IsThoughtAvailable => this.IsActionItemAvailable && this.ActionItem!.SourceType == EntityType.Thought;
+        protected bool IsThoughtAvailable => this.IsActionItemAvailable && this.ActionItem!.SourceType == Attachment.EntityType.Thought;
         protected Thought? Thought => this.ActionItem as Thought;
 
-        protected bool IsLinkAvailable => this.IsActionItemAvailable && this.ActionItem!.SourceType == EntityType.Link;
+        protected bool IsLinkAvailable => this.IsActionItemAvailable && this.ActionItem!.SourceType == Attachment.EntityType.Link;
         protected Link? Link => this.ActionItem as Link;
 
         /// <summary>
@@ -177,7 +177,7 @@ namespace VulcanShared.Commands {
         protected ExtendedBrainInfo? ActionBrain => InteractionManager.ActionBrain ?? BrainContext?.Brain;
         protected bool IsActionBrainAvailable => ActionBrain != null;
         protected bool IsActionBrainAdminable => IsActionBrainAvailable && ActionBrain!.AccessContext.AccessType == AccessType.Admin;
-        protected bool IsActionBrainDemoBrain => IsActionBrainAvailable && ActionBrain!.AccessContext.AccessType == AccessType.Demo;
+        protected bool IsActionBrainDemoBrain => IsActionBrainAvailable && ActionBrain!.AccessContext.AccessType == AccessType.Preview;
         protected bool IsActionBrainLocalOrSynced => IsActionBrainAvailable
                                                 && (ActionBrain!.BrainStatus == BrainStatus.Local
                                                     || ActionBrain.BrainStatus == BrainStatus.Synced);

@@ -43,7 +43,7 @@ public class AttachmentCapabilities
 
     // A Link only reaches the file checks on Deku, and only when its target exists on disk.
     if ((attachment.Type is AttachmentType.InternalFile or AttachmentType.Keza or AttachmentType.Media
-      or AttachmentType.NativeMarkdown or AttachmentType.InBrainMarkdown) ||
+      or AttachmentType.Markdown) ||
       (IsDeku && attachment.Type == AttachmentType.Link))
     {
       if (attachment.Type == AttachmentType.Link && !File.Exists(attachment.Location))
@@ -105,7 +105,7 @@ public class AttachmentCapabilities
     if (IsDeku)
     {
       if (_backendPlatformInfo.IsDekuMobile && attachment.Type
-        is AttachmentType.Link or AttachmentType.Keza or AttachmentType.Book or AttachmentType.Note)
+        is AttachmentType.Link or AttachmentType.Keza or AttachmentType.Book or AttachmentType.NotesV9)
       {
         return false;
       }
@@ -120,7 +120,7 @@ public class AttachmentCapabilities
     {
       return true;
     }
-    else if ((attachment.Type is AttachmentType.InternalFile or AttachmentType.NativeMarkdown) &&
+    else if ((attachment.Type is AttachmentType.InternalFile or AttachmentType.Markdown) &&
       AttachmentPreviewHelper.IsDisplayableInBrowser(attachment.Location, false, _backendPlatformInfo.IsDekuMobile))
     {
       // Just let the browser handle these file types
@@ -183,7 +183,7 @@ public class AttachmentCapabilities
       return false;
     }
 
-    if (attachment.Type is AttachmentType.InternalFile or AttachmentType.NativeMarkdown)
+    if (attachment.Type is AttachmentType.InternalFile or AttachmentType.Markdown)
     {
       return true;
     }

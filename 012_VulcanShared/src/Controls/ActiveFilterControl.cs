@@ -84,8 +84,8 @@ public class ActiveFilterControl : VenusComponentBase
     private bool? OverrideStartWeekOnMonday =>
         ClientInfo.UserSettings.CalendarWeekStart switch
         {
-            CalendarWeekStart.ForceMonday => true,
-            CalendarWeekStart.ForceSunday => false,
+            CalendarWeekStart.Monday => true,
+            CalendarWeekStart.Sunday => false,
             _ => null
         };
 

@@ -1,4 +1,5 @@
 #nullable enable
+using WelreLio.Client;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -453,7 +454,7 @@ public class AttachmentsControl : VenusComponentBase, IAsyncDisposable
             var notification = new VenusNotification(NotificationType.Info)
             {
                 Title = Localizer["Commands.Attachment.AddAttachmentStartNotifTitle"],
-                Description = ProgressTrackingHelper.FormatProgress(0, totalItems),
+                Description = ProgressTrackingHelper.FormatProgress(0, totalItems, null),
                 IsProgressNotification = true,
             };
             UpdateProgressBar(notification, 0);

@@ -348,7 +348,7 @@ namespace VulcanShared.Controls
 
                         foreach (var match in matches)
                         {
-                            recognizedTextInfos.Add(new RecognizedTextInfo(new TextPosition(lineNum, match.Start), new TextPosition(lineNum, match.End), match.Phrase, match.Id));
+                            recognizedTextInfos.Add(new RecognizedTextInfo(new Ixlerio.Model.TextPosition(lineNum, match.Start), new Ixlerio.Model.TextPosition(lineNum, match.End), match.Phrase, match.Id));
                         }
                     }
 

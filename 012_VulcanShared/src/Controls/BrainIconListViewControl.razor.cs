@@ -90,17 +90,17 @@ public class BrainIconListViewControl : ComponentBase, IDisposable
 
 	private string StatusIcon => Brain.BrainStatus switch
 	{
-		BrainStatus.ConnectedToServer => "fa-signal-stream",
-		BrainStatus.InCloudNotLocal => "fa-computer",
-		BrainStatus.LocalNotInCloud => "fa-cloud",
+		BrainStatus.Synced => "fa-signal-stream",
+		BrainStatus.Remote => "fa-computer",
+		BrainStatus.Local => "fa-cloud",
 		_ => ""
 	};
 
 	private string StatusString => Brain.BrainStatus switch
 	{
-		BrainStatus.ConnectedToServer => Localizer["BrainPage.Synced"],
-		BrainStatus.InCloudNotLocal => Localizer["BrainPage.Local"],
-		BrainStatus.LocalNotInCloud => Localizer["BrainPage.Remote"],
+		BrainStatus.Synced => Localizer["BrainPage.Synced"],
+		BrainStatus.Remote => Localizer["BrainPage.Local"],
+		BrainStatus.Local => Localizer["BrainPage.Remote"],
 		_ => ""
 	};
 
@@ -282,7 +282,7 @@ public class BrainIconListViewControl : ComponentBase, IDisposable
 	/// </summary>
 	protected override void OnParametersSet()
 	{
-		InteractionManager.Initialize(brain: Brain);
+		InteractionManager.Initialize(actionBrain: Brain);
 		(_brainAccessAndSharingCommand as IDisposable)?.Dispose();
 		_brainAccessAndSharingCommand = VulcanCommandManager.GetCommandById(InteractionManager, "Brain.BrainAccessAndSharing");
 	}

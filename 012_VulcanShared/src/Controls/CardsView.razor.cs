@@ -1197,7 +1197,7 @@ namespace VulcanShared.Controls
                 if (thoughtIdsWithDates.Count > 0)
                 {
                     response = (await AwaitOrAbort(loadId, BrainContext.GetThoughtsAsync(
-                        thoughtIdsWithDates.Select(i => i.Id).ToHashSet(),
+                        thoughtIdsWithDates.Select(i => i.ThoughtId).ToHashSet(),
                         BrainContext.IncludeForgottenThoughts,
                         BrainContext.ShouldHidePrivateThoughts,
                         false)));
@@ -1356,7 +1356,7 @@ namespace VulcanShared.Controls
                 if (thoughtIds.Count > 0)
                 {
                     response = (await AwaitOrAbort(loadId, BrainContext.GetThoughtsAsync(
-                        thoughtIds.Select(x => x.Id).ToHashSet(),
+                        thoughtIds.Select(x => x.ThoughtId).ToHashSet(),
                         BrainContext.IncludeForgottenThoughts,
                         BrainContext.ShouldHidePrivateThoughts,
                         false)));
@@ -1417,7 +1417,7 @@ namespace VulcanShared.Controls
                 if (thoughtIds.Count > 0)
                 {
                     response = (await AwaitOrAbort(loadId, BrainContext.GetThoughtsAsync(
-                        thoughtIds.Select(x => x.Id).ToHashSet(),
+                        thoughtIds.Select(x => x.ThoughtId).ToHashSet(),
                         BrainContext.IncludeForgottenThoughts,
                         BrainContext.ShouldHidePrivateThoughts,
                         false)));
@@ -1477,7 +1477,7 @@ namespace VulcanShared.Controls
                 if (thoughtIds.Count > 0)
                 {
                     response = (await AwaitOrAbort(loadId, BrainContext.GetThoughtsAsync(
-                        thoughtIds.Select(x => x.Id).ToHashSet(),
+                        thoughtIds.Select(x => x.ThoughtId).ToHashSet(),
                         BrainContext.IncludeForgottenThoughts,
                         BrainContext.ShouldHidePrivateThoughts,
                         false)));
@@ -1626,7 +1626,7 @@ namespace VulcanShared.Controls
             if (thoughtIds.Count > 0)
             {
                 response = (await AwaitOrAbort(loadId, BrainContext.GetThoughtsAsync(
-                    thoughtIds.Select(x => x.Id).ToHashSet(),
+                    thoughtIds.Select(x => x.ThoughtId).ToHashSet(),
                     BrainContext.IncludeForgottenThoughts,
                     BrainContext.ShouldHidePrivateThoughts,
                     false)));

@@ -232,8 +232,8 @@ public class EntityContextAttachmentsControl : VenusComponentBase, IDisposable
     {
         // Scoped to StartingFolder, not to the folder currently open.
         InteractionManager.Initialize(
-            interactionContext: InteractionContext,
-            interactionSource: EntityContext.Source,
+            InteractionContext,
+            EntityContext.Source,
             attachment: StartingFolder);
 
         // This runs on every cascading state change, so the previous command and menu data are

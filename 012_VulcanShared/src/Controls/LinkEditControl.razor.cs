@@ -271,16 +271,16 @@ public class LinkEditControl : VenusComponentBase, IDisposable
 		// compared against.
 		_directionBtn = (Link.IsDirected(_links[0].Direction))
 			? ((Link.IsDirectionBA(_links[0].Direction))
-					? LinkThicknessAndDirectionWidget.DirectionBtnStatus.DirectionBA
-					: LinkThicknessAndDirectionWidget.DirectionBtnStatus.DirectionAB)
-			: LinkThicknessAndDirectionWidget.DirectionBtnStatus.NonDirectional;
+					? LinkThicknessAndDirectionWidget.DirectionBtnStatus.BToA
+					: LinkThicknessAndDirectionWidget.DirectionBtnStatus.AToB)
+			: LinkThicknessAndDirectionWidget.DirectionBtnStatus.Equal;
 		foreach (var link in _links)
 		{
 			var ld = Link.IsDirected(link.Direction) ?
 				(Link.IsDirectionBA(link.Direction) 
-					? LinkThicknessAndDirectionWidget.DirectionBtnStatus.DirectionBA
-					: LinkThicknessAndDirectionWidget.DirectionBtnStatus.DirectionAB)
-				: LinkThicknessAndDirectionWidget.DirectionBtnStatus.NonDirectional;
+					? LinkThicknessAndDirectionWidget.DirectionBtnStatus.BToA
+					: LinkThicknessAndDirectionWidget.DirectionBtnStatus.AToB)
+				: LinkThicknessAndDirectionWidget.DirectionBtnStatus.Equal;
 			if (ld != _directionBtn)
 			{
 				// Mixed directions among the links are shown as Equal.

@@ -50,7 +50,7 @@ public class LinksAndMentionsDisplay : VenusComponentBase, IAsyncDisposable
 
 	private bool _collapseButtonsHiddenOnPhone =>
 		this.VenusSession.IsPhoneUser &&
-		this.ClientInfo.UserSettings.TouchCollapseButtonVisibility == OutlineCollapseButtonVisibility.Hidden;
+		this.ClientInfo.UserSettings.TouchCollapseButtonVisibility == OutlineCollapseButtonVisibility.Never;
 
 	private bool ShouldShowMappedLinks =>
 		InteractionContext.BrainSettings.ShowMappedLinks ||

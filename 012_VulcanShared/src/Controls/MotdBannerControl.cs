@@ -30,7 +30,7 @@ namespace VulcanShared.Controls
 				foreach (var msg in Messages)
 				{
 					__builder.OpenElement(2, "div");
-					__builder.AddAttribute(3, "class", "p-2 border rounded-xl backdrop-blur-xl " + (msg.Type == WelreLio.Core.Model.MotdType.Critical ? "bg-vapp-accent-warning/15 border-vapp-accent-warning" : "bg-vapp-accent-primary/15  border-vapp-accent-primary"));
+					__builder.AddAttribute(3, "class", "p-2 border rounded-xl backdrop-blur-xl " + (msg.Type == WelreLio.Core.Model.MotdType.Warning ? "bg-vapp-accent-warning/15 border-vapp-accent-warning" : "bg-vapp-accent-primary/15  border-vapp-accent-primary"));
 
 					__builder.OpenElement(4, "div");
 					// With no title the icon centres against the body; with a title it aligns to
@@ -38,9 +38,9 @@ namespace VulcanShared.Controls
 					__builder.AddAttribute(5, "class", "flex gap-2.5 " + (string.IsNullOrEmpty(msg.Title) ? "items-center" : "items-start"));
 
 					__builder.OpenElement(6, "div");
-					__builder.AddAttribute(7, "class", "flex items-center justify-center w-7 h-7 rounded-lg shrink-0 mt-0.5 " + (msg.Type == WelreLio.Core.Model.MotdType.Critical ? "bg-vapp-accent-warning/10" : "bg-vapp-accent-primary/10"));
+					__builder.AddAttribute(7, "class", "flex items-center justify-center w-7 h-7 rounded-lg shrink-0 mt-0.5 " + (msg.Type == WelreLio.Core.Model.MotdType.Warning ? "bg-vapp-accent-warning/10" : "bg-vapp-accent-primary/10"));
 
-					if (msg.Type == WelreLio.Core.Model.MotdType.Critical)
+					if (msg.Type == WelreLio.Core.Model.MotdType.Warning)
 					{
 						__builder.AddMarkupContent(8, "<i class=\"fa-solid fa-triangle-exclamation text-vapp-accent-warning text-sm\"></i>");
 					}

@@ -166,7 +166,7 @@ namespace VulcanShared.Controls
                 VenusNotification notif = new VenusNotification(NotificationType.Info)
                 {
                     Title = Localizer["Commands.Attachment.AddAttachmentStartNotifTitle"],
-                    Description = ProgressTrackingHelper.FormatProgress(0, totalItems)
+                    Description = ProgressTrackingHelper.FormatProgress(0, totalItems, null)
                 };
 
                 notif.IsProgressNotification = true;
@@ -253,7 +253,7 @@ namespace VulcanShared.Controls
                 VenusNotification notif = new VenusNotification(NotificationType.Info)
                 {
                     Title = Localizer["Commands.Attachment.AddAttachmentStartNotifTitle"],
-                    Description = ProgressTrackingHelper.FormatProgress(0, totalItems)
+                    Description = ProgressTrackingHelper.FormatProgress(0, totalItems, null)
                 };
 
                 notif.IsProgressNotification = true;

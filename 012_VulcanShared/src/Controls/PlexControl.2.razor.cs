@@ -256,9 +256,9 @@ public partial class PlexControl
                 return;
             }
 
-            var newViewMode = InteractionContext.BrainSettings.ContentViewMode == ContentViewMode.Normal
+            var newViewMode = InteractionContext.BrainSettings.ContentViewMode == ContentViewMode.Split
                 ? ContentViewMode.NormalPlus
-                : ContentViewMode.Normal;
+                : ContentViewMode.Split;
             await InteractionContext.UpdateContentViewModeAsync(newViewMode);
         }
         catch (Exception ex)
@@ -774,9 +774,9 @@ public partial class PlexControl
             }
         }
 
-        // raiseChanged is false because the selection comes from the browser script, and raising
+        // updatePlex is false because the selection comes from the browser script, and raising
         // the event would push it straight back.
-        await InteractionContext.SetSelectedLinkIdsAsync(linkIds, raiseChanged: false);
+        await InteractionContext.SetSelectedLinkIdsAsync(linkIds, updatePlex: false);
 
         // Two or more links do not navigate, because the route can hold only one link.
         if (linkIds.Count == 0)
@@ -810,7 +810,7 @@ public partial class PlexControl
 
         // The same rule applies: the browser script already shows this selection, so no change
         // event is raised.
-        await InteractionContext.SetSelectedThoughtIdsAsync(thoughtIds, raiseChanged: false);
+        await InteractionContext.SetSelectedThoughtIdsAsync(thoughtIds, updatePlex: false);
         if (thoughtIds.Count > 0)
         {
             GuidedModuleRunner?.NotifyEvent("thoughts-selected");
@@ -988,7 +988,7 @@ public partial class PlexControl
             }
         }
 
-        await InteractionContext.SetSelectedThoughtIdsAsync(sortedIds, raiseChanged: false);
+        await InteractionContext.SetSelectedThoughtIdsAsync(sortedIds, updatePlex: false);
     }
 
     public async Task SetSelectedThoughtIds(List<Guid> ids)

@@ -75,7 +75,7 @@ namespace VulcanShared.Controls
                 var progressNotif = new VenusNotification(NotificationType.Info)
                 {
                     Title = Localizer["Commands.Attachment.CreatingThoughts"],
-                    Description = ProgressTrackingHelper.FormatProgress(0, totalItems),
+                    Description = ProgressTrackingHelper.FormatProgress(0, totalItems, null),
                     IsProgressNotification = true,
                     OwnerId = TabState.TabId
                 };

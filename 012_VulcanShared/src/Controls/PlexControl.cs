@@ -216,9 +216,9 @@ public partial class PlexControl : VenusComponentBase, IAsyncDisposable
     private string XPosition =>
         InteractionContext.BrainSettings.WallpaperImageLocation switch
         {
-            ImageLocation.TopLeft or ImageLocation.MiddleLeft or ImageLocation.BottomLeft => "left",
-            ImageLocation.TopCenter or ImageLocation.MiddleCenter or ImageLocation.BottomCenter => "center",
-            ImageLocation.TopRight or ImageLocation.MiddleRight or ImageLocation.BottomRight => "right",
+            ImageLocation.TopLeft or ImageLocation.CenterLeft or ImageLocation.BottomLeft => "left",
+            ImageLocation.TopCenter or ImageLocation.CenterCenter or ImageLocation.BottomCenter => "center",
+            ImageLocation.TopRight or ImageLocation.CenterRight or ImageLocation.BottomRight => "right",
             _ => "center",
         };
     /// <summary>
@@ -229,7 +229,7 @@ public partial class PlexControl : VenusComponentBase, IAsyncDisposable
         InteractionContext.BrainSettings.WallpaperImageLocation switch
         {
             ImageLocation.BottomLeft or ImageLocation.BottomCenter or ImageLocation.BottomRight => "bottom",
-            ImageLocation.MiddleLeft or ImageLocation.MiddleCenter or ImageLocation.MiddleRight => "center",
+            ImageLocation.CenterLeft or ImageLocation.CenterCenter or ImageLocation.CenterRight => "center",
             ImageLocation.TopLeft or ImageLocation.TopCenter or ImageLocation.TopRight => "top",
             _ => "center",
         };

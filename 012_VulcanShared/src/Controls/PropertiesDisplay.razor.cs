@@ -1,3 +1,4 @@
+using WelreLio.Client;
 using Venus;
 using Venus.Controls;
 using Venus.Model;
@@ -149,7 +150,7 @@ public partial class PropertiesDisplay : VenusComponentBase
 	/// True on phone when the mobile-specific collapse button visibility setting is OnHoverOrSelect.
 	/// </summary>
 	private bool _collapseButtonsHiddenOnPhone =>
-		VenusSession.IsPhoneUser && ClientInfo.UserSettings.TouchCollapseButtonVisibility == OutlineCollapseButtonVisibility.OnHoverOrSelect;
+		VenusSession.IsPhoneUser && ClientInfo.UserSettings.TouchCollapseButtonVisibility == OutlineCollapseButtonVisibility.OnHoverOfText;
 
 	/// <summary>
 	/// Hover reveal applies when the parent asks for it or after a menu or focus event has turned

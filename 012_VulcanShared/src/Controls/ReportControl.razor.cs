@@ -518,7 +518,7 @@ namespace VulcanShared.Controls
         private async Task RunDuplicateThoughtNamesReportAsync()
         {
             var reportResp = await BrainContext.GetDuplicateNameThoughtsByFilterAsync(
-                Guid.NewGuid(), _reportMaxResults, _reportSortOrder, ReportThoughtAccessType.Owner);
+                Guid.NewGuid(), _reportMaxResults, _reportSortOrder, ReportThoughtAccessType.All);
 
             // A failed response returns quietly, leaving the previous output and input state as
             // they were.
@@ -533,7 +533,7 @@ namespace VulcanShared.Controls
             var reportResp = await BrainContext.GetThoughtsByAttachmentsAsync(
                 Guid.NewGuid(), AttachmentFilterType.PathsToTrim, "", 0,
                 DateTime.MinValue, DateTime.MaxValue, ReportTimeFilterType.None,
-                _reportMaxResults, _reportSortOrder, ReportThoughtAccessType.Owner);
+                _reportMaxResults, _reportSortOrder, ReportThoughtAccessType.All);
 
             if (!reportResp.IsSuccess())
                 return;
@@ -833,7 +833,7 @@ namespace VulcanShared.Controls
 
             switch (report.ReportThoughtAccessType)
             {
-                case ReportThoughtAccessType.Shared:
+                case ReportThoughtAccessType.Public:
                     sb.Append("access:Public ");
                     break;
                 case ReportThoughtAccessType.Private:
@@ -884,8 +884,8 @@ namespace VulcanShared.Controls
             {
                 string dateFilter = report.TimeFilterType switch
                 {
-                    ReportTimeFilterType.ModificationTime => "modified:",
-                    ReportTimeFilterType.CreationTime => "created:",
+                    ReportTimeFilterType.Modified => "modified:",
+                    ReportTimeFilterType.Created => "created:",
                 };
                 sb.Append(dateFilter);
 
@@ -985,7 +985,7 @@ namespace VulcanShared.Controls
                 }
             }
 
-            var reportThoughtAccessType = ReportThoughtAccessType.Owner;
+            var reportThoughtAccessType = ReportThoughtAccessType.All;
             var reportAccessMatch = reportQueryFilterMatches.FirstOrDefault(m => m.Value.StartsWith("access:"));
             if (reportAccessMatch != null)
             {
@@ -993,13 +993,13 @@ namespace VulcanShared.Controls
                 switch (value)
                 {
                     case "public":
-                        reportThoughtAccessType = ReportThoughtAccessType.Shared;
+                        reportThoughtAccessType = ReportThoughtAccessType.Public;
                         break;
                     case "private":
                         reportThoughtAccessType = ReportThoughtAccessType.Private;
                         break;
                     default:
-                        reportThoughtAccessType = ReportThoughtAccessType.Owner;
+                        reportThoughtAccessType = ReportThoughtAccessType.All;
                         break;
                 }
             }
@@ -1054,8 +1054,8 @@ namespace VulcanShared.Controls
                 var filterType = SearchFilterPrefixMenu.GetFilterEnumFromString(prefix);
                 timeFilterType = filterType switch
                 {
-                    SearchFilterPrefix.Created => ReportTimeFilterType.CreationTime,
-                    SearchFilterPrefix.Modified => ReportTimeFilterType.ModificationTime,
+                    SearchFilterPrefix.Created => ReportTimeFilterType.Created,
+                    SearchFilterPrefix.Modified => ReportTimeFilterType.Modified,
                     _ => ReportTimeFilterType.None,
                 };
 

@@ -293,7 +293,7 @@ public class SetThoughtTypeWidget : VenusComponentBase, IDisposable
             return;
 
         // The new type is linked as a parent of the current thought.
-        var response = await BrainContext.CreateThoughtAsync(CurrentThought.Id, LinkRelation.Parent, names[0], ThoughtKind.Type, null, InteractionContext.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation);
+        var response = await BrainContext.CreateThoughtAsync(CurrentThought.Id, LinkRelation.Parent, names[0], ThoughtKind.Type, null, InteractionContext.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation, false, false);
 
         // If creation fails, no type is assigned, but the remaining names are still created.
         if (response.IsSuccess())
@@ -304,7 +304,7 @@ public class SetThoughtTypeWidget : VenusComponentBase, IDisposable
 
         // create any remaining visible types
         for (int i = 1; i < names.Length; i++)
-            await BrainContext.CreateThoughtAsync(Guid.Empty, LinkRelation.NoValue, names[i], ThoughtKind.Type, null, InteractionContext.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation);
+            await BrainContext.CreateThoughtAsync(Guid.Empty, LinkRelation.NoValue, names[i], ThoughtKind.Type, null, InteractionContext.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation, false, false);
     }
 
     private async Task OnTypeActivated(Thought tag)

@@ -382,8 +382,6 @@ public class ThoughtControl : ComponentBase
             selectedThoughtIds.Remove(Thought.Id);
         else
             selectedThoughtIds.Add(Thought.Id);
-        // allowMulti keeps the other selected thoughts instead of reducing the selection to this
-        // one.
-        await InteractionContext.SetSelectedThoughtIdsAsync(selectedThoughtIds, allowMulti: true);
+        await InteractionContext.SetSelectedThoughtIdsAsync(selectedThoughtIds);
     }
 }

@@ -584,11 +584,11 @@ public class ToDoListControl : VenusComponentBase, IDisposable
 		// Sort submenu
 		var sortByNameItem = new MenuItem(Localizer["ToDoList.SortByName"], null, HandleSortMenuItemClicked)
 		{
-			IsChecked = ToDoListState.CurrentSort == WelreLio.Client.ToDoList.ToDoListState.Sort.ByName
+			IsChecked = ToDoListState.CurrentSort == WelreLio.Client.ToDoList.ToDoListState.Sort.Name
 		};
 		var sortByDateItem = new MenuItem(Localizer["ToDoList.SortByDateModified"], null, HandleSortMenuItemClicked)
 		{
-			IsChecked = ToDoListState.CurrentSort == WelreLio.Client.ToDoList.ToDoListState.Sort.ByDateModified
+			IsChecked = ToDoListState.CurrentSort == WelreLio.Client.ToDoList.ToDoListState.Sort.DateModified
 		};
 		var sortSubmenu = new MenuItem(Localizer["ToDoList.SortBy"], "sort", new List<MenuItem> { sortByNameItem, sortByDateItem }, true);
 
@@ -644,11 +644,11 @@ public class ToDoListControl : VenusComponentBase, IDisposable
 	{
 		if (sortOption == Localizer["ToDoList.SortByName"])
 		{
-			ToDoListState.CurrentSort = WelreLio.Client.ToDoList.ToDoListState.Sort.ByName;
+			ToDoListState.CurrentSort = WelreLio.Client.ToDoList.ToDoListState.Sort.Name;
 		}
 		else if (sortOption == Localizer["ToDoList.SortByDateModified"])
 		{
-			ToDoListState.CurrentSort = WelreLio.Client.ToDoList.ToDoListState.Sort.ByDateModified;
+			ToDoListState.CurrentSort = WelreLio.Client.ToDoList.ToDoListState.Sort.DateModified;
 		}
 
 		// Menu items are plain objects built with IsChecked fixed, so the list is rebuilt to move

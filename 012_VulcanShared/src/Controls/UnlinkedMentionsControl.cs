@@ -394,7 +394,7 @@ public class UnlinkedMentionsControl : Venus.VenusComponentBase, IDisposable
 				{
 					// Recognized regions are per line, so each position pairs the current metadoc
 					// line with the region's column offsets.
-					recognizedTexts.Add(new Keza.View.RecognizedTextInfo(new Keza.Model.TextPosition(lineNum, region.Start), new Keza.Model.TextPosition(lineNum, region.End), region.Phrase, region.Id));
+					recognizedTexts.Add(new Keza.View.RecognizedTextInfo(new Ixlerio.Model.TextPosition(lineNum, region.Start), new Ixlerio.Model.TextPosition(lineNum, region.End), region.Phrase, region.Id));
 				}
 			}
 

@@ -222,8 +222,8 @@ public partial class AddFromTemplateDialog
 			var attachmentResponse = await InteractionContext!.BrainContext.AttachPathToExistingEntityWithProposedNameAsync(
 				Path.GetFileNameWithoutExtension(safeFileName),
 				_attachmentSource,
-				AttachmentDisposition.MoveTo,
-				AttachmentConflictResolution.RenameTargetNameIfNeeded,
+				AttachmentDisposition.InternalAndRemoveSource,
+				AttachmentConflictResolution.KeepBoth,
 				false,
 				InteractionContext.ClientInfo.UserSettings.ActivateLastCreatedThought,
 				filePath);

@@ -167,7 +167,7 @@ public class LinksAndMentionsHelper
                 var thought = (await brainContext.GetThoughtAsync(result.SourceId)).Thought;
                 // Several hits can come from the same thought, so it is added once. Private
                 // thoughts are left out only when the hide flag is set.
-                if (!backlinkedThoughts.Contains(thought) && !(thought.ACType == ACType.Private && hidePrivateBacklinksAndUnlinkedMentions))
+                if (!backlinkedThoughts.Contains(thought) && !(thought.ACType == (int)ACType.Private && hidePrivateBacklinksAndUnlinkedMentions))
                 {
                     backlinkedThoughts.Add(thought);
                 }
@@ -353,7 +353,7 @@ public class LinksAndMentionsHelper
                     if (result.Source.SearchableEntityType != EntityType.Thought) continue;
 
                     var thought = (await brainContext.GetThoughtAsync(result.SourceId)).Thought;
-                    if (!thoughtsWithUnlinkedMentions.Contains(thought) && !(thought.ACType == ACType.Private && hidePrivateBacklinksAndUnlinkedMentions))
+                    if (!thoughtsWithUnlinkedMentions.Contains(thought) && !(thought.ACType == (int)ACType.Private && hidePrivateBacklinksAndUnlinkedMentions))
                     {
                         thoughtsWithUnlinkedMentions.Add(thought);
                     }

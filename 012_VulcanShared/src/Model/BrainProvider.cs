@@ -245,9 +245,9 @@ public abstract class BrainProvider
     public async Task<BrainInfo?> TryGetBrainInfoForSystemUseAsync(Guid brainId, bool includeUnavailableBrains = false)
     {
         // No user is involved: the key is fetched for Guid.Empty and the context is built as a
-        // team member with an empty list.
+        // writer with an empty group list.
         var brainAccessKey = await _clientLogic.GetBrainKeyAsync(Guid.Empty, brainId);
-        var accessContext = _clientLogic.CreateAccessContext(Guid.Empty, brainId, brainAccessKey, AccessType.TeamMember, new List<Guid>());
+        var accessContext = _clientLogic.CreateAccessContext(Guid.Empty, brainId, brainAccessKey, AccessType.Writer, new List<Guid>());
         return await TryGetBrainInfoAsync(accessContext, includeUnavailableBrains);
     }
 
@@ -324,7 +324,7 @@ public abstract class BrainProvider
     public async Task<Attachment?> GetIconAttachmentForImageRequestAsync(Guid userId, Guid brainId, Guid thoughtId, AccessType? accessTypeOverride = null)
     {
         var coreConnection = _brainDataConnectionManager;
-        var accessContext = await _clientLogic.GetAccessContextAsync(userId, brainId, accessTypeOverride: accessTypeOverride);
+        var accessContext = await _clientLogic.GetAccessContextAsync(userId, brainId, accessType: accessTypeOverride);
         var coreers = coreConnection.GetConnection(accessContext, nameof(GetIconAttachmentForImageRequestAsync));
         try
         {
@@ -379,7 +379,7 @@ public abstract class BrainProvider
         var coreers = coreConnection.GetConnection(accessContext, nameof(GetAttachmentForHtmlNoteImageRequestAsync));
         try
         {
-            var attachments = await coreers.GetAttachmentsAsync(AttachmentType.HtmlNoteMultimedia, location);
+            var attachments = await coreers.GetAttachmentsAsync(AttachmentType.NotesAsset, location);
 
             // This should never return multiple items because each is a unique file. But just to make sure we handle it we only return an attachment if there's 1.
             if (attachments.Count == 1)
@@ -403,7 +403,7 @@ public abstract class BrainProvider
     public async Task BackupToBrainArchiveAsync(AccessContext accessContext, string destinationFile, bool enableToAnyUser, Notification notification)
     {
         var exporter = _dependencyResolver.Resolve<UserImportExport>();
-        await exporter.ExportBrainArchiveAsync(accessContext, destinationFile, enableToAnyUser, notification);
+        await exporter.ExportBrainArchiveAsync(accessContext, destinationFile, enableToAnyUser, notification, null);
     }
 
     /// <summary>
@@ -446,7 +446,7 @@ public abstract class BrainProvider
             {
                 throw new Exception($"Import failed:\n{String.Join("\n", pasteResponse.Errors)}");
             }
-            // Thoughts and links that conflict, including forgotten ones, are merged. Conflicting
+            // Thoughts and links that conflict, including forgotten ones, are overwritten. Conflicting
             // types and tags are replaced under the thought resolutions, and link types are
             // replaced under the link resolutions.
             if (pasteResponse.Item.ContainsConflicts)
@@ -454,19 +454,19 @@ public abstract class BrainProvider
                 PasteConflictResponse pasteConflictResponse = new PasteConflictResponse();
                 foreach (var conflict in pasteResponse.Item.ConflictingThoughts)
                 {
-                    pasteConflictResponse.ThoughtConflictResolutions.Add(conflict.Key, PasteConflictResolution.Merge);
+                    pasteConflictResponse.ThoughtConflictResolutions.Add(conflict.Key, PasteConflictResolution.Overwrite);
                 }
                 foreach (var conflict in pasteResponse.Item.ConflictingForgottenThoughts)
                 {
-                    pasteConflictResponse.ThoughtConflictResolutions.Add(conflict.Key, PasteConflictResolution.Merge);
+                    pasteConflictResponse.ThoughtConflictResolutions.Add(conflict.Key, PasteConflictResolution.Overwrite);
                 }
                 foreach (var conflict in pasteResponse.Item.ConflictingLinks)
                 {
-                    pasteConflictResponse.LinkConflictResolutions.Add(conflict.Key, PasteConflictResolution.Merge);
+                    pasteConflictResponse.LinkConflictResolutions.Add(conflict.Key, PasteConflictResolution.Overwrite);
                 }
                 foreach (var conflict in pasteResponse.Item.ConflictingForgottenLinks)
                 {
-                    pasteConflictResponse.LinkConflictResolutions.Add(conflict.Key, PasteConflictResolution.Merge);
+                    pasteConflictResponse.LinkConflictResolutions.Add(conflict.Key, PasteConflictResolution.Overwrite);
                 }
                 foreach (var conflict in pasteResponse.Item.ConflictingTypes)
                 {

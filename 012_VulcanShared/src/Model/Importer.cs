@@ -110,10 +110,10 @@ public class Importer
             case ImportType.WelreLio8Brain:
                 await ImportBrainAsync(new BrainXMLConverter(), settings);
                 break;
-            case ImportType.JavaThoughts:
+            case ImportType.WelreLio8XML:
                 await ImportBrainAsync(new JavaBrainConverter(), settings);
                 break;
-            case ImportType.MindMapper:
+            case ImportType.MindManager:
                 await ImportBrainAsync(new MmapConverter(), settings);
                 break;
             case ImportType.FreeMind:

@@ -234,11 +234,11 @@ public class VulcanBrainProvider : BrainProvider
                 localBrainLogicConnector,
                 accessContext,
                 brainFilePathResolver,
-                BrainStatus.Available,
+                BrainStatus.Local,
                 true,
                 "",
                 brainUser,
-                BrainDatabaseState.Available);
+                BrainDatabaseState.Valid);
         }
 
         return null;
@@ -485,6 +485,9 @@ public class VulcanBrainProvider : BrainProvider
         _ = _serverLogicHelper.DeleteBrainAsync(brainId, userId).EnableExceptionLogging();
         return BasicResponse.CreateSuccess();
     }
+
+    /// <summary>On the server every brain is held here, so deleting it is the delete above.</summary>
+    public override Task<BasicResponse> DeleteLocalBrainAsync(Guid brainId, Guid userId) => DeleteRemoteBrainAsync(brainId, userId);
 
     public override Task<List<BrainAccessor>> GetBrainAccessorsAsync(Guid brainId, Guid userIdToFindOrganizationFrom, bool returnTeamMembers)
     {

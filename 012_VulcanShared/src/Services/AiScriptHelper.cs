@@ -32,8 +32,8 @@ public static class AiScriptHelper
         }
 
         // Check if chat is already visible
-        bool isChatVisible = interactionContext.AiChatDisplayMode == WelreLio.Core.Model.AiChatDisplayMode.ShowEverything ||
-                             (interactionContext.AiChatDisplayMode == WelreLio.Core.Model.AiChatDisplayMode.ShowInToolsPanel &&
+        bool isChatVisible = interactionContext.AiChatDisplayMode == WelreLio.Core.Model.AiChatDisplayMode.Dialog ||
+                             (interactionContext.AiChatDisplayMode == WelreLio.Core.Model.AiChatDisplayMode.Sidebar &&
                               interactionContext.ToolsPanelType == ToolsPanelType.AiChat &&
                               !interactionContext.ToolsPanelHidden);
 
@@ -77,7 +77,7 @@ public static class AiScriptHelper
         }
 
         // Default to tools panel on all platforms
-        return WelreLio.Core.Model.AiChatDisplayMode.ShowInToolsPanel;
+        return WelreLio.Core.Model.AiChatDisplayMode.Sidebar;
     }
 
     /// <summary>

@@ -185,17 +185,17 @@ namespace VulcanShared.Services
                 // this download's queue.
                 var helper = await helperFactory.CreateAsync(
                     _clientInfo.UserId,
-                    executeOnFileDownloadedAction: executeQueuedActions);
+                    fileAction: executeQueuedActions);
 
                 await helper.BeginTakeActionOnAttachmentAsync(
                     attachment,
-                    actionTextLocalizerKey: actionText,
+                    takeActionText: actionText,
                     enableNotificationsAndAlerts: enableNotificationsAndAlerts);
 
                 // Get the downloaded file path
                 string localFilePath = localResolver.ResolveFullAttachmentLocation(attachment);
 
-                // Note: The executeOnFileDownloadedAction callback will be called by BeginTakeActionOnAttachmentAsync
+                // Note: The fileAction callback will be called by BeginTakeActionOnAttachmentAsync
                 // if files were actually downloaded. We mark the task as complete.
                 downloadTask.CompletionSource.SetResult(localFilePath);
             }
@@ -340,9 +340,7 @@ namespace VulcanShared.Services
                     new[] {
                         new Func<Task>(async () => { downloadConfirmed.SetResult(true); await Task.CompletedTask; }),
                         new Func<Task>(async () => { downloadConfirmed.SetResult(false); await Task.CompletedTask; })
-                    },
-                    isPromptBox: false,
-                    isTextLeft: false);
+                    });
 
                 var userChoice = await downloadConfirmed.Task;
                 if (!userChoice)
@@ -398,7 +396,7 @@ namespace VulcanShared.Services
                     {
                         await helper.BeginTakeActionOnAttachmentAsync(
                             attachment,
-                            actionTextLocalizerKey: null, // No action for batch downloads
+                            takeActionText: null, // No action for batch downloads
                             enableNotificationsAndAlerts: false); // Disable notifications for batch
 
                         // Get the downloaded file path

@@ -50,7 +50,7 @@ public class SharedThoughtLinkNameUpdater
         {
             // The lookup runs as an admin of the evicting user's brain, so reading the renamed
             // thoughts does not depend on that user's access rights.
-            AccessContext accessContext = new(evictor.UserId, null, evictor.BrainId, evictor.BrainId.ToString(), AccessType.Admin);
+            AccessContext accessContext = new(evictor.UserId, null, evictor.BrainId, evictor.BrainId.ToString(), AccessType.Admin, false);
             BrainDataConnection brainConn = _brainDataConnectionManager.GetConnection(accessContext);
             try
             {

@@ -62,7 +62,7 @@ public class AddThoughtsToSelectionCommand : NotesCommandBaseFullyAsync
         foreach (Match match in matches)
         {
             var linkType = CoreUtilities.ParseNotesLink(match.Value, out var linkBrainId, out var thoughtId, out _);
-            if (linkType is NotesLinkType.Thought || linkType is NotesLinkType.NoteBrainLink)
+            if (linkType is NotesLinkType.ThoughtLink || linkType is NotesLinkType.BrainAndThoughtLink)
             {
                 // A link without a brain id counts as belonging to the current brain.
                 if (linkBrainId == Guid.Empty)
@@ -125,7 +125,7 @@ public class AddThoughtsToSelectionCommand : NotesCommandBaseFullyAsync
         foreach (Match match in matches)
         {
             var linkType = CoreUtilities.ParseNotesLink(match.Value, out var linkBrainId, out var thoughtId, out _);
-            if (linkType is NotesLinkType.Thought || linkType is NotesLinkType.NoteBrainLink)
+            if (linkType is NotesLinkType.ThoughtLink || linkType is NotesLinkType.BrainAndThoughtLink)
             {
                 if (linkBrainId == Guid.Empty)
                 {

@@ -95,7 +95,7 @@ namespace VulcanShared.Commands.Notes
 
 			try
 			{
-				var (notesMd, _, _) = await bc.GetMarkdownForNotesAsync(src.Id, EntityType.MD_Notebook);
+				var (notesMd, _, _) = await bc.GetMarkdownForNotesAsync(src.Id, WelreLio.Core.Model.Attachment.EntityType.Thought);
 				// Normalising to \n keeps line counting and character offsets consistent with
 				// TryFindMatchOnLine, which splits on '\n' only.
 				var notes = (notesMd ?? "").Replace("\r\n", "\n");
@@ -124,7 +124,7 @@ namespace VulcanShared.Commands.Notes
 				// match at index 4, length 3, the result is "see [Foo](url)".
 				var updatedNotes = notes.Substring(0, absIndex) + insert + notes.Substring(absIndex + matchLength);
 
-				await bc.SaveNotesAsync(src.Id, EntityType.MD_Notebook, updatedNotes, false, WelreLio.Core.Model.NoteType.MarkdownText, true);
+				await bc.SaveNotesAsync(src.Id, WelreLio.Core.Model.Attachment.EntityType.Thought, updatedNotes, false, WelreLio.Core.Model.NoteType.MarkdownText, true);
 				// Both caches are refreshed from the text just saved, so backlink and mention
 				// lists reflect the new link without reloading.
 				bc.InvalidateBacklinksOnNoteSaved(src.Id, updatedNotes);

@@ -179,7 +179,7 @@ public class NotesNoMappedLinkCommand : NotesLinkAsCommandBase
     /// None is never written; this command deletes the existing link instead of changing its
     /// relation.
     /// </summary>
-    protected override LinkRelation TargetRelation => LinkRelation.None;
+    protected override LinkRelation TargetRelation => LinkRelation.NoValue;
 
     public override Task<bool> IsVisibleAsync() =>
         Task.FromResult(IsThoughtLinkContextAvailable());

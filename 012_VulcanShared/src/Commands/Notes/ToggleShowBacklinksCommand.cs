@@ -34,9 +34,8 @@ public class ToggleShowBacklinksCommand : NotesCommandBaseFullyAsync
             // The setting is stored as the lowercase string "true" or "false", computed from the
             // current value, so it flips on each run.
             await InteractionManager.SetBrainSettingAsync(
-                BrainSettingKey.ShowNoteEditBacklinks,
-                (!BrainSettings.ShowBacklinks).ToString().ToLower(),
-                parseBoolean: false);
+                BrainSettingKey.Show_Backlinks,
+                (!BrainSettings.ShowBacklinks).ToString().ToLower());
         }
     }
 }

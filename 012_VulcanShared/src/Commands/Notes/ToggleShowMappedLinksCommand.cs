@@ -21,7 +21,7 @@ public class ToggleShowMappedLinksCommand : NotesCommandBaseFullyAsync
     /// Cards and tree views always show mapped links, so the toggle is forced on and disabled
     /// there.
     /// </summary>
-    private bool IsCardsOrTreeView => CurrentNavigationType is NavigationType.Cards or NavigationType.TreeView;
+    private bool IsCardsOrTreeView => CurrentNavigationType is NavigationType.Cards or NavigationType.Tree;
 
     public override Task<bool> IsVisibleAsync() => Task.FromResult(
         IsBrainContextAvailable &&
@@ -47,9 +47,8 @@ public class ToggleShowMappedLinksCommand : NotesCommandBaseFullyAsync
             // Stored as lowercase "true" or "false"; the stored value toggles even though cards
             // and tree views ignore it.
             await InteractionManager.SetBrainSettingAsync(
-                BrainSettingKey.ShowNoteEditMappedLinks,
-                (!BrainSettings.ShowMappedLinks).ToString().ToLower(),
-                parseBoolean: false);
+                BrainSettingKey.Show_Mapped_Links,
+                (!BrainSettings.ShowMappedLinks).ToString().ToLower());
         }
     }
 }

@@ -32,9 +32,8 @@ public class ToggleShowUnlinkedMentionsCommand : NotesCommandBaseFullyAsync
         {
             // Flips the stored flag, written as a lowercase "true" or "false" string.
             await InteractionManager.SetBrainSettingAsync(
-                BrainSettingKey.ShowNoteEditUnlinkedMentions,
-                (!BrainSettings.ShowUnlinkedMentions).ToString().ToLower(),
-                parseBoolean: false);
+                BrainSettingKey.Show_Unlinked_Mentions,
+                (!BrainSettings.ShowUnlinkedMentions).ToString().ToLower());
         }
     }
 }

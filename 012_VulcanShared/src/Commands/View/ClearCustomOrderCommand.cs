@@ -63,6 +63,6 @@ public class ClearCustomOrderCommand : VulcanCommandBaseFullyAsync
         if (NavState != null)
             await NavState.ActivateThoughtAsync(activeId, false);
 
-        await RerenderAsync(forceBuildViewModel: true);
+        await RerenderAsync(force: true);
     }
 }

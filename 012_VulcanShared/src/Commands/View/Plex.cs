@@ -52,12 +52,12 @@ public class PlexCollapseAllCommand : VulcanCommandBaseAsync
             // switches, so both ids are notified.
             CommandStatusHub.NotifyStatusChanged(Id);
             CommandStatusHub.NotifyStatusChanged("View.PlexExpandAll");
-            await InteractionManager.InteractionContext!.RerenderAsync(forceBuildViewModel: true);
+            await InteractionManager.InteractionContext!.RerenderAsync(true);
         }
         else if (InteractionManager.InteractionContext != null)
         {
             await InteractionManager.InteractionContext.NavState.CollapseAllAsync();
-            await InteractionManager.InteractionContext.RerenderAsync(forceBuildViewModel: true);
+            await InteractionManager.InteractionContext.RerenderAsync(true);
         }
     }
 }
@@ -104,12 +104,12 @@ public class PlexExpandAllCommand : VulcanCommandBaseAsync
             CommandStatusHub.NotifyStatusChanged("View.PlexCollapseAll");
             await InteractionManager.InteractionContext!.NavState.ForceActivateThoughtAsync(
                 InteractionManager.InteractionContext.NavState.Graph.ActiveThought.Id);
-            await InteractionManager.InteractionContext.RerenderAsync(forceBuildViewModel: true);
+            await InteractionManager.InteractionContext.RerenderAsync(true);
         }
         else if (InteractionManager.InteractionContext != null)
         {
             await InteractionManager.InteractionContext.NavState.ExpandAllAsync();
-            await InteractionManager.InteractionContext.RerenderAsync(forceBuildViewModel: true);
+            await InteractionManager.InteractionContext.RerenderAsync(true);
         }
     }
 }
@@ -263,7 +263,7 @@ public class PlexTextSizeCommand : VulcanCommandBase
         if (BrainContext!.IsUserMetaBrain) return false;
         if (!BrainSettings.ShowNav) return false;
         NavigationType? nt = CurrentNavigationType;
-        return nt == NavigationType.Plex || nt == NavigationType.Outline;
+        return nt == NavigationType.Plex || nt == NavigationType.Tree;
     }
 
     public override bool CanExecute() => IsVisible();
@@ -320,7 +320,7 @@ public class PlexToggleNormalPlusOneCommand : VulcanCommandBaseAsync
         {
             await InteractionManager.SetBrainSettingAsync(BrainSettingKey.Plex_Layout, PlexLayout.Normal.ToString());
         }
-        await InteractionManager.InteractionContext!.RerenderAsync(forceBuildViewModel: true);
+        await InteractionManager.InteractionContext!.RerenderAsync(true);
     }
 }
 
@@ -347,7 +347,7 @@ public class ShowPinsInPlexCommand : VulcanCommandBaseAsync
     {
         // The bool is stored as lowercase text ("true"/"false"), the same form the reverse-layout
         // toggle writes.
-        await InteractionManager.SetBrainSettingAsync(BrainSettingKey.ShowPinsList, (!BrainSettings.ShowPinsList).ToString().ToLower());
+        await InteractionManager.SetBrainSettingAsync(BrainSettingKey.Show_Pins_List, (!BrainSettings.ShowPinsList).ToString().ToLower());
         CommandStatusHub.NotifyStatusChanged(Id);
     }
 }
@@ -378,17 +378,17 @@ public class ToggleReverseLayoutCommand : VulcanCommandBaseAsync
         NavigationType navType = InteractionManager.InteractionContext?.NavigationType ?? NavigationType.Plex;
         BrainSettingKey key = navType switch
         {
-            NavigationType.Outline => BrainSettingKey.OutlineReverseContent,
-            NavigationType.MindMap => BrainSettingKey.MindMapReverseContent,
-            NavigationType.Plex => BrainSettingKey.PlexReverseContent,
-            NavigationType.Cards => BrainSettingKey.CardsReverseContent,
-            _ => BrainSettingKey.PlexReverseContent
+            NavigationType.Tree => BrainSettingKey.Navigation_Tree_ReversePlexContent,
+            NavigationType.Canvas => BrainSettingKey.Navigation_Canvas_ReversePlexContent,
+            NavigationType.Plex => BrainSettingKey.Navigation_Plex_ReversePlexContent,
+            NavigationType.Cards => BrainSettingKey.Navigation_Cards_ReversePlexContent,
+            _ => BrainSettingKey.Reverse_Plex_Content
         };
         await InteractionManager.SetBrainSettingAsync(key, newValue.ToString().ToLower());
         // The splitter is reinitialised before the rerender so the panes pick up the reversed
         // arrangement.
         InteractionManager.InteractionContext?.InitPlexSplitter();
-        await InteractionManager.InteractionContext!.RerenderAsync(forceBuildViewModel: true);
+        await InteractionManager.InteractionContext!.RerenderAsync(true);
     }
 }
 

@@ -868,7 +868,7 @@ namespace VulcanShared.Controls.Dialogs
         /// </summary>
         public void ShowThemeEditorForNewTheme()
         {
-            _themeEditorDialog?.ShowForNewTheme();
+            _themeEditorDialog?.ShowForNewThemeAsync();
         }
 
         /// <summary>
@@ -877,7 +877,7 @@ namespace VulcanShared.Controls.Dialogs
         /// <param name="theme">The existing theme to customize from.</param>
         public void ShowThemeEditorForCustomizeTheme(Theme theme)
         {
-            _themeEditorDialog?.ShowForCustomizeTheme(theme);
+            _themeEditorDialog?.ShowForExistingThemeAsync(theme);
         }
 
         /// <summary>
@@ -886,7 +886,7 @@ namespace VulcanShared.Controls.Dialogs
         /// <param name="theme">The theme to edit.</param>
         public void ShowThemeEditorForEditTheme(Theme theme)
         {
-            _themeEditorDialog?.ShowForEditTheme(theme);
+            _themeEditorDialog?.ShowForExistingCustomThemeAsync(theme);
         }
 
 

@@ -38,7 +38,7 @@ namespace VulcanShared.Controls.Dialogs
 		private bool IgnoreCase = true;
 		private bool WholeWord = false;
 		private bool UseRegex = false;
-		private FindAndReplaceType SearchType = FindAndReplaceType.ThoughtNames;
+		private FindAndReplaceType SearchType = FindAndReplaceType.ThoughtName;
 		private bool OnlyInSelectedThoughts = false;
 
 		private bool IsSearching = false;
@@ -281,14 +281,14 @@ namespace VulcanShared.Controls.Dialogs
 								__builder2.OpenElement(134, "tr");
 								// Rows that failed validation are tinted and will be skipped by
 								// Replace.
-								__builder2.AddAttribute(135, "class", "border-b border-vapp-border-subtle hover:bg-vapp-btn-hover " + (result.Status != FindAndReplaceResultStatus.Success ? "bg-vapp-accent-danger/10" : ""));
+								__builder2.AddAttribute(135, "class", "border-b border-vapp-border-subtle hover:bg-vapp-btn-hover " + (result.Status != FindAndReplaceResultStatus.Normal ? "bg-vapp-accent-danger/10" : ""));
 								__builder2.OpenElement(136, "td");
 								__builder2.AddAttribute(137, "class", "p-1 text-sm align-top border-r border-vapp-border-subtle w-1/2 break-words");
 								__builder2.AddContent(138, result.Before);
 								__builder2.CloseElement();
 								__builder2.AddMarkupContent(139, "\n\t\t\t\t\t\t\t\t\t\t\t");
 								__builder2.OpenElement(140, "td");
-								__builder2.AddAttribute(141, "class", "p-1 text-sm align-top w-1/2 break-words " + (result.Status != FindAndReplaceResultStatus.Success ? "text-vapp-accent-danger" : ""));
+								__builder2.AddAttribute(141, "class", "p-1 text-sm align-top w-1/2 break-words " + (result.Status != FindAndReplaceResultStatus.Normal ? "text-vapp-accent-danger" : ""));
 								__builder2.AddContent(142, result.After);
 								__builder2.CloseElement();
 								__builder2.CloseElement();
@@ -306,7 +306,7 @@ namespace VulcanShared.Controls.Dialogs
 							__builder2.CloseElement();
 							// This banner appears if any row failed, even when others can still be
 							// applied.
-							if (PreviewResults.Any(r => r.Status != FindAndReplaceResultStatus.Success))
+							if (PreviewResults.Any(r => r.Status != FindAndReplaceResultStatus.Normal))
 							{
 								__builder2.OpenElement(146, "div");
 								__builder2.AddAttribute(147, "class", "mt-2 p-2 bg-vapp-accent-danger/10 border border-vapp-accent-danger rounded");
@@ -369,7 +369,7 @@ namespace VulcanShared.Controls.Dialogs
 				{
 					// The warning uses the same condition as the Replace button below, so it shows
 					// exactly when a replace is possible.
-					if (PreviewResults.Any(r => r.Status == FindAndReplaceResultStatus.Success))
+					if (PreviewResults.Any(r => r.Status == FindAndReplaceResultStatus.Normal))
 					{
 						{
 							__builder2.OpenElement(170, "div");
@@ -401,7 +401,7 @@ namespace VulcanShared.Controls.Dialogs
 				}
 				else if (PreviewResults != null)
 				{
-					if (PreviewResults.Any(r => r.Status == FindAndReplaceResultStatus.Success))
+					if (PreviewResults.Any(r => r.Status == FindAndReplaceResultStatus.Normal))
 					{
 						{
 							__builder2.OpenElement(187, "button");
@@ -535,7 +535,7 @@ namespace VulcanShared.Controls.Dialogs
 	{
 		get
 		{
-			if (SearchType == FindAndReplaceType.LinkLabels)
+			if (SearchType == FindAndReplaceType.LinkName)
 				return false;
 
 			var selectedThoughts = BrainPageLocator.Current?.GetSelectedThoughts();
@@ -580,11 +580,11 @@ namespace VulcanShared.Controls.Dialogs
 
 		var typeMappings = new[]
 		{
-			(FindAndReplaceType.ThoughtNames, (string)Localizer["BrainFindAndReplace.ThoughtNames"]),
-			(FindAndReplaceType.ThoughtLabels, (string)Localizer["BrainFindAndReplace.ThoughtLabels"]),
-			(FindAndReplaceType.LinkLabels, (string)Localizer["BrainFindAndReplace.LinkLabels"]),
-			(FindAndReplaceType.ExternalAttachmentPath, (string)Localizer["BrainFindAndReplace.ExternalAttachmentPaths"]),
-			(FindAndReplaceType.AttachedUrl, (string)Localizer["BrainFindAndReplace.AttachedURLs"])
+			(FindAndReplaceType.ThoughtName, (string)Localizer["BrainFindAndReplace.ThoughtNames"]),
+			(FindAndReplaceType.ThoughtLabel, (string)Localizer["BrainFindAndReplace.ThoughtLabels"]),
+			(FindAndReplaceType.LinkName, (string)Localizer["BrainFindAndReplace.LinkLabels"]),
+			(FindAndReplaceType.ExternalAttachmentLocation, (string)Localizer["BrainFindAndReplace.ExternalAttachmentPaths"]),
+			(FindAndReplaceType.URLAttachmentLocation, (string)Localizer["BrainFindAndReplace.AttachedURLs"])
 		};
 
 		foreach (var (type, displayText) in typeMappings)
@@ -602,11 +602,11 @@ namespace VulcanShared.Controls.Dialogs
 	{
 		return type switch
 		{
-			FindAndReplaceType.ThoughtNames => (string)Localizer["BrainFindAndReplace.ThoughtNames"],
-			FindAndReplaceType.ThoughtLabels => (string)Localizer["BrainFindAndReplace.ThoughtLabels"],
-			FindAndReplaceType.LinkLabels => (string)Localizer["BrainFindAndReplace.LinkLabels"],
-			FindAndReplaceType.ExternalAttachmentPath => (string)Localizer["BrainFindAndReplace.ExternalAttachmentPaths"],
-			FindAndReplaceType.AttachedUrl => (string)Localizer["BrainFindAndReplace.AttachedURLs"],
+			FindAndReplaceType.ThoughtName => (string)Localizer["BrainFindAndReplace.ThoughtNames"],
+			FindAndReplaceType.ThoughtLabel => (string)Localizer["BrainFindAndReplace.ThoughtLabels"],
+			FindAndReplaceType.LinkName => (string)Localizer["BrainFindAndReplace.LinkLabels"],
+			FindAndReplaceType.ExternalAttachmentLocation => (string)Localizer["BrainFindAndReplace.ExternalAttachmentPaths"],
+			FindAndReplaceType.URLAttachmentLocation => (string)Localizer["BrainFindAndReplace.AttachedURLs"],
 			_ => (string)Localizer["BrainFindAndReplace.ThoughtNames"]
 		};
 	}
@@ -761,18 +761,18 @@ namespace VulcanShared.Controls.Dialogs
 		// Only rows whose status is Success are ever applied. With no such rows the method returns
 		// before IsReplacing is set, so TotalCount is at least 1 whenever the progress bar divides
 		// by it.
-		if (PreviewResults == null || !PreviewResults.Any(r => r.Status == FindAndReplaceResultStatus.Success)) return;
+		if (PreviewResults == null || !PreviewResults.Any(r => r.Status == FindAndReplaceResultStatus.Normal)) return;
 
 		// TotalCount counts only the rows that will be applied, so the progress text, the bar and
 		// the success message all agree with what was written.
-		TotalCount = PreviewResults.Count(r => r.Status == FindAndReplaceResultStatus.Success);
+		TotalCount = PreviewResults.Count(r => r.Status == FindAndReplaceResultStatus.Normal);
 		ProcessedCount = 0;
 		IsReplacing = true;
 		StateHasChanged();
 
 		try
 		{
-			var resultsToApply = PreviewResults.Where(r => r.Status == FindAndReplaceResultStatus.Success).ToList();
+			var resultsToApply = PreviewResults.Where(r => r.Status == FindAndReplaceResultStatus.Normal).ToList();
 
 			await _brainContext.ExecuteFindAndReplaceAsync(resultsToApply, UpdateProgress);
 

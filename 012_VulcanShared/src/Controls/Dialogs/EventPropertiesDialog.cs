@@ -77,7 +77,7 @@ public class EventPropertiesDialog : VenusComponentBase, IDisposable
     WelreLio.Core.Model.CalendarEventFrequency _frequency = WelreLio.Core.Model.CalendarEventFrequency.Never;
     int _interval = 1;
     HashSet<DayOfWeek> _selectedWeekdays = [];
-    WelreLio.Core.Model.CalendarEventRecurrenceEndType _endType = WelreLio.Core.Model.CalendarEventRecurrenceEndType.Never;
+    WelreLio.Core.Model.CalendarEventRecurrenceEndType _endType = WelreLio.Core.Model.CalendarEventRecurrenceEndType.NeverEnds;
     int _occurrences = 10;
     DateTime _recurrenceEndDate = DateTime.Today.AddMonths(1);
     List<string> _frequencyOptions = [];
@@ -634,7 +634,7 @@ public class EventPropertiesDialog : VenusComponentBase, IDisposable
         _selectedWeekdays.Clear();
         // The event's own weekday is ticked so that switching to Weekly starts with a valid day.
         _selectedWeekdays.Add(_startDate.DayOfWeek);
-        _endType = WelreLio.Core.Model.CalendarEventRecurrenceEndType.Never;
+        _endType = WelreLio.Core.Model.CalendarEventRecurrenceEndType.NeverEnds;
         _occurrences = 10;
         _recurrenceEndDate = DateTime.Today.AddMonths(1);
         // Snapshot of the defaults for HasChanges. LoadEventData takes a new snapshot after
@@ -1319,25 +1319,25 @@ public class EventPropertiesDialog : VenusComponentBase, IDisposable
                 // thisEventOnlyButton
                 async () =>
                 {
-                    tcs.SetResult(WelreLio.Core.Model.RecurringEventHandling.ThisEventOnly);
+                    tcs.SetResult(WelreLio.Core.Model.RecurringEventHandling.OnlyThisInstance);
                     await Task.CompletedTask;
                 },
                 // allFollowingEventsButton
                 async () =>
                 {
-                    tcs.SetResult(WelreLio.Core.Model.RecurringEventHandling.AllFollowingEvents);
+                    tcs.SetResult(WelreLio.Core.Model.RecurringEventHandling.AllFollowingInstances);
                     await Task.CompletedTask;
                 },
                 // allEventsButton
                 async () =>
                 {
-                    tcs.SetResult(WelreLio.Core.Model.RecurringEventHandling.AllEvents);
+                    tcs.SetResult(WelreLio.Core.Model.RecurringEventHandling.AllInstances);
                     await Task.CompletedTask;
                 },
                 // cancelButton
                 async () =>
                 {
-                    tcs.SetResult(WelreLio.Core.Model.RecurringEventHandling.ThisEventOnly);
+                    tcs.SetResult(WelreLio.Core.Model.RecurringEventHandling.OnlyThisInstance);
                     await Task.CompletedTask;
                 }
             ]);
@@ -1374,7 +1374,7 @@ public class EventPropertiesDialog : VenusComponentBase, IDisposable
                     // changeThisInstanceButton
                     async () =>
                     {
-                        tcs.SetResult(WelreLio.Core.Model.RecurringEventHandling.ThisEventOnly);
+                        tcs.SetResult(WelreLio.Core.Model.RecurringEventHandling.OnlyThisInstance);
                         await Task.CompletedTask;
                     },
                     // cancelButton
@@ -1395,19 +1395,19 @@ public class EventPropertiesDialog : VenusComponentBase, IDisposable
                     // thisEventOnlyButton
                     async () =>
                     {
-                        tcs.SetResult(WelreLio.Core.Model.RecurringEventHandling.ThisEventOnly);
+                        tcs.SetResult(WelreLio.Core.Model.RecurringEventHandling.OnlyThisInstance);
                         await Task.CompletedTask;
                     },
                     // allFollowingEventsButton
                     async () =>
                     {
-                        tcs.SetResult(WelreLio.Core.Model.RecurringEventHandling.AllFollowingEvents);
+                        tcs.SetResult(WelreLio.Core.Model.RecurringEventHandling.AllFollowingInstances);
                         await Task.CompletedTask;
                     },
                     // allEventsButton
                     async () =>
                     {
-                        tcs.SetResult(WelreLio.Core.Model.RecurringEventHandling.AllEvents);
+                        tcs.SetResult(WelreLio.Core.Model.RecurringEventHandling.AllInstances);
                         await Task.CompletedTask;
                     },
                     // cancelButton

@@ -43,11 +43,11 @@ public class LinkEditDialog : ComponentBase
             DisableBackgroundOverlay = true
         });
         __builder.AddAttribute(4, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
-        __builder2.OpenComponent<VulcanShared.Controls.Dialogs.LinkEditControl>(5);
+        __builder2.OpenComponent<VulcanShared.Controls.LinkEditControl>(5);
         __builder2.AddComponentParameter(6, "LinkIds", (object)_linkIds);
         __builder2.AddComponentParameter(7, "OnDeleteCallback", (object)(Action)Hide);
         __builder2.AddComponentReferenceCapture(8, (__value) => {
-        _linkEditControl = (VulcanShared.Controls.Dialogs.LinkEditControl)__value;
+        _linkEditControl = (VulcanShared.Controls.LinkEditControl)__value;
         });
         __builder2.CloseComponent();
         }));

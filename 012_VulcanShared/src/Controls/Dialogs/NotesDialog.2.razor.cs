@@ -257,7 +257,7 @@ namespace VulcanShared.Controls.Dialogs
 			}
 
 			// Get attachments and icon attachment
-			var attachments = await brainContext.GetAttachmentsForDisplayAsync(entityId, entityType) ?? new List<Attachment>();
+			var attachments = await brainContext.GetAttachmentsForDisplayAsync(entityId, (Attachment.EntityType)entityType) ?? new List<Attachment>();
 			var iconAttachment = await brainContext.GetThoughtIconAttachmentAsync(entityId);
 
 			// Load the thought graph for hyperlink hover dialogs (only needed for thoughts)

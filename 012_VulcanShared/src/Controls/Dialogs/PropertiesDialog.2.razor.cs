@@ -346,7 +346,7 @@ public partial class PropertiesDialog : ComponentBase, IDisposable
             }
             // A null attachment result becomes an empty list, so the context never receives null
             // attachments.
-            var attachments = await brainContext.GetAttachmentsForDisplayAsync(entityId, entityType) ?? [];
+            var attachments = await brainContext.GetAttachmentsForDisplayAsync(entityId, (Attachment.EntityType)entityType) ?? [];
             var thoughtIconAttachment = await brainContext.GetThoughtIconAttachmentAsync(entityId);
 
             if (thought != null)
@@ -394,7 +394,8 @@ public partial class PropertiesDialog : ComponentBase, IDisposable
             else if (link != null)
             {
                 _entityContext = new ContentEntityContext(link, link.CleanedUpName ?? link.Name,
-                    null, link.Id, _entityContext?.EntityId ?? Guid.Empty, attachments, thoughtIconAttachment);
+                    null, link.Id, _entityContext?.EntityId ?? Guid.Empty, attachments, thoughtIconAttachment,
+                    Guid.Empty, null, null, false);
             }
 
             // The hero image is always turned off inside this dialog.

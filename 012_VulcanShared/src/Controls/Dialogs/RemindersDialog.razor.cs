@@ -281,7 +281,7 @@ public class RemindersDialog : VenusComponentBase, IAsyncDisposable
                     calEvent = await BrainContext.GetBaseCalendarEventAsync(calEvent);
                 }
 
-                await BrainContext.SaveCalendarEventAsync(calEvent, CalendarEventUpdateInfo.DismissReminder);
+                await BrainContext.SaveCalendarEventAsync(calEvent, CalendarEventUpdateInfo.DismissReminder, RecurringEventHandling.OnlyThisInstance);
             }
 
             // Refresh the reminders after dismissing

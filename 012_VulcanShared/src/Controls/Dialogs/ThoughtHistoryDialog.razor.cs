@@ -1,3 +1,4 @@
+using WelreLio.Client;
 using System.Net.Http;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.WebUtilities;

@@ -1006,7 +1006,9 @@ public class ThoughtSelector : VenusComponentBase, IAsyncDisposable
                 thoughtName,
                 ThoughtKind.Type,
                 null,
-                InteractionContext.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation
+                InteractionContext.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation,
+                true,
+                false
             );
 
             // Only the first returned thought becomes the type.
@@ -1038,7 +1040,9 @@ public class ThoughtSelector : VenusComponentBase, IAsyncDisposable
                 thoughtName,
                 ThoughtKind.Tag,
                 null,
-                InteractionContext.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation
+                InteractionContext.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation,
+                true,
+                false
             );
 
             if (response.IsSuccess() && response.Thoughts.Count > 0)

@@ -205,7 +205,7 @@ public class WebSearchDialog : ComponentBase
         _selectedSearchEngine = engineName;
         // Each change is saved right away, so the choice outlasts the dialog even without a
         // search.
-        ClientInfo.SetUserSettingAndSave(UserSettingType.WebSearchEngine, engineName);
+        ClientInfo.SetUserSettingAndSave(UserSettingType.SelectedWebSearchEngine, engineName);
         await Task.CompletedTask;
     }
 
@@ -288,7 +288,7 @@ public class WebSearchDialog : ComponentBase
         if (!_searchEngineNames.Contains(_selectedSearchEngine) && _searchEngineNames.Any())
         {
             _selectedSearchEngine = _searchEngineNames.First();
-            ClientInfo.SetUserSettingAndSave(UserSettingType.WebSearchEngine, _selectedSearchEngine);
+            ClientInfo.SetUserSettingAndSave(UserSettingType.SelectedWebSearchEngine, _selectedSearchEngine);
         }
 
         StateHasChanged();

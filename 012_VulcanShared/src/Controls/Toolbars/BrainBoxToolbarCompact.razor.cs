@@ -1,3 +1,4 @@
+using WebAppVulcan.Shared.Controls;
 using System;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

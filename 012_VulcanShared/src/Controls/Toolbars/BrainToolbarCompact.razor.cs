@@ -1,3 +1,4 @@
+using WebAppVulcan.Shared.Controls;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Dynamic;
@@ -14,7 +15,6 @@ using VulcanShared.Model;
 using VulcanShared.Pages;
 using VulcanShared.Services;
 using WelreLio.Core;
-using static VulcanShared.Commands.VulcanCommand;
 using Venus;
 using WelreLio.Sys;
 
@@ -212,7 +212,7 @@ public class BrainToolbarCompact : VenusComponentBase, IDisposable
 	protected override void Initialize()
 	{
 		// Every handler added here is removed in Dispose, so keep the two in step.
-		InteractionManager.Initialize(InteractionContext, panel: PageContainer);
+		InteractionManager.Initialize(InteractionContext, pageContainer: PageContainer);
 		ClientInfo.NotificationsChanged += NotificationsChangedHandler!;
 		InteractionContext.CascadingStateChange += CascadingStateChangeHandler!;
 	}

@@ -1,3 +1,4 @@
+using WebAppVulcan.Shared.Controls;
 using System;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;

@@ -138,7 +138,7 @@ public class UserActionBar : ComponentBase, IDisposable
     /// </summary>
     private bool ShowSyncStatusDot =>
         _pendingChangesChecked &&
-        SyncBrain?.BrainStatus == BrainStatus.Connected &&
+        SyncBrain?.BrainStatus == BrainStatus.Synced &&
         !IsCurrentBrainSyncing &&
         _syncState == SyncState.Unknown;
 
@@ -1163,8 +1163,8 @@ public class UserActionBar : ComponentBase, IDisposable
             SyncState.Failed => "fa-solid fa-fw fa-exclamation-triangle",
             _ => SyncBrain?.BrainStatus switch
             {
-                BrainStatus.Syncing => "fa-solid fa-fw fa-computer-classic",
-                BrainStatus.Connected => "fa-solid fa-fw fa-cloud",
+                BrainStatus.Local => "fa-solid fa-fw fa-computer-classic",
+                BrainStatus.Synced => "fa-solid fa-fw fa-cloud",
                 _ => "fa-solid fa-fw fa-sync"
             }
         };
@@ -1236,7 +1236,7 @@ public class UserActionBar : ComponentBase, IDisposable
 
         // Subscribe to current brain
         if (currentBrainId.HasValue &&
-            SyncBrain?.BrainStatus == BrainStatus.Connected &&
+            SyncBrain?.BrainStatus == BrainStatus.Synced &&
             _subscribedBrainId != currentBrainId)
         {
             _eventBus.SubscribeToDataChanged(currentBrainId.Value, HandleDataChangedAsync);
@@ -1246,7 +1246,7 @@ public class UserActionBar : ComponentBase, IDisposable
 
     private async Task HandleDataChangedAsync(object? sender, DataChangedEventArgs e)
     {
-        if (_isDisposed || SyncBrain == null || SyncBrain.BrainStatus != BrainStatus.Connected)
+        if (_isDisposed || SyncBrain == null || SyncBrain.BrainStatus != BrainStatus.Synced)
             return;
 
         if (e.Evictor.BrainId != SyncBrain.Id)
@@ -1267,7 +1267,7 @@ public class UserActionBar : ComponentBase, IDisposable
     private async Task CheckPendingChangesAsync()
     {
         if (_isDisposed || _syncOrchestrator == null || SyncBrain == null ||
-            SyncBrain.BrainStatus != BrainStatus.Connected)
+            SyncBrain.BrainStatus != BrainStatus.Synced)
         {
             return;
         }
@@ -1280,7 +1280,7 @@ public class UserActionBar : ComponentBase, IDisposable
             // Welrelio may have changed, disconnected or the bar may have been disposed while the
             // status call was awaited. A result for a brain that is no longer shown is discarded,
             // not written into the flags.
-            if (_isDisposed || SyncBrain?.Id != brainId || SyncBrain?.BrainStatus != BrainStatus.Connected)
+            if (_isDisposed || SyncBrain?.Id != brainId || SyncBrain?.BrainStatus != BrainStatus.Synced)
             {
                 return;
             }
@@ -1318,12 +1318,12 @@ public class UserActionBar : ComponentBase, IDisposable
     {
         if (e.ClientSyncJob.BrainId == SyncBrainId)
         {
-            // A successful sync moves a brain still marked Syncing back to Connected.
+            // A successful sync moves a brain still marked Local to Synced.
             if (SyncBrain != null &&
-                e.ClientSyncJob.Status == ClientSyncJobStatus.Success &&
-                SyncBrain.BrainStatus == BrainStatus.Syncing)
+                e.ClientSyncJob.Status == ClientSyncJobStatus.Finished &&
+                SyncBrain.BrainStatus == BrainStatus.Local)
             {
-                SyncBrain.BrainStatus = BrainStatus.Connected;
+                SyncBrain.BrainStatus = BrainStatus.Synced;
             }
 
             // A JustSynced state set by OnJobStatusChanged is left alone here so its 3-second
@@ -1347,16 +1347,16 @@ public class UserActionBar : ComponentBase, IDisposable
             if (e.BrainId != SyncBrainId)
                 return;
 
-            if (e.Status == ClientSyncJobStatus.Success)
+            if (e.Status == ClientSyncJobStatus.Finished)
             {
                 _syncState = SyncState.JustSynced;
                 _hasLocalChanges = false;
                 _hasRemoteChanges = false;
 
                 if (SyncBrain != null &&
-                    SyncBrain.BrainStatus == BrainStatus.Syncing)
+                    SyncBrain.BrainStatus == BrainStatus.Local)
                 {
-                    SyncBrain.BrainStatus = BrainStatus.Connected;
+                    SyncBrain.BrainStatus = BrainStatus.Synced;
                 }
                 
                 await InvokeAsync(StateHasChanged);

@@ -18,7 +18,7 @@ namespace VulcanShared.Pages.Account
         public string ConfirmPassword { get; set; } = "";
         public bool Newsletter { get; set; } = true;
         public bool InterestedInTeamBrain { get; set; } = false;
-        public UserType UserType { get; set; } = UserType.READER;
+        public UserType UserType { get; set; } = UserType.Normal;
         public AccountType AccountType { get; set; } = AccountType.Free;
         public bool IsNamed { get; set; } = true;
         public bool IsEnabled { get; set; } = true;

@@ -98,7 +98,7 @@ public int GetRowHeightPixels()
     /// side by side.
     /// </summary>
     private SplitterOrientation PlexOrientation =>
-        StoredNavLocation == NavLocation.Vertical
+        StoredNavLocation == NavLocation.Auto
             ? SplitterOrientation.Auto
             : (NavLocation == NavLocation.Bottom
                 ? SplitterOrientation.Vertical
@@ -114,9 +114,9 @@ public int GetRowHeightPixels()
     /// Minimized to the second, and Split to neither.
     /// </summary>
     private MaximizedPane SplitterMaximizedPane => VenusSession.IsPhoneUser 
-        ? MaximizedPane.First : ViewMode == ContentViewMode.Maximized 
+        ? MaximizedPane.First : ViewMode == ContentViewMode.Plex 
             ? MaximizedPane.First 
-            : ViewMode == ContentViewMode.Minimized 
+            : ViewMode == ContentViewMode.Content 
                 ? MaximizedPane.Second 
                 : MaximizedPane.None;
     
@@ -146,7 +146,7 @@ public int GetRowHeightPixels()
     {
         if (BrainSettings == null)
             return;
-        if (StoredNavLocation == NavLocation.Vertical)
+        if (StoredNavLocation == NavLocation.Auto)
         {
             _effectiveNavOrientation = orientation;
             // Do NOT persist NavLocation; vertical is temporary presentation state
@@ -267,8 +267,8 @@ public int GetRowHeightPixels()
     {
         var desiredMode = maximized switch
         {
-            MaximizedPane.First  => ContentViewMode.Maximized,
-            MaximizedPane.Second => ContentViewMode.Minimized,
+            MaximizedPane.First  => ContentViewMode.Plex,
+            MaximizedPane.Second => ContentViewMode.Content,
             _                    => ContentViewMode.Split,
         };
         // The returned task is not awaited, so this handler returns before the mode change
@@ -276,7 +276,7 @@ public int GetRowHeightPixels()
         UpdateContentViewModeAsync(desiredMode);
     }
 
-    private bool IsPlexMaximized => ViewMode == ContentViewMode.Maximized;
+    private bool IsPlexMaximized => ViewMode == ContentViewMode.Plex;
 
 
     /// <summary>
@@ -287,7 +287,7 @@ public int GetRowHeightPixels()
         get
         {
             if (ClientInfo.IsSharedPage)
-                return ContentViewMode.Minimized;
+                return ContentViewMode.Content;
 
             return _viewMode;
         }
@@ -302,7 +302,7 @@ public int GetRowHeightPixels()
 
             // Listeners are notified on every device. The code below, which writes BrainSettings
             // and schedules persistence, is skipped on phones.
-            OnPhoneContentViewChanged?.Invoke(value == ContentViewMode.Minimized);
+            OnPhoneContentViewChanged?.Invoke(value == ContentViewMode.Content);
 
             if (VenusSession.IsPhoneUser)
                 return;
@@ -327,7 +327,7 @@ public int GetRowHeightPixels()
             if (VenusSession.Width < 768)
                 return NavLocation.Bottom;
 
-            if (StoredNavLocation == NavLocation.Vertical)
+            if (StoredNavLocation == NavLocation.Auto)
             {
                 return _effectiveNavOrientation == SplitterOrientation.Horizontal ? NavLocation.Right : NavLocation.Bottom;
             }
@@ -347,7 +347,7 @@ public int GetRowHeightPixels()
             if (VenusSession.Width < 768)
                 return NavLocation.Bottom;
 
-            if (_lastTabBrainSettings.NavLocation == NavLocation.Vertical)
+            if (_lastTabBrainSettings.NavLocation == NavLocation.Auto)
             {
                 return _effectiveNavOrientation == SplitterOrientation.Horizontal ? NavLocation.Right : NavLocation.Bottom;
             }
@@ -363,7 +363,7 @@ public int GetRowHeightPixels()
     private bool HasNavLocationOrSizeChanged => NavLocation != LastNavLocation 
                                                 || BrainSettings.PlexSize != _lastTabBrainSettings.PlexSize;
     
-    private string PlexAndContentAreaOverflowClasses => VenusSession.IsPhoneUser || ViewMode == ContentViewMode.Maximized
+    private string PlexAndContentAreaOverflowClasses => VenusSession.IsPhoneUser || ViewMode == ContentViewMode.Plex
         ? "overflow-hidden" : "overflow-y-auto";
 
     /// <summary>
@@ -585,9 +585,9 @@ public int GetRowHeightPixels()
     {
         // Choosing a navigation type while the plex is minimized maximizes it, even if the type
         // hasn't changed, so the selected navigation becomes visible.
-        if (ViewMode == ContentViewMode.Minimized)
+        if (ViewMode == ContentViewMode.Content)
         {
-            UpdateContentViewModeAsync(ContentViewMode.Maximized);
+            UpdateContentViewModeAsync(ContentViewMode.Plex);
         }
 
         if (_navigationType == navigationType)

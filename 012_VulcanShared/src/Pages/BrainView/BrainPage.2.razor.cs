@@ -280,7 +280,7 @@ public partial class BrainPage : VenusComponentBase
                 __builder.OpenElement(108, "div");
                 __builder.AddAttribute(109, "id", "content-area-container");
                 __builder.AddAttribute(110, "class", "absolute inset-0 z-10 flex flex-row min-h-0 min-w-0 h-full " + _phoneSlideClass);
-                __builder.AddAttribute(111, "style", ViewMode == ContentViewMode.MaximizeContentHideBrain ? "" : "transform: translateY(100%); pointer-events: none;");
+                __builder.AddAttribute(111, "style", ViewMode == ContentViewMode.Content ? "" : "transform: translateY(100%); pointer-events: none;");
 
                 if (ContentEntityContext != null)
                 {

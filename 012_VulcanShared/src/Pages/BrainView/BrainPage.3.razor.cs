@@ -462,19 +462,15 @@ namespace VulcanShared.Pages.BrainView
 
         private async Task HandlePresentationSearchThoughtSelectedAsync(ThoughtSelectorResult result)
         {
-            // ClientInfo.PlexId is a constant; PlexControl is NOT a constant brain plex — it
-            // swaps to whichever plex is navigated. Comparing result.PlexId against ClientInfo.PlexId
-            // here made the path taken depend on what plex happened to be on screen when the user
-            // picked a result. NavigateToThoughtInGraphAsync is plex-agnostic and does the right thing in
-            // both cases — for the constant plex it delegates to the same VIE/TreeView plumbing the
-            // old path used, so we lose nothing by going through it directly.
-            if (result.Status == SearchThoughtsResult.Success && result.Thought != null)
+            // The selector reports the picked thought as FirstThought; it is activated in the
+            // brain, which moves whichever plex is on screen to it.
+            if (result.FirstThought != null && BrainContext != null)
             {
                 // Focus is requested before navigating, so the navigation lands in a window that
                 // already has focus.
                 await VenusSession.RequestFocus();
 
-                await NavigateToThoughtInGraphAsync(result.Thought.Id, plexIdToScrollTo: result.PlexId);
+                await BrainContext.ActivateThoughtAsync(result.FirstThought.Id);
             }
 
             // The search is dismissed whether or not a thought was selected, so a failed or

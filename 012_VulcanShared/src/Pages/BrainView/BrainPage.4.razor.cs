@@ -90,7 +90,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 		if (e.Id != _thoughtId) {
 			if (NavigationType is NavigationType.OutLinks or NavigationType.InLinks) {
 				if (VenusSession.IsPhoneUser) {
-					_ = UpdateContentViewModeAsync(ContentViewMode.Maximized);
+					_ = UpdateContentViewModeAsync(ContentViewMode.Plex);
 				} else if (ViewMode == ContentViewMode.Collapsed) {
 					_ = UpdateContentViewModeAsync(ContentViewMode.Expanded);
 				}
@@ -274,7 +274,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 	public async Task RequestEditMode(string clickedElementId = null) {
 		// Always focus entity name label on mobile devices, but only activate entity name label on desktop devices if the user can write to this brain.
 		if (VenusSession.IsPhoneUser) {
-			await UpdateContentViewModeAsync(ContentViewMode.Maximized);
+			await UpdateContentViewModeAsync(ContentViewMode.Plex);
 			if (Brain.AccessContext.CanWrite) {
 				// let animation start then we can activate the entity name, so the user can start typing the name of the entity already. No requirement to tap
 				await Task.Delay(400);
@@ -353,7 +353,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 	/// Returns only the success count. Empty paths are skipped and counted as neither success nor
 	/// failure. Missing paths and failed attaches are counted as failures but not returned.
 	/// </summary>
-	public async Task<int> AddInternalAttachmentsAsync(List<string> uploadPaths, bool isFolderUpload, Guid targetEntityId, EntityType targetEntityType, DropOperation dropOperation = DropOperation.IndependentFile) {
+	public async Task<int> AddInternalAttachmentsAsync(List<string> uploadPaths, bool isFolderUpload, Guid targetEntityId, EntityType targetEntityType, DropOperation dropOperation = DropOperation.Copy) {
 		var successCount = 0;
 		var failureCount = 0;
 		foreach (var uploadPath in uploadPaths) {
@@ -386,7 +386,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 		return successCount;
 	}
 
-	public async Task<bool> AddInternalAttachmentAsync(string uploadPath, bool isFolderUpload, Guid targetEntityId, EntityType targetEntityType, DropOperation dropOperation = DropOperation.IndependentFile) {
+	public async Task<bool> AddInternalAttachmentAsync(string uploadPath, bool isFolderUpload, Guid targetEntityId, EntityType targetEntityType, DropOperation dropOperation = DropOperation.Copy) {
 		IAttachmentSource targetEntity;
 		if (targetEntityType == EntityType.Thought) {
 			targetEntity = (await _brainContext.GetThoughtAsync(targetEntityId)).Thought;
@@ -395,16 +395,16 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 		}
 
 		var disposition = dropOperation switch {
-			DropOperation.IndependentFile => AttachmentDisposition.IndependentFile,
-			DropOperation.MovingOnly => AttachmentDisposition.MovingFileOnly,
-			DropOperation.ReferenceOnly => AttachmentDisposition.ReferenceOnly,
-			_ => AttachmentDisposition.IndependentFile,
+			DropOperation.Copy => AttachmentDisposition.InternalAndLeaveSource,
+			DropOperation.Move => AttachmentDisposition.InternalAndRemoveSource,
+			DropOperation.Link => AttachmentDisposition.External,
+			_ => AttachmentDisposition.InternalAndLeaveSource,
 		};
 		var activateThought = ClientInfo.UserSettings.ActivateLastCreatedThought;
 		// The source is kept only for reference-only drops. Independent and moving drops remove
 		// it.
-		var deleteSource = dropOperation != DropOperation.ReferenceOnly;
-		var attachmentResponse = await _brainContext.AttachPathToExistingEntityWithProposedNameAsync(Path.GetFileNameWithoutExtension(uploadPath), targetEntity, disposition, AttachmentConflictResolution.AddNew, deleteSource, activateThought, uploadPath);
+		var deleteSource = dropOperation != DropOperation.Link;
+		var attachmentResponse = await _brainContext.AttachPathToExistingEntityWithProposedNameAsync(Path.GetFileNameWithoutExtension(uploadPath), targetEntity, disposition, AttachmentConflictResolution.KeepBoth, deleteSource, activateThought, uploadPath);
 		if (!attachmentResponse.IsSuccess()) {
 			logger.Error(LogMessage.Create($"Failed to add attachment: {attachmentResponse.Errors[0]}"));
 			return false;
@@ -423,12 +423,12 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 			targetEntity = (await _brainContext.GetLinkAsync(targetEntityId, fillInTypes: true)).Link;
 		}
 
-		var disposition = AttachmentDisposition.IndependentFile;
+		var disposition = AttachmentDisposition.InternalAndLeaveSource;
 		var activateThought = ClientInfo.UserSettings.ActivateLastCreatedThought;
 		// Stream uploads always use an independent copy and the add-new conflict rule. Unlike path
 		// uploads, a failure here also shows the user a notification.
 		var deleteSource = true;
-		var attachmentResponse = await BrainContext.AttachStreamToExistingEntityWithProposedNameAsync(fileName, fileSize, lastWriteTimeUtc, targetEntity, disposition, AttachmentConflictResolution.AddNew, deleteSource, activateThought, fileStream);
+		var attachmentResponse = await BrainContext.AttachStreamToExistingEntityWithProposedNameAsync(fileName, fileSize, lastWriteTimeUtc, targetEntity, disposition, AttachmentConflictResolution.KeepBoth, deleteSource, activateThought, fileStream);
 		if (!attachmentResponse.IsSuccess()) {
 			var notification = new VenusNotification(NotificationType.Error) {
 				Title = Localizer["BrainPage.AddAttachmentFailedNotifTitle"],
@@ -465,7 +465,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 		try {
 			var activateThought = ClientInfo.UserSettings.ActivateLastCreatedThought;
 			// Web addresses are attached as references only and never delete a source.
-			var attachmentResponse = await _brainContext.AttachPathsToExistingEntityAsync(targetEntity, attachmentDispositions: BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.ReferenceOnly, new[] { address }), AttachmentConflictResolution.AddNew, deleteSourceFile: false, activateThought, new[] { address });
+			var attachmentResponse = await _brainContext.AttachPathsToExistingEntityAsync(targetEntity, attachmentDispositions: BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.External, new[] { address }), AttachmentConflictResolution.KeepBoth, deleteSourceFile: false, activateThought, new[] { address });
 			if (!attachmentResponse.IsSuccess()) {
 				ClosePopups();
 				return false;
@@ -569,7 +569,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 		}
 	}
 
-	public async Task SetBrainSettingAsync(BrainSettingKey key, string val, bool alwaysOverride) {
+	public async Task SetBrainSettingAsync(BrainSettingKey key, string val, bool alwaysOverride = false) {
 		var settingsToUpdate = new Dictionary<BrainSettingKey, string> { { key, val } };
 		await SetBrainSettingsAsync(settingsToUpdate, alwaysOverride);
 	}

@@ -181,7 +181,7 @@ namespace VulcanShared.Pages.BrainView
         private string ContentAreaInnerWidthAndPlacementClasses =>
             "mx-auto";
 
-        public bool ShowNav => ViewMode is ContentViewMode.PlexOnly or ContentViewMode.NormalView;
+        public bool ShowNav => ViewMode is ContentViewMode.Plex or ContentViewMode.NormalView;
 
         /// <summary>
         /// Text becomes narrow only when the nav sits side by side and the plex takes 25 or less;
@@ -203,7 +203,7 @@ namespace VulcanShared.Pages.BrainView
                 cssClass += " narrow-text";
             }
 
-            if (ViewMode == ContentViewMode.PlexOnly)
+            if (ViewMode == ContentViewMode.Plex)
             {
                 cssClass += " plex-full";
             }

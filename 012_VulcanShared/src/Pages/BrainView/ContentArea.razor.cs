@@ -775,9 +775,9 @@ public class ContentArea : ComponentBase, IDisposable
             if (!ClientInfo.UserSettings.MaximizePlexAndContentOnDoubleClick)
                 return;
 
-            var newMode = InteractionContext.BrainSettings.ContentViewMode == ContentViewMode.Maximized
-                ? ContentViewMode.Default
-                : ContentViewMode.Maximized;
+            var newMode = InteractionContext.BrainSettings.ContentViewMode == ContentViewMode.Plex
+                ? ContentViewMode.Split
+                : ContentViewMode.Plex;
 
             await InteractionContext.UpdateContentViewModeAsync(newMode);
         }

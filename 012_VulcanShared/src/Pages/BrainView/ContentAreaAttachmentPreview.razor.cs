@@ -809,7 +809,7 @@ namespace VulcanShared.Pages.BrainView
             // nothing, so Next/Previous still have a list to step through.
             if (_thoughtAttachments == null || _thoughtAttachments.Count == 0)
             {
-                _thoughtAttachments = await BrainContext.GetAttachmentsForDisplayAsync(BrainContext.ActiveThought.Id);
+                _thoughtAttachments = await BrainContext.GetAttachmentsForDisplayAsync(BrainContext.ActiveThought.Id, Attachment.EntityType.Thought);
             }
 
             var isMarkdownAttachment = IsMarkdownAttachment(attachment);
@@ -1229,7 +1229,7 @@ namespace VulcanShared.Pages.BrainView
             if (InteractionContext != null)
             {
                 // Stored as the lowercase text "true" or "false".
-                await InteractionContext.SetBrainSettingAsync(BrainSettingKey.Show_Text_Line_Numbers, showLineNumbers.ToString().ToLower());
+                await InteractionContext.SetBrainSettingAsync(BrainSettingKey.Show_Text_Line_Numbers, showLineNumbers.ToString().ToLower(), false);
             }
         }
 
@@ -1334,8 +1334,8 @@ namespace VulcanShared.Pages.BrainView
             if (VenusSession.IsPhoneUser || !ClientInfo.UserSettings.MaximizePlexAndContentOnDoubleClick || InteractionContext == null)
                 return;
 
-            // Toggle between Regular and Content view modes (like double-clicking dividers)
-            var newMode = InteractionContext.BrainSettings.ContentViewMode == ContentViewMode.Content ? ContentViewMode.Regular : ContentViewMode.Content;
+            // Toggle between Split and Content view modes (like double-clicking dividers)
+            var newMode = InteractionContext.BrainSettings.ContentViewMode == ContentViewMode.Content ? ContentViewMode.Split : ContentViewMode.Content;
             await InteractionContext.UpdateContentViewModeAsync(newMode);
         }
 

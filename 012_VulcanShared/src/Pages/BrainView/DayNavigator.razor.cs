@@ -379,20 +379,7 @@ namespace VulcanShared.Pages.BrainView
         private void LoadMenuData()
         {
             // Ensure InteractionManager is initialized with current context for DayNavigator
-            InteractionManager.Initialize(
-                interactionContext: InteractionContext,
-                focussedItem: null,
-                focussedItems: null,
-                focussedButton: null,
-                focussedPath: null,
-                focussedNote: null,
-                focussedAttachments: null,
-                focussedHyperlink: null,
-                focussedMetadata: null,
-                focussedDialog: null,
-                focussedDate: SelectedDay,
-                focussedGuid: null,
-                currentNoteCursorPosition: null);
+            InteractionManager.Initialize(InteractionContext as IPageContext, selectedDate: SelectedDay);
 
             // Clear existing menu data
             _menuData?.Dispose();
@@ -519,20 +506,7 @@ namespace VulcanShared.Pages.BrainView
                               (selectedDate <= _loadedStartDate || selectedDate >= _loadedEndDate);
 
             // Re-initialised so toolbar commands act on the newly selected date.
-            InteractionManager.Initialize(
-                interactionContext: InteractionContext,
-                focussedItem: null,
-                focussedItems: null,
-                focussedButton: null,
-                focussedPath: null,
-                focussedNote: null,
-                focussedAttachments: null,
-                focussedHyperlink: null,
-                focussedMetadata: null,
-                focussedDialog: null,
-                focussedDate: SelectedDay,
-                focussedGuid: null,
-                currentNoteCursorPosition: null);
+            InteractionManager.Initialize(InteractionContext as IPageContext, selectedDate: SelectedDay);
 
             // Update calendar control if requested
             if (updateCalendarControl)

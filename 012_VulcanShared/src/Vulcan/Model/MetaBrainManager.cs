@@ -59,7 +59,7 @@ namespace Vulcan.Model
             {
                 await using (var conn = _brainDataConnectionManager.GetConnection(
                     accessContext: accessContext,
-                    context: nameof(EnsureMetaBrainExistsAsync)
+                    callerName: nameof(EnsureMetaBrainExistsAsync)
                     ))
                 {
 
@@ -128,7 +128,7 @@ namespace Vulcan.Model
         private async Task EnsureThoughtExistsAsync(AccessContext accessContext, Guid thtId)
         {
             List<Thought> thoughts;
-            await using (var conn = _brainDataConnectionManager.GetConnection(accessContext, context: nameof(EnsureThoughtExistsAsync)))
+            await using (var conn = _brainDataConnectionManager.GetConnection(accessContext, callerName: nameof(EnsureThoughtExistsAsync)))
             {
                 thoughts = await conn.GetThoughtsAsync(new List<Guid>() { thtId });
             }
@@ -137,7 +137,7 @@ namespace Vulcan.Model
             var thought = thoughts.SingleOrDefault(t => t.Id == thtId);
             if (thought is null)
             {
-                await using (var conn2 = _brainDataConnectionManager.GetConnection(accessContext, context: nameof(EnsureThoughtExistsAsync)))
+                await using (var conn2 = _brainDataConnectionManager.GetConnection(accessContext, callerName: nameof(EnsureThoughtExistsAsync)))
                 {
                     var metaHomeThought = UserMetaBrainHelper.GetMetaHomeThought(accessContext.UserId);
                     await conn2.InsertAsync(metaHomeThought);
@@ -156,24 +156,22 @@ namespace Vulcan.Model
             {
                 var inboxThoughtId = UserMetaBrainHelper.GetInboxThoughtId(userId);
 
-                var response = await metaBrainContext.GetAttachmentsByLocationAsync(AttachmentType.Link, url);
+                var response = await metaBrainContext.GetAttachmentsByLocationAsync(AttachmentType.ExternalUrl, url);
                 // A failed lookup is treated like no match and the link is still attached.
                 if (response.IsSuccess() && response.Item.Any())
                 {
                     foreach (var attach in response.Item)
                     {
-                        // Removals and the new attachment pass commitToBackend false, so none of
-                        // them is sent to the backend here.
-                        await metaBrainContext.RemoveAttachmentAsync(attach.Id, commitToBackend: false);
+                        // The removals are not user actions, so they add nothing to undo.
+                        await metaBrainContext.RemoveAttachmentAsync(attach.Id, isUserAction: false);
                     }
                 }
 
                 return await metaBrainContext.AttachExternalUrlPathAsync(
-                    entityId: inboxThoughtId,
+                    thoughtId: inboxThoughtId,
                     entityType: WelreLio.Core.Model.Attachment.EntityType.Thought,
-                    name: title,
-                    url: url,
-                    commitToBackend: false
+                    title: title,
+                    url: url
                     );
             }
         }
@@ -189,15 +187,12 @@ namespace Vulcan.Model
                 var inboxThought = UserMetaBrainHelper.GetInboxThought(userId);
 
                 return await metaBrainContext.AttachPathsToExistingEntityAsync(
-                    entity: inboxThought,
-                    attachmentKvps: WelreLio.Client.BrainContext.GetAttachmentsDispositionDictionary(
-                        disposition: AttachmentDisposition.Standard,
-                        paths: new[] { path }
-                    ),
-                    duplicateResolutionSetting: AttachmentConflictResolution.LinkAndTrack,
-                    commitToBackend: false,
-                    upsertPathAttachments: false,
-                    pathsAtBaseFolder: new[] { path }
+                    inboxThought,
+                    WelreLio.Client.BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.External, path),
+                    AttachmentConflictResolution.KeepBoth,
+                    ignoreExisting: false,
+                    activateThought: false,
+                    path
                     );
             }
         }
@@ -209,9 +204,9 @@ namespace Vulcan.Model
         private async static Task<List<Attachment>> GetAttachmentsAsync(BrainContext metaBrainContext, Guid inboxThoughtId)
         {
             var response = await metaBrainContext.GetTopLevelAttachmentsAsync(
-                entityId: inboxThoughtId,
-                entityType: WelreLio.Core.Model.Attachment.EntityType.Thought,
-                recurseThroughNotes: false
+                sourceId: inboxThoughtId,
+                sourceType: WelreLio.Core.Model.Attachment.EntityType.Thought,
+                includeNotesAndAssetAttachments: false
             );
 
             if (response.HasErrors())

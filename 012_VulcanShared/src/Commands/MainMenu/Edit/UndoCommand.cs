@@ -51,7 +51,7 @@ public class UndoCommand : VulcanCommandBaseAsync
 		// -1 moves back one step in the undo/redo stack.
 		await BrainContext.UndoRedoShiftAsync(-1);
 
-		var notification = new VenusNotification(NotificationType.JsComplianceState, Guid.NewGuid())
+		var notification = new VenusNotification(NotificationType.Info, Guid.NewGuid())
 		{
 			Title = "",
 			Description = Localizer.Format($"Commands.{Id}", 1, action)

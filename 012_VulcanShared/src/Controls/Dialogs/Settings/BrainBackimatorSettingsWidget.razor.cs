@@ -700,7 +700,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 		/// </summary>
 		private async Task SetBrainSettingAsync(BrainSettingKey key, string value)
 		{
-			await InteractionContext.SetBrainSettingAsync(key, value);
+			await InteractionContext.SetBrainSettingAsync(key, value, false);
 		}
 	}
 }

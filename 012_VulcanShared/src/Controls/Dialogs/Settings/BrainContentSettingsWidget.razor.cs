@@ -119,7 +119,7 @@ public class BrainContentSettingsWidget : VenusComponentBase
       _unlinkedMentionsOptions, GetUnlinkedMentionsDisplayText(), OnUnlinkedMentionsChangeAsync);
 
     // The common-words option only applies while mentions are matched, so it is hidden for Never.
-    if (BrainSettings.ShowUnlinkedMentionsInNote != NotesMentionedThoughtNamesPreferences.Never)
+    if (BrainSettings.ShowUnlinkedMentionsInNote != NotesMentionedThoughtNamesPreferences.None)
     {
       AddCheckbox(builder, 21, "radio-check-label ml-4", ToggleIgnoreCommonWordsAsync,
         BrainSettings.IgnoreCommonWordsInMentions, value => BrainSettings.IgnoreCommonWordsInMentions = value,
@@ -280,8 +280,8 @@ public class BrainContentSettingsWidget : VenusComponentBase
 
     return BrainSettings.ShowUnlinkedMentionsInNote switch
     {
-      NotesMentionedThoughtNamesPreferences.Never => Localizer["BrainContentSettingsWidget.UnlinkedMentionsNever"],
-      NotesMentionedThoughtNamesPreferences.FullMatchesOnly => Localizer["BrainContentSettingsWidget.UnlinkedMentionsFullMatches"],
+      NotesMentionedThoughtNamesPreferences.None => Localizer["BrainContentSettingsWidget.UnlinkedMentionsNever"],
+      NotesMentionedThoughtNamesPreferences.FullMatches => Localizer["BrainContentSettingsWidget.UnlinkedMentionsFullMatches"],
       NotesMentionedThoughtNamesPreferences.All => Localizer["BrainContentSettingsWidget.UnlinkedMentionsAll"],
       _ => Localizer["BrainContentSettingsWidget.UnlinkedMentionsAll"]
     };
@@ -303,9 +303,9 @@ public class BrainContentSettingsWidget : VenusComponentBase
     // The selection is matched by comparing localized display text, not by index. Text that
     // matches none of the three labels falls back to All, the same as the explicit All case.
     var preference = selectedValue == Localizer["BrainContentSettingsWidget.UnlinkedMentionsNever"]
-      ? NotesMentionedThoughtNamesPreferences.Never
+      ? NotesMentionedThoughtNamesPreferences.None
       : selectedValue == Localizer["BrainContentSettingsWidget.UnlinkedMentionsFullMatches"]
-        ? NotesMentionedThoughtNamesPreferences.FullMatchesOnly
+        ? NotesMentionedThoughtNamesPreferences.FullMatches
         : selectedValue == Localizer["BrainContentSettingsWidget.UnlinkedMentionsAll"]
           ? NotesMentionedThoughtNamesPreferences.All
           : NotesMentionedThoughtNamesPreferences.All;
@@ -388,8 +388,8 @@ public class BrainContentSettingsWidget : VenusComponentBase
     // The interaction context saves the setting when present. Otherwise the client saves it for
     // this brain and tab.
     if (InteractionContext != null)
-      await InteractionContext.SetBrainSettingAsync(key, value);
+      await InteractionContext.SetBrainSettingAsync(key, value, false);
     else
-      await ClientInfo.SetBrainSettingAsync(BrainContext, key, value, TabState);
+      await ClientInfo.SetBrainSettingAsync(BrainContext, key, value, TabState, false);
   }
 }

@@ -879,8 +879,8 @@ public class BrainPlexSettingsWidget : VenusComponentBase
 		// A cascaded InteractionContext takes precedence; the ClientInfo path is used only in
 		// standalone mode.
 		if (InteractionContext != null)
-			await InteractionContext.SetBrainSettingsAsync(settings, saveLocally: false);
+			await InteractionContext.SetBrainSettingsAsync(settings, false);
 		else
-			await ClientInfo.SetBrainSettingsAsync(BrainContext, settings, TabState);
+			await ClientInfo.SetBrainSettingsAsync(BrainContext, settings, TabState, false);
 	}
 }

@@ -408,7 +408,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
             // other value throws InvalidCastException.
             var visibility = (WelreLio.Core.Model.OutlineCollapseButtonVisibility)selectedValue;
             _userSettings.CollapseButtonVisibility = visibility;
-            ClientInfo.SetUserSettingAndSave(WelreLio.Core.Model.UserSettingType.OutlineCollapseButtonVisibility, visibility);
+            ClientInfo.SetUserSettingAndSave(WelreLio.Core.Model.UserSettingType.CollapseButtonVisibility, visibility);
             // Keeps exactly one option marked as selected, the one just chosen.
             foreach (var option in _collapseButtonVisibilityOptions)
             {
@@ -427,7 +427,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
         {
             var visibility = (WelreLio.Core.Model.OutlineCollapseButtonVisibility)selectedValue;
             _userSettings.TouchCollapseButtonVisibility = visibility;
-            ClientInfo.SetUserSettingAndSave(WelreLio.Core.Model.UserSettingType.TouchOutlineCollapseButtonVisibility, visibility);
+            ClientInfo.SetUserSettingAndSave(WelreLio.Core.Model.UserSettingType.TouchCollapseButtonVisibility, visibility);
             foreach (var option in _touchCollapseButtonVisibilityOptions)
             {
                 option.IsSelected = (WelreLio.Core.Model.OutlineCollapseButtonVisibility)option.Value == visibility;

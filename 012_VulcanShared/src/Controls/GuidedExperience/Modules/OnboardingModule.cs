@@ -7,7 +7,6 @@ using WelreLio.Core.GuidedExperience;
 using WelreLio.Core.Model;
 using VulcanShared.Control;
 using VulcanShared.Model;
-using static WelreLio.Core.Model.Attachment;
 
 namespace VulcanShared.Controls.GuidedExperience.Modules
 {
@@ -354,7 +353,7 @@ try
 {
     var parentResult = await brainContext.CreateThoughtAsync(
         rootId, LinkRelation.Child, "My Life",
-        WelreLio.Core.Model.ThoughtKind.Basic,
+        WelreLio.Core.Model.ThoughtKind.Normal,
         null, true, false, true);
 
     // Only the first returned thought is taken as the parent; an empty or null result leaves
@@ -390,7 +389,7 @@ foreach (var name in kidNames)
     {
         var r = await brainContext.CreateThoughtAsync(parentId,
             LinkRelation.Child, name,
-            WelreLio.Core.Model.ThoughtKind.Basic,
+            WelreLio.Core.Model.ThoughtKind.Normal,
             null, true, false, false);
         if (r?.Thoughts?.Any() == true)
             kidIds[name] = r.Thoughts.First().Id;
@@ -858,7 +857,7 @@ try
 {
     await brainContext.AttachExternalUrlPathAsync(
         activeId,
-        EntityType.ExternalUrl,
+        Attachment.EntityType.Thought,
         "WelreLio",
         "https://thoughtmap.example",
         true);

@@ -174,14 +174,14 @@ public static class PlexMasteryModule
             try
             {
                 var response = await brainContext.CreateThoughtAsync(
-                    parentThoughtId: home,
-                    relation: WelreLio.Core.Model.LinkRelation.Child,
-                    name: name,
-                    kind: WelreLio.Core.Model.ThoughtKind.Normal,
-                    typeThoughtId: null,
-                    focusOnChild: true,
-                    isUndoRedo: false,
-                    isNarrativeThought: false);
+                    home,
+                    WelreLio.Core.Model.LinkRelation.Child,
+                    name,
+                    WelreLio.Core.Model.ThoughtKind.Normal,
+                    null,
+                    autoCapitalize: false,
+                    processForMultiplesAndLabels: false,
+                    activate: true);
                 // A null response, or one with no thoughts, adds nothing. Only the first returned
                 // thought's Id is kept, so the list holds only the creations that succeeded, in
                 // the order Travel, Photography, Budget.
@@ -555,12 +555,12 @@ public static class PlexMasteryModule
         // highlighted.
         OnExit = async ctx =>
         {
-            // Clears the multi-selection with an empty list and force: true. The context-menu
+            // Clears the multi-selection with an empty list, in the plex too. The context-menu
             // steps that follow then start from a single thought rather than the selection.
             var brainPage = ctx.ServiceProvider?.GetService<BrainPageLocator>()?.Current;
             if (brainPage != null)
             {
-                await brainPage.SetSelectedThoughtIdsAsync(new List<Guid>(), force: true);
+                await brainPage.SetSelectedThoughtIdsAsync(new List<Guid>(), updatePlex: true);
             }
         },
     };
