@@ -278,6 +278,16 @@ public abstract partial class BrainContext
         return await BrainLogicConnector.WriteBrainFileAsync(Brain.Id, attachment.Location, content);
     }
 
+    /// <summary>The brain's attachments of the type at the location (a url or a path).</summary>
+    public async Task<GenericResponse<List<Attachment>>> GetAttachmentsByLocationAsync(AttachmentType type, string location)
+    {
+        using var _ = BeginOperation();
+        var response = await BrainLogicConnector.GetAttachmentsByLocationAsync(BrainId, type, location);
+        return response.HasErrors()
+            ? GenericResponse<List<Attachment>>.CreateError(response.Errors)
+            : GenericResponse<List<Attachment>>.CreateSuccess(response.Data?.Attachments ?? new List<Attachment>());
+    }
+
     /// <summary>The file of the brain's icon, or null when it has none.</summary>
     public async Task<string?> GetBrainIconPathAsync()
     {

@@ -75,6 +75,12 @@ public class CalendarEventUpdateInfo
         return this;
     }
 
+    public bool IsEmpty => Fields.Count == 0;
+
+    /// <summary>True when a start, end or all-day field changes (which recurring instances must follow).</summary>
+    public bool IsDateOrTimeChanged => Fields.Keys.Any(f => f is CalendarEventField.LocalStartDateTime or CalendarEventField.LocalEndDateTime
+        or CalendarEventField.LocalStartTime or CalendarEventField.LocalEndTime or CalendarEventField.IsAllDay);
+
     /// <summary>
     /// Marks the event cancelled.
     /// </summary>
