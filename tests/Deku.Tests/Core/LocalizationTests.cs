@@ -8,7 +8,7 @@ namespace Deku.Tests.Core;
 public class LocalizationTests
 {
     internal static readonly Task Initialized = Localization.InitializeAsync(
-        BackendPlatformInfo.Create("test-machine", new Version(1, 0), EnvironmentType.DekuClient, OsType.Unknown, new Version(1, 0), "test", "test"),
+        TestEnvironment.Platform,
         LanguageSelection.English);
 
     [Fact]
@@ -40,6 +40,6 @@ public class LocalizationTests
             .Where(k => Localization.GetText(k.Key, k.Index).StartsWith("Localization ? "))
             .ToList();
 
-        Assert.Empty(missing);
+        Assert.True(missing.Count == 0, "Missing: " + string.Join(", ", missing));
     }
 }

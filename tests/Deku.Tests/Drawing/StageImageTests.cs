@@ -18,12 +18,8 @@ public class StageImageTests
     [InlineData(".webp", SKEncodedImageFormat.Webp)]
     public async Task TextIcon_IsRenderedOffscreenToAFileOfTheAskedSizeAndFormat(string extension, SKEncodedImageFormat format)
     {
-        var directory = Directory.CreateTempSubdirectory().FullName;
-        var configuration = new CoreConfiguration
-        {
-            ApplicationDataDirectory = directory, ExtractedResourcesDirectory = directory, BrainDataDirectory = directory, SearchIndexDirectory = directory,
-        };
-        var platform = BackendPlatformInfo.Create("test-machine", new Version(1, 0), EnvironmentType.DekuClient, OsType.Unknown, new Version(1, 0), "test", "test");
+        var configuration = TestEnvironment.CreateConfiguration();
+        var platform = TestEnvironment.Platform;
         var graphics = new SkiaSharpGraphicsManager(new DefaultSkiaNativeImageLoader(), new SkiaSystemTypefaceManager());
         var maker = new EmojiPngMaker("W", Color.FromArgb(255, 0, 0), Color.Black, "DejaVu Sans", graphics.CreateStage());
 

@@ -11,12 +11,8 @@ public class DekuAllowProProviderTests
     [Fact]
     public async Task StoredLicenceDates_GrantNoProWithoutAValidLicenceCheck()
     {
-        var directory = Directory.CreateTempSubdirectory().FullName;
-        var configuration = new CoreConfiguration
-        {
-            ApplicationDataDirectory = directory, ExtractedResourcesDirectory = directory, BrainDataDirectory = directory, SearchIndexDirectory = directory,
-        };
-        var platform = BackendPlatformInfo.Create("test-machine", new Version(1, 0), EnvironmentType.DekuClient, OsType.Unknown, new Version(1, 0), "test", "test");
+        var configuration = TestEnvironment.CreateConfiguration();
+        var platform = TestEnvironment.Platform;
         var database = new SqliteClientDataConnectionManager(configuration, platform, new EventBus());
         await database.EnsureSchemaCreatedAsync();
         var settings = new DesktopSettings(database, platform);

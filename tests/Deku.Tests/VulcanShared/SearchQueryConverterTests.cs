@@ -17,10 +17,7 @@ public class SearchQueryConverterTests
     {
         await Core.LocalizationTests.Initialized;
         var converter = new SearchQueryConverter(() => null, () => new List<Link>(), () => new List<Thought>(),
-            new CoreConfigurationLocalizer(new CoreConfiguration
-            {
-                ApplicationDataDirectory = "", ExtractedResourcesDirectory = "", BrainDataDirectory = "", SearchIndexDirectory = "",
-            }), () => new DateTime(2026, 1, 15));
+            new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()), () => new DateTime(2026, 1, 15));
 
         Assert.Equal(expected, converter.ConvertDisplayQueryToInternalQuery(display));
     }
