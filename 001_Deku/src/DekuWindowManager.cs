@@ -66,7 +66,7 @@ public class DekuWindowManager : IWindowManager, IDisposable
 
     #region Public Properties
 
-    public PersistentApplicationState PersistentApplicationState { get; set; } = new();
+    public PersistentApplicationState PersistentApplicationState { get; set; } = null!;
 
     /// <summary>
     /// Flag to track when close all windows and exit is in progress.

@@ -10,6 +10,7 @@ using WelreLio.Core.Model;
 using VulcanShared.Model;
 using WelreLio.Sys.Logging;
 using VulcanShared.Services;
+using Ixlerio.View;
 using Keza.View;
 using Deku.Pages.BrainView;
 using VulcanShared.Control;

@@ -412,7 +412,7 @@ public class PersistentApplicationState : IPersistentApplicationState
         // The remaining tabs load in the background, so RestoreWindowsAsync only waits for the
         // active tab of each window. The pending entry is removed only after this background work
         // finishes, so IsWindowPendingTabRestore stays true until then.
-        Extensions.EnableExceptionLogging(Task.Run(async () =>
+        WelreLio.Sys.Extensions.EnableExceptionLogging(Task.Run(async () =>
         {
             // IsRestoringTabs is cleared in the finally block so a failed tab load cannot leave
             // the tab manager stuck in restoring mode.
@@ -482,7 +482,7 @@ public class PersistentApplicationState : IPersistentApplicationState
 
     /// <summary>
     /// If welrelio cannot be found, the tab keeps the saved BrainId but gets a localized fallback
-    /// name and the logo icon, and it is not marked read-only.
+    /// name and the logo icon.
     /// </summary>
     private async Task UpdateTabFromPersistentStateAsync(BrainTab tab, PersistentTabState tabState)
     {
@@ -496,10 +496,7 @@ public class PersistentApplicationState : IPersistentApplicationState
 
         var thumbnailUrl = brainInfo != null ? _brainIconManager.GetBrainThumbnailPath(brainInfo.Id, brainInfo.AccessContext.UserId) : WelreLioLogoIcon.GetAddress(false, true);
 
-        // A tab is read-only when its brain exists and its status is anything other than Active.
-        var isReadOnly = brainInfo != null ? brainInfo.BrainStatus != WelreLio.Client.BrainStatus.Active : false;
-
-        tab.Update(tabState.BrainId, thumbnailUrl: thumbnailUrl, name: name, isReadOnly: isReadOnly, route: tabState.IsInboxTab ? "/brainbox" : "");
+        tab.Update(tabState.BrainId, brainIconSrc: thumbnailUrl, brainName: name, customRoute: tabState.IsInboxTab ? "/brainbox" : "");
 
         tabState.ApplyToTabState(tab.TabState);
     }

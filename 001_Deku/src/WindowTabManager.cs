@@ -138,7 +138,7 @@ public class WindowTabManager : IWindowTabManager, IDisposable
         await NavigateAndUpdateTabsAsync(route, forceUseCurrentTab, activateTab, skipAutoIndexOnLoad);
     }
     
-    public async ValueTask<Model.BrainTab?> NavigateAndUpdateTabsAsync(string targetLocation, bool forceReplaceCurrentTab, bool activateTab, bool skipAutoIndexOnLoad = false, List<BrainSetting>? tabBrainSettingsOverrides = null)
+    public async ValueTask<Model.BrainTab?> NavigateAndUpdateTabsAsync(string targetLocation, bool forceReplaceCurrentTab = false, bool activateTab = true, bool skipAutoIndexOnLoad = false, List<BrainSetting>? tabBrainSettingsOverrides = null)
     {
         // Extract the route from the URI
         targetLocation = BrainTabHelper.ExtractTargetRoute(targetLocation);
@@ -434,7 +434,7 @@ public class WindowTabManager : IWindowTabManager, IDisposable
     {
         // Only deletions and updates matter here. A deleted brain closes its tabs, and an update
         // refreshes each tab's name and icon.
-        if (e.IsDeleted || e.IsDeleting || e.ChangeType == BrainChangeType.Deleted || e.ChangeType == BrainChangeType.Updated)
+        if (e.IsDeleted || e.IsDeleting || e.ChangeType == BrainChangeType.Deleted || e.ChangeType == BrainChangeType.Renamed || e.ChangeType == BrainChangeType.IconUpdated)
         {
             // Iterate over a copy, because RemoveTabAsync removes entries from _tabs.
             foreach (var tab in _tabs.ToList())

@@ -124,7 +124,7 @@ public class BackgroundSyncExecutor
                     // brain gets a deep sync so its files come along.
                     var hasFilesToSync = !_clientLogic.IsAttachmentsFullSyncBrain(brainToSync);
 
-                    await _clientSyncOrchestrator.RequestSyncAsync(brainToSync, resetLastLastSyncFinishedTime: true, deepSync: hasFilesToSync);
+                    await _clientSyncOrchestrator.RequestSyncAsync(brainToSync, true, hasFilesToSync);
                 }
             }
 

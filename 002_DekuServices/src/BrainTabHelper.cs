@@ -52,7 +52,7 @@ public static class BrainTabHelper
             TabId = Guid.NewGuid(),
             UserId = userId,
             BrainId = Guid.Empty,
-            BrainIconSrc = WelreLioLogoIcon.GetAddress(useWebsite: false, brainThumbnail: true),
+            BrainIconSrc = WelreLioLogoIcon.GetAddress(false, true),
             BrainName = localizer["Commands.Account.BrainsList"],
             IsRemoteBrain = false,
             CustomRoute = null,
@@ -78,7 +78,7 @@ public static class BrainTabHelper
             TabId = Guid.NewGuid(),
             UserId = userId,
             BrainId = brainId,
-            BrainIconSrc = WelreLioLogoIcon.GetAddress(useWebsite: false, brainThumbnail: true),
+            BrainIconSrc = WelreLioLogoIcon.GetAddress(false, true),
             BrainName = localizer["Button.NewTab"],
             IsRemoteBrain = false,
             CustomRoute = customRoute,
@@ -112,7 +112,7 @@ public static class BrainTabHelper
             BrainId = brain?.Id ?? Guid.Empty,
             BrainIconSrc = brain != null
                 ? brainIconManager.GetBrainThumbnailPath(brain.Id, brain.AccessContext.UserId)
-                : WelreLioLogoIcon.GetAddress(useWebsite: false, brainThumbnail: true),
+                : WelreLioLogoIcon.GetAddress(false, true),
             BrainName = brain?.Name
                         ?? (customRoute?.StartsWith("/login") != true ? localizer["Button.NewTab"] : localizer["Commands.Account.Login"]),
             IsRemoteBrain = brain?.BrainStatus == BrainStatus.Remote,

@@ -216,16 +216,16 @@ public class DekuAttachmentSourceDirectoryVerifier : IAttachmentSourceDirectoryV
     private async Task<bool> ProcessAttachmentsAndCheckForChangesAsync(string directory, string lastKnownStateFilePath, Guid sourceId, BrainContext brainContext)
     {
         var changeDetected = false;
-        EntityType sourceType;
+        Attachment.EntityType sourceType;
         // The source may be a thought or a link. If it is neither, the folder is left untouched
         // and the state file is not updated.
         if ((await _brainLogic.GetThoughtAsync(brainContext.Brain.AccessContext, sourceId)).IsSuccess())
         {
-            sourceType = EntityType.Thought;
+            sourceType = Attachment.EntityType.Thought;
         }
         else if ((await _brainLogic.GetLinkAsync(brainContext.Brain.AccessContext, sourceId)).IsSuccess())
         {
-            sourceType = EntityType.Link;
+            sourceType = Attachment.EntityType.Link;
         }
         else
         {
@@ -409,7 +409,7 @@ public class DekuAttachmentSourceDirectoryVerifier : IAttachmentSourceDirectoryV
                     var hte = await brainContext.GetHiddenAttachmentsTextAttachmentAsync(sourceId, sourceType, id);
                     if (hte != null)
                     {
-                        _brainLogic.DeleteHiddenAttachmentsTextAttachmentFromBlobstore(tx, hte);
+                        await _brainLogic.DeleteAttachmentFromBlobstore(tx, hte, null, false);
                     }
                 }
                 else if (removeResponse.HasUnauthorizedError())

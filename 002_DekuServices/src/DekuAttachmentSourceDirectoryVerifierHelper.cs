@@ -184,7 +184,7 @@ public class DekuAttachmentSourceDirectoryVerifierHelper : IFileSystemEventProce
     /// <summary>
     /// A null key pauses everything. Otherwise only welrelio in Item2 is paused.
     /// </summary>
-    internal void Pause(Tuple<Guid, Guid>? userBrainToIgnore)
+    internal void Pause(Tuple<Guid, Guid>? userBrainToIgnore = null)
     {
         lock (_pauseLock)
         {
@@ -205,7 +205,7 @@ public class DekuAttachmentSourceDirectoryVerifierHelper : IFileSystemEventProce
         }
     }
 
-    internal void Resume(Tuple<Guid, Guid>? userBrainToIgnore)
+    internal void Resume(Tuple<Guid, Guid>? userBrainToIgnore = null)
     {
         lock (_pauseLock)
         {
@@ -407,7 +407,7 @@ public class DekuAttachmentSourceDirectoryVerifierHelper : IFileSystemEventProce
             SourceId = sourceId,
             Path = brainFilePathResolver.ResolveAttachmentsDirectory(sourceId),
             Type = AsdvQueueItemType.Permanent,
-            EntityType = EntityType.Thought,
+            EntityType = Attachment.EntityType.Thought,
             AddedDateTime = DateTime.UtcNow,
             LastProcessedDateTime = DateTime.MinValue,
             LastChangeDetectedDateTime = DateTime.MinValue
@@ -486,7 +486,7 @@ public class DekuAttachmentSourceDirectoryVerifierHelper : IFileSystemEventProce
         var source = (await brainContext.GetThoughtAsync(sourceId, false)).Thought as IAttachmentSource;
         source ??= (await brainContext.GetLinkAsync(sourceId, true)).Link as IAttachmentSource;
         // Cast from -1 marks an unknown source type; the item is still queued by its folder path.
-        var entityType = source?.SourceType ?? (EntityType)(-1);
+        var entityType = source?.SourceType ?? (Attachment.EntityType)(-1);
         var brainFilePathResolver = _brainFilePathResolverFactory.CreateWithAccessContext(brainContext.Brain.AccessContext);
 
         if (IsTrackingPriorityQueueItem(brainContext.BrainId, sourceId, itemType)) return;
@@ -570,7 +570,7 @@ public class DekuAttachmentSourceDirectoryVerifierHelper : IFileSystemEventProce
                     {
                         var source = (await brainContext.GetThoughtAsync(sourceId, false)).Thought as IAttachmentSource;
                         source ??= (await brainContext.GetLinkAsync(sourceId, true)).Link as IAttachmentSource;
-                        var entityType = source?.SourceType ?? (EntityType)(-1);
+                        var entityType = source?.SourceType ?? (Attachment.EntityType)(-1);
 
                         var item = new AsdvQueueItem
                         {

@@ -169,14 +169,14 @@ public class DekuBrainProvider : BrainProvider, IDisposable
     {
         var metaBrainId = UserMetaBrainHelper.GetBrainId(userId);
 
-        var availableLocalBrains = await _clientLogic.GetLocalBrainsListAsync(userId);
+        var availableLocalBrains = await _clientLogic.GetLocalBrainsListAsync(userId, true, true);
         var anyWritableBrains = availableLocalBrains.Any(b =>
             b.AccessContext.AccessType is AccessType.Writer && b.Id != metaBrainId);
 
         return anyWritableBrains;
     }
 
-    public override async Task ClearBrainsCacheAsync(Guid userId, bool localOnly, bool remoteOnly)
+    public override async Task ClearBrainsCacheAsync(Guid userId, bool localOnly = false, bool remoteOnly = false)
     {
         await _brainsCacheLock.ExecuteAsync(() =>
         {
@@ -214,7 +214,7 @@ public class DekuBrainProvider : BrainProvider, IDisposable
             await ClearBrainsCacheAsync(userId, localOnly: true);
             await ClearBrainsCacheAsync(Account.LOCAL_USER_ID, localOnly: true);
 
-            var localBrains = await _clientLogic.GetLocalBrainsListAsync(userId);
+            var localBrains = await _clientLogic.GetLocalBrainsListAsync(userId, true, true);
             // Also drops any entry, remote or another user's, whose id matches a freshly loaded
             // local brain, so each id appears once.
             _brainsCache.RemoveAll(b => localBrains.Any(localBrain => localBrain.Id == b.Id));

@@ -6,6 +6,7 @@ using Deku.Services.Platform;
 using Deku.Services.Util;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using NeoSmart.Caching.Sqlite;
 using WelreLio;
 using WelreLio.Client;
 using WelreLio.Client.AI;
@@ -89,7 +90,7 @@ namespace Deku.Services
             services.AddSingleton<BrainDataManager>();
             services.AddSingleton<EventBus>();
             services.AddSingleton<UnloadAttachmentEventBus>();
-            services.AddSingleton(typeof(IHttpClientFactory), platformServices.HttpClientFactoryType);
+            services.AddSingleton(typeof(WelreLio.Client.IHttpClientFactory), platformServices.HttpClientFactoryType);
             services.AddSingleton<ImageRequestManager>();
             services.AddSingleton<FileDownloader>();
 
@@ -632,10 +633,12 @@ namespace Deku.Services
                 // registered instead and cached data is lost on restart.
                 Directory.CreateDirectory(cacheDir);
 
+                // The SQLite provider argument is unused by SqliteCache 9 (it opens the file through
+                // Microsoft.Data.Sqlite), so none is passed.
                 services.AddSqliteCache(options =>
                 {
                     options.CachePath = cachePath;
-                });
+                }, null);
 
                 Logger.Info("Registered SQLite distributed cache at '" + cachePath + "'.");
             }

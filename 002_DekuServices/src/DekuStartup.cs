@@ -450,8 +450,8 @@ public class DekuStartup
         _syncNotificationTracker.Initialize();
         
         await _clientSyncOrchestrator.InitializeAsync(
-            brainDeletionCheck: () => _dekuUserManager.AllowSync,
-            dataIntegrityFixCallback: brainId =>
+            isSyncAllowedDelegate: () => _dekuUserManager.AllowSync,
+            onDataIntegrityScanNeeded: brainId =>
             {
                 // Prefers the open brain page. Otherwise it falls back to the brains list page,
                 // and if neither is registered nothing is shown.
@@ -462,7 +462,7 @@ public class DekuStartup
                 }
                 _brainsListPageLocator.Current?.GeneralBrainDialogs.ShowDataIntegrityScanDialog();
             },
-            showIntegrityCheckResults: brainId =>
+            onAttachmentPathsToTrimNeeded: brainId =>
             {
                 if (_brainPageLocator.Current != null)
                 {
@@ -484,7 +484,7 @@ public class DekuStartup
             }
         );
         
-        _autoSyncManager.Initialize(isStartingUp: true);
+        _autoSyncManager.Initialize(syncUserMetaBrains: true);
         
         // Wire AutoSyncManager into the orchestrator
         if (_clientSyncOrchestrator is ClientSyncOrchestrator orch)
@@ -502,7 +502,7 @@ public class DekuStartup
     /// <param name="writeMetaData">Whether to write metadata to disk.</param>
     public async Task PrepareForExitAsync(bool isNormalExit, bool writeMetaData)
     {
-        await _eventBus.FireGlobalStatusAsync(new GlobalStatusEventArgs(GlobalStatusEventArgs.EventType.ApplicationClosing));
+        await _eventBus.FireGlobalStatusAsync(new GlobalStatusEventArgs(GlobalStatusEventArgs.EventType.WillExitApplication));
         _indexIntegrityChecker?.Stop();
         _autoSyncManager?.Stop();
 

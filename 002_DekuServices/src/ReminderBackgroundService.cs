@@ -87,9 +87,9 @@ public class ReminderBackgroundService :IDisposable
 
     private async Task CheckAndScheduleRemindersAsync(CancellationToken stoppingToken)
     {
-        // Get all approved brains for the current user
+        // Get the current user's brains that are on this device (remote-only ones left out)
         List<ExtendedBrainInfo> localBrains =
-            await brainProvider.TryGetBrainsAsync(clientInfo.UserId, onlyApproved: true);
+            await brainProvider.TryGetBrainsAsync(clientInfo.UserId, filterRemoteBrains: true);
 
         // Cancel reminders for brains that are no longer in the user's brain list
         await CancelRemindersForRemovedBrainsAsync(localBrains);
@@ -129,7 +129,7 @@ public class ReminderBackgroundService :IDisposable
     public async Task PruneRemindersForRemovedBrainsAsync()
     {
         List<ExtendedBrainInfo> localBrains =
-            await brainProvider.TryGetBrainsAsync(clientInfo.UserId, onlyApproved: true);
+            await brainProvider.TryGetBrainsAsync(clientInfo.UserId, filterRemoteBrains: true);
 
         await CancelRemindersForRemovedBrainsAsync(localBrains);
     }

@@ -61,7 +61,7 @@ namespace WelreLio.Client
         /// <summary>
         /// Sets welrelio theme
         /// </summary>
-        public async Task<BasicResponse> SetBrainThemeAsync(ThemeData theme, FileStream fileStream)
+        public async Task<BasicResponse> SetBrainThemeAsync(ThemeData theme, FileStream? fileStream = null)
         {
             using var _ = BeginOperation();
             
@@ -410,6 +410,16 @@ namespace WelreLio.Client
             await BrainLogicConnector.ChangeThoughtIconAsync(Brain.Id, thoughtId, stream);
         }
         
+        /// <summary>
+        /// Makes the image the thought's dynamic wallpaper (null removes it) and shows the change.
+        /// </summary>
+        public async Task<StringResponse> SetThoughtDynamicWallpaperAsync(Guid thoughtId, string? sourceImageFilePath)
+        {
+            var response = await BrainLogicConnector.SetThoughtDynamicWallpaperAsync(Brain.Id, thoughtId, sourceImageFilePath);
+            await SwitchToDynamicWallpaperIfNeededAsync(true);
+            return response;
+        }
+
         /// <summary>
         /// Sets the thought icon from a file path
         /// </summary>

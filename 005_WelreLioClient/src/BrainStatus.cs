@@ -12,6 +12,13 @@ namespace WelreLio.Client
         // A local brain whose data is cached here in full but not synced yet.
         LocalWithFullCache,
         // A local brain whose local cache is missing.
-        LocalMissingCache
+        LocalMissingCache,
+        // States of a brain shared with the user on Deku: received (and reported back or not),
+        // read-only access for a short time, removed by its owner, currently authorized.
+        ReceivedNotSent,
+        ReceivedSent,
+        AccessAllowedReadOnlyShort,
+        RemovedByOwner,
+        CurrentlyAuthorized
     }
 }

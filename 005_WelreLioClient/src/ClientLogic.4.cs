@@ -506,6 +506,8 @@ public partial class ClientLogic : IClientLogic
       await conn.SaveChangesAsync();
     }
 
+    // Create the brain's folder and Brain.db before the brain is initialized in it.
+    await brainDataConnectionManager.InitializeNewBrainAsync(await GetAccessContextAsync(userId, newBrainId, false));
     LocalBrainLogicConnector brainLogicConnector = await GetLocalBrainLogicConnectorAsync(userId);
     // If initialization fails, the client brain row and access entries saved above remain, and
     // null is returned.

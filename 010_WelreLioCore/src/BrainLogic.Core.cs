@@ -22,6 +22,9 @@ public partial class BrainLogic
     public static readonly Guid UntypedThoughtId = new("00000000-0000-0000-0000-00000000000a");
     public static readonly Guid UntaggedThoughtId = new("00000000-0000-0000-0000-00000000000b");
 
+    /// <summary>Lower-case extensions (with the dot) of files shown as images.</summary>
+    public static readonly HashSet<string> IMAGE_FILE_EXTENSIONS = [".png", ".jpg", ".jpeg", ".gif", ".webp", ".svg", ".bmp"];
+
     private readonly IBrainDataConnectionManager brainDataConnectionManager;
     private readonly ICoreBlobStore blobStore;
     private readonly ICoreCache coreCache;

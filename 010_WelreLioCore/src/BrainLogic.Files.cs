@@ -220,13 +220,13 @@ public partial class BrainLogic
 
     /// <summary>
     /// Copies the image into the thought as its dynamic wallpaper ("wallpaper.ext", replacing an
-    /// earlier one) and returns the stored location.
+    /// earlier one) and returns the stored location; a null path removes the dynamic wallpaper.
     /// </summary>
-    public async Task<StringResponse> SetThoughtDynamicWallpaperAsync(BrainTransaction tx, Guid thoughtId, string sourceImageFilePath)
+    public async Task<StringResponse> SetThoughtDynamicWallpaperAsync(BrainTransaction tx, Guid thoughtId, string? sourceImageFilePath)
     {
         if (!tx.AccessContext.CanWrite)
             return Response<StringResponse>.CreateUnauthorizedError();
-        if (!File.Exists(sourceImageFilePath))
+        if (sourceImageFilePath != null && !File.Exists(sourceImageFilePath))
             return Response<StringResponse>.CreateError("File not found");
         foreach (var old in (await tx.Conn.GetAttachmentsAsync(thoughtId)).Where(a => a.Type == AttachmentType.DynamicWallpaperImage))
         {
@@ -234,13 +234,18 @@ public partial class BrainLogic
             if (removed.HasErrors())
                 return Response<StringResponse>.CreateError(removed.Errors);
         }
+        if (sourceImageFilePath == null)
+        {
+            var cleared = await ChangeThoughtIconInfoAsync(tx, thoughtId, i => i.DynamicWallpaperPath = "");
+            return cleared.IsSuccess() ? StringResponse.CreateSuccess("") : Response<StringResponse>.CreateError(cleared.Errors);
+        }
         var location = "wallpaper" + Path.GetExtension(sourceImageFilePath).ToLowerInvariant();
         var attachment = new Attachment(tx.BrainId, thoughtId, Attachment.EntityType.Thought, location, location, 0,
             File.GetLastWriteTimeUtc(sourceImageFilePath), AttachmentType.DynamicWallpaperImage);
         var added = await AttachInternalFileAsync(tx, attachment, true, null, false, sourceImageFilePath);
         if (added.HasErrors())
             return Response<StringResponse>.CreateError(added.Errors);
-        var changed = await ChangeThoughtIconInfoAsync(tx, thoughtId, i => i.DynamicWallpaperPath = location);
+        var changed = await ChangeThoughtIconInfoAsync(tx, thoughtId, i => i.DynamicWallpaperPath = $"{thoughtId}/{location}");
         return changed.IsSuccess() ? StringResponse.CreateSuccess(location) : Response<StringResponse>.CreateError(changed.Errors);
     }
 
@@ -880,7 +885,7 @@ public partial class BrainLogic
             await DeleteWithTombstoneAsync(tx, link);
             tx.Evictor.WithDeletedLinks(link.Id).WithThoughts(other);
         }
-        return await CreateOrMoveLinksAsync(tx, [sourceThoughtId], newTargetThoughtId, sourceGate);
+        return await CreateOrMoveLinksAsync(tx, [newTargetThoughtId], sourceThoughtId, sourceGate);
     }
 
     #endregion

@@ -226,8 +226,9 @@ public partial class BrainLogic
     #region Links and pins
 
     /// <summary>
-    /// Makes each source thought related to the target by the relation (seen from the target):
-    /// an existing link between them is turned that way, otherwise a link is made.
+    /// Makes the target related to each source thought by the relation (seen from the source, so
+    /// Child makes the target a child of each source): an existing link between them is turned
+    /// that way, otherwise a link is made.
     /// </summary>
     public async Task<GenericResponse<List<Guid>>> CreateOrMoveLinksAsync(BrainTransaction tx, List<Guid> sourceThoughts, Guid targetThought, LinkRelation relation)
     {
@@ -239,13 +240,13 @@ public partial class BrainLogic
             var existing = (await tx.Conn.GetLinkBetweenThoughtsAsync(targetThought, source)) ?? await tx.Conn.GetLinkBetweenThoughtsAsync(source, targetThought);
             if (existing != null && (existing.Meaning is LinkMeaning.Normal or LinkMeaning.Undefined))
             {
-                await UpdateWithUndoAsync(tx, existing, l => { l.ThoughtIdA = targetThought; l.ThoughtIdB = source; l.Relation = relation; }, true);
+                await UpdateWithUndoAsync(tx, existing, l => { l.ThoughtIdA = source; l.ThoughtIdB = targetThought; l.Relation = relation; }, true);
                 tx.Evictor.WithLinks(existing.Id).WithThoughts(targetThought, source);
                 ids.Add(existing.Id);
             }
             else
             {
-                ids.Add((await CreateLinkAsync(tx, targetThought, source, relation, LinkMeaning.Normal)).Id);
+                ids.Add((await CreateLinkAsync(tx, source, targetThought, relation, LinkMeaning.Normal)).Id);
             }
         }
         return GenericResponse<List<Guid>>.CreateSuccess(ids);

@@ -139,7 +139,16 @@ public partial class BrainSettings
     public bool ShowMappedLinks { get => GetBool(BrainSettingKey.Show_Mapped_Links, true); set => Set(BrainSettingKey.Show_Mapped_Links, value); }
     public bool ShowBacklinks { get => GetBool(BrainSettingKey.Show_Backlinks, true); set => Set(BrainSettingKey.Show_Backlinks, value); }
     public bool ShowUnlinkedMentions { get => GetBool(BrainSettingKey.Show_Unlinked_Mentions, true); set => Set(BrainSettingKey.Show_Unlinked_Mentions, value); }
-    public bool ShowUnlinkedMentionsInNote { get => GetBool(BrainSettingKey.Show_Unlinked_Mentions_In_Note, false); set => Set(BrainSettingKey.Show_Unlinked_Mentions_In_Note, value); }
+    // Stored "true"/"false" of older data reads as IgnoreCommonWords/None.
+    public NotesMentionedThoughtNamesPreferences ShowUnlinkedMentionsInNote
+    {
+        get => GetValue(BrainSettingKey.Show_Unlinked_Mentions_In_Note)?.Trim().ToLowerInvariant() switch
+        {
+            "true" => NotesMentionedThoughtNamesPreferences.IgnoreCommonWords,
+            var v => Utils.ParseEnum(v, NotesMentionedThoughtNamesPreferences.None),
+        };
+        set => Set(BrainSettingKey.Show_Unlinked_Mentions_In_Note, value);
+    }
     public PlexLayout PlexLayout { get => GetEnum(BrainSettingKey.Plex_Layout, default(PlexLayout)); set => Set(BrainSettingKey.Plex_Layout, value); }
     public bool CompactAttachments { get => GetBool(BrainSettingKey.Compact_Attachments, false); set => Set(BrainSettingKey.Compact_Attachments, value); }
     public bool DisableToDoList { get => GetBool(BrainSettingKey.Disable_To_Do_List, false); set => Set(BrainSettingKey.Disable_To_Do_List, value); }

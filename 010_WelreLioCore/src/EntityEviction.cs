@@ -10,9 +10,13 @@ namespace WelreLio.Core
         public Guid Id { get; }
         public bool Delete { get; }
 
-        public EntityEviction(Guid id, bool delete = false) {
+        /// <summary>Whether a link now has a note, set when a notes-only change touches a link; null when not known.</summary>
+        public bool? NoteExists { get; }
+
+        public EntityEviction(Guid id, bool delete = false, bool? noteExists = null) {
             Id = id;
             Delete = delete;
+            NoteExists = noteExists;
         }
 
 

@@ -14,7 +14,10 @@ namespace WelreLio.Core
             DidEnterBackground,
             WillEnterForeground,
             WillExitApplication,
-            DidImportUsers
+            DidImportUsers,
+            STARTUP_COMPLETED,
+            SHUTDOWN_COMPLETED,
+            LicenseInfoChanged
         }
 
         public EventType Type { get; private set; }

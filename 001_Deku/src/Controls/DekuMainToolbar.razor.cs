@@ -329,7 +329,7 @@ public class DekuMainToolbar : VenusComponentBase, BrainTabView, IDekuMainToolba
             var tabInfo = new TabInfo()
             {
                 Id = tab.Id.ToString(),
-                Label = tab.IsBrainBox ? "BrainBox" : (ClientInfo.UserSettings.TabLabel == TabLabelType.Brain ? tab.BrainName : (string.IsNullOrEmpty(tab.TabState.ThoughtName) ? tab.BrainName : tab.TabState.ThoughtName)),
+                Label = tab.IsBrainBox ? "BrainBox" : (ClientInfo.UserSettings.TabLabel == TabLabelType.BrainName ? tab.BrainName : (string.IsNullOrEmpty(tab.TabState.ThoughtName) ? tab.BrainName : tab.TabState.ThoughtName)),
                 IconSource = tab.BrainIconSrc,
                 IsActive = WindowTabManager.ActiveTabId == tab.Id,
                 OnClickCallback = EventCallback.Factory.Create(this, async () =>
@@ -397,7 +397,7 @@ public class DekuMainToolbar : VenusComponentBase, BrainTabView, IDekuMainToolba
         
         // The handler is synchronous, so the highlight removal runs unawaited, with its exceptions
         // logged.
-        _ = EnableExceptionLogging(RemoveLastHighlightAsync(), "DekuMainToolbar.HandleTabReordered");
+        _ = RemoveLastHighlightAsync().EnableExceptionLogging("DekuMainToolbar.HandleTabReordered");
     }
 
     /// <summary>
@@ -447,7 +447,7 @@ public class DekuMainToolbar : VenusComponentBase, BrainTabView, IDekuMainToolba
                 // Copy tab to other window
                 var brainInfo = await BrainProvider.TryGetBrainAsync(tab.UserId, tab.BrainId);
 
-                await hoveredBrainTabManager.CreateTabAsync(brainInfo, tab.TabState.ActiveThoughtId, activate: true, false, tab.TabState.TabBrainSettingsOverrides);
+                await hoveredBrainTabManager.CreateTabAsync(brainInfo, tab.TabState.ActiveThoughtId, activateTab: true, false, tab.TabState.TabBrainSettingsOverrides);
             }
 
             // Removing the last tab closes the whole window instead of leaving it empty.

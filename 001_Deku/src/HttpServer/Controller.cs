@@ -216,7 +216,7 @@ public class Controller
             return;
         }
         var accessContext = await _clientLogic.GetAccessContextAsync(userId, brainId);
-        if (accessContext.AccessType == AccessType.None)
+        if (accessContext.AccessType == AccessType.NoValue)
         {
             await NotFoundAsync(response);
             return;
@@ -353,15 +353,15 @@ public class Controller
                 }
         }
 
-        AccessContext accessContext = await _clientLogic.GetAccessContextAsync(_clientInfo.UserId, imageRequest.Value.BrainId.Value);
+        AccessContext accessContext = await _clientLogic.GetAccessContextAsync(_clientInfo.UserId, imageRequest.Value.BrainId);
         Attachment attachment;
         if (imageRequest.Value.RequestType == ImageRequestType.ThoughtIcon)
         {
-            attachment = await _brainProvider.GetIconAttachmentForImageRequestAsync(_clientInfo.UserId, imageRequest.Value.BrainId.Value, imageRequest.Value.SourceId!.Value);
+            attachment = await _brainProvider.GetIconAttachmentForImageRequestAsync(_clientInfo.UserId, imageRequest.Value.BrainId, imageRequest.Value.SourceId);
         }
         else
         {
-            attachment = await _brainProvider.GetAttachmentForImageRequestAsync(_clientInfo.UserId, imageRequest.Value.BrainId.Value, imageRequest.Value.SourceId!.Value, imageRequest.Value.Path);
+            attachment = await _brainProvider.GetAttachmentForImageRequestAsync(_clientInfo.UserId, imageRequest.Value.BrainId, imageRequest.Value.SourceId, imageRequest.Value.Path);
         }
         if (attachment == null)
         {

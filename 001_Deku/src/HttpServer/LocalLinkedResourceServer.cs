@@ -27,7 +27,7 @@ public class LocalLinkedResourceServer
 
     private async Task GlobalStatusHandlerAsync(object? sender, GlobalStatusEventArgs evt)
     {
-        if (evt.Type == GlobalStatusEventArgs.EventType.SHUTDOWN_STARTED || evt.Type == GlobalStatusEventArgs.EventType.SHUTDOWN_COMPLETED)
+        if (evt.Type == GlobalStatusEventArgs.EventType.WillExitApplication || evt.Type == GlobalStatusEventArgs.EventType.SHUTDOWN_COMPLETED)
         {
             Stop();
         }

@@ -887,7 +887,7 @@ public class DekuContainer : VenusComponentBase, IDekuContainer, IAsyncDisposabl
             
             // Opens the reminder in a tab other than the active one and allows that tab to be
             // activated, so the current page is not replaced.
-            await WindowTabManager.NavigateAndUpdateTabsAsync(route, useActiveTab: false, enableTabActivation: true);
+            await WindowTabManager.NavigateAndUpdateTabsAsync(route, forceReplaceCurrentTab: false, activateTab: true);
         }
     }
 

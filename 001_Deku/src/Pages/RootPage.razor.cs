@@ -105,7 +105,7 @@ public class RootPage : VenusComponentBase, IDisposable
 					return;
 				}
 
-				string fAIcon = ((brainInfo!.BrainStatus == BrainStatus.LocalBrain) ? "fa-computer-classic" : ((brainInfo!.BrainStatus == BrainStatus.RemoteBrain) ? "fa-signal-stream" : ((brainInfo!.BrainStatus != BrainStatus.CloudBrain) ? "" : "fa-cloud")));
+				string fAIcon = ((brainInfo!.BrainStatus == BrainStatus.Local) ? "fa-computer-classic" : ((brainInfo!.BrainStatus == BrainStatus.Remote) ? "fa-signal-stream" : ((brainInfo!.BrainStatus != BrainStatus.Synced) ? "" : "fa-cloud")));
 
 				__builder.OpenComponent<SyncButton>(21);
 				__builder.AddComponentParameter(22, "FAIcon", (object)fAIcon);

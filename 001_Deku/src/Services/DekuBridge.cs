@@ -45,7 +45,7 @@ public class DekuBridge : IDekuBridge
         App.TitleBarWidgetRectsChanged(brainTabId, elements, zoomFactor);
     }
 
-    public async Task SetSystemBarsAsync(Keza.View.Theme? theme = null, int windowId = 0)
+    public async Task SetSystemBarsAsync(Ixlerio.View.Theme? theme = null, int windowId = 0)
     {
         // Throws ArgumentException when no main page can be located.
         var mainPage = _mainPageLocator.Current ?? throw new ArgumentException("mainPage can't be located", "mainPage");

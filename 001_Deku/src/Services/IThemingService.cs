@@ -1,3 +1,4 @@
+using Ixlerio.View;
 using Keza.View;
 using Microsoft.AspNetCore.Components.WebView.Maui;
 

@@ -73,7 +73,7 @@ public class MauiDeepLinkCoordinator : DeepLinkCoordinatorBase
         return windowIdentifier is Window;
     }
 
-    protected override IEnumerable<(object WindowId, IWindowTabManager TabManager)> GetAllWindowTabManagers()
+    protected override IEnumerable<(object windowId, IWindowTabManager tabManager)> GetAllWindowTabManagers()
     {
         var mainPages = _mainPageLocator.GetAll();
 

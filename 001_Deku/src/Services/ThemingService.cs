@@ -3,6 +3,7 @@ using Android.Views;
 using AndroidX.AppCompat.App;
 using Deku.Platforms.Android;
 using Deku.Services;
+using Ixlerio.View;
 using Keza.View;
 using Microsoft.AspNetCore.Components.WebView.Maui;
 using Microsoft.Maui;
@@ -59,7 +60,7 @@ namespace Deku.Services
             var latestTheme = "";
             // The stored "theme" value is read only when it can matter: System mode and no page
             // theme passed in.
-            if (_clientInfo.UserSettings.DekuWindowTheme == WindowTheme.System && contentAreaTheme == null)
+            if (_clientInfo.UserSettings.DekuWindowTheme == WindowTheme.FollowOS && contentAreaTheme == null)
             {
                 latestTheme = await _pageContainerLocator.Current.LocalStorage.GetAsync<string>("theme");
             }
@@ -69,13 +70,13 @@ namespace Deku.Services
             bool? isDark = null;
             AppTheme targetAppTheme = AppTheme.Unspecified;
 
-            if (_clientInfo.UserSettings.DekuWindowTheme == WindowTheme.System)
+            if (_clientInfo.UserSettings.DekuWindowTheme == WindowTheme.FollowOS)
             {
                 if (contentAreaTheme != null)
                 {
                     bgHexColorRgba = contentAreaTheme.BackgroundColor.ToRGBAString();
                     fgHexColorRgba = contentAreaTheme.TextColor.ToRGBAString();
-                    isDark = contentAreaTheme.BackgroundColor.IsDark();
+                    isDark = ColorUtils.IsDark(contentAreaTheme.BackgroundColor);
                     targetAppTheme = isDark == true ? AppTheme.Dark : AppTheme.Light;
                 }
                 else if (latestTheme == "Dark" || latestTheme == "Light")

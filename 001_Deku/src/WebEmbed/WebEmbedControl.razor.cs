@@ -214,10 +214,10 @@ public partial class WebEmbedControl : VenusComponentBase, IAsyncDisposable
         return mauiNavigationEvent switch
         {
             Microsoft.Maui.WebNavigationEvent.NewPage => VulcanShared.Services.WebNavigationEvent.NewPage,
-            Microsoft.Maui.WebNavigationEvent.Back => VulcanShared.Services.WebNavigationEvent.Navigation,
-            Microsoft.Maui.WebNavigationEvent.Forward => VulcanShared.Services.WebNavigationEvent.Navigation,
+            Microsoft.Maui.WebNavigationEvent.Back => VulcanShared.Services.WebNavigationEvent.BackForward,
+            Microsoft.Maui.WebNavigationEvent.Forward => VulcanShared.Services.WebNavigationEvent.BackForward,
             Microsoft.Maui.WebNavigationEvent.Refresh => VulcanShared.Services.WebNavigationEvent.Refresh,
-            _ => VulcanShared.Services.WebNavigationEvent.Redirect
+            _ => VulcanShared.Services.WebNavigationEvent.Other
         };
     }
 
@@ -226,7 +226,7 @@ public partial class WebEmbedControl : VenusComponentBase, IAsyncDisposable
         return mauiResult switch
         {
             Microsoft.Maui.WebNavigationResult.Success => VulcanShared.Services.WebNavigationResult.Success,
-            Microsoft.Maui.WebNavigationResult.Cancel => VulcanShared.Services.WebNavigationResult.Cancelled,
+            Microsoft.Maui.WebNavigationResult.Cancel => VulcanShared.Services.WebNavigationResult.Cancel,
             Microsoft.Maui.WebNavigationResult.Failure => VulcanShared.Services.WebNavigationResult.Failure,
             Microsoft.Maui.WebNavigationResult.Timeout => VulcanShared.Services.WebNavigationResult.Timeout,
             _ => VulcanShared.Services.WebNavigationResult.Failure

@@ -10,6 +10,7 @@ using Venus;
 using Venus.Controls;
 using VulcanShared.Model;
 using VulcanShared.Pages;
+using VulcanShared.Pages.BrainView;
 
 namespace Deku.Services.Controls;
 
@@ -331,5 +332,69 @@ public class BrainSyncStatusWidget :
         // Without this, the orchestrator's event keeps a reference to the disposed component and
         // reloads it after every sync of its brain.
         this.ClientSyncOrchestrator.SyncEnded -= HandleSyncEnded;
+    }
+}
+
+/// <summary>
+/// Button that runs the Brain.Sync command for BrainInfo, else for the brain of the page it sits
+/// in. With PromptForUploadAndDownlod a brain that is only local or only remote is synced after
+/// the user confirms the upload or download; DisableUploadDownloadAlerts passes on to the command.
+/// </summary>
+public class SyncButton : VenusComponentBase
+{
+    [Inject] private VulcanInteractionManager InteractionManager { get; set; }
+    [Inject] private VulcanShared.Control.BrainPageLocator BrainPageLocator { get; set; }
+    [Inject] private WelreLio.Sys.ILocalizer Localizer { get; set; }
+
+    [CascadingParameter] public BrainPage? CascadedBrainPage { get; set; }
+
+    [Parameter] public ExtendedBrainInfo? BrainInfo { get; set; }
+    [Parameter] public string FAIcon { get; set; } = "arrows-rotate";
+    [Parameter] public bool ShowLabel { get; set; }
+    [Parameter] public string HideLabelAtSize { get; set; } = "sm";
+    [Parameter] public bool ShowOutline { get; set; }
+    [Parameter] public bool DisableUploadDownloadAlerts { get; set; }
+    [Parameter] public bool PromptForUploadAndDownlod { get; set; }
+
+    private ExtendedBrainInfo? Brain => BrainInfo ?? CascadedBrainPage?.Brain ?? BrainPageLocator.Current?.Brain;
+
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
+    {
+        builder.OpenComponent<CompactButton>(0);
+        builder.AddComponentParameter(2, "FAIcon", FAIcon);
+        builder.AddComponentParameter(3, "Label", (string)Localizer["Commands.Brain.Sync"]);
+        builder.AddComponentParameter(4, "Tooltip", (string)Localizer["Commands.Brain.Sync"]);
+        builder.AddComponentParameter(5, "ShowLabel", ShowLabel);
+        builder.AddComponentParameter(6, "HideLabelAtSize", HideLabelAtSize);
+        builder.AddComponentParameter(7, "ShowOutline", ShowOutline);
+        builder.AddComponentParameter(8, "HighlightBackgroundHoverColors", "hover:bg-vapp-btn-hover");
+        builder.AddComponentParameter(9, "Disabled", Brain == null);
+        builder.AddComponentParameter(10, "OnClickCallback", EventCallback.Factory.Create(this, HandleClick));
+        builder.CloseComponent();
+    }
+
+    private void HandleClick()
+    {
+        var brain = Brain;
+        if (brain == null)
+            return;
+
+        var isLocal = brain.BrainStatus is BrainStatus.Local or BrainStatus.LocalWithFullCache;
+        if (PromptForUploadAndDownlod && (isLocal || brain.BrainStatus == BrainStatus.Remote))
+        {
+            ((Venus.InteractionManager)InteractionManager).VenusSession.DisplayAlert(
+                Localizer[isLocal ? "Sync.ConfirmUploadLocalBrain" : "Sync.ConfirmDownloadRemoteBrain"],
+                Localizer[isLocal ? "Sync.LocalBrain" : "Sync.RemoteBrain"],
+                [Localizer[isLocal ? "Button.Upload" : "Button.Download"], Localizer["Button.Cancel"]],
+                [() => { RunSync(brain); return Task.CompletedTask; }, null]);
+            return;
+        }
+        RunSync(brain);
+    }
+
+    private void RunSync(ExtendedBrainInfo brain)
+    {
+        InteractionManager.Initialize(null, null, brain, null);
+        new SyncCommand(InteractionManager) { DisableUploadDownloadAlerts = DisableUploadDownloadAlerts }.VerifyAndExecute();
     }
 }

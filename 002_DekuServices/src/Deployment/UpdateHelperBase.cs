@@ -222,8 +222,7 @@ namespace Deku.Services.Deployment
                                 }
                             },
                             () => { OnApplyUpdateRejected?.Invoke(this, EventArgs.Empty); return Task.CompletedTask; }
-                        },
-                        closeDataAppVisible: false);
+                        });
                 }
                 return;
             }
@@ -257,7 +256,7 @@ namespace Deku.Services.Deployment
                 if (_dekuStateManager.AppStateSettings.LastUserId == Account.LOCAL_USER_ID)
                 {
                     serverLogicConnector = await _serverLogicConnectorFactory.GetConnectorWithNoUserAsync();
-                    response = await serverLogicConnector.GetUnauthenticatedUpdateInfoAsync(channel, _dekuUserManager.HasPerpetualLicense);
+                    response = await serverLogicConnector.GetUnauthenticatedUpdateInfoAsync(channel, _dekuUserManager.HasPerpetualLicense, false);
                 }
                 else
                 {
@@ -503,8 +502,7 @@ namespace Deku.Services.Deployment
                                             }
                                         },
                                         () => { _dekuStateManager.AppStateSettings.PendingUpdateVersion = latestVersion; OnApplyUpdateRejected?.Invoke(this, EventArgs.Empty); return Task.CompletedTask; }
-                                    },
-                                    closeDataAppVisible: false);
+                                    });
                             }
                             else
                             {

@@ -78,7 +78,7 @@ public abstract class BrainLogicConnector
     public abstract Task<ThoughtResponse> SetThoughtKindAsync(Guid brainId, Guid thoughtId, ThoughtKind kind);
     public abstract Task<ThoughtResponse> SetThoughtActivatedAsync(Guid brainId, Guid thoughtId, DateTime activated);
     public abstract Task<ThoughtResponse> SetThoughtLabelAsync(Guid brainId, Guid thoughtId, string label);
-    public abstract Task<StringResponse> SetThoughtDynamicWallpaperAsync(Guid brainId, Guid thoughtId, string sourceImageFilePath);
+    public abstract Task<StringResponse> SetThoughtDynamicWallpaperAsync(Guid brainId, Guid thoughtId, string? sourceImageFilePath);
     public abstract Task<GenericResponse<UndoRedoStack>> GetUndoRedoStackAsync(Guid brainId);
     public abstract Task<GenericResponse<UndoRedoResult>> UndoRedoShiftAsync(Guid brainId, int steps);
     public abstract Task<IdResponse> SetTagAsync(Guid brainId, List<Guid> thoughtIds, string tagName, bool autoCap);
@@ -95,7 +95,7 @@ public abstract class BrainLogicConnector
     public abstract Task<AttachPathResponse> AttachExternalPathAsync(Guid brainId, Attachment.EntityType sourceType, Guid sourceId, string? title, string path, BasicAttachmentType basicAttachmentType, bool createChild, bool ignoreExisting, Core.Model.Transient.UrlUpdateType urlUpdateType);
     public abstract Task<AttachmentsResponse> ResolveAttachPathConflictsAsync(Guid brainId, Guid operationId);
     public abstract Task<BasicResponse> DeleteThoughtsAsync(Guid clientId, Guid brainId, List<Guid> thoughtIds);
-    public abstract Task<BasicResponse> SetBrainThemeAsync(Guid brainId, List<BrainSetting> settings, ThemeData theme, FileStream wallPaperFileStream);
+    public abstract Task<BasicResponse> SetBrainThemeAsync(Guid brainId, List<BrainSetting> settings, ThemeData theme, FileStream? wallPaperFileStream);
     public abstract Task<BasicResponse> SetBrainSettingAsync(Guid brainId, List<BrainSetting> settings, BrainSettingKey key, string value);
     public abstract Task<BasicResponse> SetBrainSettingsAsync(Guid brainId, List<BrainSetting> settings, Dictionary<BrainSettingKey, string> settingsToUpdate);
     public abstract Task ChangeWallpaperAsync(Guid brainId, FileStream fileStream);

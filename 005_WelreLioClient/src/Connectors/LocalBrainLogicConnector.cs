@@ -558,7 +558,7 @@ namespace WelreLio.Client.Connectors
             return UseTransactionAsync(brainId, tx => brainLogic.SetThoughtLabelAsync(tx, thoughtId, label));
         }
 
-        public override Task<StringResponse> SetThoughtDynamicWallpaperAsync(Guid brainId, Guid thoughtId, string sourceImageFilePath)
+        public override Task<StringResponse> SetThoughtDynamicWallpaperAsync(Guid brainId, Guid thoughtId, string? sourceImageFilePath)
         {
             return UseTransactionAsync(brainId, tx => brainLogic.SetThoughtDynamicWallpaperAsync(tx, thoughtId, sourceImageFilePath));
         }
@@ -664,7 +664,7 @@ namespace WelreLio.Client.Connectors
             return UseTransactionAsync(brainId, tx => brainLogic.DeleteThoughtsAsync(clientId, tx, thoughtIds));
         }
 
-        public override Task<BasicResponse> SetBrainThemeAsync(Guid brainId, List<BrainSetting> settings, ThemeData theme, FileStream wallPaperFileStream)
+        public override Task<BasicResponse> SetBrainThemeAsync(Guid brainId, List<BrainSetting> settings, ThemeData theme, FileStream? wallPaperFileStream)
         {
             return UseTransactionAsync(brainId, tx => brainLogic.SetBrainThemeAsync(tx, settings, theme, wallPaperFileStream));
         }

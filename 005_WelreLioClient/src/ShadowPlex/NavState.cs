@@ -425,7 +425,9 @@ namespace WelreLio.Client.ShadowPlex
       await ActivateThoughtAsync(thoughtId, true);
     }
 
-    public async Task ActivateThoughtAsync(Guid thoughtId, bool setFocusedItem = true)
+    /// <param name="newThoughtHasNoChildren">The thought has no children, so it is not marked
+    /// expanded.</param>
+    public async Task ActivateThoughtAsync(Guid thoughtId, bool setFocusedItem = true, bool newThoughtHasNoChildren = false)
     {
       // Convention: this method does ONLY async work — no DOM interaction.
       // Callers hold the calling-thread contract (main thread for hover/click/
@@ -455,7 +457,8 @@ namespace WelreLio.Client.ShadowPlex
           .EnableExceptionLogging("BrainPageLayout.ActivateThoughtAsync");
 
       // New design doctrine: auto expand'd thought is the one with a click
-      currentSnapshot.ExpandedThoughts.Add(thoughtId);
+      if (!newThoughtHasNoChildren)
+        currentSnapshot.ExpandedThoughts.Add(thoughtId);
 
       // Capture per-thought UI state (hover / focus / keyboard) BEFORE the
       // await. These are the authoritative values (set by hover/focus/keyboard
@@ -678,6 +681,34 @@ namespace WelreLio.Client.ShadowPlex
       var newNavLayout = _navSnapshot.ShadowPlexLayout as Layout;
       _thoughtSorter = new ThoughtSorter(sortMethod, thoughtTypeTree, newNavLayout);
 
+    }
+
+    /// <summary>
+    /// After a scroll in the ShadowPlex layout: when thoughts not laid out yet have come into the
+    /// zone ranges, lays the graph out again with them (plus one) and publishes it; true when the
+    /// layout changed.
+    /// </summary>
+    public async Task<bool> MaybeExpandOnScrollAsync()
+    {
+      var snap = _navSnapshot;
+      if (BrainSettings.PlexLayout != PlexLayout.ShadowPlex || !BrainSettings.ShowNav || snap.Graph == null)
+        return false;
+      var allowedGuids = ComputeAllowedGuids(snap.Graph);
+      if (allowedGuids.IsSubsetOf(_expandedPlusOneGuids))
+        return false;
+      var myVersion = Interlocked.Read(ref _activateVersion);
+      var thoughtTypeTree = await _brainContext.GetThoughtTypeTreeAsync();
+      var layout = await Layout.FromThoughtGraphAsync(PlexLayout.ShadowPlex, new LayoutContext(snap, _brainContext, BrainSettings, allowedGuids),
+        snap.Graph, 1, BrainSettings.ThoughtSortMethod, thoughtTypeTree);
+      var node = layout?.ToNode();
+      // A newer activation owns the snapshot.
+      if (layout == null || node == null || myVersion != Interlocked.Read(ref _activateVersion))
+        return false;
+      _expandedPlusOneGuids = allowedGuids;
+      var visible = ComputeVisibleThoughts(snap.Graph, layout, PlexLayout.ShadowPlex);
+      lock (_snapshotLock)
+        _navSnapshot = _navSnapshot with { ShadowPlexLayout = layout, ShadowPlexNode = node, VisibleThoughts = visible };
+      return true;
     }
 
     public async Task SortThoughtsAsync(List<Thought> thoughts)

@@ -732,7 +732,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
 
                             childString = childString.Trim();
 
-                            var cleanedUpName = ReplaceFieldFiltersWithPlaceholders(link.CleanedUpName, out var cleanedUpNameFilters);
+                            var cleanedUpName = ReplaceFieldFiltersWithPlaceholders(link.CleanedUpName ?? "", out var cleanedUpNameFilters);
 
                             // Which side counts as the source depends on LinkTypeRelativeToSource:
                             // Forward uses the parents, any other value uses the children. The

@@ -154,7 +154,10 @@ namespace WelreLio.Core.DataExchange
                     }
                     else if (attachment.SourceType == Attachment.EntityType.Link)
                     {
-                        evictor?.WithLinks(new[] { attachment.SourceId });
+                        if (attachment.IsNote)
+                            evictor?.Links.Add(new EntityEviction(attachment.SourceId, noteExists: true));
+                        else
+                            evictor?.WithLinks(new[] { attachment.SourceId });
                     }
 
 

@@ -405,7 +405,15 @@ public enum BrainVisibility
     Public = 3,
 
     [Obfuscation (Exclude = true)]
-    Discoverable = 4
+    Discoverable = 4,
+
+    /// <summary>Visible to the brain's members only.</summary>
+    [Obfuscation (Exclude = true)]
+    MembersOnly = 5,
+
+    /// <summary>Unlisted, and its metadata protected too.</summary>
+    [Obfuscation (Exclude = true)]
+    UnlistedProtectedMetadata = 6
 }
 
 public enum AccessType
@@ -448,7 +456,12 @@ public enum AccessType
     Temp = -4,
 
     /// <summary>The user's meta brain.</summary>
-    UserMeta = -5
+    UserMeta = -5,
+
+    /// <summary>Sharing modes a brain's sharing is managed for (private read-only, private read-write, public read-write).</summary>
+    ReadOnlyPrivate = -6,
+    ReadWritePrivate = -7,
+    ReadWritePublic = -8
 }
 
 /// <summary>

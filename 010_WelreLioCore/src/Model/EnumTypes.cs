@@ -98,6 +98,9 @@ public enum FindAndReplaceResultStatus : int {
 /// </summary>
 public enum AttachmentFilterType : int {
 
+    /// <summary>No attachment filter (a report that is not about attachments).</summary>
+    None = 0,
+
     Internal = 1,
 
     External = 2,

@@ -47,6 +47,8 @@ public class ModificationLog : SyncEntityBase
 		[Obfuscation (Exclude = true)]
 		ModifiedByPaste = 105,
 		[Obfuscation (Exclude = true)]
+		GhostCreated = 106,
+		[Obfuscation (Exclude = true)]
 		ChangedColor = 201,
 		[Obfuscation (Exclude = true)]
 		ChangedLabel = 202,
@@ -66,6 +68,10 @@ public class ModificationLog : SyncEntityBase
 		CreatedFieldInstance = 209,
 		[Obfuscation (Exclude = true)]
 		DeletedFieldInstance = 210,
+		[Obfuscation (Exclude = true)]
+		PadlockClaimed = 211,
+		[Obfuscation (Exclude = true)]
+		ShapeChanged = 212,
 		[Obfuscation (Exclude = true)]
 		Forgot = 301,
 		[Obfuscation (Exclude = true)]

@@ -25,6 +25,10 @@ namespace WelreLio.Core.Model
 
 		/// <summary>Nav below the content.</summary>
 		[Obfuscation(Exclude=true)]
-		Bottom
+		Bottom,
+
+		/// <summary>Nav shown in the notes area.</summary>
+		[Obfuscation(Exclude=true)]
+		Notes
 	}
 }

@@ -15,5 +15,11 @@ namespace WelreLio.Core.Model
 
         /// <summary>The lens view of other editions (not made by this code base; declared so code that tests for it compiles).</summary>
         Lens = 5,
+
+        // Kinds of other editions too (declared so code that tests for them compiles).
+        OutLinks = 6,
+        InLinks = 7,
+        Tour = 8,
+        PlaceInLoadingQueue = 9,
     }
 }

@@ -25,5 +25,9 @@ namespace WelreLio.Core.Model
 
         [Obfuscation(Exclude=true)]
         Linux,
+
+        /// <summary>Running inside a web browser (web host).</summary>
+        [Obfuscation(Exclude=true)]
+        Browser,
     }
 }

@@ -33,6 +33,8 @@ namespace WelreLio.Core.Model
 		AiServices = 7,
 		ResourceLimitExceeded = 8,
 		MSIXFeature = 9,
-		AddLinkBrainLimitReached = 10
+		AddLinkBrainLimitReached = 10,
+		SendInvitations = 11,
+		BrainTourExport = 12
 	}
 }

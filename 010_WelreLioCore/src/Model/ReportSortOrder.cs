@@ -8,6 +8,7 @@ namespace WelreLio.Core.Model
         Undefined,
         Name,
         ModificationDate,
-        AttachmentsSize
+        AttachmentsSize,
+        CreationTimeOldestFirst
     }
 }

@@ -18,5 +18,8 @@ namespace WelreLio.Core.Model
         AttachmentSize = 8,
         DuplicateThoughtNames = 9,
         PathsToTrim = 10,
+        /// <summary>Thoughts linked to a given thought.</summary>
+        Link = 11,
+        ForgottenDate = 12,
     }
 }

@@ -13,5 +13,7 @@ namespace WelreLio.Core.Model
         CalendarEvent = 5,
         AppCommand = 6,
         Preference = 7,
+        /// <summary>A hit on a thought's image.</summary>
+        ThoughtImage = 8,
     }
 }

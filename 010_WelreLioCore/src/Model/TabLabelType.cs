@@ -7,5 +7,6 @@ namespace WelreLio.Core.Model
         /// </summary>
         BrainName = 0,
         ThoughtName = 1,
+        NameMatchingCurrentSize = 2,
     }
 }

@@ -13,5 +13,7 @@ namespace WelreLio.Core.Model
         Tutorials = 5,
         /// <summary>Results of the data integrity check (no panel of this code base shows it yet).</summary>
         Integrity = 6,
+        /// <summary>The functional folders panel (name spelled as its callers spell it).</summary>
+        FinctionalFolders = 7,
     }
 }

@@ -118,6 +118,7 @@ namespace WelreLio.Core.Model
         ReportDefaultIsAdvanced                     = 91,
         ItalicizeVisitedThoughts                    = 92,
         AnimateTextCursor                           = 93,
-        GuidedExperienceProgress                    = 94
+        GuidedExperienceProgress                    = 94,
+        ClosedTutorialReminder                      = 95
     }
 }

@@ -136,6 +136,7 @@ namespace WelreLio.Core.Model
                 UserSettingType.ItalicizeVisitedThoughts => typeof(bool),
                 UserSettingType.AnimateTextCursor => typeof(bool),
                 UserSettingType.GuidedExperienceProgress => typeof(string),
+                UserSettingType.ClosedTutorialReminder => typeof(bool),
                 _ => throw new ArgumentException($"Unknown user setting type: {userSettingType}"),
             };
         }
@@ -471,5 +472,8 @@ namespace WelreLio.Core.Model
 
         [JsonProperty("GuidedExperienceProgress")]
         public string GuidedExperienceProgress { get; set; }
+
+        [JsonProperty("ClosedTutorialReminder")]
+        public bool ClosedTutorialReminder { get; set; }
     }
 }

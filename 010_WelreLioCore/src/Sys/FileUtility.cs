@@ -94,6 +94,12 @@ public static class FileUtility
     public static async Task UnzipAsync(string zipFilePath, string targetFolder, bool overwrite = true)
     {
         await using var stream = File.OpenRead(zipFilePath);
+        await stream.UnzipAsync(targetFolder, overwrite);
+    }
+
+    /// <summary>Extracts a zip stream into the folder, as <see cref="UnzipAsync(string, string, bool)"/>.</summary>
+    public static async Task UnzipAsync(this Stream stream, string targetFolder, bool overwrite = true)
+    {
         var root = Path.GetFullPath(targetFolder);
         await UnzipAsync(stream,
             createDirectory: dir => Directory.CreateDirectory(SafeCombine(root, dir)),

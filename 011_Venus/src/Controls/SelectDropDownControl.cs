@@ -31,6 +31,10 @@ public class SelectDropDownControl : VenusComponentBase
         /// Shown with a check mark in the menu.
         /// </summary>
         public bool IsSelected { get; set; }
+        /// <summary>
+        /// When set, the menu shows it as the option's row in place of the icon and label.
+        /// </summary>
+        public RenderFragment? CustomRenderFragment { get; set; }
     }
 
     public static class SelectOption
@@ -147,7 +151,7 @@ public class SelectDropDownControl : VenusComponentBase
         {
             foreach (var option in Options)
             {
-                items.Add(new MenuItem(option.Label, option.Icon, _ => SelectAsync(() => OnValueSelectedAsync?.Invoke(option.Value)))
+                items.Add(new MenuItem(option.Label, option.Icon, _ => SelectAsync(() => OnValueSelectedAsync?.Invoke(option.Value)), option.CustomRenderFragment)
                 {
                     IsChecked = option.IsSelected
                 });

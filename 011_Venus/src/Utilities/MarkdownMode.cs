@@ -7,6 +7,9 @@ namespace Venus.Utilities
     {
         Markdig,
         Embedded,
-        Basic
+        Basic,
+        // Output flavours of rendered text (release notes): styled HTML, or plain forum-post HTML.
+        Html,
+        Forum
     }
 }

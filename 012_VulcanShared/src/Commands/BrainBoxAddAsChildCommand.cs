@@ -61,9 +61,9 @@ namespace VulcanShared.Commands
                     name,
                     ThoughtKind.Normal,
                     parentThoughtId,
-                    revealAnyHiddenThoughtInPath: false,
-                    activateAfterCreate: false,
-                    activateLastCreatedThought: InteractionManager.ClientInfo.UserSettings.ActivateLastCreatedThought);
+                    autoCapitalize: false,
+                    processForMultiplesAndLabels: false,
+                    activate: InteractionManager.ClientInfo.UserSettings.ActivateLastCreatedThought);
 
                 // A failed creation or an empty result attaches nothing and only logs, so every
                 // selected item stays in the inbox.

@@ -94,9 +94,9 @@ namespace VulcanShared.Commands
                         name,
                         ThoughtKind.Normal,
                         parentThoughtId,
-                        revealAnyHiddenThoughtInPath: false,
-                        activateAfterCreate: false,
-                        activateLastCreatedThought: InteractionManager.ClientInfo.UserSettings.ActivateLastCreatedThought);
+                        autoCapitalize: false,
+                        processForMultiplesAndLabels: false,
+                        activate: InteractionManager.ClientInfo.UserSettings.ActivateLastCreatedThought);
 
                     // A failed creation only logs, and the loop goes on with the next item.
                     if (responseCreatedThought.IsSuccess() && responseCreatedThought.Thoughts is { Count: > 0 })
@@ -149,7 +149,7 @@ namespace VulcanShared.Commands
                                 childThought,
                                 BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.InternalAndRemoveSource, filename),
                                 AttachmentConflictResolution.Replace,
-                                saveChanges: true,
+                                false,
                                 activateLastCreatedThought,
                                 filename);
 

@@ -60,7 +60,7 @@ namespace VulcanShared.Commands
 
             // Inbox items are always downloaded before the action; the result decides whether the
             // caller goes on.
-            return await syncedBrainAttachmentHelper.BeginTakeActionOnAttachmentAsync(attachment, Localizer["AttachmentPopup.Continue"], downloadBrainBoxItemsAlways: true);
+            return await syncedBrainAttachmentHelper.BeginTakeActionOnAttachmentAsync(attachment, Localizer["AttachmentPopup.Continue"], enableNotificationsAndAlerts: true);
         }
     }
 }

@@ -920,9 +920,9 @@ public abstract class PasteOnCommandBaseFullyAsync : VulcanCommandBaseFullyAsync
                     var folderResponse = await BrainContext.AttachPathsToNewThoughtAsync(
                         attachments,
                         AttachmentConflictResolution.AskUser,
-                        clientOnly: false,
-                        wasUpdated: true,
-                        autoCapitalizeThoughtName: InteractionManager.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation,
+                        createOrphan: false,
+                        ignoreExisting: false,
+                        activateThought: false,
                         [folderInfo.Path]);
                     if (!folderResponse.IsSuccess())
                     {

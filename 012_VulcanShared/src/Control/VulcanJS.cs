@@ -182,21 +182,21 @@ public class VulcanJS : JSModuleHelper
   }
 
   /// <summary>
-  /// Waits on the JS side, for at most maxRetries times delayMs. With the defaults that is about 10
+  /// Waits on the JS side, for at most maxRetries times retryDelayMs. With the defaults that is about 10
   /// × 100 = 1000 ms.
   /// </summary>
-  public async Task<bool> WaitForElementAsync(string elementId, int maxRetries = 10, int delayMs = 100)
+  public async Task<bool> WaitForElementAsync(string elementId, int maxRetries = 10, int retryDelayMs = 100)
   {
-    return await DomUtilsInvokeAsync<bool>("waitForElement", elementId, maxRetries, delayMs);
+    return await DomUtilsInvokeAsync<bool>("waitForElement", elementId, maxRetries, retryDelayMs);
   }
 
   /// <summary>
   /// Returns the child count found. With the defaults the wait is about 20 × 50 = 1000 ms for at
   /// least one child.
   /// </summary>
-  public async Task<int> WaitForChildElementsAsync(string containerSelector, string childSelector, int minCount = 1, int maxRetries = 20, int delayMs = 50)
+  public async Task<int> WaitForChildElementsAsync(string containerSelector, string childSelector, int minCount = 1, int maxRetries = 20, int retryDelayMs = 50)
   {
-    return await DomUtilsInvokeAsync<int>("waitForChildElements", containerSelector, childSelector, minCount, maxRetries, delayMs);
+    return await DomUtilsInvokeAsync<int>("waitForChildElements", containerSelector, childSelector, minCount, maxRetries, retryDelayMs);
   }
 
   /// <summary>

@@ -109,7 +109,7 @@ public class AccountInfoWidget : VenusComponentBase
 
                 // A null user, such as one not found or a signed-out client, is treated like a
                 // Provider account, so the upgrade prompt still appears.
-                if (_user == null || _user.AccountType == AccountType.Provider)
+                if (_user == null || _user.AccountType == AccountType.Free)
                 {
                     // While services are active the prompt is labelled as a free trial; after they
                     // expire it is labelled as free services.

@@ -166,8 +166,8 @@ public partial class ActiveFiltersDisplay : ComponentBase
             SearchFilterPrefix.Access => Localizer["Report.SelectAccess"],
             SearchFilterPrefix.AttachmentType => Localizer["Report.SelectAttachmentType"],
             SearchFilterPrefix.AttachmentSize => Localizer["Report.SelectAttachmentSize"],
-            SearchFilterPrefix.FromDate => Localizer["Report.SelectDate"],
-            SearchFilterPrefix.ToDate => Localizer["Report.SelectDate"],
+            SearchFilterPrefix.Created => Localizer["Report.SelectDate"],
+            SearchFilterPrefix.Modified => Localizer["Report.SelectDate"],
             _ => Localizer["Report.SelectValue"]
         };
     }

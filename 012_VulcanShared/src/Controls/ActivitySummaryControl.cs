@@ -660,7 +660,7 @@ public class ActivitySummaryControl : VenusComponentBase
         // per window would let the windows drift apart during the awaits.
         DateTime now = DateTime.UtcNow;
         // load the last 30 days of data upfront so we don't do repeated queries for the same info
-        List<Activity> list = await ActivityLogger.GetActivitiesAsync(ActivityType.None, now - TimeSpan.FromDays(30), now);
+        List<Activity> list = await ActivityLogger.GetActivitiesAsync(ActivityType.Undefined, now - TimeSpan.FromDays(30), now, null, null);
         // Everything below counts from this list, so it must be set before any summary or bucket
         // is computed.
         activitiesCache = list;
@@ -703,11 +703,11 @@ public class ActivitySummaryControl : VenusComponentBase
         // CountActivityTypesAndAdd pairs the type at index j with the list at index j. For
         // example, index 1 is Account, which goes to the Accounts lists.
         ActivityType[] activityTypes = new ActivityType[7] {
-            ActivityType.Thought,
-            ActivityType.Account,
-            ActivityType.Search,
-            ActivityType.Edit,
-            ActivityType.Brain,
+            ActivityType.ThoughtActivated,
+            ActivityType.AccountCreated,
+            ActivityType.Searched,
+            ActivityType.ThoughtEdited,
+            ActivityType.BrainOpened,
             ActivityType.UserLogin,
             ActivityType.ExternalLogin
         };

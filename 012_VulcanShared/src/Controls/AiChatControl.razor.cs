@@ -7,6 +7,14 @@ using WelreLio.Core.AI.Models;
 using WelreLio.Sys.Logging;
 using VulcanShared.Services;
 using Venus;
+using ModelRegistry = WelreLio.Core.AI.ModelRegistry;
+using ContentItem = VulcanShared.Services.AiChatContentItem;
+using TextContentItem = VulcanShared.Services.AiChatTextContentItem;
+using ToolContentItem = VulcanShared.Services.AiChatToolContentItem;
+using WebSearchContentItem = VulcanShared.Services.AiChatWebSearchContentItem;
+using WebSearchCitation = VulcanShared.Services.AiChatWebSearchCitation;
+using WebSearchStatus = VulcanShared.Services.AiChatWebSearchStatus;
+using MessageDisplayItem = VulcanShared.Services.AiChatDisplayMessage;
 
 namespace VulcanShared.Controls;
 
@@ -338,7 +346,7 @@ public partial class AiChatControl : VenusComponentBase, IAsyncDisposable
                             State.ToolResultData[toolComplete.ToolCallId].Add(toolComplete.ResultData);
                         }
 
-                        // Only a successful, unblocked Write or Action tool marks the turn as
+                        // Only a successful, unblocked Write or Delete tool marks the turn as
                         // having edited data. This flag is what later triggers capture of an AI
                         // undo segment.
                         if (toolComplete.IsSuccess && !toolComplete.WasBlocked)
@@ -346,7 +354,7 @@ public partial class AiChatControl : VenusComponentBase, IAsyncDisposable
                             var completedTool = ToolRegistry.GetTool(toolComplete.ToolName);
                             if (completedTool != null &&
                                 (completedTool.Category == ToolCategory.Write ||
-                                 completedTool.Category == ToolCategory.Action))
+                                 completedTool.Category == ToolCategory.Delete))
                             {
                                 State.AiExecutedWriteTools = true;
                             }

@@ -124,11 +124,11 @@ namespace VulcanShared.Controls
                     }
                     break;
 
-                case Core.Model.AttachmentType.Local_Folder:
-                case Core.Model.AttachmentType.Network_Attachment:
+                case Core.Model.AttachmentType.ExternalDirectory:
+                case Core.Model.AttachmentType.ExternalFile:
                     // Network attachments always go to the external-attachment popup. Local
                     // folders get an in-app preview, but only on Deku.
-                    if (BackendPlatformInfo.IsDeku && _attachment.Type == Core.Model.AttachmentType.Local_Folder)
+                    if (BackendPlatformInfo.IsDeku && _attachment.Type == Core.Model.AttachmentType.ExternalDirectory)
                         await InteractionContext.PreviewAttachmentInContentArea(_attachment);
                     else
                     {
@@ -137,15 +137,15 @@ namespace VulcanShared.Controls
                     }
                     return true;
 
-                case Core.Model.AttachmentType.WebFileFolder:
-                case Core.Model.AttachmentType.IosFolder:
+                case Core.Model.AttachmentType.InternalDirectory:
+                case Core.Model.AttachmentType.SubDirectory:
                     _attachmentDisplayType = AttachmentDisplayType.Folder;
                     await InvokeAsync(StateHasChanged);
                     return true;
 
-                case Core.Model.AttachmentType.Local_File:
-                case Core.Model.AttachmentType.Local_Note:
-                case Core.Model.AttachmentType.MercuryAttachment:
+                case Core.Model.AttachmentType.InternalFile:
+                case Core.Model.AttachmentType.NotesV9:
+                case Core.Model.AttachmentType.SubFile:
                     if (AttachmentPreviewHelper.IsDisplayableInKeza(_attachment.Location, false))
                     {
                         // Internal types preview in the content area even off Deku. Other
@@ -220,9 +220,9 @@ namespace VulcanShared.Controls
 
             switch (_attachment.Type)
             {
-                case Core.Model.AttachmentType.Local_File:
-                case Core.Model.AttachmentType.Local_Note:
-                case Core.Model.AttachmentType.MercuryAttachment:
+                case Core.Model.AttachmentType.InternalFile:
+                case Core.Model.AttachmentType.NotesV9:
+                case Core.Model.AttachmentType.SubFile:
                     DownloadFile();
                     return true;
             }
@@ -256,13 +256,13 @@ namespace VulcanShared.Controls
                     await OpenUrlAsync(_attachment.Location);
                     return true;
 
-                case Core.Model.AttachmentType.Local_File:
-                case Core.Model.AttachmentType.Local_Folder:
-                case Core.Model.AttachmentType.Local_Note:
-                case Core.Model.AttachmentType.Network_Attachment:
-                case Core.Model.AttachmentType.IosFolder:
-                case Core.Model.AttachmentType.MercuryAttachment:
-                case Core.Model.AttachmentType.WebFileFolder:
+                case Core.Model.AttachmentType.InternalFile:
+                case Core.Model.AttachmentType.ExternalDirectory:
+                case Core.Model.AttachmentType.NotesV9:
+                case Core.Model.AttachmentType.ExternalFile:
+                case Core.Model.AttachmentType.SubDirectory:
+                case Core.Model.AttachmentType.SubFile:
+                case Core.Model.AttachmentType.InternalDirectory:
                     // Files and folders open through the OS only on Deku. BeginOpenFileAsync
                     // throws NotSupportedException anywhere else, so the guard must stay.
                     if (BackendPlatformInfo.IsDeku)

@@ -101,7 +101,7 @@ public class AttachmentsAndNoteSection : VenusComponentBase, IDisposable
     bool _collapseButtonsHiddenOnPhone =>
 	    VenusSession.IsPhoneUser &&							//only for phone users
 	    ClientInfo.UserSettings.TouchCollapseButtonVisibility
-		    == OutlineCollapseButtonVisibility.OnlyWhenNoChildren;
+		    == OutlineCollapseButtonVisibility.Never;
 
     Guid _evictorId;
     Guid EvictorIdForNoteEditControl => _evictorId;
@@ -323,7 +323,7 @@ public class AttachmentsAndNoteSection : VenusComponentBase, IDisposable
 	async Task CheckForAttachmentPreviewAsync()
 	{
 		// Only check for preview in "Preview" view mode
-		if (EntityContext is not null && InteractionContext?.BrainSettings.ContentViewMode == ContentViewMode.Preview)
+		if (EntityContext is not null && InteractionContext?.BrainSettings.ContentViewMode == ContentViewMode.Content)
 		{
 			// Calculate total attachment count including Calendar Events (Important, even for attachment parents that dont use them yet)
 			var entityChanged = EntityContext.PreviousSourceId != EntityContext.EntityId;

@@ -327,8 +327,8 @@ public class AttachmentsControl : VenusComponentBase, IAsyncDisposable
                     await StartNativeFileDrag(attachment, screenX, screenY);
                     break;
                 case AttachmentType.InternalDirectory:
-                case AttachmentType.ExerciseSet:
-                case AttachmentType.SimulatedBrain:
+                case AttachmentType.SubDirectory:
+                case AttachmentType.FolderContainer:
                     await StartNativeFolderDrag(attachment, screenX, screenY);
                     break;
                 case AttachmentType.ExternalUrl:
@@ -412,7 +412,7 @@ public class AttachmentsControl : VenusComponentBase, IAsyncDisposable
 
         // Persists the new position through BrainContext. The local copy is rebuilt from the
         // Attachments parameter when the parent re-renders.
-        await BrainContext.SetAttachmentIndexAsync(newIndex, new() { attachmentToMove });
+        await BrainContext.SetAttachmentIndexAsync(newIndex, new List<Attachment> { attachmentToMove });
 
         await InvokeAsync(StateHasChanged);
     }
@@ -438,7 +438,7 @@ public class AttachmentsControl : VenusComponentBase, IAsyncDisposable
             // nothing is added.
             if (!accessContext.AllowPro)
             {
-                PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.SaveData);
+                PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.FileAttachments);
                 return;
             }
 

@@ -333,7 +333,7 @@ namespace VulcanShared.Controls
 
 			// The sync-change event is only subscribed for light-synced Deku brains. Dispose
 			// relies on the factory field being null otherwise.
-			if (IsDeku && ActionBrain.BrainStatus == BrainStatus.LightSynced)
+			if (IsDeku && ActionBrain.BrainStatus == BrainStatus.Synced)
 			{
 				_lightSyncedBrainAttachmentHelperFactory = DependencyResolver.Resolve<LightSyncedBrainAttachmentHelper.Factory>();
 				_lightSyncedBrainAttachmentHelperFactory.OnBrainsBeingFullSyncedChangedAsync += BrainsBeingFullSyncedChangedHandlerAsync;
@@ -392,7 +392,7 @@ namespace VulcanShared.Controls
 
 		private void Reset()
 		{
-			_hasLightSyncedAttachments = IsDeku && ActionBrain.BrainStatus == BrainStatus.LightSynced;
+			_hasLightSyncedAttachments = IsDeku && ActionBrain.BrainStatus == BrainStatus.Synced;
 			_showFailedAttachmentsFeedback = false;
 			_failedLightSyncedAttachments.Clear();
 		}
@@ -470,7 +470,7 @@ namespace VulcanShared.Controls
 			Task.Run(async () =>
 			{
 				Stopwatch sw = Stopwatch.StartNew();
-				var exportNotification = Notification.CreateBrainNotification(Localizer["Export.Exporting"], brainId, userId, Notification.DurationType.UntilAllUsersReceivedOrOneDay, NotificationProgressIndicator.Bar);
+				var exportNotification = Notification.CreateBrainNotification(Localizer["Export.Exporting"], brainId, userId, Notification.DurationType.UntilDimiss, NotificationProgressIndicator.Determinate);
 				exportNotification.Id = notificationId;
 
 				// The handler is referenced before its declaration below. This is legal for a C#

@@ -67,7 +67,7 @@ public class BrainSettingsMenu : VenusComponentBase, IDisposable
 	protected override void Initialize()
 	{
 		InteractionManager.Initialize(InteractionContext);
-		_brainMenuData = VulcanCommandManager.GetMenuData(nameof(VulcanCommandManager.MenuIds.BrainSettingsMenu), InteractionManager);
+		_brainMenuData = VulcanCommandManager.GetMenuData("BrainSettingsMenu", InteractionManager);
 	}
 
 	private Task HideMenu(string commandId)

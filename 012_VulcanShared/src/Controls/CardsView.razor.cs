@@ -380,7 +380,7 @@ namespace VulcanShared.Controls
                 return;
             }
 
-            if (BrainSettings.NavBackgroundSource == NavBackgroundSource.Theme)
+            if (BrainSettings.NavBackgroundSource == NavBackgroundSource.Content)
             {
                 // Use ContentTheme (from cascading context) when available
                 if (ContentTheme != null)
@@ -416,7 +416,7 @@ namespace VulcanShared.Controls
             // top/bottom color at both edges.
             _backgroundVal = !string.IsNullOrEmpty(wallpaperUrl)
                 ? $"url({wallpaperUrl})"
-                : BrainSettings.PlexBackgroundGradientStyle != PlexBackgroundGradientStyle.Linear
+                : BrainSettings.PlexBackgroundGradientStyle != PlexBackgroundGradientStyle.Horizontal
                     ? $"radial-gradient(circle at center, {BrainSettings.Colors.PlexBackgroundCenter.ToCssRgba(1.0)} 0%, {BrainSettings.Colors.PlexBackgroundTopBottom.ToCssRgba(1.0)} 100%)"
                     : $"linear-gradient(0deg, {BrainSettings.Colors.PlexBackgroundTopBottom.ToCssRgba(1.0)} 0%, {BrainSettings.Colors.PlexBackgroundCenter.ToCssRgba(1.0)} 50%, {BrainSettings.Colors.PlexBackgroundTopBottom.ToCssRgba(1.0)} 100%)";
             _titleBackgroundVal =
@@ -458,7 +458,7 @@ namespace VulcanShared.Controls
         private async Task StartBackimatorIfEnabledAsync()
         {
             if (_backimatorStarted || BrainSettings == null || !BrainSettings.Backimator) return;
-            if (BrainSettings.NavBackgroundSource == NavBackgroundSource.Theme) return;
+            if (BrainSettings.NavBackgroundSource == NavBackgroundSource.Content) return;
             try
             {
                 await VulcanJS.StandaloneBackimatorInvokeVoidAsync("start", _contentId, BrainSettings.BackimatorConfig);
@@ -1091,7 +1091,7 @@ namespace VulcanShared.Controls
         private async Task HandleBackimatorStateAsync()
         {
             if (BrainSettings == null) return;
-            if (BrainSettings.NavBackgroundSource == NavBackgroundSource.Theme || !BrainSettings.Backimator)
+            if (BrainSettings.NavBackgroundSource == NavBackgroundSource.Content || !BrainSettings.Backimator)
                 await StopBackimatorAsync();
             else if (!_backimatorStarted)
                 await StartBackimatorIfEnabledAsync();
@@ -1978,7 +1978,7 @@ namespace VulcanShared.Controls
                 return "";
 
             string style;
-            if (BrainSettings.NavBackgroundSource == NavBackgroundSource.Theme)
+            if (BrainSettings.NavBackgroundSource == NavBackgroundSource.Content)
             {
                 if (ContentTheme != null)
                 {

@@ -74,10 +74,10 @@ namespace VulcanShared.Controls
         {
             switch (kind)
             {
-                case ThoughtKind.Entity:
+                case ThoughtKind.Tag:
                     return "rounded-full";
 
-                case ThoughtKind.Category:
+                case ThoughtKind.Type:
                     return "rounded-tl-lg rounded-br-lg";
 
                 default:
@@ -98,7 +98,7 @@ namespace VulcanShared.Controls
 
             if (!Thought.UseInheritedIcon)
             {
-                if (Thought.ThoughtIconInfo.ThoughtIconType == ThoughtIconType.WebPage)
+                if (Thought.ThoughtIconInfo.ThoughtIconType == ThoughtIconType.UrlIcon)
                 {
                     _faviconAddress = await FaviconManager.GetFaviconAsync(Thought.ThoughtIconInfo.ExtraData, true);
 

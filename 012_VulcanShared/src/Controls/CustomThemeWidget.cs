@@ -118,10 +118,10 @@ public class CustomThemeWidget : VenusComponentBase
 
 		foreach (var settingKey in BrainSettings.ColorSettingKeys)
 		{
-			// Primary and secondary colours are hidden while a wallpaper is set. Their stored
-			// values are still loaded by Update and left untouched.
+			// The background colours (centre and edges) are hidden while a wallpaper is set. Their
+			// stored values are still loaded by Update and left untouched.
 			if (!(BrainThemePlexSettingsWidget.IsWallpaperSet &&
-			    (settingKey is BrainSettingKey.PrimaryColor or BrainSettingKey.SecondaryColor)))
+			    (settingKey is BrainSettingKey.Plex_Color_BackgroundCenter or BrainSettingKey.Plex_Color_BackgroundTopBottom)))
 			{
 				builder.OpenComponent<MenuControl>(23);
 				builder.AddComponentParameter(24, nameof(MenuControl.ButtonAnchorPoint), AnchorPoint.Bottom);

@@ -200,7 +200,7 @@ public class EntityContextAttachmentsControl : VenusComponentBase, IDisposable
             
             // Check if we need to start at a specific folder
             if (StartingFolder != null && 
-                (StartingFolder.Type == AttachmentType.InternalDirectory || StartingFolder.Type == AttachmentType.Doc))
+                (StartingFolder.Type == AttachmentType.InternalDirectory || StartingFolder.Type == AttachmentType.SubDirectory))
             {
                 // Navigate to the starting folder first
                 await NavigateToFolder(StartingFolder);
@@ -333,7 +333,7 @@ public class EntityContextAttachmentsControl : VenusComponentBase, IDisposable
     //---------------------------------------------------------------------------------
     private async Task<bool> HandleAttachmentClicked(Attachment attachment, bool ctrlPressed, bool shiftPressed)
     {
-        if (attachment.Type == AttachmentType.InternalDirectory || attachment.Type == AttachmentType.Doc)
+        if (attachment.Type == AttachmentType.InternalDirectory || attachment.Type == AttachmentType.SubDirectory)
         {
             // When the parent handles folder clicks, this control's own trail and list are left
             // unchanged.
@@ -376,7 +376,7 @@ public class EntityContextAttachmentsControl : VenusComponentBase, IDisposable
         // The query result is filtered to direct children only. For folder "docs/img",
         // "docs/img/a.png" is kept and "docs/img/old/b.png" is dropped.
         var subAttachments = (await BrainContext.GetSubAttachmentsInInternalDirectoryAsync(EntityContext.EntityId,
-            Attachment.EntityType.Entity,
+            (Attachment.EntityType)EntityContext.EntityType,
             folderAttachment.Location)).Where(subAttachment =>
             Path.GetDirectoryName(subAttachment.Location) ==
             WelreLio.Sys.Utils.NormalizeDirectorySeparators(folderAttachment.Location)).ToList();
@@ -440,7 +440,7 @@ public class EntityContextAttachmentsControl : VenusComponentBase, IDisposable
         // Searches only the list it is given, matching Location exactly. Callers pass the entity's
         // top-level attachments.
         return attachments.FirstOrDefault(a =>
-            (a.Type == AttachmentType.InternalDirectory || a.Type == AttachmentType.Doc) &&
+            (a.Type == AttachmentType.InternalDirectory || a.Type == AttachmentType.SubDirectory) &&
             a.Location == folderPath);
     }
     
@@ -450,7 +450,7 @@ public class EntityContextAttachmentsControl : VenusComponentBase, IDisposable
         if (_currentFolderPath != null)
         {
             var subAttachments = await BrainContext.GetSubAttachmentsInInternalDirectoryAsync(EntityContext.EntityId,
-                Attachment.EntityType.Entity,
+                (Attachment.EntityType)EntityContext.EntityType,
                 _currentFolderPath);
 
             _attachments = subAttachments.Where(subAttachment =>

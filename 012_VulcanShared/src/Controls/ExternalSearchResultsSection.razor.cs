@@ -155,19 +155,19 @@ public class ExternalSearchResultsSection : ComponentBase
 
         // Results from the current map appear only when the caller enables them and no scope
         // filter is chosen; any specific filter hides them.
-        if (internalResults != null && ShowInternalResults && ActiveFilterType == SearchFilterType.All && internalResults.Count > 0)
+        if (internalResults != null && ShowInternalResults && ActiveFilterType == SearchFilterType.None && internalResults.Count > 0)
         {
             count += internalResults.Count;
             RenderInternalSection(builder, 4, isNotes, internalResults);
         }
 
-        if (userBrainResults != null && IsFilterActive(SearchFilterType.YourBrains) && userBrainResults.Count > 0)
+        if (userBrainResults != null && IsFilterActive(SearchFilterType.Your_Brains) && userBrainResults.Count > 0)
         {
             count += userBrainResults.Count;
             RenderExternalSection(builder, 5, "SearchOutput.YourBrains", isNotes, userBrainResults);
         }
 
-        if (sharedBrainResults != null && IsFilterActive(SearchFilterType.SharedWithYou) && sharedBrainResults.Count > 0)
+        if (sharedBrainResults != null && IsFilterActive(SearchFilterType.Shared_With_You) && sharedBrainResults.Count > 0)
         {
             count += sharedBrainResults.Count;
             RenderExternalSection(builder, 6, "SearchOutput.BrainsSharedWithYou", isNotes, sharedBrainResults);
@@ -177,13 +177,13 @@ public class ExternalSearchResultsSection : ComponentBase
         // supplied.
         if (InteractionContext.BrainSettings.PublicSearch)
         {
-            if (favPublicBrainResults != null && IsFilterActive(SearchFilterType.FavoritePublicBrains) && favPublicBrainResults.Count > 0)
+            if (favPublicBrainResults != null && IsFilterActive(SearchFilterType.Favorite_Public) && favPublicBrainResults.Count > 0)
             {
                 count += favPublicBrainResults.Count;
                 RenderExternalSection(builder, 7, "SearchOutput.FavoritePublicBrains", isNotes, favPublicBrainResults);
             }
 
-            if (publicBrainResults != null && IsFilterActive(SearchFilterType.PublicBrains) && publicBrainResults.Count > 0)
+            if (publicBrainResults != null && IsFilterActive(SearchFilterType.Public) && publicBrainResults.Count > 0)
             {
                 count += publicBrainResults.Count;
                 RenderExternalSection(builder, 8, "SearchOutput.PublicBrains", isNotes, publicBrainResults);
@@ -201,7 +201,7 @@ public class ExternalSearchResultsSection : ComponentBase
     /// </summary>
     private bool IsFilterActive(SearchFilterType filterType)
     {
-        return ActiveFilterType == SearchFilterType.All || ActiveFilterType == filterType;
+        return ActiveFilterType == SearchFilterType.None || ActiveFilterType == filterType;
     }
 
     private void RenderInternalSection(RenderTreeBuilder builder, int sequence, bool isNotes, List<SearchResult> results)

@@ -312,7 +312,7 @@ public class LinkTypeListControl : VenusComponentBase, IDisposable
         }
         catch (ProUpgradeNoticeException)
         {
-            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.PortalCreated);
+            PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.TypesAndTags);
         }
         catch (Exception e)
         {

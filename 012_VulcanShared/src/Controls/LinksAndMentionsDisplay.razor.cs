@@ -54,8 +54,7 @@ public class LinksAndMentionsDisplay : VenusComponentBase, IAsyncDisposable
 
 	private bool ShouldShowMappedLinks =>
 		InteractionContext.BrainSettings.ShowMappedLinks ||
-		(InteractionContext.NavigationType == NavigationType.GraphCentricPerspective) ||
-		(InteractionContext.NavigationType == NavigationType.ForceDesktopGraphCentricPerspective);
+		(InteractionContext.NavigationType == NavigationType.Plex);
 
 	private Theme ContentAreaTheme => InteractionContext.ContentAreaTheme;
 

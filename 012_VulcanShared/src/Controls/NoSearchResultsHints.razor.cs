@@ -45,7 +45,7 @@ namespace VulcanShared.Controls
 
 			// Only the create link is shown on the Web tab or when no other tab has results,
 			// because the switch link only toggles between ThisBrain and OtherBrains.
-			bool onlyCreate = CurrentSearchResultTypeTab == SearchResultTypeTab.Web || !MoreResultsOnOtherTab;
+			bool onlyCreate = CurrentSearchResultTypeTab == SearchResultTypeTab.All || !MoreResultsOnOtherTab;
 			if (onlyCreate)
 			{
 				builder.OpenElement(5, "span");

@@ -8,7 +8,6 @@ using VulcanShared.Commands;
 using VulcanShared.Controls.Menus;
 using VulcanShared.Pages;
 using WelreLio.Core.Response;
-using static WelreLio.Sys.LoggingUtils;
 using WelreLio.Sys;
 using WelreLio.Core;
 using VulcanShared.Control;

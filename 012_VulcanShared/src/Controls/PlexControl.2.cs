@@ -20,7 +20,7 @@ namespace VulcanShared.Controls
         /// link deletions to the visualization and re-renders when the eviction touches
         /// the current context.
         /// </summary>
-        private async Task DataEvictedHandlerAsync(BaseHolder<DataEvictor>? sender, DataChangedEventArgs? e)
+        private async Task DataEvictedHandlerAsync(object? sender, DataChangedEventArgs? e)
         {
             // Interlocked gives each handler call its own number even when calls overlap.
             int count = Interlocked.Increment(ref _dataEvictedCount);
@@ -78,8 +78,8 @@ namespace VulcanShared.Controls
                 // The ids are sent as one JSON array of strings, for example two deleted links
                 // become ["id1","id2"].
                 await SafeJsAsync(()
-                    => _jsModule!.InvokeVoidAsync("publishGraphLinkDeletionToCommandStudio",
-                        JsonConvert.SerializeObject(deletedLinkIds)).AsTask(), "DataEvictedHandlerAsync");
+                    => VulcanJS.PlexAnimatorInvokeVoidAsync("publishGraphLinkDeletionToCommandStudio",
+                        JsonConvert.SerializeObject(deletedLinkIds)), "DataEvictedHandlerAsync");
             }
 
             // Check if the eviction affects the current context (brain settings, visible thoughts, or visible links).
@@ -92,11 +92,11 @@ namespace VulcanShared.Controls
             {
                 needsRecompute = true;
             }
-            else if (Graph != null && e.Evictor.Thoughts.Any(t => NavState.IsNodeVisible(t.Id)))
+            else if (Graph != null && e.Evictor.Thoughts.Any(t => IsNodeVisible(t.Id)))
             {
                 needsRecompute = true;
             }
-            else if (Graph != null && e.Evictor.Links.Any(l => NavState.IsLinkVisible(l.Id)))
+            else if (Graph != null && e.Evictor.Links.Any(l => IsLinkVisible(l.Id)))
             {
                 needsRecompute = true;
             }
@@ -108,7 +108,7 @@ namespace VulcanShared.Controls
                 _isEvictionRenderPending = true;
                 NavState.RecomputeVisibleThoughtsPreservingRanges();
 
-                await NavState.ActivateThoughtAsync(ThoughtId, publish: false);
+                await NavState.ActivateThoughtAsync(ThoughtId, setFocusedItem: false);
                 // The timestamp is taken only after activation has finished, not when the
                 // recompute starts.
                 _lastEvictionActivateUtc = DateTime.UtcNow;
@@ -265,7 +265,7 @@ namespace VulcanShared.Controls
 
                 // Only the exact zone "link-preview-zone" maps to PARENT. Any other value,
                 // including null, gives NOTE.
-                LinkRelation direction = zone == "link-preview-zone" ? LinkRelation.Parent : LinkRelation.NOTE;
+                LinkRelation direction = zone == "link-preview-zone" ? LinkRelation.Parent : LinkRelation.NoValue;
                 Guid? lastCreatedThoughtId = null;
 
                 try

@@ -58,7 +58,7 @@ public partial class PlexControl
         var needsUpdate = NavState.ItemFocusedUsingKeyboardNav;
         var needsFocusBeforeNav = false;
 
-        if (!wasFocused && (LayoutType == PlexLayout.Optimal || LayoutType == PlexLayout.OptimalPlus))
+        if (!wasFocused && (LayoutType == PlexLayout.Normal || LayoutType == PlexLayout.NormalPlusOne))
         {
             //it is unclear why these layouts need the focus before navigation
             needsFocusBeforeNav = true;
@@ -68,7 +68,7 @@ public partial class PlexControl
             var newRoute = WelreLio.Sys.Utils.GetBrainRoute(BrainContext.BrainId, thtId);
             // This takes the part of the URI after the base, starting at the base's trailing
             // slash, so it can be compared with welrelio route.
-            var currRoute = NavigationManager.Uri[NavigationManager.BaseUri.Length-1..];
+            var currRoute = NavigationManager.Uri[(NavigationManager.BaseUri.Length-1)..];
             //Jumping to an item already in the route completely bypasses navigating and it is unclear why this works
             bool routeMatch = currRoute == newRoute;
             if (routeMatch)
@@ -90,7 +90,7 @@ public partial class PlexControl
 
         if (!wasFocused)
         {
-            if (LayoutType == PlexLayout.Optimal || LayoutType == PlexLayout.OptimalPlus)
+            if (LayoutType == PlexLayout.Normal || LayoutType == PlexLayout.NormalPlusOne)
             {
                 // The route includes the focused item only when it differs from the active
                 // thought; otherwise the plain brain route is used.
@@ -257,7 +257,7 @@ public partial class PlexControl
             }
 
             var newViewMode = InteractionContext.BrainSettings.ContentViewMode == ContentViewMode.Split
-                ? ContentViewMode.NormalPlus
+                ? ContentViewMode.Plex
                 : ContentViewMode.Split;
             await InteractionContext.UpdateContentViewModeAsync(newViewMode);
         }
@@ -414,7 +414,7 @@ public partial class PlexControl
                 zoneList = graph.Children;
                 break;
             case "jump":
-                zoneList = graph.Jump;
+                zoneList = graph.Jumps;
                 break;
             case "sibling":
                 zoneList = graph.Siblings;
@@ -483,13 +483,14 @@ public partial class PlexControl
 
             bool isOutgoingRelation = graph.Parents.Any(p => p.Id == movedId) ||
                                       graph.Children.Any(c => c.Id == movedId) ||
-                                      graph.Jump.Any(j => j.Id == movedId);
+                                      graph.Jumps.Any(j => j.Id == movedId);
 
             // The move to siblings happens only when siblings already exist; otherwise the drop
             // goes on through the branches below.
             if (isOutgoingRelation && graph.Siblings.Count > 0)
             {
-                return await HandleOutgoingToSiblingZone(movedId); // transfer to Siblings zone
+                return await HandleDropToSiblingZone(movedId, graph.Parents.Any(p => p.Id == movedId) ? "parent"
+                    : graph.Children.Any(c => c.Id == movedId) ? "child" : "jump"); // transfer to Siblings zone
             }
         }
 
@@ -617,94 +618,31 @@ public partial class PlexControl
             sourceGate = LinkRelation.Sibling;
         }
 
-        Guid queryOffset;
         Guid parentId;
         Guid childId;
 
-        // For the Child gate, the links of the dragged source are queried. For any other gate, the
-        // links of the destination are queried.
+        // The destination is the child whose other parents are unlinked.
         if (sourceGate == LinkRelation.Child)
         {
             childId = destThtId.Value;
-            queryOffset = srcThtId;
             parentId = destThtId.Value;
         }
         else
         {
             parentId = srcThtId;
             childId = destThtId.Value;
-            queryOffset = destThtId.Value;
         }
 
         if (unlinkFromCurrentParent)
         {
-            // Only the first 100 links are checked, so any old parent beyond that limit keeps its
-            // link.
-            var result = await BrainContext.GetLinksAsync(new LinkQuery
-            {
-                Limit = 100,
-                Offset = queryOffset,
-                Side1EntityType = EntityType.Thought
-            });
-
-            List<Guid> parents;
-            if (sourceGate == LinkRelation.Child)
-            {
-                // The new parent is left out of the list, so its link is not deleted and then
-                // created again.
-                parents = result?.Data?.Where(l => (((EntityLink)l).LinkRelationship == LinkRelation.Child || ((EntityLink)l).LinkRelationship == LinkRelation.Sibling) && ((EntityLink)l).Side2EntityId != childId).Select(l => ((EntityLink)l).Side2EntityId).ToList() ?? [];
-            }
-            else
-            {
-                parents = result?.Data?.Where(l => (((EntityLink)l).LinkRelationship == LinkRelation.Parent || ((EntityLink)l).LinkRelationship == LinkRelation.Sibling) && ((EntityLink)l).Side2EntityId != parentId).Select(l => ((EntityLink)l).Side2EntityId).ToList() ?? [];
-            }
-            foreach (var oldParent in parents)
-            {
-                //Get all the lines between the old parent and the dragged thought.
-                //(In other words, we can have two!)
-                var linksResult = await BrainContext.GetLinksAsync(new LinkQuery
-                {
-                    Limit = 10,
-                    SearchMode = SearchMode.Navigation,
-                    Fields = [QueryField.Side1EntityId, QueryField.Side2EntityId],
-                    Relation1To2Filter = sourceGate != LinkRelation.Jump ? LinkRelation.Parent : LinkRelation.Jump,
-                    Offset1 = oldParent,
-                    Offset2 = childId,
-                    Side1EntityType = EntityType.Thought,
-                    Side2EntityType = EntityType.Thought
-                });
-
-                if (linksResult?.Data!=null)
-                {
-                    foreach (var link in linksResult.Data)
-                    {
-                        var fromDrag = " from drag indicator)";
-                        if (sourceGate == LinkRelation.Child)
-                        {
-                            fromDrag = " from drag)";
-                        }
-                        // Only links whose sides are child-to-parent in this order are deleted;
-                        // links between the same pair running the other way are kept.
-                        var fromLinkPlexPos = (((EntityLink)link).Side2EntityId == parentId && ((EntityLink)link).Side1EntityId == childId);
-                        if (fromLinkPlexPos)
-                        {
-                            if (logger.IsInfoEnabled())
-                                logger.Info(LogMessage.Create($"Unlinking {link.Id} between {((EntityLink)link).Side1EntityId} and {((EntityLink)link).Side2EntityId} From {sourceGate}{fromDrag}"));
-                            await BrainContext.DeleteLinkAsync(link.Id);
-
-                        }
-                    }
-                }
-            }
+            // Every other parent link of the child is removed; the link from parentId stays.
+            await BrainContext.DeleteOtherParentLinksAsync(childId, parentId);
         }
-
-        //The unlinking above has already been done, so the link operations below must not unlink again.
-        unlinkFromCurrentParent = false;
 
         var (existingLink, reverse) = await BrainContext.GetLinkBetweenThoughtsAsync(srcThtId, destThtId.Value);
         if (existingLink == null)
         {
-            await BrainContext.CreateOrModifyLinkAsync(srcThtId, destThtId.Value, sourceGate, unlinkFromCurrentParent);
+            await BrainContext.CreateOrModifyLinkAsync(srcThtId, destThtId.Value, sourceGate);
         }
         else
         {
@@ -712,7 +650,7 @@ public partial class PlexControl
             relation = LinkRelation.Child;
             // An existing link is always changed to Child. reverse keeps the stored direction, so
             // the direction of the relation follows the existing link.
-            await BrainContext.CreateOrModifyLinkAsync(reverse ? destThtId.Value : srcThtId, reverse ? srcThtId : destThtId.Value, relation, unlinkFromCurrentParent);
+            await BrainContext.CreateOrModifyLinkAsync(reverse ? destThtId.Value : srcThtId, reverse ? srcThtId : destThtId.Value, relation);
         }
     }
 

@@ -58,7 +58,7 @@ namespace VulcanShared.Controls
                 {
                     // Creating thoughts requires Pro; without it nothing is processed and no
                     // progress notice appears.
-                    PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.CreateThought);
+                    PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.ResourceLimitExceeded);
                     return;
                 }
 
@@ -95,47 +95,35 @@ namespace VulcanShared.Controls
                         async (href) =>
                         {
                             // Create thought from URL
-                            var createResult = await Navigation.CreateThoughtFromUrlAsync(href, direction);
+                            var createdId = await ProcessNativeUrlDropOnZoneAsync(href, direction);
                             // A failed URL is skipped silently so the remaining items still get
                             // processed.
-                            if (createResult.OperationResult != OperationResult.Success)
+                            if (createdId == null)
                                 return;
 
-                            await InvokeAsync(() =>
-                            {
-                                Navigation.Map?.ForceUpdate();
-                                StateHasChanged();
-                            });
+                            await InvokeAsync(StateHasChanged);
                         },
                         async (filePath) =>
                         {
                             // Create thought from file
-                            var newThought = await BrainContext.CreateThoughtFromFileAsync(direction, filePath.ToPlatformFormat());
+                            var newThought = await BrainContext.CreateThoughtFromFileAsync(direction, WelreLio.Sys.Utils.NormalizeDirectorySeparators(filePath));
                             if (newThought == null)
                                 return;
 
                             lastCreatedThoughtId = newThought.Id;
 
-                            await InvokeAsync(() =>
-                            {
-                                Navigation.Map?.ForceUpdate();
-                                StateHasChanged();
-                            });
+                            await InvokeAsync(StateHasChanged);
                         },
                         async (folderPath) =>
                         {
                             // Create thoughts from all files in folder
-                            var newThought = await BrainContext.CreateThoughtsFromFolderAsync(direction, folderPath.ToPlatformFormat());
+                            var newThought = await BrainContext.CreateThoughtsFromFolderAsync(direction, WelreLio.Sys.Utils.NormalizeDirectorySeparators(folderPath));
                             // A folder yielding no thought keeps the previous id, yet the map is
                             // still refreshed.
                             if (newThought != null)
                                 lastCreatedThoughtId = newThought.Id;
 
-                            await InvokeAsync(() =>
-                            {
-                                Navigation.Map?.ForceUpdate();
-                                StateHasChanged();
-                            });
+                            await InvokeAsync(StateHasChanged);
                         });
 
                     // Activate last created thought if setting is enabled

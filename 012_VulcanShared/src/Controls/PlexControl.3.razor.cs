@@ -36,8 +36,8 @@ namespace VulcanShared.Controls
         [JSInvokable, Obfuscation(Exclude = true)]
         public async Task ExpandThought(Guid thtId)
         {
-            if (_renderedLayout == PlexLayout.Outline2D || _renderedLayout == PlexLayout.Outline3D)
-                await Outline_ExpandThoughtAsync(thtId);
+            if (_renderedLayout == PlexLayout.Outline)
+                await NavState.ExpandThoughtAsync(thtId);
             else
             {
                 // Every thought in the fetched graph is passed on, but the links come from the
@@ -57,8 +57,8 @@ namespace VulcanShared.Controls
         {
             // Collapse only has an effect in the outline layouts. In other layouts nothing
             // happens.
-            if (_renderedLayout == PlexLayout.Outline2D || _renderedLayout == PlexLayout.Outline3D)
-                await Outline_CollapseThoughtAsync(thtId);
+            if (_renderedLayout == PlexLayout.Outline)
+                await NavState.CollapseThoughtAsync(thtId);
         }
 
         [JSInvokable, Obfuscation(Exclude = true)]
@@ -130,10 +130,7 @@ namespace VulcanShared.Controls
             Task.Run(async () =>
             {
                 using var perfHelper = Profiling.TimedExecution("PlexControl.RequestExtraLinks");
-                // thtIdsString is split on commas. An empty string yields one empty entry rather
-                // than an empty array.
-                await PlexControlHelper.AddExtraLinksToTagsAsync(activeThtId, thtIdsString.Split(','),
-                    BrainContext.GetThoughtRelationshipAsyncMethod(), cancellationTokenSource.Token);
+                await RequestExtraLinks(thtIdsString, activeThtId, cancellationTokenSource);
             }, cancellationTokenSource.Token).EnableExceptionLogging();
         }
 
@@ -148,7 +145,7 @@ namespace VulcanShared.Controls
             Task.Run(async () =>
             {
                 using var perfHelper = Profiling.TimedExecution("PlexControl.RequestLinkMetadata");
-                await PlexControlHelper.AddMetadataToLinksAsync(linkIdsString.Split(','), cancellationTokenSource.Token);
+                await RequestLinkMetadata(linkIdsString, cancellationTokenSource);
             }, cancellationTokenSource.Token).EnableExceptionLogging();
         }
 
@@ -593,7 +590,7 @@ namespace VulcanShared.Controls
                 logger.Info(LogMessage.Create($"Queueing import for {obsidianFolders.Count} Obsidian vault(s)"));
                 // The vault folders stay on disk here, because only regular folders are deleted by
                 // the callers.
-                Importer.QueueImports(ClientInfo.ClientId, ClientInfo.UserId, ImportType.Obsidian, null, BrainContext, obsidianFolders, Localizer);
+                Importer.QueueImports(ClientInfo.ClientId, ClientInfo.UserId, ImportType.ObsidianVault, null, BrainContext, obsidianFolders, Localizer);
                 logger.Info(LogMessage.Create("Obsidian vault import queued"));
             }
 

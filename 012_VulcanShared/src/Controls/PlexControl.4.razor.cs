@@ -30,7 +30,7 @@ namespace VulcanShared.Controls;
 
 public partial class PlexControl : VenusComponentBase, IAsyncDisposable
 {
-    [Inject] private GuidedExperience.GuidedModuleRunner GuidedModuleRunner { get; set; } = default!;
+    [Inject] private VulcanShared.GuidedExperience.GuidedModuleRunner GuidedModuleRunner { get; set; } = default!;
     [Inject] private Services.ICoreAppActions CoreAppActions { get; set; } = default!;
     [Inject] private TabState TabState { get; set; } = null!;
     [Inject] private VulcanCommandManager VulcanCommandManager { get; set; } = null!;
@@ -241,7 +241,7 @@ public partial class PlexControl : VenusComponentBase, IAsyncDisposable
         /// Each Range is stored by Value only, so a from-end index would lose its from-end meaning
         /// here.
         /// </summary>
-        public JSZoneRanges(Core.Model.Transient.ZoneRanges zoneRanges)
+        public JSZoneRanges(WelreLio.Core.Model.Transient.ZoneRanges zoneRanges)
         {
             activeThoughtId = zoneRanges.ActiveThoughtId;
 

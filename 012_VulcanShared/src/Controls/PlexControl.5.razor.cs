@@ -138,7 +138,7 @@ public partial class PlexControl : VenusComponentBase, IAsyncDisposable
                 {
                     var thought = response.Thought;
 
-                    if (thought.ACType == (int)AttachmentCollection.PrivateAC)
+                    if (thought.ACType == (int)ACType.Private)
                     {
                         // The list is created lazily, so thoughts without any indicator add
                         // nothing to jsIndicatorLists.

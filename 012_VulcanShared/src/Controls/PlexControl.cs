@@ -29,7 +29,6 @@ using VulcanShared.Model;
 using VulcanShared.Services;
 using Venus.Helpers;
 using System.Collections.Concurrent;
-using static WelreLio.Core.Model.PlexContextMenuCommand;
 using static WelreLio.Core.BrainSettings;
 
 namespace VulcanShared.Controls;
@@ -101,8 +100,8 @@ public partial class PlexControl : VenusComponentBase, IAsyncDisposable
     /// Used to determine whether grouped indicators should be displayed.
     /// Returns true when both TagIconVisibility and TagTextVisibility are set to Off.
     /// </summary>
-    public bool HideTagsInPlex => InteractionContext.BrainSettings.TagIconVisibility == TagIconVisibility.Off
-                                  && InteractionContext.BrainSettings.TagTextVisibility == TagTextVisibility.Off;
+    public bool HideTagsInPlex => InteractionContext.BrainSettings.TagIconVisibility == TagIconVisibility.DoNotShow
+                                  && InteractionContext.BrainSettings.TagTextVisibility == TagTextVisibility.DoNotShow;
 
     /// <summary>
     /// Gets whether note icons should be hidden in the plex based on brain settings.
@@ -196,7 +195,7 @@ public partial class PlexControl : VenusComponentBase, IAsyncDisposable
         get
         {
             // Only the radial layout has a sibling cap. Every other layout reports 0.
-            if (LayoutType != PlexLayout.Radial)
+            if (LayoutType != PlexLayout.Mindmap)
                 return 0;
             else
                 return 200;

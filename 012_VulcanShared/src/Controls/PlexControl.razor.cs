@@ -160,14 +160,14 @@ namespace VulcanShared.Controls
             // Non-list layouts get empty ranges for the active thought. A null from GetZoneRanges
             // is passed to JS as null.
             ZoneRanges zr = ZoneRanges.Empty(Graph.ActiveThought.Id);
-            if(LayoutType == PlexLayout.Linear || LayoutType == PlexLayout.ListOverlay)
+            if(LayoutType == PlexLayout.Outline)
             {
                zr = NavState.GetZoneRanges(Graph);
             }
             JSZoneRanges? jsZoneRanges = zr == null ? null: new JSZoneRanges(zr);
             // The LeafNodes layout re-activates the current thought as childless, without
             // awaiting. Exceptions are only logged.
-            if (LayoutType == PlexLayout.LeafNodes)
+            if (LayoutType == PlexLayout.Force)
             {
                NavState.ActivateThoughtAsync(Graph.ActiveThought.Id, newThoughtHasNoChildren: true).EnableExceptionLogging();
             }
@@ -293,7 +293,7 @@ namespace VulcanShared.Controls
             }
 
             _selectedThoughtsPanel.Update();
-            if(_renderedLayout == PlexLayout.LeafNodes && !InteractionContext.ClientInfo.AllowPro && BrainContext.CanEditBrain() && revertLayoutNotification == null)
+            if(_renderedLayout == PlexLayout.Force && !InteractionContext.ClientInfo.AllowPro && BrainContext.CanEditBrain() && revertLayoutNotification == null)
             {
                // The guard on revertLayoutNotification being null keeps repeated renders from
                // starting a second notification or a second countdown loop while one is running.
@@ -506,7 +506,7 @@ namespace VulcanShared.Controls
       {
          // The size is stored with the invariant culture, so it is always formatted with a dot as
          // the decimal separator.
-         await this.InteractionContext.SetBrainSettingAsync(BrainSettingKey.Highway, size.ToString(CultureInfo.InvariantCulture), false);
+         await this.InteractionContext.SetBrainSettingAsync(BrainSettingKey.Plex_Size, size.ToString(CultureInfo.InvariantCulture), false);
          _ = SafeJsAsync(() => VulcanJS.PlexAnimatorInvokeVoidAsync("onResize"));
       }
 
@@ -520,8 +520,11 @@ namespace VulcanShared.Controls
          Range r2 = new Range(jsZoneRanges.jumpStart, jsZoneRanges.jumpEnd);
          Range r3 = new Range(jsZoneRanges.siblingStart, jsZoneRanges.siblingEnd);
 
-         ZoneRanges zrLog = new ZoneRanges(jsZoneRanges.activeThoughtId, r0, jsZoneRanges.parentCount, r1,
-            jsZoneRanges.childCount, r2, jsZoneRanges.jumpCount, r3, jsZoneRanges.siblingCount);
+         ZoneRanges zrLog = new ZoneRanges(jsZoneRanges.activeThoughtId, 0)
+         {
+            Parents = r0, ParentsCount = jsZoneRanges.parentCount, Children = r1, ChildrenCount = jsZoneRanges.childCount,
+            Jumps = r2, JumpsCount = jsZoneRanges.jumpCount, Siblings = r3, SiblingsCount = jsZoneRanges.siblingCount
+         };
          // The nav state is always updated with the reported ranges, even when the relayout below
          // is skipped.
          NavState.SetZoneRangesAndRecomputeVisibleThoughts(zrLog, isScroll, orderedJobId);
@@ -608,7 +611,7 @@ namespace VulcanShared.Controls
       /// </summary>
       private async Task RevertLayoutAsync()
       {
-         await InteractionContext.SetBrainSettingAsync(BrainSettingKey.ForceThoughtPlexABPMode, false.ToString().ToLower(), false);
+         await InteractionContext.SetBrainSettingAsync(BrainSettingKey.Force_Layout, false.ToString().ToLower(), false);
          InteractionContext.ClientInfo.RemoveNotification(revertLayoutNotification.Id);
          revertLayoutNotification = null;
       }

@@ -251,7 +251,7 @@ public partial class PropertiesDisplay : VenusComponentBase
 	/// disabled while they are public.
 	/// </summary>
 	private bool MustRemainPublic => BrainContext.Brain.HomeThoughtId == EntityContext?.Thought?.Id
-		|| EntityContext?.Thought?.Kind is ThoughtKind.Task or ThoughtKind.TopicReceptacle;
+		|| EntityContext?.Thought?.Kind is ThoughtKind.System or ThoughtKind.Tag;
 
 	private string OpacityStyle
 	{
@@ -420,7 +420,7 @@ public partial class PropertiesDisplay : VenusComponentBase
 		var newValue = !InteractionContext.ClientInfo.UserSettings.ShowThoughtDetailsSection;
 		ClientInfo.SetUserSettingAndSave(UserSettingType.ShowThoughtDetailsSection, newValue);
 
-		await InteractionContext.RerenderAsync();
+		await InteractionContext.RerenderAsync(true);
 	}
 
 	private async Task ToggleThoughtPrivacyAsync()
@@ -438,11 +438,11 @@ public partial class PropertiesDisplay : VenusComponentBase
 		switch (EntityContext.Thought.ACType)
 		{
 			case (int)ACType.Public:
-				await BrainContext.SetThoughtAcTypeAsync([EntityContext.Thought.Id], ACType.Private.AsInt());
+				await BrainContext.SetThoughtAcTypeAsync([EntityContext.Thought.Id], (int)ACType.Private);
 				break;
 
 			case (int)ACType.Private:
-				await BrainContext.SetThoughtAcTypeAsync([EntityContext.Thought.Id], ACType.Public.AsInt());
+				await BrainContext.SetThoughtAcTypeAsync([EntityContext.Thought.Id], (int)ACType.Public);
 				break;
 		}
 	}
@@ -464,7 +464,7 @@ public partial class PropertiesDisplay : VenusComponentBase
 		{
 			if (!AllowPro)
 			{
-				PageContainerLocator.Current.ShowProRequiredMessage();
+				PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.TypesAndTags);
 				return Task.CompletedTask;
 			}
 
@@ -480,22 +480,23 @@ public partial class PropertiesDisplay : VenusComponentBase
 	{
 		if (!AllowPro)
 		{
-			PageContainerLocator.Current.ShowProRequiredMessage();
+			PageContainerLocator.Current.ShowProRequiredMessage(ProUpgradeReason.TypesAndTags);
 			return;
 		}
 
 		if (EntityContext?.Thought == null)
 			return;
 
-		// The new tag is created as a TopicReceptacle child of the current thought. That kind
+		// The new tag is created as a Tag child of the current thought. That kind
 		// makes MustRemainPublic true for it. Every thought in the response is assigned as a tag.
 		var response = await BrainContext.CreateThoughtAsync(EntityContext.Thought.Id,
 			LinkRelation.Child,
 			thoughtName,
-			ThoughtKind.TopicReceptacle,
-			sortIndex: null,
+			ThoughtKind.Tag,
+			null,
 			ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation,
-			select: true);
+			true,
+			activate: false);
 		if (response.IsSuccess())
 		{
 			foreach (var thought in response.Thoughts)

@@ -518,7 +518,7 @@ namespace VulcanShared.Controls
         private async Task RunDuplicateThoughtNamesReportAsync()
         {
             var reportResp = await BrainContext.GetDuplicateNameThoughtsByFilterAsync(
-                Guid.NewGuid(), _reportMaxResults, _reportSortOrder, ReportThoughtAccessType.All);
+                Guid.NewGuid(), _reportMaxResults, _reportSortOrder, ReportThoughtAccessType.All, "");
 
             // A failed response returns quietly, leaving the previous output and input state as
             // they were.
@@ -533,7 +533,7 @@ namespace VulcanShared.Controls
             var reportResp = await BrainContext.GetThoughtsByAttachmentsAsync(
                 Guid.NewGuid(), AttachmentFilterType.PathsToTrim, "", 0,
                 DateTime.MinValue, DateTime.MaxValue, ReportTimeFilterType.None,
-                _reportMaxResults, _reportSortOrder, ReportThoughtAccessType.All);
+                _reportMaxResults, _reportSortOrder, ReportThoughtAccessType.All, "");
 
             if (!reportResp.IsSuccess())
                 return;
@@ -962,7 +962,7 @@ namespace VulcanShared.Controls
 
             var reportQueryFilterMatches = SearchConstants.FilterRegex.Matches(reportQuery);
 
-            var reportType = ReportType.Content;
+            var reportType = ReportType.TagsTypes;
 
             // StartsWith here is case-sensitive, so only lower-case "kind:", "access:", "type:",
             // "tag:", "created:" and "modified:" are picked up. For kind: and access: only the
@@ -980,7 +980,7 @@ namespace VulcanShared.Controls
                         reportType = ReportType.Tags;
                         break;
                     default:
-                        reportType = ReportType.Content;
+                        reportType = ReportType.TagsTypes;
                         break;
                 }
             }
@@ -1007,7 +1007,7 @@ namespace VulcanShared.Controls
             var selectedTypes = new List<Guid>();
             var withTags = new List<Guid>();
             var withoutTags = new List<Guid>();
-            foreach (var match in reportQueryFilterMatches)
+            foreach (System.Text.RegularExpressions.Match match in reportQueryFilterMatches)
             {
                 if (match.Value.StartsWith("type:"))
                 {

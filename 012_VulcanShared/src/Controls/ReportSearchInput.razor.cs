@@ -645,7 +645,7 @@ public class ReportSearchInput : VenusComponentBase, IDisposable
         {
             // A private thought hidden by the current setting is revealed first, so activating it
             // can show it.
-            if(thought.ACType == AccessControlType.PrivateAccess && BrainContext.ShouldHidePrivateThoughts)
+            if(thought.ACType == (int)ACType.Private && BrainContext.ShouldHidePrivateThoughts)
             {
                 await BrainContext.SetHidePrivateThoughtsAsync(false);
             }

@@ -1488,7 +1488,7 @@ public class SearchInputControl : Venus.VenusComponentBase, IDisposable
             var currentTabHasResults = isCurrentBrainSearch
                 ? _searchOutputCurrentTab == SearchResultTypeTab.This_Brain
                 : (_searchOutputCurrentTab == SearchResultTypeTab.Other_Brain ||
-                   _searchOutputCurrentTab == SearchResultTypeTab.PublicBrains);
+                   _searchOutputCurrentTab == SearchResultTypeTab.All);
 
             if (currentTabHasResults)
             {
@@ -1642,9 +1642,8 @@ public class SearchInputControl : Venus.VenusComponentBase, IDisposable
     private async Task TryNavigateToGuidAsync(Guid guidId)
     {
         // Query DB to see if guid exists as a thought or link.
-        var source = await BrainContext.GetThoughtOrLinkAsync(guidId, addBrainIdFilter: false);
-        // Passing addBrainIdFilter false lets an id from any brain match, not only the current
-        // one.
+        // The brain context reads the open brain's database, so only its ids are found.
+        var source = await BrainContext.GetThoughtOrLinkAsync(guidId);
         if (source is not null)
         {
             // Found - Navigate to thought or link is possible.
@@ -2043,7 +2042,7 @@ public class SearchInputControl : Venus.VenusComponentBase, IDisposable
                     {
                         // A Pro upgrade notice is shown for each thought that fails this way, and
                         // the loop goes on with the rest.
-                        PageContainerLocator.Current.ShowProRequiredMessage(WelreLio.Core.Model.ProUpgradeReason.NeedThoughtLimitForSearchInput);
+                        PageContainerLocator.Current.ShowProRequiredMessage(WelreLio.Core.Model.ProUpgradeReason.ResourceLimitExceeded);
                     }
                 }
             }

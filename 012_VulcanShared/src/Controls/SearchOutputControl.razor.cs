@@ -782,7 +782,7 @@ namespace VulcanShared.Controls
                 return;
             }
 
-            await _searchInputControl.SearchResultClickedAsync(new List<IAttachmentSource> { thought }, activate: false, updateState: true);
+            await _searchInputControl.SearchResultClickedAsync(new List<IAttachmentSource> { thought }, isNewThought: false, resetSearch: true);
         }
 
         /// <summary>
@@ -806,23 +806,23 @@ namespace VulcanShared.Controls
             {
                 var thoughtResponse = await BrainContext.GetThoughtAsync(searchResult.SourceId);
                 var thought = thoughtResponse.Thought;
-                await _searchInputControl.SearchResultClickedAsync(new List<IAttachmentSource>{thought}, activate: false, updateState: true);
+                await _searchInputControl.SearchResultClickedAsync(new List<IAttachmentSource>{thought}, isNewThought: false, resetSearch: true);
             }
             else if (searchResult.EntityType == EntityType.Link)
             {
                 var linkResponse = await BrainContext.GetLinkAsync(searchResult.SourceId);
                 var link = linkResponse.Link;
-                await _searchInputControl.SearchResultClickedAsync(new List<IAttachmentSource>{link}, activate: false, updateState: true);
+                await _searchInputControl.SearchResultClickedAsync(new List<IAttachmentSource>{link}, isNewThought: false, resetSearch: true);
             }
             else if (searchResult.EntityType == EntityType.Attachment)
             {
                 if (searchResult.Source is Thought sourceThought)
                 {
-                    await _searchInputControl.SearchResultClickedAsync(new List<IAttachmentSource>{sourceThought}, activate: false, updateState: true);
+                    await _searchInputControl.SearchResultClickedAsync(new List<IAttachmentSource>{sourceThought}, isNewThought: false, resetSearch: true);
                 }
                 else if (searchResult.Source is Link sourceLink)
                 {
-                    await _searchInputControl.SearchResultClickedAsync(new List<IAttachmentSource>{sourceLink}, activate: false, updateState: true);
+                    await _searchInputControl.SearchResultClickedAsync(new List<IAttachmentSource>{sourceLink}, isNewThought: false, resetSearch: true);
                 }
             }
             else if (searchResult.EntityType == EntityType.CalendarEvent)
@@ -839,7 +839,7 @@ namespace VulcanShared.Controls
                         var thought = thoughtResponse.Thought;
                         if (thought != null)
                         {
-                            await _searchInputControl.SearchResultClickedAsync(new List<IAttachmentSource> { thought }, activate: false, updateState: true);
+                            await _searchInputControl.SearchResultClickedAsync(new List<IAttachmentSource> { thought }, isNewThought: false, resetSearch: true);
                         }
                     }
                     else if (evt.SourceId.HasValue && evt.SourceType == CalendarEvent.EntityType.Link)
@@ -848,7 +848,7 @@ namespace VulcanShared.Controls
                         var link = linkResponse.Link;
                         if (link != null)
                         {
-                            await _searchInputControl.SearchResultClickedAsync(new List<IAttachmentSource> { link }, activate: false, updateState: true);
+                            await _searchInputControl.SearchResultClickedAsync(new List<IAttachmentSource> { link }, isNewThought: false, resetSearch: true);
                         }
                     }
 
@@ -1091,7 +1091,7 @@ namespace VulcanShared.Controls
             // local inputText.
             await _searchInputControl?.ResetAsync(true, false);
 
-            var createdThoughts = await CoreAppActions.CreateThoughtAsync(BrainContext, inputText, sourceThoughtId, linkRelation, _typeIdForCreateThought, InteractionContext.NavigationType == NavigationType.Explore, InteractionContext.NavState);
+            var createdThoughts = await CoreAppActions.CreateThoughtAsync(BrainContext, inputText, sourceThoughtId, linkRelation, _typeIdForCreateThought, InteractionContext.NavigationType == NavigationType.Plex, InteractionContext.NavState);
             if (createdThoughts.Count > 0)
             {
                 // For a single thought made from a URL, the page title is fetched with a 2000 ms
@@ -1102,7 +1102,7 @@ namespace VulcanShared.Controls
                     try
                     {
                         var title = await WebUtilities.DownloadUrlTitleAsync(inputText, 2000);
-                        var response = await BrainContext.GetAttachmentsForDisplayAsync(createdThoughts[0].Id, Attachment.EntityType.URL);
+                        var response = await BrainContext.GetAttachmentsForDisplayAsync(createdThoughts[0].Id, Attachment.EntityType.Thought);
                         if (response.Count == 1)
                         {
                             await BrainContext.SetAttachmentThoughtNameAsync(title, response[0].Id);
@@ -1136,7 +1136,7 @@ namespace VulcanShared.Controls
                 }
                 else
                 {
-                    await _searchInputControl.SearchResultClickedAsync(new List<IAttachmentSource>(createdThoughts));
+                    await _searchInputControl.SearchResultClickedAsync(new List<IAttachmentSource>(createdThoughts), isNewThought: true);
                     // Navigation to the first created thought happens when the user setting asks
                     // for it, or when no link relation was chosen (the default value).
                     if (InteractionContext.ClientInfo.UserSettings.ActivateLastCreatedThought || linkRelation == default(LinkRelation))
@@ -1480,14 +1480,14 @@ namespace VulcanShared.Controls
                 {
                     return await BrainContext.GetRelatedThoughtIdsWithTimeoutAsync(
                         BrainContext.ActiveThought.Id,
-                        recurseChildren: true,
-                        recurseParents: false,
-                        recurseJumps: false,
-                        includeLinks: false,
-                        includeNotes: true,
-                        includeThoughts: true,
-                        includeStart: true,
-                        timeoutMs: 10000);
+                        child: true,
+                        parent: false,
+                        jump: false,
+                        excludeWithOtherParents: false,
+                        includeActive: true,
+                        includeTags: true,
+                        includeTypes: true,
+                        timeoutMilliseconds: 10000);
                 });
                 // On timeout the mask holds only the thoughts reached so far, so some matching
                 // results may be hidden. The status text reports the elapsed seconds, thought

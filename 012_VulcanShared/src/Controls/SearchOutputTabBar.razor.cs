@@ -137,13 +137,13 @@ namespace VulcanShared.Controls
 				builder.OpenElement(20, "div");
 				builder.AddAttribute(21, "class", "flex flex-row " + (IsInsideDrawer ? "px-1 gap-2" : "gap-4") + " mb-2 mt-0.5 text-sm select-none");
 
-				BuildFilterButton(builder, 22, "SearchOutput.YourBrainsFilterLabel", SearchFilterType.YourBrains);
+				BuildFilterButton(builder, 22, "SearchOutput.YourBrainsFilterLabel", SearchFilterType.Your_Brains);
 				builder.AddMarkupContent(23, "\n\t\t");
-				BuildFilterButton(builder, 24, "SearchOutput.BrainsSharedWithYouFilterLabel", SearchFilterType.SharedWithYou);
+				BuildFilterButton(builder, 24, "SearchOutput.BrainsSharedWithYouFilterLabel", SearchFilterType.Shared_With_You);
 				builder.AddMarkupContent(25, "\n\t\t");
-				BuildFilterButton(builder, 26, "SearchOutput.FavoritePublicBrainsFilterLabel", SearchFilterType.FavoritePublicBrains);
+				BuildFilterButton(builder, 26, "SearchOutput.FavoritePublicBrainsFilterLabel", SearchFilterType.Favorite_Public);
 				builder.AddMarkupContent(27, "\n\t\t");
-				BuildFilterButton(builder, 28, "SearchOutput.PublicBrainsFilterLabel", SearchFilterType.PublicBrains);
+				BuildFilterButton(builder, 28, "SearchOutput.PublicBrainsFilterLabel", SearchFilterType.Public);
 
 				builder.CloseElement();
 			}

@@ -1,4 +1,3 @@
-#if FrontEnd
 using System.Collections.Generic;
 using System.Globalization;
 using System.Net.Http;
@@ -192,4 +191,3 @@ namespace VulcanShared.Controls
         }
     }
 }
-#endif

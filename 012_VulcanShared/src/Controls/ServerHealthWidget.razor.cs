@@ -96,8 +96,8 @@ public partial class ServerHealthWidget
                        BrainDataManager.BrainContextCount < 500 ? Status.Ok :
                        Status.Bad;
 
-        _searchStatus = SearchStatusTracker.CurrentStatus == SearchStatusTracker.Status.Running ? Status.Good :
-                        SearchStatusTracker.CurrentStatus == SearchStatusTracker.Status.Idle ? Status.Ok :
+        _searchStatus = SearchStatusTracker.CurrentStatus == SearchStatusTracker.Status.Working ? Status.Good :
+                        SearchStatusTracker.CurrentStatus == SearchStatusTracker.Status.PossiblyWorking ? Status.Ok :
                         Status.Bad;
         
         _eventBusStatus = EventBus.IsSubscriptionHealthy ? Status.Good : Status.Bad;

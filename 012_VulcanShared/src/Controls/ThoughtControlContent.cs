@@ -206,7 +206,7 @@ public class ThoughtControlContent : ComponentBase
 			if (!SuppressBorder)
 			{
 				ThoughtKind kind = Thought.Kind;
-				if (kind == ThoughtKind.TypeMix || kind == ThoughtKind.TypeCloud)
+				if (kind == ThoughtKind.Type || kind == ThoughtKind.Tag)
 				{
 					// Only type mix and type cloud ideas get a visible outline, at half opacity;
 					// all others keep a transparent border so chip widths match.
@@ -277,8 +277,8 @@ public class ThoughtControlContent : ComponentBase
 	{
 		return kind switch
 		{
-			ThoughtKind.TypeCloud => "rounded-xl", 
-			ThoughtKind.TypeMix => "rounded-tl-xl rounded-br-xl", 
+			ThoughtKind.Tag => "rounded-xl", 
+			ThoughtKind.Type => "rounded-tl-xl rounded-br-xl", 
 			_ => "rounded", 
 		};
 	}

@@ -259,7 +259,7 @@ public class ThoughtOrLinkCard : VenusComponentBase
 
         // Load favicon from bookmark FavIconUrl if ThoughtIconType is UrlFavIcon (async fetch, no download)
         _faviconUrl = null;
-        if (ShowIcon && IsThought && SourceThought?.ThoughtIconInfo?.ThoughtIconType == ThoughtIconType.UrlFavIcon)
+        if (ShowIcon && IsThought && SourceThought?.ThoughtIconInfo?.ThoughtIconType == ThoughtIconType.Favicon)
         {
             var domain = SourceThought.ThoughtIconInfo.ExtraData;
             if (!string.IsNullOrEmpty(domain))
@@ -656,11 +656,11 @@ public class ThoughtOrLinkCard : VenusComponentBase
             {
                 if (IsThought && SourceThought != null)
                 {
-                    await BrainContext.ActivateThoughtOrLinkAsync(SourceThought);
+                    await BrainContext.ActivateThoughtOrLinkAsync((IAttachmentSource)SourceThought);
                 }
                 else if (SourceLink != null)
                 {
-                    await BrainContext.ActivateThoughtOrLinkAsync(SourceLink);
+                    await BrainContext.ActivateThoughtOrLinkAsync((IAttachmentSource)SourceLink);
                 }
             }
             catch (Exception e) when (e is PrivateThoughtException or NonExistantThoughtException)
@@ -1030,10 +1030,10 @@ public class ThoughtOrLinkCard : VenusComponentBase
             return new MarkupString("");
         }
 
-        return ThemeHelper.GetQuillCssHeader(
+        return MarkdownToHtmlConverter.GetQuillCssHeader(
             InteractionContext.ContentAreaTheme,
             "#" + _notesContainerId,
-            null, 1.0, null, true, false);
+            null, 1.0, null, true);
     }
 
     /// <summary>

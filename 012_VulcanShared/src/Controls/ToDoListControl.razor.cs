@@ -510,7 +510,7 @@ public class ToDoListControl : VenusComponentBase, IDisposable
 		lines[lineNum] = getModifiedLine(lines[lineNum]);
 		markdown = string.Join("\n", lines);
 
-		await InteractionContext.BrainContext.SaveNotesAsync(sourceId, sourceType, markdown, false, NoteType.ToDoList, delayInvoke: false);
+		await InteractionContext.BrainContext.SaveNotesAsync(sourceId, sourceType, markdown, false, NoteType.MarkdownText);
 
 		return true;
 	}
@@ -550,12 +550,7 @@ public class ToDoListControl : VenusComponentBase, IDisposable
 			(
 				".todo-list",
 				out var _,
-				checkboxChecked: true,
-				checkboxCheckedType: null,
-				checkboxOpenPrintIndentLevel: 5,
-				printing: false,
-				mobileNotesTextSize: null,
-				rowHeight: InteractionContext.BrainSettings.NotesLineHeight
+				lineHeightOverride: InteractionContext.BrainSettings.NotesLineHeight
 			);
 		// "%23" is the URL-encoded '#', needed inside the data URL. The [0..6] range takes the
 		// first six characters and throws on a shorter string.
@@ -694,7 +689,7 @@ public class ToDoListControl : VenusComponentBase, IDisposable
 
 		// The list already contains the previous selection, so clearing before applying keeps
 		// earlier items and adds the visible ones.
-		await InteractionContext.SetSelectedThoughtIdsAsync(currentSelection, clearSelectedItems: true, bringIntoView: false);
+		await InteractionContext.SetSelectedThoughtIdsAsync(currentSelection);
 		BuildActionsMenu();
 	}
 
@@ -713,7 +708,7 @@ public class ToDoListControl : VenusComponentBase, IDisposable
 
 		// Only the visible thoughts are removed. Everything else that was selected is passed back
 		// in.
-		await InteractionContext.SetSelectedThoughtIdsAsync(currentSelection, clearSelectedItems: true, bringIntoView: false);
+		await InteractionContext.SetSelectedThoughtIdsAsync(currentSelection);
 		BuildActionsMenu();
 	}
 
@@ -801,17 +796,17 @@ public class ToDoListControl : VenusComponentBase, IDisposable
 		{
 			// Thoughts only. Keep it minimal.
 			bool? includeForgotten = query.Contains("forgottendate:") ? true : null;
-			// When the query filters on the Link connection type, includeLink is passed as false.
+			// When the query filters on private thoughts, hiding private thoughts is overridden to false.
 			// Otherwise it stays null.
-			bool? includeLink = query.Contains($"actype:[{(int)ConnectionType.Link} TO {(int)ConnectionType.Link}]") ? false : null;
+			bool? includeLink = query.Contains($"actype:[{(int)ACType.Private} TO {(int)ACType.Private}]") ? false : null;
 			var searchInfo = await Searcher.PerformSearchInCurrentBrainAsync(
 				query,
 				1000,
 				InteractionContext.BrainContext,
 				_ => { },
 				cts,
-				includeForgotten: includeForgotten,
-				includeLink: includeLink);
+				includeForgottenThoughtsSettingOverride: includeForgotten,
+				hidePrivateThoughtsSettingOverride: includeLink);
 
 			// A search cancelled while in flight must not overwrite the ids set by the newer
 			// search or by clearing the filters.
@@ -845,11 +840,11 @@ public class ToDoListControl : VenusComponentBase, IDisposable
 			return;
 
 		_queryConverter = new SearchQueryConverter(
-			getTypesListTree: () => _activeFilterControl?.GetTypesListTree(),
-			getSelectedLinkTypes: () => _activeFilterControl?.GetLinkTypesTree()?.GetItems() ?? new List<Link>(),
-			getSelectedTags: () => _activeFilterControl?.TagsList?.GetItems() ?? new List<Thought>(),
-			_localizer: Localizer,
-			getCurrentTime: () => VenusSession.CurrentLocalDateTime.Date
+			getTypesTree: () => _activeFilterControl?.GetTypesListTree(),
+			getLinkTypesList: () => _activeFilterControl?.GetLinkTypesTree()?.GetItems() ?? new List<Link>(),
+			getTagsList: () => _activeFilterControl?.TagsList?.GetItems() ?? new List<Thought>(),
+			localizer: Localizer,
+			getCurrentLocalDate: () => VenusSession.CurrentLocalDateTime.Date
 		);
 	}
 

@@ -208,7 +208,7 @@ public class TreeView : VenusComponentBase, IAsyncDisposable
 		}
 		else
 		{
-			var (attachment, isDynamic) = await BrainContext.GetWallpaperAttachmentAsync(addIfNotFound: true);
+			var (attachment, isDynamic) = await BrainContext.GetWallpaperAttachmentAsync(getBestAttOnly: true);
 
 			string wallpaperUrl = "";
 			if (attachment != null)
@@ -227,7 +227,7 @@ public class TreeView : VenusComponentBase, IAsyncDisposable
 			// the centre colour at 50%. The radial style fades from the centre colour to the edge
 			// colour.
 			_backgroundVal = string.IsNullOrEmpty(wallpaperUrl)
-				? (BrainSettings.PlexBackgroundGradientStyle == PlexBackgroundGradientStyle.LinearTopToBottom
+				? (BrainSettings.PlexBackgroundGradientStyle == PlexBackgroundGradientStyle.Horizontal
 					? $"linear-gradient(0deg, {BrainSettings.Colors.PlexBackgroundTopBottom.ToCssRgba(1.0)} 0%, {BrainSettings.Colors.PlexBackgroundCenter.ToCssRgba(1.0)} 50%, {BrainSettings.Colors.PlexBackgroundTopBottom.ToCssRgba(1.0)} 100%)"
 					: $"radial-gradient(circle at center, {BrainSettings.Colors.PlexBackgroundCenter.ToCssRgba(1.0)} 0%, {BrainSettings.Colors.PlexBackgroundTopBottom.ToCssRgba(1.0)} 100%)")
 				: $"url({wallpaperUrl})";

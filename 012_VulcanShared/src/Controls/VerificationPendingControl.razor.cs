@@ -6,7 +6,6 @@ using VulcanShared.Model;
 using VulcanShared.Pages;
 using WelreLio.Cloud.Core;
 using VulcanShared.Controls.Dialogs;
-using static Venus.DialogService;
 using Venus;
 using Microsoft.AspNetCore.Components.Web;
 

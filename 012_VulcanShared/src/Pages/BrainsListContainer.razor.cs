@@ -20,7 +20,6 @@ using Venus.Controls;
 using Venus.Controls.Dialogs;
 using Models = WelreLio.Cloud.Core.Model;
 using Microsoft.JSInterop;
-using ContextMenuItem = Venus.ContextMenuItem;
 using AppState = VulcanShared.Model.AppState;
 
 namespace VulcanShared.Pages

@@ -15,9 +15,7 @@ using WelreLio.Sys.Logging;
 using WelreLio.Search;
 
 using Model;
-using Utils;
 
-using State = Venus.State;
 
 public partial class IndexBackupPage: VenusComponentBase
 {
@@ -117,7 +115,7 @@ public partial class IndexBackupPage: VenusComponentBase
                         // Write access is requested for every client brain, with an empty Guid
                         // list.
                         var accessContext = ClientLogic.CreateAccessContext(brain.UserId, brain.BrainId,
-                            brainKey, WelreLio.Core.Model.AccessType.Write, new List<Guid>());
+                            brainKey, WelreLio.Core.Model.AccessType.Writer, new List<Guid>());
                         accessContexts.Add(accessContext);
                     }
                 }

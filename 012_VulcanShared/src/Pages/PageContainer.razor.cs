@@ -365,7 +365,7 @@ public class PageContainer : VenusComponentBase, IDisposable
 
     private bool IsShowingMainToolbar => ToolbarFragment == null;
 
-    private Account Account => InteractionContext != null ? InteractionContext.ClientInfo.Account : ClientInfo.Account;
+    private WelreLio.Client.Model.Account Account => InteractionContext != null ? InteractionContext.ClientInfo.Account : ClientInfo.Account;
 
     private string ChildThoughtString => Localizer["Thought.Child"];
 
@@ -1255,29 +1255,29 @@ public class PageContainer : VenusComponentBase, IDisposable
     /// ShowAccountDialog must run first, because the account tab's widget is reached through the
     /// settings dialog.
     /// </summary>
-    public void ShowOfflineActivationDialog(string offlineActivationKey)
-    {
-		ShowAccountDialog();
-		// UserAccountSettingsWidget.ShowOfflineActivationDialog is valid because ShowAccountDialog
-		_settingsDialog.UserAccountSettingsWidget.ShowOfflineActivationDialog(offlineActivationKey);
-    }
+    public void ShowOfflineActivationDialog(string offlineActivationKey) =>
+		ShowAccountDialogThen(widget => widget.ShowOfflineActivationDialog(offlineActivationKey));
 
-    public void ShowTwoFactorAuthInfoDialog()
-    {
-		ShowAccountDialog();
-		_settingsDialog.UserAccountSettingsWidget.ShowTwoFactorAuthInfo();
-    }
+    public void ShowTwoFactorAuthInfoDialog() => ShowAccountDialogThen(widget => widget.ShowTwoFactorAuthInfo());
 
-    public void ShowChangeEmailDialog()
-    {
-		ShowAccountDialog();
-		_settingsDialog.UserAccountSettingsWidget.ShowChangeEmailAddressDialog();
-    }
+    public void ShowChangeEmailDialog() => ShowAccountDialogThen(widget => widget.ShowChangeEmailAddressDialog());
 
-    public void ShowSubscriptionManagementDialog()
+    public void ShowSubscriptionManagementDialog() => ShowAccountDialogThen(widget => widget.ShowSubscriptionManagementDialog());
+
+    /// <summary>
+    /// Opens the account page, then runs the action on its widget. The settings dialog sets the
+    /// widget when it renders that page, so the action waits until the render queued by
+    /// ShowAccountDialog has run.
+    /// </summary>
+    private void ShowAccountDialogThen(Action<UserAccountSettingsWidget> action)
     {
 		ShowAccountDialog();
-		_settingsDialog.UserAccountSettingsWidget.ShowSubscriptionManagementDialog();
+		_ = InvokeAsync(async () =>
+		{
+			await Task.Yield();
+			if (_settingsDialog.UserAccountSettingsWidget is { } widget)
+				action(widget);
+		});
     }
 
     /// <summary>
@@ -1403,11 +1403,11 @@ public class PageContainer : VenusComponentBase, IDisposable
 
 				// Default theme removes the stored key. Brain theme stores Dark or Light based on
 				// welrelio background. Any other value stores the enum name.
-				if (ClientInfo.UserSettings.DekuWindowTheme == WindowTheme.UseDefaultTheme)
+				if (ClientInfo.UserSettings.DekuWindowTheme == WindowTheme.FollowOS)
 				{
 					await LocalStorage.RemoveAsync(windowStorageKey);
 				}
-				else if (ClientInfo.UserSettings.DekuWindowTheme == WindowTheme.UseBrainTheme)
+				else if (ClientInfo.UserSettings.DekuWindowTheme == WindowTheme.FollowBrainTheme)
 				{
 					// With no interaction context, welrelio-theme branch returns before updating
 					// the window or publishing.
@@ -1698,7 +1698,7 @@ public class PageContainer : VenusComponentBase, IDisposable
         {
             var thought = rt.Thought;
 
-            var thoughtName = await BrainContext.GetCleanedUpNameAsync(thoughtId, WelreLio.Core.Model.Attachment.EntityType.Note);
+            var thoughtName = await BrainContext.GetCleanedUpNameAsync(thoughtId, WelreLio.Core.Model.Attachment.EntityType.Thought);
             var remoteHost = await ClientInfo.GetBrainThoughtLinkRemoteHostAsync();
             var url = BrainContext.MakeBrainThoughtLinkURL(thought, remoteHost, true);
 
@@ -1720,7 +1720,7 @@ public class PageContainer : VenusComponentBase, IDisposable
         {
             var thought = rt.Thought;
 
-            var thoughtName = await BrainContext.GetCleanedUpNameAsync(thoughtId, WelreLio.Core.Model.Attachment.EntityType.Note);
+            var thoughtName = await BrainContext.GetCleanedUpNameAsync(thoughtId, WelreLio.Core.Model.Attachment.EntityType.Thought);
             var remoteHost = await ClientInfo.GetBrainThoughtLinkRemoteHostAsync();
             var url = BrainContext.MakeBrainThoughtLinkURL(thought, remoteHost, true);
 

@@ -326,7 +326,7 @@ public partial class UsersListPage : VenusComponentBase, IDisposable
             : accountType switch
             {
                 AccountType.ReadOnly => Localizer["UsersListPage.ReadOnly"],
-                AccountType.ReadWrite => Localizer["UsersListPage.ReadWrite"],
+                AccountType.TeamBrain => Localizer["UsersListPage.ReadWrite"],
                 AccountType.Free => "Free (Error)",
                 AccountType.Pro => "Pro (Error)",
                 _ => $"Unknown ({(int)accountType})"

@@ -11,6 +11,10 @@ public class AiChatDisplayMessage
 {
 	public AiMessage Message { get; set; } = null!;
 	public List<AiChatContentItem> DisplayContent { get; set; } = new();
+
+	/// <summary>Range of ConversationHistory entries this bubble stands for; -1 = not linked yet.</summary>
+	public int HistoryStartIndex { get; set; } = -1;
+	public int HistoryEndIndex { get; set; } = -1;
 }
 
 /// <summary>
@@ -37,6 +41,9 @@ public class AiChatTextContentItem : AiChatContentItem
 public class AiChatToolContentItem : AiChatContentItem
 {
 	public string ToolName { get; set; } = null!;
+
+	/// <summary>The registry tool that produced this item.</summary>
+	public WelreLio.Client.AI.Tooling.IBrainTool? Tool { get; set; }
 	public string InProgressLabel { get; set; } = null!;
 	public string? InProgressLabelPlural { get; set; }
 	public string CompletedLabel { get; set; } = null!;

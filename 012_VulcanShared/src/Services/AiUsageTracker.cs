@@ -31,4 +31,20 @@ public class AiUsageTracker
         };
 
     public void Reset() => CurrentStatus = null;
+
+    public bool IsLimitReached => CurrentStatus is { Allowed: false };
+
+    /// <summary>The fullest window's usage, 0..1; 0 when none is known.</summary>
+    public double HighestUsagePercentage => MostConsumedQuotaWindow?.UsageFraction ?? 0;
+
+    public bool IsApproachingLimit => !IsLimitReached && HighestUsagePercentage >= 0.8;
+
+    public string? MostConsumedWindowLabel => MostConsumedQuotaWindow?.Label;
+
+    /// <summary>The label lower-cased, for "You have used your {0} quota."</summary>
+    public string? MostConsumedWindow => MostConsumedWindowLabel?.ToLowerInvariant();
+
+    public DateTime? MostConsumedWindowResetsAt => MostConsumedQuotaWindow?.ResetsAt;
+
+    private AiQuotaWindow? MostConsumedQuotaWindow => CurrentStatus?.Windows?.MaxBy(w => w.UsageFraction);
 }

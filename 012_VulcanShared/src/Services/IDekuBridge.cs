@@ -42,7 +42,23 @@ public interface IDekuBridge
     string? DevToolsTimeRemaining { get; }
     bool TryEnableDevToolsAccess(string userEmail, string password);
     string GenerateDevToolsPassword(string userEmail);
+
+    // Native printing of a full HTML document; a host that cannot print natively lists no
+    // printers and prints nothing (false).
+    Task<PrinterInfo[]> GetPrintersAsync() => Task.FromResult(Array.Empty<PrinterInfo>());
+    Task<bool> PrintNotesAsync(string html, NotePrintOptions options) => Task.FromResult(false);
 }
 
 /// <summary>A file or folder path found on the clipboard.</summary>
 public record ClipboardFileInfo(string Path, bool IsDirectory);
+
+/// <summary>A printer of the system: its system name and the name shown.</summary>
+public record PrinterInfo(string Name, string DisplayName);
+
+/// <summary>Page settings of a print, with the printer (null: the default one), colour and copies.</summary>
+public class NotePrintOptions : NoteExportOptions
+{
+    public string? PrinterName { get; set; }
+    public bool Color { get; set; } = true;
+    public int Copies { get; set; } = 1;
+}

@@ -5,6 +5,7 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Storage;
 using VulcanShared.Services;
 using WelreLio.Core;
+using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 
 namespace Deku.Platforms.Android;

@@ -488,7 +488,7 @@ public class NativeHandlers : INativeHandlers
         var appVersion = ParseVersion(packageInfo.VersionName);
         // ANDROID_ID is passed to the platform info as the device id.
         var deviceId = Settings.Secure.GetString(global::Android.App.Application.Context.ContentResolver, Settings.Secure.AndroidId);
-        var deviceName = $"{global::Android.OS.Build.Manufacturer} | {global::Android.OS.Build.Model}";
+        var deviceName = $"{(global::Android.OS.Build.Manufacturer)} | {(global::Android.OS.Build.Model)}";
 
         var platformInfo = BackendPlatformInfo.Create(deviceId, appVersion, EnvironmentType.DekuClient, OsType.Android, osVersion, global::Android.OS.Build.VERSION.Release, deviceName);
         return platformInfo;
@@ -549,7 +549,7 @@ public class NativeHandlers : INativeHandlers
 
                 if(dekuStateManager.IsAppFullyInitializedAndReady)
                 {
-                    (serviceProvider.GetService<IPersistentApplicationState>() as PersistentApplicationState)?.Persist(blockOnSave: true);
+                    (serviceProvider.GetService<IPersistentApplicationState>() as PersistentApplicationState)?.Persist(force: true);
                 }
 
                 // we can't use "BrainPageLocator.SaveAllNotesAsync" because it blocks on main thread - and there was a deadlock.
@@ -575,12 +575,12 @@ public class NativeHandlers : INativeHandlers
 
                 // Fire-and-forget. EnableExceptionLogging keeps a failed event from going
                 // unobserved.
-                _ = serviceProvider.GetService<EventBus>().FireGlobalStatusAsync(new(GlobalStatusEventArgs.EventType.APP_PAUSED)).EnableExceptionLogging("HandleLifecycleEvents.OnPause");
+                _ = serviceProvider.GetService<EventBus>().FireGlobalStatusAsync(new(GlobalStatusEventArgs.EventType.DidEnterBackground)).EnableExceptionLogging("HandleLifecycleEvents.OnPause");
             }).OnResume(activity =>
             {
                 var dekuStateManager = serviceProvider.GetService<DekuStateManager>();
                 dekuStateManager.AppStateSettings.ApplicationIsRunning = true;
-                _ = serviceProvider.GetService<EventBus>().FireGlobalStatusAsync(new(GlobalStatusEventArgs.EventType.APP_RESUMED)).EnableExceptionLogging("HandleLifecycleEvents.OnResume");
+                _ = serviceProvider.GetService<EventBus>().FireGlobalStatusAsync(new(GlobalStatusEventArgs.EventType.WillEnterForeground)).EnableExceptionLogging("HandleLifecycleEvents.OnResume");
             }).OnDestroy((activity) =>
             {
                 // Activity destruction shuts the application down. The two flags are passed to

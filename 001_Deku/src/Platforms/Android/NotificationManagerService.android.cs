@@ -524,9 +524,9 @@ public class NotificationDismissedReceiver : BroadcastReceiver
                         {
                             // Update the event to mark it as dismissed
                             var updatedEvent = new CalendarEventUpdateInfo();
-                            updatedEvent.AddField(CalendarEventField.DismissedAt, DateTime.UtcNow);
+                            updatedEvent.AddField(CalendarEventField.ReminderDismissDateTime, DateTime.UtcNow);
                             await brainContext.SaveCalendarEventAsync(
-                                eventResponse.CalendarEvent, updatedEvent, RecurringEventHandling.DoNotApplyToRecurringEvent);
+                                eventResponse.CalendarEvent, updatedEvent, RecurringEventHandling.OnlyThisInstance);
                             logger.Info(LogMessage.Create($"Marked reminder as dismissed for event {eventId}"));
                         }
                     }

@@ -94,9 +94,8 @@ namespace Deku.Services.Commands.Brain
                 {
                     // Enable light sync
                     await _clientLogic.DisableAttachmentsFullSyncAsync(brainContext.Brain.AccessContext);
-                    // Light sync turns off full sync and marks welrelio as needing Deku, with a
-                    // sync sent out.
-                    await brainContext.SetBrainMinimumAppVersionToDekuAsync(sendSync: true);
+                    // Light sync turns off full sync and marks welrelio as needing Deku.
+                    await brainContext.SetBrainMinimumAppVersionToDekuAsync();
                     await InteractionManager.ClientInfo.ShowNotificationAndAutoHideAsync(
                         new VenusNotification
                         {
@@ -169,7 +168,7 @@ namespace Deku.Services.Commands.Brain
                         _clientSyncOrchestrator.JobStatusChanged += jobProgressHandler;
                         if (syncJob == null)
                         {
-                            await _clientSyncOrchestrator.RequestSyncAsync(brainContext.Brain);
+                            await _clientSyncOrchestrator.RequestSyncAsync(brainContext.Brain, false, true);
                         }
                         else
                         {
@@ -275,8 +274,8 @@ namespace Deku.Services.Commands.Brain
                             }
 
                             // Disable light sync by doing a full attachment sync
-                            var syncHelper = await factory.CreateAsync(brainContext.Brain.UserId);
-                            var downloadFailedReasons = await syncHelper.PerformFullAttachmentsSyncAsync(brainContext, onDownloadCompleted: countChanged);
+                            var syncHelper = await factory.CreateAsync(brainContext.Brain.UserId, null);
+                            var downloadFailedReasons = await syncHelper.PerformFullAttachmentsSyncAsync(brainContext, enableNotificationsAndAlerts: false, onProgress: countChanged, onCompletionAsync: null);
 
                             // These checks are ordered by priority: connection, then space, then
                             // unexpected errors, each of which returns. Server errors and
@@ -362,7 +361,7 @@ namespace Deku.Services.Commands.Brain
                     InteractionManager.ClientInfo.RemoveNotification(notification.Id);
 
                     await _clientLogic.EnableAttachmentsFullSyncAsync(brainContext.Brain.AccessContext);
-                    await brainContext.SetBrainMinimumAppVersionToLegacyAsync(sendSync: true);
+                    await brainContext.SetBrainMinimumAppVersionToLegacyAsync();
                     await InteractionManager.ClientInfo.ShowNotificationAndAutoHideAsync(
                         new VenusNotification
                         {

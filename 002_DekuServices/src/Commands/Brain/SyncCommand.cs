@@ -112,6 +112,11 @@ public class SyncCommand : VulcanCommandBaseAsync
                 await GetAccountAndSyncAsync(brain);
             }
         }
+        else if (brain.BrainStatus is BrainStatus.Synced or BrainStatus.Remote)
+        {
+            // Synced and remote brains sync (or download) straight away.
+            await GetAccountAndSyncAsync(brain);
+        }
     }
 
     private async Task GetAccountAndSyncAsync(ExtendedBrainInfo brain)
@@ -151,8 +156,7 @@ public class SyncCommand : VulcanCommandBaseAsync
 
     /// <summary>
     /// Checks if any attachments in welrelio have paths exceeding the maximum allowed length.
-    /// Uses a lightweight Lucene search with zero results (RequestedCount=0, Search=true)
-    /// to populate hasPathsToTrim without wasting bandwidth.
+    /// Uses a PathsToTrim report limited to one result, which is enough to tell whether any exist.
     /// </summary>
     private async Task<bool> HasPathsToTrimAsync()
     {
@@ -167,13 +171,11 @@ public class SyncCommand : VulcanCommandBaseAsync
             // A fresh request id and the widest possible date range ensure every attachment is
             // covered by the check.
             var response = await BrainContext.GetThoughtsByAttachmentsAsync(
-                Guid.NewGuid(), AttachmentFilterType.PathsToTrim, "",
-                requestedCount: 0, startDate: DateTime.MinValue, endDate: DateTime.MaxValue,
-                ReportTimeFilterType.Created, search: true, ReportSortOrder.Name,
-                ReportThoughtAccessType.All, "");
+                Guid.NewGuid(), AttachmentFilterType.PathsToTrim, "", 0,
+                DateTime.MinValue, DateTime.MaxValue, ReportTimeFilterType.Created, 1,
+                ReportSortOrder.Name, ReportThoughtAccessType.All, "");
             if (response.IsSuccess())
             {
-                // hasPathsToTrim is populated by Lucene results even when requestedCount is 0
                 if (response.Thoughts?.Count > 0)
                 {
                     logger.Warn(LogMessage.Create("Pre-sync check found attachments with paths exceeding the maximum length"));

@@ -3,6 +3,7 @@ using WelreLio.Client;
 using WelreLio.Client.AI.Tooling;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;
+using WelreLio.Core.Response;
 
 namespace Vulcan.AI;
 

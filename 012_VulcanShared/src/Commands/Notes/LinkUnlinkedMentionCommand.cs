@@ -125,10 +125,9 @@ namespace VulcanShared.Commands.Notes
 				var updatedNotes = notes.Substring(0, absIndex) + insert + notes.Substring(absIndex + matchLength);
 
 				await bc.SaveNotesAsync(src.Id, WelreLio.Core.Model.Attachment.EntityType.Thought, updatedNotes, false, WelreLio.Core.Model.NoteType.MarkdownText, true);
-				// Both caches are refreshed from the text just saved, so backlink and mention
-				// lists reflect the new link without reloading.
-				bc.InvalidateBacklinksOnNoteSaved(src.Id, updatedNotes);
-				await bc.InvalidateUnlinkedMentionsOnNoteSavedAsync(src.Id, updatedNotes);
+				// Both caches are dropped, so backlink and mention lists are rebuilt with the new
+				// link instead of showing the stale ones.
+				bc.InvalidateDerivedThoughtCaches();
 
 				// Remember when this source thought was linked.
 				var ctx = InteractionManager?.InteractionContext;

@@ -856,7 +856,7 @@ namespace VulcanShared.Controls.Dialogs
             // Same gate and upgrade reason as the method above.
             if (!InteractionContext.AllowPro)
             {
-                PageContainerLocator.Current.ShowProRequiredMessage(WelreLio.Core.Model.ProUpgradeReason.MaxFileBrainAttachmentsReached);
+                PageContainerLocator.Current.ShowProRequiredMessage(WelreLio.Core.Model.ProUpgradeReason.ResourceLimitExceeded);
                 return;
             }
 

@@ -169,9 +169,11 @@ public class AttachmentAlreadyExistsDialog : ComponentBase
 		_ = ShowAsync(data, attachment, pageBrainContext, attachmentBrainContext, destId);
 	}
 
-	public Task ShowAsync(AttachPathResponseData data, WelreLio.Core.Model.Attachment attachment, BrainContext pageBrainContext, BrainContext attachmentBrainContext, Guid destId)
+	/// <param name="onCancelAsync">Runs when the user cancels this showing (after OnCancel).</param>
+	public Task ShowAsync(AttachPathResponseData data, WelreLio.Core.Model.Attachment attachment, BrainContext pageBrainContext, BrainContext attachmentBrainContext, Guid destId, Func<Task> onCancelAsync = null)
 	{
 		Setup(data, attachment, pageBrainContext, attachmentBrainContext, destId);
+		_onCancelAsync = onCancelAsync;
 
 		// Calling show again while a previous call is pending completes the earlier task first, so
 		// no waiter is left hanging.
@@ -192,12 +194,14 @@ public class AttachmentAlreadyExistsDialog : ComponentBase
 	}
 
 	private TaskCompletionSource _resolvedTcs;
+	private Func<Task> _onCancelAsync;
 
 	private void HandleCancelInternal()
 	{
 		try
 		{
 			OnCancel?.Invoke();
+			_onCancelAsync?.Invoke().EnableExceptionLogging("AttachmentAlreadyExistsDialog.Cancel");
 		}
 		finally
 		{
@@ -215,7 +219,7 @@ public class AttachmentAlreadyExistsDialog : ComponentBase
 		Hide();
 		try
 		{
-			var response = await _pageBrainContext.AttachExternalUrlPathAndGetAttachPathResponseAsync(_destId, WelreLio.Core.Model.Attachment.EntityType.EntityId, _attachment.Name, _attachment.Location, true);
+			var response = await _pageBrainContext.AttachExternalUrlPathAndGetAttachPathResponseAsync(_destId, WelreLio.Core.Model.Attachment.EntityType.Thought, _attachment.Name, _attachment.Location, true);
 
 			// On failure the source attachment is kept and OnAdd is not raised, but the task still
 			// completes.
@@ -266,7 +270,7 @@ public class AttachmentAlreadyExistsDialog : ComponentBase
 		{
 			// Attaching happens before the null check below, so a missing conflict id leaves the
 			// new attachment in place without cleanup.
-			var response = await _pageBrainContext.AttachExternalUrlPathAndGetAttachPathResponseAsync(_destId, WelreLio.Core.Model.Attachment.EntityType.EntityId, _attachment.Name, _attachment.Location, true);
+			var response = await _pageBrainContext.AttachExternalUrlPathAndGetAttachPathResponseAsync(_destId, WelreLio.Core.Model.Attachment.EntityType.Thought, _attachment.Name, _attachment.Location, true);
 			if (!response.IsSuccess())
 			{
 				logger.Error(LogMessage.Create("Failed to attach external URL path", response));
@@ -281,7 +285,7 @@ public class AttachmentAlreadyExistsDialog : ComponentBase
 
 			// Every attachment at the path is fetched; only those owned by the conflicting entity
 			// are removed.
-			var attachmentsResponse = await _pageBrainContext.GetAttachmentsByLocationAsync(WelreLio.Core.Model.AttachmentType.ExternalUrlPath, _attachment.Location);
+			var attachmentsResponse = await _pageBrainContext.GetAttachmentsByLocationAsync(WelreLio.Core.Model.AttachmentType.ExternalUrl, _attachment.Location);
 			if (attachmentsResponse.IsSuccess())
 			{
 				foreach (var oldAttachment in attachmentsResponse.Item)

@@ -182,7 +182,7 @@ namespace VulcanShared.Controls.Dialogs
             var fonts = customFontFamilies ?? _customFontFamilies;
             // The CSS is scoped to .document-preview. Both the dialog preview and the wrapped
             // export document put their content inside an element with that class.
-            return MarkdownToHtmlConverter.GetQuillCssHeader(_theme, ".document-preview", fonts, fontSizeMultiplier, null, true);
+            return MarkdownToHtmlConverter.GetQuillCssHeader(_theme, ".document-preview", fonts?.ToArray(), fontSizeMultiplier, null, true);
         }
 
         /// <summary>

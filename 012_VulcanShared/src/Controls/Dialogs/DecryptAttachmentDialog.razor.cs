@@ -461,7 +461,7 @@ public class DecryptAttachmentDialog : ComponentBase
                     StatusMessage = Localizer["DecryptAttachmentDialog.UnsupportedEncryptionVersion"];
                     break;
 
-                case Vault.DecryptStatus.InvalidPasswordOrCorrupt:
+                case Vault.DecryptStatus.WrongPassword:
                     StatusMessage = Localizer["DecryptAttachmentDialog.IncorrectPassword"];
                     break;
 
@@ -492,7 +492,7 @@ public class DecryptAttachmentDialog : ComponentBase
         // The context is disposed when this method returns. Only the resolved path string is used
         // after that.
         using var brainContext = DependencyResolver.Resolve<BrainContext>();
-        await brainContext.InitAsync(ClientInfo.ClientId, ActionBrain, VulcanConfiguration.PastedNotesImagesDirectory, handleEntryUpgrades: false);
+        await brainContext.InitAsync(ClientInfo.ClientId, ActionBrain, VulcanConfiguration.PastedNotesImagesDirectory, false);
         var pathResolver = InteractionManager.ServiceProvider.GetRequiredService<IBrainFilePathResolverFactory>()
             .CreateWithAccessContext(brainContext.Brain.AccessContext);
         return pathResolver.ResolveFullAttachmentLocation(_attachment!);

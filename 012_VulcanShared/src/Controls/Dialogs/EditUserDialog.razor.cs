@@ -198,7 +198,7 @@ public class EditUserDialog : ComponentBase
             WelreLio.Core.Model.AccountType.Free => Localizer["UsersListPage.ReadOnly"],
             WelreLio.Core.Model.AccountType.Pro => Localizer["UsersListPage.ReadWrite"],
             WelreLio.Core.Model.AccountType.TeamBrain => "Free (Error)",
-            WelreLio.Core.Model.AccountType.Teacher => "Pro (Error)",
+            WelreLio.Core.Model.AccountType.TestTeamBrainPro => "Pro (Error)",
             _ => $"Unknown ({(int)accountType})"
         };
 
@@ -299,7 +299,7 @@ public class EditUserDialog : ComponentBase
 
     private async Task OnSubmitAsync()
     {
-        var error = CreateAccountPage.GetAccountModelError(_createAccountModel, validatePassword: true, validateTokens: true);
+        var error = CreateAccountPage.GetAccountModelError(_createAccountModel, ignorePassword: true, allowDeactivate: true);
         // The self-checks run only when basic validation passed. Disabling is tested first, so a
         // request that both disables and retypes the admin reports only the disable error.
         if (error == null && IsCurrentUser)

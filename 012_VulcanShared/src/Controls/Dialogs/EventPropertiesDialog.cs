@@ -953,7 +953,7 @@ public class EventPropertiesDialog : VenusComponentBase, IDisposable
         
         // Check if all-day status changed
         if (calEvent.IsAllDay != _isAllDay)
-            updateInfo.AddField(CalendarEventField.AllDay, _isAllDay);
+            updateInfo.AddField(CalendarEventField.IsAllDay, _isAllDay);
         
         // Check if recurrence changed
         // _recurrenceData is already serialized by UpdateRecurrenceModel()

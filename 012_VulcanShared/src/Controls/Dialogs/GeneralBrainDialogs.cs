@@ -4,6 +4,10 @@ using Microsoft.Maui.Storage;
 using WelreLio.Client;
 using WelreLio.Core.Model;
 using WelreLio.Core.Response;
+using WelreLio.Sys;
+using Venus;
+using VulcanShared.Model;
+using VulcanShared.Services;
 
 namespace VulcanShared.Controls.Dialogs
 {
@@ -41,12 +45,58 @@ namespace VulcanShared.Controls.Dialogs
         DecryptAttachmentDialog _decryptAttachmentDialog;
         CreateThoughtDialog _createThoughtDialog;
         AttachmentAlreadyExistsDialog _attachmentAlreadyExistsDialog;
+        ImportExportDialog _importExportDialog;
 
         public AttachmentOpener AttachmentOpener => _attachmentOpener;
 
         public CreateThoughtDialog CreateThoughtDialog => _createThoughtDialog;
 
         public bool IsCreateThoughtDialogShowing => _createThoughtDialog?.IsShowing ?? false;
+
+        [Inject] private VenusSession VenusSession { get; set; }
+        [Inject] private ILocalizer Localizer { get; set; }
+        [Inject] private ICoreAppActions CoreAppActions { get; set; }
+        [Inject] private VulcanClientInfo ClientInfo { get; set; }
+
+        /// <summary>
+        /// Opens the import/export dialog on import (isExport false) or export of ActionBrain, with
+        /// the given format for each direction.
+        /// </summary>
+        public void ShowImportExportDialog(ImportType importType, ExportType exportType, bool isExport) =>
+            _importExportDialog?.Show(importType, exportType, isExport);
+
+        /// <summary>
+        /// Asks for confirmation, then deletes ActionBrain: only this device's copy
+        /// (deleteLocalCopyOnly) or the brain on the server.
+        /// </summary>
+        public void ShowDeleteBrainDialog(bool deleteLocalCopyOnly)
+        {
+            var brain = ActionBrain;
+            if (brain == null) return;
+
+            async Task OnYes()
+            {
+                try
+                {
+                    await CoreAppActions.DeleteBrainAsync(brain.Id, ClientInfo.UserId, deleteLocalCopyOnly);
+                    VenusSession.DisplayAlert(Localizer.Format("Dialog.DeleteBrain.Deleted", brain.Name), Localizer["Dialog.DeleteBrain.Title"]);
+                }
+                catch (IOException)
+                {
+                    VenusSession.DisplayAlert(Localizer["Dialog.DeleteBrain.FileInUse"], Localizer["Dialog.DeleteBrain.Title"]);
+                }
+                catch (Exception)
+                {
+                    VenusSession.DisplayAlert(Localizer["Dialog.DeleteBrain.Error"], Localizer["Dialog.DeleteBrain.Title"]);
+                }
+            }
+
+            VenusSession.DisplayAlert(
+                Localizer.Format(deleteLocalCopyOnly ? "Dialog.DeleteBrain.ConfirmLocal" : "Dialog.DeleteBrain.Confirm", brain.Name),
+                Localizer["Dialog.DeleteBrain.Title"],
+                [Localizer["Button.Yes"], Localizer["Button.No"]],
+                [OnYes, null]);
+        }
 
         public Task ShowEventPropertiesDialog(Guid eventId = default, DateTime? initialDate = null, Thought associatedThought = null) =>
             _eventPropertiesDialog?.Show(eventId, initialDate, associatedThought) ?? Task.CompletedTask;
@@ -81,8 +131,8 @@ namespace VulcanShared.Controls.Dialogs
             _createThoughtDialog?.ShowAsync(sourceThoughtId, linkRelation, x, y, onDismissed) ?? Task.CompletedTask;
 
         public Task ShowAttachmentAlreadyExistsDialogAsync(AttachPathResponseData data, Attachment attachment,
-            BrainContext pageBrainContext, BrainContext attachmentBrainContext, Guid destId) =>
-            _attachmentAlreadyExistsDialog?.ShowAsync(data, attachment, pageBrainContext, attachmentBrainContext, destId) ?? Task.CompletedTask;
+            BrainContext pageBrainContext, BrainContext attachmentBrainContext, Guid destId, Func<Task> onCancelAsync = null) =>
+            _attachmentAlreadyExistsDialog?.ShowAsync(data, attachment, pageBrainContext, attachmentBrainContext, destId, onCancelAsync) ?? Task.CompletedTask;
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
@@ -145,6 +195,10 @@ namespace VulcanShared.Controls.Dialogs
 
             builder.OpenComponent<CreateThoughtDialog>(29);
             builder.AddComponentReferenceCapture(30, c => _createThoughtDialog = (CreateThoughtDialog)c);
+            builder.CloseComponent();
+            builder.OpenComponent<ImportExportDialog>(31);
+            builder.AddComponentParameter(32, "ActionBrain", ActionBrain);
+            builder.AddComponentReferenceCapture(33, c => _importExportDialog = (ImportExportDialog)c);
             builder.CloseComponent();
         }
     }

@@ -6,6 +6,7 @@ using Microsoft.JSInterop;
 using WelreLio.Cloud.Core;
 using WelreLio.Core;
 using WelreLio.Core.Model;
+using WelreLio.Core.Response;
 using WelreLio.Sys;
 using Venus;
 using Venus.Controls;
@@ -312,20 +313,17 @@ public class ThoughtHistoryDialog : ComponentBase
     /// </summary>
     private string GetImageStringForActionType( ModificationLog log )
     {
-        // For Note-sourced entries, only the listed note modification types get the note icon.
-        // Every other modification type on a Note source is shown as a file attachment.
-        if ( log.SourceType == EntityType.Note )
+        // For attachment-sourced entries, only the note modification types get the note icon.
+        // Every other modification type on an attachment is shown as a file attachment.
+        if ( log.SourceType == EntityType.Attachment )
         {
             var modType = (int)log.ModType;
-            if ( modType == (int)ModificationLog.ModificationType.NoteLinked ||
-                modType == (int)ModificationLog.ModificationType.NoteUnlinked ||
-                modType == (int)ModificationLog.ModificationType.NoteCreated ||
-                modType == (int)ModificationLog.ModificationType.NoteFileCreated ||
-                modType == (int)ModificationLog.ModificationType.NoteDataUpdate ||
-                modType == (int)ModificationLog.ModificationType.NoteFileUnlinked ||
-                modType == (int)ModificationLog.ModificationType.NoteExportDataUpdate ||
-                modType == (int)ModificationLog.ModificationType.NoteFileUpdated ||
-                modType == (int)ModificationLog.ModificationType.NoteCompleted )
+            if ( modType == (int)ModificationLog.ModificationType.CreatedNote ||
+                modType == (int)ModificationLog.ModificationType.DeletedNote ||
+                modType == (int)ModificationLog.ModificationType.ChangedNote ||
+                modType == (int)ModificationLog.ModificationType.CreatedNoteAsset ||
+                modType == (int)ModificationLog.ModificationType.DeletedNoteAsset ||
+                modType == (int)ModificationLog.ModificationType.ChangedNoteAsset )
             {
                 return "fa-note-sticky";
             }
@@ -339,7 +337,7 @@ public class ThoughtHistoryDialog : ComponentBase
         // Now on remaining modtypes
         switch ( log.ModType )
         {
-            case ModificationLog.ModificationType.DeletedPermanently:
+            case ModificationLog.ModificationType.Deleted:
                 return "fa-trash";
 
             case ModificationLog.ModificationType.GhostCreated:
@@ -348,14 +346,14 @@ public class ThoughtHistoryDialog : ComponentBase
             case ModificationLog.ModificationType.PadlockClaimed:
                 return "fa-sparkles";
 
-            case ModificationLog.ModificationType.ThoughtCreated:
+            case ModificationLog.ModificationType.Created:
                 return "fa-lightbulb";
 
             case ModificationLog.ModificationType.ShapeChanged:
                 return "fa-shapes";
 
-            case ModificationLog.ModificationType.IconAndShapeChanged:
-            case ModificationLog.ModificationType.IconChanged:
+            case ModificationLog.ModificationType.CreatedIcon:
+            case ModificationLog.ModificationType.ChangedIcon:
                 return "fa-palette";
 
             default:
@@ -378,14 +376,14 @@ public class ThoughtHistoryDialog : ComponentBase
 
         // Exceptions from the detached task are routed to logging instead of being unobserved. The
         // name is fetched before the logs, so the title usually appears first.
-        Extensions.EnableExceptionLogging(
+        WelreLio.Sys.Extensions.EnableExceptionLogging(
             Task.Run( async () =>
             {
                 await GetThoughtNameAsync( thoughtId );
                 await GetThoughtModificationLogsAsync( thoughtId );
                 await InvokeAsync( StateHasChanged );
             } ),
-            caller: "ThoughtHistoryDialog.Show" );
+            origin: "ThoughtHistoryDialog.Show" );
     }
 
     /// <summary>
@@ -399,12 +397,12 @@ public class ThoughtHistoryDialog : ComponentBase
         StateHasChanged();
         _thoughtHistoryDialog.Show();
 
-        Extensions.EnableExceptionLogging(
+        WelreLio.Sys.Extensions.EnableExceptionLogging(
             Task.Run( async () =>
             {
                 await GetBrainModificationLogsAsync();
             } ),
-            caller: "ThoughtHistoryDialog.ShowForBrain" );
+            origin: "ThoughtHistoryDialog.ShowForBrain" );
     }
 
     /// <summary>

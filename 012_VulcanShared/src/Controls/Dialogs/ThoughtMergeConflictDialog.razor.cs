@@ -57,7 +57,7 @@ public partial class ThoughtMergeConflictDialog
 			items.Add(typeItem);
 		}
 
-		if (ThoughtsWithConflictAttributes.Any(c => c.ThoughtIconInfo.ThoughtIconType == ThoughtIconType.Image))
+		if (ThoughtsWithConflictAttributes.Any(c => c.ThoughtIconInfo.ThoughtIconType == ThoughtIconType.IconAttachment))
 		{
 			items.Add(iconItem);
 		}

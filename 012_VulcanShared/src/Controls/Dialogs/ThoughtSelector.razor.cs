@@ -362,7 +362,7 @@ public class ThoughtSelector : VenusComponentBase, IAsyncDisposable
         builder.OpenComponent<SearchInputControl>(8);
         builder.AddComponentParameter(9, "SearchInputId", SearchInputElementId);
         builder.AddComponentParameter(10, "InputMode", SearchInputMode.ThoughtSelector);
-        builder.AddComponentParameter(11, "SearchMode", SearchMode.Thoughts);
+        builder.AddComponentParameter(11, "SearchMode", SearchMode.ThoughtName);
         builder.AddComponentParameter(12, "AllowCreation", AllowCreation);
         builder.AddComponentParameter(13, "SearchCurrentBrainOnly", !AllowMultipleBrains);
         builder.AddComponentParameter(14, "PlaceholderOverride", PlaceholderText);
@@ -768,7 +768,7 @@ public class ThoughtSelector : VenusComponentBase, IAsyncDisposable
             }
             else if ((BrainContext?.BrainId ?? Guid.Empty) == searchResult.BrainId)
             {
-                var thoughtResponse = await BrainContext!.GetThoughtAsync(searchResult.SourceId, fetchAttributes: false);
+                var thoughtResponse = await BrainContext!.GetThoughtAsync(searchResult.SourceId);
                 if (thoughtResponse.IsSuccess())
                 {
                     thought = thoughtResponse.Thought;
@@ -782,7 +782,7 @@ public class ThoughtSelector : VenusComponentBase, IAsyncDisposable
                 {
                     try
                     {
-                        var thoughtResponse = await otherBrainContext.GetThoughtAsync(searchResult.SourceId, fetchAttributes: false);
+                        var thoughtResponse = await otherBrainContext.GetThoughtAsync(searchResult.SourceId);
 
                         if (thoughtResponse.IsSuccess())
                         {
@@ -891,7 +891,7 @@ public class ThoughtSelector : VenusComponentBase, IAsyncDisposable
                 // A URL is taken only from the whole trimmed text with no semicolon. In that
                 // branch no thought is created; chips are still appended below and returned
                 // alongside UrlString.
-                if (TreatUrlAsLink && !hasSemicolons && displayText.Trim().IsValidURL())
+                if (TreatUrlAsLink && !hasSemicolons && WelreLio.Sys.Utils.IsValidURL(displayText.Trim()))
                 {
                     urlString = displayText.Trim();
                 }
@@ -911,7 +911,7 @@ public class ThoughtSelector : VenusComponentBase, IAsyncDisposable
                                 sourceThoughtId,
                                 linkRelation,
                                 null,
-                                InteractionContext.NavigationType == NavigationType.NewAnchor,
+                                InteractionContext.NavigationType == NavigationType.Plex,
                                 InteractionContext.NavState
                             );
 

@@ -451,6 +451,7 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
         _plexTextSizeDebouncer = new Debouncer<int>(150, scalePercent =>
         {
             _ = InvokeAsync(async () => await SetPlexFontScaleAsync(scalePercent));
+            return Task.CompletedTask;
         }, true);
     }
 
@@ -518,7 +519,7 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
             [BrainSettingKey.Plex_Font_Size] = preset.ToString()
         };
 
-        await InteractionManager.SetBrainSettingsAsync(updated, suppressLocalEvents: false);
+        await InteractionManager.SetBrainSettingsAsync(updated);
         // The layout is adjusted again after the save.
         InteractionContext!.MaybeAdjustPlexLayout();
     }
@@ -553,7 +554,7 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
                 searchBuilder.AddComponentParameter(16, "IsFullyTransparent", true);
                 // Clicking the transparent overlay ends the search and tells the parent the search
                 // state changed.
-                searchBuilder.AddComponentParameter(17, "OnClickCallback", EventCallback.Factory.Create(this, async () => { await _searchInputControl?.ResetAsync(); HandleSearchStateChanged(); }));
+                searchBuilder.AddComponentParameter(17, "OnClickCallback", EventCallback.Factory.Create(this, async () => { await _searchInputControl?.ResetAsync(true); HandleSearchStateChanged(); }));
                 searchBuilder.CloseComponent();
                 if (ShowSearchOutputControl)
                 {
@@ -823,8 +824,7 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
         }
 
         var response = await BrainContext.CreateThoughtAsync(Guid.Empty, LinkRelation.NoValue, thoughtName, ThoughtKind.Tag, null,
-            isInNaturalLanguageMode: InteractionContext!.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation,
-            isSelecting: true);
+            InteractionContext!.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation, true, false);
         if (response.IsSuccess())
         {
             foreach (var outThought in response.Thoughts)
@@ -852,8 +852,7 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
         }
 
         var response = await BrainContext.CreateThoughtAsync(Guid.Empty, LinkRelation.NoValue, thoughtName, ThoughtKind.Type, null,
-                                                             isInNaturalLanguageMode: InteractionContext!.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation,
-                                                             isSelecting: true);
+                                                             InteractionContext!.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation, true, false);
         if (response.IsSuccess())
         {
             await BrainContext.SetSelectionTypeAsync(InteractionManager.SelectedThoughts.Select(t => t.Id).ToList(), response.Thoughts[0].Id);
@@ -1016,7 +1015,7 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
             }
 
             if (needsUpdate)
-                await InteractionContext!.SetSelectedThoughtIdsAsync(selectedIds, updateHistory: true);
+                await InteractionContext!.SetSelectedThoughtIdsAsync(selectedIds);
 
             if (needsUpdate || e.Evictor.NeedsPinsRefresh || e.Evictor.NeedsTypesRefresh || e.Evictor.NeedsTagsRefresh ||
                 e.Evictor.NeedsBrainSettingsRefresh)
@@ -1054,7 +1053,7 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
         }
 
         await BrainContext.CreateThoughtAsync(Guid.Empty, LinkRelation.NoValue, thoughtName, ThoughtKind.Type, null,
-                                              isInNaturalLanguageMode: InteractionContext!.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation);
+                                              InteractionContext!.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation, true, false);
     }
 
     private async Task CreateNewTagThoughtAsync(string thoughtName)
@@ -1067,7 +1066,7 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
         }
 
         await BrainContext.CreateThoughtAsync(Guid.Empty, LinkRelation.NoValue, thoughtName, ThoughtKind.Tag, null,
-                                              isInNaturalLanguageMode: InteractionContext!.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation);
+                                              InteractionContext!.ClientInfo.UserSettings.AutoCapitalizeThoughtNameOnCreation, true, false);
     }
 
     private Task HandleThoughtClickedAsync(Guid thoughtId)
@@ -1112,7 +1111,7 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
     /// </summary>
     public void ClosePopups()
     {
-        _searchInputControl?.ResetAsync().EnableExceptionLogging("ToolbarRenderFragmentProvider.ClosePopups");
+        _searchInputControl?.ResetAsync(true).EnableExceptionLogging("ToolbarRenderFragmentProvider.ClosePopups");
         _pinsMenu?.Close();
         _typesMenu?.Close();
         _tagsMenu?.Close();

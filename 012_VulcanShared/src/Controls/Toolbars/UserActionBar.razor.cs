@@ -463,7 +463,7 @@ public class UserActionBar : ComponentBase, IDisposable
                 builder.OpenElement(131, "span");
                 builder.AddContent(132, Localizer["UserActionBar.MindMap", 0]);
                 builder.CloseElement();
-                if (InteractionContext?.BrainSettings?.PlexLayout == PlexLayout.MindMap)
+                if (InteractionContext?.BrainSettings?.PlexLayout == PlexLayout.Mindmap)
                 {
                     builder.AddMarkupContent(133, "<i class=\"fas fa-check ml-auto\"></i>");
                 }

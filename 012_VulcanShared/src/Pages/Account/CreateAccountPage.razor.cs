@@ -222,7 +222,7 @@ public partial class CreateAccountPage : VenusComponentBase
 
         if (!allowDeactivate || !createAccountModel.EmailAddress.EndsWith("-deactivate"))
         {
-            if (!createAccountModel.EmailAddress.IsEmail())
+            if (!WelreLio.Sys.Utils.IsEmail(createAccountModel.EmailAddress))
             {
                 return "PasswordResetDialog.InvalidEmailAddress";
             }
@@ -266,7 +266,7 @@ public partial class CreateAccountPage : VenusComponentBase
         StringResponse? response = await UserManager.CreateAccountAsync("Vulcan",
             HttpContextHelper.RemoteIpAddress, HttpContextHelper.Headers, _createAccountModel.EmailAddress, _createAccountModel.Password,
             _createAccountModel.FirstName, _createAccountModel.LastName, _createAccountModel.Username, _createAccountModel.Newsletter,
-            _createAccountModel.InterestedInTeamBrain, invitation);
+            _createAccountModel.InterestedInTeamBrain, invitation, null, null);
         
         _isCreating = false;
 
@@ -325,7 +325,7 @@ public partial class CreateAccountPage : VenusComponentBase
 
             foreach (Invitation invitation in _invitations)
             {
-                await conn.InsertAsync(new ServerBrainAccessEntry(invitation.BrainId, userId, AccessType.Edit));
+                await conn.InsertAsync(new ServerBrainAccessEntry(invitation.BrainId, userId, WelreLio.Core.Model.AccessType.Writer));
             }
 
             await conn.SaveChangesAsync();

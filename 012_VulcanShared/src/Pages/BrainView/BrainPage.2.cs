@@ -9,7 +9,6 @@ using WelreLio.Core.Model.Api;
 using WelreLio.Sys.Logging;
 using VulcanShared.Controls;
 using VulcanShared.Model;
-using static VulcanShared.Controls.VulcanGridControl;
 using Venus.Controls;
 using static Venus.Controls.Splitter;
 
@@ -68,6 +67,13 @@ public partial class BrainPage : Venus.VenusComponentBase, System.IAsyncDisposab
 
     // Per-NavigationType layout state (view mode, plex size, nav location, flip)
     private readonly Dictionary<NavigationType, (ContentViewMode, double, NavLocation, bool)> _navigationTypeSettingsCache = new();
+
+    // Layout for a NavigationType that InitializePanelState loads no settings for (Lens): the
+    // BrainSettings defaults of the other types (split view, plex at 50%, undefined nav location, no flip).
+    private static readonly Dictionary<NavigationType, (ContentViewMode, double, NavLocation, bool)> _navigationTypeDefaults = new()
+    {
+        [NavigationType.Lens] = (ContentViewMode.Split, 50, NavLocation.Undefined, false),
+    };
 
 public int GetRowHeightPixels()
     {
@@ -681,8 +687,8 @@ public int GetRowHeightPixels()
         _aiChatDisplayMode = mode;
         // The side-panel mode opens the Chat tools panel. Any other mode hides the tools panel,
         // whatever type it currently shows.
-        if (mode == WelreLio.Core.Model.AiChatDisplayMode.SidePanel)
-            SetToolsPanel(WelreLio.Core.Model.ToolsPanelType.Chat);
+        if (mode == WelreLio.Core.Model.AiChatDisplayMode.Sidebar)
+            SetToolsPanel(WelreLio.Core.Model.ToolsPanelType.AiChat);
         else
             SetToolsPanelHidden(true);
         InvokeAsync(StateHasChanged);

@@ -15,7 +15,6 @@ using Venus.Controls;
 using VulcanShared.Controls;
 using VulcanShared.Model;
 using Attachment = WelreLio.Core.Model.Attachment;
-using Type = WelreLio.Core.Model.Type;
 
 namespace VulcanShared.Pages.BrainView;
 
@@ -202,13 +201,13 @@ public partial class BrainPage : VenusComponentBase
                         firstBuilder.CloseComponent();
                     }
                 }
-                else if (NavigationType == NavigationType.Thumbnail)
+                else if (NavigationType == NavigationType.Cards)
                 {
                     firstBuilder.OpenComponent<CardsView>(73);
                     firstBuilder.AddComponentReferenceCapture(74, value => CardsView = (CardsView)value);
                     firstBuilder.CloseComponent();
                 }
-                else if (NavigationType == NavigationType.Spin)
+                else if (NavigationType == NavigationType.Canvas)
                 {
                     firstBuilder.OpenComponent<CanvasView>(75);
                     firstBuilder.CloseComponent();

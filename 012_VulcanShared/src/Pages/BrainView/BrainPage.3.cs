@@ -9,8 +9,6 @@ using Microsoft.Maui.Storage;
 using Venus;
 using Microsoft.Extensions.Options;
 using WelreLio.Sys;
-using Preferences = KezaCore.Services.Preferences;
-using Spf = WelreLio.Core.Services.AttachmentStoragePaths;
 using CommunityToolkit.Maui.Storage;
 using Microsoft.Maui.ApplicationModel.Communication;
 
@@ -79,7 +77,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
                     // Being evicted does not prove the thought was forgotten, so reload it and
                     // treat it as gone only if ForgottenDateTime is now set. A null result leaves
                     // currentGone false, so the page refreshes instead of falling back.
-                    var current = await _brainContext.GetThoughtAsync(_thoughtId, includeNotes: false);
+                    var current = await _brainContext.GetThoughtAsync(_thoughtId);
                     currentGone = current?.Thought?.ForgottenDateTime.HasValue == true;
                 }
                 if (currentGone)
@@ -103,7 +101,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
                 var focusedLinkMatched =
                     (Guid.TryParse(LinkIdString, out var queryLinkId) && queryLinkId == contentLinkId) ||
                     (Guid.TryParse(FocusedIdString, out var queryFocusedLinkId) && queryFocusedLinkId == contentLinkId);
-                await ClearFocusedLinkAsync(resetSelection: false);
+                await ClearFocusedLinkAsync();
                 LinkIdString = null;
                 FocusedIdString = null;
                 needsRefresh = true;
@@ -118,12 +116,12 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
             else if (!_brainContext.IncludeForgottenThoughts &&
                      e.Evictor.Links.Any(l => l.Id == contentLinkId))
             {
-                var linkState = await _brainContext.GetLinkAsync(contentLinkId, includeNotes: true);
+                var linkState = await _brainContext.GetLinkAsync(contentLinkId);
                 var focusedLink = linkState?.Link;
                 if (focusedLink != null)
                 {
-                    var thoughtA = await _brainContext.GetThoughtAsync(focusedLink.ThoughtIdA, includeNotes: false);
-                    var thoughtB = await _brainContext.GetThoughtAsync(focusedLink.ThoughtIdB, includeNotes: false);
+                    var thoughtA = await _brainContext.GetThoughtAsync(focusedLink.ThoughtIdA);
+                    var thoughtB = await _brainContext.GetThoughtAsync(focusedLink.ThoughtIdB);
                     // A link counts as hidden when either of its endpoint thoughts is forgotten,
                     // because forgotten thoughts are not shown here.
                     var linkManaged =
@@ -131,7 +129,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
                         thoughtB?.Thought?.ForgottenDateTime.HasValue == true;
                     if (linkManaged)
                     {
-                        await ClearFocusedLinkAsync(resetSelection: false);
+                        await ClearFocusedLinkAsync();
                         await FallBackToPreviousThoughtAsync();
                     }
                 }
@@ -168,17 +166,16 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
             await RerenderAsync(true);
         }
         if (needsRefresh)
-            await RefreshDataAndRerenderAsync(rerenderBrainVisualizer: true);
+            await RefreshDataAndRerenderAsync(rerender: true);
 
         // Subscribers hear about the change only after this page has handled it.
         await DataEvicted.RaiseParallelAsync(sender, e);
     }
 
-    protected override async Task OnServiceEvictedAsync(object sender, DataChangedEventArgs e)
+    private async Task OnServiceEvictedAsync(object sender, DataChangedEventArgs e)
     {
-        // Events without entity ids are dropped here, and their pin and settings refresh flags are
-        // ignored with them.
-        if(e.Evictor.EntityIds == null || e.Evictor.EntityIds.Count == 0)
+        // Evictions that change nothing are dropped here.
+        if(!e.Evictor.HasChanges)
             return;
 
         await RerenderAfterDataChangedAsync(sender, e);

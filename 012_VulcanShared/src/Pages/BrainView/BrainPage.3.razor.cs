@@ -26,6 +26,8 @@ using VulcanShared.Model;
 using VulcanShared.Services;
 using Keza;
 using static Keza.TextRecognizer;
+using WelreLio.Sys;
+using WelreLio.Sys.Logging;
 
 namespace VulcanShared.Pages.BrainView
 {
@@ -212,7 +214,7 @@ namespace VulcanShared.Pages.BrainView
 
             // Drawer collapses the content area to zero size along the split axis and lets the nav
             // area take all the space.
-            if (ViewMode == ContentViewMode.Drawer)
+            if (ViewMode == ContentViewMode.Plex)
             {
                 _pageFragmentStyle = $"height:{viewportHeightCss};";
                 if (isNavRight)
@@ -227,7 +229,7 @@ namespace VulcanShared.Pages.BrainView
                 }
                 _contentAreaLocationStyle = "flex-grow: 0; min-height: 0px; min-width: 0px;";
             }
-            else if (ViewMode == ContentViewMode.Visible)
+            else if (ViewMode == ContentViewMode.Split)
             {
                 if (isNavRight)
                 {
@@ -249,7 +251,7 @@ namespace VulcanShared.Pages.BrainView
                     _contentAreaLocationStyle = "flex-grow: 1; min-height: 0px;";
                 }
             }
-            else if (ViewMode == ContentViewMode.VisibleWide)
+            else if (ViewMode == ContentViewMode.Content)
             {
                 // VisibleWide is the mirror of Drawer: the nav area collapses to zero and the
                 // content area takes the full space.
@@ -271,7 +273,7 @@ namespace VulcanShared.Pages.BrainView
             // On mobile, VisibleWide mode hides the Plex, so there's nothing to
             // re-check — skip, otherwise ForceScreenBreakCalculation
             // re-renders the Plex under a fresh splitter handshake and pops the toolbar.
-            if (!(VenusSession.IsPhoneUser && ViewMode == ContentViewMode.VisibleWide))
+            if (!(VenusSession.IsPhoneUser && ViewMode == ContentViewMode.Content))
             {
                 // The pending flag is raised before ForceRender so the render it triggers can see
                 // that a resize check is expected.
@@ -390,7 +392,7 @@ namespace VulcanShared.Pages.BrainView
         public void CloseDrawerWithAnimation()
         {
             // This only acts while content is shown wide; in every other mode the call is ignored.
-            if (ViewMode != ContentViewMode.VisibleWide)
+            if (ViewMode != ContentViewMode.Content)
             {
                 return;
             }
@@ -403,7 +405,7 @@ namespace VulcanShared.Pages.BrainView
                 // The 150 ms wait gives the slide animation time to play before the mode switch
                 // re-lays out the container.
                 await Task.Delay(150);
-                await InvokeAsync(() => UpdateContentViewModeAsync(ContentViewMode.Drawer, true));
+                await InvokeAsync(() => UpdateContentViewModeAsync(ContentViewMode.Plex, true));
             }).EnableExceptionLogging("BrainPage.CloseDrawerWithAnimation");
         }
 
@@ -413,7 +415,7 @@ namespace VulcanShared.Pages.BrainView
         {
             // This is a no-op when the content is already wide, so repeated JS calls do not queue
             // redundant mode changes.
-            if (ViewMode == ContentViewMode.VisibleWide)
+            if (ViewMode == ContentViewMode.Content)
             {
                 return;
             }
@@ -423,7 +425,7 @@ namespace VulcanShared.Pages.BrainView
                 // The reveal waits 300 ms before switching modes. Unlike the close path, it starts
                 // no JS animation itself.
                 await Task.Delay(300);
-                await InvokeAsync(() => UpdateContentViewModeAsync(ContentViewMode.VisibleWide, true));
+                await InvokeAsync(() => UpdateContentViewModeAsync(ContentViewMode.Content, true));
             }).EnableExceptionLogging("BrainPage.RevealContentWithAnimation");
         }
 
@@ -439,8 +441,8 @@ namespace VulcanShared.Pages.BrainView
                     // Show search overlay (search-only mode)
                     IsPresentationMode = true;
                     _isPresentationSearchShowing = true;
-                    _pendingFocusPresentationSearchInput = true;
                     await InvokeAsync(StateHasChanged);
+                    await FocusPresentationSearchAsync();
                     break;
 
                 // These keys only dismiss an open presentation search. Otherwise they are ignored
@@ -466,9 +468,9 @@ namespace VulcanShared.Pages.BrainView
             // brain, which moves whichever plex is on screen to it.
             if (result.FirstThought != null && BrainContext != null)
             {
-                // Focus is requested before navigating, so the navigation lands in a window that
-                // already has focus.
-                await VenusSession.RequestFocus();
+                // Focus moves to the plex before navigating, so the navigation lands where the
+                // focus already is.
+                await FocusManager.ChangeFocusAsync(FocusedArea.Plex);
 
                 await BrainContext.ActivateThoughtAsync(result.FirstThought.Id);
             }
@@ -559,10 +561,10 @@ namespace VulcanShared.Pages.BrainView
 
             BrainSettings.PlexSize = newPercent;
 
-            var (_, plexSizeSettingKey, _, _) = GetNavigationTypeSettingKeys(_navigationType);
-            // The value is formatted with ApiConstants.CultureInfo rather than the current UI
+            var (_, _, plexSizeSettingKey, _) = GetNavigationTypeSettingKeys(_navigationType);
+            // The value is formatted with the invariant culture rather than the current UI
             // culture, so the stored number has one fixed format.
-            await SetBrainSettingAsync(plexSizeSettingKey, newPercent.ToString(ApiConstants.CultureInfo));
+            await SetBrainSettingAsync(plexSizeSettingKey, newPercent.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
             // Clear the per-instance dirty flag but keep the singleton's in-memory value,
             // so subsequent drags in this window still persist (see SyncBrainSettingsWithUiState).
@@ -586,7 +588,7 @@ namespace VulcanShared.Pages.BrainView
             if (SplitterMaximizedPane != Venus.Controls.Splitter.MaximizedPane.None) return;
             if (!_isUiStateInitialized) return;
             if (VenusSession.IsPhoneUser) return;
-            await UpdateContentViewModeAsync(ContentViewMode.VisibleWide);
+            await UpdateContentViewModeAsync(ContentViewMode.Content);
         }
 
         #region Content Area Management
@@ -613,10 +615,10 @@ namespace VulcanShared.Pages.BrainView
                     }
 
                     // In mobile narrow mode, restore split view when focusing the plex
-                    if (ViewMode == ContentViewMode.VisibleWide)
+                    if (ViewMode == ContentViewMode.Content)
                     {
                         // This restores the split view before editing ends.
-                        await UpdateContentViewModeAsync(ContentViewMode.Visible);
+                        await UpdateContentViewModeAsync(ContentViewMode.Split);
 
                         // The 500 ms wait lets the view-mode change settle before DoneEditingAsync
                         // runs.
@@ -632,10 +634,10 @@ namespace VulcanShared.Pages.BrainView
                     if (CurrentFocusedArea == area) return;
 
                     // In mobile narrow mode, notes/thought props are in the drawer — reopen it
-                    if (ViewMode == ContentViewMode.Drawer)
+                    if (ViewMode == ContentViewMode.Plex)
                     {
                         // Only Drawer is reopened. VisibleWide already shows these areas.
-                        await UpdateContentViewModeAsync(ContentViewMode.Visible);
+                        await UpdateContentViewModeAsync(ContentViewMode.Split);
                     }
                     break;
             }
@@ -696,7 +698,7 @@ namespace VulcanShared.Pages.BrainView
                 }
                 else
                 {
-                    await _brainContext.SaveNotesAsync(_previewedTextNoteEntityId, Keza.Model.Message.EntityType.Invalid, editedContent, false, NoteType.ThoughtNote);
+                    await _brainContext.SaveNotesAsync(_previewedTextNoteEntityId, _previewedTextEntityType, editedContent, false, NoteType.MarkdownText);
                 }
 
                 // The saved text becomes the new baseline, so calling this again with no further
@@ -717,16 +719,10 @@ namespace VulcanShared.Pages.BrainView
 
         public async Task<IAttachmentSource> GetActionItemForKeyboardShortcut()
         {
-            var priority = VulcanInteractionManager.KeyboardShortcutPriority;
-
-            // When the content area has keyboard priority, an open attachment preview wins over
-            // the displayed content item.
-            if (priority == KeyboardShortcutPriority.ContentArea)
+            // When the keyboard focus is in the content area, shortcuts act on the displayed
+            // content item.
+            if (CurrentFocusedArea is FocusedArea.ContentAreaNotes or FocusedArea.ContentAreaProperties)
             {
-                if (_isPreviewingAttachment && _previewedAttachment != null)
-                {
-                    return _previewedAttachment;
-                }
                 return ContentItem;
             }
 
@@ -770,7 +766,7 @@ namespace VulcanShared.Pages.BrainView
         /// A link resolves to its From thought, so this yields a Thought whenever any item or
         /// active thought exists.
         /// </summary>
-        public Thought? ActionThought => ActionItem as Thought ?? ActionItem?.FromThought ?? Graph?.ActiveThought;
+        public Thought? ActionThought => ActionItem as Thought ?? (ActionItem is Link actionLink ? Graph?.GetThoughtById(actionLink.ThoughtIdA) : null) ?? Graph?.ActiveThought;
 
         // ContentItem: the "current subject" for rendering the ContentAreaV2 header. Same
         // HoverItem/KeyboardNavItem/FocusedItem cascade as ActionItem, but ALWAYS bottoms
@@ -800,7 +796,7 @@ namespace VulcanShared.Pages.BrainView
         /// <summary>
         /// As with ActionThought, a link in the content area resolves to its From thought.
         /// </summary>
-        public Thought? ContentThought => ContentItem as Thought ?? ContentItem?.FromThought ?? Graph?.ActiveThought;
+        public Thought? ContentThought => ContentItem as Thought ?? (ContentItem is Link contentLink ? Graph?.GetThoughtById(contentLink.ThoughtIdA) : null) ?? Graph?.ActiveThought;
         public Link? ContentLink => ContentItem as Link;
 
         public ThoughtGraph FocusedThoughtGraph => _navState?.FocusedThoughtGraph ?? Graph;
@@ -876,43 +872,37 @@ namespace VulcanShared.Pages.BrainView
                 var displayedAttachment = _contentEntityContext.Attachments.FirstOrDefault(a => a.Id == attachment.Id);
                 if (displayedAttachment != null)
                 {
-                    await UpdateContentViewModeAsync(ContentViewMode.VisibleWide);
+                    await UpdateContentViewModeAsync(ContentViewMode.Content);
                     return;
                 }
 
-                // Attachment should always have ThoughtId loaded from database
-                if (attachment.ThoughtId == Keza.Model.EntityManager.Null)
+                // Attachment should always have its SourceId loaded from database
+                if (attachment.SourceId == Guid.Empty)
                 {
-                    LoggerService.Log(BrainError.FullError("Attachment clicked without a ThoughtId - cannot attach to thought", BrainErrorSeverity.Low));
+                    logger.Warn(LogMessage.Create("Attachment clicked without a SourceId - cannot attach to thought"));
                     return;
                 }
 
                 // The attachment belongs to the displayed entity, so widening the view is enough.
-                if (attachment.ThoughtId == _contentEntityContext.EntityId)
+                if (attachment.SourceId == _contentEntityContext.EntityId)
                 {
-                    await UpdateContentViewModeAsync(ContentViewMode.VisibleWide);
+                    await UpdateContentViewModeAsync(ContentViewMode.Content);
 
                 }
                 else
                 {
                     // Attachment is in a thought that's not currently displayed
-                    var thought = await BrainContext.GetThoughtAsync(attachment.ThoughtId);
+                    var thought = (await BrainContext.GetThoughtAsync(attachment.SourceId)).Thought;
                     if (thought == null)
                     {
-                        LoggerService.Log(BrainError.FullError("Cannot display attachment - Thought not found", BrainErrorSeverity.Medium));
+                        logger.Warn(LogMessage.Create("Cannot display attachment - Thought not found"));
                         return;
                     }
 
-                    // Route through the graph layer to clear NavState focus (preventing double-showing)
-                    bool displayed = await NavigateToAttachmentFocusAsync(attachment.ThoughtId);
-
-                    // Fallback: if thought isn't in the current graph, display content directly
-                    if (!displayed)
-                    {
-                        await UpdateContentViewModeAsync(ContentViewMode.VisibleWide);
-                        await SetSourceContextAsync(thought, attachment.ThoughtId);
-                        await InvokeAsync(StateHasChanged);
-                    }
+                    // Activating the thought makes it the displayed content, with its attachments
+                    await BrainContext.ActivateThoughtAsync(thought.Id);
+                    await UpdateContentViewModeAsync(ContentViewMode.Content);
+                    await InvokeAsync(StateHasChanged);
                 }
             });
         }
@@ -936,7 +926,7 @@ namespace VulcanShared.Pages.BrainView
             }
 
             // Only auto-preview in wide mode - drawer mode shouldn't block thought navigation
-            if (ViewMode == ContentViewMode.Drawer)
+            if (ViewMode == ContentViewMode.Plex)
             {
                 return;
             }
@@ -976,7 +966,7 @@ namespace VulcanShared.Pages.BrainView
             _previewedUrl = null;
 
             // For text attachments, read content directly to avoid binary/base64 issues
-            if ((attachment.Type is AttachmentType.TextFile or AttachmentType.Json or AttachmentType.CopyPaste)
+            if (attachment.Type == AttachmentType.InternalFile
                 && AttachmentPreviewHelper.IsDisplayableAsText(
                     attachment.Location,
                     // The hasNotes check above used the entity's PlainTextNote, which is always the full
@@ -1002,16 +992,16 @@ namespace VulcanShared.Pages.BrainView
         {
             // In drawer mode the view widens first, off the caller's thread. Faults are logged
             // through the continuation.
-            if (ViewMode == ContentViewMode.Drawer)
+            if (ViewMode == ContentViewMode.Plex)
             {
                 _ = Task.Run(async () =>
                 {
-                    await UpdateContentViewModeAsync(ContentViewMode.VisibleWide);
+                    await UpdateContentViewModeAsync(ContentViewMode.Content);
                     _isPreviewingAttachment = true;
                     _previewedAttachment = null;
                     _previewedUrl = url;
                     await InvokeAsync(StateHasChanged);
-                }).ContinueWith(t => LoggerService.Log(BrainError.AppError("PreviewUrlInContentArea failed", t.Exception)),
+                }).ContinueWith(t => logger.Error(LogMessage.Create($"PreviewUrlInContentArea failed: {t.Exception}")),
                     TaskContinuationOptions.OnlyOnFaulted);
             }
             else
@@ -1030,12 +1020,15 @@ namespace VulcanShared.Pages.BrainView
         public async Task PreviewNoteAsTextInContentArea()
         {
             var source = _contentEntityContext?.Source;
-            var atc = source as IAttachmentTarget;
-            var hasNotes = atc?.HasNotes ?? false;
-            var noteText = atc?.NoteText ?? "";
+            var hasNotes = _contentEntityContext?.HasNotes ?? false;
+            if (!hasNotes || source == null)
+            {
+                return;
+            }
+            var (noteText, _, _) = await BrainContext.GetMarkdownForNotesAsync(source.Id, source.SourceType);
             // This needs real note text. A flag saying there are notes, with empty text, does not
             // open a preview.
-            if (!hasNotes || string.IsNullOrEmpty(noteText) || source?.Id == null)
+            if (string.IsNullOrEmpty(noteText))
             {
                 return;
             }
@@ -1046,9 +1039,9 @@ namespace VulcanShared.Pages.BrainView
                 return;
             }
 
-            if (ViewMode == ContentViewMode.Drawer)
+            if (ViewMode == ContentViewMode.Plex)
             {
-                await UpdateContentViewModeAsync(ContentViewMode.VisibleWide);
+                await UpdateContentViewModeAsync(ContentViewMode.Content);
             }
 
             _isPreviewingAttachment = true;
@@ -1059,9 +1052,9 @@ namespace VulcanShared.Pages.BrainView
             _previewedTextNoteEntityId = source.Id;
             _previewedTextAttachmentId = Guid.Empty;
             // Links keep their ThoughtLink type. Every other source is recorded as a Thought.
-            _previewedTextEntityType = source.EntityType == Keza.Model.Message.EntityType.ThoughtLink
-                ? Keza.Model.Message.EntityType.ThoughtLink
-                : Keza.Model.Message.EntityType.Thought;
+            _previewedTextEntityType = source.SourceType == Attachment.EntityType.Link
+                ? Attachment.EntityType.Link
+                : Attachment.EntityType.Thought;
 
             await InvokeAsync(StateHasChanged);
         }
@@ -1070,13 +1063,13 @@ namespace VulcanShared.Pages.BrainView
         {
             if (_previewedTextAttachmentId != Guid.Empty)
             {
-                await BrainContext.SaveTextAttachmentAsync(_previewedTextAttachmentId, content, isCopyPasteAttachment: true);
+                await BrainContext.SaveTextAttachmentAsync(_previewedTextAttachmentId, content, true);
             }
             else
             {
-                // Notes are saved with EntityType.Invalid and ThoughtNote, the same arguments
+                // Notes are saved as markdown of the previewed entity, the same arguments
                 // SaveTextEditorIfDirtyAsync uses.
-                await BrainContext.SaveNotesAsync(_previewedTextNoteEntityId, Keza.Model.Message.EntityType.Invalid, content, false, NoteType.ThoughtNote);
+                await BrainContext.SaveNotesAsync(_previewedTextNoteEntityId, _previewedTextEntityType, content, false, NoteType.MarkdownText);
             }
 
             // The saved text becomes the new baseline for later dirty checks.
@@ -1092,33 +1085,25 @@ namespace VulcanShared.Pages.BrainView
             _isPreviewingAttachment = false;
             _previewedAttachment = null;
             _previewedUrl = null;
-            IsEditingContentAreaAttachmentPreview = false;
-
-            // Clear any active URL popup and ensure menus are hidden
-            FullTextThoughtLinkModal?.Close();
 
             if (_navState == null)
             {
                 // Not in a thought context - go back to default view
                 await DoneEditingAsync();
             }
-            else if (_previousSourceThought != null)
+            else
             {
-                // Restore the previous source thought
-                await SetSourceContextAsync(_previousSourceThought, _previousSourceThoughtEntityId);
-                _previousSourceThought = null;
-
-                // Re-show the attachment from NavState if available
+                // The thought shown before the preview is still the content (NavState's).
                 // Restore content: drawer for text/JSON/url, split view for images
                 if (_previewedTextNoteEntityId != Guid.Empty || _previewedTextAttachmentId != Guid.Empty)
                 {
                     // This assigns the property directly, unlike the wide branch, which goes
                     // through UpdateContentViewModeAsync.
-                    ViewMode = ContentViewMode.Drawer;
+                    ViewMode = ContentViewMode.Plex;
                 }
                 else if (wasPreviewingAttachment)
                 {
-                    await UpdateContentViewModeAsync(ContentViewMode.VisibleWide);
+                    await UpdateContentViewModeAsync(ContentViewMode.Content);
                 }
             }
 
@@ -1181,7 +1166,7 @@ namespace VulcanShared.Pages.BrainView
             {
                 // Phones start in Drawer before any layout pass, so the first layout never builds
                 // the split view.
-                ViewMode = ContentViewMode.Drawer;
+                ViewMode = ContentViewMode.Plex;
             }
             #endregion
 

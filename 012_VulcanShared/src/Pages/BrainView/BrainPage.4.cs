@@ -144,9 +144,9 @@ namespace VulcanShared.Pages.BrainView
                 {
                     // Check if the shared thought link still provides access to the target thought
                     var brainVisibility = BrainSettings.BrainVisibility;
-                    // Only brains that are neither admin-only nor public need the shared-link
+                    // Only brains that are neither private nor public need the shared-link
                     // check. When the manager service is missing, access is denied.
-                    if (brainVisibility != BrainVisibility.OnlyIAmAdmin && brainVisibility != BrainVisibility.Public)
+                    if (brainVisibility != BrainVisibility.Private && brainVisibility != BrainVisibility.Public)
                     {
                         var accessGranted = false;
                         var sharedThoughtLinkManager = ServiceProvider.GetService<ISharedThoughtLinkManager>();

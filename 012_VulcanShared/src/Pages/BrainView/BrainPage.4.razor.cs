@@ -28,7 +28,6 @@ using VulcanShared.Services;
 using static System.Net.Mime.MediaTypeNames;
 using WelreLio.Client;
 using static WelreLio.Sys.Extensions;
-using HorizontalAlignment = Venus.Model.HorizontalAlignment;
 
 namespace VulcanShared.Pages.BrainView;
 
@@ -91,8 +90,8 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 			if (NavigationType is NavigationType.OutLinks or NavigationType.InLinks) {
 				if (VenusSession.IsPhoneUser) {
 					_ = UpdateContentViewModeAsync(ContentViewMode.Plex);
-				} else if (ViewMode == ContentViewMode.Collapsed) {
-					_ = UpdateContentViewModeAsync(ContentViewMode.Expanded);
+				} else if (ViewMode == ContentViewMode.Plex) {
+					_ = UpdateContentViewModeAsync(ContentViewMode.Split);
 				}
 			}
 			try {
@@ -179,7 +178,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 					_pendingFocusPlexContainer = true;
 					StateHasChanged();
 				} else if (!VenusSession.IsMobileUser) {
-					await BrainToolbar.SearchInputControl.FocusSearchBarAsync(selectExistingText: false);
+					await BrainToolbar.SearchInputControl.FocusSearchBarAsync();
 				}
 			});
 
@@ -190,15 +189,8 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 	}
 
 	async Task WindowResizedHandlerAsync(object sender, EventArgs e) {
-		// Applies to loaded, read-only or orphaned brains, and only when remote reference info is
-		// in use and present.
-		if (BrainStatusEnum is BrainStatus.Loaded or BrainStatus.ReadOnly or BrainStatus.Orphaned && UseRemoteReferenceInfo && RemoteReferenceInfo != null) {
-			if (Plex != null) {
-				var referencePanelDefaultRect = await GetReferencePanelDefaultDimensionsAsync();
-				_referencePanelDefaultX = referencePanelDefaultRect.X;
-				_referencePanelDefaultY = referencePanelDefaultRect.Y;
-			}
-		}
+		// The tools panel follows the new width (BrainPage.9).
+		await UpdateToolsPanelForWidthAsync();
 	}
 
 	public async Task BeginTabSwitchAsync(bool willUrlChange) {
@@ -391,7 +383,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 		if (targetEntityType == EntityType.Thought) {
 			targetEntity = (await _brainContext.GetThoughtAsync(targetEntityId)).Thought;
 		} else {
-			targetEntity = (await _brainContext.GetLinkAsync(targetEntityId, fillInTypes: true)).Link;
+			targetEntity = (await _brainContext.GetLinkAsync(targetEntityId)).Link;
 		}
 
 		var disposition = dropOperation switch {
@@ -420,7 +412,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 		if (targetEntityType == EntityType.Thought) {
 			targetEntity = (await _brainContext.GetThoughtAsync(targetEntityId)).Thought;
 		} else {
-			targetEntity = (await _brainContext.GetLinkAsync(targetEntityId, fillInTypes: true)).Link;
+			targetEntity = (await _brainContext.GetLinkAsync(targetEntityId)).Link;
 		}
 
 		var disposition = AttachmentDisposition.InternalAndLeaveSource;
@@ -459,13 +451,13 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 		if (targetEntityType == EntityType.Thought) {
 			targetEntity = (await _brainContext.GetThoughtAsync(targetEntityId)).Thought;
 		} else {
-			targetEntity = (await _brainContext.GetLinkAsync(targetEntityId, fillInTypes: true)).Link;
+			targetEntity = (await _brainContext.GetLinkAsync(targetEntityId)).Link;
 		}
 
 		try {
 			var activateThought = ClientInfo.UserSettings.ActivateLastCreatedThought;
 			// Web addresses are attached as references only and never delete a source.
-			var attachmentResponse = await _brainContext.AttachPathsToExistingEntityAsync(targetEntity, attachmentDispositions: BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.External, new[] { address }), AttachmentConflictResolution.KeepBoth, deleteSourceFile: false, activateThought, new[] { address });
+			var attachmentResponse = await _brainContext.AttachPathsToExistingEntityAsync(targetEntity, BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.External, new[] { address }), AttachmentConflictResolution.KeepBoth, false, activateThought, new[] { address });
 			if (!attachmentResponse.IsSuccess()) {
 				ClosePopups();
 				return false;
@@ -534,7 +526,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 
 	public void DeleteThoughtIcon() {
 		// The second option, Delete, runs the removal. Cancel does nothing.
-		VenusSession.DisplayAlert($"Delete thought icon for \"{ActionThought.CleanedUpName}\"?", null, options: ["Cancel", "Delete"], onDismissed: [null, DeleteIconAsync]);
+		VenusSession.DisplayAlert($"Delete thought icon for \"{ActionThought.CleanedUpName}\"?", null, buttons: ["Cancel", "Delete"], actions: [null, DeleteIconAsync]);
 	}
 
 	async Task DeleteIconAsync() {
@@ -557,11 +549,11 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 	}
 
 	async Task DataEvictedHandlerAsync(object sender, DataChangedEventArgs e) {
-		if (e.DataChangedType is(DataChangedType.EvictThoughts or DataChangedType.EvictLinks) && e.UpdatedItems.Count > 0) {
+		if (e.Evictor.Thoughts.Count > 0 || e.Evictor.Links.Count > 0) {
 			await InvokeAsync(() => {
-				// Only on phones with no options or link navigation open and a current thought:
+				// Only on phones with no tools panel or nav showing and a current thought:
 				// the page re-navigates to itself to reload the evicted thought.
-				if (VenusSession.IsPhoneUser && !ShowOptions && NavigationType == NavigationType.None && _thoughtId != Guid.Empty) {
+				if (VenusSession.IsPhoneUser && _toolsPanelHidden && !ShowNav && _thoughtId != Guid.Empty) {
 					// this is a pokeable thought and it needs to be updated as it has become uncached (and thus its / might be showing)
 					NavigationManager.NavigateTo(Utils.GetBrainRoute(_brainContext.BrainId, _thoughtId), new NavigationOptions() { ReplaceHistoryEntry = true, HistoryEntryState = "replace-history-entry preserve-forward-stack" });
 				}
@@ -587,7 +579,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 		var wasSaved = await ClientInfo.SetBrainSettingsAsync(BrainContext, settingsToUpdate, TabState, alwaysOverride);
 		if (wasSaved) {
 			// If we didn't alreeady call InitPlexSplitter, ensure that the plex splitter layout is updated with the new settings.
-			await RerenderAsync(allowPlexRendering: true);
+			await RerenderAsync(true);
 		}
 		// Runs whether or not the save succeeded. Only the nav location flag is handled here.
 		ClearSettingDirtyFlags(settingsToUpdate);

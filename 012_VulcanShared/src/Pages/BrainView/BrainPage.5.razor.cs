@@ -33,21 +33,22 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 			var keys = GetNavigationTypeSettingKeys(_navigationType);
 			// The value is written with the invariant culture, so 42.5 is always stored as "42.5"
 			// and never as "42,5".
-			await SetBrainSettingAsync(keys.plexPositionKey,
-				_plexPositionPercent.ToString(CultureInfo.InvariantCulture), wait: false);
+			await SetBrainSettingAsync(keys.PlexPositionPercent,
+				_plexPositionPercent.ToString(CultureInfo.InvariantCulture));
 		}
 	}
 
 	#endregion
 
 	#region MOTD
-    protected override async Task OnPostInitializedAsync()
+	private async Task FetchGlobalMotdMessagesAsync()
 	{
 		try
 		{
 			var messages = await MotdService.FetchAndFilterAsync(
-				WelreLio.Core.Model.MotdDestination.Mobile,
+				WelreLio.Core.Model.MotdDestination.Global,
 				ClientInfo.UserId);
+			_globalMotdFetchedUtc = DateTime.UtcNow;
 
 			// An empty result still replaces existing messages so earlier ones are cleared; a null
 			// result leaves them as they are.
@@ -71,7 +72,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 		if (ActiveBrainDialogs?.DialogItemId == null)
 			return null;
 
-		return await BrainContext.GetThoughtOrLinkAsync(ActiveBrainDialogs.DialogItemId.Value, wait: false);
+		return await BrainContext.GetThoughtOrLinkAsync(ActiveBrainDialogs.DialogItemId.Value);
 	}
 	#endregion
 
@@ -112,7 +113,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 
 		if (result.FirstThought != null && BrainContext != null)
 		{
-			await BrainContext.ActivateThoughtAsync(result.FirstThought.Id, wait: true);
+			await BrainContext.ActivateThoughtAsync(result.FirstThought.Id);
 		}
 
 		// Navigate to the plex so the user can explore from their selection.

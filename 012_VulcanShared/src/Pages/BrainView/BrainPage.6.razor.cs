@@ -13,7 +13,6 @@ using Microsoft.JSInterop;
 using Venus;
 using Venus.Controls.Dialogs;
 using Venus.Model;
-using ThoughtFrame = VulcanShared.Controls.ThoughtFrame;
 using VulcanShared.Controls;
 using VulcanShared.Services;
 using WelreLio;
@@ -24,7 +23,6 @@ using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 using VulcanShared.Control;
 using static WelreLio.Sys.Extensions;
-using Field = WelreLio.Core.Model.Field;
 using Venus.Utilities;
 using static WelreLio.Sys.Utils;
 using Microsoft.AspNetCore.Http.Features;
@@ -65,7 +63,7 @@ public partial class BrainPage
                     _windowStateService.FullscreenChanged += OnWindowFullscreenChanged;
             }
 
-            await SetContentAreaTheme(transition: false);
+            await SetContentAreaTheme(rerender: false);
 
             if (!BackendPlatformInfo.DisableBackgroundTasks)
             {
@@ -89,7 +87,7 @@ public partial class BrainPage
         }
         if (VenusSession.IsPhoneUser && _objRef != null)
         {
-            if (ViewMode == ContentViewMode.Grid)
+            if (ViewMode == ContentViewMode.Plex)
             {
                 await VenusJS.VenusUtilsInvokeVoidAsync("setupDrawerSlideHandler",
                     "content-area-container", BaseDialog.Position.Right, null, _objRef);
@@ -102,7 +100,7 @@ public partial class BrainPage
         }
         // Register for keyboard-triggered expansion on phone plex pages
         if (VenusSession.IsPhoneUser && _objRef != null &&
-            (ViewMode == ContentViewMode.Grid ||
+            (ViewMode == ContentViewMode.Plex ||
              (NavigationType == NavigationType.Tour &&
               (BrainSettings?.PlexLayout == PlexLayout.Position2D ||
                BrainSettings?.PlexLayout == PlexLayout.Position3D))))
@@ -222,12 +220,6 @@ public partial class BrainPage
 
             if (cts.IsCancellationRequested) return;
 
-            // Fire-and-forget on the thread pool; the token only stops it if cancelled before it
-            // starts, and failures are logged rather than thrown into this render.
-            System.Threading.Tasks.Task.Run(FetchDekuAppAdContentForTableRowAsync, cts.Token).EnableExceptionLogging(nameof(BrainPage)+".OnAfterRenderAsync");
-
-            if (cts.IsCancellationRequested) return;
-
             if (!IsEditing)
                 await VenusJS.DomUtilsInvokeVoidAsync("updatePrettyPrint");
 
@@ -272,7 +264,6 @@ public partial class BrainPage
             {
                 // get keyboard hotkey support for popup menu if needed
                 await FocusManager.ChangeFocusAsync(FocusedArea.Plex, false);
-                _ = System.Threading.Tasks.Task.Run(() => ShowHomeThoughtKeyboardMessageSnackbar(onlyOnce: true));
             }
             _isInitialLoadOfBrain = false;
 

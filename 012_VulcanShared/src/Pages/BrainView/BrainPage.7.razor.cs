@@ -20,14 +20,15 @@ namespace VulcanShared.Pages.BrainView;
 public partial class BrainPage
 {
     /// <summary>
-    /// Shows an attachment either outside the app or in the in-page preview, chosen by ViewMode;
+    /// Shows an attachment either outside the app or in the in-page preview, chosen by the user's
+    /// PreviewAttachmentsOnClick setting;
     /// only File, Link and Note attachments whose location passes the text check get their text
     /// content loaded.
     /// </summary>
     public async Task ViewAttachmentAsync(Attachment attachment)
     {
-        // In this mode the attachment is opened in the system default app (PDF viewer, image viewer, etc.).
-        if (ViewMode == ContentViewMode.View)
+        // Without previews the attachment is opened in the system default app (PDF viewer, image viewer, etc.).
+        if (!ClientInfo.UserSettings.PreviewAttachmentsOnClick)
         {
             await AttachmentOpener.OpenExternallyAsync(attachment);
             return;
@@ -40,7 +41,7 @@ public partial class BrainPage
         _previewedUrl = null;
 
         var textTypes = attachment.Type is AttachmentType.InternalFile or AttachmentType.Link
-                                         or AttachmentType.Note;
+                                         or AttachmentType.NotesV9;
         if (textTypes && AttachmentPreviewHelper.IsDisplayableAsText(attachment.Location))
         {
             // Only the markdown half of the returned pair is used; the first element is discarded.
@@ -94,8 +95,9 @@ public partial class BrainPage
         else
         {
             // No overlay yet — open from the currently-selected entity.
-            (markdown, _, _) = await BrainContext.GetMarkdownForNotesAsync(entityId);
-            attachment         = await BrainContext.GetNotesAttachmentAsync(entityId);
+            var sourceType = NoteEditControl.EntityContext?.Source.SourceType ?? Attachment.EntityType.Unknown;
+            (markdown, _, _) = await BrainContext.GetMarkdownForNotesAsync(entityId, sourceType);
+            attachment         = await BrainContext.GetNotesAttachmentAsync(entityId, sourceType);
             // The notes are shown under this fixed name whatever the entity is called.
             name               = "Notes.md";
             _previewedTextAttachmentId = Guid.Empty;

@@ -61,25 +61,8 @@ public partial class BrainPage: Venus.VenusComponentBase, IAsyncDisposable, IInt
                 StopMonitoringBrainDirectory?.Invoke(this);
             }
 
-            // Unhook events
-            _brainContext.ActivatingThought -= BrainContextOnActivatingThought;
-            // Every handler removed here must match one added after a successful open, or the old
-            // context keeps this page alive and raises events into it.
-            _brainContext.OnAddToRecentThoughts -= HandleAddToRecentThoughts;
-            _brainContext.ForgottenThoughtsChanged -= HandleForgottenThoughtsChangedAsync;
-            _brainContext.PrivateThoughtsChanged -= HandlePrivateThoughtsChangedAsync;
-            _brainContext.BrainSettingsReloaded -= HandleBrainSettingsReloaded;
-            _brainContext.BrainGraph.DataEvicted -= DataEvictedHandlerAsync;
-
-            // Dispose nav state (detaches from brain context)
-            _navState?.Dispose();
-            // Nav state is disposed before welrelio context it is attached to, so it can still
-            // detach from a live context.
-            _navState = null;
-
-            // Dispose brain context
-            _brainContext.Dispose();
-            _brainContext = null;
+            // Unhook events, dispose the nav state and the brain context (BrainPage.Dispose.cs)
+            ReleaseBrainContext();
             _phraseCache = null;
             // Clearing the active brain here means a failed open of the next brain leaves no
             // active brain recorded.
@@ -138,9 +121,9 @@ public partial class BrainPage: Venus.VenusComponentBase, IAsyncDisposable, IInt
                 // that re-selecting a brain finds the existing cached context
                 // instead of constructing a new one with default-NONE access.
                 var requestedAccess = ClientInfo is { IsSharedPage: true, SharedPageRequiresLogin: false }
-                    ? (AccessType?) AccessType.GUEST
+                    ? (AccessType?) AccessType.PublicReader
                     : null;
-                _brainContext = await BrainProvider.TryGetBrainContextAsync(ClientInfo.ClientId, userId, brainId, access: requestedAccess);
+                _brainContext = await BrainProvider.TryGetBrainContextAsync(ClientInfo.ClientId, userId, brainId, accessTypeOverride: requestedAccess);
             }
             catch (Exception ex)
             {
@@ -175,6 +158,7 @@ public partial class BrainPage: Venus.VenusComponentBase, IAsyncDisposable, IInt
                 _brainContext.PrivateThoughtsChanged += HandlePrivateThoughtsChangedAsync;
                 _brainContext.BrainSettingsReloaded += HandleBrainSettingsReloaded;
                 _brainContext.BrainGraph.DataEvicted += DataEvictedHandlerAsync;
+                _brainContext.BrainGraph.DataEvicted += OnServiceEvictedAsync;
 
                 var expandedThoughtsStore = ServiceProvider.GetService<IExpandedThoughtsStore>();
                 if(expandedThoughtsStore is not null)
@@ -200,10 +184,9 @@ public partial class BrainPage: Venus.VenusComponentBase, IAsyncDisposable, IInt
                 }, expandedThoughtsStore) {
                     OnProvisionalLayoutReady = () =>
                     {
-                        // Provisional layout just computed - set focus immediately
-                        return InWebWorkerMode
-                            ? FocusAndScrollItemIntoViewAsync()
-                            : Task.CompletedTask;
+                        // Provisional layout just computed; the plex renders it as it comes (this
+                        // app has no web-worker layout whose item would need focusing here).
+                        return Task.CompletedTask;
                     }
                 };
 
@@ -248,7 +231,7 @@ public partial class BrainPage: Venus.VenusComponentBase, IAsyncDisposable, IInt
                 {
                     // The visibility prompt is offered only to owners of unlisted brains, and only
                     // when the session has an alert dialog to show it in.
-                    if(_brainContext.Brain!.AccessContext.AccessType == AccessType.Admin && BrainSettings.BrainVisibility == BrainVisibility.UNLISTED)
+                    if(_brainContext.Brain!.AccessContext.AccessType == AccessType.Admin && BrainSettings.BrainVisibility == BrainVisibility.Unlisted)
                     {
                         VenusSession.DisplayAlert(Localizer.Format("BrainPage.MakeBrainDiscoverableDescription", _brainContext.Brain.Name), null, [Localizer["BrainPage.LeaveUnlisted"], Localizer["BrainPage.MakeDiscoverable"]], [LeaveBrainUnlisted, MakeDiscoverable]);
                     }
@@ -263,13 +246,13 @@ public partial class BrainPage: Venus.VenusComponentBase, IAsyncDisposable, IInt
                         // Note: we're marking this brain as no longer accessible to the legacy apps since it's synced full with attachments.
                         // We may have some issues with sync integrity and might modify some of the deleted legacy attachments so we need to do a full sync at some point anyway
                         // we're doing it intentionally on opening welrelio so the sync won't be triggered as it's going to be a purely Deku session
-                        _brainContext.SetBrainMinimumAppVersionToDekuAsync(brainSyncAttachmentFull: true, logIfModified: true).EnableExceptionLogging("BrainPage.SetBrainMinimumAppVersionToDekuAsync");
+                        _brainContext.SetBrainMinimumAppVersionToDekuAsync().EnableExceptionLogging("BrainPage.SetBrainMinimumAppVersionToDekuAsync");
                     }
                     else
                     {
                         // These minimum-version updates are not awaited; failures are only logged,
                         // so opening never waits on them.
-                        _brainContext.SetBrainMinimumAppVersionToLegacyAsync(brainSyncAttachmentFull: true, logIfModified: true).EnableExceptionLogging("BrainPage.SetBrainMinimumAppVersionToLegacyAsync");
+                        _brainContext.SetBrainMinimumAppVersionToLegacyAsync().EnableExceptionLogging("BrainPage.SetBrainMinimumAppVersionToLegacyAsync");
                     }
                 }
 
@@ -277,8 +260,8 @@ public partial class BrainPage: Venus.VenusComponentBase, IAsyncDisposable, IInt
                 InitializePanelState();
 
                 // Apply brain's content theme when opening (needs brain settings to be loaded)
-                // forceApply=true bypasses cache to ensure fresh theme is applied
-                await SetContentAreaTheme(force: false, forceApply: true);
+                // updateCssVars applies the freshly read theme to the page's CSS variables
+                await SetContentAreaTheme(rerender: false, updateCssVars: true);
             }
             else if (!_brainUnavailable)
             {
@@ -333,7 +316,7 @@ public partial class BrainPage: Venus.VenusComponentBase, IAsyncDisposable, IInt
     {
         // Unlike link selection, there is no empty-list shortcut here; the lookup always runs, and
         // a failed lookup clears the selection.
-        var response =  await BrainContext.GetThoughtsAsync(selectedThoughtIds);
+        var response =  await BrainContext.GetThoughtsAsync(selectedThoughtIds, false, false);
         if(response.IsSuccess())
         {
             _selectionList = response.Thoughts;

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
+using WelreLio.Core.Model;
 using WelreLio.Core.Response;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
@@ -58,7 +59,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 
     protected async Task CopyToClipboard()
     {
-        var resp = await this.BrainProvider.GetShortWebLinkAsync(this.ClientInfo.UserId, this._brainContext.BrainId, this.ContentThought.Id);
+        var resp = await this.BrainProvider.GetShortWebLinkAsync(this.ClientInfo.UserId, this._brainContext.BrainId, this.ContentThought.Id, ShortUrlEntityType.Thought);
 
         if (resp.HasErrors())
         {
@@ -82,6 +83,19 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
         this.ActiveBrainDialogs.ShareDialog.Show(this.ContentThought.CleanedUpName, link, ok);
 
         await this.InvokeAsync(this.StateHasChanged);
+    }
+
+    /// <summary>
+    /// While wandering is on, moves on to a random linked thought after a pause; activating it
+    /// sets the page up again, which schedules the next step.
+    /// </summary>
+    private async Task WanderInBackgroundAsync()
+    {
+        await Task.Delay(3000);
+        if (!_isDisposed && _navState?.IsWandering == true && _vulcanWanderer != null)
+        {
+            await InvokeAsync(_vulcanWanderer.ActivateRandomThoughtAsync);
+        }
     }
 
     private async Task UpdateToolsPanelForWidthAsync()

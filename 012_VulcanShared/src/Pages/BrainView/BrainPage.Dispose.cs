@@ -23,20 +23,32 @@ public partial class BrainPage
 
         if (_brainContext != null)
         {
-            _brainContext.ActivatingThought -= BrainContextOnActivatingThought;
-            _brainContext.OnAddToRecentThoughts -= HandleAddToRecentThoughts;
-            _brainContext.ForgottenThoughtsChanged -= HandleForgottenThoughtsChangedAsync;
-            _brainContext.PrivateThoughtsChanged -= HandlePrivateThoughtsChangedAsync;
-            _brainContext.BrainSettingsReloaded -= HandleBrainSettingsReloaded;
-            _brainContext.BrainGraph.DataEvicted -= DataEvictedHandlerAsync;
-            _navState?.Dispose();
-            _navState = null;
-            _brainContext.Dispose();
-            _brainContext = null;
+            ReleaseBrainContext();
         }
 
         BrainPageLocator.Remove(this);
         _objRef?.Dispose();
         await Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Unhooks the page's handlers from the brain context (every handler removed here must match
+    /// one added after a successful open, or the old context keeps this page alive and raises
+    /// events into it), then disposes the nav state before the context it is attached to, and the
+    /// context itself. Used when the page switches brains (SetBrainAsync) and on disposal.
+    /// </summary>
+    private void ReleaseBrainContext()
+    {
+        _brainContext!.ActivatingThought -= BrainContextOnActivatingThought;
+        _brainContext.OnAddToRecentThoughts -= HandleAddToRecentThoughts;
+        _brainContext.ForgottenThoughtsChanged -= HandleForgottenThoughtsChangedAsync;
+        _brainContext.PrivateThoughtsChanged -= HandlePrivateThoughtsChangedAsync;
+        _brainContext.BrainSettingsReloaded -= HandleBrainSettingsReloaded;
+        _brainContext.BrainGraph.DataEvicted -= DataEvictedHandlerAsync;
+        _brainContext.BrainGraph.DataEvicted -= OnServiceEvictedAsync;
+        _navState?.Dispose();
+        _navState = null;
+        _brainContext.Dispose();
+        _brainContext = null;
     }
 }

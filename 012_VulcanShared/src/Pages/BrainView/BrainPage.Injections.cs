@@ -44,4 +44,17 @@ public partial class BrainPage
     [Inject] private IActivityLogger ActivityLogger { get; set; } = default!;
     [Inject] private WelreLio.Client.TabState TabState { get; set; } = default!;
     [Inject] private BrainProvider BrainProvider { get; set; } = default!;
+    [Inject] private IServiceProvider ServiceProvider { get; set; } = default!;
+    [Inject] private ImageRequestManager ImageRequestManager { get; set; } = default!;
+    [Inject] private BrainTabEventBus BrainTabEventBus { get; set; } = default!;
+    [Inject] private EventBus EventBus { get; set; } = default!;
+    [Inject] private WelreLio.Client.IClientLogic ClientLogic { get; set; } = default!;
+    [Inject] private HttpContextHelper HttpContextHelper { get; set; } = default!;
+    [Inject] private CoreConfiguration CoreConfiguration { get; set; } = default!;
+    [Inject] private MotdService MotdService { get; set; } = default!;
+    [Inject] private WelreLio.Client.ToDoList.ToDoListStateManager ToDoListStateManager { get; set; } = default!;
+    [Inject] private BrainIndexUpdater BrainIndexUpdater { get; set; } = default!;
+    [Inject] private Vulcan.Model.MetaBrainManager MetaBrainManager { get; set; } = default!;
+    [Inject] private IClipboardService ClipboardService { get; set; } = default!;
+    [Inject] private AttachmentCapabilities AttachmentCapabilities { get; set; } = default!;
 }

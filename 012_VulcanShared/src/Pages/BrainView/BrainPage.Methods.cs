@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components;
 using WelreLio.Client;
 using WelreLio.Sys;
 using WelreLio.Core.Model;
+using VulcanShared.Services;
 
 namespace VulcanShared.Pages.BrainView;
 
@@ -78,25 +79,23 @@ public partial class BrainPage
                 Microsoft.Maui.Devices.HapticFeedback.Perform(Microsoft.Maui.Devices.HapticFeedbackType.LongPress);
             }
 
-            if (ViewMode == WelreLio.Core.Model.ContentViewMode.Default
-                || ViewMode == WelreLio.Core.Model.ContentViewMode.FocusMode)
+            if (ViewMode == WelreLio.Core.Model.ContentViewMode.Split
+                || ViewMode == WelreLio.Core.Model.ContentViewMode.Plex)
             {
-                await UpdateContentViewModeAsync(WelreLio.Core.Model.ContentViewMode.EditMode);
-                // checkForDirtyEditor is false because the mode change has just been applied here
-                // and the editor is being entered, so no dirty check is wanted.
-                await FocusManager.ChangeFocusAsync(Venus.Model.FocusedArea.ContentAreaNotes, checkForDirtyEditor: false);
+                await UpdateContentViewModeAsync(WelreLio.Core.Model.ContentViewMode.Content);
+                await FocusManager.ChangeFocusAsync(Venus.Model.FocusedArea.ContentAreaNotes);
             }
-            else if (ViewMode == WelreLio.Core.Model.ContentViewMode.EditMode)
+            else if (ViewMode == WelreLio.Core.Model.ContentViewMode.Content)
             {
                 // Editing is finished before the view mode is switched back to Default.
                 await DoneEditingAsync();
-                await UpdateContentViewModeAsync(WelreLio.Core.Model.ContentViewMode.Default);
-                await FocusManager.ChangeFocusAsync(Venus.Model.FocusedArea.ContentAreaProperties, checkForDirtyEditor: false);
+                await UpdateContentViewModeAsync(WelreLio.Core.Model.ContentViewMode.Split);
+                await FocusManager.ChangeFocusAsync(Venus.Model.FocusedArea.ContentAreaProperties);
             }
 
             // Only EditMode counts as editing for the mobile toolbar; Default and FocusMode both
             // report false.
-            contentArea?.VenusEditorToolbar?.OnMobileEditModeChanged(ViewMode == WelreLio.Core.Model.ContentViewMode.EditMode);
+            contentArea?.VenusEditorToolbar?.OnMobileEditModeChanged(ViewMode == WelreLio.Core.Model.ContentViewMode.Content);
             StateHasChanged();
         }
         finally
@@ -125,7 +124,7 @@ public partial class BrainPage
             // entering EditMode slides up and any other mode slides down.
             _phoneSlideClass = skipAnimation
                 ? ""
-                : mode == WelreLio.Core.Model.ContentViewMode.EditMode
+                : mode == WelreLio.Core.Model.ContentViewMode.Content
                     ? "phone-slide-up"
                     : "phone-slide-down";
         }
@@ -137,16 +136,15 @@ public partial class BrainPage
 
         UpdateToolbars?.Invoke(this, EventArgs.Empty);
 
-        // Focus moves only when it is not already in an area that suits the new mode: ContentArea
-        // for Default, NoteTitle or NotesEditor for EditMode. FocusMode never triggers a focus
-        // change here.
-        if ((ViewMode == WelreLio.Core.Model.ContentViewMode.Default && CurrentFocusedArea != Venus.Model.FocusedArea.ContentAreaProperties)
-            || (mode == WelreLio.Core.Model.ContentViewMode.EditMode && CurrentFocusedArea != Venus.Model.FocusedArea.ContentAreaNotes && CurrentFocusedArea != Venus.Model.FocusedArea.ContentAreaNotes))
+        // On a phone (where Split is the default view and Content the edit view), focus moves only
+        // when it is not already in an area that suits the new mode: the properties for Split, the
+        // notes for Content. Plex never triggers a focus change here.
+        if (VenusSession.IsPhoneUser && ((ViewMode == WelreLio.Core.Model.ContentViewMode.Split && CurrentFocusedArea != Venus.Model.FocusedArea.ContentAreaProperties)
+            || (mode == WelreLio.Core.Model.ContentViewMode.Content && CurrentFocusedArea != Venus.Model.FocusedArea.ContentAreaNotes && CurrentFocusedArea != Venus.Model.FocusedArea.ContentAreaNotes)))
         {
-            await FocusManager.ChangeFocusAsync(ViewMode == WelreLio.Core.Model.ContentViewMode.Default
+            await FocusManager.ChangeFocusAsync(ViewMode == WelreLio.Core.Model.ContentViewMode.Split
                 ? Venus.Model.FocusedArea.ContentAreaProperties
-                : Venus.Model.FocusedArea.ContentAreaNotes,
-                checkForDirtyEditor: false);
+                : Venus.Model.FocusedArea.ContentAreaNotes);
         }
     }
 
@@ -229,7 +227,7 @@ public partial class BrainPage
             return;
         }
         // Window theme = Brain Colours: apply Venus colours
-        if (ClientInfo.UserSettings.DekuWindowTheme == WelreLio.Core.Model.WindowTheme.BrainColours)
+        if (ClientInfo.UserSettings.DekuWindowTheme == WelreLio.Core.Model.WindowTheme.FollowBrainTheme)
         {
             // apply the app-wide Venus app css variables to color the app
             await VenusJS.VenusUtilsInvokeVoidAsync("applyAppVenusCssVarsFromTwoColors",
@@ -310,8 +308,8 @@ public partial class BrainPage
         if (VenusSession.IsPhoneUser)
         {
             ViewMode = RestoreContentView // this is shared between all the brains that the user opens
-                    ? WelreLio.Core.Model.ContentViewMode.EditMode
-                    : WelreLio.Core.Model.ContentViewMode.Default;
+                    ? WelreLio.Core.Model.ContentViewMode.Content
+                    : WelreLio.Core.Model.ContentViewMode.Split;
         }
 
         // re-render since sometimes it doesn't automatically do it by itself
@@ -324,8 +322,8 @@ public partial class BrainPage
         if (VenusSession.IsPhoneUser)
         {
             ViewMode = RestoreContentView
-                ? WelreLio.Core.Model.ContentViewMode.EditMode
-                : WelreLio.Core.Model.ContentViewMode.Default;
+                ? WelreLio.Core.Model.ContentViewMode.Content
+                : WelreLio.Core.Model.ContentViewMode.Split;
         }
 
         RerenderAsync(true).EnableExceptionLogging("BrainPage.OnVenusSessionSetupCompleteHandler");
@@ -447,7 +445,7 @@ public partial class BrainPage
                 // The selection is rebuilt without the forgotten thoughts while keeping the order
                 // of the rest.
                 List<Guid> ids = selectedThoughts.Where(t => !forgottenSelectedThoughtIds.Contains(t.Id)).Select(t => t.Id).ToList();
-                await SetSelectedThoughtIdsAsync(ids, true, updateUI: false);
+                await SetSelectedThoughtIdsAsync(ids, true);
             }
         }
 
@@ -490,7 +488,7 @@ public partial class BrainPage
                         privateSelectedThoughtIds.Add(thought.Id);
                 }
                 List<Guid> ids = selectedThoughts.Where(t => !privateSelectedThoughtIds.Contains(t.Id)).Select(t => t.Id).ToList();
-                await SetSelectedThoughtIdsAsync(ids, true, updateUI: false);
+                await SetSelectedThoughtIdsAsync(ids, true);
             }
 
             // the focused thought
@@ -724,7 +722,7 @@ public partial class BrainPage
             _typeThought = typeResponse.Thought;
         }
 
-        var tagResponse = await BrainContext.GetThoughtsAsync(ContentThought.TagIds);
+        var tagResponse = await BrainContext.GetThoughtsAsync(ContentThought.TagIds, false, false);
         _tagThoughts = tagResponse.Thoughts;
 
         ThoughtIconAttachment = await _brainContext.GetThoughtIconAttachmentAsync(ContentThought.Id);
@@ -778,7 +776,7 @@ public partial class BrainPage
         }
 
         _attachments = await _brainContext.GetAttachmentsForDisplayAsync(ContentItem.Id,
-            ContentItem is Thought ? Attachment.EntityType.thoughtid : Attachment.EntityType.linkid);
+            ContentItem is Thought ? Attachment.EntityType.Thought : Attachment.EntityType.Link);
 
         if (token.IsCancellationRequested)
         {
@@ -832,8 +830,8 @@ public partial class BrainPage
 
     public async Task RerenderAsync(bool queueCascadingStateChange)
     {
-        // Nothing renders until the page has been queried and its properties are current.
-        if (!_wasQueried || !gotPropertiesUpToDate)
+        // Nothing renders until the page has finished initializing (InitializeAsync).
+        if (!IsInitialized)
         {
             return;
         }
@@ -843,11 +841,11 @@ public partial class BrainPage
             // The short delay lets several rerender requests arrive before StateHasChanged, and
             // the disposal check stops a render after the component has gone.
             await Task.Delay(100);
-            if (_notDisposed) StateHasChanged();
+            if (!_isDisposed) StateHasChanged();
         }
         catch (Exception ex)
         {
-            logger.Error(ex, 3488);
+            logger.Error(LogMessage.Create($"RerenderAsync (3488): {ex}"));
         }
 
         if (queueCascadingStateChange)
@@ -934,11 +932,10 @@ public partial class BrainPage
 
     public async Task ShareAsync()
     {
-        await FluentDialogController.HideDialogAsync();
-
-        if (_thought != null)
+        // Shares the shown thought's web link (BrainPage.9's CopyToClipboard).
+        if (ContentThought != null)
         {
-            await ((VulcanSession)VenusSession).ShareThoughtAsync(Brain.Id, _thought.Thought.Id, ShareThoughtType.Url);
+            await CopyToClipboard();
         }
     }
 
@@ -975,8 +972,8 @@ public partial class BrainPage
 
     public async Task AttachNoteToThoughtAsync(Guid thoughtId, string noteText)
     {
-        await _brainContext.SaveNotesAsync(thoughtId, Attachment.EntityType.thoughtid, noteText, saveTitleOnly: false,
-            noteType: NoteType.HTML, needsUpgrade: false);
+        await _brainContext.SaveNotesAsync(thoughtId, Attachment.EntityType.Thought, noteText, false,
+            NoteType.RichNoteWithParagraphGaps);
     }
 
     #endregion

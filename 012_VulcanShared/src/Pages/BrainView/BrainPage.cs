@@ -100,7 +100,7 @@ namespace VulcanShared.Pages.BrainView
 
             // An explicit theme wins; otherwise it is parsed from welrelio's note style, falling
             // back to the light theme.
-            ContentAreaTheme = theme ?? Theme.FromJson(GetNoteStyleJson());
+            ContentAreaTheme = theme ?? Ixlerio.View.Theme.FromJson(GetNoteStyleJson());
 
             if (updateCssVars)
             {
@@ -119,7 +119,7 @@ namespace VulcanShared.Pages.BrainView
             {
                 // Rerendering last means the refresh sees the theme already applied to CSS
                 // variables and system bars.
-                await RerenderAsync(refreshData: true);
+                await RefreshDataAndRerenderAsync();
             }
         }
 
@@ -129,7 +129,7 @@ namespace VulcanShared.Pages.BrainView
             // JSON.
             return !string.IsNullOrWhiteSpace(BrainSettings.MarkdownNotesStyle)
                 ? BrainSettings.MarkdownNotesStyle
-                : Theme.LightModeThemeJson;
+                : Ixlerio.View.Theme.LightModeThemeJson;
         }
 
         public Guid InstanceId { get; private set; }
@@ -181,14 +181,14 @@ namespace VulcanShared.Pages.BrainView
         private string ContentAreaInnerWidthAndPlacementClasses =>
             "mx-auto";
 
-        public bool ShowNav => ViewMode is ContentViewMode.Plex or ContentViewMode.NormalView;
+        public bool ShowNav => ViewMode is ContentViewMode.Plex or ContentViewMode.Split;
 
         /// <summary>
         /// Text becomes narrow only when the nav sits side by side and the plex takes 25 or less;
         /// for example, a PlexSize of 25 qualifies and 26 does not.
         /// </summary>
         private bool IsNarrowSideBySide =>
-            ShowNav && NavLocation == NavLocation.SideBySide && PlexSize <= 25;
+            ShowNav && (NavLocation is NavLocation.Left or NavLocation.Right) && PlexSize <= 25;
 
         /// <summary>
         /// Each class carries a leading space, so the result is either empty or starts with a
@@ -207,7 +207,7 @@ namespace VulcanShared.Pages.BrainView
             {
                 cssClass += " plex-full";
             }
-            else if (ViewMode == ContentViewMode.ContentDisplayOnly)
+            else if (ViewMode == ContentViewMode.Content)
             {
                 cssClass += " plex-none";
             }
@@ -243,6 +243,9 @@ namespace VulcanShared.Pages.BrainView
         /// No brain loaded means no write access.
         /// </summary>
         public bool CanWrite => Brain?.AccessContext.CanWrite ?? false;
+        /// <summary>The settings read while no brain context is loaded: all defaults.</summary>
+        private readonly WelreLio.Core.BrainSettings _fallbackBrainSettings = WelreLio.Core.BrainSettings.Build([], Guid.Empty);
+
         /// <summary>
         /// Getting the settings has a side effect: when the tab's current settings object differs
         /// by reference from the last one seen, it is cached and pushed into the UI state before

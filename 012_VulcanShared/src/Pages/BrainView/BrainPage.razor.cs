@@ -23,18 +23,14 @@ using Keza.Model;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using HtmlAgilityPack;
-using static WelreLio.Client.Constants;
 using System.Net.Http;
-using PrivateSettingsService = VulcanShared.Services.PrivateSettingsService;
 using Microsoft.AspNetCore.Components.Forms;
 using System.Security.Cryptography;
-using static VulcanShared.Model.Personalization;
 using Venus.Controls;
 using Microsoft.JSInterop;
 using static Venus.Controls.Splitter;
 using IWindowStateService = VulcanShared.Services.IWindowStateService;
 using ICircuitContext = VulcanShared.Services.ICircuitContext;
-using RichTextChange = WelreLio.Client.Model.RichTextChange;
 
 namespace VulcanShared.Pages.BrainView;
 
@@ -123,16 +119,16 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
     /// <summary>Width at which tools panel switches from floating (inline) to drawer.</summary>
     private const int ToolsPanelDrawerThresholdPx = 1170; // 640 + 530
     /// <summary>
-    /// Begins as Inline; whether the panel floats inline or shows as a drawer depends on
+    /// Begins with no panel; whether an open panel floats inline or shows as a drawer depends on
     /// ToolsPanelDrawerThresholdPx.
     /// </summary>
-    private ToolsPanelType _toolsPanelType = ToolsPanelType.Inline;
+    private ToolsPanelType _toolsPanelType = ToolsPanelType.None;
     /// <summary>
     /// The tools panel starts out hidden until page state says otherwise.
     /// </summary>
     private bool _toolsPanelHidden = true;
-    private AiChatDisplayMode _aiChatDisplayMode = AiChatDisplayMode.Inline;
-    private CardsViewMode _cardsViewMode = CardsViewMode.Grid;
+    private AiChatDisplayMode _aiChatDisplayMode = AiChatDisplayMode.Sidebar;
+    private CardsViewMode _cardsViewMode = CardsViewMode.Modified;
 
     private Debouncer<bool>? _panelStateDebouncer;
 
@@ -140,7 +136,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
     /// Caches phrase recognition results keyed by phrase text, so the same phrase is not sent
     /// through recognition again.
     /// </summary>
-    private SimpleCache<string, Tuple<Keza.TextRecognizer.PhraseStatus, object?>> _phraseCache = new SimpleCache<string, Tuple<Keza.TextRecognizer.PhraseStatus, object?>>();
+    private SimpleCache<string, Tuple<Keza.TextRecognizer.PhraseStatus, object?>>? _phraseCache; // created by GetPhraseCache
 
     // _isPresentationMode is declared in BrainPage.3.razor.cs (one copy is built)
 
@@ -174,6 +170,8 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
     /// Guid.Empty marks that no text note preview is open.
     /// </summary>
     private Guid _previewedTextNoteEntityId = Guid.Empty;
+    /// <summary>Whether the previewed note belongs to a thought or a link.</summary>
+    private Attachment.EntityType _previewedTextEntityType = Attachment.EntityType.Thought;
     private Guid _previewedTextAttachmentId = Guid.Empty;
 
     private Thought? _typeThought;
@@ -182,7 +180,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
     /// </summary>
     Guid _thoughtId = Guid.Empty;
 
-    ContentEntityContext _contentEntityContext = new ContentEntityContext();
+    ContentEntityContext? _contentEntityContext;
 
     private BrainContext? _brainContext = null;
     /// <summary>

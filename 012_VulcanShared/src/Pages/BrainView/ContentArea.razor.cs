@@ -244,12 +244,12 @@ public class ContentArea : ComponentBase, IDisposable
 
     /// <summary>
     /// The properties header is hidden only when the user setting asks for it, the nav is showing
-    /// in Cerebrum mode, and the entity is not a link.
+    /// in Plex mode, and the entity is not a link.
     /// </summary>
     private bool IsPropertiesEditorHidden
         => ClientInfo.UserSettings.HideThoughtPropertiesHeaderWhenPlexIsShowing
         && InteractionContext.ShowNav
-        && InteractionContext.NavigationType == NavigationType.Cerebrum
+        && InteractionContext.NavigationType == NavigationType.Plex
         && EntityContext?.IsLink != true;
 
     /// <summary>
@@ -562,11 +562,11 @@ public class ContentArea : ComponentBase, IDisposable
         // up, which keeps the caret's x position.
         if (EntityContext?.IsThought == true)
         {
-            await PropertiesDisplay.EntityIconNameAndLabel.FocusEntityLabelAsync(atEnd: false, xPosition: null, atLastLine: false);
+            await PropertiesDisplay.EntityIconNameAndLabel.FocusEntityLabelAsync(atEnd: false, xPosition: null);
         }
         else
         {
-            await PropertiesDisplay.EntityIconNameAndLabel.FocusEntityNameAsync(atEnd: false, xPosition: null, atLastLine: false);
+            await PropertiesDisplay.EntityIconNameAndLabel.FocusEntityNameAsync(atEnd: false, xPosition: null);
         }
     }
 
@@ -608,7 +608,7 @@ public class ContentArea : ComponentBase, IDisposable
         // message.
         if (!BrainContext.Brain.AccessContext.AllowPro)
         {
-            PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.AttachmentsActionRequiresPro);
+            PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.FileAttachments);
             return;
         }
 
@@ -627,7 +627,7 @@ public class ContentArea : ComponentBase, IDisposable
         // Check Pro access first
         if (!BrainContext.Brain.AccessContext.AllowPro)
         {
-            PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.AttachmentsActionRequiresPro);
+            PageContainerLocator?.Current?.ShowProRequiredMessage(ProUpgradeReason.FileAttachments);
             return;
         }
 
@@ -717,7 +717,7 @@ public class ContentArea : ComponentBase, IDisposable
             }
 
             // Process each root folder recursively with the standard method
-            var folderAddedCount = await InteractionContext.AddInternalAttachmentsAsync(rootFolders.ToList(), addToCurrentThought: true, EntityContext.EntityId, EntityContext.EntityType, dropOperation: DropOperation.Copy);
+            var folderAddedCount = await InteractionContext.AddInternalAttachmentsAsync(rootFolders.ToList(), true, EntityContext.EntityId, EntityContext.EntityType, dropOperation: DropOperation.Copy);
             addedCount += folderAddedCount;
 
             // Clean up temp directory
@@ -743,7 +743,7 @@ public class ContentArea : ComponentBase, IDisposable
                 Title = Localizer["Commands.Attachment.AddAttachmentSuccessNotifTitle"],
             };
 
-            await ClientInfo.ShowNotificationAndAutoDismissAsync(successNotification, delayMs: 1000);
+            await ClientInfo.ShowNotificationAndAutoDismissAsync(successNotification, duration: 1000);
         }
     }
 
@@ -1101,14 +1101,14 @@ public class ContentArea : ComponentBase, IDisposable
         if (EntityContext != null)
         {
             buttons.Add(new CustomToolbarButton(
-                displayNameResKey: "CustomRenderFragment.AttachButton",
-                contentRenderFragment: builder =>
+                id: "CustomRenderFragment.AttachButton",
+                content: builder =>
                 {
                     builder.OpenComponent<AddAttachmentButton>(0);
                     builder.AddComponentParameter(1, "EntityContext", EntityContext);
                     builder.CloseComponent();
                 },
-                descResKey: "VenusEditor.Insert",
+                relativeToCommandId: "VenusEditor.Insert",
                 position: CustomButtonPosition.After));
         }
 

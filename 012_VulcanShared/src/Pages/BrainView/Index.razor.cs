@@ -22,7 +22,6 @@ using VulcanShared.Controls;
 using VulcanShared.Controls.Dialogs;
 using VulcanShared.Controls.Toolbars;
 using VulcanShared.Model;
-using static WelreLio.Core.Model.Level.LevelInfo;
 using static WelreLio.Core.Model.Link;
 using static WelreLio.Core.Model.Thought;
 
@@ -164,7 +163,7 @@ namespace VulcanShared.Pages.BrainView {
                 "\n    .plex, .thought-control-wrap {\n        font-family: ");
             builder.AddContent(57, BuildPlexFontFamily());
             builder.AddMarkupContent(58, ";\n        font-weight: ");
-            builder.AddContent(59, hasBrain ? BrainSettings.FontWeight : 400);
+            builder.AddContent(59, hasBrain ? BrainSettings.PlexFontWeight : 400);
             // Hover outlines use the full highlight colour. Link- and gate-hovered outlines below
             // use the same colour at 0.5 alpha.
             builder.AddMarkupContent(60, ";\n    }\n    .hovered-tht .thought-control {\n        border-color: ");
@@ -285,7 +284,7 @@ namespace VulcanShared.Pages.BrainView {
                             page.AddAttribute(116, "style", "pointer-events: auto;");
                             page.OpenComponent<MotdBannerControl>(117);
                             page.AddComponentParameter(118, "Messages", _globalMotdMessages);
-                            page.AddComponentParameter(119, "OnDismiss", EventCallback.Factory.Create<string>(this, DismissGlobalMotdAsync));
+                            page.AddComponentParameter(119, "OnDismiss", EventCallback.Factory.Create<string>(this, OnGlobalMotdDismissed));
                             page.CloseComponent();
                             page.CloseElement();
                             page.CloseElement();
@@ -396,7 +395,7 @@ namespace VulcanShared.Pages.BrainView {
                         // flex row.
                         if (VenusSession.IsPhoneUser && !ClientInfo.IsSharedPage) {
                             page.OpenComponent<UserActionBar>(175);
-                            page.AddComponentParameter(176, "IsEditingMobile", ViewMode == ContentViewMode.Editing);
+                            page.AddComponentParameter(176, "IsEditingMobile", ViewMode == ContentViewMode.Content);
                             page.AddComponentParameter(177, "BrainContext", BrainContext);
                             page.CloseComponent();
                         }
@@ -431,7 +430,7 @@ namespace VulcanShared.Pages.BrainView {
                     // A null InjectedClientInfo or UserSettings counts as AI disabled. The
                     // floating chat also requires windowed mode and a non-phone user.
                     if (CoreConfiguration.EnableAi && InjectedClientInfo?.UserSettings?.IsAiEnabled == true
-                                                    && AiChatDisplayMode == WelreLio.Core.Model.AiChatDisplayMode.Windowed
+                                                    && AiChatDisplayMode == WelreLio.Core.Model.AiChatDisplayMode.Dialog
                                                     && !VenusSession.IsPhoneUser) {
                         content.OpenComponent<AiChatFloatingDialog>(193);
                         content.AddComponentParameter(194, "BrainContext", BrainContext);

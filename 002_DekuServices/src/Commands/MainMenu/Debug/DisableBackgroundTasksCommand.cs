@@ -94,7 +94,7 @@ public class DisableBackgroundTasksCommand : DebugCommandBase
                 "<p>• Automatic sync<br>• Background sync (on window blur)<br>• Attachment Source Directory Verifier (ASDV)<br>• Index integrity checker<br>• Backlinks<br>• Unlinked mentions<br>• Message of the Day (MOTD)</p>" +
                 "<p>This setting persists across restarts and is only applied in debug builds.</p>",
                 "Background Tasks Disabled",
-                enableHtmlAlerts: true);
+                allowHtml: true);
         }
         
         // Notify that the command status has changed

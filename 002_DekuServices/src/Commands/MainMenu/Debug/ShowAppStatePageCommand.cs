@@ -37,7 +37,7 @@ public class ShowAppStatePageCommand : DebugCommandBase
     {
         // Goes to the page through welrelio-navigation path with a fixed relative URL.
         await InteractionManager.HandleNavigateToBrainAsync(new NavigateToBrainEventArgs(
-            url: "/app-state"
+            route: "/app-state"
         ));
     }
 }

@@ -54,7 +54,7 @@ public class DuplicateTabCommand : VulcanCommandBaseAsync
         // Handle "Brains" tab specially
         if (tab.BrainId == Guid.Empty)
         {
-            await _dekuInteractionManager.WindowTabManager.CreateBrainsTabAsync(activateTabAfterCreation: true);
+            await _dekuInteractionManager.WindowTabManager.CreateBrainsTabAsync(activateTab: true);
             return;
         }
 

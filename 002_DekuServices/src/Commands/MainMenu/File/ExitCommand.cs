@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using Venus;
 using VulcanShared;
 using VulcanShared.Commands;
 using VulcanShared.Pages;

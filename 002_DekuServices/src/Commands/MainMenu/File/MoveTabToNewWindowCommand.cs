@@ -56,12 +56,12 @@ public class MoveTabToNewWindowCommand : VulcanCommandBaseAsync
         var route = Utils.GetBrainRoute(
             action.BrainId,
             action.TabState.ActiveThoughtId,
-            isBoxesTab: action.IsBrainBox
+            isBrainBox: action.IsBrainBox
         );
 
         // Create a new window
         windowManager.CreateNewWindow(
-            route: route
+            startPath: route
         );
 
         // Close the tab in the current window

@@ -45,6 +45,6 @@ public class NewTabCommand : VulcanCommandBaseAsync
         }
 
         // The new tab starts as welrelio-list tab and is activated at once.
-        await _dekuInteractionManager.WindowTabManager.CreateBrainsTabAsync(activateTabAfterCreation: true);
+        await _dekuInteractionManager.WindowTabManager.CreateBrainsTabAsync(activateTab: true);
     }
 }

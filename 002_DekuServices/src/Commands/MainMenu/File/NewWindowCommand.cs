@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using WelreLio.Client;
 using WelreLio.Sys;
+using Venus;
 using VulcanShared;
 using VulcanShared.Commands;
 using VulcanShared.Pages;
@@ -91,7 +92,7 @@ public class NewWindowCommand : VulcanCommandBaseAsync
             y: y,
             width: width,
             height: height,
-            route: Utils.GetBrainRoute(Guid.Empty)
+            startPath: Utils.GetBrainRoute(Guid.Empty)
         );
     }
 }

@@ -204,8 +204,8 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
     /// </summary>
     private IEnumerable<SelectDropDownControl.SelectOption<object>> GetCompoundOperatorOptions(ConditionOperator currentOperator)
     {
-        yield return new SelectDropDownControl.SelectOption<object>(Localizer["AiScriptEditDialog.OperatorAnd"].ToString(), ConditionOperator.And, currentOperator == ConditionOperator.And);
-        yield return new SelectDropDownControl.SelectOption<object>(Localizer["AiScriptEditDialog.OperatorOr"].ToString(), ConditionOperator.Or, currentOperator == ConditionOperator.Or);
+        yield return new SelectDropDownControl.SelectOption<object>(Localizer["AiScriptEditDialog.OperatorAnd"].ToString(), ConditionOperator.And) { IsSelected = currentOperator == ConditionOperator.And };
+        yield return new SelectDropDownControl.SelectOption<object>(Localizer["AiScriptEditDialog.OperatorOr"].ToString(), ConditionOperator.Or) { IsSelected = currentOperator == ConditionOperator.Or };
     }
 
     /// <summary>
@@ -213,8 +213,8 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
     /// </summary>
     private IEnumerable<SelectDropDownControl.SelectOption<object>> GetSimpleOperatorOptions(ConditionOperator currentOperator)
     {
-        yield return new SelectDropDownControl.SelectOption<object>("=", ConditionOperator.Equals, currentOperator == ConditionOperator.Equals);
-        yield return new SelectDropDownControl.SelectOption<object>("≠", ConditionOperator.NotEquals, currentOperator == ConditionOperator.NotEquals);
+        yield return new SelectDropDownControl.SelectOption<object>("=", ConditionOperator.Equals) { IsSelected = currentOperator == ConditionOperator.Equals };
+        yield return new SelectDropDownControl.SelectOption<object>("≠", ConditionOperator.NotEquals) { IsSelected = currentOperator == ConditionOperator.NotEquals };
     }
 
     /// <summary>
@@ -248,8 +248,7 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
     {
         foreach (var param in _parameters)
         {
-            yield return new SelectDropDownControl.SelectOption<object>(
-                param.Id, param.Id, param.Id == currentParameterId);
+            yield return new SelectDropDownControl.SelectOption<object>(param.Id, param.Id) { IsSelected = param.Id == currentParameterId };
         }
     }
 
@@ -263,14 +262,14 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
         {
             foreach (var option in param.Options)
             {
-                yield return new SelectDropDownControl.SelectOption<object>(option, option, option == currentValue);
+                yield return new SelectDropDownControl.SelectOption<object>(option, option) { IsSelected = option == currentValue };
             }
         }
         else
         {
             // Text parameters have no fixed values, so a single placeholder option with an empty
             // value is offered.
-            yield return new SelectDropDownControl.SelectOption<object>(Localizer["AiScriptEditDialog.TextValue"].ToString(), "", false);
+            yield return new SelectDropDownControl.SelectOption<object>(Localizer["AiScriptEditDialog.TextValue"].ToString(), "");
         }
     }
 
@@ -300,8 +299,8 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
     /// </summary>
     private IEnumerable<SelectDropDownControl.SelectOption<object>> GetParameterTypeOptions(ScriptParameterType currentType)
     {
-        yield return new SelectDropDownControl.SelectOption<object>(GetParameterTypeDisplay(ScriptParameterType.Choice), ScriptParameterType.Choice, currentType == ScriptParameterType.Choice);
-        yield return new SelectDropDownControl.SelectOption<object>(GetParameterTypeDisplay(ScriptParameterType.Text), ScriptParameterType.Text, currentType == ScriptParameterType.Text);
+        yield return new SelectDropDownControl.SelectOption<object>(GetParameterTypeDisplay(ScriptParameterType.Choice), ScriptParameterType.Choice) { IsSelected = currentType == ScriptParameterType.Choice };
+        yield return new SelectDropDownControl.SelectOption<object>(GetParameterTypeDisplay(ScriptParameterType.Text), ScriptParameterType.Text) { IsSelected = currentType == ScriptParameterType.Text };
     }
 
     /// <summary>
@@ -341,7 +340,7 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
         }
 
         // Sync text blocks from DOM before reading block structure
-        if (_editorMode == EditorMode.Blocks)
+        if (_editorMode == EditorMode.Visual)
         {
             // Text block content lives in the DOM while editing, so it must be pulled back before
             // GetAllTextBlocks and MapEditorBlocksToInstruction read it, or the latest edits would

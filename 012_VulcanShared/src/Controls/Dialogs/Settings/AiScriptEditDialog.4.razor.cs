@@ -18,7 +18,7 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
 
 	private sealed class FirstConditionScope
 	{
-		public AiScriptEditDialog.EditorCondition firstCondition;
+		public EditorCondition firstCondition;
 
 		/// <summary>
 		/// Matches on Id only. This is a predicate for picking the parameter used by the first
@@ -36,7 +36,7 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
 
 	private sealed class SubConditionScope
 	{
-		public AiScriptEditDialog.EditorCondition sub;
+		public EditorCondition sub;
 
 		public int subIndex;
 

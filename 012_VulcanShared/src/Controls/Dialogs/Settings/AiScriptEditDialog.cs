@@ -69,7 +69,7 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
 		});
 		builder.AddComponentParameter(7, "CustomSubmitButtonLabel", GetSubmitButtonLabel());
 		builder.AddComponentParameter(8, "OnSubmitAsync", new Func<Task<bool>>(OnSubmitAsync));
-		builder.AddAttribute(9, "ChildContent", (RenderFragment)BuildDialogContent);
+		builder.AddAttribute(9, "ChildContent", (RenderFragment)RenderDialogBody);
 		// Sequence numbers must be unique within this builder, so the reference capture uses a
 		// number well clear of the 0–9 used above.
 		builder.AddComponentReferenceCapture(722, value => _baseDialog = (BaseDialog)value);
@@ -153,7 +153,7 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
 		_webSearchEnabled = script.WebSearchEnabled == true;
 		// Reasoning counts as on only when an effort is set and it is not None. A null effort
 		// means off.
-		_reasoningEnabled = script.ReasoningEffort.HasValue && script.ReasoningEffort.Value != AiReasoningEffort.None;
+		_reasoningEnabled = script.ReasoningEffort.HasValue && script.ReasoningEffort.Value != WelreLio.Core.AI.ModelRegistry.ReasoningEffortLevel.None;
 
 		// Parameters and their option lists are copied, so edits in the dialog do not change the
 		// passed-in script before save. A null list becomes empty.
@@ -222,6 +222,7 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
 
 		// _baseDialog is set by the reference capture during render, so the component must have
 		// rendered once before Show is called.
+		_isInitializing = true;
 		_baseDialog.Show();
 		StateHasChanged();
 	}
@@ -248,6 +249,8 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
 		// While the dialog is hidden, its editor elements are not assumed to be in the DOM, so no
 		// JS setup runs.
 		if (!_baseDialog.IsShowing) return;
+		// The first render after Show has sent the drop-downs their initial selection.
+		_isInitializing = false;
 
 		if (_editorMode == EditorMode.Visual && !_editorInitialized)
 		{

@@ -132,8 +132,8 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
         var serialized = AiScriptCodeSerializer.Serialize(
             instructionBlocks,
             _parameters,
-            script: null,
-            scriptName: _scriptName,
+            formatting: null,
+            name: _scriptName,
             webSearchEnabled: _webSearchEnabled ? true : null,
             reasoningEnabled: _reasoningEnabled ? true : null);
 
@@ -182,8 +182,8 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
         _codeEditorSourceCanonical = AiScriptCodeSerializer.Serialize(
             instructionBlocks,
             result.Parameters ?? [],
-            script: null,
-            scriptName: _scriptName,
+            formatting: null,
+            name: _scriptName,
             webSearchEnabled: _webSearchEnabled ? true : null,
             reasoningEnabled: _reasoningEnabled ? true : null);
         _editorMode = EditorMode.Visual;
@@ -364,8 +364,8 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
         _codeEditorText = AiScriptCodeSerializer.Serialize(
             instructionBlocks,
             _parameters,
-            script: null,
-            scriptName: _scriptName,
+            formatting: null,
+            name: _scriptName,
             webSearchEnabled: _webSearchEnabled ? true : null,
             reasoningEnabled: _reasoningEnabled ? true : null);
         _codeEditorSourceText = _codeEditorText;
@@ -402,7 +402,7 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
         var scriptName = result.Name ?? _scriptName;
         var webSearch = result.WebSearchEnabled ?? (_webSearchEnabled ? true : null);
         var reasoning = result.ReasoningEnabled ?? (_reasoningEnabled ? true : null);
-        _codeEditorSourceCanonical = AiScriptCodeSerializer.Serialize(blocks, parameters, script: null, scriptName: scriptName, webSearchEnabled: webSearch, reasoningEnabled: reasoning);
+        _codeEditorSourceCanonical = AiScriptCodeSerializer.Serialize(blocks, parameters, formatting: null, name: scriptName, webSearchEnabled: webSearch, reasoningEnabled: reasoning);
         return _codeEditorSourceCanonical;
     }
 

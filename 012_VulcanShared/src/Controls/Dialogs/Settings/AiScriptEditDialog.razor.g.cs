@@ -966,7 +966,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
                             __builder2.CloseElement();
                             __builder2.CloseElement();
                         }
-                        if (param.Type == ScriptParameterType.Selection)
+                        if (param.Type == ScriptParameterType.Choice)
                         {
                             __builder2.OpenElement(650, "div");
                             __builder2.OpenElement(651, "label");
@@ -1028,7 +1028,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
                         __builder2.CloseElement();
                         __builder2.AddMarkupContent(694, "\n\t\t\t\t\t\t\t\t\t\t\t\t\t");
                         __builder2.AddMarkupContent(695, "<span class=\"mx-1.5\">·</span>");
-                        if (param.Type == ScriptParameterType.Selection)
+                        if (param.Type == ScriptParameterType.Choice)
                         {
                             __builder2.OpenElement(696, "span");
                             __builder2.AddContent(697, param.Options.Count);

@@ -416,13 +416,13 @@ public partial class AiScriptEditDialog
 					__builder.AddAttribute(913, "class", "flex gap-2 mb-3");
 					__builder.OpenElement(914, "button");
 					__builder.AddAttribute(915, "type", "button");
-					__builder.AddAttribute(916, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AddBlockToCondition(block, VulcanShared.Model.ConditionOperator.And)));
+					__builder.AddAttribute(916, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AddConditionWithOperator(block.Id, VulcanShared.Model.ConditionOperator.And)));
 					__builder.AddAttribute(917, "class", "px-2 py-1 text-xs text-vapp-accent-warning/70 hover:text-vapp-accent-warning hover:bg-vapp-accent-warning/10 rounded transition-colors");
 					__builder.AddMarkupContent(918, "\n+ AND\n");
 					__builder.CloseElement();
 					__builder.OpenElement(920, "button");
 					__builder.AddAttribute(921, "type", "button");
-					__builder.AddAttribute(922, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AddBlockToCondition(block, VulcanShared.Model.ConditionOperator.Or)));
+					__builder.AddAttribute(922, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AddConditionWithOperator(block.Id, VulcanShared.Model.ConditionOperator.Or)));
 					__builder.AddAttribute(923, "class", "px-2 py-1 text-xs text-vapp-accent-warning/70 hover:text-vapp-accent-warning hover:bg-vapp-accent-warning/10 rounded transition-colors");
 					__builder.AddMarkupContent(924, "\n+ OR\n");
 					__builder.CloseElement();
@@ -446,7 +446,7 @@ public partial class AiScriptEditDialog
 						__builder.AddAttribute(927, "class", $"relative h-6 {(_dropTargetBlockId == $"end-{block.Id}" ? (_isDropValid ? "bg-vapp-accent-primary/10" : "bg-vapp-accent-danger/10 cursor-not-allowed") : "")}");
 						__builder.AddEventPreventDefaultAttribute(928, "ondragover", true);
 						__builder.AddEventStopPropagationAttribute(929, "ondragover", true);
-						__builder.AddAttribute(930, "ondrop", EventCallback.Factory.Create<DragEventArgs>(this, () => OnDrop()));
+						__builder.AddAttribute(930, "ondrop", EventCallback.Factory.Create<DragEventArgs>(this, () => OnDropAtEndOfParent(block)));
 						__builder.AddEventStopPropagationAttribute(931, "ondrop", true);
 						__builder.AddAttribute(932, "ondragenter", EventCallback.Factory.Create<DragEventArgs>(this, () => DragState.SetDropTarget($"end-{block.Id}", allowNesting: true)));
 						__builder.AddEventStopPropagationAttribute(933, "ondragenter", true);
@@ -466,7 +466,7 @@ public partial class AiScriptEditDialog
 					__builder.AddAttribute(937, "class", $"text-sm text-vapp-text-dim italic py-2 {(_draggedBlockId != null && _dropTargetBlockId == $"end-{block.Id}" && !_isDropValid ? "cursor-not-allowed" : "")}");
 					__builder.AddEventPreventDefaultAttribute(938, "ondragover", true);
 					__builder.AddEventStopPropagationAttribute(939, "ondragover", true);
-					__builder.AddAttribute(940, "ondrop", EventCallback.Factory.Create<DragEventArgs>(this, () => OnDrop()));
+					__builder.AddAttribute(940, "ondrop", EventCallback.Factory.Create<DragEventArgs>(this, () => OnDropAtEndOfParent(block)));
 					__builder.AddEventStopPropagationAttribute(941, "ondrop", true);
 					__builder.AddAttribute(942, "ondragenter", EventCallback.Factory.Create<DragEventArgs>(this, () => DragState.SetDropTarget($"end-{block.Id}", allowNesting: true)));
 					__builder.AddEventStopPropagationAttribute(943, "ondragenter", true);
@@ -483,7 +483,7 @@ public partial class AiScriptEditDialog
 				__builder.AddAttribute(948, "class", "flex gap-2 mt-2 pt-2 border-t border-vapp-border/50");
 				__builder.OpenElement(949, "button");
 				__builder.AddAttribute(950, "type", "button");
-				__builder.AddAttribute(951, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AddTextToBlock(block)));
+				__builder.AddAttribute(951, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AddTextBlockToParent(block)));
 				__builder.AddAttribute(952, "class", "px-2 py-1 text-xs text-vapp-text-muted hover:text-vapp-text-primary hover:bg-vapp-elevated-3 rounded transition-colors");
 				__builder.AddContent(953, "+ Text");
 				__builder.CloseElement();
@@ -492,7 +492,7 @@ public partial class AiScriptEditDialog
 				{
 					__builder.OpenElement(954, "button");
 					__builder.AddAttribute(955, "type", "button");
-					__builder.AddAttribute(956, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AddElseIfToBlock(block)));
+					__builder.AddAttribute(956, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AddElseIfBlock(block)));
 					__builder.AddAttribute(957, "class", "px-2 py-1 text-xs text-vapp-accent-warning/70 hover:text-vapp-accent-warning hover:bg-vapp-accent-warning/10 rounded transition-colors");
 					__builder.AddContent(958, "+ ELSE IF");
 					__builder.CloseElement();
@@ -502,7 +502,7 @@ public partial class AiScriptEditDialog
 					{
 						__builder.OpenElement(959, "button");
 						__builder.AddAttribute(960, "type", "button");
-						__builder.AddAttribute(961, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AddChainBlock(block, VulcanShared.Model.InstructionBlockType.Else)));
+						__builder.AddAttribute(961, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AddElseBlock(block)));
 						__builder.AddAttribute(962, "class", "px-2 py-1 text-xs text-vapp-accent-warning/70 hover:text-vapp-accent-warning hover:bg-vapp-accent-warning/10 rounded transition-colors");
 						__builder.AddContent(963, "+ ELSE");
 						__builder.CloseElement();
@@ -519,7 +519,7 @@ public partial class AiScriptEditDialog
 		// Delete button
 		__builder.OpenElement(965, "button");
 		__builder.AddAttribute(966, "type", "button");
-		__builder.AddAttribute(967, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveBlock(block.Id)));
+		__builder.AddAttribute(967, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteBlockAsync(block.Id)));
 		// The disabled attribute is left out of the markup when canDelete is true.
 		__builder.AddAttribute(968, "disabled", !canDelete);
 		__builder.AddAttribute(969, "class", $"w-6 h-6 flex items-center justify-center rounded opacity-0 group-hover:opacity-50 hover:!opacity-100 text-vapp-text-dim hover:text-vapp-accent-danger hover:bg-vapp-elevated-3 transition-all {(!canDelete ? "cursor-not-allowed" : "")}");

@@ -19,6 +19,15 @@ public class EditorBlock
     public List<EditorBlock> Children { get; set; } = [];
 
     public EditorBlock? Parent { get; set; }
+
+    /// <summary>Icon classes chosen for the block in the editor ("" or null: none).</summary>
+    public string? Icon { get; set; }
+
+    /// <summary>The block's icon menu, captured when it renders.</summary>
+    public Venus.Controls.MenuControl? ButtonReference { get; set; }
+
+    /// <summary>Nesting level: 0 for a top-level block.</summary>
+    public int Depth => Parent == null ? 0 : Parent.Depth + 1;
 }
 
 /// <summary>The editor's working copy of a <see cref="BlockCondition"/>.</summary>

@@ -267,12 +267,12 @@ public class AiScriptsSettingsWidget: VenusComponentBase, IDisposable
         };
 
         // Nothing is stored yet. Cancelling the dialog discards this object.
-        _editDialog.Show(newScript, isNewScript: true);
+        _editDialog.Show(newScript, isNew: true);
     }
 
     private void ShowEditScriptDialog(AiScript script)
     {
-        _editDialog.Show(script, isNewScript: false);
+        _editDialog.Show(script, isNew: false);
     }
 
     private async Task DuplicateScript(AiScript script)

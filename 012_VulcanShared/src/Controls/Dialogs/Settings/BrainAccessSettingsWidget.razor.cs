@@ -562,14 +562,14 @@ public class BrainAccessSettingsWidget : ComponentBase, ISettingsWidget
     private async Task SetupAsync()
     {
         _embedCode = "";
-        _initialBrainVisibility = BrainVisibility.NotEvaluated;
+        _initialBrainVisibility = BrainVisibility.Undefined;
         _brainAccessors = new List<BrainAccessor>();
         _inviteUserViaEmailText = "";
         _copyWebLinkButtonLabel = Localizer["BrainAccessSettingsWidget.Copy"];
         _copyEmbedCodeButtonLabel = Localizer["BrainAccessSettingsWidget.Copy"];
         // A local-only map is recognized only on a Deku backend. It shows the sync button in place
         // of every sharing control, and no accessors are loaded.
-        _isLocalOnlyBrain = BackendPlatformInfo.IsDeku && ActionBrain is { BrainStatus: BrainStatus.LocalOnly };
+        _isLocalOnlyBrain = BackendPlatformInfo.IsDeku && ActionBrain is { BrainStatus: BrainStatus.Local };
         
         if (!_isLocalOnlyBrain)
         {
@@ -581,7 +581,7 @@ public class BrainAccessSettingsWidget : ComponentBase, ISettingsWidget
                 _brainWebLink = "";
                 // An empty link stays shown when the short link cannot be fetched; the embed code
                 // and the accessors still load.
-                var webLinkResult = await BrainProvider.GetShortWebLinkAsync(ClientInfo.UserId, ActionBrain.Id);
+                var webLinkResult = await BrainProvider.GetShortWebLinkAsync(ClientInfo.UserId, ActionBrain.Id, null, ShortUrlEntityType.Thought);
                 if (webLinkResult.IsSuccess())
                 {
                     _brainWebLink = webLinkResult.Item;

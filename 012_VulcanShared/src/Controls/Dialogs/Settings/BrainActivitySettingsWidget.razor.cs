@@ -471,7 +471,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			if (_selectedUser == Localizer["BrainActivitySettingsWidget.Custom"])
 				personId = _customUser;
 
-			var activities = await ActivityLogger.GetActivitiesAsync(ActivityType.ViewActivation, now - timeSpan, now, BrainContext!.BrainId, personId);
+			var activities = await ActivityLogger.GetActivitiesAsync(ActivityType.ThoughtActivated, now - timeSpan, now, BrainContext!.BrainId, personId);
 			// The dedupe check below computes the previous activity's time minus the current one.
 			// That difference is positive only when this reversed list runs newest first. The
 			// table and the tour export both rely on that order.
@@ -691,21 +691,21 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			{
 				// Guid.Empty as the parent together with Child creates the thought without a
 				// chosen parent. If creation fails, no alert is shown and the temp file remains.
-				var response = await BrainContext!.CreateThoughtAsync(Guid.Empty, LinkRelation.Child, name, ThoughtKind.AdHoc);
+				var response = await BrainContext!.CreateThoughtAsync(Guid.Empty, LinkRelation.Child, name, ThoughtKind.Normal, null, false, false, false);
 				if (response.IsSuccess())
 				{
 					var thought = response.Thoughts[0];
 					var activate = ClientInfo.UserSettings.ActivateLastCreatedThought;
-					// MoveSource moves the temp file into welrelio, so no copy is left behind.
-					// UpdateExisting decides what happens if an attachment of that name already
+					// InternalAndRemoveSource moves the temp file into welrelio, so no copy is left behind.
+					// Replace decides what happens if an attachment of that name already
 					// exists.
 					var responseAttach = await BrainContext!.AttachPathToExistingEntityWithProposedNameAsync(filePath, thought,
-						AttachmentDisposition.MoveSource, AttachmentConflictResolution.UpdateExisting, generateThumbnail:true, activate, finalPath);
+						AttachmentDisposition.InternalAndRemoveSource, AttachmentConflictResolution.Replace, ignoreExisting: false, activate, finalPath);
 					if (responseAttach.IsSuccess())
 					{
-						// The short link is looked up for the new thought as a BrainTour entity,
+						// The short link is looked up for the new thought as a Thought entity,
 						// and it is placed in the success message only when it is non-empty.
-						var linkResponse = await BrainProvider.GetShortWebLinkAsync(BrainContext!.Brain.AccessContext.UserId, BrainContext!.BrainId, thought.Id, ShortUrlEntityType.BrainTour);
+						var linkResponse = await BrainProvider.GetShortWebLinkAsync(BrainContext!.Brain.AccessContext.UserId, BrainContext!.BrainId, thought.Id, ShortUrlEntityType.Thought);
 						if (linkResponse.IsSuccess())
 						{
 							VenusSession.DisplayAlert(Localizer.Format("BrainActivitySettingsWidget.TourCreatedDescription",

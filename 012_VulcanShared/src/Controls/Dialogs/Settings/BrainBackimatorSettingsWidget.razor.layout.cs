@@ -8,6 +8,7 @@ using Venus;
 using Venus.Controls;
 using Venus.Controls.Toolbar;
 using Venus.Model;
+using static WelreLio.Core.BrainSettings;
 using static WelreLio.Core.BrainSettings.BackimatorSettings;
 
 namespace VulcanShared.Controls.Dialogs.Settings

@@ -258,7 +258,7 @@ public class BrainContentSettingsWidget : VenusComponentBase
       : AttachmentsViewMode.Grid;
 
     // The mode is stored by its enum name, for example "List".
-    await SetBrainSettingAsync(BrainSettingKey.NoteAttachmentsFileExplorerView, newMode.ToString());
+    await SetBrainSettingAsync(BrainSettingKey.AttachmentsViewMode, newMode.ToString());
 
     if (OnRefreshPage != null)
       await OnRefreshPage.Invoke();

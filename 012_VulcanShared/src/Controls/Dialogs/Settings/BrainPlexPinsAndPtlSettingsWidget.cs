@@ -436,12 +436,12 @@ public class BrainPlexPinsAndPtlSettingsWidget : VenusComponentBase
 		if (!int.TryParse(e.Value?.ToString(), out var parsed)) return;
 		var clamped = WelreLio.Core.BrainSettings.NormalizePlexFontScalePercent(parsed);
 		var preset = WelreLio.Core.BrainSettings.GetPresetForPlexFontScalePercent(clamped);
-		// Both keys go in a single save, so the stored percent and the ThoughtListSize preset
+		// Both keys go in a single save, so the stored percent and the Plex_Font_Size preset
 		// derived from it are written together.
 		var settings = new Dictionary<BrainSettingKey, string>
 		{
 			[BrainSettingKey.Plex_Font_Scale] = clamped.ToString(System.Globalization.CultureInfo.InvariantCulture),
-			[BrainSettingKey.ThoughtListSize] = preset.ToString()
+			[BrainSettingKey.Plex_Font_Size] = preset.ToString()
 		};
 		await SetBrainSettingsAsync(settings);
 		if (OnRefreshPage != null)

@@ -176,11 +176,11 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			// summary card will show different colours for the same channel.
 			AddChannelOption(DistributionChannel.Stable, "text-vapp-accent-success");
 			AddChannelOption(DistributionChannel.Beta, "text-vapp-accent-warning");
-			AddChannelOption(DistributionChannel.Nightly, "text-vapp-accent-danger");
-			// A null Account makes the comparison false, so Experimental is offered only to
+			AddChannelOption(DistributionChannel.Alpha, "text-vapp-accent-danger");
+			// A null Account makes the comparison false, so Internal is offered only to
 			// accounts that report internal users.
 			if (ClientInfo.Account?.IsWelreLioInternalUser == true)
-				AddChannelOption(DistributionChannel.Experimental, "text-vapp-accent-danger");
+				AddChannelOption(DistributionChannel.Internal, "text-vapp-accent-danger");
 		}
 
 		private Task UpdateOptionSelectedAsync(object selectedValue)
@@ -262,8 +262,8 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			{
 				DistributionChannel.Stable => "text-vapp-accent-success",
 				DistributionChannel.Beta => "text-vapp-accent-warning",
-				DistributionChannel.Nightly => "text-vapp-accent-danger",
-				DistributionChannel.Experimental => "text-vapp-accent-danger",
+				DistributionChannel.Alpha => "text-vapp-accent-danger",
+				DistributionChannel.Internal => "text-vapp-accent-danger",
 				_ => "text-vapp-accent-primary"
 			};
 		}
@@ -276,8 +276,8 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			{
 				DistributionChannel.Stable => "border-vapp-accent-success",
 				DistributionChannel.Beta => "border-vapp-accent-warning",
-				DistributionChannel.Nightly => "border-vapp-accent-danger",
-				DistributionChannel.Experimental => "border-vapp-accent-danger",
+				DistributionChannel.Alpha => "border-vapp-accent-danger",
+				DistributionChannel.Internal => "border-vapp-accent-danger",
 				_ => "border-vapp-accent-primary"
 			};
 		}
@@ -287,15 +287,15 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			var channel = _deviceSettings?.UpdateChannel ?? DistributionChannel.Stable;
 
 			// Only these two channels get the bold experts-only prefix before their description.
-			return channel is DistributionChannel.Nightly or DistributionChannel.Experimental;
+			return channel is DistributionChannel.Alpha or DistributionChannel.Internal;
 		}
 
 		private bool IsManagedByPackageManager()
 		{
-			// Container-manager installs are handled the same as package-manager installs.
+			// Deb and Rpm installs are updated by the system's package manager.
 			return BackendPlatformInfo.InstallerType is
-				WelreLio.Core.Model.InstallerType.PackageManager or
-				WelreLio.Core.Model.InstallerType.ContainerManager;
+				WelreLio.Core.Model.InstallerType.Deb or
+				WelreLio.Core.Model.InstallerType.Rpm;
 		}
 	}
 }

@@ -46,6 +46,9 @@ public class SettingsDialog : VenusComponentBase
         BrainSharedLinks,
     }
 
+    /// <summary>Lets the hosting page re-render after a settings page changed something it shows.</summary>
+    [Parameter] public Action? RefreshPageCallback { get; set; }
+
     [Inject] private VulcanClientInfo ClientInfo { get; set; } = default!;
     [Inject] private ILocalizer Localizer { get; set; } = default!;
 
@@ -54,8 +57,11 @@ public class SettingsDialog : VenusComponentBase
     private ExtendedBrainInfo _brain;
     private ISettingsWidget _widget;
 
+    /// <summary>The account page's widget while that page is shown (set when it renders).</summary>
+    public UserAccountSettingsWidget UserAccountSettingsWidget { get; private set; }
+
     // Each page and the widget that renders it. Pages without a widget of their own
-    // (UserAccount, DeviceEndpoints, BrainThemeContent, BrainStatistics, BrainSharedLinks) open the
+    // (DeviceEndpoints, BrainThemeContent, BrainStatistics, BrainSharedLinks) open the
     // first page of their group.
     private static readonly (TabType Tab, Type Widget)[] UserPages =
     {
@@ -66,6 +72,7 @@ public class SettingsDialog : VenusComponentBase
         (TabType.UserToolbar, typeof(UserToolbarSettingsWidget)),
         (TabType.UserTimeline, typeof(UserTimelineSettingsWidget)),
         (TabType.UserApiKeys, typeof(LocalApiKeysSettingsWidget)),
+        (TabType.UserAccount, typeof(UserAccountSettingsWidget)),
         (TabType.AiGeneral, typeof(AiGeneralSettingsWidget)),
         (TabType.AiScripts, typeof(AiScriptsSettingsWidget)),
         (TabType.AiToolPermissions, typeof(AiToolPermissionSettingsWidget)),
@@ -103,6 +110,9 @@ public class SettingsDialog : VenusComponentBase
         StateHasChanged();
     }
 
+    /// <summary>Closes the dialog; the page it was on is kept for the next Show.</summary>
+    public void Hide() => _baseDialog?.Hide();
+
     private TabType ResolvePage(TabType tab)
     {
         if (Pages.Any(p => p.Tab == tab))
@@ -133,7 +143,11 @@ public class SettingsDialog : VenusComponentBase
         return true;
     }
 
-    private Task RefreshPageAsync() => InvokeAsync(StateHasChanged);
+    private Task RefreshPageAsync() => InvokeAsync(() =>
+    {
+        StateHasChanged();
+        RefreshPageCallback?.Invoke();
+    });
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -188,7 +202,11 @@ public class SettingsDialog : VenusComponentBase
                 if (props.Contains("OnRefreshPage")) content.AddComponentParameter(16, "OnRefreshPage", new Func<Task>(RefreshPageAsync));
                 if (props.Contains("ActionBrain")) content.AddComponentParameter(17, "ActionBrain", _brain);
                 if (props.Contains("Brain")) content.AddComponentParameter(18, "Brain", _brain);
-                content.AddComponentReferenceCapture(19, value => _widget = value as ISettingsWidget);
+                content.AddComponentReferenceCapture(19, value =>
+                {
+                    _widget = value as ISettingsWidget;
+                    if (value is UserAccountSettingsWidget accountWidget) UserAccountSettingsWidget = accountWidget;
+                });
                 content.CloseComponent();
             }));
             builder.CloseComponent();

@@ -737,7 +737,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
                 // Automatic codes are skipped so they appear only once, at the top.
                 if (langCode == "Auto-detected" || langCode == "auto")
                     continue;
-                var label = WelreLio.Core.Localization.GetLanguageDisplayName(langCode, WelreLio.Core.Model.LanguageSelection.AutomaticallyChosenFromAvailable);
+                var label = WelreLio.Core.Localization.GetLanguageDisplayName(langCode, WelreLio.Core.Model.LanguageSelection.Undefined);
                 languageDictionaryItems.Add(new Venus.Controls.Menu.MenuItem(label, "", async (id) => await ToggleDictionaryAsync(langCode))
                 {
                     IsChecked = _userSettings.EnableSpellcheck && selectedCodes.Contains(langCode)
@@ -829,7 +829,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
                 var localizationCode = isAutomatic
                     ? WelreLio.Core.Localization.GetLocalizationCode(_userSettings.LanguageSelection)
                     : code;
-                return prefix + WelreLio.Core.Localization.GetLanguageDisplayName(localizationCode, WelreLio.Core.Model.LanguageSelection.AutomaticallyChosenFromAvailable);
+                return prefix + WelreLio.Core.Localization.GetLanguageDisplayName(localizationCode, WelreLio.Core.Model.LanguageSelection.Undefined);
             }
             return $"{selectedCodes.Count} dictionaries";
         }

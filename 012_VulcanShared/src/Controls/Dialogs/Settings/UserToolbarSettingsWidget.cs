@@ -297,11 +297,11 @@ public class UserToolbarSettingsWidget : VenusComponentBase
         }
         // Otherwise, load the default menu definition
         var defaultMenu = VulcanCommandManager.GetDefaultMenuDefinition(_selectedToolbarId);
-        if (defaultMenu.HasValue)
+        if (defaultMenu != null)
         {
-            if (defaultMenu.Value.Items != null)
+            if (defaultMenu.Items != null)
             {
-                _currentItems = defaultMenu.Value.Items
+                _currentItems = defaultMenu.Items
                     .Where(item => IsCommandAllowedOnToolbar(item.Id))
                     .Select(CustomMenuItemDefinition.FromMenuItemDefinition)
                     .ToList();
@@ -372,7 +372,7 @@ public class UserToolbarSettingsWidget : VenusComponentBase
         // breaking the render.
         try
         {
-            using var command = VulcanCommandManager.GetCommandById(InteractionManager, commandId);
+            var command = VulcanCommandManager.GetCommandById(InteractionManager, commandId);
             var faIcon = command?.FAIcon();
             if (!string.IsNullOrEmpty(faIcon)) return Venus.Model.FontAwesomeHelper.GetFAIconClasses(faIcon);
         }
@@ -398,7 +398,7 @@ public class UserToolbarSettingsWidget : VenusComponentBase
         // Use the command's IsAllowedOnToolbar property
         try
         {
-            using var command = VulcanCommandManager.GetCommandById(InteractionManager, commandId);
+            var command = VulcanCommandManager.GetCommandById(InteractionManager, commandId);
             return command?.IsAllowedOnToolbar ?? false;
         }
         catch
@@ -627,9 +627,9 @@ public class UserToolbarSettingsWidget : VenusComponentBase
         if (item.Id != "-----" && item.Id != "*****")
         {
             var defaultMenu = VulcanCommandManager.GetDefaultMenuDefinition(_selectedToolbarId);
-            if (defaultMenu.HasValue && defaultMenu.Value.Items != null)
+            if (defaultMenu != null && defaultMenu.Items != null)
             {
-                bool isDefaultItem = defaultMenu.Value.Items.Any(i => i.Id == item.Id);
+                bool isDefaultItem = defaultMenu.Items.Any(i => i.Id == item.Id);
                 if (isDefaultItem && !_removedItems.Contains(item.Id))
                 {
                     _removedItems.Add(item.Id);

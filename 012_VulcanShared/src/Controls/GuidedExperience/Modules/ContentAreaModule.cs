@@ -31,7 +31,7 @@ public static class ContentAreaModule
         // no current page. All of them count as not on the content side, so the tooltip goes Right
         // for contentSide=true and Left for false.
         var plexOnContentSide = page != null
-            && page.NavLocation == NavLocation.Content;
+            && page.NavLocation == NavLocation.Notes;
         // The two branches mirror each other. Whatever edge contentSide=true picks for a given
         // page, contentSide=false picks the other.
         if (contentSide)
@@ -83,7 +83,7 @@ public static class ContentAreaModule
                         // in whatever layout is already showing. Later highlights such as
                         // contentAreaOuter then depend on that layout.
                         if (page is not null)
-                            await page.UpdateContentViewModeAsync(WelreLio.Core.Model.ContentViewMode.Expanded);
+                            await page.UpdateContentViewModeAsync(WelreLio.Core.Model.ContentViewMode.Content);
                     }
                 },
                 new()

@@ -55,7 +55,7 @@ public static GuidedModule Build(IServiceProvider serviceProvider) => new()
 Id = ModuleId,
 TitleKey = "OnboardingModule.Title",
 DescriptionKey = "OnboardingModule.Description",
-Trigger = GuidedModuleTrigger.OnFirstLaunch,
+Trigger = GuidedModuleTrigger.NewUserNoBrains,
 Version = 1,
 StartRoute = "/brains",
 EstimatedMinutes = 8,
@@ -989,8 +989,8 @@ OnEnter = async ctx =>
 var page = ctx.ServiceProvider?.GetService<VulcanShared.Control.BrainPageLocator>()?.Current;
 if (page is not null)
 {
-    page.SetAiChatDisplayMode(AiChatDisplayMode.Normal);
-    page.SetToolsPanel(ToolsPanelType.AiBrainCommands);
+    page.SetAiChatDisplayMode(AiChatDisplayMode.Sidebar);
+    page.SetToolsPanel(ToolsPanelType.AiChat);
 }
 await Task.CompletedTask;
 },

@@ -1,0 +1,37 @@
+using Microsoft.Extensions.DependencyInjection;
+using WelreLio.Client;
+using WelreLio.Client.Model;
+using WelreLio.Core.Model;
+using Xunit;
+
+namespace Deku.Tests.Client;
+
+public class BrainJobTests
+{
+    [Fact]
+    public async Task ThoughtLinkedAsChild_IsReadBackAmongTheParentsChildren()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Projects");
+        var home = brain.Brain.HomeThoughtId;
+        var parent = (await brain.CreateThoughtAsync(home, LinkRelation.Child, "Garden", ThoughtKind.Normal, null, false, false, false)).Thoughts.Single();
+        var child = (await brain.CreateThoughtAsync(home, LinkRelation.Child, "Tomatoes", ThoughtKind.Normal, null, false, false, false)).Thoughts.Single();
+
+        Assert.True((await brain.CreateOrModifyLinkAsync(parent.Id, child.Id, LinkRelation.Child)).IsSuccess());
+
+        var graph = (await brain.GetThoughtGraphAsync(parent.Id)).Data;
+        Assert.Contains(graph.Children, t => t.Id == child.Id);
+        Assert.DoesNotContain(graph.Parents, t => t.Id == child.Id);
+    }
+
+    [Fact]
+    public async Task CreateBrain_TrimsTheName_AndCreatesNothingForABlankOne()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        var clientLogic = services.GetRequiredService<IClientLogic>();
+
+        Assert.Equal("Garden", (await clientLogic.CreateBrainAsync(Account.LOCAL_USER_ID, "  Garden "))!.Name);
+        Assert.Null(await clientLogic.CreateBrainAsync(Account.LOCAL_USER_ID, "   "));
+        Assert.Single(clientLogic.ClientBrains);
+    }
+}

@@ -1,0 +1,43 @@
+using Lucene.Net.Documents;
+using Microsoft.Extensions.DependencyInjection;
+using WelreLio.Client;
+using WelreLio.Core.Model;
+using WelreLio.Search;
+using Xunit;
+
+namespace Deku.Tests.Search;
+
+public class LuceneSearchTests
+{
+    [Fact]
+    public async Task IndexedBrain_FindsAThoughtByName()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        var searcher = services.GetRequiredService<ISearcher>();
+        await searcher.InitializeAsync(services.GetRequiredService<SearchStatusTracker>());
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Projects");
+        var home = brain.Brain.HomeThoughtId;
+        var garden = (await brain.CreateThoughtAsync(home, LinkRelation.Child, "Garden", ThoughtKind.Normal, null, false, false, false)).Thoughts[0];
+        var tomatoes = (await brain.CreateThoughtAsync(home, LinkRelation.Child, "Tomatoes", ThoughtKind.Normal, null, false, false, false)).Thoughts[0];
+
+        string? incomplete = null;
+        await searcher.IndexBrainAsync(brain, brain.BrainId, _ => Task.CompletedTask, (_, _, _, _) => { }, (_, _, _, _, _) => { }, (_, error) => incomplete = error);
+        Assert.Null(incomplete);
+
+        var results = await searcher.PerformSearchInCurrentBrainAsync("tomatoes", 10, brain, null, new CancellationTokenSource());
+        Assert.Equal(tomatoes.Id, results.SearchResults[0].SourceId);
+        Assert.DoesNotContain(results.SearchResults, r => r.SourceId == garden.Id);
+        Assert.NotEmpty(Directory.EnumerateFiles(services.GetRequiredService<WelreLio.Core.CoreConfiguration>().SearchIndexDirectory));
+    }
+
+    [Fact]
+    public void Hits_AreOrderedExactNameFirst_ThenNameStart_WordStart_AndContaining()
+    {
+        var names = new[] { "Seed potato", "Potatoes", "Sweetpotato", "Potato", "Potato Salad" };
+        var documents = names.Select(n => new Document { new StringField("name", n, Field.Store.YES) }).ToList();
+
+        documents.Sort(new DocumentsComparer("potato*"));
+
+        Assert.Equal(new[] { "Potato", "Potatoes", "Potato Salad", "Seed potato", "Sweetpotato" }, documents.Select(d => d.Get("name")));
+    }
+}
