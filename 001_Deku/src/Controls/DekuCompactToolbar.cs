@@ -5,6 +5,7 @@ using VulcanShared;
 using VulcanShared.Controls;
 using Venus.Controls.Toolbar;
 using WelreLio.Core;
+using WebAppVulcan.Shared.Controls;
 
 namespace Deku.Controls
 {

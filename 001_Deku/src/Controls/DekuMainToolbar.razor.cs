@@ -15,6 +15,7 @@ using Microsoft.JSInterop;
 using WelreLio.Client;
 using WelreLio.Cloud.Core;
 using WelreLio.Core;
+using WebAppVulcan.Shared.Controls;
 using WelreLio.Core.Model;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;

@@ -125,8 +125,8 @@ public class Controller
 
     private async Task<bool> VerifyFileIsReadyAsync(AccessContext accessContext, Attachment attachment)
     {
-        var helper = await _lightSyncedBrainAttachmentHelperFactory.CreateAsync(_clientInfo.UserId);
-        return await helper.BeginTakeActionOnAttachmentAsync(attachment);
+        var helper = await _lightSyncedBrainAttachmentHelperFactory.CreateAsync(_clientInfo.UserId, null);
+        return await helper.BeginTakeActionOnAttachmentAsync(attachment, null, false);
     }
     
     [UrlRoute("brain-thumb")]

@@ -10,42 +10,29 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.JSInterop;
 using WelreLio.Cloud.Core;
-using WelreLio.Cloud.Core.Extensions;
-using WelreLio.Cloud.Core.Response;
 using WelreLio.Core;
-using WelreLio.Core.Managers;
 using WelreLio.Core.Model;
 using WelreLio.Core.Response;
-using WelreLio.Db;
 using WelreLio.Client;
 using WelreLio.Search;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
-using WelreLio.Sys.Model;
 using Venus;
 using Venus.Controls;
 using Venus.Controls.Menu;
-using Venus.Controls.Session;
-using Venus.Extensions;
 using Venus.Helpers;
 using Venus.Model;
-using Venus.TaskExtensions;
 using Vulcan.Model;
 using VulcanShared;
 using VulcanShared.Commands;
 using VulcanShared.Control;
 using VulcanShared.Controls;
-using VulcanShared.Controls.Copilot;
 using VulcanShared.Controls.Dialogs;
 using VulcanShared.Dialogs;
-using VulcanShared.Extensions;
 using VulcanShared.Model;
-using VulcanShared.Model.Urls;
 using VulcanShared.Pages;
 using VulcanShared.Pages.BrainView;
-using VulcanShared.Pages.Schedule;
 using VulcanShared.Services;
-using VulcanShared.Util;
 
 namespace Deku.Pages;
 
@@ -1182,7 +1169,7 @@ public class DekuContainer : VenusComponentBase, IDekuContainer, IAsyncDisposabl
                     logger.Debug($"DekuContainer deep link is for Remote brain - triggering sync command");
                     // Trigger the sync command which will show the download dialog
                     // Create a temporary interaction with the remote brain
-                    InteractionManager.Initialize(_pageContext, brain: brain);
+                    InteractionManager.Initialize(_pageContext, actionBrain: brain);
                     
                     var syncCommand = VulcanCommandManager.GetCommandById(InteractionManager, "Brain.Sync");
                     syncCommand!.VerifyAndExecute();

@@ -10,7 +10,6 @@ using VulcanShared;
 using VulcanShared.Model;
 using VulcanShared.Services;
 using static Deku.App;
-using static Venus.Features.Notes.PrintingImplementation;
 using View = Microsoft.Maui.Controls.View;
 
 namespace Deku.Services;
@@ -99,7 +98,7 @@ public class DekuBridge : IDekuBridge
 
             // Saving needs a foreground activity for its content resolver. Without one the export
             // returns null.
-            var activity = Platform.CurrentActivity;
+            var activity = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity;
             if (activity == null)
                 return null;
 

@@ -2252,7 +2252,7 @@ public class PageContainer : VenusComponentBase, IDisposable
     /// <summary>
     /// Gets scrollbar CSS - for regular scrollbars on desktop, for scrollbar-gutter on Android
     /// </summary>
-    public static string GetScrollbarCss(VenusSession venusSession)
+    public static string GetScrollbarCss(VenusSession venusSession = null)
     {
         // Android devices use scrollbar-gutter approach, regular browsers use the older approach for better support
         return venusSession?.IsAndroidUser == true ? AndroidScrollbarCss : RegularScrollbarCss;

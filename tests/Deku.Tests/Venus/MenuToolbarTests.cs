@@ -35,7 +35,7 @@ public class MenuToolbarTests
         await Core.LocalizationTests.Initialized;
         await using var context = new BunitContext();
         context.JSInterop.Mode = JSRuntimeMode.Loose;
-        Startup.ConfigureServices(new ConfigurationBuilder().Build(), context.Services);
+        global::Venus.Startup.ConfigureServices(new ConfigurationBuilder().Build(), context.Services);
         context.Services.AddSingleton<ILocalizer>(new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()));
         var save = new SaveCommand();
         var undo = new UndoCommand { Enabled = false };

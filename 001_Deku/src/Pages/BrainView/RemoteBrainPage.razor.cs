@@ -7,7 +7,7 @@ using Deku.WebEmbed;
 using Deku.Services.Controls;
 using Venus.Controls;
 using Venus.Controls.Toolbar;
-
+using WelreLio.Sys;
 using VulcanShared.Pages.BrainView;
 
 using WelreLio.Core.FileSystem;

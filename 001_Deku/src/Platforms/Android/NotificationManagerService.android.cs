@@ -35,7 +35,7 @@ public class NotificationManagerService : INotificationManagerService
 
     public NotificationManagerService()
     {
-        context = Platform.CurrentActivity ?? AndroidApp.Context;
+        context = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity ?? AndroidApp.Context;
         notificationManager = context.GetSystemService(Context.NotificationService) as NotificationManager;
         CreateNotificationChannel();
     }

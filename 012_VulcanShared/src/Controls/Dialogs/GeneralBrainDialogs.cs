@@ -57,11 +57,19 @@ namespace VulcanShared.Controls.Dialogs
         [Inject] private ILocalizer Localizer { get; set; }
         [Inject] private ICoreAppActions CoreAppActions { get; set; }
         [Inject] private VulcanClientInfo ClientInfo { get; set; }
+        [Inject] private Importer Importer { get; set; }
 
         /// <summary>
         /// Opens the import/export dialog on import (isExport false) or export of ActionBrain, with
         /// the given format for each direction.
         /// </summary>
+        /// <summary>Brain archives handed to the app from outside are queued for import, each into a new brain.</summary>
+        public Task BrzFileUploadedAsync(string[] paths)
+        {
+            Importer.QueueImports(ClientInfo.ClientId, ClientInfo.UserId, ImportType.BrainArchive, null, null, paths.ToList(), Localizer);
+            return Task.CompletedTask;
+        }
+
         public void ShowImportExportDialog(ImportType importType, ExportType exportType, bool isExport) =>
             _importExportDialog?.Show(importType, exportType, isExport);
 
