@@ -210,6 +210,7 @@ namespace Deku.Services
 
             // Cloud blazor classes;
             services.AddSingleton<UserManagementUtils>();
+            services.AddSingleton<WelreLio.Cloud.UserManagement.Vulcan.SubscriptionManager>();
             services.AddSingleton<IUserSessionCache, SmartCacheUserSessionCache>();
             services.AddSingleton<SmartCacheFactory>();
 

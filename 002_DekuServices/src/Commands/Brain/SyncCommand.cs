@@ -112,11 +112,6 @@ public class SyncCommand : VulcanCommandBaseAsync
                 await GetAccountAndSyncAsync(brain);
             }
         }
-        else if (brain.BrainStatus is BrainStatus.Synced or BrainStatus.Remote)
-        {
-            // Synced and remote brains sync (or download) straight away.
-            await GetAccountAndSyncAsync(brain);
-        }
     }
 
     private async Task GetAccountAndSyncAsync(ExtendedBrainInfo brain)

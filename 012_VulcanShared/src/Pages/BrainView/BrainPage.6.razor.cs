@@ -183,6 +183,10 @@ public partial class BrainPage
                 CascadingStateChange?.Invoke(this, EventArgs.Empty);
             }
 
+            // Fire-and-forget on the thread pool; the token only stops it if cancelled before it
+            // starts, and failures are logged rather than thrown into this render.
+            System.Threading.Tasks.Task.Run(FetchDekuAppAdContentForTableRowAsync, cts.Token).EnableExceptionLogging(nameof(BrainPage)+".OnAfterRenderAsync");
+
             if (cts.IsCancellationRequested) return;
 
             // viewing brain home page

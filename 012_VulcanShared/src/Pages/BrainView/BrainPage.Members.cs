@@ -75,4 +75,7 @@ public partial class BrainPage
             ? "inherit"
             : $"'{name}', sans-serif";
     }
+
+    /// <summary>Stand-in: there is no ad service here, so no ad content is fetched.</summary>
+    private Task FetchDekuAppAdContentForTableRowAsync() => Task.CompletedTask;
 }
