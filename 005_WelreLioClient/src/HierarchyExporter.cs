@@ -77,7 +77,7 @@ public class HierarchyExporter
         foreach (var list in children.Values)
             list.Sort((a, b) => string.Compare(thoughts[a].Name, thoughts[b].Name, StringComparison.CurrentCultureIgnoreCase));
 
-        var order = bundle.OrderedThoughtIdList.Where(thoughts.ContainsKey)
+        var order = (bundle.OrderedThoughtIdList ?? []).Where(thoughts.ContainsKey)
             .Concat(bundle.NormalThoughts.Select(t => t.Id))
             .Distinct()
             .ToList();
