@@ -1,9 +1,4 @@
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Rendering;
-using Venus;
-using Venus.Controls.Menu;
-using VulcanShared.Commands;
-using VulcanShared.Pages;
 using WelreLio.Client;
 using WelreLio.Core.Model;
 
@@ -13,32 +8,16 @@ namespace VulcanShared.Controls.Menus;
 /// Context menu of one attachment (plex attachment indicators): the attachment action commands of
 /// "AttachmentPreviewMoreActionsMenu", bound to Attachment in BrainContext.
 /// </summary>
-public class AttachmentContextMenuControl : VenusComponentBase, IDisposable
+public class AttachmentContextMenuControl : CommandMenuControlBase
 {
-    [Inject] private VulcanCommandManager VulcanCommandManager { get; set; } = null!;
-    [Inject] private VulcanInteractionManager InteractionManager { get; set; } = null!;
-
     [Parameter] public Attachment Attachment { get; set; } = null!;
     [Parameter] public BrainContext? BrainContext { get; set; }
     [Parameter] public Func<string, Task>? OnCommandClickedAsync { get; set; }
 
-    [CascadingParameter] public IInteractionContext InteractionContext { get; set; } = null!;
+    protected override string MenuId => "AttachmentPreviewMoreActionsMenu";
 
-    private MenuData? _menuData;
+    protected override Func<string, Task>? MenuItemClickedAsync => OnCommandClickedAsync;
 
-    protected override void Initialize()
-    {
+    protected override void InitializeInteraction() =>
         InteractionManager.Initialize(InteractionContext, attachment: Attachment, brainContextOverride: BrainContext);
-        _menuData = VulcanCommandManager.GetMenuData("AttachmentPreviewMoreActionsMenu", InteractionManager);
-    }
-
-    protected override void BuildRenderTree(RenderTreeBuilder builder)
-    {
-        builder.OpenComponent<MenuListControl>(0);
-        builder.AddComponentParameter(1, "MenuData", _menuData);
-        builder.AddComponentParameter(2, "OnMenuItemClickedAsync", OnCommandClickedAsync);
-        builder.CloseComponent();
-    }
-
-    public void Dispose() => _menuData?.Dispose();
 }
