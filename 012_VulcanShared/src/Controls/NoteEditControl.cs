@@ -33,6 +33,7 @@ public class NoteEditControl : VenusComponentBase, IDisposable
     [Inject] BackendPlatformInfo BackendPlatformInfo { get; set; }
     [Inject] VulcanSpellCheckerManager VulcanSpellCheckerManager { get; set; }
     [Inject] CoreFilePathResolver CoreFilePathResolver { get; set; }
+    [Inject] VulcanConfiguration VulcanConfiguration { get; set; }
 
     [Parameter] public ContentEntityContext EntityContext { get; set; }
     [Parameter] public Guid? ActiveAttachmentId { get; set; }
@@ -58,6 +59,10 @@ public class NoteEditControl : VenusComponentBase, IDisposable
     public List<VulcanSpellChecker> VulcanSpellCheckers { get; } = new();
 
     private BrainContext BrainContext => InteractionContext?.BrainContext;
+
+    /// <summary>The notes' images (stored as ".data/md-images/NAME") as the page loads them: from the local resource server.</summary>
+    private const string StoredImagesAddress = "](.data/md-images/";
+    private string PageImagesAddress => $"]({VulcanConfiguration.ResourcePrefix}/notes-image-request/{BrainContext?.Brain?.Id}/";
 
     private string _markdown = "";
     private bool _isDirty;
@@ -94,6 +99,7 @@ public class NoteEditControl : VenusComponentBase, IDisposable
             _markdown = ActiveAttachmentId is Guid attachmentId
                 ? (await BrainContext.GetMarkdownAttachmentContentAsync(attachmentId)).Item2
                 : (await BrainContext.GetMarkdownForNotesAsync(EntityId, _loadedSourceType)).markdown;
+            _markdown = _markdown.Replace(StoredImagesAddress, PageImagesAddress);
         }
         catch (Exception ex)
         {
@@ -108,12 +114,20 @@ public class NoteEditControl : VenusComponentBase, IDisposable
         if (!_isDirty || BrainContext == null) return;
         _isDirty = false;
         var (entityId, attachmentId, _) = _loadedKey;
+        var markdown = _markdown.Replace(PageImagesAddress, StoredImagesAddress);
         try
         {
             if (attachmentId is Guid id)
-                await BrainContext.SaveMarkdownAttachmentAsync(id, _markdown, true);
+                await BrainContext.SaveMarkdownAttachmentAsync(id, markdown, true);
             else if (entityId != Guid.Empty)
-                await BrainContext.SaveNotesAsync(entityId, _loadedSourceType, _markdown, false, NoteType.MarkdownText);
+            {
+                await BrainContext.SaveNotesAsync(entityId, _loadedSourceType, markdown, false, NoteType.MarkdownText);
+                // Images pasted or chosen in the editor (data: and file: addresses) are stored beside the notes.
+                if (markdown.Contains("](data:image/", StringComparison.Ordinal))
+                    await BrainContext.ExtractBase64EmbeddedImagesFromNotesAsync(entityId);
+                if (markdown.Contains("](file://", StringComparison.Ordinal))
+                    await BrainContext.ExtractExternalEmbeddedImagesFromNotesAsync(entityId);
+            }
         }
         catch (Exception ex)
         {

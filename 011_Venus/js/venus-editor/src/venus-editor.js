@@ -198,6 +198,32 @@ class VenusEditor {
           return false;
         },
       },
+      thoughtLink: {
+        key: ']',
+        collapsed: true,
+        format: { 'code-block': false, code: false },
+        prefix: /\[\[[^\[\]]+\]$/,
+        handler(range, context) {
+          const name = /\[\[([^\[\]]+)\]$/.exec(context.prefix)[1];
+          const start = range.index - name.length - 3;
+          this.quill.deleteText(start, name.length + 3, Quill.sources.USER);
+          this.quill.insertText(start, name, { brainlink: true }, Quill.sources.USER);
+          this.quill.setSelection(start + name.length, Quill.sources.SILENT);
+          this.quill.format('brainlink', false, Quill.sources.SILENT);
+          return false;
+        },
+      },
+      webLink: {
+        key: ' ',
+        collapsed: true,
+        format: { 'code-block': false, code: false, link: false },
+        prefix: /(?:^|\s)https?:\/\/\S+$/,
+        handler(range, context) {
+          const url = /https?:\/\/\S+$/.exec(context.prefix)[0];
+          this.quill.formatText(range.index - url.length, url.length, 'link', url, Quill.sources.USER);
+          return true;
+        },
+      },
       navigateUp: {
         key: 'ArrowUp',
         shiftKey: false,

@@ -96,6 +96,9 @@ public class VenusEditorToolbar : ComponentBase, IDisposable
         builder.CloseElement();
         builder.CloseElement();
 
+        if (_bus != null)
+            BuildEditingControls(builder);
+
         foreach (var button in CustomButtons ?? [])
         {
             builder.OpenElement(11, "div");
@@ -119,6 +122,67 @@ public class VenusEditorToolbar : ComponentBase, IDisposable
 
         builder.CloseElement();
         builder.CloseElement();
+    }
+
+    static readonly string[] ParagraphStyles = ["paragraph", "header1", "header2", "header3", "list-bullet", "list-ordered", "list-check", "code-block"];
+    static readonly string[] ParagraphStyleLabels = ["Normal", "Heading1", "Heading2", "Heading3", "UnorderedList", "OrderedList", "CheckboxList", "Code"];
+    static readonly string[] InsertCommands = ["Notes.InsertTable", "Notes.InsertMathematicalExpression", "Notes.InsertImage", "Notes.InsertThoughtOrWebLink", "Notes.InsertHorizontalRule", "Notes.InsertDate"];
+    private int _menuGeneration;
+    const string SelectClass = "h-7 px-1 rounded bg-transparent text-sm hover:bg-vapp-btn-hover";
+
+    /// <summary>The paragraph style, bold and italic, and the insert menu, sent to the connected editor's bus.</summary>
+    private void BuildEditingControls(RenderTreeBuilder builder)
+    {
+        var bus = _bus!;
+        builder.OpenRegion(100);
+        builder.OpenElement(0, "select");
+        // A new key per choice renders the menus anew, showing their titles again.
+        builder.SetKey(("style", _menuGeneration));
+        builder.AddAttribute(1, "class", SelectClass);
+        builder.AddAttribute(2, "title", Localizer["Commands.Notes.ParagraphFormatting"]);
+        builder.AddAttribute(3, "value", "");
+        builder.AddAttribute(4, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => { _menuGeneration++; return bus.ChangeParagraphStyleAsync(e.Value?.ToString() ?? "paragraph"); }));
+        builder.OpenElement(5, "option");
+        builder.AddAttribute(6, "value", "");
+        builder.AddContent(7, Localizer["Commands.Notes.ParagraphFormatting"]);
+        builder.CloseElement();
+        for (var i = 0; i < ParagraphStyles.Length; i++)
+        {
+            builder.OpenElement(8, "option");
+            builder.AddAttribute(9, "value", ParagraphStyles[i]);
+            builder.AddContent(10, Localizer["VenusEditorToolbar." + ParagraphStyleLabels[i]]);
+            builder.CloseElement();
+        }
+        builder.CloseElement();
+        foreach (var (command, icon) in new[] { ("Notes.Formatting.Bold", "fa-bold"), ("Notes.Formatting.Italic", "fa-italic") })
+        {
+            builder.OpenElement(11, "button");
+            builder.AddAttribute(12, "class", "px-2 py-1 rounded hover:bg-vapp-btn-hover");
+            builder.AddAttribute(13, "title", Localizer["Commands." + command]);
+            builder.AddAttribute(14, "onclick", EventCallback.Factory.Create(this, () => bus.ExecuteCommandAsync(command)));
+            builder.OpenElement(15, "i");
+            builder.AddAttribute(16, "class", "fa-solid fa-fw " + icon);
+            builder.CloseElement();
+            builder.CloseElement();
+        }
+        builder.OpenElement(17, "select");
+        builder.SetKey(("insert", _menuGeneration));
+        builder.AddAttribute(18, "class", SelectClass);
+        builder.AddAttribute(19, "value", "");
+        builder.AddAttribute(20, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => { _menuGeneration++; return string.IsNullOrEmpty(e.Value?.ToString()) ? Task.CompletedTask : bus.ExecuteCommandAsync(e.Value!.ToString()!); }));
+        builder.OpenElement(21, "option");
+        builder.AddAttribute(22, "value", "");
+        builder.AddContent(23, Localizer["VenusEditor.Insert"]);
+        builder.CloseElement();
+        foreach (var command in InsertCommands)
+        {
+            builder.OpenElement(24, "option");
+            builder.AddAttribute(25, "value", command);
+            builder.AddContent(26, Localizer["Commands." + command]);
+            builder.CloseElement();
+        }
+        builder.CloseElement();
+        builder.CloseRegion();
     }
 
     public void Dispose() => Disconnect();
