@@ -554,7 +554,7 @@ public class DekuStartup
         if (lastStockIconsVersion == null || curStockIconsVersion > lastStockIconsVersion)
         {
             logger.Info($"Updating Stock Icons from {lastStockIconsVersion} to {curStockIconsVersion}.");
-            await ExtractBundleAsync(_applicationFilePathResolver.GetIconCategoryPath(), "StockIcons.zip");
+            await ExtractBundleAsync(_applicationFilePathResolver.ResolveStockIconsDir(), "StockIcons.zip");
             // The version is recorded even if extraction logged an error or the bundle was absent,
             // so a failed extraction is not retried until the version here is raised.
             _dekuStateManager.AppStateSettings.StockIconsResourceVersion = curStockIconsVersion.ToString();
