@@ -61,6 +61,8 @@ module.exports = {
     extend: {
       screens,
       colors,
+      // Plain "border" and "divide" lines take the theme's border colour.
+      borderColor: { DEFAULT: 'rgb(var(--vapp-border) / <alpha-value>)' },
       fontSize: {
         '3xs': ['0.5625rem', { lineHeight: '0.75rem' }],
         '2xs': ['0.625rem', { lineHeight: '0.875rem' }],
