@@ -1,0 +1,148 @@
+using System.Net;
+using Deku.Controls;
+using Deku.Services;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using VulcanShared.Model;
+using WelreLio.Client;
+using WelreLio.Client.Connectors;
+using WelreLio.Client.Data;
+using WelreLio.Client.Model;
+using WelreLio.Cloud.Core;
+using WelreLio.Cloud.Core.Model;
+using WelreLio.Cloud.Core.UserManagement;
+using WelreLio.CloudServer;
+using WelreLio.Core;
+using WelreLio.Core.Model;
+using WelreLio.Core.Response;
+using Xunit;
+
+namespace Deku.Tests.Cloud;
+
+public class CloudServerSignInTests
+{
+    private const string Password = "correct horse";
+
+    // The sign-in job: the app's user manager creates an account on the server stand-in, signs in,
+    // starts a session and reads the account's (empty) cloud brains list; the app stays unlicensed.
+    [Fact]
+    public async Task NewAccount_SignsInThroughTheApp_ListsNoCloudBrains_AndStaysUnlicensed()
+    {
+        await using var server = await StartServerAsync();
+        await using var app = await StartAppAsync(server);
+        var userManager = app.GetRequiredService<DekuUserManager>();
+        await CreateAccountAsync(userManager);
+
+        var login = await userManager.AuthenticateAsync(UserSession.NewVulcanSession("127.0.0.1", Guid.NewGuid()), "ann", Password, "",
+            IPAddress.Loopback, AuthenticationSourceType.AppBrowser);
+
+        Assert.True(login.IsSuccess(), string.Join(", ", login.Errors));
+        var clientLogic = app.GetRequiredService<IClientLogic>();
+        var account = Assert.Single(clientLogic.Accounts, a => a.UserId == login.UserId);
+        Assert.True(account.IsAuthenticated);
+        var brains = await (await clientLogic.GetServerLogicConnectorAsync(account.UserId)).GetBrainsListAsync();
+        Assert.True(brains.IsSuccess(), string.Join(", ", brains.Errors));
+        Assert.Empty(brains.Data);
+        Assert.NotNull(clientLogic.Accounts.Single(a => a.UserId == login.UserId).SessionId);
+        Assert.Equal(0, app.GetRequiredService<DesktopSettings>().LVer);
+        Assert.False(app.GetRequiredService<IAllowProProvider>().GetAllowPro(login.UserId!.Value));
+        Assert.False(userManager.AllowProServices);
+    }
+
+    [Fact]
+    public async Task WrongPassword_IsRefusedWithTheServersReason_AndSignsNobodyIn()
+    {
+        await using var server = await StartServerAsync();
+        await using var app = await StartAppAsync(server);
+        var userManager = app.GetRequiredService<DekuUserManager>();
+        await CreateAccountAsync(userManager);
+        var endpoint = (await app.GetRequiredService<IClientLogic>().GetEndpointsAsync()).Single(e => e.Value == server.Urls.Single());
+        var connector = app.GetRequiredService<IServerLogicConnectorFactory>().GetConnector(
+            app.GetRequiredService<RemoteClientFactory>().CreateRemoteClient(endpoint, null!), Guid.Empty);
+
+        var reply = await connector.AuthenticateAsync("ann", "wrong horse");
+        var login = await userManager.AuthenticateAsync(UserSession.NewVulcanSession("127.0.0.1", Guid.NewGuid()), "ann", "wrong horse", "",
+            IPAddress.Loopback, AuthenticationSourceType.AppBrowser);
+
+        Assert.Equal(ResponseStatus.InvalidCredentials_InvalidAuthenticationToken, reply.Status);
+        Assert.Equal(LoginFailureReason.InvalidRequest, reply.FailureReason);
+        Assert.Equal(["The username or password is incorrect."], reply.Errors);
+        // Not a server error, so the app shows the server's answer and tries no local sign-in.
+        Assert.Equal(reply.Errors, login.Errors);
+        Assert.DoesNotContain(app.GetRequiredService<IClientLogic>().Accounts, a => a.IsAuthenticated && a.EmailAddress == "ann@example.com");
+    }
+
+    // The licence data the server gives a user with no licence, trial or subscription checks only on
+    // the machine it was made for, and only unchanged.
+    [Fact]
+    public void UnlicensedData_ChecksOnlyOnItsMachineAndUnchanged()
+    {
+        var platform = BackendPlatformInfo.Create("server", new Version(1, 0), EnvironmentType.DekuClient, OsType.Unknown, new Version(1, 0), "test", "test");
+        var utilities = new UserManagementUtils(new CloudConfiguration(), platform, new ServiceCollection().BuildServiceProvider());
+        var user = new CommonUser { Id = Guid.NewGuid(), AccountType = AccountType.Free, ServicesExpiry = DateTime.MinValue, TrialExpiryDateTime = DateTime.MinValue };
+
+        utilities.GetLicenseHashAndValidity(user, "machine-a", out var check, out var version, out var validUntil);
+
+        Assert.Equal(0, version);
+        Assert.True(new LicenseUtilities("machine-a").IsValid(validUntil, version, AccountType.Free, check));
+        Assert.False(new LicenseUtilities("machine-b").IsValid(validUntil, version, AccountType.Free, check));
+        Assert.False(new LicenseUtilities("machine-a").IsValid(validUntil, 150, AccountType.Free, check));
+        Assert.False(new LicenseUtilities("machine-a").IsValid(validUntil, version, AccountType.Free, ""));
+    }
+
+    private static async Task CreateAccountAsync(DekuUserManager userManager)
+    {
+        var created = await userManager.CreateAccountAsync("Deku", IPAddress.Loopback, null!, "ann@example.com", Password, "Ann", "Lee", "ann",
+            false, false, null, null, null);
+        Assert.True(created.IsSuccess(), string.Join(", ", created.Errors));
+    }
+
+    /// <summary>The server stand-in, in this process, on a free loopback port and a new data directory.</summary>
+    private static async Task<WebApplication> StartServerAsync()
+    {
+        var server = await CloudServerHost.CreateAsync(["--CloudServer:Address=http://127.0.0.1:0/",
+            "--WelreLio:BaseDataDirectory=" + Directory.CreateTempSubdirectory("deku-cloud-").FullName]);
+        await server.StartAsync();
+        return server;
+    }
+
+    /// <summary>
+    /// The app's shared services as MauiProgram registers them, readied as DekuStartup readies the
+    /// ones signing in needs, with the server added as the user adds it (Manage Endpoints) and chosen.
+    /// </summary>
+    private static async Task<ServiceProvider> StartAppAsync(WebApplication server)
+    {
+        await Core.LocalizationTests.Initialized;
+        using var settingsFile = typeof(MauiProgram).Assembly.GetManifestResourceStream("Deku.appsettings.json")!;
+        var configuration = new ConfigurationBuilder().AddJsonStream(settingsFile).Build();
+        var coreConfiguration = TestEnvironment.CreateConfiguration();
+        var vulcanConfiguration = VulcanConfiguration.GetConfiguration(configuration);
+        var services = new ServiceCollection();
+        services.AddSingleton(coreConfiguration);
+        services.AddSingleton(vulcanConfiguration);
+        services.AddSingleton(TestEnvironment.Platform);
+        DekuServiceRegistration.RegisterSharedServices(services, configuration, coreConfiguration, vulcanConfiguration, new PlatformServices
+        {
+            HttpClientFactoryType = typeof(StandardHttpClientFactory), ClipboardServiceType = typeof(DekuClipboardService),
+            UrlOpenerType = typeof(DekuUrlOpener), DekuBridgeType = typeof(DekuBridge), NativeCoreUtilitiesType = typeof(DekuMauiUtilities),
+            NativeClientUtilitiesType = typeof(DekuMauiUtilities), PlatformUtilitiesType = typeof(DekuMauiUtilities),
+            WindowTabManagerAccessorType = typeof(WindowTabManagerAccessor), DekuContainerLocatorType = typeof(DekuContainerLocator),
+            LocalizerHelperType = typeof(DekuLocalizerHelper),
+        });
+        var app = services.BuildServiceProvider();
+
+        await app.GetRequiredService<IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
+        var clientLogic = app.GetRequiredService<IClientLogic>();
+        await clientLogic.VerifyEndpointsAsync();
+        var endpoint = await clientLogic.CreateEndpointAsync("Stand-in", server.Urls.Single());
+        // The placeholder cloud endpoint goes, so that nothing here reaches for it.
+        await clientLogic.DeleteEndpointAsync(Endpoint.ENDPOINT_DEAULT_CLOUD);
+        await clientLogic.RefreshAccountsAsync();
+        await app.GetRequiredService<ServerAvailabilityChecker>().InitializeAsync(clientLogic);
+        var userManager = app.GetRequiredService<DekuUserManager>();
+        await userManager.InitializeAsync();
+        await userManager.SetEndpointAsync(endpoint!.Id);
+        return app;
+    }
+}
