@@ -61,8 +61,7 @@ public class SettingsDialog : VenusComponentBase
     public UserAccountSettingsWidget UserAccountSettingsWidget { get; private set; }
 
     // Each page and the widget that renders it. Pages without a widget of their own
-    // (DeviceEndpoints, BrainThemeContent, BrainStatistics, BrainSharedLinks) open the
-    // first page of their group.
+    // (BrainThemeContent, BrainStatistics, BrainSharedLinks) open the first page of their group.
     private static readonly (TabType Tab, Type Widget)[] UserPages =
     {
         (TabType.UserGeneral, typeof(UserOptionsSettingsWidget)),
@@ -78,6 +77,7 @@ public class SettingsDialog : VenusComponentBase
         (TabType.AiToolPermissions, typeof(AiToolPermissionSettingsWidget)),
         (TabType.DevicePerformance, typeof(DevicePerformanceSettingsWidget)),
         (TabType.DeviceUpdates, typeof(DeviceUpdatesSettingsWidget)),
+        (TabType.DeviceEndpoints, typeof(DeviceEndpointsSettingsWidget)),
     };
 
     private static readonly (TabType Tab, Type Widget)[] BrainPages =
