@@ -73,9 +73,9 @@ public sealed class SyncNegotiator
 
         EntityQuery entityQuery;
         List<Guid> attachmentsToRevert;
-        if (preSyncStatus.ActualSyncType == SyncJobType.ReverseSync)
+        if (preSyncStatus.ActualSyncType == SyncJobType.Delta)
         {
-            // On the ReverseSync path the pre-sync status always sets EntityQuery, so the
+            // On the merge (Delta) path the pre-sync status always sets EntityQuery, so the
             // null-forgiving access holds.
             entityQuery = preSyncStatus.EntityQuery!;
 
@@ -230,14 +230,14 @@ public sealed class SyncNegotiator
         // The user's meta brain is always merged, whatever type was predicted.
         if (UserMetaBrainHelper.IsUserMetaBrainId(accessContext.BrainId, accessContext.UserId))
         {
-            actualSyncJobType = SyncJobType.ReverseSync;
+            actualSyncJobType = SyncJobType.Delta;
         }
         else
         {
             actualSyncJobType = predictedSyncJobType;
-            // A predicted Sync or ReverseSync is only a guess. If welrelio already exists on the
+            // A predicted upload or merge is only a guess. If welrelio already exists on the
             // server it becomes a merge, otherwise an upload.
-            if (predictedSyncJobType == SyncJobType.Delta || predictedSyncJobType == SyncJobType.ReverseSync)
+            if (predictedSyncJobType == SyncJobType.ClientUpload || predictedSyncJobType == SyncJobType.Delta)
             {
                 var existResponse = await serverLogicConnector.DoesBrainExistAsync(accessContext.BrainId);
                 if (existResponse.HasErrors())
@@ -245,13 +245,13 @@ public sealed class SyncNegotiator
                     return existResponse.ConvertTo<GenericResponse<ClientPreSyncStatus>>();
                 }
 
-                actualSyncJobType = existResponse.Item ? SyncJobType.ReverseSync : SyncJobType.Delta;
+                actualSyncJobType = existResponse.Item ? SyncJobType.Delta : SyncJobType.ClientUpload;
             }
         }
 
         result.ActualSyncType = actualSyncJobType;
 
-        if (actualSyncJobType == SyncJobType.ReverseSync)
+        if (actualSyncJobType == SyncJobType.Delta)
         {
             var entityQueryResponse = await GetEntityQueryAsync(accessContext, serverLogicConnector);
             if (entityQueryResponse.HasErrors())
@@ -365,7 +365,7 @@ public sealed class SyncNegotiator
             // Non-merge types need no window: an upload always has local changes, and a download
             // always has remote ones.
             result.CanSync = true;
-            result.LocalHasChanges = actualSyncJobType == SyncJobType.Delta;
+            result.LocalHasChanges = actualSyncJobType == SyncJobType.ClientUpload;
             result.RemoteHasChanges = actualSyncJobType == SyncJobType.ClientDownload;
         }
 

@@ -16,8 +16,6 @@ namespace WelreLio.Core.Model
 		/// <summary>A whole brain sent again.</summary>
 		Full = 3,
 		/// <summary>A sync of a light-synced brain (attachment files stay on the server).</summary>
-		Light = 4,
-		/// <summary>A merge started from the server side (the user's meta brain).</summary>
-		ReverseSync = 5
+		Light = 4
     }
 }
