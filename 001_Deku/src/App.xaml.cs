@@ -28,7 +28,9 @@ public partial class App : Application
 
     protected override Window CreateWindow(IActivationState? activationState)
     {
-        var window = new Window(ActivatorUtilities.CreateInstance<MainPage>(_services, "/"));
+        // No target route: the loading page then runs the startup checks (EULA first) before it
+        // opens the brains list.
+        var window = new Window(ActivatorUtilities.CreateInstance<MainPage>(_services, ""));
         window.Title = AppInfo.Current.Name;
         SetMainPageForWindow(window);
         window.Activated += WindowActivatedHandler;

@@ -43,5 +43,49 @@
         report();
     };
 
+    // Scripts loaded on demand (ReCaptchaControl): each source is added once; isScriptLoaded tells when
+    // it has run.
+    var scripts = {};
+    window.loadScript = function (src, isAsync, isDefer) {
+        if (scripts[src]) return;
+        var entry = scripts[src] = { loaded: false, failed: false };
+        var script = document.createElement('script');
+        script.src = src;
+        script.async = !!isAsync;
+        script.defer = !!isDefer;
+        script.onload = function () { entry.loaded = true; };
+        script.onerror = function () { entry.failed = true; console.warn('Could not load script ' + src); };
+        document.head.appendChild(script);
+    };
+    window.isScriptLoaded = function (src) { return !!(scripts[src] && scripts[src].loaded); };
+
+    // A thought clicked in a list shows at once that it was taken (it dims) while the brain page
+    // (BrainPage.PokeThought) activates it; selectComplete ends that when the page has done so.
+    var selectPending = null;
+    function endSelectFeedback() {
+        if (!selectPending) return;
+        selectPending.element.style.opacity = selectPending.opacity;
+        clearTimeout(selectPending.timer);
+        selectPending = null;
+    }
+    window.thoughtSelectFeedback = {
+        brainPage: null,
+        init: function (brainPage) { window.thoughtSelectFeedback.brainPage = brainPage; },
+        pokeThought: function (element, thoughtId) {
+            var brainPage = window.thoughtSelectFeedback.brainPage;
+            if (!brainPage) return;
+            endSelectFeedback();
+            if (element && element.style) {
+                selectPending = { element: element, opacity: element.style.opacity, timer: setTimeout(endSelectFeedback, 2000) };
+                element.style.opacity = '0.6';
+            }
+            brainPage.invokeMethodAsync('PokeThought', thoughtId).catch(function (e) {
+                endSelectFeedback();
+                console.error('PokeThought failed: ' + (e && e.message || e));
+            });
+        },
+        selectComplete: endSelectFeedback
+    };
+
     window.updateTheme();
 })();
