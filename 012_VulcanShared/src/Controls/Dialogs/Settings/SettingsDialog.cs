@@ -61,8 +61,7 @@ public class SettingsDialog : VenusComponentBase
     public UserAccountSettingsWidget UserAccountSettingsWidget { get; private set; }
 
     // Each page and the widget that renders it. Pages without a widget of their own
-    // (DeviceEndpoints, BrainThemeContent, BrainStatistics, BrainSharedLinks) open the
-    // first page of their group.
+    // (BrainThemeContent, BrainStatistics, BrainSharedLinks) open the first page of their group.
     private static readonly (TabType Tab, Type Widget)[] UserPages =
     {
         (TabType.UserGeneral, typeof(UserOptionsSettingsWidget)),
@@ -78,6 +77,7 @@ public class SettingsDialog : VenusComponentBase
         (TabType.AiToolPermissions, typeof(AiToolPermissionSettingsWidget)),
         (TabType.DevicePerformance, typeof(DevicePerformanceSettingsWidget)),
         (TabType.DeviceUpdates, typeof(DeviceUpdatesSettingsWidget)),
+        (TabType.DeviceEndpoints, typeof(DeviceEndpointsSettingsWidget)),
     };
 
     private static readonly (TabType Tab, Type Widget)[] BrainPages =
@@ -155,7 +155,9 @@ public class SettingsDialog : VenusComponentBase
         builder.AddComponentParameter(1, "Title", Localizer["SettingsDialog.Title"]);
         builder.AddComponentParameter(2, "ShowCloseDialogButton", true);
         builder.AddComponentParameter(3, "ShowSubmitButton", true);
-        builder.AddComponentParameter(4, "OnSubmitAsync", new Func<Task<bool>>(SavePendingChangesAsync));
+        // BaseDialog stays open when its submit callback answers true; OK closes the dialog once the
+        // page's changes are saved.
+        builder.AddComponentParameter(4, "OnSubmitAsync", new Func<Task<bool>>(async () => !await SavePendingChangesAsync()));
         builder.AddComponentParameter(5, "Settings", new BaseDialog.DialogSettings
         {
             IsFullPageWidthWhenNarrow = true,
