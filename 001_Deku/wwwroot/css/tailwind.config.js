@@ -91,5 +91,7 @@ module.exports = {
       },
     },
   },
-  plugins: [require('@tailwindcss/container-queries')],
+  // The markup resets form controls the way @tailwindcss/forms styles them (focus:ring-0,
+  // focus:ring-transparent, border-transparent on inputs).
+  plugins: [require('@tailwindcss/forms'), require('@tailwindcss/container-queries')],
 };
