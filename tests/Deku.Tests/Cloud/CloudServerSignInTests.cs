@@ -1,9 +1,11 @@
 using System.Net;
+using Bunit;
 using Deku.Controls;
 using Deku.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using VulcanShared.Controls.Dialogs.Settings;
 using VulcanShared.Model;
 using WelreLio.Client;
 using WelreLio.Client.Connectors;
@@ -16,6 +18,7 @@ using WelreLio.CloudServer;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Core.Response;
+using WelreLio.Sys;
 using Xunit;
 
 namespace Deku.Tests.Cloud;
@@ -71,6 +74,24 @@ public class CloudServerSignInTests
         // Not a server error, so the app shows the server's answer and tries no local sign-in.
         Assert.Equal(reply.Errors, login.Errors);
         Assert.DoesNotContain(app.GetRequiredService<IClientLogic>().Accounts, a => a.IsAuthenticated && a.EmailAddress == "ann@example.com");
+    }
+
+    // Manage Servers: the user adds the server by its address, and the app then offers it.
+    [Fact]
+    public async Task ManageServers_AddsTheServerByItsAddress()
+    {
+        await using var app = await TestEnvironment.StartClientAsync();
+        await using var context = new BunitContext();
+        context.Services.AddSingleton(app.GetRequiredService<IClientLogic>());
+        context.Services.AddSingleton<ILocalizer>(new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()));
+        var widget = context.Render<DeviceEndpointsSettingsWidget>();
+
+        widget.FindAll("input")[1].Input("http://127.0.0.1:5119/");
+        widget.Find("div.btn").Click();
+
+        var endpoint = Assert.Single(await app.GetRequiredService<IClientLogic>().GetEndpointsAsync(), e => e.Value == "http://127.0.0.1:5119/");
+        Assert.Equal(endpoint.Value, endpoint.Name);
+        widget.WaitForAssertion(() => Assert.Contains("http://127.0.0.1:5119/", widget.Markup));
     }
 
     // The licence data the server gives a user with no licence, trial or subscription checks only on
