@@ -607,8 +607,13 @@ public partial class PlexControl
         if (logger.IsInfoEnabled())
             logger.Info(LogMessage.Create($"LinkThoughts: srcThtId={srcThtId}, destThtId={destThtId}, sourceGate={sourceGate}, unlinkFromCurrentParent={unlinkFromCurrentParent}, position=({x},{y})"));
 
+        // No target (a gate clicked, or a link dragged into empty space): the create-thought
+        // dialog picks or makes the other end.
         if (destThtId == null)
+        {
+            await LinkAsync(srcThtId, null, sourceGate, x, y);
             return;
+        }
 
         // Clamp the drop gate to the 4 concrete relation types.
         // A client can pass anything, e.g. 0, -1, 42.
