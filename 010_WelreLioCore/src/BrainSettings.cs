@@ -149,7 +149,7 @@ public partial class BrainSettings
         };
         set => Set(BrainSettingKey.Show_Unlinked_Mentions_In_Note, value);
     }
-    public PlexLayout PlexLayout { get => GetEnum(BrainSettingKey.Plex_Layout, default(PlexLayout)); set => Set(BrainSettingKey.Plex_Layout, value); }
+    public PlexLayout PlexLayout { get => GetEnum(BrainSettingKey.Plex_Layout, PlexLayout.Normal); set => Set(BrainSettingKey.Plex_Layout, value); }
     public bool CompactAttachments { get => GetBool(BrainSettingKey.Compact_Attachments, false); set => Set(BrainSettingKey.Compact_Attachments, value); }
     public bool DisableToDoList { get => GetBool(BrainSettingKey.Disable_To_Do_List, false); set => Set(BrainSettingKey.Disable_To_Do_List, value); }
     public ContentViewMode ContentViewMode { get => GetEnum(BrainSettingKey.Content_View_Mode, ContentViewMode.Split); set => Set(BrainSettingKey.Content_View_Mode, value); }

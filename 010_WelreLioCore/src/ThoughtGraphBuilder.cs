@@ -108,13 +108,19 @@ public abstract class ThoughtGraphBuilder
         }
 
         var siblingIds = new HashSet<Guid>();
+        // The parents' links to the siblings belong to the graph too (the plex draws them, and the
+        // cached graph finds the siblings through them).
+        var siblingLinks = new List<Link>();
         if (includeSiblings && parentIds.Count > 0)
         {
             foreach (var link in await GetChildLinksByParentIdsAsync(parentIds, halfbaked))
             {
                 var siblingId = parentIds.Contains(link.ThoughtIdA) ? link.ThoughtIdB : link.ThoughtIdA;
                 if (siblingId != thoughtId && !parentIds.Contains(siblingId) && !childIds.Contains(siblingId))
+                {
                     siblingIds.Add(siblingId);
+                    siblingLinks.Add(link);
+                }
             }
         }
 
@@ -148,7 +154,7 @@ public abstract class ThoughtGraphBuilder
         if (includeLinks)
         {
             var inGraph = new HashSet<Guid>(graph.AllThoughts.Select(x => x.Id));
-            graph.Links.AddRange(links.Where(l => inGraph.Contains(l.ThoughtIdA) && inGraph.Contains(l.ThoughtIdB)));
+            graph.Links.AddRange(links.Concat(siblingLinks).Where(l => inGraph.Contains(l.ThoughtIdA) && inGraph.Contains(l.ThoughtIdB)));
             graph.Attachments.AddRange(await GetAttachmentsByThoughtIdAsync(thoughtId, halfbaked));
         }
 

@@ -1,0 +1,174 @@
+using System.Reflection;
+using VulcanShared;
+using VulcanShared.Controls;
+using WelreLio.Client;
+using WelreLio.Client.Model.ActivityLogging;
+using WelreLio.Client.ShadowPlex;
+using WelreLio.Core.Model;
+using WelreLio.Core.Model.Transient;
+using Xunit;
+
+namespace Deku.Tests.VulcanShared;
+
+/// <summary>
+/// The brain view: the graph the plex draws (NavState's zones and zone ranges) and the thought
+/// jobs the plex's script starts through PlexControl's callbacks.
+/// </summary>
+public class BrainViewTests
+{
+    // Stands in for the page (BrainPage) and the activity log: answers the brain, records calls.
+    public class Recorder : DispatchProxy
+    {
+        public BrainContext Brain = null!;
+        public List<(string Method, object?[] Args)> Calls = [];
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            if (method!.Name == "get_BrainContext") return Brain;
+            Calls.Add((method.Name, args ?? []));
+            var type = method.ReturnType;
+            return type == typeof(Task) ? Task.CompletedTask : type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
+        }
+    }
+
+    private static T Fake<T>(BrainContext brain, out Recorder recorder)
+    {
+        var proxy = DispatchProxy.Create<T, Recorder>();
+        recorder = (Recorder)(object)proxy!;
+        recorder.Brain = brain;
+        return proxy;
+    }
+
+    private static async Task<Thought> CreateAsync(BrainContext brain, Guid from, LinkRelation relation, string name) =>
+        (await brain.CreateThoughtAsync(from, relation, name, ThoughtKind.Normal, null, false, false, false)).Thoughts.Single();
+
+    private static async Task<List<Guid>> ParentsOfAsync(BrainContext brain, Guid id) =>
+        (await brain.GetThoughtGraphAsync(id)).Data.Parents.Select(t => t.Id).ToList();
+
+    [Fact]
+    public async Task PlexGraph_PutsParentsChildrenJumpsAndSiblingsInTheirZones_AndTheReportedRangesLimitWhatIsShown()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Plex");
+        var home = brain.Brain.HomeThoughtId;
+        var garden = await CreateAsync(brain, home, LinkRelation.Parent, "Garden");
+        var tomatoes = await CreateAsync(brain, home, LinkRelation.Child, "Tomatoes");
+        var peppers = await CreateAsync(brain, home, LinkRelation.Child, "Peppers");
+        var kitchen = await CreateAsync(brain, home, LinkRelation.Jump, "Kitchen");
+        var roses = await CreateAsync(brain, garden.Id, LinkRelation.Child, "Roses");
+        var navState = new NavState(brain, new TabState(), Fake<IActivityLogger>(brain, out _), Guid.NewGuid());
+
+        await navState.ActivateThoughtAsync(home);
+
+        var node = navState.ShadowPlexNode!;
+        var root = node.nodes[home.ToString()];
+        Assert.Equal(home.ToString(), node.rootId);
+        Assert.Equal([garden.Id.ToString()], root.parents);
+        Assert.Equal(new[] { peppers.Id, tomatoes.Id }.Select(i => i.ToString()).Order(), root.children.Order());
+        Assert.Equal([kitchen.Id.ToString()], root.jumps);
+        Assert.Equal([roses.Id.ToString()], root.siblings);
+        // Every other thought of the graph has its (empty) entry, so each id the plex meets resolves.
+        Assert.All(root.parents.Concat(root.children).Concat(root.jumps).Concat(root.siblings), id => Assert.True(node.nodes.ContainsKey(id)));
+        Assert.Equal(6, navState.VisibleThoughts.Count);
+
+        // The plex reports it has room for one child only: the second child leaves the deck.
+        var shown = navState.GetZoneRanges(navState.Graph!);
+        shown.Children = new Range(0, 1);
+        navState.SetZoneRangesAndRecomputeVisibleThoughts(shown, false, 1);
+
+        var firstChild = navState.Graph!.Children[0].Id;
+        Assert.Contains(navState.VisibleThoughts, t => t.Id == firstChild);
+        Assert.DoesNotContain(navState.VisibleThoughts, t => t.Id == navState.Graph.Children[1].Id);
+        Assert.Equal(5, navState.VisibleThoughts.Count);
+
+        // Ranges reported for another thought than the active one change nothing.
+        var stale = ZoneRanges.Empty(kitchen.Id);
+        navState.SetZoneRangesAndRecomputeVisibleThoughts(stale, false, 2);
+        Assert.Equal(5, navState.VisibleThoughts.Count);
+    }
+
+    [Fact]
+    public void PlexGraph_FromALayoutTree_ListsEachThoughtOnce_ThoughItIsReachedTwice()
+    {
+        var thought = (string name) => new Thought { Id = Guid.NewGuid(), Name = name };
+        var active = thought("Active");
+        var child = thought("Child");
+        var parent = thought("Parent");
+        var root = new ThoughtRep(active, LinkRelation.NoValue, null!, false);
+        var childRep = new ThoughtRep(child, LinkRelation.Child, null!, false);
+        var parentRep = new ThoughtRep(parent, LinkRelation.Parent, null!, false);
+        root.Children = [childRep];
+        root.Parents = [parentRep];
+        // The parent is also the child's parent, and the child links back to the active thought.
+        childRep.Parents = [parentRep, root];
+
+        var graph = JSPlexGraph.FromThoughtRep(root);
+
+        Assert.Equal(3, graph.NodeCount);
+        Assert.Equal([child.Id.ToString()], graph.nodes[active.Id.ToString()].children);
+        Assert.Equal([parent.Id.ToString(), active.Id.ToString()], graph.nodes[child.Id.ToString()].parents);
+        Assert.Empty(graph.nodes[parent.Id.ToString()].children);
+    }
+
+    [Fact]
+    public async Task ThoughtDraggedOntoAnother_MovesUnderIt_AndWithCtrlKeepsItsOtherParents()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Moves");
+        var home = brain.Brain.HomeThoughtId;
+        var tomatoes = await CreateAsync(brain, home, LinkRelation.Child, "Tomatoes");
+        var garden = await CreateAsync(brain, home, LinkRelation.Child, "Garden");
+        var kitchen = await CreateAsync(brain, home, LinkRelation.Child, "Kitchen");
+        var plex = new PlexControl { InteractionContext = Fake<IInteractionContext>(brain, out _) };
+
+        await plex.LinkThoughts(garden.Id, tomatoes.Id, LinkRelation.Child, unlinkFromCurrentParent: true);
+        Assert.Equal([garden.Id], await ParentsOfAsync(brain, tomatoes.Id));
+
+        await plex.LinkThoughts(kitchen.Id, tomatoes.Id, LinkRelation.Child, unlinkFromCurrentParent: false);
+        Assert.Equal(new[] { garden.Id, kitchen.Id }.Order(), (await ParentsOfAsync(brain, tomatoes.Id)).Order());
+    }
+
+    [Fact]
+    public async Task GateReleasedOnNoThought_OpensTheCreateThoughtDialogThere()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Gates");
+        var home = brain.Brain.HomeThoughtId;
+        var plex = new PlexControl { InteractionContext = Fake<IInteractionContext>(brain, out var page) };
+
+        await plex.LinkThoughts(home, null, LinkRelation.Child, false, 320, 240);
+
+        var linking = Assert.Single(page.Calls, c => c.Method == nameof(IInteractionContext.StartLinkingAsync));
+        Assert.Equal(new object?[] { home, LinkRelation.Child, 320d, 240d }, linking.Args);
+    }
+
+    [Fact]
+    public async Task ThoughtDroppedOnAZone_TakesThatZonesRelationToTheActiveThought_AndInItsOwnZoneMovesPlace()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Zones");
+        var home = brain.Brain.HomeThoughtId;
+        var first = await CreateAsync(brain, home, LinkRelation.Child, "First");
+        await CreateAsync(brain, home, LinkRelation.Child, "Second");
+        await CreateAsync(brain, home, LinkRelation.Child, "Third");
+        await brain.ActivateThoughtAsync(home);
+        var navState = new NavState(brain, new TabState(), Fake<IActivityLogger>(brain, out _), Guid.NewGuid());
+        var plex = new PlexControl { InteractionContext = Fake<IInteractionContext>(brain, out _) };
+        // The children in the order the plex shows them.
+        var shown = async () =>
+        {
+            await navState.ActivateThoughtAsync(home);
+            return navState.ShadowPlexNode!.nodes[home.ToString()].children;
+        };
+        var before = await shown();
+
+        // The last child dropped in the child zone before the first one: it is shown first now.
+        Assert.True(await plex.OnThoughtDroppedInZone(Guid.Parse(before[2]), "child", "child", 0));
+        Assert.Equal([before[2], before[0], before[1]], await shown());
+
+        // Dropped in the parent zone: the active thought is its child.
+        Assert.True(await plex.OnThoughtDroppedInZone(first.Id, "parent", "child", -1));
+        Assert.Contains(first.Id, await ParentsOfAsync(brain, home));
+        Assert.False(await plex.OnThoughtDroppedInZone(home, "jump", "", -1));
+    }
+}
