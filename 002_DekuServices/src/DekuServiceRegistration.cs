@@ -182,6 +182,7 @@ namespace Deku.Services
             services.AddSingleton<MetaBrainManager>();
 
             services.AddSingleton<Deku.Services.Services.BrainBoxFileImporter>();
+            services.AddSingleton<ILocalizerSingleton, CoreConfigurationLocalizer>();
 
             // Activity logging
             services.AddSingleton<IActivityLogger, ActivityLogger>();

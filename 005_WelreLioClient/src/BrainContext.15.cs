@@ -263,19 +263,27 @@ public abstract partial class BrainContext
 
     /// <summary>
     /// Attaches the stream's content to the brain under the file name. The attachment is dated
-    /// when it is written; timestampOverride is not applied (no caller passes one yet).
+    /// when it is written, or at <paramref name="timestampOverride"/> (a seeded default file dated
+    /// back, so that any copy a user saved elsewhere is newer and wins when they meet).
     /// </summary>
     public async Task<AttachmentsResponse> CreateBrainAttachmentAsync(string fileName, Stream content, DateTime? timestampOverride = null)
     {
         using var _ = BeginOperation();
-        return await BrainLogicConnector.WriteBrainFileAsync(Brain.Id, fileName, content);
+        if (timestampOverride is not { } timestamp)
+            return await BrainLogicConnector.WriteBrainFileAsync(Brain.Id, fileName, content);
+        var attachment = new Attachment(Brain.Id, Brain.Id, EntityType.Brain, fileName, fileName, 0, timestamp, AttachmentType.InternalFile);
+        return await BrainLogicConnector.UpdateAttachmentAsync(Brain.Id, Brain.Id, EntityType.Brain, attachment, content, timestamp, timestamp, null, false);
     }
 
-    /// <summary>Replaces the file content of one of the brain's own attachments.</summary>
+    /// <summary>
+    /// Replaces the file content of one of the brain's own attachments; only a user's action can
+    /// be undone.
+    /// </summary>
     public async Task<AttachmentsResponse> UpdateBrainAttachmentAsync(Attachment attachment, Stream content, bool isUserAction)
     {
         using var _ = BeginOperation();
-        return await BrainLogicConnector.WriteBrainFileAsync(Brain.Id, attachment.Location, content);
+        return await BrainLogicConnector.UpdateAttachmentAsync(Brain.Id, attachment.SourceId, attachment.SourceType, attachment, content,
+            attachment.CreationDateTime, DateTime.UtcNow, null, isUserAction);
     }
 
     /// <summary>The brain's attachments of the type at the location (a url or a path).</summary>
@@ -348,12 +356,30 @@ public abstract partial class BrainContext
 
     /// <summary>
     /// The reverse of GetCleanedUpNotesContent for stored notes: the base URL placeholder is
-    /// replaced with the notes folder's URL.
+    /// replaced with the notes folder's URL; with <paramref name="useInternalProtocol"/> the file
+    /// addresses in links and sources take the internal protocol, and with
+    /// <paramref name="embedVideos"/> a link to a video service (as the stored notes keep a
+    /// video frame) becomes the video's frame again.
     /// </summary>
     protected static string MakeNotesReadyWithBaseUrl(string notes, string baseUrl, bool useInternalProtocol, bool embedVideos)
     {
-        return notes.Replace(Attachment.NOTES_THOUGHT_BASE_URL, baseUrl);
+        notes = notes.Replace(Attachment.NOTES_THOUGHT_BASE_URL, baseUrl);
+        if (useInternalProtocol)
+            notes = Sys.HtmlUtility.SmartReplace(AddressAttributeRegex, notes, FILE_PROTOCOL, INTERNAL_FILE_PROTOCOL);
+        if (embedVideos)
+            notes = AddressLinkRegex.Replace(notes, m =>
+            {
+                var url = System.Net.WebUtility.HtmlDecode(m.Groups[1].Value);
+                return AttachmentPreviewHelper.UrlLooksLikeVideoService(url) ? AttachmentPreviewHelper.GetHtmlForDisplayingVideo(url) ?? m.Value : m.Value;
+            });
+        return notes;
     }
+
+    private static readonly System.Text.RegularExpressions.Regex AddressAttributeRegex = new(@"\b(?:src|href)\s*=\s*[""'][^""']*[""']",
+        System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+
+    /// <summary>A link whose text is its own address, as HtmlUtility.ReplaceIframesWithUrls writes one for a frame.</summary>
+    private static readonly System.Text.RegularExpressions.Regex AddressLinkRegex = new(@"<a href=""([^""]*)"">\1</a>");
 
     /// <summary>
     /// After the filters or thoughts changed: when the active thought is now hidden (forgotten

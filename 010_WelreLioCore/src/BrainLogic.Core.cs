@@ -28,12 +28,14 @@ public partial class BrainLogic
     private readonly IBrainDataConnectionManager brainDataConnectionManager;
     private readonly ICoreBlobStore blobStore;
     private readonly ICoreCache coreCache;
+    private readonly ICoreQueue coreQueue;
 
-    public BrainLogic(IBrainDataConnectionManager brainDataConnectionManager, ICoreBlobStore blobStore, ICoreCache coreCache)
+    public BrainLogic(IBrainDataConnectionManager brainDataConnectionManager, ICoreBlobStore blobStore, ICoreCache coreCache, ICoreQueue coreQueue)
     {
         this.brainDataConnectionManager = brainDataConnectionManager;
         this.blobStore = blobStore;
         this.coreCache = coreCache;
+        this.coreQueue = coreQueue;
     }
 
     public async Task<ThoughtResponse> GetThoughtAsync(AccessContext accessContext, Guid thoughtId)
@@ -373,8 +375,9 @@ public partial class BrainLogic
     }
 
     /// <summary>
-    /// Applies access and search filters to the report's thoughts, sorts them and returns the
-    /// first <paramref name="maxResult"/> ids with the total count.
+    /// Applies access and search filters to the report's thoughts, sorts them, keeps the sorted ids
+    /// under <paramref name="reportId"/> for the report's later pages (GetThoughtListRange) and
+    /// returns the first <paramref name="maxResult"/> ids with the total count.
     /// </summary>
     private async Task<ReportResultResponse> SortFilterCacheAndReturnReportResultAsync(AccessContext accessContext, Guid reportId, int maxResult,
         ReportSortOrder sorting, ReportThoughtAccessType accessType, string searchFilter, HashSet<Guid> thoughtIds)
@@ -395,6 +398,7 @@ public partial class BrainLogic
             ? thoughts.OrderByDescending(t => t.ModificationDateTime)
             : thoughts.OrderBy(t => t.Name, Comparer<string>.Create(Utils.NumberCompareString));
         var list = thoughts.Select(t => t.Id).ToList();
+        coreCache.SaveThoughtList(reportId, list);
         return ReportResultResponse.CreateSuccess(maxResult > 0 ? list.Take(maxResult).ToList() : list, list.Count);
     }
 

@@ -267,13 +267,18 @@ public partial class BrainLogic
     }
 
     /// <summary>
-    /// Adds an attachment that points outside the brain (a file, folder or web address).
+    /// Adds an attachment that points outside the brain (a file, folder or web address). A web
+    /// address is queued for the file downloader, which fetches what <paramref name="urlUpdateType"/>
+    /// asks for (favicon, attachment name, thought name).
     /// </summary>
     public async Task<BasicResponse> AddExternalAttachmentAsync(BrainTransaction tx, Attachment attachment, UrlUpdateType urlUpdateType)
     {
         if (!tx.AccessContext.CanWrite)
             return Response<BasicResponse>.CreateUnauthorizedError();
-        return await InsertAttachmentAsync(tx, attachment);
+        var inserted = await InsertAttachmentAsync(tx, attachment);
+        if (inserted.IsSuccess() && attachment.Type == AttachmentType.ExternalUrl)
+            coreQueue.EnqueueFileDownloader(new UrlInfoUpdateRequest(tx.AccessContext, attachment.Location, attachment.Id, urlUpdateType), false);
+        return inserted;
     }
 
     private async Task<BasicResponse> InsertAttachmentAsync(BrainTransaction tx, Attachment attachment)

@@ -85,6 +85,7 @@ namespace Android.Content
         public const string NotificationService = "notification";
         public const string AlarmService = "alarm";
         public const string PowerService = "power";
+        public const string PrintService = "print";
 
         public abstract Java.Lang.Object? GetSystemService(string name);
         public virtual string? PackageName => "com.deku.app";
@@ -103,6 +104,7 @@ namespace Android.Content
             [NotificationService] = new Android.App.NotificationManager(),
             [AlarmService] = new Android.App.AlarmManager(),
             [PowerService] = new Android.OS.PowerManager(),
+            [PrintService] = new Android.Print.PrintManager(),
         };
 
         public override Java.Lang.Object? GetSystemService(string name) => Services.GetValueOrDefault(name);

@@ -50,7 +50,9 @@ namespace Android.OS
 
     public class ParcelFileDescriptor : Java.Lang.Object
     {
-        public static ParcelFileDescriptor Open(Java.IO.File file, ParcelFileMode mode) => new();
+        /// <summary>The file opened; the stand-in's print adapter writes to it.</summary>
+        internal string? Path { get; private init; }
+        public static ParcelFileDescriptor Open(Java.IO.File file, ParcelFileMode mode) => new() { Path = file.AbsolutePath };
     }
 }
 

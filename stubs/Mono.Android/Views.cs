@@ -1,6 +1,9 @@
 // Stand-in for the Android SDK bindings (Mono.Android): Android.Views, Android.Webkit, Android.Print.
-// A device: plain stand-in, no behaviour beyond letting the code run (a web view here loads
-// nothing and prints nothing; BlazorWebView's stand-in serves the app's pages instead).
+// A device: plain stand-in, no behaviour beyond letting the code run. A web view here renders
+// nothing (BlazorWebView's stand-in serves the app's pages instead): it keeps the HTML it is given
+// and reports it loaded, and its print adapter writes that HTML as the document. The print service
+// writes each print job to a file in the folder PRINT_FOLDER names, else "Prints" under the local
+// application data folder.
 using Android.Content;
 using Android.OS;
 
@@ -68,11 +71,19 @@ namespace Android.Webkit
     {
         public WebView() { }
         public WebView(Context? context) : base(context) { }
+        private WebViewClient? _client;
+        private string _data = "";
         public WebSettings Settings { get; } = new();
-        public void SetWebViewClient(WebViewClient client) { }
-        public void LoadDataWithBaseURL(string? baseUrl, string data, string? mimeType, string? encoding, string? historyUrl) { }
+        public void SetWebViewClient(WebViewClient client) => _client = client;
+
+        public void LoadDataWithBaseURL(string? baseUrl, string data, string? mimeType, string? encoding, string? historyUrl)
+        {
+            _data = data;
+            _client?.OnPageFinished(this, baseUrl);
+        }
+
         public void EvaluateJavascript(string script, IValueCallback? resultCallback) { }
-        public Android.Print.PrintDocumentAdapter CreatePrintDocumentAdapter(string documentName) => new();
+        public Android.Print.PrintDocumentAdapter CreatePrintDocumentAdapter(string documentName) => new(_data);
         public void Destroy() { }
     }
 }
@@ -118,8 +129,18 @@ namespace Android.Print
 
     public class PrintDocumentAdapter : Java.Lang.Object
     {
-        public void OnLayout(PrintAttributes? oldAttributes, PrintAttributes? newAttributes, CancellationSignal? cancellationSignal, LayoutResultCallback? callback, Bundle? extras) { }
-        public void OnWrite(PageRange[]? pages, ParcelFileDescriptor? destination, CancellationSignal? cancellationSignal, WriteResultCallback? callback) { }
+        private readonly string _document;
+        public PrintDocumentAdapter() : this("") { }
+        internal PrintDocumentAdapter(string document) { _document = document; }
+
+        public void OnLayout(PrintAttributes? oldAttributes, PrintAttributes? newAttributes, CancellationSignal? cancellationSignal, LayoutResultCallback? callback, Bundle? extras) =>
+            callback?.OnLayoutFinished(new PrintDocumentInfo(), true);
+
+        public void OnWrite(PageRange[]? pages, ParcelFileDescriptor? destination, CancellationSignal? cancellationSignal, WriteResultCallback? callback)
+        {
+            File.WriteAllText(destination!.Path!, _document);
+            callback?.OnWriteFinished(pages);
+        }
 
         public abstract class LayoutResultCallback : Java.Lang.Object
         {
@@ -135,6 +156,29 @@ namespace Android.Print
             public virtual void OnWriteFinished(PageRange[]? pages) { }
             public virtual void OnWriteFailed(Java.Lang.ICharSequence? error) { }
             public virtual void OnWriteCancelled() { }
+        }
+    }
+
+    /// <summary>A print job handed to the print service; the stand-in has finished it when Print returns.</summary>
+    public class PrintJob : Java.Lang.Object
+    {
+        public bool IsCompleted => true;
+    }
+
+    /// <summary>The print service: lays the document out and writes it to the next free file of the print folder.</summary>
+    public class PrintManager : Java.Lang.Object
+    {
+        public PrintJob Print(string printJobName, PrintDocumentAdapter documentAdapter, PrintAttributes? attributes)
+        {
+            var folder = Directory.CreateDirectory(Environment.GetEnvironmentVariable("PRINT_FOLDER")
+                ?? System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Prints")).FullName;
+            var number = 1;
+            while (File.Exists(System.IO.Path.Combine(folder, $"{printJobName} {number}.html")))
+                number++;
+            var path = System.IO.Path.Combine(folder, $"{printJobName} {number}.html");
+            documentAdapter.OnLayout(null, attributes, null, null, null);
+            documentAdapter.OnWrite([PageRange.AllPages], ParcelFileDescriptor.Open(new Java.IO.File(path), ParcelFileMode.Create | ParcelFileMode.WriteOnly), null, null);
+            return new PrintJob();
         }
     }
 }

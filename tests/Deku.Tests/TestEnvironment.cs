@@ -65,6 +65,8 @@ internal static class TestEnvironment
         services.AddSingleton<ISearchResultAccessControlFilter>(sp => new DekuSearchResultAccessControlFilter(
             new ShortUseBrainContextCache(null!, sp.GetRequiredService<EventBus>()), sp.GetRequiredService<BrainAccessEntryCache>()));
         services.AddSingleton<ICoreCache, InMemoryCoreCache>();
+        services.AddSingleton<ICoreQueue, InMemoryCoreQueue>();
+        services.AddSingleton<FileDownloader>();
         services.AddSingleton<FileManager>();
         services.AddSingleton<UndoRedoManager>();
         services.AddSingleton<NotificationManager>();
@@ -92,6 +94,8 @@ internal static class TestEnvironment
         await clientLogic.VerifyEndpointsAsync();
         await clientLogic.RefreshAccountsAsync();
         await clientLogic.RefreshClientBrainsAsync();
+        // As Startup does: the downloader takes the queued web addresses.
+        provider.GetRequiredService<FileDownloader>();
         return provider;
     }
 

@@ -345,6 +345,11 @@ public class DekuBridge : IDekuBridge
         }
     }
 
+    // Android shows an app no printers: its print service offers them in its own dialog, so the
+    // printer list stays empty (the default printer) and the notes go to that service.
+    public Task<bool> PrintNotesAsync(string html, NotePrintOptions options) =>
+        Deku.Platforms.Android.HtmlToPdfExporter.PrintHtmlAsync(html, options);
+
     // Provide the device-specific safe-area bottom inset to the renderer.
     public double SafeAreaBottomInset => _nativeHandlers.SafeAreaBottomInset;
 

@@ -1,3 +1,4 @@
+using CommunityToolkit.Maui.Storage;
 using Microsoft.Maui.Media;
 using VulcanShared;
 using WelreLio.Client;
@@ -19,20 +20,42 @@ public class DekuMauiUtilities : INativeCoreUtilities, INativeClientUtilities, I
 
     public void SetIdleTimerDisabled(bool disableIdleTimer) => DeviceDisplay.Current.KeepScreenOn = disableIdleTimer;
 
-    /// <summary>There is no recycle bin to move the directory to.</summary>
-    public bool RecycleDirectory(string path) => false;
+    public bool RecycleDirectory(string path) => DeleteDirectory(path);
 
-    public void LockReadOnlyFolder(string folder, bool locked)
+    public void LockReadOnlyFolder(string folder, bool locked) => SetReadOnly(folder, locked);
+
+    /// <summary>
+    /// With no recycle bin to move a directory to, it is deleted with its content; false when
+    /// there is no such directory.
+    /// </summary>
+    internal static bool DeleteDirectory(string path)
     {
+        if (!Directory.Exists(path))
+            return false;
+        Directory.Delete(path, true);
+        return true;
+    }
+
+    /// <summary>Sets or clears the folder's read-only attribute (the one DirectoryLockChecker reads).</summary>
+    internal static void SetReadOnly(string folder, bool locked)
+    {
+        var directory = new DirectoryInfo(folder);
+        directory.Attributes = locked ? directory.Attributes | FileAttributes.ReadOnly : directory.Attributes & ~FileAttributes.ReadOnly;
     }
 
     public long GetFreeSpace(string path) => new DriveInfo(Path.GetFullPath(path)).AvailableFreeSpace;
 
-    /// <summary>Files only: MAUI has no folder picker, so a folder upload picks nothing.</summary>
+    /// <summary>
+    /// The picked files, or for a folder upload the folder picked in the toolkit's folder picker
+    /// (MAUI has none); nothing when the pick is cancelled.
+    /// </summary>
     public async Task<string[]> HandleOpenFileFolderPickerAsync(PickOptions pickOptions, bool isFolderUpload, bool allowMultiple)
     {
         if (isFolderUpload)
-            return [];
+        {
+            var picked = await FolderPicker.Default.PickAsync();
+            return picked.IsSuccessful ? [picked.Folder!.Path] : [];
+        }
         if (allowMultiple)
             return (await FilePicker.Default.PickMultipleAsync(pickOptions)).Where(f => f != null).Select(f => f!.FullPath).ToArray();
         var file = await FilePicker.Default.PickAsync(pickOptions);

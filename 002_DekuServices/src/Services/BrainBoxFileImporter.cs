@@ -129,7 +129,7 @@ public class BrainBoxFileImporter
 
         int added = 0;
         bool activateLastCreatedThought = _clientInfo.UserSettings.ActivateLastCreatedThought;
-        var inboxEntity = await metaBrainContext.GetThoughtOrLinkAsync(inboxThoughtId);
+        var inboxEntity = await metaBrainContext.GetThoughtOrLinkAsync(inboxThoughtId, includeSystemThoughts: true);
 
         foreach (var path in files)
         {

@@ -364,7 +364,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                         // On resume, data written after the checkpoint by the interrupted run is
                         // cleaned up before enumeration restarts from the saved ids, so resumed
                         // items are not indexed twice.
-                        await ForwardIndexCleanupAsync(brainContext.BrainId, pendingBrainIndexState.EventCount,
+                        await ForwardIndexCleanupAsync(brainContext, pendingBrainIndexState.EventCount,
                             pendingBrainIndexState.ThoughtCount, pendingBrainIndexState.LinkCount, notificationId, progressNotification);
                     }
                     else

@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
+using Lucene.Net.Search;
 using WelreLio.Client;
 using WelreLio.Core.Data;
 using WelreLio.Core.Model;
@@ -278,13 +279,48 @@ public partial class LuceneSearcher
     /// <summary>
     /// Before a resumed run re-enumerates from its checkpoint: writes of the interrupted run are
     /// committed, so every entry it re-indexes replaces its earlier document by id instead of
-    /// being added twice.
+    /// being added twice, and the documents of thoughts, links, attachments and events deleted
+    /// meanwhile are removed (re-indexing by id only reaches the entities that still exist).
     /// </summary>
-    private Task ForwardIndexCleanupAsync(Guid brainId, int eventCount, int thoughtCount, int linkCount, Guid notificationId, Action<Guid, int, int, int, string> progressNotification)
+    private async Task ForwardIndexCleanupAsync(BrainContext brainContext, int eventCount, int thoughtCount, int linkCount, Guid notificationId, Action<Guid, int, int, int, string> progressNotification)
     {
         CommitNow();
-        NotifyIndexProgress(brainId, progressNotification, notificationId, thoughtCount, linkCount, 0, Stopwatch.StartNew(), "IndexStatusDeletingStaleData");
-        return Task.CompletedTask;
+        var existingIds = new HashSet<Guid>();
+        Task Keep(Guid id)
+        {
+            existingIds.Add(id);
+            return Task.CompletedTask;
+        }
+        var cancellationTokenSource = new CancellationTokenSource();
+        await brainContext.PerformActionOnAllThoughtsAsync(Guid.Empty, thought => Keep(thought.Id), cancellationTokenSource);
+        await brainContext.PerformActionOnAllLinksAsync(Guid.Empty, link => Keep(link.Id), cancellationTokenSource);
+        await brainContext.PerformActionOnAllAttachmentsAsync(Guid.Empty, attachment => Keep(attachment.Id), cancellationTokenSource);
+        await brainContext.PerformActionOnAllEventsAsync(Guid.Empty, calendarEvent => Keep(calendarEvent.Id), cancellationTokenSource);
+
+        // Documents of the indexing run carry "brainId/entityId", the others the entity id alone.
+        foreach (var id in GetIndexedIds(brainContext.BrainId))
+            if (Guid.TryParse(id[(id.LastIndexOf('/') + 1)..], out var entityId) && !existingIds.Contains(entityId))
+                _indexWriter.DeleteDocuments(new Term(IdField, id));
+        CommitNow();
+        NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, thoughtCount, linkCount, 0, Stopwatch.StartNew(), "IndexStatusDeletingStaleData");
+    }
+
+    /// <summary>The ids of the brain's documents in the committed index.</summary>
+    private HashSet<string> GetIndexedIds(Guid brainId)
+    {
+        if (!IsIndexAvailable)
+            return [];
+        _searcherManager.MaybeRefresh();
+        var searcher = _searcherManager.Acquire();
+        try
+        {
+            var hits = searcher.Search(new TermQuery(new Term(BrainIdField, brainId.ToString())), Math.Max(1, searcher.IndexReader.MaxDoc)).ScoreDocs;
+            return hits.Select(hit => searcher.Doc(hit.Doc).Get(IdField)).Where(id => id != null).ToHashSet();
+        }
+        finally
+        {
+            _searcherManager.Release(searcher);
+        }
     }
 
     /// <summary>

@@ -11,7 +11,7 @@ namespace WelreLio.Core.Model
         Report = 3,
         DayNavigator = 4,
         Tutorials = 5,
-        /// <summary>Results of the data integrity check (no panel of this code base shows it yet).</summary>
+        /// <summary>Results of the data integrity check, which runs when the panel opens.</summary>
         Integrity = 6,
         /// <summary>The functional folders panel (name spelled as its callers spell it).</summary>
         FinctionalFolders = 7,

@@ -103,6 +103,13 @@ namespace VulcanShared.Controls
                 builder.OpenComponent<TutorialsPanel>(22);
                 builder.CloseComponent();
             }
+            else if (InteractionContext.ToolsPanelType == ToolsPanelType.Integrity)
+            {
+                builder.OpenComponent<Dialogs.DataIntegrityScanDialog>(24);
+                builder.AddComponentParameter(25, "ActionBrain", InteractionContext.Brain);
+                builder.AddComponentParameter(26, "IsToolsPanel", true);
+                builder.CloseComponent();
+            }
             else
             {
                 builder.OpenComponent<ReportControl>(23);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
+using CommunityToolkit.Maui.Storage;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Storage;
 using VulcanShared.Services;
@@ -49,7 +50,13 @@ public class FileOpener : IFileOpener
     public Task CopyFolderToClipboardAsync(string path) => Task.CompletedTask;
     public Task CutFileToClipboardAsync(string path) => Task.CompletedTask;
     public Task CutFolderToClipboardAsync(string path) => Task.CompletedTask;
-    public Task<string> PickFolderAsync(string initialPath = null) => Task.FromResult<string>(null);
+
+    /// <summary>The folder picked in the toolkit's folder picker, or null when the pick is cancelled.</summary>
+    public async Task<string> PickFolderAsync(string initialPath = null)
+    {
+        var picked = initialPath == null ? await FolderPicker.Default.PickAsync() : await FolderPicker.Default.PickAsync(initialPath);
+        return picked.IsSuccessful ? picked.Folder!.Path : null;
+    }
 
     public Task<bool> MoveFileAsync(string sourcePath, string destinationPath) => Try(() => File.Move(sourcePath, destinationPath));
     public Task<bool> MoveFolderAsync(string sourcePath, string destinationPath) => Try(() => Directory.Move(sourcePath, destinationPath));

@@ -124,6 +124,29 @@ internal static class HtmlToPdfExporter
         });
     }
 
+    /// <summary>
+    /// Hands the HTML, laid out for the options' page, to Android's print service, which lets the
+    /// user choose the printer and copies; false when the page does not load or there is no print
+    /// service. The WebView is not destroyed: the service reads the print from its adapter later.
+    /// </summary>
+    public static Task<bool> PrintHtmlAsync(string htmlContent, NoteExportOptions options)
+    {
+        return MainThread.InvokeOnMainThreadAsync(async () =>
+        {
+            var context = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity ?? global::Android.App.Application.Context;
+            var webView = new AWebView(context);
+            var loadTcs = new TaskCompletionSource<bool>();
+            webView.SetWebViewClient(new PdfWebViewClient(loadTcs));
+            webView.LoadDataWithBaseURL(null, WrapHtmlForPrint(htmlContent, options), "text/html", "UTF-8", null);
+            if (await Task.WhenAny(loadTcs.Task, Task.Delay(15000)) != loadTcs.Task || !loadTcs.Task.Result)
+                return false;
+
+            const string jobName = "WelreLio notes";
+            var printManager = context.GetSystemService(Context.PrintService) as PrintManager;
+            return printManager?.Print(jobName, webView.CreatePrintDocumentAdapter(jobName), BuildPrintAttributes(options)) != null;
+        });
+    }
+
     private static PrintAttributes BuildPrintAttributes(NoteExportOptions options)
     {
         var mediaSize = GetMediaSizeFromOptions(options.PageSize, options.Landscape);

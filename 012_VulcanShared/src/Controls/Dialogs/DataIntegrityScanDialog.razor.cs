@@ -33,6 +33,10 @@ public class DataIntegrityScanDialog : VenusComponentBase, IDisposable
     [Parameter]
     public ExtendedBrainInfo ActionBrain { get; set; } = null!;
 
+    /// <summary>Shown in the tools panel: the results without the dialog, the scan starting at once.</summary>
+    [Parameter]
+    public bool IsToolsPanel { get; set; }
+
     private BaseDialog _baseDialog = null!;
     private DataIntegrityTaskRunner? _dataIntegrityTaskRunner;
     private bool _isScanning;
@@ -51,6 +55,11 @@ public class DataIntegrityScanDialog : VenusComponentBase, IDisposable
     /// </summary>
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
+        if (IsToolsPanel)
+        {
+            BuildDialogContents(builder);
+            return;
+        }
         builder.OpenComponent<BaseDialog>(0);
         builder.AddComponentParameter(1, "Title", Localizer["DataIntegrity.Title", 0]);
         builder.AddComponentParameter(2, "ShowCloseDialogButton", true);
@@ -269,6 +278,8 @@ public class DataIntegrityScanDialog : VenusComponentBase, IDisposable
         {
             _dataIntegrityTaskRunner = DependencyResolver.Resolve<DataIntegrityTaskRunner>();
         }
+        if (IsToolsPanel)
+            SetupDialogAndStartScanAsync().EnableExceptionLogging();
     }
 
     public void Show()

@@ -15,15 +15,19 @@ using WelreLio.Sys.Logging;
 namespace VulcanShared.Controls.Dialogs;
 
 /// <summary>
-/// Import into a new brain (upload files, queued on the Importer) or export of ActionBrain (the
-/// archive backup control, or one of the exporters into a chosen folder). Show picks the format of
-/// each direction and which one is open first.
+/// Import (upload files, queued on the Importer: a text outline into the open brain, at its active
+/// thought; the other formats each into a new brain) or export of ActionBrain (the archive backup
+/// control, or one of the exporters into a chosen folder). Show picks the format of each direction
+/// and which one is open first.
 /// </summary>
 public class ImportExportDialog : VenusComponentBase
 {
     private static readonly ILogger logger = LogManager.GetLogger("VulcanShared.Controls.Dialogs.ImportExportDialog");
 
     [Parameter] public ExtendedBrainInfo ActionBrain { get; set; }
+
+    /// <summary>The brain page the dialog was opened from; none on the brains list.</summary>
+    [CascadingParameter] public IInteractionContext InteractionContext { get; set; }
 
     [Inject] private ILocalizer Localizer { get; set; }
     [Inject] private VulcanClientInfo ClientInfo { get; set; }
@@ -63,7 +67,8 @@ public class ImportExportDialog : VenusComponentBase
     {
         // Queued, not run: the Importer reports progress and the result itself.
         if (paths.Count > 0)
-            Importer.QueueImports(ClientInfo.ClientId, ClientInfo.UserId, _importType, null, null, paths, Localizer);
+            Importer.QueueImports(ClientInfo.ClientId, ClientInfo.UserId, _importType, null,
+                _importType == ImportType.TextFile ? InteractionContext?.BrainContext : null, paths, Localizer);
         Hide();
         return Task.CompletedTask;
     }

@@ -79,6 +79,7 @@ public class PlainTextConverter : ConverterBase
             cancellationToken.ThrowIfCancellationRequested();
             var thought = Thought.CreateNew(name);
             thought.BrainId = brainId;
+            thought.Kind = ThoughtKind.Normal;
             thoughts.Add(thought);
             var level = Math.Min(depth, parents.Count);
             parents.RemoveRange(level, parents.Count - level);

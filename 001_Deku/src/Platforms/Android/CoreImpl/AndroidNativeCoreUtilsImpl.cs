@@ -66,10 +66,7 @@ namespace Deku.Platforms.Android.CoreImpl
             }
         }
 
-        public void LockReadOnlyFolder(string folder, bool locked)
-        {
-            //Do nothing for the moment
-        }
+        public void LockReadOnlyFolder(string folder, bool locked) => Deku.Services.DekuMauiUtilities.SetReadOnly(folder, locked);
 
         public bool IsNarrowDevice 
         {
@@ -82,6 +79,7 @@ namespace Deku.Platforms.Android.CoreImpl
             }
         }
 
-        public bool RecycleDirectory(string path) => true;
+        // The phone has no recycle bin: the directory is deleted.
+        public bool RecycleDirectory(string path) => Deku.Services.DekuMauiUtilities.DeleteDirectory(path);
     }
 }
