@@ -221,13 +221,14 @@ public partial class ClientLogic : IClientLogic
 
     public async Task<bool> IsServerAvailableAsync(Guid userId)
     {
-        // An empty id or the local user has no own server connector, so the default endpoint is
-        // checked instead.
+        // An empty id or the local user has no own server connector, so the endpoint chosen on the
+        // login page (DekuUserManager.SetEndpointAsync), else the default endpoint, is checked instead.
         if (userId == Guid.Empty || userId == Account.LOCAL_USER_ID)
         {
-            // this should check for the default webapp endpoint
-            Endpoint defaultEndpoint = await GetDefaultEndpointAsync();
-            return await this.serverAvailabilityChecker.IsServerAvailableAsync(defaultEndpoint.Id);
+            var endpointId = this.serverAvailabilityChecker.ActiveEndpointId;
+            if (endpointId == Guid.Empty)
+                endpointId = (await GetDefaultEndpointAsync()).Id;
+            return await this.serverAvailabilityChecker.IsServerAvailableAsync(endpointId);
         }
         else
         {

@@ -105,6 +105,8 @@ namespace WelreLio.Client
 			});
 		}
 
+		public Guid ActiveEndpointId => _activeEndpointId;
+
 		public void SetActiveEndpointId(Guid endpointId)
 		{
 			_activeEndpointId = endpointId;

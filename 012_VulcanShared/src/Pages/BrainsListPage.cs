@@ -187,41 +187,65 @@ public class BrainsListPage : VenusComponentBase, IPageContext, IDisposable
         builder.OpenComponent<CascadingValue<IPageContext>>(0);
         builder.AddComponentParameter(1, "Value", this);
         builder.AddComponentParameter(2, "IsFixed", true);
-        builder.AddComponentParameter(3, "ChildContent", (RenderFragment)(content =>
+        builder.AddComponentParameter(3, "ChildContent", (RenderFragment)(container =>
         {
-            content.OpenElement(4, "div");
-            content.AddAttribute(5, "class", "flex flex-col gap-4 p-4");
-            if (_brains == null)
-            {
-                content.OpenComponent<Venus.Controls.Spinner>(6);
-                content.CloseComponent();
-            }
-            else
-            {
-                var sections = Sections(VisibleBrains());
-                foreach (var section in sections)
-                {
-                    content.OpenComponent<BrainListSection>(7);
-                    content.SetKey(section.Title);
-                    content.AddComponentParameter(8, "ShowTitle", sections.Count > 1);
-                    content.AddComponentParameter(9, "SectionTitle", section.Title);
-                    content.AddComponentParameter(10, "Brains", section.Brains);
-                    content.AddComponentParameter(11, "GroupOption", ClientInfo.UserSettings.BrainsListGroupOption);
-                    content.AddComponentParameter(12, "ViewOption", ClientInfo.UserSettings.BrainsListViewOption);
-                    content.AddComponentParameter(13, "HiddenBrainIds", HiddenBrainIds.ToList());
-                    content.AddComponentParameter(14, "OnBrainSelected", EventCallback.Factory.Create<ExtendedBrainInfo>(this, SelectBrainAsync));
-                    content.AddComponentParameter(15, "BrainStatusCustomRenderFragment", BrainStatusCustomRenderFragment);
-                    content.CloseComponent();
-                }
-            }
-            content.CloseElement();
-
-            content.OpenComponent<GeneralBrainDialogs>(16);
-            content.AddComponentParameter(17, "ActionBrain", ActionBrain);
-            content.AddComponentParameter(18, "OnFilePickerOverrideAsync", OnFilePickerOverrideAsync);
-            content.AddComponentReferenceCapture(19, value => _generalBrainDialogs = (GeneralBrainDialogs)value);
-            content.CloseComponent();
+            container.OpenComponent<PageContainer>(20);
+            container.AddComponentParameter(21, "ToolbarFragment", (RenderFragment)BuildToolbars);
+            container.AddComponentParameter(22, "PageFragment", (RenderFragment)BuildPageContent);
+            container.AddComponentParameter(23, "OnNavigateToBrain", OnNavigateToBrain);
+            container.CloseComponent();
         }));
         builder.CloseComponent();
+    }
+
+    private static void BuildToolbars(RenderTreeBuilder builder)
+    {
+        // Both toolbars render; the wide one shows from the sm breakpoint up, the compact one below it.
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "hidden sm:block");
+        builder.OpenComponent<Controls.Toolbars.BrainsListToolbar>(2);
+        builder.CloseComponent();
+        builder.CloseElement();
+        builder.OpenElement(3, "div");
+        builder.AddAttribute(4, "class", "sm:hidden");
+        builder.OpenComponent<Controls.Toolbars.BrainsListToolbarCompact>(5);
+        builder.CloseComponent();
+        builder.CloseElement();
+    }
+
+    private void BuildPageContent(RenderTreeBuilder content)
+    {
+        content.OpenElement(4, "div");
+        content.AddAttribute(5, "class", "flex flex-col gap-4 p-4");
+        if (_brains == null)
+        {
+            content.OpenComponent<Venus.Controls.Spinner>(6);
+            content.CloseComponent();
+        }
+        else
+        {
+            var sections = Sections(VisibleBrains());
+            foreach (var section in sections)
+            {
+                content.OpenComponent<BrainListSection>(7);
+                content.SetKey(section.Title);
+                content.AddComponentParameter(8, "ShowTitle", sections.Count > 1);
+                content.AddComponentParameter(9, "SectionTitle", section.Title);
+                content.AddComponentParameter(10, "Brains", section.Brains);
+                content.AddComponentParameter(11, "GroupOption", ClientInfo.UserSettings.BrainsListGroupOption);
+                content.AddComponentParameter(12, "ViewOption", ClientInfo.UserSettings.BrainsListViewOption);
+                content.AddComponentParameter(13, "HiddenBrainIds", HiddenBrainIds.ToList());
+                content.AddComponentParameter(14, "OnBrainSelected", EventCallback.Factory.Create<ExtendedBrainInfo>(this, SelectBrainAsync));
+                content.AddComponentParameter(15, "BrainStatusCustomRenderFragment", BrainStatusCustomRenderFragment);
+                content.CloseComponent();
+            }
+        }
+        content.CloseElement();
+
+        content.OpenComponent<GeneralBrainDialogs>(16);
+        content.AddComponentParameter(17, "ActionBrain", ActionBrain);
+        content.AddComponentParameter(18, "OnFilePickerOverrideAsync", OnFilePickerOverrideAsync);
+        content.AddComponentReferenceCapture(19, value => _generalBrainDialogs = (GeneralBrainDialogs)value);
+        content.CloseComponent();
     }
 }
