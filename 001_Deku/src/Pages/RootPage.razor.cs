@@ -132,11 +132,12 @@ public class RootPage : VenusComponentBase, IDisposable
 
 	/// <summary>
 	/// The event may be raised off the renderer's thread, so the re-render goes through
-	/// InvokeAsync. The returned task does not wait for that render.
+	/// InvokeAsync. The returned task does not wait for that render, which comes after the other
+	/// handlers of the event: the welcome page, still shown, opens the brains list tab first.
 	/// </summary>
 	Task AccountChangedHandlerAsync(object sender, AccountChangedEventArgs e)
 	{
-		InvokeAsync(StateHasChanged);
+		InvokeAsync(async () => { await Task.Yield(); StateHasChanged(); });
 		return Task.CompletedTask;
 	}
 

@@ -61,9 +61,10 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 
     BrainToolsPanel _brainToolsPanel = default!;
 
-    [Inject] private ICircuitMessageBus? _circuitMessageBus { get; set; }
+    // Resolved on the first render where registered (a multi-circuit host); this app has neither.
+    private ICircuitMessageBus? _circuitMessageBus { get; set; }
 
-    [Inject] private ICircuitContext? _circuitContext { get; set; }
+    private ICircuitContext? _circuitContext { get; set; }
 
     ElementReference _plexContainerReference;
 

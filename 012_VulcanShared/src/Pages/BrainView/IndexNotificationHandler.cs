@@ -42,7 +42,8 @@ public class IndexNotificationHandler
 		
 	public void OnBrainIndexProgress(Guid notificationId, int thoughtCount, int linkCount, int attachmentCount, string? status = null)
 	{
-		if (ClientInfo == null)
+		// The searcher's first report comes before the start notice has counted the objects.
+		if (ClientInfo == null || TotalObjectsForBrainIndex == null)
 			return;
 			
 		// Capped at 99 so progress never shows done before the completion notice; e.g. 150+40+10
@@ -88,7 +89,7 @@ public class IndexNotificationHandler
 			return;
 			
 		string finalTitle = Localizer.Format("BrainSearcher.BrainIndexComplete", Brain.Name);
-		string finalDescription = Localizer.Format("BrainSearcher.BrainIndexResult", thoughtCount, linkCount, attachmentCount);
+		string finalDescription = Localizer.Format("BrainSearcher.BrainIndexResult", (object)thoughtCount, linkCount, attachmentCount);
 			
 		// Reuses the progress notification's id so the success notice takes its place, hiding
 		// after 3000 ms.
