@@ -18,13 +18,15 @@ public class BrainIconManager: IDisposable
     static Dictionary<Guid, int> _brainsThatNeedIconUpdated = new Dictionary<Guid, int>();
     private readonly ICoreBlobStore _coreBlobStore;
     public const int MAX_DAYS_TO_CACHE_BRAIN_THUMBNAIL = 7;
-    private readonly string _prefix;
+    private readonly VulcanConfiguration _vulcanConfiguration;
+    // Read at each use: the resource server changes it when it has to listen on another port.
+    private string _prefix => _vulcanConfiguration.ResourcePrefix;
     private readonly EventBus _eventBus;
 
     public BrainIconManager(ICoreBlobStore coreBlobStore, VulcanConfiguration vulcanConfiguration, EventBus eventBus)
     {
         _coreBlobStore = coreBlobStore;
-        _prefix = vulcanConfiguration.ResourcePrefix;
+        _vulcanConfiguration = vulcanConfiguration;
         _eventBus = eventBus;
         // Matching unsubscribe in Dispose; without it the bus keeps this instance alive.
         eventBus.SubscribeToUpdatedBrainsList( null,  UpdatedBrainsListHandlerAsync);

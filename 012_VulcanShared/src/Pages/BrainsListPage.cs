@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Maui.Storage;
 using Venus;
 using Venus.Model;
@@ -7,6 +8,7 @@ using WelreLio.Client;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Sys;
+using VulcanShared.Commands;
 using VulcanShared.Control;
 using VulcanShared.Controls;
 using VulcanShared.Controls.Dialogs;
@@ -36,10 +38,16 @@ public class BrainsListPage : VenusComponentBase, IPageContext, IDisposable
     [Inject] private PageContainerLocator PageContainerLocator { get; set; } = default!;
     [Inject] private BrainsListPageLocator BrainsListPageLocator { get; set; } = default!;
     [Inject] private TabState TabState { get; set; } = default!;
+    [Inject] private EventBus EventBus { get; set; } = default!;
+    [Inject] private VulcanCommandManager VulcanCommandManager { get; set; } = default!;
+    [Inject] private VulcanInteractionManager InteractionManager { get; set; } = default!;
 
     private GeneralBrainDialogs _generalBrainDialogs;
     private List<ExtendedBrainInfo> _brains;
     private string _queryText = "";
+    private Venus.Controls.Popover _brainMenuPopover;
+    private MenuData _brainMenuData;
+    private Guid _subscribedUserId;
 
     public GeneralBrainDialogs GeneralBrainDialogs => _generalBrainDialogs;
 
@@ -70,6 +78,9 @@ public class BrainsListPage : VenusComponentBase, IPageContext, IDisposable
     protected override async Task InitializeAsync()
     {
         BrainsListPageLocator.Add(this, TabState.TabId, TabState.IsActiveTab);
+        // A brain created, renamed or deleted elsewhere (dialogs, sync) shows at once.
+        _subscribedUserId = ClientInfo.UserId;
+        EventBus.SubscribeToUpdatedBrainsList(_subscribedUserId, UpdatedBrainsListHandlerAsync);
         await RebuildBrainsListAsync();
         IsInitialized = true;
         BrainsListPageLocator.InitializationComplete(this);
@@ -78,7 +89,11 @@ public class BrainsListPage : VenusComponentBase, IPageContext, IDisposable
     public void Dispose()
     {
         BrainsListPageLocator.Remove(this);
+        EventBus.UnsubscribeFromUpdatedBrainsList(_subscribedUserId, UpdatedBrainsListHandlerAsync);
+        _brainMenuData?.Dispose();
     }
+
+    private Task UpdatedBrainsListHandlerAsync(object sender, UpdatedBrainsListEventArgs e) => RebuildBrainsListAsync();
 
     /// <summary>Loads the brains again (e.g. after one was hidden) and re-renders.</summary>
     public async Task RebuildBrainsListAsync()
@@ -182,11 +197,30 @@ public class BrainsListPage : VenusComponentBase, IPageContext, IDisposable
         await OnNavigateToBrain.InvokeAsync(new NavigateToBrainEventArgs(route, BackendPlatformInfo.IsVulcan, false, false));
     }
 
+    /// <summary>The brain's menu ("BrainsListMenu") at the pointer; its commands act on that brain.</summary>
+    private async Task ShowBrainMenuAsync(MouseEventArgs evt, ExtendedBrainInfo brain)
+    {
+        ActionBrain = brain;
+        InteractionManager.Initialize(this, null, brain, PageContainer);
+        _brainMenuData?.Dispose();
+        _brainMenuData = VulcanCommandManager.GetMenuData("BrainsListMenu", InteractionManager);
+        // The menu is rendered with this brain's commands before it shows.
+        await ForceRenderAsync();
+        _brainMenuPopover?.Show(evt.ClientX, evt.ClientY);
+    }
+
+    private Task HideBrainMenuAsync(string commandId)
+    {
+        _brainMenuPopover?.Hide();
+        return Task.CompletedTask;
+    }
+
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenComponent<CascadingValue<IPageContext>>(0);
         builder.AddComponentParameter(1, "Value", this);
-        builder.AddComponentParameter(2, "IsFixed", true);
+        // Not fixed: each render of the page reaches the toolbars too (the hidden brains button).
+        builder.AddComponentParameter(2, "IsFixed", false);
         builder.AddComponentParameter(3, "ChildContent", (RenderFragment)(container =>
         {
             container.OpenComponent<PageContainer>(20);
@@ -237,6 +271,7 @@ public class BrainsListPage : VenusComponentBase, IPageContext, IDisposable
                 content.AddComponentParameter(13, "HiddenBrainIds", HiddenBrainIds.ToList());
                 content.AddComponentParameter(14, "OnBrainSelected", EventCallback.Factory.Create<ExtendedBrainInfo>(this, SelectBrainAsync));
                 content.AddComponentParameter(15, "BrainStatusCustomRenderFragment", BrainStatusCustomRenderFragment);
+                content.AddComponentParameter(24, "OnContextMenuAsync", new Func<MouseEventArgs, ExtendedBrainInfo, Task>(ShowBrainMenuAsync));
                 content.CloseComponent();
             }
         }
@@ -246,6 +281,17 @@ public class BrainsListPage : VenusComponentBase, IPageContext, IDisposable
         content.AddComponentParameter(17, "ActionBrain", ActionBrain);
         content.AddComponentParameter(18, "OnFilePickerOverrideAsync", OnFilePickerOverrideAsync);
         content.AddComponentReferenceCapture(19, value => _generalBrainDialogs = (GeneralBrainDialogs)value);
+        content.CloseComponent();
+
+        content.OpenComponent<Venus.Controls.Popover>(25);
+        content.AddAttribute(26, "ChildContent", (RenderFragment)(menu =>
+        {
+            menu.OpenComponent<Venus.Controls.Menu.MenuListControl>(27);
+            menu.AddComponentParameter(28, "MenuData", _brainMenuData);
+            menu.AddComponentParameter(29, "OnMenuItemClickedAsync", (Func<string, Task>)HideBrainMenuAsync);
+            menu.CloseComponent();
+        }));
+        content.AddComponentReferenceCapture(30, value => _brainMenuPopover = (Venus.Controls.Popover)value);
         content.CloseComponent();
     }
 }
