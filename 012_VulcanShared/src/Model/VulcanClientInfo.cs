@@ -1874,8 +1874,9 @@ public class VulcanClientInfo : ClientInfo
     private async Task MetaBrainDataChangedHandlerAsync(object sender, DataChangedEventArgs e)
     {
         // Only attachment changes are handled here; field changes go to
-        // UserMetaBrainDataChangedHandlerAsync.
-        if (e.Evictor.Attachments == null)
+        // UserMetaBrainDataChangedHandlerAsync. A change without attachments (the meta brain's
+        // own settings, written while the brain context cache loads it) needs no context.
+        if (e.Evictor.Attachments == null || e.Evictor.Attachments.Count == 0)
             return;
 
         await GetMetaBrainContextToPerformActionAsync(async brainContext =>

@@ -839,9 +839,10 @@ public partial class BrainPage
         try
         {
             // The short delay lets several rerender requests arrive before StateHasChanged, and
-            // the disposal check stops a render after the component has gone.
+            // the disposal check stops a render after the component has gone. Requests come from
+            // event handlers off the renderer's thread too.
             await Task.Delay(100);
-            if (!_isDisposed) StateHasChanged();
+            if (!_isDisposed) await InvokeAsync(StateHasChanged);
         }
         catch (Exception ex)
         {
