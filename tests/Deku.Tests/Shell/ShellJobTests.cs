@@ -1,0 +1,205 @@
+using System.Net;
+using Bunit;
+using Deku.Controls;
+using Deku.Services;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using VulcanShared.Controls.Dialogs;
+using VulcanShared.Model;
+using VulcanShared.Services;
+using WelreLio.Client;
+using WelreLio.Client.Data;
+using WelreLio.Client.Model;
+using WelreLio.CloudServer;
+using WelreLio.Core;
+using WelreLio.Core.Model;
+using WelreLio.Core.Response;
+using Xunit;
+
+namespace Deku.Tests.Shell;
+
+/// <summary>
+/// The brains list and the app's shell, as a new user meets them: creating a brain from the new
+/// brain dialog, the account's settings kept in the meta brain, and the account jobs against the
+/// cloud server stand-in.
+/// </summary>
+public class ShellJobTests
+{
+    private const string Password = "Garden-2026!";
+
+    // New brain dialog: Create stays disabled for a blank name; a name creates the brain.
+    [Fact]
+    public async Task NewBrainDialog_KeepsCreateDisabledForABlankName_AndCreatesANamedBrain()
+    {
+        await using var server = await StartServerAsync();
+        await using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        await RegisterAppServicesAsync(context.Services);
+        await ReadyAsync(context.Services, server);
+        var clientInfo = await SignInAsync(context.Services);
+        var dialog = context.Render<NewBrainDialog>();
+        await dialog.InvokeAsync(dialog.Instance.Show);
+
+        var clientLogic = context.Services.GetRequiredService<IClientLogic>();
+        dialog.Find("input").Input("   ");
+        var create = dialog.FindAll("button").Single(b => b.TextContent.Contains("Create"));
+        Assert.Contains("disabled", create.ClassList);
+        create.Click();
+        Assert.Empty(clientLogic.ClientBrains);
+
+        dialog.Find("input").Input("Garden Plans");
+        dialog.FindAll("button").Single(b => b.TextContent.Contains("Create")).Click();
+
+        dialog.WaitForAssertion(() => Assert.Single(clientLogic.ClientBrains), TimeSpan.FromSeconds(10));
+        var brains = await context.Services.GetRequiredService<BrainProvider>().TryGetBrainsAsync(clientInfo.UserId, false);
+        Assert.Equal("Garden Plans", Assert.Single(brains).Name);
+    }
+
+    // User settings: a signed-in user's toolbar configuration is read from the meta brain, through
+    // the brain context cache.
+    [Fact]
+    public async Task SignedInUser_ReadsSettingsFromTheMetaBrain()
+    {
+        await using var server = await StartServerAsync();
+        await using var app = await StartAppAsync(server);
+        var clientInfo = await SignInAsync(app);
+
+        var read = clientInfo.GetToolbarConfigAsync();
+
+        Assert.Same(read, await Task.WhenAny(read, Task.Delay(TimeSpan.FromSeconds(30))));
+        Assert.NotNull(await read);
+    }
+
+    // Sign out: the account is signed out and the client shows nobody signed in.
+    [Fact]
+    public async Task SignOut_LeavesNobodySignedIn()
+    {
+        await using var server = await StartServerAsync();
+        await using var app = await StartAppAsync(server);
+        var clientInfo = await SignInAsync(app);
+        var userId = clientInfo.UserId;
+
+        await clientInfo.LogoutAsync();
+
+        Assert.Null(clientInfo.Account);
+        Assert.False(clientInfo.IsLoggedIn);
+        Assert.DoesNotContain(app.GetRequiredService<IClientLogic>().Accounts, a => a.UserId == userId && a.IsAuthenticated);
+    }
+
+    // Delete account: the app's user manager deletes the account on the server, after which the
+    // same name and password are refused.
+    [Fact]
+    public async Task DeleteAccount_RemovesTheAccountOnTheServer()
+    {
+        await using var server = await StartServerAsync();
+        await using var app = await StartAppAsync(server);
+        var clientInfo = await SignInAsync(app);
+        var userManager = app.GetRequiredService<DekuUserManager>();
+
+        var deleted = await userManager.DeleteAccountAsync(clientInfo.UserId);
+        var again = await app.GetRequiredService<ICoreAppActions>().LoginAsync("mara", Password, "127.0.0.1", IPAddress.Loopback, clientInfo.ClientId);
+
+        Assert.True(deleted.IsSuccess(), string.Join(", ", deleted.Errors));
+        Assert.False(again.Success);
+    }
+
+    // The create-account page asks, for nobody signed in yet, the server chosen on the login page.
+    [Fact]
+    public async Task ServerCheckForNobodySignedIn_AsksTheServerChosenOnTheLoginPage()
+    {
+        await using var server = await StartServerAsync();
+        await using var app = await StartAppAsync(server);
+        var clientLogic = app.GetRequiredService<IClientLogic>();
+        var checker = app.GetRequiredService<ServerAvailabilityChecker>();
+        var standIn = (await clientLogic.GetEndpointsAsync()).Single(e => e.Value == server.Urls.Single());
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var nobodyListens = await clientLogic.CreateEndpointAsync("Gone", $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/");
+        listener.Stop();
+
+        checker.SetActiveEndpointId(nobodyListens!.Id);
+        var chosenGone = await clientLogic.IsServerAvailableAsync(Guid.Empty);
+        checker.SetActiveEndpointId(standIn.Id);
+
+        Assert.False(chosenGone);
+        Assert.True(await clientLogic.IsServerAvailableAsync(Guid.Empty));
+        Assert.True(await clientLogic.IsServerAvailableAsync(Account.LOCAL_USER_ID));
+    }
+
+    /// <summary>Creates an account on the stand-in and signs in as LoginControl does.</summary>
+    private static async Task<VulcanClientInfo> SignInAsync(IServiceProvider app)
+    {
+        var created = await app.GetRequiredService<DekuUserManager>().CreateAccountAsync("Deku", IPAddress.Loopback, null!,
+            "mara@example.com", Password, "Mara", "Quill", "mara", false, false, null, null, null);
+        Assert.True(created.IsSuccess(), string.Join(", ", created.Errors));
+        var clientInfo = app.GetRequiredService<VulcanClientInfo>();
+        var actions = app.GetRequiredService<ICoreAppActions>();
+        var login = await actions.LoginAsync("mara", Password, "127.0.0.1", IPAddress.Loopback, clientInfo.ClientId);
+        Assert.True(login.Success);
+        actions.CompleteLogin(login.LoginResponse, clientInfo.ClientId);
+        return clientInfo;
+    }
+
+    private static async Task<WebApplication> StartServerAsync()
+    {
+        var server = await CloudServerHost.CreateAsync(["--CloudServer:Address=http://127.0.0.1:0/",
+            "--WelreLio:BaseDataDirectory=" + Directory.CreateTempSubdirectory("deku-cloud-").FullName]);
+        await server.StartAsync();
+        return server;
+    }
+
+    /// <summary>
+    /// The app's shared services as MauiProgram registers them, readied as DekuStartup readies
+    /// them, with the server added and chosen as the user does on the login page.
+    /// </summary>
+    private static async Task<ServiceProvider> StartAppAsync(WebApplication server)
+    {
+        var services = new ServiceCollection();
+        await RegisterAppServicesAsync(services);
+        var app = services.BuildServiceProvider();
+        await ReadyAsync(app, server);
+        return app;
+    }
+
+    private static async Task RegisterAppServicesAsync(IServiceCollection services)
+    {
+        await Core.LocalizationTests.Initialized;
+        global::Deku.DeviceStandIn.DeviceStandIn.Install();
+        using var settingsFile = typeof(MauiProgram).Assembly.GetManifestResourceStream("Deku.appsettings.json")!;
+        var configuration = new ConfigurationBuilder().AddJsonStream(settingsFile).Build();
+        var coreConfiguration = TestEnvironment.CreateConfiguration();
+        var vulcanConfiguration = VulcanConfiguration.GetConfiguration(configuration);
+        services.AddSingleton(coreConfiguration);
+        services.AddSingleton(vulcanConfiguration);
+        services.AddSingleton(TestEnvironment.Platform);
+        // MauiProgram adds it as scoped; MAUI does not check scopes, bunit does.
+        services.AddSingleton<Microsoft.AspNetCore.Http.IHttpContextAccessor, HttpContextAccessor>();
+        DekuServiceRegistration.RegisterAllServices(services, configuration, coreConfiguration, vulcanConfiguration, new PlatformServices
+        {
+            HttpClientFactoryType = typeof(StandardHttpClientFactory), ClipboardServiceType = typeof(DekuClipboardService),
+            UrlOpenerType = typeof(DekuUrlOpener), DekuBridgeType = typeof(DekuBridge), NativeCoreUtilitiesType = typeof(DekuMauiUtilities),
+            NativeClientUtilitiesType = typeof(DekuMauiUtilities), PlatformUtilitiesType = typeof(DekuMauiUtilities),
+            WindowTabManagerAccessorType = typeof(WindowTabManagerAccessor), DekuContainerLocatorType = typeof(DekuContainerLocator),
+            LocalizerHelperType = typeof(DekuLocalizerHelper), MainPageLocatorType = typeof(MainPageLocator),
+        });
+        // As MauiProgram: the platform's native handlers and main thread.
+        services.AddSingleton<INativeHandlers>(new global::Deku.Platforms.Android.NativeHandlers());
+        services.AddSingleton<global::Deku.Services.Platform.IMainThreadDispatcher, MauiMainThreadDispatcher>();
+    }
+
+    private static async Task ReadyAsync(IServiceProvider app, WebApplication server)
+    {
+        await app.GetRequiredService<IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
+        var clientLogic = app.GetRequiredService<IClientLogic>();
+        await clientLogic.VerifyEndpointsAsync();
+        var endpoint = await clientLogic.CreateEndpointAsync("Stand-in", server.Urls.Single());
+        await clientLogic.DeleteEndpointAsync(Endpoint.ENDPOINT_DEAULT_CLOUD);
+        await clientLogic.RefreshAccountsAsync();
+        await clientLogic.RefreshClientBrainsAsync();
+        await app.GetRequiredService<ServerAvailabilityChecker>().InitializeAsync(clientLogic);
+        var userManager = app.GetRequiredService<DekuUserManager>();
+        await userManager.InitializeAsync();
+        await userManager.SetEndpointAsync(endpoint!.Id);
+    }
+}
