@@ -35,12 +35,44 @@
         return [navigator.userAgent, navigator.platform || '', String(new Date().getTimezoneOffset()), String(navigator.maxTouchPoints || 0)].join('\n');
     };
 
+    // Window sizes go to VenusSession.OnResize. On touch devices the visual viewport shrinks while the
+    // soft keyboard is up: that is reported (OnSoftKeyboardVisibilityChanged) and its height kept in
+    // --keyboard-height for layouts that leave room for it.
     window.venusProbeStartResizeListener = function (session) {
+        var keyboardVisible = false;
         var report = function () {
             session.invokeMethodAsync('OnResize', window.innerWidth, window.innerHeight, 1.0);
         };
+        var reportKeyboard = function () {
+            var viewport = window.visualViewport;
+            var keyboardHeight = Math.max(0, Math.round(window.innerHeight - viewport.height - viewport.offsetTop));
+            document.documentElement.style.setProperty('--keyboard-height', keyboardHeight + 'px');
+            var visible = keyboardHeight > window.innerHeight * 0.2;
+            if (visible === keyboardVisible) return;
+            keyboardVisible = visible;
+            session.invokeMethodAsync('OnSoftKeyboardVisibilityChanged', visible);
+        };
         window.addEventListener('resize', report);
+        if (window.visualViewport && navigator.maxTouchPoints > 0) window.visualViewport.addEventListener('resize', reportKeyboard);
         report();
+    };
+
+    // Returns whether the text reached the clipboard.
+    window.copyTextToClipboard = async function (text) {
+        try {
+            await navigator.clipboard.writeText(text);
+            return true;
+        } catch (e) {
+            var area = document.createElement('textarea');
+            area.value = text;
+            area.style.cssText = 'position:fixed;left:-9999px;top:0';
+            document.body.appendChild(area);
+            area.select();
+            var copied = false;
+            try { copied = document.execCommand('copy'); } catch (e2) { copied = false; }
+            area.remove();
+            return copied;
+        }
     };
 
     // Scripts loaded on demand (ReCaptchaControl): each source is added once; isScriptLoaded tells when

@@ -405,7 +405,9 @@ function paletteFrom(bg, fg, accent) {
         'text-on-accent': onAccent, 'icon': mix(fg, bg, 0.25), 'icon-hover': fg, 'icon-active': accent, 'icon-dim': mix(fg, bg, 0.5),
         'accent': accent, 'accent-primary': accent, 'accent-primary-hover': mix(accent, lift, 0.15), 'primary': accent,
         'scrollbar-thumb': mix(bg, fg, 0.25), 'scrollbar-thumb-hover': mix(bg, fg, 0.4),
-        'btn-bg-hover': mix(bg, fg, 0.12), 'btn-bg-active': mix(bg, fg, 0.2),
+        'btn-bg-hover': mix(bg, fg, 0.12), 'btn-bg-active': mix(bg, fg, 0.2), 'btn-active-text': fg, 'text': fg,
+        'surface-2-mediumlight': mix(bg, lift, 0.06), 'surface-translucent': bg, 'accent-secondary': mix(accent, fg, 0.3),
+        'accent-decorative': mix(accent, bg, 0.4), 'shadow-elevated': dark ? [0, 0, 0] : mix(bg, [0, 0, 0], 0.3),
     };
 }
 
@@ -1116,7 +1118,7 @@ export const venusUtils = {
         if (!el) return;
         venusUtils.unregisterToolbarBackgroundDoubleClick(id);
         const listener = e => {
-            if (e.target.closest('button, a, input, textarea, [role="button"], [role="menuitem"], .cursor-pointer')) return;
+            if (e.target.closest('button, a, input, textarea, select, img, i, [contenteditable="true"], [role="button"], [role="menuitem"], .cursor-pointer')) return;
             call(ref, 'OnToolbarBackgroundDoubleClick');
         };
         el.addEventListener('dblclick', listener);
@@ -1128,21 +1130,24 @@ export const venusUtils = {
         entry.el.removeEventListener('dblclick', entry.listener);
         toolbarDoubleClicks.delete(id);
     },
-    // Phones: an upward swipe on the plex (fieldId) brings the content area up over it
-    // (RevealContentWithAnimation); removeHandlers detaches.
+    // Phones: an upward swipe on the content area shown under the plex, or from the lower half of the
+    // plex (fieldId), brings the content area up over it (RevealContentWithAnimation); removeHandlers
+    // detaches.
     setupContentAreaPullUpHandler(fieldId, contentAreaId, ref, removeHandlers) {
-        contentAreaPullUp?.detach();
+        contentAreaPullUp?.forEach(detach => detach());
         contentAreaPullUp = null;
-        const field = byId(fieldId);
-        if (removeHandlers || !field) return;
-        const detach = verticalDrag(field, {
-            canStart: e => e.touches[0].clientY > window.innerHeight / 2,
-            onMove: (dy, first) => first ? dy < 0 : true,
+        if (removeHandlers) return;
+        const pullUp = {
+            onMove: (dy, first) => (first ? dy < 0 : true),
             onEnd: (dy, velocity) => {
                 if (-dy > window.innerHeight / 6 || velocity < -0.6) call(ref, 'RevealContentWithAnimation');
             },
-        });
-        contentAreaPullUp = { detach, contentAreaId };
+        };
+        const field = byId(fieldId), contentArea = byId(contentAreaId);
+        contentAreaPullUp = [
+            field && verticalDrag(field, { ...pullUp, canStart: e => e.touches[0].clientY > window.innerHeight / 2 }),
+            contentArea && verticalDrag(contentArea, { ...pullUp, canStart: e => !scrollableAncestorCanScrollDown(e.target, contentArea) }),
+        ].filter(Boolean);
     },
     // The folder picker (the InputFile whose id is the control's guid): choosing a folder reports its
     // files (CallbackOnFolderUploadAsync: names, types, sizes, relative paths, last-modified times)

@@ -287,7 +287,7 @@ export const VulcanUtils = {
         if (!inner) return;
         unlisten('content-click');
         listen('content-click', inner, 'click', e => {
-            if (e.target !== inner && !e.target.matches?.('.content-area-blank')) return;
+            if (e.target !== inner) return;
             const editor = Array.from(inner.querySelectorAll('[contenteditable="true"]')).filter(isVisible).pop();
             if (!editor) return;
             editor.focus();
