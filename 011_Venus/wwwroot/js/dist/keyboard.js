@@ -6,8 +6,9 @@
 // - Subscribers added without keys (MainLayout, CommandStatusHub) get every other key: a combination with
 //   Ctrl, Alt, Cmd or Win (or Shift with a key that types nothing) as HandleKeyboardShortcutAsyncWithRepeat
 //   ("Cmd+Ctrl+Alt+Shift+Key", the order and key names of VulcanCommandManager.GetStringFromInputBinding),
-//   any other key as HandleKeyboardSingleKeyPressAsync with the browser's key name ("F9", "ArrowLeft",
-//   "Escape"), and each change of the held modifiers as UpdateModifierKeyState.
+//   any other key (but characters typed into a field) as HandleKeyboardSingleKeyPressAsync with the
+//   browser's key name ("F9", "ArrowLeft", "Escape"), and each change of the held modifiers as
+//   UpdateModifierKeyState.
 // While a dialog shows (setIsDialogShowing) they get only the keys in setDialogShortcuts; while
 // setIgnoreGlobalKeyboardShortcuts is on, or for keys typed inside an element named to it, none.
 const subscribers = [];
@@ -110,6 +111,8 @@ function onKeyDown(e) {
     }
 
     if (isGlobalIgnored(e.target)) return;
+    // Characters typed into a field are text, not keys for the app.
+    if (editable && !isShortcut(e) && e.key.length === 1) return;
     if (isDialogShowing && !dialogShortcuts.has(combo) && !(keyAliases[e.key] || [e.key]).some(k => dialogShortcuts.has(k))) return;
     for (const s of subscribers.filter(s => !s.keys)) {
         if (isShortcut(e)) call(s.ref, 'HandleKeyboardShortcutAsyncWithRepeat', combo, editable, e.repeat);
