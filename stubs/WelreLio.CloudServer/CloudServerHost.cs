@@ -69,6 +69,7 @@ public static class CloudServerHost
 
         AccountRoutes.Map(app);
         BrainRoutes.Map(app);
+        await AiRoutes.MapAsync(app);
         return app;
     }
 }

@@ -22,7 +22,7 @@ namespace Deku.Tests.Cloud;
 
 public class CloudServerSignInTests
 {
-    private const string Password = "correct horse";
+    internal const string Password = "correct horse";
 
     // The sign-in job: the app's user manager creates an account on the server stand-in, signs in,
     // starts a session and reads the account's (empty) cloud brains list; the app stays unlicensed.
@@ -91,7 +91,7 @@ public class CloudServerSignInTests
         Assert.False(new LicenseUtilities("machine-a").IsValid(validUntil, version, AccountType.Free, ""));
     }
 
-    private static async Task CreateAccountAsync(DekuUserManager userManager)
+    internal static async Task CreateAccountAsync(DekuUserManager userManager)
     {
         var created = await userManager.CreateAccountAsync("Deku", IPAddress.Loopback, null!, "ann@example.com", Password, "Ann", "Lee", "ann",
             false, false, null, null, null);
@@ -99,7 +99,7 @@ public class CloudServerSignInTests
     }
 
     /// <summary>The server stand-in, in this process, on a free loopback port and a new data directory.</summary>
-    private static async Task<WebApplication> StartServerAsync()
+    internal static async Task<WebApplication> StartServerAsync()
     {
         var server = await CloudServerHost.CreateAsync(["--CloudServer:Address=http://127.0.0.1:0/",
             "--WelreLio:BaseDataDirectory=" + Directory.CreateTempSubdirectory("deku-cloud-").FullName]);
@@ -111,7 +111,7 @@ public class CloudServerSignInTests
     /// The app's shared services as MauiProgram registers them, readied as DekuStartup readies the
     /// ones signing in needs, with the server added as the user adds it (Manage Endpoints) and chosen.
     /// </summary>
-    private static async Task<ServiceProvider> StartAppAsync(WebApplication server)
+    internal static async Task<ServiceProvider> StartAppAsync(WebApplication server)
     {
         await Core.LocalizationTests.Initialized;
         using var settingsFile = typeof(MauiProgram).Assembly.GetManifestResourceStream("Deku.appsettings.json")!;
@@ -130,6 +130,9 @@ public class CloudServerSignInTests
             WindowTabManagerAccessorType = typeof(WindowTabManagerAccessor), DekuContainerLocatorType = typeof(DekuContainerLocator),
             LocalizerHelperType = typeof(DekuLocalizerHelper),
         });
+        // With the caches and the context accessor that RegisterAllServices and MauiProgram add, for the client info.
+        services.AddScoped<Microsoft.AspNetCore.Http.IHttpContextAccessor, HttpContextAccessor>();
+        DekuServiceRegistration.RegisterCacheServices(services, coreConfiguration);
         var app = services.BuildServiceProvider();
 
         await app.GetRequiredService<IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
