@@ -51,6 +51,8 @@ namespace VulcanShared.Services
                 var c = code[i];
                 if (c == '\n') { line++; col = 1; i++; continue; }
                 if (char.IsWhiteSpace(c)) { col++; i++; continue; }
+                // "//" starts a comment that runs to the end of the line.
+                if (c == '/' && i + 1 < code.Length && code[i + 1] == '/') { while (i < code.Length && code[i] != '\n') { i++; col++; } continue; }
                 int startLine = line, startCol = col;
                 if (c == '"')
                 {

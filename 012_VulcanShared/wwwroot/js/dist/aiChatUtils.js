@@ -127,21 +127,22 @@ const KEYWORDS = new Set(['name', 'websearch', 'reasoning', 'param', 'text', 'if
     'options', 'required', 'default', 'placeholder', 'true', 'false']);
 const escapeHtml = t => t.replace(/&/g, '&amp;').replace(/</g, '&lt;').replace(/>/g, '&gt;').replace(/"/g, '&quot;');
 
-// The same tokens AiScriptCodeParser reads: strings, == != && ||, { } [ ] , and words.
+// The same tokens AiScriptCodeParser reads: // comments, strings, == != && ||, { } [ ] , and words.
 function tokenize(text) {
     const tokens = [];
-    const re = /(\s+)|("(?:\\[\s\S]|[^"\\])*"?)|(==|!=|&&|\|\|)|([{}[\],])|([^\s{}[\],"=!&|]+)|([\s\S])/g;
+    const re = /(\s+)|(\/\/[^\n]*)|("(?:\\[\s\S]|[^"\\])*"?)|(==|!=|&&|\|\|)|([{}[\],])|([^\s{}[\],"=!&|]+)|([\s\S])/g;
     let m, previousWord = null;
     while ((m = re.exec(text))) {
         let cls = null;
-        if (m[2]) cls = 'string';
-        else if (m[3]) cls = 'operator';
-        else if (m[4]) cls = 'punctuation';
-        else if (m[5]) {
-            cls = m[5] === 'choice' || (m[5] === 'text' && previousWord === 'param') ? 'type'
-                : KEYWORDS.has(m[5]) ? 'keyword' : 'identifier';
-            previousWord = m[5];
-        } else if (m[6]) cls = 'operator';
+        if (m[2]) cls = 'comment';
+        else if (m[3]) cls = 'string';
+        else if (m[4]) cls = 'operator';
+        else if (m[5]) cls = 'punctuation';
+        else if (m[6]) {
+            cls = m[6] === 'choice' || (m[6] === 'text' && previousWord === 'param') ? 'type'
+                : KEYWORDS.has(m[6]) ? 'keyword' : 'identifier';
+            previousWord = m[6];
+        } else if (m[7]) cls = 'operator';
         tokens.push({ text: m[0], start: m.index, cls });
     }
     return tokens;
