@@ -155,7 +155,9 @@ public class SettingsDialog : VenusComponentBase
         builder.AddComponentParameter(1, "Title", Localizer["SettingsDialog.Title"]);
         builder.AddComponentParameter(2, "ShowCloseDialogButton", true);
         builder.AddComponentParameter(3, "ShowSubmitButton", true);
-        builder.AddComponentParameter(4, "OnSubmitAsync", new Func<Task<bool>>(SavePendingChangesAsync));
+        // BaseDialog stays open when its submit callback answers true; OK closes the dialog once the
+        // page's changes are saved.
+        builder.AddComponentParameter(4, "OnSubmitAsync", new Func<Task<bool>>(async () => !await SavePendingChangesAsync()));
         builder.AddComponentParameter(5, "Settings", new BaseDialog.DialogSettings
         {
             IsFullPageWidthWhenNarrow = true,
