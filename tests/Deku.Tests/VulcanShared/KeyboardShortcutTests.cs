@@ -17,7 +17,7 @@ public class KeyboardShortcutTests
         var configuration = TestEnvironment.CreateConfiguration();
         var files = new ApplicationFilePathResolver(configuration, new CoreFilePathResolver(TestEnvironment.Platform, configuration));
         var manager = new VulcanCommandManager(new IconProvider(), files, TestEnvironment.Platform, new KeyboardShortcutMapper());
-        manager.Initialize(typeof(Deku.Services.Commands.MainMenu.File.ManageEndpointsCommand).Assembly);
+        manager.Initialize(typeof(global::Deku.Services.Commands.MainMenu.File.ManageEndpointsCommand).Assembly);
         using var stream = File.OpenRead(files.ResolveDefaultInputBindingsFilePath());
         var bindings = manager.GetInputBindingsFromConfig(stream);
 
