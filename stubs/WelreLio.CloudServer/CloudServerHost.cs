@@ -52,6 +52,8 @@ public static class CloudServerHost
         services.AddSingleton<IUserManager>(sp => sp.GetRequiredService<CloudUserManager>());
         services.AddSingleton<UpdateCheckService>();
         services.AddSingleton<IMotdManager, ConfiguredMotdManager>();
+        SyncRoutes.AddServices(services, cloudConfiguration);
+        SharingRoutes.AddServices(services);
         // The project's server logic; the brain-content services (brain data, blobs, thumbnails,
         // sync) are taken where a route group has registered them.
         services.AddSingleton(sp => new ServerLogicHelper(sp.GetRequiredService<IServerDataConnectionManager>(), sp.GetService<IBrainDataConnectionManager>(),
@@ -69,6 +71,8 @@ public static class CloudServerHost
 
         AccountRoutes.Map(app);
         BrainRoutes.Map(app);
+        SyncRoutes.Map(app);
+        SharingRoutes.Map(app);
         return app;
     }
 }

@@ -285,11 +285,13 @@ public sealed class CloudUserManager : IUserManager
         AccountType accountType, bool isNamed, bool isEnabled) => throw new NotSupportedException();
     public void SetUserOrganizationId(Guid userId, Guid? organizationId, OrganizationRole? organizationRole = null) => throw new NotSupportedException();
     public void SetUserOrganizationRole(Guid userId, OrganizationRole organizationRole) => throw new NotSupportedException();
-    public Task<BasicResponse> ProcessNewAccessGrantedAsync(Guid brainId, string brainName, string invitorName, string inviteeEmailAddress) => throw new NotSupportedException();
+    public Task<BasicResponse> ProcessNewAccessGrantedAsync(Guid brainId, string brainName, string invitorName, string inviteeEmailAddress) =>
+        Task.FromResult(_mailSender.Send(inviteeEmailAddress, "A brain was shared with you", $"{invitorName} shared the brain \"{brainName}\" with you."));
     public BasicResponse SendTwoFactorAuthEnabledEmail(string emailAddress) => throw new NotSupportedException();
     public BasicResponse SendTwoFactorAuthDisabledEmail(string emailAddress) => throw new NotSupportedException();
     public BasicResponse SendTwoFactorAuthUpdatedEmail(string emailAddress) => throw new NotSupportedException();
-    public List<CommonUser> GetUsersByOrganizationId(Guid? organizationId) => throw new NotSupportedException();
+    /// <summary>The stand-in has no organizations.</summary>
+    public List<CommonUser> GetUsersByOrganizationId(Guid? organizationId) => [];
     public void SetUserTwoFactorAuthSecret(Guid userId, string clearTextSecret) => throw new NotSupportedException();
     public Task SetUserAuthenticatedAsync(Guid userId, bool isAuthenticated) => throw new NotSupportedException();
     public Task<GenericResponse<CommonUser>> AdminCreateAccountAsync(Guid userId, string firstName, string lastName, string username, string emailAddress,
@@ -297,6 +299,6 @@ public sealed class CloudUserManager : IUserManager
     public Task<(int processed, List<string> errors)> ImportUsersAsync(Guid clientId, Guid userId, Guid jobId, string csvPath, Action<string> updateNotification,
         Action<string, int> updateNotification2) => throw new NotSupportedException();
     public List<CommonUser> FindUsers(IQueryCollection query) => throw new NotSupportedException();
-    public List<UserGroup> GetGroupsByOrganizationId(Guid? organizationId) => throw new NotSupportedException();
+    public List<UserGroup> GetGroupsByOrganizationId(Guid? organizationId) => [];
     public bool ShouldSendAccessGrantedEmail(string emailAddress) => throw new NotSupportedException();
 }

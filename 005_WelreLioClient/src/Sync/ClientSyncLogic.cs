@@ -225,11 +225,11 @@ public sealed class ClientSyncLogic
     else
       await syncLogic.MoveSyncPointForwardAsync(job);
 
-    // The user meta brain skips the cloud state, the access list refresh and the attachment
+    // The user meta brain skips the available state, the access list refresh and the attachment
     // cleanup below.
     if (job.AccessContext.IsUserMetaBrain)
       return BasicResponse.CreateSuccess();
-    await clientLogic.SetBrainStateAsync(job.AccessContext, BrainState.Cloud);
+    await clientLogic.SetBrainStateAsync(job.AccessContext, BrainState.Available);
 
     {
       await using ClientDataConnection connection = clientDataConnectionManager.GetConnection();

@@ -325,14 +325,14 @@ namespace WelreLio.Cloud.Core.Data
             {
                 List<Guid> brainIdList = availableBrains.Select(b => b.Id).ToList();
 
-                AccessContext accessContext = new AccessContext(userId, userId.ToString(), brainIdList[0],
-                    brainIdList[0].ToString(),
-                    AccessType.Admin, true);
-                BrainDataConnection brainDataConnection = brainDataConnectionManager.GetConnection(accessContext, "GetBrainsListAsync");
-                List<BrainSetting> allBrainSettings;
-                await using (brainDataConnection)
+                // Each brain's settings are read through a connection to that brain, so a store that
+                // keeps one database per brain answers as well as one holding all brains.
+                List<BrainSetting> allBrainSettings = new List<BrainSetting>();
+                foreach (Guid brainId in brainIdList)
                 {
-                    allBrainSettings = await brainDataConnection.GetAllForBrainsAsync<BrainSetting>(brainIdList);
+                    AccessContext accessContext = new AccessContext(userId, userId.ToString(), brainId, brainId.ToString(), AccessType.Admin, true);
+                    await using BrainDataConnection brainDataConnection = brainDataConnectionManager.GetConnection(accessContext, "GetBrainsListAsync");
+                    allBrainSettings.AddRange(await brainDataConnection.GetAllForBrainsAsync<BrainSetting>([brainId]));
                 }
 
                 Dictionary<Guid, List<BrainSetting>> brainSettings = allBrainSettings.GroupBy(s => s.BrainId)

@@ -123,7 +123,8 @@ public sealed partial class BrainDataConnection
 
     /// <summary>
     /// What a sync sends: with no common sync point everything; otherwise what was changed in the
-    /// sync window, leaving out what came in from a sync the other side shares.
+    /// sync window, leaving out what came in from a sync the other side shares unless it was
+    /// changed here after it came in.
     /// </summary>
     public IAsyncEnumerable<T> GetEntitiesForDataExchangeAsync<T>(DataExchange.EntityQuery query) where T : SyncEntityBase =>
         ForDataExchange<T>(query).AsAsyncEnumerable();
@@ -140,7 +141,7 @@ public sealed partial class BrainDataConnection
         var common = query.AllCommonSyncPointIds.ToList();
         return ctx.Set<T>()
             .Where(e => e.ModificationDateTime >= query.WindowOpenDateTime && e.ModificationDateTime < query.WindowCloseDateTime)
-            .Where(e => e.SyncReceivedId == null || !common.Contains(e.SyncReceivedId.Value));
+            .Where(e => e.SyncReceivedId == null || !common.Contains(e.SyncReceivedId.Value) || e.ModificationDateTime > e.SyncUpdateDateTime);
     }
 
     /// <summary>

@@ -770,7 +770,7 @@ namespace WelreLio.Core.DataExchange
                             }
                             else
                             {
-                                conn.UpdateSyncable(preProcessedEntity.Entity);
+                                conn.UpdateSyncable(preProcessedEntity.Entity, broadcast: false);
                             }
                         }
                         catch (Exception e)

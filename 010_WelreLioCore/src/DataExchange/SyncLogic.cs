@@ -234,7 +234,7 @@ namespace WelreLio.Core.DataExchange
                             thought.DisplayModificationDateTime = importedTime;
                             // Saving is deferred so the whole batch is written in the one
                             // SaveChangesAsync below.
-                            conn.UpdateSyncable(thought, saveChanges: false);
+                            conn.UpdateSyncable(thought, broadcast: false, saveChanges: false);
                         }
 
                         await conn.SaveChangesAsync();

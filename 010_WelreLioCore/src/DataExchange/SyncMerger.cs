@@ -35,10 +35,9 @@ public class SyncMerger
         foreach (var file in EntityFiles)
         {
             var merged = new Dictionary<string, JObject>();
-            foreach (var side in new[] { SyncDataType.Local, SyncDataType.Remote })
+            var sides = new[] { SyncDataType.Local, SyncDataType.Remote }.Where(side => syncDataStore.Exists(request.Id, side, file)).ToList();
+            foreach (var side in sides)
             {
-                if (!syncDataStore.Exists(request.Id, side, file))
-                    continue;
                 using var reader = await syncDataStore.GetReaderAsync(request.Id, side, file);
                 await foreach (var entity in JsonFileEntityStore.ReadEntitiesAsync<JObject>(reader))
                 {
@@ -50,7 +49,9 @@ public class SyncMerger
                 }
             }
 
-            if (merged.Count == 0)
+            // The importer reads every entity file an export writes, so one is written (empty
+            // if need be) whenever either side has it.
+            if (sides.Count == 0)
                 continue;
             await using var writer = await syncDataStore.GetWriterAsync(request.Id, SyncDataType.Merge, file);
             await JsonFileEntityStore.WriteEntitiesAsync(merged.Values, writer);

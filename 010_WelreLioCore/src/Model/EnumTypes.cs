@@ -405,9 +405,6 @@ public enum BrainState : int {
     /// </summary>
     AssigningNewId = 5,
 
-    /// <summary>Kept on the server only.</summary>
-    Cloud = 6,
-
     /// <summary>Waiting for a job (sync, backup) to start.</summary>
     Queued = 7,
 

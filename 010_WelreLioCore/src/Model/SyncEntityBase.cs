@@ -26,8 +26,10 @@ public abstract class SyncEntityBase : EntityBase
     public DateTime ModificationDateTime { get; set; }
 
     /// <summary>
-    /// The sync that last brought this entity in.
+    /// The sync that last brought this entity in. It and SyncUpdateDateTime are written into the
+    /// files of an import, so the stamps the import's preprocessing puts on reach the store.
     /// </summary>
+    [DataMember(Name = "SyncReceivedId")]
     [Column("SyncUpdateId")]
     public Guid? SyncReceivedId { get; set; }
 
@@ -37,6 +39,7 @@ public abstract class SyncEntityBase : EntityBase
     [Column("SyncSentId")]
     public Guid? SyncSentId { get; set; }
 
+    [DataMember(Name = "SyncUpdateDateTime")]
     [Column("SyncUpdateDateTime")]
     public DateTime? SyncUpdateDateTime { get; set; }
 

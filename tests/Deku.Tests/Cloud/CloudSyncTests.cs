@@ -1,0 +1,207 @@
+using System.Net;
+using Deku.Controls;
+using Deku.Services;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using VulcanShared.Model;
+using WelreLio.Client;
+using WelreLio.Client.Data;
+using WelreLio.Client.Model;
+using WelreLio.Client.Sync;
+using WelreLio.Cloud.Core.Model;
+using WelreLio.CloudServer;
+using WelreLio.Core;
+using WelreLio.Core.Model;
+using Xunit;
+
+namespace Deku.Tests.Cloud;
+
+public class CloudSyncTests
+{
+    private const string Password = "correct horse";
+
+    // The sync job: a brain made on one device goes up through the app's own sync, shows on a second
+    // device of the same account as a cloud brain, and comes down to it with its thoughts.
+    [Fact]
+    public async Task NewBrain_UploadsFromOneDevice_AndDownloadsToTheOther()
+    {
+        await using var server = await StartServerAsync();
+        await using var device1 = await StartDeviceAsync(server, createAccount: true);
+        await using var device2 = await StartDeviceAsync(server, createAccount: false);
+        var brain = await CreateBrainAsync(device1, "Garden", "Tomatoes");
+
+        await SyncAsync(device1, brain);
+        var cloudBrain = Assert.Single(await GetBrainsAsync(device2), b => b.Id == brain.Id);
+        Assert.Equal(BrainStatus.Remote, cloudBrain.BrainStatus);
+        await SyncAsync(device2, cloudBrain);
+
+        Assert.Contains("Tomatoes", await GetThoughtNamesAsync(device2, brain.Id));
+        Assert.False((await GetBrainsAsync(device2)).Single(b => b.Id == brain.Id).IsRemoteOnly);
+    }
+
+    // The merge the later syncs rest on: a thought added on one device and a thought deleted on the
+    // other reach both; where both devices renamed one thought, the later rename wins on both.
+    [Fact]
+    public async Task ChangesOnEitherDevice_ReachTheOther_AndTheLaterOfTwoRenamesWins()
+    {
+        await using var server = await StartServerAsync();
+        await using var device1 = await StartDeviceAsync(server, createAccount: true);
+        await using var device2 = await StartDeviceAsync(server, createAccount: false);
+        var brain = await CreateBrainAsync(device1, "Garden", "Tomatoes", "Beans", "Peas");
+        await SyncAsync(device1, brain);
+        await SyncAsync(device2, (await GetBrainsAsync(device2)).Single(b => b.Id == brain.Id));
+
+        await EditAsync(device2, brain.Id, async context =>
+        {
+            await context.CreateThoughtAsync(context.Brain.HomeThoughtId, LinkRelation.Child, "Carrots", ThoughtKind.Normal, null, false, false, false);
+            await context.SetThoughtNameAsync("Early peas", await FindThoughtAsync(context, "Peas"));
+        });
+        await EditAsync(device1, brain.Id, async context =>
+        {
+            Assert.True((await context.DeleteThoughtAsync(await FindThoughtAsync(context, "Beans"))).IsSuccess());
+            await Task.Delay(20);
+            await context.SetThoughtNameAsync("Sugar peas", await FindThoughtAsync(context, "Peas"));
+        });
+        // The later rename goes up first, so the earlier one arriving last must not win.
+        await SyncAsync(device1, (await GetBrainsAsync(device1)).Single(b => b.Id == brain.Id));
+        await SyncAsync(device2, (await GetBrainsAsync(device2)).Single(b => b.Id == brain.Id));
+        await SyncAsync(device1, (await GetBrainsAsync(device1)).Single(b => b.Id == brain.Id));
+
+        foreach (var device in new[] { device1, device2 })
+        {
+            var names = await GetThoughtNamesAsync(device, brain.Id);
+            Assert.Contains("Carrots", names);
+            Assert.DoesNotContain("Beans", names);
+            Assert.Contains("Sugar peas", names);
+            Assert.DoesNotContain("Early peas", names);
+        }
+    }
+
+    private static async Task<ExtendedBrainInfo> CreateBrainAsync(ServiceProvider device, string name, params string[] thoughtNames)
+    {
+        var clientLogic = device.GetRequiredService<IClientLogic>();
+        var brain = (await clientLogic.CreateBrainAsync(clientLogic.Accounts.Single(a => a.IsAuthenticated).UserId, name))!;
+        await EditAsync(device, brain.Id, async context =>
+        {
+            foreach (var thoughtName in thoughtNames)
+                await context.CreateThoughtAsync(context.Brain.HomeThoughtId, LinkRelation.Child, thoughtName, ThoughtKind.Normal, null, false, false, false);
+        });
+        return (await GetBrainsAsync(device)).Single(b => b.Id == brain.Id);
+    }
+
+    private static async Task EditAsync(ServiceProvider device, Guid brainId, Func<BrainContext, Task> edit)
+    {
+        using var context = await OpenAsync(device, brainId);
+        await edit(context);
+    }
+
+    private static async Task<BrainContext> OpenAsync(ServiceProvider device, Guid brainId)
+    {
+        var clientLogic = (ClientLogic)device.GetRequiredService<IClientLogic>();
+        var context = device.GetRequiredService<BrainContext>();
+        await context.InitAsync(clientLogic.ClientId, (await GetBrainsAsync(device)).Single(b => b.Id == brainId));
+        return context;
+    }
+
+    private static async Task<Guid> FindThoughtAsync(BrainContext context, string name) =>
+        (await context.GetThoughtGraphAsync(context.Brain.HomeThoughtId)).Data.Children.Single(t => t.Name == name).Id;
+
+    private static async Task<List<string>> GetThoughtNamesAsync(ServiceProvider device, Guid brainId)
+    {
+        using var context = await OpenAsync(device, brainId);
+        return (await context.GetThoughtGraphAsync(context.Brain.HomeThoughtId)).Data.Children.Select(t => t.Name).ToList();
+    }
+
+    /// <summary>The device's brains, its cloud brains with them, as the brains list reads them.</summary>
+    private static async Task<List<ExtendedBrainInfo>> GetBrainsAsync(ServiceProvider device)
+    {
+        var brainProvider = device.GetRequiredService<BrainProvider>();
+        var userId = device.GetRequiredService<IClientLogic>().Accounts.Single(a => a.IsAuthenticated).UserId;
+        await brainProvider.PopulateCacheWithRemoteBrainsAsync(userId);
+        return await brainProvider.TryGetBrainsAsync(userId, filterRemoteBrains: false);
+    }
+
+    /// <summary>Syncs as the sync button does and waits for the job to end; a failed job fails the test with its alert.</summary>
+    private static async Task SyncAsync(ServiceProvider device, ExtendedBrainInfo brain)
+    {
+        var orchestrator = device.GetRequiredService<IClientSyncOrchestrator>();
+        var ended = new TaskCompletionSource<ClientSyncJob>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var alerts = new List<string>();
+        EventHandler<SyncJobStartingOrEndingEventArgs> onEnded = (_, e) => ended.TrySetResult(e.ClientSyncJob);
+        EventHandler<SyncAlertRequestedEventArgs> onAlert = (_, e) =>
+        {
+            alerts.Add(e.Title + ": " + e.Message);
+            e.ResultSource.TrySetResult(e.Actions.LastOrDefault() ?? "");
+        };
+        orchestrator.SyncEnded += onEnded;
+        orchestrator.SyncAlertRequested += onAlert;
+        try
+        {
+            await orchestrator.RequestSyncAsync(brain, isAutoSync: false, isLightSync: false);
+            var job = await ended.Task.WaitAsync(TimeSpan.FromMinutes(2));
+            Assert.True(job.Status == ClientSyncJobStatus.Finished, $"Sync ended {job.Status}: {string.Join("; ", alerts)}");
+        }
+        finally
+        {
+            orchestrator.SyncEnded -= onEnded;
+            orchestrator.SyncAlertRequested -= onAlert;
+        }
+    }
+
+    /// <summary>The server stand-in, in this process, on a free loopback port and a new data directory.</summary>
+    private static async Task<WebApplication> StartServerAsync()
+    {
+        var server = await CloudServerHost.CreateAsync(["--CloudServer:Address=http://127.0.0.1:0/",
+            "--WelreLio:BaseDataDirectory=" + Directory.CreateTempSubdirectory("deku-cloud-").FullName]);
+        await server.StartAsync();
+        return server;
+    }
+
+    /// <summary>
+    /// A device: the app's shared services as MauiProgram registers them (with the sync), readied as
+    /// DekuStartup readies them, pointed at the server as the user points it, and signed in to the
+    /// one account.
+    /// </summary>
+    private static async Task<ServiceProvider> StartDeviceAsync(WebApplication server, bool createAccount)
+    {
+        await Core.LocalizationTests.Initialized;
+        using var settingsFile = typeof(MauiProgram).Assembly.GetManifestResourceStream("Deku.appsettings.json")!;
+        var configuration = new ConfigurationBuilder().AddJsonStream(settingsFile).Build();
+        var coreConfiguration = TestEnvironment.CreateConfiguration();
+        var vulcanConfiguration = VulcanConfiguration.GetConfiguration(configuration);
+        var services = new ServiceCollection();
+        services.AddSingleton(coreConfiguration);
+        services.AddSingleton(vulcanConfiguration);
+        services.AddSingleton(TestEnvironment.Platform);
+        DekuServiceRegistration.RegisterSharedServices(services, configuration, coreConfiguration, vulcanConfiguration, new PlatformServices
+        {
+            HttpClientFactoryType = typeof(StandardHttpClientFactory), ClipboardServiceType = typeof(DekuClipboardService),
+            UrlOpenerType = typeof(DekuUrlOpener), DekuBridgeType = typeof(DekuBridge), NativeCoreUtilitiesType = typeof(DekuMauiUtilities),
+            NativeClientUtilitiesType = typeof(DekuMauiUtilities), PlatformUtilitiesType = typeof(DekuMauiUtilities),
+            WindowTabManagerAccessorType = typeof(WindowTabManagerAccessor), DekuContainerLocatorType = typeof(DekuContainerLocator),
+            LocalizerHelperType = typeof(DekuLocalizerHelper), ClientSyncOrchestratorType = typeof(ClientSyncOrchestrator),
+        });
+        var device = services.BuildServiceProvider();
+
+        await device.GetRequiredService<IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
+        var clientLogic = device.GetRequiredService<IClientLogic>();
+        await clientLogic.VerifyEndpointsAsync();
+        var endpoint = await clientLogic.CreateEndpointAsync("Stand-in", server.Urls.Single());
+        await clientLogic.DeleteEndpointAsync(Endpoint.ENDPOINT_DEAULT_CLOUD);
+        await clientLogic.RefreshAccountsAsync();
+        await device.GetRequiredService<ServerAvailabilityChecker>().InitializeAsync(clientLogic);
+        var userManager = device.GetRequiredService<DekuUserManager>();
+        await userManager.InitializeAsync();
+        await userManager.SetEndpointAsync(endpoint!.Id);
+        if (createAccount)
+            Assert.True((await userManager.CreateAccountAsync("Deku", IPAddress.Loopback, null!, "ann@example.com", Password, "Ann", "Lee", "ann",
+                false, false, null, null, null)).IsSuccess());
+        var login = await userManager.AuthenticateAsync(UserSession.NewVulcanSession("127.0.0.1", Guid.NewGuid()), "ann", Password, "",
+            IPAddress.Loopback, AuthenticationSourceType.AppBrowser);
+        Assert.True(login.IsSuccess(), string.Join(", ", login.Errors));
+        await clientLogic.RefreshClientBrainsAsync();
+        await device.GetRequiredService<IClientSyncOrchestrator>().InitializeAsync(() => userManager.AllowSync, _ => { }, _ => { });
+        return device;
+    }
+}
