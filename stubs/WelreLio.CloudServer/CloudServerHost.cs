@@ -73,6 +73,7 @@ public static class CloudServerHost
         BrainRoutes.Map(app);
         SyncRoutes.Map(app);
         SharingRoutes.Map(app);
+        await AiRoutes.MapAsync(app);
         return app;
     }
 }

@@ -16,6 +16,9 @@ public class DeviceEndpointsSettingsWidget : VenusComponentBase
 	[Inject] private IClientLogic ClientLogic { get; set; }
 	[Inject] private ILocalizer Localizer { get; set; }
 
+	/// <summary>Re-renders the page behind the dialog, so the login page offers the new server.</summary>
+	[Parameter] public Func<Task> RefreshPageCallback { get; set; }
+
 	private List<Endpoint> _endpoints = [];
 	private string _name = "";
 	private string _address = "";
@@ -75,5 +78,7 @@ public class DeviceEndpointsSettingsWidget : VenusComponentBase
 		_address = "";
 		_endpoints = await ClientLogic.GetEndpointsAsync();
 		StateHasChanged();
+		if (RefreshPageCallback != null)
+			await RefreshPageCallback();
 	}
 }
