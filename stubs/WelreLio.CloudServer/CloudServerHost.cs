@@ -71,7 +71,7 @@ public static class CloudServerHost
 
         AccountRoutes.Map(app);
         BrainRoutes.Map(app);
-        SyncRoutes.Map(app);
+        await SyncRoutes.MapAsync(app);
         SharingRoutes.Map(app);
         await AiRoutes.MapAsync(app);
         return app;

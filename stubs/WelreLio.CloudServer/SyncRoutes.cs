@@ -33,8 +33,10 @@ public static class SyncRoutes
         services.AddSingleton<CloudSyncManager>();
     }
 
-    public static void Map(WebApplication app)
+    public static async Task MapAsync(WebApplication app)
     {
+        // The project's exporter reports its progress in the app's words.
+        await Localization.InitializeAsync(app.Services.GetRequiredService<BackendPlatformInfo>(), LanguageSelection.English);
         var syncManager = app.Services.GetRequiredService<CloudSyncManager>();
         var serverLogic = app.Services.GetRequiredService<ServerLogic>();
 
