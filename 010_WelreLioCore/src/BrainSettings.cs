@@ -184,7 +184,7 @@ public partial class BrainSettings
     public bool ContextSensitiveThoughtNames { get => GetBool(BrainSettingKey.Context_Sensitive_Thought_Names, false); set => Set(BrainSettingKey.Context_Sensitive_Thought_Names, value); }
     public int PinnedThoughtsListMaxWidth { get => GetInt(BrainSettingKey.Pinned_Thoughts_List_Max_Width, 250); set => Set(BrainSettingKey.Pinned_Thoughts_List_Max_Width, value); }
     public int PastThoughtsListMaxWidth { get => GetInt(BrainSettingKey.Past_Thoughts_List_Max_Width, 250); set => Set(BrainSettingKey.Past_Thoughts_List_Max_Width, value); }
-    public NavigationType NavigationType { get => GetEnum(BrainSettingKey.Navigation_Type, default(NavigationType)); set => Set(BrainSettingKey.Navigation_Type, value); }
+    public NavigationType NavigationType { get => GetEnum(BrainSettingKey.Navigation_Type, NavigationType.Plex); set => Set(BrainSettingKey.Navigation_Type, value); }
     public ToolsPanelType ToolsPanelType { get => GetEnum(BrainSettingKey.ToolsPanel_Type, default(ToolsPanelType)); set => Set(BrainSettingKey.ToolsPanel_Type, value); }
     /// <summary>In percent (may have decimals).</summary>
     public double ToolsPanelPosition { get => GetDouble(BrainSettingKey.ToolsPanel_Position, 50); set => Set(BrainSettingKey.ToolsPanel_Position, value); }

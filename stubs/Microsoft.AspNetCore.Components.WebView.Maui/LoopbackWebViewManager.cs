@@ -44,7 +44,7 @@ window.external={sendMessage:function(m){if(ws.readyState===1)ws.send(m);else q.
         }
 
         private LoopbackWebViewManager(IServiceProvider services, Uri address, string hostPagePath, string startPath, BlazorWebView view)
-            : base(services, Dispatcher.CreateDefault(), address, CreateFileProvider(hostPagePath), new JSComponentConfigurationStore(), Path.GetFileName(hostPagePath))
+            : base(services, new MainThreadDispatcher(), address, CreateFileProvider(hostPagePath), new JSComponentConfigurationStore(), Path.GetFileName(hostPagePath))
         {
             Address = address;
             _hostPage = Path.GetFileName(hostPagePath);

@@ -19,6 +19,7 @@ using Venus;
 using Venus.Controls;
 using Venus.Services;
 using VulcanShared.Pages.BrainView;
+using Theme = Ixlerio.View.Theme;
 
 namespace VulcanShared.Controls;
 

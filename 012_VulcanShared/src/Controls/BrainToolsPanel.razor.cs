@@ -12,6 +12,7 @@ using VulcanShared.GuidedExperience;
 using VulcanShared.Model;
 using VulcanShared.Pages;
 using VulcanShared.Pages.BrainView;
+using Theme = Ixlerio.View.Theme;
 using Venus;
 
 namespace VulcanShared.Controls

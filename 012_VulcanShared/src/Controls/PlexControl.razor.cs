@@ -144,6 +144,7 @@ namespace VulcanShared.Controls
                await VulcanJS.PlexAnimatorInvokeVoidAsync("setListOverlayExpandsVertically", expandTruncatedVertically);
                _lastExpandTruncatedVertically = expandTruncatedVertically;
             }
+            catch (ObjectDisposedException) when (_disposed) { /* The plex was replaced while it started. */ }
             catch (Exception ex)
             {
                logger.Error(LogMessage.Create($"Plex rendering failed: {ex.Message}"));

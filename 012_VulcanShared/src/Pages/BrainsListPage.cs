@@ -187,7 +187,24 @@ public class BrainsListPage : VenusComponentBase, IPageContext, IDisposable
         builder.OpenComponent<CascadingValue<IPageContext>>(0);
         builder.AddComponentParameter(1, "Value", this);
         builder.AddComponentParameter(2, "IsFixed", true);
-        builder.AddComponentParameter(3, "ChildContent", (RenderFragment)(content =>
+        // The page sits in a PageContainer, which brings the app's toolbar and drawers, with the
+        // brains list's own toolbar (new brain, filter, sort and view).
+        builder.AddComponentParameter(3, "ChildContent", (RenderFragment)(page =>
+        {
+            page.OpenComponent<PageContainer>(20);
+            page.AddComponentParameter(21, "PageFragment", (RenderFragment)BuildPageContent);
+            page.AddComponentParameter(22, "ToolbarFragment", (RenderFragment)(toolbar =>
+            {
+                toolbar.OpenComponent<VulcanShared.Controls.Toolbars.BrainsListToolbar>(23);
+                toolbar.CloseComponent();
+            }));
+            page.CloseComponent();
+        }));
+        builder.CloseComponent();
+    }
+
+    private void BuildPageContent(RenderTreeBuilder content)
+    {
         {
             content.OpenElement(4, "div");
             content.AddAttribute(5, "class", "flex flex-col gap-4 p-4");
@@ -221,7 +238,6 @@ public class BrainsListPage : VenusComponentBase, IPageContext, IDisposable
             content.AddComponentParameter(18, "OnFilePickerOverrideAsync", OnFilePickerOverrideAsync);
             content.AddComponentReferenceCapture(19, value => _generalBrainDialogs = (GeneralBrainDialogs)value);
             content.CloseComponent();
-        }));
-        builder.CloseComponent();
+        }
     }
 }

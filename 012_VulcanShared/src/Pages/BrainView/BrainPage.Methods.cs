@@ -841,7 +841,7 @@ public partial class BrainPage
             // The short delay lets several rerender requests arrive before StateHasChanged, and
             // the disposal check stops a render after the component has gone.
             await Task.Delay(100);
-            if (!_isDisposed) StateHasChanged();
+            if (!_isDisposed) await InvokeAsync(StateHasChanged);
         }
         catch (Exception ex)
         {

@@ -61,9 +61,10 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 
     BrainToolsPanel _brainToolsPanel = default!;
 
-    [Inject] private ICircuitMessageBus? _circuitMessageBus { get; set; }
+    // Optional services, looked up on the first render (no registration here has them).
+    private ICircuitMessageBus? _circuitMessageBus { get; set; }
 
-    [Inject] private ICircuitContext? _circuitContext { get; set; }
+    private ICircuitContext? _circuitContext { get; set; }
 
     ElementReference _plexContainerReference;
 

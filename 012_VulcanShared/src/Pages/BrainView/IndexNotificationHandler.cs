@@ -47,8 +47,11 @@ public class IndexNotificationHandler
 			
 		// Capped at 99 so progress never shows done before the completion notice; e.g. 150+40+10
 		// of 200 objects gives 100, shown as 99.00.
-		double percentComplete =
-			Math.Min(((thoughtCount + linkCount + attachmentCount) * 100.0) / TotalObjectsForBrainIndex!.Value, 99);
+		// The searcher's first report comes before the start notice has counted the objects; it
+		// shows 0.
+		double percentComplete = TotalObjectsForBrainIndex is > 0
+			? Math.Min(((thoughtCount + linkCount + attachmentCount) * 100.0) / TotalObjectsForBrainIndex.Value, 99)
+			: 0;
 
 		string baseDescription = Localizer.Format("BrainSearcher.BrainIndexProgress", percentComplete.ToString("F2"));
 		// The status key is namespaced under BrainSearcher; an empty or null status adds no
