@@ -158,7 +158,7 @@ public static class SharingRoutes
         app.MapGet("/go/{key}", async (string key) =>
         {
             var url = await shortUrlManager.ResolveShortUrlAsync(key);
-            return url == null ? Results.NotFound() : Results.Redirect(url);
+            return url == null ? Results.NotFound() : Results.Redirect(new Uri(url).PathAndQuery);
         });
 
         app.MapGet("/brain/{brainId:guid}/{thoughtId:guid?}", async (Guid brainId, Guid? thoughtId) =>

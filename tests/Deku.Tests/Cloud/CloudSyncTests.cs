@@ -13,6 +13,7 @@ using WelreLio.Cloud.Core.Model;
 using WelreLio.CloudServer;
 using WelreLio.Core;
 using WelreLio.Core.Model;
+using WelreLio.Core.Model.Api;
 using Xunit;
 
 namespace Deku.Tests.Cloud;
@@ -76,6 +77,38 @@ public class CloudSyncTests
             Assert.Contains("Sugar peas", names);
             Assert.DoesNotContain("Early peas", names);
         }
+    }
+
+    // Sharing: the owner invites a second account's address as the access settings do; that account
+    // then lists the brain as a cloud brain it reads, and a web link to a thought opens the thought
+    // once the brain is unlisted (not before: a private brain's page stays closed).
+    [Fact]
+    public async Task SharedBrain_ShowsInTheOtherAccountsList_AndItsThoughtLinkOpensOnceUnlisted()
+    {
+        await using var server = await StartServerAsync();
+        await using var owner = await StartDeviceAsync(server, createAccount: true);
+        await using var reader = await StartDeviceAsync(server, createAccount: true, user: "bob");
+        var brain = await CreateBrainAsync(owner, "Garden", "Tomatoes");
+        await SyncAsync(owner, brain);
+        var ownerId = owner.GetRequiredService<IClientLogic>().Accounts.Single(a => a.IsAuthenticated).UserId;
+        var brainProvider = owner.GetRequiredService<BrainProvider>();
+
+        var accessors = await brainProvider.GetBrainAccessorsAsync(brain.Id, ownerId, true);
+        accessors.Add(BrainAccessor.ForInvitation(brain.Id, "bob@example.com"));
+        Assert.True((await brainProvider.UpdateBrainAccessAsync(brain.Id, ownerId, BrainVisibility.Private, accessors)).IsSuccess());
+
+        var shared = Assert.Single(await GetBrainsAsync(reader), b => b.Id == brain.Id);
+        Assert.Equal(AccessType.Reader, shared.AccessContext.AccessType);
+        Assert.Contains(await brainProvider.GetBrainAccessorsAsync(brain.Id, ownerId, true), a => a.EmailAddress == "bob@example.com" && !a.IsPending);
+
+        using var context = await OpenAsync(owner, brain.Id);
+        var link = (await brainProvider.GetShortWebLinkAsync(ownerId, brain.Id, await FindThoughtAsync(context, "Tomatoes"), ShortUrlEntityType.Thought)).Item;
+        // The server here has a free port, which the front end address it gives out cannot name.
+        using var web = new HttpClient { BaseAddress = new Uri(server.Urls.Single()) };
+        link = new Uri(link).PathAndQuery;
+        Assert.Equal(HttpStatusCode.Forbidden, (await web.GetAsync(link)).StatusCode);
+        Assert.True((await brainProvider.UpdateBrainAccessAsync(brain.Id, ownerId, BrainVisibility.Unlisted, accessors)).IsSuccess());
+        Assert.Contains("<h1>Tomatoes</h1>", await web.GetStringAsync(link));
     }
 
     private static async Task<ExtendedBrainInfo> CreateBrainAsync(ServiceProvider device, string name, params string[] thoughtNames)
@@ -163,7 +196,7 @@ public class CloudSyncTests
     /// DekuStartup readies them, pointed at the server as the user points it, and signed in to the
     /// one account.
     /// </summary>
-    private static async Task<ServiceProvider> StartDeviceAsync(WebApplication server, bool createAccount)
+    private static async Task<ServiceProvider> StartDeviceAsync(WebApplication server, bool createAccount, string user = "ann")
     {
         await Core.LocalizationTests.Initialized;
         using var settingsFile = typeof(MauiProgram).Assembly.GetManifestResourceStream("Deku.appsettings.json")!;
@@ -195,9 +228,9 @@ public class CloudSyncTests
         await userManager.InitializeAsync();
         await userManager.SetEndpointAsync(endpoint!.Id);
         if (createAccount)
-            Assert.True((await userManager.CreateAccountAsync("Deku", IPAddress.Loopback, null!, "ann@example.com", Password, "Ann", "Lee", "ann",
+            Assert.True((await userManager.CreateAccountAsync("Deku", IPAddress.Loopback, null!, user + "@example.com", Password, user, "Lee", user,
                 false, false, null, null, null)).IsSuccess());
-        var login = await userManager.AuthenticateAsync(UserSession.NewVulcanSession("127.0.0.1", Guid.NewGuid()), "ann", Password, "",
+        var login = await userManager.AuthenticateAsync(UserSession.NewVulcanSession("127.0.0.1", Guid.NewGuid()), user, Password, "",
             IPAddress.Loopback, AuthenticationSourceType.AppBrowser);
         Assert.True(login.IsSuccess(), string.Join(", ", login.Errors));
         await clientLogic.RefreshClientBrainsAsync();
