@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using WelreLio.Client;
+using WelreLio.Client.Model;
 using WelreLio.Core;
 using Venus;
 using VulcanShared.Model;
@@ -33,6 +34,7 @@ public class RemoteBrainPage : VenusComponentBase
 	[Inject] BrainProvider BrainProvider { get; set; } = null!;
 	[Inject] NavigationManager NavigationManager { get; set; } = null!;
 	[Inject] ILocalizer Localizer { get; set; } = null!;
+	[Inject] IClientLogic ClientLogic { get; set; } = null!;
 
 	[Parameter] public string? BrainIdString { get; set; }
 	[Parameter] public string? UserIdString { get; set; }
@@ -124,6 +126,14 @@ public class RemoteBrainPage : VenusComponentBase
 		// find welrelio.
 		await BrainProvider.PopulateCacheWithRemoteBrainsAsync(UserId);
 		_brain = await BrainProvider.TryGetBrainAsync(UserId, BrainId);
+		// A server other than the default cloud names its own web front end.
+		var connector = await ClientLogic.GetServerLogicConnectorAsync(UserId);
+		if (connector.GetEndpoint().Id != Endpoint.ENDPOINT_DEAULT_CLOUD)
+		{
+			var frontEndBaseUrl = await connector.GetFrontEndBaseUrlAsync();
+			if (frontEndBaseUrl.IsSuccess() && !string.IsNullOrEmpty(frontEndBaseUrl.Item))
+				_webFrontEndBaseUrl = frontEndBaseUrl.Item.TrimEnd('/');
+		}
 	}
 
 	Task CollapseToolbar()
@@ -161,7 +171,9 @@ public class RemoteBrainPage : VenusComponentBase
 	/// </summary>
 	string WebEmbedControlStyle => $"width: 100vw; height: calc(100vh - {ToolbarHeight})";
 
-	string WebEmbedSource => $"https://app.webembed.example/brain/{BrainIdString}";
+	string _webFrontEndBaseUrl = "https://app.webembed.example";
+
+	string WebEmbedSource => $"{_webFrontEndBaseUrl}/brain/{BrainIdString}";
 
 	Guid BrainId => Guid.Parse(BrainIdString!);
 	Guid UserId => Guid.Parse(UserIdString!);
