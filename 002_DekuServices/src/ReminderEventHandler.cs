@@ -132,17 +132,22 @@ public class ReminderEventHandler : IDisposable
             // graphs are not observed, so Dispose detaches from the first context alone to match.
             brainContext.BrainGraph.DataEvicted += OnDataEvicted;
 
-            try
+            // Scheduled apart from the registration: it opens a context of its own on the same
+            // brain, whose start waits until this registration has finished.
+            string brainName = brainContext.Brain?.Name ?? "Unknown Brain";
+            _ = Task.Run(async () =>
             {
-                string brainName = brainContext.Brain?.Name ?? "Unknown Brain";
-                // Scheduling failures are logged so one brain cannot stop subscription of the
-                // others.
-                await reminderBackgroundService.ScheduleRemindersForBrainAsync(brainId, brainName);
-            }
-            catch (Exception ex)
-            {
-                logger.Error(LogMessage.Create($"Error rescheduling reminders for brain {brainId}: {ex}"));
-            }
+                try
+                {
+                    // Scheduling failures are logged so one brain cannot stop subscription of the
+                    // others.
+                    await reminderBackgroundService.ScheduleRemindersForBrainAsync(brainId, brainName);
+                }
+                catch (Exception ex)
+                {
+                    logger.Error(LogMessage.Create($"Error rescheduling reminders for brain {brainId}: {ex}"));
+                }
+            });
         }
     }
 

@@ -28,6 +28,12 @@ public partial class BrainLogic
         return link;
     }
 
+    private async Task<List<Guid>> GetParentIdsAsync(BrainTransaction tx, Guid thoughtId) =>
+        (await tx.Conn.GetLinksAsync(thoughtId))
+            .Where(l => l.Meaning is LinkMeaning.Normal or LinkMeaning.Undefined
+                && (l.ThoughtIdB == thoughtId && l.Relation == LinkRelation.Child || l.ThoughtIdA == thoughtId && l.Relation == LinkRelation.Parent))
+            .Select(l => l.ThoughtIdA == thoughtId ? l.ThoughtIdB : l.ThoughtIdA).ToList();
+
     private async Task<Thought> CreateThoughtRowAsync(BrainTransaction tx, string name, ThoughtKind kind)
     {
         var thought = Thought.CreateNew(name);
@@ -58,8 +64,13 @@ public partial class BrainLogic
         foreach (var n in names.Where(n => n.Length > 0))
         {
             var thought = await CreateThoughtRowAsync(tx, autoCapitalize ? Utils.CapitalizeFirstLetter(n) : n, thoughtKind == ThoughtKind.Undefined ? ThoughtKind.Normal : thoughtKind);
-            if (sourceThoughtId is { } source && source != Guid.Empty && linkDirection != LinkRelation.NoValue)
-                await CreateLinkAsync(tx, source, thought.Id, linkDirection, LinkMeaning.Normal);
+            if (sourceThoughtId is { } source && source != Guid.Empty && linkDirection == LinkRelation.Sibling)
+            {
+                foreach (var parent in await GetParentIdsAsync(tx, source))
+                    await CreateLinkAsync(tx, parent, thought.Id, LinkRelation.Child, LinkMeaning.Normal);
+            }
+            else if (sourceThoughtId is { } source2 && source2 != Guid.Empty && linkDirection != LinkRelation.NoValue)
+                await CreateLinkAsync(tx, source2, thought.Id, linkDirection, LinkMeaning.Normal);
             if (thoughtTypeId is { } typeId && typeId != Guid.Empty)
                 await AssignTypeAsync(tx, thought, typeId);
             created.Add(thought);
@@ -235,6 +246,14 @@ public partial class BrainLogic
         if (!tx.AccessContext.CanWrite)
             return Response<GenericResponse<List<Guid>>>.CreateUnauthorizedError();
         var ids = new List<Guid>();
+        // A sibling is a child of the source thought's parents.
+        if (relation == LinkRelation.Sibling)
+        {
+            var parents = new List<Guid>();
+            foreach (var source in sourceThoughts)
+                parents.AddRange(await GetParentIdsAsync(tx, source));
+            (sourceThoughts, relation) = (parents, LinkRelation.Child);
+        }
         foreach (var source in sourceThoughts.Where(s => s != targetThought))
         {
             var existing = (await tx.Conn.GetLinkBetweenThoughtsAsync(targetThought, source)) ?? await tx.Conn.GetLinkBetweenThoughtsAsync(source, targetThought);

@@ -88,6 +88,25 @@ public class BrainViewTests
     }
 
     [Fact]
+    public async Task SiblingCreatedOrLinked_IsAChildOfTheThoughtsParents()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Siblings");
+        var home = brain.Brain.HomeThoughtId;
+        var garden = await CreateAsync(brain, home, LinkRelation.Parent, "Garden");
+        var shed = await CreateAsync(brain, home, LinkRelation.Parent, "Shed");
+
+        var roses = await CreateAsync(brain, home, LinkRelation.Sibling, "Roses");
+        var tools = await CreateAsync(brain, garden.Id, LinkRelation.Jump, "Tools");
+        await brain.CreateOrModifyLinkAsync(home, tools.Id, LinkRelation.Sibling);
+
+        Assert.Equal(new[] { garden.Id, shed.Id }.Order(), (await ParentsOfAsync(brain, roses.Id)).Order());
+        var siblings = (await brain.GetThoughtGraphAsync(home)).Data.Siblings.Select(t => t.Id).ToList();
+        Assert.Equal(new[] { roses.Id, tools.Id }.Order(), siblings.Order());
+        Assert.Empty((await brain.GetThoughtGraphAsync(home)).Data.Jumps);
+    }
+
+    [Fact]
     public void PlexGraph_FromALayoutTree_ListsEachThoughtOnce_ThoughItIsReachedTwice()
     {
         var thought = (string name) => new Thought { Id = Guid.NewGuid(), Name = name };

@@ -1437,11 +1437,35 @@ function onFieldResized() {
     debounce('resize', 80, () => plexAnimator.onResize());
 }
 
+// Unbinds from the #field: listeners, timers, layers and what was drawn.
+function tearDown() {
+    for (const remove of state.listeners) remove();
+    state.listeners = [];
+    for (const timer of Object.values(state.timers)) clearTimeout(timer);
+    state.timers = {};
+    if (state.animation) cancelAnimationFrame(state.animation.handle);
+    state.animation = null;
+    state.resizeObserver?.disconnect();
+    stopBackimator();
+    state.svg?.remove();
+    state.layer?.remove();
+    state.hintSvg?.remove();
+    Object.assign(state, {
+        dotNet: null, field: null, deck: null, container: null, layer: null, svg: null, linkGroup: null, hintSvg: null,
+        view: null, press: null, linking: null, gates: [], lastReported: null, fieldSize: null, lastLaidOutSize: null,
+    });
+    state.nodes.clear();
+    state.linkElements.clear();
+    state.links.clear();
+    state.extraLinks.clear();
+    state.indicators.clear();
+}
+
 export const plexAnimator = {
     // Binds to the #field and #deck PlexControl rendered; dotNetRef receives the callbacks.
     init(dotNetRef, backimatorSettings) {
         const field = document.getElementById('field');
-        if (state.field && state.field !== field) plexAnimator.cleanUp();
+        if (state.field && state.field !== field) tearDown();
         state.dotNet = dotNetRef;
         state.backimatorSettings = backimatorSettings;
         if (state.field === field) return;
@@ -1523,27 +1547,10 @@ export const plexAnimator = {
         invoke('OnPlexResized');
     },
 
+    // From a PlexControl being disposed: its #field has left the page by then. A plex that
+    // replaced it (and is still on the page) keeps running.
     cleanUp() {
-        for (const remove of state.listeners) remove();
-        state.listeners = [];
-        for (const timer of Object.values(state.timers)) clearTimeout(timer);
-        state.timers = {};
-        if (state.animation) cancelAnimationFrame(state.animation.handle);
-        state.animation = null;
-        state.resizeObserver?.disconnect();
-        stopBackimator();
-        state.svg?.remove();
-        state.layer?.remove();
-        state.hintSvg?.remove();
-        Object.assign(state, {
-            dotNet: null, field: null, deck: null, container: null, layer: null, svg: null, linkGroup: null, hintSvg: null,
-            view: null, press: null, linking: null, gates: [], lastReported: null, fieldSize: null, lastLaidOutSize: null,
-        });
-        state.nodes.clear();
-        state.linkElements.clear();
-        state.links.clear();
-        state.extraLinks.clear();
-        state.indicators.clear();
+        if (!state.field?.isConnected) tearDown();
     },
 
     // Asks PlexControl for the links among, and the indicators of, the thoughts on screen.
