@@ -52,6 +52,8 @@ public static class CloudServerHost
         services.AddSingleton<IUserManager>(sp => sp.GetRequiredService<CloudUserManager>());
         services.AddSingleton<UpdateCheckService>();
         services.AddSingleton<IMotdManager, ConfiguredMotdManager>();
+        SyncRoutes.AddServices(services, cloudConfiguration);
+        SharingRoutes.AddServices(services);
         // The project's server logic; the brain-content services (brain data, blobs, thumbnails,
         // sync) are taken where a route group has registered them.
         services.AddSingleton(sp => new ServerLogicHelper(sp.GetRequiredService<IServerDataConnectionManager>(), sp.GetService<IBrainDataConnectionManager>(),
@@ -69,6 +71,9 @@ public static class CloudServerHost
 
         AccountRoutes.Map(app);
         BrainRoutes.Map(app);
+        await SyncRoutes.MapAsync(app);
+        SharingRoutes.Map(app);
+        await AiRoutes.MapAsync(app);
         return app;
     }
 }

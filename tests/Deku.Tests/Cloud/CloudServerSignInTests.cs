@@ -1,9 +1,11 @@
 using System.Net;
+using Bunit;
 using Deku.Controls;
 using Deku.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using VulcanShared.Controls.Dialogs.Settings;
 using VulcanShared.Model;
 using WelreLio.Client;
 using WelreLio.Client.Connectors;
@@ -16,13 +18,14 @@ using WelreLio.CloudServer;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Core.Response;
+using WelreLio.Sys;
 using Xunit;
 
 namespace Deku.Tests.Cloud;
 
 public class CloudServerSignInTests
 {
-    private const string Password = "correct horse";
+    internal const string Password = "correct horse";
 
     // The sign-in job: the app's user manager creates an account on the server stand-in, signs in,
     // starts a session and reads the account's (empty) cloud brains list; the app stays unlicensed.
@@ -73,6 +76,24 @@ public class CloudServerSignInTests
         Assert.DoesNotContain(app.GetRequiredService<IClientLogic>().Accounts, a => a.IsAuthenticated && a.EmailAddress == "ann@example.com");
     }
 
+    // Manage Servers: the user adds the server by its address, and the app then offers it.
+    [Fact]
+    public async Task ManageServers_AddsTheServerByItsAddress()
+    {
+        await using var app = await TestEnvironment.StartClientAsync();
+        await using var context = new BunitContext();
+        context.Services.AddSingleton(app.GetRequiredService<IClientLogic>());
+        context.Services.AddSingleton<ILocalizer>(new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()));
+        var widget = context.Render<DeviceEndpointsSettingsWidget>();
+
+        widget.FindAll("input")[1].Input("http://127.0.0.1:5119/");
+        widget.Find("div.btn").Click();
+
+        var endpoint = Assert.Single(await app.GetRequiredService<IClientLogic>().GetEndpointsAsync(), e => e.Value == "http://127.0.0.1:5119/");
+        Assert.Equal(endpoint.Value, endpoint.Name);
+        widget.WaitForAssertion(() => Assert.Contains("http://127.0.0.1:5119/", widget.Markup));
+    }
+
     // The licence data the server gives a user with no licence, trial or subscription checks only on
     // the machine it was made for, and only unchanged.
     [Fact]
@@ -91,7 +112,7 @@ public class CloudServerSignInTests
         Assert.False(new LicenseUtilities("machine-a").IsValid(validUntil, version, AccountType.Free, ""));
     }
 
-    private static async Task CreateAccountAsync(DekuUserManager userManager)
+    internal static async Task CreateAccountAsync(DekuUserManager userManager)
     {
         var created = await userManager.CreateAccountAsync("Deku", IPAddress.Loopback, null!, "ann@example.com", Password, "Ann", "Lee", "ann",
             false, false, null, null, null);
@@ -99,7 +120,7 @@ public class CloudServerSignInTests
     }
 
     /// <summary>The server stand-in, in this process, on a free loopback port and a new data directory.</summary>
-    private static async Task<WebApplication> StartServerAsync()
+    internal static async Task<WebApplication> StartServerAsync()
     {
         var server = await CloudServerHost.CreateAsync(["--CloudServer:Address=http://127.0.0.1:0/",
             "--WelreLio:BaseDataDirectory=" + Directory.CreateTempSubdirectory("deku-cloud-").FullName]);
@@ -111,7 +132,7 @@ public class CloudServerSignInTests
     /// The app's shared services as MauiProgram registers them, readied as DekuStartup readies the
     /// ones signing in needs, with the server added as the user adds it (Manage Endpoints) and chosen.
     /// </summary>
-    private static async Task<ServiceProvider> StartAppAsync(WebApplication server)
+    internal static async Task<ServiceProvider> StartAppAsync(WebApplication server)
     {
         await Core.LocalizationTests.Initialized;
         using var settingsFile = typeof(MauiProgram).Assembly.GetManifestResourceStream("Deku.appsettings.json")!;
@@ -130,6 +151,9 @@ public class CloudServerSignInTests
             WindowTabManagerAccessorType = typeof(WindowTabManagerAccessor), DekuContainerLocatorType = typeof(DekuContainerLocator),
             LocalizerHelperType = typeof(DekuLocalizerHelper),
         });
+        // With the caches and the context accessor that RegisterAllServices and MauiProgram add, for the client info.
+        services.AddScoped<Microsoft.AspNetCore.Http.IHttpContextAccessor, HttpContextAccessor>();
+        DekuServiceRegistration.RegisterCacheServices(services, coreConfiguration);
         var app = services.BuildServiceProvider();
 
         await app.GetRequiredService<IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
