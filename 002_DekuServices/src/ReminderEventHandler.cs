@@ -132,17 +132,22 @@ public class ReminderEventHandler : IDisposable
             // graphs are not observed, so Dispose detaches from the first context alone to match.
             brainContext.BrainGraph.DataEvicted += OnDataEvicted;
 
-            try
+            string brainName = brainContext.Brain?.Name ?? "Unknown Brain";
+            // Scheduling opens a context of its own on this brain, so it runs once this
+            // registration has ended: awaited here, that context's first write waited for the
+            // registering context, which waited for it. Scheduling failures are logged so one
+            // brain cannot stop subscription of the others.
+            _ = Task.Run(async () =>
             {
-                string brainName = brainContext.Brain?.Name ?? "Unknown Brain";
-                // Scheduling failures are logged so one brain cannot stop subscription of the
-                // others.
-                await reminderBackgroundService.ScheduleRemindersForBrainAsync(brainId, brainName);
-            }
-            catch (Exception ex)
-            {
-                logger.Error(LogMessage.Create($"Error rescheduling reminders for brain {brainId}: {ex}"));
-            }
+                try
+                {
+                    await reminderBackgroundService.ScheduleRemindersForBrainAsync(brainId, brainName);
+                }
+                catch (Exception ex)
+                {
+                    logger.Error(LogMessage.Create($"Error rescheduling reminders for brain {brainId}: {ex}"));
+                }
+            });
         }
     }
 

@@ -258,6 +258,10 @@ public class NoteEditControl : VenusComponentBase, IDisposable
         builder.AddAttribute(1, "class", "note-edit-control" + (ShowPlaceholderOnlyOnHover ? " placeholder-on-hover" : ""));
         if (ContentAreaTheme != null)
             builder.AddAttribute(2, "style", $"color: rgb({ContentAreaTheme.TextColor.Red},{ContentAreaTheme.TextColor.Green},{ContentAreaTheme.TextColor.Blue})");
+        // The theme's note styles (headings, lists, tables, code, links), as the backlinks show them.
+        if (ContentAreaTheme != null)
+            builder.AddMarkupContent(14, "<style>" + ContentAreaTheme.GetCSS(".note-edit-control .ql-editor", out _, true, null, 5, false, null,
+                InteractionContext?.BrainSettings?.NotesLineHeight) + "</style>");
         builder.OpenComponent<NotesEditor>(3);
         builder.AddComponentParameter(4, "Markdown", _markdown);
         builder.AddComponentParameter(5, "ReadOnly", !IsEditing);

@@ -82,6 +82,7 @@ const STYLE_LABELS = {
   header1: 'Heading 1', header2: 'Heading 2', header3: 'Heading 3', header4: 'Heading 4', header5: 'Heading 5', header6: 'Heading 6',
   'list-bullet': 'Bulleted list', 'list-ordered': 'Numbered list', 'list-check': 'Checklist', 'code-block': 'Code block', paragraph: 'Normal text',
 };
+const DIALOG_STYLES = { normal: 'paragraph', listbullet: 'list-bullet', listordered: 'list-ordered', listcheck: 'list-check', codeblock: 'code-block' };
 const TABLE_COMMANDS = {
   'Notes.Table.DeleteRow': 'deleteRow', 'Notes.Table.DeleteColumn': 'deleteColumn', 'Notes.Table.DuplicateRow': 'insertRowBelow',
   'Notes.Table.DuplicateColumn': 'insertColumnRight',
@@ -491,7 +492,9 @@ class VenusEditor {
     quill.setSelection(target + offsetInLine, Quill.sources.SILENT);
   }
 
+  /** style: the bus's name ("header1", "list-bullet") or ParagraphStyleDialog's ("heading1", "listbullet"). */
   setParagraphStyle(style) {
+    style = DIALOG_STYLES[style] || String(style || '').replace(/^heading/, 'header');
     const quill = this.quill;
     const range = quill.getSelection(true);
     quill.formatLine(range.index, range.length, { header: false, list: false, 'code-block': false, blockquote: false }, Quill.sources.USER);

@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Venus.Controls.Dialogs;
 using Venus.Services;
 using WelreLio.Sys;
 
@@ -7,7 +8,8 @@ namespace Venus.Controls.Toolbar;
 
 /// <summary>
 /// The notes editor's toolbar. A NotesEditor connects it to its event bus (NotesEditor.SetToolbar);
-/// it then shows that editor's paragraph style, the custom buttons and the word/character counts.
+/// it then shows the note style button, that editor's paragraph style and Insert menus, the custom
+/// buttons and the word/character counts.
 /// </summary>
 public class VenusEditorToolbar : ComponentBase, IDisposable
 {
@@ -91,8 +93,9 @@ public class VenusEditorToolbar : ComponentBase, IDisposable
         builder.OpenElement(6, "button");
         builder.AddAttribute(7, "class", "px-2 py-1 rounded hover:bg-vapp-btn-hover");
         builder.AddAttribute(8, "onclick", OnNoteStyleButtonClickedAsync);
-        builder.OpenElement(9, "i");
-        builder.AddAttribute(10, "class", "fa-solid fa-fw " + (_bus?.CurrParagraphStyleFAIcon ?? "fa-paragraph"));
+        builder.AddAttribute(9, "title", Localizer["Commands.View.BrainTheme"]);
+        builder.OpenElement(10, "i");
+        builder.AddAttribute(11, "class", "fa-solid fa-fw fa-palette");
         builder.CloseElement();
         builder.CloseElement();
 
@@ -101,18 +104,18 @@ public class VenusEditorToolbar : ComponentBase, IDisposable
 
         foreach (var button in CustomButtons ?? [])
         {
-            builder.OpenElement(11, "div");
+            builder.OpenElement(13, "div");
             builder.SetKey(button.Id);
-            builder.AddAttribute(12, "class", "flex items-center");
-            builder.AddContent(13, button.Content);
+            builder.AddAttribute(14, "class", "flex items-center");
+            builder.AddContent(15, button.Content);
             builder.CloseElement();
         }
 
         if (_showWordCount || _showCharacterCount)
         {
-            builder.OpenElement(14, "div");
-            builder.AddAttribute(15, "class", "ml-auto text-xs text-vapp-text-muted whitespace-nowrap");
-            builder.AddContent(16, string.Join(" · ", new[]
+            builder.OpenElement(16, "div");
+            builder.AddAttribute(17, "class", "ml-auto text-xs text-vapp-text-muted whitespace-nowrap");
+            builder.AddContent(18, string.Join(" · ", new[]
             {
                 _showWordCount ? Localizer.Format("VenusEditorToolbar.WordCount", _wordCount.ToString("N0")) : null,
                 _showCharacterCount ? Localizer.Format("VenusEditorToolbar.CharacterCount", _characterCount.ToString("N0")) : null
@@ -124,65 +127,80 @@ public class VenusEditorToolbar : ComponentBase, IDisposable
         builder.CloseElement();
     }
 
-    static readonly string[] ParagraphStyles = ["paragraph", "header1", "header2", "header3", "list-bullet", "list-ordered", "list-check", "code-block"];
-    static readonly string[] ParagraphStyleLabels = ["Normal", "Heading1", "Heading2", "Heading3", "UnorderedList", "OrderedList", "CheckboxList", "Code"];
+    /// <summary>The commands of the "VenusEditor.Insert" menu, run by the connected editor.</summary>
     static readonly string[] InsertCommands = ["Notes.InsertTable", "Notes.InsertMathematicalExpression", "Notes.InsertImage", "Notes.InsertThoughtOrWebLink", "Notes.InsertHorizontalRule", "Notes.InsertDate"];
-    private int _menuGeneration;
-    const string SelectClass = "h-7 px-1 rounded bg-transparent text-sm hover:bg-vapp-btn-hover";
+    private string? _openMenu;
 
-    /// <summary>The paragraph style, bold and italic, and the insert menu, sent to the connected editor's bus.</summary>
+    /// <summary>
+    /// The paragraph style button (the current style's icon) with its ParagraphStyleDialog, and the
+    /// Insert menu; both act on the connected editor through its bus.
+    /// </summary>
     private void BuildEditingControls(RenderTreeBuilder builder)
     {
         var bus = _bus!;
-        builder.OpenRegion(100);
-        builder.OpenElement(0, "select");
-        // A new key per choice renders the menus anew, showing their titles again.
-        builder.SetKey(("style", _menuGeneration));
-        builder.AddAttribute(1, "class", SelectClass);
-        builder.AddAttribute(2, "title", Localizer["Commands.Notes.ParagraphFormatting"]);
-        builder.AddAttribute(3, "value", "");
-        builder.AddAttribute(4, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => { _menuGeneration++; return bus.ChangeParagraphStyleAsync(e.Value?.ToString() ?? "paragraph"); }));
-        builder.OpenElement(5, "option");
-        builder.AddAttribute(6, "value", "");
-        builder.AddContent(7, Localizer["Commands.Notes.ParagraphFormatting"]);
+        builder.OpenRegion(12);
+        BuildMenuButton(builder, 0, "ParagraphStyle", Localizer["Commands.Notes.ParagraphFormatting"],
+            $"<i class=\"fa-solid fa-fw {bus.CurrParagraphStyleFAIcon ?? "fa-paragraph"}\"></i>", menu =>
+            {
+                menu.OpenComponent<ParagraphStyleDialog>(0);
+                menu.AddComponentParameter(1, "OnParagraphTypeSet", (Action<string>)(type => { CloseMenu(); bus.ChangeParagraphStyleAsync(type); }));
+                menu.CloseComponent();
+            });
+        BuildMenuButton(builder, 1, "VenusEditor.Insert", Localizer["VenusEditor.Insert"],
+            $"<i class=\"fa-solid fa-fw fa-plus\"></i><span class=\"text-sm\">{Localizer["VenusEditor.Insert"]}</span>", menu =>
+            {
+                menu.OpenElement(0, "div");
+                menu.AddAttribute(1, "class", "popup-window w-48 text-xs py-1");
+                menu.AddAttribute(2, "role", "menu");
+                menu.AddAttribute(3, "onmousedown", "event.preventDefault();");
+                foreach (var command in InsertCommands)
+                {
+                    menu.OpenElement(4, "div");
+                    menu.AddAttribute(5, "class", "cursor-pointer block pl-2 py-1 hover:bg-vapp-btn-hover");
+                    menu.AddAttribute(6, "role", "menuitem");
+                    menu.AddAttribute(7, "onclick", EventCallback.Factory.Create(this, () => { CloseMenu(); return bus.ExecuteCommandAsync(command); }));
+                    menu.AddContent(8, Localizer["Commands." + command]);
+                    menu.CloseElement();
+                }
+                menu.CloseElement();
+            });
+        builder.CloseRegion();
+    }
+
+    /// <summary>A toolbar button that opens its menu below it; a click anywhere else closes the menu.</summary>
+    private void BuildMenuButton(RenderTreeBuilder builder, int sequence, string id, string title, string buttonMarkup, RenderFragment menu)
+    {
+        builder.OpenRegion(sequence);
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "relative");
+        builder.OpenElement(2, "button");
+        builder.AddAttribute(3, "id", id);
+        builder.AddAttribute(4, "class", "flex items-center gap-1 px-2 py-1 rounded hover:bg-vapp-btn-hover");
+        builder.AddAttribute(5, "title", title);
+        // Mousedown is cancelled so the editor keeps its selection for the chosen command.
+        builder.AddAttribute(6, "onmousedown", "event.preventDefault();");
+        builder.AddAttribute(7, "onclick", EventCallback.Factory.Create(this, () => _openMenu = _openMenu == id ? null : id));
+        builder.AddMarkupContent(8, buttonMarkup);
         builder.CloseElement();
-        for (var i = 0; i < ParagraphStyles.Length; i++)
+        if (_openMenu == id)
         {
-            builder.OpenElement(8, "option");
-            builder.AddAttribute(9, "value", ParagraphStyles[i]);
-            builder.AddContent(10, Localizer["VenusEditorToolbar." + ParagraphStyleLabels[i]]);
+            builder.OpenElement(9, "div");
+            builder.AddAttribute(10, "class", "fixed inset-0 z-40");
+            builder.AddAttribute(11, "onclick", EventCallback.Factory.Create(this, CloseMenu));
             builder.CloseElement();
-        }
-        builder.CloseElement();
-        foreach (var (command, icon) in new[] { ("Notes.Formatting.Bold", "fa-bold"), ("Notes.Formatting.Italic", "fa-italic") })
-        {
-            builder.OpenElement(11, "button");
-            builder.AddAttribute(12, "class", "px-2 py-1 rounded hover:bg-vapp-btn-hover");
-            builder.AddAttribute(13, "title", Localizer["Commands." + command]);
-            builder.AddAttribute(14, "onclick", EventCallback.Factory.Create(this, () => bus.ExecuteCommandAsync(command)));
-            builder.OpenElement(15, "i");
-            builder.AddAttribute(16, "class", "fa-solid fa-fw " + icon);
-            builder.CloseElement();
-            builder.CloseElement();
-        }
-        builder.OpenElement(17, "select");
-        builder.SetKey(("insert", _menuGeneration));
-        builder.AddAttribute(18, "class", SelectClass);
-        builder.AddAttribute(19, "value", "");
-        builder.AddAttribute(20, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => { _menuGeneration++; return string.IsNullOrEmpty(e.Value?.ToString()) ? Task.CompletedTask : bus.ExecuteCommandAsync(e.Value!.ToString()!); }));
-        builder.OpenElement(21, "option");
-        builder.AddAttribute(22, "value", "");
-        builder.AddContent(23, Localizer["VenusEditor.Insert"]);
-        builder.CloseElement();
-        foreach (var command in InsertCommands)
-        {
-            builder.OpenElement(24, "option");
-            builder.AddAttribute(25, "value", command);
-            builder.AddContent(26, Localizer["Commands." + command]);
+            builder.OpenElement(12, "div");
+            builder.AddAttribute(13, "class", "absolute left-0 top-full mt-1 z-50");
+            builder.AddContent(14, menu);
             builder.CloseElement();
         }
         builder.CloseElement();
         builder.CloseRegion();
+    }
+
+    private void CloseMenu()
+    {
+        _openMenu = null;
+        InvokeAsync(StateHasChanged);
     }
 
     public void Dispose() => Disconnect();
