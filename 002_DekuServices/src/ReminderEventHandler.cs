@@ -74,7 +74,8 @@ public class ReminderEventHandler : IDisposable
     /// </summary>
     private async Task HandleBrainContextRegisteredAsync(BrainContext brainContext)
     {
-        if (brainContext?.Brain?.UserId == clientInfo.UserId)
+        // The user's meta brain (settings, BrainBox) holds no events to remind of.
+        if (brainContext?.Brain?.UserId == clientInfo.UserId && !brainContext.Brain.AccessContext.IsUserMetaBrain)
         {
             await SubscribeToBrainContextAsync(brainContext);
         }
