@@ -91,7 +91,7 @@ public class IndexNotificationHandler
 			return;
 			
 		string finalTitle = Localizer.Format("BrainSearcher.BrainIndexComplete", Brain.Name);
-		string finalDescription = Localizer.Format("BrainSearcher.BrainIndexResult", thoughtCount, linkCount, attachmentCount);
+		string finalDescription = Localizer.Format("BrainSearcher.BrainIndexResult", (object)thoughtCount, linkCount, attachmentCount);
 			
 		// Reuses the progress notification's id so the success notice takes its place, hiding
 		// after 3000 ms.
