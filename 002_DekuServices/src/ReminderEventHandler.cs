@@ -74,8 +74,7 @@ public class ReminderEventHandler : IDisposable
     /// </summary>
     private async Task HandleBrainContextRegisteredAsync(BrainContext brainContext)
     {
-        // The user's meta brain (settings, BrainBox) holds no events to remind of.
-        if (brainContext?.Brain?.UserId == clientInfo.UserId && !brainContext.Brain.AccessContext.IsUserMetaBrain)
+        if (brainContext?.Brain?.UserId == clientInfo.UserId)
         {
             await SubscribeToBrainContextAsync(brainContext);
         }
