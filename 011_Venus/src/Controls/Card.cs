@@ -30,6 +30,16 @@ public class Card : ComponentBase
     [Parameter] public bool ShowShadow { get; set; }
     [Parameter] public bool ShowBorder { get; set; } = true;
     [Parameter] public EventCallback OnClick { get; set; }
+    [Parameter] public string SubtitleColor { get; set; }
+    /// <summary>
+    /// Widest the first section grows in the wide layout, in pixels; 0 for no limit.
+    /// </summary>
+    [Parameter] public int FirstColumnMaxWidth { get; set; }
+    /// <summary>
+    /// Opacity of the colored background (ShowColoredBackground), 0 to 1.
+    /// </summary>
+    [Parameter] public double BackgroundOpacity { get; set; } = 1;
+    [Parameter] public string AdditionalCssClass { get; set; }
 
     [Inject] private VenusJS VenusJS { get; set; }
 
@@ -47,7 +57,8 @@ public class Card : ComponentBase
         + (ShowColoredBackground ? "" : " bg-vapp-surface-2")
         + (ShowBorder ? " border border-vapp-border" : "")
         + (ShowShadow ? " shadow-md" : "")
-        + (OnClick.HasDelegate ? " cursor-pointer hover:bg-vapp-surface-3" : "");
+        + (OnClick.HasDelegate ? " cursor-pointer hover:bg-vapp-surface-3" : "")
+        + (string.IsNullOrEmpty(AdditionalCssClass) ? "" : " " + AdditionalCssClass);
 
     private string ContainerStyle
     {
@@ -55,7 +66,9 @@ public class Card : ComponentBase
         {
             var style = "container-type: inline-size;";
             if (ShowColoredBackground && !string.IsNullOrEmpty(BackgroundColor))
-                style += $" background-color: {BackgroundColor};";
+                style += BackgroundOpacity < 1
+                    ? string.Create(CultureInfo.InvariantCulture, $" background-color: color-mix(in srgb, {BackgroundColor} {BackgroundOpacity * 100:0}%, transparent);")
+                    : $" background-color: {BackgroundColor};";
             if (!string.IsNullOrEmpty(ForegroundColor))
                 style += $" color: {ForegroundColor};";
             return style;
@@ -71,6 +84,8 @@ public class Card : ComponentBase
         {
             var rules = string.Create(CultureInfo.InvariantCulture,
                 $"#{_id} .card-sections {{ flex-direction: row; }} #{_id} .card-section-one {{ width: {FirstColumnPercent}%; flex: none; }}");
+            if (FirstColumnMaxWidth > 0)
+                rules += string.Create(CultureInfo.InvariantCulture, $" #{_id} .card-section-one {{ max-width: {FirstColumnMaxWidth}px; }}");
             if (HasHero && HeroPosition == HeroPosition.Auto)
                 rules += string.Create(CultureInfo.InvariantCulture,
                     $" #{_id} .card-body {{ flex-direction: row; }} #{_id} .card-hero {{ width: {HeroWidthPercent}%; height: auto; flex: none; }}");
@@ -169,7 +184,9 @@ public class Card : ComponentBase
         {
             builder.OpenElement(43, "div");
             builder.AddAttribute(44, "class", onHero ? "text-sm opacity-80" : "text-sm text-vapp-text-muted");
-            builder.AddContent(45, Subtitle);
+            if (!onHero && !string.IsNullOrEmpty(SubtitleColor))
+                builder.AddAttribute(45, "style", $"color: {SubtitleColor};");
+            builder.AddContent(46, Subtitle);
             builder.CloseElement();
         }
     }

@@ -30,6 +30,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
         GuidedModuleRunner?.NotifyEvent("attachment-preview-closed", null);
         if (_contentEntityContext != null)
             _contentEntityContext.PreviousSourceId = _contentEntityContext.EntityId;
+        await SetUpForParametersAsync();
         await InvokeAsync(StateHasChanged);
     }
 

@@ -13,8 +13,9 @@ public partial class BrainPage
 
     #region Lifecycle & Rendering Methods
 
-#if BRAINPAGE_METHODS_COPY // repeats the method of the same name in BrainPage.3.cs; one copy is built
-    protected override async Task OnParametersSetAsync()
+    // The page set up again for new route parameters (another thought, focus or link); called by
+    // OnParametersSetAsync in BrainPage.3.cs after it has closed the attachment preview.
+    private async Task SetUpForParametersAsync()
     {
         // keep in mind that this will be called each time we navigate from a thought to another thought BUT it will not be called
         // when the navigation is done from a thought to a URL fragment. In that case, neither OnInitAsync nor OnParametersSetAsync
@@ -60,7 +61,6 @@ public partial class BrainPage
 
         QueueCascadingStateChange();
     }
-#endif
 
     public async Task ToggleEditMobile()
     {

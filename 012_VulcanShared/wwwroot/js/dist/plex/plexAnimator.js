@@ -69,7 +69,7 @@ const state = {
 // Small helpers
 
 function invoke(method, ...args) {
-    if (!state.dotNet) return Promise.resolve(null);
+    if (!state.dotNet || !state.field?.isConnected) return Promise.resolve(null);
     return state.dotNet.invokeMethodAsync(method, ...args).catch(error => {
         console.warn(`plexAnimator: ${method} failed: ${error?.message ?? error}`);
         return null;
@@ -1550,7 +1550,14 @@ export const plexAnimator = {
     // From a PlexControl being disposed: its #field has left the page by then. A plex that
     // replaced it (and is still on the page) keeps running.
     cleanUp() {
-        if (!state.field?.isConnected) tearDown();
+        const field = state.field;
+        let tries = 0;
+        const check = () => {
+            if (state.field !== field) return;
+            if (!field?.isConnected) tearDown();
+            else if (tries++ < 20) setTimeout(check, 100);
+        };
+        check();
     },
 
     // Asks PlexControl for the links among, and the indicators of, the thoughts on screen.
