@@ -65,10 +65,13 @@ public class NoteEditControl : VenusComponentBase, IDisposable
     private string PageImagesAddress => $"]({VulcanConfiguration.ResourcePrefix}/notes-image-request/{BrainContext?.Brain?.Id}/";
 
     private string _markdown = "";
+    private string _savedMarkdown;
     private bool _isDirty;
     private (Guid EntityId, Guid? AttachmentId, Guid EvictorId) _loadedKey;
     private Attachment.EntityType _loadedSourceType;
     private SpellCheckTextRecognizer _spellCheckRecognizer;
+    /// <summary>Edits are saved a second after the typing stops, so closing the app or the brain loses none.</summary>
+    private Debouncer<bool> _saveDebouncer;
 
     protected override async Task InitializeAsync() => await LoadSpellCheckersAsync();
 
@@ -76,14 +79,16 @@ public class NoteEditControl : VenusComponentBase, IDisposable
     {
         var key = (EntityId, ActiveAttachmentId, EvictorId);
         if (key == _loadedKey) return;
+        var isSameNote = (key.EntityId, key.ActiveAttachmentId) == (_loadedKey.EntityId, _loadedKey.AttachmentId);
         // Edits of the entity shown before are saved before the next one is read.
         await SaveIfDirtyAsync();
         _loadedKey = key;
         _loadedSourceType = EntityContext?.Source.SourceType ?? Attachment.EntityType.Unknown;
-        await LoadAsync();
+        await LoadAsync(isSameNote);
     }
 
-    private async Task LoadAsync()
+    /// <param name="onlyIfChangedElsewhere">The same note was evicted: the stored notes replace the editor's only when they are not this control's own last save.</param>
+    private async Task LoadAsync(bool onlyIfChangedElsewhere = false)
     {
         LastLinkTooltipUrl = null;
         LastLinkTooltipThought = null;
@@ -96,10 +101,12 @@ public class NoteEditControl : VenusComponentBase, IDisposable
         }
         try
         {
-            _markdown = ActiveAttachmentId is Guid attachmentId
+            var stored = ActiveAttachmentId is Guid attachmentId
                 ? (await BrainContext.GetMarkdownAttachmentContentAsync(attachmentId)).Item2
                 : (await BrainContext.GetMarkdownForNotesAsync(EntityId, _loadedSourceType)).markdown;
-            _markdown = _markdown.Replace(StoredImagesAddress, PageImagesAddress);
+            // Reloading its own save would undo what was typed since.
+            if (onlyIfChangedElsewhere && stored == _savedMarkdown) return;
+            _markdown = stored.Replace(StoredImagesAddress, PageImagesAddress);
         }
         catch (Exception ex)
         {
@@ -115,6 +122,7 @@ public class NoteEditControl : VenusComponentBase, IDisposable
         _isDirty = false;
         var (entityId, attachmentId, _) = _loadedKey;
         var markdown = _markdown.Replace(PageImagesAddress, StoredImagesAddress);
+        _savedMarkdown = markdown;
         try
         {
             if (attachmentId is Guid id)
@@ -249,6 +257,7 @@ public class NoteEditControl : VenusComponentBase, IDisposable
     {
         _markdown = markdown ?? "";
         _isDirty = true;
+        (_saveDebouncer ??= new Debouncer<bool>(1000, _ => SaveIfDirtyAsync(), true)).AddWork("save", true);
         return Task.CompletedTask;
     }
 
@@ -280,6 +289,7 @@ public class NoteEditControl : VenusComponentBase, IDisposable
     public void Dispose()
     {
         // Dispose is synchronous: pending edits are saved without waiting.
+        _saveDebouncer?.Dispose();
         SaveIfDirtyAsync().EnableExceptionLogging();
         foreach (var checker in VulcanSpellCheckers) checker.Dispose();
     }
