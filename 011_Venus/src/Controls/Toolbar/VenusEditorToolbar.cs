@@ -129,11 +129,13 @@ public class VenusEditorToolbar : ComponentBase, IDisposable
 
     /// <summary>The commands of the "VenusEditor.Insert" menu, run by the connected editor.</summary>
     static readonly string[] InsertCommands = ["Notes.InsertTable", "Notes.InsertMathematicalExpression", "Notes.InsertImage", "Notes.InsertThoughtOrWebLink", "Notes.InsertHorizontalRule", "Notes.InsertDate"];
+    /// <summary>The note's copies other than the plain Copy (Ctrl+C): the whole note, or the selection.</summary>
+    static readonly string[] CopyCommands = ["Notes.CopyAsMarkdown", "Notes.CopyAsHtmlSource", "Notes.CopyAsPlainText"];
     private string? _openMenu;
 
     /// <summary>
-    /// The paragraph style button (the current style's icon) with its ParagraphStyleDialog, and the
-    /// Insert menu; both act on the connected editor through its bus.
+    /// The paragraph style button (the current style's icon) with its ParagraphStyleDialog, the
+    /// Insert menu and the copy menu; they act on the connected editor through its bus.
     /// </summary>
     private void BuildEditingControls(RenderTreeBuilder builder)
     {
@@ -147,25 +149,28 @@ public class VenusEditorToolbar : ComponentBase, IDisposable
                 menu.CloseComponent();
             });
         BuildMenuButton(builder, 1, "VenusEditor.Insert", Localizer["VenusEditor.Insert"],
-            $"<i class=\"fa-solid fa-fw fa-plus\"></i><span class=\"text-sm\">{Localizer["VenusEditor.Insert"]}</span>", menu =>
-            {
-                menu.OpenElement(0, "div");
-                menu.AddAttribute(1, "class", "popup-window w-48 text-xs py-1");
-                menu.AddAttribute(2, "role", "menu");
-                menu.AddAttribute(3, "onmousedown", "event.preventDefault();");
-                foreach (var command in InsertCommands)
-                {
-                    menu.OpenElement(4, "div");
-                    menu.AddAttribute(5, "class", "cursor-pointer block pl-2 py-1 hover:bg-vapp-btn-hover");
-                    menu.AddAttribute(6, "role", "menuitem");
-                    menu.AddAttribute(7, "onclick", EventCallback.Factory.Create(this, () => { CloseMenu(); return bus.ExecuteCommandAsync(command); }));
-                    menu.AddContent(8, Localizer["Commands." + command]);
-                    menu.CloseElement();
-                }
-                menu.CloseElement();
-            });
+            $"<i class=\"fa-solid fa-fw fa-plus\"></i><span class=\"text-sm\">{Localizer["VenusEditor.Insert"]}</span>", CommandMenu(bus, InsertCommands));
+        BuildMenuButton(builder, 2, "VenusEditor.Copy", Localizer["Commands.Notes.Copy"], "<i class=\"fa-solid fa-fw fa-copy\"></i>", CommandMenu(bus, CopyCommands));
         builder.CloseRegion();
     }
+
+    private RenderFragment CommandMenu(NotesEditorEventBus bus, string[] commands) => menu =>
+    {
+        menu.OpenElement(0, "div");
+        menu.AddAttribute(1, "class", "popup-window w-48 text-xs py-1");
+        menu.AddAttribute(2, "role", "menu");
+        menu.AddAttribute(3, "onmousedown", "event.preventDefault();");
+        foreach (var command in commands)
+        {
+            menu.OpenElement(4, "div");
+            menu.AddAttribute(5, "class", "cursor-pointer block pl-2 py-1 hover:bg-vapp-btn-hover");
+            menu.AddAttribute(6, "role", "menuitem");
+            menu.AddAttribute(7, "onclick", EventCallback.Factory.Create(this, () => { CloseMenu(); return bus.ExecuteCommandAsync(command); }));
+            menu.AddContent(8, Localizer["Commands." + command]);
+            menu.CloseElement();
+        }
+        menu.CloseElement();
+    };
 
     /// <summary>A toolbar button that opens its menu below it; a click anywhere else closes the menu.</summary>
     private void BuildMenuButton(RenderTreeBuilder builder, int sequence, string id, string title, string buttonMarkup, RenderFragment menu)
