@@ -1726,18 +1726,18 @@ namespace WelreLio.Client.Sync
                             return Task.CompletedTask;
                         });
 
-                        if (job.JobType == SyncJobType.ClientUpload)
+                        if (job.JobType == SyncJobType.ClientDownload)
+                        {
+                            await clientLogic.WriteMetaDataAsync();
+                        }
+                        // An uploaded or downloaded brain is now listed as synced.
+                        if (job.JobType is SyncJobType.ClientUpload or SyncJobType.ClientDownload)
                         {
                             await eventBus.FireUpdatedBrainsListAsync(new UpdatedBrainsListEventArgs(
                                 job.AccessContext.UserId,
                                 job.AccessContext.BrainId,
                                 BrainChangeType.Revert,
                                 BrainState.Unknown));
-
-                        }
-                        else if (job.JobType == SyncJobType.ClientDownload)
-                        {
-                            await clientLogic.WriteMetaDataAsync();
                         }
 
                         var openBrainToThoughtInfo = openBrainToThoughtInfos.FirstOrDefault(n => n.BrainId == job.BrainId && n.UserId == job.UserId);

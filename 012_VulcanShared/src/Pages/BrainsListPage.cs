@@ -36,6 +36,7 @@ public class BrainsListPage : VenusComponentBase, IPageContext, IDisposable
     [Inject] private PageContainerLocator PageContainerLocator { get; set; } = default!;
     [Inject] private BrainsListPageLocator BrainsListPageLocator { get; set; } = default!;
     [Inject] private TabState TabState { get; set; } = default!;
+    [Inject] private EventBus EventBus { get; set; } = default!;
 
     private GeneralBrainDialogs _generalBrainDialogs;
     private List<ExtendedBrainInfo> _brains;
@@ -70,6 +71,7 @@ public class BrainsListPage : VenusComponentBase, IPageContext, IDisposable
     protected override async Task InitializeAsync()
     {
         BrainsListPageLocator.Add(this, TabState.TabId, TabState.IsActiveTab);
+        EventBus.SubscribeToUpdatedBrainsList(null, HandleUpdatedBrainsListAsync);
         await RebuildBrainsListAsync();
         IsInitialized = true;
         BrainsListPageLocator.InitializationComplete(this);
@@ -78,7 +80,11 @@ public class BrainsListPage : VenusComponentBase, IPageContext, IDisposable
     public void Dispose()
     {
         BrainsListPageLocator.Remove(this);
+        EventBus.UnsubscribeFromUpdatedBrainsList(null, HandleUpdatedBrainsListAsync);
     }
+
+    /// <summary>A brain was synced, downloaded, renamed or shared: its entry changes.</summary>
+    private Task HandleUpdatedBrainsListAsync(object? sender, UpdatedBrainsListEventArgs e) => RebuildBrainsListAsync();
 
     /// <summary>Loads the brains again (e.g. after one was hidden) and re-renders.</summary>
     public async Task RebuildBrainsListAsync()
@@ -87,6 +93,12 @@ public class BrainsListPage : VenusComponentBase, IPageContext, IDisposable
         // ends the loading state.
         if (ClientInfo.Account != null || DeviceSettings?.AllowOfflineAccess == true)
         {
+            // A signed-in account's cloud brains that are not on this device are listed too.
+            if (ClientInfo.Account?.IsAuthenticated == true)
+            {
+                await BrainProvider.TryGetBrainsAsync(ClientInfo.UserId, filterRemoteBrains: false);
+                await BrainProvider.PopulateCacheWithRemoteBrainsAsync(ClientInfo.UserId);
+            }
             _brains = await BrainProvider.TryGetBrainsAsync(ClientInfo.UserId, filterRemoteBrains: false);
             HiddenBrainIds = (await UserMetaDataManager.GetHiddenBrainsAsync(ClientInfo.UserId)).ToHashSet();
         }

@@ -38,7 +38,7 @@ public class CloudSyncTests
         await SyncAsync(device2, cloudBrain);
 
         Assert.Contains("Tomatoes", await GetThoughtNamesAsync(device2, brain.Id));
-        Assert.False((await GetBrainsAsync(device2)).Single(b => b.Id == brain.Id).IsRemoteOnly);
+        Assert.Equal(BrainStatus.Synced, (await GetBrainsAsync(device2)).Single(b => b.Id == brain.Id).BrainStatus);
     }
 
     // The merge the later syncs rest on: a thought added on one device and a thought deleted on the
