@@ -92,6 +92,8 @@ public class DekuMainToolbar : VenusComponentBase, BrainTabView, IDekuMainToolba
                 // supplies fragments in GetDekuToolbarRenderFragment.
                 __builder.OpenComponent<VulcanShared.Controls.Toolbars.ToolbarRenderFragmentProvider>(0);
                 __builder.AddComponentParameter(1, "ItemClass", "title-bar-widget");
+                // The search input and its results popup are drawn inside this toolbar's items.
+                __builder.AddComponentParameter(67, "OnSearchStateChanged", new Action(StateHasChanged));
                 __builder.AddComponentReferenceCapture(2, __value => _fragmentProvider = (VulcanShared.Controls.Toolbars.ToolbarRenderFragmentProvider)__value);
                 __builder.CloseComponent();
             }

@@ -137,6 +137,7 @@ function clampOnScreen(el) {
 // Menus and popovers are rendered invisible and shown once placed.
 function reveal(el) {
     el.classList.remove('invisible', 'opacity-0');
+    el.style.visibility = '';
 }
 
 function placeAnchorAt(el, anchor, x, y) {
