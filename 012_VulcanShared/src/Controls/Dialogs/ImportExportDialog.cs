@@ -65,7 +65,19 @@ public class ImportExportDialog : VenusComponentBase
 
     private Task HandleUploadsCompletedAsync(List<string> paths, bool isFolderUpload)
     {
-        // Queued, not run: the Importer reports progress and the result itself.
+        // Queued, not run: the Importer reports progress and the result itself. The upload control
+        // deletes its folder once the dialog closes, so each upload first moves into a folder of
+        // its own, which the import keeps (by name) until the Importer cleans it up.
+        paths = paths.Select(path =>
+        {
+            var ownPath = Path.Combine(VulcanConfiguration.UploadTempDirectory, Guid.NewGuid().ToString(), Path.GetFileName(path));
+            Directory.CreateDirectory(Path.GetDirectoryName(ownPath)!);
+            if (Directory.Exists(path))
+                Directory.Move(path, ownPath);
+            else
+                File.Move(path, ownPath);
+            return ownPath;
+        }).ToList();
         if (paths.Count > 0)
             Importer.QueueImports(ClientInfo.ClientId, ClientInfo.UserId, _importType, null,
                 _importType == ImportType.TextFile ? InteractionContext?.BrainContext : null, paths, Localizer);
@@ -133,11 +145,17 @@ public class ImportExportDialog : VenusComponentBase
 
         if (!_isExport)
         {
-            builder.OpenComponent<Venus.Controls.FileUploadControl>(9);
+            // Folder formats take a folder, the others files.
+            var isFolderFormat = _importType is ImportType.Folders or ImportType.MarkdownFiles or ImportType.ObsidianVault;
+            if (isFolderFormat)
+                builder.OpenComponent<Venus.Controls.FolderUploadControl>(9);
+            else
+                builder.OpenComponent<Venus.Controls.FileUploadControl>(9);
             builder.AddComponentParameter(10, "UploadPath", VulcanConfiguration.UploadTempDirectory);
             builder.AddComponentParameter(11, "UploadsStarted", (Action)StateHasChanged);
             builder.AddComponentParameter(12, "UploadsCompletedAsync", (Func<List<string>, bool, Task>)HandleUploadsCompletedAsync);
-            builder.AddComponentParameter(13, "AllowMultiple", true);
+            if (!isFolderFormat)
+                builder.AddComponentParameter(13, "AllowMultiple", true);
             builder.CloseComponent();
         }
         else if (_exportType == ExportType.BrainArchive)
