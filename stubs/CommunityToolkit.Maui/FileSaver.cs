@@ -1,6 +1,6 @@
 // Stand-in for the CommunityToolkit.Maui package: the platform "save file" picker.
-// There is no picker without a device, so every save reports failure with a FileSaveException
-// and writes nothing.
+// No one picks on this machine, so a save writes the file into the folder the folder picker
+// stand-in answers with (FolderPicker.cs), keeping an existing file of that name.
 namespace CommunityToolkit.Maui.Storage;
 
 /// <summary>Outcome of a save: the saved path, or the exception that stopped it.</summary>
@@ -21,14 +21,22 @@ public interface IFileSaver
 
 public static class FileSaver
 {
-    public static IFileSaver Default { get; set; } = new NoDeviceFileSaver();
+    public static IFileSaver Default { get; set; } = new PickedFolderFileSaver();
 
     public static Task<FileSaverResult> SaveAsync(string fileName, Stream stream, CancellationToken cancellationToken = default)
         => Default.SaveAsync(fileName, stream, cancellationToken);
 }
 
-internal sealed class NoDeviceFileSaver : IFileSaver
+internal sealed class PickedFolderFileSaver : IFileSaver
 {
-    public Task<FileSaverResult> SaveAsync(string fileName, Stream stream, CancellationToken cancellationToken = default)
-        => Task.FromResult(new FileSaverResult(null, new FileSaveException("No file saver on this platform.")));
+    public async Task<FileSaverResult> SaveAsync(string fileName, Stream stream, CancellationToken cancellationToken = default)
+    {
+        var folder = (await FolderPicker.PickAsync(cancellationToken)).Folder!.Path;
+        var path = Path.Combine(folder, fileName);
+        for (var number = 2; File.Exists(path); number++)
+            path = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(fileName)} ({number}){Path.GetExtension(fileName)}");
+        await using (var file = File.Create(path))
+            await stream.CopyToAsync(file, cancellationToken);
+        return new FileSaverResult(path, null);
+    }
 }

@@ -37,13 +37,13 @@ namespace Venus.Model
         /// </summary>
         public string CustomIcon { get; set; } = null;
 
-        [JsonIgnore]
+        [JsonIgnore, Newtonsoft.Json.JsonIgnore]
         public RenderFragment CustomRenderFragment { get; set; }
 
-        [JsonIgnore]
+        [JsonIgnore, Newtonsoft.Json.JsonIgnore]
         public RenderFragment? BottomCustomRenderFragment { get; set; } = null;
 
-        [JsonIgnore]
+        [JsonIgnore, Newtonsoft.Json.JsonIgnore]
         public Func<string, Task>? CustomLinkOpenActionAsync { get; set; } = null;
 
         public NotificationType Type { get; set; }
@@ -53,8 +53,10 @@ namespace Venus.Model
         /// </summary>
         public event Action OnNotificationRemoved;
         /// <summary>
-        /// A public field rather than an event, so assigning it replaces any earlier handler.
+        /// A public field rather than an event, so assigning it replaces any earlier handler. Kept
+        /// out of the stored notifications (the client cache writes them with Newtonsoft).
         /// </summary>
+        [Newtonsoft.Json.JsonIgnore]
         public Func<Task> OnCancelRequestedAsync;
 
         /// <summary>

@@ -38,6 +38,7 @@ public class ImportExportDialog : VenusComponentBase
     [Inject] private VenusSession VenusSession { get; set; }
 
     private BaseDialog _baseDialog;
+    private BackupToBrainArchiveControl _backupControl;
     private ImportType _importType;
     private ExportType _exportType;
     private bool _isExport;
@@ -146,7 +147,15 @@ public class ImportExportDialog : VenusComponentBase
             builder.AddComponentParameter(15, "ActionBrain", ActionBrain);
             builder.AddComponentParameter(16, "OnUpdate", (Action)StateHasChanged);
             builder.AddComponentParameter(17, "OnCancel", (Action)Hide);
+            builder.AddComponentReferenceCapture(26, value => _backupControl = (BackupToBrainArchiveControl)value);
             builder.CloseComponent();
+            // The control reports progress and the finished archive itself.
+            builder.OpenElement(27, "button");
+            builder.AddAttribute(28, "type", "button");
+            builder.AddAttribute(29, "class", "btn-quiet w-fit");
+            builder.AddAttribute(30, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { _backupControl.BackupToBrainArchive(); Hide(); }));
+            builder.AddContent(31, Localizer["Commands.Brain.BackupToBrainArchive"]);
+            builder.CloseElement();
         }
         else if (CreateExporter() is { } exporter)
         {
