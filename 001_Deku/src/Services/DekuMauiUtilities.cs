@@ -3,6 +3,7 @@ using Microsoft.Maui.Media;
 using VulcanShared;
 using WelreLio.Client;
 using WelreLio.Core;
+using WelreLio.Sys;
 
 namespace Deku.Services;
 
@@ -53,8 +54,14 @@ public class DekuMauiUtilities : INativeCoreUtilities, INativeClientUtilities, I
     {
         if (isFolderUpload)
         {
+            // As the file picker does with files, the picked folder is handed on as a copy in the
+            // cache: the upload moves what it is given into the brain.
             var picked = await FolderPicker.Default.PickAsync();
-            return picked.IsSuccessful ? [picked.Folder!.Path] : [];
+            if (!picked.IsSuccessful)
+                return [];
+            var copy = Path.Combine(FileSystem.Current.CacheDirectory, Guid.NewGuid().ToString("N"), picked.Folder!.Name);
+            Utils.CopyDirectory(picked.Folder.Path, copy, true, false);
+            return [copy];
         }
         if (allowMultiple)
             return (await FilePicker.Default.PickMultipleAsync(pickOptions)).Where(f => f != null).Select(f => f!.FullPath).ToArray();
