@@ -89,6 +89,9 @@ public class BrainGraph : IDisposable
 
     public ImageRequest ResolveThoughtIconImageRequest(Thought thought)
     {
+        // A thought without an icon of its own asks for none (its type or tag may still lend one).
+        if (thought.ThoughtIconInfo.ThoughtIconType == ThoughtIconType.NoIcon)
+            return default;
         return ImageRequest.ForThoughtIcon(thought, Brain.UserId);
     }
 
@@ -367,6 +370,16 @@ public class BrainGraph : IDisposable
             {
                 thoughts.Remove(eviction.Id);
                 thoughtsWithAllLinks.Remove(eviction.Id);
+                // A graph built from the cache for one of its neighbours would leave it out: the
+                // neighbours are fetched again.
+                if (thoughtIdToLinkIds.TryGetValue(eviction.Id, out var linkIds))
+                {
+                    foreach (var linkId in linkIds)
+                    {
+                        if (links.TryGetValue(linkId, out var link))
+                            thoughtsWithAllLinks.Remove(link.ThoughtIdA == eviction.Id ? link.ThoughtIdB : link.ThoughtIdA);
+                    }
+                }
             }
             foreach (var eviction in evictor.Links)
             {

@@ -39,6 +39,7 @@ public partial class BrainLogic
         var thought = Thought.CreateNew(name);
         thought.BrainId = tx.BrainId;
         thought.Kind = kind;
+        thought.ThoughtIconInfo = new Model.Transient.ThoughtIconInfo(ThoughtIconType.NoIcon, null, 0);
         await tx.Conn.InsertAsync(thought);
         tx.UndoRedoAction?.AddUndoCommand(thought, UndoRedoCommandType.Delete);
         tx.UndoRedoAction?.AddRedoCommand(thought, UndoRedoCommandType.Insert);

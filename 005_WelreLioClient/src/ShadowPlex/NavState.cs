@@ -427,7 +427,9 @@ namespace WelreLio.Client.ShadowPlex
 
     /// <param name="newThoughtHasNoChildren">The thought has no children, so it is not marked
     /// expanded.</param>
-    public async Task ActivateThoughtAsync(Guid thoughtId, bool setFocusedItem = true, bool newThoughtHasNoChildren = false)
+    /// <param name="publish">False publishes no provisional layout first (a re-activation of the
+    /// same thought after its data changed keeps its zone ranges and needs no zone-range report).</param>
+    public async Task ActivateThoughtAsync(Guid thoughtId, bool setFocusedItem = true, bool newThoughtHasNoChildren = false, bool publish = true)
     {
       // Convention: this method does ONLY async work — no DOM interaction.
       // Callers hold the calling-thread contract (main thread for hover/click/
@@ -537,7 +539,7 @@ namespace WelreLio.Client.ShadowPlex
         // callback is set, publish a basic layout first so the renderer can
         // paint something immediately, then wait briefly (capped at 2 s) for
         // the JS zone-range report before computing the final layout.
-        if (newPlexLayout == PlexLayout.Normal && OnProvisionalLayoutReady != null)
+        if (newPlexLayout == PlexLayout.Normal && OnProvisionalLayoutReady != null && publish)
         {
           // The provisional pass runs only for the Normal layout when a renderer callback is
           // registered; ShadowPlex goes straight to the final layout.

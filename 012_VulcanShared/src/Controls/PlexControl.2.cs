@@ -108,7 +108,7 @@ namespace VulcanShared.Controls
                 _isEvictionRenderPending = true;
                 NavState.RecomputeVisibleThoughtsPreservingRanges();
 
-                await NavState.ActivateThoughtAsync(ThoughtId, setFocusedItem: false);
+                await NavState.ActivateThoughtAsync(ThoughtId, setFocusedItem: false, publish: false);
                 // The timestamp is taken only after activation has finished, not when the
                 // recompute starts.
                 _lastEvictionActivateUtc = DateTime.UtcNow;

@@ -107,6 +107,24 @@ public class BrainViewTests
     }
 
     [Fact]
+    public async Task GraphOfTheActiveThought_AfterANeighbourChanged_StillHoldsTheNeighbour()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Cache");
+        var home = brain.Brain.HomeThoughtId;
+        var tomatoes = await CreateAsync(brain, home, LinkRelation.Child, "Tomatoes");
+        var compost = await CreateAsync(brain, home, LinkRelation.Jump, "Compost");
+        Assert.Single((await brain.GetThoughtGraphAsync(home)).Data.Children);
+
+        // Linking two of its neighbours changes both of them, not the active thought.
+        await brain.CreateOrModifyLinkAsync(tomatoes.Id, compost.Id, LinkRelation.Child);
+
+        var graph = (await brain.GetThoughtGraphAsync(home)).Data;
+        Assert.Equal([tomatoes.Id], graph.Children.Select(t => t.Id));
+        Assert.Equal([compost.Id], graph.Jumps.Select(t => t.Id));
+    }
+
+    [Fact]
     public void PlexGraph_FromALayoutTree_ListsEachThoughtOnce_ThoughItIsReachedTwice()
     {
         var thought = (string name) => new Thought { Id = Guid.NewGuid(), Name = name };

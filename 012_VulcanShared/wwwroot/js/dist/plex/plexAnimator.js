@@ -1528,6 +1528,9 @@ export const plexAnimator = {
         const spawnPoint = spawnNode?.current ? { x: spawnNode.current.x, y: spawnNode.current.y } : null;
         state.spawnFrom = null;
         relayout(animationSpeed, spawnPoint);
+        // Every start reports its ranges, unchanged ones too: an activation waits for the report
+        // before it builds its final layout (PlexControl skips the relayout for unchanged ranges).
+        state.lastReported = null;
         reportZoneRanges(false);
         plexAnimator.requestExtraLinks();
         const linkIds = [...state.links.keys()];
