@@ -33,6 +33,23 @@ public partial class BrainLogic
         _ => EntityType.Unknown,
     };
 
+    /// <summary>
+    /// Records what an undo or redo of the entity's change takes out of the clients' caches: the
+    /// thought, or the link with the thoughts at its ends.
+    /// </summary>
+    private static void AddUndoRedoResult(BrainTransaction tx, SyncEntityBase entity, bool insertedOrDeleted = false)
+    {
+        var result = tx.UndoRedoAction?.Result;
+        if (entity is Thought thought)
+            result?.AddThoughtUpdateRequest(insertedOrDeleted ? Request.ThoughtUpdateRequest.ForEvictionWithDelete(thought.Id) : Request.ThoughtUpdateRequest.ForEviction(thought.Id));
+        else if (entity is Link link && result != null)
+        {
+            result.AddLinkUpdateRequest(new Request.EntityUpdateRequest(link.Id));
+            result.AddThoughtUpdateRequest(Request.ThoughtUpdateRequest.ForEviction(link.ThoughtIdA));
+            result.AddThoughtUpdateRequest(Request.ThoughtUpdateRequest.ForEviction(link.ThoughtIdB));
+        }
+    }
+
     public async Task LogModificationAsync(BrainTransaction tx, SyncEntityBase entity, ModificationLog.ModificationType modificationType,
         string oldValue, string newValue)
     {
@@ -45,6 +62,7 @@ public partial class BrainLogic
     {
         tx.UndoRedoAction?.AddUndoCommand(entity, UndoRedoCommandType.Insert);
         tx.UndoRedoAction?.AddRedoCommand(entity, UndoRedoCommandType.Delete);
+        AddUndoRedoResult(tx, entity, insertedOrDeleted: true);
         tx.Conn.Delete(entity);
 
         var tombstone = Tombstone.CreateNew(entity);
@@ -155,6 +173,7 @@ public partial class BrainLogic
         change(entity);
         tx.Conn.UpdateSyncable(entity, raiseEvents);
         tx.UndoRedoAction?.AddRedoCommand(entity, UndoRedoCommandType.Update);
+        AddUndoRedoResult(tx, entity);
         await Task.CompletedTask;
     }
 

@@ -23,6 +23,7 @@ public partial class BrainLogic
         await tx.Conn.InsertAsync(link);
         tx.UndoRedoAction?.AddUndoCommand(link, UndoRedoCommandType.Delete);
         tx.UndoRedoAction?.AddRedoCommand(link, UndoRedoCommandType.Insert);
+        AddUndoRedoResult(tx, link);
         await LogModificationAsync(tx, link, ModificationLog.ModificationType.Created, null, null);
         tx.Evictor.WithLinks(link.Id).WithThoughts(thoughtIdA, thoughtIdB);
         return link;
@@ -43,6 +44,7 @@ public partial class BrainLogic
         await tx.Conn.InsertAsync(thought);
         tx.UndoRedoAction?.AddUndoCommand(thought, UndoRedoCommandType.Delete);
         tx.UndoRedoAction?.AddRedoCommand(thought, UndoRedoCommandType.Insert);
+        AddUndoRedoResult(tx, thought, insertedOrDeleted: true);
         await LogModificationAsync(tx, thought, ModificationLog.ModificationType.Created, null, name);
         tx.CreatedThoughtIds.Add(thought.Id);
         tx.Evictor.WithThoughts(thought.Id);

@@ -125,6 +125,22 @@ public class BrainViewTests
     }
 
     [Fact]
+    public async Task UndoOfACreatedThought_TakesItOffTheActiveThoughtsGraph_AndRedoBringsItBack()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Undo");
+        var home = brain.Brain.HomeThoughtId;
+        var tomatoes = await CreateAsync(brain, home, LinkRelation.Child, "Tomatoes");
+        Assert.Single((await brain.GetThoughtGraphAsync(home)).Data.Children);
+
+        await brain.UndoRedoShiftAsync(-1);
+        Assert.Empty((await brain.GetThoughtGraphAsync(home)).Data.Children);
+
+        await brain.UndoRedoShiftAsync(1);
+        Assert.Equal([tomatoes.Id], (await brain.GetThoughtGraphAsync(home)).Data.Children.Select(t => t.Id));
+    }
+
+    [Fact]
     public void PlexGraph_FromALayoutTree_ListsEachThoughtOnce_ThoughItIsReachedTwice()
     {
         var thought = (string name) => new Thought { Id = Guid.NewGuid(), Name = name };
