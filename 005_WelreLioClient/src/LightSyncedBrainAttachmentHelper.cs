@@ -313,6 +313,7 @@ namespace WelreLio.Client
 
             if (attachment.Type == AttachmentType.InternalFile ||
                 attachment.Type == AttachmentType.Image ||
+                attachment.Type == AttachmentType.MarkdownImage ||
                 attachment.Type == AttachmentType.Audio ||
                 attachment.Type == AttachmentType.Video ||
                 attachment.Type == AttachmentType.ExternalUrl ||

@@ -81,8 +81,9 @@ public class VenusEditorToolbar : ComponentBase, IDisposable
             return;
 
         builder.OpenElement(0, "div");
-        // Unfocused editors show a dimmed toolbar unless the full toolbar is always wanted.
-        var dim = !AlwaysShowFullToolbar && _bus?.IsEditorFocused == false ? " opacity-50" : "";
+        // Unfocused editors show a dimmed toolbar unless the full toolbar is always wanted; by its
+        // colour, as an opacity would hold the toolbar's menus under their click-away overlays.
+        var dim = !AlwaysShowFullToolbar && _bus?.IsEditorFocused == false ? " text-vapp-text-muted" : "";
         builder.AddAttribute(1, "class", "venus-editor-toolbar flex items-center gap-1 px-2 h-10 bg-vusr-surface-1" + dim);
         builder.AddAttribute(2, "ondblclick", OnBackgroundDoubleClick);
         builder.OpenElement(3, "div");
