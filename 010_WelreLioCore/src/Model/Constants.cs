@@ -456,12 +456,7 @@ public enum AccessType
     Temp = -4,
 
     /// <summary>The user's meta brain.</summary>
-    UserMeta = -5,
-
-    /// <summary>Sharing modes a brain's sharing is managed for (private read-only, private read-write, public read-write).</summary>
-    ReadOnlyPrivate = -6,
-    ReadWritePrivate = -7,
-    ReadWritePublic = -8
+    UserMeta = -5
 }
 
 /// <summary>

@@ -26,15 +26,15 @@ public class BrainAccessAndSharingCommand : VulcanCommandBaseAsync
             return false;
         }
 
-        // On Deku, only brains with a received status can manage sharing.
-        if ( BackendPlatformInfo.IsDeku && ActionBrain.BrainStatus is not ( BrainStatus.ReceivedNotSent or BrainStatus.ReceivedSent ) )
+        // On Deku, only brains on the server (synced or not downloaded) can manage sharing.
+        if ( BackendPlatformInfo.IsDeku && ActionBrain.BrainStatus is not ( BrainStatus.Synced or BrainStatus.Remote ) )
         {
             return false;
         }
 
         var accessType = ActionBrain.AccessContext.AccessType;
-        // Sharing is managed only for the listed private and public access types.
-        return IsVisible () && accessType is AccessType.ReadOnlyPrivate or AccessType.ReadWritePrivate or AccessType.ReadWritePublic;
+        // Sharing is shown to the brain's readers, writers and admins.
+        return IsVisible () && accessType is AccessType.Reader or AccessType.Writer or AccessType.Admin;
     }
 
     protected override async Task ExecuteAsync ()

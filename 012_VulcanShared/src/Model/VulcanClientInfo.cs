@@ -1874,8 +1874,10 @@ public class VulcanClientInfo : ClientInfo
     private async Task MetaBrainDataChangedHandlerAsync(object sender, DataChangedEventArgs e)
     {
         // Only attachment changes are handled here; field changes go to
-        // UserMetaBrainDataChangedHandlerAsync.
-        if (e.Evictor.Attachments == null)
+        // UserMetaBrainDataChangedHandlerAsync. A change without attachments (a sync's settings, a
+        // context saving its brain user while the meta brain context is being made) leaves the
+        // meta brain context alone.
+        if (e.Evictor.Attachments == null || e.Evictor.Attachments.Count == 0)
             return;
 
         await GetMetaBrainContextToPerformActionAsync(async brainContext =>

@@ -53,9 +53,9 @@ public class SyncCommand : VulcanCommandBaseAsync
 
     private async Task SyncAsync(ExtendedBrainInfo brain)
     {
-        // A brain with full local cache is let through even without sync permission; its path
-        // below still shows a download dialog first unless alerts are disabled.
-        if (brain.BrainStatus != BrainStatus.LocalWithFullCache && !_dekuUserManager.AllowSync)
+        // A brain on the server only (a download) is let through even without sync permission; its
+        // path below still shows a download dialog first unless alerts are disabled.
+        if (brain.BrainStatus != BrainStatus.Remote && !_dekuUserManager.AllowSync)
         {
             // ADDITIONAL SAFETY, These sync actions should not be shown when sync is not permitted, but just in case
             InteractionManager.ClientInfo.AddNotification(new VenusNotification(NotificationType.Error, Guid.NewGuid())
@@ -79,13 +79,13 @@ public class SyncCommand : VulcanCommandBaseAsync
             return;
         }
 
-        // A brain missing its cache syncs straight away with no confirmation, whatever
+        // A synced brain syncs straight away with no confirmation, whatever
         // DisableUploadDownloadAlerts holds.
-        if (brain.BrainStatus == BrainStatus.LocalMissingCache)
+        if (brain.BrainStatus == BrainStatus.Synced)
         {
             await GetAccountAndSyncAsync(brain);
         }
-        else if (brain.BrainStatus == BrainStatus.LocalWithFullCache)
+        else if (brain.BrainStatus == BrainStatus.Remote)
         {
             if (!DisableUploadDownloadAlerts)
             {
