@@ -1591,10 +1591,10 @@ namespace WelreLio.Client.Sync
             {
                 var brainFilePathResolver = brainFilePathResolverFactory.CreateWithAccessContext(job.AccessContext);
 
-                // Get the attachments on this client (which include its changes since last sync) and check first,
+                // Get the attachments this sync brought in and check first,
                 // by image manager, comparing attachment file length with actual file.
                 // Ignore text attachments.
-                using (var reader = await syncDataStore.GetReaderAsync(job.Id, SyncDataType.Local, "attachments.json"))
+                using (var reader = await syncDataStore.GetReaderAsync(job.Id, SyncDataType.Processed, "attachments.json"))
                 {
                     await foreach (var entity in JsonFileEntityStore.ReadEntitiesAsync<PreProcessedEntity<Attachment>>(reader).WithCancellation(cancellationTokenSource.Token))
                     {

@@ -41,8 +41,9 @@ public class CloudSyncTests
         Assert.Equal(BrainStatus.Synced, (await GetBrainsAsync(device2)).Single(b => b.Id == brain.Id).BrainStatus);
     }
 
-    // The merge the later syncs rest on: a thought added on one device and a thought deleted on the
-    // other reach both; where both devices renamed one thought, the later rename wins on both.
+    // The merge the later syncs rest on: a thought added on one device (with a note) and a thought
+    // deleted on the other reach both; where both devices renamed one thought, the later rename
+    // wins on both.
     [Fact]
     public async Task ChangesOnEitherDevice_ReachTheOther_AndTheLaterOfTwoRenamesWins()
     {
@@ -55,7 +56,8 @@ public class CloudSyncTests
 
         await EditAsync(device2, brain.Id, async context =>
         {
-            await context.CreateThoughtAsync(context.Brain.HomeThoughtId, LinkRelation.Child, "Carrots", ThoughtKind.Normal, null, false, false, false);
+            var carrots = (await context.CreateThoughtAsync(context.Brain.HomeThoughtId, LinkRelation.Child, "Carrots", ThoughtKind.Normal, null, false, false, false)).Thoughts.Single();
+            Assert.True((await context.SaveNotesAsync(carrots.Id, Attachment.EntityType.Thought, "Sow in rows.", false, NoteType.MarkdownText)).IsSuccess());
             await context.SetThoughtNameAsync("Early peas", await FindThoughtAsync(context, "Peas"));
         });
         await EditAsync(device1, brain.Id, async context =>
@@ -71,6 +73,8 @@ public class CloudSyncTests
 
         foreach (var device in new[] { device1, device2 })
         {
+            using (var context = await OpenAsync(device, brain.Id))
+                Assert.Contains("Sow in rows.", (await context.GetMarkdownForNotesAsync(await FindThoughtAsync(context, "Carrots"), Attachment.EntityType.Thought)).markdown);
             var names = await GetThoughtNamesAsync(device, brain.Id);
             Assert.Contains("Carrots", names);
             Assert.DoesNotContain("Beans", names);
