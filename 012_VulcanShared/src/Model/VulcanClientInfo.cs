@@ -1874,9 +1874,8 @@ public class VulcanClientInfo : ClientInfo
     private async Task MetaBrainDataChangedHandlerAsync(object sender, DataChangedEventArgs e)
     {
         // Only attachment changes are handled here; field changes go to
-        // UserMetaBrainDataChangedHandlerAsync. A change without attachments (a sync's settings, a
-        // context saving its brain user while the meta brain context is being made) leaves the
-        // meta brain context alone.
+        // UserMetaBrainDataChangedHandlerAsync. A change without attachments (the meta brain's
+        // own settings, written while the brain context cache loads it) needs no context.
         if (e.Evictor.Attachments == null || e.Evictor.Attachments.Count == 0)
             return;
 
