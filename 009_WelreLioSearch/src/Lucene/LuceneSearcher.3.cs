@@ -1246,6 +1246,11 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                         pendingHiddenTextWrites.Add((item.attachment, item.sourceId, item.sourceType, content));
                 }
             }
+            else
+            {
+                // Notes (and external files) are read as AddAttachmentToSearchIndexAsync reads them.
+                content = await GetAttachmentContentAsync(item.attachment, _coreBlobStore, brainContext, refreshProgressHeartbeat);
+            }
 
             // Notes are indexed without a name. A null name on any other attachment becomes the
             // empty string.
