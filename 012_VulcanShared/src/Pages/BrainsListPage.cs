@@ -102,6 +102,12 @@ public class BrainsListPage : VenusComponentBase, IPageContext, IDisposable
         // ends the loading state.
         if (ClientInfo.Account != null || DeviceSettings?.AllowOfflineAccess == true)
         {
+            // A signed-in account's cloud brains that are not on this device are listed too.
+            if (ClientInfo.Account?.IsAuthenticated == true)
+            {
+                await BrainProvider.TryGetBrainsAsync(ClientInfo.UserId, filterRemoteBrains: false);
+                await BrainProvider.PopulateCacheWithRemoteBrainsAsync(ClientInfo.UserId);
+            }
             _brains = await BrainProvider.TryGetBrainsAsync(ClientInfo.UserId, filterRemoteBrains: false);
             HiddenBrainIds = (await UserMetaDataManager.GetHiddenBrainsAsync(ClientInfo.UserId)).ToHashSet();
         }

@@ -61,7 +61,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 
     BrainToolsPanel _brainToolsPanel = default!;
 
-    // Resolved on the first render where registered (a multi-circuit host); this app has neither.
+    // Optional services, looked up on the first render (no registration here has them).
     private ICircuitMessageBus? _circuitMessageBus { get; set; }
 
     private ICircuitContext? _circuitContext { get; set; }
