@@ -209,8 +209,21 @@ public partial class BrainLogic
             return GenericResponse<ThoughtPasteResponseData>.CreateSuccess(data);
         }
 
+        var resolutions = new PasteConflictResponse();
+        if (wasDuplicated)
+        {
+            // A duplicate copies each thought, linked as the original is; the thought the original
+            // hangs from (not the original itself) stands as the paste target.
+            var copied = bundle.NormalThoughts.Select(t => t.Id).ToHashSet();
+            foreach (var id in copied)
+                resolutions.ThoughtConflictResolutions[id] = PasteConflictResolution.CreateCopy;
+            var outside = bundle.Links.Select(l => copied.Contains(l.ThoughtIdA) ? l.ThoughtIdB : l.ThoughtIdA).FirstOrDefault(id => !copied.Contains(id));
+            if (outside != Guid.Empty)
+                targetThoughtId = outside;
+        }
+
         tx.InitUndoRedo("Undo.Paste");
-        var result = await FinalizeThoughtPasteOperationAsync(bundle, targetThoughtId, pasteFromTextOutline, wasDuplicated, tx, new PasteConflictResponse());
+        var result = await FinalizeThoughtPasteOperationAsync(bundle, targetThoughtId, pasteFromTextOutline, wasDuplicated, tx, resolutions);
         return result.HasErrors() ? GenericResponse<ThoughtPasteResponseData>.CreateError(result.Errors) : GenericResponse<ThoughtPasteResponseData>.CreateSuccess(data);
     }
 

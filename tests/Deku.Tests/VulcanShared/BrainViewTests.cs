@@ -141,6 +141,24 @@ public class BrainViewTests
     }
 
     [Fact]
+    public async Task DuplicatedThought_IsANewThoughtLinkedAsTheOriginalIs()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Duplicate");
+        var home = brain.Brain.HomeThoughtId;
+        var tomatoes = await CreateAsync(brain, home, LinkRelation.Child, "Tomatoes");
+
+        // As the Duplicate command does: the thought's bundle pasted back onto the thought.
+        var bundle = (await brain.GetThoughtClipboardBundleAsync([tomatoes.Id], onlyTagAndTypeLinks: false)).Item!;
+        var pasted = await brain.PasteThoughtsAsync(tomatoes.Id, bundle, false, wasDuplicated: true);
+
+        Assert.False(pasted.HasErrors());
+        var children = (await brain.GetThoughtGraphAsync(home)).Data.Children;
+        Assert.Equal(["Tomatoes", "Tomatoes"], children.Select(t => t.Name));
+        Assert.Contains(children, t => t.Id != tomatoes.Id);
+    }
+
+    [Fact]
     public void PlexGraph_FromALayoutTree_ListsEachThoughtOnce_ThoughItIsReachedTwice()
     {
         var thought = (string name) => new Thought { Id = Guid.NewGuid(), Name = name };
