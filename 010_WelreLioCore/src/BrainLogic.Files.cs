@@ -715,6 +715,9 @@ public partial class BrainLogic
     {
         if (!tx.AccessContext.CanWrite)
             return Response<ThoughtListResponse>.CreateUnauthorizedError();
+        // Guid.Empty: no primary chosen (nothing sets the thoughts apart), the first one stays.
+        if (primaryThoughtId == Guid.Empty)
+            primaryThoughtId = thoughtIds.FirstOrDefault();
         var primary = await tx.Conn.GetAsync<Thought>(primaryThoughtId);
         if (primary == null)
             return Response<ThoughtListResponse>.CreateError("Thought not found");

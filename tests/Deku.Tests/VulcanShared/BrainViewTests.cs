@@ -159,6 +159,24 @@ public class BrainViewTests
     }
 
     [Fact]
+    public async Task MergedThoughts_WithNoPrimaryChosen_BecomeTheFirstWithTheOthersLinks()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Merge");
+        var home = brain.Brain.HomeThoughtId;
+        var seeds = await CreateAsync(brain, home, LinkRelation.Child, "Seeds");
+        var copy = await CreateAsync(brain, home, LinkRelation.Child, "Seeds");
+        var trays = await CreateAsync(brain, copy.Id, LinkRelation.Child, "Trays");
+
+        // The merge command passes no primary thought when no attribute sets the thoughts apart.
+        var merged = await brain.MergeSelectedThoughtsAsync([seeds.Id, copy.Id], Guid.Empty, [], activate: true);
+
+        Assert.False(merged.HasErrors());
+        Assert.Equal([seeds.Id], (await brain.GetThoughtGraphAsync(home)).Data.Children.Select(t => t.Id));
+        Assert.Equal([trays.Id], (await brain.GetThoughtGraphAsync(seeds.Id)).Data.Children.Select(t => t.Id));
+    }
+
+    [Fact]
     public void PlexGraph_FromALayoutTree_ListsEachThoughtOnce_ThoughItIsReachedTwice()
     {
         var thought = (string name) => new Thought { Id = Guid.NewGuid(), Name = name };
