@@ -340,6 +340,10 @@ public class Controller
             case ImageRequestType.WebIconAttachment:
             case ImageRequestType.ThoughtIcon:
                 break;
+            // The thoughts' indicator icons (has notes, has events, private), as the image manager reads them.
+            case ImageRequestType.EmbededResource:
+                await FileAsync(response, typeof(WelreLio.Graphics.Imaging.IImageManager).Assembly.GetManifestResourceStream(imageRequest.Value.Path)!, MimeTypeMap.GetMimeType(imageRequest.Value.Path));
+                return;
             default:
                 if (imageRequest.Value.RequestType == ImageRequestType.Empty)
                 {
