@@ -1894,7 +1894,9 @@ public class VulcanClientInfo : ClientInfo
                         await LoadToolbarConfigAsync();
                         ToolbarConfigChanged?.Invoke(this, EventArgs.Empty);
                     }
-                    else if (attachment.IsAiScriptsFile)
+                    // While the lock is held the change is this client's own save, whose commit
+                    // raises this event; waiting for the lock there would never end.
+                    else if (attachment.IsAiScriptsFile && _aiScriptsConfigLock.CurrentCount > 0)
                     {
                         await LoadAiScriptsConfigAsync();
                         AiScriptsConfigChanged?.Invoke(this, EventArgs.Empty);

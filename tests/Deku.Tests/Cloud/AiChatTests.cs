@@ -92,6 +92,24 @@ public class AiChatTests
         Assert.Equal("Pears", Assert.Single(loaded[1].ToolCalls).Parameters.GetProperty("name").GetString());
     }
 
+    // A script saved from the script editor while signed in goes into the user's meta brain; the
+    // save's own change event must not wait for the save to finish.
+    [Fact(Timeout = 60000)]
+    public async Task ScriptSavedWhileSignedIn_SaveReturnsAndTheScriptIsListed()
+    {
+        await using var server = await CloudServerSignInTests.StartServerAsync();
+        await using var app = await StartSignedInAppAsync(server);
+        var clientInfo = app.GetRequiredService<VulcanClientInfo>();
+        var config = await clientInfo.GetAiScriptsConfigAsync();
+        var script = new AiScript { Id = Guid.NewGuid(), Name = "Short summary",
+            InstructionBlocks = [new InstructionBlock { Type = InstructionBlockType.Text, Text = "Summarize {ActiveThought}." }] };
+        config.SetScript(script);
+
+        await clientInfo.UpdateAiScriptsConfigAsync(config);
+
+        Assert.Contains((await clientInfo.GetAiScriptsConfigAsync()).Scripts, s => s.Id == script.Id);
+    }
+
     private static async Task<List<AgentStreamEvent>> AskAsync(IServiceProvider app, string question, AgentContext context)
     {
         var events = new List<AgentStreamEvent>();

@@ -18,6 +18,8 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 {
     protected override async Task OnParametersSetAsync()
     {
+        // Created once per page instance, so pending panel-state writes coalesce over 500 ms.
+        _panelStateDebouncer ??= new WelreLio.Sys.Debouncer<bool>(500, PersistPanelStatesAsync);
         // Save pending text edits before the preview state that refers to them is cleared.
         await SaveTextEditorIfDirtyAsync();
         _isPreviewingAttachment = false;

@@ -11,17 +11,21 @@ const el = id => document.getElementById(id);
 
 // Enter sends (Shift+Enter is a new line) and arrows/Enter/Tab/Escape drive an open slash or
 // mention menu, so the browser's own handling of those keys is stopped; Blazor gets the event.
+// Listened for on the document from the module's first use, so the box's first key is covered too.
+document.addEventListener('keydown', e => {
+    const input = e.target.closest?.('#ai-chat-input');
+    if (!input) return;
+    const menuOpen = input.dataset.slashMenuOpen === 'true' || input.dataset.mentionMenuOpen === 'true';
+    const touch = matchMedia('(pointer: coarse)').matches;
+    if ((menuOpen && ['ArrowUp', 'ArrowDown', 'Enter', 'Tab', 'Escape'].includes(e.key))
+        || (e.key === 'Enter' && !e.shiftKey && !touch)) {
+        e.preventDefault();
+    }
+});
+
 function hookInput(input) {
     if (hooked.has(input)) return;
     hooked.add(input);
-    input.addEventListener('keydown', e => {
-        const menuOpen = input.dataset.slashMenuOpen === 'true' || input.dataset.mentionMenuOpen === 'true';
-        const touch = matchMedia('(pointer: coarse)').matches;
-        if ((menuOpen && ['ArrowUp', 'ArrowDown', 'Enter', 'Tab', 'Escape'].includes(e.key))
-            || (e.key === 'Enter' && !e.shiftKey && !touch)) {
-            e.preventDefault();
-        }
-    });
     // The input block's height is published for the layout's CSS (welcome spacer, padding).
     const block = el('ai-input-block');
     if (block && !sizeObserver) {
