@@ -1247,7 +1247,8 @@ public class PageContainer : VenusComponentBase, IDisposable
 
         if (brainInfo != null)
 		{
-			_settingsDialog.Show(SettingsDialog.TabType.BrainActivity, brainInfo);
+			// The brain was looked up off the renderer's thread; the dialog shows on it.
+			await InvokeAsync(() => _settingsDialog.Show(SettingsDialog.TabType.BrainActivity, brainInfo));
         }
     }
 

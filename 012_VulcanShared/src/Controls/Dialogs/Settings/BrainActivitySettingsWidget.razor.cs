@@ -143,7 +143,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 				builder.OpenElement(21, "div");
 				builder.AddAttribute(22, "class", "text-sm");
 				builder.AddContent(23, Localizer.Format("BrainActivitySettingsWidget.ShowingThoughtActivations",
-					Math.Min(MAX_DISPLAY, _activities.Count), _activities.Count));
+					(object)Math.Min(MAX_DISPLAY, _activities.Count), _activities.Count));
 				builder.CloseElement();
 
 				builder.OpenElement(24, "div");
@@ -250,7 +250,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 				builder.OpenElement(69, "div");
 				builder.AddAttribute(70, "class", "text-sm");
 				builder.AddContent(71, Localizer.Format("BrainActivitySettingsWidget.ShowingDistinctThoughts",
-					Math.Min(MAX_DISPLAY, _thoughtPopularity.Count), _thoughtPopularity.Count));
+					(object)Math.Min(MAX_DISPLAY, _thoughtPopularity.Count), _thoughtPopularity.Count));
 				builder.CloseElement();
 
 				builder.OpenElement(72, "div");

@@ -61,7 +61,7 @@ public class SettingsDialog : VenusComponentBase
     public UserAccountSettingsWidget UserAccountSettingsWidget { get; private set; }
 
     // Each page and the widget that renders it. Pages without a widget of their own
-    // (BrainThemeContent, BrainStatistics, BrainSharedLinks) open the first page of their group.
+    // (BrainThemeContent, BrainSharedLinks) open the first page of their group.
     private static readonly (TabType Tab, Type Widget)[] UserPages =
     {
         (TabType.UserGeneral, typeof(UserOptionsSettingsWidget)),
@@ -90,6 +90,7 @@ public class SettingsDialog : VenusComponentBase
         (TabType.BrainSync, typeof(BrainSyncSettingsWidget)),
         (TabType.BrainAccess, typeof(BrainAccessSettingsWidget)),
         (TabType.BrainActivity, typeof(BrainActivitySettingsWidget)),
+        (TabType.BrainStatistics, typeof(BrainStatisticsSettingsWidget)),
     };
 
     private IEnumerable<(TabType Tab, Type Widget)> Pages => _brain == null ? UserPages : UserPages.Concat(BrainPages);
