@@ -35,7 +35,7 @@ public static class DeviceStandIn
         Seam(typeof(Browser), "SetDefault", new NoAppLauncher());
         Seam(typeof(Clipboard), "SetDefault", new MemoryClipboard());
         Seam(typeof(Share), "SetDefault", new NoShare());
-        Seam(typeof(Email), "SetDefault", new NoShare());
+        Seam(typeof(Email), "SetDefault", new DraftsFolderEmail());
         Seam(typeof(HapticFeedback), "SetDefault", new NoHaptics());
         Seam(typeof(FilePicker), "SetDefault", new NoFilePicker());
         Seam(typeof(Microsoft.Maui.Media.MediaPicker), "SetDefault", new NoFilePicker());

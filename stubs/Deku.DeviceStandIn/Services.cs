@@ -1,6 +1,8 @@
 // Stand-in for the phone's device services (see DeviceStandIn.cs): plain implementations on this
-// machine. No other apps, camera or gallery are here, so launching, sharing, mailing and picking
-// do nothing (a picker returns nothing, as when the user cancels).
+// machine. No other apps, camera or gallery are here, so launching, sharing and picking do nothing
+// (a picker returns nothing, as when the user cancels). The mail app is a drafts folder: each
+// message composed is written, with its attachments, as an .eml file to the folder MAIL_FOLDER
+// names, else "Mail" under the local application data folder.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Maui.ApplicationModel;
@@ -114,13 +116,40 @@ internal sealed class MemoryClipboard : IClipboard
     }
 }
 
-internal sealed class NoShare : IShare, IEmail
+internal sealed class NoShare : IShare
 {
     public Task RequestAsync(ShareTextRequest request) => Task.CompletedTask;
     public Task RequestAsync(ShareFileRequest request) => Task.CompletedTask;
     public Task RequestAsync(ShareMultipleFilesRequest request) => Task.CompletedTask;
-    public bool IsComposeSupported => false;
-    public Task ComposeAsync(EmailMessage? message) => Task.CompletedTask;
+}
+
+/// <summary>The mail app: writes each composed message to the drafts folder as an .eml file.</summary>
+internal sealed class DraftsFolderEmail : IEmail
+{
+    public bool IsComposeSupported => true;
+
+    public Task ComposeAsync(EmailMessage? message)
+    {
+        message ??= new EmailMessage();
+        var folder = Directory.CreateDirectory(Environment.GetEnvironmentVariable("MAIL_FOLDER")
+            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Mail")).FullName;
+        using var mail = new System.Net.Mail.MailMessage("device@localhost", "device@localhost")
+        {
+            Subject = message.Subject, Body = message.Body, IsBodyHtml = message.BodyFormat == EmailBodyFormat.Html,
+        };
+        mail.To.Clear();
+        message.To?.ForEach(mail.To.Add);
+        message.Cc?.ForEach(mail.CC.Add);
+        message.Bcc?.ForEach(mail.Bcc.Add);
+        message.Attachments?.ForEach(a => mail.Attachments.Add(new System.Net.Mail.Attachment(
+            new MemoryStream(File.ReadAllBytes(a.FullPath)), Path.GetFileName(a.FullPath))));
+        using var drafts = new System.Net.Mail.SmtpClient
+        {
+            DeliveryMethod = System.Net.Mail.SmtpDeliveryMethod.SpecifiedPickupDirectory, PickupDirectoryLocation = folder,
+        };
+        drafts.Send(mail);
+        return Task.CompletedTask;
+    }
 }
 
 internal sealed class NoHaptics : IHapticFeedback

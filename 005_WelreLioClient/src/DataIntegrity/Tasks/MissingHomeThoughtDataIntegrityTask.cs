@@ -72,7 +72,9 @@ public sealed class MissingHomeThoughtDataIntegrityTask(NotificationManager noti
             {
                 var homeThought = new Thought(Guid.NewGuid())
                 {
-                    Name = Localization.GetText("InitialHomeThoughtName")
+                    BrainId = accessContext.BrainId,
+                    Kind = ThoughtKind.Normal,
+                    Name = Localization.GetText("DataIntegrity.InitialHomeThoughtName")
                 };
 
                 // The Thought is inserted before the setting is updated or inserted, so that the
