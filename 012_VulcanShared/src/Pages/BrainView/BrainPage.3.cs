@@ -30,8 +30,6 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
         _previewedTextAttachmentId = Guid.Empty;
         _previewedTextNoteEntityId = Guid.Empty;
         GuidedModuleRunner?.NotifyEvent("attachment-preview-closed", null);
-        // One per page instance, so panel-state writes coalesce over 500 ms.
-        _panelStateDebouncer ??= new WelreLio.Sys.Debouncer<bool>(500, PersistPanelStatesAsync);
         if (_contentEntityContext != null)
             _contentEntityContext.PreviousSourceId = _contentEntityContext.EntityId;
         await SetUpForParametersAsync();
