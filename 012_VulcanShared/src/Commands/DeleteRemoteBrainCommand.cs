@@ -47,9 +47,9 @@ public class DeleteRemoteBrainCommand : VulcanCommandBaseAsync
             if (result)
             {
                 BrainStatus brainStatus = ActionBrain.BrainStatus;
-                // Only brains the owner removed or is currently authorized for can be deleted,
-                // even by an admin.
-                result = brainStatus is BrainStatus.RemovedByOwner or BrainStatus.CurrentlyAuthorized;
+                // Only brains on the server (remote or synced) can be deleted there, even by an
+                // admin; the server's access entries then decide.
+                result = brainStatus is BrainStatus.Remote or BrainStatus.Synced;
             }
             return result;
         }

@@ -5,8 +5,10 @@ using Deku.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using VulcanShared.Commands;
 using VulcanShared.Controls.Dialogs;
 using VulcanShared.Model;
+using VulcanShared.Pages;
 using VulcanShared.Services;
 using WelreLio.Client;
 using WelreLio.Client.Data;
@@ -69,6 +71,32 @@ public class ShellJobTests
 
         Assert.Same(read, await Task.WhenAny(read, Task.Delay(TimeSpan.FromSeconds(30))));
         Assert.NotNull(await read);
+    }
+
+    // Delete a cloud brain: the brain's menu offers "Delete Brain from Server" for a brain the
+    // server holds (remote or synced) that the user administers, not for one only on this device.
+    [Fact]
+    public async Task DeleteFromServer_IsOfferedForABrainOnTheServerOnly()
+    {
+        await using var server = await StartServerAsync();
+        await using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        await RegisterAppServicesAsync(context.Services);
+        await ReadyAsync(context.Services, server);
+        var app = context.Services;
+        var clientInfo = await SignInAsync(app);
+        var brainProvider = app.GetRequiredService<BrainProvider>();
+        var brainId = await brainProvider.CreateBrainAsync("Recipes", clientInfo.UserId);
+        var brain = (await brainProvider.TryGetBrainAsync(clientInfo.UserId, brainId))!;
+        var interactionManager = app.GetRequiredService<VulcanInteractionManager>();
+        interactionManager.Initialize(null, null, brain);
+        var command = new DeleteRemoteBrainCommand(interactionManager);
+
+        var offeredWhileLocal = command.CanExecute();
+        brain.BrainStatus = BrainStatus.Synced;
+
+        Assert.False(offeredWhileLocal);
+        Assert.True(command.CanExecute());
     }
 
     // Sign out: the account is signed out and the client shows nobody signed in.
