@@ -113,7 +113,7 @@ public partial class BrainSettings
     public string Wallpaper { get => GetString(BrainSettingKey.Wallpaper); set => SetValue(BrainSettingKey.Wallpaper, value); }
     public ImageLocation WallpaperImageLocation { get => GetEnum(BrainSettingKey.WallpaperImageLocation, ImageLocation.CenterCenter); set => Set(BrainSettingKey.WallpaperImageLocation, value); }
 
-    public SortMethod ThoughtSortMethod { get => GetEnum(BrainSettingKey.ThoughtSortMethod, default(SortMethod)); set => Set(BrainSettingKey.ThoughtSortMethod, value); }
+    public SortMethod ThoughtSortMethod { get => GetEnum(BrainSettingKey.ThoughtSortMethod, SortMethod.Name); set => Set(BrainSettingKey.ThoughtSortMethod, value); }
     public bool EmbedLinkedWebPages { get => GetBool(BrainSettingKey.EmbedLinkedWebPages, false); set => Set(BrainSettingKey.EmbedLinkedWebPages, value); }
     public bool HideTagsInPlex { get => GetBool(BrainSettingKey.HideTagsInPlex, false); set => Set(BrainSettingKey.HideTagsInPlex, value); }
     public bool OpenUrlsInSameTarget { get => GetBool(BrainSettingKey.Web_OpenUrlsInSameTarget, false); set => Set(BrainSettingKey.Web_OpenUrlsInSameTarget, value); }
@@ -176,8 +176,8 @@ public partial class BrainSettings
     public int PlexThoughtSpacing { get => GetInt(BrainSettingKey.Plex_Thought_Spacing, 100); set => Set(BrainSettingKey.Plex_Thought_Spacing, value); }
     public ExpandTruncatedThoughtsDirection ExpandTruncatedThoughtDirection { get => GetEnum(BrainSettingKey.Expand_Truncated_Thought_Direction, ExpandTruncatedThoughtsDirection.Vertically); set => Set(BrainSettingKey.Expand_Truncated_Thought_Direction, value); }
     public int NotesTextScalePercent { get => GetInt(BrainSettingKey.Notes_Text_Scale, 100); set => Set(BrainSettingKey.Notes_Text_Scale, value); }
-    public TagTextVisibility TagTextVisibility { get => GetEnum(BrainSettingKey.Tag_Text_Visibility, default(TagTextVisibility)); set => Set(BrainSettingKey.Tag_Text_Visibility, value); }
-    public TagIconVisibility TagIconVisibility { get => GetEnum(BrainSettingKey.Tag_Icon_Visibility, default(TagIconVisibility)); set => Set(BrainSettingKey.Tag_Icon_Visibility, value); }
+    public TagTextVisibility TagTextVisibility { get => GetEnum(BrainSettingKey.Tag_Text_Visibility, TagTextVisibility.AlwaysShow); set => Set(BrainSettingKey.Tag_Text_Visibility, value); }
+    public TagIconVisibility TagIconVisibility { get => GetEnum(BrainSettingKey.Tag_Icon_Visibility, TagIconVisibility.AlwaysShow); set => Set(BrainSettingKey.Tag_Icon_Visibility, value); }
     public double NotesLineHeight { get => GetDouble(BrainSettingKey.Notes_Line_Height, 1.5); set => Set(BrainSettingKey.Notes_Line_Height, value); }
     public int PlexFontScalePercent { get => NormalizePlexFontScalePercent(GetInt(BrainSettingKey.Plex_Font_Scale, GetPlexFontScalePercentForPreset(PlexFontSize))); set => Set(BrainSettingKey.Plex_Font_Scale, value); }
     public int PinnedAndPastThoughtsListFontScalePercent { get => GetInt(BrainSettingKey.Pinned_Past_Thoughts_List_Font_Scale, 100); set => Set(BrainSettingKey.Pinned_Past_Thoughts_List_Font_Scale, value); }
