@@ -604,8 +604,9 @@ namespace WelreLio.Client.ToDoList
             var document = new Document(DocumentType.MarkdownFull);
             // We set the text manually rather than using the HTML webView control in order to
             // combine all visible thoughts into one
-            // piece of HTML.
-            document.SetSectionText(document.FirstSectionId, allToDosMd);
+            // piece of HTML. An empty first line stands for the section's own line, so summary
+            // line k has the line id k + 1, as the line infos after their default first entry.
+            document.SetSectionText(document.FirstSectionId, "\n" + allToDosMd);
 
             int startLine = 0;
             int endLine = document.LineCount - 1;
@@ -620,6 +621,20 @@ namespace WelreLio.Client.ToDoList
                 recognizedTextInfos: null);
 
             lineIdsSnapshot = document.GetLineIdsSnapshot();
+            // Each thought's heading and each item's box carry their line's id, which the panel
+            // reports back when a box is ticked or a heading folded (ToDoListControl).
+            var summaryLines = allToDosMd.Split('\n');
+            var headingIds = new Queue<Guid>();
+            var itemIds = new Queue<Guid>();
+            for (int k = 0; k < summaryLines.Length; k++)
+            {
+                if (summaryLines[k].StartsWith("### "))
+                    headingIds.Enqueue(lineIdsSnapshot[k + 1]);
+                else if (ToDoSource.ToDoItemRegex.IsMatch(summaryLines[k]) || ToDoSource.DoneItemRegex.IsMatch(summaryLines[k]))
+                    itemIds.Enqueue(lineIdsSnapshot[k + 1]);
+            }
+            html = System.Text.RegularExpressions.Regex.Replace(html, "<h3>", match => headingIds.Count > 0 ? $"<h3 id=\"todo-line-num-{headingIds.Dequeue()}\">" : match.Value);
+            html = System.Text.RegularExpressions.Regex.Replace(html, "<input disabled=\"disabled\" type=\"checkbox\"", match => itemIds.Count > 0 ? $"<input id=\"todo-line-num-{itemIds.Dequeue()}\" type=\"checkbox\"" : match.Value);
             return html;
         }
 

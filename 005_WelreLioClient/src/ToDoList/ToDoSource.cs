@@ -119,6 +119,8 @@ public class ToDoSource
 				}
 				// The item comes with its outline ancestors, so it can span several lines.
 				string todoItem = doc.GetLineInOutlineContext(i, 0, includeMarkdownMarks: false, reverseEngineerSymbolicText: false);
+				// The item keeps its own marker, which makes it a box in the list.
+				todoItem = todoItem.Insert(todoItem.LastIndexOf('\n') + 1, isPendingItem ? "- " : "+ ");
 				todoItem = RemoveRedundantContext(todoItem, sb);
 				// Each context line that survives gets a LineInfo with LineNum -1, keeping
 				// LineInfos one-to-one with summary lines, and the item's own LineInfo comes last.
@@ -126,7 +128,8 @@ public class ToDoSource
 				for (int j = 0; j < newlineCount; j++)
 					lineInfos.Add(new LineInfo { ThoughtId = src.Id, LineNum = -1 });
 				sb.Append(todoItem + "\n");
-				lineInfos.Add(new LineInfo { ThoughtId = src.Id, LineNum = i });
+				// LineNum counts the note's lines from 1.
+				lineInfos.Add(new LineInfo { ThoughtId = src.Id, LineNum = i + 1 });
 				mountainLines++;
 			}
 		}

@@ -21,8 +21,6 @@ public partial class LuceneSearcher
     private const int MAX_INDEXED_TEXT_LENGTH = 32000;
     private const int MAX_INDEXED_PART_LENGTH = 8000;
 
-    private static readonly Regex _uncheckedTodoRegex = new(@"^\s*[-*+]\s+\[ \]", RegexOptions.Multiline | RegexOptions.Compiled);
-
     public async Task AddOrUpdateAttachmentSourceInIndexAsync(BrainContext brainContext, IAttachmentSource entity, bool indexAttachments, bool indexCalendarEvents, IEnumerable<Guid>? tagIds)
     {
         await AddAttachmentSourceToSearchIndexAsync(brainContext, entity, tagIds, 0, 0,
@@ -135,9 +133,9 @@ public partial class LuceneSearcher
             attachment.CreationDateTime.Ticks, attachment.ModificationDateTime.Ticks, DateTime.UtcNow.Ticks, hasTodo, skipDelete);
     }
 
-    /// <summary>True when the text holds an unchecked Markdown task ("- [ ]").</summary>
+    /// <summary>True when the notes hold an open to-do line ("- ", as the to-do list reads them).</summary>
     private Task<bool> DetermineHasTodoAsync(Attachment attachment, string content, BrainContext brainContext, Guid sourceId, Attachment.EntityType sourceType) =>
-        Task.FromResult(!string.IsNullOrEmpty(content) && _uncheckedTodoRegex.IsMatch(content));
+        Task.FromResult(!string.IsNullOrEmpty(content) && WelreLio.Client.ToDoList.ToDoSource.ToDoItemRegex.IsMatch(content));
 
     private static string TruncateTitleAndMarkdown(string text) =>
         string.IsNullOrEmpty(text) ? "" : text.Length <= MAX_INDEXED_TEXT_LENGTH ? text : text.Substring(0, MAX_INDEXED_TEXT_LENGTH);

@@ -164,13 +164,13 @@ public class ToDoListControl : VenusComponentBase, IDisposable
 		builder.AddAttribute(25, "class", $"text-sm {(IsInsideDialog ? "font-bold" : "")}");
 		if (InteractionData.IsFiltered)
 		{
-			builder.AddContent(26, Localizer.Format("ToDoList.FilteredPendingOfTotal", InteractionData.PendingCount, InteractionData.TotalPendingCount));
+			builder.AddContent(26, Localizer.Format("ToDoList.FilteredPendingOfTotal", (object)InteractionData.PendingCount, InteractionData.TotalPendingCount));
 		}
 		else
 		{
 			// Unfiltered, the total is pending plus done. Filtered, the state supplies the overall
 			// pending count separately.
-			builder.AddContent(27, Localizer.Format("ToDoList.PendingOfTotal", InteractionData.PendingCount, InteractionData.PendingCount + InteractionData.DoneCount));
+			builder.AddContent(27, Localizer.Format("ToDoList.PendingOfTotal", (object)InteractionData.PendingCount, InteractionData.PendingCount + InteractionData.DoneCount));
 		}
 		builder.CloseElement();
 
