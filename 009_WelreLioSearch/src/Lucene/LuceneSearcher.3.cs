@@ -1211,7 +1211,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
             refreshProgressHeartbeat();
 
             var content = "";
-            if (item.attachment.Type == AttachmentType.InternalFile)
+            if (item.attachment.Type == AttachmentType.InternalFile || item.attachment.IsNote)
             {
                 // On this platform, the attachment is read from the local file if one exists.
                 // Otherwise the stored hidden text copy is used, and no new hidden write is
