@@ -1,0 +1,43 @@
+using Bunit;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Venus.Controls.Toolbar;
+using Venus.Services;
+using WelreLio.Core;
+using WelreLio.Sys;
+using Xunit;
+
+namespace Deku.Tests.Venus;
+
+public class NotesEditorToolbarTests
+{
+    // The notes toolbar, connected to an editor's bus as NotesEditor.SetToolbar connects it: its
+    // paragraph style menu (ParagraphStyleDialog) and its Insert and copy menus reach the editor.
+    [Fact]
+    public async Task ToolbarMenus_SendTheChosenStyleAndCommandsToTheEditorsBus()
+    {
+        await Core.LocalizationTests.Initialized;
+        await using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        global::Venus.Startup.ConfigureServices(new ConfigurationBuilder().Build(), context.Services);
+        context.Services.AddSingleton<ILocalizer>(new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()));
+        var bus = new NotesEditorEventBus();
+        var styles = new List<string>();
+        var commands = new List<string>();
+        bus.OnParagraphStyleChangeRequested += style => { styles.Add(style); return Task.CompletedTask; };
+        bus.OnExecuteCommandRequested += id => { commands.Add(id); return Task.CompletedTask; };
+        var toolbar = context.Render<VenusEditorToolbar>();
+        await toolbar.InvokeAsync(() => toolbar.Instance.Connect(bus));
+
+        toolbar.Find("#ParagraphStyle").Click();
+        toolbar.FindAll("[role=menuitem]").Single(item => item.TextContent.Trim() == "Heading 2").Click();
+        toolbar.Find("[id='VenusEditor.Insert']").Click();
+        toolbar.FindAll("[role=menuitem]").Single(item => item.TextContent == "Insert Table").Click();
+        toolbar.Find("[id='VenusEditor.Copy']").Click();
+        toolbar.FindAll("[role=menuitem]").Single(item => item.TextContent == "Copy as Markdown").Click();
+
+        Assert.Equal(["heading2"], styles);
+        Assert.Equal(["Notes.InsertTable", "Notes.CopyAsMarkdown"], commands);
+        Assert.Empty(toolbar.FindAll("[role=menu]"));
+    }
+}
