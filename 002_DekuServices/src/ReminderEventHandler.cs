@@ -132,15 +132,15 @@ public class ReminderEventHandler : IDisposable
             // graphs are not observed, so Dispose detaches from the first context alone to match.
             brainContext.BrainGraph.DataEvicted += OnDataEvicted;
 
+            // Scheduled apart from the registration: it opens a context of its own on the same
+            // brain, whose start waits until this registration has finished.
             string brainName = brainContext.Brain?.Name ?? "Unknown Brain";
-            // Scheduling opens a context of its own on this brain, so it runs once this
-            // registration has ended: awaited here, that context's first write waited for the
-            // registering context, which waited for it. Scheduling failures are logged so one
-            // brain cannot stop subscription of the others.
             _ = Task.Run(async () =>
             {
                 try
                 {
+                    // Scheduling failures are logged so one brain cannot stop subscription of the
+                    // others.
                     await reminderBackgroundService.ScheduleRemindersForBrainAsync(brainId, brainName);
                 }
                 catch (Exception ex)

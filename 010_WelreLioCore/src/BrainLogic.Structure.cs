@@ -23,19 +23,28 @@ public partial class BrainLogic
         await tx.Conn.InsertAsync(link);
         tx.UndoRedoAction?.AddUndoCommand(link, UndoRedoCommandType.Delete);
         tx.UndoRedoAction?.AddRedoCommand(link, UndoRedoCommandType.Insert);
+        AddUndoRedoResult(tx, link);
         await LogModificationAsync(tx, link, ModificationLog.ModificationType.Created, null, null);
         tx.Evictor.WithLinks(link.Id).WithThoughts(thoughtIdA, thoughtIdB);
         return link;
     }
+
+    private async Task<List<Guid>> GetParentIdsAsync(BrainTransaction tx, Guid thoughtId) =>
+        (await tx.Conn.GetLinksAsync(thoughtId))
+            .Where(l => l.Meaning is LinkMeaning.Normal or LinkMeaning.Undefined
+                && (l.ThoughtIdB == thoughtId && l.Relation == LinkRelation.Child || l.ThoughtIdA == thoughtId && l.Relation == LinkRelation.Parent))
+            .Select(l => l.ThoughtIdA == thoughtId ? l.ThoughtIdB : l.ThoughtIdA).ToList();
 
     private async Task<Thought> CreateThoughtRowAsync(BrainTransaction tx, string name, ThoughtKind kind)
     {
         var thought = Thought.CreateNew(name);
         thought.BrainId = tx.BrainId;
         thought.Kind = kind;
+        thought.ThoughtIconInfo = new Model.Transient.ThoughtIconInfo(ThoughtIconType.NoIcon, null, 0);
         await tx.Conn.InsertAsync(thought);
         tx.UndoRedoAction?.AddUndoCommand(thought, UndoRedoCommandType.Delete);
         tx.UndoRedoAction?.AddRedoCommand(thought, UndoRedoCommandType.Insert);
+        AddUndoRedoResult(tx, thought, insertedOrDeleted: true);
         await LogModificationAsync(tx, thought, ModificationLog.ModificationType.Created, null, name);
         tx.CreatedThoughtIds.Add(thought.Id);
         tx.Evictor.WithThoughts(thought.Id);
@@ -58,8 +67,13 @@ public partial class BrainLogic
         foreach (var n in names.Where(n => n.Length > 0))
         {
             var thought = await CreateThoughtRowAsync(tx, autoCapitalize ? Utils.CapitalizeFirstLetter(n) : n, thoughtKind == ThoughtKind.Undefined ? ThoughtKind.Normal : thoughtKind);
-            if (sourceThoughtId is { } source && source != Guid.Empty && linkDirection != LinkRelation.NoValue)
-                await CreateLinkAsync(tx, source, thought.Id, linkDirection, LinkMeaning.Normal);
+            if (sourceThoughtId is { } source && source != Guid.Empty && linkDirection == LinkRelation.Sibling)
+            {
+                foreach (var parent in await GetParentIdsAsync(tx, source))
+                    await CreateLinkAsync(tx, parent, thought.Id, LinkRelation.Child, LinkMeaning.Normal);
+            }
+            else if (sourceThoughtId is { } source2 && source2 != Guid.Empty && linkDirection != LinkRelation.NoValue)
+                await CreateLinkAsync(tx, source2, thought.Id, linkDirection, LinkMeaning.Normal);
             if (thoughtTypeId is { } typeId && typeId != Guid.Empty)
                 await AssignTypeAsync(tx, thought, typeId);
             created.Add(thought);
@@ -235,6 +249,14 @@ public partial class BrainLogic
         if (!tx.AccessContext.CanWrite)
             return Response<GenericResponse<List<Guid>>>.CreateUnauthorizedError();
         var ids = new List<Guid>();
+        // A sibling is a child of the source thought's parents.
+        if (relation == LinkRelation.Sibling)
+        {
+            var parents = new List<Guid>();
+            foreach (var source in sourceThoughts)
+                parents.AddRange(await GetParentIdsAsync(tx, source));
+            (sourceThoughts, relation) = (parents, LinkRelation.Child);
+        }
         foreach (var source in sourceThoughts.Where(s => s != targetThought))
         {
             var existing = (await tx.Conn.GetLinkBetweenThoughtsAsync(targetThought, source)) ?? await tx.Conn.GetLinkBetweenThoughtsAsync(source, targetThought);

@@ -1874,8 +1874,9 @@ public class VulcanClientInfo : ClientInfo
     private async Task MetaBrainDataChangedHandlerAsync(object sender, DataChangedEventArgs e)
     {
         // Only attachment changes are handled here; field changes go to
-        // UserMetaBrainDataChangedHandlerAsync.
-        if (e.Evictor.Attachments == null)
+        // UserMetaBrainDataChangedHandlerAsync. A change without attachments (the meta brain's
+        // own settings, written while the brain context cache loads it) needs no context.
+        if (e.Evictor.Attachments == null || e.Evictor.Attachments.Count == 0)
             return;
 
         await GetMetaBrainContextToPerformActionAsync(async brainContext =>
@@ -1894,7 +1895,9 @@ public class VulcanClientInfo : ClientInfo
                         await LoadToolbarConfigAsync();
                         ToolbarConfigChanged?.Invoke(this, EventArgs.Empty);
                     }
-                    else if (attachment.IsAiScriptsFile)
+                    // While the lock is held the change is this client's own save, whose commit
+                    // raises this event; waiting for the lock there would never end.
+                    else if (attachment.IsAiScriptsFile && _aiScriptsConfigLock.CurrentCount > 0)
                     {
                         await LoadAiScriptsConfigAsync();
                         AiScriptsConfigChanged?.Invoke(this, EventArgs.Empty);

@@ -88,6 +88,95 @@ public class BrainViewTests
     }
 
     [Fact]
+    public async Task SiblingCreatedOrLinked_IsAChildOfTheThoughtsParents()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Siblings");
+        var home = brain.Brain.HomeThoughtId;
+        var garden = await CreateAsync(brain, home, LinkRelation.Parent, "Garden");
+        var shed = await CreateAsync(brain, home, LinkRelation.Parent, "Shed");
+
+        var roses = await CreateAsync(brain, home, LinkRelation.Sibling, "Roses");
+        var tools = await CreateAsync(brain, garden.Id, LinkRelation.Jump, "Tools");
+        await brain.CreateOrModifyLinkAsync(home, tools.Id, LinkRelation.Sibling);
+
+        Assert.Equal(new[] { garden.Id, shed.Id }.Order(), (await ParentsOfAsync(brain, roses.Id)).Order());
+        var siblings = (await brain.GetThoughtGraphAsync(home)).Data.Siblings.Select(t => t.Id).ToList();
+        Assert.Equal(new[] { roses.Id, tools.Id }.Order(), siblings.Order());
+        Assert.Empty((await brain.GetThoughtGraphAsync(home)).Data.Jumps);
+    }
+
+    [Fact]
+    public async Task GraphOfTheActiveThought_AfterANeighbourChanged_StillHoldsTheNeighbour()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Cache");
+        var home = brain.Brain.HomeThoughtId;
+        var tomatoes = await CreateAsync(brain, home, LinkRelation.Child, "Tomatoes");
+        var compost = await CreateAsync(brain, home, LinkRelation.Jump, "Compost");
+        Assert.Single((await brain.GetThoughtGraphAsync(home)).Data.Children);
+
+        // Linking two of its neighbours changes both of them, not the active thought.
+        await brain.CreateOrModifyLinkAsync(tomatoes.Id, compost.Id, LinkRelation.Child);
+
+        var graph = (await brain.GetThoughtGraphAsync(home)).Data;
+        Assert.Equal([tomatoes.Id], graph.Children.Select(t => t.Id));
+        Assert.Equal([compost.Id], graph.Jumps.Select(t => t.Id));
+    }
+
+    [Fact]
+    public async Task UndoOfACreatedThought_TakesItOffTheActiveThoughtsGraph_AndRedoBringsItBack()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Undo");
+        var home = brain.Brain.HomeThoughtId;
+        var tomatoes = await CreateAsync(brain, home, LinkRelation.Child, "Tomatoes");
+        Assert.Single((await brain.GetThoughtGraphAsync(home)).Data.Children);
+
+        await brain.UndoRedoShiftAsync(-1);
+        Assert.Empty((await brain.GetThoughtGraphAsync(home)).Data.Children);
+
+        await brain.UndoRedoShiftAsync(1);
+        Assert.Equal([tomatoes.Id], (await brain.GetThoughtGraphAsync(home)).Data.Children.Select(t => t.Id));
+    }
+
+    [Fact]
+    public async Task DuplicatedThought_IsANewThoughtLinkedAsTheOriginalIs()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Duplicate");
+        var home = brain.Brain.HomeThoughtId;
+        var tomatoes = await CreateAsync(brain, home, LinkRelation.Child, "Tomatoes");
+
+        // As the Duplicate command does: the thought's bundle pasted back onto the thought.
+        var bundle = (await brain.GetThoughtClipboardBundleAsync([tomatoes.Id], onlyTagAndTypeLinks: false)).Item!;
+        var pasted = await brain.PasteThoughtsAsync(tomatoes.Id, bundle, false, wasDuplicated: true);
+
+        Assert.False(pasted.HasErrors());
+        var children = (await brain.GetThoughtGraphAsync(home)).Data.Children;
+        Assert.Equal(["Tomatoes", "Tomatoes"], children.Select(t => t.Name));
+        Assert.Contains(children, t => t.Id != tomatoes.Id);
+    }
+
+    [Fact]
+    public async Task MergedThoughts_WithNoPrimaryChosen_BecomeTheFirstWithTheOthersLinks()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Merge");
+        var home = brain.Brain.HomeThoughtId;
+        var seeds = await CreateAsync(brain, home, LinkRelation.Child, "Seeds");
+        var copy = await CreateAsync(brain, home, LinkRelation.Child, "Seeds");
+        var trays = await CreateAsync(brain, copy.Id, LinkRelation.Child, "Trays");
+
+        // The merge command passes no primary thought when no attribute sets the thoughts apart.
+        var merged = await brain.MergeSelectedThoughtsAsync([seeds.Id, copy.Id], Guid.Empty, [], activate: true);
+
+        Assert.False(merged.HasErrors());
+        Assert.Equal([seeds.Id], (await brain.GetThoughtGraphAsync(home)).Data.Children.Select(t => t.Id));
+        Assert.Equal([trays.Id], (await brain.GetThoughtGraphAsync(seeds.Id)).Data.Children.Select(t => t.Id));
+    }
+
+    [Fact]
     public void PlexGraph_FromALayoutTree_ListsEachThoughtOnce_ThoughItIsReachedTwice()
     {
         var thought = (string name) => new Thought { Id = Guid.NewGuid(), Name = name };
