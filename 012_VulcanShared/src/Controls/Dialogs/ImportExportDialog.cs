@@ -59,7 +59,7 @@ public class ImportExportDialog : VenusComponentBase
         ExportType.Folders => new FolderBrainDataExporter(null),
         ExportType.MarkdownFiles => new MarkdownFilesBrainDataExporter(),
         ExportType.TextOutline => new TextOutlineBrainDataExporter(),
-        ExportType.JsonFiles => new JsonBrainDataExporter(null),
+        ExportType.JsonFiles => new JsonBrainDataExporter(DependencyResolver.Resolve<UserImportExport>()),
         _ => null
     };
 
@@ -96,7 +96,9 @@ public class ImportExportDialog : VenusComponentBase
         {
             using var brainContext = DependencyResolver.Resolve<BrainContext>();
             await brainContext.InitAsync(ClientInfo.ClientId, ActionBrain, VulcanConfiguration.PastedNotesImagesDirectory, false);
-            var result = await exporter.ExportAsync(brainContext, Guid.NewGuid(), folder, false, null, CancellationToken.None, (_, _) => { });
+            // A single-file export is written to a file named after the brain in the chosen folder.
+            var path = exporter.IsSingleFile ? Path.Combine(folder, ActionBrain.Name.FilterIllegalFilenameCharacters() + "." + exporter.FileExtension) : folder;
+            var result = await exporter.ExportAsync(brainContext, Guid.NewGuid(), path, false, null, CancellationToken.None, (_, _) => { });
             Hide();
             VenusSession.DisplayAlert(result.DidSucceed ? Localizer["Export.Complete"] : result.Message ?? Localizer["Export.ErrorDuringExport"]);
         }

@@ -74,6 +74,7 @@ public abstract class OutlineConverterBase : ConverterBase
             cancellationToken.ThrowIfCancellationRequested();
             var thought = Thought.CreateNew(node.Name);
             thought.BrainId = brainId;
+            thought.Kind = ThoughtKind.Normal;
             thoughts.Add(thought);
             ids[node] = thought.Id;
             if (parentId != null)
