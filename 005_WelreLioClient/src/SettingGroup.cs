@@ -110,8 +110,17 @@ namespace WelreLio.Client
 		{
 			this.CheckInitialized();
 
+			// Writes run one after another, in the order they were made: two first writes of one
+			// name at once would both insert its row.
+			Task[] earlierWrites;
+			lock (_pendingWritesLock)
+			{
+				earlierWrites = _pendingWrites.ToArray();
+			}
 			var task = Task.Run(async () =>
 			{
+				// An earlier write's failure is its own (logged where it was made).
+				await Task.WhenAny(Task.WhenAll(earlierWrites));
 				await using (var conn = clientDataConnectionManager.GetConnection())
 				{
 					try

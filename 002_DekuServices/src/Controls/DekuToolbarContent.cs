@@ -40,15 +40,19 @@ public class DekuToolbarContent : VenusComponentBase, IDisposable
     {
         if (_menuData == null || _menuData.MenuItems.Count == 0)
             return;
-        builder.OpenComponent<MenuToolbar>(0);
-        builder.AddComponentParameter(1, "MenuData", _menuData);
-        builder.AddComponentParameter(2, "Id", "deku-main-toolbar-menu");
-        builder.AddComponentParameter(3, "ShowLabels", false);
-        builder.AddComponentParameter(4, "GroupButtons", false);
-        builder.AddComponentParameter(5, "AllowWrap", false);
-        builder.AddComponentParameter(6, "GetCustomRenderFragmentFunc", GetCustomRenderFragmentFunc);
-        builder.AddComponentParameter(7, "ItemClass", "title-bar-widget");
+        // The toolbar takes the width of its items, leaving the rest of the row to the tabs; it
+        // clips nothing, so the main menu's dropdown shows below it.
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "min-w-0");
+        builder.OpenComponent<MenuToolbar>(2);
+        builder.AddComponentParameter(3, "MenuData", _menuData);
+        builder.AddComponentParameter(4, "Id", "deku-main-toolbar-menu");
+        builder.AddComponentParameter(5, "ShowLabels", false);
+        builder.AddComponentParameter(6, "GroupButtons", false);
+        builder.AddComponentParameter(7, "GetCustomRenderFragmentFunc", GetCustomRenderFragmentFunc);
+        builder.AddComponentParameter(8, "ItemClass", "title-bar-widget");
         builder.CloseComponent();
+        builder.CloseElement();
     }
 
     private async Task LoadMenuDataAsync()

@@ -59,6 +59,10 @@ public partial class LoginPage: VenusComponentBase, IAsyncDisposable
         if (_disposed)
             return;
 
+        // The sign-in fires this event before its control reports success: yielding first lets
+        // HandleLoginSuccess mark a sign-in made on this page, which then navigates once.
+        await Task.Yield();
+
         // Only a real sign-in (a non-empty user id) made somewhere else leads on; sign-out, whose
         // new id is Guid.Empty, is ignored.
         if (e.NewUserId != Guid.Empty && !_loginInitiatedHere)

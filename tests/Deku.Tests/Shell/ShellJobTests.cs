@@ -7,6 +7,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using VulcanShared.Commands;
 using VulcanShared.Controls.Dialogs;
+using VulcanShared.Controls.Dialogs.Settings;
 using VulcanShared.Model;
 using VulcanShared.Pages;
 using VulcanShared.Services;
@@ -153,6 +154,81 @@ public class ShellJobTests
         Assert.False(chosenGone);
         Assert.True(await clientLogic.IsServerAvailableAsync(Guid.Empty));
         Assert.True(await clientLogic.IsServerAvailableAsync(Account.LOCAL_USER_ID));
+    }
+
+    // Light and dark: the content theme page lists the note themes; picking the dark one from the
+    // brains list (no brain open) makes it the brain's note style, which the page then marks.
+    [Fact]
+    public async Task ContentThemePage_PickingTheDarkThemeMakesItTheBrainsNoteStyle()
+    {
+        await using var server = await StartServerAsync();
+        await using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        await RegisterAppServicesAsync(context.Services);
+        await ReadyAsync(context.Services, server);
+        var clientInfo = await SignInAsync(context.Services);
+        var brainProvider = context.Services.GetRequiredService<BrainProvider>();
+        var brainId = await brainProvider.CreateBrainAsync("Orchard", clientInfo.UserId);
+        var brain = (await brainProvider.TryGetBrainAsync(clientInfo.UserId, brainId))!;
+        IRenderedComponent<BrainThemeContentSettingsWidget> RenderPage() =>
+            context.Render<BrainThemeContentSettingsWidget>(p => p.AddCascadingValue(brain));
+        static AngleSharp.Dom.IElement Row(IRenderedComponent<BrainThemeContentSettingsWidget> page, string name) =>
+            page.FindAll("div.cursor-pointer").Single(row => row.TextContent.Trim() == name);
+
+        var page = RenderPage();
+        page.WaitForAssertion(() => Assert.NotEmpty(Row(page, "Modern").QuerySelectorAll(".fa-check")), TimeSpan.FromSeconds(10));
+        Row(page, "Custom").Click();
+
+        var reopened = RenderPage();
+        reopened.WaitForAssertion(() => Assert.NotEmpty(Row(reopened, "Custom").QuerySelectorAll(".fa-check")), TimeSpan.FromSeconds(10));
+        Assert.Empty(Row(reopened, "Modern").QuerySelectorAll(".fa-check"));
+    }
+
+    // Accepting the licence stores its flag twice at once (the dialog and the startup checks): the
+    // second first write of the setting waits for the first instead of inserting it again.
+    [Fact]
+    public async Task SettingWrittenTwiceAtOnce_IsStoredWithoutError()
+    {
+        var services = new ServiceCollection();
+        await RegisterAppServicesAsync(services);
+        await using var app = services.BuildServiceProvider();
+        await app.GetRequiredService<IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
+        var settings = app.GetRequiredService<CoreSettings>();
+
+        settings.DidAcceptEula = true;
+        settings.DidAcceptEula = true;
+        settings.HasAcknowledgedPreAlphaWarning = true;
+        settings.HasAcknowledgedPreAlphaWarning = true;
+
+        await settings.FlushAsync();
+        Assert.True(new CoreSettings(app.GetRequiredService<IClientDataConnectionManager>()).DidAcceptEula);
+    }
+
+    // Signing in again on the login page (after signing out of a brain) leads on once: the sign-in's
+    // account change is not taken for one made elsewhere.
+    [Fact]
+    public async Task SignInOnTheLoginPage_NavigatesOnce()
+    {
+        await using var server = await StartServerAsync();
+        await using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        await RegisterAppServicesAsync(context.Services);
+        // As MauiProgram: the platform's services; as DekuStartup: the commands.
+        new global::Deku.Platforms.Android.NativeHandlers().Initialize(context.Services);
+        await ReadyAsync(context.Services, server);
+        context.Services.GetRequiredService<VulcanCommandManager>().Initialize(typeof(DekuUserManager).Assembly);
+        var clientInfo = await SignInAsync(context.Services);
+        await clientInfo.LogoutAsync();
+        var navigations = new List<string>();
+        var page = context.Render<LoginPage>(p => p.Add(x => x.OnNavigateToBrain, args => navigations.Add(args.Route)));
+
+        page.Find("input[placeholder='Enter your username']").Input("mara");
+        page.Find("input[placeholder='Enter your password']").Input(Password);
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Log In").Click();
+
+        page.WaitForAssertion(() => Assert.NotEmpty(navigations), TimeSpan.FromSeconds(10));
+        await Task.Delay(500);
+        Assert.Single(navigations);
     }
 
     /// <summary>Creates an account on the stand-in and signs in as LoginControl does.</summary>

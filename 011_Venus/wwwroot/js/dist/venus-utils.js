@@ -427,7 +427,7 @@ function applyCssVars(prefix, palette) {
 function currentAccent(prefix, fallback) {
     const text = getComputedStyle(document.documentElement).getPropertyValue(`--${prefix}-accent-primary`).trim();
     const parts = text.split(/[\s,]+/).map(Number);
-    return parts.length === 3 && parts.every(n => !isNaN(n)) && !setCssVars[prefix].has(`--${prefix}-accent-primary`) ? parts : fallback;
+    return parts.length === 3 && parts.every(n => !isNaN(n)) ? parts : fallback;
 }
 
 function highlightTextIn(root, query, className) {

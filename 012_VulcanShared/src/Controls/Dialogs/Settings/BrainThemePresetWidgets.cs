@@ -31,8 +31,8 @@ public class PresetThemeSelectorWidget : VenusComponentBase
             .Select(path => new Theme(BrainThemePresetsSettingsWidget.GetThemeNameFromZipPath(path), path))
             .OrderBy(theme => theme.ThemeName, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
-        // The current settings need the open brain's settings.
-        _currentSettings = Owner.InteractionContext?.BrainContext != null ? await Owner.GetCustomThemeFromCurrentSettingsAsync() : null;
+        // The current settings need the brain's settings.
+        _currentSettings = Owner.BrainContext != null ? await Owner.GetCustomThemeFromCurrentSettingsAsync() : null;
         if (_plexSettingsWidget != null)
             await _plexSettingsWidget.UpdateAsync();
         await InvokeAsync(StateHasChanged);

@@ -16,6 +16,7 @@ using WelreLio.Core.Model;
 using WelreLio.Sys;
 using WelreLio.Sys.Logging;
 using Venus;
+using VulcanShared.Model;
 using VulcanShared.Pages.BrainView;
 using VulcanShared.Services;
 using Attachment = WelreLio.Core.Model.Attachment;
@@ -27,11 +28,16 @@ namespace VulcanShared.Controls.Dialogs.Settings
 		private BrainThemePreviewWidget? _previewThemeWidget;
 		
 		[CascadingParameter] public IInteractionContext InteractionContext { get; set; }
+		[CascadingParameter] public ExtendedBrainInfo? EffectiveBrainInfo { get; set; }
 		[Parameter] public Func<Task> OnRefreshPage { get; set; }
 
-		private BrainContext? BrainContext => InteractionContext?.BrainContext;
+		// The open brain's context, else (from the brains list) that of the brain the dialog is for.
+		private BrainContext? _brainContext;
+		public BrainContext? BrainContext => InteractionContext?.BrainContext ?? _brainContext;
 
 		[Inject] private TabState TabState { get; set; }
+		[Inject] private BrainProvider BrainProvider { get; set; }
+		[Inject] private VulcanClientInfo ClientInfo { get; set; }
 		[Inject] private ILocalizer Localizer { get; set; }
 		
 		public string CustomSettingsString => Localizer["BrainThemePlexSettingsWidget.CustomSettings"];
@@ -48,7 +54,11 @@ namespace VulcanShared.Controls.Dialogs.Settings
 		
 		protected override async Task InitializeAsync() {
 			// This is paired with the unsubscribe in Dispose.
-			InteractionContext.DataEvicted += DataEvictedHandlerAsync;
+			if (InteractionContext != null) {
+				InteractionContext.DataEvicted += DataEvictedHandlerAsync;
+			} else {
+				_brainContext = await BrainProvider.TryGetBrainContextAsync(ClientInfo.ClientId, ClientInfo.UserId, EffectiveBrainInfo!.Id);
+			}
 			await UpdateAsync();
 		}
 
@@ -322,7 +332,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			}
 
 			await RefreshBrainPageAsync();
-			await InteractionContext.SetContentAreaTheme(false);
+			await (InteractionContext?.SetContentAreaTheme(false) ?? Task.CompletedTask);
 			await UpdateAsync();
 		}
         

@@ -60,8 +60,8 @@ public class SettingsDialog : VenusComponentBase
     /// <summary>The account page's widget while that page is shown (set when it renders).</summary>
     public UserAccountSettingsWidget UserAccountSettingsWidget { get; private set; }
 
-    // Each page and the widget that renders it. Pages without a widget of their own
-    // (BrainThemeContent, BrainSharedLinks) open the first page of their group.
+    // Each page and the widget that renders it. A page without a widget of its own
+    // (BrainSharedLinks) opens the first page of its group.
     private static readonly (TabType Tab, Type Widget)[] UserPages =
     {
         (TabType.UserGeneral, typeof(UserOptionsSettingsWidget)),
@@ -84,6 +84,7 @@ public class SettingsDialog : VenusComponentBase
     {
         (TabType.Brain, typeof(BrainContentSettingsWidget)),
         (TabType.BrainTheme, typeof(BrainThemePresetsSettingsWidget)),
+        (TabType.BrainThemeContent, typeof(BrainThemeContentSettingsWidget)),
         (TabType.BrainPlex, typeof(BrainPlexSettingsWidget)),
         (TabType.BrainPlexPins, typeof(BrainPlexPinsAndPtlSettingsWidget)),
         (TabType.BrainBackimator, typeof(BrainBackimatorSettingsWidget)),
