@@ -1,6 +1,6 @@
 // Stand-in for the CommunityToolkit.Maui package: the platform "save file" picker.
-// There is no picker without a device, so every save reports failure with a FileSaveException
-// and writes nothing.
+// No one picks on this machine, so a save writes the file into the folder the folder picker
+// stand-in answers with (FolderPicker.cs), under the given file name.
 namespace CommunityToolkit.Maui.Storage;
 
 /// <summary>Outcome of a save: the saved path, or the exception that stopped it.</summary>
@@ -29,6 +29,14 @@ public static class FileSaver
 
 internal sealed class NoDeviceFileSaver : IFileSaver
 {
-    public Task<FileSaverResult> SaveAsync(string fileName, Stream stream, CancellationToken cancellationToken = default)
-        => Task.FromResult(new FileSaverResult(null, new FileSaveException("No file saver on this platform.")));
+    public async Task<FileSaverResult> SaveAsync(string fileName, Stream stream, CancellationToken cancellationToken = default)
+    {
+        var folder = await FolderPicker.Default.PickAsync(cancellationToken);
+        if (!folder.IsSuccessful)
+            return new FileSaverResult(null, folder.Exception);
+        var path = Path.Combine(folder.Folder!.Path, fileName);
+        await using (var file = File.Create(path))
+            await stream.CopyToAsync(file, cancellationToken);
+        return new FileSaverResult(path, null);
+    }
 }

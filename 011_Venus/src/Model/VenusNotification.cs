@@ -37,13 +37,13 @@ namespace Venus.Model
         /// </summary>
         public string CustomIcon { get; set; } = null;
 
-        [JsonIgnore]
+        [JsonIgnore, Newtonsoft.Json.JsonIgnore]
         public RenderFragment CustomRenderFragment { get; set; }
 
-        [JsonIgnore]
+        [JsonIgnore, Newtonsoft.Json.JsonIgnore]
         public RenderFragment? BottomCustomRenderFragment { get; set; } = null;
 
-        [JsonIgnore]
+        [JsonIgnore, Newtonsoft.Json.JsonIgnore]
         public Func<string, Task>? CustomLinkOpenActionAsync { get; set; } = null;
 
         public NotificationType Type { get; set; }
@@ -55,6 +55,7 @@ namespace Venus.Model
         /// <summary>
         /// A public field rather than an event, so assigning it replaces any earlier handler.
         /// </summary>
+        [Newtonsoft.Json.JsonIgnore]
         public Func<Task> OnCancelRequestedAsync;
 
         /// <summary>

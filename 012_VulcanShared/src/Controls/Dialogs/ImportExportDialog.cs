@@ -38,6 +38,7 @@ public class ImportExportDialog : VenusComponentBase
     [Inject] private VenusSession VenusSession { get; set; }
 
     private BaseDialog _baseDialog;
+    private BackupToBrainArchiveControl _backupControl;
     private ImportType _importType;
     private ExportType _exportType;
     private bool _isExport;
@@ -166,7 +167,16 @@ public class ImportExportDialog : VenusComponentBase
             builder.AddComponentParameter(15, "ActionBrain", ActionBrain);
             builder.AddComponentParameter(16, "OnUpdate", (Action)StateHasChanged);
             builder.AddComponentParameter(17, "OnCancel", (Action)Hide);
+            builder.AddComponentReferenceCapture(26, value => _backupControl = (BackupToBrainArchiveControl)value);
             builder.CloseComponent();
+            // The control starts the backup (in the background, with its own notifications) on request.
+            builder.OpenElement(27, "button");
+            builder.AddAttribute(28, "type", "button");
+            builder.AddAttribute(29, "class", "btn-default w-fit");
+            builder.AddAttribute(30, "disabled", _backupControl?.IsBackupDisabled() ?? false);
+            builder.AddAttribute(31, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { _backupControl?.BackupToBrainArchive(); Hide(); }));
+            builder.AddContent(32, Localizer["Commands.Brain.BackupToBrainArchive"]);
+            builder.CloseElement();
         }
         else if (CreateExporter() is { } exporter)
         {
