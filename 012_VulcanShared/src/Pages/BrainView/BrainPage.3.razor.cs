@@ -1127,8 +1127,6 @@ namespace VulcanShared.Pages.BrainView
         protected override async Task InitializeAsync()
         {   
             InstanceId = Guid.NewGuid();
-            // Panel changes (tools panel, to-do list, calendar) are persisted through it.
-            _panelStateDebouncer ??= new Debouncer<bool>(500, PersistPanelStatesAsync);
 
             // The splash is shown first and is hidden later by MaybeAdjustPlexLayout once a width
             // is known.
