@@ -723,7 +723,9 @@ public class ToDoListControl : VenusComponentBase, IDisposable
 		// on-screen ones.
 		var htmlContent = $@"<!DOCTYPE html><html><head><title>{title}</title>{_cssHeader}</head><body class=""todo-list"">{_toDoListHtml}</body></html>";
 
-		if (BackendPlatformInfo.IsDekuDesktop)
+		// The app's web views print nothing of their own (Android's ignores window.print), so
+		// every app build hands the list to its bridge, which goes to the platform's print service.
+		if (BackendPlatformInfo.IsDeku)
 		{
 			await DekuBridge.PrintNotesAsync(htmlContent, new NotePrintOptions());
 		}

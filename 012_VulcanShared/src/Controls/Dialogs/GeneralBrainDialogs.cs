@@ -206,6 +206,7 @@ namespace VulcanShared.Controls.Dialogs
             builder.CloseComponent();
             builder.OpenComponent<ImportExportDialog>(31);
             builder.AddComponentParameter(32, "ActionBrain", ActionBrain);
+            builder.AddComponentParameter(34, "OnFilePickerOverrideAsync", OnFilePickerOverrideAsync);
             builder.AddComponentReferenceCapture(33, c => _importExportDialog = (ImportExportDialog)c);
             builder.CloseComponent();
         }

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Maui.Storage;
 using Venus;
 using Venus.Controls.Dialogs;
 using VulcanShared.Exporters;
@@ -25,6 +26,9 @@ public class ImportExportDialog : VenusComponentBase
     private static readonly ILogger logger = LogManager.GetLogger("VulcanShared.Controls.Dialogs.ImportExportDialog");
 
     [Parameter] public ExtendedBrainInfo ActionBrain { get; set; }
+
+    /// <summary>The platform's picker, which a folder upload goes through where the page has one.</summary>
+    [Parameter] public Func<PickOptions, bool, bool, Task<string[]>> OnFilePickerOverrideAsync { get; set; }
 
     /// <summary>The brain page the dialog was opened from; none on the brains list.</summary>
     [CascadingParameter] public IInteractionContext InteractionContext { get; set; }
@@ -159,6 +163,8 @@ public class ImportExportDialog : VenusComponentBase
             builder.AddComponentParameter(12, "UploadsCompletedAsync", (Func<List<string>, bool, Task>)HandleUploadsCompletedAsync);
             if (!isFolderFormat)
                 builder.AddComponentParameter(13, "AllowMultiple", true);
+            else if (OnFilePickerOverrideAsync != null)
+                builder.AddComponentParameter(32, "OnClickOverrideAsync", OnFilePickerOverrideAsync);
             builder.CloseComponent();
         }
         else if (_exportType == ExportType.BrainArchive)

@@ -60,9 +60,9 @@ public class PlainTextConverter : ConverterBase
     }
 
     /// <summary>
-    /// Writes the outline as thoughts (linked parent to child) into the job's clipboard files,
-    /// which the importer pastes under the open brain's active thought. Only an import into an
-    /// open brain is supported.
+    /// Writes the outline as thoughts (linked parent to child, each top-level line to the open
+    /// brain's active thought) into the job's clipboard files, which the importer pastes there.
+    /// Only an import into an open brain is supported.
     /// </summary>
     public override async Task<ConversionResult> ConvertAsync(ISyncDataStore syncDataStore, string sourcePath, Guid jobId, Guid userId,
         bool intoExistingBrain, Guid brainId, Guid thoughtId, CancellationToken cancellationToken, Action<string>? progress)
@@ -83,15 +83,12 @@ public class PlainTextConverter : ConverterBase
             thoughts.Add(thought);
             var level = Math.Min(depth, parents.Count);
             parents.RemoveRange(level, parents.Count - level);
-            if (level > 0)
-            {
-                var link = Link.CreateNew();
-                link.BrainId = brainId;
-                link.ThoughtIdA = parents[level - 1].Id;
-                link.ThoughtIdB = thought.Id;
-                link.Relation = LinkRelation.Child;
-                links.Add(link);
-            }
+            var link = Link.CreateNew();
+            link.BrainId = brainId;
+            link.ThoughtIdA = level > 0 ? parents[level - 1].Id : thoughtId;
+            link.ThoughtIdB = thought.Id;
+            link.Relation = LinkRelation.Child;
+            links.Add(link);
             parents.Add(thought);
         }
         progress?.Invoke($"{thoughts.Count}");
