@@ -642,7 +642,7 @@ class VenusEditor {
     try {
       matches = this.findMatches(p);
     } catch {
-      return this.report('OnFindReplaceMatchInfo', 0, 0);
+      return this.matchInfo(0, 0);
     }
     const range = quill.getSelection() || this.savedRange || { index: 0, length: 0 };
     const action = typeof p.action === 'string' ? ['FindNext', 'FindPrevious', 'Replace', 'ReplaceAll'].indexOf(p.action) : p.action;
@@ -651,7 +651,7 @@ class VenusEditor {
         quill.deleteText(m.index, m.length, Quill.sources.USER);
         quill.insertText(m.index, p.replaceText || '', Quill.sources.USER);
       }
-      return this.report('OnFindReplaceMatchInfo', 0, 0);
+      return this.matchInfo(0, 0);
     }
     if (action === 2) {
       const current = matches.find(m => m.index === range.index && m.length === range.length);
@@ -662,13 +662,19 @@ class VenusEditor {
         matches = this.findMatches(p);
       }
     }
-    if (!matches.length) return this.report('OnFindReplaceMatchInfo', 0, 0);
+    if (!matches.length) return this.matchInfo(0, 0);
     const position = quill.getSelection() || range;
     let found = action === 1
       ? [...matches].reverse().find(m => m.index < position.index) || matches[matches.length - 1]
       : matches.find(m => m.index >= position.index + (action === 0 ? position.length : 0)) || matches[0];
     quill.setSelection(found.index, found.length, Quill.sources.USER);
-    this.report('OnFindReplaceMatchInfo', matches.indexOf(found) + 1, matches.length);
+    this.matchInfo(matches.indexOf(found) + 1, matches.length);
+  }
+
+  // The match position goes to the app and into the find bar's info.
+  matchInfo(current, total) {
+    if (this.findBar) this.findBar.lastChild.textContent = total ? `${current}/${total}` : '0';
+    return this.report('OnFindReplaceMatchInfo', current, total);
   }
 
   toggleFindReplaceBar() {
@@ -685,7 +691,8 @@ class VenusEditor {
     const info = document.createElement('span');
     const run = action => this.findReplace({ findText: find.value, replaceText: replace.value, action });
     const button = (label, action) => Object.assign(document.createElement('button'), { textContent: label, type: 'button', onclick: () => run(action) });
-    find.addEventListener('keydown', e => { if (e.key === 'Enter') run(e.shiftKey ? 1 : 0); if (e.key === 'Escape') this.toggleFindReplaceBar(); });
+    // Enter finds in the bar: it must not also reach the editor, which the found selection focuses.
+    find.addEventListener('keydown', e => { if (e.key === 'Enter') { e.preventDefault(); run(e.shiftKey ? 1 : 0); find.focus(); } if (e.key === 'Escape') this.toggleFindReplaceBar(); });
     bar.append(find, button('↑', 1), button('↓', 0), replace, button('Replace', 2), button('All', 3), info);
     this.host.insertBefore(bar, this.container);
     this.findBar = bar;
