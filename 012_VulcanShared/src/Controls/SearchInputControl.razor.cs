@@ -196,7 +196,7 @@ public class SearchInputControl : Venus.VenusComponentBase, IDisposable
         builder.AddComponentParameter(22, "StopClickPropagation", true);
         builder.AddComponentParameter(23, "ShowRightSeparator", false);
         builder.AddComponentParameter(24, "Value", DisplayQueryText);
-        builder.AddComponentParameter(25, "ValueChanged", EventCallback.Factory.Create<string>(this, value => DisplayQueryText = value));
+        builder.AddComponentParameter(25, "ValueChanged", EventCallback.Factory.Create<string>(this, InputValueChanged));
         // Every mode captures the same _venusInput field, which works because only one mode
         // renders at a time.
         builder.AddComponentReferenceCapture(26, reference => _venusInput = (VenusInput)reference);
@@ -284,7 +284,7 @@ public class SearchInputControl : Venus.VenusComponentBase, IDisposable
         builder.AddComponentParameter(71, "StopClickPropagation", true);
         builder.AddComponentParameter(72, "ShowRightSeparator", false);
         builder.AddComponentParameter(73, "Value", DisplayQueryText);
-        builder.AddComponentParameter(74, "ValueChanged", EventCallback.Factory.Create<string>(this, value => DisplayQueryText = value));
+        builder.AddComponentParameter(74, "ValueChanged", EventCallback.Factory.Create<string>(this, InputValueChanged));
         builder.AddComponentReferenceCapture(75, reference => _venusInput = (VenusInput)reference);
         builder.CloseComponent();
 
@@ -432,7 +432,7 @@ public class SearchInputControl : Venus.VenusComponentBase, IDisposable
         builder.AddComponentParameter(162, "StopClickPropagation", true);
         builder.AddComponentParameter(163, "ShowRightSeparator", false);
         builder.AddComponentParameter(164, "Value", DisplayQueryText);
-        builder.AddComponentParameter(165, "ValueChanged", EventCallback.Factory.Create<string>(this, value => DisplayQueryText = value));
+        builder.AddComponentParameter(165, "ValueChanged", EventCallback.Factory.Create<string>(this, InputValueChanged));
         builder.AddComponentParameter(166, "RightButtonFragment", (RenderFragment)(rightBuilder =>
         {
             // In selector mode, pending selections alone are enough to show creation controls,
@@ -529,7 +529,7 @@ public class SearchInputControl : Venus.VenusComponentBase, IDisposable
         builder.AddComponentParameter(218, "StopClickPropagation", true);
         builder.AddComponentParameter(219, "ShowRightSeparator", false);
         builder.AddComponentParameter(220, "Value", DisplayQueryText);
-        builder.AddComponentParameter(221, "ValueChanged", EventCallback.Factory.Create<string>(this, value => DisplayQueryText = value));
+        builder.AddComponentParameter(221, "ValueChanged", EventCallback.Factory.Create<string>(this, InputValueChanged));
         builder.AddComponentReferenceCapture(222, reference => _venusInput = (VenusInput)reference);
         builder.CloseComponent();
 
@@ -751,6 +751,16 @@ public class SearchInputControl : Venus.VenusComponentBase, IDisposable
                     : GetSearchQueryFromDisplayText(value ?? "") ?? "";
             }
         }
+    }
+
+    /// <summary>
+    /// Typed text. Emptied text searches nothing, so the results of the last query are cleared here.
+    /// </summary>
+    private void InputValueChanged(string value)
+    {
+        DisplayQueryText = value;
+        if (string.IsNullOrWhiteSpace(value))
+            CancelSearchAndClearResults();
     }
 
     public string SearchQueryText
