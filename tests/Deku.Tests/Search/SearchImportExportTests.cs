@@ -102,6 +102,24 @@ public class SearchImportExportTests
     }
 
     [Fact]
+    public async Task ObsidianVault_WikiLinkBecomesAJump()
+    {
+        await using var device = await StartDeviceAsync();
+        var vault = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Vault");
+        Directory.CreateDirectory(Path.Combine(vault, ".obsidian"));
+        Directory.CreateDirectory(Path.Combine(vault, "Plants"));
+        File.WriteAllText(Path.Combine(vault, "Pruning.md"), "See [[Roses]] for pruning.");
+        File.WriteAllText(Path.Combine(vault, "Plants", "Roses.md"), "Roses bloom in June.");
+
+        using var brain = await ImportAsync(device, new ObsidianVaultConverter(), vault);
+
+        var pruning = await ChildAsync(brain, brain.Brain.HomeThoughtId, "Pruning");
+        var roses = await ChildAsync(brain, (await ChildAsync(brain, brain.Brain.HomeThoughtId, "Plants")).Id, "Roses");
+        var bundle = (await brain.GetThoughtClipboardBundleAsync(null!, false)).Item;
+        Assert.Contains(bundle.Links, l => l.Relation == LinkRelation.Jump && l.ThoughtIdA == pruning.Id && l.ThoughtIdB == roses.Id);
+    }
+
+    [Fact]
     public async Task BrainArchive_BackedUpOnOneDevice_RestoresOnAnother()
     {
         await using var device = await StartDeviceAsync();
