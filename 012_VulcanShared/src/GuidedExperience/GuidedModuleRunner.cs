@@ -55,13 +55,36 @@ public class GuidedModuleRunner
         return RunAsync(moduleId, userId, _tracker.GetModuleProgress(moduleId)?.CurrentStepId);
     }
 
+    /// <summary>
+    /// On arriving at a page: resumes the module whose saved step waits for that page (the
+    /// tutorials panel and Getting Started save the step and navigate there instead of starting).
+    /// </summary>
+    public async Task ResumeModuleWaitingForRouteAsync(string route, Guid userId)
+    {
+        if (CurrentModule != null)
+            return;
+        foreach (var moduleId in _registry.GetRegisteredModuleIds())
+        {
+            var progress = _tracker.GetModuleProgress(moduleId);
+            if (progress?.CurrentStepId == null || progress.IsCompleted || progress.IsDismissed)
+                continue;
+            var step = _registry.GetModule(moduleId, _serviceProvider).Steps.FirstOrDefault(s => s.Id == progress.CurrentStepId);
+            if (step?.RequiredRoute != null && string.Equals(step.RequiredRoute.TrimEnd('/'), route.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
+            {
+                await ResumeModuleAsync(moduleId, userId);
+                return;
+            }
+        }
+    }
+
     private async Task RunAsync(string moduleId, Guid userId, string? startStepId)
     {
         CurrentModule = _registry.GetModule(moduleId, _serviceProvider);
         Context = new GuidedExperienceContext { ServiceProvider = _serviceProvider, UserId = userId };
         _createdThoughtIds.Clear();
         var startIndex = startStepId == null ? -1 : CurrentModule.Steps.FindIndex(s => s.Id == startStepId);
-        await EnterStepAsync(startIndex >= 0 ? startIndex : NextVisibleIndex(-1));
+        // A saved step that is hidden now (the sign-in prompt once signed in) gives way to the next shown one.
+        await EnterStepAsync(startIndex >= 0 && IsVisible(CurrentModule.Steps[startIndex]) ? startIndex : NextVisibleIndex(startIndex));
     }
 
     /// <summary>Goes on to the next visible step; past the last one the module is complete.</summary>
@@ -87,6 +110,22 @@ public class GuidedModuleRunner
             return;
         await ExitStepAsync(step);
         await EnterStepAsync(index);
+    }
+
+    /// <summary>
+    /// Skips the current step: to the step its SkipToStepId names, else the rest of the module.
+    /// </summary>
+    public async Task SkipAsync()
+    {
+        var step = CurrentStep;
+        var target = step?.SkipToStepId == null ? -1 : CurrentModule!.Steps.FindIndex(s => s.Id == step.SkipToStepId);
+        if (target < 0)
+        {
+            await CompleteAsync();
+            return;
+        }
+        await ExitStepAsync(step!);
+        await EnterStepAsync(target);
     }
 
     /// <summary>Marks the module completed and stops running it.</summary>
@@ -139,6 +178,9 @@ public class GuidedModuleRunner
         if (step.OnEnter != null)
             await step.OnEnter(Context);
         StateChanged?.Invoke(this, EventArgs.Empty);
+        // An informative step goes on by itself once shown.
+        if (step.AutoAdvance)
+            await NextAsync();
     }
 
     private async Task ExitStepAsync(GuidedStep step)

@@ -202,6 +202,7 @@ public class CreateThoughtDialog : VenusComponentBase
         // and selector before the popover is shown.
         StateHasChanged();
         _popover?.Show(x ?? 0, y ?? 0);
+        GuidedModuleRunner?.NotifyEvent("create-thought-dialog-shown");
         // The selector reference exists only after the first render, so on the very first show
         // focus may not move to the input.
         if (_thoughtSelector != null)

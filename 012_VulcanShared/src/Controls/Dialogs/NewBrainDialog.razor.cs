@@ -48,5 +48,6 @@ public partial class NewBrainDialog
 	public void Show()
 	{
 		_newBrainDialog.Show();
+		GuidedModuleRunner?.NotifyEvent("new-brain-dialog-shown");
 	}
 }

@@ -9,16 +9,23 @@ namespace VulcanShared.Controls.GuidedExperience;
 /// <summary>
 /// Shows the step the GuidedModuleRunner is on: a card with the step's title and text (or its
 /// custom content component) and Back / Skip / Continue. Renders nothing while no module runs.
+/// On each page the app goes to, a module whose saved step waits for that page resumes.
 /// </summary>
 public class GuidedExperienceHost : ComponentBase, IDisposable
 {
     [Inject] private GuidedModuleRunner Runner { get; set; } = default!;
     [Inject] private ILocalizer Localizer { get; set; } = default!;
+    [Inject] private NavigationManager NavigationManager { get; set; } = default!;
+    [Inject] private VulcanShared.Model.VulcanClientInfo ClientInfo { get; set; } = default!;
 
     protected override void OnInitialized()
     {
         Runner.StateChanged += HandleStateChanged;
+        NavigationManager.LocationChanged += HandleLocationChanged;
     }
+
+    private void HandleLocationChanged(object? sender, Microsoft.AspNetCore.Components.Routing.LocationChangedEventArgs e) =>
+        InvokeAsync(() => Runner.ResumeModuleWaitingForRouteAsync(new Uri(e.Location).AbsolutePath, ClientInfo.UserId)).EnableExceptionLogging();
 
     private void HandleStateChanged(object? sender, EventArgs e)
     {
@@ -71,7 +78,7 @@ public class GuidedExperienceHost : ComponentBase, IDisposable
             builder.AddAttribute(16, "class", "flex flex-row gap-2 justify-end");
             if (step.AllowSkip)
             {
-                AddButton(builder, 17, Localizer["GuidedExperience.Skip"], Runner.CompleteAsync);
+                AddButton(builder, 17, Localizer["GuidedExperience.Skip"], Runner.SkipAsync);
             }
             if (step.AllowBack)
             {
@@ -103,5 +110,6 @@ public class GuidedExperienceHost : ComponentBase, IDisposable
     public void Dispose()
     {
         Runner.StateChanged -= HandleStateChanged;
+        NavigationManager.LocationChanged -= HandleLocationChanged;
     }
 }

@@ -45,7 +45,9 @@ public class UserAccountSettingsWidget : VenusComponentBase
 		builder.CloseComponent();
 		AddButton(builder, 4, "ChangeEmailAddressDialog.Title", ShowChangeEmailAddressDialog);
 		AddButton(builder, 9, "TwoFactorAuthInfoDialog.Title", ShowTwoFactorAuthInfo);
-		AddButton(builder, 14, "SubscriptionManagementDialog.Title", ShowSubscriptionManagementDialog);
+		// The subscriptions dialog reads licence groups from the cloud server's own licence store.
+		if (DI.GetService<WelreLio.Cloud.UserManagement.Vulcan.LicenseManager>() != null)
+			AddButton(builder, 14, "SubscriptionManagementDialog.Title", ShowSubscriptionManagementDialog);
 		if (DI.GetService<IOfflineActivationDialogProvider>() != null)
 			AddButton(builder, 19, "UserAccountSettingsWidget.OfflineActivation", () => ShowOfflineActivationDialog(null));
 		builder.CloseElement();
