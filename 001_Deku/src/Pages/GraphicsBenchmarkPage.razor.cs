@@ -326,6 +326,8 @@ namespace Deku.Pages
 				await StopBenchmark();
 			}
 			await WindowTabManager.NavigateAndUpdateTabsAsync("/");
+			// No container on this page follows the tab change, so the page goes to the brains list itself.
+			NavigationManager.NavigateTo("/brains");
 		}
 
 		/// <summary>

@@ -224,6 +224,13 @@ namespace VulcanShared.Controls
 					__builder2.CloseElement();
 				}));
 				__builder.CloseComponent();
+				if (EntityContext.IsThought)
+				{
+					// The thought's history (who changed what and when) opens from beside its id.
+					__builder.OpenComponent<ThoughtHistoryButton>(40);
+					__builder.AddComponentParameter(41, "ThoughtId", EntityContext.EntityId);
+					__builder.CloseComponent();
+				}
 				__builder.CloseElement();
 				__builder.CloseElement();
 				__builder.CloseElement();

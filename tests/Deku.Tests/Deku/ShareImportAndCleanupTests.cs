@@ -28,7 +28,7 @@ public class ShareImportAndCleanupTests
     /// Startup stops after search), its client readied as DekuStartup readies it, with its data in
     /// a new temporary directory. One app per test run, as MauiProgram and the stand-in are.
     /// </summary>
-    private static readonly AsyncLazy<IServiceProvider> App = new(async () =>
+    internal static readonly AsyncLazy<IServiceProvider> App = new(async () =>
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("deku-app-").FullName);
         global::Deku.DeviceStandIn.DeviceStandIn.Install();
