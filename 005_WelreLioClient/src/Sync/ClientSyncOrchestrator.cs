@@ -1591,10 +1591,10 @@ namespace WelreLio.Client.Sync
             {
                 var brainFilePathResolver = brainFilePathResolverFactory.CreateWithAccessContext(job.AccessContext);
 
-                // Get the attachments on this client (which include its changes since last sync) and check first,
+                // Get the attachments this sync brought in and check first,
                 // by image manager, comparing attachment file length with actual file.
                 // Ignore text attachments.
-                using (var reader = await syncDataStore.GetReaderAsync(job.Id, SyncDataType.Local, "attachments.json"))
+                using (var reader = await syncDataStore.GetReaderAsync(job.Id, SyncDataType.Processed, "attachments.json"))
                 {
                     await foreach (var entity in JsonFileEntityStore.ReadEntitiesAsync<PreProcessedEntity<Attachment>>(reader).WithCancellation(cancellationTokenSource.Token))
                     {
@@ -1726,18 +1726,18 @@ namespace WelreLio.Client.Sync
                             return Task.CompletedTask;
                         });
 
-                        if (job.JobType == SyncJobType.ClientUpload)
+                        if (job.JobType == SyncJobType.ClientDownload)
+                        {
+                            await clientLogic.WriteMetaDataAsync();
+                        }
+                        // An uploaded or downloaded brain is now listed as synced.
+                        if (job.JobType is SyncJobType.ClientUpload or SyncJobType.ClientDownload)
                         {
                             await eventBus.FireUpdatedBrainsListAsync(new UpdatedBrainsListEventArgs(
                                 job.AccessContext.UserId,
                                 job.AccessContext.BrainId,
                                 BrainChangeType.Revert,
                                 BrainState.Unknown));
-
-                        }
-                        else if (job.JobType == SyncJobType.ClientDownload)
-                        {
-                            await clientLogic.WriteMetaDataAsync();
                         }
 
                         var openBrainToThoughtInfo = openBrainToThoughtInfos.FirstOrDefault(n => n.BrainId == job.BrainId && n.UserId == job.UserId);

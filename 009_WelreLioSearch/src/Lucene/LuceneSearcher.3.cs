@@ -1211,7 +1211,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
             refreshProgressHeartbeat();
 
             var content = "";
-            if (item.attachment.Type == AttachmentType.InternalFile)
+            if (item.attachment.Type == AttachmentType.InternalFile || item.attachment.IsNote)
             {
                 // On this platform, the attachment is read from the local file if one exists.
                 // Otherwise the stored hidden text copy is used, and no new hidden write is
@@ -1245,6 +1245,11 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                     if (!string.IsNullOrEmpty(content) && !item.attachment.IsLightTransferrableFile(false, true, true))
                         pendingHiddenTextWrites.Add((item.attachment, item.sourceId, item.sourceType, content));
                 }
+            }
+            else
+            {
+                // Notes (and external files) are read as AddAttachmentToSearchIndexAsync reads them.
+                content = await GetAttachmentContentAsync(item.attachment, _coreBlobStore, brainContext, refreshProgressHeartbeat);
             }
 
             // Notes are indexed without a name. A null name on any other attachment becomes the

@@ -38,6 +38,7 @@ public class ImportExportDialog : VenusComponentBase
     [Inject] private VenusSession VenusSession { get; set; }
 
     private BaseDialog _baseDialog;
+    private BackupToBrainArchiveControl _backupControl;
     private ImportType _importType;
     private ExportType _exportType;
     private bool _isExport;
@@ -59,13 +60,25 @@ public class ImportExportDialog : VenusComponentBase
         ExportType.Folders => new FolderBrainDataExporter(null),
         ExportType.MarkdownFiles => new MarkdownFilesBrainDataExporter(),
         ExportType.TextOutline => new TextOutlineBrainDataExporter(),
-        ExportType.JsonFiles => new JsonBrainDataExporter(null),
+        ExportType.JsonFiles => new JsonBrainDataExporter(DependencyResolver.Resolve<UserImportExport>()),
         _ => null
     };
 
     private Task HandleUploadsCompletedAsync(List<string> paths, bool isFolderUpload)
     {
-        // Queued, not run: the Importer reports progress and the result itself.
+        // Queued, not run: the Importer reports progress and the result itself. The upload control
+        // deletes its folder once the dialog closes, so each upload first moves into a folder of
+        // its own, which the import keeps (by name) until the Importer cleans it up.
+        paths = paths.Select(path =>
+        {
+            var ownPath = Path.Combine(VulcanConfiguration.UploadTempDirectory, Guid.NewGuid().ToString(), Path.GetFileName(path));
+            Directory.CreateDirectory(Path.GetDirectoryName(ownPath)!);
+            if (Directory.Exists(path))
+                Directory.Move(path, ownPath);
+            else
+                File.Move(path, ownPath);
+            return ownPath;
+        }).ToList();
         if (paths.Count > 0)
             Importer.QueueImports(ClientInfo.ClientId, ClientInfo.UserId, _importType, null,
                 _importType == ImportType.TextFile ? InteractionContext?.BrainContext : null, paths, Localizer);
@@ -84,7 +97,9 @@ public class ImportExportDialog : VenusComponentBase
         {
             using var brainContext = DependencyResolver.Resolve<BrainContext>();
             await brainContext.InitAsync(ClientInfo.ClientId, ActionBrain, VulcanConfiguration.PastedNotesImagesDirectory, false);
-            var result = await exporter.ExportAsync(brainContext, Guid.NewGuid(), folder, false, null, CancellationToken.None, (_, _) => { });
+            // A single-file export is written to a file named after the brain in the chosen folder.
+            var path = exporter.IsSingleFile ? Path.Combine(folder, ActionBrain.Name.FilterIllegalFilenameCharacters() + "." + exporter.FileExtension) : folder;
+            var result = await exporter.ExportAsync(brainContext, Guid.NewGuid(), path, false, null, CancellationToken.None, (_, _) => { });
             Hide();
             VenusSession.DisplayAlert(result.DidSucceed ? Localizer["Export.Complete"] : result.Message ?? Localizer["Export.ErrorDuringExport"]);
         }
@@ -133,11 +148,17 @@ public class ImportExportDialog : VenusComponentBase
 
         if (!_isExport)
         {
-            builder.OpenComponent<Venus.Controls.FileUploadControl>(9);
+            // Folder formats take a folder, the others files.
+            var isFolderFormat = _importType is ImportType.Folders or ImportType.MarkdownFiles or ImportType.ObsidianVault;
+            if (isFolderFormat)
+                builder.OpenComponent<Venus.Controls.FolderUploadControl>(9);
+            else
+                builder.OpenComponent<Venus.Controls.FileUploadControl>(9);
             builder.AddComponentParameter(10, "UploadPath", VulcanConfiguration.UploadTempDirectory);
             builder.AddComponentParameter(11, "UploadsStarted", (Action)StateHasChanged);
             builder.AddComponentParameter(12, "UploadsCompletedAsync", (Func<List<string>, bool, Task>)HandleUploadsCompletedAsync);
-            builder.AddComponentParameter(13, "AllowMultiple", true);
+            if (!isFolderFormat)
+                builder.AddComponentParameter(13, "AllowMultiple", true);
             builder.CloseComponent();
         }
         else if (_exportType == ExportType.BrainArchive)
@@ -146,7 +167,15 @@ public class ImportExportDialog : VenusComponentBase
             builder.AddComponentParameter(15, "ActionBrain", ActionBrain);
             builder.AddComponentParameter(16, "OnUpdate", (Action)StateHasChanged);
             builder.AddComponentParameter(17, "OnCancel", (Action)Hide);
+            builder.AddComponentReferenceCapture(26, value => _backupControl = (BackupToBrainArchiveControl)value);
             builder.CloseComponent();
+            // The control reports progress and the finished archive itself.
+            builder.OpenElement(27, "button");
+            builder.AddAttribute(28, "type", "button");
+            builder.AddAttribute(29, "class", "btn-quiet w-fit");
+            builder.AddAttribute(30, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { _backupControl.BackupToBrainArchive(); Hide(); }));
+            builder.AddContent(31, Localizer["Commands.Brain.BackupToBrainArchive"]);
+            builder.CloseElement();
         }
         else if (CreateExporter() is { } exporter)
         {

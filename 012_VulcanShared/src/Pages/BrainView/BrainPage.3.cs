@@ -18,6 +18,8 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 {
     protected override async Task OnParametersSetAsync()
     {
+        // Created once per page instance, so pending panel-state writes coalesce over 500 ms.
+        _panelStateDebouncer ??= new WelreLio.Sys.Debouncer<bool>(500, PersistPanelStatesAsync);
         // Save pending text edits before the preview state that refers to them is cleared.
         await SaveTextEditorIfDirtyAsync();
         _isPreviewingAttachment = false;
@@ -28,10 +30,9 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
         _previewedTextAttachmentId = Guid.Empty;
         _previewedTextNoteEntityId = Guid.Empty;
         GuidedModuleRunner?.NotifyEvent("attachment-preview-closed", null);
-        // One per page instance, so panel-state writes coalesce over 500 ms.
-        _panelStateDebouncer ??= new WelreLio.Sys.Debouncer<bool>(500, PersistPanelStatesAsync);
         if (_contentEntityContext != null)
             _contentEntityContext.PreviousSourceId = _contentEntityContext.EntityId;
+        await SetUpForParametersAsync();
         await InvokeAsync(StateHasChanged);
     }
 
