@@ -135,7 +135,8 @@ public partial class WebEmbedControl : VenusComponentBase, IAsyncDisposable
         if (firstRender)
         {
             _webEmbedHelper = await JS.InvokeAsync<IJSObjectReference>("import", "/_content/VulcanShared/js/dist/web-embed.js");
-            _webEmbed = new WebEmbed(WebEmbedLayout!);
+            // Without a layout of its own the embed lies over the window's web view, in its container.
+            _webEmbed = new WebEmbed(WebEmbedLayout ?? (MainPage?.Window is { } window ? MainPage.GetWebViewPoolContainer(window) : null)!);
             _webEmbed.WebView!.Navigating += OnNavigating;
             _webEmbed.WebView.Navigated += OnNavigated;
             _webEmbed.WebView.Source = Source;
