@@ -191,7 +191,7 @@ public static class SharingRoutes
 
     /// <summary>
     /// The thought's name, its notes and its linked thoughts (as links to their pages when
-    /// pageRoute is given) and its attachments' names.
+    /// pageRoute is given; system thoughts such as the pins' holder left out) and its attachments' names.
     /// </summary>
     private static async Task<string> RenderThoughtAsync(IBrainDataConnectionManager brains, ICoreBlobStore blobStore, AccessContext accessContext,
         Guid thoughtId, Func<Guid, string>? pageRoute)
@@ -212,7 +212,8 @@ public static class SharingRoutes
         foreach (var label in new[] { "Parents", "Children", "Jumps" })
         {
             var linkedIds = links.Where(l => Role(l, thoughtId) == label).Select(l => l.ThoughtIdA == thoughtId ? l.ThoughtIdB : l.ThoughtIdA);
-            var linked = await conn.GetThoughtsAsync(linkedIds, includeForgotten: false, hidePrivate: true);
+            var linked = (await conn.GetThoughtsAsync(linkedIds, includeForgotten: false, hidePrivate: true))
+                .Where(t => t.Kind != ThoughtKind.System).ToList();
             if (linked.Count == 0)
                 continue;
             html.Append($"<h2>{label}</h2><ul>");
