@@ -16,7 +16,10 @@ public class ClientBrain : ClientEntityBase
     public bool AutoSync { get; set; }
     public Guid BrainId { get; set; }
 
+    /// <summary>Unique across the client: a new brain's key is retried until its insert no longer
+    /// breaks this index (ClientLogic.CreateBrainAsync, InitializeNewBrainBeforeImportAsync).</summary>
     [Column("BrainKey")]
+    [WelreLio.Core.Data.Index(IsUnique = true)]
     public int BrainKeyInt { get; set; }
 
     [NotMapped]

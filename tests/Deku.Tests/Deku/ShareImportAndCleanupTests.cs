@@ -21,6 +21,7 @@ using Xunit;
 
 namespace Deku.Tests.Deku;
 
+[Collection(nameof(ShareImportAndCleanupTests))]
 public class ShareImportAndCleanupTests
 {
     /// <summary>
