@@ -98,6 +98,9 @@ public class BrainsListPageLocator
     {
       Current = brainsListPage;
       _pendingCurrentTabId = Guid.Empty;
+      // A brains list shown again lists what changed meanwhile (e.g. a brain another device uploaded).
+      if (brainsListPage.IsInitialized)
+        _ = brainsListPage.RebuildBrainsListAsync();
     }
     else
     {

@@ -199,6 +199,14 @@ public class BrainsListPage : VenusComponentBase, IPageContext, IDisposable
             }, 3000);
             return;
         }
+        // A cloud brain not on this device is offered for download (as a deep link to it is),
+        // since there is nothing here to open yet.
+        if (BackendPlatformInfo.IsDeku && brain.BrainStatus == BrainStatus.Remote)
+        {
+            InteractionManager.Initialize(this, actionBrain: brain);
+            VulcanCommandManager.GetCommandById(InteractionManager, "Brain.Sync")?.VerifyAndExecute();
+            return;
+        }
         string route = Utils.GetBrainRoute(brain.Id, brain.HomeThoughtId);
         await OnNavigateToBrain.InvokeAsync(new NavigateToBrainEventArgs(route, BackendPlatformInfo.IsVulcan, false, false));
     }
