@@ -314,6 +314,7 @@ namespace WelreLio.Client
             if (attachment.Type == AttachmentType.InternalFile ||
                 attachment.Type == AttachmentType.Image ||
                 attachment.Type == AttachmentType.MarkdownImage ||
+                attachment.Type == AttachmentType.Icon ||
                 attachment.Type == AttachmentType.Audio ||
                 attachment.Type == AttachmentType.Video ||
                 attachment.Type == AttachmentType.ExternalUrl ||

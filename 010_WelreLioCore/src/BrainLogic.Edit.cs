@@ -80,10 +80,11 @@ public partial class BrainLogic
     {
         if (!tx.AccessContext.CanWrite)
             return Response<BasicResponse>.CreateUnauthorizedError();
+        tx.InitUndoRedo("Undo.DeleteLinks");
         foreach (var link in await tx.Conn.GetManyAsync<Link>(linkIds))
         {
             await DeleteWithTombstoneAsync(tx, link);
-            tx.Evictor.WithLinks(new[] { link.Id });
+            tx.Evictor.WithLinks(link.Id).WithThoughts(link.ThoughtIdA, link.ThoughtIdB);
         }
         return BasicResponse.CreateSuccess();
     }

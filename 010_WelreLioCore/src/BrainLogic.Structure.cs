@@ -248,6 +248,7 @@ public partial class BrainLogic
     {
         if (!tx.AccessContext.CanWrite)
             return Response<GenericResponse<List<Guid>>>.CreateUnauthorizedError();
+        tx.InitUndoRedo("Undo.CreateLinks");
         var ids = new List<Guid>();
         // A sibling is a child of the source thought's parents.
         if (relation == LinkRelation.Sibling)

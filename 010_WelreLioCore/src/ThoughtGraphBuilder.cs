@@ -151,12 +151,12 @@ public abstract class ThoughtGraphBuilder
         if (typeId != null && thoughts.TryGetValue(typeId.Value, out var type))
             graph.Type = type;
 
+        // The active thought's own links are always part of the graph: the plex orders each zone
+        // by their positions. The siblings' links and the attachments come with includeLinks.
+        var inGraph = new HashSet<Guid>(graph.AllThoughts.Select(x => x.Id));
+        graph.Links.AddRange((includeLinks ? links.Concat(siblingLinks) : links).Where(l => inGraph.Contains(l.ThoughtIdA) && inGraph.Contains(l.ThoughtIdB)));
         if (includeLinks)
-        {
-            var inGraph = new HashSet<Guid>(graph.AllThoughts.Select(x => x.Id));
-            graph.Links.AddRange(links.Concat(siblingLinks).Where(l => inGraph.Contains(l.ThoughtIdA) && inGraph.Contains(l.ThoughtIdB)));
             graph.Attachments.AddRange(await GetAttachmentsByThoughtIdAsync(thoughtId, halfbaked));
-        }
 
         return graph;
     }

@@ -200,8 +200,9 @@ public class MainLayout : LayoutComponentBase, IKeyboardShortcutHandler, IDispos
 
     private async Task HandleKeyboardShortcutInternalAsync(string keyCombo, bool isEditableElement, bool isRepeat) {
 
-        // Null, empty or whitespace combos come from JS with nothing to handle.
-        if (string.IsNullOrWhiteSpace(keyCombo)) return;
+        // Null, empty or whitespace combos come from JS with nothing to handle. System shortcuts
+        // (copy, paste, cut) typed in a field are the field's own.
+        if (string.IsNullOrWhiteSpace(keyCombo) || isEditableElement && VulcanCommandManager.IsSystemShortcut(keyCombo)) return;
 
         // Shortcuts with modifiers are always handled; without modifiers only F-keys are,
         // so plain typing does not trigger commands.

@@ -75,7 +75,18 @@ public sealed partial class BrainDataConnection
         return ctx.Set<Link>().Where(l => l.Relation == LinkRelation.Child && ids.Contains(l.ThoughtIdA)).ToListAsync();
     }
 
-    public Task<List<Attachment>> GetAttachmentsAsync(Guid sourceId) => ctx.Set<Attachment>().Where(a => a.SourceId == sourceId).ToListAsync();
+    /// <summary>
+    /// The source's attachments as this unit of work leaves them: those added, changed or removed
+    /// in it and not yet written count as they will be.
+    /// </summary>
+    public async Task<List<Attachment>> GetAttachmentsAsync(Guid sourceId)
+    {
+        var pending = ctx.ChangeTracker.Entries<Attachment>().Where(e => e.Entity.SourceId == sourceId).ToList();
+        var stored = await ctx.Set<Attachment>().Where(a => a.SourceId == sourceId).ToListAsync();
+        stored.RemoveAll(a => pending.Any(e => e.Entity.Id == a.Id));
+        stored.AddRange(pending.Where(e => e.State != EntityState.Deleted).Select(e => e.Entity));
+        return stored;
+    }
 
     public Task<Attachment?> GetAttachmentAsync(Guid attachmentId) => GetAsync<Attachment>(attachmentId);
 

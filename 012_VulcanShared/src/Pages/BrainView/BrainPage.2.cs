@@ -513,6 +513,17 @@ public int GetRowHeightPixels()
     }
 
     /// <summary>
+    /// Notifies undo and redo that their state may have changed: after each change of the brain's
+    /// data and when the search UI shows or hides (they are off while it shows).
+    /// </summary>
+    private Task NotifyUndoRedoCommandsChanged(bool isSearchUIShowing)
+    {
+        VulcanInteractionManager.CommandStatusHub.NotifyStatusChanged("MainMenu.Edit.Undo");
+        VulcanInteractionManager.CommandStatusHub.NotifyStatusChanged("MainMenu.Edit.Redo");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
     /// Notifies navigation-type commands that their state may have changed.
     /// All navigation type changes go through this single entry point.
     /// </summary>

@@ -1161,6 +1161,7 @@ namespace VulcanShared.Pages.BrainView
             AppStateManager.TabSwitched += HandleTabSwitched;
 
             FocusManager.OnFocusChanged += HandleFocusChanged;
+            FocusManager.OnSearchUIShowingChanged += NotifyUndoRedoCommandsChanged;
 
             // On mobile narrow, force VIME ; this prevents the Plex fragment from
             // being rendered and triggering Keza's ScreenBreak + splitter overhead

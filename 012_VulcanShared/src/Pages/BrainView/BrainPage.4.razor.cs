@@ -549,6 +549,8 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 	}
 
 	async Task DataEvictedHandlerAsync(object sender, DataChangedEventArgs e) {
+		// Each change of the brain's data is an undo step, or the undo or redo of one.
+		await NotifyUndoRedoCommandsChanged(false);
 		if (e.Evictor.Thoughts.Count > 0 || e.Evictor.Links.Count > 0) {
 			await InvokeAsync(() => {
 				// Only on phones with no tools panel or nav showing and a current thought:

@@ -16,6 +16,7 @@ public partial class BrainPage
         AppStateManager.ContainerActivated -= HandleContainerActivated;
         AppStateManager.TabSwitched -= HandleTabSwitched;
         FocusManager.OnFocusChanged -= HandleFocusChanged;
+        FocusManager.OnSearchUIShowingChanged -= NotifyUndoRedoCommandsChanged;
         EventBus.UnsubscribeFromAccountChanged(ClientInfo.ClientId, AccountChangedHandlerAsync);
         if (_circuitMessageBus != null)
             _circuitMessageBus.OnMessage -= HandleCircuitMessage;
