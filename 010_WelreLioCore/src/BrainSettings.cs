@@ -152,7 +152,18 @@ public partial class BrainSettings
     public PlexLayout PlexLayout { get => GetEnum(BrainSettingKey.Plex_Layout, PlexLayout.Normal); set => Set(BrainSettingKey.Plex_Layout, value); }
     public bool CompactAttachments { get => GetBool(BrainSettingKey.Compact_Attachments, false); set => Set(BrainSettingKey.Compact_Attachments, value); }
     public bool DisableToDoList { get => GetBool(BrainSettingKey.Disable_To_Do_List, false); set => Set(BrainSettingKey.Disable_To_Do_List, value); }
-    public ContentViewMode ContentViewMode { get => GetEnum(BrainSettingKey.Content_View_Mode, ContentViewMode.Split); set => Set(BrainSettingKey.Content_View_Mode, value); }
+    /// <summary>
+    /// The view mode of the current navigation type: the brain page keeps it per type (under the
+    /// type's own key), so this reads and writes that key.
+    /// </summary>
+    public ContentViewMode ContentViewMode { get => GetEnum(ContentViewModeKey, ContentViewMode.Split); set => Set(ContentViewModeKey, value); }
+    private BrainSettingKey ContentViewModeKey => NavigationType switch
+    {
+        NavigationType.Tree => BrainSettingKey.Navigation_Tree_ContentViewMode,
+        NavigationType.Canvas => BrainSettingKey.Navigation_Canvas_ContentViewMode,
+        NavigationType.Cards => BrainSettingKey.Navigation_Cards_ContentViewMode,
+        _ => BrainSettingKey.Navigation_Plex_ContentViewMode,
+    };
     public bool ReversePlexContent { get => GetBool(BrainSettingKey.Reverse_Plex_Content, false); set => Set(BrainSettingKey.Reverse_Plex_Content, value); }
 
     // The same four view settings kept per navigation type (tree, canvas, plex, cards).

@@ -201,8 +201,10 @@ public class MainLayout : LayoutComponentBase, IKeyboardShortcutHandler, IDispos
     private async Task HandleKeyboardShortcutInternalAsync(string keyCombo, bool isEditableElement, bool isRepeat) {
 
         // Null, empty or whitespace combos come from JS with nothing to handle. System shortcuts
-        // (copy, paste, cut) typed in a field are the field's own.
-        if (string.IsNullOrWhiteSpace(keyCombo) || isEditableElement && VulcanCommandManager.IsSystemShortcut(keyCombo)) return;
+        // (copy, paste, cut) typed in a field are the field's own, but for the plex's search box
+        // while no search shows.
+        if (string.IsNullOrWhiteSpace(keyCombo) || isEditableElement && (CurrentFocusedArea != FocusedArea.Plex || FocusManager.IsSearchUIShowing)
+            && VulcanCommandManager.IsSystemShortcut(keyCombo)) return;
 
         // Shortcuts with modifiers are always handled; without modifiers only F-keys are,
         // so plain typing does not trigger commands.

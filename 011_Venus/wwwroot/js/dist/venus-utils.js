@@ -737,7 +737,14 @@ export const venusUtils = {
         reveal(submenu);
     },
     // The dependent element (a menu) goes as soon as the element it belongs to (its container) is gone.
+    // It lives at the end of the page, where no clipping toolbar or pane cuts it off, in its place.
     enforceExistenceDependence(dependencyId, dependentId) {
+        const menu = byId(dependentId);
+        if (menu && menu.parentElement !== document.body) {
+            const placed = menu.getBoundingClientRect();
+            document.body.appendChild(menu);
+            moveTo(menu, placed.left, placed.top);
+        }
         existenceObservers.get(dependentId)?.disconnect();
         const observer = new MutationObserver(() => {
             const dependent = byId(dependentId);

@@ -280,7 +280,7 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
             builder.AddComponentParameter(3, "OnMenuOpenedCallback", EventCallback.Factory.Create(this, OpeningSelectionMenuAsync));
             builder.AddComponentParameter(4, "OnMenuToggledCallback", EventCallback.Factory.Create<bool>(this, OnSelectionMenuToggled));
             builder.AddComponentParameter(5, "ThoughtList", SelectionList);
-            builder.AddComponentParameter(6, "FAIcon", "square-dashed");
+            builder.AddComponentParameter(6, "FAIcon", "object-group");
             builder.AddComponentParameter(7, "Label", Localizer["BrainToolbar.Select"]);
             builder.AddComponentParameter(8, "UseCompactButton", true);
             builder.AddComponentParameter(9, "Vertical", IsVertical);
