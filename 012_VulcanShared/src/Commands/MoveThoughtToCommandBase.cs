@@ -24,6 +24,9 @@ public abstract class MoveThoughtToCommandBaseFullyAsync : VulcanCommandBaseFull
         // isForward tells which end of the link the active thought is, so Parent seen from one
         // side is Child from the other.
         var (link, isForward) = await BrainContext.GetLinkBetweenThoughtsAsync(BrainContext.ActiveThought.Id, Thought.Id);
+        // The active thought itself (or one not linked to it) has no link to move.
+        if (link == null)
+            return false;
 
         switch (Relation)
         {
