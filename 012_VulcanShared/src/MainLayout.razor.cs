@@ -200,8 +200,11 @@ public class MainLayout : LayoutComponentBase, IKeyboardShortcutHandler, IDispos
 
     private async Task HandleKeyboardShortcutInternalAsync(string keyCombo, bool isEditableElement, bool isRepeat) {
 
-        // Null, empty or whitespace combos come from JS with nothing to handle.
-        if (string.IsNullOrWhiteSpace(keyCombo)) return;
+        // Null, empty or whitespace combos come from JS with nothing to handle. System shortcuts
+        // (copy, paste, cut) typed in a field are the field's own, but for the plex's search box
+        // while no search shows.
+        if (string.IsNullOrWhiteSpace(keyCombo) || isEditableElement && (CurrentFocusedArea != FocusedArea.Plex || FocusManager.IsSearchUIShowing)
+            && VulcanCommandManager.IsSystemShortcut(keyCombo)) return;
 
         // Shortcuts with modifiers are always handled; without modifiers only F-keys are,
         // so plain typing does not trigger commands.
