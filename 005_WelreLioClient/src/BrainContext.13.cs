@@ -258,6 +258,8 @@ namespace WelreLio.Client
             {
                 connector.ThoughtsCreated -= HandleConnectorThoughtsCreated;
             }
+            if (this.BrainGraph != null)
+                this.BrainGraph.DataEvicted -= HandleGraphDataEvictedAsync;
 
             // Uninitialization is started without awaiting, so Dispose returns before the
             // past-thoughts list is saved and the context is unregistered. Failures are only

@@ -437,6 +437,7 @@ public abstract partial class BrainContext : IDisposable
         // The handler is attached only after welrelio graph exists, because BrainLogicConnector
         // reads through BrainGraph. It forwards only events whose brain id matches this context.
         BrainLogicConnector.ThoughtsCreated += HandleConnectorThoughtsCreated;
+        BrainGraph.DataEvicted += HandleGraphDataEvictedAsync;
 
         // Welrelio user is saved only when welrelio is writable.
         if (brain.AccessContext.CanWrite && brain.BrainUser != null)

@@ -89,10 +89,17 @@ public class BrainGraph : IDisposable
 
     public ImageRequest ResolveThoughtIconImageRequest(Thought thought)
     {
-        // A thought without an icon of its own asks for none (its type or tag may still lend one).
-        if (thought.ThoughtIconInfo.ThoughtIconType == ThoughtIconType.NoIcon)
-            return default;
-        return ImageRequest.ForThoughtIcon(thought, Brain.UserId);
+        // A thought without an icon of its own asks for none (its type or tag may still lend one);
+        // one shown by the kind of its attachments asks for the image manager's icon of that kind.
+        return thought.ThoughtIconInfo.ThoughtIconType switch
+        {
+            ThoughtIconType.NoIcon => default,
+            ThoughtIconType.UrlIcon => new ImageRequest { RequestType = ImageRequestType.Icon, Path = "Url" },
+            ThoughtIconType.FolderIcon => new ImageRequest { RequestType = ImageRequestType.Icon, Path = "Folder" },
+            ThoughtIconType.MultiIcon => new ImageRequest { RequestType = ImageRequestType.Icon, Path = "MultipleFileTypes" },
+            ThoughtIconType.FileType => new ImageRequest { RequestType = ImageRequestType.Previewable, Path = "/" + thought.ThoughtIconInfo.ExtraData },
+            _ => ImageRequest.ForThoughtIcon(thought, Brain.UserId),
+        };
     }
 
     public void OnNotesCssChanged()

@@ -517,7 +517,7 @@ public partial class BrainLogic
             return Response<CalendarEventListResponse>.CreateUnauthorizedError();
         await using var conn = brainDataConnectionManager.GetConnection(accessContext, nameof(GetCalendarEventsForSourceAsync));
         var events = conn.Query<CalendarEvent>().Where(e => e.SourceId == sourceId).AsEnumerable()
-            .Where(e => includeRecurring || string.IsNullOrEmpty(e.RecurrenceData)).ToList();
+            .Where(e => e.IsActive && (includeRecurring || string.IsNullOrEmpty(e.RecurrenceData))).ToList();
         return CalendarEventListResponse.CreateSuccess(events);
     }
 

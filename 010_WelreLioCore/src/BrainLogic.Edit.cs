@@ -144,7 +144,9 @@ public partial class BrainLogic
             tx.UndoRedoAction?.AddRedoCommand(attachment, UndoRedoCommandType.MoveAttachmentToTrash, trashId);
         }
         await DeleteWithTombstoneAsync(tx, attachment);
-        tx.Evictor.WithDeletedAttachments(attachment.Id);
+        tx.Evictor.WithDeletedAttachments(attachment.Id).WithContentRefresh(attachment.SourceId, false);
+        if (attachment.SourceType == Attachment.EntityType.Thought)
+            await CalculateThoughtIconAsync(tx, attachment.SourceId);
         return AttachmentsResponse.CreateSuccess(attachment);
     }
 
@@ -210,7 +212,8 @@ public partial class BrainLogic
         }
         await UpdateWithUndoAsync(tx, attachment, a => { a.Name = name; a.Location = newLocation; }, raiseEvents);
         await LogModificationAsync(tx, attachment, ModificationLog.ModificationType.ChangedName, oldName, name);
-        tx.Evictor.WithAttachments(new[] { attachment.Id });
+        // The entity showing the attachment reads its list again.
+        tx.Evictor.WithAttachments(new[] { attachment.Id }).WithContentRefresh(attachment.SourceId, false);
         return AttachmentsResponse.CreateSuccess(attachment);
     }
 

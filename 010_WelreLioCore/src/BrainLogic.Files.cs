@@ -82,6 +82,10 @@ public partial class BrainLogic
             Evict(tx, attachment);
         }
 
+        // The note's text as saved is part of the history of its thought or link.
+        await tx.Conn.InsertAsync(ModificationLog.CreateNew(tx.BrainId, attachment.Id, tx.AccessContext.UserId, EntityType.Attachment,
+            isNew ? ModificationLog.ModificationType.CreatedNote : ModificationLog.ModificationType.ChangedNote, null, notes,
+            sourceId, (EntityType)(int)sourceType, Guid.Empty, EntityType.Unknown));
         if (sourceType == Attachment.EntityType.Thought)
             await SetThoughtNotesIndicatorAsync(tx, sourceId, notes.Length > 0);
         return BasicResponse.CreateSuccess();
@@ -123,12 +127,12 @@ public partial class BrainLogic
         var thought = await tx.Conn.GetAsync<Thought>(thoughtId);
         if (thought == null)
             return GenericResponse<ThoughtIconInfo>.CreateError("Thought not found");
-        var attachments = await tx.Conn.GetAttachmentsAsync(thoughtId);
+        var attachments = tx.Conn.WithPendingChanges(await tx.Conn.GetAttachmentsAsync(thoughtId), a => a.SourceId == thoughtId);
         var topLevel = attachments.Where(a => !SubAttachmentTypes.Contains(a.Type) && !a.IsNote && a.Type != AttachmentType.Icon
             && a.Type != AttachmentType.DynamicWallpaperImage && a.Type != AttachmentType.HiddenAttachmentsText).ToList();
         var hasNotes = attachments.Any(a => a.IsNote && a.DataLength > 0);
         var hasExternal = topLevel.Any(a => a.Type is AttachmentType.ExternalFile or AttachmentType.ExternalDirectory or AttachmentType.ExternalUrl);
-        var eventCount = await tx.Conn.Query<CalendarEvent>().CountAsync(e => e.SourceId == thoughtId);
+        var eventCount = tx.Conn.WithPendingChanges(await tx.Conn.Query<CalendarEvent>().Where(e => e.SourceId == thoughtId).ToListAsync(), e => e.SourceId == thoughtId).Count(e => e.IsActive);
         var old = thought.ThoughtIconInfo;
 
         ThoughtIconInfo info;

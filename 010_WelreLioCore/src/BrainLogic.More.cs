@@ -268,8 +268,12 @@ public partial class BrainLogic
             return BasicResponse.CreateSuccess();
         }
 
+        var oldSourceId = calendarEvent.SourceId;
         await UpdateWithUndoAsync(tx, calendarEvent, e => ApplyFields(e, updateData), true);
         Evict(tx, calendarEvent);
+        // A cancelled event or one moved to another thought changes the thoughts' event counts.
+        foreach (var sourceId in new[] { oldSourceId, calendarEvent.SourceId }.OfType<Guid>().Distinct())
+            await CalculateThoughtIconAsync(tx, sourceId);
         return BasicResponse.CreateSuccess();
     }
 

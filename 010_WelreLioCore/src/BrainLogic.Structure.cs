@@ -434,7 +434,11 @@ public partial class BrainLogic
             calendarEvent.Id = Guid.NewGuid();
         await SaveAsync(tx, calendarEvent);
         if (calendarEvent.SourceId is { } sourceId)
+        {
             tx.Evictor.WithThoughts(sourceId);
+            // The thought's event count tells its content area to list its events.
+            await CalculateThoughtIconAsync(tx, sourceId);
+        }
         return CalendarEventResponse.CreateSuccess(calendarEvent);
     }
 
@@ -450,6 +454,8 @@ public partial class BrainLogic
                 continue;
             await DeleteWithTombstoneAsync(tx, stored);
             tx.Evictor.WithDeletedCalendarEvents(stored.Id);
+            if (stored.SourceId is { } sourceId)
+                await CalculateThoughtIconAsync(tx, sourceId);
             updateProgress?.Invoke(++count * 100 / calendarEvents.Count);
         }
         return GenericResponse<int>.CreateSuccess(count);

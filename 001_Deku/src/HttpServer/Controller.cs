@@ -333,6 +333,8 @@ public class Controller
         {
             case ImageRequestType.Web:
             case ImageRequestType.WebIcon:
+            case ImageRequestType.Icon:
+            case ImageRequestType.Previewable:
                 await RedirectAsync(response, _imageRequestManager.GetRedirectTarget(imageRequest.Value));
                 return;
 

@@ -159,6 +159,18 @@ public sealed partial class BrainDataConnection : IDataConnection, IDisposable, 
     public T? GetAdded<T>(Guid entityId) where T : SyncEntityBase =>
         ctx.ChangeTracker.Entries<T>().FirstOrDefault(e => e.State == EntityState.Added && e.Entity.Id == entityId)?.Entity;
 
+    /// <summary>
+    /// Stored rows as this unit of work leaves them: the entities it adds, changes or deletes stand
+    /// in for their rows, those that <paramref name="match"/> picks and are not deleted are kept.
+    /// </summary>
+    public List<T> WithPendingChanges<T>(IEnumerable<T> stored, Func<T, bool> match) where T : SyncEntityBase
+    {
+        var entries = ctx.ChangeTracker.Entries<T>().ToList();
+        var tracked = entries.Select(e => e.Entity.Id).ToHashSet();
+        return stored.Where(s => !tracked.Contains(s.Id))
+            .Concat(entries.Where(e => e.State != EntityState.Deleted && match(e.Entity)).Select(e => e.Entity)).ToList();
+    }
+
     public async Task DeleteAsync<T>(IEnumerable<Guid> entityIds) where T : SyncEntityBase
     {
         var ids = entityIds.ToList();

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Venus;
 using Venus.Controls;
+using VulcanShared.Controls.Menus;
 using VulcanShared.Model;
 using WelreLio.Client;
 using WelreLio.Core;
@@ -82,6 +83,27 @@ public class AttachmentControl : VenusComponentBase
         if (Attachment == null)
             return;
 
+        // A right-click or long press on the tile opens the attachment's menu (open, rename, delete, ...).
+        builder.OpenComponent<ContextPopover>(0);
+        builder.AddComponentParameter(1, "Class", "contents");
+        builder.AddComponentParameter(2, "Disabled", DisableContextMenu);
+        builder.AddComponentParameter(3, "ChildContent", (RenderFragment)BuildTile);
+        builder.AddComponentParameter(4, "PopoverContent", (RenderFragment)(menu =>
+        {
+            menu.OpenComponent<AttachmentContextMenuControl>(0);
+            menu.AddComponentParameter(1, "Attachment", Attachment);
+            menu.AddComponentParameter(2, "BrainContext", EffectiveBrainContext);
+            menu.AddComponentParameter(3, "OnCommandClickedAsync", (Func<string, Task>)(_ => { _contextPopover?.HidePopover(); return Task.CompletedTask; }));
+            menu.CloseComponent();
+        }));
+        builder.AddComponentReferenceCapture(5, value => _contextPopover = (ContextPopover)value);
+        builder.CloseComponent();
+    }
+
+    private ContextPopover? _contextPopover;
+
+    private void BuildTile(RenderTreeBuilder builder)
+    {
         bool isGrid = ViewMode == AttachmentsViewMode.Grid && !IsCompact;
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", (isGrid ? "flex flex-col items-center w-24 gap-1 p-1" : "flex items-center gap-2 py-1")

@@ -34,6 +34,7 @@ public class NoteEditControl : VenusComponentBase, IDisposable
     [Inject] VulcanSpellCheckerManager VulcanSpellCheckerManager { get; set; }
     [Inject] CoreFilePathResolver CoreFilePathResolver { get; set; }
     [Inject] VulcanConfiguration VulcanConfiguration { get; set; }
+    [Inject] CoreConfiguration CoreConfiguration { get; set; }
 
     [Parameter] public ContentEntityContext EntityContext { get; set; }
     [Parameter] public Guid? ActiveAttachmentId { get; set; }
@@ -126,10 +127,14 @@ public class NoteEditControl : VenusComponentBase, IDisposable
         try
         {
             if (attachmentId is Guid id)
-                await BrainContext.SaveMarkdownAttachmentAsync(id, markdown, true);
+            {
+                var saved = await BrainContext.SaveMarkdownAttachmentAsync(id, markdown, true);
+                if (saved.HasErrors()) throw new IOException(saved.Errors[0]);
+            }
             else if (entityId != Guid.Empty)
             {
-                await BrainContext.SaveNotesAsync(entityId, _loadedSourceType, markdown, false, NoteType.MarkdownText);
+                var saved = await BrainContext.SaveNotesAsync(entityId, _loadedSourceType, markdown, false, NoteType.MarkdownText);
+                if (saved.HasErrors()) throw new IOException(saved.Errors[0]);
                 // Images pasted or chosen in the editor (data: and file: addresses) are stored beside the notes.
                 if (markdown.Contains("](data:image/", StringComparison.Ordinal))
                     await BrainContext.ExtractBase64EmbeddedImagesFromNotesAsync(entityId);
@@ -141,6 +146,27 @@ public class NoteEditControl : VenusComponentBase, IDisposable
         {
             _isDirty = true;
             logger.Error($"Failed to save notes of {entityId}: {ex.Message}");
+            WriteRecoveryFile(attachmentId ?? entityId, markdown);
+        }
+    }
+
+    /// <summary>
+    /// Notes that could not be saved are kept as a note recovery file beside the log file, which
+    /// the account menu's Note Recovery Files section sends to support or clears.
+    /// </summary>
+    private void WriteRecoveryFile(Guid noteId, string markdown)
+    {
+        try
+        {
+            var directory = Path.GetDirectoryName(CoreConfiguration.LogFilePath);
+            if (string.IsNullOrEmpty(directory)) return;
+            Directory.CreateDirectory(directory);
+            var note = new Dialogs.NoteHistory { NoteId = noteId, NoteText = markdown };
+            File.WriteAllText(Path.Combine(directory, $"note-recovery-{DateTime.UtcNow:yyyyMMddHHmmssfff}.json"), Newtonsoft.Json.JsonConvert.SerializeObject(note));
+        }
+        catch (Exception ex)
+        {
+            logger.Error($"Failed to write the note recovery file of {noteId}: {ex.Message}");
         }
     }
 

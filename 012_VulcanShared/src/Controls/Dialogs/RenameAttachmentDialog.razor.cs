@@ -35,7 +35,8 @@ public class RenameAttachmentDialog : ComponentBase
 
     public Attachment Attachment { get; set; }
 
-    bool IsFileAttachment => Attachment.Type == AttachmentType.InternalFile || Attachment.Type == AttachmentType.InternalDirectory;
+    // The field can take the focus again after a rename, when Attachment is already cleared.
+    bool IsFileAttachment => Attachment?.Type == AttachmentType.InternalFile || Attachment?.Type == AttachmentType.InternalDirectory;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {

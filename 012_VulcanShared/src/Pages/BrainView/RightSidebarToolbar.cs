@@ -10,7 +10,7 @@ namespace VulcanShared.Pages.BrainView;
 
 /// <summary>
 /// The vertical strip at the right edge of the brain page. It shows the tools panel's toolbar
-/// (ToolsPanelToolbar: AI chat, to-do list, report, calendar, tutorials), whose commands open and
+/// (ToolsPanelToolbar: AI chat, to-do list, report, timeline, tutorials), whose commands open and
 /// switch the tools panel; BrainToolsPanel loads the same menu but does not show it. The menu is
 /// reloaded when the user's toolbar configuration changes.
 /// </summary>

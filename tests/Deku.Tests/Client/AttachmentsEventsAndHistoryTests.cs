@@ -1,0 +1,79 @@
+using WelreLio.Client;
+using WelreLio.Core;
+using WelreLio.Core.Model;
+using WelreLio.Core.Model.Transient;
+using Xunit;
+
+namespace Deku.Tests.Client;
+
+public class AttachmentsEventsAndHistoryTests
+{
+    // A web address attached to a thought gives the thought the web address icon (the plex's
+    // handle for the attachment's menu); a rename makes the page showing the thought list its
+    // attachments again; removing the attachment takes the icon away.
+    [Fact]
+    public async Task WebAddress_GivesItsThoughtTheIcon_ARenameRefreshesTheThought_AndRemovingItTakesTheIconAway()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Garden");
+        var thought = (await brain.CreateThoughtAsync(brain.Brain.HomeThoughtId, LinkRelation.Child, "Roses", ThoughtKind.Normal, null, false, false, false)).Thoughts[0];
+        const string url = "https://roses.example/care";
+        var attachment = (await brain.AttachPathsToExistingEntityAsync(thought, BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.External, url),
+            AttachmentConflictResolution.KeepBoth, false, false, url)).Data.Attachments[0];
+
+        var withIcon = (await brain.GetThoughtAsync(thought.Id, false)).Thought;
+        Assert.Equal(ThoughtIconType.UrlIcon, withIcon.ThoughtIconInfo.ThoughtIconType);
+        Assert.Equal(new ImageRequest { RequestType = ImageRequestType.Icon, Path = "Url" }, brain.BrainGraph.ResolveThoughtIconImageRequest(withIcon));
+
+        var evictors = new List<Evictor>();
+        brain.BrainGraph.DataEvicted += (_, e) => { evictors.Add(e.Evictor); return Task.CompletedTask; };
+        await brain.SetAttachmentNameAsync("Rose care", attachment.Id);
+        Assert.Contains(evictors, e => e.SourceIdsNeedingContentRefresh.Contains(thought.Id));
+
+        await brain.RemoveAttachmentAsync(attachment.Id);
+        Assert.Equal(ThoughtIconType.NoIcon, (await brain.GetThoughtAsync(thought.Id, false)).Thought.ThoughtIconInfo.ThoughtIconType);
+    }
+
+    // An event made for a thought reaches the timeline that already holds its day and the
+    // thought's own list (its event count tells the content area to look); deleting it (the
+    // event is cancelled) takes it off both.
+    [Fact]
+    public async Task EventForAThought_ReachesTheLoadedTimelineAndTheThought_AndDeletingItTakesItOffBoth()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Garden");
+        var thought = (await brain.CreateThoughtAsync(brain.Brain.HomeThoughtId, LinkRelation.Child, "Roses", ThoughtKind.Normal, null, false, false, false)).Thoughts[0];
+        var day = new DateTime(2026, 9, 1, 0, 0, 0, DateTimeKind.Local);
+        Assert.Empty((await brain.GetCalendarEventsAsync(day.AddDays(-1), day.AddDays(2))).CalendarEvents);
+
+        var calendarEvent = CalendarEvent.CreateNew(Guid.NewGuid(), brain.BrainId);
+        (calendarEvent.Summary, calendarEvent.LocalStartDateTime, calendarEvent.LocalEndDateTime) = ("Feed roses", day.AddHours(11), day.AddHours(12));
+        (calendarEvent.SourceId, calendarEvent.SourceType, calendarEvent.ReminderMinutes) = (thought.Id, CalendarEvent.EntityType.Thought, 10);
+        await brain.CreateCalendarEventAsync(calendarEvent);
+
+        Assert.Equal("Feed roses", Assert.Single((await brain.GetCalendarEventsAsync(day.AddDays(-1), day.AddDays(2))).CalendarEvents).Summary);
+        Assert.Single((await brain.GetCalendarEventsForSourceAsync(thought.Id)).CalendarEvents);
+        Assert.Equal(1, (await brain.GetThoughtAsync(thought.Id, false)).Thought.ThoughtIconInfo.EventCount);
+
+        await brain.SaveCalendarEventAsync(calendarEvent, CalendarEventUpdateInfo.Cancel, RecurringEventHandling.AllInstances);
+        Assert.Empty((await brain.GetCalendarEventsAsync(day.AddDays(-1), day.AddDays(2))).CalendarEvents);
+        Assert.Empty((await brain.GetCalendarEventsForSourceAsync(thought.Id)).CalendarEvents);
+        Assert.Equal(0, (await brain.GetThoughtAsync(thought.Id, false)).Thought.ThoughtIconInfo.EventCount);
+    }
+
+    // Each save of a thought's note is part of the thought's history, with the text as saved.
+    [Fact]
+    public async Task NoteSaves_AreInTheThoughtsHistory_WithTheTextAsSaved()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Garden");
+        var thought = (await brain.CreateThoughtAsync(brain.Brain.HomeThoughtId, LinkRelation.Child, "Roses", ThoughtKind.Normal, null, false, false, false)).Thoughts[0];
+        await brain.SaveNotesAsync(thought.Id, Attachment.EntityType.Thought, "Roses need sun.", false, NoteType.MarkdownText);
+        await brain.SaveNotesAsync(thought.Id, Attachment.EntityType.Thought, "Roses need sun and water.", false, NoteType.MarkdownText);
+
+        var history = (await brain.GetModificationLogsAsync(thought.Id, 100, true)).Item;
+
+        Assert.Equal([(ModificationLog.ModificationType.ChangedNote, "Roses need sun and water."), (ModificationLog.ModificationType.CreatedNote, "Roses need sun.")],
+            history.Where(l => l.SourceType == EntityType.Attachment).Select(l => (l.ModType, l.NewValue)));
+    }
+}
