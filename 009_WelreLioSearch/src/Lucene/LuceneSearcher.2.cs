@@ -77,7 +77,7 @@ namespace WelreLio.Search.Lucene
             // that default is Thought or Link.
             _ = Enum.TryParse<EntityType>(doc.Get(EntityTypeField), out EntityType entityType);
             if (entityType == EntityType.Thought || entityType == EntityType.Link)
-              matchingSourceIds.Add(Guid.Parse(doc.Get(IdField)));
+              matchingSourceIds.Add(Guid.Parse(doc.Get(SourceIdField) ?? doc.Get(IdField)));
           }
 
           // Include any extra entity type constraints
@@ -91,7 +91,7 @@ namespace WelreLio.Search.Lucene
             foreach (Document doc in extraDocs) {
               _ = Enum.TryParse<EntityType>(doc.Get(EntityTypeField), out EntityType entityType);
               if (entityType == EntityType.Thought || entityType == EntityType.Link)
-                matchingSourceIds.Add(Guid.Parse(doc.Get(IdField)));
+                matchingSourceIds.Add(Guid.Parse(doc.Get(SourceIdField) ?? doc.Get(IdField)));
             }
           }
 

@@ -747,11 +747,20 @@ public class SearchInputControl : Venus.VenusComponentBase, IDisposable
                 // or a null from the mapper, becomes "", so this path never sets SearchQueryText
                 // to null.
                 SearchQueryText = GetSearchQueryFromDisplayText == null
-                    ? value ?? ""
+                    ? ToInternalQuery(value ?? "")
                     : GetSearchQueryFromDisplayText(value ?? "") ?? "";
             }
         }
     }
+
+    /// <summary>
+    /// Typed filter labels ("kind:thought", "created:today", "tag:Name") as the index terms they
+    /// stand for, converted as the report panel's search converts them.
+    /// </summary>
+    private string ToInternalQuery(string displayQueryText) =>
+        new SearchQueryConverter(() => BrainContext?.BrainGraph?.ThoughtTypeTree, () => BrainContext?.BrainGraph?.LinkTypeTree.GetItems(),
+            () => BrainContext?.BrainGraph?.ThoughtTagTree?.GetItems(), Localizer, () => VenusSession.CurrentLocalDateTime.Date)
+            .ConvertDisplayQueryToInternalQuery(displayQueryText);
 
     /// <summary>
     /// Typed text. Emptied text searches nothing, so the results of the last query are cleared here.

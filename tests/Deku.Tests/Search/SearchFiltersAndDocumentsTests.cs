@@ -1,0 +1,33 @@
+using Microsoft.Extensions.DependencyInjection;
+using VulcanShared.Model;
+using WelreLio.Core;
+using WelreLio.Core.Model;
+using WelreLio.Search;
+using Xunit;
+
+namespace Deku.Tests.Search;
+
+public class SearchFiltersAndDocumentsTests
+{
+    [Fact]
+    public async Task TypedKindFilter_AfterAFullIndex_FindsOnlyThoughtsOfThatKind()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        var searcher = services.GetRequiredService<ISearcher>();
+        await searcher.InitializeAsync(services.GetRequiredService<SearchStatusTracker>());
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Orchard");
+        var trees = (await brain.CreateThoughtAsync(brain.Brain.HomeThoughtId, LinkRelation.Child, "Apple trees", ThoughtKind.Normal, null, false, false, false)).Thoughts[0];
+        var tag = (await brain.CreateThoughtAsync(brain.Brain.HomeThoughtId, LinkRelation.Child, "Apple harvest", ThoughtKind.Tag, null, false, false, false)).Thoughts[0];
+        await searcher.IndexBrainAsync(brain, brain.BrainId, _ => Task.CompletedTask, (_, _, _, _) => { }, (_, _, _, _, _) => { }, (_, _) => { });
+        // As the toolbar search converts what is typed.
+        var converter = new SearchQueryConverter(() => brain.BrainGraph?.ThoughtTypeTree, () => [], () => [],
+            new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()), () => DateTime.Today);
+
+        var tags = await searcher.PerformSearchInCurrentBrainAsync(converter.ConvertDisplayQueryToInternalQuery("kind:tag"), 10, brain, null, new CancellationTokenSource());
+        var withWord = await searcher.PerformSearchInCurrentBrainAsync(converter.ConvertDisplayQueryToInternalQuery("apple kind:tag"), 10, brain, null, new CancellationTokenSource());
+
+        Assert.Equal(tag.Id, Assert.Single(tags.SearchResults).SourceId);
+        Assert.Contains(withWord.SearchResults, r => r.SourceId == tag.Id);
+        Assert.DoesNotContain(tags.SearchResults, r => r.SourceId == trees.Id);
+    }
+}
