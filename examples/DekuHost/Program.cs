@@ -12,6 +12,8 @@ var window = await MainThread.InvokeOnMainThreadAsync(() =>
     var mauiApp = MauiProgram.CreateMauiApp();
     var application = mauiApp.Services.GetRequiredService<IApplication>();
     IPlatformApplication.Current = new HostApplication(mauiApp.Services, application);
+    // The launcher activity, which Android starts and which is then the app's foreground activity.
+    _ = new Deku.Platforms.Android.MainActivity();
 
     var created = (Window)application.CreateWindow(new ActivationState(new MauiContext(mauiApp.Services)));
     ((IWindow)created).Created();

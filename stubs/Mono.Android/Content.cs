@@ -1,5 +1,6 @@
 // Stand-in for the Android SDK bindings (Mono.Android): Android.App, Android.Content, Android.Net,
-// Android.Provider. A device: plain stand-in, no behaviour beyond letting the code run.
+// Android.Provider. A device: plain stand-in, no behaviour beyond letting the code run, but for the
+// system's "create document" picker, which makes the named file in the picked folder.
 using Android.Content;
 
 namespace Android.App
@@ -29,8 +30,36 @@ namespace Android.App
 
     public class Activity : ContextWrapper
     {
+        /// <summary>The activity in the foreground: on this machine, the one started last.</summary>
+        internal static Activity? Current { get; private set; }
+
+        public Activity() => Current = this;
+
         public Android.Views.Window? Window { get; } = new Android.Views.Window();
-        public virtual void StartActivityForResult(Intent intent, int requestCode) { }
+
+        /// <summary>
+        /// Answers a "create document" request as the system's document picker does when its
+        /// suggested name is taken: a new empty file of that name (numbered when one exists) in the
+        /// folder the toolkit's folder picker stand-in answers with (FOLDERPICKER_FOLDER, else the
+        /// setting FolderPicker:Folder, else "Picked folder" under the app's data directory), handed
+        /// to OnActivityResult as a file URI. Other requests start nothing.
+        /// </summary>
+        public virtual void StartActivityForResult(Intent intent, int requestCode)
+        {
+            if (intent.Action != Intent.ActionCreateDocument)
+                return;
+            var configuration = Microsoft.Maui.IPlatformApplication.Current?.Services.GetService(typeof(Microsoft.Extensions.Configuration.IConfiguration));
+            var folder = Directory.CreateDirectory(Environment.GetEnvironmentVariable("FOLDERPICKER_FOLDER")
+                ?? (configuration as Microsoft.Extensions.Configuration.IConfiguration)?["FolderPicker:Folder"]
+                ?? System.IO.Path.Combine(Microsoft.Maui.Storage.FileSystem.Current.AppDataDirectory, "Picked folder")).FullName;
+            var name = intent.GetStringExtra(Intent.ExtraTitle) ?? "Untitled";
+            var path = System.IO.Path.Combine(folder, name);
+            for (var number = 2; File.Exists(path); number++)
+                path = System.IO.Path.Combine(folder, $"{System.IO.Path.GetFileNameWithoutExtension(name)} ({number}){System.IO.Path.GetExtension(name)}");
+            File.Create(path).Dispose();
+            OnActivityResult(requestCode, Result.Ok, new Intent { Data = Android.Net.Uri.Parse(new System.Uri(path).AbsoluteUri) });
+        }
+
         protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent? data) { }
     }
 
@@ -178,7 +207,8 @@ namespace Android.Content
 
     public class ContentResolver : Java.Lang.Object
     {
-        public Stream? OpenOutputStream(Android.Net.Uri uri) => null;
+        /// <summary>A file URI (as the document picker stand-in answers) opens its file for writing.</summary>
+        public Stream? OpenOutputStream(Android.Net.Uri uri) => uri.Scheme == "file" ? File.Create(uri.Path!) : null;
     }
 
     public abstract class BroadcastReceiver : Java.Lang.Object
@@ -221,7 +251,7 @@ namespace Android.Net
         private Uri(string text) { _uri = new System.Uri(text); }
         public static Uri Parse(string uriString) => new(uriString);
         public string? Scheme => _uri.Scheme;
-        public string? Path => _uri.AbsolutePath;
+        public string? Path => _uri.LocalPath;
         public override string ToString() => _uri.ToString();
     }
 }

@@ -37,7 +37,7 @@ namespace Microsoft.Maui.ApplicationModel
     {
         extension(Platform)
         {
-            public static Activity? CurrentActivity => null;
+            public static Activity? CurrentActivity => Activity.Current;
             public static Android.Content.Context AppContext => Android.App.Application.Context;
         }
     }

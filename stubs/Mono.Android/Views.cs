@@ -1,11 +1,17 @@
 // Stand-in for the Android SDK bindings (Mono.Android): Android.Views, Android.Webkit, Android.Print.
 // A device: plain stand-in, no behaviour beyond letting the code run. A web view here renders
 // nothing (BlazorWebView's stand-in serves the app's pages instead): it keeps the HTML it is given
-// and reports it loaded, and its print adapter writes that HTML as the document. The print service
-// writes each print job to a file in the folder PRINT_FOLDER names, else "Prints" under the local
-// application data folder.
+// and reports it loaded, and its print adapter writes the document as Android's does, a PDF: here
+// of the page's text, line by line. The print service writes each print job to a file in the
+// folder PRINT_FOLDER names, else "Prints" under the local application data folder.
+using System.Net;
+using System.Text.RegularExpressions;
 using Android.Content;
 using Android.OS;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
 
 namespace Android.Views
 {
@@ -138,9 +144,33 @@ namespace Android.Print
 
         public void OnWrite(PageRange[]? pages, ParcelFileDescriptor? destination, CancellationSignal? cancellationSignal, WriteResultCallback? callback)
         {
-            File.WriteAllText(destination!.Path!, _document);
+            File.WriteAllBytes(destination!.Path!, ToPdf(_document));
             callback?.OnWriteFinished(pages);
         }
+
+        /// <summary>The page's text (without its styles and scripts) on A4 pages, in Helvetica.</summary>
+        private static byte[] ToPdf(string html)
+        {
+            var text = Regex.Replace(html, "<(style|script|head)[^>]*>.*?</\\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            text = WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(text, "<(br|/p|/h[1-6]|/li|/div|/tr)[^>]*>", "\n", RegexOptions.IgnoreCase), "<[^>]+>", ""));
+            var builder = new PdfDocumentBuilder();
+            var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+            var page = builder.AddPage(PageSize.A4);
+            var top = 790.0;
+            foreach (var line in text.Split('\n').Select(Printable).Where(line => line.Length > 0).SelectMany(line => line.Chunk(90)))
+            {
+                if (top < 50)
+                    (page, top) = (builder.AddPage(PageSize.A4), 790.0);
+                page.AddText(new string(line), 11, new PdfPoint(50, top), font);
+                top -= 15;
+            }
+            return builder.Build();
+        }
+
+        /// <summary>The line without invisible format characters; what Helvetica cannot show becomes '?'.</summary>
+        private static string Printable(string line) =>
+            new(line.Trim().Where(c => char.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.Format)
+                .Select(c => c is >= ' ' and <= '~' ? c : '?').ToArray());
 
         public abstract class LayoutResultCallback : Java.Lang.Object
         {
@@ -173,9 +203,9 @@ namespace Android.Print
             var folder = Directory.CreateDirectory(Environment.GetEnvironmentVariable("PRINT_FOLDER")
                 ?? System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Prints")).FullName;
             var number = 1;
-            while (File.Exists(System.IO.Path.Combine(folder, $"{printJobName} {number}.html")))
+            while (File.Exists(System.IO.Path.Combine(folder, $"{printJobName} {number}.pdf")))
                 number++;
-            var path = System.IO.Path.Combine(folder, $"{printJobName} {number}.html");
+            var path = System.IO.Path.Combine(folder, $"{printJobName} {number}.pdf");
             documentAdapter.OnLayout(null, attributes, null, null, null);
             documentAdapter.OnWrite([PageRange.AllPages], ParcelFileDescriptor.Open(new Java.IO.File(path), ParcelFileMode.Create | ParcelFileMode.WriteOnly), null, null);
             return new PrintJob();

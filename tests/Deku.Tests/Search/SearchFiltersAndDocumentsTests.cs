@@ -1,5 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
+using Venus.Model;
 using VulcanShared.Model;
+using VulcanShared.Services;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Search;
@@ -29,5 +31,21 @@ public class SearchFiltersAndDocumentsTests
         Assert.Equal(tag.Id, Assert.Single(tags.SearchResults).SourceId);
         Assert.Contains(withWord.SearchResults, r => r.SourceId == tag.Id);
         Assert.DoesNotContain(tags.SearchResults, r => r.SourceId == trees.Id);
+    }
+
+    [Fact]
+    public async Task CreateDocumentPdf_IsSavedWhereTheDocumentPickerAnswers_AndReadsBack()
+    {
+        var app = await Deku.ShareImportAndCleanupTests.App.GetValueAsync();
+        // The launcher activity, as Android starts it (examples/DekuHost does the same).
+        _ = new global::Deku.Platforms.Android.MainActivity();
+        var name = "Orchard " + Guid.NewGuid().ToString("N")[..8];
+
+        var saved = await app.GetRequiredService<IDekuBridge>().ExportNotesToPdfAsync(
+            "<html><body><h1>Orchard</h1><p>Prune in late winter.</p></body></html>", name, new NoteExportOptions { PageSize = "A4" });
+
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(new Uri(saved!).LocalPath);
+        Assert.Equal(name + ".pdf", Path.GetFileName(new Uri(saved!).LocalPath));
+        Assert.Contains("Prune in late winter.", string.Join(" ", pdf.GetPages().SelectMany(page => page.GetWords()).Select(word => word.Text)));
     }
 }

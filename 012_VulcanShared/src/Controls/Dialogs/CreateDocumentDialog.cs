@@ -1662,15 +1662,15 @@ namespace VulcanShared.Controls.Dialogs
             {
                 // Get current culture (where app runs, not where brain is from)
                 var cultureInfo = System.Globalization.CultureInfo.CurrentCulture;
-                // A neutral or invariant culture can make RegionInfo throw. The catch below then
-                // falls back to A4.
-                var regionInfo = new System.Globalization.RegionInfo(cultureInfo.LCID);
+                // The invariant and neutral cultures name no region: they take the default below.
+                var regionName = cultureInfo.IsNeutralCulture || cultureInfo.Name.Length == 0 ? ""
+                    : new System.Globalization.RegionInfo(cultureInfo.Name).TwoLetterISORegionName;
                 
                 // Determine paper size and margins based on region
                 string pageSize;
                 double margins;
                 
-                switch (regionInfo.TwoLetterISORegionName)
+                switch (regionName)
                 {
                     // Letter size regions
                     case "US": // USA
