@@ -120,6 +120,7 @@ public class ReadBackAndPrintTests
 
         Assert.True(await services.GetRequiredService<IDekuBridge>().PrintNotesAsync("<html><body><ul><li>Water the tomatoes</li></ul></body></html>", new NotePrintOptions()));
 
-        Assert.Contains("Water the tomatoes", await File.ReadAllTextAsync(Assert.Single(Directory.GetFiles(prints))));
+        using var printed = UglyToad.PdfPig.PdfDocument.Open(Assert.Single(Directory.GetFiles(prints)));
+        Assert.Contains("Water the tomatoes", string.Join(" ", printed.GetPage(1).GetWords().Select(word => word.Text)));
     }
 }
