@@ -1,6 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
 using Venus.Model;
+using VulcanShared.Commands;
 using VulcanShared.Model;
+using VulcanShared.Pages;
 using VulcanShared.Services;
 using WelreLio.Core;
 using WelreLio.Core.Model;
@@ -47,5 +49,23 @@ public class SearchFiltersAndDocumentsTests
         using var pdf = UglyToad.PdfPig.PdfDocument.Open(new Uri(saved!).LocalPath);
         Assert.Equal(name + ".pdf", Path.GetFileName(new Uri(saved!).LocalPath));
         Assert.Contains("Prune in late winter.", string.Join(" ", pdf.GetPages().SelectMany(page => page.GetWords()).Select(word => word.Text)));
+    }
+
+    [Fact]
+    public async Task LinkActionsMenu_OffersTheLinksCommands()
+    {
+        var app = await Deku.ShareImportAndCleanupTests.App.GetValueAsync();
+        await using var scope = app.CreateAsyncScope();
+        // As DekuStartup readies the command manager.
+        var configuration = TestEnvironment.CreateConfiguration();
+        var manager = new VulcanCommandManager(new global::Venus.Services.IconProvider(), new WelreLio.Client.ApplicationFilePathResolver(configuration,
+            new WelreLio.Core.FileSystem.CoreFilePathResolver(TestEnvironment.Platform, configuration)), TestEnvironment.Platform, new KeyboardShortcutMapper());
+        manager.Initialize(typeof(global::Deku.Services.Commands.MainMenu.File.ManageEndpointsCommand).Assembly);
+
+        // As the link's "More actions" button (LinkActionsButton) asks for it.
+        using var menu = manager.GetMenuData("LinkActionsMenu", scope.ServiceProvider.GetRequiredService<VulcanInteractionManager>());
+
+        Assert.Contains("Link.Unlink", menu.Commands.Keys);
+        Assert.All(menu.MenuItems, item => Assert.Contains(item.Id, menu.Commands.Keys));
     }
 }
