@@ -456,8 +456,9 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 
 		try {
 			var activateThought = ClientInfo.UserSettings.ActivateLastCreatedThought;
-			// Web addresses are attached as references only and never delete a source.
-			var attachmentResponse = await _brainContext.AttachPathsToExistingEntityAsync(targetEntity, BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.External, new[] { address }), AttachmentConflictResolution.KeepBoth, false, activateThought, new[] { address });
+			// Web addresses are attached as references only and never delete a source; the page title
+			// names the attachment, not the thought it is added to.
+			var attachmentResponse = await _brainContext.AttachPathToExistingEntityWithProposedNameAsync(Utils.GuessURLTitle(address), targetEntity, AttachmentDisposition.External, AttachmentConflictResolution.KeepBoth, false, activateThought, address);
 			if (!attachmentResponse.IsSuccess()) {
 				ClosePopups();
 				return false;
