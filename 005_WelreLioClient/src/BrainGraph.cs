@@ -286,7 +286,10 @@ public class BrainGraph : IDisposable
         lock (cacheLock)
         {
             attachments[attachment.Id] = attachment;
-            AddToIndex(sourceIdToAttachmentIds, attachment.SourceId, attachment.Id);
+            // Only a source whose complete list is stored gets the attachment in its list: one
+            // attachment read alone is not its source's list (the notes would be missing from it).
+            if (sourceIdToAttachmentIds.TryGetValue(attachment.SourceId, out var sourceAttachmentIds))
+                sourceAttachmentIds.Add(attachment.Id);
         }
     }
 
