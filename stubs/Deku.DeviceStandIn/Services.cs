@@ -143,11 +143,15 @@ internal sealed class DraftsFolderEmail : IEmail
         message.Bcc?.ForEach(mail.Bcc.Add);
         message.Attachments?.ForEach(a => mail.Attachments.Add(new System.Net.Mail.Attachment(
             new MemoryStream(File.ReadAllBytes(a.FullPath)), Path.GetFileName(a.FullPath))));
+        // Written in a subfolder first, so that a message shows in the folder only once whole.
+        var composing = Directory.CreateDirectory(Path.Combine(folder, ".composing")).FullName;
         using var drafts = new System.Net.Mail.SmtpClient
         {
-            DeliveryMethod = System.Net.Mail.SmtpDeliveryMethod.SpecifiedPickupDirectory, PickupDirectoryLocation = folder,
+            DeliveryMethod = System.Net.Mail.SmtpDeliveryMethod.SpecifiedPickupDirectory, PickupDirectoryLocation = composing,
         };
         drafts.Send(mail);
+        foreach (var file in Directory.GetFiles(composing))
+            File.Move(file, Path.Combine(folder, Path.GetFileName(file)));
         return Task.CompletedTask;
     }
 }
