@@ -67,7 +67,7 @@ public class LocalLinkedResourceServer
                         _logger.Error(LogMessage.Create("Failed to start LocalLinkedResourceServer after several attempts"));
                         throw;
                     }
-                    _prefix = "http://localhost:" + Random.Shared.Next(10000, 90000).ToString();
+                    _prefix = "http://localhost:" + Random.Shared.Next(10000, 65536).ToString();
                     continue;
                 }
                 break;

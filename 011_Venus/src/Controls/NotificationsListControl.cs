@@ -54,7 +54,10 @@ namespace Venus.Controls
 					else
 					{
 						builder.AddAttribute(18, "href", notification.Url);
-						builder.AddAttribute(19, "target", "_blank");
+						// An app route ("/brain/...") opens in place, as the app's own links do; a
+						// new window would leave the app.
+						if (!notification.Url.StartsWith('/'))
+							builder.AddAttribute(19, "target", "_blank");
 					}
 					builder.AddContent(20, notification.Url);
 					builder.CloseElement();

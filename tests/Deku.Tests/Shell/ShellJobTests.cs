@@ -231,6 +231,28 @@ public class ShellJobTests
         Assert.Single(navigations);
     }
 
+    // Import from the brains list (no brain open): the import commands' dialog opens there, with
+    // its file upload and no export (export acts on a brain).
+    [Fact]
+    public async Task ImportOnTheBrainsList_OpensTheImportDialogWithoutABrain()
+    {
+        await using var server = await StartServerAsync();
+        await using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        await RegisterAppServicesAsync(context.Services);
+        // As MauiProgram: the platform's services and the app rating service (the review dialog's).
+        new global::Deku.Platforms.Android.NativeHandlers().Initialize(context.Services);
+        context.Services.AddSingleton(sp => new AppRatingService(sp.GetRequiredService<CoreConfiguration>()));
+        await ReadyAsync(context.Services, server);
+        await SignInAsync(context.Services);
+        var dialogs = context.Render<GeneralBrainDialogs>();
+
+        await dialogs.InvokeAsync(() => dialogs.Instance.ShowImportExportDialog(ImportType.Opml, ExportType.BrainArchive, false));
+
+        dialogs.WaitForAssertion(() => Assert.Contains("Select files to upload", dialogs.Markup), TimeSpan.FromSeconds(10));
+        Assert.DoesNotContain(dialogs.FindAll("button"), b => b.TextContent.Trim() == "Export Brain");
+    }
+
     /// <summary>Creates an account on the stand-in and signs in as LoginControl does.</summary>
     private static async Task<VulcanClientInfo> SignInAsync(IServiceProvider app)
     {

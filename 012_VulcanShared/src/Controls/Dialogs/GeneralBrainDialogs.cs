@@ -161,6 +161,14 @@ namespace VulcanShared.Controls.Dialogs
             builder.AddComponentReferenceCapture(8, c => _dataIntegrityScanDialog = (DataIntegrityScanDialog)c);
             builder.CloseComponent();
 
+            // Imports make new brains (a text outline goes into the open brain), so the import dialog
+            // is there without a brain too; its export acts on ActionBrain.
+            builder.OpenComponent<ImportExportDialog>(31);
+            builder.AddComponentParameter(32, "ActionBrain", ActionBrain);
+            builder.AddComponentParameter(34, "OnFilePickerOverrideAsync", OnFilePickerOverrideAsync);
+            builder.AddComponentReferenceCapture(33, c => _importExportDialog = (ImportExportDialog)c);
+            builder.CloseComponent();
+
             // The remaining dialogs act on one brain, so they are only there when a brain is given.
             if (ActionBrain == null)
             {
@@ -203,11 +211,6 @@ namespace VulcanShared.Controls.Dialogs
 
             builder.OpenComponent<CreateThoughtDialog>(29);
             builder.AddComponentReferenceCapture(30, c => _createThoughtDialog = (CreateThoughtDialog)c);
-            builder.CloseComponent();
-            builder.OpenComponent<ImportExportDialog>(31);
-            builder.AddComponentParameter(32, "ActionBrain", ActionBrain);
-            builder.AddComponentParameter(34, "OnFilePickerOverrideAsync", OnFilePickerOverrideAsync);
-            builder.AddComponentReferenceCapture(33, c => _importExportDialog = (ImportExportDialog)c);
             builder.CloseComponent();
         }
     }

@@ -135,10 +135,11 @@ public class ImportExportDialog : VenusComponentBase
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "flex flex-col gap-4 max-w-[30rem]");
 
-        // The two directions as tabs; the one Show asked for is open first.
+        // The two directions as tabs; the one Show asked for is open first. Export acts on
+        // ActionBrain, so without one (the brains list) there is only import.
         builder.OpenElement(2, "div");
         builder.AddAttribute(3, "class", "flex flex-row gap-2");
-        foreach (var export in new[] { false, true })
+        foreach (var export in ActionBrain == null ? new[] { false } : new[] { false, true })
         {
             builder.OpenElement(4, "button");
             builder.SetKey(export);
