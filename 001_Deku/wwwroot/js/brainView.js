@@ -23,7 +23,8 @@
             if (brainPageCleanup) brainPageCleanup();
             var current = null;
             var areaOf = function (element) {
-                if (!element || !element.closest) return null;
+                // A menu or popup shown over the plex (its type or tag list's field) is no area of its own.
+                if (!element || !element.closest || element.closest('.popup-window')) return null;
                 if (element.closest('#thought-properties-display')) return 'thought-properties-display';
                 if (element.closest('#attachments-and-note-section')) return 'attachments-and-note-section';
                 if (element.closest('#' + toolbarId)) return toolbarId;

@@ -222,6 +222,10 @@ namespace VulcanShared.Controls
                _thoughtDomRetryCount = 0;
             }
 
+            // The page let its brain go (another brain opened in it) while the thoughts were awaited.
+            if (NavState is null)
+               return;
+
             // Consume render flags BEFORE the skip check, so the flags are always reset
             // even when start() is skipped (e.g. during eviction re-render).
             var (justClearedZoneRanges, isScrollEvent) = NavState.ConsumeRenderFlags();

@@ -206,6 +206,12 @@ namespace VulcanShared.Controls.Toolbars
                 return RenderAiScriptButton(id);
             }
 
+            // The main menu button (View.ShowMainMenu) opens the main menu, as on the window's toolbar.
+            if (id == "MainMenuButtonCustomRenderFragment")
+            {
+                return mainMenuBuilder => { mainMenuBuilder.OpenComponent<MainMenuButton>(0); mainMenuBuilder.CloseComponent(); };
+            }
+
             RenderFragment fragment = _fragmentProvider?.GetRenderFragment(id);
             if (fragment == null)
             {

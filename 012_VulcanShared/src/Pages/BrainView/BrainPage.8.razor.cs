@@ -80,6 +80,8 @@ public partial class BrainPage: Venus.VenusComponentBase, IAsyncDisposable, IInt
         _toolsPanelPositionDirty = false;
         _viewModeDirty = false;
         _activeBrainSettings = null;
+        // The previous brain's thought is not shown (its controls bound) against the new brain.
+        _contentEntityContext = null;
 
         _lastNavLocation = default;
         // -1 cannot be a real plex size, so the first measurement after a switch always counts as
