@@ -414,7 +414,10 @@ public class BrainGraph : IDisposable
         if (evictor.CalendarEvents.Count > 0)
             CalendarEventCache.RemoveEventFromCache(evictor.CalendarEvents.Select(c => c.Id).ToHashSet());
         if (evictor.NeedsTypesRefresh)
+        {
             ThoughtTypeTree.Unload();
+            LinkTypeTree.Unload();
+        }
         if (evictor.NeedsTagsRefresh)
             ThoughtTagTree.Unload();
         if (evictor.NeedsBrainSettingsRefresh)

@@ -216,7 +216,7 @@ public partial class BrainLogic
         await tx.Conn.InsertAsync(linkType);
         tx.UndoRedoAction?.AddUndoCommand(linkType, UndoRedoCommandType.Delete);
         tx.UndoRedoAction?.AddRedoCommand(linkType, UndoRedoCommandType.Insert);
-        tx.Evictor.WithLinks(linkType.Id);
+        tx.Evictor.WithLinks(linkType.Id).WithTypesRefresh();
         return LinkResponse.CreateSuccess(linkType);
     }
 
