@@ -55,7 +55,8 @@ public class SearchImportExportTests
         var apples = await ChildAsync(brain, brain.Brain.HomeThoughtId, "Apple trees");
         Assert.Equal(ThoughtKind.Normal, apples.Kind);
         Assert.Equal("Prune in late winter.", (await brain.GetNotesAsync(apples.Id, Attachment.EntityType.Thought)).Notes);
-        await ChildAsync(brain, apples.Id, "Bramley");
+        // A thought without attachments has no icon to load.
+        Assert.False((await ChildAsync(brain, apples.Id, "Bramley")).WillHaveIcon());
     }
 
     [Theory]

@@ -8,6 +8,7 @@ using WelreLio.Core.Data;
 using WelreLio.Core.DataExchange;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;
+using WelreLio.Core.Model.Transient;
 using WelreLio.Sys;
 
 namespace VulcanShared;
@@ -75,6 +76,8 @@ public abstract class OutlineConverterBase : ConverterBase
             var thought = Thought.CreateNew(node.Name);
             thought.BrainId = brainId;
             thought.Kind = ThoughtKind.Normal;
+            // No icon until the importer works out those of thoughts with attachments (an empty info reads as an icon to load).
+            thought.ThoughtIconInfo = new ThoughtIconInfo(ThoughtIconType.NoIcon, "", 0);
             thoughts.Add(thought);
             ids[node] = thought.Id;
             if (parentId != null)

@@ -80,6 +80,7 @@ public class PlainTextConverter : ConverterBase
             var thought = Thought.CreateNew(name);
             thought.BrainId = brainId;
             thought.Kind = ThoughtKind.Normal;
+            thought.ThoughtIconInfo = new WelreLio.Core.Model.Transient.ThoughtIconInfo(ThoughtIconType.NoIcon, "", 0);
             thoughts.Add(thought);
             var level = Math.Min(depth, parents.Count);
             parents.RemoveRange(level, parents.Count - level);
