@@ -1,21 +1,19 @@
+using Deku.Controls;
 using Deku.Services;
 using Deku.Services.Data;
 using Deku.Services.Platform;
 using Deku.Services.Util;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using VulcanShared.Model;
 using WelreLio.Client;
-using WelreLio.Client.Connectors;
 using WelreLio.Client.Data;
 using WelreLio.Client.Model;
+using WelreLio.Client.Sync;
+using WelreLio.CloudServer;
 using WelreLio.Core;
-using WelreLio.Core.Data;
-using WelreLio.Core.Data.Implementation;
-using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;
-using WelreLio.Core.Undo;
-using WelreLio.Search;
-using WelreLio.Search.Lucene;
 
 namespace Deku.Tests;
 
@@ -38,55 +36,31 @@ internal static class TestEnvironment
     }
 
     /// <summary>
-    /// The client services as DekuServiceRegistration.RegisterSharedServices registers them (that file is not in the
-    /// build yet), readied as DekuStartup.StartAsync readies them.
+    /// The app's shared services as MauiProgram registers them (DekuServiceRegistration with the Android
+    /// platform's types), readied as DekuStartup.StartAsync readies the client.
     /// </summary>
     public static async Task<ServiceProvider> StartClientAsync()
     {
         await Core.LocalizationTests.Initialized;
+        using var settingsFile = typeof(MauiProgram).Assembly.GetManifestResourceStream("Deku.appsettings.json")!;
+        var configuration = new ConfigurationBuilder().AddJsonStream(settingsFile).Build();
+        var coreConfiguration = CreateConfiguration();
+        var vulcanConfiguration = VulcanConfiguration.GetConfiguration(configuration);
         var services = new ServiceCollection();
-        services.AddSingleton(CreateConfiguration());
+        services.AddSingleton(coreConfiguration);
+        services.AddSingleton(vulcanConfiguration);
         services.AddSingleton(Platform);
-        services.AddSingleton<BrainAccessEntryCache>();
-        services.AddSingleton<IBrainAccessEntryDataStore, ClientBrainAccessEntryDataStore>();
-        services.AddSingleton<IClientLogic, ClientLogic>();
-        services.AddSingleton<IClientDataConnectionManager, SqliteClientDataConnectionManager>();
-        services.AddSingleton<CoreFilePathResolver>();
-        services.AddSingleton<INativeCoreUtilities, global::VulcanShared.VulcanNativeCoreUtilsImpl>();
-        services.AddSingleton<ISyncDataStore, FileSyncDataStore>();
-        services.AddSingleton<IBrainDataConnectionManager, SqliteBrainDataConnectionManager>();
-        services.AddSingleton<BrainDataManager>();
-        services.AddSingleton<EventBus>();
-        services.AddSingleton<UnloadAttachmentEventBus>();
-        services.AddSingleton<SearchStatusTracker>();
-        services.AddSingleton<ISearcher, LuceneSearcher>();
-        services.AddSingleton<TextExtractor>();
-        // DekuBrainProvider, which the cache reads only for other brains' results, is not in the build yet.
-        services.AddSingleton<ISearchResultAccessControlFilter>(sp => new DekuSearchResultAccessControlFilter(
-            new ShortUseBrainContextCache(null!, sp.GetRequiredService<EventBus>()), sp.GetRequiredService<BrainAccessEntryCache>()));
-        services.AddSingleton<ICoreCache, InMemoryCoreCache>();
-        services.AddSingleton<ICoreQueue, InMemoryCoreQueue>();
-        services.AddSingleton<FileDownloader>();
-        services.AddSingleton<FileManager>();
-        services.AddSingleton<UndoRedoManager>();
-        services.AddSingleton<NotificationManager>();
-        services.AddSingleton<BrainLogic>();
-        services.AddSingleton<IBrainFilePathResolverFactory, ClientBrainFilePathResolverFactory>();
-        services.AddSingleton<IAttachmentSourceDirectoryVerifier, NullAttachmentSourceDirectoryVerifier>();
-        services.AddSingleton<IFileSystemEventProcessor, NullFileSystemEventProcessor>();
-        services.AddSingleton<DesktopSettings>();
-        services.AddSingleton<CoreSettings>(sp => sp.GetRequiredService<DesktopSettings>());
-        services.AddSingleton<IActivationPreventer, NullActivationPreventer>();
-        services.AddSingleton<ICoreBlobStore, FileSystemCoreBlobStore>();
-        services.AddSingleton<IAllowProProvider, DekuAllowProProvider>();
-        services.AddSingleton<WelreLio.Client.IHttpClientFactory, StandardHttpClientFactory>();
-        services.AddSingleton<ServerAvailabilityChecker>();
-        services.AddSingleton<ApplicationFilePathResolver>();
-        services.AddTransient<LocalBrainLogicConnector>();
-        services.AddTransient<BrainTransactionProvider>();
-        services.AddTransient<BrainContext, DesktopBrainContext>();
-        services.AddTransient<BrainGraph>();
-        services.AddTransient<IDependencyResolver, ServiceProviderDependencyResolver>();
+        DekuServiceRegistration.RegisterSharedServices(services, configuration, coreConfiguration, vulcanConfiguration, new PlatformServices
+        {
+            HttpClientFactoryType = typeof(StandardHttpClientFactory), ClipboardServiceType = typeof(DekuClipboardService),
+            UrlOpenerType = typeof(DekuUrlOpener), DekuBridgeType = typeof(DekuBridge), NativeCoreUtilitiesType = typeof(DekuMauiUtilities),
+            NativeClientUtilitiesType = typeof(DekuMauiUtilities), PlatformUtilitiesType = typeof(DekuMauiUtilities),
+            WindowTabManagerAccessorType = typeof(WindowTabManagerAccessor), DekuContainerLocatorType = typeof(DekuContainerLocator),
+            LocalizerHelperType = typeof(DekuLocalizerHelper), ClientSyncOrchestratorType = typeof(ClientSyncOrchestrator),
+        });
+        // With the caches and the context accessor that RegisterAllServices and MauiProgram add, for the client info.
+        services.AddScoped<Microsoft.AspNetCore.Http.IHttpContextAccessor, Microsoft.AspNetCore.Http.HttpContextAccessor>();
+        DekuServiceRegistration.RegisterCacheServices(services, coreConfiguration);
         var provider = services.BuildServiceProvider();
 
         await provider.GetRequiredService<IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
@@ -97,6 +71,29 @@ internal static class TestEnvironment
         // As Startup does: the downloader takes the queued web addresses.
         provider.GetRequiredService<FileDownloader>();
         return provider;
+    }
+
+    /// <summary>The server stand-in, in this process, on a free loopback port and a new data directory.</summary>
+    public static async Task<WebApplication> StartServerAsync()
+    {
+        var server = await CloudServerHost.CreateAsync(["--CloudServer:Address=http://127.0.0.1:0/",
+            "--WelreLio:BaseDataDirectory=" + Directory.CreateTempSubdirectory("deku-cloud-").FullName]);
+        await server.StartAsync();
+        return server;
+    }
+
+    /// <summary>The server added and chosen as the user does it (Manage Servers, then the login form's server picker).</summary>
+    public static async Task UseServerAsync(IServiceProvider app, WebApplication server)
+    {
+        var clientLogic = app.GetRequiredService<IClientLogic>();
+        var endpoint = await clientLogic.CreateEndpointAsync("Stand-in", server.Urls.Single());
+        // The placeholder cloud endpoint goes, so that nothing here reaches for it.
+        await clientLogic.DeleteEndpointAsync(Endpoint.ENDPOINT_DEAULT_CLOUD);
+        await clientLogic.RefreshAccountsAsync();
+        await app.GetRequiredService<ServerAvailabilityChecker>().InitializeAsync(clientLogic);
+        var userManager = app.GetRequiredService<DekuUserManager>();
+        await userManager.InitializeAsync();
+        await userManager.SetEndpointAsync(endpoint!.Id);
     }
 
     /// <summary>A new local brain, opened as BrainProvider.TryGetBrainContextAsync opens one.</summary>

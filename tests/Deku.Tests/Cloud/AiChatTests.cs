@@ -24,7 +24,7 @@ public class AiChatTests
     [InlineData(false)]
     public async Task AskedToCreateAThought_TheAgentRunsTheStreamedToolCall_OnlyWhenAllowed(bool allow)
     {
-        await using var server = await CloudServerSignInTests.StartServerAsync();
+        await using var server = await TestEnvironment.StartServerAsync();
         await using var app = await StartSignedInAppAsync(server);
         using var brain = await TestEnvironment.OpenNewBrainAsync(app, "Garden");
         var asked = new List<string>();
@@ -70,7 +70,7 @@ public class AiChatTests
     [Fact]
     public async Task SecondQuestion_CarriesTheHistory_AndTheSavedConversationIsListedAndLoads()
     {
-        await using var server = await CloudServerSignInTests.StartServerAsync();
+        await using var server = await TestEnvironment.StartServerAsync();
         await using var app = await StartSignedInAppAsync(server);
         using var brain = await TestEnvironment.OpenNewBrainAsync(app, "Garden");
         var context = new AgentContext { BrainContext = brain, ConfirmationHandler = (_, _) => Task.FromResult(true) };
@@ -97,7 +97,7 @@ public class AiChatTests
     [Fact(Timeout = 60000)]
     public async Task ScriptSavedWhileSignedIn_SaveReturnsAndTheScriptIsListed()
     {
-        await using var server = await CloudServerSignInTests.StartServerAsync();
+        await using var server = await TestEnvironment.StartServerAsync();
         await using var app = await StartSignedInAppAsync(server);
         var clientInfo = app.GetRequiredService<VulcanClientInfo>();
         var config = await clientInfo.GetAiScriptsConfigAsync();

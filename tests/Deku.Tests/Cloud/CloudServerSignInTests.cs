@@ -32,7 +32,7 @@ public class CloudServerSignInTests
     [Fact]
     public async Task NewAccount_SignsInThroughTheApp_ListsNoCloudBrains_AndStaysUnlicensed()
     {
-        await using var server = await StartServerAsync();
+        await using var server = await TestEnvironment.StartServerAsync();
         await using var app = await StartAppAsync(server);
         var userManager = app.GetRequiredService<DekuUserManager>();
         await CreateAccountAsync(userManager);
@@ -56,7 +56,7 @@ public class CloudServerSignInTests
     [Fact]
     public async Task WrongPassword_IsRefusedWithTheServersReason_AndSignsNobodyIn()
     {
-        await using var server = await StartServerAsync();
+        await using var server = await TestEnvironment.StartServerAsync();
         await using var app = await StartAppAsync(server);
         var userManager = app.GetRequiredService<DekuUserManager>();
         await CreateAccountAsync(userManager);
@@ -119,54 +119,11 @@ public class CloudServerSignInTests
         Assert.True(created.IsSuccess(), string.Join(", ", created.Errors));
     }
 
-    /// <summary>The server stand-in, in this process, on a free loopback port and a new data directory.</summary>
-    internal static async Task<WebApplication> StartServerAsync()
-    {
-        var server = await CloudServerHost.CreateAsync(["--CloudServer:Address=http://127.0.0.1:0/",
-            "--WelreLio:BaseDataDirectory=" + Directory.CreateTempSubdirectory("deku-cloud-").FullName]);
-        await server.StartAsync();
-        return server;
-    }
-
-    /// <summary>
-    /// The app's shared services as MauiProgram registers them, readied as DekuStartup readies the
-    /// ones signing in needs, with the server added as the user adds it (Manage Endpoints) and chosen.
-    /// </summary>
+    /// <summary>The app's shared services, readied as DekuStartup readies them, with the server added and chosen.</summary>
     internal static async Task<ServiceProvider> StartAppAsync(WebApplication server)
     {
-        await Core.LocalizationTests.Initialized;
-        using var settingsFile = typeof(MauiProgram).Assembly.GetManifestResourceStream("Deku.appsettings.json")!;
-        var configuration = new ConfigurationBuilder().AddJsonStream(settingsFile).Build();
-        var coreConfiguration = TestEnvironment.CreateConfiguration();
-        var vulcanConfiguration = VulcanConfiguration.GetConfiguration(configuration);
-        var services = new ServiceCollection();
-        services.AddSingleton(coreConfiguration);
-        services.AddSingleton(vulcanConfiguration);
-        services.AddSingleton(TestEnvironment.Platform);
-        DekuServiceRegistration.RegisterSharedServices(services, configuration, coreConfiguration, vulcanConfiguration, new PlatformServices
-        {
-            HttpClientFactoryType = typeof(StandardHttpClientFactory), ClipboardServiceType = typeof(DekuClipboardService),
-            UrlOpenerType = typeof(DekuUrlOpener), DekuBridgeType = typeof(DekuBridge), NativeCoreUtilitiesType = typeof(DekuMauiUtilities),
-            NativeClientUtilitiesType = typeof(DekuMauiUtilities), PlatformUtilitiesType = typeof(DekuMauiUtilities),
-            WindowTabManagerAccessorType = typeof(WindowTabManagerAccessor), DekuContainerLocatorType = typeof(DekuContainerLocator),
-            LocalizerHelperType = typeof(DekuLocalizerHelper),
-        });
-        // With the caches and the context accessor that RegisterAllServices and MauiProgram add, for the client info.
-        services.AddScoped<Microsoft.AspNetCore.Http.IHttpContextAccessor, HttpContextAccessor>();
-        DekuServiceRegistration.RegisterCacheServices(services, coreConfiguration);
-        var app = services.BuildServiceProvider();
-
-        await app.GetRequiredService<IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
-        var clientLogic = app.GetRequiredService<IClientLogic>();
-        await clientLogic.VerifyEndpointsAsync();
-        var endpoint = await clientLogic.CreateEndpointAsync("Stand-in", server.Urls.Single());
-        // The placeholder cloud endpoint goes, so that nothing here reaches for it.
-        await clientLogic.DeleteEndpointAsync(Endpoint.ENDPOINT_DEAULT_CLOUD);
-        await clientLogic.RefreshAccountsAsync();
-        await app.GetRequiredService<ServerAvailabilityChecker>().InitializeAsync(clientLogic);
-        var userManager = app.GetRequiredService<DekuUserManager>();
-        await userManager.InitializeAsync();
-        await userManager.SetEndpointAsync(endpoint!.Id);
+        var app = await TestEnvironment.StartClientAsync();
+        await TestEnvironment.UseServerAsync(app, server);
         return app;
     }
 }

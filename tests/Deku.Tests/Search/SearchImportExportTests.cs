@@ -41,7 +41,7 @@ public class SearchImportExportTests
     [Fact]
     public async Task OpmlImport_MakesABrainOfNormalThoughtsWithNotes()
     {
-        await using var device = await StartDeviceAsync();
+        await using var device = await TestEnvironment.StartClientAsync();
         var path = WriteImportFile("Orchard plan.opml", """
             <opml version="2.0"><head><title>Orchard plan</title></head><body>
             <outline text="Apple trees" _note="Prune in late winter."><outline text="Bramley"/></outline>
@@ -65,7 +65,7 @@ public class SearchImportExportTests
     [InlineData("Herb map.xmind", """[{"rootTopic":{"title":"Herb map","children":{"attached":[{"title":"Rosemary","notes":{"plain":{"content":"Likes dry soil."}}}]}}}]""")]
     public async Task MindMapImports_ReadTopicsAndNotes(string fileName, string content)
     {
-        await using var device = await StartDeviceAsync();
+        await using var device = await TestEnvironment.StartClientAsync();
         var path = Path.GetExtension(fileName) == ".mm" ? WriteImportFile(fileName, content)
             : WriteZip(fileName, fileName.EndsWith(".mmap") ? "Document.xml" : "content.json", content);
         ConverterBase converter = Path.GetExtension(fileName) switch { ".mm" => new FreeMindConverter(), ".mmap" => new MmapConverter(), _ => new XMindConverter() };
@@ -79,7 +79,7 @@ public class SearchImportExportTests
     [Fact]
     public async Task VersionEightBrain_ReportsFailure()
     {
-        await using var device = await StartDeviceAsync();
+        await using var device = await TestEnvironment.StartClientAsync();
         var path = WriteImportFile("Old brain.xml", "<brain/>");
 
         var failure = await Assert.ThrowsAsync<Exception>(() => ImportAsync(device, new JavaBrainConverter(), path));
@@ -89,7 +89,7 @@ public class SearchImportExportTests
     [Fact]
     public async Task MarkdownExport_ReadsBackThroughTheMarkdownImport()
     {
-        await using var device = await StartDeviceAsync();
+        await using var device = await TestEnvironment.StartClientAsync();
         using var brain = await OpenNewBrainAsync(device, "Garden");
         var compost = (await brain.CreateThoughtAsync(brain.Brain.HomeThoughtId, LinkRelation.Child, "Compost", ThoughtKind.Normal, null, false, false, false)).Thoughts[0];
         await brain.SaveNotesAsync(compost.Id, Attachment.EntityType.Thought, "Turn it every two weeks.", false, NoteType.MarkdownText);
@@ -105,7 +105,7 @@ public class SearchImportExportTests
     [Fact]
     public async Task ObsidianVault_WikiLinkBecomesAJump()
     {
-        await using var device = await StartDeviceAsync();
+        await using var device = await TestEnvironment.StartClientAsync();
         var vault = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Vault");
         Directory.CreateDirectory(Path.Combine(vault, ".obsidian"));
         Directory.CreateDirectory(Path.Combine(vault, "Plants"));
@@ -123,14 +123,14 @@ public class SearchImportExportTests
     [Fact]
     public async Task BrainArchive_BackedUpOnOneDevice_RestoresOnAnother()
     {
-        await using var device = await StartDeviceAsync();
+        await using var device = await TestEnvironment.StartClientAsync();
         using var brain = await OpenNewBrainAsync(device, "Orchard");
         var pears = (await brain.CreateThoughtAsync(brain.Brain.HomeThoughtId, LinkRelation.Child, "Pear trees", ThoughtKind.Normal, null, false, false, false)).Thoughts[0];
         await brain.SaveNotesAsync(pears.Id, Attachment.EntityType.Thought, "Conference and Comice.", false, NoteType.MarkdownText);
         var archive = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Orchard.brz");
         await device.GetRequiredService<BrainProvider>().BackupToBrainArchiveAsync(brain.Brain.AccessContext, archive, true, new Notification());
 
-        await using var other = await StartDeviceAsync();
+        await using var other = await TestEnvironment.StartClientAsync();
         using var restored = await ImportAsync(other, new BRZConverter(), archive);
 
         Assert.Equal(brain.BrainId, restored.BrainId);
@@ -199,34 +199,5 @@ public class SearchImportExportTests
         var context = device.GetRequiredService<BrainContext>();
         await context.InitAsync(clientLogic.ClientId, (await clientLogic.CreateBrainAsync(Account.LOCAL_USER_ID, name))!);
         return context;
-    }
-
-    /// <summary>The app's shared services as MauiProgram registers them, readied as DekuStartup readies them.</summary>
-    private static async Task<ServiceProvider> StartDeviceAsync()
-    {
-        await Core.LocalizationTests.Initialized;
-        using var settingsFile = typeof(MauiProgram).Assembly.GetManifestResourceStream("Deku.appsettings.json")!;
-        var configuration = new ConfigurationBuilder().AddJsonStream(settingsFile).Build();
-        var coreConfiguration = TestEnvironment.CreateConfiguration();
-        var vulcanConfiguration = VulcanConfiguration.GetConfiguration(configuration);
-        var services = new ServiceCollection();
-        services.AddSingleton(coreConfiguration);
-        services.AddSingleton(vulcanConfiguration);
-        services.AddSingleton(TestEnvironment.Platform);
-        DekuServiceRegistration.RegisterSharedServices(services, configuration, coreConfiguration, vulcanConfiguration, new PlatformServices
-        {
-            HttpClientFactoryType = typeof(StandardHttpClientFactory), ClipboardServiceType = typeof(DekuClipboardService),
-            UrlOpenerType = typeof(DekuUrlOpener), DekuBridgeType = typeof(DekuBridge), NativeCoreUtilitiesType = typeof(DekuMauiUtilities),
-            NativeClientUtilitiesType = typeof(DekuMauiUtilities), PlatformUtilitiesType = typeof(DekuMauiUtilities),
-            WindowTabManagerAccessorType = typeof(WindowTabManagerAccessor), DekuContainerLocatorType = typeof(DekuContainerLocator),
-            LocalizerHelperType = typeof(DekuLocalizerHelper), ClientSyncOrchestratorType = typeof(ClientSyncOrchestrator),
-        });
-        var device = services.BuildServiceProvider();
-        await device.GetRequiredService<IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
-        var clientLogic = device.GetRequiredService<IClientLogic>();
-        await clientLogic.VerifyEndpointsAsync();
-        await clientLogic.RefreshAccountsAsync();
-        await clientLogic.RefreshClientBrainsAsync();
-        return device;
     }
 }
