@@ -260,4 +260,24 @@ public class BrainViewTests
         Assert.Contains(first.Id, await ParentsOfAsync(brain, home));
         Assert.False(await plex.OnThoughtDroppedInZone(home, "jump", "", -1));
     }
+
+    [Fact]
+    public async Task LinkTypeCreatedAndSet_IsListedAtOnceAndLabelsTheLink_AndTheThoughtKeepsItsSiblings()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Link types");
+        var home = brain.Brain.HomeThoughtId;
+        var roses = await CreateAsync(brain, home, LinkRelation.Child, "Roses");
+        var tulips = await CreateAsync(brain, home, LinkRelation.Child, "Tulips");
+        Assert.Empty((await brain.GetLinkTypeTreeAsync()).GetItems());
+        var link = (await brain.GetThoughtGraphAsync(roses.Id)).Data.Links.Single(l => l.ThoughtIdA == home && l.ThoughtIdB == roses.Id);
+
+        var type = (await brain.CreateLinkTypeAsync("grows in")).Link;
+        await brain.SetLinkTypeAsync(link.Id, type.Id);
+
+        Assert.Equal(["grows in"], (await brain.GetLinkTypeTreeAsync()).GetItems().Select(l => l.Name));
+        var graph = (await brain.GetThoughtGraphAsync(roses.Id)).Data;
+        Assert.Equal("grows in", graph.Links.Single(l => l.Id == link.Id).CachedLabel);
+        Assert.Equal([tulips.Id], graph.Siblings.Select(t => t.Id));
+    }
 }
