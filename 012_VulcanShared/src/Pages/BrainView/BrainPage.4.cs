@@ -268,6 +268,8 @@ namespace VulcanShared.Pages.BrainView
                     }
                     catch (Exception ex)
                     {
+                        // The page let its brain go (it was left) while the item was focused.
+                        if (_brainContext == null) return;
                         // Clear stale LinkIdString from URL so refresh doesn't retry the same broken link
                         logger.Warn(LogMessage.Create($"Could not restore focused item {linkId}, clearing focus: {ex.Message}"));
                         LinkIdString = null;
