@@ -549,6 +549,9 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 	}
 
 	async Task DataEvictedHandlerAsync(object sender, DataChangedEventArgs e) {
+		// The plex activates the thought again for a changed thought or link: as after a navigation,
+		// its graph keeps the siblings (NavState asks this flag; it ran before the plex's handler).
+		if (e.Evictor.Thoughts.Count > 0 || e.Evictor.Links.Count > 0) _isEnsureResizePending = true;
 		// Each change of the brain's data is an undo step, or the undo or redo of one.
 		await NotifyUndoRedoCommandsChanged(false);
 		if (e.Evictor.Thoughts.Count > 0 || e.Evictor.Links.Count > 0) {
