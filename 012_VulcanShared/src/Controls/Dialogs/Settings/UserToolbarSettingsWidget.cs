@@ -348,6 +348,10 @@ public class UserToolbarSettingsWidget : VenusComponentBase
         {
             var localizationKey = $"Commands.{parts[0]}.{string.Join(".", parts.Skip(1))}";
             var localized = Localizer[localizationKey];
+            // A name with a placeholder ("Undo {0}") has its plain form under the Alternate key,
+            // as the keyboard page shows it.
+            if (localized.Contains("{0}"))
+                localized = Localizer[localizationKey + "Alternate"];
             if (!string.IsNullOrEmpty(localized) && !localized.StartsWith("Commands."))
                 return localized;
         }
