@@ -35,7 +35,7 @@ public class ShellJobTests
     [Fact]
     public async Task NewBrainDialog_KeepsCreateDisabledForABlankName_AndCreatesANamedBrain()
     {
-        await using var server = await StartServerAsync();
+        await using var server = await TestEnvironment.StartServerAsync();
         await using var context = new BunitContext();
         context.JSInterop.Mode = JSRuntimeMode.Loose;
         await RegisterAppServicesAsync(context.Services);
@@ -64,7 +64,7 @@ public class ShellJobTests
     [Fact]
     public async Task SignedInUser_ReadsSettingsFromTheMetaBrain()
     {
-        await using var server = await StartServerAsync();
+        await using var server = await TestEnvironment.StartServerAsync();
         await using var app = await StartAppAsync(server);
         var clientInfo = await SignInAsync(app);
 
@@ -79,7 +79,7 @@ public class ShellJobTests
     [Fact]
     public async Task DeleteFromServer_IsOfferedForABrainOnTheServerOnly()
     {
-        await using var server = await StartServerAsync();
+        await using var server = await TestEnvironment.StartServerAsync();
         await using var context = new BunitContext();
         context.JSInterop.Mode = JSRuntimeMode.Loose;
         await RegisterAppServicesAsync(context.Services);
@@ -104,7 +104,7 @@ public class ShellJobTests
     [Fact]
     public async Task SignOut_LeavesNobodySignedIn()
     {
-        await using var server = await StartServerAsync();
+        await using var server = await TestEnvironment.StartServerAsync();
         await using var app = await StartAppAsync(server);
         var clientInfo = await SignInAsync(app);
         var userId = clientInfo.UserId;
@@ -121,7 +121,7 @@ public class ShellJobTests
     [Fact]
     public async Task DeleteAccount_RemovesTheAccountOnTheServer()
     {
-        await using var server = await StartServerAsync();
+        await using var server = await TestEnvironment.StartServerAsync();
         await using var app = await StartAppAsync(server);
         var clientInfo = await SignInAsync(app);
         var userManager = app.GetRequiredService<DekuUserManager>();
@@ -137,7 +137,7 @@ public class ShellJobTests
     [Fact]
     public async Task ServerCheckForNobodySignedIn_AsksTheServerChosenOnTheLoginPage()
     {
-        await using var server = await StartServerAsync();
+        await using var server = await TestEnvironment.StartServerAsync();
         await using var app = await StartAppAsync(server);
         var clientLogic = app.GetRequiredService<IClientLogic>();
         var checker = app.GetRequiredService<ServerAvailabilityChecker>();
@@ -161,7 +161,7 @@ public class ShellJobTests
     [Fact]
     public async Task ContentThemePage_PickingTheDarkThemeMakesItTheBrainsNoteStyle()
     {
-        await using var server = await StartServerAsync();
+        await using var server = await TestEnvironment.StartServerAsync();
         await using var context = new BunitContext();
         context.JSInterop.Mode = JSRuntimeMode.Loose;
         await RegisterAppServicesAsync(context.Services);
@@ -209,7 +209,7 @@ public class ShellJobTests
     [Fact]
     public async Task SignInOnTheLoginPage_NavigatesOnce()
     {
-        await using var server = await StartServerAsync();
+        await using var server = await TestEnvironment.StartServerAsync();
         await using var context = new BunitContext();
         context.JSInterop.Mode = JSRuntimeMode.Loose;
         await RegisterAppServicesAsync(context.Services);
@@ -236,7 +236,7 @@ public class ShellJobTests
     [Fact]
     public async Task ImportOnTheBrainsList_OpensTheImportDialogWithoutABrain()
     {
-        await using var server = await StartServerAsync();
+        await using var server = await TestEnvironment.StartServerAsync();
         await using var context = new BunitContext();
         context.JSInterop.Mode = JSRuntimeMode.Loose;
         await RegisterAppServicesAsync(context.Services);
@@ -265,14 +265,6 @@ public class ShellJobTests
         Assert.True(login.Success);
         actions.CompleteLogin(login.LoginResponse, clientInfo.ClientId);
         return clientInfo;
-    }
-
-    private static async Task<WebApplication> StartServerAsync()
-    {
-        var server = await CloudServerHost.CreateAsync(["--CloudServer:Address=http://127.0.0.1:0/",
-            "--WelreLio:BaseDataDirectory=" + Directory.CreateTempSubdirectory("deku-cloud-").FullName]);
-        await server.StartAsync();
-        return server;
     }
 
     /// <summary>
@@ -319,13 +311,7 @@ public class ShellJobTests
         await app.GetRequiredService<IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
         var clientLogic = app.GetRequiredService<IClientLogic>();
         await clientLogic.VerifyEndpointsAsync();
-        var endpoint = await clientLogic.CreateEndpointAsync("Stand-in", server.Urls.Single());
-        await clientLogic.DeleteEndpointAsync(Endpoint.ENDPOINT_DEAULT_CLOUD);
-        await clientLogic.RefreshAccountsAsync();
         await clientLogic.RefreshClientBrainsAsync();
-        await app.GetRequiredService<ServerAvailabilityChecker>().InitializeAsync(clientLogic);
-        var userManager = app.GetRequiredService<DekuUserManager>();
-        await userManager.InitializeAsync();
-        await userManager.SetEndpointAsync(endpoint!.Id);
+        await TestEnvironment.UseServerAsync(app, server);
     }
 }
