@@ -27,6 +27,9 @@ public static class DeviceStandIn
         Seam(typeof(MainThread), "SetCustomImplementation", (Func<bool>)(() => main.IsCurrent), (Action<Action>)main.Post);
         var fileSystem = new StandInFileSystem();
         Seam(typeof(FileSystem), "SetCurrent", fileSystem);
+        // As on Android, the user's home folder (where the app keeps its sync working folder and its
+        // client id) is the app's own data folder, so each data folder is a device of its own.
+        Environment.SetEnvironmentVariable("HOME", fileSystem.AppDataDirectory);
         Seam(typeof(Preferences), "SetDefault", new FilePreferences(Path.Combine(fileSystem.AppDataDirectory, "preferences.json")));
         Seam(typeof(AppInfo), "SetCurrent", new StandInAppInfo());
         Seam(typeof(DeviceInfo), "SetCurrent", new StandInDeviceInfo());

@@ -141,6 +141,10 @@ public static class SharingRoutes
         app.MapServerLogic("GetSharedThoughtLinksByBrain", ServerLogicAccess.Session, async request =>
         {
             var brainId = request.Get<Guid>("brainId");
+            // The app asks for every brain it opens; one only on the device has no links here.
+            await using (var conn = database.GetConnection())
+                if (await conn.GetAsync<ServerBrain>(brainId) == null)
+                    return GenericResponse<List<SharedThoughtLinkInfo>>.CreateSuccess([]);
             if (!await CanReachAsync(request, brainId, AccessType.Reader))
                 return Response<GenericResponse<List<SharedThoughtLinkInfo>>>.CreateUnauthorizedError();
             return GenericResponse<List<SharedThoughtLinkInfo>>.CreateSuccess((await sharedLinks.GetLinksByBrainAsync(brainId)).Select(l => ToInfo(l)!).ToList());

@@ -31,6 +31,14 @@ public static class SyncRoutes
         services.AddSingleton<JsonExporter>();
         services.AddSingleton<SyncLogic>();
         services.AddSingleton<CloudSyncManager>();
+        // A brain's picture in the brains list, drawn as the app draws it (008's SkiaSharp graphics).
+        services.AddSingleton<ICoreCache, WelreLio.Core.Data.Implementation.InMemoryCoreCache>();
+        services.AddSingleton<ICoreQueue, WelreLio.Core.Data.Implementation.InMemoryCoreQueue>();
+        services.AddSingleton<BrainLogic>();
+        services.AddSingleton<WelreLio.Drawing.SkiaSharp.ISkiaNativeImageLoader, WelreLio.Drawing.SkiaSharp.DefaultSkiaNativeImageLoader>();
+        services.AddSingleton<WelreLio.SkiaCommon.ISkiaTypefaceManager>(_ => new WelreLio.Drawing.SkiaSharp.SkiaSystemTypefaceManager());
+        services.AddSingleton<WelreLio.Graphics.IGraphicsManager, WelreLio.Drawing.SkiaSharp.SkiaSharpGraphicsManager>();
+        services.AddSingleton<WelreLio.Core.OffscreenStage.BrainThumbnailGenerator>();
     }
 
     public static async Task MapAsync(WebApplication app)

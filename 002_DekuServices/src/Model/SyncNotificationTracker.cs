@@ -39,6 +39,7 @@ public class SyncNotificationTracker : IDisposable, IRecentSyncsInfo
     INativeClientUtilities NativeClientUtilities { get; }
     VulcanClientInfo ClientInfo { get; }
     EventBus EventBus { get; }
+    NotificationManager NotificationManager { get; }
 
     /// <summary>
     /// Builds the full active list under the lock on every read, so callers should read it once per
@@ -191,8 +192,10 @@ public class SyncNotificationTracker : IDisposable, IRecentSyncsInfo
         PageContainerLocator pageContainerLocator,
         INativeClientUtilities nativeClientUtilities,
         VulcanClientInfo clientInfo,
-        EventBus eventBus)
+        EventBus eventBus,
+        NotificationManager notificationManager)
     {
+        NotificationManager = notificationManager;
         ClientSyncOrchestrator = clientSyncOrchestrator;
         BrainProvider = brainProvider;
         Localizer = localizer;
@@ -208,8 +211,9 @@ public class SyncNotificationTracker : IDisposable, IRecentSyncsInfo
         ClientSyncOrchestrator.SyncEnded += ClientSyncOrchestratorSyncEndedHandler;
         ClientSyncOrchestrator.JobStatusChanged += ClientSyncOrchestratorJobStatusChangedHandler;
         ClientSyncOrchestrator.OpenBrainAfterSync += ClientSyncOrchestratorOpenBrainAfterSyncHandler;
+        ClientSyncOrchestrator.SyncAlertRequested += ClientSyncOrchestratorSyncAlertRequestedHandler;
 
-        // Subscribed so a logout clears every tracked job; Dispose undoes exactly these five
+        // Subscribed so a logout clears every tracked job; Dispose undoes exactly these six
         // subscriptions.
         EventBus.SubscribeToAccountChanged(ClientInfo.ClientId, AccountChangedHandlerAsync);
     }
@@ -222,6 +226,15 @@ public class SyncNotificationTracker : IDisposable, IRecentSyncsInfo
         // Not awaited; failures are only logged under this name and never reach the orchestrator.
         container.OpenBrainAsync(e.BrainId).EnableExceptionLogging(
             $"{nameof(SyncNotificationTracker)}.{nameof(ClientSyncOrchestratorOpenBrainAfterSyncHandler)}");
+    }
+
+    async void ClientSyncOrchestratorSyncAlertRequestedHandler(object? sender, SyncAlertRequestedEventArgs e)
+    {
+        // The alert shows in the current page container, which answers with the button tapped;
+        // with no container it goes unanswered and the job goes on.
+        var container = PageContainerLocator.Current;
+        e.ResultSource.TrySetResult(container == null ? ""
+            : await NotificationManager.RaiseAlertAsync(container.AlertClientId, e.Title, e.Message, e.Actions) ?? "");
     }
 
     async Task ClientSyncOrchestratorSyncWillStartHandlerAsync(object? sender, SyncJobStartingOrEndingEventArgs e)
@@ -484,6 +497,7 @@ public class SyncNotificationTracker : IDisposable, IRecentSyncsInfo
         ClientSyncOrchestrator.SyncEnded -= ClientSyncOrchestratorSyncEndedHandler;
         ClientSyncOrchestrator.JobStatusChanged -= ClientSyncOrchestratorJobStatusChangedHandler;
         ClientSyncOrchestrator.OpenBrainAfterSync -= ClientSyncOrchestratorOpenBrainAfterSyncHandler;
+        ClientSyncOrchestrator.SyncAlertRequested -= ClientSyncOrchestratorSyncAlertRequestedHandler;
 
         EventBus.UnsubscribeFromAccountChanged(ClientInfo.ClientId, AccountChangedHandlerAsync);
 
