@@ -1119,7 +1119,8 @@ public class PageContainer : VenusComponentBase, IDisposable
             return;
         }
 
-        _settingsDialog.Show(SettingsDialog.TabType.BrainAccess, brain);
+        // The server check may end off the renderer's thread.
+        await InvokeAsync(() => _settingsDialog.Show(SettingsDialog.TabType.BrainAccess, brain));
     }
 
     public void ShowBrainStatisticsDialog(ExtendedBrainInfo brain)
