@@ -456,8 +456,9 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 
 		try {
 			var activateThought = ClientInfo.UserSettings.ActivateLastCreatedThought;
-			// Web addresses are attached as references only and never delete a source.
-			var attachmentResponse = await _brainContext.AttachPathsToExistingEntityAsync(targetEntity, BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.External, new[] { address }), AttachmentConflictResolution.KeepBoth, false, activateThought, new[] { address });
+			// Web addresses are attached as references only and never delete a source; the page title
+			// names the attachment, not the thought it is added to.
+			var attachmentResponse = await _brainContext.AttachPathToExistingEntityWithProposedNameAsync(Utils.GuessURLTitle(address), targetEntity, AttachmentDisposition.External, AttachmentConflictResolution.KeepBoth, false, activateThought, address);
 			if (!attachmentResponse.IsSuccess()) {
 				ClosePopups();
 				return false;
@@ -549,6 +550,9 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 	}
 
 	async Task DataEvictedHandlerAsync(object sender, DataChangedEventArgs e) {
+		// The plex activates the thought again for a changed thought or link: as after a navigation,
+		// its graph keeps the siblings (NavState asks this flag; it ran before the plex's handler).
+		if (e.Evictor.Thoughts.Count > 0 || e.Evictor.Links.Count > 0) _isEnsureResizePending = true;
 		// Each change of the brain's data is an undo step, or the undo or redo of one.
 		await NotifyUndoRedoCommandsChanged(false);
 		if (e.Evictor.Thoughts.Count > 0 || e.Evictor.Links.Count > 0) {
