@@ -3,7 +3,6 @@ using Bunit;
 using Deku.Controls;
 using Deku.Services;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using VulcanShared.Controls.Dialogs.Settings;
 using VulcanShared.Model;

@@ -2,7 +2,6 @@ using System.Net;
 using Deku.Controls;
 using Deku.Services;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using VulcanShared.Model;
 using WelreLio.Client;
@@ -27,7 +26,7 @@ public class CloudSyncTests
     [Fact]
     public async Task NewBrain_UploadsFromOneDevice_AndDownloadsToTheOther()
     {
-        await using var server = await StartServerAsync();
+        await using var server = await TestEnvironment.StartServerAsync();
         await using var device1 = await StartDeviceAsync(server, createAccount: true);
         await using var device2 = await StartDeviceAsync(server, createAccount: false);
         var brain = await CreateBrainAsync(device1, "Garden", "Tomatoes");
@@ -47,7 +46,7 @@ public class CloudSyncTests
     [Fact]
     public async Task ChangesOnEitherDevice_ReachTheOther_AndTheLaterOfTwoRenamesWins()
     {
-        await using var server = await StartServerAsync();
+        await using var server = await TestEnvironment.StartServerAsync();
         await using var device1 = await StartDeviceAsync(server, createAccount: true);
         await using var device2 = await StartDeviceAsync(server, createAccount: false);
         var brain = await CreateBrainAsync(device1, "Garden", "Tomatoes", "Beans", "Peas");
@@ -89,7 +88,7 @@ public class CloudSyncTests
     [Fact]
     public async Task SharedBrain_ShowsInTheOtherAccountsList_AndItsThoughtLinkOpensOnceUnlisted()
     {
-        await using var server = await StartServerAsync();
+        await using var server = await TestEnvironment.StartServerAsync();
         await using var owner = await StartDeviceAsync(server, createAccount: true);
         await using var reader = await StartDeviceAsync(server, createAccount: true, user: "bob");
         var brain = await CreateBrainAsync(owner, "Garden", "Tomatoes");
@@ -186,15 +185,6 @@ public class CloudSyncTests
         }
     }
 
-    /// <summary>The server stand-in, in this process, on a free loopback port and a new data directory.</summary>
-    private static async Task<WebApplication> StartServerAsync()
-    {
-        var server = await CloudServerHost.CreateAsync(["--CloudServer:Address=http://127.0.0.1:0/",
-            "--WelreLio:BaseDataDirectory=" + Directory.CreateTempSubdirectory("deku-cloud-").FullName]);
-        await server.StartAsync();
-        return server;
-    }
-
     /// <summary>
     /// A device: the app's shared services as MauiProgram registers them (with the sync), readied as
     /// DekuStartup readies them, pointed at the server as the user points it, and signed in to the
@@ -202,35 +192,10 @@ public class CloudSyncTests
     /// </summary>
     private static async Task<ServiceProvider> StartDeviceAsync(WebApplication server, bool createAccount, string user = "ann")
     {
-        await Core.LocalizationTests.Initialized;
-        using var settingsFile = typeof(MauiProgram).Assembly.GetManifestResourceStream("Deku.appsettings.json")!;
-        var configuration = new ConfigurationBuilder().AddJsonStream(settingsFile).Build();
-        var coreConfiguration = TestEnvironment.CreateConfiguration();
-        var vulcanConfiguration = VulcanConfiguration.GetConfiguration(configuration);
-        var services = new ServiceCollection();
-        services.AddSingleton(coreConfiguration);
-        services.AddSingleton(vulcanConfiguration);
-        services.AddSingleton(TestEnvironment.Platform);
-        DekuServiceRegistration.RegisterSharedServices(services, configuration, coreConfiguration, vulcanConfiguration, new PlatformServices
-        {
-            HttpClientFactoryType = typeof(StandardHttpClientFactory), ClipboardServiceType = typeof(DekuClipboardService),
-            UrlOpenerType = typeof(DekuUrlOpener), DekuBridgeType = typeof(DekuBridge), NativeCoreUtilitiesType = typeof(DekuMauiUtilities),
-            NativeClientUtilitiesType = typeof(DekuMauiUtilities), PlatformUtilitiesType = typeof(DekuMauiUtilities),
-            WindowTabManagerAccessorType = typeof(WindowTabManagerAccessor), DekuContainerLocatorType = typeof(DekuContainerLocator),
-            LocalizerHelperType = typeof(DekuLocalizerHelper), ClientSyncOrchestratorType = typeof(ClientSyncOrchestrator),
-        });
-        var device = services.BuildServiceProvider();
-
-        await device.GetRequiredService<IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
+        var device = await TestEnvironment.StartClientAsync();
+        await TestEnvironment.UseServerAsync(device, server);
         var clientLogic = device.GetRequiredService<IClientLogic>();
-        await clientLogic.VerifyEndpointsAsync();
-        var endpoint = await clientLogic.CreateEndpointAsync("Stand-in", server.Urls.Single());
-        await clientLogic.DeleteEndpointAsync(Endpoint.ENDPOINT_DEAULT_CLOUD);
-        await clientLogic.RefreshAccountsAsync();
-        await device.GetRequiredService<ServerAvailabilityChecker>().InitializeAsync(clientLogic);
         var userManager = device.GetRequiredService<DekuUserManager>();
-        await userManager.InitializeAsync();
-        await userManager.SetEndpointAsync(endpoint!.Id);
         if (createAccount)
             Assert.True((await userManager.CreateAccountAsync("Deku", IPAddress.Loopback, null!, user + "@example.com", Password, user, "Lee", user,
                 false, false, null, null, null)).IsSuccess());

@@ -1,6 +1,5 @@
 using Deku.Controls;
 using Deku.Services;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using VulcanShared;
 using VulcanShared.Exporters;
