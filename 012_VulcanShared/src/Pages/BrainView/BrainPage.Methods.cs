@@ -538,7 +538,10 @@ public partial class BrainPage
                     && lastActivated.TryGetValue(_brainContext.BrainId, out var lastId))
                 {
                     _thoughtId = lastId;
-                    NavigationManager.NavigateTo(WelreLio.Sys.Utils.GetBrainRoute(_brainContext.BrainId, lastId), new NavigationOptions { ReplaceHistoryEntry = true });
+                    // A page already showing that thought (set up again by a re-render while a new
+                    // tab's navigation is pending) keeps its URL, so that navigation is not replaced.
+                    if (lastId != _brainContext.ActiveThoughtId)
+                        NavigationManager.NavigateTo(WelreLio.Sys.Utils.GetBrainRoute(_brainContext.BrainId, lastId), new NavigationOptions { ReplaceHistoryEntry = true });
                 }
                 else
                 {
