@@ -182,6 +182,12 @@ namespace VulcanShared.Pages.BrainView
                     // its data is reloaded.
                     if (isEviction || _thoughtId != _brainContext.ActiveThoughtId)
                         await _brainContext.ActivateThoughtAsync(_thoughtId);
+                    // The context keeps its active thought when the thought's graph does not load;
+                    // a thought that is not there (deleted) takes the not-found fallback below. A
+                    // page that let its brain go meanwhile (it was left) is not asked.
+                    if (_brainContext != null && _brainContext.ActiveThoughtId != _thoughtId
+                        && (await _brainContext.GetThoughtAsync(_thoughtId)).Thought == null)
+                        throw new NonExistantThoughtException(_thoughtId);
                 }
                 catch (ObjectDisposedException)
                 {
