@@ -379,10 +379,16 @@ namespace Deku.Pages
 				throw new InvalidOperationException("WindowTabManager is not available");
 			}
 
-			// Navigate using the window tab manager within the current window
+			// Navigate using the window tab manager within the current window. A page load in a
+			// window whose tabs are still open (the web view loaded again) shows the active tab
+			// instead of opening the route in one more tab beside them.
 			InvokeAsync(async () =>
 			{
-				await WindowTabManager.NavigateAndUpdateTabsAsync(route, false);
+				var activeTab = WindowTabManager.GetActiveTab();
+				if (activeTab != null)
+					route = BrainTabHelper.GetRouteForTab(activeTab);
+				else
+					await WindowTabManager.NavigateAndUpdateTabsAsync(route, false);
 				NavigationManager.NavigateTo(route, new NavigationOptions { HistoryEntryState = "replace-history-entry" });
 				return;
 			});
