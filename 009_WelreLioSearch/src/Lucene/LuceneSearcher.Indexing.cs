@@ -359,14 +359,15 @@ public partial class LuceneSearcher
 
     /// <summary>
     /// Rewrites the user's filter prefixes ("tag:", "kind:", ...) to the index fields they stand
-    /// for, and with addPartialWordQueries adds a prefix query ("word*") for each plain word.
+    /// for, and with addPartialWordQueries adds a prefix query ("word*") for each plain word outside
+    /// the filters, so a filter's own syntax (the TO of "thoughtkind:[4 TO 4]") stays as written.
     /// </summary>
     private string PreProcessQueryString(string inputString, bool addPartialWordQueries, bool expandFilterPrefixes)
     {
         var query = expandFilterPrefixes ? ExpandFilterPrefixes(inputString) : inputString;
         if (!addPartialWordQueries)
             return query;
-        var partialWords = query.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+        var partialWords = SearchConstants.FilterRegex.Replace(query, " ").Split(' ', StringSplitOptions.RemoveEmptyEntries)
             .Where(word => word.Length > 1 && !SearchConstants.BoolOperators.Contains(word) && word.All(char.IsLetterOrDigit))
             .Select(word => word + "*")
             .ToList();

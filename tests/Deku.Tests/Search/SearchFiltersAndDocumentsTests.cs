@@ -36,6 +36,26 @@ public class SearchFiltersAndDocumentsTests
     }
 
     [Fact]
+    public async Task RangeFilters_FindNoThoughtWhoseNameStartsWithTheirRangeKeyword()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        var searcher = services.GetRequiredService<ISearcher>();
+        await searcher.InitializeAsync(services.GetRequiredService<SearchStatusTracker>());
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Garden");
+        await brain.CreateThoughtAsync(brain.Brain.HomeThoughtId, LinkRelation.Child, "Tomatoes", ThoughtKind.Normal, null, false, false, false);
+        await searcher.IndexBrainAsync(brain, brain.BrainId, _ => Task.CompletedTask, (_, _, _, _) => { }, (_, _, _, _, _) => { }, (_, _) => { });
+        var converter = new SearchQueryConverter(() => brain.BrainGraph?.ThoughtTypeTree, () => [], () => [],
+            new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()), () => DateTime.Today);
+
+        // "thoughtkind:[4 TO 4]" and "creationdate:[... TO ...]": the range's TO is no word to look for.
+        var tags = await searcher.PerformSearchInCurrentBrainAsync(converter.ConvertDisplayQueryToInternalQuery("kind:tag"), 10, brain, null, new CancellationTokenSource());
+        var created = await searcher.PerformSearchInCurrentBrainAsync(converter.ConvertDisplayQueryToInternalQuery("created:\"1/1/2025 1/2/2025\""), 10, brain, null, new CancellationTokenSource());
+
+        Assert.Empty(tags.SearchResults);
+        Assert.Empty(created.SearchResults);
+    }
+
+    [Fact]
     public async Task CreateDocumentPdf_IsSavedWhereTheDocumentPickerAnswers_AndReadsBack()
     {
         var app = await Deku.ShareImportAndCleanupTests.App.GetValueAsync();
