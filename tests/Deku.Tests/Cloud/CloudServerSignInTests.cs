@@ -82,6 +82,7 @@ public class CloudServerSignInTests
         await using var app = await TestEnvironment.StartClientAsync();
         await using var context = new BunitContext();
         context.Services.AddSingleton(app.GetRequiredService<IClientLogic>());
+        context.Services.AddSingleton(app.GetRequiredService<IUserManager>());
         context.Services.AddSingleton<ILocalizer>(new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()));
         var widget = context.Render<DeviceEndpointsSettingsWidget>();
 

@@ -2,19 +2,23 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using WelreLio.Client;
 using WelreLio.Client.Model;
+using WelreLio.Cloud.Core;
 using WelreLio.Sys;
 using Venus;
+using Venus.Controls;
 
 namespace VulcanShared.Controls.Dialogs.Settings;
 
 /// <summary>
-/// The servers this device can sign in to (Manage Servers): lists them and adds one by its
-/// address; the login page then offers it in its server picker.
+/// The servers this device can sign in to (Manage Servers): lists them, adds one by its address
+/// and removes one that holds no account (the default cloud endpoint stays); the login page then
+/// offers them in its server picker.
 /// </summary>
 public class DeviceEndpointsSettingsWidget : VenusComponentBase
 {
 	[Inject] private IClientLogic ClientLogic { get; set; }
 	[Inject] private ILocalizer Localizer { get; set; }
+	[Inject] private IUserManager UserManager { get; set; }
 
 	/// <summary>Re-renders the page behind the dialog, so the login page offers the new server.</summary>
 	[Parameter] public Func<Task> RefreshPageCallback { get; set; }
@@ -31,8 +35,16 @@ public class DeviceEndpointsSettingsWidget : VenusComponentBase
 		{
 			builder.OpenElement(2, "div");
 			builder.SetKey(endpoint.Id);
-			builder.AddAttribute(3, "class", "text-sm");
+			builder.AddAttribute(3, "class", "flex flex-row items-center gap-2 text-sm");
 			builder.AddContent(4, $"{endpoint.Name}: {endpoint.Value}");
+			if (endpoint.Id != Endpoint.ENDPOINT_DEAULT_CLOUD && endpoint != Endpoint.DiscoveredEndpoint && !ClientLogic.EndpointHasAccounts(endpoint))
+			{
+				builder.OpenComponent<CompactButton>(19);
+				builder.AddComponentParameter(20, "Label", Localizer["Button.Remove"]);
+				builder.AddComponentParameter(21, "FAIcon", "trash");
+				builder.AddComponentParameter(22, "OnClickCallback", EventCallback.Factory.Create(this, () => RemoveEndpointAsync(endpoint)));
+				builder.CloseComponent();
+			}
 			builder.CloseElement();
 		}
 
@@ -76,6 +88,18 @@ public class DeviceEndpointsSettingsWidget : VenusComponentBase
 		await ClientLogic.CreateEndpointAsync(string.IsNullOrWhiteSpace(_name) ? address : _name.Trim(), address);
 		_name = "";
 		_address = "";
+		_endpoints = await ClientLogic.GetEndpointsAsync();
+		StateHasChanged();
+		if (RefreshPageCallback != null)
+			await RefreshPageCallback();
+	}
+
+	private async Task RemoveEndpointAsync(Endpoint endpoint)
+	{
+		await ClientLogic.DeleteEndpointAsync(endpoint.Id);
+		// The login page's picker shows the server in use, so removing it goes back to the default.
+		if (UserManager.EndpointId == endpoint.Id)
+			await UserManager.SetEndpointAsync((await ClientLogic.GetDefaultEndpointAsync()).Id);
 		_endpoints = await ClientLogic.GetEndpointsAsync();
 		StateHasChanged();
 		if (RefreshPageCallback != null)
