@@ -95,7 +95,20 @@ public class StartupChecksService
             // With no dialog callback the EULA stays unaccepted and startup continues anyway.
             if (ShowEulaDialogAsync != null)
             {
-                bool eulaAccepted = await ShowEulaDialogAsync();
+                bool eulaAccepted;
+                try
+                {
+                    eulaAccepted = await ShowEulaDialogAsync();
+                }
+                catch (OperationCanceledException)
+                {
+                    // The page that showed the EULA went away (a page load): the checks start again
+                    // on the next page, as on a first load.
+                    logger.Info(LogMessage.Create("EULA left unanswered by a page load, checks start again"));
+                    _dekuStateManager.ShouldPerformAppStartupChecks = true;
+                    _dekuStateManager.IsPerformingAppStartupChecks = false;
+                    return;
+                }
                 if (!eulaAccepted)
                 {
                     logger.Info(LogMessage.Create("EULA rejected, exiting..."));

@@ -208,6 +208,11 @@ namespace Deku.Pages
 			{
 				NavigateToRoute(HttpUtility.UrlDecode(TargetRoute));
 			}
+			else if (DekuStateManager.ShouldPerformAppStartupChecks)
+			{
+				// The checks an earlier page left unanswered (a page load during the EULA) run here.
+				InvokeAsync(StartupChecksService.PerformStartupChecksAsync).EnableExceptionLogging("LoadingPage.HandleAppInitializationCompleted");
+			}
 			else
 			{
 				NavigateToRoute(Utils.GetBrainRoute(Guid.Empty));
@@ -415,6 +420,8 @@ namespace Deku.Pages
 			{
 				_eulaDialog.OnAccepted -= OnEulaAccepted;
 			}
+			// An EULA still open gets no answer here: the checks start again on the next page.
+			_eulaCompletionSource?.TrySetCanceled();
 
 			// Cleanup app init completion subscription
 			if (_isWaitingForAppInitCompletion)
