@@ -298,9 +298,12 @@ function layoutOutline(targets) {
     const step = m.rowStep * 0.85;
     let row = 0;
     const left = 24;
+    // The rows start below the pins strip along the top of the plex, where it shows.
+    const pins = state.field.parentElement?.querySelector('.pinned-thoughts-list-container')?.getBoundingClientRect();
+    const top = state.outlineTop = pins?.height ? Math.max(0, pins.bottom - state.field.getBoundingClientRect().top) : 0;
     const add = (id, depth, zone, parentId, index, font = m.font) => {
         if (targets.has(id) || !id) return;
-        targets.set(id, { zone, index, parentId, x: left + depth * indent, y: step * (row + 0.8) - (state.outlineScroll || 0), font, maxWidth: Math.max(80, fieldSize().w - left - depth * indent - 16), align: 'left', depth });
+        targets.set(id, { zone, index, parentId, x: left + depth * indent, y: top + step * (row + 0.8) - (state.outlineScroll || 0), font, maxWidth: Math.max(80, fieldSize().w - left - depth * indent - 16), align: 'left', depth });
         row++;
     };
     const root = entryOf(graph, view.activeId);
@@ -332,14 +335,16 @@ function layoutMindmap(targets) {
     computeZoneRects();
     const cx = w / 2, cy = h / 2;
     targets.set(view.activeId, { zone: 'active', index: 0, x: cx, y: cy, font: m.font * 1.3, maxWidth: w * 0.3, align: 'center' });
+    // Labels as wide as the side columns of the normal layout at most, placed so that they end inside the field.
+    const maxWidth = Math.min(m.columnWidth * 0.9, w * 0.25 - 16);
     const spread = (ids, side, depth, centreY, parentId, room, seen) => {
         const list = ids.filter(id => !seen.has(id));
         list.forEach(id => seen.add(id));
         const step = Math.min(m.rowStep * Math.pow(0.8, depth - 1), room / Math.max(1, list.length));
         list.forEach((id, i) => {
             const y = centreY + (i - (list.length - 1) / 2) * step;
-            const x = cx + side * Math.min(w * 0.45, depth * Math.max(m.columnWidth * 0.9, w * 0.18));
-            targets.set(id, { zone: depth === 1 ? (side > 0 ? 'child' : 'parent') : 'related', relatedTo: parentId, index: i, x, y, font: m.font * Math.pow(0.85, depth - 1), maxWidth: m.columnWidth * 0.9, align: 'center', small: depth > 1 });
+            const x = cx + side * Math.min(w / 2 - maxWidth / 2 - 8, depth * Math.max(m.columnWidth * 0.9, w * 0.18));
+            targets.set(id, { zone: depth === 1 ? (side > 0 ? 'child' : 'parent') : 'related', relatedTo: parentId, index: i, x, y, font: m.font * Math.pow(0.85, depth - 1), maxWidth, align: 'center', small: depth > 1 });
             if (depth < 3) spread(entryOf(graph, id)[side > 0 ? 'children' : 'parents'] || [], side, depth + 1, y, id, step, seen);
         });
     };
@@ -1184,7 +1189,7 @@ function onWheel(e) {
     const view = state.view;
     if (!view) return;
     if (view.layout === PlexLayout.Outline) {
-        const max = Math.max(0, state.outlineRows * metrics().rowStep * 0.85 - fieldSize().h + 40);
+        const max = Math.max(0, state.outlineRows * metrics().rowStep * 0.85 + (state.outlineTop || 0) - fieldSize().h + 40);
         state.outlineScroll = Math.min(max, Math.max(0, (state.outlineScroll || 0) + e.deltaY));
         relayout(0);
         e.preventDefault();
