@@ -50,7 +50,8 @@ public class BundledResourcesTests
 
         await StockIconSearchService.InitializeAsync(stockIcons);
         var found = Assert.Single(StockIconSearchService.Search("placeholder", 10));
-        Assert.True(File.Exists(Path.Combine(stockIcons, found.Path)));
+        // The index names icons without ".svg", which its readers add (SelectStockIconDialog, set_stock_icon).
+        Assert.True(File.Exists(Path.Combine(stockIcons, found.Path + ".svg")));
         Assert.Equal("General", found.Category);
 
         // Each theme is a zip holding a one-line data.json (BrainThemePresetsSettingsWidget.LoadThemeAsync).
