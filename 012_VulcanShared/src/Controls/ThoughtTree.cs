@@ -33,7 +33,12 @@ public class ThoughtTree : VenusComponentBase
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenElement(0, "div");
-        builder.AddAttribute(1, "class", IsOnContentBackground ? "text-vusr-text-primary" : "text-vapp-text-primary");
+        // On the content background the rows take the content theme's text colour; on the plex's
+        // background (TreeView's wallpaper or gradient) the plex's thought text colour, as the cards do.
+        if (IsOnContentBackground)
+            builder.AddAttribute(1, "class", "text-vusr-text-primary");
+        else
+            builder.AddAttribute(1, "style", "color: " + InteractionContext?.BrainSettings?.Colors.ThoughtText.ToCssRgba(1.0));
         builder.OpenComponent<TreeList>(2);
         builder.AddComponentParameter(3, "GetNodes", (Func<object, Task<List<TreeNode>>>)GetNodesAsync);
         builder.AddComponentParameter(4, "HighlightedNodeId", _highlightedId);
