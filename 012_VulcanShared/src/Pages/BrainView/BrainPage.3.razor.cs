@@ -868,11 +868,13 @@ namespace VulcanShared.Pages.BrainView
                     return;
                 }
 
-                // If this attachment is already displayed via NavState, do nothing
+                // An attachment of the displayed entity: the view widens and the attachment is
+                // previewed in it.
                 var displayedAttachment = _contentEntityContext.Attachments.FirstOrDefault(a => a.Id == attachment.Id);
                 if (displayedAttachment != null)
                 {
                     await UpdateContentViewModeAsync(ContentViewMode.Content);
+                    await ViewAttachmentAsync(attachment);
                     return;
                 }
 
@@ -883,11 +885,11 @@ namespace VulcanShared.Pages.BrainView
                     return;
                 }
 
-                // The attachment belongs to the displayed entity, so widening the view is enough.
+                // The attachment belongs to the displayed entity: widen the view and preview it.
                 if (attachment.SourceId == _contentEntityContext.EntityId)
                 {
                     await UpdateContentViewModeAsync(ContentViewMode.Content);
-
+                    await ViewAttachmentAsync(attachment);
                 }
                 else
                 {
