@@ -1,3 +1,7 @@
+using Microsoft.Extensions.DependencyInjection;
+using Vulcan.Model;
+using VulcanShared.Commands;
+using VulcanShared.Pages;
 using WelreLio.Client;
 using WelreLio.Core;
 using WelreLio.Core.Model;
@@ -59,6 +63,44 @@ public class AttachmentsEventsAndHistoryTests
         Assert.Empty((await brain.GetCalendarEventsAsync(day.AddDays(-1), day.AddDays(2))).CalendarEvents);
         Assert.Empty((await brain.GetCalendarEventsForSourceAsync(thought.Id)).CalendarEvents);
         Assert.Equal(0, (await brain.GetThoughtAsync(thought.Id, false)).Thought.ThoughtIconInfo.EventCount);
+    }
+
+    // A BrainBox item's actions menu, bound to the item in the user's meta brain as the BrainBox
+    // lists it, offers filing it; Add as Child Thought makes the item a child of the page's active
+    // thought, web address and all, and takes it out of the BrainBox.
+    [Fact]
+    public async Task BrainBoxItemsMenu_OffersFilingIt_AndAddAsChild_FilesItUnderTheActiveThought()
+    {
+        var services = await Deku.ShareImportAndCleanupTests.App.GetValueAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Garden");
+        var home = brain.Brain.HomeThoughtId;
+        await brain.ActivateThoughtAsync(home);
+        var metaBrains = services.GetRequiredService<MetaBrainManager>();
+        const string url = "https://garden.example/tomatoes";
+        await metaBrains.AttachUrlToInboxAsync(brain.Brain.UserId, "Tomato guide", url);
+        using var metaBrain = await metaBrains.GetMetaBrainContextAsync(brain.Brain.UserId);
+        var item = Assert.Single(await MetaBrainManager.RetrieveAttachmentsAsync(metaBrain, brain.Brain.UserId));
+
+        // As DekuStartup readies the command manager, and as the item's menu binds it.
+        await using var scope = services.CreateAsyncScope();
+        var configuration = TestEnvironment.CreateConfiguration();
+        var manager = new VulcanCommandManager(new global::Venus.Services.IconProvider(), new ApplicationFilePathResolver(configuration,
+            new WelreLio.Core.FileSystem.CoreFilePathResolver(TestEnvironment.Platform, configuration)), TestEnvironment.Platform, new KeyboardShortcutMapper());
+        manager.Initialize(typeof(global::Deku.Services.Commands.MainMenu.File.ManageEndpointsCommand).Assembly);
+        var page = System.Reflection.DispatchProxy.Create<IInteractionContext, global::Deku.Tests.VulcanShared.BrainViewTests.Recorder>();
+        ((global::Deku.Tests.VulcanShared.BrainViewTests.Recorder)(object)page).Brain = brain;
+        var interaction = scope.ServiceProvider.GetRequiredService<VulcanInteractionManager>();
+        interaction.Initialize(page, attachment: item, brainContextOverride: metaBrain);
+        using var menu = manager.GetMenuData("AttachmentPreviewMoreActionsMenu", interaction);
+
+        var addAsChild = (VulcanCommandBaseFullyAsync)menu.Commands["Attachment.BrainBoxAddAsChild"];
+        Assert.True(await addAsChild.IsVisibleAsync());
+        Assert.True(await ((VulcanCommandBaseFullyAsync)menu.Commands["Attachment.BrainBoxAttach"]).IsVisibleAsync());
+        Assert.True(await addAsChild.VerifyAndExecuteAsync());
+
+        var child = Assert.Single((await brain.GetThoughtGraphAsync(home)).Data.Children, t => t.Name == "Tomato guide");
+        Assert.Equal(url, Assert.Single(await brain.GetAttachmentsForDisplayAsync(child.Id, Attachment.EntityType.Thought)).Location);
+        Assert.Empty(await MetaBrainManager.RetrieveAttachmentsAsync(metaBrain, brain.Brain.UserId));
     }
 
     // Each save of a thought's note is part of the thought's history, with the text as saved.
