@@ -679,7 +679,7 @@ public class SearchInputControl : Venus.VenusComponentBase, IDisposable
     /// A new snapshot is built on every read, so each event carries the flags and result list as
     /// they are at that moment.
     /// </summary>
-    private DisplaySearchResultsEventArgs DisplaySearchResultsEventArgs =>
+    internal DisplaySearchResultsEventArgs DisplaySearchResultsEventArgs =>
         new()
         {
             DisplayQueryText = DisplayQueryText,

@@ -538,6 +538,10 @@ namespace VulcanShared.Controls
                 _searchInputControl = searchInputControl;
                 _searchInputControl.DisplaySearchResults += HandleDisplaySearchResults;
                 LinkRelation = _searchInputControl.GetLinkRelation();
+                // Results the input published before this output was created (the thought picker
+                // creates it on its first results) are shown now; later batches arrive as events.
+                if (_searchInputControl.DisplaySearchResultsEventArgs.SearchResults?.Count > 0)
+                    HandleDisplaySearchResults(_searchInputControl, _searchInputControl.DisplaySearchResultsEventArgs);
                 this.InvokeAsync(StateHasChanged);
             });
 
