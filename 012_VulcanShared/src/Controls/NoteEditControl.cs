@@ -40,7 +40,7 @@ public class NoteEditControl : VenusComponentBase, IDisposable
     [Parameter] public Guid? ActiveAttachmentId { get; set; }
     [Parameter] public bool IsEditing { get; set; }
     [Parameter] public Guid BrainId { get; set; }
-    /// <summary>A new value means the cached notes were evicted: they are read again.</summary>
+    /// <summary>A new value means the cached notes were evicted: they are read again, unless this control's own save evicted them.</summary>
     [Parameter] public Guid EvictorId { get; set; }
     [Parameter] public Theme ContentAreaTheme { get; set; }
     [Parameter] public ThoughtGraph ThoughtGraph { get; set; }
@@ -68,6 +68,9 @@ public class NoteEditControl : VenusComponentBase, IDisposable
     private string _markdown = "";
     private string _savedMarkdown;
     private bool _isDirty;
+    /// <summary>Saves under way, and the evictors of those done: their evictions are this control's own.</summary>
+    private int _savesRunning;
+    private readonly ConcurrentSet<Guid> _ownEvictorIds = new();
     private (Guid EntityId, Guid? AttachmentId, Guid EvictorId) _loadedKey;
     private Attachment.EntityType _loadedSourceType;
     private SpellCheckTextRecognizer _spellCheckRecognizer;
@@ -81,6 +84,12 @@ public class NoteEditControl : VenusComponentBase, IDisposable
         var key = (EntityId, ActiveAttachmentId, EvictorId);
         if (key == _loadedKey) return;
         var isSameNote = (key.EntityId, key.ActiveAttachmentId) == (_loadedKey.EntityId, _loadedKey.AttachmentId);
+        // Its own save evicts the note it wrote: the editor holds that text already, nothing is read.
+        if (isSameNote && (_savesRunning > 0 || _ownEvictorIds.TryRemove(EvictorId)))
+        {
+            _loadedKey = key;
+            return;
+        }
         // Edits of the entity shown before are saved before the next one is read.
         await SaveIfDirtyAsync();
         _loadedKey = key;
@@ -112,6 +121,8 @@ public class NoteEditControl : VenusComponentBase, IDisposable
         catch (Exception ex)
         {
             logger.Error($"Failed to load notes of {EntityId}: {ex.Message}");
+            // A note being edited keeps what the editor holds: a failed read replaces nothing.
+            if (onlyIfChangedElsewhere) return;
             _markdown = "";
         }
         _isDirty = false;
@@ -124,6 +135,7 @@ public class NoteEditControl : VenusComponentBase, IDisposable
         var (entityId, attachmentId, _) = _loadedKey;
         var markdown = _markdown.Replace(PageImagesAddress, StoredImagesAddress);
         _savedMarkdown = markdown;
+        Interlocked.Increment(ref _savesRunning);
         try
         {
             if (attachmentId is Guid id)
@@ -135,6 +147,7 @@ public class NoteEditControl : VenusComponentBase, IDisposable
             {
                 var saved = await BrainContext.SaveNotesAsync(entityId, _loadedSourceType, markdown, false, NoteType.MarkdownText);
                 if (saved.HasErrors()) throw new IOException(saved.Errors[0]);
+                if (saved.EvictorId is Guid evictorId) _ownEvictorIds.TryAdd(evictorId);
                 // Images pasted or chosen in the editor (data: and file: addresses) are stored beside the notes.
                 if (markdown.Contains("](data:image/", StringComparison.Ordinal))
                     await BrainContext.ExtractBase64EmbeddedImagesFromNotesAsync(entityId);
@@ -147,6 +160,10 @@ public class NoteEditControl : VenusComponentBase, IDisposable
             _isDirty = true;
             logger.Error($"Failed to save notes of {entityId}: {ex.Message}");
             WriteRecoveryFile(attachmentId ?? entityId, markdown);
+        }
+        finally
+        {
+            Interlocked.Decrement(ref _savesRunning);
         }
     }
 

@@ -1,10 +1,20 @@
+using System.Reflection;
 using System.Text.RegularExpressions;
+using Bunit;
+using Deku.Tests.VulcanShared;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Venus.Controls;
+using VulcanShared;
+using VulcanShared.Controls;
+using VulcanShared.Pages.BrainView;
 using WelreLio.Client;
 using WelreLio.Client.ToDoList;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Search;
+using WelreLio.Sys;
 using Xunit;
 
 namespace Deku.Tests.Client;
@@ -44,6 +54,49 @@ public class NotesToDoAndAttachmentsTests
         var noteLines = notes.Split('\n');
         Assert.Equal(["- Buy seeds", "+ Buy soil"], boxIds.Select(id => noteLines[data.LineInfos[data.LineIdsSnapshot.IndexOf(id)].LineNum - 1]));
         Assert.Contains("<h3 id=\"todo-line-num-", data.Html);
+    }
+
+    // A note being edited is never replaced by a failed read, and its own save does not make it read
+    // itself again: evictions of the note while its file is held by a writer (the blob store writes
+    // with FileShare.None), its own save's and one from elsewhere, leave the typed text in the editor,
+    // and the next save stores all of it.
+    [Fact]
+    public async Task NoteBeingEdited_KeepsWhatWasTyped_WhenItsNotesAreEvictedWhileTheFileIsBeingWritten()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Garden");
+        var thought = (await brain.CreateThoughtAsync(brain.Brain.HomeThoughtId, LinkRelation.Child, "Herbs", ThoughtKind.Normal, null, false, false, false)).Thoughts[0];
+        await brain.SaveNotesAsync(thought.Id, Attachment.EntityType.Thought, "First part.", false, NoteType.MarkdownText);
+        var evictorIds = new List<Guid>();
+        // As AttachmentsAndNoteSection hears of each change and passes its evictor on.
+        brain.BrainGraph.DataEvicted += (_, e) => { evictorIds.Add(e.Evictor.Id); return Task.CompletedTask; };
+        await using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        global::Venus.Startup.ConfigureServices(new ConfigurationBuilder().Build(), context.Services);
+        context.Services.AddSingleton<ILocalizer>(new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()));
+        context.Services.AddScoped<global::Venus.Services.FocusManager>();
+        context.Services.AddFallbackServiceProvider(services);
+        var page = DispatchProxy.Create<IInteractionContext, BrainViewTests.Recorder>();
+        ((BrainViewTests.Recorder)(object)page).Brain = brain;
+        var entity = new ContentEntityContext(thought, thought.Name, null, null, Guid.Empty, [], null, Guid.Empty, null, [], true);
+        var note = context.Render<NoteEditControl>(p => p.AddCascadingValue(page).Add(c => c.EntityContext, entity).Add(c => c.IsEditing, true));
+        var editor = note.FindComponent<NotesEditor>();
+        editor.WaitForAssertion(() => Assert.Equal("First part.", editor.Instance.Markdown));
+        var file = Directory.GetFiles(services.GetRequiredService<CoreConfiguration>().BrainDataDirectory!, "Notes.md", SearchOption.AllDirectories)
+            .Single(f => f.Contains(thought.Id.ToString()));
+
+        await note.InvokeAsync(() => editor.Instance.OnContentChanged("First part. Second part."));
+        await note.InvokeAsync(note.Instance.SaveIfDirtyAsync);
+        using (new FileStream(file, FileMode.Open, FileAccess.Write, FileShare.None))
+        {
+            foreach (var evictorId in new[] { evictorIds.Last(), Guid.NewGuid() })
+                await note.InvokeAsync(() => note.Instance.SetParametersAsync(ParameterView.FromDictionary(new Dictionary<string, object?> { ["EvictorId"] = evictorId })));
+            Assert.Equal("First part. Second part.", editor.Instance.Markdown);
+        }
+        await note.InvokeAsync(() => editor.Instance.OnContentChanged("First part. Second part. Third part."));
+        await note.InvokeAsync(note.Instance.SaveIfDirtyAsync);
+
+        Assert.Equal("First part. Second part. Third part.", await File.ReadAllTextAsync(file));
     }
 
     // A note's pasted image is stored beside the notes as the note's own file: it is not one of the
