@@ -28,6 +28,8 @@ public class NotesEditor : VenusComponentBase, IAsyncDisposable
     [Parameter] public EventCallback<string> OnMarkdownChanged { get; set; }
     /// <summary>Raised when the editor shows a link tooltip: the link's url and whether it is an unlinked mention.</summary>
     [Parameter] public EventCallback<(string Url, bool IsMention)> OnLinkTooltip { get; set; }
+    /// <summary>Raised when a link is clicked, after OnLinkTooltip reported it: where, in the page's client coordinates.</summary>
+    [Parameter] public EventCallback<(double X, double Y)> OnLinkClick { get; set; }
     /// <summary>Raised with the word under the cursor that the spell checker marked, or null.</summary>
     [Parameter] public EventCallback<string?> OnMisspelledWord { get; set; }
     /// <summary>Raised when the cursor leaves the editor upwards, with its x position.</summary>
@@ -177,6 +179,13 @@ public class NotesEditor : VenusComponentBase, IAsyncDisposable
 
     [JSInvokable]
     public Task OnLinkTooltipShown(string url, bool isMention) => OnLinkTooltip.InvokeAsync((url, isMention));
+
+    [JSInvokable]
+    public async Task OnLinkClicked(string url, double x, double y)
+    {
+        await OnLinkTooltip.InvokeAsync((url, false));
+        await OnLinkClick.InvokeAsync((x, y));
+    }
 
     /// <summary>The editor asks which of these words are misspelled.</summary>
     [JSInvokable]

@@ -3,11 +3,13 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Venus;
 using Venus.Controls;
+using VulcanShared.Controls.Menus;
 using VulcanShared.Model;
 using VulcanShared.Pages.BrainView;
 using VulcanShared.Services;
 using WeCantSpell.Hunspell;
 using WelreLio.Client;
+using WelreLio.Client.Notes;
 using WelreLio.Core;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;
@@ -76,6 +78,7 @@ public class NoteEditControl : VenusComponentBase, IDisposable
     private SpellCheckTextRecognizer _spellCheckRecognizer;
     /// <summary>Edits are saved a second after the typing stops, so closing the app or the brain loses none.</summary>
     private Debouncer<bool> _saveDebouncer;
+    private ContextPopover _linkMenu;
 
     protected override async Task InitializeAsync() => await LoadSpellCheckersAsync();
 
@@ -236,6 +239,11 @@ public class NoteEditControl : VenusComponentBase, IDisposable
         LastLinkTooltipThought = null;
         if (string.IsNullOrEmpty(link.Url) || BrainContext == null) return;
         var linkType = CoreUtilities.ParseNotesLink(link.Url, out _, out var thoughtId, out _);
+        // A thought link written [[name]] stands for the thought of that name.
+        if (link.Url.StartsWith("[[", StringComparison.Ordinal) && link.Url.EndsWith("]]", StringComparison.Ordinal)
+            && await new ThoughtTextRecognizer(BrainContext, InteractionContext.GetPhraseCache()).IsRecognizedAsync(link.Url[2..^2], TextRecognizer.CacheMode.Auto)
+                is (TextRecognizer.PhraseStatus.Recognized, Guid namedThoughtId))
+            (linkType, thoughtId) = (NotesLinkType.ThoughtLink, namedThoughtId);
         if ((linkType == NotesLinkType.ThoughtLink || linkType == NotesLinkType.BrainAndThoughtLink) && thoughtId != Guid.Empty)
         {
             var rt = await BrainContext.GetThoughtAsync(thoughtId);
@@ -243,6 +251,9 @@ public class NoteEditControl : VenusComponentBase, IDisposable
                 LastLinkTooltipThought = rt.Thought;
         }
     }
+
+    /// <summary>A clicked link shows its menu where it was clicked.</summary>
+    private void OnLinkClick((double X, double Y) position) => _linkMenu?.ShowPopover(position.X, position.Y);
 
     #endregion
 
@@ -324,7 +335,17 @@ public class NoteEditControl : VenusComponentBase, IDisposable
         builder.AddComponentParameter(10, "OnNavigateUp", OnNavigateUpFromNoteRequested);
         builder.AddComponentParameter(11, "OnNavigateLeft", OnNavigateLeftFromNoteRequested);
         builder.AddComponentParameter(12, "IsWordRecognizedAsync", new Func<string, Task<bool>>(IsWordRecognizedAsync));
+        builder.AddComponentParameter(15, "OnLinkClick", EventCallback.Factory.Create<(double, double)>(this, OnLinkClick));
         builder.AddComponentReferenceCapture(13, r => NotesEditor = (NotesEditor)r);
+        builder.CloseComponent();
+        builder.OpenComponent<ContextPopover>(16);
+        builder.AddComponentParameter(17, "PopoverContent", (RenderFragment)(menu =>
+        {
+            menu.OpenComponent<NoteLinkContextMenuControl>(0);
+            menu.AddComponentParameter(1, "OnCommandClickedAsync", (Func<string, Task>)(_ => { _linkMenu?.HidePopover(); return Task.CompletedTask; }));
+            menu.CloseComponent();
+        }));
+        builder.AddComponentReferenceCapture(18, r => _linkMenu = (ContextPopover)r);
         builder.CloseComponent();
         builder.CloseElement();
     }

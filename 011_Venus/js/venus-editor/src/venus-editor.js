@@ -335,11 +335,11 @@ class VenusEditor {
   }
 
   onClick(event) {
-    const anchor = event.target.closest && event.target.closest('a');
+    const anchor = event.target.closest && event.target.closest('a, .ql-brain-link');
     if (anchor && this.quill.root.contains(anchor)) {
       event.preventDefault();
-      this.lastLink = anchor.getAttribute('href');
-      this.report('OnLinkTooltipShown', this.lastLink, false);
+      this.lastLink = anchor.tagName === 'A' ? anchor.getAttribute('href') : '[[' + anchor.textContent + ']]';
+      this.report('OnLinkClicked', this.lastLink, event.clientX, event.clientY);
     }
     const word = this.wordAt(this.quill.getSelection());
     this.report('OnMisspelledWordAtCursor', word && this.misspelled.has(word) ? word : null);
