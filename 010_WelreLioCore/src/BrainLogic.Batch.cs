@@ -338,7 +338,11 @@ public partial class BrainLogic
     public async Task<BasicResponse> SetAttachmentLocationAsync(BrainTransaction tx, Guid attachmentId, AttachmentType newType, string newLocation)
     {
         var response = await ChangeAttachmentAsync(tx, attachmentId, a => { a.Type = newType; a.Location = newLocation; });
-        return response.IsSuccess() ? BasicResponse.CreateSuccess() : BasicResponse.CreateError(response.Errors);
+        if (response.HasErrors())
+            return BasicResponse.CreateError(response.Errors);
+        // The entity showing the attachment reads its list again.
+        tx.Evictor.WithContentRefresh(response.Data.Attachments[0].SourceId, false);
+        return BasicResponse.CreateSuccess();
     }
 
     private static readonly AttachmentType[] SubAttachmentTypes = [AttachmentType.SubFile, AttachmentType.SubDirectory, AttachmentType.NotesAsset, AttachmentType.MarkdownImage];
