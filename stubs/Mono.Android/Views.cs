@@ -2,8 +2,9 @@
 // A device: plain stand-in, no behaviour beyond letting the code run. A web view here renders
 // nothing (BlazorWebView's stand-in serves the app's pages instead): it keeps the HTML it is given
 // and reports it loaded, and its print adapter writes the document as Android's does, a PDF: here
-// of the page's text, line by line. The print service writes each print job to a file in the
-// folder PRINT_FOLDER names, else "Prints" under the local application data folder.
+// of the page's text, line by line, a table row on one line. The print service writes each print
+// job to a file in the folder PRINT_FOLDER names, else "Prints" under the local application data
+// folder.
 using System.Net;
 using System.Text.RegularExpressions;
 using Android.Content;
@@ -148,10 +149,12 @@ namespace Android.Print
             callback?.OnWriteFinished(pages);
         }
 
-        /// <summary>The page's text (without its styles and scripts) on A4 pages, in Helvetica.</summary>
+        /// <summary>The page's text (without its styles and scripts) on A4 pages, in Helvetica; a table row on one line.</summary>
         private static byte[] ToPdf(string html)
         {
             var text = Regex.Replace(html, "<(style|script|head)[^>]*>.*?</\\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            // A table row is one line, its cells apart.
+            text = Regex.Replace(text, "</t[dh]>\\s*(?=<t[dh][\\s>])", " | ", RegexOptions.IgnoreCase);
             text = WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(text, "<(br|/p|/h[1-6]|/li|/div|/tr)[^>]*>", "\n", RegexOptions.IgnoreCase), "<[^>]+>", ""));
             var builder = new PdfDocumentBuilder();
             var font = builder.AddStandard14Font(Standard14Font.Helvetica);

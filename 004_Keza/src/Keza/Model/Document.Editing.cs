@@ -326,8 +326,9 @@ namespace Keza.Model
                         line = line.Replace(pair.Key, pair.Value);
                 if (i > startLine)
                     sb.Append('\n');
-                // A table needs a blank line above it, or it continues the paragraph or list before it.
-                if (i > startLine && IsTable(i) && !IsTable(i - 1) && lines[i - 1].Trim().Length > 0)
+                // A table needs a blank line above it, or it continues the paragraph or list before it,
+                // and one below it, or the line after it makes the whole table a paragraph.
+                if (i > startLine && IsTable(i) != IsTable(i - 1) && lines[IsTable(i) ? i - 1 : i].Trim().Length > 0)
                     sb.Append('\n');
                 sb.Append(line);
                 if (IsTable(i) && !IsTable(i - 1) && MarkdownParseUtilities.IsPartOfTable(line, out int columnCount)
