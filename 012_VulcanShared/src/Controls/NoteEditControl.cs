@@ -3,11 +3,13 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Venus;
 using Venus.Controls;
+using VulcanShared.Controls.Menus;
 using VulcanShared.Model;
 using VulcanShared.Pages.BrainView;
 using VulcanShared.Services;
 using WeCantSpell.Hunspell;
 using WelreLio.Client;
+using WelreLio.Client.Notes;
 using WelreLio.Core;
 using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;
@@ -40,7 +42,7 @@ public class NoteEditControl : VenusComponentBase, IDisposable
     [Parameter] public Guid? ActiveAttachmentId { get; set; }
     [Parameter] public bool IsEditing { get; set; }
     [Parameter] public Guid BrainId { get; set; }
-    /// <summary>A new value means the cached notes were evicted: they are read again.</summary>
+    /// <summary>A new value means the cached notes were evicted: they are read again, unless this control's own save evicted them.</summary>
     [Parameter] public Guid EvictorId { get; set; }
     [Parameter] public Theme ContentAreaTheme { get; set; }
     [Parameter] public ThoughtGraph ThoughtGraph { get; set; }
@@ -68,11 +70,15 @@ public class NoteEditControl : VenusComponentBase, IDisposable
     private string _markdown = "";
     private string _savedMarkdown;
     private bool _isDirty;
+    /// <summary>Saves under way, and the evictors of those done: their evictions are this control's own.</summary>
+    private int _savesRunning;
+    private readonly ConcurrentSet<Guid> _ownEvictorIds = new();
     private (Guid EntityId, Guid? AttachmentId, Guid EvictorId) _loadedKey;
     private Attachment.EntityType _loadedSourceType;
     private SpellCheckTextRecognizer _spellCheckRecognizer;
     /// <summary>Edits are saved a second after the typing stops, so closing the app or the brain loses none.</summary>
     private Debouncer<bool> _saveDebouncer;
+    private ContextPopover _linkMenu;
 
     protected override async Task InitializeAsync() => await LoadSpellCheckersAsync();
 
@@ -81,6 +87,12 @@ public class NoteEditControl : VenusComponentBase, IDisposable
         var key = (EntityId, ActiveAttachmentId, EvictorId);
         if (key == _loadedKey) return;
         var isSameNote = (key.EntityId, key.ActiveAttachmentId) == (_loadedKey.EntityId, _loadedKey.AttachmentId);
+        // Its own save evicts the note it wrote: the editor holds that text already, nothing is read.
+        if (isSameNote && (_savesRunning > 0 || _ownEvictorIds.TryRemove(EvictorId)))
+        {
+            _loadedKey = key;
+            return;
+        }
         // Edits of the entity shown before are saved before the next one is read.
         await SaveIfDirtyAsync();
         _loadedKey = key;
@@ -112,6 +124,8 @@ public class NoteEditControl : VenusComponentBase, IDisposable
         catch (Exception ex)
         {
             logger.Error($"Failed to load notes of {EntityId}: {ex.Message}");
+            // A note being edited keeps what the editor holds: a failed read replaces nothing.
+            if (onlyIfChangedElsewhere) return;
             _markdown = "";
         }
         _isDirty = false;
@@ -124,6 +138,7 @@ public class NoteEditControl : VenusComponentBase, IDisposable
         var (entityId, attachmentId, _) = _loadedKey;
         var markdown = _markdown.Replace(PageImagesAddress, StoredImagesAddress);
         _savedMarkdown = markdown;
+        Interlocked.Increment(ref _savesRunning);
         try
         {
             if (attachmentId is Guid id)
@@ -135,6 +150,7 @@ public class NoteEditControl : VenusComponentBase, IDisposable
             {
                 var saved = await BrainContext.SaveNotesAsync(entityId, _loadedSourceType, markdown, false, NoteType.MarkdownText);
                 if (saved.HasErrors()) throw new IOException(saved.Errors[0]);
+                if (saved.EvictorId is Guid evictorId) _ownEvictorIds.TryAdd(evictorId);
                 // Images pasted or chosen in the editor (data: and file: addresses) are stored beside the notes.
                 if (markdown.Contains("](data:image/", StringComparison.Ordinal))
                     await BrainContext.ExtractBase64EmbeddedImagesFromNotesAsync(entityId);
@@ -147,6 +163,10 @@ public class NoteEditControl : VenusComponentBase, IDisposable
             _isDirty = true;
             logger.Error($"Failed to save notes of {entityId}: {ex.Message}");
             WriteRecoveryFile(attachmentId ?? entityId, markdown);
+        }
+        finally
+        {
+            Interlocked.Decrement(ref _savesRunning);
         }
     }
 
@@ -219,6 +239,11 @@ public class NoteEditControl : VenusComponentBase, IDisposable
         LastLinkTooltipThought = null;
         if (string.IsNullOrEmpty(link.Url) || BrainContext == null) return;
         var linkType = CoreUtilities.ParseNotesLink(link.Url, out _, out var thoughtId, out _);
+        // A thought link written [[name]] stands for the thought of that name.
+        if (link.Url.StartsWith("[[", StringComparison.Ordinal) && link.Url.EndsWith("]]", StringComparison.Ordinal)
+            && await new ThoughtTextRecognizer(BrainContext, InteractionContext.GetPhraseCache()).IsRecognizedAsync(link.Url[2..^2], TextRecognizer.CacheMode.Auto)
+                is (TextRecognizer.PhraseStatus.Recognized, Guid namedThoughtId))
+            (linkType, thoughtId) = (NotesLinkType.ThoughtLink, namedThoughtId);
         if ((linkType == NotesLinkType.ThoughtLink || linkType == NotesLinkType.BrainAndThoughtLink) && thoughtId != Guid.Empty)
         {
             var rt = await BrainContext.GetThoughtAsync(thoughtId);
@@ -226,6 +251,9 @@ public class NoteEditControl : VenusComponentBase, IDisposable
                 LastLinkTooltipThought = rt.Thought;
         }
     }
+
+    /// <summary>A clicked link shows its menu where it was clicked.</summary>
+    private void OnLinkClick((double X, double Y) position) => _linkMenu?.ShowPopover(position.X, position.Y);
 
     #endregion
 
@@ -307,7 +335,17 @@ public class NoteEditControl : VenusComponentBase, IDisposable
         builder.AddComponentParameter(10, "OnNavigateUp", OnNavigateUpFromNoteRequested);
         builder.AddComponentParameter(11, "OnNavigateLeft", OnNavigateLeftFromNoteRequested);
         builder.AddComponentParameter(12, "IsWordRecognizedAsync", new Func<string, Task<bool>>(IsWordRecognizedAsync));
+        builder.AddComponentParameter(15, "OnLinkClick", EventCallback.Factory.Create<(double, double)>(this, OnLinkClick));
         builder.AddComponentReferenceCapture(13, r => NotesEditor = (NotesEditor)r);
+        builder.CloseComponent();
+        builder.OpenComponent<ContextPopover>(16);
+        builder.AddComponentParameter(17, "PopoverContent", (RenderFragment)(menu =>
+        {
+            menu.OpenComponent<NoteLinkContextMenuControl>(0);
+            menu.AddComponentParameter(1, "OnCommandClickedAsync", (Func<string, Task>)(_ => { _linkMenu?.HidePopover(); return Task.CompletedTask; }));
+            menu.CloseComponent();
+        }));
+        builder.AddComponentReferenceCapture(18, r => _linkMenu = (ContextPopover)r);
         builder.CloseComponent();
         builder.CloseElement();
     }
