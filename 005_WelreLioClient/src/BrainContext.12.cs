@@ -338,11 +338,17 @@ public abstract partial class BrainContext : IDisposable
         return await BrainLogicConnector.DeleteCalendarEventsAsync(ClientId, BrainId, calEvents, updateProgress);
     }
 
-    /// <summary>Calendar events changed in the brain: the timeline takes them in again.</summary>
-    private Task HandleGraphDataEvictedAsync(object? sender, DataChangedEventArgs e) =>
-        e.Evictor.CalendarEvents.Count == 0 ? Task.CompletedTask
-            : RefreshTimelineAsync(e.Evictor.CalendarEvents.Where(c => !c.Delete).Select(c => c.Id).ToHashSet(),
+    /// <summary>
+    /// The brain's data changed: the open thought's graph (CurrentThoughtGraph) is read again, and
+    /// the timeline takes changed calendar events in again.
+    /// </summary>
+    private async Task HandleGraphDataEvictedAsync(object? sender, DataChangedEventArgs e)
+    {
+        await RefreshDataAsync(e.Evictor);
+        if (e.Evictor.CalendarEvents.Count > 0)
+            await RefreshTimelineAsync(e.Evictor.CalendarEvents.Where(c => !c.Delete).Select(c => c.Id).ToHashSet(),
                 e.Evictor.CalendarEvents.Where(c => c.Delete).Select(c => c.Id).ToHashSet());
+    }
 
     public async Task RefreshTimelineAsync(HashSet<Guid> updatedEventIds, HashSet<Guid> deletedEventIds)
     {

@@ -380,15 +380,14 @@ public class BrainGraph : IDisposable
             {
                 thoughts.Remove(eviction.Id);
                 thoughtsWithAllLinks.Remove(eviction.Id);
-                // A graph built from the cache for one of its neighbours would leave it out: the
-                // neighbours are fetched again.
-                if (thoughtIdToLinkIds.TryGetValue(eviction.Id, out var linkIds))
+                // A graph built from the cache for one of its neighbours, or for one of their
+                // neighbours (which shows it as a sibling), would leave it out: those are fetched
+                // again.
+                foreach (var neighbourId in NeighbourIds(eviction.Id))
                 {
-                    foreach (var linkId in linkIds)
-                    {
-                        if (links.TryGetValue(linkId, out var link))
-                            thoughtsWithAllLinks.Remove(link.ThoughtIdA == eviction.Id ? link.ThoughtIdB : link.ThoughtIdA);
-                    }
+                    thoughtsWithAllLinks.Remove(neighbourId);
+                    foreach (var secondId in NeighbourIds(neighbourId))
+                        thoughtsWithAllLinks.Remove(secondId);
                 }
             }
             foreach (var eviction in evictor.Links)
@@ -431,6 +430,12 @@ public class BrainGraph : IDisposable
         if (DataEvicted != null)
             await DataEvicted.Invoke(this, e);
     }
+
+    /// <summary>The thoughts at the other end of the thought's cached links (called under the cache lock).</summary>
+    private List<Guid> NeighbourIds(Guid thoughtId) =>
+        thoughtIdToLinkIds.TryGetValue(thoughtId, out var linkIds)
+            ? linkIds.Where(links.ContainsKey).Select(id => links[id]).Select(l => l.ThoughtIdA == thoughtId ? l.ThoughtIdB : l.ThoughtIdA).ToList()
+            : [];
 
     private static void AddToIndex(Dictionary<Guid, HashSet<Guid>> index, Guid key, Guid id)
     {
