@@ -89,6 +89,7 @@ public partial class BrainLogic
     {
         if (!tx.AccessContext.CanWrite)
             return Response<ThoughtResponse>.CreateUnauthorizedError();
+        tx.InitUndoRedo("Undo.RenameThought");
         string oldName = null;
         var thought = await ChangeAsync<Thought>(tx, thoughtId, t => { oldName = t.Name; t.Name = newName; });
         if (thought == null)

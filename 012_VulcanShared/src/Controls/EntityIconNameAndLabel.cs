@@ -37,16 +37,23 @@ public class EntityIconNameAndLabel : VenusComponentBase
     private string _name = "";
     private string _label = "";
     private Guid _entityId;
+    private string? _loadedName;
+    // The name saved last, until the entity's name comes back: the blur that follows Enter (the
+    // properties dialog closing) saves it once only.
+    private string? _savedName;
 
     private BrainContext? BrainContext => InteractionContext?.BrainContext;
     private bool CanWrite => BrainContext?.Brain?.AccessContext.CanWrite == true;
 
     protected override void OnParametersSet()
     {
-        // The fields are reloaded only for another entity, so typing is not overwritten.
-        if (EntityContext != null && EntityContext.EntityId != _entityId)
+        // The fields are reloaded only for another entity or a name changed elsewhere (the
+        // properties dialog, an undo), so typing is not overwritten.
+        if (EntityContext != null && (EntityContext.EntityId != _entityId || EntityContext.CleanedUpName != _loadedName))
         {
             _entityId = EntityContext.EntityId;
+            _loadedName = EntityContext.CleanedUpName;
+            _savedName = null;
             _name = EntityContext.CleanedUpName ?? "";
             _label = EntityContext.Label ?? "";
         }
@@ -132,8 +139,9 @@ public class EntityIconNameAndLabel : VenusComponentBase
             return;
 
         var name = _name.Trim();
-        if (name.Length > 0 && name != EntityContext.CleanedUpName)
+        if (name.Length > 0 && name != EntityContext.CleanedUpName && name != _savedName)
         {
+            _savedName = name;
             if (EntityContext.IsThought)
                 await BrainContext.SetThoughtNameAsync(name, EntityContext.EntityId);
             else if (EntityContext.IsLink)
