@@ -23,8 +23,9 @@
             if (brainPageCleanup) brainPageCleanup();
             var current = null;
             var areaOf = function (element) {
-                // A menu or popup shown over the plex (its type or tag list's field) is no area of its own.
-                if (!element || !element.closest || element.closest('.popup-window')) return null;
+                // A menu, popup or dialog shown over the plex (its type or tag list's field, the link
+                // label dialog) is no area of its own.
+                if (!element || !element.closest || element.closest('.popup-window, .dialog-base')) return null;
                 if (element.closest('#thought-properties-display')) return 'thought-properties-display';
                 if (element.closest('#attachments-and-note-section')) return 'attachments-and-note-section';
                 if (element.closest('#' + toolbarId)) return toolbarId;
