@@ -66,8 +66,9 @@ public class SelectedThoughtsPanel : VenusComponentBase, IDisposable
 
     private void BuildPanel(RenderTreeBuilder builder, List<WelreLio.Core.Model.Thought> selected)
     {
+        // Above the past-thoughts and pins strips (z-10), which it may reach into at the bottom.
         builder.OpenElement(0, "div");
-        builder.AddAttribute(1, "class", "absolute bottom-2 left-2 z-10 flex items-center gap-2 max-w-[80%] rounded-lg px-3 py-1.5 text-sm bg-vapp-surface-1 border border-vapp-border shadow");
+        builder.AddAttribute(1, "class", "absolute bottom-2 left-2 z-20 flex items-center gap-2 max-w-[80%] rounded-lg px-3 py-1.5 text-sm bg-vapp-surface-1 border border-vapp-border shadow");
         builder.OpenElement(2, "span");
         builder.AddAttribute(3, "class", "font-semibold shrink-0");
         builder.AddContent(4, string.Format(Localizer["SelectedThoughtsPanel.Selected"], selected.Count));

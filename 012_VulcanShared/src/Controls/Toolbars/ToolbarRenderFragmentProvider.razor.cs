@@ -761,6 +761,9 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
     /// </summary>
     private async Task OpeningSelectionMenuAsync()
     {
+        // The toolbar renders again, so the menu lists the thoughts selected now (the list it was
+        // given is the one of the toolbar's last render).
+        OnDataLoaded?.Invoke();
         await SetupSelectedTagsMenuAsync();
         _selectedTypeForSelection = null;
         bool first = true;

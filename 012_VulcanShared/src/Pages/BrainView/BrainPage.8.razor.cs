@@ -80,8 +80,10 @@ public partial class BrainPage: Venus.VenusComponentBase, IAsyncDisposable, IInt
         _toolsPanelPositionDirty = false;
         _viewModeDirty = false;
         _activeBrainSettings = null;
-        // The previous brain's thought is not shown (its controls bound) against the new brain.
+        // The previous brain's thought is not shown (its controls bound) against the new brain,
+        // nor are its selected thoughts.
         _contentEntityContext = null;
+        _selectionList = new List<Thought>();
 
         _lastNavLocation = default;
         // -1 cannot be a real plex size, so the first measurement after a switch always counts as
