@@ -109,7 +109,8 @@ public class BrainsListPage : VenusComponentBase, IPageContext, IDisposable
                 await BrainProvider.PopulateCacheWithRemoteBrainsAsync(ClientInfo.UserId);
             }
             _brains = await BrainProvider.TryGetBrainsAsync(ClientInfo.UserId, filterRemoteBrains: false);
-            HiddenBrainIds = (await UserMetaDataManager.GetHiddenBrainsAsync(ClientInfo.UserId)).ToHashSet();
+            // A brain deleted while hidden stays in the stored list: only the brains listed count.
+            HiddenBrainIds = (await UserMetaDataManager.GetHiddenBrainsAsync(ClientInfo.UserId)).Intersect(_brains.Select(b => b.Id)).ToHashSet();
         }
         else
         {
