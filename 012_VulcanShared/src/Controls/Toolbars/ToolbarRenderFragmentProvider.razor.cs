@@ -145,6 +145,8 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
         return id switch
         {
             "HomeButtonCustomRenderFragment" => RenderHomeButton,
+            "NavigateBackwardCustomRenderFragment" => RenderCommandButton("arrow-left", "Brain.NavigateBackward"),
+            "NavigateForwardCustomRenderFragment" => RenderCommandButton("arrow-right", "Brain.NavigateForward"),
             "PinsMenuCustomRenderFragment" => RenderPinsMenu,
             "TypesMenuCustomRenderFragment" => RenderTypesMenu,
             "TagsMenuCustomRenderFragment" => RenderTagsMenu,
@@ -170,6 +172,24 @@ public class ToolbarRenderFragmentProvider : VenusComponentBase, IDisposable
         // The name is null until UpdateData has loaded it.
         builder.AddComponentParameter(7, "Tooltip", GetTooltipWithShortcut(_homeThoughtName!, "Brain.ActivateHomeThought"));
         builder.AddComponentParameter(8, "HighlightBackgroundHoverColors", "hover:bg-vapp-btn-hover");
+        builder.CloseComponent();
+        builder.CloseElement();
+    };
+
+    /// <summary>
+    /// A button that runs the command (Back, Forward through the thoughts visited), in the form of
+    /// the home button.
+    /// </summary>
+    private RenderFragment RenderCommandButton(string icon, string commandId) => builder =>
+    {
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", ToolbarItemOpacityClass);
+        builder.OpenComponent<CompactButton>(2);
+        builder.AddComponentParameter(3, "FAIcon", icon);
+        builder.AddComponentParameter(4, "OnClickCallback", EventCallback.Factory.Create(this, () => VulcanCommandManager.ExecuteCommandById(InteractionManager, commandId)));
+        builder.AddComponentParameter(5, "Label", Localizer["Commands." + commandId]);
+        builder.AddComponentParameter(6, "Tooltip", GetTooltipWithShortcut(Localizer["Commands." + commandId], commandId));
+        builder.AddComponentParameter(7, "HighlightBackgroundHoverColors", "hover:bg-vapp-btn-hover");
         builder.CloseComponent();
         builder.CloseElement();
     };
