@@ -25,6 +25,24 @@ public class BrainJobTests
     }
 
     [Fact]
+    public async Task UndoAfterARename_UndoesTheRename_AndTheNextUndoTheThoughtCreatedBefore()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Garden");
+        var home = brain.Brain.HomeThoughtId;
+        var tomatoes = (await brain.CreateThoughtAsync(home, LinkRelation.Child, "Tomatoes", ThoughtKind.Normal, null, false, false, false)).Thoughts.Single();
+        await brain.SetThoughtNameAsync("Vegetable garden", home);
+
+        Assert.Equal("Rename thought", (await brain.GetUndoRedoStackAsync()).UndoItems.Last().ActionName);
+        await brain.UndoRedoShiftAsync(-1);
+        Assert.Equal("Garden", (await brain.GetThoughtAsync(home, false)).Thought!.Name);
+        Assert.Contains((await brain.GetThoughtGraphAsync(home)).Data.Children, t => t.Id == tomatoes.Id);
+
+        await brain.UndoRedoShiftAsync(1);
+        Assert.Equal("Vegetable garden", (await brain.GetThoughtAsync(home, false)).Thought!.Name);
+    }
+
+    [Fact]
     public async Task CreateBrain_TrimsTheName_AndCreatesNothingForABlankOne()
     {
         await using var services = await TestEnvironment.StartClientAsync();

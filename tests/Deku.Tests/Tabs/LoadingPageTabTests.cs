@@ -43,7 +43,7 @@ public class LoadingPageTabTests
         Assert.Equal(brainId, Assert.Single(tabManager.Tabs).BrainId);
     }
 
-    private static async Task RegisterAppServicesAsync(IServiceCollection services)
+    internal static async Task RegisterAppServicesAsync(IServiceCollection services)
     {
         await Core.LocalizationTests.Initialized;
         global::Deku.DeviceStandIn.DeviceStandIn.Install();

@@ -1,7 +1,12 @@
 using System.Reflection;
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
 using VulcanShared;
 using VulcanShared.Controls;
+using VulcanShared.Pages.BrainView;
+using VulcanShared.Services;
 using WelreLio.Client;
+using WelreLio.Client.Model;
 using WelreLio.Client.Model.ActivityLogging;
 using WelreLio.Client.ShadowPlex;
 using WelreLio.Core.Model;
@@ -259,6 +264,67 @@ public class BrainViewTests
         Assert.True(await plex.OnThoughtDroppedInZone(first.Id, "parent", "child", -1));
         Assert.Contains(first.Id, await ParentsOfAsync(brain, home));
         Assert.False(await plex.OnThoughtDroppedInZone(home, "jump", "", -1));
+    }
+
+    [Fact]
+    public async Task ChildCreatedSinceItsParentWasOpened_TakesItsPlaceWhenAnotherIsDroppedBeforeIt()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Peppers");
+        var home = brain.Brain.HomeThoughtId;
+        var tomatoes = await CreateAsync(brain, home, LinkRelation.Child, "Tomatoes");
+        await brain.ActivateThoughtAsync(home);
+        var jalapeno = await CreateAsync(brain, home, LinkRelation.Child, "Jalapeno");
+        var bellPepper = await CreateAsync(brain, home, LinkRelation.Child, "Bell pepper");
+        var navState = new NavState(brain, new TabState(), Fake<IActivityLogger>(brain, out _), Guid.NewGuid());
+        var plex = new PlexControl { InteractionContext = Fake<IInteractionContext>(brain, out _) };
+
+        // Tomatoes dropped before Bell pepper, the first child shown.
+        Assert.True(await plex.OnThoughtDroppedInZone(tomatoes.Id, "child", "child", 0));
+
+        await navState.ActivateThoughtAsync(home);
+        Assert.Equal(new[] { tomatoes.Id, bellPepper.Id, jalapeno.Id }.Select(i => i.ToString()), navState.ShadowPlexNode!.nodes[home.ToString()].children);
+    }
+
+    [Fact]
+    public async Task ThoughtsSelectedInOneBrain_AreNotSelectedWhenThePageShowsAnotherBrain()
+    {
+        await using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        context.Services.UseServiceProviderFactory(services => services.BuildServiceProvider(validateScopes: false));
+        await Tabs.LoadingPageTabTests.RegisterAppServicesAsync(context.Services);
+        // As MauiProgram: the platform's services, the widget provider, the templates, the reminders
+        // dialog and the app rating service.
+        new global::Deku.Platforms.Android.NativeHandlers().Initialize(context.Services);
+        context.Services.AddSingleton<IDekuWidgetProvider, global::Deku.Services.DekuWidgetProvider>();
+        context.Services.AddSingleton<IFileTypeAccessor, DefaultFileTypeAccessor>();
+        context.Services.AddSingleton<TemplateService>();
+        context.Services.AddSingleton<global::Deku.Services.RemindersDialogService>();
+        context.Services.AddSingleton(sp => new AppRatingService(sp.GetRequiredService<WelreLio.Core.CoreConfiguration>()));
+        // No window: the native shell's calls (system bars) answer and do nothing.
+        context.Services.AddSingleton(Fake<IDekuBridge>(null!, out _));
+        await context.Services.GetRequiredService<WelreLio.Client.Data.IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
+        // As DekuStartup: the commands.
+        context.Services.GetRequiredService<global::VulcanShared.Commands.VulcanCommandManager>().Initialize(typeof(global::Deku.Services.DekuUserManager).Assembly);
+        var clientLogic = (ClientLogic)context.Services.GetRequiredService<IClientLogic>();
+        await clientLogic.VerifyEndpointsAsync();
+        await clientLogic.RefreshAccountsAsync();
+        await clientLogic.RefreshClientBrainsAsync();
+        var garden = (await clientLogic.CreateBrainAsync(Account.LOCAL_USER_ID, "Garden"))!;
+        var office = (await clientLogic.CreateBrainAsync(Account.LOCAL_USER_ID, "Office"))!;
+        // The page of a brain tab, shown again for another brain's tab (a tab switch).
+        var page = context.Render<BrainPage>(p => p.Add(x => x.BrainIdString, garden.Id.ToString()).AddCascadingValue(new MainLayout()));
+        page.WaitForAssertion(() => Assert.NotNull(page.Instance.BrainContext?.ActiveThought), TimeSpan.FromSeconds(20));
+        var brain = page.Instance.BrainContext!;
+        var home = brain.Brain.HomeThoughtId;
+        var roses = await CreateAsync(brain, home, LinkRelation.Child, "Roses");
+        await page.InvokeAsync(() => page.Instance.SetSelectedThoughtIdsAsync([home, roses.Id], false));
+        Assert.Equal(2, page.Instance.GetSelectedThoughts().Count);
+
+        page.Render(p => p.Add(x => x.BrainIdString, office.Id.ToString()));
+
+        page.WaitForAssertion(() => Assert.Equal(office.Id, page.Instance.BrainContext?.BrainId), TimeSpan.FromSeconds(20));
+        Assert.Empty(page.Instance.GetSelectedThoughts());
     }
 
     [Fact]
