@@ -32,7 +32,8 @@ public static class CloudServerHost
         builder.Logging.AddFilter("Microsoft.AspNetCore", Microsoft.Extensions.Logging.LogLevel.Warning);
 
         var cloudConfiguration = CloudConfiguration.GetConfiguration(builder.Configuration);
-        cloudConfiguration.BaseDataDirectory ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WelreLio.CloudServer");
+        cloudConfiguration.BaseDataDirectory ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolderOption.DoNotVerify), "WelreLio.CloudServer");
         cloudConfiguration.FrontEndBaseUrl ??= (builder.Configuration["CloudServer:Address"] ?? DefaultAddress).TrimEnd('/');
         Directory.CreateDirectory(cloudConfiguration.BaseDataDirectory);
 
