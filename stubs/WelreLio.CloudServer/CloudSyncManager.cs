@@ -334,10 +334,12 @@ public sealed class CloudSyncManager
 
     /// <summary>
     /// Merges the device's changes into the cloud copy and builds what the device gets back. The
-    /// cloud copy's own changes in the sync window that the device changed too go through
-    /// SyncMerger with the device's, so where both changed an entity the later change wins; only
-    /// the winners are written to the cloud copy. remote.brz then holds the window's changes of
-    /// the cloud copy after the merge: the other devices' changes and the merge's winners.
+    /// cloud copy's own changes in the sync window that the device changed (or deleted) too go
+    /// through SyncMerger with the device's, so where both changed an entity the later change wins,
+    /// a deletion stays unless the entity changed after it, and a file stays unless the device's
+    /// row of it wins; only the winners are written to the cloud copy. remote.brz then holds the
+    /// window's changes of the cloud copy after the merge: the other devices' changes and the
+    /// merge's winners.
     /// </summary>
     private async Task MergeAsync(CloudSyncJob job)
     {
@@ -366,7 +368,9 @@ public sealed class CloudSyncManager
 
     /// <summary>
     /// Leaves in the export of the cloud copy's own changes (the Local area) only the entities
-    /// that the device's archive holds as well, the ones SyncMerger has to decide between.
+    /// whose ids the device's archive holds as well, the ones SyncMerger has to decide between: a
+    /// tombstone keeps the id of the entity it deletes, so a deletion on one side meets a change of
+    /// that entity on the other.
     /// </summary>
     private async Task KeepOnlyEntitiesTheDeviceChangedAsync(CloudSyncJob job)
     {
@@ -374,15 +378,15 @@ public sealed class CloudSyncManager
         await using (var archiveStream = await _syncDataStore.GetStreamAsync(job.Id, SyncDataType.Root, ClientArchive, FileAccess.Read, 0, 0))
         using (var archive = new ZipFile(archiveStream))
         {
-            foreach (var file in EntityFiles)
-            {
-                var entry = archive.GetEntry(file);
-                if (entry == null || !_syncDataStore.Exists(job.Id, SyncDataType.Local, file))
-                    continue;
-                var deviceIds = new HashSet<string>();
+            var deviceIds = new HashSet<string>();
+            foreach (var entry in EntityFiles.Select(archive.GetEntry).Where(entry => entry != null))
                 using (var reader = new StreamReader(archive.GetInputStream(entry), DataExchangeConstants.ENCODING))
                     await foreach (var entity in JsonFileEntityStore.ReadEntitiesAsync<JObject>(reader))
                         deviceIds.Add((string)entity["Id"]!);
+            foreach (var file in EntityFiles)
+            {
+                if (!_syncDataStore.Exists(job.Id, SyncDataType.Local, file))
+                    continue;
                 using (var reader = await _syncDataStore.GetReaderAsync(job.Id, SyncDataType.Local, file))
                     await foreach (var entity in JsonFileEntityStore.ReadEntitiesAsync<JObject>(reader))
                         if (deviceIds.Contains((string)entity["Id"]!))

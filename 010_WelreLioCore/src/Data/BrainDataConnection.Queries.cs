@@ -135,7 +135,8 @@ public sealed partial class BrainDataConnection
     /// <summary>
     /// What a sync sends: with no common sync point everything; otherwise what was changed in the
     /// sync window, leaving out what came in from a sync the other side shares unless it was
-    /// changed here after it came in.
+    /// changed here after it came in, and what went out with such a sync (its SyncSentId, which
+    /// the export marks) unless it was changed here after that sync's point.
     /// </summary>
     public IAsyncEnumerable<T> GetEntitiesForDataExchangeAsync<T>(DataExchange.EntityQuery query) where T : SyncEntityBase =>
         ForDataExchange<T>(query).AsAsyncEnumerable();
@@ -150,9 +151,11 @@ public sealed partial class BrainDataConnection
         if (query.CommonSyncPointId == null)
             return ctx.Set<T>();
         var common = query.AllCommonSyncPointIds.ToList();
+        var commonSyncPoints = ctx.Set<SyncPoint>().Where(s => common.Contains(s.Id));
         return ctx.Set<T>()
             .Where(e => e.ModificationDateTime >= query.WindowOpenDateTime && e.ModificationDateTime < query.WindowCloseDateTime)
-            .Where(e => e.SyncReceivedId == null || !common.Contains(e.SyncReceivedId.Value) || e.ModificationDateTime > e.SyncUpdateDateTime);
+            .Where(e => e.SyncReceivedId == null || !common.Contains(e.SyncReceivedId.Value) || e.ModificationDateTime > e.SyncUpdateDateTime)
+            .Where(e => !commonSyncPoints.Any(s => s.Id == e.SyncSentId && e.ModificationDateTime <= s.NullableSyncPointDateTime));
     }
 
     /// <summary>

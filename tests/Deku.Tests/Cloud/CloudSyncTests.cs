@@ -82,6 +82,49 @@ public class CloudSyncTests
         }
     }
 
+    // The cloud's merge of what a device sends after the other device's newer changes (as a device
+    // sending its whole brain again right after its upload did): its older note and its older
+    // change to a thought the other device deleted lose; the newer note (its file too) and the
+    // deletion reach both devices.
+    [Fact]
+    public async Task OlderChangesSentAfterTheOtherDevices_KeepItsNewerNoteAndDeletion()
+    {
+        await using var server = await TestEnvironment.StartServerAsync();
+        await using var device1 = await StartDeviceAsync(server, createAccount: true);
+        await using var device2 = await StartDeviceAsync(server, createAccount: false);
+        var brain = await CreateBrainAsync(device1, "Orchard", "Apple trees", "Pear trees");
+        await EditAsync(device1, brain.Id, async context =>
+            Assert.True((await context.SaveNotesAsync(context.Brain.HomeThoughtId, Attachment.EntityType.Thought, "Plant in March.", false, NoteType.MarkdownText)).IsSuccess()));
+        await SyncAsync(device1, brain);
+        await SyncAsync(device2, (await GetBrainsAsync(device2)).Single(b => b.Id == brain.Id));
+
+        var pears = Guid.Empty;
+        await EditAsync(device1, brain.Id, async context =>
+        {
+            Assert.True((await context.SaveNotesAsync(context.Brain.HomeThoughtId, Attachment.EntityType.Thought, "Plant in April.", false, NoteType.MarkdownText)).IsSuccess());
+            await context.SetThoughtNameAsync("Pears", pears = await FindThoughtAsync(context, "Pear trees"));
+        });
+        await Task.Delay(20);
+        await EditAsync(device2, brain.Id, async context =>
+        {
+            Assert.True((await context.SaveNotesAsync(context.Brain.HomeThoughtId, Attachment.EntityType.Thought, "Plant in March. Water weekly in July.", false, NoteType.MarkdownText)).IsSuccess());
+            Assert.True((await context.DeleteThoughtAsync(await FindThoughtAsync(context, "Pear trees"))).IsSuccess());
+        });
+        await SyncAsync(device2, (await GetBrainsAsync(device2)).Single(b => b.Id == brain.Id));
+        await SyncAsync(device1, (await GetBrainsAsync(device1)).Single(b => b.Id == brain.Id));
+        await SyncAsync(device2, (await GetBrainsAsync(device2)).Single(b => b.Id == brain.Id));
+
+        foreach (var device in new[] { device1, device2 })
+        {
+            using (var context = await OpenAsync(device, brain.Id))
+            {
+                Assert.Equal("Plant in March. Water weekly in July.", (await context.GetMarkdownForNotesAsync(context.Brain.HomeThoughtId, Attachment.EntityType.Thought)).markdown.Trim());
+                Assert.False((await context.GetThoughtGraphAsync(pears)).IsSuccess());
+            }
+            Assert.Equal(["Apple trees"], await GetThoughtNamesAsync(device, brain.Id));
+        }
+    }
+
     // Sharing: the owner invites a second account's address as the access settings do; that account
     // then lists the brain as a cloud brain it reads, and a web link to a thought opens the thought
     // once the brain is unlisted (not before: a private brain's page stays closed).
