@@ -67,9 +67,17 @@ public static class GuidUtility
     }
 
     /// <summary>
-    /// A new random id, for names of files and folders.
+    /// A new random id, for names of files and folders: its base64 form (a sync job's folder, see
+    /// CoreFilePathResolver.GetSyncDir) holds no '/', which would put the folder in a sub-folder,
+    /// or at the file system's root where the base64 begins with it.
     /// </summary>
-    public static Guid GetFileSystemSafeGuid() => Guid.NewGuid();
+    public static Guid GetFileSystemSafeGuid()
+    {
+        var guid = Guid.NewGuid();
+        while (Convert.ToBase64String(guid.ToByteArray()).Contains('/'))
+            guid = Guid.NewGuid();
+        return guid;
+    }
 }
 
 /// <summary>

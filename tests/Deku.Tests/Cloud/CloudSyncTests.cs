@@ -11,6 +11,7 @@ using WelreLio.Client.Sync;
 using WelreLio.Cloud.Core.Model;
 using WelreLio.CloudServer;
 using WelreLio.Core;
+using WelreLio.Core.FileSystem;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Api;
 using Xunit;
@@ -201,7 +202,10 @@ public class CloudSyncTests
         return await brainProvider.TryGetBrainsAsync(userId, filterRemoteBrains: false);
     }
 
-    /// <summary>Syncs as the sync button does and waits for the job to end; a failed job fails the test with its alert.</summary>
+    /// <summary>
+    /// Syncs as the sync button does and waits for the job to end; a failed job fails the test with its alert, and so does a
+    /// job whose working folder (named after its id, on the server too) is not one of the working directory's own.
+    /// </summary>
     private static async Task SyncAsync(ServiceProvider device, ExtendedBrainInfo brain)
     {
         var orchestrator = device.GetRequiredService<IClientSyncOrchestrator>();
@@ -220,6 +224,8 @@ public class CloudSyncTests
             await orchestrator.RequestSyncAsync(brain, isAutoSync: false, isLightSync: false);
             var job = await ended.Task.WaitAsync(TimeSpan.FromMinutes(2));
             Assert.True(job.Status == ClientSyncJobStatus.Finished, $"Sync ended {job.Status}: {string.Join("; ", alerts)}");
+            Assert.Equal(device.GetRequiredService<CoreConfiguration>().WorkingDirectory,
+                Path.GetDirectoryName(device.GetRequiredService<CoreFilePathResolver>().GetSyncDir(job.Id)));
         }
         finally
         {
