@@ -88,10 +88,7 @@ public class DeviceEndpointsSettingsWidget : VenusComponentBase
 		await ClientLogic.CreateEndpointAsync(string.IsNullOrWhiteSpace(_name) ? address : _name.Trim(), address);
 		_name = "";
 		_address = "";
-		_endpoints = await ClientLogic.GetEndpointsAsync();
-		StateHasChanged();
-		if (RefreshPageCallback != null)
-			await RefreshPageCallback();
+		await ReloadEndpointsAsync();
 	}
 
 	private async Task RemoveEndpointAsync(Endpoint endpoint)
@@ -100,6 +97,12 @@ public class DeviceEndpointsSettingsWidget : VenusComponentBase
 		// The login page's picker shows the server in use, so removing it goes back to the default.
 		if (UserManager.EndpointId == endpoint.Id)
 			await UserManager.SetEndpointAsync((await ClientLogic.GetDefaultEndpointAsync()).Id);
+		await ReloadEndpointsAsync();
+	}
+
+	/// <summary>Lists the servers again and re-renders the page behind the dialog, whose server picker lists them too.</summary>
+	private async Task ReloadEndpointsAsync()
+	{
 		_endpoints = await ClientLogic.GetEndpointsAsync();
 		StateHasChanged();
 		if (RefreshPageCallback != null)
