@@ -95,6 +95,8 @@ public class NoteEditControl : VenusComponentBase, IDisposable
         }
         // Edits of the entity shown before are saved before the next one is read.
         await SaveIfDirtyAsync();
+        // The evictors of the note shown before are no longer looked for.
+        if (!isSameNote) _ownEvictorIds.Clear();
         _loadedKey = key;
         _loadedSourceType = EntityContext?.Source.SourceType ?? Attachment.EntityType.Unknown;
         await LoadAsync(isSameNote);
