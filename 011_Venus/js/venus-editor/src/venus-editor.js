@@ -94,6 +94,11 @@ function getInstance(instanceId) {
   return instance;
 }
 
+/** The address a link element stands for: a web link's href, a thought link's [[name]]. */
+function linkUrl(node) {
+  return node.tagName === 'A' ? node.getAttribute('href') : '[[' + node.textContent + ']]';
+}
+
 async function writeClipboard(text, html) {
   try {
     if (html && window.ClipboardItem) {
@@ -322,8 +327,7 @@ class VenusEditor {
     if (!node || node === this.quill.root) return null;
     const blot = Quill.find(node);
     if (!blot) return null;
-    const url = node.tagName === 'A' ? node.getAttribute('href') : '[[' + node.textContent + ']]';
-    return { index: blot.offset(this.quill.scroll), length: blot.length(), url, text: node.textContent };
+    return { index: blot.offset(this.quill.scroll), length: blot.length(), url: linkUrl(node), text: node.textContent };
   }
 
   reportLink(range) {
@@ -338,7 +342,7 @@ class VenusEditor {
     const anchor = event.target.closest && event.target.closest('a, .ql-brain-link');
     if (anchor && this.quill.root.contains(anchor)) {
       event.preventDefault();
-      this.lastLink = anchor.tagName === 'A' ? anchor.getAttribute('href') : '[[' + anchor.textContent + ']]';
+      this.lastLink = linkUrl(anchor);
       this.report('OnLinkClicked', this.lastLink, event.clientX, event.clientY);
     }
     const word = this.wordAt(this.quill.getSelection());
