@@ -139,7 +139,10 @@ public class EntityIconNameAndLabel : VenusComponentBase
             return;
 
         var name = _name.Trim();
-        if (name.Length > 0 && name != EntityContext.CleanedUpName && name != _savedName)
+        // A blank name is refused: the field shows the name kept.
+        if (name.Length == 0)
+            _name = EntityContext.CleanedUpName ?? "";
+        else if (name != EntityContext.CleanedUpName && name != _savedName)
         {
             _savedName = name;
             if (EntityContext.IsThought)

@@ -287,10 +287,11 @@ public class BrainViewTests
     }
 
     [Fact]
-    public async Task ThoughtsSelectedInOneBrain_AreNotSelectedWhenThePageShowsAnotherBrain()
+    public async Task ThoughtsSelectedInOneBrain_AreNotSelectedWhenThePageShowsAnotherBrain_NorOutlinedInThePlex()
     {
         await using var context = new BunitContext();
         context.JSInterop.Mode = JSRuntimeMode.Loose;
+        var plexAnimator = context.JSInterop.SetupModule("./_content/VulcanShared/js/dist/plex/plexAnimator.js");
         context.Services.UseServiceProviderFactory(services => services.BuildServiceProvider(validateScopes: false));
         await Tabs.LoadingPageTabTests.RegisterAppServicesAsync(context.Services);
         // As MauiProgram: the platform's services, the widget provider, the templates, the reminders
@@ -318,13 +319,15 @@ public class BrainViewTests
         var brain = page.Instance.BrainContext!;
         var home = brain.Brain.HomeThoughtId;
         var roses = await CreateAsync(brain, home, LinkRelation.Child, "Roses");
-        await page.InvokeAsync(() => page.Instance.SetSelectedThoughtIdsAsync([home, roses.Id], false));
+        await page.InvokeAsync(() => page.Instance.SetSelectedThoughtIdsAsync([home, roses.Id]));
         Assert.Equal(2, page.Instance.GetSelectedThoughts().Count);
 
         page.Render(p => p.Add(x => x.BrainIdString, office.Id.ToString()));
 
         page.WaitForAssertion(() => Assert.Equal(office.Id, page.Instance.BrainContext?.BrainId), TimeSpan.FromSeconds(20));
         Assert.Empty(page.Instance.GetSelectedThoughts());
+        // The plex keeps a list of its own (a Ctrl-click adds to it and sends it back).
+        Assert.Empty((List<Guid>)plexAnimator.Invocations["plexAnimator.setSelectedThoughtIds"].Last().Arguments[0]!);
     }
 
     [Fact]

@@ -81,9 +81,12 @@ public partial class BrainPage: Venus.VenusComponentBase, IAsyncDisposable, IInt
         _viewModeDirty = false;
         _activeBrainSettings = null;
         // The previous brain's thought is not shown (its controls bound) against the new brain,
-        // nor are its selected thoughts.
+        // nor are its selected thoughts, in the page's list or in the plex's own (which a Ctrl-click
+        // sends back).
         _contentEntityContext = null;
         _selectionList = new List<Thought>();
+        if(PlexControl is not null)
+            await PlexControl.SetSelectedThoughtIds([]);
 
         _lastNavLocation = default;
         // -1 cannot be a real plex size, so the first measurement after a switch always counts as
