@@ -3,6 +3,7 @@ using Keza.Model;
 using WelreLio.Client.AttachmentCreation;
 using WelreLio.Core;
 using WelreLio.Core.Model;
+using WelreLio.Core.Model.Transient;
 using WelreLio.Core.Response;
 using EntityType = WelreLio.Core.Model.Attachment.EntityType;
 
@@ -185,14 +186,14 @@ public abstract partial class BrainContext
         _noteOutgoingRefs.TryGetValue(thoughtId, out var refs) ? refs : Array.Empty<Guid>();
 
     /// <summary>
-    /// Moves a thought of the current graph to a new index within its zone around the active
+    /// Moves a thought of the graph to a new index within its zone around the active
     /// thought (children, parents or jumps, searched in that order), through the link positions
-    /// of <see cref="ReorderLinkFromNaturalOrderAsync"/>. Siblings, which have no link to the
-    /// active thought, and thoughts not in the graph are left as they are.
+    /// of <see cref="ReorderLinkFromNaturalOrderAsync"/>; the graph's zones must be in the order
+    /// shown (the plex's graph). Siblings, which have no link to the active thought, and thoughts
+    /// not in the graph are left as they are.
     /// </summary>
-    public async Task SetThoughtToIndexAsync(Guid thoughtId, int index)
+    public async Task SetThoughtToIndexAsync(Guid thoughtId, int index, ThoughtGraph graph)
     {
-        var graph = CurrentThoughtGraph;
         if (graph?.ActiveThought == null)
             return;
 

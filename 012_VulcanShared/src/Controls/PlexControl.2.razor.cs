@@ -400,9 +400,8 @@ public partial class PlexControl
     /// </summary>
     private async Task<bool> HandleSameZoneReorder(Guid thoughtId, string zone, int dropIndex)
     {
-        var activeThoughtId = BrainContext.ActiveThought.Id;
-        var result = await BrainContext.GetThoughtGraphAsync(activeThoughtId);
-        var graph = result.Data;
+        // The plex's graph has its zones in the order shown, the order dropIndex counts in.
+        var graph = Graph;
 
         List<Thought> zoneList;
         switch (zone)
@@ -440,7 +439,7 @@ public partial class PlexControl
         insertIndex = Math.Max(0, Math.Min(insertIndex, zoneList.Count - 1));
 
         // The index is sent without the zone; it is relative to the zone list chosen above.
-        await BrainContext.SetThoughtToIndexAsync(thoughtId, insertIndex);
+        await BrainContext.SetThoughtToIndexAsync(thoughtId, insertIndex, graph);
         return true;
     }
 

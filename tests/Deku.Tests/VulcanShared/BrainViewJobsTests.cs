@@ -28,7 +28,7 @@ public class BrainViewJobsTests
         await brain.ActivateThoughtAsync(home);
         // As the brain page makes it: once the page is laid out, graphs are asked for without siblings.
         var navState = new NavState(brain, new TabState(), BrainViewTests_Fake<IActivityLogger>(brain), Guid.NewGuid(), () => false);
-        var plex = new PlexControl { InteractionContext = BrainViewTests_Fake<IInteractionContext>(brain) };
+        var plex = new PlexControl { InteractionContext = BrainViewTests_Fake<IInteractionContext>(brain, navState) };
         var shown = async () =>
         {
             await navState.ActivateThoughtAsync(home);
@@ -44,10 +44,48 @@ public class BrainViewJobsTests
         Assert.Equal([tomatoes.Id, beans.Id, carrots.Id], (await shown()).Where(id => id != peppers.Id));
     }
 
-    private static T BrainViewTests_Fake<T>(BrainContext brain)
+    [Fact]
+    public async Task DraggedChild_LandsWhereDropped_AmongPositionedAndNewChildren()
     {
-        var proxy = System.Reflection.DispatchProxy.Create<T, BrainViewTests.Recorder>();
-        ((BrainViewTests.Recorder)(object)proxy!).Brain = brain;
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Kitchen Garden");
+        var home = brain.Brain.HomeThoughtId;
+        var tomato = await CreateAsync(brain, home, LinkRelation.Child, "Tomato");
+        var basil = await CreateAsync(brain, home, LinkRelation.Child, "Basil");
+        var peppers = await CreateAsync(brain, home, LinkRelation.Child, "Peppers");
+        await brain.ActivateThoughtAsync(home);
+        var navState = new NavState(brain, new TabState(), BrainViewTests_Fake<IActivityLogger>(brain), Guid.NewGuid(), () => false);
+        var plex = new PlexControl { InteractionContext = BrainViewTests_Fake<IInteractionContext>(brain, navState) };
+        var shown = async () =>
+        {
+            await navState.ActivateThoughtAsync(home);
+            return navState.ShadowPlexNode!.nodes[home.ToString()].children.Select(Guid.Parse).ToList();
+        };
+        await shown();
+        Assert.True(await plex.OnThoughtDroppedInZone(tomato.Id, "child", "child", 0));
+        var okra = await CreateAsync(brain, home, LinkRelation.Child, "Okra");
+        var beans = await CreateAsync(brain, home, LinkRelation.Child, "Beans");
+        Assert.Equal([tomato.Id, basil.Id, peppers.Id, beans.Id, okra.Id], await shown());
+
+        // Peppers dropped above Okra: the drop index counts in the shown order.
+        Assert.True(await plex.OnThoughtDroppedInZone(peppers.Id, "child", "child", 4));
+        Assert.Equal([tomato.Id, basil.Id, beans.Id, peppers.Id, okra.Id], await shown());
+    }
+
+    private static T BrainViewTests_Fake<T>(BrainContext brain, NavState? navState = null)
+    {
+        var proxy = System.Reflection.DispatchProxy.Create<T, PlexPageRecorder>();
+        ((PlexPageRecorder)(object)proxy!).Brain = brain;
+        ((PlexPageRecorder)(object)proxy!).NavState = navState;
         return proxy;
+    }
+
+    // As BrainViewTests.Recorder, but also answers the plex's NavState as the brain page does.
+    public class PlexPageRecorder : BrainViewTests.Recorder
+    {
+        public NavState? NavState;
+
+        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args) =>
+            method!.Name == "get_NavState" ? NavState : base.Invoke(method, args);
     }
 }
