@@ -74,18 +74,9 @@ public class BrainViewJobsTests
 
     private static T BrainViewTests_Fake<T>(BrainContext brain, NavState? navState = null)
     {
-        var proxy = System.Reflection.DispatchProxy.Create<T, PlexPageRecorder>();
-        ((PlexPageRecorder)(object)proxy!).Brain = brain;
-        ((PlexPageRecorder)(object)proxy!).NavState = navState;
+        var proxy = System.Reflection.DispatchProxy.Create<T, BrainViewTests.Recorder>();
+        ((BrainViewTests.Recorder)(object)proxy!).Brain = brain;
+        ((BrainViewTests.Recorder)(object)proxy!).NavState = navState;
         return proxy;
-    }
-
-    // As BrainViewTests.Recorder, but also answers the plex's NavState as the brain page does.
-    public class PlexPageRecorder : BrainViewTests.Recorder
-    {
-        public NavState? NavState;
-
-        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args) =>
-            method!.Name == "get_NavState" ? NavState : base.Invoke(method, args);
     }
 }

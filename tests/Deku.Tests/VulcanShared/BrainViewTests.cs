@@ -25,11 +25,13 @@ public class BrainViewTests
     public class Recorder : DispatchProxy
     {
         public BrainContext Brain = null!;
+        public NavState? NavState;
         public List<(string Method, object?[] Args)> Calls = [];
 
         protected override object? Invoke(MethodInfo? method, object?[]? args)
         {
             if (method!.Name == "get_BrainContext") return Brain;
+            if (method.Name == "get_NavState") return NavState;
             Calls.Add((method.Name, args ?? []));
             var type = method.ReturnType;
             return type == typeof(Task) ? Task.CompletedTask : type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
@@ -247,7 +249,8 @@ public class BrainViewTests
         await CreateAsync(brain, home, LinkRelation.Child, "Third");
         await brain.ActivateThoughtAsync(home);
         var navState = new NavState(brain, new TabState(), Fake<IActivityLogger>(brain, out _), Guid.NewGuid());
-        var plex = new PlexControl { InteractionContext = Fake<IInteractionContext>(brain, out _) };
+        var plex = new PlexControl { InteractionContext = Fake<IInteractionContext>(brain, out var page) };
+        page.NavState = navState;
         // The children in the order the plex shows them.
         var shown = async () =>
         {
@@ -277,7 +280,9 @@ public class BrainViewTests
         var jalapeno = await CreateAsync(brain, home, LinkRelation.Child, "Jalapeno");
         var bellPepper = await CreateAsync(brain, home, LinkRelation.Child, "Bell pepper");
         var navState = new NavState(brain, new TabState(), Fake<IActivityLogger>(brain, out _), Guid.NewGuid());
-        var plex = new PlexControl { InteractionContext = Fake<IInteractionContext>(brain, out _) };
+        var plex = new PlexControl { InteractionContext = Fake<IInteractionContext>(brain, out var page) };
+        page.NavState = navState;
+        await navState.ActivateThoughtAsync(home);
 
         // Tomatoes dropped before Bell pepper, the first child shown.
         Assert.True(await plex.OnThoughtDroppedInZone(tomatoes.Id, "child", "child", 0));
