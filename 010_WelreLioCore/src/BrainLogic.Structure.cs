@@ -72,6 +72,8 @@ public partial class BrainLogic
                 foreach (var parent in await GetParentIdsAsync(tx, source))
                     await CreateLinkAsync(tx, parent, thought.Id, LinkRelation.Child, LinkMeaning.Normal);
             }
+            else if (sourceThoughtId is { } child && child != Guid.Empty && linkDirection == LinkRelation.Parent)
+                await CreateLinkAsync(tx, thought.Id, child, LinkRelation.Child, LinkMeaning.Normal);
             else if (sourceThoughtId is { } source2 && source2 != Guid.Empty && linkDirection != LinkRelation.NoValue)
                 await CreateLinkAsync(tx, source2, thought.Id, linkDirection, LinkMeaning.Normal);
             if (thoughtTypeId is { } typeId && typeId != Guid.Empty)
@@ -260,16 +262,18 @@ public partial class BrainLogic
         }
         foreach (var source in sourceThoughts.Where(s => s != targetThought))
         {
+            // A parent is linked from its own end, as the parent of the source.
+            var (a, b, linkRelation) = relation == LinkRelation.Parent ? (targetThought, source, LinkRelation.Child) : (source, targetThought, relation);
             var existing = (await tx.Conn.GetLinkBetweenThoughtsAsync(targetThought, source)) ?? await tx.Conn.GetLinkBetweenThoughtsAsync(source, targetThought);
             if (existing != null && (existing.Meaning is LinkMeaning.Normal or LinkMeaning.Undefined))
             {
-                await UpdateWithUndoAsync(tx, existing, l => { l.ThoughtIdA = source; l.ThoughtIdB = targetThought; l.Relation = relation; }, true);
+                await UpdateWithUndoAsync(tx, existing, l => { l.ThoughtIdA = a; l.ThoughtIdB = b; l.Relation = linkRelation; }, true);
                 tx.Evictor.WithLinks(existing.Id).WithThoughts(targetThought, source);
                 ids.Add(existing.Id);
             }
             else
             {
-                ids.Add((await CreateLinkAsync(tx, source, targetThought, relation, LinkMeaning.Normal)).Id);
+                ids.Add((await CreateLinkAsync(tx, a, b, linkRelation, LinkMeaning.Normal)).Id);
             }
         }
         return GenericResponse<List<Guid>>.CreateSuccess(ids);

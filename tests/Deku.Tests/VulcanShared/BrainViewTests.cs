@@ -112,6 +112,24 @@ public class BrainViewTests
     }
 
     [Fact]
+    public async Task SiblingsThroughAParentMadeOrLinkedAtTheParentGate_ShowFromEachSide_FromTheStoreAndTheCache()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Hobbies");
+        var workshop = await CreateAsync(brain, Guid.Empty, LinkRelation.NoValue, "Workshop");
+        var hobbies = await CreateAsync(brain, workshop.Id, LinkRelation.Parent, "Hobbies");
+        var studio = await CreateAsync(brain, workshop.Id, LinkRelation.Sibling, "Studio");
+        var kiln = await CreateAsync(brain, Guid.Empty, LinkRelation.NoValue, "Kiln");
+        await brain.CreateOrModifyLinkAsync(kiln.Id, hobbies.Id, LinkRelation.Parent);
+
+        // Read from the store, then again from the cache the first reads filled.
+        await services.GetRequiredService<BrainDataManager>().FlushBrainGraphAsync(brain.Brain!);
+        Guid[] all = [workshop.Id, studio.Id, kiln.Id];
+        foreach (var thought in all.Concat(all))
+            Assert.Equal(all.Where(t => t != thought).Order(), (await brain.GetThoughtGraphAsync(thought)).Data.Siblings.Select(t => t.Id).Order());
+    }
+
+    [Fact]
     public async Task GraphOfTheActiveThought_AfterANeighbourChanged_StillHoldsTheNeighbour()
     {
         await using var services = await TestEnvironment.StartClientAsync();
