@@ -337,21 +337,36 @@ function layoutMindmap(targets) {
     targets.set(view.activeId, { zone: 'active', index: 0, x: cx, y: cy, font: m.font * 1.3, maxWidth: w * 0.3, align: 'center' });
     // Labels as wide as the side columns of the normal layout at most, placed so that they end inside the field.
     const maxWidth = Math.min(m.columnWidth * 0.9, w * 0.25 - 16);
-    const spread = (ids, side, depth, centreY, parentId, room, seen) => {
+    // Each depth has a column of its own, closer together where the field is narrow. Each thought takes a row:
+    // a thought's row is the middle of its children's rows where their column is clear of its own label, and
+    // one above them where it is not, so that no label is drawn over another.
+    const column = depth => Math.min(w / 2 - maxWidth / 2 - 8 - (3 - depth) * w * 0.05, depth * Math.max(m.columnWidth * 0.9, w * 0.18));
+    let rows, placed;
+    const spread = (ids, side, depth, parentId, seen) => {
         const list = ids.filter(id => !seen.has(id));
         list.forEach(id => seen.add(id));
-        const step = Math.min(m.rowStep * Math.pow(0.8, depth - 1), room / Math.max(1, list.length));
-        list.forEach((id, i) => {
-            const y = centreY + (i - (list.length - 1) / 2) * step;
-            const x = cx + side * Math.min(w / 2 - maxWidth / 2 - 8, depth * Math.max(m.columnWidth * 0.9, w * 0.18));
-            targets.set(id, { zone: depth === 1 ? (side > 0 ? 'child' : 'parent') : 'related', relatedTo: parentId, index: i, x, y, font: m.font * Math.pow(0.85, depth - 1), maxWidth, align: 'center', small: depth > 1 });
-            if (depth < 3) spread(entryOf(graph, id)[side > 0 ? 'children' : 'parents'] || [], side, depth + 1, y, id, step, seen);
+        return list.map((id, i) => {
+            const own = column(depth + 1) - column(depth) < maxWidth + 8 ? rows++ : null;
+            const below = depth < 3 ? spread(entryOf(graph, id)[side > 0 ? 'children' : 'parents'] || [], side, depth + 1, id, seen) : [];
+            const row = own ?? (below.length ? (below[0] + below[below.length - 1]) / 2 : rows++);
+            const target = { zone: depth === 1 ? (side > 0 ? 'child' : 'parent') : 'related', relatedTo: parentId, index: i, x: cx + side * column(depth), y: row, font: m.font * Math.pow(0.85, depth - 1), maxWidth, align: 'center', small: depth > 1 };
+            targets.set(id, target);
+            placed.push(target);
+            return row;
         });
+    };
+    // The rows of each side are centred on the active thought.
+    const side = (ids, sign) => {
+        rows = 0;
+        placed = [];
+        spread(ids, sign, 1, view.activeId, seen);
+        const step = Math.min(m.rowStep, h * 0.9 / Math.max(1, rows));
+        placed.forEach(t => { t.y = cy + (t.y - (rows - 1) / 2) * step; });
     };
     const root = entryOf(graph, view.activeId);
     const seen = new Set([view.activeId]);
-    spread(root.children || [], 1, 1, cy, view.activeId, h * 0.9, seen);
-    spread([...(root.parents || []), ...(root.jumps || [])], -1, 1, cy, view.activeId, h * 0.9, seen);
+    side(root.children || [], 1);
+    side([...(root.parents || []), ...(root.jumps || [])], -1);
 }
 
 function computeTargets() {
@@ -574,8 +589,9 @@ function linkGeometry(link) {
     const dx = rb.cx - ra.cx, dy = rb.cy - ra.cy;
     const layout = state.view.layout;
     const opacity = Math.min(a.current.opacity, b.current.opacity);
-    if (layout === PlexLayout.Outline) {
-        // Outline rows: an elbow from under the upper row's start to the lower row's left side.
+    if (layout === PlexLayout.Outline || (layout === PlexLayout.Mindmap && rb.left < ra.right && ra.left < rb.right)) {
+        // Outline rows, and mind map rows in overlapping columns of a narrow field: an elbow from under the
+        // upper row's start to the lower row's left side.
         const [upper, lower, lowerNode] = dy >= 0 ? [ra, rb, b] : [rb, ra, a];
         const gap = lowerNode.element.querySelector('.plx-expander') ? 20 : 2;
         const pa = { x: upper.left + 6, y: upper.bottom }, pb = { x: lower.left - gap, y: lower.cy };
