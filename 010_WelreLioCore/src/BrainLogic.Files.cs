@@ -870,9 +870,9 @@ public partial class BrainLogic
     }
 
     /// <summary>
-    /// Gives the thought a new parent: its links through the gate it was dragged from (its
-    /// parents for <see cref="LinkRelation.Child"/>) are removed and the new target becomes
-    /// related to it the same way. Returns the ids of the links made or moved.
+    /// Makes the new target related to the thought through the gate (seen from the thought, so
+    /// <see cref="LinkRelation.Parent"/> makes it the thought's parent), as the only parent of the
+    /// child end: that end's other parent links are removed. Returns the ids of the links made or moved.
     /// </summary>
     public async Task<GenericResponse<List<Guid>>> ReparentThoughtAsync(BrainTransaction tx, Guid sourceThoughtId, Guid newTargetThoughtId, LinkRelation sourceGate)
     {
@@ -881,18 +881,19 @@ public partial class BrainLogic
         if (sourceThoughtId == newTargetThoughtId)
             return GenericResponse<List<Guid>>.CreateError("A thought cannot be its own parent");
         tx.InitUndoRedo("Undo.MoveThought");
-        foreach (var link in await tx.Conn.GetLinksAsync(sourceThoughtId))
+        var (child, parent) = sourceGate == LinkRelation.Parent ? (sourceThoughtId, newTargetThoughtId) : (newTargetThoughtId, sourceThoughtId);
+        foreach (var link in await tx.Conn.GetLinksAsync(child))
         {
-            if (link.Meaning is not (LinkMeaning.Normal or LinkMeaning.Undefined) || link.Relation != sourceGate)
+            if (link.Meaning is not (LinkMeaning.Normal or LinkMeaning.Undefined)
+                || !(link.ThoughtIdB == child && link.Relation == LinkRelation.Child || link.ThoughtIdA == child && link.Relation == LinkRelation.Parent))
                 continue;
-            var isSourceOnTheSameSide = link.ThoughtIdB == sourceThoughtId;
-            var other = isSourceOnTheSameSide ? link.ThoughtIdA : link.ThoughtIdB;
-            if (!isSourceOnTheSameSide || other == newTargetThoughtId)
+            var other = link.ThoughtIdA == child ? link.ThoughtIdB : link.ThoughtIdA;
+            if (other == parent)
                 continue;
             await DeleteWithTombstoneAsync(tx, link);
             tx.Evictor.WithDeletedLinks(link.Id).WithThoughts(other);
         }
-        return await CreateOrMoveLinksAsync(tx, [newTargetThoughtId], sourceThoughtId, sourceGate);
+        return await CreateOrMoveLinksAsync(tx, [sourceThoughtId], newTargetThoughtId, sourceGate);
     }
 
     #endregion

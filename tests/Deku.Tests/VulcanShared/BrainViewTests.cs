@@ -243,6 +243,21 @@ public class BrainViewTests
     }
 
     [Fact]
+    public async Task ThoughtGivenAnExclusiveParent_AsTheCreateThoughtDialogDoesWithShift_KeepsOnlyThatParent()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Exclusive");
+        var workshop = await CreateAsync(brain, brain.Brain.HomeThoughtId, LinkRelation.Child, "Workshop");
+        await CreateAsync(brain, workshop.Id, LinkRelation.Parent, "Hobbies");
+        var life = await CreateAsync(brain, Guid.Empty, LinkRelation.NoValue, "Life");
+
+        await brain.ReparentThoughtAsync(workshop.Id, life.Id, LinkRelation.Parent);
+
+        Assert.Equal([life.Id], await ParentsOfAsync(brain, workshop.Id));
+        Assert.Empty(await ParentsOfAsync(brain, life.Id));
+    }
+
+    [Fact]
     public async Task GateReleasedOnNoThought_OpensTheCreateThoughtDialogThere()
     {
         await using var services = await TestEnvironment.StartClientAsync();
