@@ -17,7 +17,7 @@ public class BrainViewJobsTests
         (await brain.CreateThoughtAsync(from, relation, name, ThoughtKind.Normal, null, false, false, false)).Thoughts.Single();
 
     [Fact]
-    public async Task ReorderedChildren_KeepTheirOrder_WhenAnotherThoughtIsCreated()
+    public async Task ReorderedChildren_KeepTheirOrder_WhenAnotherThoughtIsCreated_AndADraggedOneLandsWhereDropped()
     {
         await using var services = await TestEnvironment.StartClientAsync();
         using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Order");
@@ -42,34 +42,10 @@ public class BrainViewJobsTests
         // Another part of the page reads the changed thought first; the plex then finds it cached.
         await brain.GetThoughtGraphAsync(home);
         Assert.Equal([tomatoes.Id, beans.Id, carrots.Id], (await shown()).Where(id => id != peppers.Id));
-    }
 
-    [Fact]
-    public async Task DraggedChild_LandsWhereDropped_AmongPositionedAndNewChildren()
-    {
-        await using var services = await TestEnvironment.StartClientAsync();
-        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Kitchen Garden");
-        var home = brain.Brain.HomeThoughtId;
-        var tomato = await CreateAsync(brain, home, LinkRelation.Child, "Tomato");
-        var basil = await CreateAsync(brain, home, LinkRelation.Child, "Basil");
-        var peppers = await CreateAsync(brain, home, LinkRelation.Child, "Peppers");
-        await brain.ActivateThoughtAsync(home);
-        var navState = new NavState(brain, new TabState(), BrainViewTests_Fake<IActivityLogger>(brain), Guid.NewGuid(), () => false);
-        var plex = new PlexControl { InteractionContext = BrainViewTests_Fake<IInteractionContext>(brain, navState) };
-        var shown = async () =>
-        {
-            await navState.ActivateThoughtAsync(home);
-            return navState.ShadowPlexNode!.nodes[home.ToString()].children.Select(Guid.Parse).ToList();
-        };
-        await shown();
-        Assert.True(await plex.OnThoughtDroppedInZone(tomato.Id, "child", "child", 0));
-        var okra = await CreateAsync(brain, home, LinkRelation.Child, "Okra");
-        var beans = await CreateAsync(brain, home, LinkRelation.Child, "Beans");
-        Assert.Equal([tomato.Id, basil.Id, peppers.Id, beans.Id, okra.Id], await shown());
-
-        // Peppers dropped above Okra: the drop index counts in the shown order.
-        Assert.True(await plex.OnThoughtDroppedInZone(peppers.Id, "child", "child", 4));
-        Assert.Equal([tomato.Id, basil.Id, beans.Id, peppers.Id, okra.Id], await shown());
+        // Beans dropped above Peppers: the drop index counts in the shown order, not by name.
+        Assert.True(await plex.OnThoughtDroppedInZone(beans.Id, "child", "child", 3));
+        Assert.Equal([tomatoes.Id, carrots.Id, beans.Id, peppers.Id], await shown());
     }
 
     private static T BrainViewTests_Fake<T>(BrainContext brain, NavState? navState = null)
