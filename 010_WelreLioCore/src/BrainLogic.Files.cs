@@ -884,8 +884,7 @@ public partial class BrainLogic
         var (child, parent) = sourceGate == LinkRelation.Parent ? (sourceThoughtId, newTargetThoughtId) : (newTargetThoughtId, sourceThoughtId);
         foreach (var link in await tx.Conn.GetLinksAsync(child))
         {
-            if (link.Meaning is not (LinkMeaning.Normal or LinkMeaning.Undefined)
-                || !(link.ThoughtIdB == child && link.Relation == LinkRelation.Child || link.ThoughtIdA == child && link.Relation == LinkRelation.Parent))
+            if (!IsParentLinkOf(link, child))
                 continue;
             var other = link.ThoughtIdA == child ? link.ThoughtIdB : link.ThoughtIdA;
             if (other == parent)

@@ -29,10 +29,11 @@ public partial class BrainLogic
         return link;
     }
 
+    private static bool IsParentLinkOf(Link l, Guid thoughtId) => l.Meaning is LinkMeaning.Normal or LinkMeaning.Undefined
+        && (l.ThoughtIdB == thoughtId && l.Relation == LinkRelation.Child || l.ThoughtIdA == thoughtId && l.Relation == LinkRelation.Parent);
+
     private async Task<List<Guid>> GetParentIdsAsync(BrainTransaction tx, Guid thoughtId) =>
-        (await tx.Conn.GetLinksAsync(thoughtId))
-            .Where(l => l.Meaning is LinkMeaning.Normal or LinkMeaning.Undefined
-                && (l.ThoughtIdB == thoughtId && l.Relation == LinkRelation.Child || l.ThoughtIdA == thoughtId && l.Relation == LinkRelation.Parent))
+        (await tx.Conn.GetLinksAsync(thoughtId)).Where(l => IsParentLinkOf(l, thoughtId))
             .Select(l => l.ThoughtIdA == thoughtId ? l.ThoughtIdB : l.ThoughtIdA).ToList();
 
     private async Task<Thought> CreateThoughtRowAsync(BrainTransaction tx, string name, ThoughtKind kind)
