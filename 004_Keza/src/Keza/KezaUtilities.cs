@@ -33,6 +33,7 @@ public static class KezaUtilities
     public static HttpClient httpClientNoCache = new HttpClient();
 
     private static View.IKezaWrapperView? textConverterKezaWrapperView = null;
+    private static readonly object textConverterLock = new object();
 
     private static char[] spaceChars = { ' ' };
 
@@ -115,18 +116,16 @@ public static class KezaUtilities
     /// <param name="ignoreBrainLinks">When true, brain links (text surrounded by [[]]) will be shown as-is rather than converted to text.</param>
     public static string ConvertMarkdownToText(string markdown, bool splitTableCellsUsingNewlines = false, bool ignoreBrainLinks = false)
     {
-        // The check and the assignment are outside the lock, so two first calls at the same time
-        // may each create a view.
-        if (textConverterKezaWrapperView == null)
-        {
-            textConverterKezaWrapperView = new View.OffscreenKezaWrapperView();
-        }
-
         string? text = null;
 
         // Some operations used in remove markdown may not be thread safe.
-        lock (textConverterKezaWrapperView)
+        lock (textConverterLock)
         {
+            if (textConverterKezaWrapperView == null)
+            {
+                textConverterKezaWrapperView = new View.OffscreenKezaWrapperView();
+            }
+
             // The same offscreen view and document are reused on every call. The lock makes sure
             // that set, strip and read happen for one caller at a time.
             Model.Document document = textConverterKezaWrapperView.KezaOrganizer.Document;
