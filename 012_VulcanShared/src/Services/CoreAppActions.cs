@@ -148,7 +148,7 @@ namespace VulcanShared.Services
                 if (sourceThoughtId != Guid.Empty && sourceThoughtId != brainContext.ActiveThoughtId && !navState!.IsThoughtExpanded(sourceThoughtId))
                     await navState!.ExpandThoughtAsync(sourceThoughtId);
                 else
-                    await navState!.ActivateThoughtAsync(navState.Graph.ActiveThought.Id);
+                    await navState!.ActivateThoughtAsync(navState.Graph.ActiveThought.Id, publish: false);
             }
             else if (!activate && isPlexVisible && sourceThoughtId != Guid.Empty && sourceThoughtId != brainContext.ActiveThoughtId)
             {

@@ -169,7 +169,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
             await RerenderAsync(true);
         }
         if (needsRefresh)
-            await RefreshDataAndRerenderAsync(rerender: true);
+            await RefreshDataAndRerenderAsync(rerender: true, isEviction: true);
 
         // Subscribers hear about the change only after this page has handled it.
         await DataEvicted.RaiseParallelAsync(sender, e);

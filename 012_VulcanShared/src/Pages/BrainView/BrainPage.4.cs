@@ -256,7 +256,7 @@ namespace VulcanShared.Pages.BrainView
                 await _navState.SetHoverItemByIdAsync(null);
                 await _navState.SetKeyboardNavItemByIdAsync(null);
 
-                await _navState.ActivateThoughtAsync(_thoughtId);
+                await _navState.ActivateThoughtAsync(_thoughtId, publish: !isEviction);
                 TabState.FocusedId = Guid.Empty;
                 // Focus is only applied to an item other than the active thought. A pending plex
                 // selection is recorded only when the id came from LinkIdString.
