@@ -53,8 +53,9 @@ namespace Vulcan.Model
                 brainId: metaBrainId
                 );
 
-            // No context means the meta brain has not been created yet, so all seed rows are
-            // written in one connection and saved together.
+            // No context means the meta brain has not been created yet, or that opening it failed
+            // (as when another context of it opens at the same time, at sign-in), so only the
+            // missing seed rows are written, in one connection and saved together.
             if (metaBrainContext is null)
             {
                 await using (var conn = _brainDataConnectionManager.GetConnection(
@@ -64,11 +65,11 @@ namespace Vulcan.Model
                 {
 
                     // The sync point is inserted before any thought or field row in the same save.
-                    await conn.InsertAsync(UserMetaBrainHelper.GetInitialSyncPoint(userId));
-                    await conn.InsertAsync(UserMetaBrainHelper.GetInboxThought(userId));
-                    await conn.InsertAsync(UserMetaBrainHelper.GetMetaHomeThought(userId));
-                    await conn.InsertAsync(UserMetaBrainHelper.GetHiddenBrainsFieldDefinition(userId));
-                    await conn.InsertAsync(UserMetaBrainHelper.GetHiddenBrainsFieldInstance(userId));
+                    await conn.InsertIfMissingAsync(UserMetaBrainHelper.GetInitialSyncPoint(userId));
+                    await conn.InsertIfMissingAsync(UserMetaBrainHelper.GetInboxThought(userId));
+                    await conn.InsertIfMissingAsync(UserMetaBrainHelper.GetMetaHomeThought(userId));
+                    await conn.InsertIfMissingAsync(UserMetaBrainHelper.GetHiddenBrainsFieldDefinition(userId));
+                    await conn.InsertIfMissingAsync(UserMetaBrainHelper.GetHiddenBrainsFieldInstance(userId));
 
                     // Every setting type except Undefined gets a field definition;
                     // InsertIfMissingAsync keeps a retry after a partial seed from duplicating
