@@ -153,6 +153,7 @@ public abstract partial class BrainContext : IDisposable
             }
         }
 
+        var evictionCount = BrainGraph.EvictionCount;
         var getThtsResponse = await BrainLogicConnector.GetThoughtsAsync(Brain.Id, remainingThtIds,
             includeForgottenThoughts, includeSystemThoughts, cancellationTokenSource);
         if (!getThtsResponse.IsSuccess())
@@ -172,7 +173,7 @@ public abstract partial class BrainContext : IDisposable
         // graph.
         await EnsureThoughtTypeTreeAsync();
         await EnsureLinkTypeTreeAsync();
-        BrainGraph.Coalesce(getThtsResponse.Thoughts);
+        BrainGraph.CoalesceUnlessEvictedSince(evictionCount, () => BrainGraph.Coalesce(getThtsResponse.Thoughts));
         if (excludePrivateThoughts)
         {
             // Private thoughts are filtered only from the fetched batch. Cached thoughts were

@@ -525,7 +525,8 @@ public abstract partial class BrainContext : IDisposable
     /// <summary>
     /// The type trees are ensured first, then the local graph cache is tried, and only on a miss is
     /// the backend asked. Cancellation is checked before the work and again after the cache lookup.
-    /// Any successful result is coalesced back into the cache.
+    /// Any successful result is coalesced back into the cache, unless a data change was evicted
+    /// meanwhile.
     /// </summary>
     public async Task<ThoughtGraphResponse> GetThoughtGraphInternalAsync(Guid thoughtId, bool includeSiblings, bool includeForgottenThoughts, bool excludePrivateThoughts, CancellationTokenSource? cts = null)
     {
@@ -543,6 +544,7 @@ public abstract partial class BrainContext : IDisposable
         await EnsureLinkTypeTreeAsync();
         var tLinkTypeTree = sw.ElapsedMilliseconds;
 
+        var evictionCount = BrainGraph.EvictionCount;
         var g = await BrainGraph.GetThoughtGraphAsync(thoughtId, includeSiblings,
             includeForgottenThoughts, false, true, excludePrivateThoughts, cts);
         if (g != null)
@@ -565,7 +567,7 @@ public abstract partial class BrainContext : IDisposable
 
         if (!resp.IsSuccess())
             return resp;
-        BrainGraph.Coalesce(resp.Data);
+        BrainGraph.CoalesceUnlessEvictedSince(evictionCount, () => BrainGraph.Coalesce(resp.Data));
         var tCoalesce = sw.ElapsedMilliseconds;
 
         var totalMs = sw.ElapsedMilliseconds;

@@ -28,6 +28,7 @@ public class BrainGraph : IDisposable
     private readonly Dictionary<Guid, HashSet<Guid>> thoughtIdToLinkIds = [];
     private readonly Dictionary<Guid, HashSet<Guid>> sourceIdToAttachmentIds = [];
     private readonly HashSet<Guid> thoughtsWithAllLinks = [];
+    private long evictionCount;
 
     public BrainGraph(IClientLogic clientLogic, EventBus eventBus)
     {
@@ -142,6 +143,30 @@ public class BrainGraph : IDisposable
     {
         lock (cacheLock)
             return thoughts.ContainsKey(thoughtId) && (includeRemote || thoughtsWithAllLinks.Contains(thoughtId));
+    }
+
+    /// <summary>How many data changes the cache has taken out; a reader reads it before it fetches.</summary>
+    public long EvictionCount
+    {
+        get
+        {
+            lock (cacheLock)
+                return evictionCount;
+        }
+    }
+
+    /// <summary>
+    /// Coalesces what a reader fetched at <paramref name="evictionCountAtFetch"/>, unless a data
+    /// change was taken out since: the fetched data may be older than that change and would then
+    /// stay in the cache.
+    /// </summary>
+    public void CoalesceUnlessEvictedSince(long evictionCountAtFetch, Action coalesce)
+    {
+        lock (cacheLock)
+        {
+            if (evictionCount == evictionCountAtFetch)
+                coalesce();
+        }
     }
 
     /// <summary>The cached thoughts among the ids, filtered as asked; missing ids are left out.</summary>
@@ -376,6 +401,7 @@ public class BrainGraph : IDisposable
 
         lock (cacheLock)
         {
+            evictionCount++;
             foreach (var eviction in evictor.Thoughts)
             {
                 thoughts.Remove(eviction.Id);
