@@ -54,7 +54,10 @@ public class ShellJobTests
         dialog.Find("input").Input("Garden Plans");
         dialog.FindAll("button").Single(b => b.TextContent.Contains("Create")).Click();
 
-        dialog.WaitForAssertion(() => Assert.Single(clientLogic.ClientBrains), TimeSpan.FromSeconds(10));
+        // The dialog hides before the brain is made, so no render tells of it: the list is polled.
+        for (var i = 0; i < 100 && !clientLogic.ClientBrains.Any(); i++)
+            await Task.Delay(100);
+        Assert.Single(clientLogic.ClientBrains);
         var brains = await context.Services.GetRequiredService<BrainProvider>().TryGetBrainsAsync(clientInfo.UserId, false);
         Assert.Equal("Garden Plans", Assert.Single(brains).Name);
     }
