@@ -14,6 +14,7 @@ using WelreLio.Client.Sync;
 using WelreLio.CloudServer;
 using WelreLio.Core;
 using WelreLio.Core.Model;
+using Xunit;
 
 namespace Deku.Tests;
 
@@ -104,5 +105,13 @@ internal static class TestEnvironment
         var context = services.GetRequiredService<BrainContext>();
         await context.InitAsync(clientLogic.ClientId, brain!);
         return context;
+    }
+
+    /// <summary>Polls the condition for up to 10 s, for work that no render or event reports.</summary>
+    public static async Task WaitForAsync(Func<Task<bool>> condition)
+    {
+        for (var i = 0; i < 100 && !await condition(); i++)
+            await Task.Delay(100);
+        Assert.True(await condition());
     }
 }

@@ -21,13 +21,6 @@ namespace Deku.Tests.Deku;
 [Collection(nameof(ShareImportAndCleanupTests))]
 public class ReadBackAndPrintTests
 {
-    private static async Task WaitForAsync(Func<Task<bool>> condition)
-    {
-        for (var i = 0; i < 100 && !await condition(); i++)
-            await Task.Delay(100);
-        Assert.True(await condition());
-    }
-
     /// <summary>Queues the paths as the import dialog does and waits for the importer's "complete" notification.</summary>
     private static async Task<Guid> ImportAsync(IServiceProvider services, ImportType importType, BrainContext? openBrain, string path, Func<Task<Guid>> findBrainAsync)
     {
@@ -35,7 +28,7 @@ public class ReadBackAndPrintTests
         services.GetRequiredService<Importer>().QueueImports(clientInfo.ClientId, Account.LOCAL_USER_ID, importType, null, openBrain, [path],
             services.GetRequiredService<ILocalizerSingleton>());
         var brainId = Guid.Empty;
-        await WaitForAsync(async () => (brainId = await findBrainAsync()) != Guid.Empty
+        await TestEnvironment.WaitForAsync(async () => (brainId = await findBrainAsync()) != Guid.Empty
             && clientInfo.Notifications.Any(n => n.Type == NotificationType.Success && n.Url == $"/brain/{brainId}"));
         return brainId;
     }

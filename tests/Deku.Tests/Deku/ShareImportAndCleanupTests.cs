@@ -42,13 +42,6 @@ public class ShareImportAndCleanupTests
         return app.Services;
     }, null);
 
-    private static async Task WaitForAsync(Func<Task<bool>> condition)
-    {
-        for (var i = 0; i < 100 && !await condition(); i++)
-            await Task.Delay(100);
-        Assert.True(await condition());
-    }
-
     [Fact]
     public async Task SharedWebAddressAndText_WaitForASignIn_ThenLandInTheUsersBrainBox()
     {
@@ -101,7 +94,7 @@ public class ShareImportAndCleanupTests
             AttachmentConflictResolution.KeepBoth, false, false, url);
 
         Assert.True(attached.IsSuccess());
-        await WaitForAsync(async () => (await brain.GetThoughtAsync(thought.Id, false)).Thought.Name == "Growing tomatoes");
+        await TestEnvironment.WaitForAsync(async () => (await brain.GetThoughtAsync(thought.Id, false)).Thought.Name == "Growing tomatoes");
         Assert.Equal("Growing tomatoes", (await brain.GetAttachmentsByLocationAsync(AttachmentType.ExternalUrl, url)).Item.Single().Name);
     }
 
@@ -117,7 +110,7 @@ public class ShareImportAndCleanupTests
         services.GetRequiredService<Importer>().QueueImports(services.GetRequiredService<VulcanClientInfo>().ClientId, Account.LOCAL_USER_ID,
             ImportType.TextFile, null, brain, [path], services.GetRequiredService<ILocalizerSingleton>());
 
-        await WaitForAsync(async () => (await brain.GetThoughtGraphAsync(brain.Brain.HomeThoughtId)).Data.Children.Any(t => t.Name == "Garden"));
+        await TestEnvironment.WaitForAsync(async () => (await brain.GetThoughtGraphAsync(brain.Brain.HomeThoughtId)).Data.Children.Any(t => t.Name == "Garden"));
         var garden = (await brain.GetThoughtGraphAsync(brain.Brain.HomeThoughtId)).Data.Children.Single(t => t.Name == "Garden");
         Assert.Equal(["Beans", "Tomatoes"], (await brain.GetThoughtGraphAsync(garden.Id)).Data.Children.Select(t => t.Name).Order());
     }
@@ -133,7 +126,7 @@ public class ShareImportAndCleanupTests
 
         brain.Dispose();
 
-        await WaitForAsync(() => Task.FromResult(!Directory.Exists(trash)));
+        await TestEnvironment.WaitForAsync(() => Task.FromResult(!Directory.Exists(trash)));
     }
 
     [Fact]

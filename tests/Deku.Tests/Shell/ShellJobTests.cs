@@ -55,8 +55,7 @@ public class ShellJobTests
         dialog.FindAll("button").Single(b => b.TextContent.Contains("Create")).Click();
 
         // The dialog hides before the brain is made, so no render tells of it: the list is polled.
-        for (var i = 0; i < 100 && !clientLogic.ClientBrains.Any(); i++)
-            await Task.Delay(100);
+        await TestEnvironment.WaitForAsync(() => Task.FromResult(clientLogic.ClientBrains.Any()));
         Assert.Single(clientLogic.ClientBrains);
         var brains = await context.Services.GetRequiredService<BrainProvider>().TryGetBrainsAsync(clientInfo.UserId, false);
         Assert.Equal("Garden Plans", Assert.Single(brains).Name);
