@@ -68,6 +68,8 @@ public class DekuContainerLocator : IDekuContainerLocator
         {
             // Fallback order: previous current, then the last remaining container, then null.
             Current = _previousCurrent ?? (IsAvailable ? _dekuContainers.Values.LastOrDefault() : null);
+            // The setter recorded the removed container as previous; it must not come back.
+            _previousCurrent = null;
         }
     }
 
