@@ -108,6 +108,7 @@ public class Controller
             throw new Exception("Invalid download target");
         }
 
+        await using var streamScope = stream;
         string contentType = MimeTypeMap.GetMimeType(filename);
         if (isForDisplay)
         {
@@ -160,7 +161,7 @@ public class Controller
             return;
         }
 
-        var stream = new FileStream(filename, FileMode.Open, FileAccess.Read);
+        await using var stream = new FileStream(filename, FileMode.Open, FileAccess.Read);
         await FileAsync(response, stream, MimeTypeMap.GetMimeType(filename));
     }
         
@@ -180,7 +181,7 @@ public class Controller
             await NotFoundAsync(response);
             return;
         }
-        var stream = new FileStream(filepath, FileMode.Open, FileAccess.Read);
+        await using var stream = new FileStream(filepath, FileMode.Open, FileAccess.Read);
         await FileAsync(response, stream, MimeTypeMap.GetMimeType(filename));
     }
 
@@ -200,7 +201,7 @@ public class Controller
             await NotFoundAsync(response);
             return;
         }
-        var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
+        await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
         await FileAsync(response, stream, "image/svg+xml");
     }
 
@@ -230,6 +231,7 @@ public class Controller
             if (isReady)
             {
                 var response2 = await _coreBlobStore.ReadAttachmentAsync(accessContext, attachment);
+                await using var attachmentStream = response2.Stream;
                 await FileAsync(response, response2.Stream!, contentType);
             }
             else
@@ -246,6 +248,7 @@ public class Controller
             if (isReady)
             {
                 var response2 = await _coreBlobStore.ReadAttachmentAsync(accessContext, attachment);
+                await using var attachmentStream = response2.Stream;
                 await FileAsync(response, response2.Stream!, contentType);
             }
             else
@@ -280,7 +283,7 @@ public class Controller
             {
                 try
                 {
-                    var stream = File.OpenRead(path);
+                    await using var stream = File.OpenRead(path);
                     await FileAsync(response, stream, contentType);
                     return;
                 }
@@ -386,6 +389,7 @@ public class Controller
                 await NotFoundAsync(response);
                 return;
             }
+            await using var sourceStream = result.Stream;
             Stream stream;
             if (size != null)
             {
@@ -395,6 +399,7 @@ public class Controller
             {
                 stream = result.Stream;
             }
+            await using var outputStream = stream;
             await FileAsync(response, stream, MimeTypeMap.GetMimeType(ext));
         }
         else
