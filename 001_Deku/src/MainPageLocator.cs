@@ -65,7 +65,10 @@ public class MainPageLocator
         // Compared against the Current getter, not the field, so a page that was current only
         // through the last-added fallback still triggers reselection here.
         if (mainPage == Current)
+        {
             Current = _previousCurrent ?? (IsAvailable ? _mainPages.LastOrDefault() : null);
+            _previousCurrent = null;
+        }
     }
 
     /// <summary>
