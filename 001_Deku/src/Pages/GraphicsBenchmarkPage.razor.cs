@@ -296,7 +296,7 @@ namespace Deku.Pages
 				"renderer-info"
 			);
 
-			if (success)
+			if (success && _isRunning)
 			{
 				await _benchmarkModule.InvokeVoidAsync("graphicsBenchmark.start");
 			}
