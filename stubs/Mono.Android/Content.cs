@@ -140,7 +140,7 @@ namespace Android.Content
     }
 
     [Flags]
-    public enum ActivityFlags { NewTask = 268435456, ClearTask = 32768, ClearTop = 67108864, SingleTop = 536870912 }
+    public enum ActivityFlags { NewTask = 268435456, ClearTask = 32768, ClearTop = 67108864, SingleTop = 536870912, ReorderToFront = 131072 }
 
     public class Intent : Java.Lang.Object
     {

@@ -382,9 +382,9 @@ public class NativeHandlers : INativeHandlers
         var context = global::Android.App.Application.Context;
         var intent = new Intent(context, typeof(MainActivity));
 
-        // ClearTask with NewTask starts MainActivity in a fresh task and clears the activities
-        // already in that task. The handle argument is not used.
-        intent.AddFlags(ActivityFlags.NewTask | ActivityFlags.ClearTask);
+        // ReorderToFront with NewTask brings the running MainActivity to the front, or starts it
+        // when none is running. The handle argument is not used.
+        intent.AddFlags(ActivityFlags.NewTask | ActivityFlags.ReorderToFront);
 
         context.StartActivity(intent);
     }
@@ -743,23 +743,23 @@ public class NativeHandlers : INativeHandlers
         if (match.Success)
         {
             // A group can succeed with an empty value. Example: "1..2" sets an empty Minor, and
-            // int.Parse would then throw.
-            if (match.Groups["Major"].Success)
+            // such empty groups are skipped.
+            if (match.Groups["Major"].Success && match.Groups["Major"].Value.Length > 0)
             {
                 majorVersion = int.Parse(match.Groups["Major"].Value);
             }
 
-            if (match.Groups["Minor"].Success)
+            if (match.Groups["Minor"].Success && match.Groups["Minor"].Value.Length > 0)
             {
                 minorVersion = int.Parse(match.Groups["Minor"].Value);
             }
 
-            if (match.Groups["Build"].Success)
+            if (match.Groups["Build"].Success && match.Groups["Build"].Value.Length > 0)
             {
                 buildVersion = int.Parse(match.Groups["Build"].Value);
             }
 
-            if (match.Groups["Revision"].Success)
+            if (match.Groups["Revision"].Success && match.Groups["Revision"].Value.Length > 0)
             {
                 revVersion = int.Parse(match.Groups["Revision"].Value);
             }
