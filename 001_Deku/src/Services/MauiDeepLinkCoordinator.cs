@@ -58,6 +58,12 @@ public class MauiDeepLinkCoordinator : DeepLinkCoordinatorBase
         if (url.StartsWith("brain://auth0/callback", StringComparison.OrdinalIgnoreCase))
             return true;
 
+        // The empty-host https form does not parse as a URI, so it is matched as plain text.
+        const string emptyHostCallback = "https:///auth/callback";
+        if (url.StartsWith(emptyHostCallback, StringComparison.OrdinalIgnoreCase)
+            && (url.Length == emptyHostCallback.Length || url[emptyHostCallback.Length] is '?' or '#'))
+            return true;
+
         if (Uri.TryCreate(url, UriKind.Absolute, out var uri))
         {
             // Any absolute URI with path "/auth/callback" counts as a callback, whatever its
