@@ -53,7 +53,7 @@ namespace Deku.Services
 
         /// <summary>
         /// With a System window theme, a given page theme wins over the stored web theme. A Light
-        /// setting leaves the app theme Unspecified, and Dark forces Dark.
+        /// setting forces Light, and Dark forces Dark.
         /// </summary>
         public async Task SetSystemBarsAsync(Deku.MainPage mainPage, Theme? contentAreaTheme = null)
         {
@@ -87,9 +87,9 @@ namespace Deku.Services
             }
             else if (_clientInfo.UserSettings.DekuWindowTheme == WindowTheme.Light)
             {
-                // Light maps to Unspecified rather than Light, so the app theme follows the system
-                // and the bar colours come from the effective system theme.
-                targetAppTheme = AppTheme.Unspecified;
+                // Light forces the Light app theme and light bar colours, whatever the system theme.
+                isDark = false;
+                targetAppTheme = AppTheme.Light;
             }
             else
             {
