@@ -97,6 +97,7 @@ public partial class WebEmbedControl : VenusComponentBase, IAsyncDisposable
             if (_mirageDepth > 0) return;
 
             _isShowingMirage = false;
+            _isHideBrowserPending = false;
             if (!_isDisposed && _webEmbed != null)
             {
                 _webEmbed.Show();
@@ -164,7 +165,10 @@ public partial class WebEmbedControl : VenusComponentBase, IAsyncDisposable
             // Waits about one frame at 60 Hz for the snapshot background to be painted before the
             // native view is removed.
             await Task.Delay(17);
-            _webEmbed!.Hide();
+            if (_isShowingMirage)
+            {
+                _webEmbed!.Hide();
+            }
         }
     }
 
