@@ -262,7 +262,7 @@ public class WindowTabManager : IWindowTabManager, IDisposable
         }
 
         var match = BRAIN_THOUGHT_ID_REGEX.Match(route);
-        if (!match.Success)
+        if (!match.Success && route != "/brainbox")
         {
             return await CreateBrainsTabAsync(activateTab);
         }
