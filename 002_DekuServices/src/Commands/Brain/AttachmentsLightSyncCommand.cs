@@ -334,6 +334,10 @@ namespace Deku.Services.Commands.Brain
                             var succeeded = await factory.BrainHasLightSyncedAttachmentsAsync(brainContext);
                             if (!succeeded)
                                 break;
+                            // A pass that left attachments behind after download failures counts
+                            // as a failed attempt.
+                            if (downloadFailedReasons.Count > 0)
+                                throw new InvalidOperationException($"{downloadFailedReasons.Count} attachments could not be downloaded for brain {brainContext.BrainId}.");
                         }
                         catch (Exception ex)
                         {
