@@ -97,8 +97,13 @@ public class DeepLinkService : IDeepLinkService
                 return "/";
             }
 
-            // Guid.Parse throws on a malformed ID instead of falling back to "/".
-            return Utils.GetBrainRoute(Guid.Parse(brainIdStr), Guid.Parse(pageIdStr), Guid.Empty, Guid.Empty, Guid.Empty, Guid.Empty, false, false);
+            // A malformed ID falls back to "/".
+            if (!Guid.TryParse(brainIdStr, out Guid brainId) || !Guid.TryParse(pageIdStr, out Guid pageId))
+            {
+                return "/";
+            }
+
+            return Utils.GetBrainRoute(brainId, pageId, Guid.Empty, Guid.Empty, Guid.Empty, Guid.Empty, false, false);
         }
         else if (uri.Host.Equals("bra.in", StringComparison.OrdinalIgnoreCase))
         {
