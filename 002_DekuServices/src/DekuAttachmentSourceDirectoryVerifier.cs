@@ -646,6 +646,8 @@ public class DekuAttachmentSourceDirectoryVerifier : IAttachmentSourceDirectoryV
                     return null;
                 }
 
+                name = filteredName;
+                location = newLocation;
                 var sureTitle = _localizer["UserAlert.UnsafeCharactersWarning"];
                 var sureWarning = _localizer.Format("UserAlert.AvoidUnsafeCharacters", filteredName);
                 _venusSession?.DisplayAlert(sureWarning, sureTitle);
