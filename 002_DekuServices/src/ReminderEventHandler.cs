@@ -23,6 +23,8 @@ public class ReminderEventHandler : IDisposable
 
     // Track multiple contexts per brain (user can have same brain open in multiple windows)
     private readonly Dictionary<Guid, List<BrainContext>> subscribedContextsByBrainId = new();
+    // Context whose graph holds the eviction handler, per brain
+    private readonly Dictionary<Guid, BrainContext> evictionContextsByBrainId = new();
     // Track pending snooze re-check timers per event
     private readonly Dictionary<Guid, System.Threading.Timer> snoozeRecheckTimers = new();
     private readonly object _subscriptionLock = new();
@@ -121,6 +123,8 @@ public class ReminderEventHandler : IDisposable
             // Only the first context of a brain attaches the eviction handler and triggers
             // scheduling; later windows on the same brain share it.
             isFirstContext = contexts.Count == 1;
+            if (isFirstContext)
+                evictionContextsByBrainId[brainId] = brainContext;
         }
 
         // Snooze event applies to per-context notification handling (each window needs its own storage)
@@ -161,6 +165,7 @@ public class ReminderEventHandler : IDisposable
 
         Guid brainId = brainContext.BrainId;
         bool shouldCleanup = false;
+        BrainContext? evictionContext = null;
 
         lock (_subscriptionLock)
         {
@@ -175,6 +180,7 @@ public class ReminderEventHandler : IDisposable
             if (contexts.Count == 0)
             {
                 subscribedContextsByBrainId.Remove(brainId);
+                evictionContextsByBrainId.Remove(brainId, out evictionContext);
                 shouldCleanup = true;
             }
         }
@@ -182,11 +188,10 @@ public class ReminderEventHandler : IDisposable
         // Always detach the snooze handler for this context
         brainContext.EventSnoozed -= OnEventSnoozed;
 
-        // The eviction handler is detached from the graph of the closing context, which may not be
-        // the first context's graph it was attached to.
-        if (shouldCleanup && brainContext.BrainGraph != null)
+        // The eviction handler is detached from the graph of the context it was attached to.
+        if (shouldCleanup && evictionContext?.BrainGraph != null)
         {
-            brainContext.BrainGraph.DataEvicted -= OnDataEvicted;
+            evictionContext.BrainGraph.DataEvicted -= OnDataEvicted;
         }
 
         return Task.CompletedTask;
@@ -392,8 +397,7 @@ public class ReminderEventHandler : IDisposable
                     var contexts = kvp.Value;
                     if (contexts.Count > 0)
                     {
-                        var firstContext = contexts.First();
-                        if (firstContext?.BrainGraph != null)
+                        if (evictionContextsByBrainId.TryGetValue(kvp.Key, out var firstContext) && firstContext?.BrainGraph != null)
                         {
                             firstContext.BrainGraph.DataEvicted -= OnDataEvicted;
                         }
@@ -406,6 +410,7 @@ public class ReminderEventHandler : IDisposable
                 }
 
                 subscribedContextsByBrainId.Clear();
+                evictionContextsByBrainId.Clear();
 
                 // Dispose snooze recheck timers
                 foreach (var timer in snoozeRecheckTimers.Values)
