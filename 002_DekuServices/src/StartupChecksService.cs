@@ -29,6 +29,8 @@ public class StartupChecksService
     private readonly ILocalizer _localizer;
     private readonly DekuStartup _dekuStartup;
     private Func<Task>? _onContinueAsync;
+    // 1 while a run of the check steps is in progress, so only one run goes at a time.
+    private int _chainRunning;
 
     /// <summary>
     /// Event fired when startup checks are complete
@@ -87,6 +89,7 @@ public class StartupChecksService
         // Cleared in FinishChecks; OnUpdateFailedOrRejected uses this flag to resume only while
         // checks are still running.
         _dekuStateManager.IsPerformingAppStartupChecks = true;
+        Interlocked.Exchange(ref _chainRunning, 1);
 
         // Check EULA first
         if (!_dekuStateManager.AppStateSettings.DidAcceptEula)
@@ -121,7 +124,14 @@ public class StartupChecksService
             }
         }
 
-        await ContinueAfterEulaAsync();
+        try
+        {
+            await ContinueAfterEulaAsync();
+        }
+        finally
+        {
+            Interlocked.Exchange(ref _chainRunning, 0);
+        }
     }
 
     /// <summary>
@@ -367,11 +377,23 @@ public class StartupChecksService
     {
 #pragma warning disable CS4014 // Because this call is not awaited, execution of the current method continues before the call is completed
         // Ignored once checks are finished, so a late update outcome cannot run the chain again.
-        if (_dekuStateManager.IsPerformingAppStartupChecks)
+        // Also ignored while a run of the steps is already in progress.
+        if (_dekuStateManager.IsPerformingAppStartupChecks &&
+            Interlocked.CompareExchange(ref _chainRunning, 1, 0) == 0)
         {
             // Fire-and-forget so the caller is not blocked by the dialogs in later steps; failures
             // are logged.
-            Task.Run(ContinueInitializationAsync).EnableExceptionLogging();
+            Task.Run(async () =>
+            {
+                try
+                {
+                    await ContinueInitializationAsync();
+                }
+                finally
+                {
+                    Interlocked.Exchange(ref _chainRunning, 0);
+                }
+            }).EnableExceptionLogging();
         }
 #pragma warning restore CS4014
     }
