@@ -38,4 +38,11 @@ public class KezaUtilitiesTests
         Assert.Equal("the <del>cat</del><ins>dog</ins> sat",
             DiffHelper.GetInlineWordDiff("the cat sat", "the dog sat", "<ins>", "</ins>", "<del>", "</del>"));
     }
+
+    [Fact]
+    public void GetInlineWordDiff_ClosesARunOnTheLastWord()
+    {
+        Assert.Equal("the <del>cat</del><ins>dog</ins>",
+            DiffHelper.GetInlineWordDiff("the cat", "the dog", "<ins>", "</ins>", "<del>", "</del>"));
+    }
 }

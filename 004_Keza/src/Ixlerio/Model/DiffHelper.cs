@@ -180,6 +180,32 @@ namespace Ixlerio.Model
                         }
                     }
 
+                    // A run opened on the last piece is closed here, followed by its new-side words.
+                    if (isDeletion)
+                    {
+                        if (stringBuilder.ToString().EndsWith(deletedStartTag))
+                        {
+                            stringBuilder.Remove(stringBuilder.ToString().LastIndexOf(deletedStartTag, StringComparison.InvariantCulture), deletedStartTag.Length);
+                        }
+                        else
+                        {
+                            stringBuilder.Append(deletedEndTag);
+                        }
+
+                        string insertedText = "";
+                        for (int k = deleteStartPos; k < lineOriTextModel.SubPieces.Count; k++)
+                        {
+                            insertedText += diffTextModel.NewText.Lines[i].SubPieces[k].Text;
+                        }
+
+                        if (!string.IsNullOrEmpty(insertedText))
+                        {
+                            stringBuilder.Append(insertedStartTag);
+                            stringBuilder.Append(insertedText);
+                            stringBuilder.Append(insertedEndTag);
+                        }
+                    }
+
                     if (i < diffTextModel.OldText.Lines.Count - 1)
                     {
                         stringBuilder.Append('\n');
