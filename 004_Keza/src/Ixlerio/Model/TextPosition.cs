@@ -106,7 +106,7 @@ namespace Ixlerio.Model
             {
                 int rel;
                 if (pos.LogicalLineNumber != deletedTo.LogicalLineNumber)
-                    rel = deletedTo.Offset;
+                    rel = deletedTo.Offset - pos.Offset;
                 else
                     rel = deletedTo.Offset - pos.Offset;
                 offset = Offset - rel;
