@@ -316,6 +316,10 @@ namespace Ixlerio.Model
                     groupDepth--;
                 }
 
+                if (groupDepth > 0)
+                {
+                    return null;
+                }
                 if (groupDepth == 0)
                 {
                     return i;
