@@ -12,8 +12,7 @@ namespace Ixlerio.View
 {
     /// <summary>
     /// Keeps the list of on-page handles for one sheet, builds them with their visual and hit
-    /// rectangles, and answers hit tests. Every change to the list except in CreateSelectionHandle
-    /// goes through controlsLock.
+    /// rectangles, and answers hit tests. Every change to the list goes through controlsLock.
     /// </summary>
     public class InteractionControlsManager
     {
@@ -76,8 +75,11 @@ namespace Ixlerio.View
             var rect = new SKRect(selectionHandleX - circleRadius, selectionHandleY - circleRadius, selectionHandleX + circleRadius, selectionHandleY + circleRadius);
             var rectInteract = new SKRect(selectionHandleX - circleHalfSize, selectionHandleY - circleHalfSize, selectionHandleX + circleHalfSize, selectionHandleY + circleHalfSize);
 
-            // Unlike the other builders this add is not made under controlsLock.
-            interactionControls.Add(new SelectionHandle(this, null, rect, rectInteract, SKRect.Empty, selectionEnd, style));
+            // Like the other builders this add is made under controlsLock.
+            lock (controlsLock)
+            {
+                interactionControls.Add(new SelectionHandle(this, null, rect, rectInteract, SKRect.Empty, selectionEnd, style));
+            }
         }
 
         /// <summary>
