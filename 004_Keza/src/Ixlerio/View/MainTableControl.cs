@@ -8,11 +8,13 @@ namespace Ixlerio.View
     public class MainTableControl : TableControl
     {
         /// <summary>
-        /// Cached across all instances, one per orientation, so the first control built fixes the
-        /// hover state and colors for later ones until the Clear methods reset the cache.
+        /// Cached across all instances, one per orientation and hover state, so the first control built
+        /// fixes the colors for later ones until the Clear methods reset the cache.
         /// </summary>
         private static SKPicture columnControlPicture = null;
         private static SKPicture rowControlPicture = null;
+        private static SKPicture columnControlHoveredPicture = null;
+        private static SKPicture rowControlHoveredPicture = null;
 
         public MainTableControl(InteractionControlsManager interactionControlsManager, SKRect rectVisual, SKRect rectInteract, TableCellLocation tableControlLocation, TextPosition textPosition, bool isColumnControl, bool isHovered) : base(interactionControlsManager, rectVisual, rectInteract, tableControlLocation, textPosition, isColumnControl, isHovered)
         {
@@ -24,6 +26,10 @@ namespace Ixlerio.View
             // Column and row pictures use one path and differ only in a 90 degree rotation.
             if (IsColumnControl)
             {
+                if (IsHovered)
+                {
+                    return columnControlHoveredPicture ?? (columnControlHoveredPicture = CreateControlPicture());
+                }
                 if (columnControlPicture == null)
                 {
                     columnControlPicture = CreateControlPicture();
@@ -32,6 +38,10 @@ namespace Ixlerio.View
             }
             else
             {
+                if (IsHovered)
+                {
+                    return rowControlHoveredPicture ?? (rowControlHoveredPicture = CreateControlPicture());
+                }
                 if (rowControlPicture == null)
                 {
                     rowControlPicture = CreateControlPicture();
@@ -87,11 +97,13 @@ namespace Ixlerio.View
         public static void ClearColumnControlPicture()
         {
             columnControlPicture = null;
+            columnControlHoveredPicture = null;
         }
 
         public static void ClearRowControlPicture()
         {
             rowControlPicture = null;
+            rowControlHoveredPicture = null;
         }
 
         public override bool IsDraggable => true;
