@@ -577,9 +577,9 @@ namespace Keza.Core
 			}
 
 			int percent;
-			// Reads exactly the two characters after "width-", so a class of "width-" plus fewer
-			// than two characters throws here.
-			var success = Int32.TryParse(class_.Substring(6, 2), out percent);
+			// Reads up to two characters after "width-", so a class of "width-" plus fewer
+			// than two characters reads only what is there.
+			var success = Int32.TryParse(class_.Substring(6, Math.Min(2, class_.Length - 6)), out percent);
 			if (success)
 			{
 				// Round the width to the nearest multiple of 5 percent...
