@@ -30,7 +30,7 @@ namespace Keza.Core
 			// index, so its text lands before the earlier insert.
 			if (index > textOp.index)
 			{
-				index += textOp.insertText.Length - textOp.deleteLength;
+				index = Math.Max(index - textOp.deleteLength, textOp.index) + textOp.insertText.Length;
 			}
 		}
 
