@@ -99,12 +99,15 @@ namespace Keza.Model
             // this will remove the # and any parameters after it (e.g. "#$width=40p$")
             var key = GetKey(basePath, imageAddress, true);
             // Prefix match on the key without parameters frees every sized or overlaid variant of
-            // the same picture, even ones still in use. This loop does not take cacheLock.
-            foreach (var entry in imageCache)
+            // the same picture, even ones still in use. This loop runs under cacheLock.
+            lock (cacheLock)
             {
-                if (entry.Key.StartsWith(key))
+                foreach (var entry in imageCache)
                 {
-                    entry.Value.ReleaseResources(true);
+                    if (entry.Key.StartsWith(key))
+                    {
+                        entry.Value.ReleaseResources(true);
+                    }
                 }
             }
         }
