@@ -212,7 +212,7 @@ namespace Keza.Model {
             if (columnWidths.Count > 0 && withColumnWidths) {
                 StringBuilder columnWidthBuilder = new StringBuilder();
                 for (int i = 0; i <= columnWidths.Keys.Max(); i++) {
-                    if (columnWidths.Keys.ElementAt(0) > i) {
+                    if (columnWidths.Keys.Min() > i) {
                         columnWidthBuilder.Append("-1,");
                         continue;
                     }
