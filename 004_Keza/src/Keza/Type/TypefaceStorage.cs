@@ -164,11 +164,10 @@ namespace Keza.Type
                                     
                                 }
         
-                                logger.Info(LogMessage.Create("Stopping after first font loaded - no other fonts are needed."));
-                                // Returns after the first font loaded in this whole call, across
-                                // all families, so at most one family and one file is added each
-                                // time.
-                                return;
+                                logger.Info(LogMessage.Create("Continuing with remaining font files."));
+                                // Continues with the remaining files and families, so every face
+                                // on disk is added in one call.
+                                continue;
                             }
                         }
                     }
@@ -240,6 +239,10 @@ namespace Keza.Type
                 // If the download or unzip fails, this line is not reached and the family stays
                 // marked as downloading for the rest of the session.
                 downloadingFontFamilies.Remove(fontFamily);
+                lock (typefaceMatchCache)
+                {
+                    typefaceMatchCache.Clear();
+                }
                 TypefaceManager.Instance.ClearCache();
 
                 NewTypefaceLoaded?.Invoke(this, new TypefaceLoadedEventArgs(isSample: false));
@@ -272,6 +275,10 @@ namespace Keza.Type
                 logger.Info(LogMessage.Create("Download sample of " + fontFamily + " complete"));
 
                 downloadingSampleFontFamilySafeNames.Remove(safeName);
+                lock (typefaceMatchCache)
+                {
+                    typefaceMatchCache.Clear();
+                }
                 TypefaceManager.Instance.ClearCache();
                 
                 NewTypefaceLoaded?.Invoke(this, new TypefaceLoadedEventArgs(isSample: true));
@@ -327,8 +334,8 @@ namespace Keza.Type
 
         /// <summary>
         /// Returns the closest loaded typeface for the request, defaulting when the family is
-        /// empty. Results are cached by a string key of all inputs; the cache is only cleared if
-        /// the entries are overwritten, not by ClearCache on the manager.
+        /// empty. Results are cached by a string key of all inputs; the cache is cleared whenever
+        /// a downloaded family or sample finishes loading.
         /// </summary>
         SKTypeface GetSKTypefaceInternal(string fontFamily,  int weight, int width, SKFontStyleSlant fontStyleSlant, bool useSampleFont)
         {
@@ -342,8 +349,8 @@ namespace Keza.Type
             {
                 if (typefaceMatchCache.ContainsKey(matchKey))
                 {
-                    // A cached match is returned before the sample logic runs, so a sample that
-                    // finishes downloading later is not picked up for this key.
+                    // A cached match is returned before the sample logic runs; the cache is
+                    // cleared when a sample or family finishes downloading.
                     return typefaceMatchCache[matchKey];
                 }
             }
@@ -400,7 +407,12 @@ namespace Keza.Type
             
             SKTypeface retval = defaultTypeface;
             float closest = -1;
-            foreach (var typeface in loadedTypefaces)
+            SKTypeface[] typefacesSnapshot;
+            lock (loadingFontsLock)
+            {
+                typefacesSnapshot = loadedTypefaces.ToArray();
+            }
+            foreach (var typeface in typefacesSnapshot)
             {
                 // family is the most important match
                 float typefaceFamilyMatch = typeface.FamilyName == fontFamily ? 0 : 1;
