@@ -416,8 +416,7 @@ namespace Keza.View
                 if(MarkdownParseUtilities.IsPartOfTable(line, out var colCnt))
                 {
                     textContainsTable = true;
-                    // maxColumnCount is the widest row. Later loops rely on it and assume every
-                    // row has that many columns.
+                    // maxColumnCount is the widest row; shorter rows have fewer columns.
                     maxColumnCount = Math.Max(maxColumnCount, colCnt);
                 }
                 else
@@ -719,8 +718,8 @@ namespace Keza.View
                             {
                                 var columns = MarkdownParseUtilities.GetColumnsFromTableLine(lines[row], false);
                                 // Index col + 1 skips the entry before the first pipe. The bound
-                                // drops two entries from maxColumnCount.
-                                for (var col = 0; col < (sourceColumnCount - 2); col++)
+                                // drops two entries from this row's count, at most maxColumnCount.
+                                for (var col = 0; col < (Math.Min(sourceColumnCount, columns.Count()) - 2); col++)
                                 {
                                     var column = columns[col + 1];
                                     tableEditor.SetCell(startCol + col, startRow + row, column);
