@@ -79,15 +79,15 @@ namespace Keza.View
 					ImageSavedLocally?.Invoke(destFile);
 				});
 
-				// This is always empty here, so the check below never matches and a remote image
-				// is given an empty name.
+				// Stays empty unless the address ends with the known extension (which starts
+				// with its dot); then the file name without that extension is taken.
 				imageName = "";
 
 				// set the name to something close the more natural name, if possible
-				if (imageName.Contains(ext))
+				if (ext != null && address.EndsWith(ext, StringComparison.OrdinalIgnoreCase))
 				{
 					imageName = address.Substring(address.LastIndexOf('/') + 1);
-					imageName = imageName.Substring(0, imageName.Length - (ext.Length + 1));
+					imageName = imageName.Substring(0, imageName.Length - ext.Length);
 				}
 			}
 			// just reference the local file path, possibly moving it first to the new name
@@ -1088,8 +1088,8 @@ namespace Keza.View
 					StartGroupingActions(nameof(ReplaceLinkAt), false);
 					if (address == null)
 					{
-						InsertTextReplacingRange(name, new TextPosition(position.LogicalLineNumber, foundMatch.Index),
-							new TextPosition(position.LogicalLineNumber, foundMatch.Index + foundMatch.Length), out _);
+						InsertTextReplacingRange(name, new TextPosition(position.LogicalLineNumber, foundMatch.Groups[1].Index),
+							new TextPosition(position.LogicalLineNumber, foundMatch.Groups[1].Index + foundMatch.Groups[1].Length), out _);
 					}
 					else
 					{
