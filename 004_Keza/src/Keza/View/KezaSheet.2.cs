@@ -642,9 +642,9 @@ namespace Keza.View
             if (sequence.IsSymbols)
             {
                 int symbolCount = sequence.Text.Length;
-                // Note that the divisor uses symbolCount, not the per-symbol width used in
-                // MeasureText; the result is still capped at the sequence length.
-                return Math.Min(symbolCount, (int)(availableWidthForThisLine / (NormalTextSize * symbolCount)));
+                // The divisor is the per-symbol width used in MeasureText; the result is still
+                // capped at the sequence length.
+                return Math.Min(symbolCount, (int)(availableWidthForThisLine / (sequence.BaseTextSize * KezaViewConstants.SymbolSize)));
             }
             measurePaint.Typeface = TypefaceManager.Instance.GetTypeface(sequence, UseFixedWidthFont,
                 out bool isSubstituteFont, out bool isApplicationBold, out bool isApplicationItalic);
