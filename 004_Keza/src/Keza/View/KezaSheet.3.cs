@@ -41,9 +41,9 @@ namespace Keza.View {
 
 			if (!HideSheetEdges) DrawSheetEdges(canvas, dirtyRect);
 
-			// The last line number is exclusive here, so search hits on lastLogicalLineNumber
-			// itself are not highlighted by this loop.
-			for (int i = firstLogicalLineNumber; i < lastLogicalLineNumber; i++) {
+			// The last line number is inclusive here, so search hits on lastLogicalLineNumber
+			// itself are also highlighted by this loop.
+			for (int i = firstLogicalLineNumber; i <= lastLogicalLineNumber; i++) {
 				//Highlight search results.
 				if (searchResults.ContainsKey(i)) {
 					foreach (var item in searchResults[i]) {
