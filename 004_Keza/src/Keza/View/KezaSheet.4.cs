@@ -433,7 +433,7 @@ namespace Keza.View
                                     // The text line index where drawing of this logical line
                                     // stops. The inner loop breaks there and sets innerBreak,
                                     // which later marks the table background as cut off.
-                                    firstTextLineToExcludeOrphan = numLines - 1;
+                                    firstTextLineToExcludeOrphan = numLines - 2;
                                 }
                             }
                         }
