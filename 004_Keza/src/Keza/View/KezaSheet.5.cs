@@ -349,6 +349,9 @@ namespace Keza.View {
 						// 2), not the non-word characters around it.
 						int searchStart = SearchWholeWordsOnly ? match.Groups[2].Index : match.Index;
 						int length = SearchWholeWordsOnly ? match.Groups[2].Length : match.Length;
+						if (length == 0) {
+							continue;
+						}
 						// Without tags, match offsets refer to the stripped text and are mapped
 						// back through plainTextIndex to document offsets. With tags, the
 						// concatenated text is used as is.

@@ -1,0 +1,25 @@
+using Ixlerio.Model;
+using Keza;
+using Keza.View;
+using Xunit;
+
+namespace Deku.Tests.Keza;
+
+public class KezaSheetTests
+{
+    static OffscreenKezaOrganizer OrganizerWith(string text)
+    {
+        var organizer = new OffscreenKezaOrganizer(new OffscreenKezaWrapperView());
+        organizer.HideSystemText = true;
+        organizer.Document.SetSectionText(organizer.Document.FirstSectionId, text);
+        return organizer;
+    }
+
+    [Fact]
+    public void SearchWithRegEx_SkipsEmptyMatches()
+    {
+        var organizer = OrganizerWith("one\n\ntwo");
+        organizer.SearchWithRegEx("o*", false, false);
+        Assert.Equal(2, organizer.SearchResultCount);
+    }
+}
