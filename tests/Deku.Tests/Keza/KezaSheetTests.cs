@@ -22,4 +22,14 @@ public class KezaSheetTests
         organizer.SearchWithRegEx("o*", false, false);
         Assert.Equal(2, organizer.SearchResultCount);
     }
+
+    [Fact]
+    public void RightSentence_MovesPastTheFullStop()
+    {
+        var organizer = OrganizerWith("One. Two.");
+        var first = organizer.GetTextPositionAfterMoveCursorCommand(MoveCursorCommand.RightSentence, new TextPosition(0, 0));
+        var second = organizer.GetTextPositionAfterMoveCursorCommand(MoveCursorCommand.RightSentence, first);
+        Assert.Equal(new TextPosition(0, 4), first);
+        Assert.Equal(new TextPosition(0, 9), second);
+    }
 }

@@ -89,7 +89,7 @@ namespace Keza.View
 
         public void ScrollLineToTop(int lineNum)
         {
-            var visibleRect = KezaWrapperView.GetVisibleRect();
+            var visibleRect = KezaWrapperView.GetVisibleRect().Scale(1 / KezaOrganizer.Scale);
             var textPosition = new TextPosition(lineNum, 0);
             SKRect coveringRect = sheetGeometry.GetCoveringRectFromTextPosition(textPosition, out _);
             // Moving the visible rect by the gap between the line's top and the view's top lines
@@ -417,6 +417,10 @@ namespace Keza.View
                     {
                         break;
                     }
+                    i++;
+                }
+                if (i < logicalLine.Length)
+                {
                     i++;
                 }
                 // After the sentence-ending character is found, the scan keeps going while the

@@ -785,7 +785,7 @@ namespace Keza.View
 		internal void SetOffsetNeededAfterHeightChange(float offsetNeeded)
 		{
 			scrollOffsetHeightChangePending += offsetNeeded;
-			scrollToAfterHeightChangeRect = KezaWrapperView.GetVisibleRect();
+			scrollToAfterHeightChangeRect = KezaWrapperView.GetVisibleRect().Scale(1 / KezaOrganizer.Scale);
 			scrollToAfterHeightChangeRect.Offset(0, scrollOffsetHeightChangePending);
 		}
 
