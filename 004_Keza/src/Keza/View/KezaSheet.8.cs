@@ -642,7 +642,7 @@ namespace Keza.View
 			}
 			else if (command == MoveCursorCommand.LeftWord || command == MoveCursorCommand.RightWord)
 			{
-				return WordBreaker.IsWordCharacter(left) && !WordBreaker.IsWordCharacter(right);
+				return WordBreaker.IsWordCharacter(left) && WordBreaker.IsWordCharacter(right);
 			}
 
 			return false;
