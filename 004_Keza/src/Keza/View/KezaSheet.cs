@@ -800,6 +800,7 @@ namespace Keza.View
 
 			KezaWrapperView.EnsureVisible(scrollToAfterHeightChangeRect);
 			scrollToAfterHeightChangeRect = SKRect.Empty;
+			scrollOffsetHeightChangePending = 0;
 		}
 
 		#endregion
