@@ -143,7 +143,7 @@ namespace Keza.View
 								// folder, so the clipboard points to a copy that stays valid if
 								// the note's image changes or moves. A "#" suffix is stripped for
 								// the file copy and added back to the new address.
-								if (!imageInfo.Address.Contains("://") && File.Exists(imageInfo.Address))
+								if (!imageInfo.Address.Contains("://") && File.Exists(imageInfo.Address.Split('#')[0]))
 								{
 									string imageAddressAdditional = "";
 									string imageAddress = imageInfo.Address;
@@ -336,7 +336,7 @@ namespace Keza.View
 								// and registered with the organizer. The new address is the path
 								// from ".data" onward, so this relies on the storage folder path
 								// containing ".data".
-								if (!imageInfo.Address.Contains("://") && File.Exists(imageInfo.Address))
+								if (!imageInfo.Address.Contains("://") && File.Exists(imageInfo.Address.Split('#')[0]))
 								{
 									string imageAddressAdditional = "";
 									string imageAddress = imageInfo.Address;
