@@ -267,7 +267,7 @@ namespace Keza.View
 
             var slice = SKRect.Empty;
 
-            Split(rect1, out remainder, out slice, amount, edge);
+            Split(rect1, out slice, out remainder, amount, edge);
 
             return slice;
         }
