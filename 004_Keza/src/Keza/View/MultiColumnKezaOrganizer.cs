@@ -509,7 +509,6 @@ namespace Keza.View
             if (MasterKezaSheet == null || MasterKezaSheet.TotalHeight == 0)
                 return;
 
-            lock (columnChangesLock)
             {
                 // Column 0 is never removed here; removal runs on the main thread while the lock
                 // is held.
@@ -520,7 +519,11 @@ namespace Keza.View
                         var colToRemove = i;
                         KezaWrapperView.KezaInvokeOnMainThreadAndWait(new Action(() => 
                         {
-                            RemoveKezaSheet(colToRemove);
+                            lock (columnChangesLock)
+                            {
+                                if (kezaSheets[colToRemove] != null && kezaSheets[colToRemove].IsFadedOut)
+                                    RemoveKezaSheet(colToRemove);
+                            }
                         }));
                     }
                 }
