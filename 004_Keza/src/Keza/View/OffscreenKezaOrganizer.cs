@@ -248,6 +248,7 @@ namespace Keza.View
                 catch (Exception ex)
                 {
                     logger.Error($"Exception while attempting to export PDF: {ex}");
+                    FinishedCallback?.Invoke();
                 }
             });
         }
@@ -265,6 +266,7 @@ namespace Keza.View
                 catch (Exception ex)
                 {
                     logger.Error($"Exception while attempting to save to PNG: {ex}");
+                    FinishedCallback?.Invoke();
                 }
             });
         }
@@ -319,9 +321,9 @@ namespace Keza.View
                                 // a 1-based number before the extension, such as "out 2.png".
                                 var pathWithoutExtension = path[0..^extension.Length];
                                 var p = pageCount > 0 ? $"{pathWithoutExtension} {pageCount + 1}{extension}" : pathWithoutExtension + extension;
-                                // OpenWrite does not truncate, so a longer file already at this
-                                // path keeps its trailing bytes.
-                                using (var stream = File.OpenWrite(p))
+                                // Create truncates any file already at this path, so no trailing
+                                // bytes remain.
+                                using (var stream = File.Create(p))
                                     data.SaveTo(stream);
                             }
                     }
