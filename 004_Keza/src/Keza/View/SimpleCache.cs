@@ -56,7 +56,10 @@ namespace Keza.View
 
         public bool TryGetValue(TKey key, out TValue value)
         {
-            return dictionary.TryGetValue(key, out value);
+            if (!dictionary.TryGetValue(key, out value))
+                return false;
+            generationLookup[key] = currentGeneration;
+            return true;
         }
 
         public void Set(TKey key, TValue value)
