@@ -1386,13 +1386,13 @@ namespace Keza.View {
 
         /// <summary>
         /// Only anchors of the form "heading-N" are handled. Anything else, or a heading number
-        /// whose line number is 0 or less, is only logged.
+        /// whose line number is negative, is only logged.
         /// </summary>
         public void ScrollToAnchor(string anchor) {
             int number;
             if (anchor.StartsWith("heading-", StringComparison.InvariantCulture) && int.TryParse(anchor.Substring("heading-".Length), out number)) {
                 int lineNumber = this.Document.GetLineNumberForHeadingNumber(number);
-                if (lineNumber > 0) {
+                if (lineNumber >= 0) {
                     this.ActiveKezaSheet.ScrollLineToTop(lineNumber);
                 } else {
                     logger.Warn(LogMessage.Create($"Heading number {number} does not exist."));
@@ -1868,7 +1868,7 @@ namespace Keza.View {
                                         hashtag = adrStr.Substring(hashinx);
                                         adrStr = adrStr.Substring(0, hashinx);
                                     }
-                                    var methodName = adrStr.Substring(adrStr.IndexOf(".data"));
+                                    var methodName = adrStr.IndexOf(".data") >= 0 ? adrStr.Substring(adrStr.IndexOf(".data")) : adrStr;
                                     var ext1 = System.IO.Path.GetExtension(adrStr);
                                     var temp = KezaPreferences.TempFolderPath;
 
@@ -2035,9 +2035,9 @@ namespace Keza.View {
                 if ((line >= 0 && line < this.Document.LineCount && this.IsHidden(line))) {
                     continue;
                 }
-                // On reaching line 0 or the line count, the search turns around once from the
+                // On passing line 0 or reaching the line count, the search turns around once from the
                 // starting line. A second boundary means every line was hidden, and that throws.
-                if (line == 0 || line == this.Document.LineCount) {
+                if (line < 0 || line >= this.Document.LineCount) {
                     if (wentOutOfBoundsOnce) {
                         // then it's all hidden.
                         throw new Exception("Can't find a non-hidden line");
