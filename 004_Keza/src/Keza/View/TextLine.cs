@@ -506,12 +506,13 @@ namespace Keza.View
 				}
 				else if (status == TextRecognizer.PhraseStatus.NotRecognized)
 				{
-					// After a Complete match, scanning resumes at the word that broke the phrase
-					// (end = i), so that word can start a new phrase.
-					if (lastStatus == TextRecognizer.PhraseStatus.Complete)
+					// After a Complete match, scanning resumes right after that match, so the
+					// following words can start a new phrase.
+					if (lastPHrase != null)
 					{
 						MarkRecognizedText(lastPHrase.PhraseStart, lastPHrase.PhraseEnd, lastPHrase.Id, lastPHrase.Phrase, lastPHrase.SequenceEndIndexes);
-						end = i;
+						end = lastPHrase.PhraseEnd;
+						lastPHrase = null;
 					}
 					else if (lastStatus == TextRecognizer.PhraseStatus.TooShort)
 					{
