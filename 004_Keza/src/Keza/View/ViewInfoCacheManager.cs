@@ -22,16 +22,18 @@ namespace Keza.View {
             }
             // Rebuilds the key from the entry's own settings, the same way Init built it.
             string key = GetKey(viewInfoCache);
-            ViewInfoCache existing = null;
-            if (!viCaches.TryGetValue(key, out existing)) {
-                return;
-            }
-            existing.Release(kezaSheet);
-            // Disposed and dropped only after the last sheet lets go; a null or unknown entry is
-            // ignored.
-            if (!existing.IsInUse) {
-                existing.Dispose();
-                viCaches.TryRemove(key, out _);
+            lock (initLock) {
+                ViewInfoCache existing = null;
+                if (!viCaches.TryGetValue(key, out existing)) {
+                    return;
+                }
+                existing.Release(kezaSheet);
+                // Disposed and dropped only after the last sheet lets go; a null or unknown entry is
+                // ignored.
+                if (!existing.IsInUse) {
+                    existing.Dispose();
+                    viCaches.TryRemove(key, out _);
+                }
             }
         }
         public ViewInfoCache Init(KezaSheet kezaSheet, Model.Document document, int width, int zoomLevel, bool useFixedWidthFont, bool hideSystemText, ViewTypefaceInfo viewTypefaceInfo) {
