@@ -22,6 +22,7 @@ namespace Keza.View
         /// Only the constructors set this field; ApplyTheme changes DefaultFontWeight instead.
         /// </summary>
         public readonly int DefaultWeight;
+        [Newtonsoft.Json.JsonProperty("HeadingScaleFactor")]
         float HeadingScaleFactor = Theme.HeadingScales[2];
 
         [Newtonsoft.Json.JsonProperty("FontFamilyDict")]
