@@ -124,9 +124,9 @@ public class GetModificationLogsTool : IBrainTool
                     if (log.SourceType == WelreLio.Core.Model.EntityType.Thought && log.SourceId != Guid.Empty)
                     {
                         var thoughtResponse = await context.GetThoughtAsync(log.SourceId);
-                        // A thought that fails to load, for example one that was deleted, does not
-                        // block the entry.
-                        if (thoughtResponse.IsSuccess() && thoughtResponse.Thought != null &&
+                        // A thought that fails to load, for example one that was deleted, also
+                        // blocks the entry.
+                        if (!thoughtResponse.IsSuccess() || thoughtResponse.Thought == null ||
                             context.IsPrivateAndBlockedForAi(thoughtResponse.Thought, shouldFilter))
                         {
                             shouldFilterLog = true;
@@ -137,7 +137,7 @@ public class GetModificationLogsTool : IBrainTool
                     if (!shouldFilterLog && log.ExtraAType == WelreLio.Core.Model.EntityType.Thought && log.ExtraAId != Guid.Empty)
                     {
                         var thoughtAResponse = await context.GetThoughtAsync(log.ExtraAId);
-                        if (thoughtAResponse.IsSuccess() && thoughtAResponse.Thought != null &&
+                        if (!thoughtAResponse.IsSuccess() || thoughtAResponse.Thought == null ||
                             context.IsPrivateAndBlockedForAi(thoughtAResponse.Thought, shouldFilter))
                         {
                             shouldFilterLog = true;
@@ -148,7 +148,7 @@ public class GetModificationLogsTool : IBrainTool
                     if (!shouldFilterLog && log.ExtraBType == WelreLio.Core.Model.EntityType.Thought && log.ExtraBId != Guid.Empty)
                     {
                         var thoughtBResponse = await context.GetThoughtAsync(log.ExtraBId);
-                        if (thoughtBResponse.IsSuccess() && thoughtBResponse.Thought != null &&
+                        if (!thoughtBResponse.IsSuccess() || thoughtBResponse.Thought == null ||
                             context.IsPrivateAndBlockedForAi(thoughtBResponse.Thought, shouldFilter))
                         {
                             shouldFilterLog = true;

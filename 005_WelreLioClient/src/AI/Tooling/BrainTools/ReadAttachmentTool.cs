@@ -132,9 +132,9 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
                 if (shouldFilter && attachment.SourceType == Attachment.EntityType.Thought)
                 {
                     var thought = await context.GetThoughtAsync(attachment.SourceId);
-                    // If the owning thought cannot be loaded, access is allowed, not blocked; only
-                    // a loaded thought that is private and blocked stops the read.
-                    if (thought.IsSuccess() && thought.Thought != null && context.IsPrivateAndBlockedForAi(thought.Thought, shouldFilter))
+                    // If the owning thought cannot be loaded, access is blocked as well, as for a
+                    // loaded thought that is private and blocked.
+                    if (!thought.IsSuccess() || thought.Thought == null || context.IsPrivateAndBlockedForAi(thought.Thought, shouldFilter))
                     {
                         logger.Info(LogMessage.Create($"Blocked access to attachment for private thought: {attachment.SourceId}"));
                         return ToolResult.Error("Cannot read attachment for private thought");

@@ -198,8 +198,8 @@ public class SearchWithinAttachmentTool : IBrainTool, IServiceAwareBrainTool
              attachment.SourceType == Core.Model.Attachment.EntityType.Thought)
          {
             var thoughtResponse = await context.GetThoughtAsync(attachment.SourceId);
-            if (thoughtResponse.IsSuccess() &&
-                thoughtResponse.Thought != null &&
+            if (!thoughtResponse.IsSuccess() ||
+                thoughtResponse.Thought == null ||
                 context.IsPrivateAndBlockedForAi(thoughtResponse.Thought, shouldFilter))
             {
                logger.Info(LogMessage.Create(
