@@ -291,6 +291,7 @@ public class DeleteThoughtTool : IBrainTool
             }
 
             var thoughtsToDelete = thoughtsResponse.Thoughts;
+            thoughtIds = thoughtIds.Where(id => thoughtsToDelete.Any(t => t.Id == id)).ToList();
 
             // Check privacy - block deletion if any thought is protected
             if (shouldFilter)
@@ -311,8 +312,8 @@ public class DeleteThoughtTool : IBrainTool
             // Execute deletion or forget
             if (forget)
             {
-                // The ids passed on are the requested ones, not only those that were found. So a
-                // request that partly matches still sends every id.
+                // The ids passed on are only those that were found. So a request that partly
+                // matches sends just the fetched ids.
                 await context.ForgetThoughtsAsync(thoughtIds);
             }
             else

@@ -231,6 +231,7 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
                 }
 
                 var thoughts = thoughtsResponse.Thoughts;
+                thoughtIds = thoughtIds.Where(id => thoughts.Any(t => t.Id == id)).ToList();
 
                 // Check for private thoughts using unified filtering
                 if (shouldFilter)
@@ -258,16 +259,16 @@ namespace WelreLio.Client.AI.Tooling.BrainTools
                 }
 
                 var thoughtNames = thoughts.Select(t => t.Name).ToList();
-                // Uses the requested count for the threshold while listing the names of the
-                // thoughts that were fetched, so with missing ids the two can differ.
+                // Uses the count of fetched ids for the threshold while listing the names of the
+                // thoughts that were fetched.
                 var thoughtNamesStr = thoughtIds.Count <= 3
                     ? string.Join(", ", thoughtNames.Select(n => $"'{n}'"))
                     : $"{thoughtIds.Count} thoughts";
 
                 logger.Info(LogMessage.Create($"Successfully set tag '{tagName}' for {thoughtNamesStr}"));
 
-                // taggedCount is the number of ids requested, while taggedThoughts lists only the
-                // thoughts that were fetched. GetSummaryHtml counts the taggedThoughts array.
+                // taggedCount is the number of fetched ids that were tagged, while taggedThoughts lists
+                // the thoughts that were fetched. GetSummaryHtml counts the taggedThoughts array.
                 return ToolResult.Success(new
                 {
                     tagName = tagName,
