@@ -123,6 +123,12 @@ namespace WelreLio.Client.Attachments.BrainTour
                 newItems.RemoveAll(item => targetIds.Contains(item));
                 section.Items = newItems.ToArray();
             }
+
+            // Sections left with no items are dropped; the position follows the current section,
+            // or the next remaining one when the current section was emptied.
+            var keptBeforeNum = Sections.Take(SectionNum).Count(s => s.Items.Length > 0);
+            Sections   = Sections.Where(s => s.Items.Length > 0).ToArray();
+            SectionNum = Math.Max(0, Math.Min(keptBeforeNum, Sections.Length - 1));
             
             return true;
         }
