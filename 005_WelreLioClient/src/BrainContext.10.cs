@@ -77,8 +77,7 @@ namespace WelreLio.Client
                     // private settings; a thought it leaves out marks that endpoint as hidden.
                     var thoughtsResp = await GetThoughtsAsync(remoteThoughtIds, IncludeForgottenThoughts, ShouldHidePrivateThoughts);
                     var validThoughtIds = new HashSet<Guid>();
-                    // If this request fails, validThoughtIds stays empty, so every far endpoint
-                    // counts as hidden and all links that reach outside the input set are removed.
+                    // If this request fails, no endpoint can be judged, so no links are removed.
                     if (thoughtsResp.IsSuccess())
                     {
                         foreach (var thought in thoughtsResp.Thoughts)
@@ -88,7 +87,7 @@ namespace WelreLio.Client
                     }
                     // Remove thoughts that didn't pass the filter
                     remoteThoughtIds.ExceptWith(validThoughtIds);
-                    if (remoteThoughtIds.Count > 0)
+                    if (thoughtsResp.IsSuccess() && remoteThoughtIds.Count > 0)
                     {
                         foreach (var kvp in result)
                         {
@@ -255,7 +254,7 @@ namespace WelreLio.Client
                 var thoughtIds = evictor.Thoughts.Where(t => !t.Delete && currThought.Id != t.Id).Select(t => t.Id).ToArray();
                 foreach (var thoughtId in thoughtIds)
                 {
-                    if (lastThoughtGraph.ContainsThoughts(thoughtId))
+                    if (lastThoughtGraph != null && lastThoughtGraph.ContainsThoughts(thoughtId))
                     {
                         try
                         {
