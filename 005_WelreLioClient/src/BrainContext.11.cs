@@ -405,9 +405,12 @@ namespace WelreLio.Client
         /// </summary>
         public async Task SetThoughtIconAsync(Guid thoughtId, Stream stream)
         {
-            // This overload does not evict the cached icon, so a caller relying on the cache may
-            // still see the old image.
+            // This overload evicts the cached icon after the change, so the next load reads the
+            // new image.
             await BrainLogicConnector.ChangeThoughtIconAsync(Brain.Id, thoughtId, stream);
+            
+            // Clear cache so updated icon is loaded
+            RemoveImageFromCache(await GetThoughtIconPathAsync(thoughtId));
         }
         
         /// <summary>
