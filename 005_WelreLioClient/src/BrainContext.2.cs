@@ -40,7 +40,6 @@ namespace WelreLio.Client
                 {
                     cleanedUpLabel = link.CleanedUpName;
                 }
-                cleanedUpLabel = link.CleanedUpName ?? "";
             }
             return cleanedUpLabel;
         }
