@@ -45,10 +45,12 @@ public abstract partial class BrainContext : IDisposable
                 }
             }
 
-            // Dictionary.Add throws on a duplicate key, so passing the same path twice, or a file
-            // and its folder where a listed child matches an input spelled the same way, raises
-            // ArgumentException.
-            ret.Add(path, defaultDisposition);
+            // A path already in the result, such as the same path passed twice or a file and its
+            // folder where a listed child matches an input spelled the same way, is skipped.
+            if (!ret.TryAdd(path, defaultDisposition))
+            {
+                continue;
+            }
 
             if (Directory.Exists(path))
             {
@@ -58,7 +60,8 @@ public abstract partial class BrainContext : IDisposable
                 foreach (var file in files)
                 {
                     // The Contains check only stops duplicates still waiting in the queue; paths
-                    // already processed are not in the list, so a later repeat reaches Add again.
+                    // already processed are not in the list, so a later repeat is skipped by the
+                    // TryAdd above.
                     if (!paths.Contains(file))
                     {
                         paths.Add(file);
