@@ -361,7 +361,7 @@ public abstract partial class BrainContext : IDisposable
         // This is the same set instance, not a copy, so thoughts found earlier in this crawl count
         // as known parents.
         var otherThanTheseThoughts = alreadyTraversed;
-        if (await DoesThoughtHaveOtherParentsAsync(id, otherThanTheseThoughts))
+        if (id != thoughtId && await DoesThoughtHaveOtherParentsAsync(id, otherThanTheseThoughts))
         {
           toRemove.Add(id);
         }

@@ -52,4 +52,19 @@ public class BrainJobTests
         Assert.Null(await clientLogic.CreateBrainAsync(Account.LOCAL_USER_ID, "   "));
         Assert.Single(clientLogic.ClientBrains);
     }
+
+    // Select Related from a thought that has a parent, asking for its children without thoughts
+    // that have other parents, and for the thought itself: the thought is in the result.
+    [Fact]
+    public async Task RelatedThoughts_WithoutThoughtsOfOtherParents_KeepTheStartingThoughtWhenAskedFor()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Projects");
+        var garden = (await brain.CreateThoughtAsync(brain.Brain.HomeThoughtId, LinkRelation.Child, "Garden", ThoughtKind.Normal, null, false, false, false)).Thoughts.Single();
+        var tomatoes = (await brain.CreateThoughtAsync(garden.Id, LinkRelation.Child, "Tomatoes", ThoughtKind.Normal, null, false, false, false)).Thoughts.Single();
+
+        var related = await brain.GetRelatedThoughtIdsAsync(garden.Id, child: true, parent: false, jump: false, excludeWithOtherParents: true, includeActive: true, includeTags: false, includeTypes: false, maxDistance: 1);
+
+        Assert.Equal(new HashSet<Guid> { garden.Id, tomatoes.Id }, related);
+    }
 }
