@@ -32,8 +32,8 @@ namespace WelreLio.Client
                 Core.Model.Link link = (await GetLinkAsync(sourceId, true)).Link;
                 if (string.IsNullOrEmpty(link.CleanedUpName))
                 {
-                    string thoughtAName = (await GetThoughtAsync(link.ThoughtIdA)) == null ? link.ThoughtIdA.ToString() : (await GetThoughtAsync(link.ThoughtIdA)).Thought.CleanedUpName;
-                    string thoughtBName = (await GetThoughtAsync(link.ThoughtIdB)) == null ? link.ThoughtIdB.ToString() : (await GetThoughtAsync(link.ThoughtIdB)).Thought.CleanedUpName;
+                    string thoughtAName = (await GetThoughtAsync(link.ThoughtIdA))?.Thought?.CleanedUpName ?? link.ThoughtIdA.ToString();
+                    string thoughtBName = (await GetThoughtAsync(link.ThoughtIdB))?.Thought?.CleanedUpName ?? link.ThoughtIdB.ToString();
                     cleanedUpLabel = Core.Localization.GetText("ContentView.LinkNoteDefaultTitle", thoughtAName, thoughtBName);
                 }
                 else
@@ -49,8 +49,8 @@ namespace WelreLio.Client
             using var scope = BeginOperation();
 
             Core.Model.Link link = (await GetLinkAsync(linkId, true)).Link;
-            string thoughtAName = (await GetThoughtAsync(link.ThoughtIdA)) == null ? link.ThoughtIdA.ToString() : (await GetThoughtAsync(link.ThoughtIdA)).Thought.CleanedUpName;
-            string thoughtBName = (await GetThoughtAsync(link.ThoughtIdB)) == null ? link.ThoughtIdB.ToString() : (await GetThoughtAsync(link.ThoughtIdB)).Thought.CleanedUpName;
+            string thoughtAName = (await GetThoughtAsync(link.ThoughtIdA))?.Thought?.CleanedUpName ?? link.ThoughtIdA.ToString();
+            string thoughtBName = (await GetThoughtAsync(link.ThoughtIdB))?.Thought?.CleanedUpName ?? link.ThoughtIdB.ToString();
             return Core.Localization.GetText("ContentView.LinkNoteDefaultTitle", thoughtAName, thoughtBName);
         }
 

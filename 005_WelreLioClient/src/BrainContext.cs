@@ -514,9 +514,9 @@ public abstract partial class BrainContext : IDisposable
         if (!Version.TryParse(requiredString, out Version? requiredVersion))
             requiredVersion = new Version("0.0.0.0");
         if (!Version.TryParse(newRecommendedString, out Version? newRecommendedVersion))
-            newRecommendedVersion = new Version("0.0.0.0");
+            newRecommendedVersion = recommendedVersion;
         if (!Version.TryParse(newRequiredString, out Version? newRequiredVersion))
-            newRequiredVersion = new Version("0.0.0.0");
+            newRequiredVersion = requiredVersion;
 
         if (newRecommendedVersion != recommendedVersion || newRequiredVersion != requiredVersion) {
             if (newRecommendedVersion != recommendedVersion)
@@ -676,10 +676,10 @@ public abstract partial class BrainContext : IDisposable
                 var link = (await GetLinkAsync(sourceId)).Link;
                 if (string.IsNullOrEmpty(link.CleanedUpName))
                 {
-                    // Each linked thought is fetched twice. The fallback to the id is taken only
-                    // when the response itself is null, not when its Thought is null.
-                    string thoughtAName = (await GetThoughtAsync(link.ThoughtIdA)) == null ? link.ThoughtIdA.ToString() : (await GetThoughtAsync(link.ThoughtIdA)).Thought.CleanedUpName;
-                    string thoughtBName = (await GetThoughtAsync(link.ThoughtIdB)) == null ? link.ThoughtIdB.ToString() : (await GetThoughtAsync(link.ThoughtIdB)).Thought.CleanedUpName;
+                    // Each linked thought is fetched once. The fallback to the id is taken when
+                    // the thought or its name cannot be retrieved.
+                    string thoughtAName = (await GetThoughtAsync(link.ThoughtIdA))?.Thought?.CleanedUpName ?? link.ThoughtIdA.ToString();
+                    string thoughtBName = (await GetThoughtAsync(link.ThoughtIdB))?.Thought?.CleanedUpName ?? link.ThoughtIdB.ToString();
                     name = Localization.GetText("ContentView.LinkNoteDefaultTitle", thoughtAName, thoughtBName);
                 }
                 else
