@@ -214,6 +214,11 @@ public class BrainDataManager
                 await brainContext.CreateSyncPointIfNeededAsync();
             }
 
+            if (this.GetBrainContexts(brainContext.Brain.AccessContext).Any())
+            {
+                return;
+            }
+
             this.undoRedoManager.ClearStack(brainContext.Brain.AccessContext);
             this.fileManager.DeleteBrainTrashDir(brainContext.Brain.AccessContext);
 
