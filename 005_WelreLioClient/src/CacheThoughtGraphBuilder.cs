@@ -50,7 +50,10 @@ public class CacheThoughtGraphBuilder(
                 return false;
             }).ToList())
             {
-
+                if (results.Contains(link))
+                {
+                    continue;
+                }
                 siblingIds.Add(link.ThoughtIdB);
                 results.Add(link);
             }
