@@ -201,7 +201,7 @@ public class CalendarEventCache
             TimeSpan maxFetchGap = TimeSpan.FromDays(227);
             // Under 227 days the query is stretched to meet the covered range so coverage stays
             // contiguous; otherwise only the request is fetched and AddRange will reset coverage.
-            if (gap.TotalDays < maxFetchGap.TotalDays)
+            if (gap.TotalDays >= 0 && gap.TotalDays < maxFetchGap.TotalDays)
             {
                 if (end < coveredStart)
                 {
