@@ -267,10 +267,10 @@ public partial class ClientLogic : IClientLogic
       // Potentially a special directory? Try to determine which type.
       if (pathParts[1] == ClientBrainFilePathResolverFactory.INBOX_ROOT_FOLDER_NAME)
       {
-        // brainKey stays empty and the inbox thought ID is derived from the user. This path
-        // dereferences account, which is null when the account folder is "U00".
+        // brainKey stays empty and the inbox thought ID is derived from the user. The account key
+        // comes from the path, so this also works when the account folder is "U00".
         sourceId = UserMetaBrainHelper.GetInboxThoughtId(userId);
-        accessContext = UserMetaBrainHelper.GetAccessContext(userId, account.AccountKey);
+        accessContext = UserMetaBrainHelper.GetAccessContext(userId, accountKey);
         return ParseAttachmentPathResponse.CreateSuccess(accountKey: accountKey, brainKey: brainKey, sourceId: sourceId, pathRelativeToSource: pathRelativeToSource, accessContext: accessContext);
       }
 
