@@ -50,6 +50,7 @@ public partial class ClientLogic : IClientLogic
         // here are not treated as user edits.
         using var pauseHandle = fileSystemEventProcessor.GetPauseHandle();
 
+        var recordsDeleted = false;
         try
         {
             // Clears pooled SQLite connections, since an open pooled connection holds the database
@@ -76,9 +77,9 @@ public partial class ClientLogic : IClientLogic
             else
             {
 
-                // Throws if there is not exactly one entry for this base. Any exception here goes
-                // to the catch block, which shows the error alert.
-                var clientBrain = clientBrains.Single(x => x.BrainId == accessContext.BrainId);
+                // Throws if there is not exactly one entry for this base and user. Any exception
+                // here goes to the catch block, which shows the error alert.
+                var clientBrain = clientBrains.Single(x => x.BrainId == accessContext.BrainId && x.UserId == accessContext.UserId);
 
                 notification.Progress = 5;
 
@@ -152,9 +153,8 @@ public partial class ClientLogic : IClientLogic
 					deleteConnection.Delete(clientBrain);
 
 					// The entry deleted above is still in clientBrains, because it is only removed
-					// at the end of the method. If nothing else removes it first, this count is at
-					// least 1, so the else branch runs.
-					if (clientBrains.Count(x => x.BrainId == clientBrain.BrainId) == 0)//No other user has access to this brain.
+					// at the end of the method, so it is left out of this count.
+					if (clientBrains.Count(x => x.BrainId == clientBrain.BrainId && x != clientBrain) == 0)//No other user has access to this brain.
 					{
 						// Clears every access entry before the base itself is deleted.
 						await deleteConnection.ReplaceBrainAccessEntriesAsync(clientBrain.BrainId, new Dictionary<Guid, AccessType>());
@@ -168,6 +168,7 @@ public partial class ClientLogic : IClientLogic
 					}
 
 					await deleteConnection.SaveChangesAsync();
+					recordsDeleted = true;
 				}
 
                 notification.Progress = 30;
@@ -213,6 +214,18 @@ public partial class ClientLogic : IClientLogic
         catch (Exception e)
         {
             logger.Error(LogMessage.Create("{0}", e));
+
+            // Once the records are deleted there is no state left to reset; setting it would
+            // add a new base record.
+            try
+            {
+                if (!recordsDeleted)
+                    await SetBrainStateAsync(accessContext, BrainState.Available);
+            }
+            catch (Exception resetException)
+            {
+                logger.Error(LogMessage.Create("{0}", resetException));
+            }
 
             if (Debugger.IsAttached)
                 throw;
