@@ -79,6 +79,9 @@ public partial class ClientLogic : IClientLogic
         catch (Exception ex)
         {
             logger.Error(LogMessage.Create("Failed to change brain guid - old database will be restored. Exception: {0}", ex));
+            // The connection opened above went back to the pool, so pooled handles are released
+            // again before the database files are moved.
+            SqliteConnection.ClearAllPools();
             
             // Change the database back
             if (File.Exists(brainDbPath + ".failed"))
