@@ -459,13 +459,12 @@ namespace WelreLio.Client.Connectors
 							if (root.TryGetProperty("error", out JsonElement errorProp))
 							{
 								// A line counts as an error when it has a root "error" property
-								// and either has no eventType or has a string eventType. The
-								// string's value itself is never checked.
+								// and either has no eventType or has the string eventType "error".
 								bool isError = true;
 								if (root.TryGetProperty("eventType", out JsonElement eventTypeElem))
 								{
 									eventTypeElem = root.GetProperty("eventType");
-									isError = eventTypeElem.ValueKind == JsonValueKind.String;
+									isError = eventTypeElem.ValueKind == JsonValueKind.String && eventTypeElem.GetString() == "error";
 								}
 
 								if (isError)
