@@ -322,6 +322,7 @@ public sealed class ClientDataConnection : IDataConnection, IDisposable, IAsyncD
     // Dictionary.Add throws if the same AccessorId appears twice for this brain.
     foreach (ClientBrainAccessEntry e in ctx.Set<ClientBrainAccessEntry>().Where(o => o.BrainId == brainId))
       brainAccessors.Add(e.AccessorId, e.AccessType);
+    ctx.RemoveRange(ctx.Set<ClientBrainAccessEntry>().Where(o => o.BrainId == brainId));
 
     // ReplaceBrainAccessEntriesAsync calls SaveChangesAsync on this same context. That call also
     // writes the removals and additions queued above, inside its transaction.
