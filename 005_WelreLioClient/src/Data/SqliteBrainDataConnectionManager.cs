@@ -97,7 +97,8 @@ public sealed class SqliteBrainDataConnectionManager : IBrainDataConnectionManag
 
     /// <summary>
     /// A missing file and a file with zero thoughts both count as Empty; only a SQLite
-    /// corrupt-database error (code 11) wrapped in DbUpdateException counts as Corrupted.
+    /// corrupt-database error (code 11), as thrown by the count query or wrapped in
+    /// DbUpdateException, counts as Corrupted.
     /// </summary>
     public async Task<BrainDatabaseState> GetBrainDatabaseStateAsync(AccessContext accessContext)
     {
@@ -112,8 +113,8 @@ public sealed class SqliteBrainDataConnectionManager : IBrainDataConnectionManag
                 // Check if there is any data.
                 try
                 {
-                    // Any failure while counting, such as a missing table, is swallowed and falls
-                    // through to Empty.
+                    // Any failure while counting other than a corrupt-database error, such as a
+                    // missing table, is swallowed and falls through to Empty.
                     var countThoughts = await conn.CountThoughtsAsync();
                     if (countThoughts > 0)
                     {
@@ -121,7 +122,7 @@ public sealed class SqliteBrainDataConnectionManager : IBrainDataConnectionManag
                         return BrainDatabaseState.Valid;
                     }
                 }
-                catch
+                catch (Exception ex) when (ex is not (SqliteException { SqliteErrorCode: 11 } or DbUpdateException { InnerException: SqliteException { SqliteErrorCode: 11 } }))
                 {
                     // There is no data
                 }
@@ -129,7 +130,7 @@ public sealed class SqliteBrainDataConnectionManager : IBrainDataConnectionManag
                 // WelreLio has no data.
                 return BrainDatabaseState.Empty;
             }
-            catch (DbUpdateException ex) when (ex.InnerException is SqliteException { SqliteErrorCode: 11 })
+            catch (Exception ex) when (ex is SqliteException { SqliteErrorCode: 11 } or DbUpdateException { InnerException: SqliteException { SqliteErrorCode: 11 } })
             {
                 logger.Error($"Exception caught while verifying data for [{brainDbFilePath}]: {ex}");
                 return BrainDatabaseState.Corrupt;

@@ -1,6 +1,9 @@
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using WelreLio.Client;
 using WelreLio.Client.Model;
+using WelreLio.Core;
+using WelreLio.Core.Data;
 using WelreLio.Core.Model;
 using Xunit;
 
@@ -66,5 +69,30 @@ public class BrainJobTests
         var related = await brain.GetRelatedThoughtIdsAsync(garden.Id, child: true, parent: false, jump: false, excludeWithOtherParents: true, includeActive: true, includeTags: false, includeTypes: false, maxDistance: 1);
 
         Assert.Equal(new HashSet<Guid> { garden.Id, tomatoes.Id }, related);
+    }
+
+    // A brain whose database file is damaged is reported as corrupt, not as an empty brain that
+    // would be set up anew.
+    [Fact]
+    public async Task BrainWithADamagedDatabaseFile_IsReportedCorrupt()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        AccessContext accessContext;
+        using (var brain = await TestEnvironment.OpenNewBrainAsync(services, "Projects"))
+        {
+            await brain.CreateThoughtAsync(brain.Brain.HomeThoughtId, LinkRelation.Child, "Garden", ThoughtKind.Normal, null, false, false, false);
+            accessContext = brain.Brain.AccessContext;
+        }
+        SqliteConnection.ClearAllPools();
+        var file = Directory.GetFiles(services.GetRequiredService<CoreConfiguration>().BrainDataDirectory!, "Brain.db", SearchOption.AllDirectories).Single();
+        File.Delete(file + "-wal");
+        File.Delete(file + "-shm");
+        // Every page but the first, which holds the header and the table list, is overwritten.
+        var bytes = await File.ReadAllBytesAsync(file);
+        var pageSize = bytes[16] << 8 | bytes[17];
+        Array.Fill(bytes, (byte)0x5A, pageSize, bytes.Length - pageSize);
+        await File.WriteAllBytesAsync(file, bytes);
+
+        Assert.Equal(BrainDatabaseState.Corrupt, await services.GetRequiredService<IBrainDataConnectionManager>().GetBrainDatabaseStateAsync(accessContext));
     }
 }
