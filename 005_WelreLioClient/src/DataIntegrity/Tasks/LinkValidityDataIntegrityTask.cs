@@ -305,15 +305,17 @@ public sealed class LinkValidityDataIntegrityTask : EntityDataIntegrityTask<Link
                                             logger.Warn($"Link {link.Id} with meaning {link.Meaning} and relationship {link.Relation}, connects a Type Thought as Parent to a Normal Thought as Child. Link meaning will be set to InstanceOf. IdA: {link.ThoughtIdA} is Tag: {thoughtAIsTag} IbB: {link.ThoughtIdB} is Tag: {thoughtBIsTag}");
                                             link.Meaning = LinkMeaning.InstanceOf;
                                             // B's TypeId is set to A so that the new InstanceOf or
-                                            // TypeOf link matches the type check made above. Only
-                                            // the link is saved below, not thoughtB.
+                                            // TypeOf link matches the type check made above. The
+                                            // changed thoughtB is saved here as well.
                                             thoughtB.TypeId = thoughtA.Id;
+                                            runContext.DataConnection.UpdateSyncable(thoughtB);
                                         }
                                         else if (thoughtB.Kind == ThoughtKind.Type)
                                         {
                                             logger.Warn($"Link {link.Id} with meaning {link.Meaning} and relationship {link.Relation}, connects a Type Thought as Parent to a Type Thought as Child. Link meaning will be set to TypeOf. IdA: {link.ThoughtIdA} is Tag: {thoughtAIsTag} IbB: {link.ThoughtIdB} is Tag: {thoughtBIsTag}");
                                             link.Meaning = LinkMeaning.TypeOf;
                                             thoughtB.TypeId = thoughtA.Id;
+                                            runContext.DataConnection.UpdateSyncable(thoughtB);
                                         }
 
                                         break;
