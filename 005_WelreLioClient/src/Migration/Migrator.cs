@@ -78,7 +78,7 @@ namespace WelreLio.Client.Migration
         /// </summary>
         public async Task MigratePart1Async()
         {
-            if (_backendPlatformInfo.EnvironmentType != EnvironmentType.DesktopDevelopment && _backendPlatformInfo.EnvironmentType != EnvironmentType.MobileDevelopment)
+            if (_backendPlatformInfo.EnvironmentType == EnvironmentType.DesktopDevelopment || _backendPlatformInfo.EnvironmentType == EnvironmentType.MobileDevelopment)
             {
                 // don't update in these environments so as not to interfere with our test environment
                 return;
@@ -107,7 +107,7 @@ namespace WelreLio.Client.Migration
         /// </summary>
         public void MigratePart2()
         {
-            if (_backendPlatformInfo.EnvironmentType != EnvironmentType.DesktopDevelopment && _backendPlatformInfo.EnvironmentType != EnvironmentType.MobileDevelopment)
+            if (_backendPlatformInfo.EnvironmentType == EnvironmentType.DesktopDevelopment || _backendPlatformInfo.EnvironmentType == EnvironmentType.MobileDevelopment)
             {
                 // don't update in these environments so as not to interfere with our test environment
                 return;
@@ -155,7 +155,14 @@ namespace WelreLio.Client.Migration
                     logger.Info(LogMessage.Create($"Running migration for version {version}"));
                     // Steps are invoked with no arguments, so every tagged method must be
                     // parameterless.
-                    method.Invoke(this, new object[] { });
+                    if (method.ReturnType == typeof(Task))
+                    {
+                        Task.Run(() => (Task)method.Invoke(this, new object[] { })).GetAwaiter().GetResult();
+                    }
+                    else
+                    {
+                        method.Invoke(this, new object[] { });
+                    }
                     logger.Info(LogMessage.Create($"Finished migration for version {version}"));
                 }
             }
