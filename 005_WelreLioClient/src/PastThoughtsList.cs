@@ -58,7 +58,7 @@ namespace WelreLio.Client
                 {
                     return guid;
                 }
-                foundMatch = guid.Equals(after);
+                foundMatch = guid.Equals(after.Id);
             }
             return null;
         }
