@@ -92,10 +92,17 @@ namespace WelreLio.Client {
 		/// will be retried. If the auth token is invalid, the user will be prompted to log in.
 		/// </summary>
 		private async Task<T> ProcessRequestWithSessionRetryAsync<T>(RemoteRequest request, bool continueOnCapturedContext, Func<bool, double, Task> progressCallbackAsync = null, JsonSerializerSettings jsonSettings = null) where T : Response<T>, new() {
-			// SingleOrDefault yields null if the account is not in the list, and the next line
-			// then dereferences it. An account built with a null Account uses Guid.Empty as its
+			// SingleOrDefault yields null if the account is not in the list, which is returned
+			// as an error response. An account built with a null Account uses Guid.Empty as its
 			// id.
 			Account account = _clientLogic.Accounts.SingleOrDefault(a => a.Id == _accountId);
+			if (account == null) {
+				T noAccountResponse = new T {
+					Status = ResponseStatus.ServerUnavailable
+				};
+				noAccountResponse.Errors.Add("No account");
+				return noAccountResponse;
+			}
 
 
 			// The response status is ServerUnavailable rather than AuthenticationRequired, even
