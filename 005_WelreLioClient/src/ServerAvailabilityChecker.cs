@@ -90,7 +90,7 @@ namespace WelreLio.Client
 							{
 								if (DateTime.UtcNow - info.LastCheckDateTime > TimeSpan.FromMilliseconds(CONFIRM_SERVER_AVAILABILITY_INTERVAL))
 								{
-									await IsServerAvailableAsync(endpointId);
+									await IsServerAvailableAsync(endpointId, forceCallToServer: true);
 								}
 							}
 						}
