@@ -14,7 +14,7 @@ namespace WelreLio.Client.ShadowPlex
 		/// </summary>
 		public static IEnumerable<Thought> ConvertThoughtReps(ZoneRanges zoneRanges, List<ThoughtRep> reps, bool isFirst)
 		{
-			foreach(var range in reps)
+			foreach(var range in reps ?? new List<ThoughtRep>())
 			{
 				if (isFirst)
 				{
@@ -33,6 +33,7 @@ namespace WelreLio.Client.ShadowPlex
 			// Index values are taken as-is; a from-end index is not resolved. Both ends are
 			// clamped, so an out-of-range window never throws. For example, 3..10 on 5 items gives
 			// start 3, end 5 and 2 items.
+			reps ??= new List<ThoughtRep>();
 			var start = Math.Clamp(range.Start.Value, 0, reps.Count);
 			var end = Math.Clamp(range.End.Value, start, reps.Count);
 			return reps.GetRange(start, end - start);
@@ -140,7 +141,7 @@ namespace WelreLio.Client.ShadowPlex
 			else if (linkRelation == LinkRelation.Parent)
 			{
 				rep.Parents ??= new List<ThoughtRep>();
-				var countCreeps = rep.Jumps.Count + rep.Parents.Count;
+				var countCreeps = (rep.Jumps?.Count ?? 0) + rep.Parents.Count;
 				// Parents share a budget of 4 with Jumps at the second generation. Jumps are
 				// connected before parents, so jumps claim that budget first.
 				if (shouldPlusOneSlice && countCreeps >= 4)

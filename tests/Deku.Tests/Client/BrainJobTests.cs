@@ -2,6 +2,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using WelreLio.Client;
 using WelreLio.Client.Model;
+using WelreLio.Client.ShadowPlex;
 using WelreLio.Core;
 using WelreLio.Core.Data;
 using WelreLio.Core.Model;
@@ -94,5 +95,24 @@ public class BrainJobTests
         await File.WriteAllBytesAsync(file, bytes);
 
         Assert.Equal(BrainDatabaseState.Corrupt, await services.GetRequiredService<IBrainDataConnectionManager>().GetBrainDatabaseStateAsync(accessContext));
+    }
+
+    // The plex's Normal Plus One layout of a thought with a parent and a child but no jumps places
+    // the parent and the child.
+    [Fact]
+    public async Task NormalPlusOneLayout_OfAThoughtWithAParentAndNoJumps_PlacesItsParentAndChild()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Projects");
+        var home = brain.Brain.HomeThoughtId;
+        var garden = (await brain.CreateThoughtAsync(home, LinkRelation.Child, "Garden", ThoughtKind.Normal, null, false, false, false)).Thoughts.Single();
+        var tomatoes = (await brain.CreateThoughtAsync(garden.Id, LinkRelation.Child, "Tomatoes", ThoughtKind.Normal, null, false, false, false)).Thoughts.Single();
+        var graph = (await brain.GetThoughtGraphAsync(garden.Id)).Data;
+
+        // As NavState lays out the plex.
+        var layout = await WelreLio.Client.ShadowPlex.Layout.FromThoughtGraphAsync(PlexLayout.NormalPlusOne, new LayoutContext(new NavSnapshot { Graph = graph }, brain, null),
+            graph, 1, SortMethod.Name, await brain.GetThoughtTypeTreeAsync());
+
+        Assert.Subset(layout.ThoughtReps.Select(r => r.Id).ToHashSet(), new HashSet<Guid> { garden.Id, home, tomatoes.Id });
     }
 }
