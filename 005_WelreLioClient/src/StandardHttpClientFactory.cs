@@ -38,7 +38,7 @@ namespace WelreLio.Client
 						Proxy = proxyObject,
 						PreAuthenticate = true,
 						UseDefaultCredentials = false,
-						Credentials = new System.Net.NetworkCredential(this.coreSettings.ProxyUsername, this.coreSettings.ProxyPassword),
+						DefaultProxyCredentials = new System.Net.NetworkCredential(this.coreSettings.ProxyUsername, this.coreSettings.ProxyPassword),
 					});
 				}
 				catch (Exception ex)
