@@ -314,7 +314,7 @@ namespace WelreLio.Client.Sync
                             {
                                 // At most one pending job starts per pass; the next pass comes
                                 // after a signal or the 30-second timeout.
-                                var nextJob = pendingJobs.FirstOrDefault();
+                                var nextJob = pendingJobs.FirstOrDefault(j => !CancelledSyncs.Contains(j.BrainId));
                                 if (nextJob != null)
                                 {
                                     // Jobs queued straight from a new request have no previous
