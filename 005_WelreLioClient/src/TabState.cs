@@ -168,9 +168,9 @@ namespace WelreLio.Client
         /// </summary>
         public int? ExpandedThoughtsSlotId
         {
-            // Null means no expanded panel and -1 means the tab root is the direct child. A null
-            // on the proxy falls back to this instance's value.
-            get => _proxyTabState?.ExpandedThoughtsSlotId ?? _expandedThoughtsSlotId;
+            // Null means no expanded panel and -1 means the tab root is the direct child. With a
+            // proxy set, the proxy's value is returned, null included.
+            get => _proxyTabState != null ? _proxyTabState.ExpandedThoughtsSlotId : _expandedThoughtsSlotId;
             set { if (_proxyTabState != null) _proxyTabState.ExpandedThoughtsSlotId = value; else _expandedThoughtsSlotId = value; }
         }
         private int? _expandedThoughtsSlotId;
@@ -192,9 +192,9 @@ namespace WelreLio.Client
         // Per-tab cached settings; null = refresh from shared. Survives across pipelines/RenderParams/circuits as long as tab is alive.
         public BrainSettings CachedBrainSettings
         {
-            // A null value means the settings must be rebuilt from the shared ones. A proxy
-            // holding null falls back to this instance's cache.
-            get => _proxyTabState?.CachedBrainSettings ?? _cachedBrainSettings;
+            // A null value means the settings must be rebuilt from the shared ones. With a proxy
+            // set, the proxy's cache is returned, null included.
+            get => _proxyTabState != null ? _proxyTabState.CachedBrainSettings : _cachedBrainSettings;
             set { if (_proxyTabState != null) _proxyTabState.CachedBrainSettings = value; else _cachedBrainSettings = value; }
         }
         private BrainSettings _cachedBrainSettings;
