@@ -37,6 +37,10 @@ namespace WelreLio.Client.ToDoList
         // Negative cache: thought IDs that we've checked and found to have no TODOs
         private HashSet<Guid> _thoughtsWithoutTodos = new HashSet<Guid>();
 
+        // Guards _toDoSources, _toDoSourceCache and _thoughtsWithoutTodos, which are used from pool
+        // threads, data-changed handlers and UI reads.
+        private readonly object _collectionsLock = new object();
+
         private int _maxTodosToLoad = 1000; // Maximum number of TODOs to load (for fallback mode protection)
 
         private const int UPDATE_FREQ = 50;
@@ -180,7 +184,7 @@ namespace WelreLio.Client.ToDoList
                     for (int i = 0; i < initialBatchSize && !toDoListQueryCancellationToken.IsCancellationRequested; i++)
                     {
                         Guid thoughtId = thoughtIdsWithTodos[i];
-                        if (!_thoughtsWithoutTodos.Contains(thoughtId))
+                        if (!IsKnownWithoutTodos(thoughtId))
                         {
                             if (await RefreshToDosAsync(thoughtId))
                             {
@@ -222,7 +226,7 @@ namespace WelreLio.Client.ToDoList
                         {
                             Guid thoughtId = thoughtIdsWithTodos[j];
                             // Skip if we've already determined this thought has no TODOs
-                            if (_thoughtsWithoutTodos.Contains(thoughtId))
+                            if (IsKnownWithoutTodos(thoughtId))
                             {
                                 // Skipped IDs still count as processed, which keeps numProcessed
                                 // comparable with the total in the progress log.
@@ -403,7 +407,12 @@ namespace WelreLio.Client.ToDoList
                 if (_isDisposed) return;
 
                 // Only process IDs we don't already have
-                if (!_toDoSources.ContainsKey(thoughtId) && !_thoughtsWithoutTodos.Contains(thoughtId))
+                bool known;
+                lock (_collectionsLock)
+                {
+                    known = _toDoSources.ContainsKey(thoughtId) || _thoughtsWithoutTodos.Contains(thoughtId);
+                }
+                if (!known)
                 {
                     await RefreshToDosAsync(thoughtId);
                 }
@@ -419,8 +428,11 @@ namespace WelreLio.Client.ToDoList
             {
                 // An evicted thought loses both its cache entry and its negative-cache entry
                 // first, which forces the refresh to rebuild it from current data.
-                _toDoSourceCache.Remove(thought.Id);
-                _thoughtsWithoutTodos.Remove(thought.Id);
+                lock (_collectionsLock)
+                {
+                    _toDoSourceCache.Remove(thought.Id);
+                    _thoughtsWithoutTodos.Remove(thought.Id);
+                }
                 changed |= await RefreshToDosAsync(thought.Id);
             }
 
@@ -438,16 +450,25 @@ namespace WelreLio.Client.ToDoList
         public async Task<bool> RefreshToDosAsync(Guid id)
         {
             ToDoSource? old = null;
-            if (_toDoSources.ContainsKey(id))
+            lock (_collectionsLock)
             {
-                old = _toDoSources[id];
+                if (_toDoSources.ContainsKey(id))
+                {
+                    old = _toDoSources[id];
+                }
             }
 
             bool shouldRefresh = true;
             // A cached entry lets the refresh be skipped when the thought's modification time is
             // not newer than the one recorded at the last build. A thought that cannot be loaded
             // leaves shouldRefresh true and forces a rebuild.
-            if (_toDoSourceCache.TryGetValue(id, out (DateTime mdt, string hash) value))
+            bool cached;
+            (DateTime mdt, string hash) value;
+            lock (_collectionsLock)
+            {
+                cached = _toDoSourceCache.TryGetValue(id, out value);
+            }
+            if (cached)
             {
                 Thought? thought = (await _brainContext.GetThoughtAsync(id, false)).Thought;
                 if (thought != null && thought.ModificationDateTime <= value.mdt)
@@ -471,7 +492,10 @@ namespace WelreLio.Client.ToDoList
                             // Only sources with at least one pending or done item are cached, so
                             // an empty source is never served from the cache and gets re-checked
                             // on its next refresh.
-                            _toDoSourceCache[id] = (thought.ModificationDateTime, toDoSource.GetHashCode().ToString());
+                            lock (_collectionsLock)
+                            {
+                                _toDoSourceCache[id] = (thought.ModificationDateTime, toDoSource.GetHashCode().ToString());
+                            }
                         }
                     }
                     else
@@ -479,18 +503,27 @@ namespace WelreLio.Client.ToDoList
                         // A thought with no items at all goes into the negative cache, which makes
                         // the query loops and the post-indexing re-query skip it. Only a
                         // data-changed eviction or RestartQuery takes it out again.
-                        _thoughtsWithoutTodos.Add(id);
-                        _toDoSourceCache.Remove(id);
+                        lock (_collectionsLock)
+                        {
+                            _thoughtsWithoutTodos.Add(id);
+                            _toDoSourceCache.Remove(id);
+                        }
                     }
                 }
                 else
                 {
-                    _toDoSourceCache.Remove(id);
+                    lock (_collectionsLock)
+                    {
+                        _toDoSourceCache.Remove(id);
+                    }
                 }
             }
             else
             {
-                _toDoSources.TryGetValue(id, out toDoSource);
+                lock (_collectionsLock)
+                {
+                    _toDoSources.TryGetValue(id, out toDoSource);
+                }
             }
 
             // Preserve expanded state
@@ -502,34 +535,37 @@ namespace WelreLio.Client.ToDoList
             }
 
             // Determine what changed and return appropriately
-            if (toDoSource == null && old != null)
+            lock (_collectionsLock)
             {
-                // Removed
-                _toDoSources.Remove(id);
-                _toDoSourceCache.Remove(id);
-                return true;
-            }
-            else if (old == null && toDoSource != null)
-            {
-                // Added
-                if (toDoSource.PendingCount > 0)
+                if (toDoSource == null && old != null)
                 {
-                    _toDoSources[id] = toDoSource;
-                }
-                return true;
-            }
-            else if (!Equals(old, toDoSource))
-            {
-                // Changed
-                _toDoSources[id] = toDoSource!;
-                // A source whose pending items have all been completed leaves the list and the
-                // cache, so the pane shows only thoughts that still have open items.
-                if (toDoSource!.PendingCount == 0)
-                {
+                    // Removed
                     _toDoSources.Remove(id);
                     _toDoSourceCache.Remove(id);
+                    return true;
                 }
-                return true;
+                else if (old == null && toDoSource != null)
+                {
+                    // Added
+                    if (toDoSource.PendingCount > 0)
+                    {
+                        _toDoSources[id] = toDoSource;
+                    }
+                    return true;
+                }
+                else if (!Equals(old, toDoSource))
+                {
+                    // Changed
+                    _toDoSources[id] = toDoSource!;
+                    // A source whose pending items have all been completed leaves the list and the
+                    // cache, so the pane shows only thoughts that still have open items.
+                    if (toDoSource!.PendingCount == 0)
+                    {
+                        _toDoSources.Remove(id);
+                        _toDoSourceCache.Remove(id);
+                    }
+                    return true;
+                }
             }
 
             return false;
@@ -554,9 +590,13 @@ namespace WelreLio.Client.ToDoList
         /// </param>
         public ToDoListInteractionData GetInteractionData(HashSet<Guid>? filteredThoughtIds = null)
         {
-            List<ToDoSource> list = filteredThoughtIds != null
-                ? _toDoSources.Where(kvp => filteredThoughtIds.Contains(kvp.Key)).Select(kvp => kvp.Value).ToList()
-                : _toDoSources.Values.ToList();
+            List<ToDoSource> list;
+            lock (_collectionsLock)
+            {
+                list = filteredThoughtIds != null
+                    ? _toDoSources.Where(kvp => filteredThoughtIds.Contains(kvp.Key)).Select(kvp => kvp.Value).ToList()
+                    : _toDoSources.Values.ToList();
+            }
 
             if (_sort == Sort.Name)
             {
@@ -591,8 +631,11 @@ namespace WelreLio.Client.ToDoList
             // filtered counts against the whole list.
             if (filteredThoughtIds != null)
             {
-                totalPendingCount = _toDoSources.Values.Sum(s => s.PendingCount);
-                totalDoneCount = _toDoSources.Values.Sum(s => s.DoneCount);
+                lock (_collectionsLock)
+                {
+                    totalPendingCount = _toDoSources.Values.Sum(s => s.PendingCount);
+                    totalDoneCount = _toDoSources.Values.Sum(s => s.DoneCount);
+                }
             }
 
             var html = GetToDoListHtml(sb.ToString(), out List<Guid> lineIdsSnapshot);
@@ -645,11 +688,22 @@ namespace WelreLio.Client.ToDoList
             return url != null && !url.StartsWith("/brain/");
         }
 
+        private bool IsKnownWithoutTodos(Guid thoughtId)
+        {
+            lock (_collectionsLock)
+            {
+                return _thoughtsWithoutTodos.Contains(thoughtId);
+            }
+        }
+
         public ToDoSource? GetToDoSource(Guid thoughtId)
         {
-            if (_toDoSources.TryGetValue(thoughtId, out ToDoSource? toDoSource))
+            lock (_collectionsLock)
             {
-                return toDoSource;
+                if (_toDoSources.TryGetValue(thoughtId, out ToDoSource? toDoSource))
+                {
+                    return toDoSource;
+                }
             }
             return null;
         }
@@ -657,15 +711,22 @@ namespace WelreLio.Client.ToDoList
         public void SetExpanded(Guid thoughtId, bool isExpanded)
         {
             // The indexer throws KeyNotFoundException when the ID is not in the list.
-            ToDoSource? toDoSource = _toDoSources[thoughtId];
+            ToDoSource? toDoSource;
+            lock (_collectionsLock)
+            {
+                toDoSource = _toDoSources[thoughtId];
+            }
             toDoSource.IsExpanded = isExpanded;
         }
 
         public void SetAllExpanded(bool expanded)
         {
-            foreach (ToDoSource toDoSource in _toDoSources.Values)
+            lock (_collectionsLock)
             {
-                toDoSource.IsExpanded = expanded;
+                foreach (ToDoSource toDoSource in _toDoSources.Values)
+                {
+                    toDoSource.IsExpanded = expanded;
+                }
             }
         }
 
@@ -675,9 +736,12 @@ namespace WelreLio.Client.ToDoList
             _toDoListQueryCancellationTokenSource?.Cancel();
 
             // Clear all cached state
-            _toDoSourceCache.Clear();
-            _thoughtsWithoutTodos.Clear();
-            _toDoSources.Clear();
+            lock (_collectionsLock)
+            {
+                _toDoSourceCache.Clear();
+                _thoughtsWithoutTodos.Clear();
+                _toDoSources.Clear();
+            }
 
             // Reset flags to allow a fresh query
             _queryHasBeenStarted = false;
@@ -701,9 +765,12 @@ namespace WelreLio.Client.ToDoList
             _isDisposed = true;
             _delayedStartCancellationTokenSource?.Cancel();
             _toDoListQueryCancellationTokenSource?.Cancel();
-            _toDoSourceCache.Clear();
-            _thoughtsWithoutTodos.Clear();
-            _toDoSources.Clear();
+            lock (_collectionsLock)
+            {
+                _toDoSourceCache.Clear();
+                _thoughtsWithoutTodos.Clear();
+                _toDoSources.Clear();
+            }
             _eventBus.UnsubscribeFromDataChanged(BrainId, HandleDataChangedAsync);
         }
     }
