@@ -39,13 +39,12 @@ public class ToDoSource
 	}
 	public override bool Equals(object? other)
 	{
-		// Name and Modified are left out here, yet GetHashCode includes them, so two equal sources
-		// can hash differently.
+		// Name and Modified are left out here, and GetHashCode leaves them out as well.
 		if (other is ToDoSource s)
 			return s.MarkdownLines == MarkdownLines && s.PendingCount == PendingCount && s.DoneCount == DoneCount && s.LineInfos.SequenceEqual(this.LineInfos);
 		return false;
 	}
-	public override int GetHashCode() => HashCode.Combine(Name, Modified, MarkdownLines, LineInfos, PendingCount, DoneCount);
+	public override int GetHashCode() => HashCode.Combine(MarkdownLines, PendingCount, DoneCount);
 
 	public static async Task<ToDoSource?> ForThoughtIdAsync(BrainContext brainContext, Guid id)
 	{
