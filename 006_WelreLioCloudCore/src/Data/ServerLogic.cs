@@ -719,7 +719,12 @@ namespace WelreLio.Cloud.Core.Data
                 attachment = await conn2.GetAsync<Attachment>(attachmentId);
             }
 
-            return await coreBlobStore.ReadAttachmentAsync(accessContext, attachment!);
+            if (attachment == null)
+            {
+                return Response<BlobReadResponse>.CreateError(ResponseStatus.NotFound, "Attachment not found");
+            }
+
+            return await coreBlobStore.ReadAttachmentAsync(accessContext, attachment);
         }
 
         public async Task<GenericResponse<HashSet<Guid>>> GetMissingFileAttachmentsAsync(Guid brainId, List<Guid> attachmentIds, Guid userId)

@@ -158,6 +158,21 @@ public class CloudSyncTests
         Assert.Contains("<h1>Tomatoes</h1>", await web.GetStringAsync(link));
     }
 
+    // An attachment asked for that the cloud brain does not hold (one deleted meanwhile) is
+    // answered as not found.
+    [Fact]
+    public async Task AttachmentTheCloudBrainDoesNotHold_IsAnsweredNotFound()
+    {
+        await using var server = await TestEnvironment.StartServerAsync();
+        await using var device = await StartDeviceAsync(server, createAccount: true);
+        var brain = await CreateBrainAsync(device, "Garden", "Tomatoes");
+        await SyncAsync(device, brain);
+
+        var connector = await device.GetRequiredService<IClientLogic>().GetServerLogicConnectorAsync(brain.UserId);
+        await using var reply = await connector.GetAttachmentFileAsync(brain.Id, Guid.NewGuid());
+        Assert.Equal(ResponseStatus.NotFound, reply.Status);
+    }
+
     private static async Task<ExtendedBrainInfo> CreateBrainAsync(ServiceProvider device, string name, params string[] thoughtNames)
     {
         var clientLogic = device.GetRequiredService<IClientLogic>();
