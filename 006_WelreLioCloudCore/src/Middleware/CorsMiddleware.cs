@@ -52,11 +52,12 @@ public sealed class CorsMiddleware
         }
         else
         {
-            // Unmatched origins get the literal string "null", not an omitted header.
-            allowOrigin = "null";
+            // Unmatched origins get no Access-Control-Allow-Origin header.
+            allowOrigin = null;
         }
         
-        context.Response.Headers["Access-Control-Allow-Origin"] = new StringValues(allowOrigin);
+        if (allowOrigin != null)
+            context.Response.Headers["Access-Control-Allow-Origin"] = new StringValues(allowOrigin);
         // Credentials are allowed for every response, whatever the origin.
         context.Response.Headers["Access-Control-Allow-Credentials"] = new StringValues("true");
  
