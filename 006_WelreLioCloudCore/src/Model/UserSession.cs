@@ -106,10 +106,13 @@ public sealed class UserSession
     {
         // IpAddress is overwritten before the list is rebuilt, so it always equals the head of
         // RecentIpAddresses.
+        string previous = IpAddress;
         IpAddress = newIpAddress;
         List<string>? before = RecentIpAddresses;
-        // The address counts as suspicious only when it is absent from the list. A null list makes
-        // every address suspicious.
+        if (before == null && previous != null)
+            before = [previous];
+        // The address counts as suspicious only when it is absent from the list. A null list with no
+        // previous IpAddress makes every address suspicious.
         bool isSuspicious = before == null || !before.Contains(newIpAddress);
 
         // The new address goes first, which keeps the list ordered most recent first.

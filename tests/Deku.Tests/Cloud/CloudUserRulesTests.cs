@@ -43,6 +43,19 @@ public class CloudUserRulesTests
         Assert.Equal(new[] { "C", "D", "B" }, session.RecentIpAddresses);
     }
 
+    // A session read back with its address but no recent list takes the same address again
+    // unflagged, and keeps its address in the list when another one comes.
+    [Fact]
+    public void UserSession_WithItsAddressButNoRecentList_KeepsThatAddressAsKnown()
+    {
+        var same = new UserSession { IpAddress = "A" };
+        Assert.False(same.RegisterIpAddress("A"));
+
+        var moved = new UserSession { IpAddress = "A" };
+        Assert.True(moved.RegisterIpAddress("B"));
+        Assert.Equal(new[] { "B", "A" }, moved.RecentIpAddresses);
+    }
+
     [Fact]
     public void LicenceSkus_MapToAccountTypesAndProducts()
     {
