@@ -19,8 +19,8 @@ public static class SalesApiConnectorExtensions
 
    public static string ToDateTransportString(this DateTimeOffset dateTimeOffset)
    {
-      // Uses the current culture, unlike the parse, so separators and digits may differ from what
+      // Uses the invariant culture, like the parse, so the output matches what
       // ParseDateTransportString accepts.
-      return dateTimeOffset.ToString(DateTransportFormat);
+      return dateTimeOffset.ToString(DateTransportFormat, CultureInfo.InvariantCulture);
    }
 }
