@@ -24,6 +24,8 @@ public sealed class UpdateInfoProvider
 
     private const int CURRENT_MAJOR_VERSION = 14;
 
+    private static readonly HttpClient _sharedHttpClient = new HttpClient();
+
     public UpdateInfoProvider(IUserManager userManager, UserManagementUtils userManagementUtils, CloudConfiguration cloudConfiguration, UpdateCheckService updateCheckService)
     {
         this.userManager = userManager;
@@ -206,7 +208,7 @@ public sealed class UpdateInfoProvider
             {
                 if (installedVersion.Minor == 0)
                 {
-                    if (isEligibleForLatestUpdate)
+                    if (isEligibleForLatestUpdate && supportsMajorUpdate)
                     {
                         version = versionsListJsonFileName;
                     }
@@ -269,7 +271,7 @@ public sealed class UpdateInfoProvider
             url = "https://updater.example/" + platform + "/" + version;
         }
 
-        HttpClient httpClient = new HttpClient();
+        HttpClient httpClient = _sharedHttpClient;
         string jsonContent = await httpClient.GetStringAsync(url);
 
         // Only clients from 13 on get img tags rewritten to Markdown images; older clients receive
