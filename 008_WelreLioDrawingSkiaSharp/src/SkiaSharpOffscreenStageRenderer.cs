@@ -69,6 +69,7 @@ namespace WelreLio.Drawing.SkiaSharp
                 ? SKEncodedImageFormat.Webp
                 : SKEncodedImageFormat.Png;
 
+            using SKImage snapshot = image;
             using SKData data = image.Encode(format, WEBP_QUALITY);
             data.SaveTo(stream);
 
