@@ -491,7 +491,15 @@ namespace WelreLio.Search
 			BrainContext? brainContext = null;
 			if (_searcher.RequireBrainContextWhenIndexing)
 			{
-				(brainContext, _) = await TryGetBrainContextAsync(userId, brainId);
+				try
+				{
+					(brainContext, _) = await TryGetBrainContextAsync(userId, brainId);
+				}
+				catch (Exception)
+				{
+					_brainsBeingIndexed.TryRemove(brainId);
+					throw;
+				}
 			}
 			
 			// When the searcher does not need a context, a null context is passed on to the
