@@ -171,13 +171,14 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
     /// <returns>A task that completes when all brains have stopped indexing or after a 30-second timeout.</returns>
     public async Task StopAllIndexingAsync()
     {
-        // Every brain in the snapshot is already removed from the set by StopIndexingBrainAsync,
-        // so the wait below only sees brains added after the snapshot.
+        // Each brain in the snapshot is only cancelled here; its run leaves the set itself once
+        // it stops, which is what the wait below sees.
         logger.Info($"Stopping all brain indexing. {_brainsBeingIndexed.Count} brains currently indexing.");
         var brainsToStop = _brainsBeingIndexed.ToList();
         foreach (var brainId in brainsToStop)
         {
-            await StopIndexingBrainAsync(brainId);
+            if (_indexingCancellationTokens.TryGetValue(brainId, out var stopCancellationTokenSource))
+                await stopCancellationTokenSource.CancelAsync();
         }
         
         const int checkIntervalMilliseconds = 500;
@@ -269,7 +270,6 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                                             $" Brain: {brainContext.BrainId}";
                         logger.Warn(cancelMessage);
                         onIndexIncomplete?.Invoke(oldNotificationId, cancelMessage);
-                        _indexingNotifications.TryRemove(brainContext.BrainId);
                     }
                     // The wait only ends when the prior run removes welrelio from the set, or when
                     // the timeout trips. On timeout nothing is claimed, and welrelio stays marked
@@ -322,13 +322,13 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
             }
 
             // The awaited Task.Run covers the whole run, so callers awaiting IndexBrainAsync wait
-            // for all phases. Every early return inside this lambda on cancellation skips the
-            // cleanup and onIndexCompleted at the end; in that case the token, set and
-            // notification entries are left to the code that requested the cancellation, such as
-            // StopIndexingBrainAsync or a forced run.
+            // for all phases. Every early return inside this lambda on cancellation skips
+            // onIndexCompleted at the end; the finally below then releases the token, set and
+            // notification entries if they still belong to this run.
             await Task.Run(async () =>
             {
                 var notificationIdSnapshot = notificationId;
+                var completedBrainIndexState = pendingBrainIndexState;
                 // The token source is created inside the background task and registered per brain.
                 // TryAdd does not overwrite, so an entry left behind by another run would keep
                 // this run's source out of the dictionary, and then StopIndexingBrainAsync could
@@ -985,12 +985,13 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
 
                     _indexingCancellationTokens.TryRemove(brainContext.BrainId);
 
-                    // The notification entry is removed whatever it holds. Welrelio leaves the
-                    // indexing set only if that entry belonged to this run; if a newer run took
-                    // over, it keeps its claim.
-                    if (_indexingNotifications.TryRemove(brainContext.BrainId, out var result) &&
+                    // The notification entry is removed, and welrelio leaves the indexing set,
+                    // only if that entry belonged to this run; if a newer run took over, it keeps
+                    // its claim.
+                    if (_indexingNotifications.TryGetValue(brainContext.BrainId, out var result) &&
                         result == notificationId)
                     {
+                        _indexingNotifications.TryRemove(brainContext.BrainId);
                         // Only delete brain from indexing list if it's truly done being indexed (we didn't start another indexing process for this brain)
                         _brainsBeingIndexed.TryRemove(brainContext.BrainId);
                     }
@@ -1005,6 +1006,20 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                     onIndexIncomplete?.Invoke(notificationIdSnapshot, e.Message);
                     return;
                 }
+                finally
+                {
+                    // A cancelled run releases its own claim here, so a waiting forced run or a
+                    // full stop can see welrelio leave the set.
+                    if (cancellationTokenSource.IsCancellationRequested &&
+                        _indexingNotifications.TryGetValue(brainContext.BrainId, out var cancelledNotificationId) &&
+                        cancelledNotificationId == notificationId)
+                    {
+                        _indexingCancellationTokens.TryRemove(brainContext.BrainId);
+                        _indexingNotifications.TryRemove(brainContext.BrainId);
+                        _brainsBeingIndexed.TryRemove(brainContext.BrainId);
+                        _lastIndexProgressTime.TryRemove(brainContext.BrainId);
+                    }
+                }
 
                 _indexingCancellationTokens.TryRemove(brainContext.BrainId);
 
@@ -1017,8 +1032,8 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                     _lastIndexProgressTime.TryRemove(brainContext.BrainId);
                 }
 
-                onIndexCompleted(notificationId, (int)pendingBrainIndexState.EventCount,
-                    (int)pendingBrainIndexState.ThoughtCount, (int)pendingBrainIndexState.LinkCount);
+                onIndexCompleted(notificationId, (int)completedBrainIndexState.EventCount,
+                    (int)completedBrainIndexState.ThoughtCount, (int)completedBrainIndexState.LinkCount);
             });
         }
         catch (Exception e)

@@ -31,6 +31,25 @@ public class LuceneSearchTests
     }
 
     [Fact]
+    public async Task CompletedIndex_ReportsTheThoughtsAndLinksItIndexed()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        var searcher = services.GetRequiredService<ISearcher>();
+        await searcher.InitializeAsync(services.GetRequiredService<SearchStatusTracker>());
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Orchard");
+        await brain.CreateThoughtAsync(brain.Brain.HomeThoughtId, LinkRelation.Child, "Apple trees", ThoughtKind.Normal, null, false, false, false);
+        await brain.CreateThoughtAsync(brain.Brain.HomeThoughtId, LinkRelation.Child, "Pear trees", ThoughtKind.Normal, null, false, false, false);
+
+        int[]? reported = null;
+        await searcher.IndexBrainAsync(brain, brain.BrainId, _ => Task.CompletedTask, (_, events, thoughts, links) => reported = [events, thoughts, links], (_, _, _, _, _) => { }, (_, _) => { });
+
+        // Events, thoughts, links: at least the home thought and its two children, and the two
+        // links that join them.
+        Assert.NotNull(reported);
+        Assert.True(reported[1] >= 3 && reported[2] >= 2, "Reported " + string.Join(", ", reported));
+    }
+
+    [Fact]
     public void Hits_AreOrderedExactNameFirst_ThenNameStart_WordStart_AndContaining()
     {
         var names = new[] { "Seed potato", "Potatoes", "Sweetpotato", "Potato", "Potato Salad" };
