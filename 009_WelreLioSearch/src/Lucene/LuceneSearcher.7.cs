@@ -133,6 +133,12 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                         continue;
                     }
 
+                    if (attachmentSource is null)
+                    {
+                        logger.Warn($"Source {attachment.SourceId} of attachment {attachment.Id} could not be retrieved. Skipping indexing.");
+                        continue;
+                    }
+
                     // Falls back to 1 when the source is not a thought, while calendar events fall
                     // back to 0.
                     int acType = (attachmentSource as Thought)?.ACType ?? 1; 
