@@ -250,7 +250,7 @@ namespace WelreLio.Search.Lucene
                         {
                             if (useUpdateDocument)
                             {
-                                _indexWriter.UpdateDocument(new Term("Id", thought.Id.ToString()), doc1);
+                                _indexWriter.AddDocument(doc1);
                             }
                             else
                             {
