@@ -14,7 +14,16 @@ namespace WelreLio.Core
     public string Title { get; set; }
     public string Message { get; set; }
     public List<string> Actions { get; set; }
-    public string Result { get; set; }
+    private string result;
+    public string Result
+    {
+      get => result;
+      set
+      {
+        result = value;
+        taskCompletionSource.TrySetResult( value );
+      }
+    }
     public Task<string> Task => taskCompletionSource.Task;
 
     public Alert( string title, string message, params string[] actions )
