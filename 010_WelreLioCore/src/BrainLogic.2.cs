@@ -279,7 +279,7 @@ namespace WelreLio.Core
                         if (pastedLink.Meaning == LinkMeaning.InstanceOf || pastedLink.Meaning == LinkMeaning.TypeOf)
                         {
                             // given it's an instance, thought A is the type
-                            var existingTypeThought = addedOrphan.FirstOrDefault(t => t.Id == pastedLink.ThoughtIdA);
+                            var existingTypeThought = addedOrphan.FirstOrDefault(t => t.Id == pastedLink.ThoughtIdB);
                             if (existingTypeThought == null)
                             {
                                 existingTypeThought = await tx.Conn.GetAsync<Thought>(pastedLink.ThoughtIdB); // hasn't been added?
