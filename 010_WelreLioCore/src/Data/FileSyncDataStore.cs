@@ -173,9 +173,8 @@ public class FileSyncDataStore : ISyncDataStore
             }
 
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            // OpenOrCreate does not truncate: writing fewer bytes than an existing file holds
-            // leaves its old tail in place.
-            return Task.FromResult<Stream>(new FileStream(path, FileMode.OpenOrCreate, fileAccess));
+            // Create truncates an existing file, so no old tail remains after the new bytes.
+            return Task.FromResult<Stream>(new FileStream(path, FileMode.Create, fileAccess));
         }
         else
         {
@@ -475,8 +474,7 @@ public class FileSyncDataStore : ISyncDataStore
                 }
             }
 
-            // Length is read before disposal, so it is the size of the joined file, including any
-            // leftover tail from an earlier, longer file.
+            // Length is read before disposal, so it is the size of the joined file.
             return finalStream.Length;
         }
         finally
