@@ -128,6 +128,11 @@ namespace WelreLio.Core
             }
 
             // Use the parser to get base code and variant, then reconstruct
+            if (apiCode == "fa-IR")
+            {
+                return apiCode;
+            }
+
             var parsed = Parse(apiCode.Replace("-", "_"));
 
             if (string.IsNullOrEmpty(parsed.Variant))
