@@ -104,6 +104,7 @@ public static class Localization
             
             // The edition file must be added before the general file, because
             // AddLocalizationLinesToDictionary keeps only the first value seen for a key.
+            if (backendPlatformInfo.IsVulcan || backendPlatformInfo.IsDeku || backendPlatformInfo.IsCerebro)
             using (Stream? stream =
                    assembly.GetManifestResourceStream($"WelreLio.Core.Resources.{localizationVulcanFile}"))
             {
@@ -198,16 +199,16 @@ public static class Localization
             SupportedInterfaceLanguages.AddRange(languages);
 
             var curLang = CultureInfo.CurrentCulture.Name;
-            // The loop does not stop at the first match. The last language in sorted order that
-            // matches the system culture wins, and an exact match can be overwritten by a later
-            // one that shares only the first two letters. If nothing matches, the code stays "".
+            // The loop does not stop at the first match. An exact match with the system culture
+            // wins; otherwise the last language in sorted order that shares the first two letters
+            // wins. If nothing matches, the code stays "".
             foreach (var language in SupportedInterfaceLanguages)
             {
                 if (language != AUTOMATIC_LANGUAGE)
                 {
                     if (language == curLang)
                         _systemLanguageCode = language;
-                    else if (language.Length >= 2 && curLang.Length >= 2 &&
+                    else if (_systemLanguageCode != curLang && language.Length >= 2 && curLang.Length >= 2 &&
                              language.Substring(0, 2) == curLang.Substring(0, 2))
                         _systemLanguageCode = language;
                 }
