@@ -28,6 +28,16 @@ public class CalendarEvent : SyncEntityBase, ISearchableEntity
 	private bool isAllDay;
 	private int? recurringInstanceNumber;
 
+	// Set while a serializer fills the event (sync, import, undo data): the stored times it
+	// reads are already in the form IsAllDay expects, so they are not converted again.
+	private bool deserializing;
+
+	[OnDeserializing]
+	private void OnDeserializing(StreamingContext context) => deserializing = true;
+
+	[OnDeserialized]
+	private void OnDeserialized(StreamingContext context) => deserializing = false;
+
 	public static void BuildModel(bool isSqlite, ModelBuilder modelBuilder)
     {
 		var model = modelBuilder.Entity<CalendarEvent>();
@@ -140,11 +150,11 @@ public class CalendarEvent : SyncEntityBase, ISearchableEntity
     {
         var ce = CreateNew(id, oldEvent.BrainId);
 
-        // The times are set before CopyEventDetails so that copying IsAllDay normalises these
-        // times rather than the defaults.
+        // The times are set after CopyEventDetails so that copying IsAllDay does not convert the
+        // old event's stored times, which are already in the right form.
+        CopyEventDetails(ce, oldEvent);
         ce.StartDateTime = oldEvent.StartDateTime;
         ce.EndDateTime = oldEvent.EndDateTime;
-        CopyEventDetails(ce, oldEvent);
 
         return ce;
     }
@@ -226,14 +236,17 @@ public class CalendarEvent : SyncEntityBase, ISearchableEntity
 				return;
 			}
 
+			var localStart = LocalStartDateTime;
+			var localEnd = LocalEndDateTime;
 			isAllDay = value;
-			// Turning all-day off leaves the stored values as they are.
-			if (isAllDay)
+			// Turning all-day off, or filling the event from stored data, leaves the stored values
+			// as they are.
+			if (isAllDay && !deserializing)
 			{
-				// isAllDay is already true here, so the Local getters return the stored values
-				// relabelled as local, and only the time of day is dropped.
-				StartDateTime = LocalStartDateTime.Date;
-				EndDateTime = LocalEndDateTime.Date;
+				// The local times were read while isAllDay was still false, so timed values are
+				// converted from UTC first, and only the time of day is dropped.
+				StartDateTime = localStart.Date;
+				EndDateTime = localEnd.Date;
 
 				// End date can not be the same as start date. This will create
 				// an event that shows two days instead of one.
