@@ -227,8 +227,8 @@ public class Link : SyncEntityBase, IKeyedItem<Guid>, IAttachmentSource, ITypedE
 
     public static LinkMeaning ParseMeaning(int meaning)
     {
-        // Only 0 to 4 are cast. Anything else, including negatives, becomes Undefined.
-        if (meaning >= 0 && meaning <= 4)
+        // Only 0 to 7 are cast. Anything else, including negatives, becomes Undefined.
+        if (meaning >= 0 && meaning <= 7)
             return (LinkMeaning)meaning;
 
         return LinkMeaning.Undefined;
