@@ -128,6 +128,7 @@ public class Thought : SyncEntityBase, IKeyedItem<Guid>, IAttachmentSource, ITyp
         CachedForegroundColor = source.CachedForegroundColor;
         CachedBackgroundColor = source.CachedBackgroundColor;
         SmallIconImageKey = source.SmallIconImageKey;
+        iconImageRequest = source.iconImageRequest;
         CachedDynamicWallpaperSourceId = source.CachedDynamicWallpaperSourceId;
         // A null tag list on the source becomes an empty list, and the new list keeps the copy's
         // tags apart from the source's.
