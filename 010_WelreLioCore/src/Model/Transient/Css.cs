@@ -60,15 +60,15 @@ public class Css
             switch (name)
             {
                 case "background-color":
-                    // Drops the leading '#'. The parsed value has no alpha byte, so FromArgb
-                    // yields alpha 0 rather than the opaque colour that was encoded.
+                    // Drops the leading '#'. The parsed value has no alpha byte, so a full alpha
+                    // byte is added to restore the opaque colour that was encoded.
                     value = value.Substring(1);
-                    model.BackgroundColor = Color.FromArgb(int.Parse(value, System.Globalization.NumberStyles.HexNumber));
+                    model.BackgroundColor = Color.FromArgb(unchecked((int)0xFF000000) | int.Parse(value, System.Globalization.NumberStyles.HexNumber));
                     break;
 
                 case "color":
                     value = value.Substring(1);
-                    model.ForegroundColor = Color.FromArgb(int.Parse(value, System.Globalization.NumberStyles.HexNumber));
+                    model.ForegroundColor = Color.FromArgb(unchecked((int)0xFF000000) | int.Parse(value, System.Globalization.NumberStyles.HexNumber));
                     break;
 
                 case "font-family":
