@@ -25,7 +25,7 @@ namespace WelreLio.Core.Model.Transient
 
                 // check if this version drags path with ":". This can happen when iconType was
                 // a event/attachment type, and the extraData was an absolute path (aka icon was a directory)
-                if (values.Length > 1 && values[1].Length == 1)
+                if (values.Length > 2 && values[1].Length == 1)
                 {
                     // [1] == a drive letter. [2] == ':' i.e., absolute attachment proper icon path
                     if ((values[1][0] >= 'a' && values[1][0] <= 'z') || (values[1][0] >= 'A' && values[1][0] <= 'Z'))
@@ -89,7 +89,7 @@ namespace WelreLio.Core.Model.Transient
                     {
                         // Stored as is; a string written with a null path ends in an empty field,
                         // which comes back as an empty string, not null.
-                        dynamicWallpaperPath = values[6];
+                        dynamicWallpaperPath = string.Join(":", values, 6, values.Length - 6);
                     }
                 }
 
