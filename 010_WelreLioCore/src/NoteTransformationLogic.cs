@@ -90,6 +90,10 @@ namespace WelreLio.Core
                 sb.Append(notes.Substring(curPos, linkPos - curPos));
 
                 var suffixPos = notes.IndexOf(linkSuffix, linkPos, StringComparison.InvariantCultureIgnoreCase);
+                if (suffixPos == -1) {
+                    sb.Append(notes.Substring(linkPos));
+                    break;
+                }
                 var parts = notes.Substring(linkPos, suffixPos - linkPos).Split('/');
 
                 if (parts.Length <= 2) {
