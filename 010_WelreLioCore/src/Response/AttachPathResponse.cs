@@ -62,13 +62,19 @@ public class AttachPathResponseData
     }
 
     /// <summary>
-    /// No DataMember attributes are shown on these members, so under DataContract serialisers they
-    /// are not emitted.
+    /// DataMember attributes mark these members, so under DataContract serialisers they are
+    /// emitted.
     /// </summary>
+    [DataMember(Name = "createdAttachment")]
     public Attachment CreatedAttachment { get; set; }
+    [DataMember(Name = "attachmentPathExistsOnSource")]
     public bool AttachmentPathExistsOnSource { get; set; }
+    [DataMember(Name = "attachmentPathExistsInBrain")]
     public bool AttachmentPathExistsInBrain { get; set; }
+    [DataMember(Name = "conflictingAttachmentEntityType")]
     public Attachment.EntityType? ConflictingAttachmentEntityType { get; set; }
+    [DataMember(Name = "conflictingAttachmentEntityId")]
     public Guid? ConflictingAttachmentEntityId { get; set; }
+    [DataMember(Name = "operationId")]
     public Guid OperationId { get; set; }
 }
