@@ -65,7 +65,7 @@ public abstract class Response<T> where T : Response<T>, new()
     }
 
     /// <summary>
-    /// Status is applied after the message, so it overrides the Success default.
+    /// Status is applied after the message, so it overrides the Error default.
     /// </summary>
     public static T CreateError(ResponseStatus status, string error)
     {
@@ -90,9 +90,10 @@ public abstract class Response<T> where T : Response<T>, new()
     public static T CreateError(params string[] errors)
     {
         var resp = new T();
+        resp.Status = ResponseStatus.Error;
 
-        // Guarantees at least one message, so HasErrors is true for every created error even
-        // though Status stays Success.
+        // Guarantees at least one message, so HasErrors is true for every created error and
+        // the error list is never empty.
         if (errors.Length == 0)
         {
             errors = new string[] { "An unknown error has occurred" };
