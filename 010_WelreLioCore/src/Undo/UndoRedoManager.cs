@@ -264,7 +264,7 @@ public sealed class UndoRedoManager
         var original = EnsureDictionary(undoActions, accessContext).ToList();
 
         // Steps beyond the stack size are bounded by the index reaching zero.
-        for (var i = original.Count - 1; i >= original.Count + steps; i--)
+        for (var i = original.Count - 1; i >= Math.Max(0, original.Count + steps); i--)
         {
             actions.Add(original[i]);
             MoveUndoToRedo(accessContext, original[i]);
@@ -279,9 +279,9 @@ public sealed class UndoRedoManager
         var actions = new List<UndoRedoAction>();
         var original = EnsureDictionary(redoActions, accessContext).ToList();
 
-        // steps is positive and taken from the front; more steps than redo items throws an index
-        // error.
-        for (var i = 0; i <= steps - 1; i++)
+        // steps is positive and taken from the front; steps beyond the redo items are bounded by
+        // the stack size.
+        for (var i = 0; i <= Math.Min(steps, original.Count) - 1; i++)
         {
             actions.Add(original[i]);
             MoveRedoToUndo(accessContext, original[i]);
