@@ -123,14 +123,14 @@ namespace WelreLio.Graphics
         /// </summary>
         /// <example>
         ///  Rectangle area = new RectangleF(10, 20, 30, 40);
-        ///  float area_angle = -30;
+        ///  float area_angle = -(float)(Math.PI / 6); // -30 degrees
         ///  PointF pt = new PointF(20, 30);
         ///  Is pt within area? 
         ///  bool ans = area.ContainsPoint_Rotated(pt, area_angle);
         /// </example>
         /// <param name="rect">The Rectangle</param>
         /// <param name="pt">The point you wish to test.</param>
-        /// <param name="angle">The angle of rotation of the rectangle (in degrees)</param>
+        /// <param name="angle">The angle of rotation of the rectangle (in radians, as the stage draws it)</param>
         /// <param name="print"></param>
         public static bool ContainsPoint_Rotated(this RectangleF rect, PointF pt, double angle, bool print = false/*for testing only*/)
         {
@@ -275,7 +275,8 @@ namespace WelreLio.Graphics
             if (rect.Contains(other.TopLeft(otherAngle))
                 || rect.Contains(other.TopRight(otherAngle))
                 || rect.Contains(other.BottomLeft(otherAngle))
-                || rect.Contains(other.BottomRight(otherAngle)))
+                || rect.Contains(other.BottomRight(otherAngle))
+                || other.Contains(other.RotatedPoint(-otherAngle, rect.TopLeft())))
                 return true;
 
             var otherSegs = other.IterateLineSegments(otherAngle);
