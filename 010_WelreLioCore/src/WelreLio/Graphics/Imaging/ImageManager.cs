@@ -138,27 +138,32 @@ namespace WelreLio.Graphics.Imaging
         /// </summary>
         public void LoadImage(ImageKey imageKey)
         {
-            var imageEntry = GetScalableImageEntry(imageKey);
-            if (imageEntry == null)
+            try
             {
-                // On a failed load, returning here leaves the key in itemsInProcess, so later
-                // EnqueueImage calls for that key are ignored.
-                return;
+                var imageEntry = GetScalableImageEntry(imageKey);
+                if (imageEntry == null)
+                {
+                    // On a failed load, returning here still removes the key from itemsInProcess,
+                    // so later EnqueueImage calls for that key are queued again.
+                    return;
+                }
+
+                var newSize = ImageUtility.GetScaledSize(imageEntry.FullSize, imageKey.MaxSize, imageKey.ScaleStyle);
+                if (imageEntry.Size != newSize)
+                {
+                    logger.Info(LogMessage.Create("Resizing image from {0} to {1} ({2})", imageEntry.Size, newSize, imageKey.ImageRequest.Path));
+                    var newEntry = new ImageCacheEntry<T>(ResizeImage(imageEntry.Image, newSize), newSize, imageEntry.FullSize, imageEntry.BitsPerPixel);
+                    dataStore.Add(imageKey.ImageRequest.Path, newEntry);
+                }
+
+                OnImageLoaded(imageKey.SourceId);
             }
-
-            var newSize = ImageUtility.GetScaledSize(imageEntry.FullSize, imageKey.MaxSize, imageKey.ScaleStyle);
-            if (imageEntry.Size != newSize)
+            finally
             {
-                logger.Info(LogMessage.Create("Resizing image from {0} to {1} ({2})", imageEntry.Size, newSize, imageKey.ImageRequest.Path));
-                var newEntry = new ImageCacheEntry<T>(ResizeImage(imageEntry.Image, newSize), newSize, imageEntry.FullSize, imageEntry.BitsPerPixel);
-                dataStore.Add(imageKey.ImageRequest.Path, newEntry);
-            }
-
-            OnImageLoaded(imageKey.SourceId);
-
-            lock (itemsInProcess)
-            {
-                itemsInProcess.Remove(imageKey);
+                lock (itemsInProcess)
+                {
+                    itemsInProcess.Remove(imageKey);
+                }
             }
         }
 
