@@ -339,9 +339,12 @@ public class CalendarControl : VenusComponentBase
 
     private void SelectToday()
     {
+        bool monthChanged = (_year != VenusSession.CurrentLocalDateTime.Date.Year) || (_month != VenusSession.CurrentLocalDateTime.Date.Month);
         _year = VenusSession.CurrentLocalDateTime.Date.Year;
         _month = VenusSession.CurrentLocalDateTime.Date.Month;
         UpdateWeekRows();
+        if (monthChanged)
+            OnMonthChanged?.Invoke(_year, _month);
 
         // The year and month are already set to today's, so DateSelected raises no OnMonthChanged
         // from this button.
