@@ -171,6 +171,8 @@ namespace Venus.Controls
         #region Private State
 
         private string? CustomColor { get; set; }
+
+        private readonly ElementReference[] swatchRefs = new ElementReference[TotalColors];
         
         /// <summary>
         /// A custom colour is a non-empty value that is neither in the palette, compared ignoring
@@ -247,6 +249,7 @@ namespace Venus.Controls
                     // Only the selected swatch is in the tab order. When no palette colour is
                     // selected, no swatch has tabindex 0.
                     builder.AddAttribute(14, "tabindex", isSelected ? 0 : -1);
+                    builder.AddElementReferenceCapture(14, r => swatchRefs[index] = r);
 
                     if (isSelected)
                     {
@@ -524,22 +527,22 @@ namespace Venus.Controls
                     
                 case "ArrowLeft":
                     column = Math.Max(0, column - 1);
-                    StateHasChanged();
+                    await swatchRefs[(RowsCount * column) + row].FocusAsync();
                     break;
                     
                 case "ArrowRight":
                     column = Math.Min(ColumnsCount - 1, column + 1);
-                    StateHasChanged();
+                    await swatchRefs[(RowsCount * column) + row].FocusAsync();
                     break;
                     
                 case "ArrowUp":
                     row = Math.Max(0, row - 1);
-                    StateHasChanged();
+                    await swatchRefs[(RowsCount * column) + row].FocusAsync();
                     break;
                     
                 case "ArrowDown":
                     row = Math.Min(RowsCount - 1, row + 1);
-                    StateHasChanged();
+                    await swatchRefs[(RowsCount * column) + row].FocusAsync();
                     break;
             }
         }
