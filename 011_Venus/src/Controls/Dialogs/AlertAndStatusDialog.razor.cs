@@ -167,8 +167,8 @@ public class AlertAndStatusDialog : ComponentBase
     }
 
     /// <summary>
-    /// This only clears the status text. The model stays queued, so a pending alert on it is
-    /// unaffected.
+    /// This clears the status text. The model stays queued while it has a pending alert, so that
+    /// alert is unaffected.
     /// </summary>
     private void ClearStatus()
     {
@@ -177,6 +177,8 @@ public class AlertAndStatusDialog : ComponentBase
             return;
 
         model.StatusMessage = null;
+        if (model.PendingAlert is null)
+            Models.Remove(model);
     }
 
     private async Task CloseAlertAsync()
