@@ -597,10 +597,10 @@ public class BaseDialog : ComponentBase, IKeyboardShortcutHandler, IDisposable
 			return;
 		}
 
-		// _objRef exists only from the first render on; the JS handlers below depend on it.
+		// _objRef is created on the first render unless Show already created it; the JS handlers below depend on it.
 		if (firstRender)
 		{
-			_objRef = DotNetObjectReference.Create(this);
+			_objRef ??= DotNetObjectReference.Create(this);
 		}
 		// These handlers are registered again after every render while showing.
 		if (IsShowing)
@@ -677,6 +677,7 @@ public class BaseDialog : ComponentBase, IKeyboardShortcutHandler, IDisposable
 		// same condition.
 		if (!Settings.PersistDialog)
 		{
+			_objRef ??= DotNetObjectReference.Create(this);
 			_VenusJS.KeyboardJSInvokeVoidAsync("addSubscriber", _objRef, new string[] { "Esc", "Escape" }).EnableExceptionLogging("BaseDialog.Show");
 		}
 
@@ -738,12 +739,13 @@ public class BaseDialog : ComponentBase, IKeyboardShortcutHandler, IDisposable
 
 			await InvokeAsync(async () =>
 			{
-				// With auto-save, a true result from OnSubmitAsync keeps the drawer open, even
-				// though it has already slid out.
+				// With auto-save, a true result from OnSubmitAsync keeps the drawer open, so it
+				// slides back in.
 				if (AutoSaveOnClose && !isFromCancelButton && OnSubmitAsync != null)
 				{
 					if (await OnSubmitAsync())
 					{
+						await _VenusJS.VenusUtilsInvokeVoidAsync("slideDrawer", _dialogContainerId, Position.Bottom, true);
 						return;
 					}
 				}
