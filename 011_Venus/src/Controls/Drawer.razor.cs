@@ -200,7 +200,7 @@ namespace Venus.Controls
 
         /// <summary>
         /// Also called from the page through the reference given to setupDrawerSlideHandler. It
-        /// returns at once. The slide-out starts first, and a 150 ms pause lets it play before Hide
+        /// returns at once. The slide-out starts first (a persisting drawer slides back in), and a 150 ms pause lets it play before Hide
         /// removes the markup. InvokeAsync then brings the state change back onto the renderer.
         /// </summary>
         [JSInvokable]
@@ -209,7 +209,7 @@ namespace Venus.Controls
         {
             Task.Run(async () =>
             {
-                await VenusJS.VenusUtilsInvokeVoidAsync("slideDrawer", DrawerContainerId, DrawerPosition, false);
+                await VenusJS.VenusUtilsInvokeVoidAsync("slideDrawer", DrawerContainerId, DrawerPosition, Settings.PersistDrawer);
                 Thread.Sleep(150);
                 await InvokeAsync(HandleBackgroundOverlayClicked);
             });
