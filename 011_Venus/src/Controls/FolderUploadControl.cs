@@ -282,7 +282,8 @@ public class FolderUploadControl : VenusComponentBase, IDisposable {
 				// Keeps only the first folder below _basePath. The search starts at Length + 2 to
 				// skip the separator after _basePath and the first character of that folder's
 				// name. For example, base "/t/g" and "/t/g/Photos/2020/a.jpg" give "/t/g/Photos".
-				var pathPart = filePath.Remove(filePath.IndexOf(Path.DirectorySeparatorChar, _basePath!.Length + 2));
+				var separatorIndex = filePath.IndexOf(Path.DirectorySeparatorChar, _basePath!.Length + 2);
+				var pathPart = separatorIndex >= 0 ? filePath.Remove(separatorIndex) : filePath;
 				if (!rootUploadedPaths.Contains(pathPart)) {
 					rootUploadedPaths.Add(pathPart);
 				}
