@@ -367,7 +367,7 @@ public class ImageViewer : VenusComponentBase
     {
         var sb = new StringBuilder();
         if (!string.IsNullOrWhiteSpace(Style))
-            sb.Append(Style);
+            sb.Append(Style.TrimEnd().EndsWith(';') ? Style : Style + ";");
         // touch-action none keeps touch drags from scrolling or zooming the page while panning.
         if (CanPan)
             sb.Append("touch-action: none; cursor: move;");
