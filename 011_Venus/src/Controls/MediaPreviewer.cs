@@ -178,9 +178,8 @@ namespace Venus.Controls
 			builder.OpenElement(64, "button");
 			builder.AddAttribute(65, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, TogglePlayPause));
 			builder.AddAttribute(66, "class", "text-white hover:text-white/80 transition-colors p-2");
-			builder.OpenElement(67, "FAIcon");
-			builder.AddAttribute(68, "IconName", _isPlaying ? "pause" : "play");
-			builder.AddAttribute(69, "Size", "IconSize.Lg");
+			builder.OpenElement(67, "i");
+			builder.AddAttribute(68, "class", "fas fa-" + (_isPlaying ? "pause" : "play") + " fa-lg");
 			builder.CloseElement();
 			builder.CloseElement();
 
@@ -191,9 +190,8 @@ namespace Venus.Controls
 			builder.OpenElement(72, "button");
 			builder.AddAttribute(73, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleMute));
 			builder.AddAttribute(74, "class", "text-white hover:text-white/80 transition-colors p-2");
-			builder.OpenElement(75, "FAIcon");
-			builder.AddAttribute(76, "IconName", GetVolumeIcon());
-			builder.AddAttribute(77, "Size", "IconSize.Sm");
+			builder.OpenElement(75, "i");
+			builder.AddAttribute(76, "class", "fas fa-" + GetVolumeIcon() + " fa-sm");
 			builder.CloseElement();
 			builder.CloseElement();
 
@@ -213,9 +211,8 @@ namespace Venus.Controls
 			builder.OpenElement(85, "button");
 			builder.AddAttribute(86, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleLoop));
 			builder.AddAttribute(87, "class", "text-white hover:text-white/80 transition-colors p-2 " + (_loopEnabled ? "opacity-100" : "opacity-40"));
-			builder.OpenElement(88, "FAIcon");
-			builder.AddAttribute(89, "IconName", "repeat");
-			builder.AddAttribute(90, "Size", "IconSize.Sm");
+			builder.OpenElement(88, "i");
+			builder.AddAttribute(89, "class", "fas fa-repeat fa-sm");
 			builder.CloseElement();
 			builder.CloseElement();
 
@@ -228,9 +225,8 @@ namespace Venus.Controls
 				builder.OpenElement(93, "button");
 				builder.AddAttribute(94, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleFullscreen));
 				builder.AddAttribute(95, "class", "text-white hover:text-white/80 transition-colors p-2");
-				builder.OpenElement(96, "FAIcon");
-				builder.AddAttribute(97, "IconName", "expand");
-				builder.AddAttribute(98, "Size", "IconSize.Sm");
+				builder.OpenElement(96, "i");
+				builder.AddAttribute(97, "class", "fas fa-expand fa-sm");
 				builder.CloseElement();
 				builder.CloseElement();
 			}
