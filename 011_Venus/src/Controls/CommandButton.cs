@@ -148,8 +148,11 @@ public class CommandButton : VenusComponentBase, ICommandStatusComponent, IDispo
 
     public void HideMenu() => _menuControl?.HideMenu();
 
+    public bool IsDisposed { get; private set; }
+
     public void Dispose()
     {
+        IsDisposed = true;
         if (_registeredCommandId != null)
             CommandStatusHub?.UnregisterComponent(this);
     }

@@ -29,6 +29,50 @@ public class MenuToolbarTests
         static UndoCommand() => Ids[typeof(UndoCommand)] = "Undo";
     }
 
+    private abstract class HidableCommand : CountingCommand
+    {
+        public bool Visible = true;
+        public override bool IsVisibleForToolbar() => Visible;
+    }
+
+    private sealed class CutCommand : HidableCommand
+    {
+        static CutCommand() => Ids[typeof(CutCommand)] = "Cut";
+    }
+
+    private sealed class CopyCommand : HidableCommand
+    {
+        static CopyCommand() => Ids[typeof(CopyCommand)] = "Copy";
+    }
+
+    private sealed class PasteCommand : HidableCommand
+    {
+        static PasteCommand() => Ids[typeof(PasteCommand)] = "Paste";
+    }
+
+    // A button that is hidden leaves the toolbar's button references; those still shown stay in them.
+    [Fact]
+    public async Task HiddenButton_LeavesTheButtonReferences_AndTheShownOnesStay()
+    {
+        await Core.LocalizationTests.Initialized;
+        await using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        global::Venus.Startup.ConfigureServices(new ConfigurationBuilder().Build(), context.Services);
+        context.Services.AddSingleton<ILocalizer>(new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()));
+        var cut = new CutCommand();
+        var toolbar = context.Render<MenuToolbar>(p => p
+            .Add(t => t.MenuData, new MenuData
+            {
+                MenuItems = [new() { Id = "Save" }, new() { Id = "Cut" }, new() { Id = "-----" }, new() { Id = "Copy" }, new() { Id = "Paste" }],
+                Commands = new() { ["Save"] = new SaveCommand(), ["Cut"] = cut, ["Copy"] = new CopyCommand(), ["Paste"] = new PasteCommand() },
+            }));
+
+        cut.Visible = false;
+        toolbar.Render(p => p.Add(t => t.ShowLabels, true));
+
+        Assert.Equal(["Copy", "Paste", "Save"], toolbar.Instance._commandButtons.Values.Select(b => b.Command.Id).Order());
+    }
+
     [Fact]
     public async Task ToolbarButton_RunsItsCommandOnlyWhileTheCommandCanExecute()
     {

@@ -305,6 +305,9 @@ public class MenuToolbar : ComponentBase, IDisposable
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
+        // References to buttons that are no longer rendered (disposed) are dropped.
+        foreach (var key in _commandButtons.Where(b => b.Value.IsDisposed).Select(b => b.Key).ToList())
+            _commandButtons.Remove(key);
         // The mask follows parameter changes. It is set up when the scroll wrapper appears and
         // disposed when it goes away, so toggling UseScrolling, AllowWrap, Vertical or Id keeps
         // the JS side in step.
