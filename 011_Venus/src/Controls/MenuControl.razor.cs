@@ -229,7 +229,7 @@ public class MenuControl : ComponentBase, IDisposable
 				VenusJS.VenusUtilsInvokeVoidAsync("placeElementAnchorPoint",
 				[
 					_menuId,
-					ButtonAnchorPoint,
+					MenuAnchorPoint,
 					_cursorPositionX,
 					_cursorPositionY,
 					offsetX,
