@@ -185,9 +185,10 @@ public partial class Popover : VenusComponentBase, IKeyboardShortcutHandler, IDi
 	[Obfuscation(Exclude = true)]
 	public Task HandleKeyboardSingleKeyPressAsync(string key)
 	{
-		// Only "Esc" is matched, ignoring case; without an Escape handler it behaves like a
+		// "Esc" and "Escape" are matched, ignoring case; without an Escape handler it behaves like a
 		// background click.
-		if (string.Equals(key, "Esc", StringComparison.InvariantCultureIgnoreCase) && _isShowing)
+		if ((string.Equals(key, "Esc", StringComparison.InvariantCultureIgnoreCase)
+			|| string.Equals(key, "Escape", StringComparison.InvariantCultureIgnoreCase)) && _isShowing)
 		{
 			if (OnEscapeKeyPressed.HasDelegate)
 				_ = OnEscapeKeyPressed.InvokeAsync().EnableExceptionLogging($"{nameof(Popover)}.{nameof(HandleKeyboardSingleKeyPressAsync)}.{nameof(OnEscapeKeyPressed)}");

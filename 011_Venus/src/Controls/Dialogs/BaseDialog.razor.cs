@@ -857,8 +857,9 @@ public class BaseDialog : ComponentBase, IKeyboardShortcutHandler, IDisposable
 	[JSInvokable, Obfuscation]
 	public Task HandleKeyboardSingleKeyPressAsync(string key)
 	{
-		// Compared case-insensitively against "Esc" only, and ignored once hidden.
-		if (string.Equals(key, "Esc", StringComparison.InvariantCultureIgnoreCase) && IsShowing)
+		// Compared case-insensitively against "Esc" and "Escape", and ignored once hidden.
+		if ((string.Equals(key, "Esc", StringComparison.InvariantCultureIgnoreCase)
+			|| string.Equals(key, "Escape", StringComparison.InvariantCultureIgnoreCase)) && IsShowing)
 		{
 			DismissDialog();
 		}
