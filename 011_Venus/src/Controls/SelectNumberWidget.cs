@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -273,8 +274,13 @@ namespace Venus.Controls
 			if ( string.IsNullOrWhiteSpace( input ) )
 				return false;
 
-			// Whitespace and commas are removed before parsing, so " 1,234 " reads as 1234.
-			return int.TryParse( input.Trim().Replace( ",", "" ), out number );
+			// Whitespace, commas and the current culture's group separator are removed before
+			// parsing, so " 1,234 " reads as 1234.
+			string cleaned = input.Trim().Replace( ",", "" );
+			string groupSeparator = NumberFormatInfo.CurrentInfo.NumberGroupSeparator;
+			if ( !string.IsNullOrEmpty( groupSeparator ) )
+				cleaned = cleaned.Replace( groupSeparator, "" );
+			return int.TryParse( cleaned, out number );
 		}
 
 		private void SelectNumber( int number )
