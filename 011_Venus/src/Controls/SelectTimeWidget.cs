@@ -249,7 +249,7 @@ namespace Venus.Controls
 
 			// TimeSpan parsing is tried only when DateTime parsing fails, and it follows its own
 			// format rules.
-			if ( TimeSpan.TryParse( input, out time ) )
+			if ( TimeSpan.TryParse( input, out time ) && time >= TimeSpan.Zero && time < TimeSpan.FromDays( 1 ) )
 			{
 				return true;
 			}
