@@ -1216,6 +1216,8 @@ public class Splitter : VenusComponentBase, IAsyncDisposable
 		// raised to 25.
 		var minFirstPercent = (MinFirstSizePx / newSize) * 100;
 		var minSecondPercent = (MinSecondSizePx / newSize) * 100;
+		if (minFirstPercent > 100 - minSecondPercent)
+			return;
 		var constrainedPosition = Math.Clamp(Position, minFirstPercent, 100 - minSecondPercent);
 
 		if (Math.Abs(constrainedPosition - Position) > 0.01)
@@ -1298,6 +1300,8 @@ public class Splitter : VenusComponentBase, IAsyncDisposable
 
 		var minFirstPercent = (MinFirstSizePx / currentContainerSize) * 100;
 		var minSecondPercent = (MinSecondSizePx / currentContainerSize) * 100;
+		if (minFirstPercent > 100 - minSecondPercent)
+			return;
 		var constrainedPosition = Math.Clamp(Position, minFirstPercent, 100 - minSecondPercent);
 
 		if (Math.Abs(constrainedPosition - Position) > 0.01)
