@@ -412,10 +412,11 @@ public class TextPreviewer : VenusComponentBase
         // This does nothing unless OnSave is bound and there are unsaved edits.
         if (this.OnSave.HasDelegate && this.IsDirty)
         {
-            await this.OnSave.InvokeAsync(this._editedContent);
+            string savedContent = this._editedContent;
+            await this.OnSave.InvokeAsync(savedContent);
             // The saved text becomes the new baseline only after OnSave completes, so the content
             // stays dirty until then.
-            this._originalContent = this._editedContent;
+            this._originalContent = savedContent;
             this.StateHasChanged();
         }
     }
@@ -434,8 +435,9 @@ public class TextPreviewer : VenusComponentBase
         // called from outside a render or event. Unlike SaveContent, it requests no re-render.
         await this.InvokeAsync(async () =>
         {
-            await this.OnSave.InvokeAsync(this._editedContent);
-            this._originalContent = this._editedContent;
+            string savedContent = this._editedContent;
+            await this.OnSave.InvokeAsync(savedContent);
+            this._originalContent = savedContent;
         });
     }
 

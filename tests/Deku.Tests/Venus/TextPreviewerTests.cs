@@ -1,0 +1,39 @@
+using Bunit;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Venus.Controls;
+using WelreLio.Core;
+using WelreLio.Sys;
+using Xunit;
+
+namespace Deku.Tests.Venus;
+
+public class TextPreviewerTests
+{
+    // Text typed while a save is still running is not taken as saved: the next save sends it.
+    [Fact]
+    public async Task TextTypedWhileSaving_IsSavedByTheNextSave()
+    {
+        await Core.LocalizationTests.Initialized;
+        await using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        global::Venus.Startup.ConfigureServices(new ConfigurationBuilder().Build(), context.Services);
+        context.Services.AddSingleton<ILocalizer>(new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()));
+        context.Services.AddScoped<global::Venus.Services.FocusManager>();
+        var saving = new TaskCompletionSource();
+        var saved = new List<string>();
+        var previewer = context.Render<TextPreviewer>(p => p
+            .Add(t => t.Content, "a")
+            .Add(t => t.IsEditable, true)
+            .Add(t => t.OnSave, async text => { saved.Add(text); await saving.Task; }));
+
+        previewer.Find("textarea").Input("ab");
+        var firstSave = previewer.Instance.SaveIfDirtyAsync();
+        previewer.Find("textarea").Input("abc");
+        saving.SetResult();
+        await firstSave;
+        await previewer.Instance.SaveIfDirtyAsync();
+
+        Assert.Equal(["ab", "abc"], saved);
+    }
+}
