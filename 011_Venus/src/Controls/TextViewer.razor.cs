@@ -79,6 +79,7 @@ namespace Venus.Controls
 		private string? _currentUrl;
 		private string? _lastContent;
 		private bool _isLoading;
+		private int _loadVersion;
 		private string? _errorMessage;
 		/// <summary>
 		/// Matches what UpdateLines produces for empty text: a single empty line.
@@ -147,6 +148,7 @@ namespace Venus.Controls
 					builder.AddAttribute(20, "spellcheck", "false");
 					builder.AddAttribute(21, "value", _textContent);
 					builder.AddAttribute(22, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, HandleInput));
+					builder.SetUpdatesAttributeName("value");
 					builder.AddAttribute(23, "onscroll", EventCallback.Factory.Create<EventArgs>(this, HandleTextareaScroll));
 					builder.AddElementReferenceCapture(24, value => _textareaRef = value);
 					builder.CloseElement();
@@ -161,6 +163,7 @@ namespace Venus.Controls
 					builder.AddAttribute(28, "spellcheck", "false");
 					builder.AddAttribute(29, "value", _textContent);
 					builder.AddAttribute(30, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, HandleInput));
+					builder.SetUpdatesAttributeName("value");
 					builder.CloseElement();
 				}
 			}
@@ -220,6 +223,7 @@ namespace Venus.Controls
 				{
 					_lastContent = Content;
 					_textContent = Content;
+					_loadVersion++;
 					// Clearing the remembered Url means a later switch back to Url mode sees a
 					// change and fetches again.
 					_currentUrl = null;
@@ -302,8 +306,8 @@ namespace Venus.Controls
 		private void HandleInput(ChangeEventArgs e)
 		{
 			var newValue = e.Value?.ToString() ?? string.Empty;
-			// Only `_lines` is refreshed here. `_textContent` keeps the text last set by Content
-			// or the fetch.
+			// Both `_textContent` and `_lines` follow the typed text, so a rebuilt element keeps it.
+			_textContent = newValue;
 			_lines = (newValue ?? "").Split('\n');
 			if (IsEditable && ShowLineNumbers)
 			{
@@ -341,9 +345,11 @@ namespace Venus.Controls
 		private async Task LoadTextContentAsync()
 		{
 			// An empty or null Url clears the text without raising OnContentLoaded.
+			var version = ++_loadVersion;
 			if (string.IsNullOrEmpty(Url))
 			{
 				_textContent = string.Empty;
+				UpdateLines();
 				_isLoading = false;
 				_errorMessage = null;
 				return;
@@ -359,6 +365,10 @@ namespace Venus.Controls
 				// A thrown exception and an unsuccessful result both end with empty text and an
 				// error message. OnContentLoaded is raised only on success.
 				var result = await VenusJS.DomUtilsInvokeAsync<FetchTextResult>("fetchTextContent", Url);
+				if (version != _loadVersion)
+				{
+					return;
+				}
 
 				if (result.Success)
 				{
@@ -382,14 +392,21 @@ namespace Venus.Controls
 			}
 			catch (Exception ex)
 			{
+				if (version != _loadVersion)
+				{
+					return;
+				}
 				_textContent = string.Empty;
 				_errorMessage = "Error loading content: " + ex.Message;
 			}
 			finally
 			{
-				// Runs on every path, so the loading notice never stays up after the fetch ends.
-				_isLoading = false;
-				StateHasChanged();
+				// Runs on every path of the latest load, so the loading notice never stays up after the fetch ends.
+				if (version == _loadVersion)
+				{
+					_isLoading = false;
+					StateHasChanged();
+				}
 			}
 		}
 
