@@ -251,9 +251,9 @@ _splitter = (Splitter?)__value;
             // A maximized moving pane shows "leftUp" as its restore button, and a maximized
             // non-moving pane shows "rightDown". If the matching pane is not allowed, no button is
             // added, and the flip and rotate buttons are also hidden.
-            if (isMovingMaximized && nonMovingAllowed)
+            if (isMovingMaximized && movingAllowed)
                 items.Add(CreateToolbarMenuItem("leftUp", maximizeFirstIcon));
-            else if (!isMovingMaximized && movingAllowed)
+            else if (!isMovingMaximized && nonMovingAllowed)
                 items.Add(CreateToolbarMenuItem("rightDown", maximizeSecondIcon));
             return items;
         }
