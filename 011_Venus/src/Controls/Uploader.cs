@@ -55,8 +55,7 @@ public class Uploader
                 using var stream = upload.BrowserFile.OpenReadStream(upload.Size);
                 
                 // An existing non-empty file is never overwritten; the upload is marked Cancelled
-                // and skipped. An existing empty file falls through to CreateNew, which throws
-                // because the file exists.
+                // and skipped. An existing empty file falls through and is overwritten.
                 if (File.Exists(upload.LocalPath) && new FileInfo(upload.LocalPath).Length != 0)
                 {
                     upload.UploadStatus = UploadStatus.Cancelled;
@@ -64,7 +63,7 @@ public class Uploader
                     continue;
                 }
                 
-                using var filestream = new FileStream(upload.LocalPath, FileMode.CreateNew);
+                using var filestream = new FileStream(upload.LocalPath, FileMode.Create);
 
                 var sw = Stopwatch.StartNew();
 
