@@ -206,8 +206,8 @@ public class MenuToolbarDemo : VenusComponentBase
     protected override void Initialize()
     {
         // Both command families reach the page through a static field, so this must run before any
-        // button can be clicked. Until it runs, Execute does nothing. The field is static, so the
-        // page instance that ran Initialize most recently receives every click.
+        // button can be clicked. Until it runs, Execute does nothing. Each command keeps the page
+        // instance set on its thread when it was constructed, so clicks reach the page that built it.
         SimpleDemoCommand.SetDemoInstance(this);
         DemoResourceCommand.SetDemoInstance(this);
 
@@ -397,7 +397,9 @@ public class MenuToolbarDemo : VenusComponentBase
         /// A static field on the base class is shared by every SimpleDemoCommand subclass, so one
         /// SetDemoInstance call covers all of them.
         /// </summary>
+        [ThreadStatic]
         private static MenuToolbarDemo? _demoInstance;
+        private readonly MenuToolbarDemo? _owner = _demoInstance;
         private readonly string _commandName;
         private readonly string _title;
         private readonly string _icon;
@@ -422,7 +424,7 @@ public class MenuToolbarDemo : VenusComponentBase
         /// With no instance set, the null-conditional turns a click into a no-op instead of an
         /// exception.
         /// </summary>
-        protected override void Execute() => _demoInstance?.ExecuteCommand(_commandName);
+        protected override void Execute() => _owner?.ExecuteCommand(_commandName);
         public override string Title() => _title;
         public override string FAIcon() => _icon;
         /// <summary>
@@ -598,7 +600,9 @@ public class MenuToolbarDemo : VenusComponentBase
         /// This static field is separate from SimpleDemoCommand's, which is why Initialize sets
         /// both.
         /// </summary>
+        [ThreadStatic]
         private static MenuToolbarDemo? _demoInstance;
+        private readonly MenuToolbarDemo? _owner = _demoInstance;
         private readonly string _statusMessage;
         private readonly string _title;
 
@@ -619,7 +623,7 @@ public class MenuToolbarDemo : VenusComponentBase
         /// Toolbar: Save executed at 14:05:09". This distinguishes these buttons from the
         /// hand-built toolbars.
         /// </summary>
-        protected override void Execute() => _demoInstance?.ExecuteCommand(_statusMessage);
+        protected override void Execute() => _owner?.ExecuteCommand(_statusMessage);
         public override string Title() => _title;
         public override bool CanExecute() => true;
     }
