@@ -173,7 +173,7 @@ public class SelectAndMenuDemo : VenusComponentBase
 		builder.AddComponentParameter(111, "FAIcon", "bars");
 		builder.AddComponentParameter(112, "Label", "File");
 		builder.AddComponentParameter(113, "MenuItems", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Collections.Generic.List<MenuItem>>(_menuItems5));
-		// The captured reference is written to a static field that MenuControl5Clicked uses to
+		// The captured reference is written to a field that MenuControl5Clicked uses to
 		// close this button's menu.
 		builder.AddComponentReferenceCapture(114, (object __value) => { _menuButton1 = (MenuButton)__value; });
 		builder.CloseComponent();
@@ -352,41 +352,24 @@ public class SelectAndMenuDemo : VenusComponentBase
   private string? _nextDestination;
   private MenuControl? _menuControl;
   /// <summary>
-  /// Static so the static click handlers can reach it. Instance field initializers such as the
-  /// _menuItems lists cannot refer to instance methods, so those handlers are static too. Every
-  /// instance of this page writes to these same fields.
+  /// Each instance of this page keeps its own references, which its click handlers use. The
+  /// _menuItems lists refer to instance methods, so they are built in InitializeMenuControl.
   /// </summary>
-  private static MenuButton? _menuButton1;
-  private static MenuButton? _menuButton2;
-  private List<MenuItem>? _menuItems1 = new ()
-  {
-	  new MenuItem("Support", "person", MenuControl1Clicked),
-	  new MenuItem("Sales", "money-bill", MenuControl1Clicked)
-  };
-  private List<MenuItem>? _menuItems2 = new ()
-  {
-    new MenuItem("One", "house", MenuControl2Clicked),
-    new MenuItem("Two", "person", MenuControl2Clicked),
-  };
-  private List<MenuItem>? _menuItems3 = new ()
-  {
-    new MenuItem("Three", "remove", MenuControl3Clicked),
-    new MenuItem("Four", "add", MenuControl3Clicked),
-  };
-  private List<MenuItem>? _menuItems4 = new ()
-  {
-    new MenuItem("Five", "book", MenuControl4Clicked),
-    new MenuItem("Six", "car", MenuControl4Clicked),
-  };
+  private MenuButton? _menuButton1;
+  private MenuButton? _menuButton2;
+  private List<MenuItem>? _menuItems1;
+  private List<MenuItem>? _menuItems2;
+  private List<MenuItem>? _menuItems3;
+  private List<MenuItem>? _menuItems4;
   private List<MenuItem>? _menuItems5;
   /// <summary>
-  /// Static for the same reason as the menu buttons. Each field holds whichever MenuControl was
-  /// captured last, and the matching MenuControlNClicked handler hides only that one.
+  /// Each field holds the MenuControl captured by this instance, and the matching
+  /// MenuControlNClicked handler hides only that one.
   /// </summary>
-  private static MenuControl? _menuControl1;
-  private static MenuControl? _menuControl2;
-  private static MenuControl? _menuControl3;
-  private static MenuControl? _menuControl4;
+  private MenuControl? _menuControl1;
+  private MenuControl? _menuControl2;
+  private MenuControl? _menuControl3;
+  private MenuControl? _menuControl4;
 
   /// <summary>
   /// _menuItems5 is built here, not in a field initializer, because it nests the local
@@ -493,6 +476,27 @@ public class SelectAndMenuDemo : VenusComponentBase
   /// </summary>
   private void InitializeMenuControl()
   {
+    _menuItems1 = new ()
+    {
+      new MenuItem("Support", "person", MenuControl1Clicked),
+      new MenuItem("Sales", "money-bill", MenuControl1Clicked)
+    };
+    _menuItems2 = new ()
+    {
+      new MenuItem("One", "house", MenuControl2Clicked),
+      new MenuItem("Two", "person", MenuControl2Clicked),
+    };
+    _menuItems3 = new ()
+    {
+      new MenuItem("Three", "remove", MenuControl3Clicked),
+      new MenuItem("Four", "add", MenuControl3Clicked),
+    };
+    _menuItems4 = new ()
+    {
+      new MenuItem("Five", "book", MenuControl4Clicked),
+      new MenuItem("Six", "car", MenuControl4Clicked),
+    };
+
     var recentMenuItems = new List<MenuItem>()
     {
       new MenuItem("Companies to acquire.xls", "file", MenuControl5Clicked),
@@ -516,32 +520,32 @@ public class SelectAndMenuDemo : VenusComponentBase
   /// was clicked and hides both. The null-forgiving operators assume both references were captured
   /// during rendering. If either button was not rendered, this throws.
   /// </summary>
-  private static Task MenuControl5Clicked(string id)
+  private Task MenuControl5Clicked(string id)
   {
     _menuButton1!.HideMenu();
     _menuButton2!.HideMenu();
     return Task.CompletedTask;
   }
 
-  private static Task MenuControl1Clicked(string id)
+  private Task MenuControl1Clicked(string id)
   {
     _menuControl1!.HideMenu();
     return Task.CompletedTask;
   }
 
-  private static Task MenuControl2Clicked(string id)
+  private Task MenuControl2Clicked(string id)
   {
     _menuControl2!.HideMenu();
     return Task.CompletedTask;
   }
 
-  private static Task MenuControl3Clicked(string id)
+  private Task MenuControl3Clicked(string id)
   {
     _menuControl3!.HideMenu();
     return Task.CompletedTask;
   }
 
-  private static Task MenuControl4Clicked(string id)
+  private Task MenuControl4Clicked(string id)
   {
     _menuControl4!.HideMenu();
     return Task.CompletedTask;
