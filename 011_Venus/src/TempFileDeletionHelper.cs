@@ -113,8 +113,8 @@ public class TempFileDeletionHelper
                 {
                     if (success.DeleteParentFolderIfEmpty)
                     {
-                        var parentFolder = Directory.GetParent(success.Path).FullName;
-                        var hasChildren = Directory.EnumerateFileSystemEntries(parentFolder).Any();
+                        var parentFolder = Directory.GetParent(success.Path)?.FullName ?? string.Empty;
+                        var hasChildren = !Directory.Exists(parentFolder) || Directory.EnumerateFileSystemEntries(parentFolder).Any();
                         if (!hasChildren)
                         {
                             // The parent is queued without the flag, so at most one folder level
