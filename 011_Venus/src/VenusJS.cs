@@ -319,8 +319,12 @@ public class VenusJS : JSModuleHelper
         finally
         {
             // Released only after the queue comes up empty. A call enqueued just before release,
-            // whose trigger found the gate held, waits until the next enqueue for that instance.
+            // whose trigger found the gate held, is picked up by the recheck after release.
             queue.ProcessorGate.Release();
+            if (!queue.PendingCalls.IsEmpty)
+            {
+                TriggerQueueProcessing(instanceId, queue);
+            }
         }
     }
 
