@@ -49,7 +49,7 @@ public class KeepVisibleWhenParentCommand : VulcanCommandBaseAsync
         var thought = thoughtTypeTree.GetItem(Thought.Id);
         var systemFieldDefinitionId = SystemFieldHelper.GetSystemFieldDefinitionId(BrainContext.BrainId, SystemFieldHelper.SystemFieldEnum.ThoughtTypeIsHidden);
         // An existing field is flipped: 1 becomes 0, and any other value, 0 included, becomes 1.
-        if (thought.Fields.TryGetValue(systemFieldDefinitionId, out var fieldInstance))
+        if (thought is not null && thought.Fields.TryGetValue(systemFieldDefinitionId, out var fieldInstance))
         {
             var value = fieldInstance.DecimalValue == 1 ? 0 : 1; // start with opposite of current value
             thought.Fields[systemFieldDefinitionId].DecimalValue = value;
@@ -60,7 +60,7 @@ public class KeepVisibleWhenParentCommand : VulcanCommandBaseAsync
             // With no field in the tree, make sure the definition exists before reading the stored
             // instance from the source.
             await BrainContext.EnsureFieldDefinitionExistsAsync(SystemFieldHelper.SystemFieldEnum.ThoughtTypeIsHidden);
-            var instance = await BrainContext.GetFieldInstanceFromSourceAsync(thought.Id, systemFieldDefinitionId);
+            var instance = await BrainContext.GetFieldInstanceFromSourceAsync(Thought.Id, systemFieldDefinitionId);
             
             if (instance is null)
             {
@@ -74,7 +74,7 @@ public class KeepVisibleWhenParentCommand : VulcanCommandBaseAsync
                     CreationDateTime = DateTime.UtcNow,
                     ModificationDateTime = DateTime.UtcNow,
                     FieldDefinitionId = systemFieldDefinitionId,
-                    SourceId = thought.Id,
+                    SourceId = Thought.Id,
                     SourceType = FieldInstance.EntityType.Thought,
                     DecimalValue = DEFAULT_VALUE
                 };
