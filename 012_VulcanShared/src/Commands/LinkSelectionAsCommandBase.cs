@@ -27,7 +27,7 @@ public abstract class LinkSelectionAsCommandBase : VulcanCommandBaseAsync
     /// Requires a writable brain; ExecuteAsync also reads ActiveThought.Id, so an active thought is
     /// needed too.
     /// </summary>
-    public override bool CanExecute() => IsBrainWriteable && InteractionManager.SelectedThoughts.Count > 0;
+    public override bool CanExecute() => IsBrainWriteable && BrainContext?.ActiveThought is not null && InteractionManager.SelectedThoughts.Count > 0;
 
     protected override async Task ExecuteAsync()
     {

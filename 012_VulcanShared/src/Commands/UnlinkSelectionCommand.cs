@@ -14,7 +14,7 @@ public class UnlinkSelectionCommand(VulcanInteractionManager interactionManager)
 
     public override bool CanExecute()
     {
-        return HasSelectedThoughts;
+        return HasSelectedThoughts && BrainContext?.ActiveThought is not null;
     }
 
     /// <summary>
