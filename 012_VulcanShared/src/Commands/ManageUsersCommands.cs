@@ -63,7 +63,7 @@ public class EnableUserCommand : VulcanCommandBase
 
     /// <summary>
     /// An administrator cannot enable or disable their own account. When no user is selected, the
-    /// ids compare against null, so the command stays enabled.
+    /// command is disabled.
     /// </summary>
     public override bool CanExecute()
     {
@@ -72,7 +72,7 @@ public class EnableUserCommand : VulcanCommandBase
             return false;
         }
         
-        return InteractionManager.ClientInfo.UserId != InteractionManager.User?.Id;
+        return InteractionManager.User != null && InteractionManager.ClientInfo.UserId != InteractionManager.User.Id;
     }
 
     /// <summary>
@@ -88,13 +88,13 @@ public class EnableUserCommand : VulcanCommandBase
     /// <summary>
     /// Flips the enabled flag and resends every other profile field unchanged.
     /// </summary>
-    protected override void Execute()
+    protected override async void Execute()
     {
         var cloudLogic = InteractionManager.ServiceProvider.GetRequiredService<WelreLio.Cloud.Core.IUserManager>();
         var user = InteractionManager.User;
-        // The call is not awaited, so the list refresh below can run before the server update has
+        // The call is awaited, so the list refresh below runs after the server update has
         // finished.
-        cloudLogic.AdminUpdateUserAsync(
+        await cloudLogic.AdminUpdateUserAsync(
             user.Id, user.FirstName, user.LastName, user.Username, 
             user.EmailAddress, user.UserType, user.AccountType, 
             user.IsNamed, !user.IsEnabled);
