@@ -309,7 +309,7 @@ namespace VulcanShared.Commands
                 // Only the live selection is narrowed. The merge later reads the ids from
                 // InteractionManager.SelectedThoughts again rather than from this list.
                 List<Guid> tempSelection = new(selectedThoughtIds.Except(typeOrTagIdsInSelection));
-                InteractionManager.InteractionContext.SetSelectedThoughtIdsAsync(tempSelection);
+                await InteractionManager.InteractionContext.SetSelectedThoughtIdsAsync(tempSelection);
                 InteractionManager.ClientInfo.ShowNotificationAndAutoHideAsync(new VenusNotification() { Title = Localizer[StringResources.UserAlert_MergeThoughtsErrorTagTypeNotification], Type = NotificationType.Info }, 3000);
             }
             // 4.1 Sort through the selected thoughts links...
@@ -334,7 +334,6 @@ namespace VulcanShared.Commands
             {
                 LinkMergeConflictDialog linkMergeConflictDialog = InteractionManager.ActiveBrainDialogs.LinkMergeConflictDialog;
                 linkMergeConflictDialog.ConflictLinksTypeIds = conflictingLinkTypes;
-                await linkMergeConflictDialog.ShowAsync();
                 linkMergeConflictDialog.OnSubmitButtonClicked = async () =>
                 {
                     foreach (KeyValuePair<Guid, Guid> resolvedLinkType in linkMergeConflictDialog.ResolvedLinkTypes)
@@ -349,6 +348,7 @@ namespace VulcanShared.Commands
                     // cancelled dialog never merges.
                     await ContinuePreMergeChecksAsync(thoughtsWithConflictAttributes, primaryLinkTypeId);
                 };
+                await linkMergeConflictDialog.ShowAsync();
             }
             else
             {
