@@ -17,7 +17,7 @@ public abstract class NotesFormattingCommandBaseFullyAsync : NotesCommandBaseFul
     public override async Task<bool> IsCheckedAsync()
     {
         // Without an editor the task is null and the command shows unchecked.
-        var task = InteractionManager?.InteractionContext?.NoteEditControl.NotesEditor?.IsCommandCheckedAsync(Id);
+        var task = InteractionManager?.InteractionContext?.NoteEditControl?.NotesEditor?.IsCommandCheckedAsync(Id);
         return task != null && await task;
     }
 }
@@ -184,7 +184,7 @@ public class LinkMentionCommand : NotesCommandBaseFullyAsync
     {
     }
 
-    private Thought? Thought => InteractionManager?.InteractionContext?.NoteEditControl.LastLinkTooltipThought;
+    private Thought? Thought => InteractionManager?.InteractionContext?.NoteEditControl?.LastLinkTooltipThought;
 
     public override Task<string> TitleAsync()
     {
