@@ -16,10 +16,9 @@ public class ActivateThoughtCommand : NotesCommandBaseFullyAsync
     }
 
     /// <summary>
-    /// Only the interaction manager and context are null-checked; NoteEditControl is dereferenced
-    /// directly.
+    /// Null when there is no interaction manager, context or note editor control.
     /// </summary>
-    private Thought? Thought => InteractionManager?.InteractionContext?.NoteEditControl.LastLinkTooltipThought;
+    private Thought? Thought => InteractionManager?.InteractionContext?.NoteEditControl?.LastLinkTooltipThought;
 
     public ActivateThoughtCommand(VulcanInteractionManager interactionManager) : base(interactionManager)
     {

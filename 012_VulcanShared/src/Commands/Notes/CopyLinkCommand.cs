@@ -28,7 +28,7 @@ public class CopyLinkCommand : NotesCommandBaseFullyAsync
     public override Task<bool> IsVisibleAsync()
     {
         // Keyed on the URL, not the thought, so external links can be copied too.
-        return Task.FromResult(InteractionManager?.InteractionContext?.NoteEditControl.LastLinkTooltipUrl != null);
+        return Task.FromResult(InteractionManager?.InteractionContext?.NoteEditControl?.LastLinkTooltipUrl != null);
     }
 
     protected override async Task ExecuteAsync()

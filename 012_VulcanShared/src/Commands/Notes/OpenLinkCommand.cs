@@ -13,7 +13,7 @@ namespace VulcanShared.Commands.Notes
 			CommandBase.Ids[typeof(OpenLinkCommand)] = "Notes.OpenLink";
 		}
 
-		private WelreLio.Core.Model.Thought Thought => InteractionManager?.InteractionContext?.NoteEditControl.LastLinkTooltipThought;
+		private WelreLio.Core.Model.Thought Thought => InteractionManager?.InteractionContext?.NoteEditControl?.LastLinkTooltipThought;
 
 		public OpenLinkCommand(VulcanInteractionManager interactionManager)
 			: base(interactionManager)
@@ -28,7 +28,7 @@ namespace VulcanShared.Commands.Notes
 		public override Task<bool> IsVisibleAsync()
 		{
 			// Hidden when the tooltip resolved to a thought, so this opens only plain URLs.
-			return Task.FromResult(Thought == null && InteractionManager?.InteractionContext?.NoteEditControl.LastLinkTooltipUrl != null);
+			return Task.FromResult(Thought == null && InteractionManager?.InteractionContext?.NoteEditControl?.LastLinkTooltipUrl != null);
 		}
 
 		protected override async Task ExecuteAsync()
