@@ -25,8 +25,8 @@ public class EditLinkCommand : NotesCommandBaseFullyAsync
         // "!= true" lets a null context pass the mention test, but then the URL test has already
         // failed.
         return Task.FromResult(
-            InteractionManager?.InteractionContext?.NoteEditControl.LastLinkTooltipUrl != null && 
-            InteractionManager?.InteractionContext?.NoteEditControl.IsLastLinkTooltipAMention != true);
+            InteractionManager?.InteractionContext?.NoteEditControl?.LastLinkTooltipUrl != null && 
+            InteractionManager?.InteractionContext?.NoteEditControl?.IsLastLinkTooltipAMention != true);
         }
         protected override Task ExecuteAsync()
         {

@@ -26,7 +26,7 @@ namespace VulcanShared.Commands.Notes
 		public override Task<bool> IsVisibleAsync()
 		{
 			// Mention links are excluded, so only ordinary links can be removed here.
-			return Task.FromResult(InteractionManager?.InteractionContext?.NoteEditControl.LastLinkTooltipUrl != null && InteractionManager?.InteractionContext?.NoteEditControl.IsLastLinkTooltipAMention != true);
+			return Task.FromResult(InteractionManager?.InteractionContext?.NoteEditControl?.LastLinkTooltipUrl != null && InteractionManager?.InteractionContext?.NoteEditControl?.IsLastLinkTooltipAMention != true);
 		}
 
 		protected override async Task ExecuteAsync()
