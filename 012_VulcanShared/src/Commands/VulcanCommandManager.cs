@@ -1153,6 +1153,7 @@ public class VulcanCommandManager : VenusCommandManagerBase<VulcanInteractionMan
                         string.Empty,
                         async id =>
                         {
+                            onMenuItemClicked?.Invoke(id);
                             await brainContext.UndoRedoShiftAsync(steps1);
                             var notification = new VenusNotification(NotificationType.Info, Guid.NewGuid())
                             {

@@ -1,4 +1,6 @@
+using VulcanShared.Commands;
 using VulcanShared.Controls;
+using WelreLio.Core;
 using WelreLio.Client;
 using WelreLio.Client.Model.ActivityLogging;
 using WelreLio.Client.ShadowPlex;
@@ -46,6 +48,26 @@ public class BrainViewJobsTests
         // Beans dropped above Peppers: the drop index counts in the shown order, not by name.
         Assert.True(await plex.OnThoughtDroppedInZone(beans.Id, "child", "child", 3));
         Assert.Equal([tomatoes.Id, carrots.Id, beans.Id, peppers.Id], await shown());
+    }
+
+    [Fact]
+    public async Task ClickingAnEntryOfTheRedoMenu_RedoesTheStep_AndTellsTheMenu()
+    {
+        await Core.LocalizationTests.Initialized;
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Redo");
+        var home = brain.Brain.HomeThoughtId;
+        var tomatoes = await CreateAsync(brain, home, LinkRelation.Child, "Tomatoes");
+        await brain.UndoRedoShiftAsync(-1);
+        var clicked = new List<string>();
+
+        // As the main menu builds its redo list: the callback closes the menu.
+        var items = await VulcanCommandManager.GetUndoRedoMenuItemsAsync(brain,
+            new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()), false, clicked.Add);
+        await Assert.Single(items).HandleClickAsync(new Microsoft.AspNetCore.Components.Web.MouseEventArgs());
+
+        Assert.Single(clicked);
+        Assert.Equal([tomatoes.Id], (await brain.GetThoughtGraphAsync(home)).Data.Children.Select(t => t.Id));
     }
 
     private static T BrainViewTests_Fake<T>(BrainContext brain, NavState? navState = null)
