@@ -92,6 +92,8 @@ public class BrainPageLocator
     {
       // We closed the current BrainPage needed to restore the previous one.
       Current = _previousCurrent ?? (IsAvailable ? _brainPages.Values.LastOrDefault() : null);
+      // The setter moved the closed page into _previousCurrent; it must not be restored later.
+      _previousCurrent = null;
     }
   }
 
