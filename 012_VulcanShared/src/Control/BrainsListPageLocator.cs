@@ -76,6 +76,8 @@ public class BrainsListPageLocator
     {
       // We closed the current BrainsListPage needed to restore the previous one.
       Current = _previousCurrent ?? (IsAvailable ? _brainsListPages.Values.LastOrDefault() : null);
+      // The setter recorded the removed page as previous; it is no longer tracked.
+      _previousCurrent = null;
     }
   }
 
