@@ -96,6 +96,7 @@ public class PageContainerLocator
       // During tab deactivation the container for the tab is kept so this is not null at that moment.
       // Eventually when this call is done the deactivated tab is removed forever.
       Current = _previousCurrent ?? (IsAvailable ? _pageContainers.Values.LastOrDefault() : null);
+      _previousCurrent = null;
     }
   }
 

@@ -11,6 +11,22 @@ namespace Deku.Tests.VulcanShared;
 public class PageLocatorTests
 {
     [Fact]
+    public void ClosingTheCurrentTabTwice_LeavesAnOpenContainerCurrent()
+    {
+        var locator = new PageContainerLocator();
+        PageContainer first = new(), second = new(), third = new();
+        locator.Add(first, Guid.NewGuid(), true);
+        locator.Add(second, Guid.NewGuid(), true);
+        locator.Add(third, Guid.NewGuid(), true);
+
+        locator.Remove(third);
+        Assert.Same(second, locator.Current);
+        locator.Remove(second);
+
+        Assert.Same(first, locator.Current);
+    }
+
+    [Fact]
     public void SwitchingToATab_ThenClosingItAndTheTabSwitchedFrom_LeavesAnOpenPageCurrent()
     {
         var locator = new BrainPageLocator();
