@@ -129,7 +129,7 @@ public class AddAttachmentButton: VenusComponentBase, IDisposable
     private void LoadTemplates()
     {
         _templates.Clear();
-        _templates = _templateService?.GetTemplates();
+        _templates = _templateService?.GetTemplates() ?? [];
     }
     #endregion
 

@@ -75,7 +75,7 @@ public partial class LinkContextMenuControl
     private void LoadTemplates()
     {
         _templates.Clear();
-        _templates = _templateService?.GetTemplates();
+        _templates = _templateService?.GetTemplates() ?? [];
     }
 
     private async Task OnTemplateSelectedAsync(FileTypeInfo template)
