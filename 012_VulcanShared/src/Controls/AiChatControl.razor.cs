@@ -606,6 +606,12 @@ public partial class AiChatControl : VenusComponentBase, IAsyncDisposable
 
                 State.ConversationHistory.Add(new AiMessage
                 {
+                    Role = AiMessageRole.User,
+                    Content = userMessage
+                });
+
+                State.ConversationHistory.Add(new AiMessage
+                {
                     Role = AiMessageRole.Assistant,
                     Content = currentTextContent
                 });
