@@ -414,9 +414,10 @@ namespace VulcanShared.Controls
 
         private void Hide()
         {
-            // No StateHasChanged call is made here. The popup is expected to disappear on the
-            // re-render that follows its own hide callback.
+            // The plain Action callback does not re-render this component, so a render is
+            // requested here to drop the popup from the tree.
             _attachmentDisplayType = AttachmentDisplayType.None;
+            _ = InvokeAsync(StateHasChanged);
         }
 
         #endregion Open Attachment Externally
