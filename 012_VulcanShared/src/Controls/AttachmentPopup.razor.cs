@@ -129,8 +129,11 @@ public class AttachmentPopup : Venus.VenusComponentBase
 
 			case AttachmentDisplayType.ExternalUrl:
 				// _webEmbedRenderer is only resolved on Deku backends in Initialize, so on other
-				// backends this case dereferences null.
-				builder.AddContent(20, _webEmbedRenderer.Render(Attachment.Location, EmbedClass, null, false));
+				// backends no embed is rendered and only the Download button is offered.
+				if (_webEmbedRenderer != null)
+				{
+					builder.AddContent(20, _webEmbedRenderer.Render(Attachment.Location, EmbedClass, null, false));
+				}
 				break;
 
 			case AttachmentDisplayType.Folder:
