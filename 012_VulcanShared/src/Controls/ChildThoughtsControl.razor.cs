@@ -23,8 +23,8 @@ namespace VulcanShared.Controls
         [Inject] private NavigationManager NavigationManager { get; set; }
 
         /// <summary>
-        /// Nothing in this class sets IsEditing, so it stays false and child controls get a false
-        /// menu-on-click flag; ShowAddControl reads the edit state from the context instead.
+        /// Nothing in this class sets IsEditing, so it stays false; child controls and
+        /// ShowAddControl read the edit state from the context instead.
         /// </summary>
         private bool IsEditing;
 
@@ -116,7 +116,7 @@ namespace VulcanShared.Controls
                         builder.AddComponentParameter(14, "DisplayName", NavState.DisplayNameForThoughtId(thought.Id));
                         builder.AddComponentParameter(15, "LinkRelation", LinkRelation.Child);
                         builder.AddComponentParameter(16, "AddPadding", true);
-                        builder.AddComponentParameter(17, "ShowRelatedThoughtEditMenuOnClick", IsEditing);
+                        builder.AddComponentParameter(17, "ShowRelatedThoughtEditMenuOnClick", InteractionContext.IsEditing);
                         builder.AddComponentParameter(18, "ForceBrainPageReloadAsync", ForceBrainPageReloadAsync);
                         builder.CloseComponent();
                     }
