@@ -59,7 +59,7 @@ namespace VulcanShared.Controls
                     (
                         ClientId,
                         Thought.IconImageRequest,
-                        BrainSettings.BrainVisibility
+                        BrainSettings?.BrainVisibility ?? default
                     );
             }
         }
