@@ -179,8 +179,9 @@ public class EventPropertiesDialog : VenusComponentBase, IDisposable
         // Update UI before showing
         await InvokeAsync(StateHasChanged);
 
-        // Wait for UI update to complete before showing dialog
-        dialog?.Show();
+        // Wait for UI update to complete before showing dialog; a cancelled event stays closed
+        if (_currentEvent?.Status != CalendarEventStatus.Cancelled)
+            dialog?.Show();
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
