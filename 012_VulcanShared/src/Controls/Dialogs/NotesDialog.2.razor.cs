@@ -285,19 +285,18 @@ namespace VulcanShared.Controls.Dialogs
 				}
 
 				// Load tag thoughts
-				var tagIds = thought.TagIds;
+				var tagIds = thought.TagIds?.ToList() ?? new List<Guid>();
 				var allTags = await brainContext.GetThoughtTagsAsync(thought.Id);
-				// TagIds is taken by reference, so this appends to the thought's own list; the
-				// filter below reads the merged IDs and may hold duplicates, which Contains
-				// ignores.
+				// TagIds is copied, so this appends to a local list; the filter below reads the
+				// merged IDs and may hold duplicates, which Contains ignores.
 				tagIds.AddRange(allTags.Select(t => t.Id));
 
 				// Got to select matching ThoughtTag, as the returned response only contains it's ID,
-				if (thought.TagIds?.Count > 0)
+				if (tagIds.Count > 0)
 				{
 					var fullTags = await brainContext.GetThoughtTagTreeAsync();
 					if (fullTags != null)
-						tagThoughts = fullTags.GetItems().Where(x => thought.TagIds.Contains(x.Id)).ToList();
+						tagThoughts = fullTags.GetItems().Where(x => tagIds.Contains(x.Id)).ToList();
 				}
 
 				// Compute whether this thought has meaningful note content via IconInfo.HasNotes
