@@ -365,16 +365,16 @@ public partial class PropertiesDialog : ComponentBase, IDisposable
                     type = typeTree?.GetItem(thought.TypeId.Value);
                 }
 
-                var tags = thought.TagIds;
+                var tags = thought.TagIds?.ToList() ?? [];
 
                 // Populate computed tags
                 var computedTags = await brainContext.GetThoughtTagsAsync(thought.Id);
-                // Computed tags are appended to the explicit tag IDs of the same list.
+                // Computed tags are appended to a copy of the explicit tag IDs.
                 tags.AddRange(computedTags.Select(t => t.Id));
 
                 // The tag tree is loaded only when the thought has at least one tag. Otherwise
                 // availableTags stays null.
-                var treeTags = thought.TagIds != null && thought.TagIds.Count > 0
+                var treeTags = tags.Count > 0
                     ? await brainContext.GetThoughtTagTreeAsync()
                     : null;
 
@@ -382,7 +382,7 @@ public partial class PropertiesDialog : ComponentBase, IDisposable
                 if (treeTags != null)
                 {
                     availableTags = treeTags.GetItems()
-                        .Where(t => thought.TagIds!.Contains(t.Id))
+                        .Where(t => tags.Contains(t.Id))
                         .ToList();
                 }
 
