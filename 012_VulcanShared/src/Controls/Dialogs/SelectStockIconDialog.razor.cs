@@ -967,20 +967,28 @@ public class SelectStockIconDialog : VenusComponentBase
 
 		// Re-scan categories every time the dialog opens so any newly added
 		// custom category folder shows up without an app restart.
-		RescanCategories();
+		if (Directory.Exists(ApplicationFilePathResolver.ResolveStockIconsDir()))
+		{
+			RescanCategories();
+		}
 
-		// When the index is not loaded yet, loading runs off the UI thread. The grid then
-		// refreshes through InvokeAsync, because StateHasChanged must run on the renderer's
-		// context.
+		// When the index is not loaded yet, loading runs off the UI thread. The rescan, search
+		// and refresh then run through InvokeAsync, because they touch state the renderer reads.
 		if (iconPathIndex.Count == 0)
 		{
 			Task.Run(async () =>
 			{
 				await ReadIconsAndTagsJsonAsync();
-				RescanCategories();
-				QueryChanged();
 
-				await InvokeAsync(StateHasChanged);
+				await InvokeAsync(() =>
+				{
+					if (Directory.Exists(ApplicationFilePathResolver.ResolveStockIconsDir()))
+					{
+						RescanCategories();
+					}
+					QueryChanged();
+					StateHasChanged();
+				});
 			}).EnableExceptionLogging("SelectStockIconDialog.Show");
 		}
 		else
