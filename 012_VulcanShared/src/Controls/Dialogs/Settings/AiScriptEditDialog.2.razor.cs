@@ -54,6 +54,16 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
         if (index >= 0 && index < _parameters.Count)
         {
             _parameters.RemoveAt(index);
+            // Removing the edited parameter ends editing. Removing one before it shifts the edited
+            // index down.
+            if (index == _editingParameterIndex)
+            {
+                _editingParameterIndex = -1;
+                _editingParameterBackup = null;
+                _isEditingNewParameter = false;
+            }
+            else if (index < _editingParameterIndex)
+                _editingParameterIndex--;
             // If removing shortens the list so that the edited index no longer exists, editing
             // ends.
             if (_editingParameterIndex >= _parameters.Count)
