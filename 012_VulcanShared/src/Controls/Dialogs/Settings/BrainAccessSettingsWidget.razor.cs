@@ -881,11 +881,12 @@ public class BrainAccessSettingsWidget : ComponentBase, ISettingsWidget
             var brainAccessResponse = await BrainProvider.UpdateBrainAccessAsync(ActionBrain.Id, ClientInfo.UserId, visibility, _brainAccessors, true);
             if (!brainAccessResponse.HasErrors())
             {
-                // The comparison uses the visibility read in SetupAsync, and only SetupAsync
-                // assigns it. Reindexing runs only when the saved visibility differs from that
+                // The comparison uses the visibility read in SetupAsync or last saved here.
+                // Reindexing runs only when the saved visibility differs from that
                 // value, and access-level changes alone never reindex.
                 if (_initialBrainVisibility != visibility)
                 {
+                    _initialBrainVisibility = visibility;
                     var searcher = DependencyResolver.Resolve<WelreLio.Search.ISearcher>();
 
                     BrainContext? brainContext = null;
