@@ -785,7 +785,7 @@ namespace Keza.View
 		internal void SetOffsetNeededAfterHeightChange(float offsetNeeded)
 		{
 			scrollOffsetHeightChangePending += offsetNeeded;
-			scrollToAfterHeightChangeRect = KezaWrapperView.GetVisibleRect();
+			scrollToAfterHeightChangeRect = KezaWrapperView.GetVisibleRect().Scale(1 / KezaOrganizer.Scale);
 			scrollToAfterHeightChangeRect.Offset(0, scrollOffsetHeightChangePending);
 		}
 
@@ -800,6 +800,7 @@ namespace Keza.View
 
 			KezaWrapperView.EnsureVisible(scrollToAfterHeightChangeRect);
 			scrollToAfterHeightChangeRect = SKRect.Empty;
+			scrollOffsetHeightChangePending = 0;
 		}
 
 		#endregion
