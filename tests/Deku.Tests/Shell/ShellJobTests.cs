@@ -55,10 +55,10 @@ public class ShellJobTests
         dialog.FindAll("button").Single(b => b.TextContent.Contains("Create")).Click();
 
         // The dialog hides before the brain is made, so no render tells of it: the list is polled.
-        await TestEnvironment.WaitForAsync(() => Task.FromResult(clientLogic.ClientBrains.Any()));
+        // The brain is listed before it is named, so the poll waits for its name.
+        var provider = context.Services.GetRequiredService<BrainProvider>();
+        await TestEnvironment.WaitForAsync(async () => (await provider.TryGetBrainsAsync(clientInfo.UserId, false)).Any(b => b.Name == "Garden Plans"));
         Assert.Single(clientLogic.ClientBrains);
-        var brains = await context.Services.GetRequiredService<BrainProvider>().TryGetBrainsAsync(clientInfo.UserId, false);
-        Assert.Equal("Garden Plans", Assert.Single(brains).Name);
     }
 
     // User settings: a signed-in user's toolbar configuration is read from the meta brain, through
