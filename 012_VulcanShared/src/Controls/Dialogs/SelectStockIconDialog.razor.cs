@@ -606,6 +606,12 @@ public class SelectStockIconDialog : VenusComponentBase
 	/// custom-icons folder next to it.
 	private void RescanCategories()
 	{
+		// Without a stock-icons folder nothing is scanned and the categories stay as they are.
+		if (!Directory.Exists(ApplicationFilePathResolver.ResolveStockIconsDir()))
+		{
+			return;
+		}
+
 		_iconFilePaths.Clear();
 		_customCategories.Clear();
 
@@ -967,10 +973,7 @@ public class SelectStockIconDialog : VenusComponentBase
 
 		// Re-scan categories every time the dialog opens so any newly added
 		// custom category folder shows up without an app restart.
-		if (Directory.Exists(ApplicationFilePathResolver.ResolveStockIconsDir()))
-		{
-			RescanCategories();
-		}
+		RescanCategories();
 
 		// When the index is not loaded yet, loading runs off the UI thread. The rescan, search
 		// and refresh then run through InvokeAsync, because they touch state the renderer reads.
@@ -982,10 +985,7 @@ public class SelectStockIconDialog : VenusComponentBase
 
 				await InvokeAsync(() =>
 				{
-					if (Directory.Exists(ApplicationFilePathResolver.ResolveStockIconsDir()))
-					{
-						RescanCategories();
-					}
+					RescanCategories();
 					QueryChanged();
 					StateHasChanged();
 				});
