@@ -1,3 +1,4 @@
+using Bunit;
 using Deku.Controls;
 using Deku.Services;
 using Deku.Services.Data;
@@ -14,6 +15,7 @@ using WelreLio.Client.Sync;
 using WelreLio.CloudServer;
 using WelreLio.Core;
 using WelreLio.Core.Model;
+using WelreLio.Sys;
 using Xunit;
 
 namespace Deku.Tests;
@@ -104,6 +106,18 @@ internal static class TestEnvironment
         var brain = await clientLogic.CreateBrainAsync(Account.LOCAL_USER_ID, name);
         var context = services.GetRequiredService<BrainContext>();
         await context.InitAsync(clientLogic.ClientId, brain!);
+        return context;
+    }
+
+    /// <summary>A bunit context with the component library's services, its localizer and focus manager.</summary>
+    public static async Task<BunitContext> CreateVenusContextAsync()
+    {
+        await Core.LocalizationTests.Initialized;
+        var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        global::Venus.Startup.ConfigureServices(new ConfigurationBuilder().Build(), context.Services);
+        context.Services.AddSingleton<ILocalizer>(new CoreConfigurationLocalizer(CreateConfiguration()));
+        context.Services.AddScoped<global::Venus.Services.FocusManager>();
         return context;
     }
 

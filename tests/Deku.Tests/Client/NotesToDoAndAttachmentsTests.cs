@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using Bunit;
 using Deku.Tests.VulcanShared;
 using Microsoft.AspNetCore.Components;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Venus.Controls;
 using VulcanShared;
@@ -14,7 +13,6 @@ using WelreLio.Client.ToDoList;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Search;
-using WelreLio.Sys;
 using Xunit;
 
 namespace Deku.Tests.Client;
@@ -70,11 +68,7 @@ public class NotesToDoAndAttachmentsTests
         var evictorIds = new List<Guid>();
         // As AttachmentsAndNoteSection hears of each change and passes its evictor on.
         brain.BrainGraph.DataEvicted += (_, e) => { evictorIds.Add(e.Evictor.Id); return Task.CompletedTask; };
-        await using var context = new BunitContext();
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        global::Venus.Startup.ConfigureServices(new ConfigurationBuilder().Build(), context.Services);
-        context.Services.AddSingleton<ILocalizer>(new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()));
-        context.Services.AddScoped<global::Venus.Services.FocusManager>();
+        await using var context = await TestEnvironment.CreateVenusContextAsync();
         context.Services.AddFallbackServiceProvider(services);
         var page = DispatchProxy.Create<IInteractionContext, BrainViewTests.Recorder>();
         ((BrainViewTests.Recorder)(object)page).Brain = brain;

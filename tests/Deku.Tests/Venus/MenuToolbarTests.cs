@@ -1,10 +1,6 @@
 using Bunit;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
 using Venus;
 using Venus.Controls.Menu;
-using WelreLio.Core;
-using WelreLio.Sys;
 using Xunit;
 
 namespace Deku.Tests.Venus;
@@ -54,11 +50,7 @@ public class MenuToolbarTests
     [Fact]
     public async Task HiddenButton_LeavesTheButtonReferences_AndTheShownOnesStay()
     {
-        await Core.LocalizationTests.Initialized;
-        await using var context = new BunitContext();
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        global::Venus.Startup.ConfigureServices(new ConfigurationBuilder().Build(), context.Services);
-        context.Services.AddSingleton<ILocalizer>(new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()));
+        await using var context = await TestEnvironment.CreateVenusContextAsync();
         var cut = new CutCommand();
         var toolbar = context.Render<MenuToolbar>(p => p
             .Add(t => t.MenuData, new MenuData
@@ -76,11 +68,7 @@ public class MenuToolbarTests
     [Fact]
     public async Task ToolbarButton_RunsItsCommandOnlyWhileTheCommandCanExecute()
     {
-        await Core.LocalizationTests.Initialized;
-        await using var context = new BunitContext();
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        global::Venus.Startup.ConfigureServices(new ConfigurationBuilder().Build(), context.Services);
-        context.Services.AddSingleton<ILocalizer>(new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()));
+        await using var context = await TestEnvironment.CreateVenusContextAsync();
         var save = new SaveCommand();
         var undo = new UndoCommand { Enabled = false };
         var clicked = new List<string>();

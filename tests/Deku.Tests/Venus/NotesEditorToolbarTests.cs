@@ -1,10 +1,6 @@
 using Bunit;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
 using Venus.Controls.Toolbar;
 using Venus.Services;
-using WelreLio.Core;
-using WelreLio.Sys;
 using Xunit;
 
 namespace Deku.Tests.Venus;
@@ -16,11 +12,7 @@ public class NotesEditorToolbarTests
     [Fact]
     public async Task ToolbarMenus_SendTheChosenStyleAndCommandsToTheEditorsBus()
     {
-        await Core.LocalizationTests.Initialized;
-        await using var context = new BunitContext();
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        global::Venus.Startup.ConfigureServices(new ConfigurationBuilder().Build(), context.Services);
-        context.Services.AddSingleton<ILocalizer>(new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()));
+        await using var context = await TestEnvironment.CreateVenusContextAsync();
         var bus = new NotesEditorEventBus();
         var styles = new List<string>();
         var commands = new List<string>();

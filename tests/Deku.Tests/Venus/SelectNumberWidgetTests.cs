@@ -1,10 +1,6 @@
 using System.Globalization;
 using Bunit;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
 using Venus.Controls;
-using WelreLio.Core;
-using WelreLio.Sys;
 using Xunit;
 
 namespace Deku.Tests.Venus;
@@ -20,11 +16,7 @@ public class SelectNumberWidgetTests
         CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
         try
         {
-            await using var context = new BunitContext();
-            context.JSInterop.Mode = JSRuntimeMode.Loose;
-            global::Venus.Startup.ConfigureServices(new ConfigurationBuilder().Build(), context.Services);
-            context.Services.AddSingleton<ILocalizer>(new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()));
-            context.Services.AddScoped<global::Venus.Services.FocusManager>();
+            await using var context = await TestEnvironment.CreateVenusContextAsync();
             var selected = new List<int>();
             var widget = context.Render<SelectNumberWidget>(p => p
                 .Add(w => w.SelectedNumber, 1234)

@@ -1,9 +1,5 @@
 using Bunit;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
 using Venus.Controls;
-using WelreLio.Core;
-using WelreLio.Sys;
 using Xunit;
 
 namespace Deku.Tests.Venus;
@@ -15,12 +11,7 @@ public class SplitterTests
     [Fact]
     public async Task ContainerNarrowerThanBothMinimums_KeepsThePosition()
     {
-        await Core.LocalizationTests.Initialized;
-        await using var context = new BunitContext();
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        global::Venus.Startup.ConfigureServices(new ConfigurationBuilder().Build(), context.Services);
-        context.Services.AddSingleton<ILocalizer>(new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()));
-        context.Services.AddScoped<global::Venus.Services.FocusManager>();
+        await using var context = await TestEnvironment.CreateVenusContextAsync();
         var splitter = context.Render<Splitter>(p => p
             .Add(s => s.Orientation, Splitter.SplitterOrientation.Horizontal)
             .Add(s => s.MinFirstSizePx, 640)

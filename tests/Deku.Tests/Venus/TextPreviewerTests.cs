@@ -1,9 +1,5 @@
 using Bunit;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
 using Venus.Controls;
-using WelreLio.Core;
-using WelreLio.Sys;
 using Xunit;
 
 namespace Deku.Tests.Venus;
@@ -14,12 +10,7 @@ public class TextPreviewerTests
     [Fact]
     public async Task TextTypedWhileSaving_IsSavedByTheNextSave()
     {
-        await Core.LocalizationTests.Initialized;
-        await using var context = new BunitContext();
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        global::Venus.Startup.ConfigureServices(new ConfigurationBuilder().Build(), context.Services);
-        context.Services.AddSingleton<ILocalizer>(new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()));
-        context.Services.AddScoped<global::Venus.Services.FocusManager>();
+        await using var context = await TestEnvironment.CreateVenusContextAsync();
         var saving = new TaskCompletionSource();
         var saved = new List<string>();
         var previewer = context.Render<TextPreviewer>(p => p

@@ -1,9 +1,5 @@
 using Bunit;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
 using Venus.Controls;
-using WelreLio.Core;
-using WelreLio.Sys;
 using Xunit;
 
 namespace Deku.Tests.Venus;
@@ -14,11 +10,7 @@ public class TextViewerTests
     [Fact]
     public async Task TypedText_StaysWhenLineNumbersAreTurnedOn()
     {
-        await Core.LocalizationTests.Initialized;
-        await using var context = new BunitContext();
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        global::Venus.Startup.ConfigureServices(new ConfigurationBuilder().Build(), context.Services);
-        context.Services.AddSingleton<ILocalizer>(new CoreConfigurationLocalizer(TestEnvironment.CreateConfiguration()));
+        await using var context = await TestEnvironment.CreateVenusContextAsync();
         var viewer = context.Render<TextViewer>(p => p.Add(v => v.Content, "first").Add(v => v.IsEditable, true));
 
         viewer.Find("textarea").Input("first\nsecond");
