@@ -1,4 +1,5 @@
 using System.Net;
+using System.Reflection;
 using Bunit;
 using Deku.Controls;
 using Deku.Services;
@@ -253,6 +254,33 @@ public class ShellJobTests
 
         dialogs.WaitForAssertion(() => Assert.Contains("Select files to upload", dialogs.Markup), TimeSpan.FromSeconds(10));
         Assert.DoesNotContain(dialogs.FindAll("button"), b => b.TextContent.Trim() == "Export Brain");
+    }
+
+    // Animation settings: importing a file that holds no settings shows why, in the widget.
+    [Fact]
+    public async Task BackimatorImport_OfAFileWithoutSettings_ShowsTheError()
+    {
+        await using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        await RegisterAppServicesAsync(context.Services);
+        var page = DispatchProxy.Create<IInteractionContext, BrainSettingsPage>();
+        ((BrainSettingsPage)(object)page).Settings.Backimator = true;
+        var widget = context.Render<BrainBackimatorSettingsWidget>(p => p.AddCascadingValue(page));
+        var file = Path.GetTempFileName();
+        await File.WriteAllTextAsync(file, "null");
+
+        var import = widget.InvokeAsync(() => widget.FindComponent<AttachmentUploadDialog>().Instance.OnUploadsCompletedAsync!([file], false));
+
+        widget.WaitForAssertion(() => Assert.Contains("The file does not contain valid animation settings.", widget.Markup));
+        await import;
+    }
+
+    // Stands in for the page around the settings dialog: answers its brain settings only.
+    public class BrainSettingsPage : DispatchProxy
+    {
+        public BrainSettings Settings = BrainSettings.Build([], Guid.NewGuid());
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name == "get_BrainSettings" ? Settings : null;
     }
 
     /// <summary>Creates an account on the stand-in and signs in as LoginControl does.</summary>

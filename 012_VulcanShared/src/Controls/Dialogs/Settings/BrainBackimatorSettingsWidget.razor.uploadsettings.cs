@@ -49,8 +49,10 @@ namespace VulcanShared.Controls.Dialogs.Settings
 			catch (Exception ex)
 			{
 				logger.Error($"An error occurred while converting file to backimator settings: {ex.Message}");
+				_uploadBackimatorSettingsDialog.Hide();
 				_backimatorUploadErrorMessage = Localizer["BrainBackimatorSettingsWidget.BackimatorSettingUploadNotValid"];
 				_showBackimatorUploadErrorMessage = true;
+				await InvokeAsync(StateHasChanged);
 				await Task.Run(ClearError);
 			}
 			// Reached on both success and failure. On failure this runs only after the five-second
