@@ -64,7 +64,7 @@ namespace VulcanShared.Controls.Dialogs.Settings
 
 				builder.OpenElement(6, "span");
 				builder.AddAttribute(7, "class", "text-vapp-text-secondary");
-				builder.AddContent(8, (MarkupString)Localizer["UpdateDialog.ManagedByPackageManager"]);
+				builder.AddContent(8, (MarkupString)Localizer["UpdateDialog.ManagedByPackageManager", 1]);
 				builder.CloseElement();
 
 				builder.CloseElement();
