@@ -1108,7 +1108,7 @@ public class UserKeyboardSettingsWidget : VenusComponentBase
             }
 
             // Auto-select the top result if nothing is currently selected or if selection doesn't match search
-            if (_selectedCommand == null || !CommandMatchesSearch(_selectedCommand, _commandSearchQuery.Trim().ToLowerInvariant()))
+            if (_selectedScript == null && (_selectedCommand == null || !CommandMatchesSearch(_selectedCommand, _commandSearchQuery.Trim().ToLowerInvariant())))
             {
                 var topCommand = FilteredCommandsByCategory.FirstOrDefault().Value?.FirstOrDefault();
                 // A non-reconfigurable top result is never auto-selected, which matches
