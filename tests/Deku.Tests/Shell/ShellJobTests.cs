@@ -256,6 +256,26 @@ public class ShellJobTests
         Assert.DoesNotContain(dialogs.FindAll("button"), b => b.TextContent.Trim() == "Export Brain");
     }
 
+    // Notes settings: a custom date format left half-typed (an open quote) shows "Invalid format"
+    // and is not stored; the last valid format stays the setting.
+    [Fact]
+    public async Task CustomDateFormat_TypedInvalid_ShowsInvalidAndKeepsTheLastValidFormat()
+    {
+        await using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        await RegisterAppServicesAsync(context.Services);
+        await context.Services.GetRequiredService<IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
+        var settings = context.Services.GetRequiredService<VulcanClientInfo>().UserSettings;
+        var widget = context.Render<UserNotesSettingsWidget>();
+        AngleSharp.Dom.IElement Format() => widget.Find("input.text-input[spellcheck=false]");
+
+        Format().Input("yyyy-MM-dd");
+        Format().Input("yyyy-MM-dd 'at");
+
+        Assert.Contains("Invalid format", widget.Markup);
+        Assert.Equal("yyyy-MM-dd", settings.CustomDateTimeFormat);
+    }
+
     // Animation settings: importing a file that holds no settings shows why, in the widget.
     [Fact]
     public async Task BackimatorImport_OfAFileWithoutSettings_ShowsTheError()

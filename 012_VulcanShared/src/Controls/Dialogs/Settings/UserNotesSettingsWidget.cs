@@ -315,8 +315,8 @@ namespace VulcanShared.Controls.Dialogs.Settings
 
         /// <summary>
         /// _userSettings must be assigned first, because UpdateExampleDateFormat ends up writing
-        /// _userSettings.CustomDateTimeFormat. That call also saves the loaded format back and, if
-        /// it is valid, schedules the confusion check.
+        /// _userSettings.CustomDateTimeFormat. That call also, if the loaded format is valid, saves
+        /// it back and schedules the confusion check.
         /// </summary>
         protected override async Task InitializeAsync()
         {
@@ -488,8 +488,8 @@ namespace VulcanShared.Controls.Dialogs.Settings
 
         /// <summary>
         /// Called with no argument from code and with the input event on each keystroke. An invalid
-        /// format shows the localized message instead of a preview and schedules no check. Either
-        /// way, the current text is then saved.
+        /// format shows the localized message instead of a preview, schedules no check and is not
+        /// saved. A valid format is then saved.
         /// </summary>
         private void UpdateExampleDateFormat(ChangeEventArgs? e = null)
         {
@@ -507,8 +507,9 @@ namespace VulcanShared.Controls.Dialogs.Settings
             StateHasChanged();
             // Fire-and-forget, so typing is never held up by the save or the page refresh. Any
             // exception is logged under this tag instead of being lost. This also means every
-            // keystroke persists the format.
-            _ = ChangeCustomDateTimeFormatAsync().EnableExceptionLogging("UserSettingsDialog.UpdateExampleDateFormat");
+            // keystroke that leaves a valid format persists it.
+            if (WelreLio.Sys.Utils.IsValidDateTimeFormat(_customDateTimeFormat))
+                _ = ChangeCustomDateTimeFormatAsync().EnableExceptionLogging("UserSettingsDialog.UpdateExampleDateFormat");
         }
 
         /// <summary>
