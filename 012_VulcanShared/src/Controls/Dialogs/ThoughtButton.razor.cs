@@ -275,6 +275,7 @@ public class ThoughtButton : VenusComponentBase
 
         // Listeners are notified only after the local state and popup have been updated, so they
         // observe the new selection.
+        await OnThoughtSelected.InvokeAsync(result);
         await OnThoughtChanged.InvokeAsync(result);
     }
     #endregion
