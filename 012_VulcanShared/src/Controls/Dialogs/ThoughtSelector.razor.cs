@@ -756,6 +756,8 @@ public class ThoughtSelector : VenusComponentBase, IAsyncDisposable
 
     private async void HandleSearchResultSelected(SearchResult searchResult, string? displayBefore = null)
     {
+        try
+        {
         if (searchResult.EntityType == EntityType.Thought)
         {
             Thought? thought = null;
@@ -818,6 +820,11 @@ public class ThoughtSelector : VenusComponentBase, IAsyncDisposable
                 }
             }
         }
+        }
+        catch (Exception ex)
+        {
+            logger.Error(LogMessage.Create($"Error handling thought selector search result: {ex.Message}"));
+        }
     }
 
     private async Task HandleRecentThoughtSelected(Thought thought)
@@ -872,8 +879,8 @@ public class ThoughtSelector : VenusComponentBase, IAsyncDisposable
     public async Task<bool> HandleCreateThoughtClickedAsync(Guid sourceThoughtId, LinkRelation linkRelation)
     {
         // Returning false here also means the primary-action path neither creates nor dismisses
-        // when creation is off.
-        if (!AllowCreation)
+        // when creation is off and no thoughts are chipped.
+        if (!AllowCreation && _selectedThoughts.Count == 0)
             return false;
 
         try
@@ -883,7 +890,7 @@ public class ThoughtSelector : VenusComponentBase, IAsyncDisposable
                 List<Thought> allThoughts = new();
                 HashSet<Guid> alreadyLinkedIds = new();
                 string? urlString = null;
-                string displayText = _searchInputControl?.DisplayQueryText ?? "";
+                string displayText = AllowCreation ? (_searchInputControl?.DisplayQueryText ?? "") : "";
 
                 // URL check only applies when there's a single thought (no semicolons)
                 bool hasSemicolons = displayText.Contains(';');
@@ -1234,8 +1241,8 @@ public class ThoughtSelector : VenusComponentBase, IAsyncDisposable
         bool hasPendingThoughtNames = hasQueryText;
 
         // With no chips and blank text this dismisses. Otherwise it delegates, and
-        // HandleCreateThoughtClickedAsync still returns false without effect when AllowCreation is
-        // off.
+        // HandleCreateThoughtClickedAsync returns false without effect when AllowCreation is off
+        // and no thoughts are chipped.
         if (hasChips || hasPendingThoughtNames)
         {
             await HandleCreateThoughtClickedAsync(SourceThoughtId, LinkRelation);
