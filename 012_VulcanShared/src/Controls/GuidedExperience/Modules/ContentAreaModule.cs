@@ -140,8 +140,10 @@ public static class ContentAreaModule
                         if (ctx.ServiceProvider?.GetService<VulcanClientInfo>() is { } clientInfo)
                         {
                             // Stash the user's prior value so the complete step
-                            // can restore it.
-                            ctx.Data["original-always-show-edit-controls"] = clientInfo.UserSettings.AlwaysShowEditControls;
+                            // can restore it. Only the first entry stashes, so going Back into
+                            // this step keeps the user's own value.
+                            if (!ctx.Data.ContainsKey("original-always-show-edit-controls"))
+                                ctx.Data["original-always-show-edit-controls"] = clientInfo.UserSettings.AlwaysShowEditControls;
                             // This runs after the stash line so that ctx.Data holds the user's own
                             // value rather than true. It changes the live UserSettings object in
                             // place.
