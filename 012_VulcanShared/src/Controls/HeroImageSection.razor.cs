@@ -53,7 +53,7 @@ namespace VulcanShared.Controls
 			get
 			{
 				return
-					EntityContext.ShowImage
+					EntityContext?.ShowImage == true
 					&& EntityContext.ShowHeroImage
 					&& EntityContext?.IsThought == true
 					&& EntityContext.IconImageRequestId != Guid.Empty
