@@ -546,7 +546,10 @@ public class InternalSearchResultsSection : ComponentBase
 		}
 
 		// Send a reset to the SearchInputControl, to autofocus
-		await SearchInputControl!.ResetAsync(true);
+		if (SearchInputControl != null)
+		{
+			await SearchInputControl.ResetAsync(true);
+		}
 
 		StateHasChanged();
 	}
