@@ -212,7 +212,7 @@ public class LinkControl : ComponentBase
         {
             var linkType = await BrainContext.GetLinkAsync(Link.TypeId.Value, true);
 
-            return linkType.Link.Name;
+            return linkType.Link?.Name ?? string.Empty;
         }
 
         return string.Empty;

@@ -38,6 +38,13 @@ public class BrainViewTests
         }
     }
 
+    // The page's stand-in that also answers the brain's settings, for controls drawn in its colours.
+    public class RecorderWithSettings : Recorder
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+            method!.Name == "get_BrainSettings" ? Brain.BrainGraph.BrainSettings : base.Invoke(method, args);
+    }
+
     private static T Fake<T>(BrainContext brain, out Recorder recorder)
     {
         var proxy = DispatchProxy.Create<T, Recorder>();
@@ -222,6 +229,27 @@ public class BrainViewTests
         Assert.Equal([child.Id.ToString()], graph.nodes[active.Id.ToString()].children);
         Assert.Equal([parent.Id.ToString(), active.Id.ToString()], graph.nodes[child.Id.ToString()].parents);
         Assert.Empty(graph.nodes[parent.Id.ToString()].children);
+    }
+
+    // A link shown (as a report's row) after its type was deleted keeps its row, with no type name.
+    [Fact]
+    public async Task LinkWhoseTypeWasDeleted_StillShowsItsThoughts()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Links");
+        var tomatoes = await CreateAsync(brain, brain.Brain.HomeThoughtId, LinkRelation.Child, "Tomatoes");
+        var link = (await brain.GetLinkBetweenThoughtsAsync(brain.Brain.HomeThoughtId, tomatoes.Id)).link;
+        var type = (await brain.CreateLinkTypeAsync("grows")).Link;
+        link = (await brain.SetLinkTypeAsync(link.Id, type.Id)).Link;
+        await brain.DeleteLinkTypeAsync(type.Id);
+        await using var context = await TestEnvironment.CreateVenusContextAsync();
+        var page = DispatchProxy.Create<IInteractionContext, RecorderWithSettings>();
+        ((Recorder)(object)page).Brain = brain;
+
+        var row = context.Render<LinkControl>(p => p.AddCascadingValue(page).Add(c => c.Link, link).Add(c => c.ShowThoughtNames, true));
+
+        row.WaitForAssertion(() => Assert.Contains("Tomatoes", row.Markup));
+        Assert.DoesNotContain("grows", row.Markup);
     }
 
     [Fact]
