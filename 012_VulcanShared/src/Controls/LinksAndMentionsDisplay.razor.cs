@@ -238,7 +238,7 @@ public class LinksAndMentionsDisplay : VenusComponentBase, IAsyncDisposable
 		_objRef?.Dispose();
 	}
 
-	private string MentionsTextScaleStyle => "font-size: 100%;";
+	private string MentionsTextScaleStyle => $"font-size: {TextScalePercent}%;";
 
 	private DotNetObjectReference<LinksAndMentionsDisplay> _objRef;
 
