@@ -40,13 +40,12 @@ namespace VulcanShared.Controls
                 await NavState.ExpandThoughtAsync(thtId);
             else
             {
-                // Every thought in the fetched graph is passed on, but the links come from the
-                // current Graph property, not from the graph just fetched.
+                // Every thought and link in the fetched graph is passed on.
                 ThoughtGraph graph = await NavState.GetThoughtGraphAsync(thtId);
                 List<Thought> relatedThoughts = new List<Thought>();
                 foreach (Thought tht in graph.AllThoughts)
                     relatedThoughts.Add(tht);
-                var jsLinks = GetJSLinks(Graph.Links);
+                var jsLinks = GetJSLinks(graph.Links);
 
                 PlexControlHelper.ShowExpandResults(thtId, relatedThoughts, jsLinks, NavState, InteractionContext.BrainSettings);
             }
