@@ -423,7 +423,7 @@ namespace VulcanShared.Controls
         /// <summary>
         /// Filled in OnParametersSetAsync from NavState. It includes the active thought.
         /// </summary>
-        private List<Thought> _siblings;
+        private List<Thought> _siblings = new List<Thought>();
 
         #region Computed Properties
 
