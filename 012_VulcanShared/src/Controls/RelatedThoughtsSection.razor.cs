@@ -89,6 +89,7 @@ namespace VulcanShared.Controls
 
         public NavState NavState => InteractionContext.NavState;
 
-        private bool IsEditing;
+        [Parameter]
+        public bool IsEditing { get; set; }
     }
 }
