@@ -923,11 +923,12 @@ namespace VulcanShared.Controls
                 if (string.IsNullOrWhiteSpace(reportName))
                     return;
 
-                // On overwrite the old attachment is removed before the new one is written. The
+                // On overwrite the old attachment is removed after the new one is written. The
                 // new attachment has a new Id, which _currentSavedReport then takes.
+                Guid? previousReportId = null;
                 if (overwriteCurrentReport && _currentSavedReport != null)
                 {
-                    await BrainContext.RemoveAttachmentAsync(_currentSavedReport.Id, true);
+                    previousReportId = _currentSavedReport.Id;
                 }
 
                 // In simple mode the display text is converted to advanced syntax first, so the
@@ -938,6 +939,10 @@ namespace VulcanShared.Controls
 
                 if (savedAttachment != null)
                 {
+                    if (previousReportId != null)
+                    {
+                        await BrainContext.RemoveAttachmentAsync(previousReportId.Value, true);
+                    }
                     _currentSavedReport = new CurrentSavedReport(savedAttachment.Id, savedAttachment.Name, reportContent);
                 }
 
@@ -1082,7 +1087,7 @@ namespace VulcanShared.Controls
             // Works from the last filter match backwards, so cutting one match out never shifts
             // the Index of the matches before it. The text left over becomes
             // SearchFilterTextEntry.
-            for (int i = reportQueryFilterMatches.Count - 1; i > 0; i--)
+            for (int i = reportQueryFilterMatches.Count - 1; i >= 0; i--)
             {
                 var match = reportQueryFilterMatches[i];
                 var prefix = SearchConstants.SearchFilterPrefixDictionary.Keys.FirstOrDefault(f => match.Value.StartsWith(f));

@@ -72,6 +72,23 @@ public class ReportsIntegrityAndTourTests
         Assert.Equal(new[] { roses.Id, moreRoses.Id }.Order(), report.Thoughts.Order());
     }
 
+    // A saved report keeps its query's free text apart from its filters, every filter stripped.
+    [Fact]
+    public async Task SavedReport_KeepsOnlyTheFreeTextOfItsQuery_WithoutItsFilters()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Garden");
+        var page = System.Reflection.DispatchProxy.Create<IInteractionContext, BrainViewTests.Recorder>();
+        ((BrainViewTests.Recorder)(object)page).Brain = brain;
+
+        var saved = await new global::VulcanShared.Controls.ReportControl { InteractionContext = page }.SaveReportInternalAsync("Roses", "kind:Tag roses access:Public");
+
+        await using var stream = (await services.GetRequiredService<ICoreBlobStore>().ReadAttachmentAsync(brain.Brain!.AccessContext, saved!)).Stream;
+        var report = Newtonsoft.Json.JsonConvert.DeserializeObject<SavedReport>(await new StreamReader(stream!).ReadToEndAsync())!;
+        Assert.Equal("roses", report.SearchFilterTextEntry!.Trim());
+        Assert.Equal("kind:Tag roses access:Public", report.ReportQuery);
+    }
+
     [Fact]
     public async Task DataIntegrityScan_RepairsANameInPlace_AndItsActionGivesTheBrainANewHomeThought()
     {
