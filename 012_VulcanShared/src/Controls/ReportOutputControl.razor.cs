@@ -55,6 +55,7 @@ public class ReportOutputControl : VenusComponentBase, IDisposable
 	private ReportSortOrder _sortOrder = ReportSortOrder.Name;
 	private List<WelreLio.Core.SearchResult> _thoughtsAndLinks = new();
 	private List<WelreLio.Core.SearchResult> _notesAndAttachments = new();
+	private Dictionary<WelreLio.Core.SearchResult, Task<IAttachmentSource?>> _sourceLookups = new();
 	private static readonly int VirtualizeItemSize = 50;
 	private static readonly int VirtualizeOverScanCount = 10;
 
@@ -196,14 +197,17 @@ public class ReportOutputControl : VenusComponentBase, IDisposable
 						// looked up by SourceId.
 						Thought? sourceThought = null;
 						Link? sourceLink = null;
-						if (result.SourceType == WelreLio.Core.Model.Attachment.EntityType.Thought)
+						if (!_sourceLookups.TryGetValue(result, out var lookup))
 						{
-							sourceThought = BrainContext.GetThoughtAsync(result.SourceId, false).GetAwaiter().GetResult().Thought;
+							lookup = ResolveSourceAsync(result);
+							_sourceLookups[result] = lookup;
 						}
-						else if (result.SourceType == WelreLio.Core.Model.Attachment.EntityType.Link)
+						if (!lookup.IsCompletedSuccessfully)
 						{
-							sourceLink = BrainContext.GetLinkAsync(result.SourceId, true).GetAwaiter().GetResult().Link;
+							return;
 						}
+						sourceThought = lookup.Result as Thought;
+						sourceLink = lookup.Result as Link;
 
 						// If neither lookup finds a source, the item is logged and renders
 						// nothing. The list keeps its slot.
@@ -423,8 +427,24 @@ public class ReportOutputControl : VenusComponentBase, IDisposable
 		}
 	}
 
+	private async Task<IAttachmentSource?> ResolveSourceAsync(WelreLio.Core.SearchResult result)
+	{
+		IAttachmentSource? source = null;
+		if (result.SourceType == WelreLio.Core.Model.Attachment.EntityType.Thought)
+		{
+			source = (await BrainContext.GetThoughtAsync(result.SourceId, false)).Thought;
+		}
+		else if (result.SourceType == WelreLio.Core.Model.Attachment.EntityType.Link)
+		{
+			source = (await BrainContext.GetLinkAsync(result.SourceId, true)).Link;
+		}
+		_ = InvokeAsync(StateHasChanged);
+		return source;
+	}
+
 	private void RebuildDisplayLists()
 	{
+		_sourceLookups = new();
 		if (_searchResults == null)
 		{
 			_thoughtsAndLinks = new();
