@@ -658,7 +658,11 @@ public class ReportSearchInput : VenusComponentBase, IDisposable
                 VenusSession.DisplayAlert(Localizer["Report.ThoughtNoLongerExists"]);
                 // The stale result is removed, and the list is republished so it disappears from
                 // the display.
-                _searchResults?.RemoveAll(r => r.SourceId == thought.Id); // Remove the result if the thought not found.
+                var currentResults = _searchResults;
+                if (currentResults != null)
+                {
+                    Interlocked.CompareExchange(ref _searchResults, currentResults.Where(r => r.SourceId != thought.Id).ToList(), currentResults); // Remove the result if the thought not found.
+                }
                 DisplaySearchResults?.Invoke(this, DisplaySearchResultsEventArgs);
             }
         }
@@ -679,17 +683,18 @@ public class ReportSearchInput : VenusComponentBase, IDisposable
         // An evictor with no thoughts and no links changes nothing.
         if (e.Evictor.Thoughts.Count == 0 && e.Evictor.Links.Count == 0) return;
 
-        var originalCount = _searchResults.Count;
+        var originalResults = _searchResults;
         // An attachment result is dropped when its SourceId matches either a deleted thought or a
         // deleted link.
-        _searchResults.RemoveAll(r => (r.EntityType == EntityType.Thought && deletedThoughtIds.Contains(r.SourceId)) ||
+        var remainingResults = originalResults.Where(r => !((r.EntityType == EntityType.Thought && deletedThoughtIds.Contains(r.SourceId)) ||
                                       (r.EntityType == EntityType.Link && deletedLinkIds.Contains(r.SourceId)) ||
-                                      (r.EntityType == EntityType.Attachment && (deletedThoughtIds.Contains(r.SourceId) || deletedLinkIds.Contains(r.SourceId))));
-        var resultsRemoved = _searchResults.Count != originalCount;
+                                      (r.EntityType == EntityType.Attachment && (deletedThoughtIds.Contains(r.SourceId) || deletedLinkIds.Contains(r.SourceId))))).ToList();
+        var resultsRemoved = remainingResults.Count != originalResults.Count;
+        Interlocked.CompareExchange(ref _searchResults, remainingResults, originalResults);
 
         List<Guid> modifiedSourceIds = new();
         // Grouped after removal, so deleted results are never refreshed below.
-        var resultsBySourceId = _searchResults.GroupBy(r => r.SourceId).ToDictionary(g => g.Key, g => g.ToList());
+        var resultsBySourceId = remainingResults.GroupBy(r => r.SourceId).ToDictionary(g => g.Key, g => g.ToList());
         foreach (var thought in e.Evictor.Thoughts.Where(t => !t.Delete))
         {
             if (resultsBySourceId.TryGetValue(thought.Id, out var matchingResults))
