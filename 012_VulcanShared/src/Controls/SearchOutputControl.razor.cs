@@ -705,9 +705,9 @@ namespace VulcanShared.Controls
         }
 
         /// <summary>
-        /// Splits _searchResults into the per-section lists and sets the tab counts. The lists are
-        /// not cleared when results are empty; only the counts reset to zero. The rendered sections
-        /// check hasResults instead.
+        /// Splits _searchResults into the per-section lists and sets the tab counts. When results
+        /// are empty, the counts reset to zero and the thought-and-link lists are emptied; the
+        /// other lists are not cleared. The rendered sections also check hasResults.
         /// </summary>
         private void PopulateResults()
         {
@@ -763,6 +763,11 @@ namespace VulcanShared.Controls
             }
             else
             {
+                _thoughtsAndLinks = new List<SearchResult>();
+                _userBrainThoughtsAndLinks = new List<SearchResult>();
+                _sharedBrainThoughtsAndLinks = new List<SearchResult>();
+                _favPublicBrainThoughtsAndLinks = new List<SearchResult>();
+                _publicBrainThoughtsAndLinks = new List<SearchResult>();
                 _thisBrainResultsCount = 0;
                 _otherBrainResultsCount = 0;
                 _allResultsCount = 0;
@@ -1523,7 +1528,7 @@ namespace VulcanShared.Controls
             // Re-apply mask to current search results
             if (_unfilteredSearchResults != null)
             {
-                _searchResults = ApplyResultsMask(_unfilteredSearchResults);
+                _searchResults = ApplyResultsMask(SearchResultsFilter != null ? SearchResultsFilter(_unfilteredSearchResults) : _unfilteredSearchResults);
                 InteractionContext.CurrentSearchResults = _searchResults;
                 PopulateResults();
                 StateHasChanged();
