@@ -49,6 +49,7 @@ namespace VulcanShared.Controls
             // Speed Status
             public const string Fast = "Fast";
             public const string Slow = "Slow";
+            public const string IntegrityTimeCheckFailed = "IntegrityTimeCheckFailed";
 
             // Other
             public const string Loading = "...";
@@ -184,10 +185,14 @@ namespace VulcanShared.Controls
 
         private async Task<(string avgTime, string speed)> CheckIntegrityTimeAsync()
         {
-            var avgCheckTime = await Searcher.GetAverageIndexIntegrityCheckTimeAsync();
-            var avgTimeStr = avgCheckTime.ToString("F1", CultureInfo.InvariantCulture) + " ms";
-            var speedStr = avgCheckTime < 200 ? Status.Fast : Status.Slow;
-            return (avgTimeStr, speedStr);
+            try
+            {
+                var avgCheckTime = await Searcher.GetAverageIndexIntegrityCheckTimeAsync();
+                var avgTimeStr = avgCheckTime.ToString("F1", CultureInfo.InvariantCulture) + " ms";
+                var speedStr = avgCheckTime < 200 ? Status.Fast : Status.Slow;
+                return (avgTimeStr, speedStr);
+            }
+            catch (HttpRequestException) { return (Status.IntegrityTimeCheckFailed, Status.IntegrityTimeCheckFailed); }
         }
     }
 }
