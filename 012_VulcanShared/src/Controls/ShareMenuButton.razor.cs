@@ -139,6 +139,10 @@ public class ShareMenuButton : Venus.VenusComponentBase, IDisposable
 
         var previousState = _isThoughtShared;
         await CheckSharedStatusAsync();
+        if (EntityContext?.Thought?.Id != currentThoughtId)
+        {
+            return;
+        }
         // Recorded only after the lookup finishes, so a second call that starts while the first is
         // awaiting still runs its own check.
         _lastCheckedSharedThoughtId = currentThoughtId;
@@ -168,14 +172,22 @@ public class ShareMenuButton : Venus.VenusComponentBase, IDisposable
             return;
         }
 
+        var thoughtId = EntityContext.Thought.Id;
         try
         {
-            _isThoughtShared = await SharedThoughtCache.IsThoughtSharedAsync(InteractionContext.BrainContext.BrainId, EntityContext.Thought.Id);
+            var isShared = await SharedThoughtCache.IsThoughtSharedAsync(InteractionContext.BrainContext.BrainId, thoughtId);
+            if (EntityContext?.Thought?.Id == thoughtId)
+            {
+                _isThoughtShared = isShared;
+            }
         }
         catch (Exception ex)
         {
-            logger.Error(LogMessage.Create($"CheckSharedStatusAsync failed for thought {EntityContext.Thought.Id}: {ex}"), (int)VulcanLogEvent.ThoughtSharing);
-            _isThoughtShared = false;
+            logger.Error(LogMessage.Create($"CheckSharedStatusAsync failed for thought {thoughtId}: {ex}"), (int)VulcanLogEvent.ThoughtSharing);
+            if (EntityContext?.Thought?.Id == thoughtId)
+            {
+                _isThoughtShared = false;
+            }
         }
     }
 
