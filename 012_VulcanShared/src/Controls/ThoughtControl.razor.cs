@@ -263,8 +263,8 @@ public class ThoughtControl : ComponentBase
 
     private void RenderThought(RenderTreeBuilder builder)
     {
-        // Without a callback, a clickable thought only gives visual feedback through script.
-        bool useScriptFeedback = !OnClickCallback.HasDelegate && IsClickable;
+        // Without a callback or edit popover, a clickable thought only gives visual feedback through script.
+        bool useScriptFeedback = !OnClickCallback.HasDelegate && IsClickable && !ShowRelatedThoughtEditMenuOnClick;
         // Sequence numbers must stay constant per source position; each branch gets its own range
         // (13+ for script feedback, 38+ for the callback path) so the diff engine never matches a
         // string onclick against a delegate onclick at the same sequence.
