@@ -31,6 +31,7 @@ public class ThoughtIconSection : VenusComponentBase, IDisposable
     private bool CanWrite => InteractionContext.CanWrite;
     public Venus.Controls.MenuControl _iconMenuControl;
     private MenuData _menuData;
+    private ContentEntityContext _menuEntityContext;
     private bool ShowEditControlsWhenContentAreaFocused;
 
     [Inject] private VulcanCommandManager VulcanCommandManager { get; set; }
@@ -47,7 +48,7 @@ public class ThoughtIconSection : VenusComponentBase, IDisposable
         if ((EntityContext?.IsThought ?? false) && EntityContext.ShowHeroImage && !ForceShowIcon)
             return;
 
-        if (EntityContext.ShowImage && EntityContext?.IconImageRequestId != Guid.Empty)
+        if ((EntityContext?.ShowImage ?? false) && EntityContext.IconImageRequestId != Guid.Empty)
         {
             // For example, with ResourcePrefix "/r" this gives "/r/image-request/{id}/" followed
             // by SMALL_ICON_SIZE.
@@ -154,8 +155,16 @@ public class ThoughtIconSection : VenusComponentBase, IDisposable
         InvokeAsync(StateHasChanged);
     }
 
+    protected override void OnParametersSet()
+    {
+        base.OnParametersSet();
+        if (!ReferenceEquals(EntityContext, _menuEntityContext))
+            SetupMenu();
+    }
+
     private void SetupMenu()
     {
+        _menuEntityContext = EntityContext;
         if (EntityContext?.Thought == null)
         {
             // With no thought, the menu data is released and set to null, so the menus render with
