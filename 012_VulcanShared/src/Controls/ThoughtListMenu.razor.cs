@@ -85,7 +85,8 @@ public class ThoughtListMenu : ComponentBase, IAsyncDisposable
             // the list or re-trigger keyboard selection.
             if (_externalSearchText == value) return;
             _externalSearchText = value;
-            SetupThoughts();
+            if (ThoughtList != null || ThoughtTree != null)
+                SetupThoughts();
         }
     }
 
@@ -217,7 +218,7 @@ public class ThoughtListMenu : ComponentBase, IAsyncDisposable
         if (CustomMenuItemFragment is not null  ||  (!string.IsNullOrEmpty(CreateNewLocalizationString)  &&  BrainContext.Brain.AccessContext.CanWrite))
         {
             /* Add Thoughts div at top of menu */
-            if (!string.IsNullOrEmpty(CreateNewLocalizationString))
+            if (!string.IsNullOrEmpty(CreateNewLocalizationString)  &&  BrainContext.Brain.AccessContext.CanWrite)
             {
                 __builder.OpenElement(7, "div");
                 __builder.AddAttribute(8, "role", "none");
@@ -556,5 +557,6 @@ public class ThoughtListMenu : ComponentBase, IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await VenusJS.VenusUtilsInvokeVoidAsync("detachKeyboardNavEventListener", _inputId);
+        _objRef?.Dispose();
     }
 }
