@@ -310,6 +310,7 @@ public class ThoughtOrLinkCard : VenusComponentBase
         }
 
         // Load notes
+        _notesHtml = null;
         if (ShowNotes && BrainContext != null)
         {
             var (markdown, name, modTime) = await BrainContext.GetMarkdownForNotesAsync(Source.Id, Source.SourceType);
@@ -397,10 +398,11 @@ public class ThoughtOrLinkCard : VenusComponentBase
         }
 
         // Load tags (only applies to thoughts)
+        _tags = new List<Thought>();
         if (ShowTags && IsThought && BrainContext != null)
         {
-            // _tags is only refreshed in this branch, so turning ShowTags off or losing the
-            // context leaves the earlier list in place.
+            // _tags is cleared above and only filled in this branch, so a link or a card
+            // without context shows no tags.
             var tags = await BrainContext.GetThoughtTagsAsync(SourceThought.Id);
             _tags = tags ?? new List<Thought>();
         }
@@ -686,7 +688,7 @@ public class ThoughtOrLinkCard : VenusComponentBase
         }
 
         await HandleClickAsync();
-        return false; // Prevent AttachmentControl's default behavior
+        return true; // Prevent AttachmentControl's default behavior
     }
 
     // Renders the name + icon + label + attachment count metadata block. Used both as the
