@@ -67,7 +67,7 @@ public class UserActionBar : ComponentBase, IDisposable
     private VulcanClientInfo ClientInfo { get; set; } = default!;
 
     private bool IsHomeThoughtActive
-        => BrainContext.ActiveThought.Id == BrainContext.Brain.HomeThoughtId;
+        => BrainContext != null && BrainContext.ActiveThought.Id == BrainContext.Brain.HomeThoughtId;
 
     /// <summary>
     /// Serialized as JSON into the user settings. The array holds ToolbarButtonType ids in display
