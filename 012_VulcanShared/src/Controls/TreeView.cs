@@ -83,7 +83,7 @@ public class TreeView : VenusComponentBase, IAsyncDisposable
 		// brain context or settings.
 		__builder.AddAttribute(13, "style", "padding-bottom: var(--user-action-bar-reserve, 0.5rem); background: " + _backgroundVal + "; background-size: cover; background-position: center;");
 		__builder.OpenComponent<ThoughtTree>(14);
-		__builder.AddComponentParameter(15, "IsOnContentBackground", BrainSettings.NavBackgroundSource == NavBackgroundSource.Content);
+		__builder.AddComponentParameter(15, "IsOnContentBackground", BrainSettings?.NavBackgroundSource == NavBackgroundSource.Content);
 		__builder.AddComponentParameter(16, "ShowParentsAndJumps", true);
 		__builder.AddComponentReferenceCapture(17, __value => {
 			_thoughtTree = (ThoughtTree)__value;
