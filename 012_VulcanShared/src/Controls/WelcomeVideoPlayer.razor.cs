@@ -119,7 +119,7 @@ public class WelcomeVideoPlayer : VenusComponentBase
 	/// </summary>
 	protected override async Task OnAfterRenderAsync(bool firstRender)
 	{
-		if (VenusSession.IsPhoneUser && !_phoneVideoInitialized)
+		if (VenusSession.IsPhoneUser && _readyToPlay && !_phoneVideoInitialized)
 		{
 			_phoneVideoInitialized = true;
 			await VenusJS.VenusUtilsInvokeVoidAsync("playVideoFullscreenOnStart", "welcome-video");
