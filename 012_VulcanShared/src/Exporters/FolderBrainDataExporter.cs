@@ -80,6 +80,8 @@ namespace VulcanShared.Exporters
                     return ExportResult.CreateError(Localization.GetText("Export.Cancelled"));
                 }
 
+                bool pathExisted = Directory.Exists(path);
+
                 // Export to folders
                 await hierarchyExporter.OutputAsFoldersAsync(
                     path,
@@ -88,11 +90,14 @@ namespace VulcanShared.Exporters
                     progressDelegate,
                     cancellationToken);
 
-                // Cancellation during folder output deletes the whole target path recursively,
-                // including anything that was already there before the export.
+                // Cancellation during folder output deletes the target path recursively only when
+                // the export created it, so anything that was already there is kept.
                 if (cancellationToken.IsCancellationRequested)
                 {
-                    Directory.Delete(path, true);
+                    if (!pathExisted && Directory.Exists(path))
+                    {
+                        Directory.Delete(path, true);
+                    }
                     return ExportResult.CreateError(Localization.GetText("Export.Cancelled"));
                 }
 
@@ -128,8 +133,8 @@ namespace VulcanShared.Exporters
         }
 
         /// <summary>
-        /// Writes one Markdown notes file per thought. RTF and HTML are converted, Markdown is
-        /// copied as is, and a failed response or empty notes writes nothing.
+        /// Writes one Markdown notes file per thought. RTF and HTML are converted, Markdown and
+        /// plain text are copied as is, and a failed response or empty notes writes nothing.
         /// </summary>
         private void OnWriteNotes(NotesResponse notesResponse, string notesParentPath, string notesAssetFolder)
         {
@@ -147,9 +152,8 @@ namespace VulcanShared.Exporters
                 }
                 else if (notesResponse.NoteType == NoteType.PlainText)
                 {
-                    // Plain-text notes throw, which propagates out of the folder output and ends
-                    // the whole export with an error result.
-                    throw new Exception("Plaintext notes are not supported");
+                    // Plain-text notes are written as they are.
+                    markdown = notesResponse.Notes;
                 }
             }
 
