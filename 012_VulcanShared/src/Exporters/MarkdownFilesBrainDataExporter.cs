@@ -108,6 +108,10 @@ namespace VulcanShared.Exporters
 
                 // Export thoughts as markdown files in flat structure
                 await ExportMarkdownFilesAsync(brainContext, bundle, path, progressDelegate, cancellationToken);
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    return ExportResult.CreateError(Localization.GetText("Export.Cancelled"));
+                }
 
                 progressDelegate?.Invoke(Localization.GetText("Export.Complete"), 100);
                 return ExportResult.CreateSuccess();
@@ -134,8 +138,6 @@ namespace VulcanShared.Exporters
             Action<string, double>? progressDelegate,
             CancellationToken cancellationToken)
         {
-            Dictionary<string, int> usedNames = new ();
-
             string mdImagesPath = Path.Combine(basePath, "md-images");
             string attachmentsPath = Path.Combine(basePath, "attachments");
 
@@ -147,9 +149,8 @@ namespace VulcanShared.Exporters
             // Pre-compute filenames for all thoughts so link resolution works regardless of export order
             Dictionary<Guid, string> thoughtIdToFilename = [];
             {
-                // Uses the same naming rule as the write loop below, so a link target's name
-                // matches the file that thought later gets. Thoughts without notes still take a
-                // name here but not there, so later duplicate suffixes can differ.
+                // The write loop below takes its file names from this map, so a link target's
+                // name matches the file that thought later gets.
                 Dictionary<string, int> filenameCounters = new ();
                 foreach (Thought t in bundle.NormalThoughts)
                 {
@@ -256,6 +257,14 @@ namespace VulcanShared.Exporters
                                         cleanName = $"attachment_{attachment.Id}";
                                     }
 
+                                    // Files are saved under the unique name the folder yields before
+                                    // this thought's files are written, so the link uses that name.
+                                    if (attachment.Type == AttachmentType.InternalFile)
+                                    {
+                                        Directory.CreateDirectory(attachmentsPath);
+                                        cleanName = FileUtility.MakeNameUniqueUsingNumberSuffix(attachmentsPath, cleanName);
+                                    }
+
                                     // Add markdown link to attachment
                                     markdownBuilder.Append($"[{attachment.Name}](attachments/{cleanName})");
                                     markdownBuilder.Append("\n");
@@ -276,30 +285,8 @@ namespace VulcanShared.Exporters
                         markdown = markdown.Replace("](.data/md-images/", "](md-images/");
                         markdown = markdown.Replace("](Notes/", "](md-images/");
 
-                        // Create filename for this thought (flat, no folders)
-                        string thoughtFileName = thought.CleanedUpName.FilterIllegalFilenameCharacters();
-                        if (string.IsNullOrWhiteSpace(thoughtFileName))
-                        {
-                            thoughtFileName = "Untitled";
-                        }
-
-                        // Track used names to avoid duplicates
-                        string key = thoughtFileName.ToLowerInvariant();
-                        string finalThoughtFileName = thoughtFileName;
-                        // Same duplicate rule as the pre-computed names, kept in a separate
-                        // counter that only counts thoughts whose notes are written.
-                        if (usedNames.ContainsKey(key))
-                        {
-                            usedNames[key]++;
-                            finalThoughtFileName = $"{thoughtFileName} ({usedNames[key]})";
-                        }
-                        else
-                        {
-                            usedNames[key] = 1;
-                        }
-
                         // All markdown files go in the root, not in subdirectories
-                        string markdownPath = Path.Combine(basePath, finalThoughtFileName + ".md");
+                        string markdownPath = Path.Combine(basePath, thoughtIdToFilename[thought.Id]);
 
                         // CancellationToken.None keeps a file write from being cut off halfway;
                         // cancellation is checked only between thoughts and attachments.

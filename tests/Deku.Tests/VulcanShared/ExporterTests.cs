@@ -60,4 +60,19 @@ public class ExporterTests
         Assert.True(result.DidSucceed, result.Message);
         Assert.Equal("Pick in October.", File.ReadAllText(Path.Combine(folder, "Orchard", "Apples", "Notes.md")));
     }
+
+    [Fact]
+    public async Task MarkdownFilesExport_CancelledWhileWriting_ReportsCancelled()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Orchard");
+        await ChildAsync(brain, "Apples");
+        using var cancel = new CancellationTokenSource();
+
+        // Cancelled after the first thought is written (the write loop reports from 20 on).
+        var result = await new MarkdownFilesBrainDataExporter().ExportAsync(brain, Guid.NewGuid(), Directory.CreateTempSubdirectory().FullName,
+            false, [], cancel.Token, (_, percent) => { if (percent > 20 && percent < 100) cancel.Cancel(); });
+
+        Assert.False(result.DidSucceed);
+    }
 }
