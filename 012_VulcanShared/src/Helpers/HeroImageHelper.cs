@@ -18,11 +18,11 @@ public static class HeroImageHelper
 
     private static readonly ConcurrentDictionary<string, bool> _dimensionCache = new();
 
-    private static string GetCacheKey(ImageRequest request)
+    private static string GetCacheKey(ImageRequest request, Guid sourceId)
     {
         // The modification time is part of the key, so a changed picture gets a new entry rather
         // than reusing the old answer; a null time leaves that segment empty.
-        return $"{request.BrainId}:{request.SourceId}:{request.Path}:{request.ModificationDateTime?.Ticks}";
+        return $"{request.BrainId}:{sourceId}:{request.Path}:{request.ModificationDateTime?.Ticks}";
     }
 
     public static void InvalidateForSource(Guid? brainId, Guid? sourceId)
@@ -64,7 +64,7 @@ public static class HeroImageHelper
             return false;
         }
 
-        var cacheKey = GetCacheKey(request);
+        var cacheKey = GetCacheKey(request, (request.SourceId != Guid.Empty ? request.SourceId : thought.Id));
         if (_dimensionCache.TryGetValue(cacheKey, out var cached))
         {
             return cached;
