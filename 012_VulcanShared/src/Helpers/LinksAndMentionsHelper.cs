@@ -418,7 +418,7 @@ public class LinksAndMentionsHelper
                     var noPageLink = false;
                     // Existing brain links are removed so a name that occurs only inside a link is
                     // not counted as unlinked. They are restored below for display.
-                    var pageMdMatches = fullBrainLinkRx.Matches(strippedLine);
+                    var pageMdMatches = fullBrainLinkRx.Matches(strippedLine, lastLineStart);
                     var altLine = fullBrainLinkRx.Replace(strippedLine, "", -1, lastLineStart);
                     noPageLink = altLine != strippedLine;
                     strippedLine = altLine;
