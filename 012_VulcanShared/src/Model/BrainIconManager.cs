@@ -44,7 +44,9 @@ public class BrainIconManager: IDisposable
     {
         if (UserMetaBrainHelper.IsUserMetaBrainId(brain.Id, brain.AccessContext.UserId))
             return "/_content/VulcanShared/images/BrainBox.svg";
-        _brainsThatNeedIconUpdated.TryGetValue(brain.Id, out var updateNumber);
+        int updateNumber;
+        lock (_brainsThatNeedIconUpdated)
+            _brainsThatNeedIconUpdated.TryGetValue(brain.Id, out updateNumber);
 
         // The counter ends the path, so a bump gives viewers a new address and a fresh fetch; e.g.
         // the first change turns "-0" into "-1".
@@ -55,20 +57,25 @@ public class BrainIconManager: IDisposable
     {
         if (UserMetaBrainHelper.IsUserMetaBrainId(brainId, userId))
             return "/_content/VulcanShared/images/BrainBox.svg";
-        _brainsThatNeedIconUpdated.TryGetValue(brainId, out var updateNumber);
+        int updateNumber;
+        lock (_brainsThatNeedIconUpdated)
+            _brainsThatNeedIconUpdated.TryGetValue(brainId, out updateNumber);
         return $"{_prefix}/brain-thumb/{brainId}/{userId}/v{2}-{updateNumber}";
     }
 
     void BrainIconNeedsUpdate(UpdatedBrainsListEventArgs e)
     {
         // First change stores 1; later ones increment it.
-        if (!_brainsThatNeedIconUpdated.ContainsKey(e.BrainId))
-            _brainsThatNeedIconUpdated.Add(e.BrainId, 1);
-        else
+        lock (_brainsThatNeedIconUpdated)
         {
-            _brainsThatNeedIconUpdated.TryGetValue(e.BrainId, out int updateNumber);
-            if (updateNumber > 0)
-                _brainsThatNeedIconUpdated[e.BrainId] = updateNumber + 1;
+            if (!_brainsThatNeedIconUpdated.ContainsKey(e.BrainId))
+                _brainsThatNeedIconUpdated.Add(e.BrainId, 1);
+            else
+            {
+                _brainsThatNeedIconUpdated.TryGetValue(e.BrainId, out int updateNumber);
+                if (updateNumber > 0)
+                    _brainsThatNeedIconUpdated[e.BrainId] = updateNumber + 1;
+            }
         }
 
         // The stored thumbnail is dropped before the change is announced, so listeners fetch a
