@@ -67,8 +67,8 @@ public class FileDownloadManager
         Dictionary<Guid, DownloadTarget>? targetLookup;
         lock (_dictionaryLock)
         {
-            // Only the outer map is read under the lock; the inner per-client map is read after
-            // the lock is released.
+            // The outer map is read here; the inner per-client map is read under the lock again
+            // below.
             if (!_clientInfoTargetRequestLookup.TryGetValue(clientId, out targetLookup))
             {
 
@@ -77,9 +77,12 @@ public class FileDownloadManager
             }
         }
         // A stale or unknown fileRequestId yields null, never an exception.
-        if (targetLookup.TryGetValue(fileRequestId, out var target))
+        lock (_dictionaryLock)
         {
-            return target;
+            if (targetLookup.TryGetValue(fileRequestId, out var target))
+            {
+                return target;
+            }
         }
 
         logger.Info(LogMessage.Create($"GDT_Prob: Target not found clientId: {clientId} fileRequestId: {fileRequestId}"));
@@ -95,8 +98,11 @@ public class FileDownloadManager
         clientId = ProcessClientId(clientId);
         var targetLookup = VerifyClientInfoMap(clientId);
         Guid fileRequestId = Guid.NewGuid();
-        // The inner map is written outside the lock that guards the outer maps.
-        targetLookup.Add(fileRequestId, new DownloadTarget(attachment, userId));
+        // The inner map is written under the same lock that guards the outer maps.
+        lock (_dictionaryLock)
+        {
+            targetLookup.Add(fileRequestId, new DownloadTarget(attachment, userId));
+        }
         return fileRequestId;
     }
 
@@ -105,7 +111,10 @@ public class FileDownloadManager
         clientId = ProcessClientId(clientId);
         var targetLookup = VerifyClientInfoMap(clientId);
         Guid fileRequestId = Guid.NewGuid();
-        targetLookup.Add(fileRequestId, new DownloadTarget(path, userId));
+        lock (_dictionaryLock)
+        {
+            targetLookup.Add(fileRequestId, new DownloadTarget(path, userId));
+        }
         return fileRequestId;
     }
 
