@@ -156,8 +156,10 @@ public class Importer
             message = _localizer[messageId];
         }
 
-        VulcanClientInfo? clientInfo = VulcanClientInfo.ForClientId(clientId);
-        // Assumes the client is still known; the result is used without a null check.
+        // A client that is no longer known gets no notification.
+        VulcanClientInfo? clientInfo = ClientInfo.ForClientId(clientId) as VulcanClientInfo;
+        if (clientInfo == null)
+            return;
         VenusNotification? notification = clientInfo.GetNotification(notificationId);
 
         if (notification == null)
@@ -279,7 +281,7 @@ public class Importer
         string message = settings.ExistingBrainContext != null ? "" : _localizer["Importer.OpenImportedBrain"];
         string url = $"/brain/{newBrainId}";
 
-        var clientInfo = VulcanClientInfo.ForClientId(settings.ClientId);
+        var clientInfo = ClientInfo.ForClientId(settings.ClientId) as VulcanClientInfo;
         // Reuses settings.Id so the completion replaces the progress notification instead of
         // adding a second one.
         var importCompleteNotification = new VenusNotification(NotificationType.Success, settings.Id)
@@ -288,7 +290,7 @@ public class Importer
             Description = message,
             Url = url,
         };
-        clientInfo.AddNotification(importCompleteNotification);
+        clientInfo?.AddNotification(importCompleteNotification);
 
         if (!isFolderImport)
             CleanUpImport(settings);
@@ -380,13 +382,13 @@ public class Importer
             message += "\n\n" + string.Join("\n", errorsAndWarnings);
         }
 
-        var clientInfo = VulcanClientInfo.ForClientId(settings.ClientId);
+        var clientInfo = ClientInfo.ForClientId(settings.ClientId) as VulcanClientInfo;
         var importCompleteNotification = new VenusNotification(NotificationType.Success, settings.Id)
         {
             Title = title,
             Description = message,
         };
-        clientInfo.AddNotification(importCompleteNotification);
+        clientInfo?.AddNotification(importCompleteNotification);
 
         CleanUpImport(settings);
     }

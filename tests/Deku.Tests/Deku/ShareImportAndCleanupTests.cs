@@ -115,6 +115,21 @@ public class ShareImportAndCleanupTests
         Assert.Equal(["Beans", "Tomatoes"], (await brain.GetThoughtGraphAsync(garden.Id)).Data.Children.Select(t => t.Name).Order());
     }
 
+    // The window that started the import has closed (its client is no longer known) when the
+    // import fails: the uploaded file is still deleted.
+    [Fact]
+    public async Task FailedImport_OfAClosedWindow_StillDeletesTheUploadedFile()
+    {
+        var services = await App.GetValueAsync();
+        var path = Path.Combine(Directory.CreateTempSubdirectory("deku-upload-").FullName, "Garden.brz");
+        await File.WriteAllTextAsync(path, "not an archive");
+
+        services.GetRequiredService<Importer>().QueueImports(Guid.NewGuid(), Account.LOCAL_USER_ID, ImportType.BrainArchive, null, null, [path],
+            services.GetRequiredService<ILocalizerSingleton>());
+
+        await TestEnvironment.WaitForAsync(() => Task.FromResult(!File.Exists(path)));
+    }
+
     [Fact]
     public async Task ClosingABrain_EmptiesItsTrashFolder()
     {
