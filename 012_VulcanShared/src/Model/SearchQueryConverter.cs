@@ -212,14 +212,14 @@ public class SearchQueryConverter
             case SearchFilterPrefix.AttachmentType:
                 switch (filterValue.ToLowerInvariant().CapitalizeFirstLetter())
                 {
-                    case "Internal File":
+                    case "Internal file":
                         // Internal files exclude attachments named Notes.md, which count as notes
                         // instead.
                         filterTerm = "(" + SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][0] +
                             $"[{(int)AttachmentType.InternalFile} TO {(int)AttachmentType.InternalFile}]" +
                             " AND NOT " + SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][1] + "Notes.md)";
                         break;
-                    case "External File":
+                    case "External file":
                         filterTerm = SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][0] +
                             $"[{(int)AttachmentType.ExternalFile} TO {(int)AttachmentType.ExternalFile}]";
                         break;
@@ -227,7 +227,7 @@ public class SearchQueryConverter
                         filterTerm = SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][0] +
                             $"[{(int)AttachmentType.ExternalUrl} TO {(int)AttachmentType.ExternalUrl}]";
                         break;
-                    case "With Notes":
+                    case "With notes":
                         // Notes are either an InfoRef attachment or a file attachment named
                         // Notes.md.
                         filterTerm = "((" + SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][0] +
@@ -236,7 +236,7 @@ public class SearchQueryConverter
                             $"[{(int)AttachmentType.InternalFile} TO {(int)AttachmentType.InternalFile}]" +
                             " AND " + SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][1] + "Notes.md" + "))";
                         break;
-                    case "Paths To Trim":
+                    case "Paths to trim":
                         filterTerm = "((" + SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][0] +
                             $"[{(int)AttachmentType.InternalFile} TO {(int)AttachmentType.InternalFile}]" +
                             " OR " + SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][0] +

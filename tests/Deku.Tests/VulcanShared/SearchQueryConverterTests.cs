@@ -13,6 +13,7 @@ public class SearchQueryConverterTests
     [InlineData("access:private", "actype:[1 TO 1]")]
     [InlineData("type:untyped", "typeid:00000000-0000-0000-0000-000000000000")]
     [InlineData("apple kind:untagged", "apple (thoughtkind:[1 TO 1] AND tagids:00000000-0000-0000-0000-000000000000)")]
+    [InlineData("attachmenttype:\"Internal File\"", "(type:[1 TO 1] AND NOT location:Notes.md)")]
     public async Task ConvertDisplayQueryToInternalQuery_ReplacesDisplayFiltersWithIndexTerms(string display, string expected)
     {
         await Core.LocalizationTests.Initialized;
