@@ -35,6 +35,8 @@ public class ShortUseBrainContextCache
     /// single entry per brain.
     /// </summary>
     private LRUCache<(Guid, Guid), BrainContext> _lruCache = new LRUCache<(Guid, Guid), BrainContext>(DEFAULT_SIZE, true);
+    // User keys each brain has been cached under, so every entry of a deleted brain can be removed.
+    private readonly Dictionary<Guid, HashSet<Guid>> _cachedUserIdsByBrain = new Dictionary<Guid, HashSet<Guid>>();
     private SemaphoreSlim _lruCacheSemaphore = new SemaphoreSlim(1, 1);
 
     public ShortUseBrainContextCache(BrainProvider brainProvider, EventBus eventBus)
@@ -71,6 +73,12 @@ public class ShortUseBrainContextCache
                 if (vulcanBrainContext is not null)
                 {
                     _lruCache.Add(key, vulcanBrainContext);
+                    if (!_cachedUserIdsByBrain.TryGetValue(brainId, out var cachedUserIds))
+                    {
+                        cachedUserIds = new HashSet<Guid>();
+                        _cachedUserIdsByBrain[brainId] = cachedUserIds;
+                    }
+                    cachedUserIds.Add(userId.Value);
                 }
                 else
                 {
@@ -123,6 +131,16 @@ public class ShortUseBrainContextCache
                 // Deleted brains are evicted, so later lookups reload from the provider rather
                 // than returning a stale context.
                 _lruCache.Remove((e.BrainId, e.UserId));
+                if (_cachedUserIdsByBrain.Remove(e.BrainId, out var cachedUserIds))
+                {
+                    foreach (var cachedUserId in cachedUserIds)
+                    {
+                        if (cachedUserId != e.UserId)
+                        {
+                            _lruCache.Remove((e.BrainId, cachedUserId));
+                        }
+                    }
+                }
             }
             finally
             {
