@@ -341,12 +341,18 @@ public partial class CreateAccountPage : VenusComponentBase
             ClientInfo.CreateUnverifiedAccount(loginResponse);
             ClientInfo.IsVerificationEmailSent = true;
             _isNavigating = true;
-            NavigationManager.NavigateTo($"{ReturnUrl ?? "/brains"}");
+            string? returnUrl = ReturnUrl;
+            NavigationManager.NavigateTo(IsLocalUrl(returnUrl) ? returnUrl! : "/brains");
         }
         else
         {
             _errorMessage = loginResponse.Errors.FirstOrDefault();
         }
+    }
+
+    private static bool IsLocalUrl(string? url)
+    {
+        return url is { Length: > 0 } && url[0] == '/' && (url.Length == 1 || (url[1] != '/' && url[1] != '\\'));
     }
 
     private void NavigateToLoginAsync()
