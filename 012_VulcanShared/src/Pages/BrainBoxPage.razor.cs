@@ -155,10 +155,12 @@ public class BrainBoxPage : VenusComponentBase, IDisposable, IPageContext
         // once.
         _brainContext?.Dispose();
         _brainContext = null;
+        await InvokeAsync(StateHasChanged);
 
-        // The new context is only assigned here; this handler triggers no re-render itself.
+        // The new context is assigned here, and the page re-renders to show it.
         if (ClientInfo.UserId != Guid.Empty)
             _brainContext = await MetaBrainManager.GetMetaBrainContextAsync(ClientInfo.UserId);
+        await InvokeAsync(StateHasChanged);
     }
 
     /// <summary>

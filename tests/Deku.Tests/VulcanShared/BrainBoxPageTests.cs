@@ -1,0 +1,49 @@
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using VulcanShared.Controls.Toolbars;
+using VulcanShared.Model;
+using VulcanShared.Pages;
+using WelreLio.Client;
+using WelreLio.Client.Data;
+using WelreLio.Core;
+using WelreLio.Core.Model;
+using WelreLio.Core.Model.Transient;
+using WelreLio.Core.Response;
+using Xunit;
+
+namespace Deku.Tests.VulcanShared;
+
+public class BrainBoxPageTests
+{
+    // Another user signs in while the brain box is shown: the page shows that user's box.
+    [Fact]
+    public async Task AccountChangedWhileShown_ShowsTheNewUsersBox()
+    {
+        await using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        context.Services.UseServiceProviderFactory(services => services.BuildServiceProvider(validateScopes: false));
+        await Tabs.LoadingPageTabTests.RegisterAppServicesAsync(context.Services);
+        // As MauiProgram: the platform's services and the widget provider.
+        new global::Deku.Platforms.Android.NativeHandlers().Initialize(context.Services);
+        context.Services.AddSingleton<global::VulcanShared.Services.IDekuWidgetProvider, global::Deku.Services.DekuWidgetProvider>();
+        await context.Services.GetRequiredService<IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
+        var clientLogic = context.Services.GetRequiredService<IClientLogic>();
+        await clientLogic.VerifyEndpointsAsync();
+        await clientLogic.RefreshAccountsAsync();
+        var clientInfo = context.Services.GetRequiredService<VulcanClientInfo>();
+        async Task SignInAsync(FullAccountInfo account)
+        {
+            await clientLogic.ProcessAuthenticationResponseAsync(new AuthenticationResponse { AccountInfo = account }, (await clientLogic.GetEndpointsAsync())[0].Id, "");
+            clientInfo.CreateAccountFromFullInfo(account);
+        }
+        await SignInAsync(new FullAccountInfo { UserId = Guid.NewGuid(), EmailAddress = "ann@example.org", Username = "ann", FirstName = "Ann", LastName = "Lee" });
+        var page = context.Render<BrainBoxPage>();
+        page.WaitForAssertion(() => Assert.NotNull(page.FindComponent<BrainBoxToolbar>().Instance.BrainContext), TimeSpan.FromSeconds(20));
+
+        var mara = new FullAccountInfo { UserId = Guid.NewGuid(), EmailAddress = "mara@example.org", Username = "mara", FirstName = "Mara", LastName = "Quill" };
+        await SignInAsync(mara);
+
+        page.WaitForAssertion(() => Assert.Equal(UserMetaBrainHelper.GetBrainId(mara.UserId),
+            page.FindComponent<BrainBoxToolbar>().Instance.BrainContext.BrainId), TimeSpan.FromSeconds(20));
+    }
+}
