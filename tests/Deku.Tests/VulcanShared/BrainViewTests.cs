@@ -59,6 +59,50 @@ public class BrainViewTests
     private static async Task<List<Guid>> ParentsOfAsync(BrainContext brain, Guid id) =>
         (await brain.GetThoughtGraphAsync(id)).Data.Parents.Select(t => t.Id).ToList();
 
+    // The page of a brain tab, as the app builds it (its registration, the commands), showing a new brain.
+    private static async Task<(IRenderedComponent<BrainPage> Page, ClientLogic ClientLogic)> RenderBrainPageAsync(BunitContext context, string brainName)
+    {
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        context.Services.UseServiceProviderFactory(services => services.BuildServiceProvider(validateScopes: false));
+        await Tabs.LoadingPageTabTests.RegisterAppServicesAsync(context.Services);
+        new global::Deku.Platforms.Android.NativeHandlers().Initialize(context.Services);
+        context.Services.AddSingleton<IDekuWidgetProvider, global::Deku.Services.DekuWidgetProvider>();
+        context.Services.AddSingleton<IFileTypeAccessor, DefaultFileTypeAccessor>();
+        context.Services.AddSingleton<TemplateService>();
+        context.Services.AddSingleton<global::Deku.Services.RemindersDialogService>();
+        context.Services.AddSingleton(sp => new AppRatingService(sp.GetRequiredService<WelreLio.Core.CoreConfiguration>()));
+        context.Services.AddSingleton(Fake<IDekuBridge>(null!, out _));
+        await context.Services.GetRequiredService<WelreLio.Client.Data.IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
+        context.Services.GetRequiredService<global::VulcanShared.Commands.VulcanCommandManager>().Initialize(typeof(global::Deku.Services.DekuUserManager).Assembly);
+        var clientLogic = (ClientLogic)context.Services.GetRequiredService<IClientLogic>();
+        await clientLogic.VerifyEndpointsAsync();
+        await clientLogic.RefreshAccountsAsync();
+        await clientLogic.RefreshClientBrainsAsync();
+        var brain = (await clientLogic.CreateBrainAsync(Account.LOCAL_USER_ID, brainName))!;
+        var page = context.Render<BrainPage>(p => p.Add(x => x.BrainIdString, brain.Id.ToString()).AddCascadingValue(new MainLayout()));
+        page.WaitForAssertion(() => Assert.NotNull(page.Instance.BrainContext?.ActiveThought), TimeSpan.FromSeconds(20));
+        return (page, clientLogic);
+    }
+
+    [Fact]
+    public async Task NavPlacedBelowAndNotYetSaved_StaysBelow_WhenTheKeyboardAsksTheContentToFit()
+    {
+        await using var context = new BunitContext();
+        var (page, _) = await RenderBrainPageAsync(context, "Garden");
+        context.Services.GetRequiredService<global::Venus.VenusSession>().OnResize(1280, 900);
+        var plexSize = page.Instance.BrainSettings.PlexPlexSize;
+
+        await page.InvokeAsync(async () =>
+        {
+            var saving = page.Instance.SetBrainSettingAsync(WelreLio.Core.Model.BrainSettingKey.Plex_Location, NavLocation.Bottom.ToString());
+            await page.Instance.EnsureContentAreaFitsKeyboardAsync(30);
+            Assert.Equal(NavLocation.Bottom, page.Instance.NavLocation);
+            await saving;
+        });
+
+        Assert.Equal(plexSize, page.Instance.BrainSettings.PlexPlexSize);
+    }
+
     [Fact]
     public async Task PlexGraph_PutsParentsChildrenJumpsAndSiblingsInTheirZones_AndTheReportedRangesLimitWhatIsShown()
     {

@@ -535,13 +535,6 @@ namespace VulcanShared.Pages.BrainView
                 return;
             }
 
-            // When a nav location change is still unsaved, the local setting is set to Right
-            // before the check below.
-            if (_navLocationDirty)
-            {
-                _navLocationSetting = NavLocation.Right;
-            }
-
             // Only the right-hand layout is resized this way. Bottom layouts and a maximized
             // splitter pane keep their size.
             if (NavLocation != NavLocation.Right)
