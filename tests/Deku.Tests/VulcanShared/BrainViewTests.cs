@@ -85,6 +85,26 @@ public class BrainViewTests
     }
 
     [Fact]
+    public async Task PageOpenedForAnEventWhoseLinkWasDeleted_ShowsTheBrain()
+    {
+        await using var context = new BunitContext();
+        var (page, _) = await RenderBrainPageAsync(context, "Garden");
+        var brain = page.Instance.BrainContext!;
+        var home = brain.Brain.HomeThoughtId;
+        var roses = await CreateAsync(brain, home, LinkRelation.Child, "Roses");
+        var link = (await brain.GetThoughtGraphAsync(roses.Id)).Data.Links.Single(l => l.ThoughtIdB == roses.Id);
+        var calendarEvent = CalendarEvent.CreateNew(Guid.NewGuid(), brain.BrainId);
+        (calendarEvent.Summary, calendarEvent.SourceId, calendarEvent.SourceType) = ("Water the roses", link.Id, CalendarEvent.EntityType.Link);
+        (calendarEvent.LocalStartDateTime, calendarEvent.LocalEndDateTime) = (DateTime.Today.AddHours(9), DateTime.Today.AddHours(10));
+        await brain.CreateCalendarEventAsync(calendarEvent);
+        await brain.DeleteLinkAsync(link.Id);
+
+        page.Render(p => p.Add(x => x.EventIdString, calendarEvent.Id.ToString()));
+
+        page.WaitForAssertion(() => Assert.Equal(home, page.Instance.BrainContext?.ActiveThoughtId), TimeSpan.FromSeconds(20));
+    }
+
+    [Fact]
     public async Task NavPlacedBelowAndNotYetSaved_StaysBelow_WhenTheKeyboardAsksTheContentToFit()
     {
         await using var context = new BunitContext();

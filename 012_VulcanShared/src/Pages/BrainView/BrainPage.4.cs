@@ -127,7 +127,8 @@ namespace VulcanShared.Pages.BrainView
                             {
                                 var linkResponse = await _brainContext.GetLinkAsync(calEvent.SourceId.Value);
                                 var link = linkResponse.Link;
-                                _thoughtId = link.ThoughtIdA;
+                                if (link != null)
+                                    _thoughtId = link.ThoughtIdA;
                             }
                         }
                     }
