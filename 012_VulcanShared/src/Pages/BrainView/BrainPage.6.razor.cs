@@ -245,8 +245,8 @@ public partial class BrainPage
             if (_isSelectionPlexUpdatePending)
             {
                 _isSelectionPlexUpdatePending = false;
-                // An empty selection list leaves the plex selection unchanged here.
-                if (PlexControl is not null && _selectionList.Count > 0)
+                // An empty selection list clears the plex selection.
+                if (PlexControl is not null)
                     await PlexControl.SetSelectedThoughtIds(_selectionList.Select(t => t.Id).ToList());
             }
 
