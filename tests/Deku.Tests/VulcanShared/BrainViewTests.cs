@@ -124,6 +124,28 @@ public class BrainViewTests
     }
 
     [Fact]
+    public async Task PrivateThoughtsHiddenWhileAPrivateThoughtIsFocused_StayHiddenWhenTheTabIsOpenedAgain()
+    {
+        await using var context = new BunitContext();
+        var (page, _) = await RenderBrainPageAsync(context, "Garden");
+        var brain = page.Instance.BrainContext!;
+        var diary = await CreateAsync(brain, brain.Brain.HomeThoughtId, LinkRelation.Child, "Diary");
+        await brain.SetThoughtAcTypeAsync([diary.Id], (int)ACType.Private);
+        await page.InvokeAsync(() => page.Instance.NavState!.SetFocusedItemByIdAsync(diary.Id));
+
+        await page.InvokeAsync(() => brain.SetHidePrivateThoughtsAsync(true));
+        // The page answers the change by showing the brain's active thought.
+        var navigation = context.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>();
+        page.WaitForAssertion(() => Assert.Contains(brain.BrainId.ToString(), navigation.Uri), TimeSpan.FromSeconds(20));
+        // The tab closed and opened again (as at the app's next start): a new page with the tab's state.
+        await context.DisposeComponentsAsync();
+        var reopened = context.Render<BrainPage>(p => p.Add(x => x.BrainIdString, brain.BrainId.ToString()).AddCascadingValue(new MainLayout()));
+
+        reopened.WaitForAssertion(() => Assert.NotNull(reopened.Instance.BrainContext?.ActiveThought), TimeSpan.FromSeconds(20));
+        Assert.True(reopened.Instance.BrainContext!.ShouldHidePrivateThoughts);
+    }
+
+    [Fact]
     public async Task PlexGraph_PutsParentsChildrenJumpsAndSiblingsInTheirZones_AndTheReportedRangesLimitWhatIsShown()
     {
         await using var services = await TestEnvironment.StartClientAsync();

@@ -496,6 +496,8 @@ public partial class BrainPage
                 && focusedThought.Id != _thoughtId
                 && focusedThought.ACType == 1)
             {
+                TabState.ShouldHidePrivateThoughts = !showPrivateThoughts;
+                NavState?.InvalidateZoneRangesAndRecompute(); // clear history + pool ranges synchronously before layout
                 NavigationManager.NavigateTo(WelreLio.Sys.Utils.GetBrainRoute(BrainContext.BrainId, BrainContext.ActiveThoughtId), false, false);
                 return;
             }
