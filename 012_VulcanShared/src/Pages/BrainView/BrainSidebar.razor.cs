@@ -348,6 +348,8 @@ public class BrainSidebar()
             menuData?.Dispose();
         }
         _menuDataCache.Clear();
+        _brainsListContextMenuData?.Dispose();
+        _brainsListContextMenuData = null;
     }
 
     /// <summary>

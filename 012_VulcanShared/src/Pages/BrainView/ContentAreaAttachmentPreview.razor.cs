@@ -1610,6 +1610,7 @@ namespace VulcanShared.Pages.BrainView
         {
             InteractionManager.Initialize(
                 InteractionContext, null, null, null, attachment);
+            _attachmentMoreActionsMenuData?.Dispose();
             _attachmentMoreActionsMenuData = VulcanCommandManager.GetMenuData("AttachmentPreviewMoreActionsMenu", InteractionManager);
         }
 
@@ -1633,6 +1634,7 @@ namespace VulcanShared.Pages.BrainView
                 _webEmbedRenderer.OnNavigatedEvent -= WebEmbedNavigated;
                 _webEmbedRenderer.Dispose();
             }
+            _attachmentMoreActionsMenuData?.Dispose();
 
             VenusJS.VenusUtilsInvokeVoidAsync("removePreventHorizontalScroll", "contentAreaInner");
         }
