@@ -158,6 +158,10 @@ namespace VulcanShared.Pages.BrainView
         /// externally ignores it.
         /// </summary>
         private string _webEmbedUrl = "about:blank";
+        /// <summary>
+        /// The PreviewUrl last shown directly, or null when no direct URL preview is active.
+        /// </summary>
+        private string _directPreviewUrl;
         private IReadOnlyList<Attachment> _thoughtAttachments = Array.Empty<Attachment>();
         /// <summary>
         /// Guid.Empty means no notes editor or missing-file preview is active.
@@ -622,11 +626,19 @@ namespace VulcanShared.Pages.BrainView
                 }
 
                 // PreviewUrl takes precedence over Attachment. An Attachment is only re-previewed
-                // when its id changes, so a parameter pass with the same attachment keeps the
-                // current viewer and its state.
+                // when its id changes, and a PreviewUrl when it changes, so a parameter pass with
+                // the same one keeps the current viewer and its state. A pass without a URL ends
+                // the direct preview, so the same URL given again is shown afresh.
+                if (string.IsNullOrEmpty(PreviewUrl))
+                {
+                    _directPreviewUrl = null;
+                }
                 if (!string.IsNullOrEmpty(PreviewUrl))
                 {
-                    await PreviewUrlDirectly(PreviewUrl);
+                    if (PreviewUrl != _directPreviewUrl)
+                    {
+                        await PreviewUrlDirectly(PreviewUrl);
+                    }
                 }
                 else if (Attachment != null &&
                          (_previewedAttachment == null || Attachment.Id != _previewedAttachment.Id))
@@ -719,10 +731,14 @@ namespace VulcanShared.Pages.BrainView
             ShowImagePreviewer = false;
             ShowTextPreviewer = false;
             ShowFolderContents = false;
+            ShowMediaPreviewer = false;
+            _isMissingExternalFile = false;
             ShowWebEmbed = true;
             _imagePreviewUrl = null;
             _textPreviewUrl = null;
+            _mediaPreviewUrl = null;
             _webEmbedUrl = url;
+            _directPreviewUrl = url;
             _previewedAttachment = null;
             // The name starts as the URL itself and is what the toolbar shows until the title
             // download finishes.
@@ -769,6 +785,7 @@ namespace VulcanShared.Pages.BrainView
             ShowMediaPreviewer = false;
             _textPreviewUrl = null;
             _textPreviewContent = content;
+            _directPreviewUrl = null;
             _previewedAttachment = Attachment;
             _previewedAttachmentName = name ?? "Markdown Source";
             _previewedAttachmentIconPath = null;
@@ -801,6 +818,7 @@ namespace VulcanShared.Pages.BrainView
             _mediaPreviewUrl = null;
             _isMediaAudio = false;
             _webEmbedUrl = "about:blank";  // Reset to ensure navigation happens
+            _directPreviewUrl = null;
             UpdateAttachmentMoreActionsMenuData(attachment);
 
             // Ensure we have thought attachments for navigation
@@ -1183,6 +1201,7 @@ namespace VulcanShared.Pages.BrainView
             ShowFolderContents = false;
             _isMissingExternalFile = false;
             _webEmbedUrl = "about:blank";
+            _directPreviewUrl = null;
             _imagePreviewUrl = null;
             _textPreviewUrl = null;
             _textPreviewContent = null;
