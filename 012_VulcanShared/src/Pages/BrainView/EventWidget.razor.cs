@@ -145,9 +145,9 @@ namespace VulcanShared.Pages.BrainView
         {
             get
             {
-                // The end is treated as exclusive by one day. An all-day event from Mar 3 00:00 to
+                // For all-day events the end is treated as exclusive by one day. An all-day event from Mar 3 00:00 to
                 // Mar 4 00:00 compares Mar 3 with Mar 3, so it counts as a single day.
-                return Event.LocalStartDateTime.Date != Event.LocalEndDateTime.AddDays(-1).Date;
+                return Event.LocalStartDateTime.Date != (Event.IsAllDay ? Event.LocalEndDateTime.AddDays(-1) : Event.LocalEndDateTime).Date;
             }
         }
 
@@ -165,9 +165,9 @@ namespace VulcanShared.Pages.BrainView
         {
             get
             {
-                // Uses the same exclusive end: for an all-day event Mar 3 to Mar 6 00:00 the last
+                // Uses the same exclusive end for all-day events: for an all-day event Mar 3 to Mar 6 00:00 the last
                 // shown day is Mar 5, so a CurrentDate of Mar 4 gives true and Mar 5 gives false.
-                return CurrentDate < Event.LocalEndDateTime.AddDays(-1).Date;
+                return CurrentDate < (Event.IsAllDay ? Event.LocalEndDateTime.AddDays(-1) : Event.LocalEndDateTime).Date;
             }
         }
 
