@@ -70,8 +70,12 @@ public class Theme
     }
 
     // The hash comes from the path, so themes that are equal by path hash alike. Non-hex text or
-    // values beyond 32 bits throw.
-    return Convert.ToInt32(ThemeHash, 16);
+    // values beyond 32 bits fall back to the hash of the path.
+    try {
+      return Convert.ToInt32(ThemeHash, 16);
+    } catch(Exception e) when (e is FormatException || e is OverflowException || e is ArgumentException) {
+      return themeFilePath == null ? 0 : themeFilePath.GetHashCode();
+    }
   }
 
   private static readonly ILogger logger = LogManager.GetLogger("WelreLio.Desktop.Theme");
