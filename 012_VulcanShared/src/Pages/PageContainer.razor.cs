@@ -1017,7 +1017,7 @@ public class PageContainer : VenusComponentBase, IDisposable
                 // resets the toolbar search input instead.
                 HideDrawers();
             }
-            else if (InteractionContext.BrainToolbar?.SearchInputControl != null)
+            else if (InteractionContext?.BrainToolbar?.SearchInputControl != null)
             {
                 await InteractionContext.BrainToolbar.SearchInputControl.ResetAsync(true);
             }
@@ -1859,11 +1859,14 @@ public class PageContainer : VenusComponentBase, IDisposable
             case DrawerContents.SearchOrCreate:
                 // The search input may not exist yet when the drawer opens, so the actions are
                 // queued on the locator until it initializes.
+                var pendingSearchInputText = _pendingSearchInputText;
+                var pendingIsForLinkInNote = _pendingIsForLinkInNote;
+                var pendingIsUpdatingLink = _pendingIsUpdatingLink;
                 _searchInputLocator.PerformActionAfterInitialization(searchInputControl =>
                 {
-                    searchInputControl.SetIsSearching(true, _pendingIsForLinkInNote, _pendingIsUpdatingLink, true);
+                    searchInputControl.SetIsSearching(true, pendingIsForLinkInNote, pendingIsUpdatingLink, true);
 
-                    searchInputControl.DisplayQueryText = _pendingSearchInputText;
+                    searchInputControl.DisplayQueryText = pendingSearchInputText;
                 });
 
                 _pendingSearchInputText = null;
@@ -1872,12 +1875,14 @@ public class PageContainer : VenusComponentBase, IDisposable
 
                 if (_pendingIsForLinkingThought)
                 {
+                    var pendingSourceThoughtId = _pendingLinkingThoughtSourceThoughtId;
+                    var pendingLinkRelation = _pendingLinkingThoughtLinkRelation;
                     _searchInputLocator.PerformActionAfterInitialization(searchInputControl =>
                     {
                         // DO NOT ADD SetIsSearching here. It will mess up the X menu button and break
                         // windows logo + q being able to be pressed to hide the drawer from the keyboard.
 
-                        searchInputControl.StartLinking(_pendingLinkingThoughtSourceThoughtId, _pendingLinkingThoughtLinkRelation);
+                        searchInputControl.StartLinking(pendingSourceThoughtId, pendingLinkRelation);
                     });
 
                     _pendingLinkingThoughtSourceThoughtId = Guid.Empty;
@@ -2223,6 +2228,11 @@ public class PageContainer : VenusComponentBase, IDisposable
         NotificationManager.StopHandlingAlerts(AlertClientId, HandleAlert);
         VenusSession.WindowResizedAsync -= WindowResizedHandlerAsync;
         AppStateManager.ContainerActivated -= HandleContainerActivated;
+
+        if (BackendPlatformInfo.IsDeku)
+        {
+            DependencyResolver.Resolve<AccountStatusUpdater>().AccountStatusChanged -= AccountStatusChangedHandler;
+        }
 
         _drawerPlexTextSizeDebouncer?.Dispose();
 
