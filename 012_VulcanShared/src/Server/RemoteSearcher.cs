@@ -2,6 +2,8 @@ using System.Collections.Concurrent;
 
 using System.Diagnostics;
 
+using System.Globalization;
+
 using System.IO;
 
 using System.Net;
@@ -259,9 +261,9 @@ public class RemoteSearcher : ISearcher
 
     {
 
-        // double.Parse uses the current culture, so a server sending "1.5" fails to parse or
-        // misreads under a culture whose decimal separator is a comma.
-        return double.Parse(await GetStringAsync("index/avgintegritychecktime"));
+        // Parsed with the invariant culture, so a server sending "1.5" reads the same under any
+        // client culture.
+        return double.Parse(await GetStringAsync("index/avgintegritychecktime"), CultureInfo.InvariantCulture);
 
     }
 
