@@ -147,13 +147,11 @@ namespace VulcanShared.Services
 
                 // Create a callback that executes queued actions once download completes
                 Action<string> executeQueuedActions = null;
-                // This count is read once, before the download starts; an action queued after this
-                // point is still run by the callback, because the snapshot is taken when the
+                // The callback is always created before the download starts; an action queued after
+                // this point is still run by the callback, because the snapshot is taken when the
                 // callback runs.
-                if (downloadTask.QueuedActions.Count > 0)
                 {
-                    // Passing null when nothing is queued lets the helper skip the callback; if
-                    // the attachment arrives without a download, queued actions are not run by
+                    // If the attachment arrives without a download, queued actions are not run by
                     // this path.
                     executeQueuedActions = (localPath) =>
                     {
@@ -378,17 +376,10 @@ namespace VulcanShared.Services
                     // If another download is already in progress for this attachment, wait for it to complete
                     if (downloadTask.IsDownloading)
                     {
-                        try
-                        {
-                            await downloadTask.CompletionSource.Task;
-                            // Download completed by the other task, continue to next attachment
-                            continue;
-                        }
-                        catch
-                        {
-                            // Download failed or was cancelled, continue to next attachment
-                            continue;
-                        }
+                        // A failure of the other download is rethrown, so the batch reports it.
+                        await downloadTask.CompletionSource.Task;
+                        // Download completed by the other task, continue to next attachment
+                        continue;
                     }
 
                     downloadTask.IsDownloading = true;
@@ -426,9 +417,10 @@ namespace VulcanShared.Services
                     }
                     catch (Exception ex)
                     {
-                        // A failure faults only this attachment's source and the loop moves on to
-                        // the next one, so the batch can still report success.
+                        // A failure faults this attachment's source and is rethrown, so the batch
+                        // reports the failure.
                         downloadTask.CompletionSource.SetException(ex);
+                        throw;
                     }
                     finally
                     {
