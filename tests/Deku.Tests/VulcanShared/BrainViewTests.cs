@@ -38,6 +38,13 @@ public class BrainViewTests
         }
     }
 
+    // The page's stand-in that also answers the brain's settings, for controls drawn in its colours.
+    public class RecorderWithSettings : Recorder
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+            method!.Name == "get_BrainSettings" ? Brain.BrainGraph.BrainSettings : base.Invoke(method, args);
+    }
+
     private static T Fake<T>(BrainContext brain, out Recorder recorder)
     {
         var proxy = DispatchProxy.Create<T, Recorder>();
@@ -51,6 +58,92 @@ public class BrainViewTests
 
     private static async Task<List<Guid>> ParentsOfAsync(BrainContext brain, Guid id) =>
         (await brain.GetThoughtGraphAsync(id)).Data.Parents.Select(t => t.Id).ToList();
+
+    // The page of a brain tab, as the app builds it (its registration, the commands), showing a new brain.
+    private static async Task<(IRenderedComponent<BrainPage> Page, ClientLogic ClientLogic)> RenderBrainPageAsync(BunitContext context, string brainName)
+    {
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        context.Services.UseServiceProviderFactory(services => services.BuildServiceProvider(validateScopes: false));
+        await Tabs.LoadingPageTabTests.RegisterAppServicesAsync(context.Services);
+        new global::Deku.Platforms.Android.NativeHandlers().Initialize(context.Services);
+        context.Services.AddSingleton<IDekuWidgetProvider, global::Deku.Services.DekuWidgetProvider>();
+        context.Services.AddSingleton<IFileTypeAccessor, DefaultFileTypeAccessor>();
+        context.Services.AddSingleton<TemplateService>();
+        context.Services.AddSingleton<global::Deku.Services.RemindersDialogService>();
+        context.Services.AddSingleton(sp => new AppRatingService(sp.GetRequiredService<WelreLio.Core.CoreConfiguration>()));
+        context.Services.AddSingleton(Fake<IDekuBridge>(null!, out _));
+        await context.Services.GetRequiredService<WelreLio.Client.Data.IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
+        context.Services.GetRequiredService<global::VulcanShared.Commands.VulcanCommandManager>().Initialize(typeof(global::Deku.Services.DekuUserManager).Assembly);
+        var clientLogic = (ClientLogic)context.Services.GetRequiredService<IClientLogic>();
+        await clientLogic.VerifyEndpointsAsync();
+        await clientLogic.RefreshAccountsAsync();
+        await clientLogic.RefreshClientBrainsAsync();
+        var brain = (await clientLogic.CreateBrainAsync(Account.LOCAL_USER_ID, brainName))!;
+        var page = context.Render<BrainPage>(p => p.Add(x => x.BrainIdString, brain.Id.ToString()).AddCascadingValue(new MainLayout()));
+        page.WaitForAssertion(() => Assert.NotNull(page.Instance.BrainContext?.ActiveThought), TimeSpan.FromSeconds(20));
+        return (page, clientLogic);
+    }
+
+    [Fact]
+    public async Task PageOpenedForAnEventWhoseLinkWasDeleted_ShowsTheBrain()
+    {
+        await using var context = new BunitContext();
+        var (page, _) = await RenderBrainPageAsync(context, "Garden");
+        var brain = page.Instance.BrainContext!;
+        var home = brain.Brain.HomeThoughtId;
+        var roses = await CreateAsync(brain, home, LinkRelation.Child, "Roses");
+        var link = (await brain.GetThoughtGraphAsync(roses.Id)).Data.Links.Single(l => l.ThoughtIdB == roses.Id);
+        var calendarEvent = CalendarEvent.CreateNew(Guid.NewGuid(), brain.BrainId);
+        (calendarEvent.Summary, calendarEvent.SourceId, calendarEvent.SourceType) = ("Water the roses", link.Id, CalendarEvent.EntityType.Link);
+        (calendarEvent.LocalStartDateTime, calendarEvent.LocalEndDateTime) = (DateTime.Today.AddHours(9), DateTime.Today.AddHours(10));
+        await brain.CreateCalendarEventAsync(calendarEvent);
+        await brain.DeleteLinkAsync(link.Id);
+
+        page.Render(p => p.Add(x => x.EventIdString, calendarEvent.Id.ToString()));
+
+        page.WaitForAssertion(() => Assert.Equal(home, page.Instance.BrainContext?.ActiveThoughtId), TimeSpan.FromSeconds(20));
+    }
+
+    [Fact]
+    public async Task NavPlacedBelowAndNotYetSaved_StaysBelow_WhenTheKeyboardAsksTheContentToFit()
+    {
+        await using var context = new BunitContext();
+        var (page, _) = await RenderBrainPageAsync(context, "Garden");
+        context.Services.GetRequiredService<global::Venus.VenusSession>().OnResize(1280, 900);
+        var plexSize = page.Instance.BrainSettings.PlexPlexSize;
+
+        await page.InvokeAsync(async () =>
+        {
+            var saving = page.Instance.SetBrainSettingAsync(WelreLio.Core.Model.BrainSettingKey.Plex_Location, NavLocation.Bottom.ToString());
+            await page.Instance.EnsureContentAreaFitsKeyboardAsync(30);
+            Assert.Equal(NavLocation.Bottom, page.Instance.NavLocation);
+            await saving;
+        });
+
+        Assert.Equal(plexSize, page.Instance.BrainSettings.PlexPlexSize);
+    }
+
+    [Fact]
+    public async Task PrivateThoughtsHiddenWhileAPrivateThoughtIsFocused_StayHiddenWhenTheTabIsOpenedAgain()
+    {
+        await using var context = new BunitContext();
+        var (page, _) = await RenderBrainPageAsync(context, "Garden");
+        var brain = page.Instance.BrainContext!;
+        var diary = await CreateAsync(brain, brain.Brain.HomeThoughtId, LinkRelation.Child, "Diary");
+        await brain.SetThoughtAcTypeAsync([diary.Id], (int)ACType.Private);
+        await page.InvokeAsync(() => page.Instance.NavState!.SetFocusedItemByIdAsync(diary.Id));
+
+        await page.InvokeAsync(() => brain.SetHidePrivateThoughtsAsync(true));
+        // The page answers the change by showing the brain's active thought.
+        var navigation = context.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>();
+        page.WaitForAssertion(() => Assert.Contains(brain.BrainId.ToString(), navigation.Uri), TimeSpan.FromSeconds(20));
+        // The tab closed and opened again (as at the app's next start): a new page with the tab's state.
+        await context.DisposeComponentsAsync();
+        var reopened = context.Render<BrainPage>(p => p.Add(x => x.BrainIdString, brain.BrainId.ToString()).AddCascadingValue(new MainLayout()));
+
+        reopened.WaitForAssertion(() => Assert.NotNull(reopened.Instance.BrainContext?.ActiveThought), TimeSpan.FromSeconds(20));
+        Assert.True(reopened.Instance.BrainContext!.ShouldHidePrivateThoughts);
+    }
 
     [Fact]
     public async Task PlexGraph_PutsParentsChildrenJumpsAndSiblingsInTheirZones_AndTheReportedRangesLimitWhatIsShown()
@@ -222,6 +315,27 @@ public class BrainViewTests
         Assert.Equal([child.Id.ToString()], graph.nodes[active.Id.ToString()].children);
         Assert.Equal([parent.Id.ToString(), active.Id.ToString()], graph.nodes[child.Id.ToString()].parents);
         Assert.Empty(graph.nodes[parent.Id.ToString()].children);
+    }
+
+    // A link shown (as a report's row) after its type was deleted keeps its row, with no type name.
+    [Fact]
+    public async Task LinkWhoseTypeWasDeleted_StillShowsItsThoughts()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Links");
+        var tomatoes = await CreateAsync(brain, brain.Brain.HomeThoughtId, LinkRelation.Child, "Tomatoes");
+        var link = (await brain.GetLinkBetweenThoughtsAsync(brain.Brain.HomeThoughtId, tomatoes.Id)).link;
+        var type = (await brain.CreateLinkTypeAsync("grows")).Link;
+        link = (await brain.SetLinkTypeAsync(link.Id, type.Id)).Link;
+        await brain.DeleteLinkTypeAsync(type.Id);
+        await using var context = await TestEnvironment.CreateVenusContextAsync();
+        var page = DispatchProxy.Create<IInteractionContext, RecorderWithSettings>();
+        ((Recorder)(object)page).Brain = brain;
+
+        var row = context.Render<LinkControl>(p => p.AddCascadingValue(page).Add(c => c.Link, link).Add(c => c.ShowThoughtNames, true));
+
+        row.WaitForAssertion(() => Assert.Contains("Tomatoes", row.Markup));
+        Assert.DoesNotContain("grows", row.Markup);
     }
 
     [Fact]
