@@ -272,7 +272,7 @@ public class ShellJobTests
         Format().Input("yyyy-MM-dd");
         Format().Input("yyyy-MM-dd 'at");
 
-        Assert.Contains("Invalid format", widget.Markup);
+        widget.WaitForAssertion(() => Assert.Contains("Invalid format", widget.Markup));
         Assert.Equal("yyyy-MM-dd", settings.CustomDateTimeFormat);
     }
 
