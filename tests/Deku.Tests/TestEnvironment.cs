@@ -121,6 +121,28 @@ internal static class TestEnvironment
         return context;
     }
 
+    /// <summary>
+    /// A bunit context with the app's services as MauiProgram registers them (RegisterAllServices, the
+    /// Android platform's services, then what addServices adds), readied as DekuStartup readies the client.
+    /// </summary>
+    public static async Task<BunitContext> CreateAppContextAsync(Action<IServiceCollection>? addServices = null)
+    {
+        var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        context.Services.UseServiceProviderFactory(services => services.BuildServiceProvider(validateScopes: false));
+        await Tabs.LoadingPageTabTests.RegisterAppServicesAsync(context.Services);
+        new global::Deku.Platforms.Android.NativeHandlers().Initialize(context.Services);
+        addServices?.Invoke(context.Services);
+        await context.Services.GetRequiredService<IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
+        // As DekuStartup: the commands, the endpoints, the accounts and the brains.
+        context.Services.GetRequiredService<global::VulcanShared.Commands.VulcanCommandManager>().Initialize(typeof(DekuUserManager).Assembly);
+        var clientLogic = context.Services.GetRequiredService<IClientLogic>();
+        await clientLogic.VerifyEndpointsAsync();
+        await clientLogic.RefreshAccountsAsync();
+        await clientLogic.RefreshClientBrainsAsync();
+        return context;
+    }
+
     /// <summary>Polls the condition for up to 10 s, for work that no render or event reports.</summary>
     public static async Task WaitForAsync(Func<Task<bool>> condition)
     {

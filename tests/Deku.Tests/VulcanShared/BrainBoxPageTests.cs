@@ -4,7 +4,6 @@ using VulcanShared.Controls.Toolbars;
 using VulcanShared.Model;
 using VulcanShared.Pages;
 using WelreLio.Client;
-using WelreLio.Client.Data;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Transient;
@@ -19,17 +18,10 @@ public class BrainBoxPageTests
     [Fact]
     public async Task AccountChangedWhileShown_ShowsTheNewUsersBox()
     {
-        await using var context = new BunitContext();
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        context.Services.UseServiceProviderFactory(services => services.BuildServiceProvider(validateScopes: false));
-        await Tabs.LoadingPageTabTests.RegisterAppServicesAsync(context.Services);
-        // As MauiProgram: the platform's services and the widget provider.
-        new global::Deku.Platforms.Android.NativeHandlers().Initialize(context.Services);
-        context.Services.AddSingleton<global::VulcanShared.Services.IDekuWidgetProvider, global::Deku.Services.DekuWidgetProvider>();
-        await context.Services.GetRequiredService<IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
+        // As MauiProgram: the widget provider.
+        await using var context = await TestEnvironment.CreateAppContextAsync(services =>
+            services.AddSingleton<global::VulcanShared.Services.IDekuWidgetProvider, global::Deku.Services.DekuWidgetProvider>());
         var clientLogic = context.Services.GetRequiredService<IClientLogic>();
-        await clientLogic.VerifyEndpointsAsync();
-        await clientLogic.RefreshAccountsAsync();
         var clientInfo = context.Services.GetRequiredService<VulcanClientInfo>();
         async Task SignInAsync(FullAccountInfo account)
         {

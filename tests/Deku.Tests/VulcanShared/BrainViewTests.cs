@@ -59,25 +59,23 @@ public class BrainViewTests
     private static async Task<List<Guid>> ParentsOfAsync(BrainContext brain, Guid id) =>
         (await brain.GetThoughtGraphAsync(id)).Data.Parents.Select(t => t.Id).ToList();
 
-    // The page of a brain tab, as the app builds it (its registration, the commands), showing a new brain.
+    // The app's services for a brain tab's page. As MauiProgram: the widget provider, the templates,
+    // the reminders dialog and the app rating service; no window: the native shell's calls (system
+    // bars) answer and do nothing.
+    private static Task<BunitContext> CreateBrainPageContextAsync() => TestEnvironment.CreateAppContextAsync(services =>
+    {
+        services.AddSingleton<IDekuWidgetProvider, global::Deku.Services.DekuWidgetProvider>();
+        services.AddSingleton<IFileTypeAccessor, DefaultFileTypeAccessor>();
+        services.AddSingleton<TemplateService>();
+        services.AddSingleton<global::Deku.Services.RemindersDialogService>();
+        services.AddSingleton(sp => new AppRatingService(sp.GetRequiredService<WelreLio.Core.CoreConfiguration>()));
+        services.AddSingleton(Fake<IDekuBridge>(null!, out _));
+    });
+
+    // The page of a brain tab, showing a new brain.
     private static async Task<(IRenderedComponent<BrainPage> Page, ClientLogic ClientLogic)> RenderBrainPageAsync(BunitContext context, string brainName)
     {
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        context.Services.UseServiceProviderFactory(services => services.BuildServiceProvider(validateScopes: false));
-        await Tabs.LoadingPageTabTests.RegisterAppServicesAsync(context.Services);
-        new global::Deku.Platforms.Android.NativeHandlers().Initialize(context.Services);
-        context.Services.AddSingleton<IDekuWidgetProvider, global::Deku.Services.DekuWidgetProvider>();
-        context.Services.AddSingleton<IFileTypeAccessor, DefaultFileTypeAccessor>();
-        context.Services.AddSingleton<TemplateService>();
-        context.Services.AddSingleton<global::Deku.Services.RemindersDialogService>();
-        context.Services.AddSingleton(sp => new AppRatingService(sp.GetRequiredService<WelreLio.Core.CoreConfiguration>()));
-        context.Services.AddSingleton(Fake<IDekuBridge>(null!, out _));
-        await context.Services.GetRequiredService<WelreLio.Client.Data.IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
-        context.Services.GetRequiredService<global::VulcanShared.Commands.VulcanCommandManager>().Initialize(typeof(global::Deku.Services.DekuUserManager).Assembly);
         var clientLogic = (ClientLogic)context.Services.GetRequiredService<IClientLogic>();
-        await clientLogic.VerifyEndpointsAsync();
-        await clientLogic.RefreshAccountsAsync();
-        await clientLogic.RefreshClientBrainsAsync();
         var brain = (await clientLogic.CreateBrainAsync(Account.LOCAL_USER_ID, brainName))!;
         var page = context.Render<BrainPage>(p => p.Add(x => x.BrainIdString, brain.Id.ToString()).AddCascadingValue(new MainLayout()));
         page.WaitForAssertion(() => Assert.NotNull(page.Instance.BrainContext?.ActiveThought), TimeSpan.FromSeconds(20));
@@ -87,7 +85,7 @@ public class BrainViewTests
     [Fact]
     public async Task PageOpenedForAnEventWhoseLinkWasDeleted_ShowsTheBrain()
     {
-        await using var context = new BunitContext();
+        await using var context = await CreateBrainPageContextAsync();
         var (page, _) = await RenderBrainPageAsync(context, "Garden");
         var brain = page.Instance.BrainContext!;
         var home = brain.Brain.HomeThoughtId;
@@ -107,7 +105,7 @@ public class BrainViewTests
     [Fact]
     public async Task NavPlacedBelowAndNotYetSaved_StaysBelow_WhenTheKeyboardAsksTheContentToFit()
     {
-        await using var context = new BunitContext();
+        await using var context = await CreateBrainPageContextAsync();
         var (page, _) = await RenderBrainPageAsync(context, "Garden");
         context.Services.GetRequiredService<global::Venus.VenusSession>().OnResize(1280, 900);
         var plexSize = page.Instance.BrainSettings.PlexPlexSize;
@@ -126,7 +124,7 @@ public class BrainViewTests
     [Fact]
     public async Task PrivateThoughtsHiddenWhileAPrivateThoughtIsFocused_StayHiddenWhenTheTabIsOpenedAgain()
     {
-        await using var context = new BunitContext();
+        await using var context = await CreateBrainPageContextAsync();
         var (page, _) = await RenderBrainPageAsync(context, "Garden");
         var brain = page.Instance.BrainContext!;
         var diary = await CreateAsync(brain, brain.Brain.HomeThoughtId, LinkRelation.Child, "Diary");
@@ -441,33 +439,11 @@ public class BrainViewTests
     [Fact]
     public async Task ThoughtsSelectedInOneBrain_AreNotSelectedWhenThePageShowsAnotherBrain_NorOutlinedInThePlex()
     {
-        await using var context = new BunitContext();
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        await using var context = await CreateBrainPageContextAsync();
         var plexAnimator = context.JSInterop.SetupModule("./_content/VulcanShared/js/dist/plex/plexAnimator.js");
-        context.Services.UseServiceProviderFactory(services => services.BuildServiceProvider(validateScopes: false));
-        await Tabs.LoadingPageTabTests.RegisterAppServicesAsync(context.Services);
-        // As MauiProgram: the platform's services, the widget provider, the templates, the reminders
-        // dialog and the app rating service.
-        new global::Deku.Platforms.Android.NativeHandlers().Initialize(context.Services);
-        context.Services.AddSingleton<IDekuWidgetProvider, global::Deku.Services.DekuWidgetProvider>();
-        context.Services.AddSingleton<IFileTypeAccessor, DefaultFileTypeAccessor>();
-        context.Services.AddSingleton<TemplateService>();
-        context.Services.AddSingleton<global::Deku.Services.RemindersDialogService>();
-        context.Services.AddSingleton(sp => new AppRatingService(sp.GetRequiredService<WelreLio.Core.CoreConfiguration>()));
-        // No window: the native shell's calls (system bars) answer and do nothing.
-        context.Services.AddSingleton(Fake<IDekuBridge>(null!, out _));
-        await context.Services.GetRequiredService<WelreLio.Client.Data.IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
-        // As DekuStartup: the commands.
-        context.Services.GetRequiredService<global::VulcanShared.Commands.VulcanCommandManager>().Initialize(typeof(global::Deku.Services.DekuUserManager).Assembly);
-        var clientLogic = (ClientLogic)context.Services.GetRequiredService<IClientLogic>();
-        await clientLogic.VerifyEndpointsAsync();
-        await clientLogic.RefreshAccountsAsync();
-        await clientLogic.RefreshClientBrainsAsync();
-        var garden = (await clientLogic.CreateBrainAsync(Account.LOCAL_USER_ID, "Garden"))!;
-        var office = (await clientLogic.CreateBrainAsync(Account.LOCAL_USER_ID, "Office"))!;
         // The page of a brain tab, shown again for another brain's tab (a tab switch).
-        var page = context.Render<BrainPage>(p => p.Add(x => x.BrainIdString, garden.Id.ToString()).AddCascadingValue(new MainLayout()));
-        page.WaitForAssertion(() => Assert.NotNull(page.Instance.BrainContext?.ActiveThought), TimeSpan.FromSeconds(20));
+        var (page, clientLogic) = await RenderBrainPageAsync(context, "Garden");
+        var office = (await clientLogic.CreateBrainAsync(Account.LOCAL_USER_ID, "Office"))!;
         var brain = page.Instance.BrainContext!;
         var home = brain.Brain.HomeThoughtId;
         var roses = await CreateAsync(brain, home, LinkRelation.Child, "Roses");

@@ -4,7 +4,6 @@ using Microsoft.Extensions.DependencyInjection;
 using VulcanShared;
 using VulcanShared.Pages.BrainView;
 using VulcanShared.Services;
-using WelreLio.Client;
 using Xunit;
 
 namespace Deku.Tests.VulcanShared;
@@ -16,17 +15,8 @@ public class ContentAreaAttachmentPreviewTests
     [Fact]
     public async Task PreviewedUrl_IsNotLoadedAgainByARender_ButIsOnceThePreviewWasLeft()
     {
-        await using var context = new BunitContext();
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        context.Services.UseServiceProviderFactory(services => services.BuildServiceProvider(validateScopes: false));
-        await Tabs.LoadingPageTabTests.RegisterAppServicesAsync(context.Services);
-        new global::Deku.Platforms.Android.NativeHandlers().Initialize(context.Services);
         var webView = DispatchProxy.Create<IWebEmbedRenderer, BrainViewTests.Recorder>();
-        context.Services.AddSingleton(webView);
-        await context.Services.GetRequiredService<WelreLio.Client.Data.IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
-        context.Services.GetRequiredService<global::VulcanShared.Commands.VulcanCommandManager>().Initialize(typeof(global::Deku.Services.DekuUserManager).Assembly);
-        await context.Services.GetRequiredService<IClientLogic>().VerifyEndpointsAsync();
-        await context.Services.GetRequiredService<IClientLogic>().RefreshAccountsAsync();
+        await using var context = await TestEnvironment.CreateAppContextAsync(services => services.AddSingleton(webView));
         using var brain = await TestEnvironment.OpenNewBrainAsync(context.Services, "Garden");
         await brain.ActivateThoughtAsync(brain.Brain.HomeThoughtId);
         var page = DispatchProxy.Create<IInteractionContext, BrainViewTests.Recorder>();

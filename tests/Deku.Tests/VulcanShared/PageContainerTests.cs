@@ -3,7 +3,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Venus;
 using VulcanShared.Pages;
 using VulcanShared.Pages.BrainView;
-using WelreLio.Client;
 using Xunit;
 
 namespace Deku.Tests.VulcanShared;
@@ -15,15 +14,7 @@ public class PageContainerTests
     [Fact]
     public async Task WindowNarrowedOnAPageWithoutABrain_RendersTheCompactLayout()
     {
-        await using var context = new BunitContext();
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        context.Services.UseServiceProviderFactory(services => services.BuildServiceProvider(validateScopes: false));
-        await Tabs.LoadingPageTabTests.RegisterAppServicesAsync(context.Services);
-        new global::Deku.Platforms.Android.NativeHandlers().Initialize(context.Services);
-        await context.Services.GetRequiredService<WelreLio.Client.Data.IClientDataConnectionManager>().EnsureSchemaCreatedAsync();
-        context.Services.GetRequiredService<global::VulcanShared.Commands.VulcanCommandManager>().Initialize(typeof(global::Deku.Services.DekuUserManager).Assembly);
-        await context.Services.GetRequiredService<IClientLogic>().VerifyEndpointsAsync();
-        await context.Services.GetRequiredService<IClientLogic>().RefreshAccountsAsync();
+        await using var context = await TestEnvironment.CreateAppContextAsync();
         var session = context.Services.GetRequiredService<VenusSession>();
         session.OnResize(1280, 1000);
         var container = context.Render<PageContainer>();
