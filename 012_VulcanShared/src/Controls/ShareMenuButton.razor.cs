@@ -173,21 +173,20 @@ public class ShareMenuButton : Venus.VenusComponentBase, IDisposable
         }
 
         var thoughtId = EntityContext.Thought.Id;
+        bool isShared;
         try
         {
-            var isShared = await SharedThoughtCache.IsThoughtSharedAsync(InteractionContext.BrainContext.BrainId, thoughtId);
-            if (EntityContext?.Thought?.Id == thoughtId)
-            {
-                _isThoughtShared = isShared;
-            }
+            isShared = await SharedThoughtCache.IsThoughtSharedAsync(InteractionContext.BrainContext.BrainId, thoughtId);
         }
         catch (Exception ex)
         {
             logger.Error(LogMessage.Create($"CheckSharedStatusAsync failed for thought {thoughtId}: {ex}"), (int)VulcanLogEvent.ThoughtSharing);
-            if (EntityContext?.Thought?.Id == thoughtId)
-            {
-                _isThoughtShared = false;
-            }
+            isShared = false;
+        }
+        // A lookup that ends after the button moved on to another thought is dropped.
+        if (EntityContext?.Thought?.Id == thoughtId)
+        {
+            _isThoughtShared = isShared;
         }
     }
 

@@ -64,7 +64,10 @@ public static class HeroImageHelper
             return false;
         }
 
-        var cacheKey = GetCacheKey(request, (request.SourceId != Guid.Empty ? request.SourceId : thought.Id));
+        // Without a SourceId the thought's own id names the attachment owner, in the key and in
+        // every read below.
+        var sourceId = request.SourceId != Guid.Empty ? request.SourceId : thought.Id;
+        var cacheKey = GetCacheKey(request, sourceId);
         if (_dimensionCache.TryGetValue(cacheKey, out var cached))
         {
             return cached;
@@ -82,9 +85,7 @@ public static class HeroImageHelper
                     return false;
                 }
 
-                // Without a SourceId the thought's own id names the attachment owner; the two note
-                // cases below use the same fallback.
-                var iconAttachment = await brainContext.GetThoughtIconAttachmentAsync((request.SourceId != Guid.Empty ? request.SourceId : thought.Id));
+                var iconAttachment = await brainContext.GetThoughtIconAttachmentAsync(sourceId);
                 if (iconAttachment == null)
                 {
                     return false;
@@ -101,7 +102,7 @@ public static class HeroImageHelper
 
                 blobResponse = await coreBlobStore.ReadAttachmentAsync(
                     brain.AccessContext,
-                    (request.SourceId != Guid.Empty ? request.SourceId : thought.Id),
+                    sourceId,
                     AttachmentType.NotesAsset,
                     request.Path);
                 break;
@@ -114,7 +115,7 @@ public static class HeroImageHelper
 
                 blobResponse = await coreBlobStore.ReadAttachmentAsync(
                     brain.AccessContext,
-                    (request.SourceId != Guid.Empty ? request.SourceId : thought.Id),
+                    sourceId,
                     AttachmentType.MarkdownImage,
                     request.Path);
                 break;

@@ -67,18 +67,14 @@ public class FileDownloadManager
         Dictionary<Guid, DownloadTarget>? targetLookup;
         lock (_dictionaryLock)
         {
-            // The outer map is read here; the inner per-client map is read under the lock again
-            // below.
+            // The outer map and the inner per-client map are both read under the lock.
             if (!_clientInfoTargetRequestLookup.TryGetValue(clientId, out targetLookup))
             {
 
                 logger.Info(LogMessage.Create($"GDT_Prob: Client info targetLookup not found clientId: {clientId}"));
                 return null;
             }
-        }
-        // A stale or unknown fileRequestId yields null, never an exception.
-        lock (_dictionaryLock)
-        {
+            // A stale or unknown fileRequestId yields null, never an exception.
             if (targetLookup.TryGetValue(fileRequestId, out var target))
             {
                 return target;

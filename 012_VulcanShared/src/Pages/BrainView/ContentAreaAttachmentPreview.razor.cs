@@ -629,10 +629,6 @@ namespace VulcanShared.Pages.BrainView
                 // when its id changes, and a PreviewUrl when it changes, so a parameter pass with
                 // the same one keeps the current viewer and its state. A pass without a URL ends
                 // the direct preview, so the same URL given again is shown afresh.
-                if (string.IsNullOrEmpty(PreviewUrl))
-                {
-                    _directPreviewUrl = null;
-                }
                 if (!string.IsNullOrEmpty(PreviewUrl))
                 {
                     if (PreviewUrl != _directPreviewUrl)
@@ -640,10 +636,14 @@ namespace VulcanShared.Pages.BrainView
                         await PreviewUrlDirectly(PreviewUrl);
                     }
                 }
-                else if (Attachment != null &&
-                         (_previewedAttachment == null || Attachment.Id != _previewedAttachment.Id))
+                else
                 {
-                    await PreviewAttachmentInContentArea(Attachment);
+                    _directPreviewUrl = null;
+                    if (Attachment != null &&
+                        (_previewedAttachment == null || Attachment.Id != _previewedAttachment.Id))
+                    {
+                        await PreviewAttachmentInContentArea(Attachment);
+                    }
                 }
             }
 
