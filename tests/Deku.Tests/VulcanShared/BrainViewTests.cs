@@ -129,7 +129,10 @@ public class BrainViewTests
         var brain = page.Instance.BrainContext!;
         var diary = await CreateAsync(brain, brain.Brain.HomeThoughtId, LinkRelation.Child, "Diary");
         await brain.SetThoughtAcTypeAsync([diary.Id], (int)ACType.Private);
-        await page.InvokeAsync(() => page.Instance.NavState!.SetFocusedItemByIdAsync(diary.Id));
+        // Focused as the tab's focus parameter does it, which each refresh of the page (its own
+        // setup may still be running) applies again after activating the page's thought.
+        page.Render(p => p.Add(x => x.FocusedIdString, diary.Id.ToString()));
+        page.WaitForAssertion(() => Assert.Equal(diary.Id, page.Instance.NavState?.FocusedItem?.Id), TimeSpan.FromSeconds(20));
 
         await page.InvokeAsync(() => brain.SetHidePrivateThoughtsAsync(true));
         // The page answers the change by showing the brain's active thought.
