@@ -1,6 +1,6 @@
 // Part of the cloud server stand-in (see Program.cs): the account's cloud brains. The brain store is
 // the project's own: a ServerBrain row per brain and ServerBrainAccessEntry rows (brain, user or
-// group, access type) in the server tables, read and changed through 006 ServerLogic. Brains and
+// group, access type) in the server tables, read and changed through WelreLio.Cloud.Core's ServerLogic. Brains and
 // their contents arrive through the sync routes, which also register the brain-content services
 // (IBrainDataConnectionManager, ICoreBlobStore, BrainThumbnailGenerator) that ServerLogic takes.
 using WelreLio.Cloud.Core.Data;

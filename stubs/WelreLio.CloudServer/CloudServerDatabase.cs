@@ -1,6 +1,7 @@
 // Part of the cloud server stand-in (see Program.cs): one SQLite file holding the project's server
 // tables (brains and their access entries, authentication tokens, verification codes, sync jobs,
-// ...) as the 006 entities map them, and the users and groups as the 007/006 entities map them.
+// ...) as the WelreLio.Cloud.Core entities map them, and the users and groups as the
+// WelreLio.Cloud.UserManagement.Vulcan and WelreLio.Cloud.Core entities map them.
 using Microsoft.EntityFrameworkCore;
 using WelreLio.Cloud.Core;
 using WelreLio.Cloud.Core.Data;
@@ -19,7 +20,7 @@ public sealed class CloudServerDatabase : IServerDataConnectionManager
         _connectionString = "Data Source=" + Path.Combine(cloudConfiguration.BaseDataDirectory, "CloudServer.db");
     }
 
-    /// <summary>The server tables through the project's own connection (006 ServerDataConnection).</summary>
+    /// <summary>The server tables through the project's own connection (WelreLio.Cloud.Core's ServerDataConnection).</summary>
     public ServerDataConnection GetConnection([System.Runtime.CompilerServices.CallerMemberName] string callerName = "")
     {
         return new ServerDataConnection(true, Configure);

@@ -1,4 +1,4 @@
-// Part of the cloud server stand-in (see Program.cs): the accounts, as 007 VulcanUser rows in
+// Part of the cloud server stand-in (see Program.cs): the accounts, as WelreLio.Cloud.UserManagement.Vulcan's VulcanUser rows in
 // SQLite with salted PBKDF2 password hashes. Licences follow the project's own rules for a user
 // who holds none: no licence groups are sold here, so every account takes LicenseManager's free
 // fallback, and no trial is given. Members no route of the app reaches throw NotSupportedException.
@@ -247,7 +247,7 @@ public sealed class CloudUserManager : IUserManager
         return users.Users.FirstOrDefault(u => u.EmailAddress.ToLower() == lower || u.Username.ToLower() == lower);
     }
 
-    /// <summary>The user as 007 gives it, with no trial: the stand-in grants none.</summary>
+    /// <summary>The user as WelreLio.Cloud.UserManagement.Vulcan gives it, with no trial: the stand-in grants none.</summary>
     private static CommonUser ToCommonUser(VulcanUser vulcanUser)
     {
         var user = vulcanUser.ToCommonUser();

@@ -1,6 +1,6 @@
 // Part of the cloud server stand-in (see Program.cs): sharing a cloud brain (who may reach it and
-// its visibility, through 006 ServerLogic), short links, shared thought links (006
-// SharedThoughtLinkManager) and the plain web pages those links open: a thought of a brain that
+// its visibility, through WelreLio.Cloud.Core's ServerLogic), short links, shared thought links
+// (its SharedThoughtLinkManager) and the plain web pages those links open: a thought of a brain that
 // is not private, or the one thought a shared thought link shows, read from the cloud copy.
 using System.Net;
 using System.Text;

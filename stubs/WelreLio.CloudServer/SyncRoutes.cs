@@ -1,6 +1,6 @@
 // Part of the cloud server stand-in (see Program.cs): the sync routes and the brain-content
-// services (brain databases, attachment files, the project's sync classes) they and 006
-// ServerLogic work with. Order of calls and reply shapes as the app's sync sends them.
+// services (brain databases, attachment files, the project's sync classes) they and
+// WelreLio.Cloud.Core's ServerLogic work with. Order of calls and reply shapes as the app's sync sends them.
 using WelreLio.Cloud.Core;
 using WelreLio.Cloud.Core.Data;
 using WelreLio.Core;
@@ -31,7 +31,7 @@ public static class SyncRoutes
         services.AddSingleton<JsonExporter>();
         services.AddSingleton<SyncLogic>();
         services.AddSingleton<CloudSyncManager>();
-        // A brain's picture in the brains list, drawn as the app draws it (008's SkiaSharp graphics).
+        // A brain's picture in the brains list, drawn as the app draws it (WelreLio.Drawing.SkiaSharp's graphics).
         services.AddSingleton<ICoreCache, WelreLio.Core.Data.Implementation.InMemoryCoreCache>();
         services.AddSingleton<ICoreQueue, WelreLio.Core.Data.Implementation.InMemoryCoreQueue>();
         services.AddSingleton<BrainLogic>();

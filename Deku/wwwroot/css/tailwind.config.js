@@ -51,8 +51,8 @@ module.exports = {
   content: {
     relative: true,
     files: [
-      '../../../0*/src/**/*.{cs,razor}',
-      '../../../0*/wwwroot/js/**/*.js',
+      '../../../*/src/**/*.{cs,razor}',
+      '../../../*/wwwroot/js/**/*.js',
       { raw: runtimeClasses.join(' '), extension: 'html' },
     ],
   },
