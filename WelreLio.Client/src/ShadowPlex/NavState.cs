@@ -680,7 +680,7 @@ namespace WelreLio.Client.ShadowPlex
       }
       // The sorter is rebuilt from whatever layout is now published, even if this run failed and
       // the prior one was kept.
-      var newNavLayout = _navSnapshot.ShadowPlexLayout as Layout;
+      var newNavLayout = _navSnapshot.ShadowPlexLayout;
       _thoughtSorter = new ThoughtSorter(sortMethod, thoughtTypeTree, newNavLayout);
 
     }
@@ -720,7 +720,7 @@ namespace WelreLio.Client.ShadowPlex
       {
         var sort = BrainSettings.ThoughtSortMethod;
         var thoughtTypeTree = await _brainContext.GetThoughtTypeTreeAsync();
-        _thoughtSorter = new ThoughtSorter(sort, thoughtTypeTree, ShadowPlexLayout as Layout);
+        _thoughtSorter = new ThoughtSorter(sort, thoughtTypeTree, ShadowPlexLayout);
       }
       thoughts.Sort(_thoughtSorter.GetThoughtSorter());
     }

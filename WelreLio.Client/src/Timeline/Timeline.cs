@@ -1819,7 +1819,7 @@ namespace WelreLio.Client.Timeline
 				while (startDateTime < timescaleEndTime)
 				{
 					var x = GetX(startDateTime);
-					endDateTime = startDateTime + TimeSpan.FromDays(DateTime.DaysInMonth(startDateTime.Year, (int)startDateTime.Month));
+					endDateTime = startDateTime + TimeSpan.FromDays(DateTime.DaysInMonth(startDateTime.Year, startDateTime.Month));
 					var x2 = GetX(endDateTime);
 					stage.FillColor = KC.TextMonth;
 					var left = Math.Max(x + 2, timescaleRect.X + 2);

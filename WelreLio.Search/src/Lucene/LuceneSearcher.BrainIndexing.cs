@@ -626,7 +626,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                             // The thought id string is added to the name field so that a search
                             // for the id also finds the thought.
                             AddToThoughtIndex(brainContext.BrainId.ToString(), (int)(brainContext.Brain.BrainVisibility), idString,
-                                (int)(thought.ACType), cleanedUpName + " " + thought.Id.ToString() +
+                                thought.ACType, cleanedUpName + " " + thought.Id.ToString() +
                                 " " + cleanedUpNameFilters, thought.Id.ToString(),
 
                                 creationTime12h + " " + creationTime12hFilters, creationTime24h + " " + creationTime24hFilters,
@@ -642,7 +642,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                             thoughtCount++;
                             if (lastUpdateStopwatch.ElapsedMilliseconds > 500)
                             {
-                                NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, (int)thoughtCount, pendingBrainIndexState.LinkCount,
+                                NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, thoughtCount, pendingBrainIndexState.LinkCount,
                                     0, lastUpdateStopwatch, "IndexStatusScanningThoughts");
                             }
 
@@ -658,7 +658,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                         {
 
                             pendingBrainIndexState.UpdateState(startIndexDateTime, lastSyncIdToBuffer.Value,
-                                (int)thoughtCount, pendingBrainIndexState.LastIndexedLinkId, pendingBrainIndexState.LinkCount,
+                                thoughtCount, pendingBrainIndexState.LastIndexedLinkId, pendingBrainIndexState.LinkCount,
                                 pendingBrainIndexState.LastIndexedEventId, pendingBrainIndexState.EventCount);
 
                             await _clientLogic.SetPendingBrainIndexStateAsync(brainContext.BrainId, brainContext.Brain.UserId,
@@ -672,7 +672,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                     if (cancellationTokenSource.IsCancellationRequested)
                         return;
 
-                    NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, (int)thoughtCount, pendingBrainIndexState.LinkCount, 0, lastUpdateStopwatch);
+                    NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, thoughtCount, pendingBrainIndexState.LinkCount, 0, lastUpdateStopwatch);
 
                     logger.Info(
                         $"Index Brain {brainContext.BrainId}: Indexed total of {thoughtCount} thoughts. " +
@@ -740,7 +740,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                             // with parents and children placed by direction; for one-way links
                             // they are empty.
                             AddToLinkIndex(brainContext.BrainId.ToString(), (int)(brainContext.Brain.BrainVisibility), idString,
-                                (int)(link.Direction), (int)GetLinkTypeRelativeToSource(link), (int)(link.Kind),
+                                link.Direction, (int)GetLinkTypeRelativeToSource(link), (int)(link.Kind),
                                 cleanedUpName + displayText + " " + parentString + " " + childString,
                                 parentString,
                                 childString,
@@ -763,7 +763,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                             linkCount++;
                             if (lastUpdateStopwatch.ElapsedMilliseconds > 500)
                             {
-                                NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, (int)thoughtCount, (int)linkCount,
+                                NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, thoughtCount, linkCount,
                                     0, lastUpdateStopwatch, "IndexStatusScanningLinks");
                             }
                         }
@@ -772,7 +772,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                         {
                             pendingBrainIndexState.UpdateState(startIndexDateTime, pendingBrainIndexState.LastIndexedThoughtId,
                                 pendingBrainIndexState.ThoughtCount, lastSyncIdToBuffer.Value,
-                                (int)linkCount, pendingBrainIndexState.LastIndexedEventId,
+                                linkCount, pendingBrainIndexState.LastIndexedEventId,
                                 pendingBrainIndexState.EventCount);
 
                             await _clientLogic.SetPendingBrainIndexStateAsync(brainContext.BrainId, brainContext.Brain.UserId,
@@ -786,7 +786,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                     if (cancellationTokenSource.IsCancellationRequested)
                         return;
 
-                    NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, (int)thoughtCount, (int)linkCount, 0, lastUpdateStopwatch);
+                    NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, thoughtCount, linkCount, 0, lastUpdateStopwatch);
 
                     logger.Info(
                         $"Index Brain {brainContext.BrainId}: Indexed total of {linkCount} links. " +
@@ -810,7 +810,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
 
                             if (lastUpdateStopwatch.ElapsedMilliseconds > 1400)
                             {
-                                NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, (int)thoughtCount, (int)linkCount, 0, lastUpdateStopwatch);
+                                NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, thoughtCount, linkCount, 0, lastUpdateStopwatch);
                             }
                         }
                     }, shutdownTokenSource.Token);
@@ -907,8 +907,8 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                             // Update progress periodically
                             if (lastUpdateStopwatch.ElapsedMilliseconds > 500)
                             {
-                                NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, (int)thoughtCount, (int)linkCount,
-                                    (int)attachmentCount, lastUpdateStopwatch, "IndexStatusScanningAttachments");
+                                NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, thoughtCount, linkCount,
+                                    attachmentCount, lastUpdateStopwatch, "IndexStatusScanningAttachments");
                             }
 
                             // Yield control periodically
@@ -940,7 +940,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                     }
 
                     // Update final progress to show completion
-                    NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, (int)thoughtCount, (int)linkCount, (int)attachmentCount, lastUpdateStopwatch, "IndexStatusFinalizing");
+                    NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, thoughtCount, linkCount, attachmentCount, lastUpdateStopwatch, "IndexStatusFinalizing");
 
                     logger.Info(
                         $"Index Brain {brainContext.BrainId}: " +
@@ -1032,8 +1032,8 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
                     _lastIndexProgressTime.TryRemove(brainContext.BrainId);
                 }
 
-                onIndexCompleted(notificationId, (int)completedBrainIndexState.EventCount,
-                    (int)completedBrainIndexState.ThoughtCount, (int)completedBrainIndexState.LinkCount);
+                onIndexCompleted(notificationId, completedBrainIndexState.EventCount,
+                    completedBrainIndexState.ThoughtCount, completedBrainIndexState.LinkCount);
             });
         }
         catch (Exception e)
@@ -1157,8 +1157,8 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
 
             if (lastUpdateStopwatch.ElapsedMilliseconds > 500)
             {
-                NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, (int)thoughtCount, (int)linkCount,
-                    (int)attachmentCount, lastUpdateStopwatch, "IndexStatusScanningAttachments");
+                NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, thoughtCount, linkCount,
+                    attachmentCount, lastUpdateStopwatch, "IndexStatusScanningAttachments");
             }
 
             await YieldForUIAsync(yieldStopwatch);
@@ -1288,8 +1288,8 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
             lastCompletedAttachmentId = item.attachment.Id;
             if (lastUpdateStopwatch.ElapsedMilliseconds > 500)
             {
-                NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, (int)thoughtCount, (int)linkCount,
-                    (int)attachmentCount, lastUpdateStopwatch, "IndexStatusProcessingAttachments");
+                NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, thoughtCount, linkCount,
+                    attachmentCount, lastUpdateStopwatch, "IndexStatusProcessingAttachments");
             }
             await YieldForUIAsync(yieldStopwatch);
         }
@@ -1305,7 +1305,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
             var writesWithStreams = new System.Collections.Generic.List<(Attachment, Guid, Attachment.EntityType, System.IO.Stream, DateTime)>();
             foreach (var x in pendingHiddenTextWrites)
                 writesWithStreams.Add((x.sourceAttachment, x.sourceId, x.sourceType, new MemoryStream(Encoding.UTF8.GetBytes(x.content)), DateTime.UtcNow));
-            await brainContext.AttachOrUpdateHiddenAttachmentTextAsync(writesWithStreams, _ => NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, (int)thoughtCount, (int)linkCount, (int)attachmentCount, lastUpdateStopwatch, "IndexStatusProcessingAttachments"));
+            await brainContext.AttachOrUpdateHiddenAttachmentTextAsync(writesWithStreams, _ => NotifyIndexProgress(brainContext.BrainId, progressNotification, notificationId, thoughtCount, linkCount, attachmentCount, lastUpdateStopwatch, "IndexStatusProcessingAttachments"));
         }
 
         // Save progress after each batch

@@ -312,9 +312,9 @@ namespace WelreLio.Search.Lucene
           BooleanQuery booleanQuery = rawNameQuery == null ? new BooleanQuery() : new BooleanQuery { { rawNameQuery, Occur.MUST } };
           // Equal inclusive bounds make each range an exact match, so only public brains with the
           // Thought type pass.
-          ConstantScoreQuery filter = new ConstantScoreQuery(NumericRangeQuery.NewInt32Range(BrainVisibilityField, (int)BrainVisibility.Public.AsInt(), (int)BrainVisibility.Public.AsInt(), true, true));
+          ConstantScoreQuery filter = new ConstantScoreQuery(NumericRangeQuery.NewInt32Range(BrainVisibilityField, BrainVisibility.Public.AsInt(), BrainVisibility.Public.AsInt(), true, true));
           booleanQuery.Add(filter, Occur.MUST);
-          ConstantScoreQuery filterACType = new ConstantScoreQuery(NumericRangeQuery.NewInt32Range(ACTypeField, (int)ACType.Public.AsInt(), (int)ACType.Public.AsInt(), true, true));
+          ConstantScoreQuery filterACType = new ConstantScoreQuery(NumericRangeQuery.NewInt32Range(ACTypeField, ACType.Public.AsInt(), ACType.Public.AsInt(), true, true));
           booleanQuery.Add(filterACType, Occur.MUST);
           rawNameQuery = booleanQuery;
         }
