@@ -253,7 +253,7 @@ namespace WelreLio.Client
         /// </summary>
         public async Task<List<(Guid ThoughtId, DateTime ActionTime)>> GetThoughtIdsNewerThanAsync(DateTime newerThan, int count)
         {
-            // olderThanFilter is left at its default here, so only the lower time bound applies.
+            // The older bound is passed as null, so only the lower time bound applies.
             return await BrainLogicConnector.GetMostRecentlyModifiedThoughtIdsFromLogAsync(
                 Brain.Id, count, newerThan: newerThan, olderThan: null, includeForgottenThoughts: IncludeForgottenThoughts, shouldHidePrivateThoughts: ShouldHidePrivateThoughts);
         }

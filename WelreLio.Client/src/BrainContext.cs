@@ -625,7 +625,7 @@ public abstract partial class BrainContext : IDisposable
     /// <summary>
     /// Done in a special way to be able to retrieve all thoughts from any brain. BrainGraph is there just for performance, not necessary (same basically)
     /// </summary>
-    public async Task<ThoughtResponse> GetThoughtWithoutBrainGraphAsync(Guid thoughtId) // was GetThoughtOrLink
+    public async Task<ThoughtResponse> GetThoughtWithoutBrainGraphAsync(Guid thoughtId)
     {
         using var _ = BeginOperation();
 

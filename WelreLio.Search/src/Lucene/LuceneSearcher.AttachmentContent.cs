@@ -69,7 +69,7 @@ public partial class LuceneSearcher : ISearcher, IAsyncDisposable
             return "";
         }
 
-        // FullTextOnlyNotes limits extraction to note attachments; None disables it entirely.
+        // NotesOnly limits extraction to note attachments; None disables it entirely.
         if (_attachmentIndexing == AttachmentIndexing.None || (_attachmentIndexing == AttachmentIndexing.NotesOnly && !attachment.IsNote))
         {
             return "";
