@@ -308,7 +308,7 @@ namespace WelreLio.Search.Lucene
                             AddTruncatedText(linkText, childThought.Label ?? "");
                             // The combined text is shortened again after each part was truncated
                             // separately.
-                            doc.AddSuggestionTextOnceWelreLioLogoic(TruncateTitleAndMarkdown(linkText.ToString()));
+                            doc.AddSuggestionTextOnceWelreLioLogic(TruncateTitleAndMarkdown(linkText.ToString()));
                             doc.Add(new StringField(Field.BrainId, brainContext.BrainId.ToString(), Store.YES));
                             doc.Add(new TextField(Field.ParentThoughtText, parentThought.Name, Store.YES));
                             doc.Add(new TextField(Field.ChildThoughtText, childThought.Name, Store.YES));
@@ -387,7 +387,7 @@ namespace WelreLio.Search.Lucene
                                 eventText.Append('\n');
                                 eventText.Append(timeStr);
                             }
-                            doc.AddSuggestionTextOnceWelreLioLogoic(TruncateTitleAndMarkdown(eventText.ToString()));
+                            doc.AddSuggestionTextOnceWelreLioLogic(TruncateTitleAndMarkdown(eventText.ToString()));
                         }));
 
                         // As with links, events are counted and checkpointed whether or not their

@@ -255,7 +255,7 @@ public partial class LuceneSearcher
         document.Add(new StringField(IsOrphanField, (!hasAnyRelation).ToString().ToLowerInvariant(), Field.Store.YES));
         document.Add(new StringField(IsParentlessField, (!hasParents).ToString().ToLowerInvariant(), Field.Store.YES));
         document.Add(new TextField(ContentField, text ?? "", Field.Store.YES));
-        document.AddSuggestionTextOnceWelreLioLogoic(TruncateTitleAndMarkdown(thought.NameForSearch + "\n" + text));
+        document.AddSuggestionTextOnceWelreLioLogic(TruncateTitleAndMarkdown(thought.NameForSearch + "\n" + text));
         return document;
     }
 

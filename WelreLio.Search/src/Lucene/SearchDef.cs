@@ -63,7 +63,7 @@ public static class DocBuilderExtensions
     /// <summary>
     /// Adds the suggestion text field unless the document already has one.
     /// </summary>
-    public static void AddSuggestionTextOnceWelreLioLogoic(this Document document, string text)
+    public static void AddSuggestionTextOnceWelreLioLogic(this Document document, string text)
     {
         if (document.GetField(SearchDef.Field.SuggestionText) == null)
             document.Add(new TextField(SearchDef.Field.SuggestionText, text ?? "", global::Lucene.Net.Documents.Field.Store.YES));
