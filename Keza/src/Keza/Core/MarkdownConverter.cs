@@ -327,11 +327,9 @@ namespace Keza.Core
 					//
 					if (value.Contains("rgb("))
 					{
-						var white = "#FFFFFF";
-						var black = "#000000";
 						// A color that cannot be converted falls back to white for backgrounds and
 						// black for everything else.
-						var def = style == "background-color" ? white : black;
+						var def = style == "background-color" ? WhiteHexCode : BlackHexCode;
 						value = HtmlConverter.ConvertRGBToHex(value, def);
 					}
 
@@ -479,9 +477,7 @@ namespace Keza.Core
 					//
 					if (value.Contains("rgb("))
 					{
-						var white = "#FFFFFF";
-						var black = "#000000";
-						var def = style == "background-color" ? white : black;
+						var def = style == "background-color" ? WhiteHexCode : BlackHexCode;
 						value = HtmlConverter.ConvertRGBToHex(value, def);
 					}
 
