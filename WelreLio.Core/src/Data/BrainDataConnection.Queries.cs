@@ -128,7 +128,7 @@ public sealed partial class BrainDataConnection
         if (!includeForgotten)
             query = query.Where(t => t.ForgottenDateTime == null);
         if (hidePrivate)
-            query = query.Where(t => t.ACType != 1);
+            query = query.Where(t => t.ACType != (int)ACType.Private);
         return await query.ToListAsync(cts?.Token ?? CancellationToken.None);
     }
 
