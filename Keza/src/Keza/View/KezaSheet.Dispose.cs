@@ -29,9 +29,6 @@ namespace Keza.View
 				return;
 
 			string markdown = $"[{name}]({address})";
-			// Discard target for the out flag of InsertTextReplacingRange, which this method does
-			// not use.
-			bool _;
 			InsertTextReplacingRange(markdown, start, end, out _, false);
 		}
 
