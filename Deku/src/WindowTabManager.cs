@@ -334,7 +334,7 @@ public class WindowTabManager : IWindowTabManager, IDisposable
             BrainName = info.BrainName,
             IsRemoteBrain = info.IsRemoteBrain,
             TabState = tabState,
-            CustomRuote = info.CustomRoute
+            CustomRoute = info.CustomRoute
         };
 
         var activeTab = GetActiveTab();
@@ -480,7 +480,7 @@ public class WindowTabManager : IWindowTabManager, IDisposable
 
     private static string GetRouteForTab(Model.BrainTab tab)
     {
-        return BrainTabHelper.GetRouteForTab(tab.BrainId, tab.TabState.ActiveThoughtId, tab.UserId, tab.IsRemoteBrain, tab.IsBrainBox, tab.CustomRuote, tab.TabState.FocusedId);
+        return BrainTabHelper.GetRouteForTab(tab.BrainId, tab.TabState.ActiveThoughtId, tab.UserId, tab.IsRemoteBrain, tab.IsBrainBox, tab.CustomRoute, tab.TabState.FocusedId);
     }
     
     public bool IsActiveTab(Guid tabId)

@@ -23,7 +23,7 @@ namespace Deku.Model
         /// </summary>
         public bool IsBrainsListPageTab { get => BrainId == Guid.Empty; }
 
-        public string CustomRuote { get; set; }
+        public string CustomRoute { get; set; }
 
         public TabState TabState { get; init; }
 
@@ -43,7 +43,7 @@ namespace Deku.Model
             if (isRemoteBrain != null)
                 IsRemoteBrain = isRemoteBrain.Value;
             if (customRoute != null)
-                CustomRuote = customRoute;
+                CustomRoute = customRoute;
         }
     }
 }

@@ -649,9 +649,9 @@ public class DekuContainer : VenusComponentBase, IDekuContainer, IAsyncDisposabl
         TabState.SetProxyTabState(tab.TabState);
 
         string route;
-        if (!string.IsNullOrEmpty(tab.CustomRuote))
+        if (!string.IsNullOrEmpty(tab.CustomRoute))
         {
-            route = tab.CustomRuote;
+            route = tab.CustomRoute;
         }
         else if (tab.IsBrainsListPageTab)
         {
