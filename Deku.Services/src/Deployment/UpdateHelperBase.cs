@@ -468,10 +468,10 @@ namespace Deku.Services.Deployment
                             return;
                         }
 
-                        var understandingYourBackupsDialogTitle = _localizer["UpdateDialog.Downloading"];
+                        var downloadingTitle = _localizer["UpdateDialog.Downloading"];
                         // The notification id from the check is reused, so download progress
                         // replaces the removed "checking" notification. It starts at 0.
-                        UpdateNotificationProgress(notificationId, understandingYourBackupsDialogTitle, _localizer.Format("UpdateDialog.DownloadingProgress", 0.ToString("N0")));
+                        UpdateNotificationProgress(notificationId, downloadingTitle, _localizer.Format("UpdateDialog.DownloadingProgress", 0.ToString("N0")));
                         try
                         {
                             // A false result only removes the notification and gives no failure
