@@ -9,7 +9,7 @@ public static class DekuConstants
 
     /// <summary>
     /// Minimum number of consecutive suspicious crash markers before showing UnexpectedClosureNotification.
-    /// Reduced from 10 to 3: with FlushBeat/F3/F6 cleaning the running marker on planned shutdown,
+    /// Reduced from 10 to 3: with the running marker cleaned on planned shutdown,
     /// any leftover .maybe_crash.N is a strong indicator of a real crash.
     /// </summary>
     public const int ConsecutiveMaybeCrashesThreshhold = 3;
