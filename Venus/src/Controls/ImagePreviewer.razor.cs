@@ -592,7 +592,7 @@ namespace Venus.Controls
 					return Math.Min(current + 50, MaxScalePercentage);
 				}
 
-				if (current < 500)
+				if (current < MaxScalePercentage)
 				{
 					return Math.Min(current + 100, MaxScalePercentage);
 				}
@@ -610,7 +610,7 @@ namespace Venus.Controls
 				return Math.Max(current - 50, MinScalePercentage);
 			}
 
-			if (current > 25)
+			if (current > MinScalePercentage)
 			{
 				return Math.Max(current - 25, MinScalePercentage);
 			}
