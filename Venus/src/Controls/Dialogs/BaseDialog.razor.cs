@@ -64,7 +64,7 @@ public class BaseDialog : ComponentBase, IKeyboardShortcutHandler, IDisposable
 	/// Also forces a close button on narrow full-width layouts below 640 px, but never for a
 	/// persisted dialog, which must not be dismissible.
 	/// </summary>
-	private bool ShowCloseDialogButtonInternal { get { return ShowCloseDialogButton || (Settings.IsFullPageWidthWhenNarrow && _venusSession.Width < 640 && !Settings.PersistDialog); } }
+	private bool ShowCloseDialogButtonInternal { get { return ShowCloseDialogButton || (Settings.IsFullPageWidthWhenNarrow && _venusSession.Width < VenusConstants.Width_sm && !Settings.PersistDialog); } }
 	[Parameter]
 	public bool ShowCancelButton { get; set; }
 	[Parameter]
