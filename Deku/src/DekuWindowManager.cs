@@ -201,8 +201,8 @@ public class DekuWindowManager : IWindowManager, IDisposable
 
         if (_backendPlatformInfo.IsDekuDesktop)
         {
-            newWindow.MinimumWidth = 480d;
-            newWindow.MinimumHeight = 480d;
+            newWindow.MinimumWidth = DekuConstants.MINIMUM_WINDOW_WIDTH;
+            newWindow.MinimumHeight = DekuConstants.MINIMUM_WINDOW_HEIGHT;
         }
         _nativeHandlers.RemoveWindowTitleBar(newWindow);
         // Opening is posted to the main thread, so the returned window may not be open yet when
@@ -370,9 +370,9 @@ public class DekuWindowManager : IWindowManager, IDisposable
         // Windows narrower than 160 or shorter than 30 are reset to 480 in that dimension, so a
         // bad stored size still gives a usable window.
         if (window.Width < 160)
-            window.Width = 480;
+            window.Width = DekuConstants.MINIMUM_WINDOW_WIDTH;
         if (window.Height < 30)
-            window.Height = 480;
+            window.Height = DekuConstants.MINIMUM_WINDOW_HEIGHT;
 
         var allScreenBounds = _nativeHandlers.GetScreenBounds(true);
         // Starts from the last screen and widens to the union rectangle of all screens. For
