@@ -414,7 +414,7 @@ public class NativeHandlers : INativeHandlers
         }
 
         var filePathResolver = IPlatformApplication.Current.Services.GetRequiredService<CoreFilePathResolver>();
-        var sharedFilePath = Path.Combine(filePathResolver.ResolveTempRoot(), "ShareExtensionData.json");
+        var sharedFilePath = Path.Combine(filePathResolver.ResolveTempRoot(), Constants.ShareExtensionFileName);
 
         var correlationId = Guid.NewGuid();
         var processedSuccessfully = false;
