@@ -860,7 +860,7 @@ public class VulcanClientInfo : ClientInfo
         searches.Remove(userSearch);
         searches.Insert(0, userSearch);
 
-        if (searches.Count > 16)
+        if (searches.Count > VulcanConstants.MAX_RECENT_SEARCHES)
             searches.RemoveAt(searches.Count - 1);
 
         RecentSearches = searches;
@@ -924,8 +924,8 @@ public class VulcanClientInfo : ClientInfo
         }
 
         // Limit it to be 25k in length
-        if (sb.Length > 25000)
-            sb.Remove(25000, sb.Length - 25000);
+        if (sb.Length > VulcanConstants.MAX_RECENT_SEARCH_INFO_LENGTH)
+            sb.Remove(VulcanConstants.MAX_RECENT_SEARCH_INFO_LENGTH, sb.Length - VulcanConstants.MAX_RECENT_SEARCH_INFO_LENGTH);
 
         RecentSearchInfo = sb.ToString();
     }
