@@ -304,7 +304,7 @@ public abstract class BrainProvider
         // TimeSpan.Days counts whole days only, so a thumbnail aged 7 days 23 hours gives 7 and is
         // kept. It is regenerated once it reaches 8 days, or when no modification date can be
         // read.
-        if (modificationDateResponse.Failed || (DateTime.UtcNow - modificationDateResponse.Item).Days > 7)
+        if (modificationDateResponse.Failed || (DateTime.UtcNow - modificationDateResponse.Item).Days > BrainIconManager.MAX_DAYS_TO_CACHE_BRAIN_THUMBNAIL)
         {
             // A blob doesn't exist or needs to be regenerated.
             await using var ms = new MemoryStream();
