@@ -63,7 +63,7 @@ public class EmailLogFileCommand : VulcanCommandBaseAsync
 
     private async Task EmailLogFileAsync()
     {
-        const string recipient = "support@vendor.example";
+        const string recipient = Model.VulcanConstants.WELRELIO_SUPPORT_EMAIL;
         string subject = "WelreLio Log File";
         // A null account puts "unknown" in the body.
         string userEmail =

@@ -82,7 +82,7 @@ public class SendNoteRecoveryFilesCommand : VulcanCommandBaseAsync
             return;
         }
 
-        const string recipient = "support@vendor.example";
+        const string recipient = Model.VulcanConstants.WELRELIO_SUPPORT_EMAIL;
         string subject = "WelreLio Note Recovery Files";
         string userEmail =
             InteractionManager.ClientInfo.Account == null
