@@ -325,16 +325,16 @@ public abstract class BrainProvider
     {
         var coreConnection = _brainDataConnectionManager;
         var accessContext = await _clientLogic.GetAccessContextAsync(userId, brainId, accessType: accessTypeOverride);
-        var coreers = coreConnection.GetConnection(accessContext, nameof(GetIconAttachmentForImageRequestAsync));
+        var connection = coreConnection.GetConnection(accessContext, nameof(GetIconAttachmentForImageRequestAsync));
         try
         {
-            var attachment = await coreers.GetIconAttachmentAsync(thoughtId);
+            var attachment = await connection.GetIconAttachmentAsync(thoughtId);
             return attachment;
         }
         finally
         {
-            if (coreers != null)
-                await coreers.DisposeAsync();
+            if (connection != null)
+                await connection.DisposeAsync();
         }
     }
 
@@ -342,16 +342,16 @@ public abstract class BrainProvider
     {
         var coreConnection = _brainDataConnectionManager;
         var accessContext = await _clientLogic.GetAccessContextAsync(userId, brainId);
-        var coreers = coreConnection.GetConnection(accessContext, nameof(GetAttachmentForImageRequestAsync));
+        var connection = coreConnection.GetConnection(accessContext, nameof(GetAttachmentForImageRequestAsync));
         try
         {
-            var attachment = await coreers.GetAttachmentAsync(attachmentId);
+            var attachment = await connection.GetAttachmentAsync(attachmentId);
             return attachment;
         }
         finally
         {
-            if (coreers != null)
-                await coreers.DisposeAsync();
+            if (connection != null)
+                await connection.DisposeAsync();
         }
     }
 
@@ -359,16 +359,16 @@ public abstract class BrainProvider
     {
         var coreConnection = _brainDataConnectionManager;
         var accessContext = await _clientLogic.GetAccessContextAsync(userId, brainId);
-        var coreers = coreConnection.GetConnection(accessContext, nameof(GetAttachmentForImageRequestAsync));
+        var connection = coreConnection.GetConnection(accessContext, nameof(GetAttachmentForImageRequestAsync));
         try
         {
-            var attachment = await coreers.GetAttachmentAsync(sourceId, location);
+            var attachment = await connection.GetAttachmentAsync(sourceId, location);
             return attachment;
         }
         finally
         {
-            if (coreers != null)
-                await coreers.DisposeAsync();
+            if (connection != null)
+                await connection.DisposeAsync();
         }
     }
 
@@ -376,10 +376,10 @@ public abstract class BrainProvider
     {
         var coreConnection = _brainDataConnectionManager;
         var accessContext = await _clientLogic.GetAccessContextAsync(userId, brainId);
-        var coreers = coreConnection.GetConnection(accessContext, nameof(GetAttachmentForHtmlNoteImageRequestAsync));
+        var connection = coreConnection.GetConnection(accessContext, nameof(GetAttachmentForHtmlNoteImageRequestAsync));
         try
         {
-            var attachments = await coreers.GetAttachmentsAsync(AttachmentType.NotesAsset, location);
+            var attachments = await connection.GetAttachmentsAsync(AttachmentType.NotesAsset, location);
 
             // This should never return multiple items because each is a unique file. But just to make sure we handle it we only return an attachment if there's 1.
             if (attachments.Count == 1)
@@ -391,8 +391,8 @@ public abstract class BrainProvider
         }
         finally
         {
-            if (coreers != null)
-                await coreers.DisposeAsync();
+            if (connection != null)
+                await connection.DisposeAsync();
         }
     }
 
