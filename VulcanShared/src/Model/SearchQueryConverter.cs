@@ -85,14 +85,14 @@ public class SearchQueryConverter
                 {
                     var typesTree = _getTypesTree?.Invoke();
                     var matchedTypes = FilterThoughtsByName(typesTree?.GetItems() ?? [], filterValue);
-                    var matchedNameds = FilterLinkTypesByName(_getLinkTypesList() ?? [], filterValue);
+                    var matchedLinkTypes = FilterLinkTypesByName(_getLinkTypesList() ?? [], filterValue);
 
                     // expand typed thoughts set to all typed thoughts(descendant into type tree) 
                     //so it should include typed thoughts descending from found types too
                     var expandedIdSet = ExpandToTypeAndDescendantIds(typesTree, matchedTypes);
                     // When no type and no link type match, the term stays as typed instead of
                     // becoming an empty group.
-                    if (expandedIdSet.Count > 0 || matchedNameds.Length > 0)
+                    if (expandedIdSet.Count > 0 || matchedLinkTypes.Length > 0)
                     {
                         var orFilterStringBuilder = new StringBuilder();
                         orFilterStringBuilder.Append(SearchConstants.SearchFilterPrefixDictionary[filterPrefixString][0]);
@@ -102,15 +102,15 @@ public class SearchQueryConverter
                             orFilterStringBuilder.Append(i == 0 ? $"{expandedIdSet[i].ToString()}" : $" OR {expandedIdSet[i].ToString()}");
                             // The group is closed here only when no link type ids follow;
                             // otherwise the last link id closes it.
-                            orFilterStringBuilder.Append( i == expandedIdSet.Count - 1 && matchedNameds.Length == 0 ? ")" : "");
+                            orFilterStringBuilder.Append( i == expandedIdSet.Count - 1 && matchedLinkTypes.Length == 0 ? ")" : "");
                         }
-                        for (int i = 0; i < matchedNameds.Length; i++)
+                        for (int i = 0; i < matchedLinkTypes.Length; i++)
                         {
                             // The group opens at the first link id only when no type ids have
                             // already opened it.
                             orFilterStringBuilder.Append(i == 0 && expandedIdSet.Count == 0 ? "(" : "");
-                            orFilterStringBuilder.Append(i == 0 && expandedIdSet.Count == 0  ? $"{matchedNameds[i].Id.ToString()}" : $" OR {matchedNameds[i].Id.ToString()}");
-                            orFilterStringBuilder.Append( i == matchedNameds.Length - 1 ? ")" : "");
+                            orFilterStringBuilder.Append(i == 0 && expandedIdSet.Count == 0  ? $"{matchedLinkTypes[i].Id.ToString()}" : $" OR {matchedLinkTypes[i].Id.ToString()}");
+                            orFilterStringBuilder.Append( i == matchedLinkTypes.Length - 1 ? ")" : "");
                         }
                         filterTerm = orFilterStringBuilder.ToString();
                     }
