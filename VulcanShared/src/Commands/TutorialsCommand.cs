@@ -40,19 +40,19 @@ public class TutorialsCommand : VulcanCommandBase
 
     protected override void Execute()
     {
-        string plaftorm = BackendPlatformInfo.OsType.ToString();
+        string platform = BackendPlatformInfo.OsType.ToString();
 
         if (BackendPlatformInfo.IsVulcan)
         {
             // The Vulcan backend overrides the OS name whatever the OS type is.
-            plaftorm = "Vulcan";
+            platform = "Vulcan";
         }
 
         // Example: platform "Vulcan" with version 1.2 gives "...?platform=Vulcan&version=1.2". The
         // values are not escaped.
         string platformtutorialUrl =
             "https://vendor.example/app/tutorials?platform="
-            + plaftorm
+            + platform
             + "&version="
             + BackendPlatformInfo.ApplicationVersion;
 
