@@ -346,7 +346,6 @@ public class LinksAndMentionsHelper
 
                 name = n.Trim();
                 var np = CoreUtilities.GetOtherPhrasePluralOrSingular(name, out _);
-                var outers = links.Count;
 
                 foreach (var result in links)
                 {
