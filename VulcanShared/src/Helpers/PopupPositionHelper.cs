@@ -19,7 +19,7 @@ public static class PopupPositionHelper
                 var screenPos = await interactionContext.PlexControl.GetThoughtScreenCenterAsync(thoughtId);
                 if (screenPos != null)
                 {
-                    return ((double)screenPos.x, (double)screenPos.y, true);
+                    return (screenPos.x, screenPos.y, true);
                 }
             }
             catch
@@ -64,7 +64,7 @@ public static class PopupPositionHelper
                 var screenPos = await interactionContext.PlexControl.GetThoughtIconScreenCenterAsync(thoughtId);
                 if (screenPos != null)
                 {
-                    return ((double)screenPos.x, (double)screenPos.y, true);
+                    return (screenPos.x, screenPos.y, true);
                 }
             }
             catch
