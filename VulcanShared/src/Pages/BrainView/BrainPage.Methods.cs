@@ -14,7 +14,7 @@ public partial class BrainPage
     #region Lifecycle & Rendering Methods
 
     // The page set up again for new route parameters (another thought, focus or link); called by
-    // OnParametersSetAsync in BrainPage.3.cs after it has closed the attachment preview.
+    // OnParametersSetAsync in BrainPage.Evictions.cs after it has closed the attachment preview.
     private async Task SetUpForParametersAsync()
     {
         // keep in mind that this will be called each time we navigate from a thought to another thought BUT it will not be called
@@ -162,7 +162,7 @@ public partial class BrainPage
         }
     }
 
-#if BRAINPAGE_METHODS_COPY // repeats the method of the same name in BrainPage.6.razor.cs; one copy is built
+#if BRAINPAGE_METHODS_COPY // repeats the method of the same name in BrainPage.AfterRender.razor.cs; one copy is built
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
         // A note-persistence message takes precedence over the pending save, title and rename
@@ -295,7 +295,7 @@ public partial class BrainPage
     /// Sets up the page state for the current brain and rerenders it so that it is displayed correctly.
     /// </summary>
     /// <returns></returns>
-#if BRAINPAGE_METHODS_COPY // repeats the method of the same name in BrainPage.9.razor.cs; one copy is built
+#if BRAINPAGE_METHODS_COPY // repeats the method of the same name in BrainPage.Setup.razor.cs; one copy is built
     private async Task SetupBrainPageAsync(bool rerender = true)
     {
         // Tooltips set this to true when the pointer is over the toolbar during
@@ -363,7 +363,7 @@ public partial class BrainPage
         VenusSession.DisplayAlert(troubleshootMsg, Localizer["BrainUnavailable.Title"]);
     }
 
-#if BRAINPAGE_METHODS_COPY // repeats the method of the same name in BrainPage.8.razor.cs; one copy is built
+#if BRAINPAGE_METHODS_COPY // repeats the method of the same name in BrainPage.SetBrain.razor.cs; one copy is built
     private async Task SetBrainAsync(Guid brainId)
     {
         try
@@ -565,7 +565,7 @@ public partial class BrainPage
 
     #region Brain & Tour Management
 
-#if BRAINPAGE_METHODS_COPY // repeats the method of the same name in BrainPage.4.cs; one copy is built
+#if BRAINPAGE_METHODS_COPY // repeats the method of the same name in BrainPage.Refresh.cs; one copy is built
     private async Task RefreshBrainPageDataAsync(bool isEviction = false)
     {
         try
@@ -938,7 +938,7 @@ public partial class BrainPage
 
     public async Task ShareAsync()
     {
-        // Shares the shown thought's web link (BrainPage.9's CopyToClipboard).
+        // Shares the shown thought's web link (CopyToClipboard in BrainPage.Setup.razor.cs).
         if (ContentThought != null)
         {
             await CopyToClipboard();

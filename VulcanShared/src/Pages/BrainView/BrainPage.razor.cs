@@ -139,7 +139,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
     /// </summary>
     private SimpleCache<string, Tuple<Keza.TextRecognizer.PhraseStatus, object?>>? _phraseCache; // created by GetPhraseCache
 
-    // _isPresentationMode is declared in BrainPage.3.razor.cs (one copy is built)
+    // _isPresentationMode is declared in BrainPage.Layout.razor.cs (one copy is built)
 
     /// <summary>When navigation becomes ready and Plex was not ready, set to true and focus in OnAfterRenderAsync.</summary>
     private bool _pendingFocusPlexContainer = false;

@@ -189,7 +189,7 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 	}
 
 	async Task WindowResizedHandlerAsync(object sender, EventArgs e) {
-		// The tools panel follows the new width (BrainPage.9).
+		// The tools panel follows the new width (BrainPage.Setup.razor.cs).
 		await UpdateToolsPanelForWidthAsync();
 	}
 
