@@ -14,7 +14,7 @@ namespace VulcanShared.Controls;
 
 public partial class PlexControl : IAsyncDisposable
 {
-#if PLEXCONTROL_6_ONAFTERRENDER // repeats OnAfterRenderAsync of PlexControl.razor.cs; one copy is built
+#if PLEXCONTROL_ONAFTERRENDER_COPY // repeats OnAfterRenderAsync of PlexControl.razor.cs; one copy is built
 	protected override async Task OnAfterRenderAsync(bool firstRender)
 	{
 #pragma warning disable S4144 // Methods should not have identical implementations
