@@ -731,12 +731,12 @@ namespace VulcanShared.Pages.BrainView
             return FocusedLink ?? ActionItem;
         }
 
-        // ActionItem: the "current subject" for keyboard shortcuts. Used by the 117/118
+        // ActionItem: the "current subject" for keyboard shortcuts. Used by the similarity
         // search fallback (get_sim/get_thoughts_like) and anywhere else that asks "what
         // should I be acting on right now?". Priority cascade is HoverItem →
         // KeyboardNavItem → FocusedItem → Graph.ActiveThought. ActiveThought applies
         // ONLY at the bottom of the cascade — per the "similar to ActiveThought" half of
-        // the 117 design. Links are excluded because similarity is a Thought-to-Thought
+        // that search. Links are excluded because similarity is a Thought-to-Thought
         // concept; a highlighted Link walks up to its From Thought.
         // Display-only data: callers must not mutate. Graph.HasData reads empty while
         // BackFillGraphNodeAsync is queuing the source Thought lazily; render guards on
@@ -767,7 +767,7 @@ namespace VulcanShared.Pages.BrainView
         // reading the header (IsAbleToConvertCurrentNode, ShouldShowHeader, Thought read-
         // only view, Plex columns) sees the same item the user clicked on. ActionItem and
         // ContentItem differ only in that one returns null when nothing else is set; for
-        // the 117 fallback the null-ness is what we want, but for rendering we always need
+        // the search fallback the null-ness is what we want, but for rendering we always need
         // something to bind to.
         public IAttachmentSource? ContentItem
         {
@@ -827,7 +827,7 @@ namespace VulcanShared.Pages.BrainView
         #region INavContext
         #region Site Context
 
-        // added SelectionChanged to fix #78 changing installed attachments doesn't update the card
+        // SelectionChanged lets a card update when its installed attachments change
         public event Func<object, EventArgs, Task>? SelectionChanged;
         public event Func<object, EventArgs, Task>? LinkSelectionChanged;
         #endregion
