@@ -330,7 +330,7 @@ public int GetRowHeightPixels()
     {
         get
         {
-            if (VenusSession.Width < 768)
+            if (VenusSession.Width < Venus.Model.VenusConstants.Width_md)
                 return NavLocation.Bottom;
 
             if (StoredNavLocation == NavLocation.Auto)
@@ -350,7 +350,7 @@ public int GetRowHeightPixels()
     {
         get
         {
-            if (VenusSession.Width < 768)
+            if (VenusSession.Width < Venus.Model.VenusConstants.Width_md)
                 return NavLocation.Bottom;
 
             if (_lastTabBrainSettings.NavLocation == NavLocation.Auto)
