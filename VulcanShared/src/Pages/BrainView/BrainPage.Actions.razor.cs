@@ -508,16 +508,15 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 			return;
 		}
 
-		Guid resolvedThoughtId = targetThoughtId;
-		ThoughtResponse? targetThoughtResponse = await _brainContext.GetThoughtAsync(resolvedThoughtId, false);
+		ThoughtResponse? targetThoughtResponse = await _brainContext.GetThoughtAsync(targetThoughtId, false);
 		var targetThought = targetThoughtResponse?.Thought;
 
 		if (targetThought == null) {
-			logger.Error(LogMessage.Create($"Unable to load thought {resolvedThoughtId} for icon upload."));
+			logger.Error(LogMessage.Create($"Unable to load thought {targetThoughtId} for icon upload."));
 			return;
 		}
 
-		await _brainContext.SetThoughtIconAsync(resolvedThoughtId, uploadPath);
+		await _brainContext.SetThoughtIconAsync(targetThoughtId, uploadPath);
 		// Evicts the cached icon image so the new icon is fetched instead of the old one being
 		// shown.
 		ImageRequestManager.RemoveFromCache(ClientInfo.ClientId, targetThought.IconImageRequest, BrainContext.Brain.BrainVisibility);

@@ -97,7 +97,7 @@ public partial class BrainPage: Venus.VenusComponentBase, IAsyncDisposable, IInt
         if(brainId != Guid.Empty)
         {
             // Check if BrainPage greenscreen redirect applies (debug desktop at brain=all)
-            var redirectMiddleware = (IBrainRedirectMiddlewareConfig?) null;
+            IBrainRedirectMiddlewareConfig? redirectMiddleware = null;
             // Resolution failure of any kind is swallowed and treated as "no redirect config", so
             // a missing registration never blocks opening a brain.
             try { redirectMiddleware = DependencyResolver.Resolve<IBrainRedirectMiddlewareConfig>(); } catch { }

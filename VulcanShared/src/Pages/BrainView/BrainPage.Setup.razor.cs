@@ -104,10 +104,10 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
         {
             // True means the width is below the drawer threshold; state re-renders only when this
             // flips.
-            var wide = this.VenusSession.Width < ToolsPanelDrawerThresholdPx;
-            if (wide != this._wasToolsPanelHiddenByWidth)
+            var narrow = this.VenusSession.Width < ToolsPanelDrawerThresholdPx;
+            if (narrow != this._wasToolsPanelHiddenByWidth)
             {
-                this._wasToolsPanelHiddenByWidth = wide;
+                this._wasToolsPanelHiddenByWidth = narrow;
                 await this.InvokeAsync(this.StateHasChanged);
             }
         }
