@@ -278,8 +278,8 @@ namespace VulcanShared.Controls
                         // OpenReadStream is given long.MaxValue to lift the default size cap on
                         // browser files.
                         await using var fileStream = file.OpenReadStream(long.MaxValue);
-                        var addedAttag = await InteractionContext.AddInternalAttachmentFromStreamAsync(fileStream, file.Name, file.Size, file.LastModified.DateTime, newThought.Id, EntityType.Thought);
-                        if (!addedAttag)
+                        var addedAttachment = await InteractionContext.AddInternalAttachmentFromStreamAsync(fileStream, file.Name, file.Size, file.LastModified.DateTime, newThought.Id, EntityType.Thought);
+                        if (!addedAttachment)
                         {
                             var errorNotification = new VenusNotification(NotificationType.Error)
                             {
@@ -610,7 +610,6 @@ namespace VulcanShared.Controls
             var current = 0;
             var startTime = DateTime.UtcNow;
             double smoothedThroughput = 0;
-            var activeProgressNotification = progressNotification;
 
             if (dropData.Urls != null)
             {
@@ -620,7 +619,7 @@ namespace VulcanShared.Controls
                     current++;
                     // startTime and smoothedThroughput are passed by ref so the throughput
                     // estimate carries across all three loops.
-                    UpdateProgressNotificationWithThroughput(activeProgressNotification, current, totalItems, bytesProcessed, totalBytes, ref startTime, ref smoothedThroughput);
+                    UpdateProgressNotificationWithThroughput(progressNotification, current, totalItems, bytesProcessed, totalBytes, ref startTime, ref smoothedThroughput);
                 }
             }
 
@@ -634,7 +633,7 @@ namespace VulcanShared.Controls
                     // the byte progress can end below totalBytes.
                     if (dropData.FileSizes.TryGetValue(filePath, out var fileSize))
                         bytesProcessed += fileSize;
-                    UpdateProgressNotificationWithThroughput(activeProgressNotification, current, totalItems, bytesProcessed, totalBytes, ref startTime, ref smoothedThroughput);
+                    UpdateProgressNotificationWithThroughput(progressNotification, current, totalItems, bytesProcessed, totalBytes, ref startTime, ref smoothedThroughput);
                 }
             }
 
@@ -646,7 +645,7 @@ namespace VulcanShared.Controls
                     current++;
                     if (dropData.FolderSizes.TryGetValue(folderPath, out var folderSize))
                         bytesProcessed += folderSize;
-                    UpdateProgressNotificationWithThroughput(activeProgressNotification, current, totalItems, bytesProcessed, totalBytes, ref startTime, ref smoothedThroughput);
+                    UpdateProgressNotificationWithThroughput(progressNotification, current, totalItems, bytesProcessed, totalBytes, ref startTime, ref smoothedThroughput);
                 }
             }
         }

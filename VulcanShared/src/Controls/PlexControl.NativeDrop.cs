@@ -163,16 +163,15 @@ namespace VulcanShared.Controls
                 // Immediate dnd feedback — show progress notification before processing
                 int totalItems = (dropData.Urls?.Count ?? 0) + (dropData.Files?.Count ?? 0) + (dropData.Folders?.Count ?? 0);
 
-                VenusNotification notif = new VenusNotification(NotificationType.Info)
+                VenusNotification progressNotif = new VenusNotification(NotificationType.Info)
                 {
                     Title = Localizer["Commands.Attachment.AddAttachmentStartNotifTitle"],
                     Description = ProgressTrackingHelper.FormatProgress(0, totalItems, null)
                 };
 
-                notif.IsProgressNotification = true;
-                notif.OwnerId = TabState.TabId;
+                progressNotif.IsProgressNotification = true;
+                progressNotif.OwnerId = TabState.TabId;
 
-                var progressNotif = notif;
                 UpdateProgressBar(progressNotif, 0);
                 ClientInfo.AddNotification(progressNotif);
 
@@ -250,16 +249,15 @@ namespace VulcanShared.Controls
                 // Immediate dnd feedback — show progress notification before processing
                 int totalItems = (dropData.Urls?.Count ?? 0) + (dropData.Files?.Count ?? 0) + (dropData.Folders?.Count ?? 0);
 
-                VenusNotification notif = new VenusNotification(NotificationType.Info)
+                VenusNotification progressNotif = new VenusNotification(NotificationType.Info)
                 {
                     Title = Localizer["Commands.Attachment.AddAttachmentStartNotifTitle"],
                     Description = ProgressTrackingHelper.FormatProgress(0, totalItems, null)
                 };
 
-                notif.IsProgressNotification = true;
-                notif.OwnerId = TabState.TabId;
+                progressNotif.IsProgressNotification = true;
+                progressNotif.OwnerId = TabState.TabId;
 
-                var progressNotif = notif;
                 UpdateProgressBar(progressNotif, 0);
                 ClientInfo.AddNotification(progressNotif);
 

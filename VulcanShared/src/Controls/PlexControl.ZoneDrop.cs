@@ -195,7 +195,7 @@ namespace VulcanShared.Controls
                 return false;
 
             // The active thought is the anchor the zone links are ordered relative to.
-            var relativeId = ((EntityBase)Graph.ActiveThought).Id;
+            var relativeId = Graph.ActiveThought.Id;
 
             if (NavState.IsNaturalOrdering(relativeId))
                 await BrainContext.ReorderLinkFromNaturalOrderAsync(arrayIndex, thoughtId, relativeId, siblings, Graph.Links.ToList());
