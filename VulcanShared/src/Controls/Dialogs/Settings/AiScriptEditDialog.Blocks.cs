@@ -100,21 +100,21 @@ public partial class AiScriptEditDialog
 	/// <summary>Per-block scope of the block menu: the dialog, the block and its position.</summary>
 	private sealed class BlockMenuScope
 	{
-		public AiScriptEditDialog voa;
+		public AiScriptEditDialog owner;
 		public EditorBlock block;
 		public bool isFirst;
 		public bool isLast;
 
-		internal Task vpc() => voa.InsertTextBlockAfterAsync(block.Id);
-		internal Task vpd() => voa.InsertIfBlockAfterAsync(block.Id);
-		internal Task vpe() => voa.MoveBlockUpAsync(block.Id);
-		internal Task vpf() => voa.MoveBlockDownAsync(block.Id);
-		internal Task vpg() => voa.DeleteBlockAsync(block.Id);
+		internal Task InsertTextBelowAsync() => owner.InsertTextBlockAfterAsync(block.Id);
+		internal Task InsertConditionBelowAsync() => owner.InsertIfBlockAfterAsync(block.Id);
+		internal Task MoveUpAsync() => owner.MoveBlockUpAsync(block.Id);
+		internal Task MoveDownAsync() => owner.MoveBlockDownAsync(block.Id);
+		internal Task DeleteAsync() => owner.DeleteBlockAsync(block.Id);
 	}
 
-	private sealed partial class chz
+	private sealed partial class BlockScope
 	{
-		public BlockMenuScope vpy;
+		public BlockMenuScope menuScope;
 		public bool canDelete;
 	}
 
@@ -122,7 +122,7 @@ public partial class AiScriptEditDialog
 	/// Rest of the parameter-options sequence (see GetParameterOptions): yields each option of the
 	/// parameter and marks the stored preview value, else the first option, as selected.
 	/// </summary>
-	private sealed partial class cim
+	private sealed partial class PreviewOptionsIterator
 	{
 		SelectDropDownControl.SelectOption<object> IEnumerator<SelectDropDownControl.SelectOption<object>>.Current => currentOption;
 
@@ -142,7 +142,7 @@ public partial class AiScriptEditDialog
 			}
 			if (!optionEnumerator.MoveNext())
 			{
-				vsu();
+				ReleaseOptionEnumerator();
 				return false;
 			}
 			var option = optionEnumerator.Current;
@@ -151,7 +151,7 @@ public partial class AiScriptEditDialog
 			return true;
 		}
 
-		private void vsu()
+		private void ReleaseOptionEnumerator()
 		{
 			state = -1;
 			optionEnumerator.Dispose();
@@ -161,7 +161,7 @@ public partial class AiScriptEditDialog
 
 		IEnumerator<SelectDropDownControl.SelectOption<object>> IEnumerable<SelectDropDownControl.SelectOption<object>>.GetEnumerator()
 		{
-			var iterator = state == -2 && initialThreadId == Environment.CurrentManagedThreadId ? this : new cim(0) { owner = owner };
+			var iterator = state == -2 && initialThreadId == Environment.CurrentManagedThreadId ? this : new PreviewOptionsIterator(0) { owner = owner };
 			iterator.state = 0;
 			iterator.param = paramArgument;
 			return iterator;

@@ -40,7 +40,7 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
 
 		public int subIndex;
 
-		public AiScriptEditDialog.chz blockScope;
+		public AiScriptEditDialog.BlockScope blockScope;
 
 		internal bool MatchesParameter(VulcanShared.Model.AiScriptParameter p)
 		{
@@ -53,24 +53,24 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
 		/// </summary>
 		internal Task OnParameterSelected(object val)
 		{
-			if (this.blockScope.vpy.voa._isInitializing)
+			if (this.blockScope.menuScope.owner._isInitializing)
 			{
 				return Task.CompletedTask;
 			}
 			// Conditions are addressed by block Id plus their index within the block. After a
 			// removal or reordering, the captured subIndex may point to a different condition
 			// until the next render rebuilds the scopes.
-			this.blockScope.vpy.voa.UpdateSubConditionParameter(this.blockScope.vpy.block.Id, this.subIndex, val.ToString());
+			this.blockScope.menuScope.owner.UpdateSubConditionParameter(this.blockScope.menuScope.block.Id, this.subIndex, val.ToString());
 			return Task.CompletedTask;
 		}
 
 		internal Task OnOperatorSelected(object val)
 		{
-			if (this.blockScope.vpy.voa._isInitializing)
+			if (this.blockScope.menuScope.owner._isInitializing)
 			{
 				return Task.CompletedTask;
 			}
-			this.blockScope.vpy.voa.UpdateSubConditionOperator(this.blockScope.vpy.block.Id, this.subIndex, val.ToString());
+			this.blockScope.menuScope.owner.UpdateSubConditionOperator(this.blockScope.menuScope.block.Id, this.subIndex, val.ToString());
 			return Task.CompletedTask;
 		}
 
@@ -80,26 +80,26 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
 		/// </summary>
 		internal void OnValueInput(ChangeEventArgs e)
 		{
-			this.blockScope.vpy.voa.UpdateSubConditionValue(this.blockScope.vpy.block.Id, this.subIndex, this.blockScope.vpy.voa.GetStringValue(e.Value));
+			this.blockScope.menuScope.owner.UpdateSubConditionValue(this.blockScope.menuScope.block.Id, this.subIndex, this.blockScope.menuScope.owner.GetStringValue(e.Value));
 		}
 
 		internal Task OnValueSelected(object val)
 		{
-			if (this.blockScope.vpy.voa._isInitializing)
+			if (this.blockScope.menuScope.owner._isInitializing)
 			{
 				return Task.CompletedTask;
 			}
-			this.blockScope.vpy.voa.UpdateSubConditionValue(this.blockScope.vpy.block.Id, this.subIndex, val.ToString());
+			this.blockScope.menuScope.owner.UpdateSubConditionValue(this.blockScope.menuScope.block.Id, this.subIndex, val.ToString());
 			return Task.CompletedTask;
 		}
 
 		internal void OnRemove()
 		{
-			this.blockScope.vpy.voa.RemoveAdditionalCondition(this.blockScope.vpy.block.Id, this.subIndex);
+			this.blockScope.menuScope.owner.RemoveAdditionalCondition(this.blockScope.menuScope.block.Id, this.subIndex);
 		}
 	}
 
-	private sealed partial class chz
+	private sealed partial class BlockScope
 	{
 		/// <summary>
 		/// Builds the per-block menu with insert text, insert condition, move up, move down and
@@ -111,58 +111,58 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
 			__builder2.AddAttribute(741, "class", "py-1 bg-vapp-elevated-2 rounded-lg border border-vapp-border-strong min-w-[160px]");
 			__builder2.OpenElement(742, "button");
 			__builder2.AddAttribute(743, "type", "button");
-			__builder2.AddAttribute(744, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this.vpy.voa, this.vpy.vpc));
+			__builder2.AddAttribute(744, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this.menuScope.owner, this.menuScope.InsertTextBelowAsync));
 			__builder2.AddAttribute(745, "class", "w-full px-3 py-1.5 text-left text-sm hover:bg-vapp-elevated-3 transition-colors flex items-center gap-2");
 			__builder2.AddMarkupContent(746, "<i class=\"fa-solid fa-plus text-xs w-4\"></i>\n\t\t\t\t\t\t\t\t");
 			__builder2.OpenElement(747, "span");
-			__builder2.AddContent(748, this.vpy.voa.Localizer["AiScriptEditDialog.InsertTextBelow"]);
+			__builder2.AddContent(748, this.menuScope.owner.Localizer["AiScriptEditDialog.InsertTextBelow"]);
 			__builder2.CloseElement();
 			__builder2.CloseElement();
 			__builder2.AddMarkupContent(749, "\n\t\t\t\t\t\t\t");
 			__builder2.OpenElement(750, "button");
 			__builder2.AddAttribute(751, "type", "button");
-			__builder2.AddAttribute(752, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this.vpy.voa, this.vpy.vpd));
+			__builder2.AddAttribute(752, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this.menuScope.owner, this.menuScope.InsertConditionBelowAsync));
 			__builder2.AddAttribute(753, "class", "w-full px-3 py-1.5 text-left text-sm text-vapp-accent-warning hover:bg-vapp-elevated-3 transition-colors flex items-center gap-2");
 			__builder2.AddMarkupContent(754, "<i class=\"fa-solid fa-code-branch text-xs w-4\"></i>\n\t\t\t\t\t\t\t\t");
 			__builder2.OpenElement(755, "span");
-			__builder2.AddContent(756, this.vpy.voa.Localizer["AiScriptEditDialog.InsertConditionBelow"]);
+			__builder2.AddContent(756, this.menuScope.owner.Localizer["AiScriptEditDialog.InsertConditionBelow"]);
 			__builder2.CloseElement();
 			__builder2.CloseElement();
 			__builder2.AddMarkupContent(757, "\n\t\t\t\t\t\t\t<div class=\"border-t border-vapp-border my-1\"></div>\n\t\t\t\t\t\t\t");
 			__builder2.OpenElement(758, "button");
 			__builder2.AddAttribute(759, "type", "button");
-			__builder2.AddAttribute(760, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this.vpy.voa, this.vpy.vpe));
+			__builder2.AddAttribute(760, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this.menuScope.owner, this.menuScope.MoveUpAsync));
 			// Move up is disabled for the first block and move down for the last, so neither
 			// action has to handle a neighbour that does not exist.
-			__builder2.AddAttribute(761, "disabled", this.vpy.isFirst);
+			__builder2.AddAttribute(761, "disabled", this.menuScope.isFirst);
 			__builder2.AddAttribute(762, "class", "w-full px-3 py-1.5 text-left text-sm hover:bg-vapp-elevated-3 transition-colors flex items-center gap-2 disabled:opacity-40 disabled:cursor-not-allowed");
 			__builder2.AddMarkupContent(763, "<i class=\"fa-solid fa-arrow-up text-xs w-4\"></i>\n\t\t\t\t\t\t\t\t");
 			__builder2.OpenElement(764, "span");
-			__builder2.AddContent(765, this.vpy.voa.Localizer["AiScriptEditDialog.MoveUp"]);
+			__builder2.AddContent(765, this.menuScope.owner.Localizer["AiScriptEditDialog.MoveUp"]);
 			__builder2.CloseElement();
 			__builder2.CloseElement();
 			__builder2.AddMarkupContent(766, "\n\t\t\t\t\t\t\t");
 			__builder2.OpenElement(767, "button");
 			__builder2.AddAttribute(768, "type", "button");
-			__builder2.AddAttribute(769, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this.vpy.voa, this.vpy.vpf));
-			__builder2.AddAttribute(770, "disabled", this.vpy.isLast);
+			__builder2.AddAttribute(769, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this.menuScope.owner, this.menuScope.MoveDownAsync));
+			__builder2.AddAttribute(770, "disabled", this.menuScope.isLast);
 			__builder2.AddAttribute(771, "class", "w-full px-3 py-1.5 text-left text-sm hover:bg-vapp-elevated-3 transition-colors flex items-center gap-2 disabled:opacity-40 disabled:cursor-not-allowed");
 			__builder2.AddMarkupContent(772, "<i class=\"fa-solid fa-arrow-down text-xs w-4\"></i>\n\t\t\t\t\t\t\t\t");
 			__builder2.OpenElement(773, "span");
-			__builder2.AddContent(774, this.vpy.voa.Localizer["AiScriptEditDialog.MoveDown"]);
+			__builder2.AddContent(774, this.menuScope.owner.Localizer["AiScriptEditDialog.MoveDown"]);
 			__builder2.CloseElement();
 			__builder2.CloseElement();
 			__builder2.AddMarkupContent(775, "\n\t\t\t\t\t\t\t<div class=\"border-t border-vapp-border my-1\"></div>\n\t\t\t\t\t\t\t");
 			__builder2.OpenElement(776, "button");
 			__builder2.AddAttribute(777, "type", "button");
-			__builder2.AddAttribute(778, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this.vpy.voa, this.vpy.vpg));
+			__builder2.AddAttribute(778, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this.menuScope.owner, this.menuScope.DeleteAsync));
 			// Delete follows canDelete instead of a position flag, so any block may be locked, not
 			// just those at either end.
 			__builder2.AddAttribute(779, "disabled", !this.canDelete);
 			__builder2.AddAttribute(780, "class", "w-full px-3 py-1.5 text-left text-sm text-vapp-accent-danger hover:bg-vapp-accent-danger/10 transition-colors flex items-center gap-2 disabled:opacity-40 disabled:cursor-not-allowed");
 			__builder2.AddMarkupContent(781, "<i class=\"fa-solid fa-trash text-xs w-4\"></i>\n\t\t\t\t\t\t\t\t");
 			__builder2.OpenElement(782, "span");
-			__builder2.AddContent(783, this.vpy.voa.Localizer["AiScriptEditDialog.DeleteBlock"]);
+			__builder2.AddContent(783, this.menuScope.owner.Localizer["AiScriptEditDialog.DeleteBlock"]);
 			__builder2.CloseElement();
 			__builder2.CloseElement();
 			__builder2.CloseElement();
@@ -702,7 +702,7 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
 		}
 	}
 
-	private sealed partial class cim : IEnumerable<SelectDropDownControl.SelectOption<object>>, IEnumerable, IEnumerator<SelectDropDownControl.SelectOption<object>>, IEnumerator, IDisposable
+	private sealed partial class PreviewOptionsIterator : IEnumerable<SelectDropDownControl.SelectOption<object>>, IEnumerable, IEnumerator<SelectDropDownControl.SelectOption<object>>, IEnumerator, IDisposable
 	{
 		private int state;
 
@@ -721,7 +721,7 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
 		private List<string>.Enumerator optionEnumerator;
 
 		[DebuggerHidden]
-		public cim(int initialState)
+		public PreviewOptionsIterator(int initialState)
 		{
 			this.state = initialState;
 			this.initialThreadId = Environment.CurrentManagedThreadId;
@@ -735,7 +735,7 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
 			int num = this.state;
 			if (num == -3 || num == 1)
 			{
-				this.vsu();
+				this.ReleaseOptionEnumerator();
 			}
 			this.optionValue = null;
 			this.optionEnumerator = default(List<string>.Enumerator);
