@@ -403,7 +403,6 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
         _currentScript.Parameters = _parameters.ToList();
         // In block mode, keep the original source verbatim when it is canonically
         // unchanged, so its formatting is not lost on save.
-        var reserializedSource = serializedCode;
         // In code mode the typed text is stored as-is. In block mode the previous source text is
         // kept only when its canonical form equals the freshly serialised code, so a save with no
         // structural change preserves the user's formatting; otherwise the reserialised code
@@ -412,9 +411,9 @@ public partial class AiScriptEditDialog : VenusComponentBase, IAsyncDisposable
             ? _codeEditorText
             : (normalizedSource != null
                && _codeEditorSourceText != null
-               && string.Equals(normalizedSource, reserializedSource, StringComparison.Ordinal)
+               && string.Equals(normalizedSource, serializedCode, StringComparison.Ordinal)
                 ? _codeEditorSourceText
-                : reserializedSource);
+                : serializedCode);
         _currentScript.ModifiedDateTime = DateTime.UtcNow;
 
         await OnSave.InvokeAsync(_currentScript);
