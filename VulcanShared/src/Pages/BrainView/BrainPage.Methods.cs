@@ -654,7 +654,7 @@ public partial class BrainPage
         }
 
         // get the past thoughts from the db
-        var pastThoughts = await BrainContext.GetPastThoughtsAsync(16);
+        var pastThoughts = await BrainContext.GetPastThoughtsAsync(Model.VulcanConstants.MAX_PAST_THOUGHTS);
 
         // remove the focused thought so it is not shown twice in the UI and then filter the private thoughts if necessary
         _pastThoughts = _thoughtIdToSkip == Guid.Empty ? pastThoughts : pastThoughts.Where(t => t.Id != _thoughtIdToSkip).ToList();
