@@ -14,7 +14,7 @@ namespace VulcanShared.Controls;
 public class VerificationPendingControl : VenusComponentBase
 {
     private const string NoReplyAddress = "no-reply@vendor.example";
-    private const string SupportAddress = "support@vendor.example";
+    private const string SupportAddress = Model.VulcanConstants.WELRELIO_SUPPORT_EMAIL;
 
     private string _emailAddress;
     private string _mailError;

@@ -1362,7 +1362,7 @@ public class PageContainer : VenusComponentBase, IDisposable
             }
         }
 
-        string TO_EMAIL_ADDRESS = "sales@vendor.example";
+        string TO_EMAIL_ADDRESS = Model.VulcanConstants.WELRELIO_SALES_EMAIL;
         string SUBJECT = $"WelreLio Pro Upgrade";
         string MESSAGE = $"Please send me more information about upgrading to the Pro version of WelreLio. The email address associated with my vendor.example account is: {accountEmail}.";
 
