@@ -17,7 +17,7 @@ namespace WelreLio.Core
     private static readonly string CUSTOM_PINS_FIELD_DEFINITION_ID_VALUE = "field-definitions.preferences.custom-pins";
     private static readonly string CUSTOM_PINS_FIELD_INSTANCE_ID_VALUE = "field-values.preferences.custom-pins";
     private static readonly DateTime CUSTOM_BRAIN_SETTINGS_EPOCH = new DateTime(2023, 9, 1, 0, 0, 0, DateTimeKind.Utc);
-    private static readonly string CUSTOM_BRAIN_SETTINGS_FIELD_DEFINITION_ID_VALUE = "field-values.preferences.custom-brain-settings";
+    private static readonly string CUSTOM_BRAIN_SETTINGS_FIELD_DEFINITION_ID_VALUE = "field-definitions.preferences.custom-brain-settings";
     private static readonly string CUSTOM_BRAIN_SETTINGS_FIELD_INSTANCE_ID_VALUE = "field-values.preferences.custom-brain-settings";
     private static readonly string INBOX_THOUGHT_ID_VALUE = "InboxThought";
     private static readonly string HOME_THOUGHT_ID_VALUE = "HomeThought";
