@@ -10,6 +10,9 @@ namespace Deku.HttpServer;
 public class LocalLinkedResourceServer
 {
     private static readonly ILogger _logger = LogManager.GetLogger("Deku.HttpServer.LocalLinkedResourceServer");
+    // The origin of the app's own page in the BlazorWebView (host 0.0.0.1, which MainPage keeps in
+    // the web view); requests from any other origin get no CORS headers here.
+    private const string WEB_VIEW_ORIGIN = "https://0.0.0.1";
     private readonly VulcanConfiguration _vulcanConfiguration;
     private string _prefix;
     private Controller _controller;
@@ -102,7 +105,7 @@ public class LocalLinkedResourceServer
         try
         {
             var origin = request.Headers["Origin"];
-            if (!string.IsNullOrEmpty(origin))
+            if (origin == WEB_VIEW_ORIGIN)
             {
                 response.Headers.Add("Access-Control-Allow-Origin", origin);
                 response.Headers.Add("Access-Control-Allow-Credentials", "true"); // Only if you use cookies
