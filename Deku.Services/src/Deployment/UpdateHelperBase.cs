@@ -310,7 +310,7 @@ namespace Deku.Services.Deployment
                 // paid upgrade page instead of the normal update.
                 if (!_dekuUserManager.AllowSync)
                 {
-                    var shouldAutoPerformUpdateCheck = _dekuStateManager.AppStateSettings.AutoUpdateCheck != AutoUpdateCheck.Never;
+                    var shouldAutoPerformUpdateCheck = _dekuStateManager.AppStateSettings.AutoUpdateCheck == AutoUpdateCheck.Always;
                     if (userInitiated || shouldAutoPerformUpdateCheck)
                     {
                         // This reuses the connector from the first request even when it belongs to

@@ -134,12 +134,12 @@ public class UpdateDialog : ComponentBase
 
 	private void DontRemindAgainClicked()
 	{
-		// For paid updates, unticking the box leaves automatic checks Off; only the free-update
-		// path undoes its setting.
+		// For paid updates, ticking the box keeps automatic checks to free updates and unticking it
+		// restores them for all updates, as the paid offer came from an automatic check of all updates.
 		_dontRemindAgain = !_dontRemindAgain;
 		if (_isPaidUpdate)
 		{
-			DekuStateManager.AppStateSettings.AutoUpdateCheck = AutoUpdateCheck.Never;
+			DekuStateManager.AppStateSettings.AutoUpdateCheck = _dontRemindAgain ? AutoUpdateCheck.FreeUpdatesOnly : AutoUpdateCheck.Always;
 		}
 		else
 		{
