@@ -795,6 +795,17 @@ public class LoginControl : VenusComponentBase
 
             if (exchangeResult.Success)
             {
+                // The same approval gate as the password login. The exchange has already completed
+                // the login, so a blocked account is signed out again.
+                var email = exchangeResult.AccountInfo.EmailAddress;
+                if (_approvedEmails.Count > 0 && !email.EndsWith("@company.example") && !_approvedEmails.Contains(email))
+                {
+                    await ClientInfo.LogoutAsync();
+                    _errorMessage = "Access is currently limited to pre-approved accounts. Contact support@company.example to request approval for " + email + ".";
+                    StateHasChanged();
+                    return;
+                }
+
                 OnSuccess?.Invoke(ClientInfo.UserId);
                 if (OnAfterSuccessActionOverride != null)
                 {
