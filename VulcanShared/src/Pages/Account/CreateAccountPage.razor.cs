@@ -100,7 +100,10 @@ public partial class CreateAccountPage : VenusComponentBase
 
             if (!String.IsNullOrEmpty(_emailAddress))
             {
-                _invitations = await GetInvitationsByEmailAddress(_emailAddress);
+                // The address's invitations are taken only with the code of one of them, as the
+                // invitation link carries it; an address alone brings none.
+                var invitations = await GetInvitationsByEmailAddress(_emailAddress);
+                _invitations = invitations.Any(i => i.Id == _invitationCode) ? invitations : null;
             }
 
             if (QueryHelpers.ParseQuery(uri.Query).TryGetValue("firstName", out var firstNameSv))
