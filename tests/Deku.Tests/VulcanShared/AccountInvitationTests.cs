@@ -40,6 +40,28 @@ public class AccountInvitationTests
         Assert.Single(await conn.GetInvitationsByEmailAddressAsync("bob@example.com"));
     }
 
+    // The invitation link's address typed over with another one before Create: the new account gets
+    // no access to the invited brain, and the invitation stays for its address, whose own sign-up
+    // from the link then gets the access.
+    [Fact]
+    public async Task InvitedAddressTypedOverBeforeCreate_GetsNoAccess_AndTheInvitationStaysForItsAddress()
+    {
+        await using var server = await TestEnvironment.StartServerAsync();
+        var brainId = Guid.NewGuid();
+        var code = await InviteAsync(server, brainId, "bob@example.com");
+        var link = $"/create-account?invitationCode={code}&emailAddress=bob@example.com&brainId={brainId}";
+        await using (var context = await CreateWebContextAsync(server))
+            await SignUpAsync(context, link, "carol@example.com");
+        await using (var context = await CreateWebContextAsync(server))
+            await SignUpAsync(context, link, null);
+
+        var userManager = server.Services.GetRequiredService<IUserManager>();
+        await using var conn = server.Services.GetRequiredService<IServerDataConnectionManager>().GetConnection();
+        Assert.Null(await conn.GetBrainAccessEntryAsync(brainId, userManager.GetUserByEmailAddress("carol@example.com").Id));
+        Assert.Equal(AccessType.Writer, (await conn.GetBrainAccessEntryAsync(brainId, userManager.GetUserByEmailAddress("bob@example.com").Id))?.AccessType);
+        Assert.Empty(await conn.GetInvitationsByEmailAddressAsync("bob@example.com"));
+    }
+
     /// <summary>An invitation of the address to the brain, stored as the access settings' save stores it; returns its code.</summary>
     private static async Task<Guid> InviteAsync(WebApplication server, Guid brainId, string emailAddress)
     {

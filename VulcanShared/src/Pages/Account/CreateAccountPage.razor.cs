@@ -264,7 +264,8 @@ public partial class CreateAccountPage : VenusComponentBase
         // Give the UI element a chance to change before the backend processes the account creation
         await Task.Delay(50);
 
-        var invitation = _invitations == null || _invitations.IsEmpty() ? null : _invitations[0];
+        // Invitations hold only for the address they were sent to, not for one typed over it.
+        var invitation = _invitations == null || _invitations.IsEmpty() || !_invitations[0].EmailAddress.Equals(_createAccountModel.EmailAddress, StringComparison.OrdinalIgnoreCase) ? null : _invitations[0];
         
         StringResponse? response = await UserManager.CreateAccountAsync("Vulcan",
             HttpContextHelper.RemoteIpAddress, HttpContextHelper.Headers, _createAccountModel.EmailAddress, _createAccountModel.Password,
@@ -312,7 +313,7 @@ public partial class CreateAccountPage : VenusComponentBase
 
     private async Task DeleteInvitationsAndAddBrainAccessor(Guid userId)
     {
-        if (_invitations == null || _invitations.IsEmpty())
+        if (_invitations == null || _invitations.IsEmpty() || !_invitations[0].EmailAddress.Equals(_createAccountModel.EmailAddress, StringComparison.OrdinalIgnoreCase))
         {
             return;
         }
