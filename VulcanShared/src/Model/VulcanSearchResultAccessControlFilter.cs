@@ -410,9 +410,8 @@ public class VulcanSearchResultAccessControlFilter : BaseSearchResultAccessContr
                 {
                     List<Thought> thoughts = await brainDataConnection.GetThoughtsAsync(
                         new List<Guid> { link.ThoughtIdA, link.ThoughtIdB }, true, false, null);
-                    // If an endpoint thought is not returned, All checks only the ones found, and
-                    // an empty list yields true.
-                    return thoughts.All(t => t.ACType == (int)ThoughtOrLinkAccessControl.Public);
+                    // An endpoint thought that is not returned counts as not public.
+                    return new[] { link.ThoughtIdA, link.ThoughtIdB }.All(id => thoughts.Any(t => t.Id == id && t.ACType == (int)ThoughtOrLinkAccessControl.Public));
                 }
             }
             else
