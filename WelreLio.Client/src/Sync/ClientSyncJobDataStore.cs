@@ -398,49 +398,40 @@ namespace WelreLio.Client.Sync
 			await _mutex.WaitAsync();
 			try
 			{
-				// The lock is released during the database write. Two concurrent updates to the
-				// same job each start from the same snapshot, and the last one to finish replaces
-				// the other's change.
+				// The lock is held through the database write, so a second update to the same job
+				// waits and then starts from this one's result instead of the same snapshot.
 				if (!data.TryGetValue(job.JobKey, out serialized))
 				{
 					throw new InvalidOperationException($"Cannot update job {job.JobKey} because it does not exist in cache.");
 				}
-			}
-			finally
-			{
-				_mutex.Release();
-			}
 
-			// Deserialize
-			var mutable = Newtonsoft.Json.JsonConvert.DeserializeObject<MutableClientSyncJob>(serialized);
+				// Deserialize
+				var mutable = Newtonsoft.Json.JsonConvert.DeserializeObject<MutableClientSyncJob>(serialized);
 
-			// Update the object
-			updateDelegate.Invoke(mutable);
+				// Update the object
+				updateDelegate.Invoke(mutable);
 
-			// Serialize
-			var serializedJob = Newtonsoft.Json.JsonConvert.SerializeObject(mutable);
-			try
-			{
-				await using (var conn = clientDataConnectionManager.GetConnection())
+				// Serialize
+				var serializedJob = Newtonsoft.Json.JsonConvert.SerializeObject(mutable);
+				try
 				{
-					conn.Update(new PersistedClientSyncJob
+					await using (var conn = clientDataConnectionManager.GetConnection())
 					{
-						Id = job.JobKey,
-						Data = serializedJob
-					});
-					await conn.SaveChangesAsync();
+						conn.Update(new PersistedClientSyncJob
+						{
+							Id = job.JobKey,
+							Data = serializedJob
+						});
+						await conn.SaveChangesAsync();
+					}
 				}
-			}
-			catch (Exception e)
-			{
-				logger.Warn(LogMessage.Create($"Failed to update job {job.JobKey} in DB. Exception:\n{e}"));
-				// On failure both the cache and the caller's job keep their old values.
-				throw;
-			}
+				catch (Exception e)
+				{
+					logger.Warn(LogMessage.Create($"Failed to update job {job.JobKey} in DB. Exception:\n{e}"));
+					// On failure both the cache and the caller's job keep their old values.
+					throw;
+				}
 
-			await _mutex.WaitAsync();
-			try
-			{
 				// Update cache (only after DB write succeeded)
 				data[job.JobKey] = serializedJob;
 
