@@ -712,8 +712,8 @@ namespace WelreLio.Client
                                 if (failedReason != DownloadFailedReason.None)
                                 {
                                     // The dictionary is plain, not concurrent, and up to 8 tasks
-                                    // can write to it at the same time.
-                                    failedAttachments[attachment.Id] = failedReason;
+                                    // can write to it at the same time, so each write holds its lock.
+                                    lock (failedAttachments) failedAttachments[attachment.Id] = failedReason;
                                 }
                                 else
                                 {
@@ -727,7 +727,7 @@ namespace WelreLio.Client
                         var (_, failedReason) = await TakeActionOnAttachmentFileAsync(attachment, resolver, null, enableNotificationsAndAlerts);
                         if (failedReason != DownloadFailedReason.None)
                         {
-                            failedAttachments[attachment.Id] = failedReason;
+                            lock (failedAttachments) failedAttachments[attachment.Id] = failedReason;
                         }
                         else
                         {
@@ -839,11 +839,11 @@ namespace WelreLio.Client
                         Task attachmentTask = PerformFullAttachmentSyncInternalAsync(attachment, brainContext, resolver, false, failedAttachments, semaphore,
                             () =>
                             {
-                                downloadCount++;
+                                Interlocked.Increment(ref downloadCount);
                                 // The percentage is based on every stale attachment collected, and
                                 // only successful downloads advance it, so it can finish below
                                 // 100. For example, 3 successes out of 4 gives 75. The counter is
-                                // incremented from parallel tasks without any locking.
+                                // incremented atomically, as parallel tasks advance it.
                                 int progress = (int)(downloadCount * 100.0 / lightSyncedAttachments.Count);
                                 onProgress?.Invoke(progress);
                             });
