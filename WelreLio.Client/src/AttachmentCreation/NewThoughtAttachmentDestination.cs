@@ -35,10 +35,10 @@ public sealed class NewThoughtAttachmentDestination : IAttachmentDestination
         BrainContext brainContext, string? proposedThoughtName, bool activateLastCreatedThought)
     {
         // The flag is set before the create call, so a failed creation is not retried. Later calls
-        // return true even though EntityId may still be empty.
+        // report success only when the first call created the thought.
         if (isPrepared is true)
         {
-            return true;
+            return EntityId != Guid.Empty;
         }
         else
         {
