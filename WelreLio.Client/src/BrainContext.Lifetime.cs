@@ -44,18 +44,15 @@ namespace WelreLio.Client
             var attachments = (await BrainLogicConnector.GetAllAttachmentsAsync(BrainId, source.Id, source.SourceType)).Data.Attachments;
             foreach (var attachment in attachments)
             {
-                // Only folder-link attachments get directories. External folder links are created
-                // in one call with all parents, while internal ones go through the level-by-level
-                // helper.
-                if (attachment.Type == AttachmentType.ExternalDirectory || attachment.Type == AttachmentType.InternalFolderLink)
+                // Only internal folder-link attachments get directories, through the level-by-level
+                // helper. An external folder link only refers to a folder outside the brain, which
+                // is never created here.
+                if (attachment.Type == AttachmentType.InternalFolderLink)
                 {
                     //get attachment's directory
                     var attachmentsDirectoryPath = BrainFilePathResolver.ResolveAttachmentsDirectory(source.Id);
                     //create subdirectory 
-                    if (attachment.Type == AttachmentType.ExternalDirectory)
-                        Directory.CreateDirectory(Path.Combine(attachmentsDirectoryPath, attachment.Location));
-                    else
-                        CreateSubDirectoryIfNotExists(attachmentsDirectoryPath, attachment.Location);
+                    CreateSubDirectoryIfNotExists(attachmentsDirectoryPath, attachment.Location);
                 }
             }
         }

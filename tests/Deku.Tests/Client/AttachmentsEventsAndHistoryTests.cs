@@ -1,8 +1,11 @@
 using Microsoft.Extensions.DependencyInjection;
 using Vulcan.Model;
+using VulcanShared;
 using VulcanShared.Commands;
+using VulcanShared.Model;
 using VulcanShared.Pages;
 using WelreLio.Client;
+using WelreLio.Client.Model;
 using WelreLio.Core;
 using WelreLio.Core.Model;
 using WelreLio.Core.Model.Transient;
@@ -117,5 +120,27 @@ public class AttachmentsEventsAndHistoryTests
 
         Assert.Equal([(ModificationLog.ModificationType.ChangedNote, "Roses need sun and water."), (ModificationLog.ModificationType.CreatedNote, "Roses need sun.")],
             history.Where(l => l.SourceType == EntityType.Attachment).Select(l => (l.ModType, l.NewValue)));
+    }
+
+    // A thought made by Import Folders links to its folder outside the brain; once that folder is
+    // removed, opening the thought's folder (Open Thought Folder, Show in Folder) makes no folder
+    // in its place.
+    [Fact]
+    public async Task OpeningAThoughtsFolder_DoesNotRemakeItsRemovedLinkedFolder()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        var root = Directory.CreateTempSubdirectory().CreateSubdirectory("Invoices").FullName;
+        var folder = Directory.CreateDirectory(Path.Combine(root, "2024")).FullName;
+        var clientLogic = (ClientLogic)services.GetRequiredService<IClientLogic>();
+        var brainId = await services.GetRequiredService<BrainProvider>().TryImportBrainAsync(new FolderConverter(null, false), clientLogic.ClientId,
+            Account.LOCAL_USER_ID, Guid.NewGuid(), null, root, _ => { }, (_, _) => { });
+        using var brain = services.GetRequiredService<BrainContext>();
+        await brain.InitAsync(clientLogic.ClientId, (await clientLogic.GetLocalBrainsListAsync(Account.LOCAL_USER_ID, true, false)).Single(b => b.Id == brainId));
+        var link = (await brain.GetAttachmentsByLocationAsync(AttachmentType.ExternalDirectory, folder)).Item.Single();
+        Directory.Delete(folder);
+
+        await brain.CreateSourceFolderSubDirectoriesIfNotExistsAsync(link.SourceId);
+
+        Assert.False(Directory.Exists(folder));
     }
 }
