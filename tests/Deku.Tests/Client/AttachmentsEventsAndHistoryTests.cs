@@ -5,6 +5,7 @@ using VulcanShared.Commands;
 using VulcanShared.Model;
 using VulcanShared.Pages;
 using WelreLio.Client;
+using WelreLio.Client.AttachmentCreation;
 using WelreLio.Client.Model;
 using WelreLio.Core;
 using WelreLio.Core.Model;
@@ -120,6 +121,28 @@ public class AttachmentsEventsAndHistoryTests
 
         Assert.Equal([(ModificationLog.ModificationType.ChangedNote, "Roses need sun and water."), (ModificationLog.ModificationType.CreatedNote, "Roses need sun.")],
             history.Where(l => l.SourceType == EntityType.Attachment).Select(l => (l.ModType, l.NewValue)));
+    }
+
+    // A folder pasted or dropped to be copied in, grouped as AttachPathsToNewThoughtAsync groups
+    // it for PasteOnCommandBaseFullyAsync: the folder is walked, so its files and sub-folders come
+    // after it, each placed under the folder's name.
+    [Fact]
+    public async Task DroppedFolder_ToBeCopiedIn_IsWalkedIntoItsFilesAndSubFolders()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        var folder = Directory.CreateTempSubdirectory().CreateSubdirectory("Seeds").FullName;
+        File.WriteAllText(Path.Combine(folder, "tomatoes.txt"), "Sow in March.");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "Herbs")).FullName, "basil.txt"), "Sow in May.");
+
+        var group = await AttachmentCreationOperationGroup.Create(Guid.NewGuid(), [folder],
+            BrainContext.GetAttachmentsDispositionDictionary(AttachmentDisposition.InternalAndLeaveSource, folder), AttachmentConflictResolution.AskUser,
+            services.GetRequiredService<NotificationManager>(), () => new NewThoughtAttachmentDestination(Guid.Empty), UrlUpdateType.FaviconOnly);
+
+        Assert.True(group.CanContinue);
+        Assert.Equal([("Seeds", BasicAttachmentType.Directory, false), ("Seeds/tomatoes.txt", BasicAttachmentType.File, true),
+            ("Seeds/Herbs", BasicAttachmentType.Directory, true), ("Seeds/Herbs/basil.txt", BasicAttachmentType.File, true)],
+            group.Operations.Select(o => (o.AttachmentLocation, o.BasicAttachmentType, o.IsSubOperation)));
+        Assert.Equal(Path.Combine(folder, "Herbs", "basil.txt"), group.Operations.Last().SourcePath);
     }
 
     // A thought made by Import Folders links to its folder outside the brain; once that folder is
