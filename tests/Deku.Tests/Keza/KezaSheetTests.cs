@@ -32,4 +32,16 @@ public class KezaSheetTests
         Assert.Equal(new TextPosition(0, 4), first);
         Assert.Equal(new TextPosition(0, 9), second);
     }
+
+    [Fact]
+    public void TableMoveColumnLeftOnTheFirstColumn_ClosesTheUndoGroupAndLeavesNoCursorMarkers()
+    {
+        var organizer = OrganizerWith("|a|b|\n|c|d|");
+        organizer.SetSelection(new TextPosition(0, 2), new TextPosition(0, 2), false);
+
+        Assert.Throws<InvalidOperationException>(() => organizer.TableMoveColumnLeft(new TextPosition(0, 2)));
+
+        Assert.False(organizer.Document.IsUndoGroupingActive);
+        Assert.Equal("|a|b|\n|c|d|", organizer.Document.GetSectionText(organizer.Document.FirstSectionId));
+    }
 }

@@ -47,9 +47,17 @@ namespace Keza.Model
             // fall inside one group, so a single undo reverts the whole table action.
             kezaOrganizer.Document.StartGroupingActions(kezaOrganizer.CursorState, "PerformAction", false);
             var tableEditor = new TableEditor(tableLogicalLine, kezaOrganizer, tableInfo, true);
-            action(tableEditor);
-            tableEditor.UpdateDocument();
-            kezaOrganizer.Document.StopGroupingActions(kezaOrganizer.CursorState, "PerformAction");
+            try
+            {
+                action(tableEditor);
+            }
+            finally
+            {
+                // Also runs when the action throws, so the cursor markers are stripped again and
+                // the group is closed.
+                tableEditor.UpdateDocument();
+                kezaOrganizer.Document.StopGroupingActions(kezaOrganizer.CursorState, "PerformAction");
+            }
         }
 
         internal TableEditor(int tableLogicalLine, IKezaOrganizer kezaOrganizer, TableInfo tableInfo, bool setupForEdits)
