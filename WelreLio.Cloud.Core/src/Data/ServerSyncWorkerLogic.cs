@@ -150,14 +150,9 @@ namespace WelreLio.Cloud.Core.Data
 
             await SetJobStatusAsync(sync, SyncJobStatus.Active_Egress_EgressTaskComplete);
 
-            // Download jobs have no ingress step, so they become ready to finalize as soon as
-            // egress completes.
-            if (sync.JobType == SyncJobType.Download)
-                await SetReadyToFinalizeAsync(sync);
-
             {
-                // Written last, so the compressed and uncompressed lengths recorded always belong
-                // to the finished export.
+                // Written after the export, so the compressed and uncompressed lengths recorded
+                // always belong to the finished export.
                 SyncDataConnection? conn = serverDataConnectionManager.GetSyncConnection();
                 try
                 {
@@ -169,6 +164,11 @@ namespace WelreLio.Cloud.Core.Data
                         await conn.DisposeAsync();
                 }
             }
+
+            // Download jobs have no ingress step, so they become ready to finalize as soon as
+            // their delta is marked ready.
+            if (sync.JobType == SyncJobType.Download)
+                await SetReadyToFinalizeAsync(sync);
         }
 
         async Task HandleIngressTaskWithHeartbeatAsync(Guid syncId, Guid workerId)
