@@ -238,10 +238,11 @@ namespace WelreLio.Search.Lucene
               // Lucene's query parser reserves certain characters for specific purposes and uses them as operators (e.g. ( etc. )
               rawNameQuery = standardQueryParser.Parse(queryString, null);
               // A query made only of exclusions matches nothing in Lucene. Requiring all documents
-              // and then excluding the query turns it into "everything except".
+              // and then excluding the query turns it into "everything except". The parser drops
+              // the minus of a lone excluded word, but keeps several as MUST_NOT clauses, which
+              // then only need all documents beside them.
               if (rawNameQuery != null && IsExclusionOnly(queryString)) {
-                BooleanQuery booleanQuery = new BooleanQuery();
-                booleanQuery.Add(rawNameQuery, Occur.MUST_NOT);
+                BooleanQuery booleanQuery = rawNameQuery is BooleanQuery parsedQuery && parsedQuery.Clauses.All(clause => clause.IsProhibited) ? parsedQuery : new BooleanQuery { { rawNameQuery, Occur.MUST_NOT } };
                 booleanQuery.Add(new MatchAllDocsQuery(), Occur.MUST);
                 rawNameQuery = booleanQuery;
               }

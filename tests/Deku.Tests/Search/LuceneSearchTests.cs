@@ -49,6 +49,29 @@ public class LuceneSearchTests
         Assert.True(reported[1] >= 3 && reported[2] >= 2, "Reported " + string.Join(", ", reported));
     }
 
+    // As the thought selector looks up thoughts by name: a query of excluded words only lists the
+    // thoughts without them.
+    [Fact]
+    public async Task ThoughtNameSearchOfOnlyExcludedWords_FindsTheThoughtsWithoutThem()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        var searcher = services.GetRequiredService<ISearcher>();
+        await searcher.InitializeAsync(services.GetRequiredService<SearchStatusTracker>());
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Garden");
+        foreach (var name in new[] { "Tomatoes", "Beans", "Peas" })
+            await brain.CreateThoughtAsync(brain.Brain.HomeThoughtId, LinkRelation.Child, name, ThoughtKind.Normal, null, false, false, false);
+        await searcher.IndexBrainAsync(brain, brain.BrainId, _ => Task.CompletedTask, (_, _, _, _) => { }, (_, _, _, _, _) => { }, (_, _) => { });
+
+        var withoutTomatoes = (await brain.SearchForThoughtsAsync("-tomatoes", false, 20)).Select(t => t.Name).ToList();
+        var withoutEither = (await brain.SearchForThoughtsAsync("-tomatoes -beans", false, 20)).Select(t => t.Name).ToList();
+
+        Assert.Contains("Peas", withoutTomatoes);
+        Assert.DoesNotContain("Tomatoes", withoutTomatoes);
+        Assert.Contains("Peas", withoutEither);
+        Assert.DoesNotContain("Tomatoes", withoutEither);
+        Assert.DoesNotContain("Beans", withoutEither);
+    }
+
     [Fact]
     public void Hits_AreOrderedExactNameFirst_ThenNameStart_WordStart_AndContaining()
     {
