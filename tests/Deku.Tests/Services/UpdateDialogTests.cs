@@ -24,9 +24,10 @@ public class UpdateDialogTests
             dialog.Instance.Show();
         });
 
+        // The click reaches the dialog through the renderer, which the release notes' render may hold.
         dialog.WaitForElement("input[type=checkbox]").Click();
-        Assert.Equal(AutoUpdateCheck.FreeUpdatesOnly, settings.AutoUpdateCheck);
+        dialog.WaitForAssertion(() => Assert.Equal(AutoUpdateCheck.FreeUpdatesOnly, settings.AutoUpdateCheck));
         dialog.Find("input[type=checkbox]").Click();
-        Assert.Equal(AutoUpdateCheck.Always, settings.AutoUpdateCheck);
+        dialog.WaitForAssertion(() => Assert.Equal(AutoUpdateCheck.Always, settings.AutoUpdateCheck));
     }
 }
