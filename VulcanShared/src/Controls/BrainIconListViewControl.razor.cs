@@ -91,16 +91,16 @@ public class BrainIconListViewControl : ComponentBase, IDisposable
 	private string StatusIcon => Brain.BrainStatus switch
 	{
 		BrainStatus.Synced => "fa-signal-stream",
-		BrainStatus.Remote => "fa-computer",
-		BrainStatus.Local => "fa-cloud",
+		BrainStatus.Remote => "fa-cloud",
+		BrainStatus.Local => "fa-computer",
 		_ => ""
 	};
 
 	private string StatusString => Brain.BrainStatus switch
 	{
 		BrainStatus.Synced => Localizer["BrainPage.Synced"],
-		BrainStatus.Remote => Localizer["BrainPage.Local"],
-		BrainStatus.Local => Localizer["BrainPage.Remote"],
+		BrainStatus.Remote => Localizer["BrainPage.Remote"],
+		BrainStatus.Local => Localizer["BrainPage.Local"],
 		_ => ""
 	};
 
