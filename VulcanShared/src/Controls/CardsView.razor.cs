@@ -950,7 +950,7 @@ namespace VulcanShared.Controls
 
                         if (shouldBumpOut)
                         {
-                            await LoadRecentThoughtsAsync();
+                            await LoadDataForCurrentModeAsync();
                             return;
                         }
                     }

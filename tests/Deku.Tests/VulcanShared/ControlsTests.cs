@@ -1,8 +1,13 @@
+using System.Reflection;
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
+using VulcanShared;
 using VulcanShared.Controls;
+using VulcanShared.Model;
 using WelreLio.Client;
 using WelreLio.Client.Model;
+using WelreLio.Core;
+using WelreLio.Core.Model;
 using WelreLio.Sys;
 using Xunit;
 
@@ -13,6 +18,35 @@ namespace Deku.Tests.VulcanShared;
 /// </summary>
 public class ControlsTests
 {
+    // The brain page's stand-in for the cards view: its cards mode, and the page's own eviction
+    // event, which the page raises after it has handled the brain's change.
+    public class CardsPage : BrainViewTests.Recorder
+    {
+        public CardsViewMode Mode;
+        public Func<object, DataChangedEventArgs, Task>? DataEvicted;
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            switch (method!.Name)
+            {
+                case "get_CardsViewMode": return Mode;
+                case "add_DataEvicted": DataEvicted += (Func<object, DataChangedEventArgs, Task>)args![0]!; return null;
+            }
+            return base.Invoke(method, args);
+        }
+    }
+
+    private static async Task<BrainContext> OpenNewBrainAsync(BunitContext context, string name)
+    {
+        var clientLogic = (ClientLogic)context.Services.GetRequiredService<IClientLogic>();
+        var brain = context.Services.GetRequiredService<BrainContext>();
+        await brain.InitAsync(clientLogic.ClientId, (await clientLogic.CreateBrainAsync(Account.LOCAL_USER_ID, name))!);
+        return brain;
+    }
+
+    private static async Task<Thought> CreateAsync(BrainContext brain, string name) =>
+        (await brain.CreateThoughtAsync(brain.Brain.HomeThoughtId, LinkRelation.Child, name, ThoughtKind.Normal, null, false, false, false)).Thoughts.Single();
+
     // On Deku the brains list tells a brain that is only on this device from one that is only in
     // the cloud: the status hint of a new local brain reads Local.
     [Fact]
@@ -30,5 +64,43 @@ public class ControlsTests
         Assert.Equal(BrainStatus.Local, brain.BrainStatus);
         Assert.Contains(localizer["BrainPage.Local"], row.FindComponents<global::Venus.Controls.HintDecorator>().Select(h => h.Instance.Text));
         Assert.DoesNotContain(localizer["BrainPage.Remote"], row.FindComponents<global::Venus.Controls.HintDecorator>().Select(h => h.Instance.Text));
+    }
+
+    // The cards view of recently opened thoughts keeps showing them when the open one, stamped
+    // as opened again, is renamed and so moves past the newest card; it does not turn into the
+    // list of recently modified thoughts.
+    [Fact]
+    public async Task CardsViewOfOpenedThoughts_StillShowsThem_WhenTheOpenOneIsRenamed()
+    {
+        await using var context = await TestEnvironment.CreateAppContextAsync();
+        var brain = await OpenNewBrainAsync(context, "Garden");
+        var beans = await CreateAsync(brain, "Beans");
+        var carrots = await CreateAsync(brain, "Carrots");
+        var peppers = await CreateAsync(brain, "Peppers");
+        await brain.ActivateThoughtAsync(carrots.Id);
+        var onions = await CreateAsync(brain, "Onions");
+        // The times the brain stamps on thoughts as they are opened.
+        foreach (var opened in new[] { beans, onions, carrots })
+            await brain.SetThoughtActivatedAsync(DateTime.UtcNow, opened.Id);
+        var page = DispatchProxy.Create<IInteractionContext, CardsPage>();
+        var cardsPage = (CardsPage)(object)page;
+        (cardsPage.Brain, cardsPage.Mode) = (brain, CardsViewMode.Accessed);
+        var handled = new List<Guid>();
+        // As the brain page passes the brain's changes on to the cards view.
+        brain.BrainGraph.DataEvicted += async (sender, e) =>
+        {
+            await cardsPage.DataEvicted!(sender, e);
+            lock (handled) handled.AddRange(e.Evictor.Thoughts.Select(t => t.Id));
+        };
+        var cards = context.Render<CardsView>(p => p.AddCascadingValue(page));
+        List<Guid> Shown() => cards.FindComponents<ThoughtOrLinkCard>().Select(c => ((Thought)c.Instance.Source).Id).Order().ToList();
+        cards.WaitForAssertion(() => Assert.Contains(carrots.Id, Shown()));
+        var shownBefore = Shown();
+        Assert.DoesNotContain(peppers.Id, shownBefore);
+
+        await brain.SetThoughtNameAsync("Purple carrots", carrots.Id);
+
+        await TestEnvironment.WaitForAsync(() => { lock (handled) return Task.FromResult(handled.Contains(carrots.Id)); });
+        cards.WaitForAssertion(() => Assert.Equal(shownBefore, Shown()));
     }
 }
