@@ -254,7 +254,7 @@ public class ThoughtHistoryDialog : ComponentBase
         // The old list is cleared before the await, so a render during loading does not show stale
         // rows from a previous item.
         _isLoading = true;
-        _modificationLogs.Clear();
+        _modificationLogs?.Clear();
 
         // The full date range is used, so the result covers the whole brain history.
         _modificationLogs = CollapseModificationLogs(
@@ -275,7 +275,7 @@ public class ThoughtHistoryDialog : ComponentBase
     private async Task GetThoughtModificationLogsAsync( Guid thoughtId )
     {
         _isLoading = true;
-        _modificationLogs.Clear(); // Ensure previous data doesn't leak
+        _modificationLogs?.Clear(); // Ensure previous data doesn't leak
         _modificationLogs = CollapseModificationLogs(
             ( await BrainContext.GetModificationLogsAsync( thoughtId, MAX_HISTORY_LOGS, true ) ).Item );
 
