@@ -199,8 +199,11 @@ namespace WelreLio.Search.Lucene
               DefaultOperator = StandardQueryConfigHandler.Operator.OR // also default
             };
 
-            // field routing per search internal mode
-            string[] fields = searchInternalMode switch {
+            // field routing per search internal mode. A query of excluded words only is parsed
+            // over all fields in every stage: it starts from all documents (see below), and the
+            // other documents of a thought, such as its date words or notes, lack a stage's own
+            // fields, so excluding by those alone would let them, and the thought they map to, in.
+            string[] fields = (IsExclusionOnly(queryString) ? SearchInternalMode.Default : searchInternalMode) switch {
               SearchInternalMode.Name => [NameField, RawNameField, ThoughtOrLinkNameField, ThoughtOrLinkRawNameField, NameInitialismField, SourceNameField],
               SearchInternalMode.ThoughtOrLinkNameAndLabel => [ThoughtOrLinkNameField, ThoughtOrLinkRawNameField, NameInitialismField, LabelField, LabelInitialismField],
               SearchInternalMode.NameAndLabel => [NameField, RawNameField, ThoughtOrLinkNameField, ThoughtOrLinkRawNameField, NameInitialismField, SourceNameField, LabelField, LabelInitialismField],

@@ -72,6 +72,33 @@ public class LuceneSearchTests
         Assert.DoesNotContain("Beans", withoutEither);
     }
 
+    // As the search box at the top searches the current brain: a query of excluded words only
+    // lists, in every stage, the thoughts without them.
+    [Fact]
+    public async Task SearchOfOnlyExcludedWords_ListsTheThoughtsWithoutThem()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        var searcher = services.GetRequiredService<ISearcher>();
+        await searcher.InitializeAsync(services.GetRequiredService<SearchStatusTracker>());
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Garden");
+        foreach (var name in new[] { "Roses", "Tulips" })
+            await brain.CreateThoughtAsync(brain.Brain.HomeThoughtId, LinkRelation.Child, name, ThoughtKind.Normal, null, false, false, false);
+        await searcher.IndexBrainAsync(brain, brain.BrainId, _ => Task.CompletedTask, (_, _, _, _) => { }, (_, _, _, _, _) => { }, (_, _) => { });
+
+        async Task<List<string>> SearchAsync(string query) =>
+            (await searcher.PerformSearchInCurrentBrainAsync(query, 1000, brain, _ => { }, new CancellationTokenSource(), SearchMode.Default, null, null))
+                .SearchResults.Select(r => r.Source).OfType<Thought>().Select(t => t.Name).ToList();
+        var withoutRoses = await SearchAsync("-roses");
+        var withoutEither = await SearchAsync("-roses -tulips");
+
+        Assert.Contains("Garden", withoutRoses);
+        Assert.Contains("Tulips", withoutRoses);
+        Assert.DoesNotContain("Roses", withoutRoses);
+        Assert.Contains("Garden", withoutEither);
+        Assert.DoesNotContain("Roses", withoutEither);
+        Assert.DoesNotContain("Tulips", withoutEither);
+    }
+
     [Fact]
     public void Hits_AreOrderedExactNameFirst_ThenNameStart_WordStart_AndContaining()
     {
