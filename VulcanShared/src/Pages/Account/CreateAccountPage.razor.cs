@@ -55,6 +55,9 @@ public partial class CreateAccountPage : VenusComponentBase
     private AccountFormFields? _accountFormFields;
     
     private string? ReturnUrlQueryText => ReturnUrl is { Length: > 0} ? $"?returnUrl={ReturnUrl}" : null;
+    // Invitations hold only for the address they were sent to, not for one typed over it.
+    private bool InvitationsHoldForTypedAddress => _invitations != null && _invitations.IsNonEmpty()
+        && _invitations[0].EmailAddress.Equals(_createAccountModel.EmailAddress, StringComparison.OrdinalIgnoreCase);
 
     private string? ReturnUrl
     {
@@ -264,8 +267,7 @@ public partial class CreateAccountPage : VenusComponentBase
         // Give the UI element a chance to change before the backend processes the account creation
         await Task.Delay(50);
 
-        // Invitations hold only for the address they were sent to, not for one typed over it.
-        var invitation = _invitations == null || _invitations.IsEmpty() || !_invitations[0].EmailAddress.Equals(_createAccountModel.EmailAddress, StringComparison.OrdinalIgnoreCase) ? null : _invitations[0];
+        var invitation = InvitationsHoldForTypedAddress ? _invitations![0] : null;
         
         StringResponse? response = await UserManager.CreateAccountAsync("Vulcan",
             HttpContextHelper.RemoteIpAddress, HttpContextHelper.Headers, _createAccountModel.EmailAddress, _createAccountModel.Password,
@@ -313,7 +315,7 @@ public partial class CreateAccountPage : VenusComponentBase
 
     private async Task DeleteInvitationsAndAddBrainAccessor(Guid userId)
     {
-        if (_invitations == null || _invitations.IsEmpty() || !_invitations[0].EmailAddress.Equals(_createAccountModel.EmailAddress, StringComparison.OrdinalIgnoreCase))
+        if (!InvitationsHoldForTypedAddress)
         {
             return;
         }
