@@ -171,6 +171,7 @@ namespace WelreLio.Search.Lucene
           // searches pass false.
           string queryString = PreProcessQueryString(inputString, addPartialNameWordQueries, !isPublicBrainSearch);
           string queryStringWithAddedContentOrThoughtOrLinkName = PreProcessQueryString(inputString, useThoughtOrLinkContent, !isPublicBrainSearch);
+          bool isExclusionOnly = IsExclusionOnly(queryString);
           // The raw query is escaped first, so special characters are matched literally in the raw
           // name field.
           string rawNameAndLabelQueryString = PreProcessQueryString(CreateEscapedQueryStatic(inputString, false), addPartialWordQueries, !isPublicBrainSearch);
@@ -203,7 +204,7 @@ namespace WelreLio.Search.Lucene
             // over all fields in every stage: it starts from all documents (see below), and the
             // other documents of a thought, such as its date words or notes, lack a stage's own
             // fields, so excluding by those alone would let them, and the thought they map to, in.
-            string[] fields = (IsExclusionOnly(queryString) ? SearchInternalMode.Default : searchInternalMode) switch {
+            string[] fields = (isExclusionOnly ? SearchInternalMode.Default : searchInternalMode) switch {
               SearchInternalMode.Name => [NameField, RawNameField, ThoughtOrLinkNameField, ThoughtOrLinkRawNameField, NameInitialismField, SourceNameField],
               SearchInternalMode.ThoughtOrLinkNameAndLabel => [ThoughtOrLinkNameField, ThoughtOrLinkRawNameField, NameInitialismField, LabelField, LabelInitialismField],
               SearchInternalMode.NameAndLabel => [NameField, RawNameField, ThoughtOrLinkNameField, ThoughtOrLinkRawNameField, NameInitialismField, SourceNameField, LabelField, LabelInitialismField],
@@ -244,7 +245,7 @@ namespace WelreLio.Search.Lucene
               // and then excluding the query turns it into "everything except". The parser drops
               // the minus of a lone excluded word, but keeps several as MUST_NOT clauses, which
               // then only need all documents beside them.
-              if (rawNameQuery != null && IsExclusionOnly(queryString)) {
+              if (rawNameQuery != null && isExclusionOnly) {
                 BooleanQuery booleanQuery = rawNameQuery is BooleanQuery parsedQuery && parsedQuery.Clauses.All(clause => clause.IsProhibited) ? parsedQuery : new BooleanQuery { { rawNameQuery, Occur.MUST_NOT } };
                 booleanQuery.Add(new MatchAllDocsQuery(), Occur.MUST);
                 rawNameQuery = booleanQuery;
