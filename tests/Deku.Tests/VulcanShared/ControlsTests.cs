@@ -36,14 +36,6 @@ public class ControlsTests
         }
     }
 
-    private static async Task<BrainContext> OpenNewBrainAsync(BunitContext context, string name)
-    {
-        var clientLogic = (ClientLogic)context.Services.GetRequiredService<IClientLogic>();
-        var brain = context.Services.GetRequiredService<BrainContext>();
-        await brain.InitAsync(clientLogic.ClientId, (await clientLogic.CreateBrainAsync(Account.LOCAL_USER_ID, name))!);
-        return brain;
-    }
-
     private static async Task<Thought> CreateAsync(BrainContext brain, string name) =>
         (await brain.CreateThoughtAsync(brain.Brain.HomeThoughtId, LinkRelation.Child, name, ThoughtKind.Normal, null, false, false, false)).Thoughts.Single();
 
@@ -73,7 +65,7 @@ public class ControlsTests
     public async Task CardsViewOfOpenedThoughts_StillShowsThem_WhenTheOpenOneIsRenamed()
     {
         await using var context = await TestEnvironment.CreateAppContextAsync();
-        var brain = await OpenNewBrainAsync(context, "Garden");
+        var brain = await TestEnvironment.OpenNewBrainAsync(context.Services, "Garden");
         var beans = await CreateAsync(brain, "Beans");
         var carrots = await CreateAsync(brain, "Carrots");
         var peppers = await CreateAsync(brain, "Peppers");
