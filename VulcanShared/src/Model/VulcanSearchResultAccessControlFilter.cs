@@ -114,7 +114,7 @@ public class VulcanSearchResultAccessControlFilter : BaseSearchResultAccessContr
                     groupIds)?.AccessType ?? AccessType.NoValue;
 
                 // With Read or better, welrelio's own name is used. Otherwise welrelio is
-                // treated as Read only if it is public and its SearchEngines setting is not
+                // treated as PublicReader only if it is public and its SearchEngines setting is not
                 // "false". A missing SearchEngines setting therefore allows it.
                 if (accessType.IsAccessTypeAtLeast(AccessType.Reader))
                 {
@@ -136,7 +136,7 @@ public class VulcanSearchResultAccessControlFilter : BaseSearchResultAccessContr
                     if (visibilitySetting?.Value == BrainVisibility.Public.ToString("G")
                         && searchEnginesSetting?.Value != "false")
                     {
-                        accessTypeCache[brainId] = AccessType.Reader;
+                        accessTypeCache[brainId] = AccessType.PublicReader;
                         allSettingsById.TryGetValue(
                             GuidUtility.Create(brainId, BrainSettingKey.BrainName.AsInt().ToString()),
                             out BrainSetting brainNameSetting);
@@ -179,10 +179,9 @@ public class VulcanSearchResultAccessControlFilter : BaseSearchResultAccessContr
                     // We know the user + group that the context was run for, and the access type, so we construct an
                     // AccessContext with the info we have available.
                     ExternalSearchResult searchResult = r;
-                    // Direct grants up to Browse go through the full brain-context check.
-                    // Read-level access, whether granted or inferred from a public brain, reaches
-                    // the else branch.
-                    if (accessType is > AccessType.NoValue and <= AccessType.Browse
+                    // Direct grants of Read or better go through the full brain-context check.
+                    // Access inferred from a public brain reaches the else branch.
+                    if (accessType.IsAccessTypeAtLeast(AccessType.Reader)
                         && !string.IsNullOrEmpty(brainName))
                     {
                         (ExternalSearchResult, bool accessible) info = await GetExternalSearchResultInfoAsync(
@@ -201,9 +200,9 @@ public class VulcanSearchResultAccessControlFilter : BaseSearchResultAccessContr
                     // If user doesn't have access, but brain is public and the shared thought/link is public, show it in search results
                     else
                     {
-                        // Only Read with a known name continues. Higher access types and unnamed
-                        // brains are skipped here.
-                        if (accessType != AccessType.Reader || string.IsNullOrEmpty(brainName))
+                        // Only PublicReader with a known name continues. Unnamed brains are
+                        // skipped here.
+                        if (accessType != AccessType.PublicReader || string.IsNullOrEmpty(brainName))
                         {
                             continue;
                         }
