@@ -1901,9 +1901,7 @@ public class RemoteSearcher : ISearcher
 
     {
 
-        // backupPath is appended without URL encoding, so slashes or other reserved characters in
-        // it change the path the server sees.
-        var response = await GetStringAsync("index/backup/restore/" + backupPath);
+        var response = await GetStringAsync("index/backup/restore/" + Encode(backupPath));
 
 
 
