@@ -133,7 +133,7 @@ namespace WelreLio.Search.Lucene
 
     /// <summary>
     /// Runs one query for a single stage and moves searchAfterHit to the last hit returned. If
-    /// there are no hits, the cursor becomes null, so a later call starts again from the top. An
+    /// there are no hits, the cursor stays where it was, so a later call does not start again. An
     /// empty inputString matches only through welrelio and visibility filters added below.
     /// </summary>
     private List<Document> SearchInternal(string inputString, int maxResults, ref ScoreDoc searchAfterHit, Guid? brainId, List<Guid> excludeBrainIds, List<Guid> limitToBrainIds, List<string> searchInfo, SearchInternalMode searchInternalMode, bool isPublicBrainSearch, CancellationTokenSource cancellationTokenSource, bool isRawNameOnly = false)
@@ -341,7 +341,7 @@ namespace WelreLio.Search.Lucene
           scoreDocs = searchAfterHit == null
             ? indexSearcher.Search(rawNameQuery, maxResults, sortField).ScoreDocs
             : indexSearcher.SearchAfter(searchAfterHit, rawNameQuery, maxResults, sortField).ScoreDocs;
-          searchAfterHit = scoreDocs.LastOrDefault();
+          searchAfterHit = scoreDocs.LastOrDefault() ?? searchAfterHit;
         }
         catch (BooleanQuery.TooManyClausesException ex) {
           // A raw-name-only retry that still overflows is rethrown, which stops the recursion.
