@@ -1,5 +1,6 @@
 using WelreLio.Core;
 using WelreLio.Core.Model;
+using WelreLio.Core.Model.Transient;
 using WelreLio.Sys;
 using Xunit;
 
@@ -18,5 +19,18 @@ public class NoteTransformationTests
         var renewed = NoteTransformationLogic.AssignRelativeBrainLinksNewGuid(notes, new GuidTransformer(oldBrainId, newBrainId), oldBrainId, newBrainId, NoteType.MarkdownText);
 
         Assert.Equal(notes, renewed);
+    }
+
+    /// <summary>A note stylesheet written by hand, with a named colour, rgb() and a size in em.</summary>
+    [Fact]
+    public void NoteStylesheetInAnotherNotation_KeepsTheDefaultsAndIsFlagged()
+    {
+        var css = Css.Decode("body {\n    background-color: lavender;\n    color: rgb(10, 20, 30);\n    font-family: \"Serif\";\n    font-size: 1.5em;\n }");
+
+        Assert.True(css.ContainsUnexpectedCss);
+        Assert.Equal(Css.DEFAULT_BACKGROUND_COLOR, css.BackgroundColor);
+        Assert.Equal(Css.DEFAULT_FOREGROUND_COLOR, css.ForegroundColor);
+        Assert.Equal(Css.DEFAULT_FONT_SIZE, css.FontSize);
+        Assert.Equal("Serif", css.FontName);
     }
 }

@@ -61,14 +61,15 @@ public class Css
             {
                 case "background-color":
                     // Drops the leading '#'. The parsed value has no alpha byte, so a full alpha
-                    // byte is added to restore the opaque colour that was encoded.
-                    value = value.Substring(1);
-                    model.BackgroundColor = Color.FromArgb(unchecked((int)0xFF000000) | int.Parse(value, System.Globalization.NumberStyles.HexNumber));
+                    // byte is added to restore the opaque colour that was encoded. A colour in
+                    // another notation, such as a name or rgb(), keeps the default.
+                    if (value.StartsWith('#') && int.TryParse(value.Substring(1), System.Globalization.NumberStyles.HexNumber, null, out var backgroundColor))
+                        model.BackgroundColor = Color.FromArgb(unchecked((int)0xFF000000) | backgroundColor);
                     break;
 
                 case "color":
-                    value = value.Substring(1);
-                    model.ForegroundColor = Color.FromArgb(unchecked((int)0xFF000000) | int.Parse(value, System.Globalization.NumberStyles.HexNumber));
+                    if (value.StartsWith('#') && int.TryParse(value.Substring(1), System.Globalization.NumberStyles.HexNumber, null, out var foregroundColor))
+                        model.ForegroundColor = Color.FromArgb(unchecked((int)0xFF000000) | foregroundColor);
                     break;
 
                 case "font-family":
@@ -78,9 +79,9 @@ public class Css
 
                 case "font-size":
                     // Strips the last two characters, assumed to be "px"; "14px" gives 14, and a
-                    // value shorter than two characters throws.
-                    var fontSize = value.Remove(value.Length - 2);
-                    model.FontSize = int.Parse(fontSize);
+                    // size in another notation, such as "1.5em" or "large", keeps the default.
+                    if (value.Length >= 2 && int.TryParse(value.Remove(value.Length - 2), out var fontSize))
+                        model.FontSize = fontSize;
                     break;
             }
         }
