@@ -26,6 +26,12 @@ namespace WelreLio.Client.Data
         private Dictionary<string, CoreBrainAccessEntry> entriesByBrainAndUser = [];
         private Dictionary<Guid, List<CoreBrainAccessEntry>> entriesByBrain = [];
 
+        /// <summary>
+        /// Counts the invalidations of each brain, so a load that began before one does not
+        /// store what it read.
+        /// </summary>
+        private Dictionary<Guid, int> invalidationsByBrain = [];
+
         private object lockObject = new();
 
         /// <summary>
@@ -62,6 +68,7 @@ namespace WelreLio.Client.Data
 
                 // Cache for brain
                 entriesByBrain.Remove(brainId);
+                invalidationsByBrain[brainId] = invalidationsByBrain.GetValueOrDefault(brainId) + 1;
 
                 // Cache for user+brain
                 entriesByBrainAndUser = entriesByBrainAndUser.Where(x => !x.Key.StartsWith(brainId.ToString())).ToDictionary(x => x.Key, x => x.Value);
@@ -85,6 +92,7 @@ namespace WelreLio.Client.Data
             Status();
 
             var key = GetKey(brainId, userId, null);
+            int invalidations;
             lock (lockObject)
             {
                 if (entriesByBrainAndUser.TryGetValue(key, out var entry))
@@ -92,15 +100,19 @@ namespace WelreLio.Client.Data
                     brainAccessEntryCacheHits++;
                     return entry;
                 }
+                invalidations = invalidationsByBrain.GetValueOrDefault(brainId);
             }
             // The lock is released before the store call, so two callers missing at once both load
-            // and the later write wins.
+            // and the later write wins; a load that an invalidation overtook is not stored.
             brainAccessEntryCacheMisses++;
 
             var newEntry = await _brainAccessEntryDataStore.GetBrainAccessEntryAsync(brainId, userId);
             lock (lockObject)
             {
-                entriesByBrainAndUser[key] = newEntry;
+                if (invalidationsByBrain.GetValueOrDefault(brainId) == invalidations)
+                {
+                    entriesByBrainAndUser[key] = newEntry;
+                }
             }
             return newEntry;
         }
@@ -125,6 +137,7 @@ namespace WelreLio.Client.Data
             // Group order is part of the key, so the same groups in another order are cached as a
             // separate entry.
             var key = GetKey(brainId, userId, groupIds);
+            int invalidations;
             lock (lockObject)
             {
                 if (entriesByBrainAndUser.TryGetValue(key, out var entry) )
@@ -132,6 +145,7 @@ namespace WelreLio.Client.Data
                     brainAccessEntryCacheHits++;
                     return entry;
                 }
+                invalidations = invalidationsByBrain.GetValueOrDefault(brainId);
             }
             brainAccessEntryCacheMisses++;
             var entriesForbrain = await GetBrainAccessEntriesForBrainAsync(brainId);
@@ -140,7 +154,10 @@ namespace WelreLio.Client.Data
 
             lock (lockObject)
             {
-                entriesByBrainAndUser[key] = bestEntry;
+                if (invalidationsByBrain.GetValueOrDefault(brainId) == invalidations)
+                {
+                    entriesByBrainAndUser[key] = bestEntry;
+                }
             }
             return bestEntry;
         }
@@ -161,6 +178,7 @@ namespace WelreLio.Client.Data
         {
             Status();
 
+            int invalidations;
             lock (lockObject)
             {
                 // The cached list itself is returned, so callers share one instance with the
@@ -170,13 +188,17 @@ namespace WelreLio.Client.Data
                     brainAccessEntryCacheHits++;
                     return entries;
                 }
+                invalidations = invalidationsByBrain.GetValueOrDefault(brainId);
             }
             brainAccessEntryCacheMisses++;
 
             var newEntries = await _brainAccessEntryDataStore.GetBrainAccessEntriesForBrainAsync(brainId);
             lock (lockObject)
             {
-                entriesByBrain[brainId] = newEntries;
+                if (invalidationsByBrain.GetValueOrDefault(brainId) == invalidations)
+                {
+                    entriesByBrain[brainId] = newEntries;
+                }
             }
 
             return newEntries;
