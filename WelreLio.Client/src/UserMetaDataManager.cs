@@ -52,14 +52,14 @@ public sealed class UserMetaDataManager
     }
 
     /// <summary>
-    /// Initializes the per-user store at most once: registers it in the cache, creates the database
-    /// if new, seeds the fixed entities and, for non-local users on desktop or web, queues a
+    /// Initializes the per-user store at most once: creates the database if new, seeds the fixed
+    /// entities, registers it in the cache and, for non-local users on desktop or web, queues a
     /// delayed sync. Callers must await this before indexing the brains dictionary by user id.
     /// </summary>
     private async Task EnsureUserIsInitializedAsync(Guid userId)
     {
-        // Fast path without the semaphore. The cache entry is written before seeding finishes, so
-        // a concurrent caller can pass here while another caller is still seeding the database.
+        // Fast path without the semaphore. The cache entry is written once seeding has finished, so
+        // a caller that passes here finds the database seeded.
         if (brains.ContainsKey(userId))
             return;
 
@@ -103,10 +103,6 @@ public sealed class UserMetaDataManager
                             cachedThumbnailPath: "",
                             brainUser: roleInfo,
                             brainDatabaseState: BrainDatabaseState.Valid);
-            // The entry is cached before the database work below. If any later step throws, the
-            // entry stays cached, and later calls return early without retrying the seeding.
-            brains[userId] = meta;
-
             // A brand-new database gets its schema before the connection below inserts rows into
             // it.
             if (await brainDataConnectionManager.GetBrainDatabaseStateAsync(accessContext) == BrainDatabaseState.Empty)
@@ -138,6 +134,10 @@ public sealed class UserMetaDataManager
 
                 await conn.SaveChangesAsync();
             }
+
+            // The entry is cached only after the database work above. If any step throws, nothing
+            // is cached, and the next call initializes the user again.
+            brains[userId] = meta;
 
             // Server meta settings get synced shortly after initialization.
             var env = dependencyResolver.Resolve<BackendPlatformInfo>().EnvironmentType;

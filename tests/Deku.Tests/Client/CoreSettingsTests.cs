@@ -27,6 +27,26 @@ public class CoreSettingsTests
         Assert.True(new CoreSettings(new SqliteClientDataConnectionManager(configuration, platform, new EventBus())).DidAcceptEula);
     }
 
+    // A user's setting read again and again while the user's settings store is still being made and
+    // seeded, as the settings load and the settings sync do at once on sign-in: every read waits for
+    // the store and finds the seeded setting (empty text), none finds the store without its tables
+    // or the setting.
+    [Fact]
+    public async Task UserSettingReadWhileTheUsersStoreIsSeeded_FindsTheSeededSetting()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        var userMetaData = services.GetRequiredService<UserMetaDataManager>();
+        Task<string?> Read() => Task.Run(() => userMetaData.GetUserSettingAsync(Account.LOCAL_USER_ID, UserSettingType.AutoDetectLanguage));
+        var reads = new List<Task<string?>> { Read() };
+        while (!reads[0].IsCompleted)
+        {
+            reads.Add(Read());
+            await Task.Delay(1);
+        }
+
+        Assert.All(await Task.WhenAll(reads), value => Assert.Equal("", value));
+    }
+
     // The upgrade at start (DekuStartup's MigratePart2) on the app's platform runs the steps above
     // the stored schema version to their end, then stores the new version: from 41, step 42 has
     // removed the stored sync jobs by the time it returns.
