@@ -150,16 +150,16 @@ public class BrainSyncStatusWidget :
     }
 
     /// <summary>
-    /// Starts as unknown before loading. The SyncEnded handler is attached only after the first
-    /// load, so a sync that ends during that load is not reported here.
+    /// Starts as unknown before loading. The SyncEnded handler is attached before the first load,
+    /// so Dispose detaches it even when the component goes while that load is still running.
     /// </summary>
     protected override async Task InitializeAsync()
     {
         this._brainSyncStatus = Localizer["SyncMenu.Unknown"];
         this._brainSyncStatusIcon = "circle-question";
-        await this.LoadSyncStatusAsync();
-
         this.ClientSyncOrchestrator.SyncEnded += HandleSyncEnded;
+
+        await this.LoadSyncStatusAsync();
     }
 
     /// <summary>

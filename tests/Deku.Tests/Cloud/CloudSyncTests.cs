@@ -1,6 +1,9 @@
 using System.Net;
+using System.Reflection;
+using Bunit;
 using Deku.Controls;
 using Deku.Services;
+using Deku.Services.Controls;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using VulcanShared.Model;
@@ -171,6 +174,46 @@ public class CloudSyncTests
         var connector = await device.GetRequiredService<IClientLogic>().GetServerLogicConnectorAsync(brain.UserId);
         await using var reply = await connector.GetAttachmentFileAsync(brain.Id, Guid.NewGuid());
         Assert.Equal(ResponseStatus.NotFound, reply.Status);
+    }
+
+    // Stands in for the sync: the status check before a sync waits for the test, and the handlers of
+    // a sync's end are kept.
+    public class Orchestrator : DispatchProxy
+    {
+        public TaskCompletionSource<ClientPreSyncStatus> PreSyncStatus = new();
+        public EventHandler<SyncJobStartingOrEndingEventArgs>? SyncEnded;
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            var handler = args?.FirstOrDefault() as EventHandler<SyncJobStartingOrEndingEventArgs>;
+            switch (method!.Name)
+            {
+                case "add_SyncEnded": SyncEnded += handler; break;
+                case "remove_SyncEnded": SyncEnded -= handler; break;
+                case "GetClientPreSyncStatusAsync": return PreSyncStatus.Task;
+            }
+            return method.ReturnType == typeof(Task) ? Task.CompletedTask : null;
+        }
+    }
+
+    // The sync menu closed while it still checks a synced brain's status: its widget, gone, no longer
+    // hears the end of the brain's syncs once the check is answered, so no sync reloads it.
+    [Fact]
+    public async Task SyncMenuClosedWhileItChecksTheStatus_ItsWidgetNoLongerHearsSyncsEnd()
+    {
+        var orchestrator = DispatchProxy.Create<IClientSyncOrchestrator, Orchestrator>();
+        var sync = (Orchestrator)(object)orchestrator;
+        await using var context = await TestEnvironment.CreateAppContextAsync(services => services.AddSingleton(orchestrator));
+        var created = (await context.Services.GetRequiredService<IClientLogic>().CreateBrainAsync(Account.LOCAL_USER_ID, "Garden"))!;
+        var brain = (await context.Services.GetRequiredService<BrainProvider>().TryGetBrainsAsync(Account.LOCAL_USER_ID, false)).Single(b => b.Id == created.Id);
+        brain.BrainStatus = BrainStatus.Synced;
+
+        context.Render<BrainSyncStatusWidget>(p => p.Add(x => x.Brain, brain));
+        await context.DisposeComponentsAsync();
+        sync.PreSyncStatus.SetResult(new ClientPreSyncStatus { CanSync = true });
+        await context.Renderer.Dispatcher.InvokeAsync(() => { });
+
+        Assert.DoesNotContain(sync.SyncEnded?.GetInvocationList() ?? [], h => h.Target is BrainSyncStatusWidget);
     }
 
     private static async Task<ExtendedBrainInfo> CreateBrainAsync(ServiceProvider device, string name, params string[] thoughtNames)
