@@ -1165,8 +1165,8 @@ namespace VulcanShared.Controls
         }
 
         /// <summary>
-        /// Tops the list up to one batch by paging the recent-modification log from the current
-        /// count. It uses modification order regardless of view mode.
+        /// Tops the list up to one batch by paging the current mode's list (most recently accessed,
+        /// created or modified) from the current count.
         /// </summary>
         private async Task LoadMoreToFillBatchAsync()
         {
@@ -1185,9 +1185,14 @@ namespace VulcanShared.Controls
             try
             {
                 var currentTotal = _thoughts.Count;
-                // The log is read from the start again, and the first currentTotal entries are
-                // skipped. This assumes the loaded items are that same prefix.
-                var allThoughtIdsWithDates = await AwaitOrAbort(loadId, BrainContext.GetMostRecentlyModifiedThoughtIdsFromLogAsync(batchSize + 1));
+                // The mode's list is read from the start again, and the first currentTotal entries
+                // are skipped. This assumes the loaded items are that same prefix.
+                var allThoughtIdsWithDates = await AwaitOrAbort(loadId, ViewMode switch
+                {
+                    CardsViewMode.Accessed => BrainContext.GetMostRecentlyAccessedThoughtIdsAsync(batchSize + 1),
+                    CardsViewMode.Created => BrainContext.GetMostRecentlyCreatedThoughtIdsAsync(batchSize + 1),
+                    _ => BrainContext.GetMostRecentlyModifiedThoughtIdsFromLogAsync(batchSize + 1)
+                });
                 var thoughtIdsWithDates = allThoughtIdsWithDates
                     .Skip(currentTotal)
                     .Take(itemsNeeded)

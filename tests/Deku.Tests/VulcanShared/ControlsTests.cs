@@ -18,18 +18,24 @@ namespace Deku.Tests.VulcanShared;
 /// </summary>
 public class ControlsTests
 {
-    // The brain page's stand-in for the cards view: its cards mode, and the page's own eviction
-    // event, which the page raises after it has handled the brain's change.
+    // The brain page's stand-in for the cards view: its cards mode and detail level, the page's
+    // own eviction event, which the page raises after it has handled the brain's change, and its
+    // state change event.
     public class CardsPage : BrainViewTests.Recorder
     {
         public CardsViewMode Mode;
+        public CardsDetailLevel DetailLevel;
         public Func<object, DataChangedEventArgs, Task>? DataEvicted;
+        public EventHandler? CascadingStateChange;
 
         protected override object? Invoke(MethodInfo? method, object?[]? args)
         {
             switch (method!.Name)
             {
                 case "get_CardsViewMode": return Mode;
+                case "get_CardsDetailLevel": return DetailLevel;
+                case "get_CascadingStateChange": return CascadingStateChange;
+                case "set_CascadingStateChange": CascadingStateChange = (EventHandler?)args![0]; return null;
                 case "add_DataEvicted": DataEvicted += (Func<object, DataChangedEventArgs, Task>)args![0]!; return null;
             }
             return base.Invoke(method, args);
@@ -94,5 +100,31 @@ public class ControlsTests
 
         await TestEnvironment.WaitForAsync(() => { lock (handled) return Task.FromResult(handled.Contains(carrots.Id)); });
         cards.WaitForAssertion(() => Assert.Equal(shownBefore, Shown()));
+    }
+
+    // The cards view of recently created thoughts, switched to a detail level with a larger batch,
+    // is topped up with the next created thoughts, not with the next modified ones: the first beds,
+    // renamed last, are shown beside the later ones.
+    [Fact]
+    public async Task CardsViewOfCreatedThoughts_FillsUpWithTheNextCreated_WhenTheDetailLevelGrows()
+    {
+        await using var context = await TestEnvironment.CreateAppContextAsync();
+        var brain = await TestEnvironment.OpenNewBrainAsync(context.Services, "Garden");
+        var beds = new List<Thought>();
+        for (var i = 0; i < 25; i++)
+            beds.Add(await CreateAsync(brain, "Bed " + i));
+        foreach (var bed in beds.Take(5))
+            await brain.SetThoughtNameAsync(bed.Name + " sown", bed.Id);
+        var page = DispatchProxy.Create<IInteractionContext, CardsPage>();
+        var cardsPage = (CardsPage)(object)page;
+        (cardsPage.Brain, cardsPage.Mode, cardsPage.DetailLevel) = (brain, CardsViewMode.Created, CardsDetailLevel.Full);
+        var cards = context.Render<CardsView>(p => p.AddCascadingValue(page));
+        List<Guid> Shown() => cards.FindComponents<ThoughtOrLinkCard>().Select(c => ((Thought)c.Instance.Source).Id).ToList();
+        cards.WaitForAssertion(() => Assert.Equal(20, Shown().Count));
+
+        cardsPage.DetailLevel = CardsDetailLevel.Basic;
+        await cards.InvokeAsync(() => cardsPage.CascadingStateChange!(page, EventArgs.Empty));
+
+        cards.WaitForAssertion(() => Assert.Subset(Shown().ToHashSet(), beds.Select(b => b.Id).ToHashSet()));
     }
 }
