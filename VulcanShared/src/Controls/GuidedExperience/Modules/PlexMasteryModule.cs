@@ -600,7 +600,7 @@ public static class PlexMasteryModule
         // anchor the highlight there so the user can see the actual options.
         Highlight = new GuidedStepHighlight
         {
-            ElementId = ".popup-window",
+            CssSelector = ".popup-window",
             PaddingPx = 12,
             TooltipPosition = GuidedTooltipPosition.Auto,
         },
