@@ -111,7 +111,7 @@ public class LinksAndMentionsDisplay : VenusComponentBase, IAsyncDisposable
 			}));
             __builder.AddAttribute(24, "PopoverContent", (RenderFragment)((RenderTreeBuilder __builder2) =>
 			{
-				__builder2.OpenComponent<ThoughtPropertiesContextMenuControl>(25);
+				__builder2.OpenComponent<LinksAndMentionsContextMenuControl>(25);
 				__builder2.AddComponentParameter(26, "OnCommandClickedAsync", (object)new Func<string, Task>(HandleContextMenuCommandClickedAsync));
 				__builder2.CloseComponent();
 			}));

@@ -127,4 +127,24 @@ public class ControlsTests
 
         cards.WaitForAssertion(() => Assert.Subset(Shown().ToHashSet(), beds.Select(b => b.Id).ToHashSet()));
     }
+
+    // Right-clicking the links and mentions panel under a note opens the panel's own menu, not the
+    // menu of the thought's properties.
+    [Fact]
+    public async Task LinksAndMentionsPanel_RightClicked_OpensTheLinksAndMentionsMenu()
+    {
+        await using var context = await TestEnvironment.CreateAppContextAsync();
+        var brain = await TestEnvironment.OpenNewBrainAsync(context.Services, "Garden");
+        var page = DispatchProxy.Create<IInteractionContext, BrainViewTests.RecorderWithSettings>();
+        ((BrainViewTests.Recorder)(object)page).Brain = brain;
+        // The panel with the thought's mapped links only.
+        (brain.BrainGraph.BrainSettings.ShowBacklinks, brain.BrainGraph.BrainSettings.ShowUnlinkedMentions) = (false, false);
+        var panel = context.Render<LinksAndMentionsDisplay>(p => p.AddCascadingValue(page)
+            .Add(d => d.BrainId, brain.Brain.Id).Add(d => d.ThoughtId, brain.Brain.HomeThoughtId));
+
+        panel.Find(".mentions-section").ParentElement!.ContextMenu();
+
+        panel.WaitForAssertion(() => Assert.NotEmpty(panel.FindComponents<LinksAndMentionsContextMenuControl>()));
+        Assert.Empty(panel.FindComponents<global::VulcanShared.Controls.Menus.ThoughtPropertiesContextMenuControl>());
+    }
 }
