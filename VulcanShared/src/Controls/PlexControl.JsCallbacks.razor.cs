@@ -497,8 +497,8 @@ public partial class PlexControl
         var currentGraph = BrainContext.CurrentThoughtGraph; // DYNAMIC! picks up cache inside context
 
         // CurrentThoughtGraph is read again here, so it reflects any cache update made by the
-        // calls above.
-        if (currentGraph.Siblings.Any(s => s.Id == movedId))
+        // calls above. A sibling dropped among the siblings is a reorder, not a move out.
+        if (zone != "sibling" && currentGraph.Siblings.Any(s => s.Id == movedId))
         {
             return await HandleDropFromSiblingZone(movedId, zone);
         }

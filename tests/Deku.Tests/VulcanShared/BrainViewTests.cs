@@ -418,6 +418,27 @@ public class BrainViewTests
     }
 
     [Fact]
+    public async Task SiblingMovedAmongTheSiblingsOfTheOutline_StaysUnderItsParent()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(services, "Outline");
+        var home = brain.Brain.HomeThoughtId;
+        var garden = await CreateAsync(brain, home, LinkRelation.Parent, "Garden");
+        var roses = await CreateAsync(brain, garden.Id, LinkRelation.Child, "Roses");
+        await CreateAsync(brain, garden.Id, LinkRelation.Child, "Tulips");
+        await brain.ActivateThoughtAsync(home);
+        var navState = new NavState(brain, new TabState(), Fake<IActivityLogger>(brain, out _), Guid.NewGuid());
+        var plex = new PlexControl { InteractionContext = Fake<IInteractionContext>(brain, out var page) };
+        page.NavState = navState;
+        await navState.ActivateThoughtAsync(home);
+
+        // As the outline reports a sibling row dropped below the last sibling row.
+        await plex.OnThoughtReorderedInOutline(roses.Id, home, "siblings", 2);
+
+        Assert.Equal([garden.Id], await ParentsOfAsync(brain, roses.Id));
+    }
+
+    [Fact]
     public async Task ChildCreatedSinceItsParentWasOpened_TakesItsPlaceWhenAnotherIsDroppedBeforeIt()
     {
         await using var services = await TestEnvironment.StartClientAsync();
