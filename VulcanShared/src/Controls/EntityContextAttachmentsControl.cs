@@ -437,11 +437,12 @@ public class EntityContextAttachmentsControl : VenusComponentBase, IDisposable
     //---------------------------------------------------------------------------------
     private Attachment FindFolderInAttachments(List<Attachment> attachments, string folderPath)
     {
-        // Searches only the list it is given, matching Location exactly. Callers pass the entity's
-        // top-level attachments.
+        // Searches only the list it is given. Callers pass the entity's top-level attachments, so
+        // a folder opened deeper is found through the top-level folder its '/'-separated Location
+        // lies under.
         return attachments.FirstOrDefault(a =>
             (a.Type == AttachmentType.InternalDirectory || a.Type == AttachmentType.SubDirectory) &&
-            a.Location == folderPath);
+            (a.Location == folderPath || folderPath.StartsWith(a.Location + "/", StringComparison.Ordinal)));
     }
     
     //---------------------------------------------------------------------------------

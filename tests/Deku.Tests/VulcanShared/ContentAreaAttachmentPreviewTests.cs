@@ -2,8 +2,11 @@ using System.Reflection;
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using VulcanShared;
+using VulcanShared.Controls;
 using VulcanShared.Pages.BrainView;
 using VulcanShared.Services;
+using WelreLio.Client;
+using WelreLio.Core.Model;
 using Xunit;
 
 namespace Deku.Tests.VulcanShared;
@@ -32,5 +35,35 @@ public class ContentAreaAttachmentPreviewTests
         preview.Render(p => p.Add(c => c.IsPreviewingAttachment, false).Add(c => c.PreviewUrl, null));
         preview.Render(p => p.Add(c => c.IsPreviewingAttachment, true).Add(c => c.PreviewUrl, url));
         Assert.Equal(2, Loads());
+    }
+
+    // A folder previewed in the content area, and a folder inside it opened there: a change of the
+    // page's state lists that folder again and keeps its trail instead of going back to the thought.
+    [Fact]
+    public async Task FolderOpenedInsideAPreviewedFolder_StaysOpenWhenThePageStateChanges()
+    {
+        await using var context = await TestEnvironment.CreateAppContextAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(context.Services, "Garden");
+        var folder = Directory.CreateTempSubdirectory().CreateSubdirectory("Seeds").FullName;
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "Herbs")).FullName, "basil.txt"), "Sow in May.");
+        var home = (await brain.GetThoughtAsync(brain.Brain.HomeThoughtId, false)).Thought;
+        // The folder as the brain holds it (a folder row, a row for each entry under it).
+        await brain.Brain!.BrainLogicConnector.CreateAttachmentAsync(brain.BrainId, new Attachment(brain.BrainId, home.Id, Attachment.EntityType.Thought,
+            "Seeds", "Seeds", 0, null, AttachmentType.InternalDirectory), false, AttachmentDisposition.InternalAndLeaveSource, null, folder);
+        var attachments = (await brain.GetTopLevelAttachmentsAsync(home.Id, Attachment.EntityType.Thought)).Item;
+        var page = DispatchProxy.Create<IInteractionContext, BrainViewTests.RecorderWithSettings>();
+        ((BrainViewTests.Recorder)(object)page).Brain = brain;
+        var entity = new ContentEntityContext(home, "Garden", "", null, Guid.Empty, attachments, null, Guid.Empty, null, [], false);
+        var control = context.Render<EntityContextAttachmentsControl>(p => p.AddCascadingValue(page)
+            .Add(c => c.EntityContext, entity).Add(c => c.StartingFolder, attachments.Single()).Add(c => c.ShowToolbar, true));
+        control.WaitForAssertion(() => Assert.Contains("Herbs", control.Markup));
+
+        control.Find("[title$='Herbs']").Click();
+        control.WaitForAssertion(() => Assert.Contains("basil.txt", control.Markup));
+        var stateChanged = (EventHandler)((BrainViewTests.Recorder)(object)page).Calls.First(c => c.Method == "set_CascadingStateChange").Args[0]!;
+        await control.InvokeAsync(() => stateChanged(page, EventArgs.Empty));
+
+        control.WaitForAssertion(() => Assert.Contains("basil.txt", control.Markup));
+        Assert.Equal("Seeds", control.Find("button.text-link").TextContent);
     }
 }
