@@ -18,9 +18,8 @@ public partial class BrainPage : VenusComponentBase, IAsyncDisposable, IInteract
 			!VenusSession.IsPhoneUser &&
 			!double.IsNaN(newPercent) && newPercent >= 0 && newPercent <= 100)
 		{
-			// Only a decrease below the current percent is taken; an equal or larger value returns
-			// early and is neither stored nor saved, so the plex pane can only shrink here.
-			if (newPercent >= _plexPositionPercent)
+			// An unchanged value returns early and is neither stored nor saved.
+			if (newPercent == _plexPositionPercent)
 				return;
 
 			_plexPositionPercent = newPercent;
