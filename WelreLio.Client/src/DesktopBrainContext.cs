@@ -559,7 +559,11 @@ namespace WelreLio.Client
 
                 string currentPath = Brain.BrainFilePathResolver.ResolveFullAttachmentLocation(attachment);
                 if (attachment.Type == AttachmentType.ExternalFile || attachment.Type == AttachmentType.InternalFile)
-                    await BrainLogicConnector.MoveAttachmentInOrOutOfBrainAsync(BrainId, attachment.Id, currentPath, newPath, operation);
+                {
+                    var response = await BrainLogicConnector.MoveAttachmentInOrOutOfBrainAsync(BrainId, attachment.Id, currentPath, newPath, operation);
+                    if (response.HasErrors())
+                        return GenericResponse<string>.CreateError(response.Errors);
+                }
                 else return GenericResponse<string>.CreateError($"Invalid attachment type {attachment.Type}");
 
                 return GenericResponse<string>.CreateSuccess(newPath);

@@ -145,6 +145,41 @@ public class AttachmentsEventsAndHistoryTests
         Assert.Equal(Path.Combine(folder, "Herbs", "basil.txt"), group.Operations.Last().SourcePath);
     }
 
+    // A file kept in the brain whose stored copy is gone cannot be moved out (Move File Out of
+    // Brain): the move reports the failure instead of success with a path where nothing is.
+    [Fact]
+    public async Task MovingAFileOutOfTheBrain_WhoseStoredCopyIsGone_ReportsTheFailure()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        var (brain, attachment) = await AttachFileWithoutItsStoredCopyAsync(services);
+        using var _ = brain;
+        var destination = Path.Combine(Directory.CreateTempSubdirectory().FullName, attachment.Name);
+
+        var response = await brain.MoveAttachmentOutOfBrainAsync(attachment, destination, InOutBrainOperation.Move);
+
+        Assert.True(response.HasErrors());
+        Assert.False(File.Exists(destination));
+    }
+
+    // A file of a folder brought in with Import Folders and then copied into the brain, whose
+    // stored copy is then removed.
+    private static async Task<(DesktopBrainContext, Attachment)> AttachFileWithoutItsStoredCopyAsync(IServiceProvider services)
+    {
+        var root = Directory.CreateTempSubdirectory().CreateSubdirectory("Garden").FullName;
+        var file = Path.Combine(root, "care.txt");
+        File.WriteAllText(file, "Water in the morning.");
+        var clientLogic = (ClientLogic)services.GetRequiredService<IClientLogic>();
+        var brainId = await services.GetRequiredService<BrainProvider>().TryImportBrainAsync(new FolderConverter(null, true), clientLogic.ClientId,
+            Account.LOCAL_USER_ID, Guid.NewGuid(), null, root, _ => { }, (_, _) => { });
+        var brain = services.GetRequiredService<DesktopBrainContext>();
+        await brain.InitAsync(clientLogic.ClientId, (await clientLogic.GetLocalBrainsListAsync(Account.LOCAL_USER_ID, true, false)).Single(b => b.Id == brainId));
+        var link = (await brain.GetAttachmentsByLocationAsync(AttachmentType.ExternalFile, file)).Item.Single();
+        Assert.True((await brain.MoveAttachmentIntoBrainAsync(link, InOutBrainOperation.Copy)).IsSuccess());
+        var attachment = (await brain.GetAttachmentAsync(link.Id))!;
+        File.Delete(brain.GetAttachmentLocalPath(attachment)!);
+        return (brain, attachment);
+    }
+
     // A thought made by Import Folders links to its folder outside the brain; once that folder is
     // removed, opening the thought's folder (Open Thought Folder, Show in Folder) makes no folder
     // in its place.
