@@ -646,7 +646,7 @@ namespace WelreLio.Client
                 if (response.HasErrors())
                     resp.Errors.AddRange(GenericResponse<string>.CreateError(string.Format(Localization.GetText("Error.UnexpectedError"), response.Errors[0])).Errors);
 
-                return GenericResponse<string>.CreateSuccess(destinationPath);
+                return resp.HasErrors() ? GenericResponse<string>.CreateError(resp.Errors) : GenericResponse<string>.CreateSuccess(destinationPath);
             }
         }
 

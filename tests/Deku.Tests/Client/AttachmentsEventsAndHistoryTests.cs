@@ -161,6 +161,21 @@ public class AttachmentsEventsAndHistoryTests
         Assert.False(File.Exists(destination));
     }
 
+    // The same for several attachments moved out to one folder at once.
+    [Fact]
+    public async Task MovingFilesOutOfTheBrain_WhoseStoredCopyIsGone_ReportsTheFailure()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        var (brain, attachment) = await AttachFileWithoutItsStoredCopyAsync(services);
+        using var _ = brain;
+        var destination = Directory.CreateTempSubdirectory().FullName;
+
+        var response = await brain.MoveAttachmentsOutOfBrainAsync([attachment], destination, InOutBrainOperation.Move, _ => { });
+
+        Assert.True(response.HasErrors());
+        Assert.Empty(Directory.EnumerateFileSystemEntries(destination));
+    }
+
     // A file of a folder brought in with Import Folders and then copied into the brain, whose
     // stored copy is then removed.
     private static async Task<(DesktopBrainContext, Attachment)> AttachFileWithoutItsStoredCopyAsync(IServiceProvider services)
