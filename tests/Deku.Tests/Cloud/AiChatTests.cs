@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using VulcanShared.Model;
 using WelreLio.Client;
 using WelreLio.Client.AI;
+using WelreLio.Client.AI.Tooling.BrainTools;
 using WelreLio.Cloud.Core.Model;
 using WelreLio.Core.AI;
 using WelreLio.Core.AI.Models;
@@ -90,6 +91,24 @@ public class AiChatTests
         var loaded = await connector.LoadAiConversationAsync(conversationId);
         Assert.Equal(history.Select(m => m.Role), loaded.Select(m => m.Role));
         Assert.Equal("Pears", Assert.Single(loaded[1].ToolCalls).Parameters.GetProperty("name").GetString());
+    }
+
+    // The delete tool's result names each deleted thought beside its own id, also when the model
+    // passes an id twice for thoughts the brain has already read.
+    [Fact]
+    public async Task DeleteThoughtTool_NamesEachDeletedThoughtBesideItsOwnId()
+    {
+        await using var app = await TestEnvironment.StartClientAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(app, "Garden");
+        var roses = (await brain.CreateThoughtAsync(brain.Brain.HomeThoughtId, LinkRelation.Child, "Roses", ThoughtKind.Normal, null, false, false, false)).Thoughts[0];
+        var tulips = (await brain.CreateThoughtAsync(brain.Brain.HomeThoughtId, LinkRelation.Child, "Tulips", ThoughtKind.Normal, null, false, false, false)).Thoughts[0];
+        await brain.GetThoughtsAsync([roses.Id, tulips.Id], false, false);
+
+        var result = await new DeleteThoughtTool().ExecuteAsync(JsonSerializer.SerializeToElement(new { thoughtIds = new[] { roses.Id, roses.Id, tulips.Id } }), brain);
+
+        var deleted = JsonSerializer.SerializeToElement(result.Data).GetProperty("deletedThoughts").EnumerateArray();
+        Assert.Equal([(roses.Id.ToString(), "Roses"), (tulips.Id.ToString(), "Tulips")],
+            deleted.Select(t => (t.GetProperty("id").GetString()!, t.GetProperty("name").GetString()!)));
     }
 
     // A script saved from the script editor while signed in goes into the user's meta brain; the

@@ -334,9 +334,9 @@ public class DeleteThoughtTool : IBrainTool
             {
                 operation = action.ToLowerInvariant(),
                 count = thoughtsToDelete.Count,
-                deletedThoughts = thoughtsToDelete.Select((t, i) => new
+                deletedThoughts = thoughtsToDelete.Select(t => new
                 {
-                    id = thoughtIds[i].ToString(),
+                    id = t.Id.ToString(),
                     name = t.Name
                 }).ToList(),
                 message = $"{action} {namesDisplay}"
