@@ -186,7 +186,7 @@ public partial class ClientLogic : IClientLogic
         }
         
         // The state is set under the new GUID, because the old GUID no longer names this network.
-        await SetBrainStateAsync(newGuid, accessContext.UserId, BrainState.Warning);
+        await SetBrainStateAsync(newGuid, accessContext.UserId, BrainState.Available);
         return BasicResponse.CreateSuccess();
     }
 }

@@ -72,6 +72,22 @@ public class BrainJobTests
         Assert.Equal(new HashSet<Guid> { garden.Id, tomatoes.Id }, related);
     }
 
+    // A brain given a new id is listed among the local brains under that id, as a brain that is
+    // ready to open.
+    [Fact]
+    public async Task BrainGivenANewId_IsListedUnderIt()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        var clientLogic = (ClientLogic)services.GetRequiredService<IClientLogic>();
+        var brain = (await clientLogic.CreateBrainAsync(Account.LOCAL_USER_ID, "Garden"))!;
+
+        Assert.True((await clientLogic.AssignNewGuidAsync(brain.AccessContext, _ => { })).IsSuccess());
+
+        var listed = Assert.Single(await clientLogic.GetLocalBrainsListAsync(Account.LOCAL_USER_ID, true, false));
+        Assert.NotEqual(brain.Id, listed.Id);
+        Assert.Equal("Garden", listed.Name);
+    }
+
     // A brain whose database file is damaged is reported as corrupt, not as an empty brain that
     // would be set up anew.
     [Fact]
