@@ -44,4 +44,26 @@ public class KezaSheetTests
         Assert.False(organizer.Document.IsUndoGroupingActive);
         Assert.Equal("|a|b|\n|c|d|", organizer.Document.GetSectionText(organizer.Document.FirstSectionId));
     }
+
+    [Fact]
+    public void TableDeleteColumn_WithTheCaretAtTheStartOfACell_DeletesThatCell()
+    {
+        var organizer = OrganizerWith("|a|b|c|\n|d|e|f|");
+        organizer.SetSelection(new TextPosition(0, 5), new TextPosition(0, 5), false);
+
+        organizer.TableDeleteColumn(new TextPosition(0, 5));
+
+        Assert.Equal("|a|b|\n|d|e|", organizer.Document.GetSectionText(organizer.Document.FirstSectionId));
+    }
+
+    [Fact]
+    public void TableInfoGetCellRange_SpansTheTextOfThatCell()
+    {
+        var organizer = OrganizerWith("|a|bb|c|");
+
+        var range = organizer.GetTableInfo(0).GetCellRange(2, 0);
+
+        Assert.Equal(new TextPosition(0, 3), range.Start);
+        Assert.Equal(new TextPosition(0, 5), range.End);
+    }
 }

@@ -330,15 +330,15 @@ namespace Ixlerio.View {
             if (StartLine <= pos.LogicalLineNumber && EndLine >= pos.LogicalLineNumber) {
                 int[] indexes = MarkdownParseUtilities.GetColumnIndexesFromTableLine(Document.GetLogicalLine(pos.LogicalLineNumber), false);
                 for (int i = 0; i < indexes.Length; i++) {
-                    // The result is the cell whose start index is the last one at or before the
-                    // offset. Example: indexes 0, 5, 12, 20 with offset 7 give column 1. An offset
-                    // before the first index gives -1. An offset past the last index gives
-                    // indexes.Length - 2.
-                    if (pos.Offset < indexes[i]) {
-                        return i - 1;
+                    // The indexes are those of the pipes, and column i is the cell that ends at
+                    // pipe i. Example: pipes 0, 5, 12, 20 with offset 7 give column 2. An offset
+                    // up to the first pipe gives 0. An offset past the last pipe gives
+                    // indexes.Length.
+                    if (pos.Offset <= indexes[i]) {
+                        return i;
                     }
                 }
-                return indexes.Length - 2;
+                return indexes.Length;
             } else {
                 return -1;
             }
@@ -351,10 +351,12 @@ namespace Ixlerio.View {
             // This is to fix a strange bug where the number of columns
             // calculated here are higher than 3rd-party info (like KnowIt GetUnwrappedOptions), but
             // I'm not sure why.  Perhaps due to shift-moving?  This works, but is not ideal.
-            column = Math.Min(column, indexes.Length - 3);
+            column = Math.Min(column, indexes.Length - 1);
 
-            return new TextRange(new TextPosition(lineNum, indexes[column]),
-                                 new TextPosition(lineNum, indexes[column + 1] - 1));
+            // The indexes are those of the pipes, so column runs from after pipe column - 1 up to
+            // pipe column.
+            return new TextRange(new TextPosition(lineNum, indexes[column - 1] + 1),
+                                 new TextPosition(lineNum, indexes[column]));
         }
 
         public TableAttributes GetTableAttributes() {
