@@ -1,5 +1,6 @@
 using Ixlerio.Model;
 using Keza;
+using Keza.Model;
 using Keza.View;
 using Xunit;
 
@@ -65,5 +66,17 @@ public class KezaSheetTests
 
         Assert.Equal(new TextPosition(0, 3), range.Start);
         Assert.Equal(new TextPosition(0, 5), range.End);
+    }
+
+    [Fact]
+    public void TableInfoColumnWidths_ReleaseTheImagesTheyMeasure()
+    {
+        var organizer = OrganizerWith("|![](table-widths.png)|b|");
+
+        _ = organizer.GetTableInfo(0).TableScale;
+
+        var image = KezaImageManager.Instance.GetImageForAddress("table-widths.png", organizer.Document.GetBasePath(new TextPosition(0, 0)));
+        image.Release();
+        Assert.False(image.IsInUse);
     }
 }

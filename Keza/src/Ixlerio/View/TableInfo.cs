@@ -228,7 +228,7 @@ namespace Ixlerio.View {
 
                         // Split out the lines by \n.  Otherwise, GetTextLines doesn't know any better than to slap all of
                         // them together (since it doesn't know we're in a table!)
-                        AutoDisposingList<TextLine> lines = new AutoDisposingList<TextLine>();
+                        using AutoDisposingList<TextLine> lines = new AutoDisposingList<TextLine>();
                         string[] textParts;
                         if (Document.DocumentType == DocumentType.Markdown) {
                             textParts = KezaUtilities.SplitUsingGroup(MarkdownParseUtilities.NewlineTagRx, text, 1);
