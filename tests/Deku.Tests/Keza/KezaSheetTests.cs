@@ -79,4 +79,15 @@ public class KezaSheetTests
         image.Release();
         Assert.False(image.IsInUse);
     }
+
+    [Fact]
+    public void TableDuplicateRow_CopiesARowShorterThanTheTable()
+    {
+        var organizer = OrganizerWith("|a|b|c|\n|d|e|");
+        organizer.SetSelection(new TextPosition(1, 1), new TextPosition(1, 1), false);
+
+        organizer.TableDuplicateRow(new TextPosition(1, 1));
+
+        Assert.Equal("|a|b|c|\n|d|e|\n|d|e|", organizer.Document.GetSectionText(organizer.Document.FirstSectionId));
+    }
 }

@@ -375,7 +375,7 @@ namespace Keza.Model
                 {
                     var text = GetCell(col, rowToInsertBefore);
                     // The duplicate row loses its markers, so only one caret remains.
-                    if (text.Contains("[/cursor/]") || text.Contains("[/cursorEnd/]"))
+                    if (text != null && (text.Contains("[/cursor/]") || text.Contains("[/cursorEnd/]")))
                     {
                         text = text.Replace("[/cursor/]", "");
                         text = text.Replace("[/cursorEnd/]", "");
