@@ -90,4 +90,15 @@ public class KezaSheetTests
 
         Assert.Equal("|a|b|c|\n|d|e|\n|d|e|", organizer.Document.GetSectionText(organizer.Document.FirstSectionId));
     }
+
+    [Fact]
+    public void TableDuplicateColumn_CopiesAColumnThatARowLacks()
+    {
+        var organizer = OrganizerWith("|a|b|c|\n|d|");
+        organizer.SetSelection(new TextPosition(0, 4), new TextPosition(0, 4), false);
+
+        organizer.TableDuplicateColumn(new TextPosition(0, 4));
+
+        Assert.Equal("|a|b|b|c|\n|d|", organizer.Document.GetSectionText(organizer.Document.FirstSectionId));
+    }
 }

@@ -310,8 +310,8 @@ namespace Keza.Model
                 {
                     var text = GetCell(colToInsertBefore, row);
                     // The copy loses its markers, so the caret stays only in the moved original.
-                    // Every row must hold a non-null cell here, or Contains will throw.
-                    if (text.Contains("[/cursor/]") || text.Contains("[/cursorEnd/]"))
+                    // A row that lacks the copied cell has no copy to clean.
+                    if (text != null && (text.Contains("[/cursor/]") || text.Contains("[/cursorEnd/]")))
                     {
                         text = text.Replace("[/cursor/]", "");
                         text = text.Replace("[/cursorEnd/]", "");
