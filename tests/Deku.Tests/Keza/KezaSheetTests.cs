@@ -81,6 +81,28 @@ public class KezaSheetTests
     }
 
     [Fact]
+    public void TableJustifyRow_OnARowShorterThanTheTable_JustifiesItsCells()
+    {
+        var organizer = OrganizerWith("|a|b|c|\n|d|e|");
+        organizer.SetSelection(new TextPosition(1, 1), new TextPosition(1, 1), false);
+
+        organizer.TableJustifyRow(new TextPosition(1, 1), Justification.Right);
+
+        Assert.Equal("|a|b|c|\n|=>d|=>e|", organizer.Document.GetSectionText(organizer.Document.FirstSectionId));
+    }
+
+    [Fact]
+    public void TableJustifyColumn_WhereTheHeaderRowLacksTheCell_JustifiesTheColumn()
+    {
+        var organizer = OrganizerWith("|a|\n|b|c|");
+        organizer.SetSelection(new TextPosition(0, 1), new TextPosition(0, 1), false);
+
+        organizer.TableJustifyColumn(new TextPosition(1, 4), Justification.Right);
+
+        Assert.Equal("|a|=>|\n|b|c|", organizer.Document.GetSectionText(organizer.Document.FirstSectionId));
+    }
+
+    [Fact]
     public void TableDuplicateRow_CopiesARowShorterThanTheTable()
     {
         var organizer = OrganizerWith("|a|b|c|\n|d|e|");

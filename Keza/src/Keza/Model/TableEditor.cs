@@ -563,9 +563,9 @@ namespace Keza.Model
 
             // if we're left justifying the header, don't add another tag to changed the text justification (which will already be left by default)
             string header;
-            // This assumes a header cell exists. GetCell returns null when it does not, and the
-            // call would then fail on a null string.
-            GetTextJustificationWithCursorPlaceholder(GetCell(column, 0), out header);
+            // A header row that lacks this column gets the cell, since its tag sets the column's
+            // justification.
+            GetTextJustificationWithCursorPlaceholder(GetCell(column, 0) ?? "", out header);
             if (justification == Justification.Left)
                 SetCell(column, 0, header);
             else
@@ -592,8 +592,11 @@ namespace Keza.Model
                     headerJustification = Justification.Left;
             }
 
-            // get the existing text and text justificaton
-            var existingText = GetTextJustificationWithCursorPlaceholder(GetCell(col, row), out string textWithoutJustification);
+            // get the existing text and text justificaton; a cell the row lacks stays missing
+            var cellText = GetCell(col, row);
+            if (cellText == null)
+                return;
+            var existingText = GetTextJustificationWithCursorPlaceholder(cellText, out string textWithoutJustification);
 
             // if the justification is already set and differs from the header, we're done
             if (existingText == justification && headerJustification != justification)
