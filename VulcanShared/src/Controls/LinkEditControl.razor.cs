@@ -191,6 +191,9 @@ public class LinkEditControl : VenusComponentBase, IDisposable
 
 	async Task UpdateAsync()
 	{
+		// Before the links have loaded there is nothing to refresh; the load reads current values.
+		if (_links is null) return;
+
 		// Open menus are closed before the refresh so they do not show values from before the
 		// change.
 		_linkColorButton?.HideMenu();

@@ -147,4 +147,26 @@ public class ControlsTests
         panel.WaitForAssertion(() => Assert.NotEmpty(panel.FindComponents<LinksAndMentionsContextMenuControl>()));
         Assert.Empty(panel.FindComponents<global::VulcanShared.Controls.Menus.ThoughtPropertiesContextMenuControl>());
     }
+
+    // The link editor hears of a change of the brain while it has no links yet (they are loaded
+    // only after its first render, and none were given here): the change is no failure, and the
+    // links given next still load.
+    [Fact]
+    public async Task LinkEditor_BrainChangedBeforeItHasLinks_IsNoFailure()
+    {
+        await using var context = await TestEnvironment.CreateAppContextAsync();
+        var brain = await TestEnvironment.OpenNewBrainAsync(context.Services, "Garden");
+        var beans = await CreateAsync(brain, "Beans");
+        var link = (await brain.GetThoughtGraphAsync(beans.Id)).Data.Links.Single(l => l.ThoughtIdB == beans.Id);
+        var page = DispatchProxy.Create<IInteractionContext, BrainViewTests.RecorderWithSettings>();
+        var recorder = (BrainViewTests.Recorder)(object)page;
+        recorder.Brain = brain;
+        var editor = context.Render<LinkEditControl>(p => p.AddCascadingValue(page));
+        var evicted = (Func<object, DataChangedEventArgs, Task>)recorder.Calls.First(c => c.Method == "add_DataEvicted").Args[0]!;
+
+        await editor.InvokeAsync(() => evicted(page, new DataChangedEventArgs(Evictor.Create(brain.BrainId, Guid.Empty))));
+        await editor.InvokeAsync(() => editor.Instance.SetLinkIdsAsync([link.Id]));
+
+        Assert.Equal(1, editor.Instance.LinkCount);
+    }
 }
