@@ -270,7 +270,7 @@ public class LinkEditControl : VenusComponentBase, IDisposable
 			}
 		}
 
-		// Each link maps to BA, AB or NonDirectional; the first link sets the value the others are
+		// Each link maps to BToA, AToB or Equal; the first link sets the value the others are
 		// compared against.
 		_directionBtn = (Link.IsDirected(_links[0].Direction))
 			? ((Link.IsDirectionBA(_links[0].Direction))
