@@ -279,8 +279,8 @@ public class EntityContextAttachmentsControl : VenusComponentBase, IDisposable
         // (the folder was deleted or is otherwise missing after the rowset change).
         if (FindFolderInAttachments(rootAttachments, _currentFolderPath) is null)
         {
-            // NavigateToRoot triggers its own render.
-            NavigateToRoot();
+            // NavigateToRoot triggers its own render, so it runs in the renderer's context.
+            await InvokeAsync(NavigateToRoot);
             return;
         }
 

@@ -6,6 +6,7 @@ using VulcanShared.Controls;
 using VulcanShared.Pages.BrainView;
 using VulcanShared.Services;
 using WelreLio.Client;
+using WelreLio.Core;
 using WelreLio.Core.Model;
 using Xunit;
 
@@ -65,5 +66,38 @@ public class ContentAreaAttachmentPreviewTests
 
         control.WaitForAssertion(() => Assert.Contains("basil.txt", control.Markup));
         Assert.Equal("Seeds", control.Find("button.text-link").TextContent);
+    }
+
+    // A folder inside a previewed folder is open when the previewed folder is deleted: the brain's
+    // change, passed on from outside the page's renderer, brings the list back to the thought.
+    [Fact]
+    public async Task OpenFolderDeleted_ChangePassedOnFromOutsideTheRenderer_ListsTheThoughtAgain()
+    {
+        await using var context = await TestEnvironment.CreateAppContextAsync();
+        using var brain = await TestEnvironment.OpenNewBrainAsync(context.Services, "Garden");
+        var folder = Directory.CreateTempSubdirectory().CreateSubdirectory("Seeds").FullName;
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "Herbs")).FullName, "basil.txt"), "Sow in May.");
+        var home = (await brain.GetThoughtAsync(brain.Brain.HomeThoughtId, false)).Thought;
+        await brain.Brain!.BrainLogicConnector.CreateAttachmentAsync(brain.BrainId, new Attachment(brain.BrainId, home.Id, Attachment.EntityType.Thought,
+            "Seeds", "Seeds", 0, null, AttachmentType.InternalDirectory), false, AttachmentDisposition.InternalAndLeaveSource, null, folder);
+        var attachments = (await brain.GetTopLevelAttachmentsAsync(home.Id, Attachment.EntityType.Thought)).Item;
+        var page = DispatchProxy.Create<IInteractionContext, BrainViewTests.RecorderWithSettings>();
+        ((BrainViewTests.Recorder)(object)page).Brain = brain;
+        ContentEntityContext Entity(List<Attachment> list) => new(home, "Garden", "", null, Guid.Empty, list, null, Guid.Empty, null, [], false);
+        var control = context.Render<EntityContextAttachmentsControl>(p => p.AddCascadingValue(page)
+            .Add(c => c.EntityContext, Entity(attachments)).Add(c => c.StartingFolder, attachments.Single()).Add(c => c.ShowToolbar, true));
+        control.WaitForAssertion(() => Assert.Contains("Herbs", control.Markup));
+        control.Find("[title$='Herbs']").Click();
+        control.WaitForAssertion(() => Assert.Contains("basil.txt", control.Markup));
+
+        // As the brain page: the entity with its attachments after the change, then the change.
+        await brain.DeleteAttachmentFromBlobstoreAsync(attachments.Single(), null, false);
+        var left = (await brain.GetTopLevelAttachmentsAsync(home.Id, Attachment.EntityType.Thought)).Item;
+        control.Render(p => p.Add(c => c.EntityContext, Entity(left)));
+        var evicted = (Func<object, DataChangedEventArgs, Task>)((BrainViewTests.Recorder)(object)page).Calls.First(c => c.Method == "add_DataEvicted").Args[0]!;
+        await evicted(page, new DataChangedEventArgs(Evictor.Create(brain.BrainId, Guid.Empty)));
+
+        control.WaitForAssertion(() => Assert.DoesNotContain("basil.txt", control.Markup));
+        Assert.Empty(control.FindAll("button.text-link"));
     }
 }
