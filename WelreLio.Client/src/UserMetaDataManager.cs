@@ -541,11 +541,12 @@ public sealed class UserMetaDataManager
 
     /// <summary>
     /// A null value removes the settings for welrelio, and a non-null one replaces every entry with
-    /// that brain id. This method never initializes the user, so it throws KeyNotFoundException
-    /// unless the user was initialized earlier.
+    /// that brain id.
     /// </summary>
     public async Task SetCustomBrainSettingsAsync(Guid brainId, Guid userId, CustomBrainSettings? customBrainSettings)
     {
+        await EnsureUserIsInitializedAsync(userId);
+
         await using var conn = brainDataConnectionManager.GetConnection(brains[userId].AccessContext, nameof(SetCustomBrainSettingsAsync));
         var allCustomBrainSettings = await GetCustomBrainSettingsAsync(userId, conn);
 
@@ -626,11 +627,12 @@ public sealed class UserMetaDataManager
     }
 
     /// <summary>
-    /// Requires the user to be initialized already, because it indexes brains directly. A missing
-    /// instance means there is nothing to reset.
+    /// A missing instance means there is nothing to reset.
     /// </summary>
     public async Task ResetCustomPinsAsync(Guid brainId, Guid userId)
     {
+        await EnsureUserIsInitializedAsync(userId);
+
         await using var conn = brainDataConnectionManager.GetConnection(brains[userId].AccessContext, nameof(ResetCustomPinsAsync));
         var customPins = await GetCustomPinsAsync(userId, conn);
         var count = customPins.RemoveAll(p => p.BrainId == brainId);
@@ -654,6 +656,8 @@ public sealed class UserMetaDataManager
     /// </summary>
     private async Task ChangeCustomPinAsync(Guid brainId, Guid userId, Guid thoughtId, bool isRemove)
     {
+        await EnsureUserIsInitializedAsync(userId);
+
         await using var conn = brainDataConnectionManager.GetConnection(brains[userId].AccessContext, nameof(ChangeCustomPinAsync));
         var customPins = await GetCustomPinsAsync(userId, conn);
         var existing = customPins.FirstOrDefault(p => p.BrainId == brainId && p.ThoughtId == thoughtId);

@@ -47,6 +47,27 @@ public class CoreSettingsTests
         Assert.All(await Task.WhenAll(reads), value => Assert.Equal("", value));
     }
 
+    // Pins and a brain's own settings changed as the first call for a user (its store not yet
+    // opened this run, or unloaded on sign-out) open the user's store first and do their work.
+    [Fact]
+    public async Task PinsAndBrainSettingsChangedFirstForAUser_OpenTheUsersStore()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        var userMetaData = services.GetRequiredService<UserMetaDataManager>();
+        var (user, brain, thought) = (Account.LOCAL_USER_ID, Guid.NewGuid(), Guid.NewGuid());
+
+        await userMetaData.CreateCustomPinAsync(brain, user, thought);
+        Assert.Equal([new CustomPin(brain, thought, false)], await userMetaData.GetCustomPinsAsync(brain, user));
+        userMetaData.UnloadUserMetaBrain(user);
+        await userMetaData.ResetCustomPinsAsync(brain, user);
+        Assert.Empty(await userMetaData.GetCustomPinsAsync(brain, user));
+        userMetaData.UnloadUserMetaBrain(user);
+        await userMetaData.RemoveCustomPinAsync(brain, user, thought);
+        userMetaData.UnloadUserMetaBrain(user);
+        await userMetaData.SetCustomBrainSettingsAsync(brain, user, new CustomBrainSettings { BrainId = brain });
+        Assert.Equal(brain, (await userMetaData.GetCustomBrainSettingsAsync(brain, user))?.BrainId);
+    }
+
     // The upgrade at start (DekuStartup's MigratePart2) on the app's platform runs the steps above
     // the stored schema version to their end, then stores the new version: from 41, step 42 has
     // removed the stored sync jobs by the time it returns.
