@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Hosting;
 using WelreLio.Sys;
 
 namespace WelreLio.Cloud.Core;
@@ -47,6 +48,12 @@ public class CloudConfiguration
     public bool SmtpAltEnableSsl { get; set; }
     public string SmtpAltUser { get; set; }
     public string SmtpAltPassword { get; set; }
+    /// <summary>
+    /// True when the host runs in the Development environment (ASPNETCORE_ENVIRONMENT or
+    /// --environment); MailManager then sends every mail to TestEmailAddress instead.
+    /// </summary>
+    public bool IsDevelopment { get; set; }
+    public string TestEmailAddress { get; set; }
 
     /// <summary>
     /// True when endpointUrl is one of Auth0EnabledEndpoints (compared without a trailing slash,
@@ -93,6 +100,8 @@ public class CloudConfiguration
             SmtpAltEnableSsl = Utils.ParseBool(configuration["WelreLio:SmtpAltEnableSsl"], false),
             SmtpAltUser = configuration["WelreLio:SmtpAltUser"],
             SmtpAltPassword = configuration["WelreLio:SmtpAltPassword"],
+            IsDevelopment = string.Equals(configuration[HostDefaults.EnvironmentKey], Environments.Development, StringComparison.OrdinalIgnoreCase),
+            TestEmailAddress = configuration["WelreLio:TestEmailAddress"],
         };
     }
 }

@@ -28,7 +28,8 @@ namespace WelreLio.Cloud.Core
             this.cloudConfiguration = cloudConfiguration;
             this.messageTemplateProvider = messageTemplateProvider;
 
-            testEmailAddress = string.Empty;
+            isDevelopment = cloudConfiguration.IsDevelopment;
+            testEmailAddress = cloudConfiguration.TestEmailAddress ?? string.Empty;
 
             if (isDevelopment && string.IsNullOrWhiteSpace(testEmailAddress))
             {

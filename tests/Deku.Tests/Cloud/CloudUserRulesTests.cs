@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using WelreLio.Cloud.Core;
 using WelreLio.Cloud.Core.Model;
@@ -64,5 +65,22 @@ public class CloudUserRulesTests
         Assert.Equal(AccountType.Free, LicenseManager.GetAccountTypeFromSku("unknown"));
         Assert.Equal("Pro License", LicenseManager.GetProductNameFromSku("BrLEx"));
         Assert.Throws<ArgumentException>(() => LicenseManager.GetProductNameFromSku("unknown"));
+    }
+
+    // A server run in the Development environment sends its mail to its test address instead of the
+    // recipient; with no SMTP host here, the reply names the address it would have sent to.
+    [Fact]
+    public void MailInDevelopment_GoesToTheTestAddress()
+    {
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(directory, "MessageTemplates"));
+        File.WriteAllText(Path.Combine(directory, "MessageTemplates", "PasswordReset.html"), "Reset");
+        var configuration = CloudConfiguration.GetConfiguration(WebApplication.CreateBuilder(
+            ["--environment=Development", "--WelreLio:TestEmailAddress=test@example.com", "--WelreLio:BaseDataDirectory=" + directory]).Configuration);
+        var mail = new MailManager(configuration, new FileSystemMessageTemplateProvider(configuration));
+
+        var response = mail.SendMessage("someone@example.com", MessageTemplateType.PasswordReset, [], false);
+
+        Assert.Contains("\"test@example.com\"", Assert.Single(response.Errors));
     }
 }
