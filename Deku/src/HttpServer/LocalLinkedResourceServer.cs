@@ -135,6 +135,14 @@ public class LocalLinkedResourceServer
         catch (Exception e)
         {
             _logger.Error(LogMessage.Create($"Exception serving {lastRequestUrl}:\n{e}"));
+            // The client sees a 500, unless the route had already sent its headers or closed the response.
+            try
+            {
+                response.StatusCode = 500;
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
         finally
         {
