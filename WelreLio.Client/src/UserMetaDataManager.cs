@@ -244,12 +244,13 @@ public sealed class UserMetaDataManager
     public async Task ToggleFavoriteBrainAsync(Guid brainId, Guid userId)
     {
         // A missing setting ends the call with no change, so this toggle never creates the
-        // favourites entry. It relies on the instance seeded at initialization.
+        // favourites entry. It relies on the instance seeded at initialization, whose empty text
+        // is an empty list.
         var favoriteBrainsAsJson = await GetUserSettingAsync(userId, UserSettingType.FavoriteBrainsIdsList);
         if (favoriteBrainsAsJson == null)
             return;
 
-        var favoriteBrains = JsonConvert.DeserializeObject<List<Guid>>(favoriteBrainsAsJson)!;
+        var favoriteBrains = JsonConvert.DeserializeObject<List<Guid>>(favoriteBrainsAsJson) ?? [];
 
         // Toggle add or remove.
         if (favoriteBrains.Contains(brainId))

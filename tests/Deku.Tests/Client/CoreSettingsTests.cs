@@ -68,6 +68,20 @@ public class CoreSettingsTests
         Assert.Equal(brain, (await userMetaData.GetCustomBrainSettingsAsync(brain, user))?.BrainId);
     }
 
+    // The first brain made a favourite for a user, whose favourites setting is still the seeded
+    // empty text, is stored as the one favourite.
+    [Fact]
+    public async Task FirstFavoriteBrain_IsStored()
+    {
+        await using var services = await TestEnvironment.StartClientAsync();
+        var userMetaData = services.GetRequiredService<UserMetaDataManager>();
+        var brain = Guid.NewGuid();
+
+        await userMetaData.ToggleFavoriteBrainAsync(brain, Account.LOCAL_USER_ID);
+
+        Assert.Equal($"[\"{brain}\"]", await userMetaData.GetUserSettingAsync(Account.LOCAL_USER_ID, UserSettingType.FavoriteBrainsIdsList));
+    }
+
     // The upgrade at start (DekuStartup's MigratePart2) on the app's platform runs the steps above
     // the stored schema version to their end, then stores the new version: from 41, step 42 has
     // removed the stored sync jobs by the time it returns.
