@@ -675,10 +675,9 @@ namespace WelreLio.Client
                 }
             }
 
-            // This is reached only after a caught exception, so a failure reports None as its
-            // reason. Callers that treat None as success, such as the full sync, count it as
-            // downloaded.
-            return (false, DownloadFailedReason.None);
+            // This is reached only after a caught exception, so the failure is reported as
+            // UnexpectedError and the full sync records it instead of counting it as downloaded.
+            return (false, DownloadFailedReason.UnexpectedError);
         }
 
         /// <summary>

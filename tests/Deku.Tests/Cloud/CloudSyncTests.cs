@@ -176,6 +176,31 @@ public class CloudSyncTests
         Assert.Equal(ResponseStatus.NotFound, reply.Status);
     }
 
+    // A thought's photo icon that a light sync left on the server, downloaded by the full attachment
+    // sync (as turning light sync off does) while the connection drops: it is reported failed, not
+    // as downloaded.
+    [Fact]
+    public async Task FullAttachmentSync_WhoseDownloadLosesTheConnection_ReportsTheFileFailed()
+    {
+        await using var server = await TestEnvironment.StartServerAsync();
+        await using var device1 = await StartDeviceAsync(server, createAccount: true);
+        await using var device2 = await StartDeviceAsync(server, createAccount: false);
+        var brain = await CreateBrainAsync(device1, "Garden", "Tomatoes");
+        await EditAsync(device1, brain.Id, context => context.SetThoughtIconAsync(context.Brain.HomeThoughtId, new MemoryStream(new byte[16 << 20])));
+        await SyncAsync(device1, brain);
+        await SyncAsync(device2, (await GetBrainsAsync(device2)).Single(b => b.Id == brain.Id), isLightSync: true);
+        using var context = await OpenAsync(device2, brain.Id);
+        var icon = (await context.GetTopLevelAttachmentsAsync(brain.HomeThoughtId, Attachment.EntityType.Thought, true)).Item!.Single(a => a.Type == AttachmentType.Icon);
+        var helper = await device2.GetRequiredService<LightSyncedBrainAttachmentHelper.Factory>().CreateAsync(brain.UserId, null);
+
+        // The server goes away, its connections cut, as the download starts.
+        device2.GetRequiredService<LocalAttachmentStateEventBus>().OnAttachmentDownloadProgress += _ =>
+            server.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>().StopAsync(new CancellationToken(true));
+        var failed = await helper.PerformFullAttachmentsSyncAsync(context, false, null, null);
+
+        Assert.Equal(LightSyncedBrainAttachmentHelper.DownloadFailedReason.UnexpectedError, Assert.Single(failed, f => f.Key == icon.Id).Value);
+    }
+
     // Stands in for the sync: the status check before a sync waits for the test, and the handlers of
     // a sync's end are kept.
     public class Orchestrator : DispatchProxy
@@ -261,10 +286,10 @@ public class CloudSyncTests
     }
 
     /// <summary>
-    /// Syncs as the sync button does and waits for the job to end; a failed job fails the test with its alert, and so does a
+    /// Syncs as the sync button does (a light sync where asked) and waits for the job to end; a failed job fails the test with its alert, and so does a
     /// job whose working folder (named after its id, on the server too) is not one of the working directory's own.
     /// </summary>
-    private static async Task SyncAsync(ServiceProvider device, ExtendedBrainInfo brain)
+    private static async Task SyncAsync(ServiceProvider device, ExtendedBrainInfo brain, bool isLightSync = false)
     {
         var orchestrator = device.GetRequiredService<IClientSyncOrchestrator>();
         var ended = new TaskCompletionSource<ClientSyncJob>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -279,7 +304,7 @@ public class CloudSyncTests
         orchestrator.SyncAlertRequested += onAlert;
         try
         {
-            await orchestrator.RequestSyncAsync(brain, isAutoSync: false, isLightSync: false);
+            await orchestrator.RequestSyncAsync(brain, isAutoSync: false, isLightSync);
             var job = await ended.Task.WaitAsync(TimeSpan.FromMinutes(2));
             Assert.True(job.Status == ClientSyncJobStatus.Finished, $"Sync ended {job.Status}: {string.Join("; ", alerts)}");
             Assert.Equal(device.GetRequiredService<CoreConfiguration>().WorkingDirectory,
