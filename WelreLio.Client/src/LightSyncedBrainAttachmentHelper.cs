@@ -588,6 +588,10 @@ namespace WelreLio.Client
                                         {
                                             logger.Error(LogMessage.Create(
                                                 $"Exception downloading attachment {attachment.Id}. \nException: {ce}"));
+                                            // A partly written file would count as current by its
+                                            // write time, so it is removed for a later check to
+                                            // download again.
+                                            File.Delete(path);
                                             if (enableNotificationsAndAlerts)
                                             {
                                                 await RaiseAlertAsync(Localization.GetText("AttachmentSyncHelper.AttachmentStatus"),
