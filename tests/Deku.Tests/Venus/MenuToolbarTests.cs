@@ -1,5 +1,9 @@
 using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.Extensions.DependencyInjection;
 using Venus;
+using Venus.Controls.Dialogs;
 using Venus.Controls.Menu;
 using Xunit;
 
@@ -90,5 +94,31 @@ public class MenuToolbarTests
         Assert.Equal((1, 0), (save.Runs, undo.Runs));
         Assert.Equal(["Save"], clicked);
         Assert.Contains("opacity-20", Button("Undo").ClassName);
+    }
+
+    // A parent that re-renders when its StartVisible dialog reports showing (stopped after ten renders).
+    private sealed class BoundDialogHost : ComponentBase
+    {
+        public int Shown;
+        protected override bool ShouldRender() => Shown < 10;
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
+        {
+            builder.OpenComponent<BaseDialog>(0);
+            builder.AddComponentParameter(1, "StartVisible", true);
+            builder.AddComponentParameter(2, "IsShowingChanged", EventCallback.Factory.Create<bool>(this, showing => Shown += showing ? 1 : 0));
+            builder.AddAttribute(3, "ChildContent", (RenderFragment)(content => content.AddContent(4, "Body")));
+            builder.CloseComponent();
+        }
+    }
+
+    [Fact]
+    public async Task StartVisibleDialog_TellsABoundParentItIsShowingOnce()
+    {
+        await using var context = await TestEnvironment.CreateVenusContextAsync();
+        context.Services.AddScoped<global::Venus.Model.BackgroundOverlayEventManager>(); // as DekuServiceRegistration adds it
+        var host = context.Render<BoundDialogHost>();
+        host.Render();
+
+        Assert.Equal(1, host.Instance.Shown);
     }
 }

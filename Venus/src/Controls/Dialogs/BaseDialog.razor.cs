@@ -547,8 +547,9 @@ public class BaseDialog : ComponentBase, IKeyboardShortcutHandler, IDisposable
 		// Replaced on every parameter set when null, so the rest of the code can read Settings
 		// without null checks.
 		Settings ??= new DialogSettings();
-		// Runs on every parameter update, so a parent re-render calls Show again.
-		// _hasPushedDialogShowing keeps the dialog count from rising twice.
+		// Runs on every parameter update, so a parent re-render calls Show again, also after a
+		// close: AlertAndStatusDialog relies on it to show the next queued alert after a drawer
+		// swipe. _hasPushedDialogShowing keeps the dialog count from rising twice.
 		if (StartVisible)
 		{
 			Show();
@@ -658,6 +659,7 @@ public class BaseDialog : ComponentBase, IKeyboardShortcutHandler, IDisposable
 
 	public void Show()
 	{
+		bool wasShowing = IsShowing;
 		// Invalidates any fade-out timer still pending from a previous Hide, so it cannot
 		// un-render the dialog that is now being shown again.
 		_fadeOutId++;
@@ -703,7 +705,9 @@ public class BaseDialog : ComponentBase, IKeyboardShortcutHandler, IDisposable
 
 		InvokeAsync(StateHasChanged);
 
-		if (IsShowingChanged.HasDelegate)
+		// Tells the parent only of a change, as Hide does, so a parent that re-renders on it does
+		// not loop through StartVisible's Show on every parameter set.
+		if (!wasShowing && IsShowingChanged.HasDelegate)
 		{
 			InvokeAsync(() => IsShowingChanged.InvokeAsync(true)).EnableExceptionLogging("BaseDialog.Show");
 		}
