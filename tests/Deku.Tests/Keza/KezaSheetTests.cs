@@ -16,6 +16,21 @@ public class KezaSheetTests
         return organizer;
     }
 
+    // A discarded editor organizer is collected instead of being held for good by the shared
+    // typeface store. (Before its first resize it has no sheet, whose view info cache holds it too.)
+    [Fact]
+    public void DiscardedOrganizer_IsCollected()
+    {
+        var organizer = DiscardedOrganizer();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        GC.Collect();
+        Assert.False(organizer.IsAlive);
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static WeakReference DiscardedOrganizer() => new(new SimpleKezaOrganizer(new OffscreenKezaWrapperView()));
+
     [Fact]
     public void SearchWithRegEx_SkipsEmptyMatches()
     {

@@ -93,17 +93,23 @@ namespace Keza.View {
             this.FtlHelper = new FormattedTextLineHelper(this);
             this.InitTimers();
 
-            // The handler is added to a shared singleton and is never removed in this class. A
-            // sample typeface only needs a redraw, while a full typeface load needs the theme
+            // The handler is added to a shared singleton, so it holds this organizer only weakly:
+            // a discarded organizer can still be collected, and the finalizer removes the handler.
+            // A sample typeface only needs a redraw, while a full typeface load needs the theme
             // reapplied so that fonts resolve again.
-            TypefaceStorage.Instance.NewTypefaceLoaded += (sender, e) => {
+            var weakThis = new WeakReference<SimpleKezaOrganizer>(this);
+            this.typefaceLoadedHandler = (sender, e) => {
+                if (!weakThis.TryGetTarget(out var organizer))
+                    return;
                 if (e.IsSample) {
-                    this.RefreshVisibleLines();
+                    organizer.RefreshVisibleLines();
                 } else
-                    this.ReapplyTheme();
+                    organizer.ReapplyTheme();
 
             };
+            TypefaceStorage.Instance.NewTypefaceLoaded += this.typefaceLoadedHandler;
         }
+        private readonly EventHandler<TypefaceLoadedEventArgs> typefaceLoadedHandler;
 
         private void InitTimers() {
             this.KezaWrapperView.AddAnimationHandler(OnSlowTimer);
@@ -112,12 +118,13 @@ namespace Keza.View {
         }
 
         /// <summary>
-        /// The finalizer removes the animation handlers. It runs on the finalizer thread, at a time
-        /// chosen by the garbage collector.
+        /// The finalizer removes the animation handlers and the typeface handler. It runs on the
+        /// finalizer thread, at a time chosen by the garbage collector.
         /// </summary>
         ~SimpleKezaOrganizer() {
             this.KezaWrapperView.RemoveAnimationHandler(OnSlowTimer);
             this.KezaWrapperView.RemoveAnimationHandler(OnFastTimer);
+            TypefaceStorage.Instance.NewTypefaceLoaded -= this.typefaceLoadedHandler;
         }
 
         #region Public Properties
